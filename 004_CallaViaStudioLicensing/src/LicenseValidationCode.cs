@@ -1,0 +1,25 @@
+namespace CallaVia.Studio.Licensing;
+
+/// <summary>
+/// Outcomes of lease validation; Valid is the zero value, so a default instance reads as Valid.
+/// </summary>
+public enum LicenseValidationCode
+{
+    Valid,
+    Missing,
+    Malformed,
+    UnsupportedVersion,
+    InvalidSignature,
+    FingerprintMismatch,
+    NotYetValid,
+    Expired,
+    UnboundNotAllowed,
+    Inactive,
+    Suspended,
+    Revoked,
+    HeartbeatLost,
+    MachineLimit,
+    NotFound,
+    ActivationRequired,
+    ServerRejected
+}

@@ -1,0 +1,2 @@
+using System.Text.Json.Serialization;
+namespace CallaVia.Studio.Mcp { public sealed record McpFrameIdentity(string DocumentToken, long Revision, Guid SlideId, long SourceEpoch, long FrameId, string Audience, long RenderStartedQpc, long RenderCompletedQpc, long PlaybackGeneration, string Phase, double TimeMs, int ReleasedClickOrdinal, McpFrameTransitionIdentity Transition); public sealed record McpFrameSnapshot(byte[] Png, McpFrameIdentity Frame); }

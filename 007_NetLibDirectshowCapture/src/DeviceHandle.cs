@@ -1,0 +1,54 @@
+using System;
+using System.Runtime.InteropServices;
+
+namespace NetLibDirectshowCapture
+{
+	public partial class DeviceHandle : IDisposable
+	{
+		private protected unsafe DShow.Device* _native;
+
+		#region Generated constructors and destructors
+
+		private void FinalizeNative()
+		{
+			DestructNative();
+		}
+
+		private unsafe void DestructNative()
+		{
+			if (_native != null)
+			{
+				// Native teardown runs before the memory is freed, since teardown still uses the
+				// object.
+				DShow.Device* obj0 = _native;
+				Module1.DestroyDevice(obj0);
+				Module1.@delete(obj0, 8ul);
+			}
+			// Keeps the wrapper reachable until native cleanup has returned.
+			GC.KeepAlive(this);
+		}
+
+		protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+		{
+			if (disposing)
+			{
+				DestructNative();
+
+			}
+			else
+			{
+				FinalizeNative();
+			}
+		}
+
+		public void Dispose()
+		{
+			Dispose(true);
+
+			GC.SuppressFinalize(this);
+			GC.KeepAlive(this);
+		}
+
+		#endregion
+	}
+}

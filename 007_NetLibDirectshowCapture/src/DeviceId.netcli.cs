@@ -1,0 +1,27 @@
+using System;
+
+namespace NetLibDirectshowCapture
+{
+	public class DeviceId : DeviceIdHandle, IDeviceId
+	{
+		public unsafe DeviceId(DShow.DeviceId* other) : base(other)
+		{
+		}
+
+		public DeviceId()
+		{
+		}
+
+		public virtual unsafe String Name
+		{
+			get
+			{
+				// Treats the native object as a wide string and copies it up to its terminator
+				// into a managed string.
+				var name = new string(Module1.WideStringData((std.WideString*)_native));
+				GC.KeepAlive(this);
+				return name;
+			}
+		}
+	}
+}

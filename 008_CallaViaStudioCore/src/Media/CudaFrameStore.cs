@@ -1,0 +1,281 @@
+using System.Diagnostics;
+
+namespace CallaVia.Studio.Core.Media;
+
+/// <summary>Retains one immutable CUDA decoder frame with independent reader ownership.</summary>
+public sealed class CudaFrameStore : ICudaFrameSource, ICudaFrameLeaseOwner, IDisposable
+{
+    private readonly Lock _gate = new();
+    private readonly Action? _stateChanged;
+    /// <summary>
+    /// Three slots let a new frame be published while readers still hold up to two older frames.
+    /// </summary>
+    private readonly Slot[] _slots = [new(), new(), new()];
+    /// <summary>
+    /// At most 16 leases are outstanding at once; a further acquire fails rather than waiting.
+    /// </summary>
+    private readonly Reader?[] _readers = new Reader?[16];
+    /// <summary>
+    /// Owners whose release failed are kept referenced for the process lifetime, so their resources
+    /// are never finalized or reused.
+    /// </summary>
+    private static readonly List<CudaFrameStore> Quarantine = [];
+    private long _generation;
+    private long _version;
+    private long _token;
+    private int _latest = -1;
+    private bool _open;
+    private bool _disposed;
+    private Exception? _terminalFailure;
+
+    public event Action? CudaFrameAvailable;
+
+    public CudaFrameStore(Action? stateChanged = null) => _stateChanged = stateChanged;
+
+    public Exception? TerminalFailure { get { using var _ = _gate.EnterScope(); return _terminalFailure; } }
+
+    public long CudaFrameVersion
+    {
+        get { using var _ = _gate.EnterScope(); return _open && !_disposed && _terminalFailure is null && _latest >= 0 ? _slots[_latest].Version : 0; }
+    }
+
+    public void Open()
+    {
+        using var _ = _gate.EnterScope();
+        ObjectDisposedException.ThrowIf(_disposed, this);
+        if (_terminalFailure is not null)
+        {
+            throw new InvalidOperationException("Quarantined CUDA owners cannot be reopened.");
+        }
+        // Reopening releases every unread slot and bumps the generation, so leases taken before
+        // the reopen carry an older generation.
+        CloseCore();
+        _generation = checked(_generation + 1);
+        _open = true;
+    }
+
+    public bool TryPublishOwned(IDisposable owner, in CudaFrameDescriptor frame)
+    {
+        ArgumentNullException.ThrowIfNull(owner);
+        frame.Validate();
+        using var _ = _gate.EnterScope();
+        if (!_open || _disposed || _terminalFailure is not null) return false;
+        long version = checked(_version + 1);
+        int target = -1;
+        // Only a slot with no readers may be overwritten; when all three are held, the publish is
+        // refused and the caller keeps ownership of the owner.
+        for (var i = 0; i < _slots.Length; i++) if (_slots[i].Readers == 0) { target = i; break; }
+        if (target < 0) return false;
+        int previous = _latest;
+        ReleaseSlot(target);
+        // The superseded latest frame is dropped immediately unless a reader still holds it; held
+        // slots are released on their last release.
+        if (previous >= 0 && previous != target && _slots[previous].Readers == 0) ReleaseSlot(previous);
+        // After a successful publish the store owns the owner and disposes it once the slot is
+        // free and no longer latest.
+        _slots[target] = new Slot { Owner = owner, Frame = frame, Generation = _generation, Version = _version = version };
+        _latest = target;
+        return true;
+    }
+
+    public void NotifyFrameAvailable() => CudaFrameAvailable?.Invoke();
+
+    public bool InvalidateLatest()
+    {
+        using var _ = _gate.EnterScope();
+        int previous = _latest;
+        // The generation advances only when a frame was actually dropped.
+        if (previous >= 0) _generation = checked(_generation + 1);
+        _latest = -1;
+        if (previous < 0) return false;
+        // Once quarantined, slots are never released, so no owner is disposed after a failure.
+        if (_terminalFailure is null && _slots[previous].Readers == 0) ReleaseSlot(previous);
+        return true;
+    }
+
+    public bool TryAcquireCudaFrame(out CudaFrameReadLease lease)
+    {
+        lease = default;
+        using var _ = _gate.EnterScope();
+        if (!_open || _disposed || _terminalFailure is not null || _latest < 0) return false;
+        for (var i = 0; i < _readers.Length; i++)
+        {
+            if (_readers[i] is not null) continue;
+            Slot slot = _slots[_latest];
+            // Tokens start at 1, so a zero token never matches a live reader and a default
+            // identity releases nothing.
+            var identity = new CudaFrameLeaseIdentity(checked(_token + 1), slot.Generation, Environment.CurrentManagedThreadId);
+            lease = CudaFrameReadLease.CreateOwned(this, slot.Frame, slot.Version, identity);
+            _token = identity.Token;
+            _readers[i] = new Reader(identity, _latest);
+            slot.Readers++;
+            return true;
+        }
+        return false;
+    }
+
+    public void ReleaseCudaFrame(in CudaFrameLeaseIdentity identity)
+    {
+        CheckThread(identity);
+        var changed = false;
+        Exception? failure = null;
+        try
+        {
+            using var _ = _gate.EnterScope();
+            for (var i = 0; i < _readers.Length; i++)
+            {
+                Reader? reader = _readers[i];
+                // A stale or duplicate release finds no matching reader and is ignored without
+                // notifying.
+                if (reader is null || reader.Value.Identity != identity || identity.Token == 0) continue;
+                int slotIndex = reader.Value.SlotIndex;
+                _readers[i] = null;
+                Slot slot = _slots[slotIndex];
+                slot.Readers--;
+                changed = true;
+                // The latest slot stays alive for later readers even after its last reader leaves.
+                if (_terminalFailure is not null || slot.Readers != 0 || slotIndex == _latest) break;
+                ReleaseSlot(slotIndex);
+                break;
+            }
+        }
+        catch (Exception error)
+        {
+            failure = error;
+            throw;
+        }
+        finally
+        {
+            // The change callback runs outside the lock; if it throws while the release also
+            // failed, both errors are reported together.
+            if (changed) NotifyStateChanged(failure);
+        }
+    }
+
+    public void QuarantineCudaFrame(in CudaFrameLeaseIdentity identity, Exception failure)
+    {
+        ArgumentNullException.ThrowIfNull(failure);
+        CheckThread(identity);
+        var changed = false;
+        Exception? completionFailure = null;
+        try
+        {
+            using var _ = _gate.EnterScope();
+            for (var i = 0; i < _readers.Length; i++)
+            {
+                Reader? reader = _readers[i];
+                if (reader is null || reader.Value.Identity != identity || identity.Token == 0) continue;
+                _slots[reader.Value.SlotIndex].Readers--;
+                _readers[i] = null;
+                changed = true;
+                // A failed reader locks the whole store out permanently; its slot's owner is never
+                // disposed.
+                RetainQuarantine(failure);
+                break;
+            }
+        }
+        catch (Exception error)
+        {
+            completionFailure = new AggregateException(
+                "CUDA quarantine and its reported completion both failed.",
+                failure, error);
+            throw completionFailure;
+        }
+        finally
+        {
+            // The callback still runs when completion failed, and the original failure is passed
+            // along so it is not lost.
+            if (changed) NotifyStateChanged(completionFailure ?? failure);
+        }
+    }
+
+    private void NotifyStateChanged(Exception? operationFailure)
+    {
+        try { _stateChanged?.Invoke(); }
+        catch (Exception notificationFailure) when (operationFailure is not null)
+        {
+            throw new AggregateException(
+                "CUDA reader state change and its notification both failed.",
+                operationFailure, notificationFailure);
+        }
+    }
+
+    public void CloseAdmission()
+    {
+        using var _ = _gate.EnterScope();
+        CloseCore();
+    }
+
+    private void CloseCore()
+    {
+        _open = false;
+        _latest = -1;
+        if (_terminalFailure is not null) return;
+        // Slots still held by readers are released later by ReleaseCudaFrame.
+        for (var i = 0; i < _slots.Length; i++) if (_slots[i].Readers == 0) ReleaseSlot(i);
+    }
+
+    private void ReleaseSlot(int index)
+    {
+        Slot slot = _slots[index];
+        IDisposable? owner = slot.Owner;
+        if (owner is null) return;
+        // If Dispose throws, the slot keeps its owner and the store is quarantined, so disposal is
+        // never retried.
+        try { owner.Dispose(); }
+        catch (Exception failure) { RetainQuarantine(failure); throw; }
+        slot.Owner = null;
+        slot.Frame = default;
+        slot.Generation = slot.Version = 0;
+    }
+
+    private void RetainQuarantine(Exception failure)
+    {
+        // Clearing open and latest stops new publishes and acquires before any failure is
+        // recorded.
+        _open = false;
+        _latest = -1;
+        if (_terminalFailure is not null) return;
+        _terminalFailure = failure;
+        lock (Quarantine) Quarantine.Add(this);
+        Trace.TraceError($"CUDA ownership retained permanently after unproven completion/release: {failure}");
+    }
+
+    /// <summary>
+    /// Leases must be released on the acquiring thread; a mismatch throws before the lock is taken.
+    /// </summary>
+    private static void CheckThread(in CudaFrameLeaseIdentity identity)
+    {
+        if (identity.ThreadId != Environment.CurrentManagedThreadId)
+        {
+            throw new InvalidOperationException("A CUDA reader belongs to its acquiring thread.");
+        }
+    }
+
+    public void Dispose()
+    {
+        using var _ = _gate.EnterScope();
+        if (_disposed) return;
+        _disposed = true;
+        CloseCore();
+    }
+
+    void ICudaFrameLeaseOwner.ReleaseCudaFrame(in CudaFrameLeaseIdentity identity) => ReleaseCudaFrame(identity);
+    void ICudaFrameLeaseOwner.QuarantineCudaFrame(in CudaFrameLeaseIdentity identity, Exception failure) =>
+        QuarantineCudaFrame(identity, failure);
+
+    private sealed class Slot
+    {
+        public IDisposable? Owner;
+        public CudaFrameDescriptor Frame;
+        public long Generation;
+        public long Version;
+        public int Readers;
+    }
+
+    /// <summary>
+    /// Records which slot a lease pins, so release decrements the right count even after newer
+    /// frames are published.
+    /// </summary>
+    private readonly record struct Reader(CudaFrameLeaseIdentity Identity, int SlotIndex);
+}

@@ -1,0 +1,62 @@
+using System;
+using System.Buffers.Binary;
+using System.Security.Cryptography;
+using System.Threading.Tasks;
+
+namespace CallaVia.Studio.Engine.Diagnostics;
+
+/// <summary>
+/// Names the marker-file step that failed.
+/// </summary>
+internal enum CrashSentinelOperation
+{
+    CreateSentinelDirectory,
+    EnumeratePriorMarkers,
+    CreateCurrentMarker,
+    ClaimPriorMarker,
+    CompleteCleanShutdown
+}
+
+internal enum CrashRunEvidenceKind
+{
+    UncleanShutdown,
+    CorruptMarker,
+    UnsupportedSchema,
+    UnreadableMarker,
+    ProcessStateIndeterminate
+}
+
+internal enum CrashProcessObservationKind
+{
+    MatchesExpectedRun,
+    NotRunning,
+    DifferentProcess,
+    Indeterminate
+}
+
+/// <summary>
+/// The explicit values keep existing meanings if kinds are stored or compared numerically.
+/// </summary>
+internal enum ManagedCrashKind
+{
+    TopLevel = 0,
+    AppDomainUnhandled = 1,
+    AvaloniaDispatcherUnhandled = 2,
+    UnobservedTask = 3
+}
+
+internal interface ICrashProcessProbe
+{
+    CrashProcessObservation Observe(CrashRunIdentity identity);
+}
+
+internal interface IManagedCrashEventSource
+{
+    void Subscribe(
+        UnhandledExceptionEventHandler unhandled,
+        EventHandler<UnobservedTaskExceptionEventArgs> unobservedTask);
+
+    void Unsubscribe(
+        UnhandledExceptionEventHandler unhandled,
+        EventHandler<UnobservedTaskExceptionEventArgs> unobservedTask);
+}

@@ -1,0 +1,20 @@
+namespace CallaVia.Studio.Engine.Diagnostics;
+
+/// <summary>
+/// Terminal is a normal end and Faulted an abnormal one.
+/// </summary>
+internal enum OutputRuntimeMetricsLifecycle
+{
+    Starting,
+    Running,
+    Stopping,
+    Terminal,
+    Faulted
+}
+
+internal enum OutputRuntimeQueueKind
+{
+    Sink,
+    Encode,
+    Network
+}

@@ -1,0 +1,13 @@
+using SkiaSharp;
+
+namespace CallaVia.Studio.Engine.Drawing;
+
+/// <summary>
+/// Horizontal text alignment.
+/// </summary>
+public enum TextHAlignment
+{
+    Left,
+    Center,
+    Right
+}

@@ -1,0 +1,12 @@
+namespace CallaVia.Studio.Engine.Interfaces;
+
+/// <summary>
+/// MapFailed covers a readback whose mapping failed even though the device is still present.
+/// </summary>
+public enum Nv12ReadbackStatus
+{
+    NotReady,
+    Ready,
+    DeviceUnavailable,
+    MapFailed
+}

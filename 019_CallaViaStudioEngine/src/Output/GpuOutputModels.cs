@@ -1,0 +1,30 @@
+using CallaVia.Studio.Engine.Interfaces;
+
+namespace CallaVia.Studio.Engine.Output;
+
+/// <summary>
+/// Result of one non-blocking external GPU-frame submission. The owner, not the
+/// submitter, materialises and disposes every accepted descriptor (GPU output
+/// PRD sections 4.2-4.4).
+/// </summary>
+public enum GpuFrameSubmissionStatus
+{
+    DeviceUnavailable,
+    Accepted,
+    NotReady,
+    Backpressure,
+    SurfaceUnavailable
+}
+
+/// <summary>
+/// Stage at which a GPU output transaction failed, used to pick cleanup.
+/// </summary>
+public enum GpuOutputTransactionStage
+{
+    Prepare,
+    EncoderOpen,
+    SharedSurfaceOpen,
+    ExternalCommit,
+    Publish,
+    Reconnect
+}

@@ -1,0 +1,3 @@
+using CallaVia.Studio.Audio.Interfaces;
+
+namespace CallaVia.Studio.Engine.Output;

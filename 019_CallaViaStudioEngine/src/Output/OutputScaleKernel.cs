@@ -1,0 +1,14 @@
+namespace CallaVia.Studio.Engine.Output;
+
+/// <summary>
+/// Bypass skips scaling.
+/// </summary>
+public enum OutputScaleKernel
+{
+    Bypass,
+    Bilinear,
+    BilinearLowResolution,
+    Bicubic,
+    Lanczos,
+    Area
+}

@@ -1,0 +1,10 @@
+namespace CallaVia.Studio.Engine.Output;
+
+/// <summary>
+/// Kind of staged artifact being retained.
+/// </summary>
+internal enum RetainedOutputArtifactStagingPattern
+{
+    Recording,
+    ProgramAudioWave
+}

@@ -1,0 +1,10 @@
+namespace CallaVia.Studio.Engine.SceneGraph;
+
+public enum BlendMode
+{
+    Normal,
+    Additive,
+    Multiply,
+    Screen,
+    Overlay
+}

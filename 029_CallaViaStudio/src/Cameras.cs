@@ -1,0 +1,144 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Runtime.InteropServices;
+using System.Text;
+using FFmpeg.AutoGen;
+using CallaVia.Studio.Shared;
+
+namespace CallaVia.Studio
+{
+    public class CameraInfo
+    {
+        public string Name { get; set; }
+        public string Description { get; set; }
+        public string Type { get; set; }
+    }
+
+    public static partial class Cameras
+    {
+
+        /// <summary>
+        /// Windows uses the in-process libraries with DirectShow; macOS runs the ffmpeg binary and
+        /// parses its text. Any other OS throws rather than returning an empty list.
+        /// </summary>
+        public static CameraInfo[] GetAvailableCamerasWithSettings()
+        {
+            if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
+            {
+                return GetCamerasUsingFFmpegAutoGen("dshow");
+            }
+            else if (RuntimeInformation.IsOSPlatform(OSPlatform.OSX))
+            {
+                return GetCamerasUsingFFmpegProcess();
+            }
+            else
+            {
+                throw new PlatformNotSupportedException("Platform not supported for camera detection.");
+            }
+        }
+
+        #region macOS Implementation using FFmpeg process
+
+        private static CameraInfo[] GetCamerasUsingFFmpegProcess()
+        {
+            // Path is built for both platforms although only the macOS branch calls this method.
+            var ffmpegPath = System.IO.Path.Combine(FFmpegOptions.BinDirPath, RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? "ffmpeg.exe" : "ffmpeg");
+            var cameras = new List<CameraInfo>();
+
+            var startInfo = new ProcessStartInfo
+            {
+                FileName = ffmpegPath,
+                Arguments = "-f avfoundation -list_devices true -i \"\"",
+                RedirectStandardError = true,
+                UseShellExecute = false,
+                CreateNoWindow = true
+            };
+
+            FFmpegOptions.ConfigureEnvironment(startInfo);
+
+            var process = new Process { StartInfo = startInfo };
+            process.Start();
+
+            // FFmpeg outputs device list to stderr
+            var output = new StringBuilder();
+            // Stderr is drained fully before WaitForExit; waiting first could block if the pipe
+            // buffer fills.
+            while (!process.StandardError.EndOfStream)
+            {
+                output.AppendLine(process.StandardError.ReadLine());
+            }
+
+            process.WaitForExit();
+
+            ParseFFmpegOutput(output.ToString(), cameras);
+            return cameras.ToArray();
+        }
+
+        private static void ParseFFmpegOutput(string output, List<CameraInfo> cameras)
+        {
+            var lines = output.Split(new[] { '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries);
+            bool inVideoSection = false;
+
+            foreach (var line in lines)
+            {
+                if (line.Contains("AVFoundation video devices:"))
+                {
+                    inVideoSection = true;
+                    continue;
+                }
+
+                if (inVideoSection && line.Contains("[") && line.Contains("]"))
+                {
+                    // At most three parts: for a line like "[AVFoundation indev @ 0x...] [0]
+                    // FaceTime HD Camera" the split yields the bracketed tag, "[0]" and the rest.
+                    // So Name holds the bracketed index and the description keeps its inner
+                    // spaces.
+                    var parts = line.Split(new[] { ' ' }, 3, StringSplitOptions.RemoveEmptyEntries);
+                    if (parts.Length >= 3)
+                    {
+                        var name = parts[1].Trim();
+                        var description = parts[2].Trim();
+
+                        cameras.Add(new CameraInfo
+                        {
+                            Name = name,
+                            Description = description,
+                            Type = "video"
+                        });
+                    }
+                }
+
+                // Stops at the audio header; everything after it would otherwise be parsed as
+                // video devices.
+                if (line.Contains("AVFoundation audio devices:"))
+                    break;
+            }
+        }
+
+        #endregion
+
+
+
+        #region FFmpeg.AutoGen implementation
+
+        private static unsafe string GetErrorMessage(int err)
+        {
+            // av_strerror writes a null-terminated string into this 1024-byte stack buffer, which
+            // is then read as ANSI.
+            byte* str = stackalloc byte[1024];
+            ffmpeg.av_strerror(err, str, 1024);
+            return Marshal.PtrToStringAnsi((IntPtr)str);
+        }
+
+        private static unsafe void InitializeFFmpeg()
+        {
+            // RootPath must be set before the first ffmpeg call so the native libraries load from
+            // the configured folder.
+            ffmpeg.RootPath = FFmpegOptions.LibDirPath;
+            ffmpeg.avdevice_register_all();
+        }
+
+        #endregion
+    }
+}

@@ -1,0 +1,160 @@
+using System;
+using Avalonia;
+using Avalonia.Automation;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Controls.Templates;
+using Avalonia.Data;
+using Avalonia.Interactivity;
+using Avalonia.Layout;
+using Avalonia.Markup.Xaml;
+using Avalonia.Media;
+using Material.Icons;
+using Material.Icons.Avalonia;
+using CallaVia.Studio.Audio.Filters;
+
+namespace CallaVia.Studio.Controls.Audio;
+
+public partial class AudioFiltersPanel : UserControl
+{
+	private partial class XamlClosure_7
+	{
+		/// <summary>
+		/// Builds one filter row; its data context is the filter itself, so every path binding
+		/// below resolves against that filter.
+		/// </summary>
+		public static object Build_3(IServiceProvider serviceProvider)
+		{
+			var rootProvider = (IRootObjectProvider)serviceProvider.GetService(typeof(IRootObjectProvider))!;
+			var panel = (AudioFiltersPanel)rootProvider.RootObject;
+
+			var nameScope = new NameScope();
+			var border = new Border
+			{
+				Margin = new Thickness(0.0, 2.0, 0.0, 2.0),
+				Padding = new Thickness(6.0, 4.0, 6.0, 4.0),
+				CornerRadius = new CornerRadius(3.0),
+				BorderThickness = new Thickness(1.0),
+			};
+			// Each row gets its own name scope so "ParamsToggle" can be registered once per row
+			// without clashing with the same name in other rows.
+			NameScope.SetNameScope(border, nameScope);
+			BindResource(border, Border.BackgroundProperty, "GhostColor");
+			BindResource(border, Border.BorderBrushProperty, "BorderColor60");
+			border.Classes.Add("filter-row");
+			// Adds the "bypassed" class exactly when the filter is disabled, letting styles mark a
+			// switched-off filter.
+			border.BindClass("bypassed", new Binding("!IsEnabled"), null);
+
+			var stackPanel = new StackPanel { Spacing = 4.0 };
+			border.Child = stackPanel;
+
+			var header = new Grid
+			{
+				ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto,Auto,Auto"),
+				ColumnSpacing = 0.0,
+				VerticalAlignment = VerticalAlignment.Center,
+			};
+			stackPanel.Children.Add(header);
+
+			// Press mode toggles on pointer down rather than release, as the other row buttons
+			// also do.
+			var enableToggle = new ToggleButton
+			{
+				ClickMode = ClickMode.Press,
+				Content = new MaterialIcon { Kind = MaterialIconKind.Power },
+			};
+			Grid.SetColumn(enableToggle, 0);
+			enableToggle.Classes.AddRange(new[] { "icon", "touch", "muted", "filter-enable" });
+			// Two-way, so flipping the switch writes IsEnabled back to the filter and an external
+			// change updates the switch.
+			enableToggle.Bind(ToggleButton.IsCheckedProperty, new Binding("IsEnabled") { Mode = BindingMode.TwoWay });
+			BindResource(enableToggle, ToolTip.TipProperty, "AudioFilters_Enable");
+			BindResource(enableToggle, AutomationProperties.NameProperty, "AudioFilters_Enable");
+			header.Children.Add(enableToggle);
+
+			var nameText = new TextBlock
+			{
+				FontSize = 12.0,
+				FontWeight = FontWeight.SemiBold,
+				Margin = new Thickness(8.0, 0.0, 8.0, 0.0),
+				TextTrimming = TextTrimming.CharacterEllipsis,
+				VerticalAlignment = VerticalAlignment.Center,
+			};
+			Grid.SetColumn(nameText, 1);
+			nameText.Bind(TextBlock.TextProperty, new Binding("DisplayName"));
+			nameText.Bind(ToolTip.TipProperty, new Binding("DisplayName"));
+			header.Children.Add(nameText);
+
+			var reorderPanel = new StackPanel
+			{
+				Orientation = Orientation.Horizontal,
+				Spacing = 0.0,
+				VerticalAlignment = VerticalAlignment.Center,
+			};
+			Grid.SetColumn(reorderPanel, 2);
+			// Both reorder buttons share the row's handlers; each button's Tag carries the filter,
+			// which is how the handler knows which row was clicked.
+			reorderPanel.Children.Add(CreateFilterButton(MaterialIconKind.ArrowUp, "AudioFilters_MoveUp", panel.OnMoveFilterUpClick, "icon", "touch", "muted", "filter-reorder"));
+			reorderPanel.Children.Add(CreateFilterButton(MaterialIconKind.ArrowDown, "AudioFilters_MoveDown", panel.OnMoveFilterDownClick, "icon", "touch", "muted", "filter-reorder"));
+			header.Children.Add(reorderPanel);
+
+			var paramsToggle = new ToggleButton
+			{
+				Name = "ParamsToggle",
+				ClickMode = ClickMode.Press,
+				Content = new MaterialIcon { Kind = MaterialIconKind.Cog, Width = 18.0, Height = 18.0 },
+			};
+			Grid.SetColumn(paramsToggle, 3);
+			nameScope.Register("ParamsToggle", paramsToggle);
+			paramsToggle.Classes.AddRange(new[] { "icon", "touch", "muted", "filter-expand" });
+			BindResource(paramsToggle, ToolTip.TipProperty, "Settings");
+			BindResource(paramsToggle, AutomationProperties.NameProperty, "Settings");
+			header.Children.Add(paramsToggle);
+
+			var removeButton = CreateFilterButton(MaterialIconKind.Close, "AudioFilters_Remove", panel.OnRemoveFilterClick, "icon", "touch", "muted", "danger", "filter-remove");
+			Grid.SetColumn(removeButton, 4);
+			header.Children.Add(removeButton);
+
+			var paramsHost = new ContentControl { Margin = new Thickness(0.0, 2.0, 0.0, 0.0) };
+			// An empty binding passes the filter itself as content, so the data templates below
+			// pick the editor by the filter's runtime type.
+			paramsHost.Bind(ContentControl.ContentProperty, new Binding());
+			// The editor is shown only while the settings switch is checked; a null IsChecked
+			// converts to hidden.
+			paramsHost.Bind(Visual.IsVisibleProperty, new Binding(nameof(ToggleButton.IsChecked)) { Source = paramsToggle });
+			// A filter type with no template here has no matching editor in this host.
+			paramsHost.DataTemplates.Add(new FuncDataTemplate<GainFilter>((_, _) => (Control)Build_4(serviceProvider)));
+			paramsHost.DataTemplates.Add(new FuncDataTemplate<NoiseGateFilter>((_, _) => (Control)Build_5(serviceProvider)));
+			paramsHost.DataTemplates.Add(new FuncDataTemplate<CompressorFilter>((_, _) => (Control)Build_6(serviceProvider)));
+			paramsHost.DataTemplates.Add(new FuncDataTemplate<ThreeBandEqFilter>((_, _) => (Control)Build_8(serviceProvider)));
+			paramsHost.DataTemplates.Add(new FuncDataTemplate<DenoiseFilter>((_, _) => (Control)Build_9(serviceProvider)));
+			stackPanel.Children.Add(paramsHost);
+
+			return border;
+		}
+
+		private static Button CreateFilterButton(MaterialIconKind kind, string resourceKey, EventHandler<RoutedEventArgs> onClick, params string[] classes)
+		{
+			var button = new Button
+			{
+				ClickMode = ClickMode.Press,
+				Content = new MaterialIcon { Kind = kind },
+			};
+			button.Classes.AddRange(classes);
+			button.Click += onClick;
+			// Tag receives the row's filter so a shared click handler can find its target.
+			button.Bind(Control.TagProperty, new Binding());
+			BindResource(button, ToolTip.TipProperty, resourceKey);
+			BindResource(button, AutomationProperties.NameProperty, resourceKey);
+			return button;
+		}
+
+		private static void BindResource(Control target, AvaloniaProperty property, string key)
+		{
+			// Follows the resource, so the value updates when the resource changes, for example on
+			// a theme or language switch.
+			target.Bind(property, target.GetResourceObservable(key));
+		}
+	}
+}

@@ -1,0 +1,97 @@
+using Avalonia.Controls;
+using Avalonia.Controls.Shapes;
+using Avalonia.Data;
+using Avalonia.Input;
+using Avalonia.Layout;
+using Avalonia.Markup.Xaml;
+using Avalonia.Media;
+using CallaVia.Studio.Services;
+using CallaVia.Studio.ViewModels.OutputGraph;
+
+namespace CallaVia.Studio.Controls.OutputGraph
+{
+    public partial class OutputGraphPanel : UserControl
+    {
+        public OutputGraphPanel()
+        {
+            AvaloniaXamlLoader.Load(this);
+        }
+
+        private static Control BuildStreamOutputEditor()
+        {
+            var panel = new StackPanel { Spacing = 4 };
+
+            panel.Children.Add(CreateFieldLabel("OutputGraph_Protocol"));
+            var protocolBox = new ComboBox
+            {
+                HorizontalAlignment = HorizontalAlignment.Stretch,
+                ItemsSource = OutputEnumSources.StreamingProtocols
+            };
+            // Two-way bindings write edits straight back to the DataContext of the output being
+            // edited; both editors assume that context has the named properties.
+            protocolBox.Bind(ComboBox.SelectedItemProperty, new Binding("Protocol") { Mode = BindingMode.TwoWay });
+            panel.Children.Add(protocolBox);
+
+            panel.Children.Add(CreateFieldLabel("OutputGraph_Url"));
+            panel.Children.Add(CreateTextInput("Url"));
+
+            panel.Children.Add(CreateFieldLabel("OutputGraph_StreamKey"));
+            var streamKeyBox = CreateTextInput("StreamKey");
+            // Masks the key on screen only; the bound StreamKey value is the plain text.
+            streamKeyBox.PasswordChar = '•';
+            panel.Children.Add(streamKeyBox);
+
+            panel.Children.Add(CreateFieldLabel("OutputGraph_AudioBus"));
+            panel.Children.Add(CreateAudioBusSelector("AudioBusId"));
+
+            return panel;
+        }
+
+        private static Control BuildNdiOutputEditor()
+        {
+            var panel = new StackPanel { Spacing = 4 };
+
+            panel.Children.Add(CreateFieldLabel("OutputGraph_SourceName"));
+            panel.Children.Add(CreateTextInput("SourceName"));
+
+            panel.Children.Add(CreateFieldLabel("OutputGraph_AudioBus"));
+            panel.Children.Add(CreateAudioBusSelector("AudioBusId"));
+
+            return panel;
+        }
+
+        private static TextBlock CreateFieldLabel(string resourceKey)
+        {
+            var label = new TextBlock();
+            label.Classes.Add("field-label");
+            // Bound to the resource rather than read once, so the label follows a resource change
+            // such as a language switch.
+            label.Bind(TextBlock.TextProperty, label.GetResourceObservable(resourceKey));
+            return label;
+        }
+
+        private static TextBox CreateTextInput(string path)
+        {
+            var textBox = new TextBox();
+            textBox.Bind(TextBox.TextProperty, new Binding(path) { Mode = BindingMode.TwoWay });
+            return textBox;
+        }
+
+        private static ComboBox CreateAudioBusSelector(string selectedBusPath)
+        {
+            var comboBox = new ComboBox();
+            // Bus list comes from the enclosing UserControl's DataContext, not the row's own
+            // DataContext, which holds only the output's settings. Without the ancestor lookup the
+            // list would be empty.
+            comboBox.Bind(ItemsControl.ItemsSourceProperty, new Binding("DataContext.AudioBuses")
+            {
+                RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(UserControl) }
+            });
+            // Selection is matched by the bus Id, so the bound AudioBusId stays an identifier and
+            // the item objects can be rebuilt without losing the choice.
+            comboBox.SelectedValueBinding = new Binding("Id");
+            comboBox.Bind(ComboBox.SelectedValueProperty, new Binding(selectedBusPath) { Mode = BindingMode.TwoWay });
+            return comboBox;
+        }
+    }
+}

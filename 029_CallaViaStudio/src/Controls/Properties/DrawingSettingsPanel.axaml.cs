@@ -1,0 +1,7 @@
+using Avalonia.Controls;
+
+namespace CallaVia.Studio.Controls.Properties;
+
+public partial class DrawingSettingsPanel : UserControl
+{
+}

@@ -1,0 +1,10 @@
+namespace CallaVia.Studio.Controls.Properties;
+
+/// <summary>
+/// Presentation is the default value.
+/// </summary>
+enum ProjectSettingsSection
+{
+    Presentation,
+    PresenterMode
+}

@@ -1,0 +1,13 @@
+namespace CallaVia.Studio.Controls.SceneCanvasHelpers;
+
+/// <summary>
+/// FreeCanvas is the default value.
+/// </summary>
+enum GestureTargetKind
+{
+    FreeCanvas,
+    SelectionPinchEligible,
+    InteractiveImage,
+    InteractiveMap,
+    Blocked
+}

@@ -1,0 +1,11 @@
+namespace CallaVia.Studio.Controls.SceneCanvasHelpers;
+
+/// <summary>
+/// Drawing is the default value.
+/// </summary>
+enum ToolAreaIndicatorKind
+{
+    Drawing,
+    VectorEraser,
+    Deletion
+}

@@ -1,0 +1,6 @@
+namespace CallaVia.Studio.Dialogs;
+
+/// <summary>
+/// Single-record representation of a discovered license file.
+/// </summary>
+public sealed record LicenseFileEntry(string Name, string FilePath);

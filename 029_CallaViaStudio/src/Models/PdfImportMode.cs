@@ -1,0 +1,10 @@
+namespace CallaVia.Studio.Models;
+
+/// <summary>
+/// EditableObjects is the default value.
+/// </summary>
+public enum PdfImportMode
+{
+    EditableObjects,
+    PageImages
+}

@@ -1,0 +1,11 @@
+namespace CallaVia.Studio.Models;
+
+/// <summary>
+/// Center is the default value.
+/// </summary>
+public enum PdfPagePosition
+{
+    Center,
+    Left,
+    Right
+}

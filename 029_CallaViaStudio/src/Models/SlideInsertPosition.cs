@@ -1,0 +1,11 @@
+namespace CallaVia.Studio.Models;
+
+/// <summary>
+/// AfterCurrentSlide is the default value.
+/// </summary>
+public enum SlideInsertPosition
+{
+    AfterCurrentSlide,
+    End,
+    Beginning
+}

@@ -1,0 +1,14 @@
+namespace CallaVia.Studio.Services;
+
+/// <summary>
+/// The two Corrupt members tell whether a corrupt settings file could be preserved; Loaded is the
+/// default value.
+/// </summary>
+enum AppSettingsLoadStatus
+{
+    Loaded,
+    Missing,
+    CorruptPreserved,
+    CorruptPreservationFailed,
+    Unreadable
+}

@@ -1,0 +1,6 @@
+namespace CallaVia.Studio.Services.EditorApi.Contracts;
+
+/// <summary>
+/// Request to start a direct generation.
+/// </summary>
+public sealed record StartGenerationRequest(DirectGenerationRequest DirectGeneration);

@@ -1,0 +1,15 @@
+using System.IO.Compression;
+using System.Security.Cryptography;
+using CallaVia.Studio.Services.ProjectSync.Runtime;
+using CallaVia.Studio.Services.ProjectSync.Workspace;
+
+namespace CallaVia.Studio.Services.ProjectSync.Integration;
+
+/// <summary>
+/// Each save moves through these states and ends in Completed, Resolved, Aborted or Superseded.
+/// </summary>
+internal enum ProjectSyncNativeSaveState
+{
+    Prepared, Installed, Outboxed, FormatRejected, GraphReady,
+    Publishing, ConflictRetained, Blocked, Superseded, Completed, Resolved, Aborted,
+}

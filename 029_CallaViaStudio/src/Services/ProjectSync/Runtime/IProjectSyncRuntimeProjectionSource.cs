@@ -1,0 +1,13 @@
+using System.Collections.Concurrent;
+using CallaVia.Studio.Domain.Runtime;
+
+namespace CallaVia.Studio.Services.ProjectSync.Runtime;
+
+/// <summary>
+/// Projection gives the current value, and ProjectionChanged reports each new one.
+/// </summary>
+public interface IProjectSyncRuntimeProjectionSource
+{
+    ProjectSyncRuntimeProjection Projection { get; }
+    event EventHandler<ProjectSyncRuntimeProjectionChangedEventArgs> ProjectionChanged;
+}

@@ -1,0 +1,14 @@
+namespace CallaVia.Studio.Services;
+
+/// <summary>Outcome of resolving the display used by Studio mode.</summary>
+internal enum StudioDisplayResolutionStatus
+{
+    /// <summary>
+    /// Only Available lets Studio mode use the display; every other status is a failure reason.
+    /// </summary>
+    Available,
+    Unassigned,
+    Missing,
+    Ambiguous,
+    InvalidBounds
+}

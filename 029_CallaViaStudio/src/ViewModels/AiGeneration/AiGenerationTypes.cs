@@ -1,0 +1,12 @@
+namespace CallaVia.Studio.ViewModels.AiGeneration;
+
+public enum AiGenerationWizardStep { Input, EditText, Generating, Done }
+
+public enum AiReferenceKind { File, Url }
+
+public interface IDeckTarget {
+    /// <summary>
+    /// Returns null when the presentation could not be opened.
+    /// </summary>
+    Task<int?> OpenPresentationAsync(string filePath, CancellationToken ct);
+}

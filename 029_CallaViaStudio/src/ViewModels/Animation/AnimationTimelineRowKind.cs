@@ -1,0 +1,3 @@
+namespace CallaVia.Studio.ViewModels.Animation;
+
+public enum AnimationTimelineRowKind { Element, Entry, Property, Folder }

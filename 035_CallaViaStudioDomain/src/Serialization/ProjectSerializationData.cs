@@ -1,0 +1,29 @@
+namespace CallaVia.Studio.Domain.Serialization;
+
+public enum CameraBackendPreference
+{
+    /// <summary>
+    /// Auto leaves backend choice to the host.
+    /// </summary>
+    Auto,
+    MediaFoundation,
+    DirectShow,
+}
+
+public enum CameraDecodeMode
+{
+    Auto,
+    Software,
+    Hardware,
+}
+
+public enum CameraInputConnection
+{
+    Device,
+    Sdi,
+    Hdmi,
+    OpticalSdi,
+    Component,
+    Composite,
+    SVideo,
+}
