@@ -10,5 +10,6 @@ public enum AliceConnectionState
     Connected,
     Standby,
     NotAuthenticated,
-    Error
+    Error,
+    Idle
 }
