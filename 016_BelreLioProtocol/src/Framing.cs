@@ -65,13 +65,13 @@ internal sealed class FrameReader(Stream stream)
 
     private int _length;
 
-    /// <returns>Whole frames in arrival order, empty when the peer closed without sending more.</returns>
+    /// <returns>Whole frames in arrival order, null when the peer closed without sending more.</returns>
     /// <exception cref="EndOfStreamException">The stream ended with a frame only partly received.</exception>
     /// <exception cref="InvalidDataException">
     /// The stream carried a malformed length prefix, or declared a length beyond
     /// <see cref="Framing.MaxMessageBytes"/>.
     /// </exception>
-    public async ValueTask<byte[]> ReadAsync(CancellationToken cancellationToken)
+    public async ValueTask<byte[]?> ReadAsync(CancellationToken cancellationToken)
     {
         while (true)
         {
@@ -88,7 +88,7 @@ internal sealed class FrameReader(Stream stream)
                 // truncated frame.
                 if (_length == 0)
                 {
-                    return [];
+                    return null;
                 }
 
                 throw new EndOfStreamException($"Connection closed mid-frame with {_length} byte(s) buffered.");
