@@ -32,6 +32,35 @@ public readonly record struct CameraEffectConfig(
     float AiEdgeSharpness)
 {
     public bool AutoFrameEnabled { get; init; } = false;
+
+    /// <summary>
+    /// The app's shape: no stage reads the beauty, ear or gesture flags, so denoise and eye contact
+    /// stay off; TargetFps is the frame skip factor. BeautySmoothing is a double only so that this
+    /// shape and the primary one, alike in every other type, can stand side by side.
+    /// </summary>
+    public CameraEffectConfig(
+        bool BackgroundRemovalEnabled,
+        BackgroundRemovalQuality Quality,
+        BackgroundFillMode BackgroundMode,
+        float BackgroundBlurStrength,
+        string? BackgroundImagePath,
+        RgbaColor BackgroundColor,
+        bool Beauty,
+        double BeautySmoothing,
+        bool CatEars,
+        bool HeadGesture,
+        int TargetFps,
+        float TemporalSmoothing,
+        byte MaskThresholdU8,
+        int MaskDilateIters,
+        int MaskBlurRadius,
+        float MaskThreshold,
+        float EdgeSharpness)
+        : this(BackgroundRemovalEnabled, Quality, BackgroundMode, BackgroundBlurStrength, BackgroundImagePath,
+            BackgroundColor, false, 0f, false, false, TargetFps, TemporalSmoothing, MaskThresholdU8,
+            MaskDilateIters, MaskBlurRadius, MaskThreshold, EdgeSharpness)
+    {
+    }
 }
 
 public static class CameraEffectQualityDefaults

@@ -18,6 +18,14 @@ public enum CameraEffectCapabilities : uint
     EyeContact = 1 << 4,
     FaceTracking = 1 << 5,
     ArtifactReduction = 1 << 6,
+    VirtualBackground = 1 << 7,
+    /// <summary>
+    /// Names the effect parts and the app use for the capabilities above.
+    /// </summary>
+    BackgroundMask = BackgroundRemoval,
+    Denoiser = Denoise,
+    VideoDenoise = Denoise,
+    GpuSurfacePreview = Denoise,
 }
 
 /// <summary>
@@ -36,6 +44,28 @@ public enum CameraEffectStatus
     NoGpu,
     UnsupportedResolution,
     Failed,
+    TransientFailure,
+    Closed,
+    /// <summary>
+    /// Names the stages and the app use for the states above; Unavailable through Failed stay the
+    /// failure range.
+    /// </summary>
+    NotAttempted = NotProbed,
+    Uninitialized = NotProbed,
+    Unloaded = NotProbed,
+    Initializing = Probing,
+    Loading = Probing,
+    Ready = Available,
+    Active = Available,
+    Runtime = Available,
+    Unavailable = NotInstalled,
+    ModelNotFound = NotInstalled,
+    GpuUnavailable = NoGpu,
+    UnsupportedGeometry = UnsupportedResolution,
+    Unsupported = UnsupportedResolution,
+    Faulted = Failed,
+    Error = Failed,
+    Stopped = Closed,
 }
 
 /// <summary>背景填充方式。</summary>
@@ -53,6 +83,8 @@ public enum BackgroundRemovalQuality
     Fast,
     Balanced,
     Best,
+    Performance = Fast,
+    Quality = Best,
 }
 
 /// <summary>
@@ -68,7 +100,13 @@ public enum GpuD3D11CameraEffectStatus
     Produced,
     Reused,
     Disabled,
-    Failed
+    Failed,
+    Passthrough,
+    Reconfiguring,
+    PortableFallbackRequired,
+    Closed,
+    Success = Produced,
+    SkippedStaleMask = Reused,
 }
 
 /// <summary>
@@ -91,4 +129,23 @@ public enum GpuD3D11CameraEffectDiagnostic
     D3D11OutputMapFailed,
     D3D11OutputTransferFailed,
     D3D11OutputUnmapFailed,
+    AcceptedD3D11Input,
+    UnsupportedInput,
+    RejectedDefaultDevice,
+    UnavailableFeature11_1,
+    ReflectionFailed,
+    ProviderCapacityExceeded,
+    RetiredWithoutInference,
+    StaleOutput,
+    StaleResources,
+    VersionOverflow,
+    StageClosed,
+    RegisterResource = D3D11InteropInitializationFailed,
+    MapInput = D3D11InputMapFailed,
+    TransferInput = D3D11InputTransferFailed,
+    UnmapInput = D3D11InputUnmapFailed,
+    Run = InferenceFailed,
+    MapOutput = D3D11OutputMapFailed,
+    TransferOutput = D3D11OutputTransferFailed,
+    UnmapOutput = D3D11OutputUnmapFailed,
 }

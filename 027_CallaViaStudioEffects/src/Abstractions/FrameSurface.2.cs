@@ -8,6 +8,8 @@ public enum CameraFrameFormat
     Unknown,
     Bgra8888,
     Nv12,
+    Unspecified = Unknown,
+    Bgra32 = Bgra8888,
 }
 
 /// <summary>内存空间枚举。</summary>
@@ -18,6 +20,7 @@ public enum CameraFrameMemSpace
     GpuD3D11,
     GpuCuda,
     GpuMetal,
+    Cpu = CpuPinned,
 }
 
 [Flags]
@@ -38,4 +41,16 @@ public enum FrameSurfaceCapabilities : uint
     /// </summary>
     AnyCpu = CpuBgra | CpuNv12,
     AnyGpu = GpuD3D11Bgra | GpuD3D11Nv12 | GpuCudaBgr | GpuCudaNv12,
+    AsymmetricCrop = 1 << 6,
+    GpuWicBitmap = 1 << 7,
+    /// <summary>
+    /// Names the effect parts and the app use for the surfaces above.
+    /// </summary>
+    Cpu = AnyCpu,
+    CpuBgra32 = CpuBgra,
+    CpuBitmap = CpuBgra,
+    CpuRgbaBytes = CpuBgra,
+    GpuBgraTextureD3D11 = GpuD3D11Bgra,
+    GpuD3D11Frame = GpuD3D11Bgra,
+    SharedCudaFrame = GpuCudaBgr,
 }

@@ -24,8 +24,8 @@ public readonly record struct GpuD3D11CameraEffectRequest(
 public readonly record struct GpuD3D11CameraEffectResult(
     GpuD3D11CameraEffectStatus Status,
     GpuD3D11CameraEffectDiagnostic Diagnostic,
-    int NativeStatus,
-    long MaskVersion,
-    long SourceFrameVersion,
-    int Width,
-    int Height);
+    int NativeStatus = 0,
+    long MaskVersion = 0,
+    long SourceFrameVersion = 0,
+    int Width = 0,
+    int Height = 0);
