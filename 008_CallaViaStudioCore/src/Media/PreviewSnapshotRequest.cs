@@ -18,6 +18,14 @@ public enum PreviewSnapshotMismatch
     Time = 1 << 8,
     Transition = 1 << 9,
     AfterFrameId = 1 << 10,
+
+    RetainedFrame = PublicationDisabled,
+    IncompleteCameraFrame = IncompleteFrame,
+    NoSceneFrameIdentity = MissingIdentity,
+    DocumentToken = Document,
+    SlideId = Slide,
+    TransitionNotAllowed = Transition,
+    FrameOrder = AfterFrameId,
 }
 
 public enum PreviewSnapshotStage
@@ -25,4 +33,5 @@ public enum PreviewSnapshotStage
     AwaitingFrame,
     Readback,
     Encoding,
+    ReadingBack = Readback,
 }

@@ -6,7 +6,18 @@ public enum VideoColorPrimaries : byte
     Bt601Ntsc,
     Bt601Pal,
     Bt709,
-    Bt2020
+    Bt2020,
+    DciP3,
+
+    Unknown = Unspecified,
+    Bt470M = Bt601Ntsc,
+    Bt601 = Bt601Ntsc,
+    Bt601Smpte170M = Bt601Ntsc,
+    Smpte170m = Bt601Ntsc,
+    Rec601 = Bt601Ntsc,
+    Bt470Bg = Bt601Pal,
+    Bt470bg = Bt601Pal,
+    Bt601Bt470Bg = Bt601Pal
 }
 
 public enum VideoTransferCharacteristic : byte
@@ -18,7 +29,19 @@ public enum VideoTransferCharacteristic : byte
     Bt601Pal,
     Bt709,
     Pq,
-    Hlg
+    Hlg,
+
+    Unknown = Unspecified,
+    Bt470M = Bt601Ntsc,
+    Bt601 = Bt601Ntsc,
+    Bt601Smpte170M = Bt601Ntsc,
+    Smpte170M = Bt601Ntsc,
+    Bt470Bg = Bt601Pal,
+    Bt470bg = Bt601Pal,
+    Gamma28 = Bt601Pal,
+    Bt2020 = Bt709,
+    Smpte2084Pq = Pq,
+    AribStdB67Hlg = Hlg
 }
 
 public enum VideoMatrixCoefficients : byte
@@ -29,9 +52,20 @@ public enum VideoMatrixCoefficients : byte
     Bt601Pal,
     Bt709,
     Bt2020NonConstantLuminance,
+
+    Unknown = Unspecified,
+    Bt601 = Bt601Ntsc,
+    Bt601Smpte170M = Bt601Ntsc,
+    Smpte170m = Bt601Ntsc,
+    Bt470BgBt601 = Bt601Pal,
+    Bt470bg = Bt601Pal,
+    Bt601Bt470Bg = Bt601Pal,
+    Bt709Ncl = Bt709,
+    Bt2020Ncl = Bt2020NonConstantLuminance,
+    Bt2020NonConstant = Bt2020NonConstantLuminance,
 }
 
-public enum VideoColorRange : byte { Unspecified, Full, Limited }
+public enum VideoColorRange : byte { Unspecified, Full, Limited, Unknown = Unspecified, Studio = Limited }
 
 /// <summary>
 /// Range offsets and scales plus the chroma terms of the Y'CbCr to
@@ -132,7 +166,13 @@ public enum VideoAlphaMode : byte
     Unspecified,       // caller did not attach metadata
     Opaque,
     Straight,
-    Premultiplied
+    Premultiplied,
+
+    Unknown = Unspecified,
+    None = Opaque,
+    Ignored = Opaque,
+    StraightEncoded = Straight,
+    PremultipliedTransfer = Premultiplied
 }
 
 public enum VideoRotation : byte
@@ -140,12 +180,19 @@ public enum VideoRotation : byte
     None,
     Ccw90,
     Rotate180,
-    Ccw270
+    Ccw270,
+
+    Rotate0 = None,
+    Angle0 = None,
+    Cw90 = Ccw270,
+    Cw180 = Rotate180,
+    Cw270 = Ccw90
 }
 
 public enum VideoChromaLocation : byte
 {
     Unspecified,
     Left,
-    Center
+    Center,
+    Unknown = Unspecified
 }

@@ -269,7 +269,7 @@ public static class GeneralSettingsContract
     /// </summary>
     /// <value>The bounded catalog of supported global settings fields.</value>
     public static ImmutableArray<GeneralSettingsFieldDefinition> Fields { get; } =
-        ImmutableCollectionsMarshal.AsImmutableArray([
+        ImmutableCollectionsMarshal.AsImmutableArray<GeneralSettingsFieldDefinition>([
             new(GeneralSettingsField.Language, "language", "string",
                 ImmutableCollectionsMarshal.AsImmutableArray(["ru", "en"]), "immediateUi"),
             new(GeneralSettingsField.ThemeMode, "themeMode", "string",

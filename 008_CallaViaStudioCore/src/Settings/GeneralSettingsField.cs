@@ -20,4 +20,9 @@ public enum GeneralSettingsField
     CheckForUpdatesOnStartup,
     OpenLastProjectOnStartup,
     GroupRecordingsByAppSession,
+
+    Theme = ThemeMode,
+    CheckForUpdates = CheckForUpdatesOnStartup,
+    OpenLastProject = OpenLastProjectOnStartup,
+    GroupRecordings = GroupRecordingsByAppSession,
 }
