@@ -65,5 +65,7 @@ internal enum VaapiFrameRejection
     UnsupportedModifier,
     InvalidObject,
     InvalidPlane,
-    InvalidSurfaceDescriptor
+    InvalidSurfaceDescriptor,
+    Ineligible,
+    ClaimedPixelFormatMismatch
 }
