@@ -102,12 +102,12 @@ public sealed class DefaultMachineIdentitySource : IMachineIdentitySource, ILega
             using var logicalDisk = new ManagementObject(volumePath);
             // The walk goes logical disk, then partition, then physical drive. The first non-blank
             // serial wins, and null means no related drive reported one.
-            foreach (var partition in logicalDisk.GetRelated("Win32_DiskPartition"))
+            foreach (ManagementObject partition in logicalDisk.GetRelated("Win32_DiskPartition"))
             {
                 // GetRelated yields disposable WMI objects, so each one is disposed as the loop
                 // moves on.
                 using var currentPartition = partition;
-                foreach (var drive in currentPartition.GetRelated("Win32_DiskDrive"))
+                foreach (ManagementObject drive in currentPartition.GetRelated("Win32_DiskDrive"))
                 {
                     using var currentDrive = drive;
                     if (NormalizeIdentifier(currentDrive["SerialNumber"]?.ToString()) is { } serial) return serial;

@@ -21,5 +21,17 @@ public enum LicenseValidationCode
     MachineLimit,
     NotFound,
     ActivationRequired,
-    ServerRejected
+    ServerRejected,
+
+    // Names the app's status text reads; each is the outcome the verifier and server mapping set.
+    TokenMissing = Missing,
+    MalformedLicense = Malformed,
+    TokenExpired = Expired,
+    MachineBindingRequired = UnboundNotAllowed,
+    LicenseInactive = Inactive,
+    LicenseSuspended = Suspended,
+    TokenRevoked = Revoked,
+    MachineNotRegistered = HeartbeatLost,
+    MachineDeactivationRequired = MachineLimit,
+    LicenseUnknown = NotFound
 }

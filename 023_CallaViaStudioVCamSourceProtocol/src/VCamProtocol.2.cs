@@ -13,6 +13,7 @@ public enum VCamFrameSlot : int
     Cpu0 = 0,
     Cpu1 = 1,
     Gpu = 2,
+    BgraGpuCopy = Gpu,
 }
 
 public enum VCamGpuCapability : uint
@@ -20,6 +21,9 @@ public enum VCamGpuCapability : uint
     Unknown = 0,
     GpuOk = 1,
     NeedCpu = 2,
+    None = Unknown,
+    Engaged = GpuOk,
+    Declared = NeedCpu,
 }
 
 public enum VCamProtocolFormat : uint
@@ -34,6 +38,7 @@ public enum VCamProtocolHandleKind : uint
     DxgiNtHandle = 1,
     IoSurfaceId = 2,
     DmaBufFd = 3,
+    D3D11Texture = DxgiNtHandle,
 }
 
 public enum VCamProtocolState : uint
@@ -42,4 +47,7 @@ public enum VCamProtocolState : uint
     Starting = 1,
     Running = 2,
     Stopping = 3,
+    Error = 4,
+    Configured = Starting,
+    Ready = Running,
 }

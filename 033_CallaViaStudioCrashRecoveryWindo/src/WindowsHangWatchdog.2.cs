@@ -12,7 +12,8 @@ public enum HangWatchdogPulseResult
     EvidenceAlreadyCaptured,
     NotArmed,
     ShuttingDown,
-    HandlerUnavailable
+    HandlerUnavailable,
+    NotInstalled = HandlerUnavailable
 }
 
 internal enum HangWatchdogEvaluation

@@ -21,6 +21,67 @@ internal sealed class SharedMemoryHangWatchdogState : IHangWatchdogSharedState
 
         _pointer = pointer;
     }
+
+    private unsafe ref int StateField => ref *(int*)(_pointer + NativeCrashIpcLayout.HangStateOffset);
+
+    private unsafe ref long HeartbeatField => ref *(long*)(_pointer + NativeCrashIpcLayout.HangHeartbeatTicksOffset);
+
+    public unsafe HangWatchdogSnapshot Read()
+    {
+        var state = (HangWatchdogState)Volatile.Read(ref StateField);
+        return new HangWatchdogSnapshot(
+            state,
+            Volatile.Read(ref *(int*)(_pointer + NativeCrashIpcLayout.HangTimeoutMillisecondsOffset)),
+            Volatile.Read(ref HeartbeatField),
+            Volatile.Read(ref *(uint*)(_pointer + NativeCrashIpcLayout.HangUiThreadIdOffset)));
+    }
+
+    public unsafe void Arm(int timeoutMilliseconds, long heartbeatTicks100Nanoseconds, uint uiThreadId)
+    {
+        // Re-arming drops to Disabled while the fields change, so the evaluator never pairs a new
+        // timeout with an old heartbeat. A claimed hang stays claimed for the rest of the run.
+        if (Interlocked.CompareExchange(ref StateField, (int)HangWatchdogState.Disabled, (int)HangWatchdogState.Armed)
+            == (int)HangWatchdogState.Claimed)
+        {
+            return;
+        }
+
+        Volatile.Write(ref *(int*)(_pointer + NativeCrashIpcLayout.HangTimeoutMillisecondsOffset), timeoutMilliseconds);
+        Volatile.Write(ref HeartbeatField, heartbeatTicks100Nanoseconds);
+        Volatile.Write(ref *(uint*)(_pointer + NativeCrashIpcLayout.HangUiThreadIdOffset), uiThreadId);
+        Interlocked.CompareExchange(ref StateField, (int)HangWatchdogState.Armed, (int)HangWatchdogState.Disabled);
+    }
+
+    public unsafe bool TryPulse(long heartbeatTicks100Nanoseconds, uint uiThreadId)
+    {
+        if (Volatile.Read(ref StateField) != (int)HangWatchdogState.Armed)
+        {
+            return false;
+        }
+
+        Volatile.Write(ref HeartbeatField, heartbeatTicks100Nanoseconds);
+        Volatile.Write(ref *(uint*)(_pointer + NativeCrashIpcLayout.HangUiThreadIdOffset), uiThreadId);
+        // A claim that raced the write wins: the pulse came too late.
+        return Volatile.Read(ref StateField) == (int)HangWatchdogState.Armed;
+    }
+
+    public void Disarm() =>
+        Interlocked.CompareExchange(ref StateField, (int)HangWatchdogState.Disabled, (int)HangWatchdogState.Armed);
+
+    public bool TryClaim() =>
+        Interlocked.CompareExchange(ref StateField, (int)HangWatchdogState.Claimed, (int)HangWatchdogState.Armed)
+            == (int)HangWatchdogState.Armed;
+
+    public bool TryRefreshSuppressed(long heartbeatTicks100Nanoseconds)
+    {
+        if (Volatile.Read(ref StateField) != (int)HangWatchdogState.Armed)
+        {
+            return false;
+        }
+
+        Volatile.Write(ref HeartbeatField, heartbeatTicks100Nanoseconds);
+        return Volatile.Read(ref StateField) == (int)HangWatchdogState.Armed;
+    }
 }
 
 internal sealed partial class WindowsUnbiasedInterruptClock : IHangWatchdogClock

@@ -9,6 +9,77 @@ internal sealed class WindowsNativeCrashBridge
     private readonly IntPtr _moduleHandle;
     private int _uninstallState;
 
+    private WindowsNativeCrashBridge(IntPtr moduleHandle) => _moduleHandle = moduleHandle;
+
+    /// <summary>
+    /// Loads the native bridge and installs its vectored handler, which writes the dump command
+    /// into the shared block, sets the request event and waits for completion.
+    /// </summary>
+    [SupportedOSPlatform("windows")]
+    internal static unsafe WindowsNativeCrashBridge Install(
+        string libraryPath,
+        nint ipcPointer,
+        nint requestEvent,
+        nint completionEvent,
+        TimeSpan dumpCompletionTimeout)
+    {
+        IntPtr module;
+        try
+        {
+            module = NativeLibrary.Load(libraryPath);
+        }
+        catch (Exception exception) when (exception is DllNotFoundException or BadImageFormatException)
+        {
+            throw new WindowsNativeCrashHandlerException(
+                "native_crash_bridge_unavailable",
+                "The native crash bridge '" + libraryPath + "' could not be loaded.",
+                exception);
+        }
+
+        try
+        {
+            var install = (delegate* unmanaged<nint, nint, nint, uint, int>)NativeLibrary.GetExport(
+                module,
+                "CallaViaNativeCrashInstall");
+            int result = install(ipcPointer, requestEvent, completionEvent, checked((uint)dumpCompletionTimeout.TotalMilliseconds));
+            if (result != 0)
+            {
+                throw new WindowsNativeCrashHandlerException(
+                    DiagnosticForInstallResult(result),
+                    $"Native crash bridge install failed with code {result}.");
+            }
+
+            return new WindowsNativeCrashBridge(module);
+        }
+        catch
+        {
+            NativeLibrary.Free(module);
+            throw;
+        }
+    }
+
+    /// <summary>Removes the native handler once; a later call does nothing.</summary>
+    internal unsafe void CompleteCleanShutdown()
+    {
+        if (Interlocked.Exchange(ref _uninstallState, 1) != 0)
+        {
+            return;
+        }
+
+        var uninstall = (delegate* unmanaged<int>)NativeLibrary.GetExport(
+            _moduleHandle,
+            "CallaViaNativeCrashUninstall");
+        int result = uninstall();
+        if (result != 0)
+        {
+            throw new WindowsNativeCrashHandlerException(
+                DiagnosticForUninstallResult(result),
+                $"Native crash bridge uninstall failed with code {result}.");
+        }
+
+        NativeLibrary.Free(_moduleHandle);
+    }
+
     /// <summary>
     /// Native install result codes 1 to 3 map to fixed diagnostics; any other value is reported as
     /// a generic install failure.

@@ -26,7 +26,8 @@ internal readonly record struct NativeCrashDumpRequest(
     nint FileHandle,
     uint FaultingThreadId,
     nint ExceptionPointers,
-    bool ClientPointers);
+    bool ClientPointers = true,
+    bool IncludeIndirectlyReferencedMemory = false);
 
 internal readonly record struct ProcessSnapshotDumpRequest(
     nint ProcessHandle,
@@ -39,4 +40,4 @@ internal readonly record struct ProcessSnapshotDumpRequest(
 internal readonly record struct NativeCrashDumpResult(
     bool IsSuccess,
     string DiagnosticCode,
-    int? FailureHResult);
+    int? FailureHResult = null);

@@ -16,7 +16,10 @@ public enum VCamCpuFallbackReason
     None = 0,
     UnfilteredChannel = 1 << 0,
     FilteredFillReturnedFalse = 1 << 1,
-    FilteredFillException = 1 << 2
+    FilteredFillException = 1 << 2,
+    NoFill = UnfilteredChannel,
+    Decline = FilteredFillReturnedFalse,
+    Exception = FilteredFillException
 }
 
 public delegate VCamCpuCanvasFrame VCamCpuCanvasFrameProvider();

@@ -14,7 +14,9 @@ public enum VirtualCameraQuality
 public enum VCamContentSource
 {
     Mirror,
-    Crop
+    Crop,
+    Default = Mirror,
+    Region = Crop
 }
 
 /// <summary>
