@@ -24,7 +24,6 @@ using CallaVia.Studio.Localization;
 using CallaVia.Studio.ViewModels;
 using CallaVia.Studio.Mcp;
 using CallaVia.Studio.Domain.Input;
-using CallaVia.Studio.Domain.Scenes;
 using CallaVia.Studio.Domain.Presentation;
 using CallaVia.Studio.Engine.Diagnostics;
 using CallaVia.Studio.Auth;

@@ -17,7 +17,6 @@ using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Microsoft.Extensions.DependencyInjection;
 using CallaVia.Studio.Controls.Dialogs;
-using CallaVia.Studio.Controls.Panels;
 
 namespace CallaVia.Studio;
 public partial class MainWindow : Window

@@ -1,4 +1,3 @@
-using CallaVia.Studio.Commands.Snapshots;
 using CallaVia.Studio.Domain.Elements;
 using CallaVia.Studio.Domain.Project;
 using CallaVia.Studio.Domain.Snapshots;

@@ -16,7 +16,6 @@ using CallaVia.Studio.Domain.Draw;
 using CallaVia.Studio.Domain.Elements;
 using CallaVia.Studio.Domain.Input;
 using CallaVia.Studio.Domain.Project;
-using CallaVia.Studio.Domain.Visuals;
 using CallaVia.Studio.Engine.SceneGraph;
 using CallaVia.Studio.Services;
 

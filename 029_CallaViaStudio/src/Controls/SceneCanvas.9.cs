@@ -14,7 +14,6 @@ using CallaVia.Studio.Domain.Animations;
 using CallaVia.Studio.Domain.Draw;
 using CallaVia.Studio.Domain.Elements;
 using CallaVia.Studio.Domain.Project;
-using CallaVia.Studio.Domain.Rendering;
 using CallaVia.Studio.Engine.Rendering;
 
 namespace CallaVia.Studio.Controls;

@@ -6,7 +6,6 @@ using CallaVia.Studio.Controls.SceneCanvasHelpers;
 using CallaVia.Studio.Domain.Draw;
 using CallaVia.Studio.Domain.Elements;
 using CallaVia.Studio.Domain.Input;
-using CallaVia.Studio.Domain.Scenes;
 using CallaVia.Studio.Engine.Diagnostics;
 using CallaVia.Studio.Engine.Projection;
 using CallaVia.Studio.Services;

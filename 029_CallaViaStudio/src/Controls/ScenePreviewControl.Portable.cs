@@ -12,7 +12,6 @@ using CallaVia.Studio.Domain.Projection;
 using CallaVia.Studio.Engine;
 using CallaVia.Studio.Engine.Diagnostics;
 using CallaVia.Studio.Engine.Output;
-using CallaVia.Studio.Engine.Output.ColorPipeline;
 using CallaVia.Studio.Engine.Projection;
 using CallaVia.Studio.Engine.SceneGraph;
 namespace CallaVia.Studio.Controls;

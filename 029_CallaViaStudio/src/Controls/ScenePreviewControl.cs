@@ -14,7 +14,6 @@ using CallaVia.Studio.Engine.Windows.Components;
 using CallaVia.Studio.Core;
 using CallaVia.Studio.Engine.Windows.Compositor;
 using CallaVia.Studio.Engine.Projection;
-using CallaVia.Studio.Engine.Output.ColorPipeline;
 using CallaVia.Studio.Engine.Diagnostics;
 
 namespace CallaVia.Studio.Controls;

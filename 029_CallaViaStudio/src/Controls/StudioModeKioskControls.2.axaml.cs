@@ -4,7 +4,6 @@ using Avalonia.Media;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Material.Icons.Avalonia;
-using CallaVia.Studio.AppShell;
 
 namespace CallaVia.Studio.Controls;
 

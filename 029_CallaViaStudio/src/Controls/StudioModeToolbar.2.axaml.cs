@@ -11,10 +11,8 @@ using Avalonia.Media.Immutable;
 using Avalonia.Styling;
 using Material.Icons;
 using Material.Icons.Avalonia;
-using CallaVia.Studio.Adapters;
 using CallaVia.Studio.Converters;
 using CallaVia.Studio.Domain.Draw;
-using CallaVia.Studio.Enums;
 using CallaVia.Studio.ViewModels;
 
 namespace CallaVia.Studio.Controls;

@@ -4,7 +4,6 @@ using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Interactivity;
 using Avalonia.Media;
-using CallaVia.Domain.Rendering;
 using CallaVia.Studio.Localization;
 using CallaVia.Studio.MediaPlayer;
 

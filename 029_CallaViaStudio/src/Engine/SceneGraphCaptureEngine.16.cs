@@ -3,19 +3,12 @@ using System.Runtime.ExceptionServices;
 using CallaVia.Studio.Audio;
 using CallaVia.Studio.Domain;
 using CallaVia.Studio.Domain.Elements;
-using CallaVia.Studio.Domain.Enums;
-using CallaVia.Studio.Domain.Models;
 using CallaVia.Studio.Engine.Bridge;
-using CallaVia.Studio.Engine.Bridge.Adapters;
-using CallaVia.Studio.Engine.Camera;
 using CallaVia.Studio.Engine.Diagnostics;
 using CallaVia.Studio.Engine.Output;
-using CallaVia.Studio.Engine.Overlay;
 using CallaVia.Studio.Engine.Windows;
 using CallaVia.Studio.Engine.Windows.Compositor;
 
-using CallaVia.Studio.Engine.Windows.Device;
-using CallaVia.Studio.Engine.Windows.WebRtc;
 
 
 namespace CallaVia.Studio.Engine;

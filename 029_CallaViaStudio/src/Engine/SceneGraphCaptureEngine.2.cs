@@ -13,7 +13,6 @@ using CallaVia.Studio.Engine.Diagnostics;
 using CallaVia.Studio.Engine.Interfaces;
 using CallaVia.Studio.Engine.Output;
 using CallaVia.Studio.Engine.SceneGraph;
-using CallaVia.Studio.Engine.Tracing;
 using CallaVia.Studio.Engine.Windows;
 using CallaVia.Studio.Engine.Windows.Compositor;
 using CallaVia.Studio.Engine.Windows.Components.Platform;

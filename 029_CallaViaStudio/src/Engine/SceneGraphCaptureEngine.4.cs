@@ -1,19 +1,12 @@
 using System.Collections.Immutable;
 using System.Runtime.ExceptionServices;
 using CallaVia.Studio.Browser;
-using CallaVia.Studio.Camera.Capture;
 using CallaVia.Studio.CrashRecovery;
-using CallaVia.Studio.Effects.Pipeline;
 using CallaVia.Studio.Engine.Diagnostics;
 using CallaVia.Studio.Engine.Output;
-using CallaVia.Studio.Engine.Runtime;
 using CallaVia.Studio.Engine.Windows;
-using CallaVia.Studio.Engine.Windows.Capture;
 using CallaVia.Studio.Engine.Windows.Compositor;
-using CallaVia.Studio.MediaPlayer.Media;
-using CallaVia.Studio.Ndi.Capture;
 using CallaVia.Studio.Services;
-using CallaVia.Studio.ScreenCapture.Capture;
 
 namespace CallaVia.Studio.Engine;
 

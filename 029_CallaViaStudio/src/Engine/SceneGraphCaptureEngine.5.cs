@@ -25,8 +25,6 @@ using CallaVia.Studio.ScreenCapture;
 using CallaVia.Studio.Engine.Diagnostics;
 using CallaVia.Studio.Recording;
 using CallaVia.Studio.Core;
-using CallaVia.Studio.Engine.BrowserSource;
-using CallaVia.Studio.Engine.Gpu;
 using CallaVia.Studio.Engine.Interfaces;
 using CallaVia.Studio.Engine.SceneGraph;
 using CallaVia.Studio.Engine.Output;

@@ -10,24 +10,15 @@ using System.Threading.Channels;
 using System.Threading.Tasks;
 using CallaVia.Studio.Domain;
 using CallaVia.Studio.Domain.Project;
-using CallaVia.Studio.Domain.Transition;
 using CallaVia.Studio.Engine.Diagnostics;
-using CallaVia.Studio.Engine.Effects;
 using CallaVia.Studio.Engine.Interfaces;
-using CallaVia.Studio.Engine.Media;
-using CallaVia.Studio.Engine.Ndi;
 using CallaVia.Studio.Engine.Drawing;
 using CallaVia.Studio.Engine.Output;
 using CallaVia.Studio.Engine.Rendering;
-using CallaVia.Studio.Engine.Rendering.Gpu;
-using CallaVia.Studio.Engine.Transitions;
-using CallaVia.Studio.Engine.WebRtc;
 using CallaVia.Studio.MediaPlayer;
 using CallaVia.Studio.MediaPlayer.FFmpeg;
 using CallaVia.Studio.ScreenCapture;
-using CallaVia.Studio.Vcam;
 using LayerEffectComposition = CallaVia.Studio.Domain.LayerEffectChain;
-using CallaVia.Studio.Replay;
 
 namespace CallaVia.Studio.Engine;
 

@@ -1,5 +1,4 @@
 using System;
-using CallaVia.Studio.Domain.Events;
 
 namespace CallaVia.Studio.Interfaces;
 

@@ -3,9 +3,6 @@ using Avalonia;
 using SkiaSharp;
 using CallaVia.Studio.Recording.Base;
 using CallaVia.Studio.Recording.Components;
-using CallaVia.Studio.Recording.Components.Factory;
-using CallaVia.Studio.Recording.Components.Orchestration;
-using CallaVia.Studio.Recording.Coordinators;
 using CallaVia.Studio.Recording.Interfaces;
 
 namespace CallaVia.Studio.Recording;

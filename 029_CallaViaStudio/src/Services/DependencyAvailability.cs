@@ -3,10 +3,7 @@ using System.Collections.Immutable;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using OS = System.OperatingSystem;
-using CallaVia.Studio.Audio.Adm;
 using CallaVia.Studio.Audio.Denoise;
-using CallaVia.Studio.Audio.Enhancement;
-using CallaVia.Studio.Audio.Speech;
 using CallaVia.Studio.ViewModels;
 
 namespace CallaVia.Studio.Services;

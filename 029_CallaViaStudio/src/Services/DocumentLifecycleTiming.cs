@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using CallaVia.Studio.Engine.Diagnostics;
-using CallaVia.Studio.Engine.Logging;
 
 namespace CallaVia.Studio.Services;
 

@@ -7,7 +7,6 @@ using CallaVia.Studio.Domain.Elements;
 using CallaVia.Studio.Domain.Project;
 using CallaVia.Studio.Domain.Resources;
 using CallaVia.Studio.Domain.Serialization;
-using CallaVia.Studio.Services.Elements;
 
 namespace CallaVia.Studio.Services;
 

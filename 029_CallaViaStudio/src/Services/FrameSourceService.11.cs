@@ -9,7 +9,6 @@ using System.Net.Http.Headers;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.RegularExpressions;
-using CallaVia.Studio.Engine.Audio;
 using CallaVia.Studio.Engine.Diagnostics;
 using CallaVia.Studio.Domain.Elements;
 using CallaVia.Studio.Engine.Interfaces;

@@ -6,7 +6,6 @@ using Avalonia;
 using Avalonia.Media.Imaging;
 using CallaVia.Studio.Core;
 using CallaVia.Studio.Domain.Elements;
-using CallaVia.Studio.Domain.Models;
 using CallaVia.Studio.Domain.Resources;
 using CallaVia.Studio.Engine.Interfaces;
 using CallaVia.Studio.Recording.MediaSources;

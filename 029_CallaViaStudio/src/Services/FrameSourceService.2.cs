@@ -3,14 +3,8 @@ using CallaVia.Studio.Domain.Project;
 using CallaVia.Studio.Engine.Diagnostics;
 using CallaVia.Studio.Engine.Interfaces;
 using CallaVia.Studio.MediaPlayer;
-using CallaVia.Studio.MediaPlayer.Vlc;
-using CallaVia.Studio.Services.AnimatedImage;
 using CallaVia.Studio.Services.CameraSources;
-using CallaVia.Studio.Services.ScreenCaptureSources;
-using CallaVia.Studio.State.Project.Mutations;
 using CallaVia.Studio.Startup;
-using CallaVia.Studio.UI.Shared.Services;
-using CallaVia.Studio.UI.Controls;
 
 namespace CallaVia.Studio.Services;
 

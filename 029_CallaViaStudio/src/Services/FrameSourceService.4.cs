@@ -5,10 +5,7 @@ using Avalonia;
 using Avalonia.Threading;
 using CallaVia.Studio.Audio;
 using CallaVia.Studio.Domain.Elements;
-using CallaVia.Studio.Domain.Timeline;
 using CallaVia.Studio.Engine;
-using CallaVia.Studio.Engine.RenderPipeline;
-using CallaVia.Studio.Engine.Audio;
 using CallaVia.Studio.Engine.Diagnostics;
 using CallaVia.Studio.Engine.Interfaces;
 

@@ -11,7 +11,6 @@ using CallaVia.Studio.Browser;
 using CallaVia.Studio.CrashRecovery;
 using CallaVia.Studio.Engine;
 using CallaVia.Studio.Engine.Diagnostics;
-using CallaVia.Studio.Engine.Progress;
 using CallaVia.Studio.Engine.Interfaces;
 using CallaVia.Studio.Effects;
 using CallaVia.Studio.Domain;

@@ -6,20 +6,14 @@ using CallaVia.Studio.Effects;
 using CallaVia.Studio.Domain.Elements;
 using CallaVia.Studio.Effects.Maxine;
 using CallaVia.Studio.Engine.Interfaces;
-using CallaVia.Studio.Engine.Platform;
 using CallaVia.Studio.Engine.Windows;
 using CallaVia.Studio.ScreenCapture;
 using CallaVia.Studio.Ndi;
-using CallaVia.Studio.Ndi.Services;
 using CallaVia.Studio.WebRtc;
 using CallaVia.Studio.Browser;
 using CallaVia.Studio.Services.Alice;
-using CallaVia.Studio.Services.AliceBridge;
 using CallaVia.Studio.Services.CameraSources;
-using CallaVia.Studio.Services.CudaDiagnostics;
-using CallaVia.Studio.Services.RecentItems;
 using CallaVia.Studio.Engine.Diagnostics;
-using CallaVia.Studio.Services.Std;
 
 namespace CallaVia.Studio.Services;
 

@@ -1,7 +1,5 @@
 using CallaVia.Studio.Domain.Elements;
-using CallaVia.Studio.Domain.Effects;
 using CallaVia.Studio.Domain.Project;
-using CallaVia.Studio.Engine.Text;
 using CallaVia.Studio.ViewModels;
 
 namespace CallaVia.Studio.Services;

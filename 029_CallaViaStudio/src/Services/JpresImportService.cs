@@ -1,9 +1,6 @@
 using System.IO.Compression;
 
 using CallaVia.Studio.Domain;
-using CallaVia.Studio.Domain.Primitives;
-using CallaVia.Studio.Domain.Scene;
-using CallaVia.Studio.Domain.Stages;
 using CallaVia.Studio.Services.DocumentImport;
 using CallaVia.Studio.Services.DocumentImport.Parsing;
 

@@ -13,7 +13,6 @@ using CallaVia.Studio.Core;
 using CallaVia.Studio.Engine;
 using CallaVia.Studio.Engine.Diagnostics;
 using CallaVia.Studio.Engine.Interfaces;
-using CallaVia.Studio.Engine.Model;
 using CallaVia.Studio.Engine.Output;
 using CallaVia.Studio.Engine.Subtitles;
 using CallaVia.Studio.Services.Recording;

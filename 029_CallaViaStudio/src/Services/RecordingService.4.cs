@@ -7,7 +7,6 @@ using Avalonia.Input;
 using CallaVia.Studio.Domain.Serialization;
 using CallaVia.Studio.Domain.Subtitles;
 using CallaVia.Studio.Engine;
-using CallaVia.Studio.Engine.Config;
 using CallaVia.Studio.Engine.Interfaces;
 using CallaVia.Studio.Engine.Output;
 using CallaVia.Studio.Localization;

@@ -3,11 +3,8 @@ using CallaVia.Studio.Engine;
 using CallaVia.Studio.Engine.Diagnostics;
 using CallaVia.Studio.Engine.Interfaces;
 using CallaVia.Studio.Engine.Output;
-using CallaVia.Studio.Services.Ndi;
 using CallaVia.Studio.Services.ProjectSync.Workspace;
 using CallaVia.Studio.Services.Recording;
-using CallaVia.Studio.Services.TimelineState;
-using CallaVia.Studio.Services.VirtualCamera;
 
 namespace CallaVia.Studio.Services;
 

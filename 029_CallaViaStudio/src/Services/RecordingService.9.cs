@@ -7,7 +7,6 @@ using CallaVia.Studio.Engine.Output;
 using CallaVia.Studio.Services.Recording;
 using CallaVia.Studio.Localization;
 using CallaVia.Studio.ViewModels;
-using CallaVia.Studio.ViewModels.Tools;
 using CallaVia.Studio.Services.WebRtc;
 
 namespace CallaVia.Studio.Services;

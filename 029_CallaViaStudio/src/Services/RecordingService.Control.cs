@@ -6,8 +6,6 @@ using CallaVia.Studio.Engine.Interfaces;
 using CallaVia.Studio.Engine.Output;
 using CallaVia.Studio.Services.ProjectSync.Workspace;
 using CallaVia.Studio.Services.Recording;
-using CallaVia.Studio.Services.TimelineState;
-using CallaVia.Studio.Services.ProjectSync.Snapshots;
 
 namespace CallaVia.Studio.Services;
 

@@ -2,10 +2,7 @@ using System.Threading.Channels;
 using CallaVia.Studio.Engine;
 using CallaVia.Studio.Engine.Interfaces;
 using CallaVia.Studio.Engine.Output;
-using CallaVia.Studio.Engine.Recording;
 using CallaVia.Studio.Engine.Rendering;
-using CallaVia.Studio.Services.Common;
-using CallaVia.Studio.Services.Diagnostics;
 using CallaVia.Studio.Services.ProjectSync.Workspace;
 using CallaVia.Studio.Services.Recording;
 

@@ -5,25 +5,16 @@ using System.Runtime.ExceptionServices;
 using System.Threading;
 using System.Threading.Tasks;
 using CallaVia.Studio.Core;
-using CallaVia.Studio.Core.Audio;
 using CallaVia.Studio.Engine.Interfaces;
 using CallaVia.Studio.Engine.Output;
 using CallaVia.Studio.Domain.Animations;
 using CallaVia.Studio.Engine.SceneGraph;
-using CallaVia.Studio.Audio.Recording;
 using CallaVia.Studio.Engine.Diagnostics;
-using CallaVia.Studio.Engine.Recording;
 using CallaVia.Studio.Core.Media;
-using CallaVia.Studio.Core.Broadcast;
-using CallaVia.Studio.Core.Streaming;
-using CallaVia.Studio.Engine.Telemetry;
 using CallaVia.Studio.Engine.VirtualCamera;
-using CallaVia.Studio.Engine.Capture;
-using CallaVia.Studio.Engine.Ndi;
 using CallaVia.Studio.Engine.Windows.Components;
 using CallaVia.Studio.Engine.Projection;
 using CallaVia.Studio.Engine.Rendering;
-using CallaVia.Studio.Engine.WebRtc;
 
 namespace CallaVia.Studio.Services;
 

@@ -10,20 +10,12 @@ using CallaVia.Studio.Engine.Diagnostics;
 using CallaVia.Studio.Engine.Interfaces;
 using CallaVia.Studio.Engine.Output;
 using CallaVia.Studio.MediaPlayer;
-using CallaVia.Studio.Engine.ScreenCapture;
 using CallaVia.Studio.Engine.SceneGraph;
-using CallaVia.Studio.Engine.Text;
 using CallaVia.Studio.Engine.Windows;
 using CallaVia.Studio.Engine.Windows.Components;
 using CallaVia.Studio.Engine.Windows.Compositor;
-using CallaVia.Studio.Ndi.Engine;
 using CallaVia.Studio.Domain;
-using CallaVia.Studio.Domain.Timeline;
-using CallaVia.Studio.Services.Nodes;
 using CallaVia.Studio.WebRtc;
-using CallaVia.Studio.Services.Services;
-using CallaVia.Studio.Services.Services.CrashRecovery;
-using CallaVia.Studio.Services.Services.Undo;
 
 namespace CallaVia.Studio.Services;
 

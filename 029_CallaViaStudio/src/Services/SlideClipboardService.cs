@@ -11,7 +11,6 @@ using CallaVia.Studio.Domain.Project;
 using CallaVia.Studio.Domain.Resources;
 using CallaVia.Studio.Domain.Serialization;
 using CallaVia.Studio.Localization;
-using CallaVia.Studio.Services.ElementTypes;
 using CallaVia.Studio.ViewModels;
 
 namespace CallaVia.Studio.Services;

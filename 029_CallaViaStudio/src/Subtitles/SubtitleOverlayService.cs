@@ -13,8 +13,6 @@ using CallaVia.Studio.Audio;
 using CallaVia.Studio.Services;
 using CallaVia.Studio.ViewModels;
 using CallaVia.Studio.Engine.Components.Audio;
-using CallaVia.Studio.Engine.Components.Lifecycle;
-using CallaVia.Studio.Engine.Metering;
 using CallaVia.Studio.Engine.Projection;
 using CallaVia.Studio.Engine.Subtitles;
 using CallaVia.Studio.Engine.Subtitles.Nmt;

@@ -6,7 +6,6 @@ using CallaVia.Studio.Core.Media;
 using CallaVia.Studio.Domain.Elements;
 using CallaVia.Studio.Domain.Serialization;
 using CallaVia.Studio.Localization;
-using CallaVia.Studio.Utility;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Platform.Storage;

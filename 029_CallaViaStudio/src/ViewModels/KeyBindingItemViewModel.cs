@@ -2,7 +2,6 @@ using System;
 using Avalonia.Input;
 using CallaVia.Studio.Services;
 using CallaVia.Studio.Localization;
-using CallaVia.Studio.Nodes.Presentation;
 using System.Runtime.CompilerServices;
 using Avalonia.Media;
 using Avalonia.Controls;

@@ -25,7 +25,6 @@ using CallaVia.Studio.ViewModels.Animation;
 using CallaVia.Studio.ViewModels.Audio;
 using CallaVia.Studio.ViewModels.Layers;
 using CallaVia.Studio.Engine.Diagnostics;
-using CallaVia.Studio.Monitor;
 using CallaVia.Studio.Services.DocumentImport;
 using CallaVia.Studio.Services.DocumentImport.Books;
 using CallaVia.Studio.ViewModels.Bundles;

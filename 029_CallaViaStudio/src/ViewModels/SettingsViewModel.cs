@@ -9,8 +9,6 @@ using CallaVia.Studio.Engine.Interfaces;
 using CallaVia.Studio.Localization;
 using CallaVia.Studio.Services;
 using CallaVia.Studio.Subtitles;
-using CallaVia.Studio.ViewModels.Alice;
-using CallaVia.Studio.ViewModels.Interfaces;
 using CallaVia.Studio.ViewModels.Managers;
 using CallaVia.Studio.ViewModels.OutputGraph;
 

@@ -10,8 +10,6 @@ using CallaVia.Studio.Camera;
 using CallaVia.Studio.Core;
 using CallaVia.Studio.Domain;
 using CallaVia.Studio.Engine;
-using CallaVia.Studio.Engine.Audio;
-using CallaVia.Studio.Engine.Composition;
 using CallaVia.Studio.ScreenCapture;
 
 namespace CallaVia.Studio.ViewModels;

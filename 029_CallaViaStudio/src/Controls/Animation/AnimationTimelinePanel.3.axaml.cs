@@ -13,14 +13,8 @@ using Material.Icons.Avalonia;
 using Microsoft.Extensions.DependencyInjection;
 using CallaVia.Studio.Converters;
 using CallaVia.Studio.Core;
-using CallaVia.Studio.Core.Animation;
-using CallaVia.Studio.Core.Gizmo;
-using CallaVia.Studio.Domain.Timeline.Animation;
-using CallaVia.Studio.Domain.Timeline.ClipEffects;
-using CallaVia.Studio.Services.Gizmo;
 using CallaVia.Studio.ViewModels;
 using CallaVia.Studio.ViewModels.Animation;
-using CallaVia.Studio.Views.Animation;
 
 namespace CallaVia.Studio.Controls.Animation {
 	public partial class AnimationTimelinePanel : UserControl {

@@ -6,7 +6,6 @@ using Avalonia.Data;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
-using global::CallaVia.Studio.Resources;
 using Material.Icons;
 using CallaVia.Studio.Domain;
 using CallaVia.Studio.Domain.Filters;

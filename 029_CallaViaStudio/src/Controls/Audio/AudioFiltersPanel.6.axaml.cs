@@ -1,9 +1,7 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Data;
-using CallaVia.Studio.Core.Models;
 using CallaVia.Studio.Helpers;
-using CallaVia.Studio.ViewModels.Dialogs;
 
 namespace CallaVia.Studio.Controls.Audio;
 

@@ -2,7 +2,6 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
-using CallaVia.Studio.Ai.Services;
 using CallaVia.Studio.Engine.Diagnostics;
 
 namespace CallaVia.Studio.Controls.Dialogs;

@@ -5,10 +5,6 @@ using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
 using Avalonia.Threading;
-using CallaVia.Studio.Ai.AceStep;
-using CallaVia.Studio.Ai.AdClipStudio;
-using CallaVia.Studio.Ai.AdClipStudio.Models;
-using CallaVia.Studio.Ai.FiveSecondVideo;
 using MaterialIcons = Material.Icons;
 
 namespace CallaVia.Studio.Controls.Dialogs;

@@ -9,9 +9,6 @@ using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
 using Material.Icons;
 using Material.Icons.Avalonia;
-using CallaVia.Studio.Controls.Controls;
-using CallaVia.Studio.Controls.Strings;
-using CallaVia.Studio.Controls.ViewModels;
 
 namespace CallaVia.Studio.Controls.Dialogs;
 

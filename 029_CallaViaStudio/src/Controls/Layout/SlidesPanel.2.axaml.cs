@@ -17,19 +17,13 @@ using Avalonia.Styling;
 using Avalonia.Threading;
 using Material.Icons;
 using Material.Icons.Avalonia;
-using CallaVia.Studio.Controls.Rendering;
 using CallaVia.Studio.Core;
 using CallaVia.Studio.Domain.Project;
-using CallaVia.Studio.Engine.CompositionPipeline;
 using RenderElement = CallaVia.Studio.Controls.Rendering.RenderElement;
 using Scene = CallaVia.Studio.Domain.Project.Scene;
-using CallaVia.Studio.Governance;
 using System.Runtime.Versioning;
 using CallaVia.Studio.Localization;
 using CallaVia.Studio.Services;
-using CallaVia.Studio.ViewModels.Toolbox;
-using CallaVia.Studio.Media;
-using CallaVia.Studio.Domain.Settings;
 
 namespace CallaVia.Studio.Controls.Layout;
 

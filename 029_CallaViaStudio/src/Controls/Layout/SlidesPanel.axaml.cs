@@ -21,7 +21,6 @@ using CallaVia.Studio.Services.Notifications;
 using CallaVia.Studio.ViewModels;
 using CallaVia.Studio.ViewModels.Project;
 using CallaVia.Studio.Engine.Diagnostics;
-using CallaVia.Studio.App;
 
 namespace CallaVia.Studio.Controls.Layout;
 

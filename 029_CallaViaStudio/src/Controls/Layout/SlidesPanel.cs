@@ -12,9 +12,6 @@ using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform;
 using Avalonia.Threading;
-using CallaVia.Studio.Controls.Base;
-using CallaVia.Studio.Domain.Objects;
-using CallaVia.Studio.Resources;
 
 namespace CallaVia.Studio.Controls.Layout;
 

@@ -4,9 +4,7 @@ using Avalonia.Controls;
 using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Threading;
-using CallaVia.Studio.Rendering;
 using CallaVia.Studio.ViewModels.OutputGraph;
-using CallaVia.Studio.ViewModels.Settings;
 
 namespace CallaVia.Studio.Controls.OutputGraph;
 

@@ -3,7 +3,6 @@ using Avalonia.Data;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Media.Imaging;
-using CallaVia.Studio.Core.ViewModels;
 
 namespace CallaVia.Studio.Controls.OutputGraph;
 

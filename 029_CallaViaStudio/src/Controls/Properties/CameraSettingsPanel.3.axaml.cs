@@ -1,7 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Data;
 using Avalonia.Media;
-using CallaVia.Studio.ViewModels.Properties;
 
 namespace CallaVia.Studio.Controls.Properties;
 

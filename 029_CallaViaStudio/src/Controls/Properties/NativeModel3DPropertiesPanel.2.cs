@@ -14,7 +14,6 @@ using CallaVia.Studio.Domain.Model3D;
 using CallaVia.Studio.Localization;
 using CallaVia.Studio.Services;
 using CallaVia.Studio.Engine.Diagnostics;
-using CallaVia.Studio.Services.History;
 using CallaVia.Studio.ViewModels;
 
 namespace CallaVia.Studio.Controls.Properties;

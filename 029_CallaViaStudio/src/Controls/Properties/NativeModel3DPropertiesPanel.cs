@@ -6,7 +6,6 @@ using Avalonia.Media;
 using CallaVia.Studio.Domain;
 using CallaVia.Studio.Domain.Elements;
 using CallaVia.Studio.Domain.Model3D;
-using CallaVia.Studio.Domain.Sources;
 using Avalonia.Platform.Storage;
 using CallaVia.Studio.Engine;
 using CallaVia.Studio.Localization;

@@ -5,9 +5,7 @@ using Avalonia.Interactivity;
 using Avalonia.VisualTree;
 using CallaVia.Storage.Client;
 using CallaVia.Studio.Domain.Presentation;
-using CallaVia.Studio.Services.Storage;
 using CallaVia.Studio.ViewModels.Presentation;
-using CallaVia.Studio.ViewModels.Properties;
 
 namespace CallaVia.Studio.Controls.Properties
 {

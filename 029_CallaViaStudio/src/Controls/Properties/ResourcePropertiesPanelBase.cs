@@ -5,7 +5,6 @@ using Avalonia.Controls;
 using CallaVia.Studio.Domain.Resources;
 using CallaVia.Studio.Domain.Presentation;
 using CallaVia.Studio.ViewModels.Presentation;
-using CallaVia.Studio.Services.Storage;
 using CallaVia.Studio.Domain.Elements;
 
 namespace CallaVia.Studio.Controls.Properties;

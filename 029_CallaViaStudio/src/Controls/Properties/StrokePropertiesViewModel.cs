@@ -5,16 +5,11 @@ using Avalonia.Media.Imaging;
 using CallaVia.Studio.Domain.Interfaces;
 using CallaVia.Studio.Interfaces;
 using CallaVia.Studio.Models;
-using CallaVia.Studio.Services.Resources;
-using CallaVia.Studio.ViewModels.Base;
 using CallaVia.Studio.Domain.Elements;
-using CallaVia.Studio.Services.Storage;
 using CallaVia.Studio.ViewModels.Presentation;
 using CallaVia.Studio.Domain.Resources;
 using Avalonia.Controls;
-using CallaVia.Studio.ViewModels.Properties;
 using CallaVia.Studio.Infrastructure;
-using CallaVia.Studio.Domain.Style;
 
 namespace CallaVia.Studio.Controls.Properties;
 

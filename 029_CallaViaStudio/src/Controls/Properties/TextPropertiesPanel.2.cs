@@ -11,7 +11,6 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using SkiaSharp;
-using CallaVia.Studio.Controls.Primitives;
 using CallaVia.Studio.Domain.Elements;
 using CallaVia.Studio.Localization;
 

@@ -9,7 +9,6 @@ using CallaVia.Studio.Domain.Elements;
 using CallaVia.Studio.Domain.Project;
 using CallaVia.Studio.Engine.Rendering;
 using CallaVia.Studio.Services.AiText;
-using CallaVia.Studio.Services.Text;
 using CallaVia.Studio.ViewModels;
 using CallaVia.Studio.ViewModels.Project;
 

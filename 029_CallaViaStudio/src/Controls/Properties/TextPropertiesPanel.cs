@@ -13,7 +13,6 @@ using System.Globalization;
 using System.Collections.ObjectModel;
 using CallaVia.Studio.Localization;
 using CallaVia.Studio.Services;
-using CallaVia.Studio.Services.Dialogs;
 using CallaVia.Studio.Services.Notifications;
 
 namespace CallaVia.Studio.Controls.Properties;

@@ -8,7 +8,6 @@ using Avalonia.Media;
 using Avalonia.Threading;
 using CallaVia.Studio.Domain;
 using CallaVia.Studio.Domain.Elements;
-using CallaVia.Studio.Domain.Transitions;
 using CallaVia.Studio.Effects;
 using CallaVia.Studio.Controls.Properties;
 

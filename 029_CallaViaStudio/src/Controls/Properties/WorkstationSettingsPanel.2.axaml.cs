@@ -9,7 +9,6 @@ using Material.Icons;
 using Material.Icons.Avalonia;
 using CallaVia.Studio.Controls.Layout;
 using CallaVia.Studio.Engine;
-using CallaVia.Studio.Engine.Abstractions.System;
 using CallaVia.Studio.Domain;
 using SkiaSharp;
 using CallaVia.Studio.Domain.Resources;

@@ -9,7 +9,6 @@ using Avalonia.Utilities;
 using HarfBuzzSharp;
 using SkiaSharp;
 using CallaVia.Studio.Domain.Elements;
-using CallaVia.Studio.Domain.Timeline;
 using CallaVia.Studio.Engine.Rendering;
 using CallaVia.Text.Unicode;
 

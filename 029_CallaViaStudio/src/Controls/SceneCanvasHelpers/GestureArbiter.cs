@@ -1,5 +1,4 @@
 using Avalonia;
-using CallaVia.Studio.Domain.Enums;
 using CallaVia.Studio.Domain.Input;
 
 namespace CallaVia.Studio.Controls.SceneCanvasHelpers;

@@ -11,7 +11,6 @@ using Material.Icons;
 using CallaVia.Studio.Domain.Draw;
 using CallaVia.Studio.Localization;
 using CallaVia.Studio.Services.StreamDeck;
-using CallaVia.Studio.Services.Interaction;
 using EngineProjection = CallaVia.Studio.Engine.Projection;
 
 namespace CallaVia.Studio.Controls.SceneCanvasHelpers;

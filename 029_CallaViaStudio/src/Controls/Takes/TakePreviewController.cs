@@ -8,7 +8,6 @@ using Avalonia.Media.Imaging;
 using Avalonia.Threading;
 using CallaVia.Studio.MediaPlayer.FFmpeg;
 using CallaVia.Studio.MediaPlayer.Interfaces;
-using CallaVia.Studio.Services.Takes;
 using CallaVia.Studio.ViewModels;
 using System.Diagnostics;
 

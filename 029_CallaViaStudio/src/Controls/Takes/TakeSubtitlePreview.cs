@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using CallaVia.Studio.Services.Takes;
 using CallaVia.Studio.ViewModels;
 
 namespace CallaVia.Studio.Controls.Takes;

@@ -5,11 +5,9 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
-using CallaVia.Studio.Domain.Sessions;
 using System.Threading;
 using System.Threading.Tasks;
 using CallaVia.Studio.Services;
-using CallaVia.Studio.Infrastructure.Threading;
 
 namespace CallaVia.Studio.Controls.Takes;
 

@@ -1,6 +1,5 @@
 using System;
 using System.Runtime.InteropServices;
-using CallaVia.Studio.Recording.Components.Streaming;
 using CallaVia.Studio.Recording.Interfaces;
 
 namespace CallaVia.Studio.Recording.Components

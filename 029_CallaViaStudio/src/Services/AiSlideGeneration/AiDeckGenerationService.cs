@@ -1,5 +1,4 @@
 using System.Text.Json;
-using CallaVia.Studio.Ai.Documents;
 using CallaVia.Studio.Services.EditorApi;
 using CallaVia.Studio.Services.EditorApi.Contracts;
 

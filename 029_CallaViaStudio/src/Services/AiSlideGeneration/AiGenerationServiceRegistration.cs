@@ -1,5 +1,4 @@
 using Microsoft.Extensions.DependencyInjection;
-using CallaVia.Studio.Ai.Documents;
 
 namespace CallaVia.Studio.Services.AiSlideGeneration;
 

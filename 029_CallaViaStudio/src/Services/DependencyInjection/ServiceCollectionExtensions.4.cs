@@ -2,7 +2,6 @@ using CallaVia.Studio.Domain.Elements;
 using CallaVia.Studio.Services;
 using CallaVia.Studio.Services.CameraSources;
 using CallaVia.Studio.Services.DependencyInjection;
-using CallaVia.Studio.Views;
 using System;
 using System.IO;
 using System.Linq;
@@ -33,7 +32,6 @@ using SystemRecordingVolumeSpaceReader = CallaVia.Studio.Services.Recording.Syst
 using CallaVia.Studio.Ndi;
 using CallaVia.Studio.Services.Hotkeys;
 using CallaVia.Studio.Services.LocalNetwork;
-using CallaVia.Studio.Services.Midi;
 using CallaVia.Studio.Services.Mini;
 using CallaVia.Studio.Services.Mini.Scenarios.Desktop;
 using CallaVia.Studio.Services.Notifications;
@@ -60,7 +58,6 @@ using CallaVia.Studio.ViewModels.Layers;
 using CallaVia.Studio.ViewModels.Managers;
 using CallaVia.Studio.ViewModels.ProjectSync;
 using CallaVia.Studio.ViewModels.Project;
-using CallaVia.Studio.ViewModels.Settings;
 using SkiaSharp;
 using System.Runtime.InteropServices;
 

@@ -1,5 +1,4 @@
 using System.Security.Cryptography;
-using CallaVia.Studio.Domain.Rendering;
 using CallaVia.Studio.Engine.Diagnostics;
 using CallaVia.Studio.Services.DocumentImport.Parsing;
 

@@ -10,8 +10,6 @@ using CallaVia.Studio.Domain.Elements;
 using CallaVia.Studio.Domain.Project;
 using CallaVia.Studio.Domain.Resources;
 using CallaVia.Studio.Domain.Serialization;
-using CallaVia.Studio.Domain.Styles;
-using CallaVia.Studio.Domain.Units;
 using CallaVia.Studio.Engine.Rendering;
 using CallaVia.Studio.Services.DocumentImport.Parsing;
 using SkiaSharp;

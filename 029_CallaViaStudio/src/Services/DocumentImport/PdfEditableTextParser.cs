@@ -15,7 +15,6 @@ using UglyToad.PdfPig.Graphics.Operations.TextState;
 using UglyToad.PdfPig.Parser;
 using UglyToad.PdfPig.Functions;
 using UglyToad.PdfPig.Graphics.Core;
-using UglyToad.PdfPig.Graphics.TilingPatterns;
 using UglyToad.PdfPig.Parser.Parts;
 using UglyToad.PdfPig.Tokenization.Scanner;
 using UglyToad.PdfPig.Tokens;

@@ -1,6 +1,5 @@
 using Avalonia.Threading;
 using CallaVia.Studio.Domain.Elements;
-using CallaVia.Studio.Services.Undo;
 
 namespace CallaVia.Studio.Services.MathInk;
 

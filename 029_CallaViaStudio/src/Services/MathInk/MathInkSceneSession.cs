@@ -5,7 +5,6 @@ using CallaVia.Studio.Domain.MathInk;
 using CallaVia.Studio.Domain.Project;
 using CallaVia.Studio.Domain.Snapshots;
 using CallaVia.Studio.Engine.Diagnostics;
-using CallaVia.Studio.Services.Undo;
 
 namespace CallaVia.Studio.Services.MathInk;
 

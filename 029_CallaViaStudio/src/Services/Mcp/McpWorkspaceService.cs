@@ -2,7 +2,6 @@ using System.Globalization;
 using System.Security.Cryptography;
 using System.Text.Json;
 using CallaVia.Studio.Commands;
-using CallaVia.Studio.Domain.Execution;
 using CallaVia.Studio.Domain.Slides.Motion;
 using CallaVia.Studio.Engine.Diagnostics;
 using CallaVia.Studio.Mcp;

@@ -1,4 +1,3 @@
-using CallaVia.Studio.Core.Text;
 using CallaVia.Studio.Engine.Diagnostics;
 
 namespace CallaVia.Studio.Services.Recording;

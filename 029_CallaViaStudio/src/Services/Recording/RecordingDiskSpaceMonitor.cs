@@ -1,5 +1,3 @@
-using CallaVia.Studio.Application.Operations;
-using CallaVia.Studio.Application.Settings;
 
 namespace CallaVia.Studio.Services.Recording;
 

@@ -1,4 +1,3 @@
-using CallaVia.Studio.Domain.Controls;
 
 namespace CallaVia.Studio.Services.StreamDeck;
 

@@ -9,7 +9,6 @@ using CallaVia.Studio.Domain;
 using CallaVia.Studio.Domain.Animations;
 using CallaVia.Studio.Domain.Animations.Presets;
 using CallaVia.Studio.Localization;
-using CallaVia.Studio.ViewModels.Shared;
 
 namespace CallaVia.Studio.ViewModels.Animation;
 

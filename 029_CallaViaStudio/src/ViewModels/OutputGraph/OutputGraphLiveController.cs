@@ -12,7 +12,6 @@ using CallaVia.Studio.Engine.Interfaces;
 using CallaVia.Studio.Engine.Output;
 using CallaVia.Studio.Services;
 using CallaVia.Studio.ViewModels.Managers;
-using CallaVia.Studio.ViewModels.Output;
 
 namespace CallaVia.Studio.ViewModels.OutputGraph;
 

@@ -4,7 +4,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using CallaVia.Studio.Recording.Interfaces;
 using CallaVia.Studio.Recording.VirtualCamera;
-using CallaVia.Studio.Recording.VirtualCamera.Native;
 
 namespace CallaVia.Studio.Recording.Components.VirtualCamera;
 

@@ -1,6 +1,5 @@
 using System.Text.Json;
 using CallaVia.Studio.Domain.Elements;
-using CallaVia.Studio.Domain.Presentations;
 
 namespace CallaVia.Studio.Services.DocumentImport.Parsing;
 

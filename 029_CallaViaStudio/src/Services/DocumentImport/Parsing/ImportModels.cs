@@ -1,7 +1,6 @@
 using System.Text.Json;
 using CallaVia.Studio.Domain.Animations;
 using CallaVia.Studio.Domain.Elements;
-using CallaVia.Studio.Domain.Presentations;
 
 namespace CallaVia.Studio.Services.DocumentImport.Parsing;
 

@@ -4,9 +4,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using CallaVia.Studio.Domain.Enums;
 using CallaVia.Studio.Domain.Project;
-using CallaVia.Studio.Services.Mapping;
 
 namespace CallaVia.Studio.Services.DocumentImport.Parsing;
 

@@ -2,8 +2,6 @@ using System.IO.Compression;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using CallaVia.Studio.Domain.Animations;
-using CallaVia.Studio.Domain.Clips;
-using CallaVia.Studio.Domain.Deck;
 using CallaVia.Studio.Domain.Elements;
 using CallaVia.Studio.Domain.Output;
 using CallaVia.Studio.Domain.Presentation;

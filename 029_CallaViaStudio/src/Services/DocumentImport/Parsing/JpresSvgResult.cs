@@ -1,6 +1,5 @@
 using System.Text.Json;
 using SkiaSharp;
-using CallaVia.Studio.Domain.Animation;
 using CallaVia.Studio.Domain.Serialization;
 using StudioSynchronization=CallaVia.Studio.Domain.Animation.Synchronization;
 namespace CallaVia.Studio.Services.DocumentImport.Parsing;

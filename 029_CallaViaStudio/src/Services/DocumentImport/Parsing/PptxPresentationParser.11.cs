@@ -3,8 +3,6 @@ using Drawing = DocumentFormat.OpenXml.Drawing;
 using DocumentFormat.OpenXml.Packaging;
 using Microsoft.Extensions.Logging;
 using System.Text.Json;
-using CallaVia.Studio.Domain.Entities;
-using CallaVia.Studio.Services.Interfaces;
 
 namespace CallaVia.Studio.Services.DocumentImport.Parsing;
 

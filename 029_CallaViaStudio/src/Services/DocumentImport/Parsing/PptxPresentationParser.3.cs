@@ -1,8 +1,6 @@
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Presentation;
-using CallaVia.Studio.Application.ProjectManagement;
-using CallaVia.Studio.Domain.ProjectManagement.Model;
 
 namespace CallaVia.Studio.Services.DocumentImport.Parsing;
 

@@ -3,7 +3,6 @@ using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Drawing;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Presentation;
-using CallaVia.Studio.Services.DocumentImport.Models;
 
 namespace CallaVia.Studio.Services.DocumentImport.Parsing;
 

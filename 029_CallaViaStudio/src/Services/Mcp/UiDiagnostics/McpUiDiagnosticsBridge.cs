@@ -9,7 +9,6 @@ using Avalonia.Input;
 using Avalonia.Threading;
 using CallaVia.Studio.Engine.Diagnostics;
 using CallaVia.Studio.Mcp.UiDiagnostics;
-using CallaVia.Studio.Services.ProjectSync.Coordination;
 using CallaVia.Studio.Services.ProjectSync.Workspace;
 
 namespace CallaVia.Studio.Services.Mcp.UiDiagnostics;

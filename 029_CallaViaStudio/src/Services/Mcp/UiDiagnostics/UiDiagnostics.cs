@@ -11,7 +11,6 @@ using Avalonia.Media;
 using Avalonia.Styling;
 using Avalonia.Threading;
 using CallaVia.Studio.Services.Mcp;
-using CallaVia.Studio.Services.Mcp.Security;
 
 namespace CallaVia.Studio.Services.Mcp.UiDiagnostics;
 

@@ -3,9 +3,7 @@ using System.Threading.Channels;
 using CallaVia.Studio.Domain.Mini.Takes;
 using CallaVia.Studio.Engine;
 using CallaVia.Studio.Engine.Output;
-using CallaVia.Studio.Services.Mini.Recording;
 using CallaVia.Studio.Services.Mini.Runtime;
-using CallaVia.Studio.Services.Mini.Sources;
 
 namespace CallaVia.Studio.Services.Mini.Takes;
 

@@ -1,7 +1,6 @@
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using CallaVia.Studio.Domain.Mini.Runtime;
 using CallaVia.Studio.Domain.Mini.Scenarios;
 using CallaVia.Studio.Domain.Mini.Takes;
 using CallaVia.Studio.Services.Mini.Scenarios;

@@ -1,7 +1,4 @@
-using CallaVia.Studio.Domain.Cloud;
 using CallaVia.Studio.Services.ProjectSync.Integration;
-using CallaVia.Studio.Services.ProjectSync.Persistence;
-using CallaVia.Studio.Services.ProjectSync.Security;
 
 namespace CallaVia.Studio.Services.ProjectSync.Cloud;
 

@@ -1,5 +1,4 @@
 using System.Text.Json.Serialization;
-using CallaVia.Studio.Services.ProjectSync.Persistence;
 
 namespace CallaVia.Studio.Services.ProjectSync.Cloud;
 

@@ -1,5 +1,4 @@
 using System.Text.Json;
-using CallaVia.Studio.Services.ProjectSync.Secrets;
 
 namespace CallaVia.Studio.Services.ProjectSync.Cloud;
 

@@ -1,6 +1,5 @@
 namespace CallaVia.Studio.Services.ProjectSync.Cloud;
 
-using CallaVia.Studio.Services.ProjectSync.Persistence;
 
 internal sealed class ProjectSyncCloudLinkStore : IDisposable
 {

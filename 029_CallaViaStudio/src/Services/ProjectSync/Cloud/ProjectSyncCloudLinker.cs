@@ -2,7 +2,6 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using CallaVia.Studio.Engine.Diagnostics;
 using CallaVia.Studio.Services.ProjectSync.Integration;
-using CallaVia.Studio.Services.ProjectSync.Persistence;
 
 namespace CallaVia.Studio.Services.ProjectSync.Cloud;
 

@@ -3,7 +3,6 @@ using System.Text.Json;
 using CallaVia.Studio.Services.ProjectSync.Exchange;
 using CallaVia.Studio.Services.ProjectSync.Integration;
 using CallaVia.Studio.Services.ProjectSync.Runtime;
-using CallaVia.Studio.Services.ProjectSync.Secrets;
 using CallaVia.Studio.Services.ProjectSync.Workspace;
 
 namespace CallaVia.Studio.Services.ProjectSync.Cloud;

@@ -1,5 +1,4 @@
 using CallaVia.Studio.Services.ProjectSync.Cloud;
-using CallaVia.Studio.Services.ProjectSync.Persistence;
 using CallaVia.Studio.Services.ProjectSync.Workspace;
 
 namespace CallaVia.Studio.Services.ProjectSync.Integration;

@@ -4,7 +4,6 @@ using System.Security.Cryptography;
 using CallaVia.Studio.Domain.Resources;
 using CallaVia.Studio.Engine.Diagnostics;
 using CallaVia.Studio.Services.ProjectSync.Cloud;
-using CallaVia.Studio.Services.ProjectSync.Persistence;
 using CallaVia.Studio.Services.ProjectSync.Workspace;
 
 namespace CallaVia.Studio.Services.ProjectSync.Integration;

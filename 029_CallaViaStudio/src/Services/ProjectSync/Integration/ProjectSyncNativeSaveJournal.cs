@@ -3,7 +3,6 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using CallaVia.Studio.Engine.Diagnostics;
 using CallaVia.Studio.Services.ProjectSync.Cloud;
-using CallaVia.Studio.Services.ProjectSync.Persistence;
 using CallaVia.Studio.Services.ProjectSync.Workspace;
 
 namespace CallaVia.Studio.Services.ProjectSync.Integration;

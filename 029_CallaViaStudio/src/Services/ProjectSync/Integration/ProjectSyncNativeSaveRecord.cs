@@ -2,7 +2,6 @@ namespace CallaVia.Studio.Services.ProjectSync.Integration;
 
 using System.Text.Json.Serialization;
 using CallaVia.Studio.Services.ProjectSync.Cloud;
-using CallaVia.Studio.Services.ProjectSync.Persistence;
 using CallaVia.Studio.Services.ProjectSync.Workspace;
 
 /// <summary>

@@ -1,5 +1,4 @@
 using System.Collections.Concurrent;
-using CallaVia.Studio.Domain.Runtime;
 
 namespace CallaVia.Studio.Services.ProjectSync.Runtime;
 

@@ -1,9 +1,7 @@
 using System.Text.Json;
 using System.Threading.Channels;
-using CallaVia.Studio.Domain.Runtime;
 using CallaVia.Studio.Services.ProjectSync.Cloud;
 using CallaVia.Studio.Services.ProjectSync.Integration;
-using CallaVia.Studio.Services.ProjectSync.Secrets;
 using CallaVia.Studio.Services.ProjectSync.Workspace;
 
 namespace CallaVia.Studio.Services.ProjectSync.Runtime;

@@ -1,6 +1,4 @@
-using CallaVia.Studio.Domain.Runtime;
 using CallaVia.Studio.Services.ProjectSync.Cloud;
-using CallaVia.Studio.Services.ProjectSync.Secrets;
 using CallaVia.Studio.Services.ProjectSync.Workspace;
 
 namespace CallaVia.Studio.Services.ProjectSync.Runtime;

@@ -1,4 +1,3 @@
-using CallaVia.Studio.Domain.Runtime;
 
 namespace CallaVia.Studio.Services.ProjectSync.Runtime;
 

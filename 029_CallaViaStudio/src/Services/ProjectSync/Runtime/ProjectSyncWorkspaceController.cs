@@ -5,7 +5,6 @@ using CallaVia.Studio.Domain.Resources;
 using CallaVia.Studio.Engine.Diagnostics;
 using CallaVia.Studio.Services.ProjectSync.Cloud;
 using CallaVia.Studio.Services.ProjectSync.Integration;
-using CallaVia.Studio.Services.ProjectSync.Persistence;
 using CallaVia.Studio.Services.ProjectSync.Workspace;
 using CallaVia.Studio.ViewModels;
 namespace CallaVia.Studio.Services.ProjectSync.Runtime;

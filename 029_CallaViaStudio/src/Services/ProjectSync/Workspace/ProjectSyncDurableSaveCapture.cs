@@ -1,6 +1,5 @@
 using CallaVia.Studio.Services.ProjectSync.Cloud;
 using CallaVia.Studio.Services.ProjectSync.Integration;
-using CallaVia.Studio.Services.ProjectSync.Persistence;
 
 namespace CallaVia.Studio.Services.ProjectSync.Workspace;
 

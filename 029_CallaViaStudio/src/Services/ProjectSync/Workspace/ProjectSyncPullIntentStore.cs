@@ -1,6 +1,5 @@
 using System.Text.Json;
 using CallaVia.Studio.Engine.Diagnostics;
-using CallaVia.Studio.Services.ProjectSync.Persistence;
 
 namespace CallaVia.Studio.Services.ProjectSync.Workspace;
 

@@ -1,4 +1,3 @@
-using CallaVia.Studio.Services.ProjectSync.Persistence;
 
 namespace CallaVia.Studio.Services.ProjectSync.Workspace;
 
