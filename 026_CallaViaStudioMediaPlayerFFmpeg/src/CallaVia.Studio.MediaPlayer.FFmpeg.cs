@@ -136,7 +136,9 @@ internal enum MediaDeviceFallbackReason
     VaapiMapFailed,
     VaapiDmaBufUnsupported,
     CudaFrameIneligible,
-    HardwareDecoderInitializationFailed
+    HardwareDecoderInitializationFailed,
+    HardwareDecoderUnavailable,
+    UnsupportedDevice
 }
 
 internal enum MediaDevicePlaybackState
@@ -157,6 +159,10 @@ internal enum MediaDeviceRoute
     VideoToolboxIosurface,
     VaapiDmaBuf,
     CudaFrame,
+    DedicatedD3D11,
+    ExternalMemory,
+    DecoderFrameCopy,
+    DownloadUpload,
 }
 
 internal enum SoftwareVideoRejectionReason

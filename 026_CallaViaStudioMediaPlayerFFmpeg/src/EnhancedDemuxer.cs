@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using FFmpeg.AutoGen;
 using System.Collections.Concurrent; 
 using CallaVia.Studio.MediaPlayer.Interfaces;
-using CallaVia.Studio.MediaDevices;
 
 namespace CallaVia.Studio.MediaPlayer.FFmpeg;
 
@@ -40,7 +39,7 @@ public unsafe partial class EnhancedDemuxer : IDisposable
     /// Kept in a field so the delegate handed to native code stays reachable for as long as FFmpeg
     /// may call it.
     /// </summary>
-    private FFmpeg.AutoGen.AVIOInterruptCB_callback _interruptDelegate;
+    private AVIOInterruptCB_callback? _interruptDelegate;
 
     public unsafe AVFormatContext* FormatContext => _formatContext;
     public BlockingCollection<nint> VideoPackets => _videoPackets;

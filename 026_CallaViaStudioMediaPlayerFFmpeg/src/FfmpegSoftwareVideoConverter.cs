@@ -15,7 +15,7 @@ internal sealed unsafe class SoftwareVideoConversionException : NotSupportedExce
     internal SoftwareVideoRejectionReason Reason { get; }
 }
 
-internal sealed unsafe class FfmpegSoftwareVideoConverter : IDisposable
+internal sealed unsafe partial class FfmpegSoftwareVideoConverter : IDisposable
 {
     private SwsContext* _context;
     private ConversionKey _key;

@@ -2,7 +2,6 @@ using System.Collections.Concurrent;
 using System.Diagnostics;
 using FFmpeg.AutoGen;
 using CallaVia.Studio.MediaPlayer.Interfaces;
-using CallaVia.Studio.Shared.Time;
 
 namespace CallaVia.Studio.MediaPlayer.FFmpeg;
 

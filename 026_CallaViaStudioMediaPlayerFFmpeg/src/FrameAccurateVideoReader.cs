@@ -1,11 +1,12 @@
 using System.Diagnostics;
 using CallaVia.Studio.MediaPlayer.Interfaces;
 using SkiaSharp;
+using FFmpeg.AutoGen;
 using static FFmpeg.AutoGen.ffmpeg;
 using FFmpegError = CallaVia.Studio.Shared.FfmpegErrorCodes;
 namespace CallaVia.Studio.MediaPlayer.FFmpeg;
 /// <summary>Deterministic software-decoded frame navigation without presentation side effects.</summary>
-public sealed unsafe class FrameAccurateVideoReader : IDisposable
+public sealed unsafe partial class FrameAccurateVideoReader : IDisposable
 {
     private readonly object _gate = new();
     private readonly FfmpegSoftwareVideoConverter _converter;

@@ -399,7 +399,7 @@ namespace CallaVia.Studio.MediaPlayer.FFmpeg
                 _swsCtx = ffmpeg.sws_getContext(
                     width, height, currentFormat,
                     width, height, AVPixelFormat.AV_PIX_FMT_BGRA,
-                    (int)SwsFlags.SWS_BILINEAR,
+                    ffmpeg.SWS_BILINEAR,
                     null, null, null);
 
                 if (_swsCtx == null) return null;
