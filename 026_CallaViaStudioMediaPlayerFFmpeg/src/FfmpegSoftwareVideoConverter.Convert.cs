@@ -32,9 +32,11 @@ internal sealed unsafe partial class FfmpegSoftwareVideoConverter
                 ffmpeg.SWS_BICUBIC, null, null, null);
             if (_context == null)
                 throw Rejected(SoftwareVideoRejectionReason.NativeConversionFailed, $"No software scaler for {key.Format}.");
-            var matrix = ffmpeg.sws_getCoefficients(key.Matrix is AVColorSpace.AVCOL_SPC_UNSPECIFIED
+            var coefficients = ffmpeg.sws_getCoefficients(key.Matrix is AVColorSpace.AVCOL_SPC_UNSPECIFIED
                 ? (key.Height > 576 ? ffmpeg.SWS_CS_ITU709 : ffmpeg.SWS_CS_DEFAULT)
                 : (int)key.Matrix);
+            var matrix = new int_array4();
+            for (uint i = 0; i < 4; i++) matrix[i] = coefficients[i];
             int sourceFullRange = key.Range == AVColorRange.AVCOL_RANGE_JPEG ? 1 : 0;
             ffmpeg.sws_setColorspaceDetails(_context, matrix, sourceFullRange, matrix, 1, 0, 1 << 16, 1 << 16);
             _key = key;
