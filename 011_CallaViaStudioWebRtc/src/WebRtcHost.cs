@@ -8,8 +8,6 @@ using System.Threading.Channels;
 using DataChannelDotnet.Data;
 using DataChannelDotnet.Impl;
 using FfmpegPixelFormatCompatibility = CallaVia.Studio.Shared.FFmpeg.FfmpegPixelFormatCompatibility;
-using CallaVia.Studio.Core.Services;
-using CallaVia.Studio.Core.Models;
 
 namespace CallaVia.Studio.WebRtc;
 /// <summary>
@@ -464,10 +462,48 @@ internal sealed unsafe class WebRtcOpusDecoder : IDisposable
     private float[] _samples = Array.Empty<float>();
     private int _disposed;
 
+    /// <summary>Opens FFmpeg's Opus decoder and a resampler to 48 kHz interleaved stereo float.</summary>
+    public WebRtcOpusDecoder(DecodedAudioHandler publish)
+    {
+        _publish = publish;
+        var codec = FFmpeg.AutoGen.ffmpeg.avcodec_find_decoder(FFmpeg.AutoGen.AVCodecID.AV_CODEC_ID_OPUS);
+        if (codec == null)
+        {
+            throw new InvalidOperationException("FFmpeg Opus decoder is unavailable.");
+        }
+
+        _codec = FFmpeg.AutoGen.ffmpeg.avcodec_alloc_context3(codec);
+        if (_codec == null)
+        {
+            throw new InvalidOperationException("FFmpeg Opus context allocation failed.");
+        }
+        _codec->sample_rate = 48_000;
+        FFmpeg.AutoGen.ffmpeg.av_channel_layout_default(&_codec->ch_layout, 2);
+        if (FFmpeg.AutoGen.ffmpeg.avcodec_open2(_codec, codec, null) < 0)
+        {
+            Dispose();
+            throw new InvalidOperationException("FFmpeg Opus decoder initialization failed.");
+        }
+
+        _frame = FFmpeg.AutoGen.ffmpeg.av_frame_alloc();
+        FFmpeg.AutoGen.AVChannelLayout stereo;
+        FFmpeg.AutoGen.ffmpeg.av_channel_layout_default(&stereo, 2);
+        FFmpeg.AutoGen.SwrContext* swr = null;
+        if (_frame == null ||
+            FFmpeg.AutoGen.ffmpeg.swr_alloc_set_opts2(&swr, &stereo, FFmpeg.AutoGen.AVSampleFormat.AV_SAMPLE_FMT_FLT, 48_000,
+                &_codec->ch_layout, _codec->sample_fmt, _codec->sample_rate, 0, null) < 0 ||
+            FFmpeg.AutoGen.ffmpeg.swr_init(swr) < 0)
+        {
+            if (swr != null) FFmpeg.AutoGen.ffmpeg.swr_free(&swr);
+            Dispose();
+            throw new InvalidOperationException("FFmpeg Opus resampler initialization failed.");
+        }
+        _swr = swr;
+    }
+
     public void Decode(ReadOnlySpan<byte> payload)
     {
-        // Decoding is skipped unless the frame and resampler exist; nothing in this code sets
-        // them.
+        // Decoding is skipped after disposal, which frees the frame and resampler.
         if (_disposed != 0 || payload.IsEmpty || _frame == null || _swr == null)
         {
             return;

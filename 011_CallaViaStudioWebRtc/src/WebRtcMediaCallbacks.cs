@@ -10,4 +10,4 @@ internal delegate void H264AccessUnitHandler(ReadOnlySpan<byte> accessUnit, uint
 /// Shared states reported by the connection layer.
 /// </summary>
 public enum WebRtcConnectionState { Disconnected, Connected, Failed }
-public enum WebRtcTransportRoute { LiveKit, Direct }
+public enum WebRtcTransportRoute { LiveKit, Direct, Relay = LiveKit }

@@ -85,6 +85,27 @@ public sealed partial class WebRtcReceiver : IDisposable
     }
 
     /// <summary>
+    /// A receiver without a native context is the direct sink; a missing relay library leaves the
+    /// context empty, so placeholders and the direct path still work and Connect reports it.
+    /// </summary>
+    private unsafe WebRtcReceiver(bool createNativeContext, int programFrameIntervalUs, ProgramFramePublisher? programPublisher)
+    {
+        _programPublisher = programPublisher;
+        _videoRoute = new(this, 0);
+        _audioRoute = new(this);
+        if (!createNativeContext) return;
+        _selfHandle = GCHandle.Alloc(this);
+        try
+        {
+            _nativeContext = NativeMethods.Create(&OnVideo, &OnAudio, &OnState, GCHandle.ToIntPtr(_selfHandle));
+        }
+        catch (DllNotFoundException exception)
+        {
+            Trace.TraceWarning("[WebRtcReceiver] Relay library unavailable: {0}", exception.Message);
+        }
+    }
+
+    /// <summary>
     /// Loops until the route publication is unchanged across the read, so the version always pairs
     /// with the owner it was read from.
     /// </summary>
@@ -147,6 +168,26 @@ public sealed partial class WebRtcReceiver : IDisposable
         ThrowIfSessionEnded();
         if (result != 0)
             throw new InvalidOperationException($"LiveKit connection failed ({result}).");
+    }
+
+    /// <summary>
+    /// Sends one canonical NV12 program frame (stride equals width) back over the relay; false when
+    /// the frame is short, the receiver is closing or there is no relay context.
+    /// </summary>
+    public unsafe bool TryPublishProgramNv12(ReadOnlySpan<byte> nv12, int width, int height, long timestampNs)
+    {
+        if (width <= 0 || height <= 0) return false;
+        var required = checked(width * height * 3 / 2);
+        if (nv12.Length < required) return false;
+        using (_programPublishGate.EnterScope())
+        {
+            if (Volatile.Read(ref _disposeState) != 0 || IsSessionEnded) return false;
+            if (_programPublisher is not null)
+                return _programPublisher(nv12[..required], width, height, timestampNs);
+            if (_nativeContext == nint.Zero) return false;
+            fixed (byte* pixels = nv12)
+                return NativeMethods.PublishProgramNv12(_nativeContext, pixels, width, height, width, timestampNs / 1000) == 0;
+        }
     }
 
     public async Task ConnectHybridAsync(
@@ -1230,6 +1271,9 @@ public sealed partial class WebRtcReceiver : IDisposable
             delegate* unmanaged[Cdecl]<nint, short*, int, int, int, void> audio,
             delegate* unmanaged[Cdecl]<nint, int, byte*, void> state,
             nint userData);
+
+        [LibraryImport(Library, EntryPoint = "vl_webrtc_connect", StringMarshalling = StringMarshalling.Utf8)]
+        internal static partial int Connect(nint context, string url, string token);
 
         [LibraryImport(Library, EntryPoint = "vl_webrtc_publish_program_nv12")]
         internal static unsafe partial int PublishProgramNv12(nint context, byte* nv12, int width, int height,
