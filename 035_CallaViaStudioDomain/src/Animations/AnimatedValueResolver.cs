@@ -5,9 +5,7 @@ using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Text.Json;
 using CallaVia.Studio.Domain.Animations.Presets;
-using CallaVia.Studio.Domain.Documents;
 using CallaVia.Studio.Domain.Elements;
-using CallaVia.Studio.Domain.Tracks;
 
 public static partial class AnimatedValueResolver
 {

@@ -74,8 +74,6 @@ namespace CallaVia.Studio.Domain.Animations;
         Emphasis,
     }
 
-    public enum AnimationFillMode { Hold, Transient }
-
     public enum AnimationTrigger
     {
         WithStart,

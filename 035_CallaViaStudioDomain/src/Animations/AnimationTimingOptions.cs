@@ -10,6 +10,7 @@ public enum AnimationFillMode
     /// </summary>
     Hold,    // 结束时保持末值
     Reverse,
+    Transient,
 }
 
 /// <summary>

@@ -1,6 +1,5 @@
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
-using CallaVia.Studio.Domain.Rendering;
 
 namespace CallaVia.Studio.Domain.Elements;
 

@@ -1,7 +1,5 @@
 namespace CallaVia.Studio.Domain.Input;
 
-using CallaVia.Studio.Domain.Geometry;
-
 /// <summary>Physical orientation state derived from the device descriptor, never device names.</summary>
 public enum CalibrationSurfaceRotation
 {
@@ -26,13 +24,6 @@ public enum CalibrationVerificationStatus
     Unverified,
     TouchVerified,
     Verified,
-}
-
-public enum CalibrationVerificationSampleStatus
-{
-    Accepted,
-    AwaitingRetry,
-    Rejected,
 }
 
 public enum TouchCalibrationDensity

@@ -1,4 +1,3 @@
-using CallaVia.Studio.Domain.ReviewColor;
 using System;
 using System.Collections.Immutable;
 

@@ -36,6 +36,13 @@ namespace CallaVia.Studio.Domain.Project;
         /// ordinary containment and preview commands remain Silent.
         /// </summary>
         RecordingDriven,
+        /// <summary>
+        /// Kind records how the scene was reached; the event's Direction separately records which way
+        /// the index moved, so handlers read both.
+        /// </summary>
+        Sequential,
+        Seek,
+        FinalStep,
     }
 
     public enum NavigationDirection
@@ -56,4 +63,7 @@ namespace CallaVia.Studio.Domain.Project;
         None = 0,
         Background = 1,
         Window = 2,
+        Speaker,
+        Full,
+        Foreground,
     }

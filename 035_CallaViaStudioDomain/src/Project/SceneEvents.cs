@@ -1,17 +1,5 @@
 namespace CallaVia.Studio.Domain.Project;
 
-/// <summary>Describes how the current scene was reached during playback.</summary>
-public enum NavigationKind
-{
-    /// <summary>
-    /// Kind records how the scene was reached; the event's Direction separately records which way
-    /// the index moved, so handlers read both.
-    /// </summary>
-    Sequential,
-    Seek,
-    FinalStep,
-}
-
 /// <summary>
 /// Represents a scene navigation during playback.
 /// </summary>

@@ -6,8 +6,6 @@ using CallaVia.Studio.Domain.Serialization;
 
 namespace CallaVia.Studio.Domain.Project;
 
-public enum SceneSpeakerPosition { Left, Center, Right }
-public enum ScenePresenterMode { None, Speaker, Full, Foreground, Background }
 
 public sealed record ScenePresenterComposition
 {

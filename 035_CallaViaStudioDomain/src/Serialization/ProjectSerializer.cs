@@ -4,14 +4,12 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
-using CallaVia.Studio.Domain.Animation;
 using CallaVia.Studio.Domain.Audio;
 using CallaVia.Studio.Domain.Elements;
 using CallaVia.Studio.Domain.MathInk;
 using CallaVia.Studio.Domain.Project;
 using CallaVia.Studio.Domain.Output;
 using CallaVia.Studio.Domain.Services;
-using CallaVia.Studio.Domain.Transitions;
 
 namespace CallaVia.Studio.Domain.Serialization;
 

@@ -14,4 +14,26 @@ public sealed record LayoutPreset(
 {
     /// <summary>The effective minimum acceptable slot count (default 1).</summary>
     public int EffectiveMinAcceptableSlots => MinAcceptableSlots ?? 1;
+
+    // Other spellings used by the registry themes (order differs only to keep the overloads apart).
+    public LayoutPreset(
+        ImmutableArray<LayoutSlot> slots, string id, string displayName, string description,
+        LayoutCategory category = LayoutCategory.Content)
+        : this(id, displayName, description, slots, category)
+    {
+    }
+
+    public LayoutPreset(
+        string IntendedUse, ImmutableArray<LayoutSlot> Slots, string Id, string Name,
+        LayoutCategory Category = LayoutCategory.Content)
+        : this(Id, Name, IntendedUse, Slots, Category)
+    {
+    }
+
+    public LayoutPreset(
+        string Brief, string Id, ImmutableArray<LayoutSlot> Slots, string Name,
+        LayoutCategory Category = LayoutCategory.Content)
+        : this(Id, Name, Brief, Slots, Category)
+    {
+    }
 }

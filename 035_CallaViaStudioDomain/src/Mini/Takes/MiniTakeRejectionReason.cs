@@ -23,4 +23,12 @@ public enum MiniTakeRejectionReason
     TerminalIntentAlreadyLatched,
     InvalidCountdown,
     FaultNotRecoverable,
+    NoOpenScenario,
+    InvalidState,
+    StaleSession,
+    /// <summary>
+    /// DuplicateCompletion rejects a second completion for the same take rather than applying it
+    /// twice.
+    /// </summary>
+    DuplicateCompletion,
 }

@@ -24,21 +24,6 @@ public enum MiniTakePhase
     Faulted,
 }
 
-/// <summary>Why a Mini take request was rejected.</summary>
-public enum MiniTakeRejectionReason
-{
-    None,
-    NoOpenScenario,
-    InvalidState,
-    StaleSession,
-    StaleTake,
-    /// <summary>
-    /// DuplicateCompletion rejects a second completion for the same take rather than applying it
-    /// twice.
-    /// </summary>
-    DuplicateCompletion,
-}
-
 /// <summary>What the operator chose to do with a finished take.</summary>
 public enum MiniTakeTerminalIntent
 {

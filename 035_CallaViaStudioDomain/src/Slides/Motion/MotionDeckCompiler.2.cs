@@ -12,16 +12,9 @@ using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using CallaVia.Core.Media;
-using CallaVia.Core.Assets;
-using CallaVia.Core.Canvas;
-using CallaVia.Core.Typography;
 using CallaVia.Studio.Domain.Animations;
 using CallaVia.Studio.Domain.Elements;
-using CallaVia.Studio.Domain.Layouts;
-using CallaVia.Studio.Domain.Projects;
 using CallaVia.Studio.Domain.Slides;
-using CallaVia.Studio.Domain.Themes;
 
 namespace CallaVia.Studio.Domain.Slides.Motion;
 

@@ -7,7 +7,6 @@ using System.Text.Json.Nodes;
 using CallaVia.Studio.Domain.Animations;
 using CallaVia.Studio.Domain.Elements;
 using CallaVia.Studio.Domain.Project;
-using CallaVia.Studio.Domain.Slides.Rendering;
 
 namespace CallaVia.Studio.Domain.Slides.Motion;
 

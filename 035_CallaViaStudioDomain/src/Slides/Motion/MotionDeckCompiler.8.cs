@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading;
-using CallaVia.Studio.Domain.Slides.Motion.Nodes;
 
 namespace CallaVia.Studio.Domain.Slides.Motion;
 

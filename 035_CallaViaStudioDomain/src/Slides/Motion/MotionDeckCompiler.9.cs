@@ -8,11 +8,8 @@ using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
 using CallaVia.Studio.Domain.Animations;
 using CallaVia.Studio.Domain.Elements;
-using CallaVia.Studio.Domain.Media;
 using CallaVia.Studio.Domain.Project;
-using CallaVia.Studio.Domain.Rendering;
 using CallaVia.Studio.Domain.Slides.Validation;
-using CallaVia.Studio.Domain.Theme;
 
 namespace CallaVia.Studio.Domain.Slides.Motion;
 

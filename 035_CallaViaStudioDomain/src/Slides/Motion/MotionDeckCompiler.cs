@@ -4,8 +4,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using CallaVia.Studio.Domain.Animations;
 using CallaVia.Studio.Domain.Elements;
-using CallaVia.Studio.Domain.Shapes;
-using CallaVia.Studio.Domain.Templates;
 
 namespace CallaVia.Studio.Domain.Slides.Motion;
 

@@ -3,7 +3,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
 using CallaVia.Studio.Domain.Project;
-using CallaVia.Studio.Domain.Rendering;
 using CallaVia.Studio.Domain.Slides.Validation;
 
 namespace CallaVia.Studio.Domain.Slides.Motion;
