@@ -38,6 +38,8 @@ public sealed record TextRun(
     TextFontSlant? FontSlant = null
 )
 {
+    public string Text { get; set; } = Text;
+
     /// <summary>字符间距（字距调整），如果为 null 则采用默认值。</summary>
     public float? LetterSpacing { get; init; }
 

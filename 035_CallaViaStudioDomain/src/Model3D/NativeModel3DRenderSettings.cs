@@ -3,7 +3,7 @@ namespace CallaVia.Studio.Domain.Model3D;
 using System.Globalization;
 
 /// <summary>User-controlled native-model rendering state projected before native render calls.</summary>
-public readonly record struct NativeModel3DRenderSettings(
+public record struct NativeModel3DRenderSettings(
     float EnvironmentIntensity,
     float DirectLightIntensity,
     float EnvironmentRotation,
@@ -17,7 +17,7 @@ public readonly record struct NativeModel3DRenderSettings(
         ExposureEv: 0f,
         ToneMapping: NativeModel3DToneMapping.None);
 
-    public bool Shadows { get; init; }
+    public bool Shadows { get; set; }
 
     /// <summary>
     /// Throws ArgumentOutOfRangeException for non-finite or out-of-range values; rotation is in

@@ -38,12 +38,12 @@ public sealed record OutputNodeDto : OutputOpaqueDto
     [JsonPropertyName("y")] public double Y { get; init; }
 
     // Source-agnostic structured config (no OBS types).
-    [JsonPropertyName("encoder")] public EncoderConfigDto? Encoder { get; init; }
-    [JsonPropertyName("file")] public FileConfigDto? File { get; init; }
-    [JsonPropertyName("rtmp")] public RtmpConfigDto? Rtmp { get; init; }
-    [JsonPropertyName("ndi")] public NdiConfigDto? Ndi { get; init; }
-    [JsonPropertyName("vcam")] public VCamConfigDto? VCam { get; init; }
-    [JsonPropertyName("projection")] public ProjectionConfigDto? Projection { get; init; }
+    [JsonPropertyName("encoder")] public EncoderConfigDto? Encoder { get; set; }
+    [JsonPropertyName("file")] public FileConfigDto? File { get; set; }
+    [JsonPropertyName("rtmp")] public RtmpConfigDto? Rtmp { get; set; }
+    [JsonPropertyName("ndi")] public NdiConfigDto? Ndi { get; set; }
+    [JsonPropertyName("vcam")] public VCamConfigDto? VCam { get; set; }
+    [JsonPropertyName("projection")] public ProjectionConfigDto? Projection { get; set; }
 }
 
 public sealed record OutputEdgeDto : OutputOpaqueDto

@@ -64,8 +64,8 @@ public class Slide : INotifyPropertyChanged
         // Without a serializer the DTO carries an empty element list, so the elements are silently
         // left out rather than causing a failure.
         var elementDtos = elementSerializer != null
-            ? Elements.Select(element => elementSerializer.SerializeElement(element)).ToList()
-            : new List<SlideElementDto>();
+            ? Elements.OfType<Elements.SceneElement>().Select(elementSerializer.SerializeElement).OfType<SceneElementDto>().ToList()
+            : new List<SceneElementDto>();
 
         return new SlideDto
         {

@@ -42,12 +42,12 @@ public record AnimationEntryDto
     [JsonPropertyName("durationMs")] public double DurationMs { get; init; }
     [JsonPropertyName("delayMs")] public double DelayMs { get; init; }
     [JsonPropertyName("timelines")] public List<AnimationTimelineDto> Timelines { get; init; } = new();
-    [JsonPropertyName("anchorBounds")] public double[]? AnchorBounds { get; init; }
+    [JsonPropertyName("anchorBounds")] public double[]? AnchorBounds { get; set; }
     [JsonPropertyName("easingOverride")] public string? EasingOverride { get; init; }
 
     /// <summary>
     /// Holds JSON fields this version does not map, so they are written back unchanged when the
     /// project is saved again.
     /// </summary>
-    [JsonExtensionData] public Dictionary<string, JsonElement>? ExtensionData { get; init; }
+    [JsonExtensionData] public Dictionary<string, JsonElement>? ExtensionData { get; set; }
 }

@@ -29,20 +29,20 @@ public record AnimationKeyFrameDto
     /// </summary>
     [JsonPropertyName("easingSpline")]
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
-    public float[]? EasingSpline { get; init; }
+    public float[]? EasingSpline { get; set; }
 
     /// <summary>4-element handle vector [outX, outY, inX, inY].</summary>
     [JsonPropertyName("bezier")]
-    public double[]? BezierHandles { get; init; }
+    public double[]? BezierHandles { get; set; }
 
     [JsonPropertyName("bezierEnabled")]
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
-    public bool[]? BezierEnabled { get; init; }
+    public bool[]? BezierEnabled { get; set; }
 
     /// <summary>
     /// Unrecognised JSON properties are collected here on read and written back on save, so fields
     /// from newer files survive a round trip; null when none were present.
     /// </summary>
     [JsonExtensionData]
-    public Dictionary<string, JsonElement>? ExtensionData { get; init; }
+    public Dictionary<string, JsonElement>? ExtensionData { get; set; }
 }

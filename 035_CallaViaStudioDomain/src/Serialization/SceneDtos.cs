@@ -142,9 +142,9 @@ public record SceneElementDto
     /// Unlike the scene, properties is optional here and defaults to an empty dictionary.
     /// </summary>
     [JsonPropertyName("properties")]
-    public Dictionary<string, object?> Properties { get; init; } = [];
+    public Dictionary<string, object?> Properties { get; set; } = [];
 
     // Forward-compatible unknown element fields are preserved for rewrite passes.
     [JsonExtensionData]
-    public Dictionary<string, JsonElement>? ExtensionData { get; init; }
+    public Dictionary<string, JsonElement>? ExtensionData { get; set; }
 }

@@ -18,3 +18,13 @@ public enum LayoutCategory
     /// </summary>
     Cover, Divider, Content, Quote, Data, Diagram, Closing,
 }
+
+/// <summary>
+/// One generated slide: which theme layout and palette to use, and the text for each slot role.
+/// </summary>
+public sealed record SlideSpec(
+    string LayoutId,
+    string PaletteId,
+    string? Title,
+    ImmutableDictionary<string, string> SlotContent,
+    string? Zone = null);
