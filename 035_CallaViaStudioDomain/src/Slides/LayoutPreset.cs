@@ -31,6 +31,12 @@ public sealed record LayoutPreset(
     }
 
     public LayoutPreset(
+        string LayoutId, ImmutableArray<LayoutSlot> Slots, string Purpose, string Name)
+        : this(LayoutId, Name, Purpose, Slots)
+    {
+    }
+
+    public LayoutPreset(
         string Brief, string Id, ImmutableArray<LayoutSlot> Slots, string Name,
         LayoutCategory Category = LayoutCategory.Content)
         : this(Id, Name, Brief, Slots, Category)
