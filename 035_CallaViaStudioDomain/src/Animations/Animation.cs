@@ -72,6 +72,7 @@ namespace CallaVia.Studio.Domain.Animations;
         Hold,
         Exit,
         Emphasis,
+        Export,
     }
 
     public enum AnimationTrigger
@@ -82,6 +83,8 @@ namespace CallaVia.Studio.Domain.Animations;
         WithAnimation,
         AfterAnimation,
         OnClickAdvance,
+        With = WithAnimation,
+        After = AfterAnimation,
     }
 
     public enum SceneRenderAudience
@@ -132,6 +135,8 @@ namespace CallaVia.Studio.Domain.Animations;
         /// CssEase is a fixed curve, so its control points are not configurable.
         /// </summary>
         CssEase, // Fixed cubic-bezier(0.25, 0.1, 0.25, 1)
+        CubicBezier,
+        Hold,
     }
 
     public enum BezierHandleSide { In, Out }

@@ -17,7 +17,7 @@ public sealed record AnimationPlaybackState(
     public ImmutableDictionary<string, AnimationInteractiveRun> InteractiveRuns { get; init; } =
         ImmutableDictionary<string, AnimationInteractiveRun>.Empty;
 
-    internal (TimeSpan Sequence, TimeSpan Interaction) Sample(long elapsedTicks)
+    internal (TimeSpan Clock, TimeSpan Interaction) Sample(long elapsedTicks)
     {
         // Negative elapsed ticks count as zero, so a sample never moves a position backwards.
         var elapsed = Math.Max(0L, elapsedTicks);

@@ -10,7 +10,7 @@ internal static class AnimationScheduleCompiler
     /// </summary>
     internal static ImmutableArray<EntrySchedule> BuildPhase(
         IReadOnlyList<AnimationEntry> chain, ImmutableArray<AnimationScheduleDiagnostic>.Builder diagnostics,
-        TimeSpan? maximumEnd = null, bool interactive = false, IReadOnlySet<string>? duplicateIds = null)
+        TimeSpan? scheduleEndLimit = null, bool excludeInteractive = false, IReadOnlySet<string>? duplicateIds = null)
     {
         if (chain.Count == 0) { return ImmutableArray<EntrySchedule>.Empty; }
         int n = chain.Count; var dependents = new List<int>[n * 2]; var remaining = new int[n * 2];
@@ -27,7 +27,7 @@ internal static class AnimationScheduleCompiler
             AnimationEntry entry = chain[i]; int dependency = -1;
             bool propertyReference = entry.PlaybackMode == AnimationPlaybackMode.PropertySequence;
             if (entry.IsPropertyAnimation && IsInvalidDuplicate(entry.Id)) { Invalidate(i, "ANIM_DUPLICATE_ID"); }
-            if (interactive && entry.Trigger == AnimationTrigger.OnClickAdvance) { Invalidate(i, "ANIM_INTERACTIVE_ADVANCE"); }
+            if (excludeInteractive && entry.Trigger == AnimationTrigger.OnClickAdvance) { Invalidate(i, "ANIM_INTERACTIVE_ADVANCE"); }
             switch (entry.Trigger)
             {
                 case AnimationTrigger.OnClickAdvance:
@@ -108,7 +108,7 @@ internal static class AnimationScheduleCompiler
                 // checked turns a TimeSpan overflow into an OverflowException, reported as a
                 // timing overflow instead of failing the whole build.
                 end = checked(baseTime + entry.Delay + last);
-                if (maximumEnd is { } limit && end > limit) { Invalidate(index, "ANIM_TIMING_OVERFLOW"); return; }
+                if (scheduleEndLimit is { } limit && end > limit) { Invalidate(index, "ANIM_TIMING_OVERFLOW"); return; }
             }
             catch (OverflowException) { Invalidate(index, "ANIM_TIMING_OVERFLOW"); return; }
             schedules[index] = new(entry, baseTime, end, entry.Trigger == AnimationTrigger.OnClickAdvance,

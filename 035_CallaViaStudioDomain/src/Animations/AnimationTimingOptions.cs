@@ -11,6 +11,7 @@ public enum AnimationFillMode
     Hold,    // 结束时保持末值
     Reverse,
     Transient,
+    Remove = Transient,
 }
 
 /// <summary>

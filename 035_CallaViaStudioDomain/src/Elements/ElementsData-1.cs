@@ -16,6 +16,7 @@ public enum ElementType
     /// </summary>
     Text, Image, Pdf, Video, Gif, ScreenCapture, Stroke, Arrow, Line, Rectangle, Circle, Browser,
     Model3D, Camera, NdiSource, WebRtcSource, Audio, NativeModel3D,
+    Rect, Ellipse, Triangle, Object, EmojiSet, Lottie, Screen, Game,
 }
 
 public enum WebRtcRuntimeState { Disconnected, Connecting, Connected, Failed }
@@ -114,6 +115,7 @@ public enum VectorPathFillRule
     /// </summary>
     Nonzero,
     EvenOdd,
+    NonZero = Nonzero,
 }
 
 public enum TextFontSlant
@@ -127,6 +129,7 @@ public enum TextAutoFit
 {
     None,
     ShrinkToFit,
+    ShrinkText = ShrinkToFit,
 }
 
 /// <summary>

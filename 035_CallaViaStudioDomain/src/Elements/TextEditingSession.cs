@@ -99,7 +99,7 @@ public sealed class TextEditingSession
         // The caret is clamped through normalization. For example, index 3 plus "ab" gives caret
         // 5.
         var normalizedCaret = Properties.NormalizeTextRange(0, caret);
-        Anchor = Focus = normalizedCaret.Index + normalizedCaret.Length;
+        Anchor = Focus = normalizedCaret.Start + normalizedCaret.Length;
         _storedMarks = marks with { Text = string.Empty };
         SelectionChanged?.Invoke(this, EventArgs.Empty);
     }
@@ -131,7 +131,7 @@ public sealed class TextEditingSession
         foreach (var run in runs) textLength = checked(textLength + run.Text.Length);
         Properties.ReplaceRunsRange(index, length, runs, paragraphTypes, paragraphLevels);
         var caret = Properties.NormalizeTextRange(0, index + textLength);
-        Anchor = Focus = caret.Index + caret.Length;
+        Anchor = Focus = caret.Start + caret.Length;
         // Later typing continues with the last inserted run's formatting. An empty list clears
         // pending formatting.
         _storedMarks = runs.Count > 0 ? runs[^1] with { Text = string.Empty } : null;

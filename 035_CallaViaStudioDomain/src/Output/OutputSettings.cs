@@ -27,6 +27,11 @@ public enum OutputKind
     Ndi,
     VirtualCamera,
     Projection,
+    Preview,
+    Virtual,
+    Sdl,
+    Raw,
+    Transport,
 }
 
 public enum OutputNodeKind
@@ -40,6 +45,7 @@ public enum OutputPortDirection
 {
     Input,
     Output,
+    In = Input,
 }
 
 /// <summary>Port names used by output-graph nodes.</summary>

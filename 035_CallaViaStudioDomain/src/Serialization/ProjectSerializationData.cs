@@ -15,6 +15,8 @@ public enum CameraDecodeMode
     Auto,
     Software,
     Hardware,
+    ForceHardwareDecode = Hardware,
+    ForceSoftwareDecode = Software,
 }
 
 public enum CameraInputConnection

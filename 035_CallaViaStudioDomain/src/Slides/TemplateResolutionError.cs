@@ -10,6 +10,8 @@ internal enum TemplateResolutionError
     None = 0,
     LayoutMissing = 1 << 0,
     PaletteMissing = 1 << 1,
+    UnknownLayout = LayoutMissing,
+    UnknownPalette = PaletteMissing,
     SlotMissing = 1 << 2,
     ImageSlot = 1 << 3,
 }

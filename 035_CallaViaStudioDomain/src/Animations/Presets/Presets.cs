@@ -4,7 +4,7 @@ using CallaVia.Studio.Domain.Elements;
 
 namespace CallaVia.Studio.Domain.Animations.Presets;
 
-public enum AnimationPresetKind { Entry, Exit, Emphasis }
+public enum AnimationPresetKind { Entry, Exit, Emphasis, Unknown }
 public enum SlideDirection { Top, Bottom, Left, Right }
 public enum ColorEmphasisTarget { Fill, Line, Font }
 

@@ -4,6 +4,7 @@ namespace CallaVia.Studio.Domain.Mini.Takes;
 public enum MiniTakeFailureCode
 {
     Start,
+    Starting = Start,
     Recording,
     Publishing,
     Discarding,

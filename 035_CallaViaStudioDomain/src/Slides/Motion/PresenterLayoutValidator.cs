@@ -1,3 +1,4 @@
+using ScenePresenterCompositionMode = CallaVia.Studio.Domain.Project.ScenePresenterMode;
 using System.Collections.Immutable;
 using CallaVia.Studio.Domain.Animations;
 using CallaVia.Studio.Domain.Elements;
