@@ -999,6 +999,16 @@ public sealed partial class DrawingSettings : INotifyPropertyChanged, IJsonOnDes
         NotifyAll();
     }
 
+    private void SetLineEnding(bool start, GeometricLineEnding ending)
+    {
+        if (!Enum.IsDefined(ending)) return;
+        ref GeometricLineEnding field = ref start ? ref _startEnding : ref _endEnding;
+        if (field == ending) return;
+        field = ending;
+        Notify(start ? nameof(StartEnding) : nameof(EndEnding));
+        Notify(start ? nameof(StartArrow) : nameof(EndArrow));
+    }
+
     private void Notify([CallerMemberName] string? name = null)
         => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
 

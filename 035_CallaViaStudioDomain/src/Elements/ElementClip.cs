@@ -67,6 +67,43 @@ public sealed class ElementClipChain
     }
 
     /// <summary>
+    /// Reads the canonical JSON array of {"path":…,"transform"?:[m11,m12,m21,m22,dx,dy]} items; an
+    /// absent transform is the identity. Invalid input throws <see cref="ArgumentException" />.
+    /// </summary>
+    public static ElementClipChain Parse(string json)
+    {
+        ArgumentNullException.ThrowIfNull(json);
+        if (json.Length > MaximumJsonLength) throw new ArgumentException("Clip geometry exceeds 128 KiB.", nameof(json));
+        try
+        {
+            using JsonDocument document = JsonDocument.Parse(json);
+            if (document.RootElement.ValueKind != JsonValueKind.Array || document.RootElement.GetArrayLength() > MaximumClips)
+                throw new ArgumentException("A clip chain is an array of at most eight clips.", nameof(json));
+            List<ElementClip> clips = [];
+            foreach (JsonElement item in document.RootElement.EnumerateArray())
+            {
+                if (item.ValueKind != JsonValueKind.Object || item.EnumerateObject().Any(p => p.Name is not ("path" or "transform")))
+                    throw new ArgumentException("A clip holds only a path and an optional transform.", nameof(json));
+                VectorPathData path = VectorPathData.Parse(item.GetProperty("path").GetRawText());
+                ClipTransform transform = ClipTransform.Identity;
+                if (item.TryGetProperty("transform", out JsonElement values))
+                {
+                    if (values.ValueKind != JsonValueKind.Array || values.GetArrayLength() != 6)
+                        throw new ArgumentException("A clip transform has six numbers.", nameof(json));
+                    transform = new(values[0].GetDouble(), values[1].GetDouble(), values[2].GetDouble(),
+                        values[3].GetDouble(), values[4].GetDouble(), values[5].GetDouble());
+                }
+                clips.Add(new ElementClip(path, transform));
+            }
+            return clips.Count == 0 ? Empty : new ElementClipChain(clips);
+        }
+        catch (Exception exception) when (exception is JsonException or InvalidOperationException or KeyNotFoundException or FormatException)
+        {
+            throw new ArgumentException("Clip chain contains invalid JSON fields or values.", nameof(json), exception);
+        }
+    }
+
+    /// <summary>
     /// Tests whether <paramref name="authoredPoint" /> falls inside all clips in this chain, mapping into
     /// the normalized element-bounds coordinate space first. Returns <see langword="false" /> if the
     /// element bounds have zero or negative area.

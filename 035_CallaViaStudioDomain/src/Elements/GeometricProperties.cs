@@ -1881,6 +1881,56 @@ public sealed partial class GeometricProperties : IElementProperties, INotifyPro
         return !closeToOutline;
     }
 
+    private void SetLineEnding(bool start, GeometricLineEnding ending)
+    {
+        if (!Enum.IsDefined(ending)) return;
+        ref GeometricLineEnding field = ref start ? ref _startEnding : ref _endEnding;
+        if (field == ending) return;
+        field = ending;
+        Notify(start ? nameof(StartEnding) : nameof(EndEnding));
+        Notify(start ? nameof(StartArrow) : nameof(EndArrow));
+    }
+
+    /// <summary>Closed-shape hit test over the box spanned by the start and end points.</summary>
+    private bool HitTestShape(Point2D point, ElementType elementType, double tolerance)
+    {
+        double left = Math.Min(_startX, _endX), right = Math.Max(_startX, _endX);
+        double top = Math.Min(_startY, _endY), bottom = Math.Max(_startY, _endY);
+        double width = right - left, height = bottom - top;
+        bool filled = HasFill;
+        double centerX = (left + right) / 2.0, centerY = (top + bottom) / 2.0;
+        if (elementType is ElementType.Circle or ElementType.Ellipse || _shapeKind == GeometricShapeKind.Ellipse)
+        {
+            return width == height
+                ? HitTestCircle(point, centerX, centerY, width / 2.0, tolerance, filled)
+                : HitTestEllipse(point, centerX, centerY, width / 2.0, height / 2.0, tolerance, filled);
+        }
+        switch (_shapeKind)
+        {
+            case GeometricShapeKind.Path when _vectorPath is not null:
+                return _vectorPath.HitTest(point, new Rect2D(left, top, width, height), tolerance, filled);
+            case GeometricShapeKind.Message:
+                return HitTestMessage(point, left, top, right, bottom, tolerance, filled);
+            case GeometricShapeKind.Donut or GeometricShapeKind.Ring:
+            {
+                // The hole is half the outer size; inside it only its outline is hit.
+                if (!HitTestEllipse(point, centerX, centerY, width / 2.0, height / 2.0, tolerance, filled)) return false;
+                bool nearHole = HitTestEllipse(point, centerX, centerY, width / 4.0, height / 4.0, tolerance, false);
+                bool inHole = HitTestEllipse(point, centerX, centerY, width / 4.0, height / 4.0, 0, true);
+                return nearHole || !inHole;
+            }
+            case GeometricShapeKind.Rectangle or GeometricShapeKind.RoundRectangle:
+                return _cornerRadii.IsEmpty
+                    ? HitTestRoundedRectangle(point, left, top, right, bottom, _cornerRadius * Math.Min(width, height), tolerance, filled)
+                    : HitTestVariableRoundedRectangle(point, left, top, right, bottom, tolerance, filled);
+        }
+        Span<Point2D> vertices = stackalloc Point2D[16];
+        int count = BuildShapeVertices(_shapeKind, left, top, right, bottom, vertices);
+        if (count == 0) return HitTestRectangle(point, left, top, right, bottom, tolerance, filled);
+        ReadOnlySpan<Point2D> polygon = vertices[..count];
+        return filled && PointInPolygon(point, polygon) || DistanceToPolygon(point, polygon) <= tolerance;
+    }
+
     private bool HitTestVariableRoundedRectangle(
         Point2D point, double left, double top, double right, double bottom,
         double tolerance, bool filled)

@@ -4,6 +4,7 @@ using System.Text.Json;
 using CallaVia.Studio.Domain.Filters;
 using CallaVia.Studio.Domain.Resources;
 using CallaVia.Studio.Domain.Serialization;
+using RayEnding = CallaVia.Studio.Domain.Elements.GeometricLineEnding;
 
 namespace CallaVia.Studio.Domain.Elements;
 

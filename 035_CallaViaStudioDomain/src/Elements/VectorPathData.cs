@@ -167,6 +167,61 @@ public sealed class VectorPathData
     }
 
     /// <summary>
+    /// Reads the canonical form: {"fillRule":"nonzero"|"evenOdd","commands":[{"op":..,"points":[..]}]}.
+    /// The first command must be a move; each verb carries exactly its number of finite points.
+    /// </summary>
+    private static VectorPathData ParseCore(string json)
+    {
+        ArgumentNullException.ThrowIfNull(json);
+        if (json.Length > MaximumJsonLength) throw new ArgumentException("Vector path JSON is too long.");
+        using var document = JsonDocument.Parse(json);
+        var root = document.RootElement;
+        RequireFields(root, "fillRule", "commands");
+        var fillRule = VectorPathFillRule.Nonzero;
+        if (root.TryGetProperty("fillRule", out var rule))
+        {
+            fillRule = rule.GetString() switch
+            {
+                "nonzero" => VectorPathFillRule.Nonzero,
+                "evenOdd" => VectorPathFillRule.EvenOdd,
+                _ => throw new ArgumentException("Unknown vector path fill rule.")
+            };
+        }
+        var commands = root.GetProperty("commands");
+        if (commands.ValueKind != JsonValueKind.Array || commands.GetArrayLength() is 0 or > MaximumCommands)
+            throw new ArgumentException($"A vector path needs 1 to {MaximumCommands} commands.");
+        var builder = ImmutableArray.CreateBuilder<VectorPathCommand>(commands.GetArrayLength());
+        foreach (var command in commands.EnumerateArray())
+        {
+            RequireFields(command, "op", "points");
+            var verb = command.GetProperty("op").GetString() switch
+            {
+                "move" => VectorPathVerb.Move,
+                "line" => VectorPathVerb.Line,
+                "quad" => VectorPathVerb.Quadratic,
+                "cubic" => VectorPathVerb.Cubic,
+                "close" => VectorPathVerb.Close,
+                _ => throw new ArgumentException("Unknown vector path command.")
+            };
+            if (builder.Count == 0 && verb != VectorPathVerb.Move)
+                throw new ArgumentException("A vector path must start with a move.");
+            var points = command.GetProperty("points");
+            var expected = verb switch { VectorPathVerb.Close => 0, VectorPathVerb.Quadratic => 2, VectorPathVerb.Cubic => 3, _ => 1 };
+            if (points.ValueKind != JsonValueKind.Array || points.GetArrayLength() != expected * 2)
+                throw new ArgumentException("Vector path command has the wrong number of points.");
+            Span<Point2D> read = stackalloc Point2D[3];
+            for (var i = 0; i < expected; i++)
+            {
+                double x = points[i * 2].GetDouble(), y = points[i * 2 + 1].GetDouble();
+                if (!double.IsFinite(x) || !double.IsFinite(y)) throw new ArgumentException("Vector path points must be finite.");
+                read[i] = new Point2D(x, y);
+            }
+            builder.Add(new VectorPathCommand(verb, read[0], read[1], read[2]));
+        }
+        return new VectorPathData(builder.MoveToImmutable(), fillRule);
+    }
+
+    /// <summary>
     /// 要求 JSON 条目为对象，且只包含允许的属性名、没有重复属性。
     /// </summary>
     private static void RequireFields(JsonElement value, params string[] names)

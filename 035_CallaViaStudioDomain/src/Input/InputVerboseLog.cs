@@ -11,6 +11,6 @@ internal static class InputVerboseLog
     [Conditional("DEBUG_VERBOSE")]
     internal static void Write(string message)
     {
-        Debug.WriteLine(I18n.Format("DebugLog.Timed", DateTimeOffset.Now.ToString("HH:mm:ss.fff", CultureInfo.InvariantCulture), message));
+        Debug.WriteLine($"[{DateTimeOffset.Now.ToString("HH:mm:ss.fff", CultureInfo.InvariantCulture)}] {message}");
     }
 }

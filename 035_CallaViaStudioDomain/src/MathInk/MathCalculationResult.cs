@@ -7,7 +7,7 @@ public sealed record MathCalculationResult(
     MathCalculationStatus Status,
     string Expression,
     string? Value,
-    string? Diagnostic)
+    string? Diagnostic = null)
 {
     public MathCalculationStatus Status { get; init; } = Status;
 

@@ -25,6 +25,44 @@ public sealed class NativeModel3DSurfaceFormula
         return new NativeModel3DSurfaceFormula(new Parser(source).Compile());
     }
 
+    /// <summary>Runs the postfix program for one grid point; invalid math yields NaN or infinity.</summary>
+    public double Evaluate(double x, double y)
+    {
+        Span<double> stack = _program.Length <= 256 ? stackalloc double[_program.Length] : new double[_program.Length];
+        int count = 0;
+        foreach (Instruction instruction in _program)
+        {
+            switch (instruction.Kind)
+            {
+                case Operation.Literal: stack[count++] = instruction.Value; break;
+                case Operation.X: stack[count++] = x; break;
+                case Operation.Y: stack[count++] = y; break;
+                case Operation.Negate: stack[count - 1] = -stack[count - 1]; break;
+                case >= Operation.Add and <= Operation.Power:
+                {
+                    double right = stack[--count], left = stack[count - 1];
+                    stack[count - 1] = instruction.Kind switch
+                    {
+                        Operation.Add => left + right,
+                        Operation.Subtract => left - right,
+                        Operation.Multiply => left * right,
+                        Operation.Divide => left / right,
+                        Operation.Modulo => Modulo(left, right),
+                        _ => Math.Pow(left, right)
+                    };
+                    break;
+                }
+                default:
+                    count -= instruction.Arguments;
+                    stack[count] = EvaluateFunction(instruction.Kind, stack.Slice(count, instruction.Arguments));
+                    count++;
+                    break;
+            }
+        }
+
+        return stack[0];
+    }
+
     private readonly record struct Instruction(Operation Kind, double Value = 0, int Arguments = 0);
 
     private enum Operation

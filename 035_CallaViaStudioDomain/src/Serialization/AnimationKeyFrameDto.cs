@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using CallaVia.Studio.Domain.Animations;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 

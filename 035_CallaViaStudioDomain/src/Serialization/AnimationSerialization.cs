@@ -399,7 +399,7 @@ public static partial class AnimationSerialization
                 Easing = easingName,
                 EasingSpline = splineCoordinates,
                 BezierHandles = h is BezierHandles bh
-                    ? new[] { bh.In.DeltaTime, bh.In.DeltaValue,
+                    ? new double[] { bh.In.DeltaTime, bh.In.DeltaValue,
                               bh.Out.DeltaTime, bh.Out.DeltaValue }
                     : null,
                 BezierEnabled = h is BezierHandles b && (!b.UseIn || !b.UseOut)

@@ -4,6 +4,7 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using CallaVia.Studio.Domain.Animations;
 using CallaVia.Studio.Domain.Elements;
+using Stretch = CallaVia.Studio.Domain.ImageStretch;
 
 namespace CallaVia.Studio.Domain.Slides.Motion;
 
@@ -59,14 +60,14 @@ public static partial class MotionDeckCompiler
 
     static ImageProperties CompileImageProperties(Reader source) => new()
     {
-        Stretch = source.Required("style").Required("stretch").String() switch
+        Stretch = (int)(source.Required("style").Required("stretch").String() switch
         {
             "uniform" => Stretch.Uniform,
             "uniformToFill" => Stretch.UniformToFill,
             "fill" => Stretch.Fill,
             "none" => Stretch.None,
             _ => throw new InvalidOperationException("Unvalidated image stretch.")
-        }
+        })
     };
 
     static ContractNode AssetReferenceContract() => new ScalarContract(value =>
