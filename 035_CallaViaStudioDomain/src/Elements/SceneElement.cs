@@ -255,6 +255,10 @@ namespace CallaVia.Studio.Domain.Elements;
             set { if (_zIndex != value) { _zIndex = value; NotifyChanged(); } }
         }
 
+        public const int LayerHintBackground = 0;
+        public const int LayerHintContent = 1;
+        public const int LayerHintOverlay = 2;
+
         public int LayerHint
         {
             get => _layerHint;

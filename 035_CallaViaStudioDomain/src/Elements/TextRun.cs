@@ -40,6 +40,19 @@ public sealed record TextRun(
 {
     public string Text { get; set; } = Text;
 
+    /// <summary>
+    /// Authoring form: <paramref name="isUnderline"/> and <paramref name="isStrikethrough"/> are
+    /// explicit overrides, null inheriting the box style.
+    /// </summary>
+    public TextRun(string text, string? color, float? fontSize = null, float baselineShift = 0f,
+        string? fontFamily = null, float? kerningMinimumSize = null, int? fontWeight = null,
+        bool? isUnderline = null, bool? isStrikethrough = null, TextFontSlant? fontSlant = null)
+        : this(text, ColorHex: color, FontSize: fontSize, BaselineShift: baselineShift, FontFamily: fontFamily,
+            KerningMinimumSize: kerningMinimumSize, FontWeight: fontWeight, UnderlineOverride: isUnderline,
+            Strikethrough: isStrikethrough, FontSlant: fontSlant)
+    {
+    }
+
     /// <summary>字符间距（字距调整），如果为 null 则采用默认值。</summary>
     public float? LetterSpacing { get; init; }
 

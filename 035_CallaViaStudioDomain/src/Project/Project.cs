@@ -1682,26 +1682,26 @@ public class Project : INotifyPropertyChanged
 
     /// <summary>
     /// Converts the project to its DTO, checking
-    /// <paramref name="cancellationToken"/> between elements and slides.
+    /// <paramref name="elementCancellationToken"/> between elements and slides.
     /// </summary>
     public ProjectDto ToDtoWithCancellation(
         IElementSerializer? elementSerializer,
-        Func<Scene, IElementSerializer>? sceneElementSerializer,
-        CancellationToken cancellationToken)
+        Func<Scene, IElementSerializer>? sceneSerializerFactory = null,
+        CancellationToken elementCancellationToken = default)
     {
-        cancellationToken.ThrowIfCancellationRequested();
+        elementCancellationToken.ThrowIfCancellationRequested();
         // Without an element serializer, live pinned elements are left out. Only preserved opaque
         // pinned DTOs are written.
         var pinnedDtos = elementSerializer is not null
             ? _pinnedElements.Select(element =>
             {
-                cancellationToken.ThrowIfCancellationRequested();
+                elementCancellationToken.ThrowIfCancellationRequested();
                 return elementSerializer.SerializeElement(element);
             }).ToList()
             : [];
         pinnedDtos.AddRange(_preservedOpaquePinnedElements.Select(element =>
         {
-            cancellationToken.ThrowIfCancellationRequested();
+            elementCancellationToken.ThrowIfCancellationRequested();
             return OpaqueSerializationData.CloneSceneElement(element);
         }));
 
@@ -1718,9 +1718,9 @@ public class Project : INotifyPropertyChanged
                 : new SizeDto(1920.0, 1080.0),
             Scenes = Scenes.Select(scene =>
             {
-                cancellationToken.ThrowIfCancellationRequested();
+                elementCancellationToken.ThrowIfCancellationRequested();
                 return scene.ToDtoWithCancellation(
-                    sceneElementSerializer?.Invoke(scene) ?? elementSerializer, cancellationToken);
+                    sceneSerializerFactory?.Invoke(scene) ?? elementSerializer, elementCancellationToken);
             }).ToList(),
             // Keep the property absent when there is no pinned element of any
             // kind.
@@ -2060,7 +2060,7 @@ public class Project : INotifyPropertyChanged
             _pinnedElements.Add(element);
         PinnedElementsChanged?.Invoke(this,
             new SceneElementChangedEventArgs(
-                SceneElementChangeType.Cleared, null));
+                SceneElementChangeType.Cleared));
         _outputGraph = source._outputGraph;
 
         var previousIndex = _currentSceneIndex;

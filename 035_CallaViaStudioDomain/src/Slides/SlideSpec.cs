@@ -26,5 +26,9 @@ public sealed record SlideSpec(
     string LayoutId,
     string PaletteId,
     string? Title,
-    ImmutableDictionary<string, string> SlotContent,
-    string? Zone = null);
+    ImmutableDictionary<string, string> SlotValues,
+    string? Zone = null)
+{
+    /// <summary>The text for each slot role, as the template resolver reads it.</summary>
+    public ImmutableDictionary<string, string> SlotContent => SlotValues;
+}

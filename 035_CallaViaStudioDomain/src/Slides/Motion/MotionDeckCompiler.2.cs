@@ -152,7 +152,8 @@ public static partial class MotionDeckCompiler
         _ => throw new InvalidOperationException("Unknown native style field.")
     };
 
-    private static ContractNode Arr(ContractNode item, int minimum, int maximum) => new ArrayContract(item, minimum, maximum);
+    /// <summary>Without bounds an array may hold up to 16384 items, the longest text a run or paragraph list can cover.</summary>
+    private static ContractNode Arr(ContractNode item, int minimum = 0, int maximum = 16384) => new ArrayContract(item, minimum, maximum);
     private static ContractNode Choice(string field, Dictionary<string, ContractNode> branches) => new ChoiceContract(field, branches);
     private static ContractNode Num(double minimum, double maximum, bool integer = false) => new ScalarContract(value =>
     {
@@ -162,7 +163,7 @@ public static partial class MotionDeckCompiler
             ? value.Integer((int)minimum, (int)maximum)
             : value.Number(minimum, maximum);
     }, () => new JsonObject { ["type"] = integer ? "integer" : "number", ["minimum"] = minimum, ["maximum"] = maximum });
-    private static ContractNode TextValue(int maximum, bool allowBlank = false) => new ScalarContract(value => value.Text(maximum, allowBlank), () => allowBlank
+    private static ContractNode TextValue(int maximum, bool allowEmpty = false) => new ScalarContract(value => value.Text(maximum, allowEmpty), () => allowEmpty
         ? new JsonObject { ["type"] = "string", ["maxLength"] = maximum }
         : new JsonObject { ["type"] = "string", ["minLength"] = 1, ["maxLength"] = maximum, ["pattern"] = "\\S" });
     /// <summary>

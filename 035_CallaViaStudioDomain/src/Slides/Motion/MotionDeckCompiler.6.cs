@@ -355,7 +355,7 @@ public static partial class MotionDeckCompiler
                 OptionalFloat(paragraph, "lineMultiplier") ?? 1f,
                 OptionalFloat(paragraph, "lineHeight") ?? 0,
                 OptionalFloat(paragraph, "fontSize") ?? 0,
-                bullet: paragraph.Optional("bullet")?.String()));
+                Bullet: paragraph.Optional("bullet")?.String()));
         }
 
         // Both range lists are cleared before the text changes, so ranges built for the old text

@@ -283,7 +283,7 @@ public static partial class MotionDeckCompiler
             ["anyOf"] = new JsonArray(Value.Export(), new JsonObject { ["type"] = "null" })
         };
     }
-    private sealed partial record ObjectContract((string Name, ContractNode Value, bool Default)[] Fields, bool RequireProperty = false) : ContractNode
+    private sealed partial record ObjectContract((string Name, ContractNode Schema, bool Required)[] Fields, bool RequireProperty = false) : ContractNode
     {
     }
 }

@@ -11,10 +11,12 @@ public static partial class MotionDeckCompiler
 {
     private sealed partial record ObjectContract : ContractNode
     {
+        private readonly bool _requireProperty = RequireProperty;
+
         public bool RequireProperty
         {
-            get => arp;
-            init => arp = value;
+            get => _requireProperty;
+            init => _requireProperty = value;
         }
 
         public override void Validate(Reader value, CancellationToken cancellationToken)
