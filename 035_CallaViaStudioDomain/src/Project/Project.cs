@@ -1401,6 +1401,22 @@ public class Project : INotifyPropertyChanged
     private int _transitionDirection;
     private OutputGraph _outputGraph;
 
+    /// <summary>An empty, untitled project whose content version follows every later edit.</summary>
+    public Project()
+    {
+        _slides = new RangeObservableCollection<Scene>();
+        _pinnedElements = new ObservableCollection<SceneElement>();
+        _title = string.Empty;
+        _teleprompterText = string.Empty;
+        _resourceBasePath = string.Empty;
+        _backgroundOpacity = 1.0;
+        _outputGraph = new OutputGraph();
+        _slides.CollectionChanged += OnSlidesCollectionChangedForVersion;
+        _pinnedElements.CollectionChanged += OnPinnedCollectionChangedForVersion;
+        PropertyChanged += OnProjectPropertyChangedForVersion;
+        SubscribeGraph(_outputGraph);
+    }
+
     /// <summary>
     /// Presentation-level fields are otherwise reconstructed from domain
     /// invariants on save. Preserve supported unknown schema fields and opaque
