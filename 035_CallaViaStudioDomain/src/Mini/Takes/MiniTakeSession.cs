@@ -4,6 +4,7 @@ namespace CallaVia.Studio.Domain.Mini.Takes;
 public enum MiniTakeFailureCode
 {
     Start,
+    Starting = Start,
     Recording,
     Publishing,
     Discarding,
@@ -22,21 +23,6 @@ public enum MiniTakePhase
     /// Faulted is a separate phase, so a failure must be handled before the cursor returns to Idle.
     /// </summary>
     Faulted,
-}
-
-/// <summary>Why a Mini take request was rejected.</summary>
-public enum MiniTakeRejectionReason
-{
-    None,
-    NoOpenScenario,
-    InvalidState,
-    StaleSession,
-    StaleTake,
-    /// <summary>
-    /// DuplicateCompletion rejects a second completion for the same take rather than applying it
-    /// twice.
-    /// </summary>
-    DuplicateCompletion,
 }
 
 /// <summary>What the operator chose to do with a finished take.</summary>
