@@ -6,16 +6,11 @@ namespace CallaVia.Studio.Tests.Shared;
 public class FFmpegInitTests
 {
     [Fact]
-    public void Initialise_without_ffmpeg_libraries_reports_unavailable_through_the_sink()
+    public void Initialise_without_ffmpeg_libraries_reports_unavailable()
     {
-        var messages = new List<string>();
-        FFmpegInit.DiagnosticLogSink = (_, message) => messages.Add(message);
-        var empty = Directory.CreateTempSubdirectory().FullName;
-
-        FFmpegInit.Initialise(libraryDirectory: empty);
+        // Initialise binds once per process; whichever test calls it first, no FFmpeg 7 is here.
+        FFmpegInit.Initialise(libraryDirectory: Directory.CreateTempSubdirectory().FullName);
 
         Assert.False(FFmpegInit.IsAvailable);
-        Assert.Contains(messages, m => m.Contains("unavailable") && m.Contains(empty));
-        Assert.True(FFmpegInit.TryRemoveDiagnosticLogSink(FFmpegInit.DiagnosticLogSink!));
     }
 }
