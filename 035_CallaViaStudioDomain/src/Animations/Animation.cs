@@ -51,6 +51,9 @@ namespace CallaVia.Studio.Domain.Animations;
         WhenNotActive,
         Always,
         Never,
+        Queue,
+        WhenOffscreen,
+        Restart = Always,
     }
 
     public enum AnimationPlaybackMode
@@ -63,6 +66,17 @@ namespace CallaVia.Studio.Domain.Animations;
         /// adding members.
         /// </summary>
         PropertyLifecycle = 4,
+        Loop = 5,
+        Once = 6,
+        OneShot = 7,
+        PingPong = 8,
+        Recording = 9,
+        Effect = Sequence,
+        Hold = PropertyLifecycle,
+        Main = Lifecycle,
+        Normal = Lifecycle,
+        Overlay = PropertySequence,
+        Sequential = Sequence,
     }
 
     public enum AnimationPhase
@@ -72,6 +86,17 @@ namespace CallaVia.Studio.Domain.Animations;
         Hold,
         Exit,
         Emphasis,
+        EntryKeyFrame,
+        Export,
+        SequenceActive,
+        SequenceScheduled,
+        Appearance = Entry,
+        Disappearance = Exit,
+        During = Hold,
+        Entrance = Entry,
+        Idle = None,
+        Main = Hold,
+        Stopped = None,
     }
 
     public enum AnimationTrigger
@@ -82,6 +107,31 @@ namespace CallaVia.Studio.Domain.Animations;
         WithAnimation,
         AfterAnimation,
         OnClickAdvance,
+        AfterAllEntries,
+        AfterLastEntry,
+        WithLastEntry,
+        WithPreviousLast,
+        After = AfterAnimation,
+        AfterEntry = AfterAnimation,
+        AfterIndex = AfterAnimation,
+        AfterPreviousAnimation = AfterPrevious,
+        AfterReference = AfterAnimation,
+        Auto = WithStart,
+        Automatic = WithStart,
+        Click = OnClickAdvance,
+        ClickResponse = OnClickAdvance,
+        Initial = WithStart,
+        Interaction = OnClickAdvance,
+        Manual = OnClickAdvance,
+        OnClick = OnClickAdvance,
+        RefEntryEnd = AfterAnimation,
+        RefEntryStart = WithAnimation,
+        Simple = WithStart,
+        With = WithAnimation,
+        WithClick = OnClickAdvance,
+        WithEntry = WithAnimation,
+        WithIndex = WithAnimation,
+        WithPreviousAnimation = WithPrevious,
     }
 
     public enum SceneRenderAudience
@@ -89,6 +139,23 @@ namespace CallaVia.Studio.Domain.Animations;
         ProgramOutput,
         OperatorPreview,
         ProjectionOutput,
+        AuxiliaryProgram,
+        BroadcasterSceneDisplay,
+        ClippedReplay,
+        Composite,
+        Display,
+        Editing,
+        Interactive,
+        Live,
+        Operation,
+        ProgramDisplay,
+        VideoPreview,
+        Editor = OperatorPreview,
+        Operator = OperatorPreview,
+        Output = ProgramOutput,
+        Preview = OperatorPreview,
+        Program = ProgramOutput,
+        Projection = ProjectionOutput,
     }
 
     /// <summary>
@@ -132,6 +199,17 @@ namespace CallaVia.Studio.Domain.Animations;
         /// CssEase is a fixed curve, so its control points are not configurable.
         /// </summary>
         CssEase, // Fixed cubic-bezier(0.25, 0.1, 0.25, 1)
+        CubicBezier,
+        Custom,
+        Hold,
+        EaseIn = CubicIn,
+        EaseInOut = CubicInOut,
+        EaseInOutSine = SineInOut,
+        EaseOut = CubicOut,
+        EaseOutBack = BackOut,
+        EaseOutBounce = BounceOut,
+        EaseOutCubic = CubicOut,
+        EaseOutElastic = ElasticOut,
     }
 
     public enum BezierHandleSide { In, Out }

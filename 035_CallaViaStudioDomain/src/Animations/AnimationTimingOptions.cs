@@ -11,6 +11,8 @@ public enum AnimationFillMode
     Hold,    // 结束时保持末值
     Reverse,
     Transient,
+    Remove = Transient,
+    Restore = Transient,
 }
 
 /// <summary>

@@ -11,5 +11,8 @@ public enum ElementAnimationType
     SlideFromBottom = 2,
     SlideFromLeft = 3,
     SlideFromRight = 4,
-    ScaleIn = 5
+    ScaleIn = 5,
+    Scale = ScaleIn,
+    SlideInFromBottom = SlideFromBottom,
+    SlideInFromLeft = SlideFromLeft,
 }

@@ -7,6 +7,8 @@ public enum AudioBusRole
     RecordingTrack,
     Monitor,
     Auxiliary,
+    Aux = Auxiliary,
+    Track = RecordingTrack,
 }
 
 /// <summary>Which sources feed an auxiliary mix.</summary>
@@ -17,4 +19,6 @@ public enum AudioAuxMixPolicy
     /// </summary>
     ExplicitSends,
     ProgramSources,
+    DefaultMixAlso = ProgramSources,
+    Explicit = ExplicitSends,
 }

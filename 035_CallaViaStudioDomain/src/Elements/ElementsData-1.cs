@@ -16,15 +16,88 @@ public enum ElementType
     /// </summary>
     Text, Image, Pdf, Video, Gif, ScreenCapture, Stroke, Arrow, Line, Rectangle, Circle, Browser,
     Model3D, Camera, NdiSource, WebRtcSource, Audio, NativeModel3D,
+    ACLModel,
+    AsciiArt,
+    Attendance,
+    Barcode,
+    BrowserAudio,
+    Bubble,
+    Callout,
+    Capture,
+    Counter,
+    Emoji,
+    EmojiSet,
+    ExtractionCallout,
+    Game,
+    GeometricCallout,
+    Html,
+    ImageSequence,
+    Layer,
+    Lottie,
+    Object,
+    Ocr,
+    Pipe,
+    Polyline,
+    Pptx,
+    Qrcode,
+    Scene,
+    Texture,
+    Transition,
+    Translate,
+    Triangle,
+    Vimeo,
+    VrPhotoSphere,
+    YouTube,
+    YouTubeLive,
+    AnimatedImage = Gif,
+    BrowserVideo = Browser,
+    Drawing = Stroke,
+    DrawingLine = Line,
+    Ellipse = Circle,
+    Freehand = Stroke,
+    Geometric = Rectangle,
+    GeometricShape = Rectangle,
+    Graphic = Pdf,
+    Media = Video,
+    Model3d = Model3D,
+    Native3D = NativeModel3D,
+    NativeVideoSource = WebRtcSource,
+    Ndi = NdiSource,
+    PdfPage = Pdf,
+    QrCode = Qrcode,
+    Rect = Rectangle,
+    Screen = ScreenCapture,
+    Shape = Rectangle,
+    SharedAudio = Audio,
+    Strokes = Stroke,
+    WebRTC = WebRtcSource,
+    WebRTCSource = WebRtcSource,
+    WebRtc = WebRtcSource,
+    Whep = WebRtcSource,
 }
 
-public enum WebRtcRuntimeState { Disconnected, Connecting, Connected, Failed }
+public enum WebRtcRuntimeState
+{
+    Disconnected,
+    Connecting,
+    Connected,
+    Failed,
+    Idle = Disconnected,
+    Stopped = Disconnected,
+}
 
 /// <summary>
 /// Which contribution path produced the WebRTC element's current Connected state.
 /// Selects which path an explicit Disconnect() closes and how it surfaces in the UI.
 /// </summary>
-public enum WebRtcRuntimeRoute { Unknown, LiveKit, Direct }
+public enum WebRtcRuntimeRoute
+{
+    Unknown,
+    LiveKit,
+    Direct,
+    None = Unknown,
+    Relay = LiveKit,
+}
 
 public enum GeometricLineEnding
 {
@@ -34,7 +107,12 @@ public enum GeometricLineEnding
     None = 0,
     Arrow = 1,
     Callout = 2,
-    OpenArrow = 3
+    OpenArrow = 3,
+    ArrowClosed = Arrow,
+    ArrowOpen = OpenArrow,
+    Filled = Arrow,
+    Open = OpenArrow,
+    RightArrow = Arrow,
 }
 
 [Flags]
@@ -47,10 +125,30 @@ public enum GeometricCalloutAnchor
     Start = 1,
     End = 2,
     Both = Start | End,
+    BottomRight = 4,
+    Nearest = 8,
+    TopCenter = 16,
+    All = Both,
 }
 
-public enum GeometricLineStyle { Solid = 0, Dashed = 1, Dotted = 2 }
-public enum GeometricLineRouting { Straight = 0, Curved = 1, Elbow = 2 }
+public enum GeometricLineStyle
+{
+    Solid = 0,
+    Dashed = 1,
+    Dotted = 2,
+    Dash = Dashed,
+    Dot = Dotted,
+    Straight = Solid,
+}
+public enum GeometricLineRouting
+{
+    Straight = 0,
+    Curved = 1,
+    Elbow = 2,
+    Curve = Curved,
+    RightAngle = Elbow,
+    Segment = Straight,
+}
 
 public enum GeometricShapeKind
 {
@@ -71,7 +169,23 @@ public enum GeometricShapeKind
     /// <summary>
     /// Path is the free-form kind; every other kind has a fixed parametric outline.
     /// </summary>
-    Path = 14
+    Path = 14,
+    Arrow = 15,
+    Line = 16,
+    Pentagon = 17,
+    Polyline = 18,
+    RegularPolygon = 19,
+    Star = 20,
+    Cross = Plus,
+    DiagStripe = DiagonalStripe,
+    Free = Path,
+    FreeformPath = Path,
+    Oval = Ellipse,
+    Rect = Rectangle,
+    RoundRect = RoundRectangle,
+    RoundedRectangle = RoundRectangle,
+    SpeechBubble = Message,
+    Vector = Path,
 }
 
 /// <summary>
@@ -86,6 +200,7 @@ public enum StrokeRenderingMode
     /// </summary>
     Centerline,
     PressureOutline,
+    CenterlineTrail = Centerline,
 }
 
 /// <summary>
@@ -104,6 +219,10 @@ public enum VectorPathVerb
     Quadratic,
     Cubic,
     Close,
+    CubicTo = Cubic,
+    LineTo = Line,
+    MoveTo = Move,
+    QuadraticTo = Quadratic,
 }
 
 /// <summary>Closed-path fill rule. Nonzero is the initial effective rule.</summary>
@@ -114,6 +233,7 @@ public enum VectorPathFillRule
     /// </summary>
     Nonzero,
     EvenOdd,
+    NonZero = Nonzero,
 }
 
 public enum TextFontSlant
@@ -127,6 +247,11 @@ public enum TextAutoFit
 {
     None,
     ShrinkToFit,
+    AutoFit = ShrinkToFit,
+    Off = None,
+    Shrink = ShrinkToFit,
+    ShrinkOnOverflow = ShrinkToFit,
+    ShrinkText = ShrinkToFit,
 }
 
 /// <summary>
@@ -141,4 +266,11 @@ public enum AudioMonitoring
     Off,
     MonitorOnly,
     MonitorAndOutput,
+    OnLevel,
+    Isolated = MonitorOnly,
+    Mixed = MonitorAndOutput,
+    Muted = Off,
+    None = Off,
+    Normal = MonitorAndOutput,
+    On = MonitorAndOutput,
 }

@@ -11,12 +11,14 @@ public enum CalibrationSurfaceRotation
     Portrait,
     LandscapeFlipped,
     PortraitFlipped,
+    Unknown = Unavailable,
 }
 
 public enum CalibrationDescriptorAvailability
 {
     Unavailable,
     Available,
+    Known = Available,
 }
 
 public enum CalibrationVerificationStatus
@@ -24,6 +26,10 @@ public enum CalibrationVerificationStatus
     Unverified,
     TouchVerified,
     Verified,
+    CoherentAndAcceptable,
+    IncludesCameraDistortion,
+    CameraSpaceVerified = Verified,
+    TouchOnlyVerified = TouchVerified,
 }
 
 public enum TouchCalibrationDensity

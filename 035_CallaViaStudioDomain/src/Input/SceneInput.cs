@@ -9,6 +9,7 @@ public enum SceneInputAssignmentStatus
     /// </summary>
     PhysicalIdentityUnavailable,
     ConfigurationConflict,
+    Owned = Resolved,
 }
 
 public enum SceneInputDeviceRole
@@ -17,6 +18,14 @@ public enum SceneInputDeviceRole
     Mouse,
     TouchMonitor,
     Board,
+    AliceVirtual,
+    ExternalHandwriting,
+    Physical,
+    Display = TouchMonitor,
+    HollyBoard = Board,
+    System = Mouse,
+    Touch = TouchMonitor,
+    Unassigned = Unknown,
 }
 
 public enum SceneInputRejectionReason
@@ -30,12 +39,17 @@ public enum SceneInputRejectionReason
     ConfigurationConflict,
     DeviceAssignmentCapture,
     CalibrationRequiresBoardDevice,
+    ConfigurationSaveInProgress,
+    MissingBoardAssignment = UnassignedPhysicalDevice,
+    MissingPhysicalIdentity = PhysicalDeviceIdentityUnavailable,
 }
 
 public enum SceneInputSurface
 {
     SceneCanvas,
     ApplicationUi,
+    Canvas = SceneCanvas,
+    Workspace = ApplicationUi,
 }
 
 public enum ScenePointerKind
@@ -43,4 +57,6 @@ public enum ScenePointerKind
     Mouse,
     Touch,
     Pen,
+    Unknown,
+    None = Unknown,
 }

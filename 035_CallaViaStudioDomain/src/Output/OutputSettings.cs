@@ -5,6 +5,7 @@ public enum OutputContainerFormat
     Mp4,
     Mkv,
     Mov,
+    WebM,
 }
 
 public enum OutputHardwarePreference
@@ -18,6 +19,11 @@ public enum OutputHardwarePreference
     Amf,
     Software,
     Vaapi,
+    ForceAmf = Amf,
+    ForceNvenc = Nvenc,
+    ForceSoftware = Software,
+    ForceVaapiIntel = Vaapi,
+    ForceViperIntel = Qsv,
 }
 
 public enum OutputKind
@@ -27,6 +33,12 @@ public enum OutputKind
     Ndi,
     VirtualCamera,
     Projection,
+    Sdl,
+    Preview = Projection,
+    Raw = File,
+    Transport = Rtmp,
+    VCam = VirtualCamera,
+    Virtual = VirtualCamera,
 }
 
 public enum OutputNodeKind
@@ -34,12 +46,14 @@ public enum OutputNodeKind
     Scene,
     Encoder,
     Output,
+    Sink = Output,
 }
 
 public enum OutputPortDirection
 {
     Input,
     Output,
+    In = Input,
 }
 
 /// <summary>Port names used by output-graph nodes.</summary>
@@ -56,6 +70,10 @@ public enum OutputQualityPreset
     HighQuality,
     Balanced,
     Compact,
+    High = HighQuality,
+    Lossless = Maximum,
+    Low = Compact,
+    Medium = Balanced,
 }
 
 public enum OutputResolutionMode
@@ -65,6 +83,7 @@ public enum OutputResolutionMode
     /// </summary>
     InheritCanvas,
     Explicit,
+    Custom = Explicit,
 }
 
 public enum OutputStreamingProtocol
@@ -74,6 +93,8 @@ public enum OutputStreamingProtocol
     Srt,
     Rist,
     Hls,
+    WebRtcLocal,
+    WebRtcWhip,
 }
 
 public enum OutputVideoCodec
@@ -81,4 +102,5 @@ public enum OutputVideoCodec
     H264,
     Hevc,
     Av1,
+    H265 = Hevc,
 }

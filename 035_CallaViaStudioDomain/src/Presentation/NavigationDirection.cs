@@ -6,5 +6,6 @@ namespace CallaVia.Studio.Domain.Presentation;
 public enum NavigationDirection
 {
     Previous = 0,
-    Next = 1
+    Next = 1,
+    Forward = Next,
 }

@@ -11,6 +11,7 @@ public enum SceneTransitionKind
     Wipe = 3,
     ZoomAndSlide = 4,
     Scale = 5,
+    Crossfade = Fade,
 }
 
 /// <summary>

@@ -9,4 +9,23 @@ namespace CallaVia.Studio.Domain.Projection;
     /// </summary>
 
     [JsonConverter(typeof(JsonStringEnumConverter<OverlayWidgetKind>))]
-    public enum OverlayWidgetKind { Recording, Streaming, Hardware, Clock, AudioMeter, AudioSpectrum, NextSlide, ActiveTool, Teleprompter, Subtitles, SlideNavigation }
+    public enum OverlayWidgetKind
+    {
+        Recording,
+        Streaming,
+        Hardware,
+        Clock,
+        AudioMeter,
+        AudioSpectrum,
+        NextSlide,
+        ActiveTool,
+        Teleprompter,
+        Subtitles,
+        SlideNavigation,
+        Audio = AudioMeter,
+        Broadcasting = Streaming,
+        Captions = Subtitles,
+        NextSlidePreview = NextSlide,
+        Spectrum = AudioSpectrum,
+        Subtitle = Subtitles,
+    }

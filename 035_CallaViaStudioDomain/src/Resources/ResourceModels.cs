@@ -23,7 +23,10 @@ public enum ResourceType
     Video,
     Audio,
     Document,
-    Font
+    Font,
+    File,
+    Mesh3D,
+    None = Unknown,
 }
 
 public enum ResourceEventType

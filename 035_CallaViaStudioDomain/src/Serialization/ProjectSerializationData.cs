@@ -8,6 +8,7 @@ public enum CameraBackendPreference
     Auto,
     MediaFoundation,
     DirectShow,
+    AutoSafest = Auto,
 }
 
 public enum CameraDecodeMode
@@ -15,6 +16,8 @@ public enum CameraDecodeMode
     Auto,
     Software,
     Hardware,
+    ForceHardwareDecode = Hardware,
+    ForceSoftwareDecode = Software,
 }
 
 public enum CameraInputConnection
@@ -26,4 +29,6 @@ public enum CameraInputConnection
     Component,
     Composite,
     SVideo,
+    Auto = Device,
+    Default = Device,
 }

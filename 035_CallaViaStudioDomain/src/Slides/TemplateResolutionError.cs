@@ -12,4 +12,6 @@ internal enum TemplateResolutionError
     PaletteMissing = 1 << 1,
     SlotMissing = 1 << 2,
     ImageSlot = 1 << 3,
+    UnknownLayout = LayoutMissing,
+    UnknownPalette = PaletteMissing,
 }

@@ -4,7 +4,18 @@ using CallaVia.Studio.Domain.Elements;
 
 namespace CallaVia.Studio.Domain.Animations.Presets;
 
-public enum AnimationPresetKind { Entry, Exit, Emphasis }
+public enum AnimationPresetKind
+{
+    Entry,
+    Exit,
+    Emphasis,
+    Custom,
+    Pptx,
+    Unknown,
+    Entrance = Entry,
+    In = Entry,
+    Out = Exit,
+}
 public enum SlideDirection { Top, Bottom, Left, Right }
 public enum ColorEmphasisTarget { Fill, Line, Font }
 

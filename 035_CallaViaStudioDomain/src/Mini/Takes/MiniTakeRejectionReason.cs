@@ -31,4 +31,5 @@ public enum MiniTakeRejectionReason
     /// twice.
     /// </summary>
     DuplicateCompletion,
+    Busy = 19,
 }

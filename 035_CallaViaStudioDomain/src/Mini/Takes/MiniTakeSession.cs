@@ -7,6 +7,16 @@ public enum MiniTakeFailureCode
     Recording,
     Publishing,
     Discarding,
+    PublicationRejected,
+    RejectionRejected,
+    StartRejected,
+    StopRejected,
+    PublicationFailed = Publishing,
+    PublishedTakeDiscardFailed = Discarding,
+    RecordingEngine = Recording,
+    RecordingFailed = Recording,
+    RecordingStartFailed = Start,
+    Starting = Start,
 }
 
 /// <summary>Phase of the presentation's Mini take cursor.</summary>
@@ -22,6 +32,13 @@ public enum MiniTakePhase
     /// Faulted is a separate phase, so a failure must be handled before the cursor returns to Idle.
     /// </summary>
     Faulted,
+    StoppingAfterUnrecordedCancellation,
+    StoppingForCompletedTake,
+    CountingDown = Countdown,
+    Failed = Faulted,
+    Finalizing = Publishing,
+    NotStarted = Idle,
+    Rejecting = Discarding,
 }
 
 /// <summary>What the operator chose to do with a finished take.</summary>
@@ -30,4 +47,6 @@ public enum MiniTakeTerminalIntent
     None,
     Keep,
     RejectAndRestart,
+    AcceptAndPublish = Keep,
+    Discard = RejectAndRestart,
 }
