@@ -200,10 +200,10 @@ namespace CallaVia.Studio.Domain.Animations;
         /// </summary>
         CssEase, // Fixed cubic-bezier(0.25, 0.1, 0.25, 1)
         CubicBezier,
-        Custom,
         Hold,
+        Custom = CssEase,
         EaseIn = CubicIn,
-        EaseInOut = CubicInOut,
+        EaseInOut = SmoothStep,
         EaseInOutSine = SineInOut,
         EaseOut = CubicOut,
         EaseOutBack = BackOut,

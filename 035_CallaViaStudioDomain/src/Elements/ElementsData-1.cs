@@ -16,7 +16,6 @@ public enum ElementType
     /// </summary>
     Text, Image, Pdf, Video, Gif, ScreenCapture, Stroke, Arrow, Line, Rectangle, Circle, Browser,
     Model3D, Camera, NdiSource, WebRtcSource, Audio, NativeModel3D,
-    ACLModel,
     AsciiArt,
     Attendance,
     Barcode,
@@ -49,6 +48,7 @@ public enum ElementType
     VrPhotoSphere,
     YouTube,
     YouTubeLive,
+    ACLModel = NativeModel3D,
     AnimatedImage = Gif,
     BrowserVideo = Browser,
     Drawing = Stroke,

@@ -244,5 +244,5 @@ internal static class PresenterMotionEnvelope
     /// infinite range, so TryEasing still reports them as failures.
     /// </summary>
     private static readonly IReadOnlyDictionary<EasingType, PresenterValueRange> BuiltInRanges =
-        Enum.GetValues<EasingType>().ToDictionary(type => type, BuiltInRange);
+        Enum.GetValues<EasingType>().Distinct().ToDictionary(type => type, BuiltInRange);
 }
