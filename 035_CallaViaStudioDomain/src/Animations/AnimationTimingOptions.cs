@@ -12,6 +12,7 @@ public enum AnimationFillMode
     Reverse,
     Transient,
     Remove = Transient,
+    Restore = Transient,
 }
 
 /// <summary>

@@ -5,6 +5,7 @@ public enum OutputContainerFormat
     Mp4,
     Mkv,
     Mov,
+    WebM,
 }
 
 public enum OutputHardwarePreference
@@ -18,6 +19,11 @@ public enum OutputHardwarePreference
     Amf,
     Software,
     Vaapi,
+    ForceAmf = Amf,
+    ForceNvenc = Nvenc,
+    ForceSoftware = Software,
+    ForceVaapiIntel = Vaapi,
+    ForceViperIntel = Qsv,
 }
 
 public enum OutputKind
@@ -27,11 +33,12 @@ public enum OutputKind
     Ndi,
     VirtualCamera,
     Projection,
-    Preview,
-    Virtual,
     Sdl,
-    Raw,
-    Transport,
+    Preview = Projection,
+    Raw = File,
+    Transport = Rtmp,
+    VCam = VirtualCamera,
+    Virtual = VirtualCamera,
 }
 
 public enum OutputNodeKind
@@ -39,6 +46,7 @@ public enum OutputNodeKind
     Scene,
     Encoder,
     Output,
+    Sink = Output,
 }
 
 public enum OutputPortDirection
@@ -62,6 +70,10 @@ public enum OutputQualityPreset
     HighQuality,
     Balanced,
     Compact,
+    High = HighQuality,
+    Lossless = Maximum,
+    Low = Compact,
+    Medium = Balanced,
 }
 
 public enum OutputResolutionMode
@@ -71,6 +83,7 @@ public enum OutputResolutionMode
     /// </summary>
     InheritCanvas,
     Explicit,
+    Custom = Explicit,
 }
 
 public enum OutputStreamingProtocol
@@ -80,6 +93,8 @@ public enum OutputStreamingProtocol
     Srt,
     Rist,
     Hls,
+    WebRtcLocal,
+    WebRtcWhip,
 }
 
 public enum OutputVideoCodec
@@ -87,4 +102,5 @@ public enum OutputVideoCodec
     H264,
     Hevc,
     Av1,
+    H265 = Hevc,
 }

@@ -8,6 +8,7 @@ public enum CameraBackendPreference
     Auto,
     MediaFoundation,
     DirectShow,
+    AutoSafest = Auto,
 }
 
 public enum CameraDecodeMode
@@ -28,4 +29,6 @@ public enum CameraInputConnection
     Component,
     Composite,
     SVideo,
+    Auto = Device,
+    Default = Device,
 }
