@@ -15,4 +15,6 @@ public enum CaptureWindowResolutionProvenance
     SameProcessFallback = 5,
     ExplicitUserSelection = 6,
     ExplicitCaptureSelection = 7,
+    DesiredObservation = 8,
+    ActiveFallback = 9,
 }

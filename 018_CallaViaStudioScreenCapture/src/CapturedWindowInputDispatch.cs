@@ -31,7 +31,15 @@ public enum CapturedWindowPointerDispatchFailure
     ButtonAlreadyPressed = 13,
     ButtonNotPressed = 14,
     BlockedByUipi = 15,
-    NativePostFailed = 16
+    NativePostFailed = 16,
+    InputUnavailable = 17,
+    SourceDisposed = 18,
+    ActivationLost = 19,
+    BlockedByInputIsolation = 20,
+    InvalidGeometry = 21,
+    InvalidVisualState = 22,
+    InvalidWindow = 23,
+    RejectedGeometry = 24
 }
 
 /// <summary>Stable reason a captured-window wheel, key or text request could not be delivered.</summary>
@@ -67,7 +75,19 @@ public enum CapturedWindowInputDispatchFailure
     KeyboardFocusChanged = 23,
     PointerReleaseFailed = 24,
     BlockedByUipi = 25,
-    NativePostFailed = 26
+    NativePostFailed = 26,
+    InputUnavailable = 27,
+    SourceDisposed = 28,
+    ActivationLost = 29,
+    BlockedByInputIsolation = 30,
+    InvalidGeometry = 31,
+    InvalidKeyboardState = 32,
+    InvalidPayload = 33,
+    InvalidVisualState = 34,
+    InvalidWindow = 35,
+    RejectedGeometry = 36,
+    ReleaseIncomplete = 37,
+    TargetLost = 38
 }
 
 /// <summary>Stable reason captured-window pointer or keyboard authority was revoked.</summary>

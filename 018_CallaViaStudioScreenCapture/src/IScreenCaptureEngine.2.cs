@@ -1,4 +1,3 @@
-using CallaVia.Studio.Core.PixelData.Buffer;
 using CallaVia.Studio.ScreenCapture.Models;
 
 namespace CallaVia.Studio.ScreenCapture;
@@ -7,7 +6,7 @@ namespace CallaVia.Studio.ScreenCapture;
 /// RetirementHandle defaults to null, so engines that have no asynchronous native cleanup need not
 /// implement it.
 /// </summary>
-public interface IScreenCaptureEngine : IDisposable
+public partial interface IScreenCaptureEngine : IDisposable
 {
     void Start();
     void Stop();
@@ -36,7 +35,7 @@ public interface IAsyncCaptureRetirement : IAsyncDisposable
 /// <summary>
 /// Device listing is asynchronous and returns a read-only snapshot.
 /// </summary>
-public interface IScreenEnumerator
+public partial interface IScreenEnumerator
 {
     Task<IReadOnlyList<ScreenCaptureDevice>> GetAllDevicesAsync();
 }

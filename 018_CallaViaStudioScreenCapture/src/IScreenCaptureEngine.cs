@@ -5,10 +5,8 @@ namespace CallaVia.Studio.ScreenCapture;
 
 public readonly record struct CpuReadbackTelemetrySnapshot(long MapCount, long MappedBytes);
 
-public interface IScreenCaptureEngine : IDisposable
+public partial interface IScreenCaptureEngine : IDisposable
 {
-    void Start();
-    void Stop();
     bool IsCapturing { get; }
     bool CaptureCursor { get; set; }
     int TargetFps { get; set; }

@@ -2,7 +2,7 @@ using CallaVia.Studio.ScreenCapture.Models;
 
 namespace CallaVia.Studio.ScreenCapture;
 
-public interface IScreenEnumerator
+public partial interface IScreenEnumerator
 {
     List<ScreenCaptureDevice> GetMonitors();
     List<CaptureWindow> GetWindows();
