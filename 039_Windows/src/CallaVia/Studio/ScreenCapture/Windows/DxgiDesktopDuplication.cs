@@ -313,7 +313,7 @@ public sealed class DxgiDesktopDuplication : IScreenCaptureEngine, IDisposable, 
             var factory = DXGI.CreateDXGIFactory1<IDXGIFactory1>();
             try
             {
-                factory.EnumAdapters1(dxgiIndex, out var adapter);
+                factory.EnumAdapters1((uint)dxgiIndex, out var adapter);
                 using (adapter)
                 {
                     var ad = adapter.Description1;
@@ -422,8 +422,8 @@ public sealed class DxgiDesktopDuplication : IScreenCaptureEngine, IDisposable, 
             DriverType.Unknown,
             DeviceCreationFlags.BgraSupport,
             new[] { FeatureLevel.Level_11_0 },
-            out var createdDevice,
-            out var createdContext);
+            out ID3D11Device createdDevice,
+            out ID3D11DeviceContext createdContext);
         _device = createdDevice;
         _context = createdContext;
     }
@@ -481,10 +481,10 @@ public sealed class DxgiDesktopDuplication : IScreenCaptureEngine, IDisposable, 
             var factory = DXGI.CreateDXGIFactory1<IDXGIFactory1>();
             try
             {
-                factory.EnumAdapters1(dxgiIndex, out var adapter);
+                factory.EnumAdapters1((uint)dxgiIndex, out var adapter);
                 using (adapter)
                 {
-                    adapter.EnumOutputs(outputSubIndex, out var output);
+                    adapter.EnumOutputs((uint)outputSubIndex, out var output);
                     using (output)
                     {
                         using var output1 = output.QueryInterfaceOrNull<IDXGIOutput1>();
@@ -583,8 +583,8 @@ public sealed class DxgiDesktopDuplication : IScreenCaptureEngine, IDisposable, 
             // The staging texture is dropped so it is recreated lazily at the new size.
             _stagingTexture = null;
             _frontIndex = 0;
-            Volatile.Write(ref _captureWidth, sourceDescription.Width);
-            Volatile.Write(ref _captureHeight, sourceDescription.Height);
+            Volatile.Write(ref _captureWidth, (int)sourceDescription.Width);
+            Volatile.Write(ref _captureHeight, (int)sourceDescription.Height);
             if (hadResources)
             {
                 if (Volatile.Read(ref _lastResourceWidth) != sourceDescription.Width ||
@@ -594,8 +594,8 @@ public sealed class DxgiDesktopDuplication : IScreenCaptureEngine, IDisposable, 
                 }
             }
 
-            Volatile.Write(ref _lastResourceWidth, sourceDescription.Width);
-            Volatile.Write(ref _lastResourceHeight, sourceDescription.Height);
+            Volatile.Write(ref _lastResourceWidth, (int)sourceDescription.Width);
+            Volatile.Write(ref _lastResourceHeight, (int)sourceDescription.Height);
             if (_usesSharedDevice)
             {
                 Interlocked.Increment(ref _gpuResourceEpoch);
@@ -635,7 +635,7 @@ public sealed class DxgiDesktopDuplication : IScreenCaptureEngine, IDisposable, 
                 screenResource?.Dispose();
                 // A timeout means no new desktop frame. Any other failure, such as access lost,
                 // returns false so the duplication is rebuilt.
-                return acquireResult.Code == ResultCode.WaitTimeout.Code; // timeout is normal
+                return acquireResult.Code == Vortice.DXGI.ResultCode.WaitTimeout.Code; // timeout is normal
             }
 
             frameAcquired = true;
@@ -715,8 +715,8 @@ public sealed class DxgiDesktopDuplication : IScreenCaptureEngine, IDisposable, 
                         {
                             var cpuDesc = new Texture2DDescription
                             {
-                                Width = _captureWidth,
-                                Height = _captureHeight,
+                                Width = (uint)_captureWidth,
+                                Height = (uint)_captureHeight,
                                 MipLevels = 1,
                                 ArraySize = 1,
                                 Format = Format.B8G8R8A8_UNorm,
@@ -749,7 +749,7 @@ public sealed class DxgiDesktopDuplication : IScreenCaptureEngine, IDisposable, 
                                 mapped.DataPointer,
                                 _captureWidth,
                                 _captureHeight,
-                                mapped.RowPitch,
+                                (int)mapped.RowPitch,
                                 WindowsCaptureSurfaceDescriptors.OpaqueSdrBgra));
                         }
                         finally
@@ -762,7 +762,7 @@ public sealed class DxgiDesktopDuplication : IScreenCaptureEngine, IDisposable, 
 
             return true;
         }
-        catch (SharpGenException ex) when (ex.HResult == ResultCode.WaitTimeout.Code)
+        catch (SharpGenException ex) when (ex.HResult == Vortice.DXGI.ResultCode.WaitTimeout.Code)
         {
             return true; // normal timeout
         }

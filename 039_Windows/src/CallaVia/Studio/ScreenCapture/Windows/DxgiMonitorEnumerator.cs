@@ -145,6 +145,9 @@ public class DxgiMonitorEnumerator : IScreenEnumerator
         return connectionId;
     }
 
+    public Task<IReadOnlyList<ScreenCaptureDevice>> GetAllDevicesAsync()
+        => Task.Run<IReadOnlyList<ScreenCaptureDevice>>(GetMonitors);
+
     public List<CaptureWindow> GetWindows()
         => WindowEnumerator.GetWindows();
 

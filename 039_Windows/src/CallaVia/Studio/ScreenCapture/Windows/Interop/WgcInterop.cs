@@ -107,6 +107,40 @@ internal static class WgcInterop
         }
     }
 
+    /// <summary>Creates the WGC capture item for a top-level window.</summary>
+    public static GraphicsCaptureItem CreateItemForWindow(nint hwnd) => CreateItem(3, hwnd);
+
+    /// <summary>Creates the WGC capture item for a monitor (HMONITOR).</summary>
+    public static GraphicsCaptureItem CreateItemForMonitor(nint hmonitor) => CreateItem(4, hmonitor);
+
+    /// <summary>
+    /// Calls IGraphicsCaptureItemInterop::CreateForWindow (vtable slot 3) or CreateForMonitor
+    /// (slot 4), which follow the three IUnknown methods.
+    /// </summary>
+    private static unsafe GraphicsCaptureItem CreateItem(int slot, nint handle)
+    {
+        nint interop = GetCaptureItemInterop();
+        try
+        {
+            var method = (delegate* unmanaged[Stdcall]<nint, nint, Guid*, nint*, int>)(*(nint**)interop)[slot];
+            nint item;
+            Guid iid = IID_IGraphicsCaptureItem;
+            Marshal.ThrowExceptionForHR(method(interop, handle, &iid, &item));
+            try
+            {
+                return MarshalInspectable<GraphicsCaptureItem>.FromAbi(item);
+            }
+            finally
+            {
+                Marshal.Release(item);
+            }
+        }
+        finally
+        {
+            Marshal.Release(interop);
+        }
+    }
+
     /// <summary>
     /// 检查当前系统是否支持 WGC。
     /// 在不支持的系统上调用可能抛出异常，此时视为不支持。
