@@ -174,7 +174,11 @@ public enum CapturedWindowNavigationKey
     Right = 10,
     Down = 11,
     Insert = 12,
-    Delete = 13
+    Delete = 13,
+    ArrowLeft = Left,
+    ArrowUp = Up,
+    ArrowRight = Right,
+    ArrowDown = Down
 }
 
 /// <summary>Wheel axis accepted by the captured-window wheel boundary.</summary>
