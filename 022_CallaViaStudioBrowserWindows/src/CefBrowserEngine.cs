@@ -1287,7 +1287,7 @@ public sealed class CefBrowserEngine : IBrowserEngine, IDisposable, IBrowserScro
                 _ => throw new NotSupportedException(
                     $"CEF accelerated frame format mismatch or unsupported format: {colorType}/{desc.Format}.")
             };
-            EnsureDoubleBuffer(desc.Width, desc.Height, desc.Format);
+            EnsureDoubleBuffer((int)desc.Width, (int)desc.Height, desc.Format);
 
             // ─── 拷贝到后台缓冲（原子切换前最后一次写入）───
             var backTexture = _frontIndex == 0 ? _textureBack : _textureFront;
@@ -1328,13 +1328,13 @@ public sealed class CefBrowserEngine : IBrowserEngine, IDisposable, IBrowserScro
             // A successful frame clears the detail, so later CPU frames report a shared texture
             // that is unavailable rather than a failed transfer.
             _acceleratedFailureDetail = null;
-            GpuFrameReady?.Invoke(frontTexture.NativePointer, desc.Width, desc.Height);
+            GpuFrameReady?.Invoke(frontTexture.NativePointer, (int)desc.Width, (int)desc.Height);
 
             // ─── CPU 回退消费者 ───
             var cpuFrameReady = FrameReady;
             if (cpuFrameReady != null)
             {
-                EnsureStagingTexture(desc.Width, desc.Height, desc.Format);
+                EnsureStagingTexture((int)desc.Width, (int)desc.Height, desc.Format);
                 // The CPU copy reads the front texture after the swap, so CPU and GPU consumers
                 // see the same frame.
                 _context.CopyResource(_stagingTexture!, frontTexture);
@@ -1347,8 +1347,8 @@ public sealed class CefBrowserEngine : IBrowserEngine, IDisposable, IBrowserScro
                         checked((long)mapped.RowPitch * desc.Height));
                     cpuFrameReady(new BrowserCpuFrame(
                         mapped.DataPointer,
-                        desc.Width,
-                        desc.Height,
+                        (int)desc.Width,
+                        (int)desc.Height,
                         (int)mapped.RowPitch,
                         isRgba));
                 }
@@ -1812,8 +1812,8 @@ public sealed class CefBrowserEngine : IBrowserEngine, IDisposable, IBrowserScro
 
         var desc = new Texture2DDescription
         {
-            Width = width,
-            Height = height,
+            Width = (uint)width,
+            Height = (uint)height,
             MipLevels = 1,
             ArraySize = 1,
             Format = format,
@@ -1858,8 +1858,8 @@ public sealed class CefBrowserEngine : IBrowserEngine, IDisposable, IBrowserScro
 
         _stagingTexture = _device!.CreateTexture2D(new Texture2DDescription
         {
-            Width = width,
-            Height = height,
+            Width = (uint)width,
+            Height = (uint)height,
             MipLevels = 1,
             ArraySize = 1,
             Format = format,

@@ -65,14 +65,17 @@ public enum BrowserInputModifiers
     Alt = 1 << 2,
     LeftButton = 1 << 3,
     MiddleButton = 1 << 4,
-    RightButton = 1 << 5
+    RightButton = 1 << 5,
+    LeftMouse = LeftButton,
+    MiddleMouse = MiddleButton,
+    RightMouse = RightButton
 }
 
 public enum BrowserMouseButton { Left, Middle, Right }
 
 public enum BrowserTouchKind { Pressed, Moved, Released, Cancelled }
 
-public enum BrowserKeyEventKind { RawKeyDown, KeyDown, KeyUp, Char }
+public enum BrowserKeyEventKind { RawKeyDown, KeyDown, KeyUp, Char, Character = Char }
 
 /// <summary>
 /// Internal kinds with None as the default, meaning no action is pending.
