@@ -12,6 +12,5 @@ internal static class BrowserCefSettings
         RootCachePath = cachePath,
         CachePath = cachePath,
         LogFile = logFile,
-        PersistSessionCookies = false,
     };
 }

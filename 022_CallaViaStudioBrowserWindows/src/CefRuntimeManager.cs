@@ -140,8 +140,8 @@ namespace CallaVia.Studio.Browser.Windows
                 {
                     ThrowFailure();
                     // CEF is initialized and shut down on this same MTA thread, which stays parked
-                    // on _shutdownRequested between the two.
-                    owner.SetApartmentState(ApartmentState.MTA);
+                    // on _shutdownRequested between the two (other systems have no apartments).
+                    if (OperatingSystem.IsWindows()) owner.SetApartmentState(ApartmentState.MTA);
                     owner.Start();
                 }
                 _ready.Task.WaitAsync(_initializationTimeout).GetAwaiter().GetResult();

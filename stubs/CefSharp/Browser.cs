@@ -90,7 +90,6 @@ public enum KeyEventType { RawKeyDown, KeyDown, KeyUp, Char }
 public enum CefEventFlags : uint
 {
     None = 0,
-    CapsLockOn = 1 << 0,
     ShiftDown = 1 << 1,
     ControlDown = 1 << 2,
     AltDown = 1 << 3,
@@ -141,11 +140,10 @@ public sealed class ConsoleMessageEventArgs(string message) : EventArgs
     public string Message { get; } = message;
 }
 
-public sealed class LoadUrlAsyncResponse(int errorCode, int httpStatusCode)
+public sealed class LoadUrlAsyncResponse(int errorCode)
 {
     public int ErrorCode { get; } = errorCode;
-    public int HttpStatusCode { get; } = httpStatusCode;
-    public bool Success => ErrorCode == 0 && HttpStatusCode is >= 200 and < 300;
+    public bool Success => ErrorCode == 0;
 }
 
 public enum CefPdfPrintMarginType { Default, None, Custom }

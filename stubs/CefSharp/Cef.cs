@@ -24,7 +24,6 @@ public abstract class CefSettingsBase : IDisposable
     public string RootCachePath { get; set; } = "";
     public string CachePath { get; set; } = "";
     public string LogFile { get; set; } = "";
-    public bool PersistSessionCookies { get; set; }
 
     public void Dispose() { }
 }

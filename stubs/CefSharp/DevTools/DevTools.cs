@@ -14,10 +14,7 @@ namespace CefSharp.DevTools
         public void Dispose() { }
     }
 
-    public class DevToolsMethodResponse
-    {
-        public bool Success { get; init; }
-    }
+    public class DevToolsMethodResponse;
 }
 
 namespace CefSharp.DevTools.Emulation

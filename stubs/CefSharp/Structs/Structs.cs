@@ -8,8 +8,6 @@ public readonly record struct Rect(int X, int Y, int Width, int Height);
 public sealed class ScreenInfo
 {
     public float DeviceScaleFactor { get; set; }
-    public Rect Rect { get; set; }
-    public Rect AvailableRect { get; set; }
 }
 
 public struct TouchEvent
