@@ -12,7 +12,7 @@ internal sealed class BrowserRequestHandler(CefBrowserEngine engine) : RequestHa
     private static readonly BlockedResourceRequestHandler Blocked = new();
 
     protected override IResourceRequestHandler? GetResourceRequestHandler(IWebBrowser chromiumWebBrowser, IBrowser browser, IFrame frame, IRequest request, bool isNavigation, bool isDownload, string requestInitiator, ref bool disableDefaultHandling)
-        => BrowserPrivacyPolicy.ShouldBlockKnownAnalyticsRequest(request.Url, isNavigation && frame.IsMain, isDownload)
+        => BrowserPrivacyPolicy.ShouldBlockKnownAnalyticsRequest(request.Url, isNavigation && frame?.IsMain == true, isDownload)
             ? Blocked
             : null;
 
