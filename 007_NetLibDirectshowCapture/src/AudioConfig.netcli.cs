@@ -52,6 +52,20 @@ namespace NetLibDirectshowCapture
 				GC.KeepAlive(this);
 				return name;
 			}
+
+			set => Module1.SetWideString((std.WideString*)_native, value);
+		}
+
+		public virtual unsafe String Path
+		{
+			get => new string(Module1.WideStringData((std.WideString*)_native + 1));
+			set => Module1.SetWideString((std.WideString*)_native + 1, value);
+		}
+
+		public unsafe bool UseDefaultConfig
+		{
+			get => ((DShow.Config*)_native)->UseDefaultConfig;
+			set => ((DShow.Config*)_native)->UseDefaultConfig = value;
 		}
 
 		public delegate void AudioCapturedEventHandler(object source, AudioCapturedEventArgs args);

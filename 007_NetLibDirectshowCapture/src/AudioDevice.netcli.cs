@@ -22,6 +22,14 @@ namespace NetLibDirectshowCapture
 				GC.KeepAlive(this);
 				return name;
 			}
+
+			set => Module1.SetWideString((std.WideString*)_native, value);
+		}
+
+		public virtual unsafe String Path
+		{
+			get => new string(Module1.WideStringData((std.WideString*)_native + 1));
+			set => Module1.SetWideString((std.WideString*)_native + 1, value);
 		}
 	}
 }

@@ -9,6 +9,16 @@ namespace NetLibDirectshowCapture
 
 		#region Generated constructors and destructors
 
+		public AudioDeviceHandle()
+		{
+		}
+
+		/// <summary>Takes ownership of the native object.</summary>
+		public unsafe AudioDeviceHandle(DShow.AudioDevice* native)
+		{
+			_native = native;
+		}
+
 		private void FinalizeNative()
 		{
 			DestructNative();

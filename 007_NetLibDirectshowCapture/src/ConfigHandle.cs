@@ -14,6 +14,13 @@ namespace NetLibDirectshowCapture
 			DestructNative();
 		}
 
+		private unsafe void DestructNative()
+		{
+			if (_native != null)
+				Module1.DeleteConfig(_native, 1u);
+			GC.KeepAlive(this);
+		}
+
 		/// <summary>
 		/// Both branches end in DestructNative. The flag only decides whether FinalizeNative is the
 		/// route taken.

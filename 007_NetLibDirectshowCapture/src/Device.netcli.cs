@@ -12,6 +12,11 @@ namespace NetLibDirectshowCapture
 			_isRunning = false;
 		}
 
+		public Device(bool initialize) : base(initialize ? DShow.InitGraph.Build : DShow.InitGraph.None)
+		{
+			_isRunning = false;
+		}
+
 		[return: MarshalAs(UnmanagedType.U1)]
 		public unsafe bool Valid()
 		{

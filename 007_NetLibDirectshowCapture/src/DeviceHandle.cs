@@ -9,6 +9,11 @@ namespace NetLibDirectshowCapture
 
 		#region Generated constructors and destructors
 
+		protected unsafe DeviceHandle(DShow.InitGraph init)
+		{
+			_native = Module1.InitializeGraph((DShow.Device*)Module1.@new(8ul), init);
+		}
+
 		private void FinalizeNative()
 		{
 			DestructNative();

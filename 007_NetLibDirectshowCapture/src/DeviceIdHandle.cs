@@ -9,9 +9,26 @@ namespace NetLibDirectshowCapture
 
 		#region Generated constructors and destructors
 
+		public DeviceIdHandle()
+		{
+		}
+
+		/// <summary>Takes ownership of the native object.</summary>
+		public unsafe DeviceIdHandle(DShow.DeviceId* native)
+		{
+			_native = native;
+		}
+
 		private void FinalizeNative()
 		{
 			DestructNative();
+		}
+
+		private unsafe void DestructNative()
+		{
+			if (_native != null)
+				Module1.DeleteDeviceId(_native, 1u);
+			GC.KeepAlive(this);
 		}
 
 		/// <summary>

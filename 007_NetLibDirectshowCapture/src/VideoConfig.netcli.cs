@@ -1,5 +1,6 @@
 using System;
 using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
 
 namespace NetLibDirectshowCapture
 {
@@ -18,6 +19,20 @@ namespace NetLibDirectshowCapture
 		private VideoCapturedEventHandler _onVideoCaptured;
 
 		private ReactiveEventHandler _onReactivate;
+
+		public unsafe VideoConfig()
+		{
+			// The delegates live in fields so they outlast every native call through their pointers.
+			_videoProc = native_video_handler;
+			_reactivateProc = native_reactivate_handler;
+			Module1.SetVideoCallbacks(_native, Marshal.GetFunctionPointerForDelegate(_videoProc),
+				Marshal.GetFunctionPointerForDelegate(_reactivateProc));
+		}
+
+		private unsafe void native_video_handler(DShow.VideoConfig* config, byte* data, ulong size, long startTime, long stopTime, int rotation)
+		{
+			raise_OnVideoCaptured(this, new VideoCapturedEventArgs(this, (IntPtr)data, (int)size, startTime, stopTime, rotation));
+		}
 
 		private void native_reactivate_handler()
 		{
@@ -90,6 +105,52 @@ namespace NetLibDirectshowCapture
 				GC.KeepAlive(this);
 				return name;
 			}
+
+			set => Module1.SetWideString((std.WideString*)_native, value);
+		}
+
+		public virtual unsafe String Path
+		{
+			get => new string(Module1.WideStringData((std.WideString*)_native + 1));
+			set => Module1.SetWideString((std.WideString*)_native + 1, value);
+		}
+
+		public unsafe bool UseDefaultConfig
+		{
+			get => ((DShow.Config*)_native)->UseDefaultConfig;
+			set => ((DShow.Config*)_native)->UseDefaultConfig = value;
+		}
+
+		public unsafe int Cx
+		{
+			get => _native->Cx;
+			set => _native->Cx = value;
+		}
+
+		public unsafe int CyAbs
+		{
+			get => _native->CyAbs;
+			set => _native->CyAbs = value;
+		}
+
+		public unsafe bool CyFlip => _native->CyFlip;
+
+		public unsafe long FrameInterval
+		{
+			get => _native->FrameInterval;
+			set => _native->FrameInterval = value;
+		}
+
+		public unsafe VideoFormat Format
+		{
+			get => _native->Format;
+			set => _native->Format = value;
+		}
+
+		public unsafe VideoFormat InternalFormat
+		{
+			get => _native->InternalFormat;
+			set => _native->InternalFormat = value;
 		}
 
 		private delegate void ReactivateProc();

@@ -9,6 +9,11 @@ namespace NetLibDirectshowCapture
 
 		#region Generated constructors and destructors
 
+		public unsafe VideoConfigHandle()
+		{
+			_native = Module1.new_VideoConfig((DShow.VideoConfig*)Module1.@new(232ul));
+		}
+
 		private void FinalizeNative()
 		{
 			DestructNative();

@@ -9,6 +9,16 @@ namespace NetLibDirectshowCapture
 
 		#region Generated constructors and destructors
 
+		public VideoDeviceHandle()
+		{
+		}
+
+		/// <summary>Takes ownership of the native object.</summary>
+		public unsafe VideoDeviceHandle(DShow.VideoDevice* native)
+		{
+			_native = native;
+		}
+
 		private void FinalizeNative()
 		{
 			DestructNative();

@@ -92,6 +92,12 @@ namespace msclr.interop
 
 		#endregion
 
+		private void FreeHGlobal()
+		{
+			Marshal.FreeHGlobal(_ip);
+			_ip = IntPtr.Zero;
+		}
+
 		private IntPtr _ip;
 	}
 
