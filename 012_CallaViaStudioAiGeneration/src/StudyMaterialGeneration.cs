@@ -20,4 +20,5 @@ public enum StudyMaterialDetail
     Brief,
     Standard,
     Detailed,
+    Concise = Brief,
 }

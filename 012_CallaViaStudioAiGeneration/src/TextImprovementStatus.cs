@@ -18,4 +18,23 @@ public enum TextImprovementStatus
     QuotaExceeded,
     ProviderUnavailable,
     TimedOut,
+    EmptyText,
+    Failed,
+
+    // The names the service and the dialog use for the same outcomes.
+    NoChanges = NothingToImprove,
+    NoChange = NothingToImprove,
+    SegmentMismatch = FormattingConflict,
+    Formatting = FormattingConflict,
+    Invalid = InvalidResponse,
+    Empty = EmptyText,
+    LlmUnavailable = ModelUnavailable,
+    ValidationFailed = InvalidRequest,
+    Unauthorized = AuthenticationRequired,
+    Authentication = AuthenticationRequired,
+    Forbidden = AccessDenied,
+    LimitExceeded = QuotaExceeded,
+    QuotaOrBilling = QuotaExceeded,
+    Upstream = ProviderUnavailable,
+    Timeout = TimedOut,
 }
