@@ -10,7 +10,7 @@ using Vortice.DXGI;
 
 namespace CallaVia.Studio.MathInk.Onnx;
 
-public enum MathInkExecutionMode { Cpu, DirectMl, Hybrid }
+public enum MathInkExecutionMode { Cpu, DirectMl, Hybrid, Gpu }
 
 /// <summary>
 /// Runs encoder and greedy decoder inference one request at a time. Disposal waits for requests
@@ -40,8 +40,10 @@ public sealed class Pix2TextMathInkRecognizer : IMathInkRecognizer, IDisposable
     public Pix2TextMathInkRecognizer(string modelDirectory,
         MathInkExecutionMode executionMode = MathInkExecutionMode.Cpu,
         int deviceId = 0,
-        string? profileDirectory = null)
+        string? diagnostics = null)
     {
+        // diagnostics names the directory that receives the ONNX Runtime profiles.
+        string? profileDirectory = diagnostics;
         if (!Enum.IsDefined(executionMode)) throw new ArgumentOutOfRangeException(nameof(executionMode));
         ArgumentOutOfRangeException.ThrowIfNegative(deviceId);
         bool gpu = executionMode != MathInkExecutionMode.Cpu;
@@ -51,7 +53,7 @@ public sealed class Pix2TextMathInkRecognizer : IMathInkRecognizer, IDisposable
             // Adapter lookup checks that deviceId exists and is hardware before DirectML sessions
             // are created with it.
             using var factory = DXGI.CreateDXGIFactory1<IDXGIFactory1>();
-            Result result = factory.EnumAdapters1(deviceId, out IDXGIAdapter1 adapter);
+            Result result = factory.EnumAdapters1((uint)deviceId, out IDXGIAdapter1 adapter);
             result.CheckError();
             using (adapter)
             {
@@ -63,7 +65,7 @@ public sealed class Pix2TextMathInkRecognizer : IMathInkRecognizer, IDisposable
 
         ProviderDescription = executionMode switch
         {
-            MathInkExecutionMode.DirectMl => "DirectML (encoder + decoder)",
+            MathInkExecutionMode.DirectMl or MathInkExecutionMode.Gpu => "DirectML (encoder + decoder)",
             MathInkExecutionMode.Hybrid => "DirectML encoder + CPU decoder",
             _ => "CPU",
         };
@@ -98,7 +100,7 @@ public sealed class Pix2TextMathInkRecognizer : IMathInkRecognizer, IDisposable
         try
         {
             using SessionOptions decoderOptions = CreateOptions(
-                executionMode == MathInkExecutionMode.DirectMl, "decoder", ref profileDirectory, deviceId);
+                executionMode is MathInkExecutionMode.DirectMl or MathInkExecutionMode.Gpu, "decoder", ref profileDirectory, deviceId);
             _decoder = new InferenceSession(Path.Combine(modelDirectory, "decoder_model.onnx"), decoderOptions);
             if (!_encoder.InputMetadata.ContainsKey("pixel_values") ||
                 !_decoder.InputMetadata.ContainsKey("input_ids") ||
