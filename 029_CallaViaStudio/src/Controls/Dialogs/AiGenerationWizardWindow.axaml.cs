@@ -7,6 +7,7 @@ using Avalonia.Interactivity;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using CallaVia.Studio.ViewModels.AiGeneration;
+using CallaVia.Studio.Ai.Documents;
 
 namespace CallaVia.Studio.Controls.Dialogs;
 

@@ -1,4 +1,5 @@
 using System.Text.Json;
+using CallaVia.Studio.Ai.Documents;
 using CallaVia.Studio.Services.EditorApi;
 using CallaVia.Studio.Services.EditorApi.Contracts;
 

@@ -1,4 +1,5 @@
 using Microsoft.Extensions.DependencyInjection;
+using CallaVia.Studio.Ai.Documents;
 
 namespace CallaVia.Studio.Services.AiSlideGeneration;
 

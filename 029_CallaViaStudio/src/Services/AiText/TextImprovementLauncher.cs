@@ -31,7 +31,7 @@ public sealed class TextImprovementLauncher
         if (scene is null || element is null || text is null) return;
 
         var vm = new TextImprovementViewModel(_service, scene, element, text,
-            dispatchToUi: a => Dispatcher.UIThread.Post(a));
+            dispatch: a => Dispatcher.UIThread.Post(a));
         var window = new TextImprovementWindow { DataContext = vm };
         // With an owner the window is modal over it; otherwise it is shown modeless.
         if (owner is not null)

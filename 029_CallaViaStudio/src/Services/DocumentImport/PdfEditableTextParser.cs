@@ -223,4 +223,12 @@ internal sealed partial class PdfTextPageSpace
         ToLayout(rectangle.TopLeft), ToLayout(rectangle.TopRight), ToLayout(rectangle.BottomLeft), ToLayout(rectangle.BottomRight));
     internal PdfRectangle ToPage(PdfRectangle rectangle) => new(
         ToPage(rectangle.TopLeft), ToPage(rectangle.TopRight), ToPage(rectangle.BottomLeft), ToPage(rectangle.BottomRight));
+    // Layout space is the page turned upright: page points turn back by the page rotation.
+    private PdfPoint ToLayout(PdfPoint point) => Rotate(point, -_rotation.Radians);
+    internal PdfPoint ToPage(PdfPoint point) => Rotate(point, _rotation.Radians);
+    private static PdfPoint Rotate(PdfPoint point, double radians)
+    {
+        double cos = Math.Round(Math.Cos(radians), 12), sin = Math.Round(Math.Sin(radians), 12);
+        return new(point.X * cos - point.Y * sin, point.X * sin + point.Y * cos);
+    }
 }

@@ -158,7 +158,7 @@ internal sealed partial class PdfStrokeExtentFactory : BasePageFactory<PdfStroke
             // An overflow of the fixed vertex buffer marks the clip as non-linear instead of
             // growing the buffer.
             if (_clipVertexCount == _clipVertices.Length) { _invalidLinearClip = true; return; }
-            _clipVertices[_clipVertexCount++] = CurrentTransformationMatrix.Transform(new(x, y));
+            _clipVertices[_clipVertexCount++] = CurrentTransformationMatrix.Transform(new PdfPoint(x, y));
         }
 
         private bool IsLinearRectangle()
@@ -257,7 +257,7 @@ internal sealed partial class PdfStrokeExtentFactory : BasePageFactory<PdfStroke
 
         private void IncludePoint(double x, double y)
         {
-            var point = CurrentTransformationMatrix.Transform(new(x, y));
+            var point = CurrentTransformationMatrix.Transform(new PdfPoint(x, y));
             if (!double.IsFinite(point.X) || !double.IsFinite(point.Y)) throw new NotSupportedException("PDF path coordinates are not finite.");
             _left = Math.Min(_left, point.X);
             _bottom = Math.Min(_bottom, point.Y);

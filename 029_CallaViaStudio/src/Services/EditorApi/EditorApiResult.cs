@@ -50,11 +50,11 @@ public sealed class EditorApiResult<T>
     /// </summary>
     public static EditorApiResult<T> FailWithMetadata(
         string message,
-        int? statusCode,
-        string? errorCode,
-        bool? retryable,
-        int? retryAfterSeconds,
-        IReadOnlyList<EditorApiValidationError>? validationErrors)
+        int? statusCode = null,
+        string? errorCode = null,
+        bool? retryable = null,
+        int? retryAfterSeconds = null,
+        IReadOnlyList<EditorApiValidationError>? validationErrors = null)
     {
         ArgumentNullException.ThrowIfNull(message);
         // Rejects zero or negative delays; a null delay passes.

@@ -19,6 +19,7 @@ public enum MediaPickerKind
 {
     Video,
     Audio,
+    Image,
 }
 
 public enum MediaPickerMode

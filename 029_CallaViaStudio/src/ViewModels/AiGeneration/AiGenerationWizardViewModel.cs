@@ -3,6 +3,7 @@ using System.Collections.ObjectModel;
 using System.IO;
 using System.Net.Http;
 using CallaVia.Studio.Commands;
+using CallaVia.Studio.Ai.Documents;
 using CallaVia.Studio.Services.AiSlideGeneration;
 using CallaVia.Studio.Services.EditorApi;
 using CallaVia.Studio.Services.EditorApi.Contracts;

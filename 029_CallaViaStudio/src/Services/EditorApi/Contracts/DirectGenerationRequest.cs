@@ -15,11 +15,11 @@ public sealed record DirectGenerationRequest(
     Guid OrganizationId,
     string? ReferenceText = null,
     bool GenerateImages = true,
-    IReadOnlyList<Core.TableReference>? ReferenceTables = null,
+    IReadOnlyList<TableReference>? ReferenceTables = null,
     LayoutMode Mode = LayoutMode.Slideshow,
     SpeakerZone? SpeakerZone = null,
     string ThemeId = "minimal",
-    Core.GenerationVerbosity Verbosity = Core.GenerationVerbosity.Medium,
+    GenerationVerbosity Verbosity = GenerationVerbosity.Medium,
     string PresentationName = "",
     bool HideSpeakerTextBackdrop = false,
     bool GeneratePrompterText = false

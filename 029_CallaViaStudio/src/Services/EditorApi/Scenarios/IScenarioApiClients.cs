@@ -1,4 +1,6 @@
 using CallaVia.Studio.Services.EditorApi.Scenarios.Contracts;
+using GenerateScenarioResponse = CallaVia.Studio.Services.EditorApi.Scenarios.Contracts.ScenarioResultEvent;
+using ScenarioSseError = CallaVia.Studio.Services.EditorApi.Scenarios.Contracts.ScenarioErrorEvent;
 
 namespace CallaVia.Studio.Services.EditorApi.Scenarios;
 

@@ -1,4 +1,5 @@
 using System.Security.Cryptography;
+using CallaVia.Studio.Ai.Documents;
 using CallaVia.Studio.Services.Mini.Scenarios;
 
 namespace CallaVia.Studio.Services.Mini.Scenarios.Desktop;

@@ -2,6 +2,7 @@ using System.Collections.Immutable;
 using System.IO.Compression;
 using System.Runtime.ExceptionServices;
 using CallaVia.Studio.Domain.Mini.Scenarios;
+using CallaVia.Studio.Services.Mini.Scenarios.VlScenario.V1;
 using CallaVia.Studio.Services.Mini.Scenarios.VlScenario.Versioning;
 
 namespace CallaVia.Studio.Services.Mini.Scenarios.VlScenario;

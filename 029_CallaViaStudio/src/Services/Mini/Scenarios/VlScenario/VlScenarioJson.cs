@@ -1,6 +1,7 @@
 using System.Collections.Immutable;
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using CallaVia.Studio.Services.Mini.Scenarios.VlScenario.V1;
 
 namespace CallaVia.Studio.Services.Mini.Scenarios.VlScenario;
 

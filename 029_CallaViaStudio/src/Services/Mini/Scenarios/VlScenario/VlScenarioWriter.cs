@@ -1,5 +1,6 @@
 using System.IO.Compression;
 using CallaVia.Studio.Domain.Mini.Scenarios;
+using CallaVia.Studio.Services.Mini.Scenarios.VlScenario.V1;
 
 namespace CallaVia.Studio.Services.Mini.Scenarios.VlScenario;
 
