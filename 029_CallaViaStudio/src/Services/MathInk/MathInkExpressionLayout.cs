@@ -311,7 +311,7 @@ internal static class MathInkExpressionLayout
         var snapshotOrigin = default(Point2D);
         // Points hold interleaved x,y values, so count is a number of values and x sits at even
         // indexes.
-        var count = stroke.CopyRenderSnapshot(ref points, ref widths, ref snapshotFlag, ref snapshotOrigin);
+        var count = stroke.CopyRenderSnapshot(ref points, ref widths, out snapshotFlag, out snapshotOrigin);
         if (count < 4)
             return false; // Avoid a false stylus tolerance on drawings that allocate only a small polyline.
         var vx = points[count - 2] - points[0];

@@ -14,6 +14,26 @@ internal sealed partial class MathInkSceneSession
 
     private sealed record EquationRequest(SceneElement[] Sources, SceneMathInkSnapshot Snapshot, string? KnownLatex);
 
+    /// <summary>
+    /// The equation a variable query solves against: the remembered one while its strokes still
+    /// stand (unless rebinding), else the equation located above the query now. Null when none
+    /// is found or its ink can't be captured.
+    /// </summary>
+    private EquationRequest? CaptureEquation(SceneElement[] sources, MathInkEquationDependency? previous, bool rebind)
+    {
+        SceneElement[] equationSources = previous is not null && !rebind
+            && MathInkAnswerBinding.TryGetEquationSources(_scene.Elements, previous, out SceneElement[] remembered)
+                ? remembered
+                : MathInkEquationLocator.Find(sources, _scene.Elements);
+        if (equationSources.Length == 0 || !MathInkAnswerBinding.SourcesVisible(equationSources))
+            return null;
+        SceneMathInkSnapshot? snapshot = Capture(equationSources);
+        if (snapshot is null)
+            return null;
+        // The remembered LaTeX is reused only for the very same ink.
+        return new(equationSources, snapshot, snapshot.Fingerprint == previous?.Fingerprint ? previous.Latex : null);
+    }
+
     private bool EquationCurrent(EquationRequest equation)
         => MathInkAnswerBinding.SourcesVisible(equation.Sources)
            && equation.Sources.All(source => _scene.Elements.Contains(source) && MathInkAnswerBinding.IsCompleteStroke(source))
@@ -235,7 +255,7 @@ internal sealed partial class MathInkSceneSession
                 if (metadata.Equation is { IsPending: false } previous)
                     MutateDerived(answer, () => answer.GetProperties<CallaVia.Studio.Domain.Elements.TextProperties>().MathInkAnswer =
                         new(metadata.Latex, metadata.Value, metadata.Fingerprint,
-                            new(previous.Latex, previous.Fingerprint, previous.SourceIds, IsPending: true)));
+                            new(previous.Latex, previous.Fingerprint, previous.SourceIds, isPending: true)));
             }
             changed = true;
         }

@@ -131,7 +131,7 @@ internal sealed partial class MathInkSceneSession : IDisposable
             // Found ids are used only for 1 to 256 strokes; otherwise the previous ids are kept so
             // the dependency never becomes empty or unbounded.
             IEnumerable<string> ids = found.Length is > 0 and <= 256 ? found.Select(source => source.Id) : previous.SourceIds;
-            MathInkEquationDependency pending = new(previous.Latex, previous.Fingerprint, ids, IsPending: true);
+            MathInkEquationDependency pending = new(previous.Latex, previous.Fingerprint, ids, isPending: true);
             MutateDerived(answer, () =>
             {
                 MathInkAnswerMetadata old = answer.GetProperties<TextProperties>().MathInkAnswer;
@@ -344,7 +344,7 @@ internal sealed partial class MathInkSceneSession : IDisposable
                 return;
             }
             MathInkEquationDependency? dependency = equation is null ? null : new(
-                equationLatex!, equation.Snapshot.Fingerprint, equation.Sources.Select(source => source.Id).ToArray(), IsPending: false);
+                equationLatex!, equation.Snapshot.Fingerprint, equation.Sources.Select(source => source.Id).ToArray(), isPending: false);
             MathInkAnswerMetadata metadata = new(latex, calculation.Value, request.Snapshot.Fingerprint, dependency);
             Remember(metadata);
             if (request.Answer is not null)
@@ -440,7 +440,7 @@ internal sealed partial class MathInkSceneSession : IDisposable
             {
                 MathInkEquationDependency? cachedDependency = equation is null ? null
                     : new(reusable.Equation!.Latex, equation.Snapshot.Fingerprint,
-                        equation.Sources.Select(source => source.Id).ToArray(), IsPending: false);
+                        equation.Sources.Select(source => source.Id).ToArray(), isPending: false);
                 ApplyExisting(answer, new(reusable.Latex, reusable.Value, snapshot.Fingerprint, cachedDependency), snapshot);
                 continue;
             }

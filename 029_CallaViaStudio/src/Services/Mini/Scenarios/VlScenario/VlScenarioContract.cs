@@ -34,4 +34,5 @@ internal enum VlScenarioContractErrorCode
     UnexpectedResource,
     InvalidResourceReference,
     OperationalLimitExceeded,
+    UndeclaredResource,
 }
