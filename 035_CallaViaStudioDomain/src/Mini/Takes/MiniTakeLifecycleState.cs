@@ -7,10 +7,10 @@ public sealed class MiniTakeLifecycleState
         MiniTakePhase phase,
         long? sessionGeneration,
         MiniTakeId? takeId,
-        MiniTakeTerminalIntent terminalIntent,
-        MiniTakeId? pendingRestartTakeId,
-        int? pendingRestartCountdownSeconds,
-        MiniTakeFailureCode? failureCode)
+        MiniTakeTerminalIntent terminalIntent = MiniTakeTerminalIntent.None,
+        MiniTakeId? pendingRestartTakeId = null,
+        int? pendingRestartCountdownSeconds = null,
+        MiniTakeFailureCode? failureCode = null)
     {
         // Enum values are checked first, so the phase switch below never sees an undefined phase
         // from casting.

@@ -18,7 +18,10 @@ internal sealed partial class MiniScenarioRuntimeState
     /// </summary>
     public static MiniScenarioRuntimeState Initial { get; } = new(
         ScenarioSessionState.Closed,
-        MiniTakeLifecycleState.Idle);
+        MiniTakeLifecycleState.Idle,
+        0,
+        0,
+        ImmutableDictionary<MiniTakeId, byte>.Empty);
 
     private readonly long _lastScenarioGeneration;
     private readonly long _lastTakeGeneration;

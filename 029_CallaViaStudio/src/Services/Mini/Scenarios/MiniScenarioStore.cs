@@ -336,7 +336,7 @@ internal sealed class MiniScenarioStore : IAsyncDisposable
             document,
             expectedRevision,
             draft.Workspace.AcquireReadLease(),
-            allowUnchanged: false,
+            canReturnUnchanged: false,
             cancellationToken);
         return _saveQueue.Enqueue(request);
     }
@@ -375,7 +375,7 @@ internal sealed class MiniScenarioStore : IAsyncDisposable
             document,
             draft.Revision,
             draft.Workspace.AcquireReadLease(),
-            allowUnchanged: false,
+            canReturnUnchanged: false,
             cancellationToken);
         return _saveQueue.Enqueue(request);
     }

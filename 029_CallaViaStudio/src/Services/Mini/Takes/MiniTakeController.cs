@@ -210,7 +210,7 @@ internal sealed class MiniTakeController : IMiniTakeController, IMiniTakeOutcome
 
     void IMiniTakeOutcomeSink.RejectionSucceeded(long sessionGeneration, MiniTakeId takeId) =>
         ProcessOutcome(() => _coordinator.ReportRejectionSucceeded(
-            sessionGeneration, takeId, requeueRejection: !_disposeStarted));
+            sessionGeneration, takeId, restart: !_disposeStarted));
 
     void IMiniTakeOutcomeSink.Failed(
         MiniScenarioRuntimeEffectEnvelope effect,

@@ -14,4 +14,5 @@ internal enum MiniTakeDispositionFailure
     MoveFailed,
     RollbackFailed,
     RegistryConflict,
+    FilesystemMoveFailed = MoveFailed,
 }

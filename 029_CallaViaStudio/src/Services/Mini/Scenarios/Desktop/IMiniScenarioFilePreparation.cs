@@ -16,12 +16,14 @@ internal enum MiniScenarioFilePreparationStatus
     Prepared,
     Cancelled,
     Rejected,
+    Ready = Prepared,
 }
 
 internal enum MiniScenarioFileRoute
 {
     TxtImport,
     Attachment,
+    Txt = TxtImport,
 }
 
 internal enum MiniScenarioMaterialCandidateKind
@@ -52,4 +54,5 @@ internal enum MiniScenarioMaterialErrorCode
     Oversized,
     ConfirmationRequired,
     InvalidCandidate,
+    OpaqueFormat,
 }
