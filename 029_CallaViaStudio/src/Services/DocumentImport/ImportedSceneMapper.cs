@@ -15,6 +15,8 @@ using CallaVia.Studio.Services.DocumentImport.Parsing;
 using SkiaSharp;
 using SkiaSharp.HarfBuzz;
 
+using ElementType = CallaVia.Studio.Services.DocumentImport.Parsing.ElementType;
+
 namespace CallaVia.Studio.Services.DocumentImport;
 
 internal sealed class ImportedSceneMapper

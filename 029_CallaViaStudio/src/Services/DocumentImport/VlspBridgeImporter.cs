@@ -9,6 +9,8 @@ using CallaVia.Studio.Domain.Serialization;
 using CallaVia.Studio.Engine.Diagnostics;
 using CallaVia.Studio.Services.DocumentImport.Parsing;
 
+using ElementType = CallaVia.Studio.Services.DocumentImport.Parsing.ElementType;
+
 namespace CallaVia.Studio.Services.DocumentImport;
 
 /// <summary>

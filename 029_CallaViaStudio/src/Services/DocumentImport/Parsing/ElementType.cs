@@ -36,5 +36,8 @@ public enum ElementType
     ScreenCapture,
 
     /// <summary>Formula element.</summary>
-    Formula
+    Formula,
+
+    /// <summary>A freehand stroke: the Path element under the name editor .vlsp files use.</summary>
+    Stroke = Path
 }

@@ -18,14 +18,14 @@ internal sealed record JpresNativeFigure(string Type, string Body,
         // Only unrotated (multiples of 360), shadowless, straight-line shapes with whole-number
         // thickness and no per-corner radii qualify.
         if (source.Properties is not GeometricProperties p ||
-            source.Type is not ElementType.Shape and not ElementType.Ellipse ||
+            source.Type is not Domain.Elements.ElementType.Shape and not Domain.Elements.ElementType.Ellipse ||
             source.Rotation % 360f != 0f || p.HasShadow || p.HasCallout ||
             p.LineStyle != GeometricLineStyle.Straight ||
             !p.CornerRadii.IsEmpty || p.Thickness % 1f != 0f)
         {
             return null;
         }
-        var kind = source.Type == ElementType.Ellipse
+        var kind = source.Type == Domain.Elements.ElementType.Ellipse
             ? GeometricShapeKind.Ellipse : p.ShapeKind;
         var type = kind switch
         {
@@ -53,7 +53,7 @@ internal sealed record JpresNativeFigure(string Type, string Body,
             (float)(Math.Max(p.StartY, p.EndY) - bounds.Y));
         using var geometry = new GeometricShapePath();
         using var oval = new SKPath();
-        if (source.Type == ElementType.Ellipse)
+        if (source.Type == Domain.Elements.ElementType.Ellipse)
         {
             oval.AddOval(rect);
         }
@@ -63,7 +63,7 @@ internal sealed record JpresNativeFigure(string Type, string Body,
         }
         // Ellipses use a plain oval path; other kinds take the path built by GeometricShapePath
         // from the same local rectangle.
-        var path = source.Type == ElementType.Ellipse
+        var path = source.Type == Domain.Elements.ElementType.Ellipse
             ? oval : geometry.Path;
         // HasFill is taken to guarantee the RGB channels are set; missing fill alpha defaults to
         // opaque 255.

@@ -55,7 +55,7 @@ public sealed partial class PptxPresentationParser
         var renderedHeight = Math.Max(1d, bounds.Height * viewportHeight * groupScaleY);
         var outlineWidth = stroke == null
             ? 0d
-            : ExtractOutlineWidth(properties) * ptToDesignPx / 2d * (triangle || rightTriangle ? 4d : 1d);
+            : ExtractOutlineWidth(properties) * _ptToDesignPx / 2d * (triangle || rightTriangle ? 4d : 1d);
         var padding = outlineWidth;
         XNamespace xmlns = "http://www.w3.org/2000/svg";
         var svg = new XElement(xmlns + "svg",
@@ -134,7 +134,7 @@ public sealed partial class PptxPresentationParser
             {
                 if (path.Attribute("fill") == null) path.SetAttributeValue("fill", fill ?? "none");
                 if (path.Attribute("stroke") == null) path.SetAttributeValue("stroke", stroke ?? "none");
-                path.SetAttributeValue("stroke-width", Number(ExtractOutlineWidth(properties) * ptToDesignPx));
+                path.SetAttributeValue("stroke-width", Number(ExtractOutlineWidth(properties) * _ptToDesignPx));
                 svg.Add(path);
             }
         }
@@ -182,14 +182,14 @@ public sealed partial class PptxPresentationParser
                     {
                         path.SetAttributeValue("fill", "none");
                         path.SetAttributeValue("stroke", stroke);
-                        path.SetAttributeValue("stroke-width", Number(ExtractOutlineWidth(properties) * ptToDesignPx));
+                        path.SetAttributeValue("stroke-width", Number(ExtractOutlineWidth(properties) * _ptToDesignPx));
                         svg.Add(path);
                     }
         }
 
         var key = $"import/{organizationId}/{Guid.NewGuid():N}.svg";
         using var stream = new MemoryStream(Encoding.UTF8.GetBytes(svg.ToString(SaveOptions.DisableFormatting)));
-        await blobs.UploadObjectAsync(key, stream, "image/svg+xml", ct);
+        await _storage.UploadObjectAsync(key, stream, "image/svg+xml", ct);
         var outputBounds = bounds with {
             X = bounds.X - padding / (1280d * groupScaleX),
             Y = bounds.Y - padding / (viewportHeight * groupScaleY),
@@ -223,7 +223,7 @@ public sealed partial class PptxPresentationParser
         if (extension == null)
             return null;
         var key = $"import/{organizationId}/{Guid.NewGuid():N}{extension}";
-        await blobs.UploadObjectAsync(key, source, contentType, ct);
+        await _storage.UploadObjectAsync(key, source, contentType, ct);
         return (key, bounds);
     }
 }

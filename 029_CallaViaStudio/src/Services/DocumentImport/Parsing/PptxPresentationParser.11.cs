@@ -248,7 +248,7 @@ public sealed partial class PptxPresentationParser : IPptxPresentationParser
                 // The stream is reopened only after a failed clip. Otherwise the upload uses
                 // rawStream, and this variable stays null.
                 using var uploadStream = importMaskedImage ? imagePart.GetStream(FileMode.Open, FileAccess.Read) : null;
-                await _storageProvider.UploadObjectAsync(
+                await _storage.UploadObjectAsync(
                     storageKey, uploadStream ?? rawStream, contentType, ct);
             }
 

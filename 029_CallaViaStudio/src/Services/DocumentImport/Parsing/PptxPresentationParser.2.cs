@@ -217,7 +217,7 @@ public sealed partial class PptxPresentationParser
         };
         if (family.Length == 0)
         {
-            acdi.LogWarning("PPTX слайд {Index}: неизвестный animEffect filter '{Filter}' — снапнут к fade.", slideIndex, filter);
+            _logger.LogWarning("PPTX слайд {Index}: неизвестный animEffect filter '{Filter}' — снапнут к fade.", slideIndex, filter);
             return "fade";
         }
         return family;
@@ -266,12 +266,12 @@ public sealed partial class PptxPresentationParser
 
         var solid = bg.GetFirstChild<BackgroundProperties>()?.GetFirstChild<SolidFill>();
         if (solid is not null)
-            return colorCtx?.ResolveColorContainer(solid);
+            return _colorCtx?.ResolveColorContainer(solid);
 
         // p:bgRef — фон из матрицы стилей темы.
         var bgRef = bg.GetFirstChild<BackgroundStyleReference>();
         if (bgRef is not null)
-            return colorCtx?.ResolveColorContainer(bgRef);
+            return _colorCtx?.ResolveColorContainer(bgRef);
 
         return null;
     }
@@ -317,12 +317,12 @@ public sealed partial class PptxPresentationParser
             // content type is still uploaded.
             var format = contentType.Contains("jpeg") || contentType.Contains("jpg") ? "jpg" : "png";
             var storageKey = $"import/{organizationId}/{Guid.NewGuid()}.{format}";
-            await acdh.UploadObjectAsync(storageKey, imageStream, contentType, ct);
+            await _storage.UploadObjectAsync(storageKey, imageStream, contentType, ct);
             return storageKey;
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
-            acdi.LogWarning(ex, "Ошибка загрузки фонового изображения в MinIO");
+            _logger.LogWarning(ex, "Ошибка загрузки фонового изображения в MinIO");
             return null;
         }
     }
@@ -359,7 +359,7 @@ public sealed partial class PptxPresentationParser
             }
             catch (Exception ex) when (ex is not OperationCanceledException)
             {
-                acdi.LogWarning(ex, "Фон фигуры не импортирован; текст сохранён");
+                _logger.LogWarning(ex, "Фон фигуры не импортирован; текст сохранён");
                 return [element];
             }
             if (backgroundElement is null)
@@ -371,7 +371,7 @@ public sealed partial class PptxPresentationParser
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
-            acdi.LogWarning(ex, "Фигура пропущена (битые атрибуты формы/заливки/тени)");
+            _logger.LogWarning(ex, "Фигура пропущена (битые атрибуты формы/заливки/тени)");
             return [];
         }
     }

@@ -236,7 +236,7 @@ public sealed partial class PptxPresentationParser
                     // dropped rather than flattened, with one warning per skipped group.
                     if (depth >= MaxGroupNestingDepth)
                     {
-                        acdi.LogWarning("grpSp вложенность превысила {0} уровней — глубже пропущено", MaxGroupNestingDepth);
+                        _logger.LogWarning("grpSp вложенность превысила {0} уровней — глубже пропущено", MaxGroupNestingDepth);
                         break;
                     }
                     var nested = await ProcessGroupShape(nestedGroup, slidePart, slideWidth, slideHeight, organizationId, zIndex, ct, depth + 1);

@@ -173,7 +173,7 @@ public sealed partial class PptxPresentationParser
             .FirstOrDefault(s => !string.IsNullOrWhiteSpace(s.Text))
             .KerningMinimumSizePt ?? 0;
 
-        var coalescedRuns = CoalesceRuns(allSegments, ptToDesignPx, effectiveSizePt.Value, firstParagraphKerning, hasText && allStrikethrough);
+        var coalescedRuns = CoalesceRuns(allSegments, _ptToDesignPx, effectiveSizePt.Value, firstParagraphKerning, hasText && allStrikethrough);
         primaryColor ??= ExtractColorFromFill(layoutDefaults?.GetFirstChild<SolidFill>());
         primaryColor ??= ResolvePlaceholderTextColor(placeholderType, slidePart);
         primaryFontFamily ??= ResolveThemeFont(layoutDefaults?.GetFirstChild<LatinFont>()?.Typeface, slidePart);
@@ -204,10 +204,10 @@ public sealed partial class PptxPresentationParser
             textObj["runs"] = coalescedRuns;
         }
 
-        var fontSizePx = effectiveSizePt.Value * ptToDesignPx;
+        var fontSizePx = effectiveSizePt.Value * _ptToDesignPx;
         textObj["fontSize"] = fontSizePx;
-        textObj["kerningMinimumSize"] = firstParagraphKerning * ptToDesignPx;
-        textObj["glyphAdvanceQuantum"] = ptToDesignPx / 8d;
+        textObj["kerningMinimumSize"] = firstParagraphKerning * _ptToDesignPx;
+        textObj["glyphAdvanceQuantum"] = _ptToDesignPx / 8d;
         textObj["fontSizeVh"] = fontSizePx / 720;
 
         if (primaryFontFamily != null)
@@ -355,8 +355,8 @@ public sealed partial class PptxPresentationParser
                 var size = (runProperties?.FontSize?.Value ?? 1800) / 100d;
                 var label = new Dictionary<string, object>
                 {
-                    ["_frontType"] = "Text", ["text"] = text, ["fontSize"] = size * ptToDesignPx,
-                    ["fontSizeVh"] = size * ptToDesignPx / 720d, ["textAlign"] = "center", ["verticalAlign"] = "middle",
+                    ["_frontType"] = "Text", ["text"] = text, ["fontSize"] = size * _ptToDesignPx,
+                    ["fontSizeVh"] = size * _ptToDesignPx / 720d, ["textAlign"] = "center", ["verticalAlign"] = "middle",
                     ["autoFit"] = true, ["autoFitMinScale"] = FaithfulAutoFitMinScale, ["bold"] = bold, ["opacity"] = 1
                 };
                 if (runFill is not null) label["fill"] = runFill;

@@ -346,7 +346,7 @@ public sealed partial class PptxPresentationParser
 
         // 12700 EMU make one point, so this turns EMU into design pixels. For example, the default
         // 91440 EMU is 7.2 pt, and that times ptToDesignPx gives the pixel value.
-        double pxPerEmu = ptToDesignPx / 12700d;
+        double pxPerEmu = _ptToDesignPx / 12700d;
         // This returns sums and half-differences, not the four edges. The first two are the total
         // horizontal and vertical padding. The last two are how far the text centre shifts. Left
         // 91440 with right 0 gives a horizontal total of 91440 EMU and a shift of 45720 EMU.
@@ -365,7 +365,7 @@ public sealed partial class PptxPresentationParser
         // Rotation is stored in 60000ths of a degree, so 5400000 becomes 90. The % keeps the sign,
         // so negative angles stay negative and only full turns are removed.
         var rotation = (transform.Rotation?.Value ?? 0) / 60_000.0 % 360;
-        if (!acdj)
+        if (!_preserveCenterPivot)
         {
             (x, y) = CenterPivotToTopLeft(x, y, w, h, rotation);
         }

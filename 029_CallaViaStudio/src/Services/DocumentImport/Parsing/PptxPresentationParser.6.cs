@@ -184,7 +184,7 @@ public sealed partial class PptxPresentationParser
         if (shadow is null) return;
 
         // Black is used when no colour context exists or it cannot resolve the shadow colour.
-        string shadowColor = colorCtx?.ResolveColorContainer(shadow) ?? "#000000";
+        string shadowColor = _colorCtx?.ResolveColorContainer(shadow) ?? "#000000";
         props["shadowColor"] = ToCssColor(shadowColor, ExtractAlphaFraction(shadow));
         // Blur and distance are in EMU, so dividing by 12700 gives points. Direction is in 1/60000
         // of a degree. For example, 2700000 is 45°, which splits distance 10 into dx = dy ≈ 7.07.
@@ -228,7 +228,7 @@ public sealed partial class PptxPresentationParser
         if (solidFill is null) return null;
 
         // Prefer context-aware resolution when available (theme + color map)
-        string? color = colorCtx?.ResolveColorContainer(solidFill);
+        string? color = _colorCtx?.ResolveColorContainer(solidFill);
         // Raw fallback is used only when no context exists or it returns null. Hex takes
         // precedence over scheme colour, and other colour kinds yield null.
         if (color is null)

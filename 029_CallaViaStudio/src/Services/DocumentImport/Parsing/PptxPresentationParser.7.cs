@@ -47,14 +47,14 @@ public sealed partial class PptxPresentationParser
             ["start"] = start, ["length"] = length,
             ["alignment"] = GetValue(properties, "algn") is "l" ? 0 : GetValue(properties, "algn") is "ctr" ? 1 :
                 GetValue(properties, "algn") is "r" ? 2 : GetValue(properties, "algn") is "just" ? 3 : -1,
-            ["leftMargin"] = ReadDistance(properties, "marL") / 12700d * ptToDesignPx,
-            ["rightMargin"] = ReadDistance(properties, "marR") / 12700d * ptToDesignPx,
-            ["indent"] = ReadDistance(properties, "indent") / 12700d * ptToDesignPx,
+            ["leftMargin"] = ReadDistance(properties, "marL") / 12700d * _ptToDesignPx,
+            ["rightMargin"] = ReadDistance(properties, "marR") / 12700d * _ptToDesignPx,
+            ["indent"] = ReadDistance(properties, "indent") / 12700d * _ptToDesignPx,
             ["spaceBefore"] = ReadSpacing(properties, "spcBef", 0),
             ["spaceAfter"] = ReadSpacing(properties, "spcAft", 0),
             ["lineMultiplier"] = (spacing?.GetFirstChild<A.SpacingPercent>()?.Val?.Value ?? 100000) / 100000d,
-            ["lineHeight"] = (spacing?.GetFirstChild<A.SpacingPoints>()?.Val?.Value ?? 0) / 100d * ptToDesignPx,
-            ["fontSize"] = ((length != 0 ? size ?? 0 : paragraph.GetFirstChild<A.EndParagraphRunProperties>()?.FontSize?.Value is { } fontSize ? fontSize / 100d : size ?? 0)) * ptToDesignPx,
+            ["lineHeight"] = (spacing?.GetFirstChild<A.SpacingPoints>()?.Val?.Value ?? 0) / 100d * _ptToDesignPx,
+            ["fontSize"] = ((length != 0 ? size ?? 0 : paragraph.GetFirstChild<A.EndParagraphRunProperties>()?.FontSize?.Value is { } fontSize ? fontSize / 100d : size ?? 0)) * _ptToDesignPx,
             ["bullet"] = bullet ?? string.Empty
         };
         return values;
@@ -64,7 +64,7 @@ public sealed partial class PptxPresentationParser
         // Padding in points becomes EMU so it can be divided by the slide size in EMU to give a
         // fraction of the slide.
         var padding = paddingPoints * 12700d;
-        var rotation = acdj ? 0 : bounds.Rotation * System.Math.PI / 180;
+        var rotation = _preserveCenterPivot ? 0 : bounds.Rotation * System.Math.PI / 180;
         // The origin offset follows the rotation; at 0 degrees this moves X left by the padding
         // and Y up by the padding, and width and height grow by twice the padding.
         var horizontal = padding * (Math.Sin(rotation) - Math.Cos(rotation));
@@ -182,8 +182,8 @@ public sealed partial class PptxPresentationParser
                 // whole pattern and the border stays solid.
                 if (values.All(value => value > 0 && value <= 100000)) return values;
             }
-            catch (InvalidDataException error) { acdi.LogWarning("Invalid PPTX custom dash: {0}", error.Message); return null; }
-            acdi.LogWarning("Invalid or oversized PPTX custom dash; retaining a solid border.");
+            catch (InvalidDataException error) { _logger.LogWarning("Invalid PPTX custom dash: {0}", error.Message); return null; }
+            _logger.LogWarning("Invalid or oversized PPTX custom dash; retaining a solid border.");
             return null;
         }
         var value = line.GetFirstChild<A.PresetDash>()?.GetAttributes()

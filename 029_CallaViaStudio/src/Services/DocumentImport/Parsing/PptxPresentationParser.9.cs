@@ -130,9 +130,9 @@ public sealed partial class PptxPresentationParser
     {
         var element = ReadBodyChild(name, ref a);
         if (element?.GetFirstChild<SpacingPoints>()?.Val?.Value is { } points)
-            return points / 100.0 * ptToDesignPx;
+            return points / 100.0 * _ptToDesignPx;
         if (element?.GetFirstChild<SpacingPercent>()?.Val?.Value is { } percent)
-            return percent / 100_000.0 * (a.size ?? 16.0) * ptToDesignPx * 1.2;
+            return percent / 100_000.0 * (a.size ?? 16.0) * _ptToDesignPx * 1.2;
         return defaultValue;
     }
 

@@ -29,7 +29,7 @@ public sealed partial class PptxPresentationParser
         bool hasNegativeCrop = (crop?.Left?.Value ?? 0) < 0 || (crop?.Top?.Value ?? 0) < 0 || (crop?.Right?.Value ?? 0) < 0 || (crop?.Bottom?.Value ?? 0) < 0;
         Outline? outline = picture.ShapeProperties?.GetFirstChild<Outline>();
         string? strokeColor = ExtractOutlineColor(picture.ShapeProperties);
-        var outlineWidth = strokeColor is null ? 0d : ExtractOutlineWidth(picture.ShapeProperties) * ptToDesignPx;
+        var outlineWidth = strokeColor is null ? 0d : ExtractOutlineWidth(picture.ShapeProperties) * _ptToDesignPx;
         bool isRectangle = preset is null || preset == ShapeTypeValues.Rectangle;
         // Only PNG and JPEG with a rectangle, hexagon, ellipse or rounded rectangle outline are
         // handled; a plain rectangle qualifies only with outward cropping or a visible outline.
@@ -117,10 +117,10 @@ public sealed partial class PptxPresentationParser
         svg.Element(ns + "image")!.Attribute(XName.Get("href", "http://www.w3.org/1999/xlink"))!.Value += Convert.ToBase64String(encoded, 0, encodedLength);
         var objectKey = $"import/{organizationId}/{Guid.NewGuid():N}.svg";
         using var svgStream = new MemoryStream(Encoding.UTF8.GetBytes(svg.ToString(SaveOptions.DisableFormatting)));
-        await objectStore.UploadObjectAsync(objectKey, svgStream, "image/svg+xml", ct);
+        await _storage.UploadObjectAsync(objectKey, svgStream, "image/svg+xml", ct);
         // The bounds grow by the same half-stroke margin, converted back from design pixels to
         // points.
-        return (objectKey, ExpandDrawingBounds(bounds, outlineExtent / ptToDesignPx, slideWidth, slideHeight));
+        return (objectKey, ExpandDrawingBounds(bounds, outlineExtent / _ptToDesignPx, slideWidth, slideHeight));
     }
     internal async Task<ImportedElement?> ImportConnectorAsync(ConnectionShape connShape,
         long slideWidth, long slideHeight, Guid organizationId, int zIndex, CancellationToken ct)

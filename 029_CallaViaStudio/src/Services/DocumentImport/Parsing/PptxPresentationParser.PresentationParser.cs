@@ -177,7 +177,7 @@ public sealed partial class PptxPresentationParser
             // sinθ·cosθ is 0 at multiples of 90°. Placement is still written, but the shape stays
             // a rotated rectangle.
             if (Math.Abs((scaleX * scaleX - scaleY * scaleY) * childSin * childCos) > 1e-3)
-                acdi.LogWarning(
+                _logger.LogWarning(
                     "Anisotropic group transform contains shear that cannot be represented by an editable element.");
             // Bounds are stored as fractions of the slide size. Each group level therefore
             // rewrites them in place, and nested groups must be applied innermost first.
@@ -192,7 +192,7 @@ public sealed partial class PptxPresentationParser
             };
         }
         if (horizontalFlip || verticalFlip)
-            acdi.LogWarning(
+            _logger.LogWarning(
                 "Group reflection changes placement; reflected glyphs/images are not supported.");
     }
 
@@ -202,7 +202,7 @@ public sealed partial class PptxPresentationParser
         var stops = fill.GetFirstChild<GradientStopList>()?.Elements<GradientStop>()
             .OrderBy(stop => stop.Position?.Value ?? 0).Take(257).ToArray();
         if (stops is null || stops.Length is < 2 or > 256) {
-            acdi.LogWarning("Unsupported PPTX gradient geometry or stop count.");
+            _logger.LogWarning("Unsupported PPTX gradient geometry or stop count.");
             return null;
         }
         var ns = (System.Xml.Linq.XNamespace)"http://www.w3.org/2000/svg";
@@ -226,7 +226,7 @@ public sealed partial class PptxPresentationParser
         } else {
             node = CreateCircularGradient(fill, width, height);
             if (node is null) {
-                acdi.LogWarning("Unsupported PPTX path gradient geometry.");
+                _logger.LogWarning("Unsupported PPTX path gradient geometry.");
                 return null;
             }
         }
@@ -237,7 +237,7 @@ public sealed partial class PptxPresentationParser
         // the bounding box.
         node.SetAttributeValue("gradientUnits", "userSpaceOnUse");
         foreach (var stop in stops) {
-            string? color = colorCtx?.ResolveColorContainer(stop);
+            string? color = _colorCtx?.ResolveColorContainer(stop);
             // An unresolvable stop color aborts the whole gradient rather than dropping that stop.
             if (color is null) throw new InvalidDataException("Cannot resolve PPTX gradient stop color.");
             node.Add(new System.Xml.Linq.XElement(ns + "stop",
@@ -325,7 +325,7 @@ public sealed partial class PptxPresentationParser
         string key = $"import/{organizationId}/{Guid.NewGuid():N}.svg";
         using var output = new MemoryStream(System.Text.Encoding.UTF8.GetBytes(
             svg.ToString(System.Xml.Linq.SaveOptions.DisableFormatting)));
-        await acdh.UploadObjectAsync(key, output, "image/svg+xml", ct);
+        await _storage.UploadObjectAsync(key, output, "image/svg+xml", ct);
         return key;
     }
 }
