@@ -6,5 +6,6 @@ namespace CallaVia.Studio.Models;
 public enum PdfImportMode
 {
     EditableObjects,
-    PageImages
+    PageImages,
+    VectorOnly = EditableObjects
 }

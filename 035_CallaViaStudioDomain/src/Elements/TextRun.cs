@@ -60,20 +60,20 @@ public sealed record TextRun(
     /// Bold never lowers the weight: with inherited 300 it gives 700, with inherited 900 it keeps
     /// 900. An explicit FontWeight wins over both.
     /// </summary>
-    public int ResolveWeight(int inherited) => FontWeight ?? (Bold ? Math.Max(700, inherited) : inherited);
+    public int ResolveWeight(int inherited = 400) => FontWeight ?? (Bold ? Math.Max(700, inherited) : inherited);
     /// <summary>
     /// Any slant other than Normal counts as italic, so an oblique FontSlant also reports true.
     /// </summary>
-    public bool ResolveItalic(bool inherited) => ResolveSlant(inherited ? TextFontSlant.Italic : TextFontSlant.Normal) != TextFontSlant.Normal;
+    public bool ResolveItalic(bool inherited = false) => ResolveSlant(inherited ? TextFontSlant.Italic : TextFontSlant.Normal) != TextFontSlant.Normal;
     /// <summary>
     /// Precedence is FontSlant, then ItalicOverride (true gives Italic, false forces Normal), then
     /// the Italic flag; Italic false falls back to inherited rather than forcing Normal.
     /// </summary>
-    public TextFontSlant ResolveSlant(TextFontSlant inherited) => FontSlant ?? (ItalicOverride is { } value ? value ? TextFontSlant.Italic : TextFontSlant.Normal : Italic ? TextFontSlant.Italic : inherited);
+    public TextFontSlant ResolveSlant(TextFontSlant inherited = TextFontSlant.Normal) => FontSlant ?? (ItalicOverride is { } value ? value ? TextFontSlant.Italic : TextFontSlant.Normal : Italic ? TextFontSlant.Italic : inherited);
     /// <summary>
     /// Without an override the Underline flag can only add underline; it cannot clear an inherited
     /// one.
     /// </summary>
-    public bool ResolveUnderline(bool inherited) => UnderlineOverride ?? (inherited || Underline);
-    public bool ResolveStrikethrough(bool inherited) => Strikethrough ?? inherited;
+    public bool ResolveUnderline(bool inherited = false) => UnderlineOverride ?? (inherited || Underline);
+    public bool ResolveStrikethrough(bool inherited = false) => Strikethrough ?? inherited;
 }

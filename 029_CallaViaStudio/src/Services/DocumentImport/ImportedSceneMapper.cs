@@ -84,7 +84,7 @@ internal sealed class ImportedSceneMapper
                 // counter. The loop also handles a derived ID that itself collides.
                 while (!usedSceneIds.Add(scene.Metadata.Id))
                 {
-                    scene.Metadata.Id = StableWireIdentity.ToInternalGuid(
+                    scene.Metadata.Id = StableSerializedIdentity.ToInternalGuid(
                         $"duplicate-slide:{originalId:N}:{++collision}");
                 }
                 if (scene.Metadata.Id != originalId)
@@ -113,7 +113,7 @@ internal sealed class ImportedSceneMapper
         var metadata = new SceneMetadata
         {
             Id = _identity == ImportedIdentity.PreserveSource
-                ? StableWireIdentity.ToInternalGuid(slide.SourceId ?? $"imported-slide:{slideNo}:{slide.Name}")
+                ? StableSerializedIdentity.ToInternalGuid(slide.SourceId ?? $"imported-slide:{slideNo}:{slide.Name}")
                 : Guid.NewGuid(),
             Title = string.IsNullOrWhiteSpace(slide.Name) ? $"Слайд {slideNo}" : slide.Name!,
             Size = new Size2D(CanvasWidth, CanvasHeight),
@@ -355,7 +355,7 @@ internal sealed class ImportedSceneMapper
                     : (animation.DurationMs > 0 ? animation.DurationMs : 500)),
                 TimeSpan.FromMilliseconds(Math.Max(0, animation.DelayMs)),
                 MapTrigger(animation.Trigger),
-                easing: animation.Easing,
+                easingOverride: animation.Easing,
                 playbackMode: animation.PlaybackMode);
             PresetMaterializer.Apply(entry, preset, element);
             scene.AnimationStore.AddEntry(entry);

@@ -73,6 +73,13 @@ internal static class VlspRichTextParser
     /// <summary>
     /// Removes uniform element opacity because native layers only expose a whole-layer fraction.
     /// </summary>
+    /// <summary>
+    /// A run carrying a baseline shift (sup/sub) or letter spacing has effects the native run list
+    /// does not draw, so its HTML is kept beside the runs.
+    /// </summary>
+    internal static bool RequiresUnsupportedRichFormatting(TextRun run) =>
+        run.BaselineShift != 0f || run.LetterSpacing is not null;
+
     internal static string ExtractUniformOpacity(string html, out float opacity)
     {
         opacity = 1f;

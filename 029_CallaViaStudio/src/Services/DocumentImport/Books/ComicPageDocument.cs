@@ -79,7 +79,7 @@ internal sealed class ComicPageDocument : IBookPageDocument
     internal ComicPageDocument(string path, CancellationToken cancellationToken)
     {
         BookImportLimits.ValidateFile(path);
-        _archive = ArchiveFactory.OpenArchive(path);
+        _archive = ArchiveFactory.Open(path, new SharpCompress.Readers.ReaderOptions());
         try
         {
             var entries = new List<IArchiveEntry>();

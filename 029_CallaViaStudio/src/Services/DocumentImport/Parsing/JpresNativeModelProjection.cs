@@ -1,3 +1,4 @@
+using CallaVia.Studio.Domain.Serialization;
 using CallaVia.Studio.Domain.Elements;
 using CallaVia.Studio.Domain.Project;
 
@@ -25,7 +26,7 @@ internal static class JpresNativeModelProjection
                 // Bounds are normalised to a 1920x1080 frame; group id is written as empty when
                 // absent so the key is always present.
                 projected.Add(new Element {
-                    Id = StableWireIdentity.ToInternalGuid(source.Id), SourceId = source.Id, SlideId = scene.Metadata.Id,
+                    Id = StableSerializedIdentity.ToInternalGuid(source.Id), SourceId = source.Id, SlideId = scene.Metadata.Id,
                     Type = ElementType.Model3D, Bounds = new ElementBounds(source.Bounds.X / 1920.0, source.Bounds.Y / 1080.0,
                     source.Bounds.Width / 1920.0, source.Bounds.Height / 1080.0, source.Rotation), IsVisible = source.IsVisible,
                     Opacity = source.Opacity, ZIndex = source.ZIndex, PropertiesJson = System.Text.Json.JsonSerializer.Serialize(

@@ -56,6 +56,7 @@ internal static class JpresSourceData
             Width = X("Width") * CanvasWidth,
             Height = X("Height") * CanvasHeight,
             ZIndex = (int)X("ZIndex", fallbackZIndex),
+            Rotation = X("Rotation"),
             Opacity = X("Opacity", 1),
             IsVisible = visible,
             Properties = new Dictionary<string, object>
@@ -108,6 +109,7 @@ internal static class JpresSourceData
             currentProperties["_groupPath"] = path.EnumerateArray().Select(item => item.GetString()).ToList();
         element.RestoreCopiedSerializationData(new SceneElementDto
         {
+            Id = element.Id, Type = string.Empty, X = 0, Y = 0, Width = 0, Height = 0, ZIndex = 0, Rotation = 0,
             Properties = currentProperties,
             ResourceKeys = [.. element.Properties.ResourcePropertyKeys,
                 .. element.Properties.ResourcePropertyKeys.Select(key => BaselineKey + "." + key)]
@@ -130,9 +132,11 @@ internal static class JpresSourceData
         scene.RestoreCopiedSerializationData(new SceneDto
         {
             Id = scene.Metadata.Id.ToString(),
+            Title = scene.Metadata.Title,
+            Properties = [],
             Speaker = scene.Metadata.Speaker,
             ExtensionData = data,
-            Elements = [.. scene.Elements.Select(element => new SceneElementDto { Id = element.Id })]
+            Elements = [.. scene.Elements.Select(element => new SceneElementDto { Id = element.Id, Type = string.Empty, X = 0, Y = 0, Width = 0, Height = 0, ZIndex = 0, Rotation = 0 })]
         }, scene.Elements.ToDictionary(element => element.Id, element => element.Id, StringComparer.Ordinal));
     }
 

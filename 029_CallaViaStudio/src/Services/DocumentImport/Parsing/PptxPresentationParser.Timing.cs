@@ -145,7 +145,7 @@ public sealed partial class PptxPresentationParser
                 TimeSpan.FromMilliseconds(pptx.Duration),
                 TimeSpan.FromMilliseconds(pptx.Delay),
                 trigger,
-                Id: pptx.Id)
+                id: pptx.Id)
             {
                 ReferenceEntryId = pptx.ReferenceEntryId,
                 Timing = pptx.Timing ?? AnimationTimingOptions.Default

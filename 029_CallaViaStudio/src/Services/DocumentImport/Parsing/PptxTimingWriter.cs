@@ -463,7 +463,7 @@ internal static partial class PptxTimingWriter
                 effect.Trigger switch { "click" => AnimationTrigger.Click, "after-previous" => AnimationTrigger.AfterPrevious,
                     "with-previous" => AnimationTrigger.WithPrevious, "after-animation" => AnimationTrigger.AfterAnimation,
                     "with-animation" => AnimationTrigger.WithAnimation, _ => AnimationTrigger.Auto },
-                Id: effect.Id)
+                id: effect.Id)
             {
                 Timing = effect.Timing,
                 Interaction = effect.Interaction,
