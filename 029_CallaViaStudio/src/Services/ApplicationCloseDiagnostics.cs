@@ -2,8 +2,6 @@ using Avalonia.Controls;
 
 namespace CallaVia.Studio.Services;
 
-internal enum ApplicationClosePhase { CloseRequested, ConfirmationRequested, ConfirmationCompleted, ShutdownStarted, ShutdownCompleted, Cancelled, Truncated }
-
 internal sealed record ApplicationCloseBreadcrumb(int Sequence, ApplicationClosePhase Phase, string Source, WindowCloseReason? CloseReason, bool? IsProgrammatic, bool? Cancelled, bool? ExitConfirmed, bool? ConfirmationOpen, bool? ConfirmationResult, bool? ShuttingDown, bool? ShutdownCompleted, bool WriteFailed);
 
 /// <summary>

@@ -1,5 +1,6 @@
 using System.Runtime.ExceptionServices;
 using CallaVia.Studio.Engine.Diagnostics;
+using CallaVia.Studio.Startup;
 
 namespace CallaVia.Studio.Services;
 

@@ -1,4 +1,6 @@
-namespace CallaVia.Studio.Services;
+using CallaVia.Studio.Services;
+
+namespace CallaVia.Studio.Startup;
 
 /// <summary>
 /// Serialises application retirement attempts and lets each registration wait for visible open work.

@@ -29,5 +29,7 @@ internal enum StreamingSecretVaultWriteResult
 {
     Written,
     AlreadyExists,
+    /// <summary>The same material is already stored under the id.</summary>
+    Current = AlreadyExists,
     Conflict
 }
