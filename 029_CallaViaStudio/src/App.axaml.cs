@@ -67,7 +67,7 @@ public partial class App : Application
         {
             var settings = AppSettings.Load();
             if (settings.Status != AppSettingsLoadStatus.Loaded && settings.Status != AppSettingsLoadStatus.Missing)
-                DiagnosticsLogger.Warn(nameof(App), AppSettingsDiagnostics.FormatLoad(settings));
+                DiagnosticsLogger.Warn(nameof(App), AppSettingsDiagnostics.FormatLoad(settings, StudioDataPaths.GetFilePath(AppSettings.FileName)));
             ApplyCultureAndTheme(settings.Settings);
 
             var services = new ServiceCollection();

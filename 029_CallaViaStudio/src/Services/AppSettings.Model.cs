@@ -151,7 +151,7 @@ public sealed class AppSettings : INotifyPropertyChanged
     // Cameras, audio and media
     public List<CameraPresetDto>? CameraPresets { get; set => Set(ref field, value); }
     public CameraCreationPreference? NewCameraPreference { get; set => Set(ref field, value); }
-    public CameraBackgroundSettings CameraBackground { get; set => Set(ref field, value ?? new()); } = new();
+    public CameraBackgroundSettings CameraBackground { get; set => Set(ref field, value ?? CameraBackgroundSettings.Default); } = CameraBackgroundSettings.Default;
     public bool GlobalChromakeyEnabled { get; set => Set(ref field, value); }
     public AudioMixerSettings AudioMixer { get; set => Set(ref field, value ?? new()); } = new();
     public DenoiseBackendKind DenoiseBackend { get; set => Set(ref field, value); } = DenoiseBackendKind.Auto;

@@ -8,6 +8,8 @@ enum AppSettingsLoadStatus
 {
     Loaded,
     Missing,
+    /// <summary>A clean first run: defaults, nothing on disk yet.</summary>
+    CleanDefaults = Missing,
     CorruptPreserved,
     CorruptPreservationFailed,
     Unreadable

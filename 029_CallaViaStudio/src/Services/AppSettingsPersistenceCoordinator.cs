@@ -111,8 +111,8 @@ public sealed class AppSettingsPersistenceCoordinator : IDisposable
             var failure = AppSettingsSaveResult.Failed(
                 "settings_snapshot_concurrent_change",
                 ex,
-                settingsPath: null,
-                backupCreated: false);
+                failureStage: null,
+                outcomeUncertain: false);
             PublishPersistenceFailure(failure);
             return failure;
         }

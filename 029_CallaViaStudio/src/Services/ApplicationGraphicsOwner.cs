@@ -27,7 +27,7 @@ internal sealed class ApplicationGraphicsOwner
         _initialize = initialize;
         _shutdown = shutdown;
         _sources = sources;
-        _owner = new SceneGraphicsOwner(onFailure: OnWorkerFailure);
+        _owner = new SceneGraphicsOwner(onWorkerFailure: OnWorkerFailure);
     }
     internal Task InitializeAsync()
     {
@@ -56,7 +56,7 @@ internal sealed class ApplicationGraphicsOwner
         try
         {
             failure = CaptureDiagnostic("[ApplicationGraphicsOwner] InitializeAsync");
-            try { await _owner.ScheduleAsync(() => ExecuteNativeAction(_initialize!, "initialize")).ConfigureAwait(false); }
+            try { await _owner.ScheduleAsync(() => ExecuteNativeAction(_initialize!, "initialize"), CancellationToken.None).ConfigureAwait(false); }
             catch (Exception exception) { failure = Combine(exception, failure); }
         }
         finally { ExitCallbackScope(callbackScope); }
@@ -187,7 +187,7 @@ internal sealed class ApplicationGraphicsOwner
                 // initialize; an initialize failure is recorded but does not skip shutdown.
                 try { await initialization.ConfigureAwait(false); }
                 catch (Exception exception) { failure = Combine(exception, failure); }
-                try { await _owner.ScheduleAsync(() => ExecuteNativeAction(_shutdown!, "shutdown")).ConfigureAwait(false); }
+                try { await _owner.ScheduleAsync(() => ExecuteNativeAction(_shutdown!, "shutdown"), CancellationToken.None).ConfigureAwait(false); }
                 catch (Exception exception) { failure = Combine(exception, failure); }
             }
             if (canReleaseNativeResources)
