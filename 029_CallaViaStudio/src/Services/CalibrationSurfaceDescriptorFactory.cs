@@ -13,7 +13,7 @@ internal static class CalibrationSurfaceDescriptorFactory
     /// Fails rather than throws for null screens, a blank path, an unresolved monitor, a screen
     /// match count other than one, or any exception from the inventory.
     /// </summary>
-    public static bool TryCreate(Monitor monitor, Screens screens,
+    public static bool TryCreate(CallaVia.Studio.Camera.Monitor monitor, Screens screens,
         out CalibrationSurfaceDescriptor? descriptor)
     {
         ArgumentNullException.ThrowIfNull(monitor);
@@ -22,7 +22,7 @@ internal static class CalibrationSurfaceDescriptorFactory
         try
         {
             if (!TryResolveCurrentMonitor(monitor, FFmpegMonitorManager.GetMonitorDevices(),
-                    out Monitor? currentMonitor) || currentMonitor == null)
+                    out CallaVia.Studio.Camera.Monitor? currentMonitor) || currentMonitor == null)
                 return false;
             // A screen matches only when its pixel position and size equal the monitor's rectangle
             // exactly.
@@ -47,18 +47,18 @@ internal static class CalibrationSurfaceDescriptorFactory
     /// inventory. A missing/duplicate path or a changed active rectangle remains
     /// unavailable instead of trusting either index position.
     /// </summary>
-    internal static bool TryResolveCurrentMonitor(Monitor frozenMonitor, IReadOnlyList<Monitor>? currentMonitors,
-        out Monitor? currentMonitor)
+    internal static bool TryResolveCurrentMonitor(CallaVia.Studio.Camera.Monitor frozenMonitor, IReadOnlyList<CallaVia.Studio.Camera.Monitor>? currentMonitors,
+        out CallaVia.Studio.Camera.Monitor? currentMonitor)
     {
         ArgumentNullException.ThrowIfNull(frozenMonitor);
         currentMonitor = null;
         // A null inventory means no fresh listing succeeded, so the monitor stays unresolved.
         if (string.IsNullOrWhiteSpace(frozenMonitor.Path) || currentMonitors == null) return false;
-        Monitor? match = null;
+        CallaVia.Studio.Camera.Monitor? match = null;
         int count = 0;
         for (int i = 0; i < currentMonitors.Count; i++)
         {
-            Monitor current = currentMonitors[i];
+            CallaVia.Studio.Camera.Monitor current = currentMonitors[i];
             // One null entry makes the whole inventory unusable rather than being skipped.
             if (current == null) return false;
             if (!string.Equals(current.Path, frozenMonitor.Path, StringComparison.OrdinalIgnoreCase)) continue;

@@ -10,5 +10,6 @@ enum GpuDeviceLossDetectionStartResult
     GpuUnavailable,
     NativeEventUnsupported,
     Failed,
+    RegistrationFailed,
     Starting
 }

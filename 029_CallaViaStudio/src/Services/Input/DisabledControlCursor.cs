@@ -84,6 +84,8 @@ internal static partial class DisabledControlCursor
         private readonly TopLevel _root;
         private IDisposable? _override;
         private IDisposable? _idleOverride;
+        private InputElement? _target;
+        private InputElement? _idleTarget;
 
         public State(TopLevel root)
         {

@@ -20,7 +20,7 @@ internal sealed class ProjectionCalibrationSession : ICalibrationSession
 {
     private readonly CalibrationProjectionLease _projection; private readonly ITouchCalibrationService _calibration;
     private readonly AppSettings _settings; private readonly IPointerSourceTracker _pointers;
-    private readonly Camera.Monitor _monitor; private readonly Windows.WindowsTouchBrokerClient? _broker;
+    private readonly Camera.Monitor _monitor; private readonly WindowsTouchBrokerClient? _broker;
     private readonly Action<string> _showError;
     private readonly Func<Camera.Monitor, Screens, CalibrationSurfaceDescriptor?> _describeSurface;
     private readonly int _columns; private readonly int _rows; private readonly string _boardId;
@@ -34,7 +34,7 @@ internal sealed class ProjectionCalibrationSession : ICalibrationSession
     internal ProjectionCalibrationSession(CalibrationProjectionLease projection,
         ITouchCalibrationService calibration, AppSettings settings, IPointerSourceTracker pointers,
         Camera.Monitor monitor, int columns, int rows,
-        Windows.WindowsTouchBrokerClient? broker, Action<string> showError,
+        WindowsTouchBrokerClient? broker, Action<string> showError,
         Func<Camera.Monitor, Screens, CalibrationSurfaceDescriptor?>? describeSurface = null)
     {
         // Grid is 2 to 7 columns by 2 to 5 rows; at least two per axis keeps the column and row
@@ -168,7 +168,7 @@ internal sealed class ProjectionCalibrationSession : ICalibrationSession
             };
             // Computing the grid before applying makes a degenerate point set fail here, before
             // anything is persisted.
-            _ = new TouchCalibrationGrid().Compute(data);
+            new TouchCalibrationGrid().Compute(data);
             _calibration.ApplyCalibration(data, _settings);
             _canRetrySave = false; _ = CloseObservedAsync();
         }

@@ -65,7 +65,7 @@ public sealed class RecordingPathSettingsService : INativeStudioSettings<Recordi
             _sessionStartedAt,
             takeOrigin?.RecordedAt.ToLocalTime() ?? DateTimeOffset.Now),
             groupBySession && _settings.GroupRecordingsByAppSession,
-            useTemplate: isTemplate);
+            isTemplate: isTemplate);
     }
 
     internal string GetSearchRoot()
@@ -229,7 +229,7 @@ public sealed class RecordingPathSettingsService : INativeStudioSettings<Recordi
                         : SettingsCommitPhases.Uncertain,
                     false,
                     SettingsDurabilityStates.NotAttempted,
-                    observersNotified: rollbackSucceeded,
+                    UiObserversNotified: rollbackSucceeded,
                     "recording_path_runtime_failed",
                     Capture());
             }
@@ -262,7 +262,7 @@ public sealed class RecordingPathSettingsService : INativeStudioSettings<Recordi
                     DateTimeOffset.UnixEpoch,
                     DateTimeOffset.UnixEpoch),
                 groupBySession: _settings.GroupRecordingsByAppSession,
-                useTemplate: change.Value.Mode is "template"));
+                isTemplate: change.Value.Mode is "template"));
         // A second check resolves with the real title and time, with session grouping forced on.
         RecordingOutputPathPolicy.EnsureLexicallySupported(
             ResolveForMode(
