@@ -8,6 +8,7 @@ using Avalonia.Threading;
 using global::CallaVia.Studio.Controls;
 using global::CallaVia.Studio.Engine.Diagnostics;
 using global::CallaVia.Studio.Models;
+using KeyBindingInputType = global::CallaVia.Studio.Models.InputType;
 
 public sealed class GlobalHotkeyService : IDisposable, IAsyncDisposable
 {

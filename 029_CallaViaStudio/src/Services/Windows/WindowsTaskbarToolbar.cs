@@ -1,7 +1,6 @@
 using System.ComponentModel;
 using System.Runtime.InteropServices;
 using Avalonia.Controls;
-using Avalonia.Controls.Win32Properties;
 using Avalonia.Threading;
 using CallaVia.Studio.Engine.Diagnostics;
 using CallaVia.Studio.Localization;
