@@ -1,4 +1,3 @@
-using CallaVia.Studio.Shared.Abstractions.Audio;
 
 namespace CallaVia.Studio.Audio;
 /// <summary>

@@ -134,7 +134,7 @@ public abstract class AudioChannelBase : IAudioChannel, INotifyPropertyChanged
         PersistentDeviceId = persistentDeviceId ?? device?.Path;
     }
 
-    protected void RaisePropertyChanged(string propName) => NotifyChanged(propName);
+    protected void RaisePropertyChanged([System.Runtime.CompilerServices.CallerMemberName] string propName = null) => NotifyChanged(propName);
 
     /// <summary>
     /// Ordered local-effect descriptors of this source.

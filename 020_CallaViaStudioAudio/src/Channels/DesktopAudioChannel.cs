@@ -7,7 +7,7 @@ namespace CallaVia.Studio.Audio.Channels;
 public sealed class DesktopAudioChannel : CaptureAudioChannel
 {
     public DesktopAudioChannel(string id, string name, AudioDevice device,
-        IAudioCaptureHandle handle, string persistentDeviceId = null)
+        IAudioCaptureHandle handle = null, string persistentDeviceId = null)
         : base(id, name, device, handle, persistentDeviceId) { }
 
     public override AudioChannelKind Kind => AudioChannelKind.DesktopAudio;

@@ -1,6 +1,7 @@
 using System.Collections.Specialized;
 using System.ComponentModel;
 using CallaVia.Studio.Audio.Filters;
+using CallaVia.Studio.Domain.Audio;
 using CallaVia.Studio.Domain.Elements;
 using CallaVia.Studio.Domain.Filters;
 

@@ -22,25 +22,27 @@ public static class AudioDenoiseBackendSelection
     /// </summary>
     public static IAudioDenoiseBackend Create(
         DenoiseBackendKind kind,
-        Func<DenoiseBackendKind, IAudioDenoiseBackend> maxine,
-        Func<IAudioDenoiseBackend> rnnoise,
-        Action<string> report)
+        Func<DenoiseBackendKind, IAudioDenoiseBackend> createMaxine,
+        Func<IAudioDenoiseBackend> createRnnoise,
+        Action<string> reportFallback)
     {
         if (kind == DenoiseBackendKind.Off)
             return new PassThroughDenoiseBackend();
 
-        if (kind is DenoiseBackendKind.Maxine or DenoiseBackendKind.MaxineMic or DenoiseBackendKind.MaxineDereverb)
-            return Prepare(() => maxine(kind));
+        if (kind is DenoiseBackendKind.Maxine or DenoiseBackendKind.MaxineMic or DenoiseBackendKind.MaxineDereverb
+            or DenoiseBackendKind.MaxineDenoise or DenoiseBackendKind.MaxineDenoiseDereverb
+            or DenoiseBackendKind.MaxineQuality or DenoiseBackendKind.MaxineSuperQuality)
+            return Prepare(() => createMaxine(kind));
 
         if (kind == DenoiseBackendKind.Rnnoise)
-            return Prepare(rnnoise);
+            return Prepare(createRnnoise);
 
         if (kind != DenoiseBackendKind.Auto)
             throw new ArgumentOutOfRangeException(nameof(kind));
 
         try
         {
-            return Prepare(() => maxine(DenoiseBackendKind.Maxine));
+            return Prepare(() => createMaxine(DenoiseBackendKind.Maxine));
         }
         catch (AudioDenoiseBackendRetirementException)
         {
@@ -48,10 +50,10 @@ public static class AudioDenoiseBackendSelection
         }
         catch (Exception maxineFailure)
         {
-            report($"Maxine AFX unavailable: {maxineFailure.Message}; trying RNNoise.");
+            reportFallback($"Maxine AFX unavailable: {maxineFailure.Message}; trying RNNoise.");
             try
             {
-                return Prepare(rnnoise);
+                return Prepare(createRnnoise);
             }
             catch (Exception rnnoiseFailure)
             {

@@ -60,10 +60,10 @@ public sealed class DeferredAudioDenoiseBackend : IAudioDenoiseBackend, INotifyP
     public string? RetirementFailureReason { get { lock (_gate) return _retirementFailure; } }
 
     public DeferredAudioDenoiseBackend(
-        Func<IAudioDenoiseBackend> factory, Action<string>? report = null)
+        Func<IAudioDenoiseBackend> factory, Action<string>? reportFallback = null)
     {
         _factory = factory ?? throw new ArgumentNullException(nameof(factory));
-        _report = report;
+        _report = reportFallback;
         lock (_gate)
             StartGeneration();
     }

@@ -1,6 +1,5 @@
 using System;
 using System.Threading;
-using CallaVia.Studio.Audio.Models;
 
 namespace CallaVia.Studio.Audio.Filters;
 
@@ -144,13 +143,13 @@ public sealed class CompressorFilter : AudioFilterBase
     /// Binds the source clip's tap and whether the timeline reaches that keyed source, called by the graph sync.
     /// Volatile write: the published tap is seen by the audio thread. No-op when both are unchanged.
     /// </summary>
-    public void BindSidechain(AudioSidechainTap? tap, bool keyed)
+    public void BindSidechain(AudioSidechainTap? tap, bool sourceExists)
     {
         // Rebinding the same tap with the same keyed flag leaves the reader position alone, so the
         // key stream is not re-primed.
-        if (ReferenceEquals(Volatile.Read(ref _sidechainTap), tap) && _sidechainKeyed == keyed) return;
+        if (ReferenceEquals(Volatile.Read(ref _sidechainTap), tap) && _sidechainKeyed == sourceExists) return;
         Volatile.Write(ref _sidechainTap, tap);
-        _sidechainKeyed = keyed;
+        _sidechainKeyed = sourceExists;
     }
 
     public override void Process(Span<float> samples, int sampleRate, int channels)

@@ -1,7 +1,6 @@
 using System;
 using System.Threading;
 using CallaVia.Studio.Audio.Denoise;
-using CallaVia.Studio.Audio.Models;
 using System.Collections.Concurrent;
 using System.ComponentModel;
 using System.Diagnostics;

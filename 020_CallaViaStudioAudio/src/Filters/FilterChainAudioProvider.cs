@@ -36,12 +36,12 @@ public sealed partial class FilterChainAudioProvider : IAudioBufferedProviderTim
     }
 
     public FilterChainAudioProvider(IAudioProvider inner, IList<IAudioFilter> filters, AudioSidechainTap? sidechain,
-        bool ownsInner = true)
+        bool ownsRaw = true)
     {
         _inner = inner ?? throw new ArgumentNullException(nameof(inner));
         _filters = filters ?? throw new ArgumentNullException(nameof(filters));
         _sidechain = sidechain;
-        _ownsInner = ownsInner;
+        _ownsInner = ownsRaw;
         _sidechainWriter = sidechain?.BeginWriter() ?? 0;
         _innerTimestamped = inner as IAudioProviderTimestamped;
         _innerBufferedTimestamped = inner as IAudioBufferedProviderTimestamped;

@@ -1,4 +1,3 @@
-using CallaVia.Studio.Shared.Abstractions.Application;
 using System.Collections.Generic;
 using NAudio.CoreAudioApi;
 using NAudio.CoreAudioApi.Interfaces;

@@ -8,7 +8,7 @@ namespace CallaVia.Studio.Audio.Windows;
 
 /// <summary>MMDevice-native audio device inventory backend.</summary>
 [SupportedOSPlatform("windows")]
-public sealed class WasapiAudioDeviceService : PollingAudioDeviceService
+public sealed class WasapiAudioDeviceService : PollingAudioDeviceService, IAudioDeviceService
 {
     // Endpoint notifications are debounced; the re-enumerated device lists
     // are published through a single snapshot swap.

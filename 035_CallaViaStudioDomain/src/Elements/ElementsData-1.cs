@@ -141,4 +141,8 @@ public enum AudioMonitoring
     Off,
     MonitorOnly,
     MonitorAndOutput,
+    /// <summary>Same as <see cref="Off"/>.</summary>
+    None = Off,
+    /// <summary>Same as <see cref="MonitorAndOutput"/>: heard at its level on the program output.</summary>
+    OnLevel = MonitorAndOutput,
 }
