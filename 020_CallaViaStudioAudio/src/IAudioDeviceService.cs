@@ -16,6 +16,9 @@ public interface IAudioDeviceService
 
     void Refresh();
 
+    /// <summary>Runs <see cref="Refresh"/> off the calling thread.</summary>
+    Task RefreshAsync() => Task.Run(Refresh);
+
     /// <summary>
     /// Fires only after a refresh that altered at least one list.
     /// </summary>
