@@ -1,0 +1,133 @@
+using System.Text.Json;
+using CallaVia.Studio.Audio;
+using CallaVia.Studio.Audio.Channels;
+using CallaVia.Studio.Audio.Filters;
+using Xunit;
+
+namespace CallaVia.Studio.Tests.Audio;
+
+public sealed class AudioMixerTests : IDisposable
+{
+    private static readonly AudioDevice MicA = new() { Name = "Mic A", Path = "in:a", IsInput = true };
+    private static readonly AudioDevice MicB = new() { Name = "Mic B", Path = "in:b", IsInput = true };
+    private readonly string _settingsPath = Path.Combine(Path.GetTempPath(), $"mixer-{Guid.NewGuid():N}.json");
+
+    public void Dispose() => File.Delete(_settingsPath);
+
+    [Fact]
+    public void TwoChannels_MixWithTheirGainAndMute()
+    {
+        using var mixer = NewMixer();
+        var a = mixer.AddMicrophone(MicA);
+        var b = mixer.AddMicrophone(MicB);
+        a.Volume = 0.5f;
+        b.Muted = true;
+
+        var mix = new float[8];
+        foreach (var channel in mixer.GetActiveAudioChannels())
+        {
+            var block = new float[8];
+            using var provider = (IDisposable)channel.CreateRecordingProvider("program");
+            Assert.Equal(8, ((IAudioProvider)provider).ReadSamples(block, 48000, 2));
+            var gain = channel.Muted ? 0f : channel.Volume;
+            for (var i = 0; i < mix.Length; i++) mix[i] += block[i] * gain;
+        }
+
+        Assert.All(mix, sample => Assert.Equal(0.25f, sample, 4));
+        Assert.True(((AudioChannelBase)b).Sidechain.SourceMuted);
+    }
+
+    [Fact]
+    public void Settings_SaveAndLoadThroughTheStore()
+    {
+        using (var mixer = NewMixer())
+        {
+            var a = mixer.AddMicrophone(MicA);
+            a.Volume = 0.25f;
+            a.Filters.Add(new GainFilter { GainDb = -6f });
+            mixer.AddMicrophone(MicB).Muted = true;
+            mixer.MasterVolume = 0.8f;
+            mixer.Save();
+        }
+
+        using var reloaded = NewMixer();
+        Assert.Equal(0.8f, reloaded.MasterVolume, 3);
+        var channels = reloaded.Channels;
+        Assert.Equal(2, channels.Count);
+        Assert.All(channels, channel => Assert.True(channel.IsAvailable));
+        Assert.Equal(0.25f, channels[0].Volume);
+        Assert.Equal(-6f, Assert.IsType<GainFilter>(Assert.Single(channels[0].Filters)).GainDb);
+        Assert.True(channels[1].Muted);
+        Assert.Equal("in:b", channels[1].Device.Path);
+    }
+
+    [Fact]
+    public void AddingTheSameEndpointTwice_IsRefused()
+    {
+        using var mixer = NewMixer();
+        mixer.AddMicrophone(MicA);
+        Assert.Throws<InvalidOperationException>(() => mixer.AddMicrophone(MicA));
+        Assert.Single(mixer.Channels);
+    }
+
+    [Fact]
+    public void ARowWhoseDeviceIsGone_LoadsUnavailable()
+    {
+        using (var mixer = NewMixer())
+        {
+            mixer.AddMicrophone(MicA);
+            mixer.Save();
+        }
+
+        using var reloaded = NewMixer(inputs: [MicB]);
+        var channel = Assert.Single(reloaded.Channels);
+        Assert.False(channel.IsAvailable);
+        Assert.Empty(reloaded.GetActiveAudioChannels());
+    }
+
+    private AudioMixerService NewMixer(AudioDevice[]? inputs = null) =>
+        new(new PollingAudioDeviceService(new Devices(inputs ?? [MicA, MicB])),
+            new ConstantCaptureFactory(), new JsonFileStore(_settingsPath), ownerContext: null);
+
+    private sealed class Devices(AudioDevice[] inputs) : IAudioDeviceEnumerator
+    {
+        public IReadOnlyList<AudioDevice> EnumerateInput() => inputs;
+        public IReadOnlyList<AudioDevice> EnumerateOutput() => [];
+    }
+
+    /// <summary>Settings persisted as the JSON the app writes.</summary>
+    private sealed class JsonFileStore(string path) : IAudioMixerSettingsStore
+    {
+        public AudioMixerSettings Current { get; } = File.Exists(path)
+            ? JsonSerializer.Deserialize<AudioMixerSettings>(File.ReadAllText(path))!
+            : new AudioMixerSettings();
+
+        public void Save() => File.WriteAllText(path, JsonSerializer.Serialize(Current));
+    }
+
+    /// <summary>Capture whose every consumer reads a constant 0.5.</summary>
+    private sealed class ConstantCaptureFactory : IAudioProviderFactory
+    {
+        public IAudioCaptureHandle CreateCaptureProvider(AudioEndpointIdentity identity) => new Handle();
+        public bool SupportsCaptureKind(AudioEndpointCaptureKind captureKind) => captureKind == AudioEndpointCaptureKind.Input;
+
+        private sealed class Handle : IAudioCaptureHandle
+        {
+            public bool IsRunning { get; private set; }
+            public void Start() => IsRunning = true;
+            public void Stop() => IsRunning = false;
+            public void Dispose() => IsRunning = false;
+            public IAudioProvider CreateConsumer(string consumerName) => new Constant();
+        }
+
+        private sealed class Constant : IAudioProvider
+        {
+            public bool IsActive => true;
+            public int ReadSamples(Span<float> buffer, int sampleRate, int channels)
+            {
+                buffer.Fill(0.5f);
+                return buffer.Length;
+            }
+        }
+    }
+}
