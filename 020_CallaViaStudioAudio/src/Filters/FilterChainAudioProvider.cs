@@ -9,7 +9,7 @@ namespace CallaVia.Studio.Audio.Filters;
 /// provider. Filter list is captured once on construction; live mutation of the ObservableCollection
 /// is supported via snapshot replacement. Safe to dispose — releases the held filters.
 /// </summary>
-public sealed partial class FilterChainAudioProvider : IAudioBufferedProviderTimestamped, IAudioReadDiscontinuitySource, IAudioReaderEpochSource, IAudioProviderLatency, IAudioProviderContinuationState, IAudioNonFiniteReport
+public sealed partial class FilterChainAudioProvider : IAudioBufferedProviderTimestamped, IAudioReadDiscontinuitySource, IAudioReaderEpochSource, IAudioProviderLatency, IAudioProviderContinuationState, IAudioNonFiniteReport, IDisposable
 {
     private readonly IAudioProvider _inner;
     private readonly IAudioProviderTimestamped? _innerTimestamped;
