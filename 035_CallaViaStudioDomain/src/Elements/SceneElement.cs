@@ -4,6 +4,7 @@ using System.Text.Json;
 using CallaVia.Studio.Domain.Filters;
 using CallaVia.Studio.Domain.Resources;
 using CallaVia.Studio.Domain.Serialization;
+using RayEnding = CallaVia.Studio.Domain.Elements.GeometricLineEnding;
 
 namespace CallaVia.Studio.Domain.Elements;
 
@@ -253,6 +254,10 @@ namespace CallaVia.Studio.Domain.Elements;
             get => _zIndex;
             set { if (_zIndex != value) { _zIndex = value; NotifyChanged(); } }
         }
+
+        public const int LayerHintBackground = 0;
+        public const int LayerHintContent = 1;
+        public const int LayerHintOverlay = 2;
 
         public int LayerHint
         {

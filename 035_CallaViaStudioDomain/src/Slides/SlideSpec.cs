@@ -18,3 +18,17 @@ public enum LayoutCategory
     /// </summary>
     Cover, Divider, Content, Quote, Data, Diagram, Closing,
 }
+
+/// <summary>
+/// One generated slide: which theme layout and palette to use, and the text for each slot role.
+/// </summary>
+public sealed record SlideSpec(
+    string LayoutId,
+    string PaletteId,
+    string? Title,
+    ImmutableDictionary<string, string> SlotValues,
+    string? Zone = null)
+{
+    /// <summary>The text for each slot role, as the template resolver reads it.</summary>
+    public ImmutableDictionary<string, string> SlotContent => SlotValues;
+}
