@@ -429,5 +429,5 @@ public sealed class DenoiseFilter : AudioFilterBase
     }
 
     /// <summary>Every backend kind, for a chooser.</summary>
-    public static DenoiseBackendKind[] BackendKinds { get; } = (DenoiseBackendKind[])Enum.GetValues(typeof(DenoiseBackendKind));
+    public static DenoiseBackendKind[] BackendKinds { get; } = Enum.GetValues<DenoiseBackendKind>().Distinct().ToArray();
 }

@@ -2,6 +2,7 @@ using System.Text.Json;
 using CallaVia.Studio.Audio;
 using CallaVia.Studio.Audio.Channels;
 using CallaVia.Studio.Audio.Filters;
+using CallaVia.Studio.Domain.Elements;
 using Xunit;
 
 namespace CallaVia.Studio.Tests.Audio;
@@ -14,27 +15,41 @@ public sealed class AudioMixerTests : IDisposable
 
     public void Dispose() => File.Delete(_settingsPath);
 
+    /// <summary>
+    /// The engine (019) sums the snapshot with each channel's volume and mute; 020 hands it the channels,
+    /// each reading its capture through its own filters, and feeds the sidechain silence while muted.
+    /// </summary>
     [Fact]
-    public void TwoChannels_MixWithTheirGainAndMute()
+    public void TwoChannels_ReachTheProgramSnapshotThroughTheirFilters_AndMuteSilencesTheSidechain()
     {
         using var mixer = NewMixer();
         var a = mixer.AddMicrophone(MicA);
         var b = mixer.AddMicrophone(MicB);
-        a.Volume = 0.5f;
+        a.Filters.Add(new GainFilter { GainDb = -6.0206f });
         b.Muted = true;
 
-        var mix = new float[8];
-        foreach (var channel in mixer.GetActiveAudioChannels())
-        {
-            var block = new float[8];
-            using var provider = (IDisposable)channel.CreateRecordingProvider("program");
-            Assert.Equal(8, ((IAudioProvider)provider).ReadSamples(block, 48000, 2));
-            var gain = channel.Muted ? 0f : channel.Volume;
-            for (var i = 0; i < mix.Length; i++) mix[i] += block[i] * gain;
-        }
+        Assert.Equal([a, b], mixer.GetActiveAudioChannels());
+        Assert.All(Read(a), sample => Assert.Equal(0.25f, sample, 3));
+        Assert.All(Read(b), sample => Assert.Equal(0.5f, sample, 3));
+        Assert.All(Peaks(a), peak => Assert.Equal(0.25f, peak, 3));
+        Assert.All(Peaks(b), peak => Assert.Equal(0f, peak));
+    }
 
-        Assert.All(mix, sample => Assert.Equal(0.25f, sample, 4));
-        Assert.True(((AudioChannelBase)b).Sidechain.SourceMuted);
+    private static float[] Read(IAudioChannel channel)
+    {
+        var block = new float[8];
+        var provider = channel.CreateRecordingProvider("program");
+        Assert.Equal(8, provider.ReadSamples(block, 48000, 2));
+        ((IDisposable)provider).Dispose();
+        return block;
+    }
+
+    private static float[] Peaks(IAudioChannel channel)
+    {
+        var peaks = new float[4];
+        long position = 0;
+        Assert.Equal(4, ((AudioChannelBase)channel).Sidechain.Read(ref position, peaks, out _));
+        return peaks;
     }
 
     [Fact]
@@ -45,6 +60,8 @@ public sealed class AudioMixerTests : IDisposable
             var a = mixer.AddMicrophone(MicA);
             a.Volume = 0.25f;
             a.Filters.Add(new GainFilter { GainDb = -6f });
+            a.AudioTrackMask = 0b101;
+            a.Monitoring = AudioMonitoring.MonitorOnly;
             mixer.AddMicrophone(MicB).Muted = true;
             mixer.MasterVolume = 0.8f;
             mixer.Save();
@@ -57,6 +74,8 @@ public sealed class AudioMixerTests : IDisposable
         Assert.All(channels, channel => Assert.True(channel.IsAvailable));
         Assert.Equal(0.25f, channels[0].Volume);
         Assert.Equal(-6f, Assert.IsType<GainFilter>(Assert.Single(channels[0].Filters)).GainDb);
+        Assert.Equal(0b101, channels[0].AudioTrackMask);
+        Assert.Equal(AudioMonitoring.MonitorOnly, channels[0].Monitoring);
         Assert.True(channels[1].Muted);
         Assert.Equal("in:b", channels[1].Device.Path);
     }
