@@ -92,6 +92,10 @@ public enum AudioPacketFlags
     DataDiscontinuity = 1,
     Discontinuity = DataDiscontinuity,
     NoInputSignal = 2,
+    Silent = NoInputSignal,
+    TimestampError = 4,
+    /// <summary>The source set a flag that has no meaning here.</summary>
+    Unknown = 8,
 }
 
 /// <summary>Outcome of reading the device clock beside a packet.</summary>

@@ -62,6 +62,12 @@ public interface IAudioCaptureHandle : IDisposable
     IAudioProvider CreateConsumer(string consumerName);
 }
 
+/// <summary>Optional on a capture handle: reports that only part of the requested sources is captured.</summary>
+public interface IAudioCaptureCoverage
+{
+    bool HasPartialCapture { get; }
+}
+
 /// <summary>Opens capture handles for endpoint identities.</summary>
 public interface IAudioProviderFactory
 {
