@@ -2,7 +2,6 @@ using System.Threading;
 using global::FFmpeg.AutoGen;
 using CallaVia.Studio.Camera.Abstractions;
 using CallaVia.Studio.Camera.FFmpeg;
-using CallaVia.Studio.Camera.Windows.MediaFoundation;
 
 namespace CallaVia.Studio.Camera;
 
@@ -28,6 +27,17 @@ public static class CameraSourceRegistry
 
 	public static ICameraD3D11FrameReader? CreateD3D11FrameReader()
 		=> _d3d11FrameReaderFactory?.Invoke();
+
+	/// <summary>
+	/// The last registration wins; with none, no device counts as taken.
+	/// </summary>
+	private static volatile Action<string?, string?>? _deviceAvailabilityCheck;
+
+	public static void RegisterDeviceAvailabilityCheck(Action<string?, string?> check)
+	{
+		ArgumentNullException.ThrowIfNull(check);
+		_deviceAvailabilityCheck = check;
+	}
 
 	/// <summary>注册原生相机源构建工厂（同类型幂等）</summary>
 	public static void Register(ICameraSourceFactory factory)
@@ -127,7 +137,7 @@ public static class CameraSourceRegistry
 	/// <summary>原生后端独占前哨：设备被占用即抛</summary>
 	internal static void ThrowIfDeviceUnavailable(string? devicePath, string? deviceName)
 	{
-		MfSessionDeviceReservation.ThrowIfUnavailable(devicePath, deviceName);
+		_deviceAvailabilityCheck?.Invoke(devicePath, deviceName);
 	}
 
 	/// <summary>格式自报原生后端 → 优先该后端</summary>

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 
 using FFmpeg.AutoGen;
-using CallaVia.Studio.Camera.Windows;
-using CallaVia.Studio.Camera.Mac;
 using CallaVia.Studio.Camera.FFmpeg;
 
 namespace CallaVia.Studio.Camera;

@@ -17,6 +17,8 @@ public sealed class MediaFoundationCameraFactory : ICameraSourceFactory
     {
         _lowLatency = lowLatency;
         _hardwareTransforms = hardwareTransforms;
+        // The registry checks Media Foundation's device claims before any factory opens a device.
+        CameraSourceRegistry.RegisterDeviceAvailabilityCheck(MfSessionDeviceReservation.ThrowIfUnavailable);
     }
 
     /// <summary>
