@@ -5,4 +5,5 @@ namespace CallaVia.Studio.Camera.Abstractions;
 /// </summary>
 public enum CameraFrameLeaseCapabilityFailure : int {
     BorrowedMemoryLeaseRequired = 0,
+    MissingLeaseOwner = 1,
 }

@@ -32,6 +32,14 @@ public enum GpuD3D11AiMaskProcessStatus
     Reused,
     Disabled,
     Failed,
+    None,
+    Processed,
+    Pending,
+    Ready,
+    Closed,
+    TemporarySkip,
+    Reconfiguring,
+    PortableFallbackRequired,
 }
 
 public enum GpuD3D11AiMaskDiagnostic
@@ -48,4 +56,16 @@ public enum GpuD3D11AiMaskDiagnostic
     D3D11OutputMapFailed,
     D3D11OutputTransferFailed,
     D3D11OutputUnmapFailed,
+    InvalidInput,
+    MaskNotReady,
+    ProviderCapacityExceeded,
+    ReflectionFailed,
+    RejectedDefaultDevice,
+    ResourceAllocationFailed,
+    RetiredWithoutInference,
+    StageClosed,
+    StaleOutput,
+    StaleResources,
+    UnavailableFeature11_1,
+    VersionOverflow,
 }

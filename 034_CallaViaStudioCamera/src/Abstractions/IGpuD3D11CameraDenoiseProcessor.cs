@@ -29,6 +29,10 @@ public enum GpuD3D11CameraDenoiseStatus
     Reused,
     Disabled,
     Failed,
+    Processed,
+    ReusePreviousOutput,
+    Unavailable,
+    Disposed,
 }
 
 public enum GpuD3D11CameraDenoiseDiagnostic
@@ -54,4 +58,21 @@ public enum GpuD3D11CameraDenoiseDiagnostic
     ResetFailed,
     UnsupportedResolution,
     ProviderUnavailable,
+    Cancelled,
+    DeviceRetired,
+    Disabled,
+    Disposed,
+    Fault,
+    Initializing,
+    InputVersionMismatch,
+    InvalidInput,
+    NotApplicable,
+    ProviderBusy,
+    ResourceChanged,
+    ResourceInvalid,
+    StageInactive,
+    UnborrowedInput,
+    Unexpected,
+    Unsupported,
+    VersionInvalid,
 }

@@ -13,5 +13,8 @@ public enum CameraBackgroundMode
     Blur = 1,
     Solid = 2,
     Image = 3,
-    Media = 4
+    Media = 4,
+    GreenScreen = 5,
+    RemoveBackgroundBlur = Blur,
+    MediaOverlay = Media
 }

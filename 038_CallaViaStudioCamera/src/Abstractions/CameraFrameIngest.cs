@@ -1,7 +1,7 @@
 namespace CallaVia.Studio.Camera.Abstractions;
 
 /// <summary>One received frame's measured CPU work, so ingest stops being one number.</summary>
-public readonly record struct CameraFrameIngest(string InputFormat, CameraFrameProcessing Processing)
+public record struct CameraFrameIngest(string InputFormat, CameraFrameProcessing Processing)
 {
     /// <summary>
     /// Maps the host-frame work an FFmpeg graph performed to the frame

@@ -1,67 +1,6 @@
 namespace CallaVia.Studio.Camera.Abstractions;
 
 /// <summary>
-/// GPU 相机链路的实际选择。软件 CPU 兼容路径只能显式报告，不能冒充
-/// same-device 硬件路线。
-/// </summary>
-public enum CameraGpuRoute
-{
-    SameDeviceHardware,
-    SoftwareCpuFallback,
-    Rejected
-}
-
-/// <summary>
-/// 相机 GPU 兼容路径的稳定原因；当只有不透明 FFmpeg/D3D11 返回码可用时使用。
-/// </summary>
-public enum CameraGpuFallbackReason
-{
-    None,
-    SharedDeviceUnavailable,
-    AdapterMismatch,
-    DeviceIdentityMismatch,
-    DeviceEpochMismatch,
-    SetupFailed,
-    TransferFailed
-}
-
-/// <summary>
-/// 一个编码后端实际选择的 GPU 路由快照。
-/// </summary>
-public readonly record struct CameraGpuRouteSnapshot
-{
-    public CameraGpuRouteSnapshot(
-        CameraEncodedBackend backend,
-        CameraGpuRoute route,
-        CameraGpuFallbackReason fallbackReason,
-        long decoderAdapterLuid,
-        long rendererAdapterLuid,
-        ulong decoderDeviceEpoch)
-    {
-        Backend = backend;
-        Route = route;
-        FallbackReason = fallbackReason;
-        DecoderAdapterLuid = decoderAdapterLuid;
-        RendererAdapterLuid = rendererAdapterLuid;
-        DecoderDeviceEpoch = decoderDeviceEpoch;
-    }
-
-    public CameraEncodedBackend Backend { get; init; }
-    public CameraGpuRoute Route { get; init; }
-    public CameraGpuFallbackReason FallbackReason { get; init; }
-    public long DecoderAdapterLuid { get; init; }
-    public long RendererAdapterLuid { get; init; }
-    public ulong DecoderDeviceEpoch { get; init; }
-
-    /// <summary>
-    /// 只有显式共享 D3D11 设备上的硬件解码会上报该路线。
-    /// </summary>
-    public bool IsSameDeviceHardware
-        => Route == CameraGpuRoute.SameDeviceHardware &&
-           FallbackReason == CameraGpuFallbackReason.None;
-}
-
-/// <summary>
 /// 把解码端和目标端的 D3D11 设备绑定归约为可上报的路线。
 /// </summary>
 public static class CameraGpuRoutePolicy

@@ -1,6 +1,6 @@
 namespace CallaVia.Studio.Camera.Abstractions;
 
-internal readonly record struct CameraMfReaderReadRequest(
+internal record struct CameraMfReaderReadRequest(
     long Id,
     long EntryQpc,
     long? ReturnQpc,
@@ -9,7 +9,7 @@ internal readonly record struct CameraMfReaderReadRequest(
 /// <summary>
 /// Nullable fields stay null until the matching stage of the callback has been observed.
 /// </summary>
-internal readonly record struct CameraMfReaderSinkCallback(
+internal record struct CameraMfReaderSinkCallback(
     long Id,
     CameraMfReaderCallback RawCallback,
     long? AdmissionQpc,

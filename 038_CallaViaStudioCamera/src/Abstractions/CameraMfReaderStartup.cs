@@ -4,25 +4,25 @@ namespace CallaVia.Studio.Camera.Abstractions;
 /// Owns stable first-start Media Foundation integration counters without exposing
 /// raw device paths, callback arguments, PROPVARIANT contents, or service state.
 /// </summary>
-internal readonly record struct CameraMfReaderStartup
+internal record struct CameraMfReaderStartup
 {
-    internal long? ReservationAcquiredQpc { get; init; }
+    internal long? ReservationAcquiredQpc { get; set; }
 
-    internal long? SessionCreatedQpc { get; init; }
+    internal long? SessionCreatedQpc { get; set; }
 
-    internal long? MediaFoundationStartedQpc { get; init; }
+    internal long? MediaFoundationStartedQpc { get; set; }
 
-    internal long? SourceCreatedQpc { get; init; }
+    internal long? SourceCreatedQpc { get; set; }
 
-    internal long? ReaderCreatedQpc { get; init; }
+    internal long? ReaderCreatedQpc { get; set; }
 
-    internal long? NativeTypeSelectedQpc { get; init; }
+    internal long? NativeTypeSelectedQpc { get; set; }
 
-    internal long? OutputTypeSelectedQpc { get; init; }
+    internal long? OutputTypeSelectedQpc { get; set; }
 
-    internal CameraMfReaderReadRequest? FirstReadRequest { get; init; }
+    internal CameraMfReaderReadRequest? FirstReadRequest { get; set; }
 
-    internal CameraMfReaderReadRequest? SecondReadRequest { get; init; }
+    internal CameraMfReaderReadRequest? SecondReadRequest { get; set; }
 
     /// <summary>
     /// Null until a first read request is recorded.
@@ -33,9 +33,9 @@ internal readonly record struct CameraMfReaderStartup
 
     internal int? FirstReadHResult => FirstReadRequest?.HResult;
 
-    internal long ReadRequests { get; init; }
+    internal long ReadRequests { get; set; }
 
-    internal long ReadReturns { get; init; }
+    internal long ReadReturns { get; set; }
 
     /// <summary>
     /// Only the first two read requests are kept in detail; each request after that counts as one
@@ -44,13 +44,13 @@ internal readonly record struct CameraMfReaderStartup
     internal long ReadRequestTraceOverflows =>
         Math.Max(0, ReadRequests - 2);
 
-    internal CameraMfReaderCallback? FirstCallback { get; init; }
+    internal CameraMfReaderCallback? FirstCallback { get; set; }
 
-    internal CameraMfReaderSinkCallback? FirstSinkCallback { get; init; }
+    internal CameraMfReaderSinkCallback? FirstSinkCallback { get; set; }
 
-    internal CameraMfReaderSinkCallback? SecondSinkCallback { get; init; }
+    internal CameraMfReaderSinkCallback? SecondSinkCallback { get; set; }
 
-    internal long SinkCallbacks { get; init; }
+    internal long SinkCallbacks { get; set; }
 
     /// <summary>
     /// Same rule as read requests: two sink callbacks are traced, and every further one counts
@@ -59,21 +59,21 @@ internal readonly record struct CameraMfReaderStartup
     internal long SinkCallbackTraceOverflows =>
         Math.Max(0, SinkCallbacks - 2);
 
-    internal long? FirstSampleQpc { get; init; }
+    internal long? FirstSampleQpc { get; set; }
 
-    internal long? FirstValidatedQpc { get; init; }
+    internal long? FirstValidatedQpc { get; set; }
 
-    internal long? FirstPublishedQpc { get; init; }
+    internal long? FirstPublishedQpc { get; set; }
 
-    internal long? FlushRequestedQpc { get; init; }
+    internal long? FlushRequestedQpc { get; set; }
 
-    internal long? FlushReturnedQpc { get; init; }
+    internal long? FlushReturnedQpc { get; set; }
 
-    internal long? FlushAcknowledgedQpc { get; init; }
+    internal long? FlushAcknowledgedQpc { get; set; }
 
-    internal long? NativeCleanupCompletedQpc { get; init; }
+    internal long? NativeCleanupCompletedQpc { get; set; }
 
-    internal long? ReservationReleasedQpc { get; init; }
+    internal long? ReservationReleasedQpc { get; set; }
 }
 
 /// <summary>

@@ -4,7 +4,7 @@ using CallaVia.Studio.Core.Media;
 
 namespace CallaVia.Studio.Camera.Abstractions;
 
-public enum CameraCaptureBackend { None, DirectShow, FFmpeg, V4L2, AVFoundation, DeckLink, MediaFoundation }
+public enum CameraCaptureBackend { None, DirectShow, FFmpeg, V4L2, AVFoundation, DeckLink, MediaFoundation, Auto, Vfwcap, Unknown = None, Ffmpeg = FFmpeg }
 /// <summary>
 /// Bit flags, so a device can report both native backends at once; Unknown is the empty set.
 /// </summary>
@@ -16,22 +16,37 @@ public enum CameraCaptureSettings
     DecodeMode = 1 << 3, Buffering = 1 << 4, AutoRotation = 1 << 5,
     InputConnection = 1 << 6, CapturedAudioChannels = 1 << 7,
     SelectedAudioPair = 1 << 8,
+    FrameRate = 1 << 9, Rotation = 1 << 10, Focus = 1 << 11, Exposure = 1 << 12,
+    MirrorMode = 1 << 13, FormatFilter = 1 << 14, Resolution = 1 << 15, VideoInput = 1 << 16,
+    VideoSignal = 1 << 17, AudioInput = 1 << 18, AudioChannels = 1 << 19, Options = 1 << 20,
+    Debug = 1 << 21, State = 1 << 22, Telemetry = 1 << 23, Filters = 1 << 24,
+    ColorCorrection = 1 << 25, ColorMetadata = 1 << 26, DecodePreference = 1 << 27,
+    PixelFormat = 1 << 28, Vignetting = 1 << 29, WhiteBalance = 1 << 30,
     /// <summary>
     /// All must list every setting bit; a new setting left out of it is skipped by any code that
     /// masks with All.
     /// </summary>
     All = FpsMode | ColorSpace | ColorRange | DecodeMode | Buffering | AutoRotation |
-        InputConnection | CapturedAudioChannels | SelectedAudioPair
+        InputConnection | CapturedAudioChannels | SelectedAudioPair |
+        FrameRate | Rotation | Focus | Exposure | MirrorMode | FormatFilter | Resolution |
+        VideoInput | VideoSignal | AudioInput | AudioChannels | Options | Debug | State |
+        Telemetry | Filters | ColorCorrection | ColorMetadata | DecodePreference | PixelFormat |
+        Vignetting | WhiteBalance
 }
-public enum CameraDecodePreference { Auto, Software, Hardware }
-public enum CameraEncodedBackend { DirectShow, FFmpeg, MediaFoundation }
+public enum CameraDecodePreference { Auto, Software, Hardware, Cpu, Generic, HardwareOnly, RgbCpu }
+public enum CameraEncodedBackend { DirectShow, FFmpeg, MediaFoundation, D3D11Video, None }
 public enum CameraCpuFrameWork
 {
     Copy,
     PlanarRepack,
     Packed422ToNv12,
     SoftwareDecode,
-    FfmpegGraph
+    FfmpegGraph,
+    DeviceToPoolCopy,
+    PlaneSafetyClone,
+    RawPublicationCopy,
+    RingCopy,
+    SoftwareDecodeCopy
 }
 
 public enum CameraClockKind
@@ -40,7 +55,11 @@ public enum CameraClockKind
     DirectShowSample,
     MediaFoundationSample,
     DeckLinkStream,
-    DeckLinkHardware
+    DeckLinkHardware,
+    Monotonic,
+    MediaFoundation,
+    Qpc,
+    QueryPerformanceCounter
 }
 
 public enum CameraControlKind { Integer, Boolean, Menu }
@@ -85,7 +104,10 @@ public enum CameraDeviceReservationReason
 {
     ActiveCapture,
     NativeRetirement,
-    NativeCleanupFailed
+    NativeCleanupFailed,
+    NativeRetiring,
+    None,
+    Quarantined
 }
 
 /// <summary>
@@ -100,7 +122,17 @@ public enum CameraNativeRetirementStage
     NativeStop,
     NativeRelease,
     ComApartmentTail,
-    Quarantined
+    Quarantined,
+    None,
+    FlushRequested,
+    FlushCompleted,
+    WaitingForDrain,
+    StoppingSdk,
+    ReleasingNativeResources,
+    CleanupStarted,
+    CleanupCompleted,
+    OwnershipQuarantined,
+    Retired
 }
 
 [Flags]
@@ -116,7 +148,9 @@ public enum CameraRouteClass
     HostCopied = 1 << 2,
     CpuDecoded = 1 << 3,
     GpuDecoded = 1 << 4,
-    Readback = 1 << 5
+    Readback = 1 << 5,
+    CpuConvert = 1 << 6,
+    HardwareAllocated = 1 << 7
 }
 
 internal enum CameraD3D11FrameRetentionFailure
@@ -131,7 +165,7 @@ internal enum CameraD3D11FrameRetentionFailure
     AdmissionCapacity
 }
 
-public enum CameraNativeBackend { MediaFoundation, DeckLink }
+public enum CameraNativeBackend { MediaFoundation, DeckLink, Windows }
 
 /// <summary>
 /// Milestones are declared in the order a reader session passes through them, from reservation to
@@ -152,7 +186,22 @@ internal enum CameraMfReaderMilestone
     FlushReturned,
     FlushAcknowledged,
     NativeCleanupCompleted,
-    ReservationReleased
+    ReservationReleased,
+    Reservation,
+    Startup,
+    Open,
+    DeviceSource,
+    Reader,
+    NativeType,
+    OutputType,
+    FirstValidInput,
+    Publication,
+    FlushSubmitStarted,
+    FlushSubmitCompleted,
+    FlushReceived,
+    ReaderReleaseStarted,
+    ReaderReleaseCompleted,
+    Failure
 }
 
 internal enum CameraMfReaderEventKind
@@ -196,27 +245,44 @@ public enum CameraFrameProcessing
     CpuDecode,
     GpuDecode,
     GpuConversion,
-    GpuResident
+    GpuResident,
+    Converted,
+    CpuFallback,
+    CpuVideoConvert,
+    GpuTexture,
+    GpuVideoConvert,
+    HandoffCopy,
+    Preserved,
+    ReshapeForPlayback
 }
 
 public enum CameraTimestampConfidence { ArrivalOnly, RelativeCalibrated, HardwareCorrelated }
 
-public enum CameraGpuRoute { Unknown, SameDeviceHardware, SoftwareCpuFallback, Rejected }
+public enum CameraGpuRoute
+{
+    Unknown, SameDeviceHardware, SoftwareCpuFallback, Rejected, None, NativeVideo, CpuFallback,
+    CpuCopy, CpuRgbExplicit, CrossDeviceCopy, StagingCopy
+}
 
 public enum CameraGpuFallbackReason
 {
     None, SharedDeviceUnavailable, HardwareDecoderSetupFailed,
     UnsupportedHardwarePixelFormat, AdapterMismatch, DeviceIdentityMismatch,
     DeviceEpochMismatch, Reconfigured, DeviceLost, SourceStopped,
-    LeaseCapacityExhausted, SoftwareDecodeRequested
+    LeaseCapacityExhausted, SoftwareDecodeRequested, SetupFailed, TransferFailed,
+    CodecUnsupported, ConsumerRebound, ContextAttachFailed, CpuPixelWorkRequired, CpuRequested,
+    DecoderUnavailable, DeviceIdentityChanged, DeviceMismatch, DeviceRemoved, DeviceUnavailable,
+    GenericRequested, GpuDeviceUnavailable, KeyedMutexFailed, RuntimeFault,
+    TextureOutsideDecoderDevice, UnsupportedPixelFormat
 }
-
-public enum CameraGpuFilterRoute { DirectDecoderTexture, OneGpuIntermediate }
 
 public enum CameraFrameRejection
 {
     SizeMismatch, UnknownLayout, UnsupportedFormat, OddGeometry, NoDecodedFrame,
-    ConversionFailed, PublishRejected, NoInputSignal
+    ConversionFailed, PublishRejected, NoInputSignal, DecodeFailed, DimensionsInvalid,
+    DimensionsUnchanged, FormatNotAdmitted, InvalidArguments, InvalidDimensions, MalformedLayout,
+    NativeLayoutUnavailable, NoBuffer, NoNativeTexture, NoSignal, NotSameD3D11Device, OddPackedWidth,
+    StrideAmbiguous
 }
 
 /// <summary>

@@ -18,5 +18,9 @@ public enum CameraVideoConnection
     OpticalSdi = 1 << 2,
     Component = 1 << 3,
     Composite = 1 << 4,
-    SVideo = 1 << 5
+    SVideo = 1 << 5,
+    HdmiConsumer = Hdmi,
+    Auto = None,
+    DeviceDefault = None,
+    Unspecified = None
 }

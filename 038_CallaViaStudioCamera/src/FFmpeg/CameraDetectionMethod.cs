@@ -24,4 +24,6 @@ public enum CameraDetectionMethod
     /// 仅使用 DirectShow 库 DLL
     /// </summary>
     DirectShowLibOnly = 3,
+
+    DirectShow = 4,
 }
