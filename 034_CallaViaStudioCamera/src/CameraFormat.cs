@@ -23,7 +23,7 @@ public class CameraFormat : IEquatable<CameraFormat>, IComparable<CameraFormat>
     /// <summary>
     /// 像素格式（-1 = Auto，让系统自动选择）
     /// </summary>
-    public global::FFmpeg.AutoGen.AVPixelFormat PixelFormat { get; set; } = global::FFmpeg.AutoGen.AVPixelFormat.None;
+    public global::FFmpeg.AutoGen.AVPixelFormat PixelFormat { get; set; } = global::FFmpeg.AutoGen.AVPixelFormat.AV_PIX_FMT_NONE;
 
     /// <summary>
     /// 格式标识符（用于匹配）
@@ -58,7 +58,7 @@ public class CameraFormat : IEquatable<CameraFormat>, IComparable<CameraFormat>
     {
         // None means the system chooses the format, so it is shown as "Auto" instead of a native
         // name lookup.
-        string pixelFormatName = PixelFormat == global::FFmpeg.AutoGen.AVPixelFormat.None
+        string pixelFormatName = PixelFormat == global::FFmpeg.AutoGen.AVPixelFormat.AV_PIX_FMT_NONE
             ? "Auto"
             : global::FFmpeg.AutoGen.ffmpeg.av_get_pix_fmt_name(PixelFormat) ?? "Unknown";
         return $"{Width}x{Height} @ {FrameRate:F1} fps ({pixelFormatName})";
