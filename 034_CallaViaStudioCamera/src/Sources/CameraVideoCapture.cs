@@ -929,7 +929,7 @@ public class CameraVideoCapture
                                 _telemetry.RecordCpuWork(
                                     CameraCpuFrameWork.PlaneSafetyClone,
                                     (long)w * h * 3 / 2,
-                                    fallbackFrame: false);
+                                    ownershipConversion: false);
                                 // inputFrame differs from frm when PrepareCpuInput had to convert
                                 // the frame on the CPU.
                                 if (inputFrame != frm &&

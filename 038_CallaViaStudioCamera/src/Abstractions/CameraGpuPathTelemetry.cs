@@ -11,8 +11,8 @@ namespace CallaVia.Studio.Camera.Abstractions;
 /// </summary>
 public sealed class CameraGpuPathTelemetry
 {
-    private const int CpuWorkKinds = 5;
-    private const int RejectionKinds = 8;
+    private const int CpuWorkKinds = 10;
+    private const int RejectionKinds = 22;
 
     private long _activeDecodedFrameLeaseCount;
     private long _decoderGeneration;

@@ -1,7 +1,6 @@
 using FFmpeg.AutoGen;
 using CallaVia.Studio.Camera.Abstractions;
 using CallaVia.Studio.Core.Media;
-using CallaVia.Studio.Shared.Media;
 using System;
 
 namespace CallaVia.Studio.Camera.FFmpeg;

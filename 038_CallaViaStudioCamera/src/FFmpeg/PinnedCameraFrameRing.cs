@@ -129,7 +129,7 @@ internal sealed class PinnedCameraFrameRing : IDisposable, ICameraFrameLifetimeD
             return new CameraFrameLifetimeSnapshot(
                 retained,
                 blocked,
-                RingWriteLeases: 0,
+                OldGenerationGpuFrameSlots: 0,
                 blockedResources,
                 _activeReadLeaseCount,
                 oldestLeaseMs,
