@@ -23,8 +23,8 @@ public unsafe partial class ScreenCaptureSource
             if (formatCtx == null) throw new OutOfMemoryException("Could not allocate the screen capture input.");
             formatCtx->interrupt_callback.callback = _interruptDelegate;
             ffmpeg.avdevice_register_all();
-            var input = ffmpeg.av_find_input_format(_inputFormat)
-                ?? throw new NotSupportedException($"FFmpeg has no '{_inputFormat}' input device.");
+            var input = ffmpeg.av_find_input_format(_inputFormat);
+            if (input == null) throw new NotSupportedException($"FFmpeg has no '{_inputFormat}' input device.");
             SetOptions(&options);
             var open = ffmpeg.avformat_open_input(&formatCtx, _inputSource, input, &options);
             ThrowIfError(open, $"Failed to open {_inputFormat} '{_inputSource}'");
@@ -52,7 +52,7 @@ public unsafe partial class ScreenCaptureSource
             bgraFrame->height = Height;
             ThrowIfError(ffmpeg.av_frame_get_buffer(bgraFrame, 32), "Failed to allocate the BGRA frame");
             swsCtx = ffmpeg.sws_getContext(Width, Height, codecCtx->pix_fmt, Width, Height,
-                AVPixelFormat.AV_PIX_FMT_BGRA, (int)SwsFlags.SWS_BILINEAR, null, null, null);
+                AVPixelFormat.AV_PIX_FMT_BGRA, ffmpeg.SWS_BILINEAR, null, null, null);
             if (swsCtx == null) throw new InvalidOperationException("Could not create the screen capture scaler.");
 
             while (!token.IsCancellationRequested)
