@@ -2,7 +2,7 @@ using System.Runtime.InteropServices;
 using CallaVia.Studio.Camera.Abstractions;
 using global::FFmpeg.AutoGen;
 
-namespace CallaVia.Studio.Camera.Sources;
+namespace CallaVia.Studio.Camera.FFmpeg;
 
 /// <summary>
 /// Points FFmpeg's D3D11VA decoder at the renderer's own ID3D11Device, so decoded textures can be
