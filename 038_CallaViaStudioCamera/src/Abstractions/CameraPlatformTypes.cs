@@ -56,10 +56,12 @@ public enum CameraClockKind
     MediaFoundationSample,
     DeckLinkStream,
     DeckLinkHardware,
-    Monotonic,
-    MediaFoundation,
-    Qpc,
-    QueryPerformanceCounter
+    // Other names of the same two sample clocks: DirectShow stamps frames on the monotonic QPC
+    // stream clock, Media Foundation on QPC.
+    Monotonic = DirectShowSample,
+    Qpc = DirectShowSample,
+    MediaFoundation = MediaFoundationSample,
+    QueryPerformanceCounter = MediaFoundationSample
 }
 
 public enum CameraControlKind { Integer, Boolean, Menu }
