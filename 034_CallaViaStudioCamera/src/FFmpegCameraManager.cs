@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.Runtime.InteropServices;
 using CallaVia.Studio.Camera.FFmpeg;
-using CallaVia.Studio.Shared;
 using FFmpeg.AutoGen;
 
 namespace CallaVia.Studio.Camera;
@@ -21,14 +20,17 @@ public static unsafe class FFmpegCameraManager
         if (inputName is null)
             return null;
 
-        FFmpegInit.Initialise();
-        if (!FFmpegInit.IsAvailable)
+        try
         {
-            Trace.TraceWarning($"[FFmpegCameraManager] FFmpeg is unavailable; no cameras listed ({method}).");
+            ffmpeg.avdevice_register_all();
+        }
+        catch (Exception exception) when (exception is NotSupportedException or DllNotFoundException
+                                              or EntryPointNotFoundException)
+        {
+            Trace.TraceWarning($"[FFmpegCameraManager] FFmpeg is unavailable; no cameras listed ({method}): {exception.Message}");
             return [];
         }
 
-        ffmpeg.avdevice_register_all();
         var input = ffmpeg.av_find_input_format(inputName);
         var devices = new List<Device>();
         AVDeviceInfoList* list = null;
