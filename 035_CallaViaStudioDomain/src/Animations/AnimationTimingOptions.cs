@@ -10,6 +10,9 @@ public enum AnimationFillMode
     /// </summary>
     Hold,    // 结束时保持末值
     Reverse,
+    Transient,
+    Remove = Transient,
+    Restore = Transient,
 }
 
 /// <summary>

@@ -1,7 +1,5 @@
 namespace CallaVia.Studio.Domain.Input;
 
-using CallaVia.Studio.Domain.Geometry;
-
 /// <summary>Physical orientation state derived from the device descriptor, never device names.</summary>
 public enum CalibrationSurfaceRotation
 {
@@ -13,12 +11,14 @@ public enum CalibrationSurfaceRotation
     Portrait,
     LandscapeFlipped,
     PortraitFlipped,
+    Unknown = Unavailable,
 }
 
 public enum CalibrationDescriptorAvailability
 {
     Unavailable,
     Available,
+    Known = Available,
 }
 
 public enum CalibrationVerificationStatus
@@ -26,13 +26,10 @@ public enum CalibrationVerificationStatus
     Unverified,
     TouchVerified,
     Verified,
-}
-
-public enum CalibrationVerificationSampleStatus
-{
-    Accepted,
-    AwaitingRetry,
-    Rejected,
+    CoherentAndAcceptable,
+    IncludesCameraDistortion,
+    CameraSpaceVerified = Verified,
+    TouchOnlyVerified = TouchVerified,
 }
 
 public enum TouchCalibrationDensity

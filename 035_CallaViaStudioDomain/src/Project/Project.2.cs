@@ -23,6 +23,38 @@ namespace CallaVia.Studio.Domain.Project;
         Moved,
         Scaled,
         BulkUpdate,
+        AnimationEntriesChanged,
+        BackgroundChanged,
+        DurationChanged,
+        ElementNameChanged,
+        Geometry,
+        Launched,
+        LockChanged,
+        MaskChanged,
+        Rebuilt,
+        RemovedBulk,
+        Reordered,
+        Replaced,
+        Reset,
+        Restored,
+        SlideReplaced,
+        VisibilityChanged,
+        Animation = AnimationEntriesChanged,
+        ElementAdded = Added,
+        ElementOrderChanged = Reordered,
+        ElementsRemoved = Removed,
+        LayerOrderChanged = Reordered,
+        LayerZChanged = Reordered,
+        Modification = Modified,
+        Move = Moved,
+        Position = Moved,
+        Properties = Modified,
+        PropertiesChanged = Modified,
+        PropertyChanged = Modified,
+        Resize = Scaled,
+        SizeChanged = Scaled,
+        Updated = Modified,
+        ZOrderChanged = Reordered,
     }
 
     public enum NavigationKind
@@ -36,6 +68,27 @@ namespace CallaVia.Studio.Domain.Project;
         /// ordinary containment and preview commands remain Silent.
         /// </summary>
         RecordingDriven,
+        /// <summary>
+        /// Kind records how the scene was reached; the event's Direction separately records which way
+        /// the index moved, so handlers read both.
+        /// </summary>
+        Sequential,
+        Seek,
+        FinalStep,
+        Edit,
+        Previous,
+        Restore,
+        RevisionReplacement,
+        Transition,
+        Unknown,
+        Unnavigate,
+        Jump = Seek,
+        JumpToSlide = Seek,
+        ManualNext = Sequential,
+        Preview = InteractivePreview,
+        Recording = RecordingDriven,
+        UserNext = Sequential,
+        UserPreview = InteractivePreview,
     }
 
     public enum NavigationDirection
@@ -56,4 +109,10 @@ namespace CallaVia.Studio.Domain.Project;
         None = 0,
         Background = 1,
         Window = 2,
+        Speaker,
+        Full,
+        Foreground,
+        CssBackground = Background,
+        Off = None,
+        WindowSquare = Window,
     }
