@@ -86,7 +86,7 @@ sealed class DeckLinkCaptureSession
             _callbacks--;
             // Wakes the retirement worker, which waits on the same gate for the callback count to
             // drop to zero.
-            Monitor.PulseAll(_gate);
+            System.Threading.Monitor.PulseAll(_gate);
         }
     }
 
@@ -146,7 +146,7 @@ sealed class DeckLinkCaptureSession
                     return false;
                 }
                 // Clamped because Monitor.Wait takes an int; remaining is a long from TickCount64.
-                Monitor.Wait(_gate, (int)Math.Min(remaining, int.MaxValue));
+                System.Threading.Monitor.Wait(_gate, (int)Math.Min(remaining, int.MaxValue));
             }
             // A faulted SDK cannot prove a clean teardown: keeping ownership remains permanently fail-closed.
             return _cleanupCompleted;
@@ -189,7 +189,7 @@ sealed class DeckLinkCaptureSession
         // ends once admitted callbacks exit.
         lock (_gate)
             while (_callbacks != 0)
-                Monitor.Wait(_gate);
+                System.Threading.Monitor.Wait(_gate);
         // The SDK is stopped on the retirement worker with no managed lock held.
         if (Input is { } input)
         {
@@ -219,7 +219,7 @@ sealed class DeckLinkCaptureSession
         {
             _release = null;
             _cleanupCompleted = true;
-            Monitor.PulseAll(_gate);
+            System.Threading.Monitor.PulseAll(_gate);
         }
     }
 
@@ -232,7 +232,7 @@ sealed class DeckLinkCaptureSession
             _cleanupFailed = true;
             // The fail-closed owner entry stays registered, so the input remains quarantined.
             Diagnostics.Quarantine(error);
-            Monitor.PulseAll(_gate);
+            System.Threading.Monitor.PulseAll(_gate);
         }
     }
 }

@@ -77,8 +77,8 @@ internal sealed class MfCaptureSession : IMfSourceReaderSink
     /// </summary>
     internal bool TryEnterPublication(out PublicationScope scope)
     {
-        Monitor.Enter(_gate);
-        if (!AdmissionOpen) { Monitor.Exit(_gate); scope = default; return false; }
+        System.Threading.Monitor.Enter(_gate);
+        if (!AdmissionOpen) { System.Threading.Monitor.Exit(_gate); scope = default; return false; }
         scope = new(_gate); return true;
     }
 
@@ -127,7 +127,7 @@ internal sealed class MfCaptureSession : IMfSourceReaderSink
                 var remaining = deadline - Environment.TickCount64;
                 if (remaining <= 0) { _reservation.Diagnostics.RecordTimeout(); return false; }
                 // Clamped because Monitor.Wait takes an int, while the remaining time is a long.
-                Monitor.Wait(_gate, (int)Math.Min(remaining, int.MaxValue));
+                System.Threading.Monitor.Wait(_gate, (int)Math.Min(remaining, int.MaxValue));
             }
             return _cleanupCompleted;
         }
@@ -163,7 +163,7 @@ internal sealed class MfCaptureSession : IMfSourceReaderSink
         {
             // Decrement and pulse even if _onSample throws, or RunRetirement would wait forever.
             if (counted)
-                lock (_gate) { _callbacks--; Monitor.PulseAll(_gate); }
+                lock (_gate) { _callbacks--; System.Threading.Monitor.PulseAll(_gate); }
             if (sampled)
                 telemetry!.CompleteMfReaderCallback(DiagnosticsId, callbackId,
                     Stopwatch.GetTimestamp());
@@ -179,7 +179,7 @@ internal sealed class MfCaptureSession : IMfSourceReaderSink
                 CameraMfReaderMilestone.FlushReceived, arrived);
             // Set under _gate and pulsed so RunRetirement's flush wait wakes.
             _flushCompleted = true;
-            Monitor.PulseAll(_gate);
+            System.Threading.Monitor.PulseAll(_gate);
         }
     }
 
@@ -187,7 +187,7 @@ internal sealed class MfCaptureSession : IMfSourceReaderSink
     {
         // Admission is already closed, so the count only falls; the flush waits for every admitted
         // callback to return.
-        lock (_gate) while (_callbacks != 0) Monitor.Wait(_gate);
+        lock (_gate) while (_callbacks != 0) System.Threading.Monitor.Wait(_gate);
         if (requestFlush)
         {
             _reservation.Diagnostics.SetStage(CameraNativeRetirementStage.FlushRequested);
@@ -203,7 +203,7 @@ internal sealed class MfCaptureSession : IMfSourceReaderSink
         lock (_gate)
         {
             _reservation.Diagnostics.SetStage(CameraNativeRetirementStage.FlushCompleted);
-            while (!_flushCompleted) Monitor.Wait(_gate);
+            while (!_flushCompleted) System.Threading.Monitor.Wait(_gate);
         }
         _reservation.Diagnostics.SetStage(CameraNativeRetirementStage.CleanupStarted);
         _release(this);
@@ -221,7 +221,7 @@ internal sealed class MfCaptureSession : IMfSourceReaderSink
         Telemetry?.ObserveMfReaderMilestone(DiagnosticsId,
             CameraMfReaderMilestone.ReaderReleaseCompleted,
             Stopwatch.GetTimestamp());
-        lock (_gate) { _cleanupCompleted = true; Monitor.PulseAll(_gate); }
+        lock (_gate) { _cleanupCompleted = true; System.Threading.Monitor.PulseAll(_gate); }
     }
 
     private void MarkFailed(Exception error)
@@ -230,7 +230,7 @@ internal sealed class MfCaptureSession : IMfSourceReaderSink
         {
             _cleanupFailed = true;
             _reservation.Diagnostics.Quarantine(error);
-            Monitor.PulseAll(_gate);
+            System.Threading.Monitor.PulseAll(_gate);
         }
     }
 
@@ -239,7 +239,7 @@ internal sealed class MfCaptureSession : IMfSourceReaderSink
         /// <summary>
         /// A default scope has a null gate and exits nothing.
         /// </summary>
-        public void Dispose() { if (gate is not null) Monitor.Exit(gate); }
+        public void Dispose() { if (gate is not null) System.Threading.Monitor.Exit(gate); }
     }
 }
 
