@@ -3,6 +3,7 @@ using CallaVia.Studio.Camera.Abstractions;
 using CallaVia.Studio.Camera.FFmpeg;
 using CallaVia.Studio.Camera.Windows;
 using CallaVia.Studio.Camera.Windows.DeckLink;
+using CallaVia.Studio.Core.Media;
 
 namespace CallaVia.Studio.Camera;
 
@@ -41,7 +42,7 @@ public sealed class DirectShowCameraFactory : ICameraSourceFactory
 
 // Adapts the DirectShow source to the backend-neutral native surface
 // without changing its callback timing or method names.
-internal sealed class DirectShowCameraAdapter : ICameraFrameOwnerLeaseSource, ICameraRecoveryDispatcherConfigurable, ICameraRecoveryOutcomeSource, ICameraD3D11FramePublisher, ICameraPathTelemetrySource, ICameraD3D11DeviceConfigurable, ICameraRotationSource
+internal sealed class DirectShowCameraAdapter : ICameraFrameOwnerLeaseSource, INativeCameraSource, ICameraRecoveryDispatcherConfigurable, ICameraRecoveryOutcomeSource, ICameraD3D11FramePublisher, ICameraPathTelemetrySource, ICameraD3D11DeviceConfigurable, ICameraRotationSource
 {
     private readonly DirectShowVideoSource _source;
 
