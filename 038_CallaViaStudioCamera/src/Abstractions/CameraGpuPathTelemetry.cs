@@ -895,7 +895,7 @@ public sealed class CameraGpuPathTelemetry
     private static long First(long? previous, long qpc) =>
         previous.HasValue ? Math.Min(previous.Value, qpc) : qpc;
 
-    internal void BeginMfReaderSession(long sessionId, long? decoderGeneration)
+    internal void BeginMfReaderSession(long sessionId, long? decoderGeneration = null)
     {
         // A session id must be positive, because 0 is the "no session" marker that every observer
         // rejects.
