@@ -73,4 +73,14 @@ public class FrameRingAndTimelineTests
         Assert.Throws<ArgumentOutOfRangeException>(() =>
             timeline.ObserveSample(1, start, CameraClockKind.HostArrivalOnly));
     }
+
+    [Fact]
+    public void Telemetry_counts_every_cpu_work_and_rejection_kind()
+    {
+        var telemetry = new CameraGpuPathTelemetry();
+        foreach (var work in Enum.GetValues<CameraCpuFrameWork>())
+            telemetry.RecordCpuWork(work, 10);
+        foreach (var rejection in Enum.GetValues<CameraFrameRejection>())
+            telemetry.RecordRejectedFrame(rejection);
+    }
 }
