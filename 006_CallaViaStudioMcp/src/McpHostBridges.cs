@@ -263,4 +263,9 @@ public enum McpCanvasApplyState
 
     /// <summary>The request failed or applied only partially.</summary>
     FailedOrPartial,
+
+    CleanupConfirmedFailure = RolledBack,
+    NoMutation = Rejected,
+    UnresolvedFailure = FailedOrPartial,
+    Partial = FailedOrPartial,
 }

@@ -1,8 +1,4 @@
 using System.Collections.Immutable;
-using CallaVia.Studio.Core.Template;
-using CallaVia.Studio.Core.Template.Motion;
-using CallaVia.Studio.Core.Timeline;
-using CallaVia.Studio.Domain.MediaSources;
 using CallaVia.Studio.Domain.Slides;
 using CallaVia.Studio.Domain.Slides.Motion;
 

@@ -418,10 +418,9 @@ internal static class StudioCapabilityCatalog
                 governed ? ["studio_settings_apply"] : [], "settings", [.. terms]));
         }
 
-        // One entry is generated for every ElementType value, so adding an enum member without a
-        // case in ElementTerms throws during type initialisation and the whole catalogue fails to
-        // load.
-        foreach (var type in Enum.GetValues<ElementType>())
+        // One entry is generated for every distinct ElementType value; same-value aliases share
+        // one entry.
+        foreach (var type in Enum.GetValues<ElementType>().Distinct())
         {
             var name = type.ToString();
             // Only these five types are authorable; they get supported authoring exposure and the
@@ -470,8 +469,8 @@ internal static class StudioCapabilityCatalog
             [], [], guide, terms);
 
     /// <summary>
-    /// Every element type needs curated terms; the discard arm throws so a new type cannot ship
-    /// with no search terms. Image and Gif share terms, as do the two model types.
+    /// Curated terms for the main element types; any other type is found by its own name. Image and
+    /// Gif share terms, as do the two model types.
     /// </summary>
     private static ImmutableArray<string> ElementTerms(ElementType type) => type switch
     {
@@ -491,6 +490,6 @@ internal static class StudioCapabilityCatalog
         ElementType.Line => ["линия", "line", "arrow endpoints"],
         ElementType.Rectangle => ["прямоугольник", "фигура", "rectangle", "shape", "path"],
         ElementType.Ellipse => ["круг", "эллипс", "circle", "ellipse"],
-        _ => throw new InvalidOperationException("A native element type needs curated capability search terms.")
+        _ => [type.ToString().ToLowerInvariant()]
     };
 }

@@ -21,16 +21,13 @@ public sealed class ClipboardStateTools
     [Description("Read the Studio-owned element clipboard publication epoch/generation and active operation count. Requires inspection consent. No system clipboard read, text, resource paths or private document contents. A newer generation and zero active operations observe owned payload publication; they do not certify that the OS clipboard still contains it or that all storage retirement completed.")]
     public async Task<CallToolResult> GetState(CancellationToken cancellationToken = default)
     {
-        // The scope and depth limits are required by the diagnostics request shape. The
-        // clipboard_state action decides what is actually returned, and strings are capped at 64
-        // KiB.
+        // The tree and depth limits are the request shape's defaults; the clipboard_state
+        // operation decides what is actually returned.
         var result = await _bridge.ExecuteAsync(new McpUiDiagnosticsRequest(
-            Action: "clipboard_state",
-            Scope: "visual",
-            MaxDepth: 3,
-            MaxNodes: 100,
-            WaitForMs: 0,
-            MaxStringLength: 64 * 1024), cancellationToken).ConfigureAwait(false);
+            Operation: "clipboard_state",
+            Tree: "visual",
+            Depth: 3,
+            Limit: 100), cancellationToken).ConfigureAwait(false);
         return new CallToolResult
         {
             Content = [new TextContentBlock { Text = result.Data.GetRawText() }],

@@ -23,7 +23,7 @@ public sealed class ElementTools
         _mutationLock = mutationLock;
     }
 
-    [McpServerTool]
+    [McpServerTool(Name = "element_add_text")]
     [Description("Adds a text element to a slide. Returns the new element id.")]
     public async Task<string> AddText(
         [Description("Text content to display.")] string text,
@@ -97,7 +97,7 @@ public sealed class ElementTools
         }
     }
 
-    [McpServerTool]
+    [McpServerTool(Name = "element_delete")]
     [Description("Deletes an element from a slide. Routes through the undoable bridge — Ctrl+Z restores. Element id from project.get_state or whichever tool returned the id at creation.")]
     public async Task<string> Delete(
         [Description("Element id to remove.")] string elementId,

@@ -51,7 +51,9 @@ public sealed class MotionBatchTools(IMcpHostBridge bridge, McpPreviewAdmission 
             // The bound is 16384², larger than the 4096-per-axis and 16-megapixel limits in the
             // description; the tighter limits rest with the bridge.
             if (sheetPixels > (long)16_384 * 16_384) throw new ArgumentException("Contact sheet exceeds 16384 pixels per axis or 16 megapixels.");
-            McpMotionBatchResult result = await RequireBatch().PreviewMotionBatchAsync(compilation, new McpMotionBatchRequest(samplesJson, width, height, columns, 2_000), cancellationToken).ConfigureAwait(false);
+            List<McpMotionBatchSample> parsed = samples.RootElement.Deserialize<List<McpMotionBatchSample>>(JsonOptions)
+                ?? throw new ArgumentException("samplesJson must be an array.");
+            McpMotionBatchResult result = await RequireBatch().RenderMotionBatchAsync(compilation, new McpMotionBatchRequest(parsed, width, height, columns), cancellationToken).ConfigureAwait(false);
             return MotionAuthoringTools.Result(JsonSerializer.SerializeToElement(new
             {
                 ok = true,

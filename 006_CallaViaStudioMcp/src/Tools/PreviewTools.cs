@@ -28,7 +28,7 @@ public sealed class PreviewTools
         _bridge = bridge;
     }
 
-    [McpServerTool]
+    [McpServerTool(Name = "preview_snapshot_thumbnail")]
     [Description("Returns a PNG snapshot of a slide using the fast CPU thumbnail renderer. Covers text/shapes/ink/images/PDF; does NOT include live frame providers (camera/video/browser/screen capture). Use this for visual verification after mutating slides.")]
     public async Task<ImageContentBlock> SnapshotThumbnail(
         [Description("Slide id (Guid). Omit to snapshot the currently active slide.")]
@@ -64,7 +64,7 @@ public sealed class PreviewTools
         return ImageContentBlock.FromBytes(png, "image/png");
     }
 
-    [McpServerTool]
+    [McpServerTool(Name = "preview_snapshot_full")]
     [Description("Returns a PNG snapshot of the live preview render target via full D3D11 GPU readback. Includes everything the user sees: composition + live frame providers (camera, video, browser, screen capture). Heavier than snapshot_thumbnail (~30–100ms at 1080p) but matches the on-screen frame exactly. Windows only; returns an error on macOS/Linux until cross-platform readback is wired.")]
     public async Task<ImageContentBlock> SnapshotFull(
         [Description("Output width in px. 0 = native RT width. Max 7680.")]

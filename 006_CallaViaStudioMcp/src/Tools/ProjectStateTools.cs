@@ -28,7 +28,7 @@ public sealed class ProjectStateTools
         _bridge = bridge;
     }
 
-    [McpServerTool]
+    [McpServerTool(Name = "project_get_state")]
     [Description("Returns a snapshot of the current CallaVia project: title, slide list with ids/titles, and current slide index.")]
     public async Task<string> GetState(CancellationToken ct)
     {

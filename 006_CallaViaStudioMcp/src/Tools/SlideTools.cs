@@ -31,7 +31,7 @@ public sealed class SlideTools
         _mutationLock = mutationLock;
     }
 
-    [McpServerTool]
+    [McpServerTool(Name = "slide_add")]
     [Description("Adds an empty slide without template styling or validation. Returns the slide id. Use generate_from_spec for template decks, or populate elements explicitly and inspect a preview. Recorded as one undo command.")]
     public async Task<string> Add(
         [Description("Optional title for the new slide. If omitted, slide is created untitled.")] string? title = null,
@@ -57,7 +57,7 @@ public sealed class SlideTools
         finally { _mutationLock.Release(); }
     }
 
-    [McpServerTool]
+    [McpServerTool(Name = "slide_remove")]
     [Description("Removes the slide at the given id or zero-based index as one undo command. Returns the count of remaining slides.")]
     public async Task<string> Remove(
         [Description("Slide id (Guid string) — preferred.")] string? slideId = null,
@@ -90,7 +90,7 @@ public sealed class SlideTools
         finally { _mutationLock.Release(); }
     }
 
-    [McpServerTool]
+    [McpServerTool(Name = "slide_move")]
     [Description("Moves a slide from one position to another as one undo command. Both indices zero-based.")]
     public async Task<string> Move(
         [Description("Source slide index (zero-based) OR slide id.")] int? from = null,
@@ -125,7 +125,7 @@ public sealed class SlideTools
         finally { _mutationLock.Release(); }
     }
 
-    [McpServerTool]
+    [McpServerTool(Name = "slide_set_title")]
     [Description("Sets the title of a slide as one undo command. Slide title shows in the slides panel and project state output.")]
     public async Task<string> SetTitle(
         [Description("New title text. Empty string clears the title.")] string title,
@@ -184,7 +184,7 @@ public sealed class SlideTools
         return null;
     }
 
-    [McpServerTool]
+    [McpServerTool(Name = "slide_set_current")]
     [Description("Switches the currently active slide. Pass slide id (from slide.add or project.get_state) or zero-based index.")]
     public async Task<string> SetCurrent(
         [Description("Slide id (Guid string) — preferred.")] string? slideId = null,

@@ -43,8 +43,8 @@ public sealed class SubtitleJobTools(IMcpHostBridge bridge)
         // The returned result is the admission receipt; the job keeps running after this call
         // returns, and progress is read through a separate tool.
         return Result(await jobs.StartApplicationJobAsync(new McpApplicationJobRequest(
-                controlSession, operationId, kind, StateSchemaVersion: null,
-                LargeFileThresholdBytes: null, ParametersJson: parameters), cancellationToken)
+                controlSession, operationId, kind, DocumentToken: null,
+                ExpectedRevision: null, ParametersJson: parameters), cancellationToken)
             .ConfigureAwait(false));
     }
 

@@ -32,7 +32,7 @@ public sealed class UiControlTools(CallaVia.Studio.Mcp.UiDiagnostics.IMcpUiDiagn
     /// </summary>
     [ModelContextProtocol.Server.McpServerTool(Name = "ui_input", ReadOnly = false, Destructive = true, OpenWorld = false), Description("Request bounded native UI input: Click, Drag, Wheel, KeyDown, KeyUp or Text. Click accepts the existing null/left/right/middle button argument or strict JSON with button and modifiers, for example {\"button\":\"left\",\"modifiers\":\"Ctrl\"}; keyboard modifiers apply to both raw press and release without holding keyboard keys. Drag requires strict JSON with numeric fromX,fromY,toX,toY target-local fractions in [0,1] and integer steps in [1,32], distinct endpoints; optional finish is release (default), escape or captureLoss. Drag is one atomic gesture, maximum 38 raw events including cleanup. Cancel finishes require a live related capture owner, send no button-up and retire the dedicated pointer after capture-release acknowledgement. Escape sends native Escape down/up only to that already-focused capture owner without requesting focus; an unhandled cancellation fails. Wheel requires numeric x,y target-local fractions in [0,1], deltaX,deltaY in [-32,32] with a nonzero vector in Avalonia wheel units, and optional modifiers string None or a combination Ctrl+Shift+Alt+Meta. Pointer JSON is at most 256 characters, with no duplicate/unknown fields. Wheel sends one native raw event and up to 2 cleanup events, without requesting keyboard focus; application callbacks may change focus. Pointer input validates current scene/geometry/hit-test with no duration or sleeps. Requires an exact current node/control session and unique operationId. Dispatch is inside Avalonia, without OS input or foreground activation. Accepted dispatch is not asynchronous work completion. Read ui_get_operation after uncertainty; do not replay or retarget stale IDs.")]
     public Task<ModelContextProtocol.Protocol.CallToolResult> Input(string nodeId, string inputEvent, string controlSession, string operationId, string? arg = null, CancellationToken cancellationToken = default)
-        => ExecuteAsync(new CallaVia.Studio.Mcp.UiDiagnostics.McpUiDiagnosticsRequest("input", nodeId, Mode: inputEvent, Arg: arg, ControlSession: controlSession, OperationId: operationId), cancellationToken);
+        => ExecuteAsync(new CallaVia.Studio.Mcp.UiDiagnostics.McpUiDiagnosticsRequest("input", nodeId, Mode: inputEvent, Argument: arg, ControlSession: controlSession, OperationId: operationId), cancellationToken);
 
     /// <summary>
     /// The property value stays raw JSON; a null owner and a mode of "current" are forwarded as
@@ -48,7 +48,7 @@ public sealed class UiControlTools(CallaVia.Studio.Mcp.UiDiagnostics.IMcpUiDiagn
     /// </summary>
     [ModelContextProtocol.Server.McpServerTool(Name = "ui_set_pseudo_class", ReadOnly = false, Destructive = true, OpenWorld = false), Description("Temporarily set one supported Avalonia pseudo-class for a current node/control session and unique operationId. May change styles and application behavior. Expired IDs are never retargeted. Read ui_get_operation after uncertainty instead of replaying; ui_reset_changes only resets tracked temporary changes.")]
     public Task<ModelContextProtocol.Protocol.CallToolResult> SetPseudoClass(string nodeId, string pseudoClass, bool isActive, string controlSession, string operationId, CancellationToken cancellationToken = default)
-        => ExecuteAsync(new CallaVia.Studio.Mcp.UiDiagnostics.McpUiDiagnosticsRequest("set_pseudo_class", nodeId, ValueJson: isActive ? "true" : "false", Arg: pseudoClass, ControlSession: controlSession, OperationId: operationId), cancellationToken);
+        => ExecuteAsync(new CallaVia.Studio.Mcp.UiDiagnostics.McpUiDiagnosticsRequest("set_pseudo_class", nodeId, ValueJson: isActive ? "true" : "false", Argument: pseudoClass, ControlSession: controlSession, OperationId: operationId), cancellationToken);
 
     /// <summary>
     /// A null nodeId is forwarded as is, which requests a reset over the whole session rather than
@@ -75,8 +75,8 @@ public sealed class UiControlTools(CallaVia.Studio.Mcp.UiDiagnostics.IMcpUiDiagn
                 "resolve_resource",
                 nodeId,
                 Mode: theme,
-                Key: key,
-                Arg: keyKind,
+                ResourceKey: key,
+                Argument: keyKind,
                 ControlSession: controlSession,
                 OperationId: operationId), cancellationToken);
 

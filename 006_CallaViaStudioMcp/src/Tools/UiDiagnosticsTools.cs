@@ -164,7 +164,7 @@ public sealed class UiDiagnosticsTools(IMcpUiDiagnosticsBridge bridge)
         // and enabledElementsOnly. Renaming the local variables changes the JSON keys the bridge
         // receives.
         return ExecuteAsync(new McpUiDiagnosticsRequest("hit_test", NodeId: nodeId,
-            PayloadJson: JsonSerializer.Serialize(new { x, y, enabledElementsOnly })), cancellationToken);
+            ValueJson: JsonSerializer.Serialize(new { x, y, enabledElementsOnly })), cancellationToken);
     }
 
     [McpServerTool(Name = "ui_get_resources", ReadOnly = true, OpenWorld = false)]
@@ -179,14 +179,14 @@ public sealed class UiDiagnosticsTools(IMcpUiDiagnosticsBridge bridge)
     public Task<CallToolResult> GetAssets(string? prefix = null, int limit = 100, int offset = 0,
         bool refreshIds = false, CancellationToken cancellationToken = default)
         => ExecuteAsync(new McpUiDiagnosticsRequest("assets", Limit: limit, Offset: offset,
-            Filter: prefix, RefreshIds: refreshIds), cancellationToken);
+            Filter: prefix, RefreshAssetIds: refreshIds), cancellationToken);
 
     [McpServerTool(Name = "ui_open_asset", ReadOnly = true, OpenWorld = false)]
     [Description("Read raw bytes of a previously listed compiled Studio asset by opaque assetId. Default byte cap64KiB, maximum1MiB; oversized content is rejected. SVG/JSON/text is UTF8 when valid, other content base64. No markup execution, image decoding, files or arbitrary URI loading.")]
     public Task<CallToolResult> OpenAsset(string assetId, int maximumBytes = 65536,
         CancellationToken cancellationToken = default)
         => ExecuteAsync(new McpUiDiagnosticsRequest("open_asset",
-            AssetId: assetId, MaximumBytes: maximumBytes), cancellationToken);
+            AssetId: assetId, MaximumAssetBytes: maximumBytes), cancellationToken);
 
     [McpServerTool(Name = "ui_begin_watch", ReadOnly = true, OpenWorld = false)]
     [Description("Watch bounded property-change metadata for current UI node IDs. Up to 8 targets/16 property names, duration <=60s, ring <=256 events. No property values, formatting, per-frame polling or OS hooks. Explicit stop/expiry/revoke retires observation; physical cleanup may remain pending. Refresh IDs after recycle/detach. Uses inspection consent only.")]
@@ -214,7 +214,7 @@ public sealed class UiDiagnosticsTools(IMcpUiDiagnosticsBridge bridge)
         // so renaming a parameter silently renames a key. A null properties array is serialized as
         // JSON null.
         return ExecuteAsync(new McpUiDiagnosticsRequest("watch_start",
-            PayloadJson: JsonSerializer.Serialize(new { nodeIds, properties, durationMs, capacity })),
+            ValueJson: JsonSerializer.Serialize(new { nodeIds, properties, durationMs, capacity })),
             cancellationToken);
     }
 
@@ -245,7 +245,7 @@ public sealed class UiDiagnosticsTools(IMcpUiDiagnosticsBridge bridge)
         // The payload keys are durationMs and capacity, taken from the parameter names, so
         // renaming either parameter changes the JSON the bridge receives.
         return ExecuteAsync(new McpUiDiagnosticsRequest("binding_log_start",
-            PayloadJson: JsonSerializer.Serialize(new { durationMs, capacity })), cancellationToken);
+            ValueJson: JsonSerializer.Serialize(new { durationMs, capacity })), cancellationToken);
     }
 
     [McpServerTool(Name = "ui_poll_binding_errors", ReadOnly = true, OpenWorld = false)]

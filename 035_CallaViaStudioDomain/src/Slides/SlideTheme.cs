@@ -20,6 +20,8 @@ public sealed record SlideTheme
     public int EntryStaggerMs { get; init; }
     public int EntryDurationMs { get; init; }
     public ImmutableArray<string> Tags { get; init; }
+    public string Name => LocalizationKey;
+    public string Intent => Description;
 
     public SlideTheme(
         string Id,
