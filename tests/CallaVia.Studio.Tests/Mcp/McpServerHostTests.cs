@@ -57,6 +57,7 @@ public sealed class McpServerHostTests : IAsyncLifetime
         Assert.Equal(_host.BoundPort, url.Port);
 
         var tools = (await _client.ListToolsAsync(cancellationToken: ct)).Select(tool => tool.Name).ToHashSet();
+        Assert.Equal(111, tools.Count);
         Assert.Contains("studio_search_capabilities", tools);
         Assert.Contains("studio_get_guide", tools);
         Assert.Contains("motion_preview_transition", tools);
