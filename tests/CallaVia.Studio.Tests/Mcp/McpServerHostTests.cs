@@ -17,6 +17,7 @@ namespace CallaVia.Studio.Tests.Mcp;
 public sealed class McpServerHostTests : IAsyncLifetime
 {
     private readonly string _directory = Directory.CreateTempSubdirectory("callavia-mcp-").FullName;
+    private readonly WindowlessBridge _bridge = new();
     private McpServerHost _host = null!;
     private McpClient _client = null!;
 
@@ -24,7 +25,7 @@ public sealed class McpServerHostTests : IAsyncLifetime
 
     public async ValueTask InitializeAsync()
     {
-        _host = new McpServerHost(new McpHostOptions { Bridge = new WindowlessBridge(), McpJsonPath = DiscoveryPath });
+        _host = new McpServerHost(new McpHostOptions { Bridge = _bridge, McpJsonPath = DiscoveryPath });
         await _host.StartAsync(TestContext.Current.CancellationToken);
         var (url, token) = ReadDiscovery();
         _client = await McpClient.CreateAsync(new HttpClientTransport(new HttpClientTransportOptions
@@ -144,6 +145,46 @@ public sealed class McpServerHostTests : IAsyncLifetime
         Assert.False(File.Exists(DiscoveryPath));
     }
 
+    private const string TwoSlideDeck = """
+        {"schemaVersion":"2.0",
+         "deck":{"id":"deck","title":"Deck","locale":"en","canvas":{"width":1920,"height":1080,"fps":30}},
+         "assets":[],
+         "slides":[{"id":"s1","title":"One","durationMs":2000,"background":"#FFFFFFFF",
+           "composition":{"mode":"freeform","elements":[]},
+           "timeline":{"playbackMode":"automatic","tracks":[]},
+           "transition":{"type":"cut","durationMs":0}},
+          {"id":"s2","title":"Two","durationMs":2000,"background":"#FF000000",
+           "composition":{"mode":"freeform","elements":[]},
+           "timeline":{"playbackMode":"automatic","tracks":[]},
+           "transition":{"type":"fade","durationMs":600}}]}
+        """;
+
+    [Fact]
+    public async Task PreviewsCompileTheSpecAndRenderTheSelectedSlide()
+    {
+        var ct = TestContext.Current.CancellationToken;
+        var preview = await _client.CallToolAsync("motion_preview", new Dictionary<string, object?> { ["specJson"] = TwoSlideDeck, ["slideId"] = "s2", ["timeMs"] = 500, ["width"] = 480 }, cancellationToken: ct);
+        Assert.NotEqual(true, preview.IsError);
+        Assert.IsType<ImageContentBlock>(preview.Content[0]);
+        var (scene, height) = Assert.Single(_bridge.Previews);
+        Assert.Equal("Two", scene.Metadata.Title);
+        Assert.Equal(270, height);
+
+        // Composition previews need a declared presenter; the bridge is not asked to render.
+        var composition = await _client.CallToolAsync("composition_preview", new Dictionary<string, object?> { ["specJson"] = TwoSlideDeck, ["slideId"] = "s1", ["timeMs"] = 0 }, cancellationToken: ct);
+        Assert.True(composition.IsError);
+        Assert.Contains("PRESENTER_REQUIRED", Assert.IsType<TextContentBlock>(composition.Content[0]).Text);
+
+        // The transition is the destination slide's: 600 ms bounds the transition-local time.
+        var late = await _client.CallToolAsync("motion_preview_transition", new Dictionary<string, object?> { ["specJson"] = TwoSlideDeck, ["fromSlideId"] = "s1", ["toSlideId"] = "s2", ["timeMs"] = 700 }, cancellationToken: ct);
+        Assert.True(late.IsError);
+        var transition = await _client.CallToolAsync("motion_preview_transition", new Dictionary<string, object?> { ["specJson"] = TwoSlideDeck, ["fromSlideId"] = "s1", ["toSlideId"] = "s2", ["timeMs"] = 300, ["fromTimeMs"] = 2000 }, cancellationToken: ct);
+        Assert.NotEqual(true, transition.IsError);
+        var request = Assert.Single(_bridge.Transitions);
+        Assert.Equal(("One", "Two", 600), (request.FromScene.Metadata.Title, request.ToScene.Metadata.Title, request.Transition.DurationMs));
+        Assert.Single(_bridge.Previews);
+    }
+
     private async Task<JsonElement> Call(string tool, Dictionary<string, object?> arguments)
     {
         var result = await _client.CallToolAsync(tool, arguments, cancellationToken: TestContext.Current.CancellationToken);
@@ -152,11 +193,15 @@ public sealed class McpServerHostTests : IAsyncLifetime
     }
 
     /// <summary>
-    /// The tests call only offline tools; everything the app's bridge answers from its window is
+    /// Rendering needs the app's compositor, so this bridge records what it is asked to render and
+    /// answers with a placeholder image; everything else the app answers from its window is
     /// unsupported here.
     /// </summary>
     private sealed class WindowlessBridge : IMcpHostBridge
     {
+        public List<(Scene Scene, int Height)> Previews { get; } = [];
+        public List<McpMotionTransitionPreviewRequest> Transitions { get; } = [];
+        private static readonly McpMotionPreviewResult Placeholder = new([0x89, 0x50, 0x4E, 0x47], null!);
         private static NotSupportedException NoWindow() => new("No Studio window in this test.");
         public Project Project => throw NoWindow();
         public IUndoableSceneOperationsBridge UndoableOps => throw NoWindow();
@@ -167,8 +212,16 @@ public sealed class McpServerHostTests : IAsyncLifetime
         public McpMotionApplyResult ApplyGeneratedSlides(string documentToken, long expectedRevision, IReadOnlyList<Scene> scenes, CancellationToken cancellationToken) => throw NoWindow();
         public Task<McpAssetInfo> ImportMotionAssetAsync(string sourceKind, string source, string attribution, CancellationToken cancellationToken) => throw NoWindow();
         public bool ReleaseMotionAsset(string assetRef) => throw NoWindow();
-        public Task<McpMotionPreviewResult> RenderMotionPreviewAsync(MotionCompilation compilation, Scene scene, double timeMs, AnimationPhase phase, int width, int height, int releasedClickOrdinal, CancellationToken cancellationToken) => throw NoWindow();
-        public Task<McpMotionPreviewResult> RenderMotionTransitionPreviewAsync(MotionCompilation compilation, McpMotionTransitionPreviewRequest request, CancellationToken cancellationToken) => throw NoWindow();
+        public Task<McpMotionPreviewResult> RenderMotionPreviewAsync(MotionCompilation compilation, Scene scene, double timeMs, AnimationPhase phase, int width, int height, int releasedClickOrdinal, CancellationToken cancellationToken)
+        {
+            Previews.Add((scene, height));
+            return Task.FromResult(Placeholder);
+        }
+        public Task<McpMotionPreviewResult> RenderMotionTransitionPreviewAsync(MotionCompilation compilation, McpMotionTransitionPreviewRequest request, CancellationToken cancellationToken)
+        {
+            Transitions.Add(request);
+            return Task.FromResult(Placeholder);
+        }
         public Task<T> InvokeOnUiThreadAsync<T>(Func<T> action, CancellationToken ct) => throw NoWindow();
         public Task InvokeOnUiThreadAsync(Action action, CancellationToken ct) => throw NoWindow();
         public Task<byte[]> RenderSlideThumbnailPngAsync(Scene scene, int width, int height, CancellationToken ct) => throw NoWindow();
