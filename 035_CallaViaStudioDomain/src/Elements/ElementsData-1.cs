@@ -266,11 +266,12 @@ public enum AudioMonitoring
     Off,
     MonitorOnly,
     MonitorAndOutput,
-    OnLevel,
     Isolated = MonitorOnly,
     Mixed = MonitorAndOutput,
     Muted = Off,
     None = Off,
     Normal = MonitorAndOutput,
     On = MonitorAndOutput,
+    /// <summary>Same as <see cref="MonitorAndOutput"/>: heard at its level on the program output.</summary>
+    OnLevel = MonitorAndOutput,
 }

@@ -11,8 +11,8 @@ namespace CallaVia.Studio.Camera.Abstractions;
 /// </summary>
 public sealed class CameraGpuPathTelemetry
 {
-    private const int CpuWorkKinds = 5;
-    private const int RejectionKinds = 8;
+    private const int CpuWorkKinds = 10;
+    private const int RejectionKinds = 22;
 
     private long _activeDecodedFrameLeaseCount;
     private long _decoderGeneration;
@@ -895,7 +895,7 @@ public sealed class CameraGpuPathTelemetry
     private static long First(long? previous, long qpc) =>
         previous.HasValue ? Math.Min(previous.Value, qpc) : qpc;
 
-    internal void BeginMfReaderSession(long sessionId, long? decoderGeneration)
+    internal void BeginMfReaderSession(long sessionId, long? decoderGeneration = null)
     {
         // A session id must be positive, because 0 is the "no session" marker that every observer
         // rejects.
