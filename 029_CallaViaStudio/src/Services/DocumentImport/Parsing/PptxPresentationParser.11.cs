@@ -169,10 +169,10 @@ public sealed partial class PptxPresentationParser : IPptxPresentationParser
 
     private async Task<ImportedElement?> ProcessPicture(
         Picture picture,
-        long slideWidth, long slideHeight,
         SlidePart slidePart,
-        OpenXmlPart? imageSource,
-        Guid organizationId, CancellationToken ct, int zIndex)
+        long slideWidth, long slideHeight,
+        Guid organizationId, int zIndex, CancellationToken ct,
+        OpenXmlPart? imageSource = null)
     {
         var xfrm = picture.Descendants<Drawing.Transform2D>().FirstOrDefault();
         ElementBounds bounds;
@@ -225,8 +225,8 @@ public sealed partial class PptxPresentationParser : IPptxPresentationParser
             using var rawStream = imagePart.GetStream(FileMode.Open, FileAccess.Read);
             try
             {
-                var maskedImage = await ImportPictureClip(
-                    picture, bounds, rawStream, contentType, organizationId, slideWidth, slideHeight, ct);
+                var maskedImage = await ExportDecoratedPictureAsync(
+                    picture, contentType, bounds, slideHeight, slideWidth, rawStream, organizationId, ct);
                 if (maskedImage is { } masked)
                 {
                     maskedStorageKey = masked.Item1;
@@ -296,7 +296,7 @@ public sealed partial class PptxPresentationParser : IPptxPresentationParser
         int zIndex,
         Guid organizationId, CancellationToken ct)
     {
-        return await ProcessShape(
-            shape, slideWidth, slideHeight, slidePart, zIndex, organizationId, ct, null);
+        return (await ProcessShape(
+            shape, slidePart, slideWidth, slideHeight, organizationId, zIndex, ct)).FirstOrDefault();
     }
 }

@@ -69,7 +69,7 @@ public sealed partial class PptxPresentationParser
             }
             return new ImportedElement(ElementType.Text, bounds,
                 JsonSerializer.Serialize(textProps),
-                zIndex: zIndex);
+                ZIndex: zIndex);
         }
         // Custom geometry, picture fills, gradient fills and the listed triangle or arrow presets
         // can't be drawn as plain shape elements, so they are rendered as images. This check runs
@@ -79,7 +79,7 @@ public sealed partial class PptxPresentationParser
             shape.ShapeProperties?.GetFirstChild<global::DocumentFormat.OpenXml.Drawing.BlipFill>() is not null ||
             shape.ShapeProperties?.GetFirstChild<global::DocumentFormat.OpenXml.Drawing.GradientFill>() is not null ||
             RequiresTriangleImage(shape.ShapeProperties) || RequiresArrowImage(shape.ShapeProperties))
-            return await ImportDecorativeShape(shape, slidePart, bounds, slideWidth, slideHeight, organizationId, zIndex, ct);
+            return await CreateVectorShapeAsync(shape, slidePart, bounds, slideWidth, slideHeight, zIndex, organizationId, ct);
 
         // Shape
         var props = ExtractShapeProperties(shape);
@@ -92,7 +92,7 @@ public sealed partial class PptxPresentationParser
         if (!(hasFill || isLine || hasStroke && presetGeometry is not null))
             return null;
         return new ImportedElement(ElementType.Shape, bounds,
-            JsonSerializer.Serialize(props), zIndex: zIndex);
+            JsonSerializer.Serialize(props), ZIndex: zIndex);
     }
 
     /// <summary>

@@ -11,7 +11,7 @@ using UglyToad.PdfPig.Content;
 using CallaVia.Studio.Domain.Animations;
 using DocNonVisualDrawingProperties = DocumentFormat.OpenXml.Presentation.NonVisualDrawingProperties;
 using DocShape = DocumentFormat.OpenXml.Presentation.Shape;
-using PdfTextSpan = (string Text, UglyToad.PdfPig.Content.PdfRectangle Bounds, string Font, double Size, bool Bold, bool Italic, bool Underline, System.Drawing.Color Color);
+using PdfTextSpan = (string Text, UglyToad.PdfPig.Core.PdfRectangle Bounds, string Font, double Size, bool Bold, bool Italic, bool Underline, System.Drawing.Color Color);
 
 namespace CallaVia.Studio.Services.DocumentImport.Parsing;
 
@@ -289,18 +289,18 @@ public sealed partial class PptxPresentationParser
         if (bg is not null && !bg.Descendants<DocumentFormat.OpenXml.Drawing.BlipFill>().Any())
             return null;
 
-        var path = await TryExtractBgImageFromPart(slidePart, slidePart, organizationId, ct);
+        var path = await DumpSlideBackgroundAsync(slidePart, slidePart, organizationId, ct);
         if (path is not null) return path;
 
         var layout = slidePart.SlideLayoutPart;
         if (layout is not null)
         {
-            path = await TryExtractBgImageFromLayout(layout, organizationId, ct);
+            path = await DumpLayoutBackgroundAsync(layout, organizationId, ct);
             if (path is not null) return path;
 
             var master = layout.SlideMasterPart;
             if (master is not null)
-                path = await TryExtractBgImageFromMaster(master, organizationId, ct);
+                path = await DumpMasterBackgroundAsync(master, organizationId, ct);
         }
 
         return path;
@@ -342,11 +342,11 @@ public sealed partial class PptxPresentationParser
         // фигура пропускается с предупреждением.
         try
         {
-            var element = await ProcessShapeCore(shape, slidePart, slideWidth, slideHeight, organizationId, zIndex, ct);
+            var element = await ParseShapeAsync(shape, slideWidth, slideHeight, slidePart, zIndex, organizationId, ct);
             if (element is null)
                 return [];
             element = element with { SourceShapeId = GetSourceShapeId(shape) };
-            if (element.Type is not ImportedElementType.Text || UsesTextBackground(shape))
+            if (element.Type is not ElementType.Text || UsesTextBackground(shape))
                 return [element];
 
             // Фон текстовой фигуры — отдельный элемент под текстом, сгруппированный с ним.
@@ -355,7 +355,7 @@ public sealed partial class PptxPresentationParser
             ImportedElement? backgroundElement;
             try
             {
-                backgroundElement = await ProcessShapeCore(backgroundShape, slidePart, slideWidth, slideHeight, organizationId, zIndex, ct);
+                backgroundElement = await ParseShapeAsync(backgroundShape, slideWidth, slideHeight, slidePart, zIndex, organizationId, ct);
             }
             catch (Exception ex) when (ex is not OperationCanceledException)
             {

@@ -157,7 +157,7 @@ public sealed partial class PptxPresentationParser
                         }
                         break;
                     case ConnectionShape connShape:
-                        var lineElement = await ProcessConnectionShape(
+                        var lineElement = await ImportConnectorAsync(
                             connShape, slideWidth, slideHeight, organizationId, zIndex, ct);
                         if (lineElement != null)
                         {
@@ -199,7 +199,7 @@ public sealed partial class PptxPresentationParser
             switch (child)
             {
                 case ConnectionShape connShape:
-                    var connEl = await ProcessConnectionShape(connShape, slideWidth, slideHeight, organizationId, zIndex, ct);
+                    var connEl = await ImportConnectorAsync(connShape, slideWidth, slideHeight, organizationId, zIndex, ct);
                     if (connEl != null)
                     {
                         elements.Add(connEl);
@@ -208,7 +208,7 @@ public sealed partial class PptxPresentationParser
                     break;
 
                 case GraphicFrame graphicFrame:
-                    var graphicElements = await ProcessGraphicFrame(graphicFrame, slidePart, slideWidth, slideHeight, organizationId, zIndex, ct);
+                    var graphicElements = await ProcessTable(graphicFrame, slidePart, slideWidth, slideHeight, zIndex, organizationId, ct);
                     elements.AddRange(graphicElements);
                     zIndex += graphicElements.Count;
                     break;

@@ -256,7 +256,7 @@ public sealed partial class PptxPresentationParser
         // The text is clipped if either the vertical or the horizontal overflow is set to clip.
         textObj["clipOverflow"] = pTextBody.BodyProperties?.VerticalOverflow?.InnerText == "clip"
                               || pTextBody.BodyProperties?.HorizontalOverflow?.InnerText == "clip";
-        textObj["scrollbarMode"] = (int)ScrollbarMode.Never;
+        textObj["scrollbarMode"] = (int)CallaVia.Studio.Domain.Elements.TextScrollbarMode.Never;
         var (insetX, insetY, insetOffsetX, insetOffsetY) = ResolveBodyInsets(pTextBody.BodyProperties, placeholderType, placeholderIndex, slidePart);
         textObj["insetX"]       = insetX;
         textObj["insetY"]       = insetY;

@@ -255,8 +255,8 @@ public sealed partial class PptxPresentationParser
 
     private static double ExtractAlphaFraction(OpenXmlElement? container)
     {
-        OpenXmlElement? colorNode = container?.GetFirstChild<RgbColorModelHex>()
-            ?? container?.GetFirstChild<SchemeColor>()
+        OpenXmlElement? colorNode = (OpenXmlElement?)container?.GetFirstChild<RgbColorModelHex>()
+            ?? (OpenXmlElement?)container?.GetFirstChild<SchemeColor>()
             ?? container?.GetFirstChild<SystemColor>();
         // A missing alpha means 100000, which is fully opaque. Only the first colour child found,
         // in RGB, scheme, system order, is read for alpha.

@@ -158,7 +158,7 @@ public sealed partial class PptxPresentationParser
                             break;
 
                         case ConnectionShape conn:
-                            var connElement = await ProcessConnectionShape(conn, slideWidth, slideHeight, organizationId, zIndex, ct);
+                            var connElement = await ImportConnectorAsync(conn, slideWidth, slideHeight, organizationId, zIndex, ct);
                             if (connElement != null)
                             {
                                 elements.Add(connElement);
@@ -167,7 +167,7 @@ public sealed partial class PptxPresentationParser
                             break;
 
                         case GraphicFrame frame:
-                            var frameElements = await ProcessGraphicFrame(frame, slidePart, slideWidth, slideHeight, organizationId, zIndex, ct);
+                            var frameElements = await ProcessTable(frame, slidePart, slideWidth, slideHeight, zIndex, organizationId, ct);
                             elements.AddRange(frameElements);
                             zIndex += frameElements.Count;
                             break;

@@ -185,6 +185,27 @@ internal static partial class PptxTimingWriter
         _ => "fade",
     };
 
+    /// <summary>
+    /// The extended path: an effect that OOXML timing can't express leaves the slide without
+    /// exported animation, with a warning naming the entry, instead of failing the export.
+    /// </summary>
+    private static string BuildV2(
+        IReadOnlyList<PptxAnimationDto> animations,
+        IReadOnlyDictionary<string, int> shapes,
+        IImportDiagnostics? logger)
+    {
+        try
+        {
+            return BuildV2Core(animations, shapes);
+        }
+        catch (PptxAnimationNotSupportedException exception)
+        {
+            logger?.LogWarning("PPTX: анимации слайда не экспортированы — {0} (запись {1}).",
+                exception.Message, exception.EntryId ?? "?");
+            return string.Empty;
+        }
+    }
+
     private static string BuildV2Core(
         IReadOnlyList<PptxAnimationDto> animations,
         IReadOnlyDictionary<string, int> shapes)
@@ -483,4 +504,10 @@ internal static partial class PptxTimingWriter
     /// остальные эффекты запускаются вместе с ней.
     /// </summary>
     private sealed record EffectGroup(bool AfterPrevious, List<ResolvedEffect> Effects);
+}
+
+/// <summary>An animation entry that PPTX timing markup cannot represent.</summary>
+internal sealed class PptxAnimationNotSupportedException(string message) : Exception(message)
+{
+    public string? EntryId { get; init; }
 }
