@@ -27,7 +27,7 @@ namespace CallaVia.Studio.Services
             string pptxFilePath,
             string tempResourcesPath,
             PdfImportSettings settings,
-            IProgress<(int CurrentPage, int TotalPages)>? progress = null,
+            IProgress<(int current, int total)>? progress = null,
             CancellationToken cancellationToken = default)
         {
             // Font names are compared case-insensitively, so the same family spelled with
@@ -47,7 +47,7 @@ namespace CallaVia.Studio.Services
             string pptxFilePath,
             string tempResourcesPath,
             int dpi = 200,
-            IProgress<(int CurrentPage, int TotalPages)>? progress = null,
+            IProgress<(int current, int total)>? progress = null,
             CancellationToken cancellationToken = default)
         {
             // Validation runs outside the try block, so its ArgumentException reaches the caller
@@ -62,7 +62,7 @@ namespace CallaVia.Studio.Services
             {
                 var log = new DiagnosticsImportLog();
                 var sink = new FolderImageSink(tempResourcesPath);
-                var parser = new PptxPresentationParser(sink, log, renderShapeImages: true);
+                var parser = new PptxPresentationParser(sink, log);
                 System.Collections.Generic.List<ImportedSlide> imported;
                 // The stream is closed before fonts and slide size are read, so the later reads
                 // open the file again.
@@ -77,7 +77,7 @@ namespace CallaVia.Studio.Services
                 var mapper = new ImportedSceneMapper(
                     sink,
                     log,
-                    slideSizePoints: PptxImageImport.ReadSizePoints(pptxFilePath),
+                    sourceSizePoints: PptxImageImport.ReadSizePoints(pptxFilePath),
                     embeddedFonts: embeddedFonts);
 
                 var scenes = mapper.Map(imported, cancellationToken);
@@ -195,7 +195,7 @@ namespace CallaVia.Studio.Services
 
         public Task<Avalonia.Media.Imaging.Bitmap> GetFirstSlidePreviewAsync(
             string pptxFilePath, int dpi = 96) =>
-            PptxImageImport.PreviewAsync(pptxFilePath, dpi, slideIndex: 1);
+            PptxImageImport.PreviewAsync(pptxFilePath, dpi, slide: 1);
 
         public Task<Avalonia.Media.Imaging.Bitmap> GetSlidePreviewAsync(
             string pptxFilePath, int slide, int dpi = 96,

@@ -1,0 +1,97 @@
+using CallaVia.Studio.Domain.Resources;
+using CallaVia.Studio.Domain.Resources.Repository;
+using CallaVia.Studio.Domain.Resources.Storage;
+using CallaVia.Studio.Domain.Serialization;
+using CallaVia.Studio.Domain.Services;
+using CallaVia.Studio.Engine.Diagnostics;
+using Project = CallaVia.Studio.Domain.Project.Project;
+
+namespace CallaVia.Studio.Services;
+
+/// <summary>
+/// Opens and saves .vlsp project archives over the domain's ProjectArchiveService. Each project
+/// gets a storage context: its own resource folder in the temp area (named by presentation id),
+/// a content-addressed resource manager over that folder and an autosave manager.
+/// </summary>
+public sealed class ProjectArchiveOperations(
+    IElementSerializer elementSerializer,
+    IElementFactory elementFactory,
+    TempFolderManager tempFolders,
+    IProjectSnapshotProtector? snapshotProtector = null) : IProjectArchiveOperations, IProjectCloudArchiveOperations
+{
+    private readonly IElementSerializer _elementSerializer = elementSerializer ?? throw new ArgumentNullException(nameof(elementSerializer));
+    private readonly IElementFactory _elementFactory = elementFactory ?? throw new ArgumentNullException(nameof(elementFactory));
+    private readonly TempFolderManager _tempFolders = tempFolders ?? throw new ArgumentNullException(nameof(tempFolders));
+
+    public ProjectStorageContext CreateStorageContext(Guid sessionId, string? presentationId = null)
+    {
+        var id = string.IsNullOrWhiteSpace(presentationId) ? sessionId.ToString("N") : presentationId;
+        var folder = _tempFolders.GetTempFolderPath(id);
+        Directory.CreateDirectory(folder);
+        var resources = new ResourceManager(new FileSystemResourceStorage(folder), new InMemoryResourceRepository());
+        // The folder belongs to this context alone: it is removed when the context releases it.
+        return new ProjectStorageContext(sessionId, id, folder, resources,
+            new AutoSaveManager(_tempFolders, CreateSerializer()),
+            () => _tempFolders.CleanupTempFolderAsync(id).GetAwaiter().GetResult());
+    }
+
+    public Project CreateNew(ProjectStorageContext storageContext)
+    {
+        ArgumentNullException.ThrowIfNull(storageContext);
+        return new Project { ResourceBasePath = storageContext.ResourceBasePath };
+    }
+
+    public async Task<Project?> LoadAutoSaveAsync(ProjectStorageContext storageContext, CancellationToken cancellationToken)
+    {
+        ArgumentNullException.ThrowIfNull(storageContext);
+        var project = await storageContext.AutoSaveManager
+            .LoadAutoSaveAsync(storageContext.PresentationId, _elementFactory, cancellationToken).ConfigureAwait(false);
+        if (project is not null && string.IsNullOrEmpty(project.ResourceBasePath))
+            project.ResourceBasePath = storageContext.ResourceBasePath;
+        return project;
+    }
+
+    public async Task<Project> LoadAsync(ProjectStorageContext storageContext, string canonicalFilePath,
+        CancellationToken cancellationToken)
+    {
+        ArgumentNullException.ThrowIfNull(storageContext);
+        ArgumentException.ThrowIfNullOrWhiteSpace(canonicalFilePath);
+        // Resources are extracted into the context's folder; entries the app doesn't model are
+        // kept so a later save writes them back.
+        var (dto, extractedPath) = await CreateArchiveService()
+            .LoadAsync(canonicalFilePath, storageContext.ResourceBasePath, cancellationToken,
+                storageContext.PreservedOpaqueResourcePaths,
+                inventory => storageContext.SetPreservedOpaqueResourcePaths(inventory))
+            .ConfigureAwait(false);
+        var project = new ProjectDeserializer(_elementFactory).CreatePresentation(dto);
+        project.ResourceBasePath = extractedPath;
+        return project;
+    }
+
+    public async Task<long> SaveAsync(ProjectStorageContext storageContext, Project project, string canonicalFilePath,
+        CancellationToken cancellationToken)
+    {
+        ArgumentNullException.ThrowIfNull(storageContext);
+        ArgumentNullException.ThrowIfNull(project);
+        ArgumentException.ThrowIfNullOrWhiteSpace(canonicalFilePath);
+        // The snapshot is taken on the calling thread; the archive is written from it.
+        var snapshot = CreateSerializer().CaptureSnapshotWithCancellation(project, cancellationToken);
+        await CreateArchiveService().SaveAsync(canonicalFilePath, snapshot, project.ResourceBasePath, ct: cancellationToken)
+            .ConfigureAwait(false);
+        return new FileInfo(canonicalFilePath).Length;
+    }
+
+    public Task SaveForCloudAsync(ProjectStorageContext storageContext, Project project, string? canonicalFilePath,
+        CancellationToken cancellationToken)
+    {
+        ArgumentNullException.ThrowIfNull(storageContext);
+        var target = canonicalFilePath ?? Path.Combine(storageContext.ResourceBasePath, "..",
+            storageContext.PresentationId + ".cloud.vlsp");
+        return SaveAsync(storageContext, project, Path.GetFullPath(target), cancellationToken);
+    }
+
+    private ProjectSerializer CreateSerializer() => new(_elementSerializer, true, snapshotProtector);
+
+    private ProjectArchiveService CreateArchiveService() =>
+        new(CreateSerializer(), message => DiagnosticsLogger.Warn("ProjectArchive", message));
+}
