@@ -316,7 +316,7 @@ public sealed class VlspBridgeImporter
 
         string? title = slide.TryGetProperty("title", out var st) ? st.GetString() : null;
         string? id = slide.TryGetProperty("id", out var idEl) && idEl.ValueKind == JsonValueKind.String ? idEl.GetString() : null;
-        return new ImportedSlide(title, bg, backgroundFile, elements, Animations: animations, PrompterText: prompterText, SourceId: id,
+        return new ImportedSlide(title, bg, backgroundFile, elements, PresetAnimations: animations, PrompterText: prompterText, SourceId: id,
             Speaker: slide.TryGetProperty("speakerGuide", out var speaker) && speaker.ValueKind != JsonValueKind.Null
                 ? JsonSerializer.Deserialize<SceneSpeakerSettings>(speaker, SpeakerJsonOptions)
                 : null);

@@ -123,7 +123,7 @@ internal static class JpresSvgRasterizer
             }
 
             using var transformed = new SKPath();
-            source.Transform(transform, transformed);
+            source.Transform(in transform, transformed);
             if (!transformed.GetTightBounds(out var bounds) || bounds.Width <= 0 || bounds.Height <= 0)
             {
                 Reject();
@@ -136,7 +136,7 @@ internal static class JpresSvgRasterizer
                 return;
             }
             if (stroke is not null)
-                expected.Transform(transform);
+                expected.Transform(in transform);
 
             var clip = canvas.DeviceClipBounds;
             var included = stroke is null ? bounds : SKRect.Union(bounds, expected.Bounds);
