@@ -275,7 +275,7 @@ public partial class MainWindow : Window
             // only, even when no menu ends up shown.
             if (RecordingTakeMenuRouting.Resolve(
                     _appSettings.OpenTakesMenuAfterRecording,
-                    viewModel.ConsumeRecordingStopOrigin()) == RecordingTakeMenuTarget.None)
+                    viewModel.ConsumeRecordingStopOrigin()) == RecordingTakeMenuKind.None)
                 return;
 
             if (SceneNavigator?.GetCurrentSceneCanvas() is not { } canvas)
