@@ -315,7 +315,7 @@ public partial class MainWindow
             return;
         }
 
-        await WireScenePreviewControlAsync();
+        await InitializeScenePreviewAsync();
 
         if (_terminalCanvasShutdownStarted || _lifetimeCancellation.IsCancellationRequested)
         {
@@ -323,7 +323,7 @@ public partial class MainWindow
         }
 
         await InitializeRecorderAsync();
-        await RestoreActiveKioskScenarioAsync();
+        await RestoreActiveScenarioAsync();
         StartSharedScenarioPolling();
 
         WireSlidesPanelWidthPersistence();
@@ -748,7 +748,7 @@ public partial class MainWindow
         // The start barrier holds the presentation outputs. On success it passes to the caller,
         // who must dispose it; on failure it is disposed here before rethrowing so the outputs are
         // not left held.
-        var startBarrier = await PrepareOutputsForPresentationCloseAsync();
+        var startBarrier = await StopAllRecordingOutputsForWorkspaceCloseAsync();
         try
         {
             await viewModel.Projection.PrepareProjectionsForApplicationShutdownAsync(_lifetimeCancellation.Token);

@@ -145,7 +145,7 @@ public partial class MainWindow : Window
         this.viewModel = viewModel ?? throw new ArgumentNullException(nameof(viewModel));
         // Hooked up before any document can close, so outputs are prepared whenever a presentation
         // closes.
-        viewModel.Workspace.ConfigureActiveDocumentCloseScope(PrepareOutputsForPresentationCloseAsync);
+        viewModel.Workspace.ConfigureActiveDocumentCloseScope(StopAllRecordingOutputsForWorkspaceCloseAsync);
         _globalHotkeys = globalHotkeys ?? throw new ArgumentNullException(nameof(globalHotkeys));
         DataContext = this.viewModel;
         InitializeComponent();
@@ -454,7 +454,7 @@ public partial class MainWindow : Window
             OpenMaterialSearch,
             OpenPresenterSettings,
             audioMixerService,
-            occupyWindowsTouchInput: null,
+            timeProvider: null,
             () => _miniKioskRuntime.IsRecordingConfigurationBounded);
         _miniKioskRuntime.TakeStateChanged += OnMiniKioskTakeStateChanged;
 
