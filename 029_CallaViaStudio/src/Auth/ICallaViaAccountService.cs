@@ -10,7 +10,7 @@ public interface ICallaViaAccountService
     /// <summary>Changes whenever a session begins or ends.</summary>
     long SessionGeneration { get; }
 
-    Task<bool> EnsureSignedInAsync(bool interactive, CancellationToken cancellationToken = default);
+    Task<bool> EnsureSignedInAsync(bool interactive = false, CancellationToken cancellationToken = default);
 
     Task<bool> SignInAsync(CancellationToken cancellationToken = default);
 

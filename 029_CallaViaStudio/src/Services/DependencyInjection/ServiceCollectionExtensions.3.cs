@@ -7,10 +7,7 @@ using CallaVia.Studio.Licensing;
 using CallaVia.Studio.Mcp;
 using CallaVia.Studio.Services;
 using CallaVia.Studio.Services.Settings;
-using LanguageLocker = CallaVia.Studio.Services.Settings.LanguageLocker;
 using CallaVia.Studio.ViewModels;
-using ClipboardManagerService = CallaVia.Studio.Services.Editor.ClipboardManagerService;
-using NavigationServiceImplementation = CallaVia.Studio.Services.Navigation.NavigationService;
 using CallaVia.Studio.Startup;
 
 namespace CallaVia.Studio.Services.DependencyInjection;
@@ -34,6 +31,6 @@ public static partial class ServiceCollectionExtensions
         return AddServices(
             services,
             ApplicationLaunchPolicy.CreateNormalMode(ApplicationLaunchReason.NormalLaunch),
-            loadResult: null);
+            preloadedSettings: null);
     }
 }
