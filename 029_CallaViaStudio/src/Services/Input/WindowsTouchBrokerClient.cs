@@ -395,7 +395,7 @@ internal sealed class WindowsTouchBrokerClient : IDisposable
         => new(monitor.X + normalized.X * monitor.Width / HidNormalizedMax, monitor.Y + normalized.Y * monitor.Height / HidNormalizedMax);
 
     private Rectangle? ResolveHidSurface()
-        => ResolveHidSurface(_settings, FFmpegMonitorManager.GetMonitorDevices() ?? []);
+        => ResolveHidSurface(_settings, CallaVia.Studio.Camera.FFmpegMonitorManager.GetMonitorDevices() ?? []);
 
     internal static Rectangle? ResolveHidSurface(AppSettings settings, IReadOnlyList<CallaVia.Studio.Camera.Monitor> monitors)
     {
