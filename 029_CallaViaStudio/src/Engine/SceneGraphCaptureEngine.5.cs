@@ -30,7 +30,6 @@ using CallaVia.Studio.Engine.SceneGraph;
 using CallaVia.Studio.Engine.Output;
 using CallaVia.Studio.Services;
 using Vortice.Direct3D11;
-using TextDocumentScheme = CallaVia.Studio.Domain.TextDocumentScheme;
 
 namespace CallaVia.Studio.Engine;
 

@@ -18,7 +18,6 @@ using CallaVia.Studio.Engine.Rendering;
 using CallaVia.Studio.MediaPlayer;
 using CallaVia.Studio.MediaPlayer.FFmpeg;
 using CallaVia.Studio.ScreenCapture;
-using LayerEffectComposition = CallaVia.Studio.Domain.LayerEffectChain;
 
 namespace CallaVia.Studio.Engine;
 

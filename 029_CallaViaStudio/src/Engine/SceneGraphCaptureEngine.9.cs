@@ -17,7 +17,6 @@ using CallaVia.Studio.Mcp;
 using CallaVia.Studio.Audio;
 using CallaVia.Studio.Browser;
 using CallaVia.Studio.ScreenCapture;
-using DomainResolution = CallaVia.Studio.Domain.FormatResolution;
 using CallaVia.Studio.WebRtc;
 using CallaVia.Studio.Core;
 

@@ -14,8 +14,6 @@ using CallaVia.Studio.Domain.Elements;
 using CallaVia.Studio.Engine.Interfaces;
 using CallaVia.Studio.Services.CameraSources;
 using CallaVia.Studio.Services.Notifications;
-using ScreenCaptureDisplay = CallaVia.Studio.ScreenCapture.ScreenCaptureDisplay;
-using ScreenCaptureService = CallaVia.Studio.ScreenCapture.ScreenCaptureService;
 using CallaVia.Studio.Camera;
 using CallaVia.Studio.Controls;
 

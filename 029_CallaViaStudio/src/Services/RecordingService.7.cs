@@ -9,10 +9,6 @@ using CallaVia.Studio.Services.Recording;
 using CallaVia.Studio.Services.Windows;
 using CallaVia.Studio.Services.ProjectSync.Workspace;
 using CallaVia.Studio.Engine.Diagnostics;
-using MediaFrameResult = CallaVia.Studio.Engine.MediaFrameResult;
-using MediaPlayer = CallaVia.Studio.Engine.MediaPlayer;
-using MediaPlayerFrameEventArgs = CallaVia.Studio.Engine.MediaPlayerFrameEventArgs;
-using MediaStatus = CallaVia.Studio.Engine.MediaStatus;
 
 namespace CallaVia.Studio.Services;
 

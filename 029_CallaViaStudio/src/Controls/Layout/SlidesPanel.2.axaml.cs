@@ -19,7 +19,6 @@ using Material.Icons;
 using Material.Icons.Avalonia;
 using CallaVia.Studio.Core;
 using CallaVia.Studio.Domain.Project;
-using RenderElement = CallaVia.Studio.Controls.Rendering.RenderElement;
 using Scene = CallaVia.Studio.Domain.Project.Scene;
 using System.Runtime.Versioning;
 using CallaVia.Studio.Localization;

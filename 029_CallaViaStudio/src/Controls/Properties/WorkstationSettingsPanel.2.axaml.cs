@@ -13,7 +13,6 @@ using CallaVia.Studio.Domain;
 using SkiaSharp;
 using CallaVia.Studio.Domain.Resources;
 using CallaVia.Studio.Domain.Project;
-using AppMessageBox = CallaVia.Studio.Controls.Common.MessageBoxWindow;
 using MatIcon = Material.Icons.Avalonia.MaterialIcon;
 
 namespace CallaVia.Studio.Controls.Properties;

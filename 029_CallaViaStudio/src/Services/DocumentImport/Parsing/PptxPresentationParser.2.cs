@@ -11,7 +11,6 @@ using UglyToad.PdfPig.Content;
 using CallaVia.Studio.Domain.Animations;
 using DocNonVisualDrawingProperties = DocumentFormat.OpenXml.Presentation.NonVisualDrawingProperties;
 using DocShape = DocumentFormat.OpenXml.Presentation.Shape;
-using PdfTextSpan = (string Text, UglyToad.PdfPig.Content.PdfRectangle Bounds, string Font, double Size, bool Bold, bool Italic, bool Underline, System.Drawing.Color Color);
 
 namespace CallaVia.Studio.Services.DocumentImport.Parsing;
 
