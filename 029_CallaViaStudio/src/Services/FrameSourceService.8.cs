@@ -529,7 +529,7 @@ public sealed partial class FrameSourceService : IDisposable, IAsyncDisposable,
             // This is read before any lock is taken: a Dispose reached from inside a publication
             // must not block on the publish lock it already holds.
             var publicationAlreadyHeld =
-                Monitor.IsEntered(_inputTransitionPublishSync);
+                System.Threading.Monitor.IsEntered(_inputTransitionPublishSync);
             bool engineCleanupAlreadyComplete;
             List<Exception>? failures;
             using (_inputLifetimeSync.EnterScope())
@@ -552,13 +552,13 @@ public sealed partial class FrameSourceService : IDisposable, IAsyncDisposable,
                         // resume only after publication exits. Blocking here is the
                         // source-lifetime contract, distinct from retryable
                         // Dispose-time external UI leases.
-                        Monitor.Enter(_inputTransitionPublishSync);
+                        System.Threading.Monitor.Enter(_inputTransitionPublishSync);
                     }
                     finally
                     {
-                        if (Monitor.IsEntered(_inputTransitionPublishSync))
+                        if (System.Threading.Monitor.IsEntered(_inputTransitionPublishSync))
                         {
-                            Monitor.Exit(_inputTransitionPublishSync);
+                            System.Threading.Monitor.Exit(_inputTransitionPublishSync);
                         }
                     }
                 }
@@ -569,7 +569,7 @@ public sealed partial class FrameSourceService : IDisposable, IAsyncDisposable,
             // thread remains excluded from pump admission.
             try
             {
-                Monitor.Enter(_inputTransitionPublishSync);
+                System.Threading.Monitor.Enter(_inputTransitionPublishSync);
                 using (var lifetimeLease = _inputLifetimeSync.EnterScope())
                 {
                     if (_disposeState == 2)
@@ -648,9 +648,9 @@ public sealed partial class FrameSourceService : IDisposable, IAsyncDisposable,
             }
             finally
             {
-                if (Monitor.IsEntered(_inputTransitionPublishSync))
+                if (System.Threading.Monitor.IsEntered(_inputTransitionPublishSync))
                 {
-                    Monitor.Exit(_inputTransitionPublishSync);
+                    System.Threading.Monitor.Exit(_inputTransitionPublishSync);
                 }
             }
             // Collected failures are thrown only after the publish lock has been released.
@@ -693,7 +693,7 @@ public sealed partial class FrameSourceService : IDisposable, IAsyncDisposable,
         private void VerifyAsynchronousCaptureWaitAccess(
             IAsyncCaptureRetirement engine)
         {
-            if (Monitor.IsEntered(_inputTransitionPublishSync))
+            if (System.Threading.Monitor.IsEntered(_inputTransitionPublishSync))
             {
                 throw new InvalidOperationException(
                     "A capture input publication cannot wait for its own retirement; retirement has been accepted.");
