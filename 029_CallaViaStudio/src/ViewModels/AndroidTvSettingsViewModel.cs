@@ -64,7 +64,7 @@ public sealed class AndroidTvSettingsViewModel : BaseViewModel, IDisposable, IAs
         Targets.CollectionChanged += OnCollectionChanged;
         // The list is capped at 64 rows; RequestPower and SetPowerAsync refuse to run above the
         // same limit.
-        AddCommand = new RelayCommand(() => Targets.Add(new AndroidTvTarget()), () => CanEdit && Targets.Count < 64);
+        AddCommand = new Command(() => Targets.Add(new AndroidTvTarget()), () => CanEdit && Targets.Count < 64);
         RemoveCommand = new AsyncCommand<AndroidTvTarget?>(RemoveAsync, row => CanEdit && row is not null);
         PairCommand = new AsyncCommand<AndroidTvTarget?>(PairAsync, row => CanEdit && row is not null && !string.IsNullOrWhiteSpace(row.Host));
         CompletePairCommand = new AsyncCommand(async () => await CompletePairAsync(), () => !IsBusy && HasPairing);
@@ -426,7 +426,7 @@ public sealed class AndroidTvSettingsViewModel : BaseViewModel, IDisposable, IAs
         OnPropertyChanged(nameof(HasTargets));
         OnPropertyChanged(nameof(HasPairing));
         OnPropertyChanged(nameof(CanEdit));
-        if (AddCommand is RelayCommand add) { add.RaiseCanExecuteChanged(); }
+        if (AddCommand is Command add) { add.RaiseCanExecuteChanged(); }
         foreach (ICommand command in new[] { RemoveCommand, PairCommand, ResolveMacCommand })
         {
             if (command is AsyncCommand<AndroidTvTarget?> async) { async.RaiseCanExecuteChanged(); }

@@ -40,7 +40,7 @@ public class LightControlViewModel : BaseViewModel
     private DeviceGroupItem? _newDeviceGroup;
     private bool _isEditingGroup;
     public DeviceGroupItem? NewDeviceGroup { get => _newDeviceGroup; set => SetProperty(ref _newDeviceGroup, value); }
-    public string GroupName { get => _groupName; set { if (SetProperty(ref _groupName, value ?? string.Empty)) ((RelayCommand)SaveGroupCommand).RaiseCanExecuteChanged(); } }
+    public string GroupName { get => _groupName; set { if (SetProperty(ref _groupName, value ?? string.Empty)) ((Command)SaveGroupCommand).RaiseCanExecuteChanged(); } }
     public bool IsEditingGroup { get => _isEditingGroup; private set => SetProperty(ref _isEditingGroup, value); }
     public string ConfigurationError { get => _configurationError; private set { if (SetProperty(ref _configurationError, value)) OnPropertyChanged(nameof(HasConfigurationError)); } }
     public bool HasConfigurationError => ConfigurationError.Length > 0;
@@ -58,11 +58,11 @@ public class LightControlViewModel : BaseViewModel
     {
         LightDeviceGroupMigration.Apply(_appSettings);
         foreach (var group in _appSettings.LightDeviceGroups) DeviceGroups.Add(group);
-        NewGroupCommand = new RelayCommand(() => BeginGroupEdit(null));
-        EditGroupCommand = new RelayCommand<LightDeviceGroup>(BeginGroupEdit);
-        DeleteGroupCommand = new RelayCommand<LightDeviceGroup>(DeleteGroup);
-        SaveGroupCommand = new RelayCommand(SaveGroup, () => GroupName.Trim() is { Length: > 0 and <= 128 });
-        CancelGroupCommand = new RelayCommand(() => IsEditingGroup = false);
+        NewGroupCommand = new Command(() => BeginGroupEdit(null));
+        EditGroupCommand = new Command<LightDeviceGroup>(BeginGroupEdit);
+        DeleteGroupCommand = new Command<LightDeviceGroup>(DeleteGroup);
+        SaveGroupCommand = new Command(SaveGroup, () => GroupName.Trim() is { Length: > 0 and <= 128 });
+        CancelGroupCommand = new Command(() => IsEditingGroup = false);
     }
 
     private void RebuildAvailableGroups()
@@ -278,7 +278,7 @@ public class LightControlViewModel : BaseViewModel
         _credentialVault = credentialVault ?? throw new ArgumentNullException(nameof(credentialVault));
         _appSettings = appSettings ?? throw new ArgumentNullException(nameof(appSettings));
         Discovery = discovery ?? new(new ShellyDiscoveryService());
-        UseDiscoveredDeviceCommand = new RelayCommand<ShellyDiscoveryCandidate>(UseDiscoveredDevice);
+        UseDiscoveredDeviceCommand = new Command<ShellyDiscoveryCandidate>(UseDiscoveredDevice);
         _lightService = lightService ?? new LightControlService();
         _commandTime = commandTime ?? TimeProvider.System;
         Devices = new ObservableCollection<LightDevice>();
@@ -289,8 +289,8 @@ public class LightControlViewModel : BaseViewModel
         ToggleCommand = new AsyncCommand<LightDevice>(ToggleAsync, d => d is { IsBusy: false });
         TurnOnAllCommand = new AsyncCommand(TurnOnAllAsync);
         TurnOffAllCommand = new AsyncCommand(TurnOffAllAsync);
-        ShowAddDeviceFormCommand = new RelayCommand(ShowAddDeviceForm, () => !IsDeviceEditorBusy);
-        CancelAddDeviceCommand = new RelayCommand(CancelAddDevice, () => !IsDeviceEditorBusy);
+        ShowAddDeviceFormCommand = new Command(ShowAddDeviceForm, () => !IsDeviceEditorBusy);
+        CancelAddDeviceCommand = new Command(CancelAddDevice, () => !IsDeviceEditorBusy);
         InitializeDeviceCatalog();
         InitializeDeviceEditor();
         RebuildRoleItems();
@@ -690,8 +690,8 @@ public class LightControlViewModel : BaseViewModel
         {
             if (!SetProperty(ref _isDeviceEditorBusy, value)) return;
             RaiseDeviceCanExecuteChanged();
-            ((RelayCommand)ShowAddDeviceFormCommand).RaiseCanExecuteChanged();
-            ((RelayCommand)CancelAddDeviceCommand).RaiseCanExecuteChanged();
+            ((Command)ShowAddDeviceFormCommand).RaiseCanExecuteChanged();
+            ((Command)CancelAddDeviceCommand).RaiseCanExecuteChanged();
         }
     }
 

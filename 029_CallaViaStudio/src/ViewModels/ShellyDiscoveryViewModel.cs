@@ -46,7 +46,7 @@ public sealed class ShellyDiscoveryViewModel : BaseViewModel, IDisposable
         SearchCommand = new AsyncCommand(
             SearchAsync,
             () => !IsSearching && Volatile.Read(ref _disposed) == 0);
-        CancelCommand = new RelayCommand(Cancel, () => IsSearching);
+        CancelCommand = new Command(Cancel, () => IsSearching);
     }
 
     internal async Task SearchAsync()
@@ -144,7 +144,7 @@ public sealed class ShellyDiscoveryViewModel : BaseViewModel, IDisposable
         OnPropertyChanged(nameof(StatusText));
         OnPropertyChanged(nameof(HasStatus));
         ((AsyncCommand)SearchCommand).RaiseCanExecuteChanged();
-        ((RelayCommand)CancelCommand).RaiseCanExecuteChanged();
+        ((Command)CancelCommand).RaiseCanExecuteChanged();
     }
 
     /// <summary>Cancels UI-owned work. The injected discovery service is owned by its application graph.</summary>

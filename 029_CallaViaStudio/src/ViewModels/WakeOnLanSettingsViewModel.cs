@@ -90,9 +90,9 @@ public sealed class WakeOnLanSettingsViewModel : BaseViewModel, IDisposable, IAs
         Targets.CollectionChanged += OnTargetsChanged;
         // Add stops at 64 rows; SendAsync refuses more than that rather than sending part of the
         // list.
-        AddCommand = new RelayCommand(() => Targets.Add(new WakeOnLanTarget()),
+        AddCommand = new Command(() => Targets.Add(new WakeOnLanTarget()),
             () => !IsBusy && Targets.Count < 64);
-        RemoveCommand = new RelayCommand<WakeOnLanTarget>(target => { if (target is not null) Targets.Remove(target); },
+        RemoveCommand = new Command<WakeOnLanTarget>(target => { if (target is not null) Targets.Remove(target); },
             target => !IsBusy && target is not null);
         ResolveCommand = new AsyncCommand<WakeOnLanTarget>(ResolveAsync,
             target => !IsBusy && target is not null);
@@ -296,8 +296,8 @@ public sealed class WakeOnLanSettingsViewModel : BaseViewModel, IDisposable, IAs
         _publishedHasTargets = hasTargets;
         _publishedBusy = IsBusy;
         _publishedCount = Targets.Count;
-        ((RelayCommand)AddCommand).RaiseCanExecuteChanged();
-        ((RelayCommand<WakeOnLanTarget>)RemoveCommand).RaiseCanExecuteChanged();
+        ((Command)AddCommand).RaiseCanExecuteChanged();
+        ((Command<WakeOnLanTarget>)RemoveCommand).RaiseCanExecuteChanged();
         ((AsyncCommand<WakeOnLanTarget>)ResolveCommand).RaiseCanExecuteChanged();
         ((AsyncCommand)SendCommand).RaiseCanExecuteChanged();
         // StateChanged fires only for HasTargets or IsBusy changes, not for count-only changes.
