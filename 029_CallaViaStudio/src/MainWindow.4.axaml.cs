@@ -371,7 +371,7 @@ public partial class MainWindow : Window
         => _pressedTouchMenuTestKeys.Clear();
 
     private async void OnPostRecordingActionRequested(
-        SceneCanvasHelpers.PostRecordingMenuAction action)
+        Controls.SceneCanvasHelpers.PostRecordingMenuAction action)
     {
         // Busy flag drops clicks that arrive while an action is awaiting, so a take is not
         // completed twice.
@@ -379,7 +379,7 @@ public partial class MainWindow : Window
         _postRecordingActionBusy = true;
         try
         {
-            if (action == SceneCanvasHelpers.PostRecordingMenuAction.KeepAndSee)
+            if (action == Controls.SceneCanvasHelpers.PostRecordingMenuAction.KeepAndSee)
             {
                 DetachPostRecordingMenu();
                 viewModel.RecordedTakes.SelectedTake = take;
@@ -389,11 +389,11 @@ public partial class MainWindow : Window
             }
 
             bool reject = action is
-                SceneCanvasHelpers.PostRecordingMenuAction.Reject or
-                SceneCanvasHelpers.PostRecordingMenuAction.RejectAndRecord;
+                Controls.SceneCanvasHelpers.PostRecordingMenuAction.Reject or
+                Controls.SceneCanvasHelpers.PostRecordingMenuAction.RejectAndRecord;
             bool startNext = action is
-                SceneCanvasHelpers.PostRecordingMenuAction.KeepAndRecord or
-                SceneCanvasHelpers.PostRecordingMenuAction.RejectAndRecord;
+                Controls.SceneCanvasHelpers.PostRecordingMenuAction.KeepAndRecord or
+                Controls.SceneCanvasHelpers.PostRecordingMenuAction.RejectAndRecord;
 
             await CompleteTakeAsync(take, reject, startNext, closeWorkspace: false);
             // Detached only after success; on failure the menu stays up so the user can pick

@@ -6,5 +6,7 @@ internal enum StudioModeLifecycleCommand
     /// Toggle can enter or exit; Escape can only exit.
     /// </summary>
     Toggle,
-    Escape
+    Escape,
+    /// <summary>The name the main window checks for a Toggle from editor mode, which enters.</summary>
+    Enter = Toggle
 }

@@ -9,5 +9,9 @@ enum PostRecordingMenuAction
     Accept,
     Reject,
     AcceptAndRecord,
-    RejectAndRecord
+    RejectAndRecord,
+    /// <summary>Keep the take and open it for viewing: the name the main window reads for Preview.</summary>
+    KeepAndSee = Preview,
+    /// <summary>The name the main window reads for AcceptAndRecord.</summary>
+    KeepAndRecord = AcceptAndRecord
 }
