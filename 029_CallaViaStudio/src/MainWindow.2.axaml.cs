@@ -111,8 +111,8 @@ namespace CallaVia.Studio
 
         private void RequestStudioModeTransition(StudioModeLifecycleCommand command)
         {
-            // Only an Enter command from editor mode resolves a display; Toggle and Escape pass
-            // null, which the availability check below reads as available.
+            // Only an entering command (a Toggle from editor mode) resolves a display; Escape
+            // passes null, which the availability check below reads as available.
             var targetDisplay = !viewModel.IsStudioMode && command == StudioModeLifecycleCommand.Enter
                 ? ResolveStudioDisplay()
                 : null;
