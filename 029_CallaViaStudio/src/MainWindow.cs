@@ -438,7 +438,7 @@ public partial class MainWindow : Window
         }
         catch (Exception exception)
         {
-            Engine.Diagnostics.DiagnosticsLogger.Error(nameof(CallaVia.Studio.Services.GlobalHotkeyService), exception);
+            Engine.Diagnostics.DiagnosticsLogger.Error(nameof(CallaVia.Studio.Services.Hotkeys.GlobalHotkeyService), exception);
             var notifications = App.Services?.GetService(typeof(CallaVia.Studio.Services.Notifications.INotificationService))
                 as CallaVia.Studio.Services.Notifications.INotificationService;
             notifications?.ShowError(Localization.LocalizationManager.Instance.Get("KeyBindingGlobalFailed"), exception.Message);

@@ -3,7 +3,7 @@ using CameraMonitor = CallaVia.Studio.Camera.Monitor;
 namespace CallaVia.Studio.Services;
 
 /// <summary>A resolved display: <see cref="Monitor"/> is set only when the status is Available.</summary>
-internal readonly record struct StudioDisplayResolution(StudioDisplayResolutionStatus Status, CameraMonitor? Monitor)
+internal sealed record StudioDisplayResolution(StudioDisplayResolutionStatus Status, CameraMonitor? Monitor)
 {
     internal bool IsAvailable => Status == StudioDisplayResolutionStatus.Available && Monitor is not null;
 }
