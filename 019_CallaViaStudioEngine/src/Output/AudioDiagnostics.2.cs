@@ -7,12 +7,16 @@ internal enum AudioDiagnosticPlacementMode
 {
     Unavailable,
     Authoritative,
-    SequentialFallback
+    SequentialFallback,
+    RejectedStaleTiming,
+    NoClock,
+    Actual = Authoritative
 }
 
 internal enum AudioDiagnosticsPublishedReadState
 {
     NeverPublished,
+    NotPublished = NeverPublished,
     Available,
     Incoherent
 }

@@ -1,5 +1,3 @@
-using System.Text.Json.Serialization;
-
 namespace CallaVia.Studio.Engine.Output;
 
 /// <summary>
@@ -7,6 +5,21 @@ namespace CallaVia.Studio.Engine.Output;
 /// </summary>
 public sealed class AudioTimelinePlacementMetrics
 {
+    public AudioTimelinePlacementMetrics(long droppedStaleFrames, long discardedBufferedFrames,
+        long sequentialFallbackReads, long discontinuityResets, long backpressuredTicks, long pendingFrames,
+        long programBufferingFrames, long suppressedOutputTicks, long bufferingLimitReachedCount)
+    {
+        DroppedStaleFrames = droppedStaleFrames;
+        DiscardedBufferedFrames = discardedBufferedFrames;
+        SequentialFallbackReads = sequentialFallbackReads;
+        DiscontinuityResets = discontinuityResets;
+        BackpressuredTicks = backpressuredTicks;
+        PendingFrames = pendingFrames;
+        ProgramBufferingFrames = programBufferingFrames;
+        SuppressedOutputTicks = suppressedOutputTicks;
+        BufferingLimitReachedCount = bufferingLimitReachedCount;
+    }
+
     /// <summary>
     /// Counters are long and init-only, so each snapshot is a fixed record of totals at capture
     /// time.
@@ -31,9 +44,3 @@ public sealed class AudioTimelinePlacementMetrics
     /// </summary>
     public long BufferingLimitReachedCount { get; init; }
 }
-
-[JsonSourceGenerationOptions(
-    UseStringEnumConverter = true,
-    Converters = [typeof(AudioDiagnosticsLoudnessConverter)])]
-[JsonSerializable(typeof(AudioDiagnosticsSnapshot[]))]
-internal sealed partial class AudioDiagnosticsJsonContext : JsonSerializerContext;

@@ -1,18 +1,11 @@
 using System.Text.Json;
-using System.Text.Json.Serialization;
 
 namespace CallaVia.Studio.Engine.Output;
-
-[JsonSourceGenerationOptions(
-    UseStringEnumConverter = true,
-    Converters = [typeof(AudioDiagnosticsLoudnessConverter)])]
-[JsonSerializable(typeof(AudioDiagnosticsSnapshot[]))]
-internal sealed partial class AudioDiagnosticsJsonContext : JsonSerializerContext;
 
 /// <summary>
 /// Metadata comes from the generated context, so no reflection-based serialization is used.
 /// </summary>
-public static class AudioDiagnosticsSnapshotJsonSerializer
+internal static class AudioDiagnosticsSnapshotJsonSerializer
 {
     public static string SerializeArray(IReadOnlyList<AudioDiagnosticsSnapshot> snapshots)
     {

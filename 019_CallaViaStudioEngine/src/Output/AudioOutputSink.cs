@@ -1,5 +1,3 @@
-using CallaVia.Studio.Audio.Interfaces;
-
 namespace CallaVia.Studio.Engine.Output;
 
 /// <summary>

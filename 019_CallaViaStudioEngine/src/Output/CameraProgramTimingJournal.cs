@@ -1,6 +1,5 @@
 using System.Runtime.CompilerServices;
 using CallaVia.Studio.Camera.Abstractions;
-using CallaVia.Studio.Engine.Camera;
 
 namespace CallaVia.Studio.Engine.Output;
 

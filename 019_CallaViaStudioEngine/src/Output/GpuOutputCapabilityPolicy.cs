@@ -13,6 +13,8 @@ public enum GpuOutputCapability
     BitstreamOutput,
     EncoderCompletionSync,
     RuntimeBitrateReconfigure,
+    HardwareDeviceOrSurface,
+    HardwareVideoEncoder,
 }
 
 public enum GpuOutputTransactionStage
@@ -29,6 +31,9 @@ public enum GpuOutputTransactionStage
     RuntimeBitrateReconfigure,
     SurfaceCopy,
     FrameFlush,
+    Start,
+    Commit,
+    Publish,
 }
 
 public sealed record GpuOutputCapabilityDiagnostic(

@@ -15,16 +15,3 @@ public enum GpuFrameSubmissionStatus
     Backpressure,
     SurfaceUnavailable
 }
-
-/// <summary>
-/// Stage at which a GPU output transaction failed, used to pick cleanup.
-/// </summary>
-public enum GpuOutputTransactionStage
-{
-    Prepare,
-    EncoderOpen,
-    SharedSurfaceOpen,
-    ExternalCommit,
-    Publish,
-    Reconnect
-}

@@ -1,5 +1,3 @@
-using CallaVia.Studio.Core.Audio;
-
 namespace CallaVia.Studio.Engine.Output;
 
 internal struct AudioBusSends

@@ -1,3 +1,1 @@
-using CallaVia.Studio.Audio.Interfaces;
-
 namespace CallaVia.Studio.Engine.Output;

@@ -1,5 +1,4 @@
 using CallaVia.Studio.Core.Media;
-using CallaVia.Studio.Engine.Encoders;
 
 namespace CallaVia.Studio.Engine.Output;
 

@@ -13,7 +13,8 @@ public enum OutputFramePumpState
 {
     Active = 0,
     Stopping = 1,
-    Reaped = 2
+    Reaped = 2,
+    Stopped = Reaped
 }
 
 /// <summary>Наблюдаемое состояние pump: коммиты, consume, дропы «пусто/занято», ошибки consume.</summary>

@@ -51,16 +51,6 @@ public enum OutputBackpressurePolicy
 }
 
 /// <summary>
-/// Reaped means the pump thread has been joined.
-/// </summary>
-public enum OutputFramePumpState
-{
-    Running,
-    StopRequested,
-    Reaped
-}
-
-/// <summary>
 /// TimedOutOwned means stop timed out and the caller still owns the pump.
 /// </summary>
 public enum OutputFramePumpStopResult

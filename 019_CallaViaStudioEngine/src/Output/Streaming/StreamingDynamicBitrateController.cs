@@ -1,24 +1,6 @@
 namespace CallaVia.Studio.Engine.Output.Streaming;
 
 /// <summary>
-/// Actions requested by a dynamic-bitrate evaluation.
-/// </summary>
-internal enum StreamingDynamicBitrateDecisionKind
-{
-    /// <summary>
-    /// Kinds ending in Start or Stop presumably drive an increase timer. Only the names are defined
-    /// here, so their exact effect depends on the consumer.
-    /// </summary>
-    NoChange,
-    DecreaseAndStop,
-    SeedIncreaseStart,
-    IncreaseAndStart,
-    IncreaseAndStop,
-    FinalIncreaseAndStay,
-    ResetNetwork
-}
-
-/// <summary>
 /// Immutable decision.
 /// </summary>
 /// <param name="Kind">Consumer operation requested by this observation.</param>
