@@ -16,7 +16,7 @@ public sealed class DiagnosticLogDirectory : IDisposable
     {
         // createMissing is false, so a missing diagnostics directory makes construction fail
         // instead of creating the folder.
-        _authority = RecordingDirectoryAuthority.Acquire(Path.GetFullPath(directory), createMissing: false);
+        _authority = RecordingDirectoryAuthority.Acquire(Path.GetFullPath(directory), createIfMissing: false);
     }
 
     public FileStream OpenRead(string fileName)

@@ -352,6 +352,10 @@ internal sealed partial class RetainedOutputArtifact : IDisposable
                 $".callavia-{Guid.NewGuid():N}.recording-part",
             RetainedOutputArtifactStagingPattern.ProgramAudioWave =>
                 $".{finalFileName}.{Guid.NewGuid():N}.wav-part",
+            RetainedOutputArtifactStagingPattern.CallaViaEnginePid =>
+                $".callavia-{Environment.ProcessId}-{Guid.NewGuid():N}.recording-part",
+            RetainedOutputArtifactStagingPattern.SetAttributesBeforeData =>
+                $".{finalFileName}.{Guid.NewGuid():N}.part",
             _ => throw new ArgumentOutOfRangeException(
                 nameof(stagingPattern),
                 stagingPattern,

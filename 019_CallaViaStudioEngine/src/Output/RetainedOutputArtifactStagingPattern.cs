@@ -6,5 +6,7 @@ namespace CallaVia.Studio.Engine.Output;
 internal enum RetainedOutputArtifactStagingPattern
 {
     Recording,
-    ProgramAudioWave
+    ProgramAudioWave,
+    CallaViaEnginePid,
+    SetAttributesBeforeData
 }
