@@ -1,13 +1,8 @@
 using System.Numerics;
 using CallaVia.Studio.Domain;
-using CallaVia.Studio.Domain.Scene;
-using CallaVia.Studio.Engine.Color;
 using CallaVia.Studio.Engine.Diagnostics;
-using CallaVia.Studio.Engine.Media;
 using CallaVia.Studio.Engine.Output;
 using CallaVia.Studio.Engine.SceneGraph;
-using CallaVia.Studio.Engine.Text;
-using CallaVia.Studio.Engine.Transitions;
 using SkiaSharp;
 using Serilog;
 

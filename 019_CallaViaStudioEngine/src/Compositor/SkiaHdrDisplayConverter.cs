@@ -1,5 +1,4 @@
 using SkiaSharp;
-using CallaVia.Studio.Engine.Color;
 using CallaVia.Studio.Engine.Output;
 
 namespace CallaVia.Studio.Engine.Compositor;

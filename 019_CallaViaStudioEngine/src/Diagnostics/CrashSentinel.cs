@@ -21,14 +21,6 @@ internal sealed record CrashRunIdentity(
     string ProductVersion,
     int ConsecutiveUncleanShutdowns = 0);
 
-internal enum CrashProcessObservationKind
-{
-    MatchesExpectedRun,
-    NotRunning,
-    DifferentProcess,
-    Indeterminate
-}
-
 internal readonly record struct CrashProcessObservation(
     CrashProcessObservationKind Kind,
     long? ActualProcessStartUtcTicks,
@@ -63,11 +55,6 @@ internal readonly record struct CrashProcessObservation(
             null,
             diagnosticCode);
     }
-}
-
-internal interface ICrashProcessProbe
-{
-    CrashProcessObservation Observe(CrashRunIdentity identity);
 }
 
 [SupportedOSPlatform("windows")]
@@ -119,16 +106,10 @@ internal sealed class RuntimeCrashProcessProbe : ICrashProcessProbe
     }
 }
 
-internal enum CrashRunEvidenceKind
-{
-    UncleanShutdown,
-    StartupOlderThanMarker
-}
-
 internal sealed record CrashRunEvidence(
     CrashRunEvidenceKind Kind,
     string DiagnosticCode,
-    string OriginalMarkerPath,
-    string ArchivedMarkerPath,
-    CrashRunIdentity Run,
+    string MarkerPath,
+    string? EvidencePath,
+    CrashRunIdentity? Run,
     long? ActualProcessStartUtcTicks);

@@ -1,4 +1,3 @@
-using CallaVia.Studio.Audio.Pipeline;
 
 namespace CallaVia.Studio.Engine.Diagnostics;
 

@@ -25,7 +25,8 @@ internal enum RuntimeDiagnosticLogFailure
     InitializationFailed,
     StorageUnavailable,
     ProducerFailed,
-    ShutdownFailed
+    ShutdownFailed,
+    SinkCreateFailed
 }
 
 /// <summary>
@@ -37,24 +38,37 @@ internal enum RuntimeDiagnosticLogLifecycle
     Initializing,
     Ready,
     Failed,
-    Shutdown
+    Shutdown,
+    Starting,
+    Active,
+    Faulted,
+    Closed
 }
 
 internal enum RuntimeDiagnosticTemplateFamily
 {
     Unknown,
     Message,
-    ErrorMessage
+    ErrorMessage,
+    Error,
+    Other
 }
 
+/// <summary>
+/// Numbering starts at 1, so a default (zero) value matches no named reason.
+/// </summary>
 internal enum RuntimeLogStorageFailureReason
 {
-    InvalidRoot,
+    InvalidRoot = 1,
     FileLockingUnavailable,
     StoreBusy,
     BudgetExhausted,
     ScanLimitExceeded,
     UnexpectedEntry,
     InvalidManifest,
-    StorageUnavailable
+    StorageUnavailable,
+    UnsafeEntry,
+    DirectoryCreateFailed,
+    InvariantCultureCheckFailed,
+    PrewarmFailed
 }

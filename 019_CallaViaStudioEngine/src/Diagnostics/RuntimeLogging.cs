@@ -20,16 +20,6 @@ internal readonly record struct RuntimeRenderedLogTicket(
     long Generation,
     bool Valid);
 
-internal enum RuntimeLogStorageFailureReason
-{
-    /// <summary>
-    /// Numbering starts at 1, so a default (zero) value matches no named reason.
-    /// </summary>
-    DirectoryCreateFailed = 1,
-    InvariantCultureCheckFailed,
-    PrewarmFailed,
-}
-
 internal sealed class RuntimeLogStorageException : IOException
 {
     /// <summary>

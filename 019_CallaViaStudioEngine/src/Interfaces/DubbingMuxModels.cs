@@ -1,4 +1,3 @@
-using CallaVia.Studio.Domain.Media;
 
 namespace CallaVia.Studio.Engine.Interfaces;
 

@@ -1,8 +1,5 @@
 using CallaVia.Studio.Domain.Subtitles;
 using CallaVia.Studio.Engine.Subtitles;
-using CallaVia.Studio.Shared.Common;
-using CallaVia.Studio.Shared.Enums;
-using CallaVia.Studio.WebRtc.Interfaces.Domain;
 
 namespace CallaVia.Studio.Engine.Interfaces;
 

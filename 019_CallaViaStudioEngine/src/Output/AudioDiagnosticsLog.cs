@@ -32,8 +32,3 @@ public sealed class AudioTimelinePlacementMetrics
     public long BufferingLimitReachedCount { get; init; }
 }
 
-[JsonSourceGenerationOptions(
-    UseStringEnumConverter = true,
-    Converters = [typeof(AudioDiagnosticsLoudnessConverter)])]
-[JsonSerializable(typeof(AudioDiagnosticsSnapshot[]))]
-internal sealed partial class AudioDiagnosticsJsonContext : JsonSerializerContext;

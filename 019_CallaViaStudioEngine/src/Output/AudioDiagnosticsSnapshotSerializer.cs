@@ -3,12 +3,6 @@ using System.Text.Json.Serialization;
 
 namespace CallaVia.Studio.Engine.Output;
 
-[JsonSourceGenerationOptions(
-    UseStringEnumConverter = true,
-    Converters = [typeof(AudioDiagnosticsLoudnessConverter)])]
-[JsonSerializable(typeof(AudioDiagnosticsSnapshot[]))]
-internal sealed partial class AudioDiagnosticsJsonContext : JsonSerializerContext;
-
 /// <summary>
 /// Metadata comes from the generated context, so no reflection-based serialization is used.
 /// </summary>

@@ -11,13 +11,6 @@ using CallaVia.Studio.Domain;
 namespace CallaVia.Studio.Engine.Output;
 
 /// <summary>
-/// Source-generated JSON metadata for exporting audio diagnostics snapshots.
-/// </summary>
-[JsonSourceGenerationOptions(UseStringEnumConverter = true, Converters = [typeof(AudioDiagnosticsLoudnessConverter)])]
-[JsonSerializable(typeof(AudioDiagnosticsSnapshot[]))]
-internal sealed partial class AudioDiagnosticsJsonContext : JsonSerializerContext;
-
-/// <summary>
 /// Exports the loudness contract without implying unavailable measurements are zero.
 /// </summary>
 internal sealed class AudioDiagnosticsLoudnessConverter : JsonConverter<LoudnessReading>

@@ -1,7 +1,5 @@
 using System;
 using System.Threading;
-using CallaVia.Studio.Domain.Modeling;
-using CallaVia.Studio.Rendering.Text;
 
 namespace CallaVia.Studio.Engine.Projection;
 

@@ -1,6 +1,5 @@
 using System.Collections.Immutable;
 using SkiaSharp;
-using CallaVia.Studio.Shared.Projection;
 
 namespace CallaVia.Studio.Engine.Projection;
 

@@ -3,8 +3,6 @@ using System.IO;
 using System.Threading;
 using CallaVia.Studio.Domain.Animations;
 using CallaVia.Studio.Domain.Elements;
-using CallaVia.Studio.Domain.Geometry;
-using CallaVia.Studio.Domain.Layout;
 using CallaVia.Studio.Engine.Diagnostics;
 using CallaVia.Studio.Engine.Interfaces;
 using CallaVia.Studio.Engine.SceneGraph;

@@ -7,7 +7,6 @@ using CallaVia.Studio.Domain.Animations;
 using CallaVia.Studio.Domain.Elements;
 using CallaVia.Studio.Engine.Drawing;
 using CallaVia.Studio.Engine.SceneGraph;
-using CallaVia.Studio.Engine.Svg;
 
 namespace CallaVia.Studio.Engine.Rendering;
 

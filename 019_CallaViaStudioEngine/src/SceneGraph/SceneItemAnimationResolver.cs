@@ -2,7 +2,6 @@ using System.Runtime.CompilerServices;
 using CallaVia.Studio.Domain;
 using CallaVia.Studio.Domain.Animations;
 using CallaVia.Studio.Domain.Project;
-using CallaVia.Studio.Engine.Playback;
 
 namespace CallaVia.Studio.Engine.SceneGraph;
 
