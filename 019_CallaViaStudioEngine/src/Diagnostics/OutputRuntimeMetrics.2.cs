@@ -16,5 +16,9 @@ internal enum OutputRuntimeQueueKind
 {
     Sink,
     Encode,
-    Network
+    Network,
+    ReadyFrame = Sink,
+    VideoFrames = Encode,
+    Video = Encode,
+    EncoderInput = Encode
 }

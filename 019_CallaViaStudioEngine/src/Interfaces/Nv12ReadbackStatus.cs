@@ -8,5 +8,18 @@ public enum Nv12ReadbackStatus
     NotReady,
     Ready,
     DeviceUnavailable,
-    MapFailed
+    MapFailed,
+    Recovered,
+    Missed,
+    Cold,
+    SubmissionInterrupted,
+    NotInitialized,
+    Pending = NotReady,
+    Success = Ready,
+    Complete = Ready,
+    DeviceLost = DeviceUnavailable,
+    Lost = DeviceUnavailable,
+    Failed = MapFailed,
+    Invalid = MapFailed,
+    FaultedFrame = MapFailed
 }

@@ -85,9 +85,9 @@ internal sealed class AudioDiagnosticsRegistry
         {
             cancellationToken.ThrowIfCancellationRequested();
             return new AudioDiagnosticsPublishedPage(
-                Revision: null,
+                RegistryRevision: null,
                 offset,
-                TotalRetainedDrivers: null,
+                TotalCount: null,
                 NextOffset: null,
                 Busy: true,
                 false,

@@ -964,7 +964,7 @@ public sealed class AudioMixer : IDisposable
     public ReadOnlySpan<float> GetBusBuffer(string busId)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(busId);
-        var slot = _buses.FindSlot(busId, allowPreMixProgram: true);
+        var slot = _buses.FindSlot(busId);
         if (slot < 0)
             throw new InvalidOperationException(
                 $"Audio bus '{busId}' is not available in the active mix.");

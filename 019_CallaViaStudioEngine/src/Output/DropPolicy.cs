@@ -11,5 +11,10 @@ public enum DropPolicy
     /// </summary>
     Never,        // 任何压力下都不丢 (录制)
     OnOverload,   // 仅在队列无限增长时丢 (直播)
-    Freely        // 主动追赶 (预览)
+    Freely,       // 主动追赶 (预览)
+    DropNew,
+    KeepLatest,
+    Off = Never,
+    Block = Never,
+    Backpressure = Never
 }

@@ -9,5 +9,7 @@ public enum EncoderInputMode
 {
     CpuFrames,
     D3D11Texture,
-    QsvDerivedD3D11Texture
+    QsvDerivedD3D11Texture,
+    CpuNv12 = CpuFrames,
+    Nv12 = D3D11Texture
 }

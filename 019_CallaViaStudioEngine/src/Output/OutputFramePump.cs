@@ -449,8 +449,8 @@ public sealed class OutputFramePump : IDisposable
         bool hasHistoricalEvidence = _hasNew ||
             Interlocked.Read(ref _consumed) > 0 ||
             Interlocked.Read(ref _dropped) > 0;
-        session.SetQueueDepth(OutputRuntimeQueueKind.ReadyFrame, currentDepth: visible,
-            maximumDepth: hasHistoricalEvidence ? 1 : 0);
+        session.SetQueueDepth(OutputRuntimeQueueKind.ReadyFrame, depth: visible,
+            highWatermark: hasHistoricalEvidence ? 1 : 0);
     }
 
     private void DropReadyUnderLock()

@@ -544,7 +544,7 @@ internal sealed class PortableProgramDriver : IAsyncDisposable
                 retiredPreparations = _preparations; _preparations = Array.Empty<EncoderPreparationRegistration>();
             }
             if (cleanupFailure is not null)
-                CompositorResourceQuarantine.Retain([this, retired, retiredDisplays, retiredPreparations], cleanupFailure);
+                CompositorResourceQuarantine.Retain(new object[] { this, retired, retiredDisplays, retiredPreparations }, cleanupFailure);
             foreach (Registration registration in retired) registration.Complete(failure, cleanupFailure);
             foreach (DisplayRegistration display in retiredDisplays) display.Complete(failure);
             // Blocks until every preparation user has released its handle. This comes before
@@ -691,7 +691,7 @@ internal sealed class PortableProgramDriver : IAsyncDisposable
                 if (!programDemand) { WaitForWork(null, observedWake); continue; }
                 // Wait for whole-slot cadence.
                 if (MonotonicClock.NowNs < nextFrame) { WaitForWork(nextFrame, observedWake); continue; }
-                fixedRate ??= new FixedRateFrameScheduler(_fps, epoch = MonotonicClock.NowNs);
+                fixedRate ??= new FixedRateFrameScheduler(_fps, epoch = MonotonicClock.NowNs, 1_000_000_000L);
                 var span = new ProgramFrameSpan(epoch, _fps, 1, slot, 1);
                 long frameStart = MonotonicClock.NowNs;
                 foreach (Registration registration in activeRegistrations)
@@ -703,7 +703,7 @@ internal sealed class PortableProgramDriver : IAsyncDisposable
                 compositor.SetPreviewEditingElement(Volatile.Read(ref _previewEditingElementId),
                     (CallaVia.Studio.Domain.Elements.GeometricCalloutAnchor)Volatile.Read(ref _previewEditingCalloutAnchor));
                 (Exception? programException, Exception? previewException) = compositor.CompositeProgramFrame(
-                    operatorOutputConsumesFrame: opDemand, broadcasterSceneDisplayConsumesFrame: projectionDemand);
+                    renderOperatorPreview: opDemand, renderProjection: projectionDemand);
                 if (programException is not null || previewException is not null)
                 {
                     foreach (DisplayRegistration display in activeDisplays)
@@ -821,8 +821,8 @@ internal sealed class PortableProgramDriver : IAsyncDisposable
             }
             if (normalFailure is not null)
                 CompositorResourceQuarantine.Retain(
-                    [compositor, displays, epochRegistrations, epochDisplays, epochPreparations,
-                        retired.ToArray(), retiredDisplays.ToArray(), retiredPreparations.ToArray()],
+                    new object[] { compositor, displays, epochRegistrations, epochDisplays, epochPreparations,
+                        retired.ToArray(), retiredDisplays.ToArray(), retiredPreparations.ToArray() },
                 normalFailure);
             lock (_gate)
             {

@@ -146,7 +146,7 @@ internal sealed record RecordingOutputCompletion
                 observation, canonicalPath,
                 $"Runtime metrics output {observation.OutputId} does not match completion " +
                 $"output {outputId}.");
-        if (observation.Kind != OutputTransportKind.Recording)
+        if (observation.Kind != OutputSessionKind.Recording)
             throw CreateException(RecordingOutputCompletionFailure.OutputKindMismatch, outputId,
                 observation, canonicalPath,
                 $"Runtime metrics kind {observation.Kind} cannot certify a recording artifact.");

@@ -64,11 +64,11 @@ internal sealed class VirtualCameraProgramFrameSink
         Func<Nv12ReadbackResult, bool> publishCanvas,
         Action<Nv12PipelineFailure>? pipelineFailure = null)
         : base(
-            capacity: 2,
-            requiresOverlayReadback: requiresCanvasReadback,
-            requiresTransitionReadback: static () => true,
+            slot: 2,
+            requiresNv12Readback: requiresCanvasReadback,
+            requiresCanonicalNv12Surface: static () => true,
             pipelineFailure: pipelineFailure,
-            ownsPendingAdmission: true)
+            allowNv12ReadbackDrop: false)
     {
         _sampler = new OutputFrameSampler(fps, 1);
         _isActive = isActive ?? throw new ArgumentNullException(nameof(isActive));

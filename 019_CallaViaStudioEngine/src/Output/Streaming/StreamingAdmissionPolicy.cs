@@ -22,6 +22,8 @@ internal static class StreamingAdmissionPolicy
         VideoKeyframe,
         VideoReference,
         VideoDisposable,
+        NonKeyFrame = VideoReference,
+        Other = VideoDisposable,
     }
 
     internal enum Admission
