@@ -1,5 +1,6 @@
 using System;
 using System.Text.Json.Serialization;
+using CallaVia.Studio.Engine.Output;
 namespace CallaVia.Studio.Engine;
 /// <summary>
 /// Stream output settings. The endpoint and stream key are serialized only as a redacted endpoint
