@@ -79,4 +79,3 @@ public interface IFrameDistributor
     Task RemoveOutput(IFrameOutput output);
     void ClearOutputs();
 }
-}

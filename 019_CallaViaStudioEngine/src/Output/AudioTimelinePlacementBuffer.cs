@@ -393,7 +393,7 @@ internal sealed class AudioTimelinePlacementBuffer : IDisposable
             // first packet ever seen only records its generation.
             var discontinuity = _hasGeneration &&
                 packet.Generation != _generation ||
-                (packet.Flags & AudioPacketTimingFlags.Discontinuity) != 0;
+                (packet.Flags & AudioPacketFlags.Discontinuity) != 0;
             if (discontinuity && !timingEpochStarted)
             {
                 _timingAdjustNs = 0;
@@ -613,7 +613,7 @@ internal sealed class AudioTimelinePlacementBuffer : IDisposable
                 packet.FirstSampleTimestampNs is null ||
                 packet.FallbackReason != AudioTimingFallbackReason.None ||
                 (packet.RawFlags & ~KnownPacketFlags) != 0 ||
-                (packet.Flags & AudioPacketTimingFlags.Unknown) != 0)
+                (packet.Flags & AudioPacketFlags.Unknown) != 0)
             {
                 return false;
             }
@@ -624,7 +624,7 @@ internal sealed class AudioTimelinePlacementBuffer : IDisposable
                 (Int128)packetFirstTimestampNs * _sampleRate);
             if (!hasGeneration ||
                 packet.Generation != generation ||
-                (packet.Flags & AudioPacketTimingFlags.Discontinuity) != 0)
+                (packet.Flags & AudioPacketFlags.Discontinuity) != 0)
             {
                 generation = packet.Generation;
                 hasGeneration = true;
