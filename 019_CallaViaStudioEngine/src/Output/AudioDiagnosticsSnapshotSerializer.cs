@@ -6,7 +6,7 @@ namespace CallaVia.Studio.Engine.Output;
 /// <summary>
 /// Metadata comes from the generated context, so no reflection-based serialization is used.
 /// </summary>
-public static class AudioDiagnosticsSnapshotJsonSerializer
+internal static class AudioDiagnosticsSnapshotJsonSerializer
 {
     public static string SerializeArray(IReadOnlyList<AudioDiagnosticsSnapshot> snapshots)
     {
