@@ -188,7 +188,7 @@ public sealed class WhisperStreamingTranscriber : IStreamingTranscriber, IAsyncD
 
             // Filter: отбрасываем повторы и мусорный текст от Whisper
             var cls = _filter.Classify(in domainSeg);
-            if (cls == SegmentFilterResult.Drop)
+            if (cls == SubtitleSegmentDecision.Drop)
             {
                 droppedFilter++;
                 continue;
