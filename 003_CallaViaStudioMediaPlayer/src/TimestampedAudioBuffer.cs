@@ -52,6 +52,9 @@ public sealed class TimestampedAudioBuffer
     /// </summary>
     public double CapacitySeconds => (_capacity - 1) / (double)(_sampleRate * _channels);
 
+    /// <summary>The PCM layout the buffer holds.</summary>
+    public (int SampleRate, int Channels) Format => (_sampleRate, _channels);
+
     /// <summary>Monotonic playback-lifecycle epoch, advanced by <see cref="BeginPlaybackEpoch"/>
     /// and <see cref="Clear"/>.</summary>
     public long PlaybackEpoch => Interlocked.Read(ref _playbackEpoch);

@@ -19,7 +19,9 @@ public enum CudaFramePreparation
 {
     Unsupported,
     Pending,
-    Ready
+    Ready,
+    NativeTexture,
+    DirectTexture
 }
 
 public enum FrameSourceGpuCapabilityFailure

@@ -73,7 +73,7 @@ internal sealed class SkiaCameraBackgroundMedia : IDisposable
             _snapshot = snapshot;
         }
         if (!snapshot.FrameSource.TryAcquirePreviewRead(
-            out FrameReadLease? lease)) return;
+            out FrameReadLease lease)) return;
         try
         {
             // Skips re-materialization when the frame version has not changed since the last

@@ -202,7 +202,7 @@ public sealed class SkiaGpuCompositor : IDisposable
         var lease = default(IosurfaceFrameReadLease);
         if (native == null ||
             _backend is not IIosurfaceCompositorBackend importer ||
-            !native.TryAcquireIosurfaceFrame(ref lease))
+            !native.TryAcquireIosurfaceFrame(out lease))
             return false;
         try
         {
@@ -453,10 +453,10 @@ public sealed class SkiaGpuCompositor : IDisposable
             bounds,
             destinationOverride: SKRect.Create(
                 (float)(destination.X / scaleX), (float)(destination.Y / scaleY),
-                (float)(destination.Width / scaleX), (float)(destination.Height / scaleY)),
+                (float)(destination.W / scaleX), (float)(destination.H / scaleY)),
             clipOverride: SKRect.Create(
                 (float)(backdrop.X / scaleX), (float)(backdrop.Y / scaleY),
-                (float)(backdrop.Width / scaleX), (float)(backdrop.Height / scaleY)));
+                (float)(backdrop.W / scaleX), (float)(backdrop.H / scaleY)));
         // Only a completed draw marks the activation as presented. Until then, each frame re-runs
         // the readiness checks above.
         pipeline.PresentedActivation = activation;
@@ -485,8 +485,8 @@ public sealed class SkiaGpuCompositor : IDisposable
             var cache = lease.CacheIdentity;
             // A change of owner, generation or epoch means the cached mask came from another mask
             // producer, so it is discarded before anything else.
-            if (!ReferenceEquals(mask.Owner, cache.Owner) || mask.Generation != cache.Generation ||
-                mask.Epoch != cache.Epoch)
+            if (!ReferenceEquals(mask.Owner, cache.Store) || mask.Generation != cache.OwnerGeneration ||
+                mask.Epoch != cache.Publication)
                 mask.Dispose();
             var data = lease.Data;
             // A mask must refer to a positive source version no newer than the drawn frame.
@@ -504,9 +504,9 @@ public sealed class SkiaGpuCompositor : IDisposable
                 var uploaded = UploadCameraMask(data);
                 mask.Image?.Dispose();
                 mask.Image = uploaded;
-                mask.Owner = cache.Owner;
-                mask.Generation = cache.Generation;
-                mask.Epoch = cache.Epoch;
+                mask.Owner = cache.Store;
+                mask.Generation = cache.OwnerGeneration;
+                mask.Epoch = cache.Publication;
                 mask.Version = data.MaskVersion;
                 mask.SourceVersion = data.SourceFrameVersion;
                 mask.Rotation = data.Rotation;
@@ -1271,7 +1271,7 @@ public sealed class SkiaGpuCompositor : IDisposable
                 if (ColorPlan.IsHdr)
                     canvas.DrawImage(GetCurrentSdrFrame(), 0, 0);
                 else
-                    _surface.Draw(canvas, 0, 0);
+                    _surface.Draw(canvas, 0, 0, null);
             }
             catch (Exception exception)
             {
@@ -1730,7 +1730,7 @@ public sealed class SkiaGpuCompositor : IDisposable
                     pdfText.PreparePdfRaster(
                         totalMatrix,
                         default,
-                        isPreview: false,
+                        wait: false,
                         PdfRasterPriority.Visible);
                 }
                 finally { canvas.Restore(); }
@@ -1749,7 +1749,7 @@ public sealed class SkiaGpuCompositor : IDisposable
                         pdfImage.PreparePdfRaster(
                             totalMatrix,
                             default,
-                            isPreview: false,
+                            wait: false,
                             PdfRasterPriority.Visible);
                     }
                     finally { canvas.Restore(); }
@@ -1781,7 +1781,7 @@ public sealed class SkiaGpuCompositor : IDisposable
                 if (!hasExactVisualInsets) renderer.UpdateLayout(renderContext);
                 // The record rectangle grows by the insets so overflow such as strokes or shadows
                 // is kept. FitWithin bounds the insets relative to the source size.
-                var insets = renderer.OverflowInsets.FitWithin(source.Width, source.Height);
+                var insets = renderer.OverflowInsets.FitWithin(source.Width, source.Height, _width, _height);
                 var recordRect = new SkiaSharp.SKRect(
                     -insets.Left, -insets.Top,
                     source.Width + insets.Right, source.Height + insets.Bottom);
@@ -1864,7 +1864,8 @@ public sealed class SkiaGpuCompositor : IDisposable
                 InvalidateNativeSource(sourceId);
                 _textureCache.Invalidate(sourceId);
                 _rawFrameMaterializer?.Invalidate(sourceId);
-                _sourceOwners[sourceId] = WeakIdentity<IFrameSource>.Capture(source);
+                _sourceOwners.TryGetValue(sourceId, out var previousOwner);
+                _sourceOwners[sourceId] = WeakIdentity<IFrameSource>.Capture(source, previousOwner);
             }
             // Cameras have their own lifecycle, keyed by provider and source identity instead of
             // item id.
@@ -2339,7 +2340,7 @@ public sealed class SkiaGpuCompositor : IDisposable
     private SKImage TryCopyIosurfaceFrame(int sourceId, IIosurfaceFrameSource native)
     {
         var lease = default(IosurfaceFrameReadLease);
-        if (!native.TryAcquireIosurfaceFrame(ref lease)) return null;
+        if (!native.TryAcquireIosurfaceFrame(out lease)) return null;
         try
         {
             if (_backend is not IIosurfaceCompositorBackend importer) return null;

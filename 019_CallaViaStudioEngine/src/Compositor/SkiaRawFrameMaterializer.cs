@@ -219,7 +219,7 @@ half4 main(float2 coord) {
         OutputColorPlan? colorPlan = null)
     {
         _context = context;
-        _colorPlan = colorPlan ?? OutputColorPlan.Resolve();
+        _colorPlan = colorPlan ?? OutputColorPlan.Resolve(null);
         try
         {
             _effect = SKRuntimeEffect.CreateShader(ShaderSource, out var error)
@@ -343,6 +343,49 @@ half4 main(float2 coord) {
         {
             _paint.Shader = null;
             _opaqueBgraChildren["plane"] = null;
+        }
+    }
+
+    /// <summary>
+    /// Turns one borrowed CPU frame (BGRA, NV12 or P010) into an image that keeps its pixels after
+    /// the producer reuses the buffer: BGRA is copied, the bi-planar formats are drawn through the
+    /// YUV shader into this source's surface.
+    /// </summary>
+    public SKImage Materialize(int sourceId, in FrameData frame)
+    {
+        Validate(sourceId, frame, allowHdr: true);
+        if (frame.Format == FrameFormat.P010) return MaterializeCpuP010(sourceId, frame);
+        if (frame.Format == FrameFormat.NV12)
+        {
+            var luma = new SKImageInfo(frame.Width, frame.Height, SKColorType.R8Unorm, SKAlphaType.Opaque);
+            var chroma = new SKImageInfo(frame.Width / 2, frame.Height / 2, SKColorType.Rg88, SKAlphaType.Opaque);
+            using var yCpu = SKImage.FromPixels(luma, frame.DataPointer, frame.Stride)
+                ?? throw Failure(sourceId, frame.Format, FrameSourceGpuCapabilityFailure.InvalidFrameDescriptor);
+            using var uvCpu = SKImage.FromPixels(chroma, frame.DataPointer + checked(frame.Stride * frame.Height), frame.Stride)
+                ?? throw Failure(sourceId, frame.Format, FrameSourceGpuCapabilityFailure.InvalidFrameDescriptor);
+            using var uploadedY = _context is null ? null : yCpu.ToTextureImage(_context, false, true);
+            using var uploadedUv = _context is null ? null : uvCpu.ToTextureImage(_context, false, true);
+            if (_context is not null && (uploadedY?.IsTextureBacked != true || uploadedUv?.IsTextureBacked != true))
+                throw Failure(sourceId, frame.Format, FrameSourceGpuCapabilityFailure.TextureUploadFailed);
+            return MaterializeBiPlanarPlanes(sourceId, uploadedY ?? yCpu, uploadedUv ?? uvCpu,
+                frame.SurfaceDescriptor, frame.ToneMapParameters);
+        }
+        var alpha = frame.SurfaceDescriptor.AlphaMode switch
+        {
+            VideoAlphaMode.Opaque => SKAlphaType.Opaque,
+            VideoAlphaMode.Straight => SKAlphaType.Unpremul,
+            _ => SKAlphaType.Premul
+        };
+        var info = new SKImageInfo(frame.Width, frame.Height, SKColorType.Bgra8888, alpha, SKColorSpace.CreateSrgb());
+        var copy = SKImage.FromPixelCopy(info, frame.DataPointer, frame.Stride)
+            ?? throw Failure(sourceId, frame.Format, FrameSourceGpuCapabilityFailure.InvalidFrameDescriptor);
+        if (_context is null) return copy;
+        using (copy)
+        {
+            var uploaded = copy.ToTextureImage(_context, false, true);
+            if (uploaded?.IsTextureBacked == true) return uploaded;
+            uploaded?.Dispose();
+            throw Failure(sourceId, frame.Format, FrameSourceGpuCapabilityFailure.TextureUploadFailed);
         }
     }
 

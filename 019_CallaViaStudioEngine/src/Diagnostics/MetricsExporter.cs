@@ -80,13 +80,13 @@ internal static class MetricsExporter
     internal static void ReportNv12Conversion(Nv12ConversionOutcome outcome)
     {
         Interlocked.Increment(ref _nv12Attempted);
-        Interlocked.Increment(ref outcome switch
+        switch (outcome)
         {
-            Nv12ConversionOutcome.Ready => ref _nv12Ready,
-            Nv12ConversionOutcome.DeviceUnavailable => ref _nv12DeviceUnavailable,
-            Nv12ConversionOutcome.Exception => ref _nv12Exception,
-            _ => ref _nv12NotReady
-        });
+            case Nv12ConversionOutcome.Ready: Interlocked.Increment(ref _nv12Ready); break;
+            case Nv12ConversionOutcome.DeviceUnavailable: Interlocked.Increment(ref _nv12DeviceUnavailable); break;
+            case Nv12ConversionOutcome.Exception: Interlocked.Increment(ref _nv12Exception); break;
+            default: Interlocked.Increment(ref _nv12NotReady); break;
+        }
     }
 
     internal static void ReportNv12ConversionSkippedNoDemand() => Interlocked.Increment(ref _nv12SkippedNoDemand);

@@ -79,19 +79,3 @@ public interface IFrameDistributor
     Task RemoveOutput(IFrameOutput output);
     void ClearOutputs();
 }
-
-/// <summary>
-/// Frame output interface
-/// </summary>
-public interface IFrameOutput : IDisposable
-{
-    /// <summary>
-    /// timestamp travels with every frame so consumers can keep their own pacing.
-    /// </summary>
-    Task SendFrameAsync(
-        byte[] frameData,
-        int width,
-        int height,
-        long timestamp);
-    bool IsActive { get; }
-}

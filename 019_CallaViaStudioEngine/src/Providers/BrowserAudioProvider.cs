@@ -150,7 +150,7 @@ public sealed class BrowserAudioProvider : IAudioProvider, IAudioProviderTimesta
         // descriptor storage runs out.
         while (total < buffer.Length && packetsWritten < packets.Length)
         {
-            var copied = _buffer.Read(buffer[total..], ref pts, ref discontinuity);
+            var copied = _buffer.Read(buffer[total..], out pts, out discontinuity);
             if (copied == 0) break;
             // A packet starts a new segment on the first read after unanchoring or when the buffer
             // reports a discontinuity.
@@ -179,7 +179,7 @@ public sealed class BrowserAudioProvider : IAudioProvider, IAudioProviderTimesta
                 frames, 0, frames, SampleRate, AudioTimingStatus.ClockAnchored,
                 AudioTimestampAuthority.ProviderPts, latest, auditedNow, 0, 0,
                 segmentStart ? AudioPacketFlags.Discontinuity : AudioPacketFlags.None,
-                segmentStart ? 1u : 0);
+                segmentStart ? 1u : 0, 0, AudioTimingFallbackReason.None, null);
             total += copied;
         }
         if (total == 0) return default;

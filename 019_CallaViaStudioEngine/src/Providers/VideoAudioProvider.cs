@@ -211,26 +211,25 @@ public sealed class VideoAudioProvider : IAudioProvider, IAudioProviderTimestamp
             }
 
             packets[packetCount++] = new AudioPacketTiming(
-                Sequence: _packetSequence++,
-                ProducerGeneration: _generation,
-                Offset: totalSamples / channels,
-                Count: samples,
-                Channel: 0,
-                ChannelSamples: samples,
-                SampleRate: sampleRate,
+                PacketSequence: _packetSequence++,
+                Generation: _generation,
+                FirstFrameOffset: totalSamples / channels,
+                FrameCount: samples,
+                PacketFrameOffset: 0,
+                NativePacketFrameCount: samples,
+                NativeSampleRate: sampleRate,
                 Status: status,
                 Authority: authority,
-                RecordMonotonicNs: recordMonotonicNs,
-                CaptureMonotonicNs: captureMonotonicNs,
-                StartHostTicks: 0,
-                EndHostTicks: 0,
+                FirstSampleTimestampNs: recordMonotonicNs,
+                ObserverTimestampNs: captureMonotonicNs,
+                DevicePositionFrames: 0,
+                PacketQpcPosition100Ns: 0,
                 Flags: flags,
-                FlagsBits: (uint)flags,
-                ConfidencePermille: 0,
+                RawFlags: (uint)flags,
+                HResult: 0,
                 FallbackReason: fallbackReason,
-                QpcFrequency: null,
-                ClockObservation: default,
-                CalibrationStatus: 0);
+                UncertaintyNs: null,
+                Clock: default);
             // Only the first block after an epoch change carries the resynchronizing
             // discontinuity.
             _readerEpochDiscontinuity = false;

@@ -24,7 +24,10 @@ public enum FrameFormat
     YUY2,
     YVYU,
     Gray8,
-    V210
+    V210,
+    AppleSurface,
+    Nv12 = NV12,
+    Bgra32 = BGRA
 }
 
 public interface IFrameSource

@@ -70,15 +70,16 @@ internal static class CameraAudioPacketTimingPolicy
             status,
             authority,
             FirstSampleTimestampNs: firstSampleTimestampNs,
-            ObservedClockNs: observedNs,
-            StreamPositionFrames: packet.DevicePositionFrames,
-            StreamPositionUncertaintyFrames:
+            ObserverTimestampNs: observedNs,
+            DevicePositionFrames: packet.DevicePositionFrames,
+            PacketQpcPosition100Ns:
                 (ulong)(status == AudioTimingStatus.Refreshed
                     ? firstSampleTimestampNs / 100L
                     : 0L),
             Flags: flags,
-            StableFlags: (uint)flags,
+            RawFlags: (uint)flags,
+            HResult: 0,
             FallbackReason: reason,
-            FirstSampleUncertaintyNs: firstSampleUncertaintyNs);
+            UncertaintyNs: firstSampleUncertaintyNs);
     }
 }

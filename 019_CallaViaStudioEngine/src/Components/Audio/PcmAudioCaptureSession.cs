@@ -301,16 +301,15 @@ public sealed class PcmAudioCaptureSession : IAudioCaptureSession
             _flushed = false;
             _restarted = false;
             var frames = read / Channels;
-            // PCM carries no capture clock, so timing is always Missing; DurationNs is filled with
-            // the frame count, not nanoseconds.
+            // PCM carries no capture clock, so timing is always Missing.
+            var packetFlags = discontinuity ? AudioPacketFlags.Discontinuity : AudioPacketFlags.None;
             packets[0] = new AudioPacketTiming(
                 Interlocked.Increment(ref _packetSequence) - 1, generation, 0, frames,
-                PresentationTimestampNs: 0, DurationNs: frames, sampleRate, AudioTimingStatus.Missing,
-                AudioTimestampAuthority.None, CaptureClockTimestampNs: null,
-                0L, 0ul, 0ul,
-                discontinuity ? AudioPacketFlags.Discontinuity : AudioPacketFlags.None,
-                FallbackReason: reason);
-            return new(read, packets: 1, default);
+                PacketFrameOffset: 0, NativePacketFrameCount: frames, sampleRate, AudioTimingStatus.Missing,
+                AudioTimestampAuthority.None, FirstSampleTimestampNs: null,
+                0L, 0ul, 0ul, packetFlags, (uint)packetFlags, HResult: 0,
+                FallbackReason: reason, UncertaintyNs: null);
+            return new(read, PacketCount: 1, default);
         }
 
         private void PrepareGeneration(long generation)
