@@ -9,7 +9,7 @@ namespace CallaVia.Studio.Audio.Filters;
 /// provider. Filter list is captured once on construction; live mutation of the ObservableCollection
 /// is supported via snapshot replacement. Safe to dispose — releases the held filters.
 /// </summary>
-public sealed partial class FilterChainAudioProvider : IAudioBufferedProviderTimestamped, IAudioReadDiscontinuitySource, IAudioReaderEpochSource, IAudioProviderLatency, IAudioProviderContinuationState, IAudioNonFiniteReport
+public sealed partial class FilterChainAudioProvider : IAudioBufferedProviderTimestamped, IAudioReadDiscontinuitySource, IAudioReaderEpochSource, IAudioProviderLatency, IAudioProviderContinuationState, IAudioNonFiniteReport, IDisposable
 {
     private readonly IAudioProvider _inner;
     private readonly IAudioProviderTimestamped? _innerTimestamped;
@@ -36,12 +36,12 @@ public sealed partial class FilterChainAudioProvider : IAudioBufferedProviderTim
     }
 
     public FilterChainAudioProvider(IAudioProvider inner, IList<IAudioFilter> filters, AudioSidechainTap? sidechain,
-        bool ownsInner = true)
+        bool ownsRaw = true)
     {
         _inner = inner ?? throw new ArgumentNullException(nameof(inner));
         _filters = filters ?? throw new ArgumentNullException(nameof(filters));
         _sidechain = sidechain;
-        _ownsInner = ownsInner;
+        _ownsInner = ownsRaw;
         _sidechainWriter = sidechain?.BeginWriter() ?? 0;
         _innerTimestamped = inner as IAudioProviderTimestamped;
         _innerBufferedTimestamped = inner as IAudioBufferedProviderTimestamped;
