@@ -6,5 +6,6 @@ namespace CallaVia.Studio.Engine.Output;
 public enum EncoderPtsDomain
 {
     CaptureTimestampQuantized,
-    MonotonicFrameIndex
+    MonotonicFrameIndex,
+    RasterSlot
 }

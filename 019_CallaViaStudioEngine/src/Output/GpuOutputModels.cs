@@ -13,5 +13,9 @@ public enum GpuFrameSubmissionStatus
     Accepted,
     NotReady,
     Backpressure,
-    SurfaceUnavailable
+    SurfaceUnavailable,
+    Failed,
+    Busy = Backpressure,
+    BackpressuredLatencyBudget = Backpressure,
+    Rejected = Failed
 }

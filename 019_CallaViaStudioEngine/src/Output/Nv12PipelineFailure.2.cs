@@ -6,7 +6,11 @@ namespace CallaVia.Studio.Engine.Output;
 public enum Nv12PipelineFailureKind
 {
     DeviceUnavailable,
-    Exception
+    Exception,
+    SurfaceMissing,
+    GpuUnavailable = DeviceUnavailable,
+    Consume = Exception,
+    Fatal = Exception
 }
 
 public interface INv12PipelineFailureSink

@@ -10,5 +10,7 @@ public enum OutputScaleKernel
     BilinearLowResolution,
     Bicubic,
     Lanczos,
-    Area
+    Area,
+    None = Bypass,
+    Nearest = Bypass
 }

@@ -56,7 +56,8 @@ public enum OutputBackpressurePolicy
 public enum OutputFramePumpStopResult
 {
     Stopped,
-    TimedOutOwned
+    TimedOutOwned,
+    TimedOut = TimedOutOwned
 }
 
 internal enum OutputSinkLeaseState
@@ -69,5 +70,12 @@ internal enum OutputSinkLeaseState
 internal enum OutputSinkLeaseStopResult
 {
     Drained,
-    TimedOutOwned
+    TimedOutOwned,
+    ConfirmedStopped = Drained,
+    TimedOut = TimedOutOwned,
+    TimedOutRetained = TimedOutOwned,
+    LateSink = TimedOutOwned,
+    Draining = TimedOutOwned,
+    AwaitingQuiescence = TimedOutOwned,
+    Performed = TimedOutOwned
 }

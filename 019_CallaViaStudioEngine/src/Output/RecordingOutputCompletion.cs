@@ -38,7 +38,8 @@ internal enum RecordingOutputCompletionFailure
     SourcePathMismatch, TargetPathMatchesSource, TargetPathMatchesSeparateAudio,
     CallerMissing, CallerMismatch,
     TargetArtifactAlreadyExists, OutputDirectoryAlreadyExists,
-    OutputPublicationRollbackFailed, OutputSecurityFailure, UnexpectedFailure
+    OutputPublicationRollbackFailed, OutputSecurityFailure, UnexpectedFailure,
+    Incomplete, MissingArtifactBinding
 }
 
 internal sealed class RecordingOutputCompletionContractException : InvalidOperationException

@@ -26,7 +26,8 @@ internal enum StreamingDynamicBitrateDecisionKind
 {
     None,
     Decrease,
-    Increase
+    Increase,
+    NoChange = None
 }
 
 /// <summary>
@@ -38,14 +39,19 @@ internal enum StreamingEncoderRateApplyStatus
     NoChange,
     Busy,
     StaleEpoch,
-    Failed
+    Failed,
+    DeadlineMissed,
+    Applied = Pending,
+    AlreadyActive = NoChange
 }
 
 internal enum StreamingEncoderRateBackend
 {
     Unsupported,
     Nvenc,
-    Qsv
+    Qsv,
+    FfmpegH264NvencReconfigure = Nvenc,
+    FfmpegBufferReferenceSwap = Nvenc
 }
 
 internal enum StreamingEncoderRateFrameStatus
@@ -53,7 +59,9 @@ internal enum StreamingEncoderRateFrameStatus
     NoPendingRequest,
     Pending,
     TimedOut,
-    StaleEpoch
+    StaleEpoch,
+    EncoderFailed,
+    AwaitingKeyframeTimeout = TimedOut
 }
 
 internal enum StreamingEncoderRatePacketStatus
@@ -61,7 +69,8 @@ internal enum StreamingEncoderRatePacketStatus
     NoPendingRequest,
     Pending,
     Applied,
-    StaleEpoch
+    StaleEpoch,
+    BoundaryAcknowledged = Applied
 }
 
 /// <summary>
@@ -71,12 +80,15 @@ internal enum StreamingPacketAdmissionResult
 {
     Admitted,
     DroppedCongestion,
-    FailTerminal
+    FailTerminal,
+    Accepted = Admitted,
+    ProtectedOverflow = FailTerminal
 }
 
 internal enum StreamingPacketAllocationOperation
 {
     SendQueueClone,
     ExternalAudioPacket,
-    ExternalAudioPayload
+    ExternalAudioPayload,
+    Clone = SendQueueClone
 }
