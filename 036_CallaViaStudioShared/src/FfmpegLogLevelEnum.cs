@@ -13,5 +13,7 @@ public enum FfmpegLogLevelEnum
     AV_LOG_INFO = 32,
     AV_LOG_VERBOSE = 40,
     AV_LOG_DEBUG = 48,
-    AV_LOG_TRACE = 56
+    AV_LOG_TRACE = 56,
+    Error = AV_LOG_ERROR,
+    Warning = AV_LOG_WARNING
 }

@@ -224,7 +224,7 @@ internal sealed class SkiaHdrDisplayConverter : IDisposable
             using (var shader = source.CreateShader(
                 raw: true,
                 SKSamplingOptions.Default))
-            using (var effectShader = _program.CreateShader(shader.Handle))
+            using (var effectShader = _program.CreateShader([shader.Handle]))
             {
                 // Bind lets the paint take its own reference, so disposing both shaders at block
                 // end leaves the paint's shader valid.

@@ -131,6 +131,21 @@ internal sealed partial class SkiaOutputScaler : IDisposable
         }
     }
 
+    /// <summary>
+    /// Binds the frame to the kernel's children, point-sampled for the nearest child and linearly
+    /// for the linear one, and sets the resulting shader on the paint.
+    /// </summary>
+    private void BindKernel(SkiaFrameSource frame)
+    {
+        var children = new nint[_program!.ChildCount];
+        using var nearest = frame.CreateShader(false, new SKSamplingOptions(SKFilterMode.Nearest));
+        using var linear = frame.CreateShader(false, new SKSamplingOptions(SKFilterMode.Linear));
+        if (_nearestChild >= 0) children[_nearestChild] = nearest.Handle;
+        if (_linearChild >= 0) children[_linearChild] = linear.Handle;
+        using var shader = _program.CreateShader(children);
+        SkiaNativeShaders.Bind(_paint!, shader);
+    }
+
     private void ReleaseFrameBindings()
     {
         if (_paint is not null)

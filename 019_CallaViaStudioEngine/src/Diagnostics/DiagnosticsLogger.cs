@@ -17,8 +17,8 @@ namespace CallaVia.Studio.Engine.Diagnostics;
 internal sealed record EmergencyCrashReportResult(
     bool IsSuccess,
     string DiagnosticCode,
-    string? ReportPath,
-    int? FailureHResult);
+    string? ReportPath = null,
+    int? FailureHResult = null);
 
 /// <summary>
 /// Publishes one immutable pre-exit crash snapshot. Failure is deliberately
@@ -343,8 +343,7 @@ public static class DiagnosticsLogger
             {
                 string directory = logDirectory ?? DefaultLogsDirectory();
                 createdFileSession = RuntimeLogFileSession.Create(
-                    Path.Combine(directory, "managed"),
-                    fileName: null);
+                    Path.Combine(directory, "managed"));
                 logPath = createdFileSession.LogPath;
             }
             else

@@ -96,10 +96,10 @@ internal sealed class OutputRuntimeMetricsRegistry
                 offset,
                 null,
                 null,
-                MembershipBusy: true,
-                MembershipChanged: false,
+                Busy: true,
+                StaleCursor: false,
                 Truncated: false,
-                PageExpired: false,
+                MembershipChangedDuringRead: false,
                 [],
                 null);
         }
@@ -127,10 +127,10 @@ internal sealed class OutputRuntimeMetricsRegistry
                     offset,
                     total,
                     null,
-                    MembershipBusy: false,
-                    MembershipChanged: true,
+                    Busy: false,
+                    StaleCursor: true,
                     Truncated: false,
-                    PageExpired: false,
+                    MembershipChangedDuringRead: false,
                     [],
                     evictionSnapshot);
             }
@@ -211,10 +211,10 @@ internal sealed class OutputRuntimeMetricsRegistry
             offset,
             total,
             nextOffset,
-            MembershipBusy: false,
-            MembershipChanged: false,
+            Busy: false,
+            StaleCursor: false,
             Truncated: truncated,
-            PageExpired: Volatile.Read(ref _membershipRevision) != revision,
+            MembershipChangedDuringRead: Volatile.Read(ref _membershipRevision) != revision,
             slots,
             evictionSnapshot);
     }

@@ -292,7 +292,8 @@ internal sealed class OutputRuntimeMetricsSession : IDisposable
             Kind,
             ready,
             delayAvailable,
-            OutputRuntimePublishedObservation.QueuePairsAreCoherent(ready));
+            OutputRuntimePublishedObservation.QueuePairsAreCoherent(ready),
+            IsTerminal: false);
     }
 
     internal OutputRuntimeMetricsObservation CompleteTerminal()

@@ -116,7 +116,7 @@ internal sealed class RuntimeDiagnosticLogSource
             RuntimeDiagnosticComponent.Logger,
             error is not null,
             metadata.Type,
-            metadata.Code,
+            metadata.HResult,
             RuntimeDiagnosticEventOrigin.InitializationFailure));
         Volatile.Write(ref _lifecycle, (int)RuntimeDiagnosticLogLifecycle.Faulted);
     }

@@ -888,4 +888,15 @@ internal sealed class RuntimeLogFileSession : IDisposable
         FileStream Lease,
         Microsoft.Win32.SafeHandles.SafeFileHandle LeaseHandle,
         RecordingDirectoryAuthority Authority);
+
+    /// <summary>The manifest properties seen so far; each may appear once.</summary>
+    [Flags]
+    private enum ManifestFields
+    {
+        None = 0,
+        Schema = 1,
+        Product = 2,
+        SessionId = 4,
+        CreatedAtUtc = 8
+    }
 }

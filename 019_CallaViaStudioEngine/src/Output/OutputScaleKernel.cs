@@ -10,5 +10,6 @@ public enum OutputScaleKernel
     BilinearLowResolution,
     Bicubic,
     Lanczos,
-    Area
+    Area,
+    Nearest
 }

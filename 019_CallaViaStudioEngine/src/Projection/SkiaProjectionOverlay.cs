@@ -57,7 +57,7 @@ internal sealed class SkiaProjectionOverlay : IDisposable
     private ProjectionCalibrationPainter? _calibrationPainter;
     private readonly ElementControlsPainter _elementControlsPainter = new();
     private readonly RadialMenuPainter _radialMenuPainter = new();
-    private readonly ToolAreaIndicator _toolAreaIndicator = new(isOverlay: true);
+    private readonly ToolAreaIndicator _toolAreaIndicator = new(invert: true);
     private readonly SKPaint _selectionAreaPaint = new()
     {
         Color = SelectionAreaWidget.Color,

@@ -226,7 +226,7 @@ public sealed class CameraFrameProvider : ILeasedFrameProvider, IFrameSource, IF
             {
                 continue;
             }
-            if (source.TryEnterD3D11FrameRead(version, ref consumerBinding, out var access))
+            if (source.TryEnterD3D11FrameRead(version, in consumerBinding, out var access))
             {
                 // The version is checked again because the source may publish a newer frame
                 // between the read and the entry. A lease must describe the version it asked for.
@@ -255,6 +255,72 @@ public sealed class CameraFrameProvider : ILeasedFrameProvider, IFrameSource, IF
             }
         }
 
+        return false;
+    }
+
+    /// <summary>
+    /// Enters a read of the shared source's current frame and admits it into one of the lease
+    /// slots; ReleaseFrame ends the source read when the lease is disposed. A frame replaced
+    /// between the version read and the entry is retried, up to LeaseReadAttempts times.
+    /// </summary>
+    private bool TryAcquireCore(
+        out FrameReadLease lease,
+        out bool isFullRange,
+        out bool isBt709,
+        out VideoRotation rotation,
+        out CallaVia.Studio.Camera.Abstractions.CameraFrameTiming timing,
+        out CallaVia.Studio.Camera.Abstractions.CameraGpuPathTelemetry? telemetry)
+    {
+        lease = default;
+        isFullRange = false;
+        isBt709 = false;
+        rotation = VideoRotation.Rotate0;
+        timing = default;
+        telemetry = null;
+        for (var attempt = 0; attempt < LeaseReadAttempts; attempt++)
+        {
+            var source = _frameLeaseSourceGetter();
+            if (source is null) return false;
+            var version = source.FrameVersion;
+            if (version <= 0) continue;
+            if (!source.TryEnterFrameRead(version, out var access)) continue;
+            if (!access.IsValid || access.FrameVersion != version ||
+                !CpuFrameFormat.TryOf(access.SurfaceDescriptor.PixelFormat, out var format))
+            {
+                var enteredIdentity = access.Identity;
+                if (access.Owner is not null && enteredIdentity.IsValid) access.Owner.ExitFrameRead(in enteredIdentity);
+                if (access.IsValid && access.FrameVersion != version) continue;
+                return false;
+            }
+            int slot;
+            long token = 0;
+            using (_leaseGate.EnterScope())
+            {
+                slot = FindFreeAdmissionUnderLock();
+                if (slot >= 0)
+                {
+                    token = NextNonZero(ref _nextLeaseToken);
+                    _activeLeases[slot] = new CameraLeaseEntry(token, version, access.Owner, access.Identity);
+                }
+            }
+            if (slot < 0)
+            {
+                // Every slot is taken, so the read is handed back at once.
+                var refusedIdentity = access.Identity;
+                access.Owner.ExitFrameRead(in refusedIdentity);
+                return false;
+            }
+            var frame = new FrameData(access.Data, access.Width, access.Height, access.Stride, format,
+                access.PresentationTimestampNs, access.SurfaceDescriptor);
+            lease = FrameReadLease.CreateOwned(frame, version, this,
+                new FrameLeaseIdentity(token, _providerGeneration, slot, version));
+            isFullRange = access.IsFullRange;
+            isBt709 = access.IsBt709;
+            rotation = access.Rotation;
+            timing = access.Timing;
+            telemetry = (access.Owner as ICameraPathTelemetrySource)?.GpuTelemetry;
+            return true;
+        }
         return false;
     }
 

@@ -24,7 +24,7 @@ namespace CallaVia.Studio.Engine.Providers;
 /// wraps frame access in <c>_frameGate</c>.
 /// </para>
 /// </summary>
-public sealed class GifFrameProvider : ILeasedFrameProvider, Diagnostics.IAnimatedImageMemorySource
+public sealed class GifFrameProvider : ILeasedFrameProvider, IFrameLeaseOwner, Diagnostics.IAnimatedImageMemorySource
 {
     /// <summary>
     /// One slot can be published, one can be decoding and one can be held by a reader; when all

@@ -207,8 +207,8 @@ public sealed class ScreenCaptureFrameProvider : IBgraGpuFrameProvider, IFrameSo
         _nextCpuLeaseToken++;
         _activeCpuLease = new FrameLeaseIdentity(
             _nextCpuLeaseToken,
-            ownerGeneration: 1,
-            resourceSlot: 0,
+            OwnerGeneration: 1,
+            ResourceSlot: 0,
             _cpuFrameVersion);
         lease = FrameReadLease.CreateOwned(
             _cpuFrame,

@@ -703,6 +703,13 @@ public sealed unsafe partial class VideoFrameProvider : ICpuReadbackDemandProvid
         Interlocked.Increment(ref stateVersion);
     }
 
+    /// <summary>The address of a buffer allocated on the pinned heap, which never moves.</summary>
+
+    private static unsafe nint PinnedArrayPtr(byte[] buffer) =>
+
+        (nint)System.Runtime.CompilerServices.Unsafe.AsPointer(ref System.Runtime.InteropServices.MemoryMarshal.GetArrayDataReference(buffer));
+
+
     private static CallaVia.Studio.Core.Media.VideoSurfaceDescriptor ReadCpuSurfaceDescriptor(
         ref long stateVersion,
         ref CallaVia.Studio.Core.Media.VideoSurfaceDescriptor source)
@@ -758,7 +765,7 @@ public sealed unsafe partial class VideoFrameProvider : ICpuReadbackDemandProvid
             if (!(preview ? TryGetPreviewFrameCore(out var frame) : TryGetFrameCore(out frame))) return false;
             var version = FrameVersion;
             // The lease identity records the frame version it read, for the lease consumer.
-            var identity = new FrameLeaseIdentity(_nextFrameLeaseToken + 1, SourceKey: 1, ReadbackDemand: 0, Version: version);
+            var identity = new FrameLeaseIdentity(_nextFrameLeaseToken + 1, OwnerGeneration: 1, ResourceSlot: 0, ResourceGeneration: version);
             lease = FrameReadLease.CreateOwned(frame, version, this, identity);
             _nextFrameLeaseToken = identity.LeaseToken;
             _activeFrameLease = identity;

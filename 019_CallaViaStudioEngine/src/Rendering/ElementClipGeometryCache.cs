@@ -73,7 +73,7 @@ public sealed class ElementClipGeometryCache : IDisposable
                 };
                 // Each clip starts from the caller's matrix, so clip transforms do not compound.
                 // The clips themselves still intersect.
-                canvas.SetMatrix(original);
+                canvas.SetMatrix(in original);
                 canvas.Concat(matrix);
                 canvas.ClipPath(GetPath(clip.Path), antialias: true);
             }
@@ -81,7 +81,7 @@ public sealed class ElementClipGeometryCache : IDisposable
             {
                 // The animation crop is applied in the caller's space, so a Left of 0.25 cuts off
                 // the first quarter of the bounds width without any clip transform.
-                canvas.SetMatrix(original);
+                canvas.SetMatrix(in original);
                 canvas.ClipRect(
                     new SKRect(
                         (float)(bounds.X + bounds.Width * animationClip.Left),
@@ -91,7 +91,7 @@ public sealed class ElementClipGeometryCache : IDisposable
                     antialias: true);
             }
         }
-        finally { canvas.SetMatrix(original); }
+        finally { canvas.SetMatrix(in original); }
     }
 
     public void ApplyRotated(SKCanvas canvas, ElementClipChain chain, Rect2D centeredBounds,
@@ -105,7 +105,7 @@ public sealed class ElementClipGeometryCache : IDisposable
                 canvas.RotateDegrees(rotation, (float)centeredBounds.Center.X, (float)centeredBounds.Center.Y);
             Apply(canvas, chain, centeredBounds, animationClip);
         }
-        finally { canvas.SetMatrix(original); }
+        finally { canvas.SetMatrix(in original); }
     }
 
     /// <summary>

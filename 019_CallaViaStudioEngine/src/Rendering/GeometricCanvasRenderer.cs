@@ -90,8 +90,8 @@ public sealed class GeometricCanvasRenderer : IDirectCanvasRenderer
         _props = element.GetProperties<GeometricProperties>();
         // The callout renderers are constructed without their own animation, because this renderer
         // resolves every animated value itself.
-        _startCalloutTextRenderer = new TextCanvasRenderer(element, _startCalloutTextProperties, suppressAnimation: true);
-        _endCalloutTextRenderer = new TextCanvasRenderer(element, _endCalloutTextProperties, suppressAnimation: true);
+        _startCalloutTextRenderer = new TextCanvasRenderer(element, _startCalloutTextProperties, exactLayoutBounds: false);
+        _endCalloutTextRenderer = new TextCanvasRenderer(element, _endCalloutTextProperties, exactLayoutBounds: false);
     }
 
     public long RenderVersion => _props.ContentVersion;
@@ -486,6 +486,11 @@ public sealed class GeometricCanvasRenderer : IDirectCanvasRenderer
     /// Draw the geometric element onto the canvas at absolute scene coordinates.
     /// The element's X/Y offset is applied before calling this method.
     /// </summary>
+    void IDirectCanvasRenderer.UpdateLayout(SceneItemRenderContext ctx) => UpdateLayout(in ctx);
+
+    void IDirectCanvasRenderer.DrawOnCanvas(SKCanvas canvas, float opacity, SceneItemRenderContext ctx) =>
+        DrawOnCanvas(canvas, opacity, in ctx);
+
     public void DrawOnCanvas(SKCanvas canvas, float opacity, in SceneItemRenderContext ctx = default)
     {
         DrawOnCanvas(canvas, opacity, suppressCalloutText: false, ctx);
@@ -733,8 +738,7 @@ public sealed class GeometricCanvasRenderer : IDirectCanvasRenderer
             textRenderer.DrawOnCanvas(
                 canvas,
                 opacity,
-                new SKColor(_props.CalloutColorR, _props.CalloutColorG, _props.CalloutColorB, _props.CalloutColorA),
-                drawSelectedBackground: false);
+                new SKColor(_props.CalloutColorR, _props.CalloutColorG, _props.CalloutColorB, _props.CalloutColorA));
         }
         finally
         {

@@ -65,7 +65,7 @@ public sealed class MediaForegroundRenderer : IDirectCanvasRenderer
 
         if (_text is null)
         {
-            _text = new() { FontFamily = "Arial", HAlign = TextHorizontalAlignment.Left, VAlign = TextVerticalAlignment.Center, ColorR = 255, ColorG = 255, ColorB = 255 };
+            _text = new() { FontFamily = "Arial", HAlign = 0, VAlign = 1, ColorR = 255, ColorG = 255, ColorB = 255 };
             // The label is built once and reused; only its text and size change afterwards.
             _label = new(_element, _text, true);
         }
@@ -87,7 +87,7 @@ public sealed class MediaForegroundRenderer : IDirectCanvasRenderer
 
     public CanvasContentKey GetContentKey(in SceneItemRenderContext context)
         => new(1,
-            new((float)_mode, 0, false),
+            new((uint)_mode, 0, false),
             new(_width, _height, 0, 0, 0, 0),
             (_mode & Name) == 0 ? default : _label!.GetContentKey(TextContext(context)).Text);
 
@@ -140,7 +140,6 @@ public sealed class MediaForegroundRenderer : IDirectCanvasRenderer
     {
         // The label is laid out and keyed against the renderer's own element, not the committed
         // override.
-        context.CommittedElement = null;
-        return context;
+        return context with { CommittedElement = null };
     }
 }

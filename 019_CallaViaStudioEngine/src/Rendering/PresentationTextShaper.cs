@@ -255,6 +255,55 @@ internal sealed partial class PresentationTextShaper : IDisposable
     }
 
     /// <summary>
+    /// Shapes the text at the origin and adds the tracking once per cluster, so letter spacing
+    /// widens the measure exactly as it widens the drawn line.
+    /// </summary>
+    private ShapedText MeasureWithClusters(ReadOnlySpan<char> text, SKFont font, bool kerning, float advanceQuantum, float tracking)
+    {
+        ShapeBuffer(text, kerning);
+        var shaped = ReadShapedBuffer(0f, 0f, font, advanceQuantum, forceMonotonicClusters: false);
+        if (tracking == 0f || shaped.Clusters.Length == 0) return shaped;
+        var clusters = 1;
+        for (var i = 1; i < shaped.Clusters.Length; i++)
+            if (shaped.Clusters[i] != shaped.Clusters[i - 1]) clusters++;
+        return shaped with { Width = shaped.Width + tracking * clusters };
+    }
+
+    /// <summary>
+    /// Reads the shaped buffer into glyph ids, clusters, pixel positions from (x, y) and advances,
+    /// converting font units by the font's size. With forceMonotonicClusters a cluster never steps
+    /// back against the buffer direction, so consecutive glyphs group into whole clusters.
+    /// </summary>
+    private ShapedText ReadShapedBuffer(float x, float y, SKFont font, float advanceQuantum, bool forceMonotonicClusters)
+    {
+        var infos = _buffer.GlyphInfos;
+        var positions = _buffer.GlyphPositions;
+        var count = infos.Length;
+        var codepoints = new uint[count];
+        var clusters = new uint[count];
+        var points = new SKPoint[count];
+        var advances = new float[count];
+        var scaleX = (double)font.Size * font.ScaleX / _unitsPerEm;
+        var scaleY = (double)font.Size / _unitsPerEm;
+        var backward = _buffer.Direction == Direction.RightToLeft;
+        double pen = 0;
+        for (var i = 0; i < count; i++)
+        {
+            codepoints[i] = infos[i].Codepoint;
+            var cluster = infos[i].Cluster;
+            if (forceMonotonicClusters && i > 0 &&
+                (backward ? cluster > clusters[i - 1] : cluster < clusters[i - 1]))
+                cluster = clusters[i - 1];
+            clusters[i] = cluster;
+            points[i] = new SKPoint((float)(x + pen + positions[i].XOffset * scaleX), (float)(y - positions[i].YOffset * scaleY));
+            var advance = GetAdvance(infos[i].Codepoint, positions[i].XAdvance, scaleX, advanceQuantum);
+            advances[i] = (float)advance;
+            pen += advance;
+        }
+        return new ShapedText(codepoints, clusters, points, (float)pen, advances);
+    }
+
+    /// <summary>
     /// Adds the UTF-16 text as is and lets HarfBuzz guess direction, script
     /// and language.
     /// </summary>

@@ -42,6 +42,47 @@ sealed class RoughShapePath : IDisposable
             point.Y + coefficients[4] + coefficients[5] * weight + coefficients[6] * slant + coefficients[7] * weight * slant);
     }
 
+    /// <summary>
+    /// Rebuilds the rough copy of <paramref name="source"/> when the bounds, content version,
+    /// amplitude or seed changed: every point is moved by a bilinear offset whose eight
+    /// coefficients come from the seed, each within the amplitude.
+    /// </summary>
+    internal void Update(SKPath source, SKRect bounds, long contentVersion, float amplitude, int seed)
+    {
+        var key = (bounds, contentVersion, amplitude, seed);
+        if (_key == key) return;
+        Span<float> coefficients = stackalloc float[8];
+        var random = new Random(seed);
+        for (var i = 0; i < coefficients.Length; i++)
+            coefficients[i] = (float)(random.NextDouble() * 2 - 1) * amplitude / 2;
+        _path.Reset();
+        using var iterator = source.CreateRawIterator();
+        Span<SKPoint> points = stackalloc SKPoint[4];
+        SKPathVerb verb;
+        while ((verb = iterator.Next(points)) != SKPathVerb.Done)
+        {
+            switch (verb)
+            {
+                case SKPathVerb.Move: _path.MoveTo(Distort(points[0], bounds, coefficients)); break;
+                case SKPathVerb.Line: _path.LineTo(Distort(points[1], bounds, coefficients)); break;
+                case SKPathVerb.Quad:
+                    _path.QuadTo(Distort(points[1], bounds, coefficients), Distort(points[2], bounds, coefficients));
+                    break;
+                case SKPathVerb.Conic:
+                    _path.ConicTo(Distort(points[1], bounds, coefficients), Distort(points[2], bounds, coefficients),
+                        iterator.ConicWeight());
+                    break;
+                case SKPathVerb.Cubic:
+                    _path.CubicTo(Distort(points[1], bounds, coefficients), Distort(points[2], bounds, coefficients),
+                        Distort(points[3], bounds, coefficients));
+                    break;
+                case SKPathVerb.Close: _path.Close(); break;
+            }
+        }
+        _path.FillType = source.FillType;
+        _key = key;
+    }
+
     public void Dispose()
     {
         _path.Dispose();

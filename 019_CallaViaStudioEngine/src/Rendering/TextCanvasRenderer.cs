@@ -807,6 +807,32 @@ namespace CallaVia.Studio.Engine.Rendering
                 && face.FontSlant == SKFontStyleSlant.Upright
                 ? -0.3f : 0f;
         }
+        private static SKTypeface ResolveTypeface(string family, int weight, TextFontSlant slant) =>
+            SharedTypefaceCache.Get(family, weight, slant switch
+            {
+                TextFontSlant.Italic => SKFontStyleSlant.Italic,
+                TextFontSlant.Oblique => SKFontStyleSlant.Oblique,
+                _ => SKFontStyleSlant.Upright
+            });
+
+        /// <summary>Grows the ink rectangle by each glyph's drawn bounds at its position.</summary>
+        private static void IncludeGlyphInkBounds(SKFont font, ReadOnlySpan<ushort> glyphs,
+            ReadOnlySpan<SKPoint> positions, ref SKRect inkBounds, ref bool hasInkBounds)
+        {
+            if (glyphs.IsEmpty) return;
+            var widths = new float[glyphs.Length];
+            var bounds = new SKRect[glyphs.Length];
+            font.GetGlyphWidths(glyphs, widths, bounds);
+            for (int i = 0; i < glyphs.Length; i++)
+            {
+                if (bounds[i].IsEmpty) continue;
+                var glyphBounds = bounds[i];
+                glyphBounds.Offset(positions[i]);
+                inkBounds = hasInkBounds ? SKRect.Union(inkBounds, glyphBounds) : glyphBounds;
+                hasInkBounds = true;
+            }
+        }
+
         private SKTypeface EnsureTypeface(string family, int weight, TextFontSlant slant)
         {
             if (_typeface != null && _typefaceFamily == family
@@ -1844,8 +1870,7 @@ namespace CallaVia.Studio.Engine.Rendering
 
         private SceneItemRenderContext AppearanceContext(SceneItemRenderContext context)
         {
-            context.CommittedElement = _appearanceInput;
-            return context;
+            return context with { CommittedElement = _appearanceInput };
         }
 
         /// <summary>

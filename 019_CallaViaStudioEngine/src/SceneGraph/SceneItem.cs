@@ -209,8 +209,8 @@ public sealed class SceneItem
     /// </summary>
     public AudioMonitoringType Monitoring
     {
-        get => AudioRouting.MonitoringMode;
-        set => AudioRouting = AudioRouting.WithLegacyMonitoring(value);
+        get => (AudioMonitoringType)AudioRouting.MonitoringMode;
+        set => AudioRouting = AudioRouting.WithLegacyMonitoring((AudioMonitoring)value);
     }
 
     public byte AudioTrackMask

@@ -99,7 +99,7 @@ public static class SceneItemAnimationResolver
         // The animated value takes the place of the domain flag, while the editor and lock rules
         // below are still applied to it, so an animation alone can never make a locked item
         // appear.
-        visible = AnimatedValueResolver.GetById(elementId, nameof(SceneItem.IsVisible), isVisible, context);
+        visible = AnimatedValueResolver.GetById(elementId, "IsVisible", isVisible, context);
         if (context.Audience is not (SceneRenderAudience.Preview or SceneRenderAudience.VideoPreview))
         {
             visible &= isVisibleInEditor;

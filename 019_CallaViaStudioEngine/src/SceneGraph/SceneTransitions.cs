@@ -156,7 +156,7 @@ public sealed class FadeTransition : BaseSceneTransition
 
             // The outer layer gives the additive blend of the incoming scene only the outgoing
             // scene to add onto, not whatever was already on the canvas.
-            canvas.SaveLayer(bounds);
+            canvas.SaveLayer(bounds, null);
             try
             {
                 // An alpha of 0 or 1 skips drawing that scene, which saves a full offscreen layer
@@ -337,7 +337,7 @@ public sealed class ZoomTransition : BaseSceneTransition
                 255 * Math.Clamp(easedProgress, 0f, 1f));
             byte outgoingAlpha = (byte)(255 - incomingAlpha);
 
-            canvas.SaveLayer(bounds);
+            canvas.SaveLayer(bounds, null);
             try
             {
                 if (outgoingAlpha >= AlphaThreshold)

@@ -10,7 +10,7 @@ namespace CallaVia.Studio.Engine.SceneGraph;
 /// </summary>
 public sealed class ZoomAndSlideTransition : BaseSceneTransition
 {
-    public override NativeTransitionDescriptor NativeDescriptor => new((int)TransitionType.ZoomAndSlide, (int)Direction, EasingType);
+    public override NativeTransitionDescriptor NativeDescriptor => new((int)SceneTransitionKind.ZoomAndSlide, (int)Direction, EasingType);
 
     public TransitionDirection Direction { get; }
 
@@ -32,12 +32,12 @@ public sealed class ZoomAndSlideTransition : BaseSceneTransition
     }
 
     public override float EasedProgress =>
-        SceneTransitionGeometry.Ease((int)TransitionType.ZoomAndSlide, EasingType, Progress, (int)Direction);
+        SceneTransitionGeometry.Ease((int)SceneTransitionKind.ZoomAndSlide, EasingType, Progress, (int)Direction);
 
     public override void Render(SKCanvas canvas, int width, int height, Action<SKCanvas> renderFrom, Action<SKCanvas> renderTo, float? progress = null)
     {
         var frame = SceneTransitionGeometry.EvaluateRaw(
-            (int)TransitionType.ZoomAndSlide,
+            (int)SceneTransitionKind.ZoomAndSlide,
             (int)Direction,
             EasingType,
             progress ?? Progress);

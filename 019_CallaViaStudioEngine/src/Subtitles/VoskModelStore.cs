@@ -258,7 +258,7 @@ public sealed class VoskModelStore
 
     private static void Extract7z(string archivePath, string outputDir)
     {
-        using var archive = SharpCompress.Archives.SevenZip.SevenZipArchive.OpenArchive(archivePath);
+        using var archive = SharpCompress.Archives.SevenZip.SevenZipArchive.Open(archivePath);
         using var reader = archive.ExtractAllEntries();
         var opts = new SharpCompress.Common.ExtractionOptions { ExtractFullPath = true, Overwrite = true };
         var targetDir = Path.GetFullPath(outputDir);

@@ -82,7 +82,7 @@ public sealed class VoskStreamingTranscriber : IStreamingTranscriber, IAsyncDisp
             return Task.FromResult(modelDir);
         }
 
-        return _modelStore.EnsureDownloadedAsync(modelEnum, ct: cancellationToken);
+        return _modelStore.EnsureDownloadedAsync(modelEnum, cancellationToken: cancellationToken);
     }
 
     // ThreadPool.LongRunning — native Model() constructor blocks a thread while loading.

@@ -10,16 +10,49 @@ namespace CallaVia.Text.Unicode;
 /// </summary>
 public sealed class BidiParagraph
 {
-    internal BidiParagraph(int[] utf16Offsets, sbyte[] levels, sbyte baseLevel)
+    private readonly bool[] _whitespace;
+
+    internal BidiParagraph(int[] utf16Offsets, sbyte[] levels, sbyte baseLevel, bool[] whitespace)
     {
         Utf16Offsets = utf16Offsets;
         Levels = levels;
         BaseLevel = baseLevel;
+        _whitespace = whitespace;
     }
 
     public ReadOnlyMemory<int> Utf16Offsets { get; }
     public ReadOnlyMemory<sbyte> Levels { get; }
     public sbyte BaseLevel { get; }
+
+    /// <summary>
+    /// The scalar indices start..start+count in visual order (rule L2): from the highest level
+    /// down to the lowest odd one, every run at that level or above is reversed. With
+    /// <paramref name="lineEnd"/> the line's trailing whitespace first returns to the paragraph
+    /// level (rule L1).
+    /// </summary>
+    public IEnumerable<int> GetVisualOrder(int start, int count, bool lineEnd)
+    {
+        var levels = Levels.Span.Slice(start, count).ToArray();
+        if (lineEnd)
+            for (int i = count - 1; i >= 0 && _whitespace[start + i]; i--) levels[i] = BaseLevel;
+        var order = Enumerable.Range(start, count).ToArray();
+        if (count == 0) return order;
+        int highest = levels.Max();
+        int lowestOdd = levels.Where(l => (l & 1) == 1).DefaultIfEmpty((sbyte)(highest + 1)).Min();
+        for (int level = highest; level >= lowestOdd; level--)
+        {
+            for (int i = 0; i < count;)
+            {
+                if (levels[i] < level) { i++; continue; }
+                int end = i;
+                while (end < count && levels[end] >= level) end++;
+                Array.Reverse(order, i, end - i);
+                Array.Reverse(levels, i, end - i);
+                i = end;
+            }
+        }
+        return order;
+    }
 }
 
 /// <summary>
@@ -95,7 +128,8 @@ public sealed class BidiResolver
         }
         // L1: trailing whitespace returns to the paragraph level.
         for (int i = n - 1; i >= 0 && _classes[i] == BidiClass.WS; i--) levels[i] = level;
-        return new BidiParagraph(_offsets.ToArray(), levels, level);
+        return new BidiParagraph(_offsets.ToArray(), levels, level,
+            _classes.Select(c => c == BidiClass.WS).ToArray());
     }
 
     private static bool IsNeutral(BidiClass type) => type is BidiClass.WS or BidiClass.ON;

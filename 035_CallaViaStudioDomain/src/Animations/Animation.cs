@@ -204,6 +204,7 @@ namespace CallaVia.Studio.Domain.Animations;
         Custom = CssEase,
         EaseIn = CubicIn,
         EaseInOut = SmoothStep,
+        EaseInOutQuad = QuadraticInOut,
         EaseInOutSine = SineInOut,
         EaseOut = CubicOut,
         EaseOutBack = BackOut,

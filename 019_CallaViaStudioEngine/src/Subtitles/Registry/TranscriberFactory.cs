@@ -46,7 +46,7 @@ public sealed class TranscriberFactory : ITranscriberFactory, ILocalOnlyTranscri
         {
             SubtitleEngine.Whisper => new WhisperStreamingTranscriber(_store.WhisperStore, allowModelDownload),
             SubtitleEngine.Vosk => new VoskStreamingTranscriber(_store.VoskStore, allowModelDownload),
-            SubtitleEngine.GigaAm => new GigaAmStreamingTranscriber(_store.GigaAmStore, ctcFactory: null, allowModelDownload),
+            SubtitleEngine.GigaAm => new GigaAmStreamingTranscriber(_store.GigaAmStore, sessionFactory: null, allowModelDownload),
             _ => throw new InvalidOperationException($"Unsupported engine: {entry.Engine}"),
         };
     }
