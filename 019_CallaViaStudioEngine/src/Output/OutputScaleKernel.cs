@@ -11,6 +11,6 @@ public enum OutputScaleKernel
     Bicubic,
     Lanczos,
     Area,
-    None = Bypass,
-    Nearest = Bypass
+    Nearest,
+    None = Bypass
 }
