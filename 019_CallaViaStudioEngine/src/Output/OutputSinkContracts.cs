@@ -16,6 +16,10 @@ public interface IPairedVideoStartTimestampSource
     /// false means the video start time is not yet known.
     /// </summary>
     bool TryGetVideoStartTimestamp(out long videoStartTimestampNs);
+
+    /// <summary>The video start time, or null while it is not yet known.</summary>
+    long? GetFirstVideoStartTimestampNs() =>
+        TryGetVideoStartTimestamp(out var videoStartTimestampNs) ? videoStartTimestampNs : null;
 }
 
 internal interface IProgramAudioWaveSinkHooks
