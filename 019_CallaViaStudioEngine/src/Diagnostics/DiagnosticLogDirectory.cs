@@ -14,7 +14,7 @@ public sealed class DiagnosticLogDirectory : IDisposable
 
     public DiagnosticLogDirectory(string directory)
     {
-        // createMissing is false, so a missing diagnostics directory makes construction fail
+        // createIfMissing is false, so a missing diagnostics directory makes construction fail
         // instead of creating the folder.
         _authority = RecordingDirectoryAuthority.Acquire(Path.GetFullPath(directory), createIfMissing: false);
     }

@@ -76,3 +76,31 @@ public sealed class OutputArtifactPublicationTests : IDisposable
         Assert.Empty(Directory.GetFileSystemEntries(real));
     }
 }
+
+public sealed class OutputDirectoryAuthorityTests : IDisposable
+{
+    private readonly string _root = Directory.CreateTempSubdirectory("callavia-authority-").FullName;
+
+    public void Dispose() => Directory.Delete(_root, recursive: true);
+
+    [Fact]
+    public void AHeldDirectoryIsReadThroughItsHandleAndLinksOrOtherFoldersAreRefused()
+    {
+        var logs = Directory.CreateDirectory(Path.Combine(_root, "logs")).FullName;
+        File.WriteAllText(Path.Combine(logs, "run.log"), "held");
+        File.WriteAllText(Path.Combine(_root, "secret.txt"), "outside");
+        File.CreateSymbolicLink(Path.Combine(logs, "link.log"), Path.Combine(_root, "secret.txt"));
+        using var directory = new CallaVia.Studio.Engine.Diagnostics.DiagnosticLogDirectory(logs);
+
+        // The folder is swapped after acquisition; reads still resolve in the held one.
+        Directory.Move(logs, Path.Combine(_root, "moved"));
+        Directory.CreateDirectory(logs);
+        File.WriteAllText(Path.Combine(logs, "run.log"), "swapped");
+        using (var reader = new StreamReader(directory.OpenRead("run.log")))
+            Assert.Equal("held", reader.ReadToEnd());
+
+        Assert.ThrowsAny<IOException>(() => directory.OpenRead("link.log"));
+        Assert.Throws<ArgumentException>(() => directory.OpenRead("../secret.txt"));
+        Assert.Throws<DirectoryNotFoundException>(() => new CallaVia.Studio.Engine.Diagnostics.DiagnosticLogDirectory(Path.Combine(_root, "none")));
+    }
+}
