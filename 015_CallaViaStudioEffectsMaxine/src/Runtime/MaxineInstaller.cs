@@ -22,7 +22,7 @@ public static class MaxineInstaller
     /// One shared client for the process; the thirty-minute timeout has to cover a whole download
     /// of roughly 800 MB on a slow link.
     /// </summary>
-    private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromMinutes(30) };
+    internal static readonly HttpClient Http = new() { Timeout = TimeSpan.FromMinutes(30) };
 
     private const string BaseUrl = "https://international.download.nvidia.com/Windows/broadcast/sdk/VFX/";
     private const string SdkVersion = "0.7.6";
@@ -61,9 +61,24 @@ public static class MaxineInstaller
     /// process; otherwise <c>false</c> with the outcome in the <paramref name="progress"/>
     /// stream.
     /// </summary>
-    public static async Task<bool> InstallAsync(
+    public static Task<bool> InstallAsync(
         IProgress<MaxineInstallProgress>? progress = null,
-        CancellationToken ct = default)
+        CancellationToken ct = default) =>
+        InstallAsync(DetectArch, Http, SharedDownloadsDir, progress, ct);
+
+    /// <summary>Cache folder shared by the Video and Audio Effects installers.</summary>
+    internal static string SharedDownloadsDir => Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
+        "CallaVia",
+        "Shared",
+        "Deps");
+
+    internal static async Task<bool> InstallAsync(
+        Func<MaxineGpuArch> detectArch,
+        HttpClient http,
+        string downloadsDir,
+        IProgress<MaxineInstallProgress>? progress,
+        CancellationToken ct)
     {
         // An already loadable runtime skips the download; once EnsureConfigured has run, its
         // cached result is returned, even if the install has changed since.
@@ -73,7 +88,7 @@ public static class MaxineInstaller
             return true;
         }
 
-        var arch = DetectArch();
+        var arch = detectArch();
         var url = InstallerUrl(arch);
         var fileName = InstallerFileName(arch);
         if (url is null || fileName is null)
@@ -83,17 +98,38 @@ public static class MaxineInstaller
             return false;
         }
 
-        var downloadsDir = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
-            "CallaVia",
-            "Shared",
-            "Deps");
+        if (!await DownloadVerifyAndRunAsync(http, url, downloadsDir, fileName, progress, ct).ConfigureAwait(false))
+            return false;
+
+        // Reprobe clears the cached result from the first EnsureConfigured call, which failed, or
+        // this process would keep reporting the runtime as absent.
+        var verified = MaxineRuntime.Reprobe();
+        progress?.Report(verified
+            ? new MaxineInstallProgress(MaxineInstallPhase.Done, 1f,
+                "Maxine установлен (SDK " + MaxineRuntime.SdkVersionString + ")")
+            : new MaxineInstallProgress(MaxineInstallPhase.Failed, 1f,
+                MaxineRuntime.FailureReason ?? "Установка не завершилась — перезапустите приложение"));
+        return verified;
+    }
+
+    /// <summary>
+    /// Caches the installer, checks its signer and runs it; false (with Failed reported) when the
+    /// installer exits with an error.
+    /// </summary>
+    internal static async Task<bool> DownloadVerifyAndRunAsync(
+        HttpClient http,
+        Uri url,
+        string downloadsDir,
+        string fileName,
+        IProgress<MaxineInstallProgress>? progress,
+        CancellationToken ct)
+    {
         Directory.CreateDirectory(downloadsDir);
         var exePath = Path.Combine(downloadsDir, fileName);
 
         // Exceptions from the download, signature check or a cancelled token propagate to the
         // caller rather than being reported as Failed.
-        await DownloadAsync(url, exePath, progress, ct).ConfigureAwait(false);
+        await DownloadAsync(http, url, exePath, progress, ct).ConfigureAwait(false);
 
         progress?.Report(new MaxineInstallProgress(MaxineInstallPhase.Installing, 1f, "Проверка подписи инсталлятора…"));
         // Must run before the installer starts: it throws on a missing or non-NVIDIA signer, so an
@@ -109,19 +145,11 @@ public static class MaxineInstaller
                 $"Инсталлятор NVIDIA завершился с кодом {exitCode}. Установка не была завершена."));
             return false;
         }
-
-        // Reprobe clears the cached result from the first EnsureConfigured call, which failed, or
-        // this process would keep reporting the runtime as absent.
-        var verified = MaxineRuntime.Reprobe();
-        progress?.Report(verified
-            ? new MaxineInstallProgress(MaxineInstallPhase.Done, 1f,
-                "Maxine установлен (SDK " + MaxineRuntime.SdkVersionString + ")")
-            : new MaxineInstallProgress(MaxineInstallPhase.Failed, 1f,
-                MaxineRuntime.FailureReason ?? "Установка не завершилась — перезапустите приложение"));
-        return verified;
+        return true;
     }
 
     private static async Task DownloadAsync(
+        HttpClient http,
         Uri url,
         string destPath,
         IProgress<MaxineInstallProgress>? progress,
@@ -131,7 +159,7 @@ public static class MaxineInstaller
         var existing = File.Exists(destPath) ? new FileInfo(destPath).Length : 0L;
 
         using var head = new HttpRequestMessage(HttpMethod.Head, url);
-        using var headResp = await Http.SendAsync(head, ct).ConfigureAwait(false);
+        using var headResp = await http.SendAsync(head, ct).ConfigureAwait(false);
         // If the server omits Content-Length, total falls back to ApproxDownloadBytes, so a cached
         // file matches only when its size equals that estimate.
         var total = headResp.Content.Headers.ContentLength ?? ApproxDownloadBytes;
@@ -152,7 +180,7 @@ public static class MaxineInstaller
         if (existing > 0)
             req.Headers.Range = new RangeHeaderValue(existing, null);
 
-        using var resp = await Http.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, ct).ConfigureAwait(false);
+        using var resp = await http.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, ct).ConfigureAwait(false);
         resp.EnsureSuccessStatusCode();
 
         // Append only when the server honoured the Range header; a 200 reply sends the whole file,
