@@ -278,16 +278,7 @@ public static class MaxineInstaller
                     return MaxineGpuArch.Unsupported;
                 if (Nvml.nvmlDeviceGetCudaComputeCapability(dev, out var major, out var minor) != 0)
                     return MaxineGpuArch.Unsupported;
-                // Compute capability 7.x is Turing, 8.9 Ada, other 8.x Ampere, 10 and up
-                // Blackwell; 9.x and below 7 get no installer.
-                return major switch
-                {
-                    >= 10 => MaxineGpuArch.Blackwell,
-                    7 => MaxineGpuArch.Turing,
-                    8 when minor == 9 => MaxineGpuArch.Ada,
-                    8 => MaxineGpuArch.Ampere,
-                    _ => MaxineGpuArch.Unsupported,
-                };
+                return ArchForComputeCapability(major, minor);
             }
             finally
             {
@@ -308,6 +299,17 @@ public static class MaxineInstaller
             return MaxineGpuArch.Unsupported;
         }
     }
+
+    // Compute capability 7.x is Turing, 8.9 Ada, other 8.x Ampere, 10 and up Blackwell; 9.x and
+    // below 7 get no installer.
+    internal static MaxineGpuArch ArchForComputeCapability(int major, int minor) => major switch
+    {
+        >= 10 => MaxineGpuArch.Blackwell,
+        7 => MaxineGpuArch.Turing,
+        8 when minor == 9 => MaxineGpuArch.Ada,
+        8 => MaxineGpuArch.Ampere,
+        _ => MaxineGpuArch.Unsupported,
+    };
 
     private static class Nvml
     {
