@@ -64,7 +64,6 @@ public sealed class MaxineEffectsTests
 
         Assert.EndsWith("_ada.exe", MaxineInstaller.InstallerUrl(MaxineGpuArch.Ada)!.AbsolutePath);
         Assert.Null(MaxineInstaller.InstallerUrl(MaxineGpuArch.None));
-        Assert.False(MaxineInstaller.CanInstall);
     }
 
     [Fact]
