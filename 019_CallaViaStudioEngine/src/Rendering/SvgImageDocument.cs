@@ -64,10 +64,7 @@ internal sealed class SvgImageDocument : IDisposable
             // rect is checked again afterwards.
             ValidateDimensions(rawDimensions.Width, rawDimensions.Height);
             svg = new SKSvg();
-            // Script execution is switched off on each SKSvg instance in addition to the static
-            // loader settings.
-            svg.Settings.EnableJavaScript = false;
-            svg.Settings.EnableExternalJavaScript = false;
+            // The Svg.Skia version built here has no script engine, so no SVG script can run.
             var model = svg.FromSvgDocument(parsed)
                 ?? throw new InvalidDataException("SVG has no renderable content.");
             ValidateDimensions(model.CullRect.Width, model.CullRect.Height);

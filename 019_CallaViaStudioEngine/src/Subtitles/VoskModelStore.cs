@@ -1,3 +1,4 @@
+using SharpCompress.Readers;
 using System;
 using System.Collections.Generic;
 using System.IO;
