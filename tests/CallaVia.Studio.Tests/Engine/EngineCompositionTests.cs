@@ -1,0 +1,82 @@
+using CallaVia.Studio.Domain;
+using CallaVia.Studio.Domain.Elements;
+using CallaVia.Studio.Engine.Compositor;
+using CallaVia.Studio.Engine.Rendering;
+using CallaVia.Studio.Engine.SceneGraph;
+using SkiaSharp;
+using Xunit;
+
+namespace CallaVia.Studio.Tests.Engine;
+
+public sealed class EngineCompositionTests : IDisposable
+{
+    private const int Width = 320, Height = 180;
+    private readonly string _directory = Directory.CreateTempSubdirectory("callavia-compose-").FullName;
+
+    public void Dispose() => Directory.Delete(_directory, recursive: true);
+
+    private static SceneItem Item(int id, SceneElement element, IDirectCanvasRenderer renderer) => new(id)
+    {
+        Name = $"{element.Type}:{element.Id}",
+        CanvasRenderer = renderer,
+        Bounds = new RectF((float)element.Bounds.X, (float)element.Bounds.Y, (float)element.Bounds.Width, (float)element.Bounds.Height),
+        Visible = true,
+        Opacity = 1
+    };
+
+    private static SKColor Pixel(byte[] bgra, int x, int y)
+    {
+        var i = (y * Width + x) * 4;
+        return new SKColor(bgra[i + 2], bgra[i + 1], bgra[i], bgra[i + 3]);
+    }
+
+    [Fact]
+    public void SceneWithBackgroundTextImageAndShapeComposesToCpuPixels()
+    {
+        var imagePath = Path.Combine(_directory, "blue.png");
+        using (var bitmap = new SKBitmap(16, 16))
+        {
+            bitmap.Erase(new SKColor(0, 0, 255));
+            using var data = bitmap.Encode(SKEncodedImageFormat.Png, 100);
+            File.WriteAllBytes(imagePath, data.ToArray());
+        }
+
+        var shape = new SceneElement("shape", ElementType.Rectangle, new Rect2D(20, 20, 60, 40), new GeometricProperties
+        {
+            StartX = 20, StartY = 20, EndX = 80, EndY = 60,
+            ShapeKind = GeometricShapeKind.Rectangle, HasFill = true, FillR = 255, FillG = 0, FillB = 0, FillA = 255,
+            ColorR = 255, ColorG = 0, ColorB = 0, ColorA = 255, Thickness = 2
+        });
+        var image = new SceneElement("image", ElementType.Image, new Rect2D(200, 20, 80, 80),
+            new ImageProperties { ImagePath = imagePath, Stretch = 1 });
+        var text = new SceneElement("text", ElementType.Text, new Rect2D(20, 110, 280, 60), new TextProperties
+        {
+            Text = "MMMM", FontFamily = "DejaVu Sans", FontSize = 40, ColorR = 255, ColorG = 255, ColorB = 255, ColorA = 255
+        });
+
+        var scene = new RecordingScene { BackgroundColor = new SceneBackgroundColor(0, 128, 0, 255) };
+        scene.AddItem(1, Item(1, shape, new GeometricCanvasRenderer(shape)));
+        scene.AddItem(1, Item(2, image, new ImageCanvasRenderer(image)));
+        scene.AddItem(1, Item(3, text, new TextCanvasRenderer(text)));
+
+        using var compositor = new SkiaGpuCompositor(scene, Width, Height);
+        var pixels = new byte[Width * Height * 4];
+        // Images decode off the render thread, so a few frames may pass before the image shows.
+        for (var frame = 0; frame < 50; frame++)
+        {
+            compositor.CompositeFrame();
+            Assert.True(compositor.TryReadPixels(pixels));
+            if (Pixel(pixels, 240, 60) == new SKColor(0, 0, 255)) break;
+            Thread.Sleep(20);
+        }
+
+        Assert.Equal(new SKColor(0, 128, 0), Pixel(pixels, 5, 5));
+        Assert.Equal(new SKColor(255, 0, 0), Pixel(pixels, 50, 40));
+        Assert.Equal(new SKColor(0, 0, 255), Pixel(pixels, 240, 60));
+        var textPixels = 0;
+        for (var y = 110; y < 170; y++)
+        for (var x = 20; x < 300; x++)
+            if (Pixel(pixels, x, y).Red > 200 && Pixel(pixels, x, y).Green > 200) textPixels++;
+        Assert.True(textPixels > 100, $"text drew {textPixels} white pixels");
+    }
+}
