@@ -4,9 +4,19 @@ namespace CallaVia.Studio.Domain.Mini.Takes;
 public enum MiniTakeFailureCode
 {
     Start,
+    Starting = Start,
     Recording,
     Publishing,
     Discarding,
+    PublicationRejected,
+    RejectionRejected,
+    StartRejected,
+    StopRejected,
+    PublicationFailed = Publishing,
+    PublishedTakeDiscardFailed = Discarding,
+    RecordingEngine = Recording,
+    RecordingFailed = Recording,
+    RecordingStartFailed = Start,
 }
 
 /// <summary>Phase of the presentation's Mini take cursor.</summary>
@@ -22,21 +32,13 @@ public enum MiniTakePhase
     /// Faulted is a separate phase, so a failure must be handled before the cursor returns to Idle.
     /// </summary>
     Faulted,
-}
-
-/// <summary>Why a Mini take request was rejected.</summary>
-public enum MiniTakeRejectionReason
-{
-    None,
-    NoOpenScenario,
-    InvalidState,
-    StaleSession,
-    StaleTake,
-    /// <summary>
-    /// DuplicateCompletion rejects a second completion for the same take rather than applying it
-    /// twice.
-    /// </summary>
-    DuplicateCompletion,
+    StoppingAfterUnrecordedCancellation,
+    StoppingForCompletedTake,
+    CountingDown = Countdown,
+    Failed = Faulted,
+    Finalizing = Publishing,
+    NotStarted = Idle,
+    Rejecting = Discarding,
 }
 
 /// <summary>What the operator chose to do with a finished take.</summary>
@@ -45,4 +47,6 @@ public enum MiniTakeTerminalIntent
     None,
     Keep,
     RejectAndRestart,
+    AcceptAndPublish = Keep,
+    Discard = RejectAndRestart,
 }
