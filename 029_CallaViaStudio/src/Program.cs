@@ -396,7 +396,8 @@ class Program
         LogEmergencyReportFailure(EmergencyCrashReportWriter.TryWrite(
             Path.Combine(crashRecoveryRoot, "reports"),
             ManagedCrashKind.StartupFailed,
-            exception));
+            exception,
+            isTerminating: true));
     }
 
     internal static void ReportAvaloniaDispatcherFailure(Exception exception)

@@ -23,7 +23,9 @@ internal enum CrashRunEvidenceKind
     CorruptMarker,
     UnsupportedSchema,
     UnreadableMarker,
-    ProcessStateIndeterminate
+    ProcessStateIndeterminate,
+    /// <summary>The name the app's dump recovery reads: a run that ended without a clean shutdown.</summary>
+    Disappeared = UncleanShutdown
 }
 
 internal enum CrashProcessObservationKind
@@ -42,7 +44,9 @@ internal enum ManagedCrashKind
     TopLevel = 0,
     AppDomainUnhandled = 1,
     AvaloniaDispatcherUnhandled = 2,
-    UnobservedTask = 3
+    UnobservedTask = 3,
+    /// <summary>Written by the program itself when start-up fails before the crash hooks exist.</summary>
+    StartupFailed = 4
 }
 
 internal interface ICrashProcessProbe
