@@ -63,7 +63,11 @@ public enum RecordingRateControl
     CBR,
 
     /// <summary>Constant quality.</summary>
-    CQP
+    CQP,
+
+    // The names the Mini capacity policy uses: a bounded (constant) bitrate, a constant-rate factor.
+    Bounded = CBR,
+    Crf = CQP
 }
 
 public enum RecordingQualityPreset
@@ -83,7 +87,13 @@ public enum RecordingAudioCodec
     Alac,
     Pcm16,
     Pcm24,
-    PcmFloat32
+    PcmFloat32,
+    Mp3,
+
+    // Sample-format names for the same PCM codecs.
+    PcmS16le = Pcm16,
+    PcmS24le = Pcm24,
+    PcmF32le = PcmFloat32
 }
 
 public enum RecordingContainerFormat

@@ -6,5 +6,7 @@ namespace CallaVia.Studio.Engine.Rendering;
 internal enum PdfRasterPriority
 {
     Background,
-    Visible
+    Visible,
+    // An export render needs the page now, as a visible one does.
+    Export = Visible
 }
