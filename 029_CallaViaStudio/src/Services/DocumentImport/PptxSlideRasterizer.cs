@@ -174,10 +174,10 @@ internal static class PptxSlideRasterizer
                 // matches the output scale.
                 if (renderer is ImageCanvasRenderer painted)
                     painted.PreparePdfRaster(canvas.TotalMatrix, ct,
-                        requiresCurrentContent: true, PdfRasterPriority.Export);
+                        wait: true, priority: PdfRasterPriority.Export);
                 if (renderer is TextCanvasRenderer text)
                     text.PreparePdfRaster(canvas.TotalMatrix, ct,
-                        requiresCurrentContent: true, PdfRasterPriority.Export);
+                        wait: true, priority: PdfRasterPriority.Export);
                 renderer.DrawOnCanvas(canvas, element.Opacity, context);
             }
             finally { canvas.Restore(); }
