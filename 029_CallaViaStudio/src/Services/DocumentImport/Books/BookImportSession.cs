@@ -121,6 +121,77 @@ internal sealed class BookImportSession : IAsyncDisposable
                 : Bitmap.DecodeToHeight(stream, Math.Min(960, info.Height), BitmapInterpolationMode.HighQuality);
         }, cancellationToken);
 
+    /// <summary>
+    /// Imports the chosen pages as page images: each page is read at the settings' dpi, written to
+    /// resources/images and placed, locked, on a scene of the target canvas as the settings lay it
+    /// out. Images of a failed or cancelled import are removed.
+    /// </summary>
+    internal Task<List<Scene>> ImportAsync(
+        string resourcesPath,
+        PdfImportSettings settings,
+        IProgress<(int Current, int Total)> progress,
+        CancellationToken cancellationToken)
+    {
+        ArgumentException.ThrowIfNullOrWhiteSpace(resourcesPath);
+        ValidateSettings(settings);
+        var bounds = settings.GetContainerBounds(settings.TargetCanvasSize);
+        var groupId = settings.GroupPages ? Guid.NewGuid().ToString("N") : string.Empty;
+        return UseDocumentAsync((document, token) =>
+        {
+            var first = settings.FirstPage;
+            var last = Math.Min(settings.LastPage ?? document.PageCount, document.PageCount);
+            if (first < 1 || first > last) throw new ArgumentOutOfRangeException(nameof(settings));
+            var imagesDir = Path.Combine(resourcesPath, "images");
+            Directory.CreateDirectory(imagesDir);
+            var written = new List<string>();
+            try
+            {
+                var scenes = new List<Scene>();
+                for (var page = first; page <= last; page++)
+                {
+                    token.ThrowIfCancellationRequested();
+                    var data = document.ReadPage(page - 1, settings.Dpi, token);
+                    BookImportLimits.ValidateImage(data.Data, false, token);
+                    var imagePath = Path.Combine(imagesDir, $"book_page_{Guid.NewGuid():N}{data.Extension}");
+                    using (var stream = new FileStream(imagePath, FileMode.CreateNew, FileAccess.Write, FileShare.None))
+                    {
+                        written.Add(imagePath);
+                        stream.Write(data.Data);
+                    }
+                    var element = ElementTypeRegistry.Instance.CreateElement("image", new Dictionary<string, object?>
+                    {
+                        ["imagePath"] = imagePath,
+                        ["stretch"] = (double)(int)settings.StretchMode,
+                        ["pageNumber"] = (double)page,
+                        ["sourceDocumentPath"] = FilePath,
+                        ["documentGroupId"] = groupId
+                    }, bounds) ?? throw new InvalidOperationException("Image element handler is unavailable.");
+                    element.IsLocked = true;
+                    element.ZIndex = settings.ZIndex;
+                    element.Opacity = (float)settings.Opacity;
+                    var scene = new Scene(new SceneMetadata
+                    {
+                        Id = Guid.NewGuid(),
+                        Title = $"{Path.GetFileNameWithoutExtension(FilePath)} ({page})",
+                        Size = settings.TargetCanvasSize
+                    });
+                    scene.AddElement(element);
+                    scenes.Add(scene);
+                    progress?.Report((page - first + 1, last - first + 1));
+                }
+                written.Clear();
+                return scenes;
+            }
+            finally
+            {
+                foreach (var path in written)
+                {
+                    try { File.Delete(path); } catch (IOException) { }
+                }
+            }
+        }, cancellationToken);
+    }
+
     internal Task<List<Scene>> ImportEditableAsync(
         IPdfImportService pdfImport,
         string resourcesPath,
