@@ -374,6 +374,41 @@ internal static partial class JpresAdditionalObjectReader
         return CreateNative(properties, key, bounds, zIndex, opacity, "surface");
     }
 
+    /// <summary>
+    /// The surface recipe a JPRES surface object stores (the fields CreateSurfaceFields writes):
+    /// the function, its x/y ranges, grid rows and columns, and the two gradient colours.
+    /// </summary>
+    private static NativeModel3DProceduralDefinition ReadSurfaceDefinition(JsonElement source)
+    {
+        if (!source.TryGetProperty("Function", out JsonElement function) || function.ValueKind != JsonValueKind.String
+            || string.IsNullOrWhiteSpace(function.GetString()))
+        {
+            throw new InvalidDataException("JPRES 3D: поверхность без формулы.");
+        }
+        static int? Count(JsonElement source, string name) =>
+            source.TryGetProperty(name, out JsonElement value) && value.ValueKind == JsonValueKind.Number
+                && value.TryGetInt32(out int count) && count > 1
+                ? count
+                : null;
+        var defaults = new NativeModel3DSurfaceSettings();
+        return new NativeModel3DProceduralDefinition
+        {
+            IsSurface = true,
+            Surface = defaults with
+            {
+                Expression = function.GetString()!,
+                XMin = ReadFiniteNumber(source, "MinX"),
+                XMax = ReadFiniteNumber(source, "MaxX"),
+                YMin = ReadFiniteNumber(source, "MinY"),
+                YMax = ReadFiniteNumber(source, "MaxY"),
+                Rows = Count(source, "Rows"),
+                Columns = Count(source, "Columns"),
+                ColorFrom = source.TryGetProperty("Color1", out JsonElement from) ? ReadColor(from) : defaults.ColorFrom,
+                ColorTo = source.TryGetProperty("Color2", out JsonElement to) ? ReadColor(to) : defaults.ColorTo,
+            },
+        };
+    }
+
     internal static JsonObject CreateSurfaceFields(NativeModel3DProceduralDefinition definition)
     {
         ArgumentNullException.ThrowIfNull(definition);

@@ -448,13 +448,12 @@ internal sealed class JpresPresentationParser
 
         return new ImportedSlide(
             Name: GetString(slideEl, "Name"),
-            Path: null,
-            Background: null,
+            BackgroundColor: null,
+            BackgroundImageKey: null,
             Elements: elements,
-            Note: null,
-            Animations: animations,
+            PresetAnimations: animations,
             // per-slide режим телепромптера (свойство слайда)
-            TeleprompterText: GetString(slideEl, "TeleprompterText"),
+            PrompterText: GetString(slideEl, "TeleprompterText"),
             SourceId: GetString(slideEl, "Uid"),
             Transition: transition,
             Speaker: speaker)
@@ -612,8 +611,8 @@ internal sealed class JpresPresentationParser
         // Resolve fills bodyStyles with the <body> styles, which then supply the object-level
         // defaults below.
         rawText = JpresHtmlStyles.Resolve(
-            rawText, _log, maxTextBytes: 64 * 1024 * 1024, bodyStyles,
-            useThemeTextDefault: null);
+            rawText, _log, maxHtmlLength: 64 * 1024 * 1024, bodyStyles,
+            isBlackBackground: null);
         var paragraphs = new List<CallaVia.Studio.Domain.Elements.TextParagraph>();
         (IReadOnlyList<CallaVia.Studio.Domain.Elements.TextRun> runs,
          IReadOnlyList<int>? paragraphListTypesOut,
@@ -903,10 +902,9 @@ internal sealed class JpresPresentationParser
                 _sink,
                 _log,
                 ct,
-                includeFigureFill: false,
-                includeFigureStroke: false,
+                preferNativeFigure: false,
                 // The whole figure opacity lives on the generated element.
-                sourceGeometryAlpha: 1);
+                objectOpacity: 1);
             // A non-map SVG image returns here, before the common properties are set. A failed
             // conversion preserves the object.
             return converted is null ? null : BuildSvgElement(converted, GetOpacity(objEl), zIndex);
@@ -1043,8 +1041,8 @@ internal sealed class JpresPresentationParser
                 : null;
             JpresSvgResult? converted = await JpresSvgRasterizer.ConvertAsync(
                 body, parameters, bounds, organizationId, _sink, _log, ct,
-                includeFigureFill: true, includeFigureStroke: true,
-                sourceGeometryAlpha: GetOpacity(objEl));
+                preferNativeFigure: true,
+                objectOpacity: GetOpacity(objEl));
             if (converted is null)
             {
                 _log.LogWarning("JPRES фигура {0}: SVG Body не удалось перенести; объект пропущен.",

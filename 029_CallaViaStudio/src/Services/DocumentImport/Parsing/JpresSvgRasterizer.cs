@@ -73,7 +73,11 @@ internal static class JpresSvgRasterizer
             using var stream = new MemoryStream(Encode(bitmap));
             await sink.UploadObjectAsync(key, stream, "image/png", ct);
             // The flag is true whenever the visible box is anything other than the whole canvas.
-            return new JpresSvgResult(key, final.Width, final.Height, new ElementBounds((double)final.Left / CanvasWidth, (double)final.Top / CanvasHeight, (double)final.Width / CanvasWidth, (double)final.Height / CanvasHeight, bounds.Rotation), final != new Rectangle(0, 0, CanvasWidth, CanvasHeight), native?.Result);
+            // A figure recognised as a native shape is returned as that shape; otherwise the
+            // uploaded raster, placed at its visible box.
+            return native?.Result is { } shape
+                ? shape
+                : new JpresSvgRasterResult(key, new ElementBounds((double)final.Left / CanvasWidth, (double)final.Top / CanvasHeight, (double)final.Width / CanvasWidth, (double)final.Height / CanvasHeight, bounds.Rotation));
         }
         catch (Exception e) when (e is XmlException or NotSupportedException or FormatException) { log.LogWarning(e, "JPRES: fill_svg не перенесён: {0}", e.Message); return null; }
         catch (InvalidDataException e) { log.LogWarning(e, "JPRES: fill_svg не перенесён: {0}", e.Message); return null; }
