@@ -54,7 +54,12 @@ public enum RecordingStatus
     Processing,
     Remuxing,
     Completed,
-    Error
+    Error,
+    /// <summary>Names the app's views use for the same states.</summary>
+    Preparing = Initializing,
+    Starting = Initializing,
+    Finalizing = Processing,
+    WaitingForRemux = Remuxing
 }
 
 public enum RecordingRateControl

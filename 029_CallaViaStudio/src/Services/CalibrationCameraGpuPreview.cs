@@ -387,7 +387,7 @@ internal sealed class CalibrationCameraGpuPreview
             null,
             null,
             neutralSource,
-            cameraFrameUnavailable: () => _source.IsFrameUnavailable);
+            isFrameUnavailableGetter: () => _source.IsFrameUnavailable);
         _scene.AddItem(1, new SceneItem(1)
         {
             Visible = true,
