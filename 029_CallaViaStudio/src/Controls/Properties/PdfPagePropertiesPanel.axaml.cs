@@ -152,7 +152,7 @@ public partial class PdfPagePropertiesPanel : UserControl
         return null;
     }
 
-    private (Project? project, Scene? scene) GetProjectContext()
+    private (CallaVia.Studio.Domain.Project.Project? project, Scene? scene) GetProjectContext()
     {
         var elementPanel = this.FindAncestorOfType<ElementPropertiesPanel>();
         if (elementPanel?.DataContext is ElementPropertiesViewModel vm && vm.Project is { } pvm)

@@ -17,7 +17,7 @@ public abstract class ResourcePropertiesPanelBase : UserControl
     /// <summary>
     /// Регистрирует ресурс и возвращает стандартный результат
     /// </summary>
-    protected async Task<ResourceRegistrationResult?> RegisterResourceAsync(string? filePath, PresentationViewModel presentationVm, Presentation presentation)
+    protected async Task<ResourceRegistrationResult?> RegisterResourceAsync(string? filePath, PresentationViewModel presentationVm, CallaVia.Studio.Domain.Presentation.Presentation presentation)
     {
         // Every failure path, including a throw from registration, returns null, so callers cannot
         // tell which precondition failed.

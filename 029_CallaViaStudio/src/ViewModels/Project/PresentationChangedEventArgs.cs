@@ -8,8 +8,8 @@ namespace CallaVia.Studio.ViewModels.Project;
 /// Carries the project being replaced and its replacement, so handlers can detach from the old one
 /// and attach to the new one.
 /// </summary>
-public class PresentationChangedEventArgs(Project oldPresentation, Project newPresentation) : EventArgs
+public class PresentationChangedEventArgs(CallaVia.Studio.Domain.Project.Project oldPresentation, CallaVia.Studio.Domain.Project.Project newPresentation) : EventArgs
 {
-    public Project OldPresentation { get; } = oldPresentation;
-    public Project NewPresentation { get; } = newPresentation;
+    public CallaVia.Studio.Domain.Project.Project OldPresentation { get; } = oldPresentation;
+    public CallaVia.Studio.Domain.Project.Project NewPresentation { get; } = newPresentation;
 }
