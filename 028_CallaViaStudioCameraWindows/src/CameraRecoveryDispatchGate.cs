@@ -8,7 +8,12 @@ internal enum CameraRecoveryDispatchResult
     Accepted,
     AlreadyPending,
     Rejected,
-    DispatcherUnavailable
+    DispatcherUnavailable,
+    // DirectShow's name for an accepted dispatch.
+    None = Accepted,
+    Pending,
+    Closed,
+    Rejoined
 }
 
 internal sealed class CameraRecoveryDispatchGate

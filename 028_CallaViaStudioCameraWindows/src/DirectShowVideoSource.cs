@@ -186,8 +186,8 @@ public sealed class DirectShowVideoSource : ICameraD3D11FrameLeaseSource, ICamer
     public DirectShowVideoSource(CallaVia.Studio.Camera.FFmpeg.Device camera, CallaVia.Studio.Camera.FFmpeg.Format format)
     {
         _frameRing = new PinnedCameraFrameRing(
-            frameSlotCount: 4,
-            producerSlotCount: 8,
+            slotCount: 4,
+            maxConcurrentReaders: 8,
             telemetry: _telemetry);
         _deviceName = camera.Name;
         _devicePath = camera.Path ?? "";

@@ -221,6 +221,10 @@ public readonly record struct VideoSurfaceDescriptor
         CreateRgbSrgbDescriptor(isFullRange: true),
     ];
 
+    /// <summary>Cached opaque sRGB descriptor for a BGRA capture layout.</summary>
+    public static VideoSurfaceDescriptor CreateRgbSrgb(bool isFullRange) =>
+        RgbSrgbDescriptors[isFullRange ? 1 : 0];
+
     /// <summary>Cached sRGB compatibility descriptor for an NV12 layout.</summary>
     public static VideoSurfaceDescriptor CreateNv12Srgb(bool isFullRange, bool isBt709) =>
         CreateYuvSrgb(VideoPixelFormat.Nv12, isFullRange, isBt709);

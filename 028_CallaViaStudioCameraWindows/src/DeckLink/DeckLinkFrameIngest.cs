@@ -178,7 +178,7 @@ internal sealed class DeckLinkFrameIngest(
                         tightStride);
                 }
             }
-            _telemetry.RecordCpuWork(CameraCpuFrameWork.DeviceToPoolCopy, bytes, allocatedFrameBuffer: false);
+            _telemetry.RecordCpuWork(CameraCpuFrameWork.DeviceToPoolCopy, bytes, ownershipConversion: false);
 
             // BGRA publishes with the RGB descriptor; 4:2:2 YUV carries its
             // range and matrix.

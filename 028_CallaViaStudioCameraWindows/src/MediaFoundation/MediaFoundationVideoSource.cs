@@ -1396,8 +1396,8 @@ public sealed class MediaFoundationVideoSource : ICameraD3D11FrameLeaseSource,
                         Buffer.MemoryCopy(src + (nint)row * stride, dst + (nint)row * outStride,
                             outStride, outStride);
                 }
-                _telemetry.RecordCpuWork(CameraCpuFrameWork.RingCopy, needed, yuvToRgb: false);
-                var surface = session.OutputRgb ? VideoSurfaceDescriptor.CreateRgbSrgb(premultiplied: true)
+                _telemetry.RecordCpuWork(CameraCpuFrameWork.RingCopy, needed, ownershipConversion: false);
+                var surface = session.OutputRgb ? VideoSurfaceDescriptor.CreateRgbSrgb(isFullRange: true)
                     : VideoSurfaceDescriptor.CreateNv12Srgb(session.FullRange, session.Bt709);
                 // Commit needs the publication again: if the session was closed during the copy,
                 // the write is aborted in the outer finally instead of being published.
@@ -1414,7 +1414,7 @@ public sealed class MediaFoundationVideoSource : ICameraD3D11FrameLeaseSource,
                     // slot the ring cannot recycle until ExitRead below.
                     enteredRead = _ring.TryEnterProducerRead(_ring.FrameVersion, out read);
                     _telemetry.RecordFramePublished(
-                        MfCapturePolicy.ProcessingOf(session.NativeSubtype, gpuNv12: false));
+                        MfCapturePolicy.ProcessingOf(session.NativeSubtype, gpuTexture: false));
                     Interlocked.Increment(ref _frameCount);
                 }
                 finally { publication.Dispose(); }

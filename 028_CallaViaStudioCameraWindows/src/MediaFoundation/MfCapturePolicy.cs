@@ -274,7 +274,7 @@ public static class MfCapturePolicy
             // RGB carries no YUV matrix or range, so both MF attributes are left zero and the
             // flags come from the sRGB surface description.
             var (fullRgb, bt709) = CpuVideoFrameConverter.PlaneColorOf(
-                VideoSurfaceDescriptor.CreateRgbSrgb(fullRange: true));
+                VideoSurfaceDescriptor.CreateRgbSrgb(isFullRange: true));
             return new MfOutputPlan(true, fullRgb, bt709, 0, 0);
         }
 

@@ -26,6 +26,15 @@ internal static partial class MfInterop
     public const int FlagError = 1, FlagEndOfStream = 2;
     public const int FlagNativeMediaTypeChanged = 16, FlagCurrentMediaTypeChanged = 32;
     public const int FlagStreamTick = 256;
+    public const int MF_SOURCE_READER_FIRST_VIDEO_STREAM = FirstVideoStream;
+    public const int MF_SOURCE_READER_CURRENT_TYPE_INDEX = CurrentTypeIndex;
+    public const int MF_SOURCE_READERF_ERROR = FlagError;
+    public const int MF_SOURCE_READERF_ENDOFSTREAM = FlagEndOfStream;
+    public const int MF_SOURCE_READERF_NEWSTREAM = 4;
+    public const int MF_SOURCE_READERF_NATIVEMEDIATYPECHANGED = FlagNativeMediaTypeChanged;
+    public const int MF_SOURCE_READERF_CURRENTMEDIATYPECHANGED = FlagCurrentMediaTypeChanged;
+    public const int MF_SOURCE_READERF_ALLEFFECTSREMOVED = 512;
+    public const int MF_SOURCE_READERF_STREAMTICK = FlagStreamTick;
     public const int MF_E_INVALIDMEDIATYPE = unchecked((int)0xC00D36B4);
     public const int MF_E_NO_MORE_TYPES = unchecked((int)0xC00D36B9);
     public const int MF_E_SHUTDOWN = unchecked((int)0xC00D3E85);
@@ -69,6 +78,86 @@ internal static partial class MfInterop
     }
 
     private static unsafe nint Slot(nint com, int index) => ((nint*)*(nint*)com)[index];
+
+    // Vtable slots: IUnknown takes 0-2 and IMFAttributes 3-32, so IMFSample's own methods follow.
+    private const int SourceReaderReadSample = 9;
+    private const int SampleGetSampleTime = 35;
+    private const int SampleGetBufferByIndex = 40;
+    private const int MediaBufferLock = 3, MediaBufferUnlock = 4;
+    private const int Buffer2DLock2D = 3, Buffer2DUnlock2D = 4;
+    private const int DxgiBufferGetResource = 3, DxgiBufferGetSubresourceIndex = 4;
+
+    /// <summary>
+    /// IMFSourceReader::ReadSample in async mode: every out pointer is null and the sample arrives
+    /// through the reader's callback.
+    /// </summary>
+    public static unsafe int ReadSampleAsync(nint reader) =>
+        ((delegate* unmanaged[Stdcall]<nint, int, int, nint, nint, nint, nint, int>)Slot(reader, SourceReaderReadSample))(
+            reader, FirstVideoStream, 0, 0, 0, 0, 0);
+
+    public static unsafe bool TryGetSampleTime(nint sample, out long time)
+    {
+        long value = 0;
+        int hr = ((delegate* unmanaged[Stdcall]<nint, long*, int>)Slot(sample, SampleGetSampleTime))(sample, &value);
+        time = value;
+        return hr >= 0;
+    }
+
+    public static unsafe int GetBufferByIndex(nint sample, int index, out nint buffer)
+    {
+        nint value = 0;
+        int hr = ((delegate* unmanaged[Stdcall]<nint, int, nint*, int>)Slot(sample, SampleGetBufferByIndex))(sample, index, &value);
+        buffer = value;
+        return hr;
+    }
+
+    public static unsafe int Lock(nint buffer, out nint data, out int currentLength)
+    {
+        nint bytes = 0;
+        int current = 0;
+        int hr = ((delegate* unmanaged[Stdcall]<nint, nint*, int*, int*, int>)Slot(buffer, MediaBufferLock))(
+            buffer, &bytes, null, &current);
+        data = bytes;
+        currentLength = current;
+        return hr;
+    }
+
+    public static unsafe int Unlock(nint buffer) =>
+        ((delegate* unmanaged[Stdcall]<nint, int>)Slot(buffer, MediaBufferUnlock))(buffer);
+
+    public static unsafe int Lock2D(nint buffer2D, out nint scanline0, out int pitch)
+    {
+        nint bytes = 0;
+        int value = 0;
+        int hr = ((delegate* unmanaged[Stdcall]<nint, nint*, int*, int>)Slot(buffer2D, Buffer2DLock2D))(
+            buffer2D, &bytes, &value);
+        scanline0 = bytes;
+        pitch = value;
+        return hr;
+    }
+
+    public static unsafe int Unlock2D(nint buffer2D) =>
+        ((delegate* unmanaged[Stdcall]<nint, int>)Slot(buffer2D, Buffer2DUnlock2D))(buffer2D);
+
+    /// <summary>IMFDXGIBuffer::GetResource for the buffer's ID3D11Texture2D; the caller releases it.</summary>
+    public static unsafe int GetTexture(nint dxgiBuffer, out nint texture)
+    {
+        nint value = 0;
+        Guid iid = IidTexture2D;
+        int hr = ((delegate* unmanaged[Stdcall]<nint, Guid*, nint*, int>)Slot(dxgiBuffer, DxgiBufferGetResource))(
+            dxgiBuffer, &iid, &value);
+        texture = value;
+        return hr;
+    }
+
+    public static unsafe int GetSubresourceIndex(nint dxgiBuffer, out int subresource)
+    {
+        uint value = 0;
+        int hr = ((delegate* unmanaged[Stdcall]<nint, uint*, int>)Slot(dxgiBuffer, DxgiBufferGetSubresourceIndex))(
+            dxgiBuffer, &value);
+        subresource = unchecked((int)value);
+        return hr;
+    }
 
     public static nint QueryOrNull(nint com, in Guid iid)
     {

@@ -667,6 +667,9 @@ public sealed class CameraGpuPathTelemetry
         }
     }
 
+    internal void ObserveMfReaderMilestone(long sessionId, CameraMfReaderMilestone milestone) =>
+        ObserveMfReaderMilestone(sessionId, milestone, System.Diagnostics.Stopwatch.GetTimestamp());
+
     internal void ObserveMfReaderMilestone(long sessionId, CameraMfReaderMilestone milestone, long qpc)
     {
         using var _ = _readerGate.EnterScope();

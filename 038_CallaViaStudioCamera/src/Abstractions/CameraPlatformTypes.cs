@@ -189,21 +189,22 @@ internal enum CameraMfReaderMilestone
     FlushAcknowledged,
     NativeCleanupCompleted,
     ReservationReleased,
-    Reservation,
-    Startup,
-    Open,
-    DeviceSource,
-    Reader,
-    NativeType,
-    OutputType,
-    FirstValidInput,
-    Publication,
-    FlushSubmitStarted,
-    FlushSubmitCompleted,
-    FlushReceived,
-    ReaderReleaseStarted,
-    ReaderReleaseCompleted,
-    Failure
+    // The Media Foundation source's names for the same milestones, in the order it reaches them.
+    Open = ReservationAcquired,
+    Startup = MediaFoundationStarted,
+    Reservation = SessionCreated,
+    DeviceSource = SourceCreated,
+    Reader = ReaderCreated,
+    NativeType = NativeTypeSelected,
+    OutputType = OutputTypeSelected,
+    FirstValidInput = FirstValidated,
+    Publication = FirstPublished,
+    FlushSubmitStarted = FlushRequested,
+    FlushSubmitCompleted = FlushReturned,
+    FlushReceived = FlushAcknowledged,
+    ReaderReleaseStarted = NativeCleanupCompleted,
+    ReaderReleaseCompleted = ReservationReleased,
+    Failure = ReservationReleased
 }
 
 internal enum CameraMfReaderEventKind
