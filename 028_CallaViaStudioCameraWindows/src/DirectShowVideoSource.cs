@@ -9,6 +9,7 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using CallaVia.Studio.Camera.Abstractions;
 using CallaVia.Studio.Camera.FFmpeg;
+using CallaVia.Studio.Camera.Sources;
 using CallaVia.Studio.Camera.Windows.MediaFoundation;
 using CallaVia.Studio.Core.Media;
 using CallaVia.Studio.Shared;

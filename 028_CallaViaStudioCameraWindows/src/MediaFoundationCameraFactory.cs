@@ -13,10 +13,10 @@ public sealed class MediaFoundationCameraFactory : ICameraSourceFactory
     private readonly bool _lowLatency;
     private readonly bool _hardwareTransforms;
 
-    public MediaFoundationCameraFactory(bool lowLatency = false, bool hardwareTransforms = false)
+    public MediaFoundationCameraFactory(bool enableDirect3DManager = false, bool enableLowLatency = false)
     {
-        _lowLatency = lowLatency;
-        _hardwareTransforms = hardwareTransforms;
+        _lowLatency = enableLowLatency;
+        _hardwareTransforms = enableDirect3DManager;
         // The registry checks Media Foundation's device claims before any factory opens a device.
         CameraSourceRegistry.RegisterDeviceAvailabilityCheck(MfSessionDeviceReservation.ThrowIfUnavailable);
     }

@@ -23,8 +23,8 @@ public readonly record struct DeckLinkInputMode(
 {
     /// <summary>A mode is interlaced iff its <c>IDeckLinkDisplayMode::GetFieldDominance</c> is one
     /// of the two interlaced dominances.</summary>
-    public bool Interlaced => FieldDominance is (uint)_BMDFieldDominance.bmdLowerFieldFirst
-        or (uint)_BMDFieldDominance.bmdUpperFieldFirst;
+    public bool Interlaced => FieldDominance is (uint)BMDFieldDominance.LowerFieldFirst
+        or (uint)BMDFieldDominance.UpperFieldFirst;
 
     /// <summary>
     /// Example: TimeScale 30000 over FrameDuration 1001 gives 29.97. A zero or negative duration

@@ -143,7 +143,7 @@ internal sealed class DeckLinkFrameIngest(
         PinnedCameraWriteAccess slot = default;
         // If TryBeginWrite fails, no slot is held, so this return correctly skips the try/finally
         // abort.
-        if (!_ring.TryBeginWrite(bytes, ref slot))
+        if (!_ring.TryBeginWrite(bytes, out slot))
         {
             // Backpressure: ring depth frames are still being read. Drop newest
             // (§14) — the retry rides the next delivery, never a blocked callback.

@@ -8,4 +8,5 @@ internal enum DeckLinkIngestResult
     Published = 0,
     Rejected = 1,
     Dropped = 2,
+    Success = Published,
 }

@@ -961,7 +961,7 @@ public sealed class MediaFoundationVideoSource : ICameraD3D11FrameLeaseSource,
             Stopwatch.GetTimestamp());
         // Only a transition back to healthy raises DeviceRestored; ordinary frames return no
         // notice.
-        if (_health.OnCallback(inputValid: true, Environment.TickCount64)
+        if (_health.OnCallback(hasInput: true, Environment.TickCount64)
                 == CaptureHealthNotice.Restored && IsCurrent(session)) DeviceRestored?.Invoke();
         return IsCurrent(session);
     }

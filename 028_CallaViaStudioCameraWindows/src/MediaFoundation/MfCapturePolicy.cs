@@ -120,6 +120,30 @@ public static class MfCapturePolicy
     };
 
     /// <summary>
+    /// The name a native subtype GUID goes by here: the FourCC of a FourCC subtype ("NV12",
+    /// "MJPG"), the RGB names for the D3DFORMAT-based ones, else the GUID itself.
+    /// </summary>
+    public static string SubtypeName(Guid subtype)
+    {
+        Span<byte> bytes = stackalloc byte[16];
+        subtype.TryWriteBytes(bytes);
+        uint code = System.Buffers.Binary.BinaryPrimitives.ReadUInt32LittleEndian(bytes);
+        if (subtype != new Guid(code, 0x0000, 0x0010, 0x80, 0x00, 0x00, 0xAA, 0x00, 0x38, 0x9B, 0x71))
+            return subtype.ToString("B");
+        switch (code)
+        {
+            case 20: return "RGB24";
+            case 21: return "ARGB32";
+            case 22: return "RGB32";
+            case 23: return "RGB565";
+            case 24: return "RGB555";
+        }
+        foreach (byte b in bytes[..4])
+            if (b is < 0x20 or > 0x7E) return subtype.ToString("B");
+        return System.Text.Encoding.ASCII.GetString(bytes[..4]).TrimEnd();
+    }
+
+    /// <summary>
     /// True when the subtype is compressed, and therefore never routed through a
     /// CPU color converter — the one kind of format a converter cannot read.
     /// </summary>

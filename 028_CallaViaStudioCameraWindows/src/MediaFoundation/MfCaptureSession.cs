@@ -42,7 +42,7 @@ internal sealed class MfCaptureSession : IMfSourceReaderSink
     internal Vortice.MediaFoundation.IMFMediaSource? Source { get; set; }
     internal Vortice.MediaFoundation.IMFDXGIDeviceManager? Manager { get; set; }
     internal D3D11DecodedFrameLeaseSource? GpuFrames { get; set; }
-    internal CameraD3D11DeviceBinding? Binding { get; set; }
+    internal CameraD3D11DeviceBinding Binding { get; set; }
     internal GpuDeviceLease? DeviceLifetime { get; set; }
     internal CameraFrameTimeline Timeline { get; } = new();
     internal bool OutputRgb { get; set; }

@@ -20,6 +20,37 @@ internal readonly struct RawVideoInputFrame(nint pointer)
 
     public uint Release() => (uint)Marshal.Release(pointer);
 
+    // IDeckLinkVideoFrame (14.3 and later, without GetBytes): GetWidth 3, GetHeight 4,
+    // GetRowBytes 5, GetPixelFormat 6, GetFlags 7; IDeckLinkVideoInputFrame adds GetStreamTime 10
+    // and GetHardwareReferenceTimestamp 11.
+    public unsafe int Width => ((delegate* unmanaged[Stdcall]<nint, int>)Slot(3))(pointer);
+
+    public unsafe int Height => ((delegate* unmanaged[Stdcall]<nint, int>)Slot(4))(pointer);
+
+    public unsafe int RowBytes => ((delegate* unmanaged[Stdcall]<nint, int>)Slot(5))(pointer);
+
+    public unsafe BMDPixelFormat PixelFormat => ((delegate* unmanaged[Stdcall]<nint, BMDPixelFormat>)Slot(6))(pointer);
+
+    public unsafe BMDFrameFlags Flags => ((delegate* unmanaged[Stdcall]<nint, BMDFrameFlags>)Slot(7))(pointer);
+
+    public unsafe int GetStreamTime(long timeScale, out long frameTime, out long frameDuration)
+    {
+        long time = 0, duration = 0;
+        int hr = ((delegate* unmanaged[Stdcall]<nint, long*, long*, long, int>)Slot(10))(pointer, &time, &duration, timeScale);
+        frameTime = time;
+        frameDuration = duration;
+        return hr;
+    }
+
+    public unsafe int GetHardwareReferenceTimestamp(long timeScale, out long frameTime, out long frameDuration)
+    {
+        long time = 0, duration = 0;
+        int hr = ((delegate* unmanaged[Stdcall]<nint, long, long*, long*, int>)Slot(11))(pointer, timeScale, &time, &duration);
+        frameTime = time;
+        frameDuration = duration;
+        return hr;
+    }
+
     public int QueryVideoBuffer(out RawVideoBuffer buffer)
     {
         // On failure videoBuffer may be zero; callers should check IsNull before use and Release
@@ -42,12 +73,46 @@ internal readonly struct RawVideoBuffer(nint pointer)
     private nint Slot(int index) => Marshal.ReadIntPtr(Marshal.ReadIntPtr(pointer), index * nint.Size);
 
     public void Release() => Marshal.Release(pointer);
+
+    // IDeckLinkVideoBuffer: GetBytes 3, StartAccess 4, EndAccess 5.
+    public unsafe int GetBytes(out nint bytes)
+    {
+        nint value = 0;
+        int hr = ((delegate* unmanaged[Stdcall]<nint, nint*, int>)Slot(3))(pointer, &value);
+        bytes = value;
+        return hr;
+    }
+
+    public unsafe int StartAccess(BMDBufferAccessFlags flags) =>
+        ((delegate* unmanaged[Stdcall]<nint, BMDBufferAccessFlags, int>)Slot(4))(pointer, flags);
+
+    public unsafe int EndAccess(BMDBufferAccessFlags flags) =>
+        ((delegate* unmanaged[Stdcall]<nint, BMDBufferAccessFlags, int>)Slot(5))(pointer, flags);
 }
 
 [SupportedOSPlatform("windows")]
 internal readonly struct RawAudioInputPacket(nint pointer)
 {
     private nint Slot(int index) => Marshal.ReadIntPtr(Marshal.ReadIntPtr(pointer), index * nint.Size);
+
+    // IDeckLinkAudioInputPacket: GetSampleFrameCount 3, GetBytes 4, GetPacketTime 5.
+    public unsafe int SampleFrameCount => ((delegate* unmanaged[Stdcall]<nint, int>)Slot(3))(pointer);
+
+    public unsafe int GetBytes(out nint bytes)
+    {
+        nint value = 0;
+        int hr = ((delegate* unmanaged[Stdcall]<nint, nint*, int>)Slot(4))(pointer, &value);
+        bytes = value;
+        return hr;
+    }
+
+    public unsafe int GetPacketTime(long timeScale, out long packetTime)
+    {
+        long value = 0;
+        int hr = ((delegate* unmanaged[Stdcall]<nint, long*, long, int>)Slot(5))(pointer, &value, timeScale);
+        packetTime = value;
+        return hr;
+    }
 }
 
 [SupportedOSPlatform("windows")]

@@ -73,6 +73,7 @@ namespace CallaVia.Studio.Camera.Windows.DeckLink.Interop
     internal enum BMDDisplayMode : uint
     {
         NTSC        = 0x6E747363,  // 'ntsc'
+        NTSC_i      = NTSC,
         HD1080p5994 = 0x48703539,  // 'Hp59'
         Unknown     = 0x69756E6B,  // 'iunk'
     }
@@ -152,6 +153,7 @@ namespace CallaVia.Studio.Camera.Windows.DeckLink.Interop
     internal enum BMDFrameFlags : uint
     {
         Default = 0,
+        None = Default,
         FlipVertical = 1 << 0,
         ContainsHDRMetadata = 1 << 1,
         /// <summary>
@@ -245,6 +247,7 @@ namespace CallaVia.Studio.Camera.Windows.DeckLink.Interop
     {
         Full   = 0x64786675,  // 'dxfu'
         Half   = 0x64786861,  // 'dxha'
+        HalfDuplex = Half,
         Simplex = 0x64787370,  // 'dxsp'
         Inactive = 0x6478696E,  // 'dxin'
     }
