@@ -22,7 +22,7 @@ public sealed class DirectShowCameraFactory : ICameraSourceFactory
     public INativeCameraSource? TryCreate(Device device, Format? format)
     {
         // DeckLink paths are left to DeckLinkCameraFactory.
-        if (DeckLinkPath.IsDeckLink(device.Path))
+        if (!System.OperatingSystem.IsWindows() || DeckLinkPath.IsDeckLink(device.Path))
         {
             return null;
         }

@@ -13,7 +13,7 @@ public sealed class MediaFoundationCameraFactory : ICameraSourceFactory
     private readonly bool _lowLatency;
     private readonly bool _hardwareTransforms;
 
-    public MediaFoundationCameraFactory(bool enableDirect3DManager = false, bool enableLowLatency = false)
+    public MediaFoundationCameraFactory(bool enableLowLatency = false, bool enableDirect3DManager = false)
     {
         _lowLatency = enableLowLatency;
         _hardwareTransforms = enableDirect3DManager;
