@@ -249,12 +249,12 @@ public readonly record struct VideoSurfaceDescriptor
     }
 
     /// <summary>
-    /// Yuv420P is a YUV format but is left out here, so CreateYuvSrgb rejects it and its slots in
-    /// the cache stay empty.
+    /// The YUV layouts capture backends store: packed 4:2:2, NV12, I420 (DirectShow stores I420
+    /// and YV12 deliveries as I420), P010, V210 and grey.
     /// </summary>
     private static bool IsCaptureYuv(VideoPixelFormat pixelFormat) =>
         pixelFormat is VideoPixelFormat.Uyvy or VideoPixelFormat.Yuy2 or VideoPixelFormat.Yvyu
-            or VideoPixelFormat.Nv12
+            or VideoPixelFormat.Nv12 or VideoPixelFormat.Yuv420P
             or VideoPixelFormat.P010
             or VideoPixelFormat.V210
             or VideoPixelFormat.Gray8;
