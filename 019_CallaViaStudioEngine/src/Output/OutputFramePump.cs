@@ -13,7 +13,8 @@ public enum OutputFramePumpState
 {
     Active = 0,
     Stopping = 1,
-    Reaped = 2
+    Reaped = 2,
+    Stopped = Reaped
 }
 
 /// <summary>Наблюдаемое состояние pump: коммиты, consume, дропы «пусто/занято», ошибки consume.</summary>
@@ -448,8 +449,8 @@ public sealed class OutputFramePump : IDisposable
         bool hasHistoricalEvidence = _hasNew ||
             Interlocked.Read(ref _consumed) > 0 ||
             Interlocked.Read(ref _dropped) > 0;
-        session.SetQueueDepth(OutputRuntimeQueueKind.ReadyFrame, currentDepth: visible,
-            maximumDepth: hasHistoricalEvidence ? 1 : 0);
+        session.SetQueueDepth(OutputRuntimeQueueKind.ReadyFrame, depth: visible,
+            highWatermark: hasHistoricalEvidence ? 1 : 0);
     }
 
     private void DropReadyUnderLock()
