@@ -13,8 +13,4 @@ public partial class StudioModeKioskControls : UserControl
     /// The layout comes from the paired XAML, so InitializeComponent must run before named controls
     /// exist.
     /// </summary>
-    public StudioModeKioskControls()
-    {
-        InitializeComponent();
-    }
 }

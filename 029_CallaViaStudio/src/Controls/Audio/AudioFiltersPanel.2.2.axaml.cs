@@ -7,11 +7,6 @@ namespace CallaVia.Studio.Controls.Audio;
 
 public partial class AudioFiltersPanel : UserControl
 {
-    public AudioFiltersPanel()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Builds a detached panel with no DataContext of its own, so all bindings resolve against the
     /// noise gate settings object inherited from the caller's tree.

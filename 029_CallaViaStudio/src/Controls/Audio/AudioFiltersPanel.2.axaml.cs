@@ -24,11 +24,6 @@ namespace CallaVia.Studio.Controls.Audio;
 /// </summary>
 public partial class AudioFiltersPanel : UserControl
 {
-    public AudioFiltersPanel()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Named controls register in a local NameScope, which is attached and completed only after the
     /// whole tree is built.

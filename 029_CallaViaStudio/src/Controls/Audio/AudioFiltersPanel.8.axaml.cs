@@ -17,11 +17,6 @@ public partial class AudioFiltersPanel : UserControl
     /// </summary>
     private const string GainFormat = "{0:+0.0;-0.0;0.0} dB";
 
-    public AudioFiltersPanel()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Shows "own signal" when the compressor keys on the clip itself,
     /// otherwise the name of the sidechain source.

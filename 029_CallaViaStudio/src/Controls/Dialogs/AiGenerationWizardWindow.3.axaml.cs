@@ -12,11 +12,6 @@ namespace CallaVia.Studio.Controls.Dialogs;
 
 public partial class AiGenerationWizardWindow : Window
 {
-    public AiGenerationWizardWindow()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Builds one card for the option list. It carries no data of its own: the title and
     /// description come from bindings resolved against the card's DataContext, so a context without

@@ -24,11 +24,6 @@ namespace CallaVia.Studio.Controls.Layout;
 
 public partial class ToolOptionsBar : UserControl
 {
-    public ToolOptionsBar()
-    {
-        InitializeComponent();
-    }
-
     private void InitializeComponent()
     {
         var nameScope = new NameScope();
@@ -531,106 +526,5 @@ public partial class ToolOptionsBar : UserControl
         // The Tag is the value written back through SelectedValueBinding, not the localized text.
         item.Tag = tag;
         return item;
-    }
-
-    private void OnAllSettingsClick(object? sender, RoutedEventArgs e)
-    {
-        // If the popup is open, close it
-        var allSettings = this.GetVisualDescendants().OfType<AllToolSettingsView>().FirstOrDefault();
-        // A second click while the panel is open closes it instead of stacking another instance on
-        // top.
-        if (allSettings is { IsOpen: true })
-        {
-            allSettings.IsOpen = false;
-            return;
-        }
-
-        // Create and show the popup
-        var popup = new AllToolSettingsView();
-        
-        // Ensure the DataContext is passed correctly for bindings
-        var vm = DataContext;
-        // With no DataContext the panel keeps whatever it inherits once attached, so nothing is
-        // assigned.
-        if (vm != null)
-        {
-            popup.DataContext = vm;
-        }
-
-        Grid.SetColumn(popup, 1);
-        var grid = this.FindControl<Grid>("MainGrid");
-        // Nothing is shown when no Grid named "MainGrid" is found in this control's name scope.
-        if (grid != null)
-        {
-            grid.Children.Add(popup);
-            if (grid.ColumnDefinitions.Count > 1)
-            {
-                // The second column is forced to Auto so it sizes to the panel instead of keeping
-                // a fixed width.
-                grid.ColumnDefinitions[1].Width = GridLength.Auto;
-            }
-            // Opened only after it is in the tree, so it lays out inside the grid it was added to.
-            popup.IsOpen = true;
-        }
-    }
-
-    private void OnPresetPencilClick(object? sender, RoutedEventArgs e)
-    {
-        if (DataContext is MainWindowViewModel vm)
-        {
-            var p = Project;
-            if (p != null)
-            {
-                // Each preset turns pressure off and switches to the drawing tool, so any earlier
-                // pressure choice is cleared.
-                p.Style = PenStyle.Pencil;
-                p.PressureSensitive = false;
-                vm.SelectToolCommand.Execute(MenuTool.Drawing);
-            }
-        }
-    }
-
-    private void OnPresetPenClick(object? sender, RoutedEventArgs e)
-    {
-        if (DataContext is MainWindowViewModel vm)
-        {
-            var p = Project;
-            if (p != null)
-            {
-                p.Style = PenStyle.Pen;
-                p.PressureSensitive = false;
-                vm.SelectToolCommand.Execute(MenuTool.Drawing);
-            }
-        }
-    }
-
-    private void OnPresetMarkerClick(object? sender, RoutedEventArgs e)
-    {
-        if (DataContext is MainWindowViewModel vm)
-        {
-            var p = Project;
-            if (p != null)
-            {
-                p.Style = PenStyle.Marker;
-                p.PressureSensitive = false;
-                vm.SelectToolCommand.Execute(MenuTool.Drawing);
-            }
-        }
-    }
-
-    private void OnTeleprompterPlaybackClick(object? sender, RoutedEventArgs e)
-    {
-        if (DataContext is MainWindowViewModel vm)
-        {
-            vm.ToggleTeleprompterPlaybackCommand.Execute(null);
-        }
-    }
-
-    private void OnTeleprompterResetClick(object? sender, RoutedEventArgs e)
-    {
-        if (DataContext is MainWindowViewModel vm)
-        {
-            vm.ResetTeleprompterCommand.Execute(null);
-        }
     }
 }

@@ -23,7 +23,7 @@ public partial class OutputGraphPanel : UserControl
 
     private void InitializeComponent()
     {
-        AvaloniaXamlLoader.Load(this);
+        BuildLayout();
     }
 
     // 编码参数：编码器、硬件偏好、质量预设，以及可展开的高级选项。
@@ -82,18 +82,6 @@ public partial class OutputGraphPanel : UserControl
         root.Children.Add(expander);
 
         return root;
-    }
-
-    /// <summary>
-    /// Label text follows the resource key through an observable, so it updates when resources
-    /// change (for example a language switch) instead of being read once.
-    /// </summary>
-    private static TextBlock CreateFieldLabel(string resourceKey)
-    {
-        var label = new TextBlock();
-        label.Classes.Add("field-label");
-        label.Bind(TextBlock.TextProperty, label.GetResourceObservable(resourceKey));
-        return label;
     }
 
     /// <summary>

@@ -96,10 +96,4 @@ public partial class OutputGraphPanel : UserControl
         return checkBox;
     }
 
-    private static void BindResource(Control control, AvaloniaProperty property, string resourceKey)
-    {
-        // Binding to the resource observable, rather than reading it once, updates the text when
-        // resources change, such as a language switch.
-        control.Bind(property, control.GetResourceObservable(resourceKey));
-    }
 }

@@ -12,11 +12,6 @@ namespace CallaVia.Studio.Controls.OutputGraph
 {
     public partial class OutputGraphPanel : UserControl
     {
-        public OutputGraphPanel()
-        {
-            AvaloniaXamlLoader.Load(this);
-        }
-
         private static Control BuildStreamOutputEditor()
         {
             var panel = new StackPanel { Spacing = 4 };
@@ -58,16 +53,6 @@ namespace CallaVia.Studio.Controls.OutputGraph
             panel.Children.Add(CreateAudioBusSelector("AudioBusId"));
 
             return panel;
-        }
-
-        private static TextBlock CreateFieldLabel(string resourceKey)
-        {
-            var label = new TextBlock();
-            label.Classes.Add("field-label");
-            // Bound to the resource rather than read once, so the label follows a resource change
-            // such as a language switch.
-            label.Bind(TextBlock.TextProperty, label.GetResourceObservable(resourceKey));
-            return label;
         }
 
         private static TextBox CreateTextInput(string path)

@@ -6,11 +6,6 @@ namespace CallaVia.Studio.Controls.Properties;
 
 public partial class CameraSettingsPanel : UserControl
 {
-    public CameraSettingsPanel()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Builds a text block whose text follows propertyPath on the inherited DataContext, so it
     /// updates when that value changes.

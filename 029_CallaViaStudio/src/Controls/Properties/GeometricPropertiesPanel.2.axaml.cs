@@ -35,7 +35,7 @@ public partial class GeometricPropertiesPanel : UserControl
     private StackPanel ShadowSettings = null!;
     private ColorPicker ShadowColorPicker = null!;
 
-    public GeometricPropertiesPanel()
+    private void InitializeComponent()
     {
         // Authoring is switched on for the whole panel. Only controls given a path with SetPath
         // (outline colour, thickness, fill) name an animatable property.

@@ -18,7 +18,7 @@ namespace CallaVia.Studio.Controls.Properties;
 /// the code-behind only wires user gestures to the VM's commands and surfaces
 /// a confirmation modal before deactivating the license.
 /// </summary>
-public class LicenseSettingsPanel : UserControl
+public partial class LicenseSettingsPanel : UserControl
 {
     public LicenseSettingsPanel()
     {
@@ -95,13 +95,4 @@ public class LicenseSettingsPanel : UserControl
         }
     }
 
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.4.0")]
-    [ExcludeFromCodeCoverage]
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-        {
-            global::Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(this);
-        }
-    }
 }

@@ -24,6 +24,8 @@ public partial class LightControlPanel : UserControl
     public LightControlPanel()
     {
         InitializeComponent();
+        Loaded += OnLoaded;
+        Unloaded += OnUnloaded;
 
         _ticker = new DispatcherTimer(DispatcherPriority.Render)
         {

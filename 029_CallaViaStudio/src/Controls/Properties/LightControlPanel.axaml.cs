@@ -12,13 +12,6 @@ namespace CallaVia.Studio.Controls.Properties;
 
 public partial class LightControlPanel : UserControl
 {
-    public LightControlPanel()
-    {
-        InitializeComponent();
-        Loaded += OnLoaded;
-        Unloaded += OnUnloaded;
-    }
-
     private void OnUnloaded(object? sender, RoutedEventArgs e)
     {
         if (DataContext is LightControlViewModel vm)

@@ -15,11 +15,6 @@ namespace CallaVia.Studio.Controls.Properties;
 
 public partial class PresentationSettingsPanel : UserControl
 {
-    public PresentationSettingsPanel()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Builds the whole panel in code inside a collapsed Expander. All bindings are paths on the
     /// DataContext, so the panel shows nothing useful until a matching view model is set.

@@ -14,11 +14,6 @@ namespace CallaVia.Studio.Controls.Properties
     /// </summary>
     public partial class PresentationSettingsPanel : UserControl
     {
-        public PresentationSettingsPanel()
-        {
-            InitializeComponent();
-        }
-        
         /// <summary>
         /// Tab is chosen by the Name of the RadioButton's parent Border; any border not named
         /// "AnimateTabButton" selects the design tab.

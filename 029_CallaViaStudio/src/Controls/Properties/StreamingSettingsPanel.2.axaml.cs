@@ -12,7 +12,6 @@ namespace CallaVia.Studio.Controls.Properties;
 
 public partial class StreamingSettingsPanel : UserControl
 {
-    public StreamingSettingsPanel() => AvaloniaXamlLoader.Load(this);
 
     /// <summary>
     /// Templates are static and built once, so every list that uses them shares the same instances.
