@@ -437,7 +437,7 @@ public sealed partial class SceneCanvas : Control
     public IReadOnlyList<SceneElement> Elements => _scene?.Elements ?? Array.Empty<SceneElement>();
     public IReadOnlyList<SceneElement> PinnedElements => _project?.PinnedElements ?? Array.Empty<SceneElement>();
 
-    public void SetProject(Project? project)
+    public void SetProject(Domain.Project.Project? project)
     {
         // While detached, only the reference is stored; no providers or subscriptions change.
         if (_domainBindingsDetached)

@@ -131,7 +131,7 @@ public sealed partial class SceneCanvas : Control
     internal Point? _selectionStartPoint;
     private bool _batchAdding;
     private IBrush? _backgroundBrush;
-    private Project? _project;
+    private Domain.Project.Project? _project;
     private DispatcherTimer? _transitionTimer;
     private TopLevel? _topLevel;
     private WindowBase? _windowBase;
