@@ -14,6 +14,7 @@ using Material.Icons.Avalonia;
 using CallaVia.Studio.Converters;
 using CallaVia.Studio.Domain.Draw;
 using CallaVia.Studio.ViewModels;
+using Avalonia.Input;
 
 namespace CallaVia.Studio.Controls;
 

@@ -20,7 +20,6 @@ public class TextView : UserControl
         box.Bind(FontFamilyProperty, new Binding(nameof(TextViewModel.FontFamily)));
         box.Bind(FontWeightProperty, new Binding(nameof(TextViewModel.FontWeight)));
         box.Bind(FontStyleProperty, new Binding(nameof(TextViewModel.FontStyle)));
-        box.Bind(TextBox.TextDecorationsProperty, new Binding(nameof(TextViewModel.TextDecorations)));
         box.Bind(ForegroundProperty, new Binding(nameof(TextViewModel.Foreground)));
         box.Bind(TextBox.TextWrappingProperty, new Binding(nameof(TextViewModel.TextWrapping)));
         box.Bind(TextBox.AcceptsReturnProperty, new Binding(nameof(TextViewModel.AcceptsReturn)));

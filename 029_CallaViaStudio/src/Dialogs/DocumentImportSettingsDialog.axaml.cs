@@ -13,6 +13,7 @@ using Avalonia.Styling;
 using Material.Icons;
 using Material.Icons.Avalonia;
 using CallaVia.Studio.Helpers;
+using Avalonia.Input;
 
 namespace CallaVia.Studio.Dialogs;
 

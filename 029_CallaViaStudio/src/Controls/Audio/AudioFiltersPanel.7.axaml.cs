@@ -64,7 +64,7 @@ public partial class AudioFiltersPanel : UserControl
             label.Bind(TextBlock.TextProperty, new DynamicResourceExtension(resourceKey));
         }
 
-        void AddValue(int row, IBinding binding)
+        void AddValue(int row, BindingBase binding)
         {
             var value = new TextBlock();
             grid.Children.Add(value);

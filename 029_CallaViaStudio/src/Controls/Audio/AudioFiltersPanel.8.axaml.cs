@@ -2,6 +2,7 @@ using Avalonia.Controls;
 using Avalonia.Data;
 using Avalonia.Media;
 using CallaVia.Studio.Helpers;
+using Avalonia;
 
 namespace CallaVia.Studio.Controls.Audio;
 

@@ -15,6 +15,7 @@ using Avalonia.Media.Immutable;
 using Avalonia.Styling;
 using CallaVia.Studio.Helpers;
 using CallaVia.Studio.ViewModels.AiGeneration;
+using Avalonia.Input;
 
 namespace CallaVia.Studio.Controls.Dialogs
 {

@@ -5,6 +5,7 @@ using Avalonia.Interactivity;
 using Avalonia.Platform.Storage;
 using CallaVia.Studio.Localization;
 using CallaVia.Studio.ViewModels.StudyMaterials;
+using Avalonia;
 
 namespace CallaVia.Studio.Controls.Dialogs;
 

@@ -2,6 +2,7 @@ using System;
 using System.Globalization;
 using Avalonia.Controls;
 using Avalonia.VisualTree;
+using Avalonia;
 
 namespace CallaVia.Studio.Controls.Layout
 {

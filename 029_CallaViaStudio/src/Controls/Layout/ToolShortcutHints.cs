@@ -4,6 +4,7 @@ using CallaVia.Studio.Domain.Draw;
 using CallaVia.Studio.Localization;
 using CallaVia.Studio.Models;
 using CallaVia.Studio.Services;
+using Avalonia.Input;
 
 namespace CallaVia.Studio.Controls.Layout;
 

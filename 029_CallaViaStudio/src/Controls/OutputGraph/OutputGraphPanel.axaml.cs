@@ -11,6 +11,7 @@ using Avalonia.Styling;
 using Material.Icons;
 using Material.Icons.Avalonia;
 using CallaVia.Studio.Domain.Output;
+using Avalonia.Input;
 
 namespace CallaVia.Studio.Controls.OutputGraph;
 

@@ -12,6 +12,7 @@ using Microsoft.Extensions.DependencyInjection;
 using CallaVia.Studio.Domain.Elements;
 using CallaVia.Studio.Services.AiImages;
 using CallaVia.Studio.ViewModels;
+using Avalonia;
 
 namespace CallaVia.Studio.Controls.Properties;
 

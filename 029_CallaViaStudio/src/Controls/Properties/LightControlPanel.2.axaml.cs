@@ -356,7 +356,7 @@ public partial class LightControlPanel : UserControl
         nameScope.Complete();
     }
 
-    private static IBinding Res(string key) => new DynamicResourceExtension(key);
+    private static BindingBase Res(string key) => new DynamicResourceExtension(key);
 
     private static TextBlock ResourceText(string key, string? styleClass = null)
     {

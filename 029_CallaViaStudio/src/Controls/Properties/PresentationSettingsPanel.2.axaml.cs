@@ -10,8 +10,11 @@ using Avalonia.Platform.Storage;
 using Material.Icons;
 using Material.Icons.Avalonia;
 using CallaVia.Studio.Domain.Interfaces;
+using Avalonia.Input;
 
 namespace CallaVia.Studio.Controls.Properties;
+
+    private void InitializeComponent() => Populate(this);
 
 public partial class PresentationSettingsPanel : UserControl
 {

@@ -9,6 +9,7 @@ using Avalonia.Media;
 using Material.Icons;
 using Material.Icons.Avalonia;
 using CallaVia.Studio.Engine.Subtitles.Registry;
+using Avalonia.Input;
 
 namespace CallaVia.Studio.Controls.Takes;
 
