@@ -14,10 +14,10 @@ using Avalonia.Input;
 
 namespace CallaVia.Studio.Controls.Properties;
 
-    private void InitializeComponent() => Populate(this);
-
 public partial class PresentationSettingsPanel : UserControl
 {
+    private void InitializeComponent() => Populate(this);
+
     /// <summary>
     /// Builds the whole panel in code inside a collapsed Expander. All bindings are paths on the
     /// DataContext, so the panel shows nothing useful until a matching view model is set.
