@@ -1,0 +1,57 @@
+using System.Globalization;
+using Avalonia.Controls.Documents;
+using Avalonia.Data;
+using Avalonia.Headless.XUnit;
+using Avalonia.Media;
+using CallaVia.Studio.Converters;
+using Xunit;
+
+namespace CallaVia.Studio.Tests.App;
+
+public class ConverterTests
+{
+    [Fact]
+    public void PriceConverterKeepsDecimalFormAndLeavesModelAloneForUnsetValues()
+    {
+        var converter = DoubleToNullableDecimalConverter.Instance;
+        Assert.Equal(0.1m, converter.Convert(0.1, typeof(decimal?), null, CultureInfo.InvariantCulture));
+        Assert.Equal(12.5, converter.ConvertBack(12.5m, typeof(double), null, CultureInfo.InvariantCulture));
+
+        Assert.Same(BindingOperations.DoNothing, converter.Convert(double.NaN, typeof(decimal?), null, CultureInfo.InvariantCulture));
+        Assert.Same(BindingOperations.DoNothing, converter.Convert(double.MaxValue, typeof(decimal?), null, CultureInfo.InvariantCulture));
+        Assert.Same(BindingOperations.DoNothing, converter.ConvertBack(null, typeof(double), null, CultureInfo.InvariantCulture));
+    }
+
+    [AvaloniaFact]
+    public void FontFamilyConverterShowsNameAndFallsBackToDefault()
+    {
+        var converter = new FontFamilyConverter();
+        Assert.Equal("Arial", converter.Convert(null, typeof(string), null, CultureInfo.InvariantCulture));
+        Assert.Equal("Courier New", converter.Convert(new FontFamily("Courier New"), typeof(string), null, CultureInfo.InvariantCulture));
+        Assert.Equal(FontFamily.Default, converter.ConvertBack("", typeof(FontFamily), null, CultureInfo.InvariantCulture));
+    }
+
+    private enum Quality
+    {
+        [System.ComponentModel.Description("High quality")] High,
+        [System.ComponentModel.Description("")] Low,
+    }
+
+    [Fact]
+    public void EnumDescriptionUsesDescriptionElseMemberName()
+    {
+        var converter = EnumDescriptionConverter.Instance;
+        Assert.Equal("High quality", converter.Convert(Quality.High, typeof(string), null, CultureInfo.InvariantCulture));
+        Assert.Equal("Low", converter.Convert(Quality.Low, typeof(string), null, CultureInfo.InvariantCulture));
+        Assert.Equal("5", converter.Convert((Quality)5, typeof(string), null, CultureInfo.InvariantCulture));
+        Assert.Equal(42, converter.Convert(42, typeof(string), null, CultureInfo.InvariantCulture));
+    }
+
+    [AvaloniaFact]
+    public void KeyCombinationIsSplitOnSpacedPlusOnly()
+    {
+        var converter = KeyCombinationInlinesConverter.Instance;
+        var runs = Assert.IsType<InlineCollection>(converter.Convert("Ctrl + Shift+S", typeof(InlineCollection), null, CultureInfo.InvariantCulture));
+        Assert.Equal(["Ctrl", " + ", "Shift+S"], runs.OfType<Run>().Select(r => r.Text));
+    }
+}
