@@ -7,5 +7,8 @@ enum ToolAreaIndicatorKind
 {
     Drawing,
     VectorEraser,
-    Deletion
+    Deletion,
+    Eraser,
+    Brush,
+    RecentDetail
 }
