@@ -500,5 +500,15 @@ public sealed partial class CameraPlayerControl : Control
             other is OptimizedSkiaDrawOperation op
             && op._bitmap == _bitmap
             && op._bounds == _bounds;
+
+        public bool HitTest(Point p) => _bounds.Contains(p);
+
+        public void Render(ImmediateDrawingContext context)
+        {
+            // Without the Skia lease (another renderer) the frame is skipped.
+            if (context.TryGetFeature<ISkiaSharpApiLeaseFeature>() is not { } leaseFeature) return;
+            using var lease = leaseFeature.Lease();
+            lease.SkCanvas.DrawBitmap(_bitmap, new SKRect((float)_bounds.Left, (float)_bounds.Top, (float)_bounds.Right, (float)_bounds.Bottom));
+        }
     }
 }

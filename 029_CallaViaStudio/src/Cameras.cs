@@ -122,6 +122,47 @@ namespace CallaVia.Studio
 
         #region FFmpeg.AutoGen implementation
 
+        /// <summary>
+        /// Lists the video sources of an FFmpeg input device format (dshow on Windows) through
+        /// libavdevice. A missing format or a failed listing throws with FFmpeg's message.
+        /// </summary>
+        private static unsafe CameraInfo[] GetCamerasUsingFFmpegAutoGen(string formatName)
+        {
+            InitializeFFmpeg();
+            var format = ffmpeg.av_find_input_format(formatName);
+            if (format == null)
+                throw new InvalidOperationException($"FFmpeg input format '{formatName}' is not available.");
+
+            AVDeviceInfoList* list = null;
+            var ret = ffmpeg.avdevice_list_input_sources(format, null, null, &list);
+            if (ret < 0)
+                throw new InvalidOperationException($"Listing {formatName} devices failed: {GetErrorMessage(ret)}");
+            try
+            {
+                var cameras = new List<CameraInfo>();
+                for (var i = 0; i < list->nb_devices; i++)
+                {
+                    var device = list->devices[i];
+                    var isVideo = false;
+                    for (var m = 0; m < device->nb_media_types; m++)
+                        isVideo |= device->media_types[m] == AVMediaType.AVMEDIA_TYPE_VIDEO;
+                    // Devices that report no media type are kept, as older backends leave it empty.
+                    if (device->nb_media_types > 0 && !isVideo) continue;
+                    cameras.Add(new CameraInfo
+                    {
+                        Name = Marshal.PtrToStringUTF8((IntPtr)device->device_name) ?? string.Empty,
+                        Description = Marshal.PtrToStringUTF8((IntPtr)device->device_description) ?? string.Empty,
+                        Type = "video"
+                    });
+                }
+                return cameras.ToArray();
+            }
+            finally
+            {
+                ffmpeg.avdevice_free_list_devices(&list);
+            }
+        }
+
         private static unsafe string GetErrorMessage(int err)
         {
             // av_strerror writes a null-terminated string into this 1024-byte stack buffer, which

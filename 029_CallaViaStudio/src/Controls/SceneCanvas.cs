@@ -81,6 +81,7 @@ public sealed partial class SceneCanvas : Control
     private readonly HashSet<int> _physicalEraserPointerIds;
     private AnimationPlaybackController? _subscribedPlayback;
     private Canvas? _editingAdorner;
+    private TextBox? _editingTextBox;
     private Uri? _editingFontCollectionKey;
     private TextPresenter? _editingTextPresenter;
     private double _editingAscent;

@@ -30,7 +30,7 @@ public sealed class AnimationBezierEditor : Control
     public override void Render(DrawingContext context)
     {
         base.Render(context);
-        var guide = new Pen(GuideBrush, 1), curve = new Pen(CurveBrush, 2);
+        Pen guide = new(GuideBrush, 1), curve = new(CurveBrush, 2);
         var start = Pixel(new(0, 0)); var end = Pixel(new(1, 1));
         context.DrawLine(guide, start, end); context.DrawLine(guide, start, Pixel(First)); context.DrawLine(guide, end, Pixel(Second));
         var previous = start;
