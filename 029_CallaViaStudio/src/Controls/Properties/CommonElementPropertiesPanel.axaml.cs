@@ -40,7 +40,7 @@ public partial class CommonElementPropertiesPanel : UserControl, IElementPropert
     private bool _applying;
     private int _refreshQueued;
     private ProjectViewModel? _subscribedViewModel;
-    private Project? _subscribedProject;
+    private Domain.Project.Project? _subscribedProject;
     private Scene? _subscribedScene;
     private IHistoryRecorder? _pendingRecorder;
     private SceneElement? _pendingAnchor;

@@ -3,6 +3,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Media;
+using Avalonia.Platform.Storage;
 using CallaVia.Studio.ViewModels;
 
 namespace CallaVia.Studio.Controls.Properties;
@@ -27,20 +28,19 @@ public partial class GifPropertiesPanel : UserControl
             return;
 
         var app = Application.Current;
-        var dialog = new Avalonia.Controls.OpenFileDialog
+        var files = await window.StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
         {
             Title = "Выберите GIF файл",
             AllowMultiple = false,
-            Filters =
+            FileTypeFilter =
             [
-                new Avalonia.Controls.FileDialogFilter { Name = "GIF файлы", Extensions = { "gif" } },
-                new Avalonia.Controls.FileDialogFilter { Name = (string)app.FindResource("AllFiles")!, Extensions = { "*" } }
+                new FilePickerFileType("GIF файлы") { Patterns = ["*.gif"] },
+                new FilePickerFileType((string)app!.FindResource("AllFiles")!) { Patterns = ["*"] }
             ]
-        };
+        });
 
-        // A null or empty result means the dialog was cancelled, so the element keeps its current
-        // resource.
-        var result = await dialog.ShowAsync(window);
+        // A cancelled picker or a file with no local path leaves the element's current resource.
+        var result = files.Select(f => f.TryGetLocalPath()).OfType<string>().ToArray();
         if (result != null && result.Length > 0)
         {
             var vm = DataContext as GifPropertiesViewModel;

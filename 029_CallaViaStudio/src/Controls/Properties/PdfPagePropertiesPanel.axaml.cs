@@ -152,7 +152,7 @@ public partial class PdfPagePropertiesPanel : UserControl
         return null;
     }
 
-    private (Project? project, Scene? scene) GetProjectContext()
+    private (Domain.Project.Project? project, Scene? scene) GetProjectContext()
     {
         var elementPanel = this.FindAncestorOfType<ElementPropertiesPanel>();
         if (elementPanel?.DataContext is ElementPropertiesViewModel vm && vm.Project is { } pvm)
@@ -471,7 +471,7 @@ public partial class PdfPagePropertiesPanel : UserControl
         _ = btn.Classes.Remove("selected");
         if (selected)
         {
-            _ = btn.Classes.Add("selected");
+            btn.Classes.Add("selected");
         }
     }
 

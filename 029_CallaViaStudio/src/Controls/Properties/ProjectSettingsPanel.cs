@@ -1,4 +1,5 @@
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Interactivity;
 using Avalonia.Platform.Storage;
 using Avalonia;
@@ -29,6 +30,7 @@ public partial class ProjectSettingsPanel : UserControl
     private protected ProjectSettingsPanel(ProjectSettingsSection section)
     {
         InitializeComponent();
+        KioskScenarioSearchDirectoriesList.ItemTemplate = new FuncDataTemplate<string>((_, _) => CreateKioskScenarioSearchDirectoryRow());
         ApplySection(section);
     }
 
