@@ -24,6 +24,10 @@ namespace CallaVia.Studio.Controls.Layout;
 
 public partial class ToolOptionsBar : UserControl
 {
+    private ScrollViewer ToolOptionsScroll = null!;
+    private MaterialIcon ToolIcon = null!;
+    private TextBlock ToolTitle = null!;
+
     private void InitializeComponent()
     {
         var nameScope = new NameScope();
@@ -89,7 +93,7 @@ public partial class ToolOptionsBar : UserControl
                 new Setter(TemplatedControl.PaddingProperty, new Thickness(4, 0, 0, 0)),
                 new Setter(TemplatedControl.FontSizeProperty, 12d),
                 new Setter(TemplatedControl.CornerRadiusProperty, new CornerRadius(2)),
-                new Setter(TemplatedControl.TemplateProperty, new FuncControlTemplate<CheckBox>(BuildCheckBoxTemplate))
+                new Setter(TemplatedControl.TemplateProperty, new FuncControlTemplate<CheckBox>((_, scope) => BuildCheckBoxTemplate(scope)))
             }
         });
         Styles.Add(new Style(x => x.OfType<TextBlock>().Class("option-label"))
@@ -128,7 +132,7 @@ public partial class ToolOptionsBar : UserControl
                 new Setter(Layoutable.HeightProperty, 16d),
                 new Setter(Layoutable.MinHeightProperty, 16d),
                 new Setter(TemplatedControl.CornerRadiusProperty, new CornerRadius(8)),
-                new Setter(ColorPicker.ContentProperty, new FuncTemplate<Control>(BuildColorSwatch))
+                new Setter(ColorPicker.ContentProperty, new FuncTemplate<Control>(BuildColorPreviewTemplate))
             }
         });
         Styles.Add(new Style(x => x.OfType<ColorPicker>().Template().OfType<DropDownButton>())
@@ -139,7 +143,7 @@ public partial class ToolOptionsBar : UserControl
                 new Setter(Layoutable.MinHeightProperty, 0d),
                 new Setter(TemplatedControl.PaddingProperty, new Thickness(0)),
                 new Setter(TemplatedControl.BorderThicknessProperty, new Thickness(0)),
-                new Setter(TemplatedControl.TemplateProperty, new FuncControlTemplate<DropDownButton>(BuildColorPickerButtonTemplate))
+                new Setter(TemplatedControl.TemplateProperty, new FuncControlTemplate<DropDownButton>((_, scope) => BuildContentPresenterTemplate(scope)))
             }
         });
         Styles.Add(new Style(x => x.OfType<ColorPicker>().Template().OfType<DropDownButton>().Class(":pointerover")
@@ -169,7 +173,7 @@ public partial class ToolOptionsBar : UserControl
         root.Bind(IsEnabledProperty, new ReflectionBinding("IsEditingEnabled"));
         Content = root;
 
-        var scroll = Named(new ScrollViewer
+        var scroll = ToolOptionsScroll = Named(new ScrollViewer
         {
             HorizontalScrollBarVisibility = ScrollBarVisibility.Hidden,
             VerticalScrollBarVisibility = ScrollBarVisibility.Disabled
@@ -211,11 +215,11 @@ public partial class ToolOptionsBar : UserControl
         var toolGroup = new StackPanel { Classes = { "group" }, Margin = new Thickness(12, 0, 12, 0) };
         options.Children.Add(toolGroup);
 
-        var toolIcon = Named(new MaterialIcon { Kind = MaterialIconKind.Selection, Width = 18, Height = 18 }, "ToolIcon");
+        var toolIcon = ToolIcon = Named(new MaterialIcon { Kind = MaterialIconKind.Selection, Width = 18, Height = 18 }, "ToolIcon");
         BindResource(toolIcon, TemplatedControl.ForegroundProperty, "PrimaryColor");
         toolGroup.Children.Add(toolIcon);
 
-        toolGroup.Children.Add(Named(new TextBlock
+        toolGroup.Children.Add(ToolTitle = Named(new TextBlock
         {
             FontSize = 12,
             FontWeight = FontWeight.Normal,
