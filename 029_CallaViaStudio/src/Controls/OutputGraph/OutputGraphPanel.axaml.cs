@@ -258,12 +258,12 @@ public partial class OutputGraphPanel : UserControl
         configHost.Bind(ContentControl.ContentProperty, new Binding("SelectedNode.Config"));
         // Each template ignores its arguments and builds a fresh editor, which inherits the config
         // as its DataContext from the host.
-        configHost.DataTemplates.Add(new FuncDataTemplate<EncoderNodeConfig>((_, _) => BuildEncoderConfigEditor()));
-        configHost.DataTemplates.Add(new FuncDataTemplate<FileOutputConfig>((_, _) => BuildFileOutputConfigEditor()));
-        configHost.DataTemplates.Add(new FuncDataTemplate<RtmpOutputConfig>((_, _) => BuildRtmpOutputConfigEditor()));
-        configHost.DataTemplates.Add(new FuncDataTemplate<NdiOutputConfig>((_, _) => BuildNdiOutputConfigEditor()));
-        configHost.DataTemplates.Add(new FuncDataTemplate<VCamOutputConfig>((_, _) => BuildVCamOutputConfigEditor()));
-        configHost.DataTemplates.Add(new FuncDataTemplate<ProjectionOutputConfig>((_, _) => BuildProjectionOutputConfigEditor()));
+        configHost.DataTemplates.Add(new FuncDataTemplate<EncoderNodeConfig>((_, _) => BuildEncoderSettings()));
+        configHost.DataTemplates.Add(new FuncDataTemplate<FileOutputConfig>((_, _) => BuildFileOutputEditor()));
+        configHost.DataTemplates.Add(new FuncDataTemplate<RtmpOutputConfig>((_, _) => BuildStreamOutputEditor()));
+        configHost.DataTemplates.Add(new FuncDataTemplate<NdiOutputConfig>((_, _) => BuildNdiOutputEditor()));
+        configHost.DataTemplates.Add(new FuncDataTemplate<VCamOutputConfig>((_, _) => BuildDeviceNameField()));
+        configHost.DataTemplates.Add(new FuncDataTemplate<ProjectionOutputConfig>((_, _) => BuildMonitorKeyField()));
         selectionPanel.Children.Add(configHost);
 
         var hintText = new TextBlock
@@ -316,6 +316,10 @@ public partial class OutputGraphPanel : UserControl
         button.Content = icon;
         return button;
     }
+
+    /// <summary>After the graph is reset, the view is fitted to it again.</summary>
+    private void OnResetGraphClick(object? sender, Avalonia.Interactivity.RoutedEventArgs e) =>
+        this.FindControl<ZoomBorder>("zoomBorder")?.ResetMatrix();
 
     private static void BindResource(Control control, AvaloniaProperty property, string key)
     {
