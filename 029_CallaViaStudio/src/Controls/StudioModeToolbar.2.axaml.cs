@@ -222,7 +222,7 @@ public partial class StudioModeToolbar : UserControl
         {
             Width = 320,
             ItemsPanel = CreateColorPanelTemplate(),
-            ItemTemplate = CreateColorItemTemplate()
+            ItemTemplate = CreateColorButtonTemplate()
         };
         palette.Bind(ItemsControl.ItemsSourceProperty, new Binding("Colors"));
 
