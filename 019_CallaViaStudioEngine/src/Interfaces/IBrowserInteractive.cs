@@ -50,7 +50,9 @@ public enum BrowserTouchKind
     Pressed,
     Moved,
     Released,
-    Cancelled
+    Cancelled,
+    Began = Pressed,
+    Ended = Released
 }
 
 /// <summary>
@@ -65,7 +67,7 @@ public interface IBrowserInteractive
     /// <summary>
     /// leave is true when the pointer exits the view, so hover state can be cleared.
     /// </summary>
-    void SendMouseMove(int x, int y, BrowserInputModifiers modifiers, bool leave);
+    void SendMouseMove(int x, int y, BrowserInputModifiers modifiers, bool gone);
 
     /// <summary>
     /// clickCount lets double and triple clicks be told apart from a series of single clicks.

@@ -103,7 +103,7 @@ public static class ImageFrameMath
         return new ImageFrameLayout((frameWidth - width) / 2 + x, (frameHeight - height) / 2 + y, width, height, x, y);
     }
 
-    public static (double X, double Y) Pan(ImageFrameLayout layout, double frameWidth, double frameHeight, double deltaX, double deltaY)
+    public static (double OffsetX, double OffsetY) Pan(ImageFrameLayout layout, double frameWidth, double frameHeight, double deltaX, double deltaY)
     {
         if (!IsFiniteFrame(layout, frameWidth, frameHeight)) return default;
         if (!double.IsFinite(deltaX)) deltaX = 0;
@@ -125,7 +125,7 @@ public static class ImageFrameMath
     }
 
     /// <summary>Keeps the source point under the anchor fixed across a zoom change.</summary>
-    public static (double X, double Y) ZoomAt(
+    public static (double OffsetX, double OffsetY) ZoomAt(
         ImageFrameLayout before, ImageFrameLayout after,
         double frameWidth, double frameHeight, double anchorX, double anchorY)
     {

@@ -1067,8 +1067,8 @@ internal sealed class InteractToolState : ToolStateBase, IInteractiveInputTool, 
             {
                 // Center movement pans the image before zooming, so two fingers can drag and scale
                 // in one frame.
-                var delta = _pinchPose.ToAuthoredDelta(center - previous);
-                ApplyImagePan(image, _pinchPose.AuthoredBounds, delta.X, delta.Y);
+                var panDelta = _pinchPose.ToAuthoredDelta(center - previous);
+                ApplyImagePan(image, _pinchPose.AuthoredBounds, panDelta.X, panDelta.Y);
             }
             _lastImagePinchCenter = center; // translation and scale are independent
             ApplyImageZoom(image, _pinchPose.AuthoredBounds, scaleFactor,
@@ -1944,7 +1944,7 @@ internal sealed class InteractToolState : ToolStateBase, IInteractiveInputTool, 
             var scene = Canvas.Scene;
             // Begin the property transaction at the camera-commit point.
             using var operation = scene is null ? null : Canvas.OperationScopes?.BeginPropertyOperation(
-                scene, new(element), LocalizationManager.Instance.Get("NativeModel3DSettings"));
+                scene, [element], LocalizationManager.Instance.Get("NativeModel3DSettings"));
             preview.Commit();
         }
     }
