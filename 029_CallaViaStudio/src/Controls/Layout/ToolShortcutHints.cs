@@ -5,6 +5,7 @@ using CallaVia.Studio.Localization;
 using CallaVia.Studio.Models;
 using CallaVia.Studio.Services;
 using Avalonia.Input;
+using AvaloniaKey = Avalonia.Input.Key;
 
 namespace CallaVia.Studio.Controls.Layout;
 
