@@ -10,5 +10,6 @@ public enum NdiBandwidth
     /// Values are fixed at 0 and 1.
     /// </summary>
     Highest = 0,
-    Lowest = 1
+    Lowest = 1,
+    LowestBandwidth = Lowest
 }

@@ -17,6 +17,11 @@ public partial class StudioMaterialSearchWindow : Window
     /// </summary>
     private readonly Func<Window, string, Task<bool>> _openInStudio;
 
+    public StudioMaterialSearchWindow()
+    {
+        InitializeComponent();
+    }
+
     internal StudioMaterialSearchWindow(Func<Window, string, Task<bool>> openInStudio) : this()
     {
         // The delegate is required; OpenInStudioSelectedAsync still checks for null because the

@@ -63,7 +63,7 @@ public partial class GeneralSettingsPanel : UserControl
             return;
         }
 
-        string fallbackDir = RecordingPathTemplate.VideosDirectory(userProfile: false);
+        string fallbackDir = RecordingPathTemplate.VideosDirectory(common: false);
         // Start in the current folder only when the path has no error and the folder exists;
         // otherwise fall back to the user's Videos folder.
         if (!vm.HasOutputPathError && vm.GetOutputDirectorySearchRoot() is { Length: > 0 } base_ &&

@@ -204,9 +204,9 @@ public partial class NdiSourcePropertiesPanel : UserControl
         if (_syncing)
             return;
         if (DataContext is NdiSourceProperties p)
-            p.Bandwidth = BandwidthCombo.SelectedIndex == 1
+            p.Bandwidth = (int)(BandwidthCombo.SelectedIndex == 1
                 ? NdiBandwidth.LowestBandwidth
-                : NdiBandwidth.Highest;
+                : NdiBandwidth.Highest);
     }
 
     private void OnRefreshClick(object? sender, RoutedEventArgs e)
