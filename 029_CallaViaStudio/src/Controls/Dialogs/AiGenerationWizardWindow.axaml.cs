@@ -175,13 +175,12 @@ public partial class AiGenerationWizardWindow : Window
                 return;
 
             string? text;
-            DataFormat<IReadOnlyList<IStorageItem>>? storageItemsFormat = DataFormat<IReadOnlyList<IStorageItem>>.CreateStorageItemsType();
-            // Files are read only when the command can run and the platform provides a
-            // storage-items format. Otherwise the paste falls through to plain-text URL handling.
-            if (_vm.AddSourcesFromClipboardCommand.CanExecute(null) && storageItemsFormat is not null)
+            // Files are read only when the command can run and the clipboard holds files.
+            // Otherwise the paste falls through to plain-text URL handling.
+            if (_vm.AddSourcesFromClipboardCommand.CanExecute(null))
             {
-                var storageItems = await clipboard.TryGetValueAsync(storageItemsFormat);
-                if (storageItems?.Count > 0)
+                var storageItems = await clipboard.TryGetFilesAsync();
+                if (storageItems?.Length > 0)
                 {
                     _isHandlingReferenceUrlPaste = true;
                     // The box is cleared so the raw pasted text does not stay in it once the items

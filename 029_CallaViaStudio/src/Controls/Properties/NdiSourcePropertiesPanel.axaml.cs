@@ -184,7 +184,7 @@ public partial class NdiSourcePropertiesPanel : UserControl
         _syncing = true;
         // Index 1 is the low-bandwidth item in the XAML. Any other value shows as index 0, full
         // bandwidth.
-        BandwidthCombo.SelectedIndex = p.Bandwidth == NdiBandwidth.LowestBandwidth ? 1 : 0;
+        BandwidthCombo.SelectedIndex = p.Bandwidth == (int)NdiBandwidth.LowestBandwidth ? 1 : 0;
         _syncing = false;
         // 同时刷新源表，让 SourceName 的新值（外部改了）也反显到 combo 选中态
         PopulateSources();
