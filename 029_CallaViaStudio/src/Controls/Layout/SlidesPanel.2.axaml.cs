@@ -27,7 +27,7 @@ using CallaVia.Studio.Services;
 
 namespace CallaVia.Studio.Controls.Layout;
 
-public partial class SlidesPanel : UserControl
+public partial class SlidesPanel
 {
     /// <summary>
     /// Fields are assigned in InitializeComponent and registered in the name scope under the same

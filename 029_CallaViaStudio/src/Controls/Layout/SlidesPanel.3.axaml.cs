@@ -7,7 +7,7 @@ using Avalonia.Layout;
 
 namespace CallaVia.Studio.Controls.Layout;
 
-public partial class SlidesPanel : UserControl
+public partial class SlidesPanel
 {
     private static ContentPresenter BuildContentPresenter(INameScope nameScope)
     {

@@ -24,7 +24,7 @@ using CallaVia.Studio.Engine.Diagnostics;
 
 namespace CallaVia.Studio.Controls.Layout;
 
-public partial class SlidesPanel : UserControl
+public partial class SlidesPanel
 {
     private async void OnSlidesPointerReleased(object? sender, PointerReleasedEventArgs e)
     {
