@@ -81,7 +81,6 @@ public sealed partial class SceneCanvas : Control
     private readonly HashSet<int> _physicalEraserPointerIds;
     private AnimationPlaybackController? _subscribedPlayback;
     private Canvas? _editingAdorner;
-    private TextBox? _editingTextBox;
     private Uri? _editingFontCollectionKey;
     private TextPresenter? _editingTextPresenter;
     private double _editingAscent;
@@ -132,7 +131,7 @@ public sealed partial class SceneCanvas : Control
     internal Point? _selectionStartPoint;
     private bool _batchAdding;
     private IBrush? _backgroundBrush;
-    private Domain.Project.Project? _project;
+    private CallaVia.Studio.Domain.Project.Project? _project;
     private DispatcherTimer? _transitionTimer;
     private TopLevel? _topLevel;
     private WindowBase? _windowBase;
