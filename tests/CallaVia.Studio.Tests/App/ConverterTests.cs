@@ -54,4 +54,29 @@ public class ConverterTests
         var runs = Assert.IsType<InlineCollection>(converter.Convert("Ctrl + Shift+S", typeof(InlineCollection), null, CultureInfo.InvariantCulture));
         Assert.Equal(["Ctrl", " + ", "Shift+S"], runs.OfType<Run>().Select(r => r.Text));
     }
+
+    [Fact]
+    public void EqualityConverterShowsMatchAndWritesParameterBackOnlyWhenChecked()
+    {
+        var converter = EqualityConverter.Instance;
+        Assert.Equal(true, converter.Convert(4.0, typeof(bool), 4.0, CultureInfo.InvariantCulture));
+        Assert.Equal(false, converter.Convert(2.0, typeof(bool), 4.0, CultureInfo.InvariantCulture));
+        Assert.Equal(4.0, converter.ConvertBack(true, typeof(double), 4.0, CultureInfo.InvariantCulture));
+        Assert.Same(BindingOperations.DoNothing, converter.ConvertBack(false, typeof(double), 4.0, CultureInfo.InvariantCulture));
+    }
+
+    [Fact]
+    public void SelectedToolbarColourGetsTheLargerRoundSwatch()
+    {
+        var size = ToolbarSelectedColorSizeConverter.Instance;
+        var radius = ToolbarSelectedColorCornerRadiusConverter.Instance;
+        object?[] selected = [Colors.Red, Colors.Red];
+        object?[] other = [Colors.Blue, Colors.Red];
+
+        var selectedSize = (double)size.Convert(selected, typeof(double), null, CultureInfo.InvariantCulture)!;
+        var otherSize = (double)size.Convert(other, typeof(double), null, CultureInfo.InvariantCulture)!;
+
+        Assert.True(selectedSize > otherSize);
+        Assert.Equal(new Avalonia.CornerRadius(selectedSize / 2), radius.Convert(selected, typeof(Avalonia.CornerRadius), null, CultureInfo.InvariantCulture));
+    }
 }
