@@ -149,18 +149,14 @@ public partial class TextPropertiesPanel : UserControl
         // Font size
         var fontSizePanel = new StackPanel { Spacing = 4 };
         var fontSizeValue = CreateValueLabel();
-        // This binding finds the size editor by element name through nameScope, which is passed
-        // here directly because the scope is not attached to the panel until the end of Populate.
-        // The editor itself is only registered further down. The reference is weak, so the binding
-        // does not keep the scope alive. With F0, a value of 24.4 reads "24".
-        fontSizeValue.Bind(ContentControl.ContentProperty, new Binding("Value")
-        {
-            ElementName = "FontSizeEditor",
-            NameScope = new WeakReference<INameScope>(nameScope),
-            StringFormat = "{0:F0}",
-        });
         fontSizePanel.Children.Add(CreateHeader(CreateCaption("FontSize"), fontSizeValue));
         var fontSizeEditor = Register(new NumericUpDown(), "FontSizeEditor");
+        // The label shows the size editor's value; with F0, a value of 24.4 reads "24".
+        fontSizeValue.Bind(ContentControl.ContentProperty, new Binding("Value")
+        {
+            Source = fontSizeEditor,
+            StringFormat = "{0:F0}",
+        });
         AnimationPropertyAuthoring.SetPath(fontSizeEditor, "Properties.FontSize");
         // With a minimum of 1, the size can never be set to zero or a negative value.
         fontSizeEditor.Minimum = 1;

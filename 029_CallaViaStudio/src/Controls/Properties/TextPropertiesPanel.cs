@@ -164,7 +164,7 @@ public partial class TextPropertiesPanel : UserControl
             return (start, Math.Clamp(end, start, length) - start);
         }
     }
-    private (T Value, bool IsMixed) SelectedValue<T>(Func<TextRun, T> selector, T baseValue)
+    private MixedValue<T> SelectedValue<T>(Func<TextRun, T> selector, T baseValue)
     {
         // An empty draft has no characters to read runs from, so the value comes from the draft's
         // selection state (the formatting that typing will use) instead of a text range.
