@@ -14,6 +14,7 @@ using CallaVia.Studio.Domain.Elements;
 using CallaVia.Studio.Domain.Project;
 using CallaVia.Studio.Localization;
 using CallaVia.Studio.Services;
+using CallaVia.Studio.ViewModels.Project;
 
 namespace CallaVia.Studio.Controls.Properties;
 
@@ -153,8 +154,8 @@ internal sealed partial class SelectionElementPropertiesPanel : UserControl,
     private void OnOwnerChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs args)
     {
         if (args.PropertyName is nameof(ElementPropertySelection.Project)
-            or nameof(ElementPropertySelection.ActiveDocument)
-            or nameof(ElementPropertySelection.CurrentScene))
+            or nameof(ProjectViewModel.ActiveDocument)
+            or nameof(ProjectViewModel.CurrentScene))
             InvalidateContext();
     }
 
@@ -257,6 +258,32 @@ internal sealed partial class SelectionElementPropertiesPanel : UserControl,
         // Passing null ends authoring and lets the field's editor be refreshed again.
         _inputField = elements is null ? null : _rows.FirstOrDefault(row => row.Field.Animation?.Path == path)?.Field;
         Synchronize();
+    }
+
+    /// <summary>
+    /// Writes an editor's value to every element the field applies to; while an input operation
+    /// or animation authoring is open for the field, to the elements it captured. Values written
+    /// while the editors are being synchronized are the elements' own and are not written back.
+    /// </summary>
+    private void Apply(SelectionPropertyField field, object? value)
+    {
+        if (_syncing)
+            return;
+        IReadOnlyList<SceneElement> targets = ReferenceEquals(field, _inputField) && _inputElements is { } captured
+            ? captured
+            : Targets(field);
+        if (targets.Count == 0)
+            return;
+        _writing = true;
+        try
+        {
+            foreach (var element in targets)
+                field.Write(element, value);
+        }
+        finally
+        {
+            _writing = false;
+        }
     }
 
     private void Synchronize()
