@@ -131,7 +131,7 @@ public partial class CameraSettingsPanel : UserControl
         };
 
         // The template is typed to CameraControlChoice, so it is used only for items of that type.
-        combo.ItemTemplate = new FuncDataTemplate<CameraControlChoice>((_, _) => BuildChoiceItem());
+        combo.ItemTemplate = new FuncDataTemplate<CameraControlChoice>((_, _) => BuildWrappedTextBlock(nameof(CameraControlChoice.Label)));
 
         panel.Children.Add(combo);
 

@@ -221,7 +221,7 @@ public partial class CameraSettingsPanel : UserControl
             CanResize = false,
             CanMaximize = false,
             CanMinimize = false,
-            SystemDecorations = SystemDecorations.None
+            WindowDecorations = WindowDecorations.None
         };
 
         try

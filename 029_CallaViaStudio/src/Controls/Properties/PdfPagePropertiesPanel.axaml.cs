@@ -471,7 +471,7 @@ public partial class PdfPagePropertiesPanel : UserControl
         _ = btn.Classes.Remove("selected");
         if (selected)
         {
-            _ = btn.Classes.Add("selected");
+            btn.Classes.Add("selected");
         }
     }
 

@@ -49,7 +49,7 @@ public partial class ScreenCapturePropertiesPanel : UserControl
         WindowsCombo.ItemsSource = _windows;
         MonitorInputWindowsCombo.ItemsSource = _windows;
         DataContextChanged += OnDataContextChanged;
-        if (FindControl<ComboBox>("StretchCombo") is { } stretch)
+        if (this.FindControl<ComboBox>("StretchCombo") is { } stretch)
             stretch.ItemsSource = Helpers.DomainConverters.StretchOptions;
     }
 

@@ -10,6 +10,12 @@ public partial class TeleprompterSettingsPanel : UserControl
 {
     public static readonly StyledProperty<bool> ShowAppearanceProperty = AvaloniaProperty.Register<TeleprompterSettingsPanel, bool>(nameof(ShowAppearance));
 
+    public bool ShowAppearance
+    {
+        get => GetValue(ShowAppearanceProperty);
+        set => SetValue(ShowAppearanceProperty, value);
+    }
+
     public static readonly StyledProperty<LocalizationService?> LocalizationServiceProperty
         = AvaloniaProperty.Register<TeleprompterSettingsPanel, LocalizationService?>(nameof(LocalizationService));
 
