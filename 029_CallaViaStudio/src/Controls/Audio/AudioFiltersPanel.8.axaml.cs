@@ -2,6 +2,7 @@ using Avalonia.Controls;
 using Avalonia.Data;
 using Avalonia.Media;
 using CallaVia.Studio.Helpers;
+using Avalonia;
 
 namespace CallaVia.Studio.Controls.Audio;
 
@@ -16,11 +17,6 @@ public partial class AudioFiltersPanel : UserControl
     /// "-2.0 dB" and 0 shows "0.0 dB" with no sign.
     /// </summary>
     private const string GainFormat = "{0:+0.0;-0.0;0.0} dB";
-
-    public AudioFiltersPanel()
-    {
-        InitializeComponent();
-    }
 
     /// <summary>
     /// Shows "own signal" when the compressor keys on the clip itself,

@@ -4,6 +4,8 @@ using CallaVia.Studio.Domain.Draw;
 using CallaVia.Studio.Localization;
 using CallaVia.Studio.Models;
 using CallaVia.Studio.Services;
+using Avalonia.Input;
+using AvaloniaKey = Avalonia.Input.Key;
 
 namespace CallaVia.Studio.Controls.Layout;
 

@@ -10,15 +10,13 @@ using Avalonia.Platform.Storage;
 using Material.Icons;
 using Material.Icons.Avalonia;
 using CallaVia.Studio.Domain.Interfaces;
+using Avalonia.Input;
 
 namespace CallaVia.Studio.Controls.Properties;
 
 public partial class PresentationSettingsPanel : UserControl
 {
-    public PresentationSettingsPanel()
-    {
-        InitializeComponent();
-    }
+    private void InitializeComponent() => Populate(this);
 
     /// <summary>
     /// Builds the whole panel in code inside a collapsed Expander. All bindings are paths on the
