@@ -1,7 +1,6 @@
 using System;
 using System.Threading;
 using CallaVia.Studio.Audio.Denoise;
-using CallaVia.Studio.Audio.Models;
 using System.Collections.Concurrent;
 using System.ComponentModel;
 using System.Diagnostics;
@@ -430,5 +429,5 @@ public sealed class DenoiseFilter : AudioFilterBase
     }
 
     /// <summary>Every backend kind, for a chooser.</summary>
-    public static DenoiseBackendKind[] BackendKinds { get; } = (DenoiseBackendKind[])Enum.GetValues(typeof(DenoiseBackendKind));
+    public static DenoiseBackendKind[] BackendKinds { get; } = Enum.GetValues<DenoiseBackendKind>().Distinct().ToArray();
 }
