@@ -77,6 +77,12 @@ internal sealed class ShellyCredentialVault(string? directory = null)
         return Task.CompletedTask;
     }
 
+    /// <summary>
+    /// Reads an entry for editing, whatever origin it was stored for.
+    /// </summary>
+    internal Task<ShellyCredential> GetAsync(Guid id, CancellationToken cancellationToken = default) =>
+        ReadAsync(id, null!, cancellationToken);
+
     internal async Task<ShellyCredential> ReadAsync(
         Guid id, Uri expectedOrigin,
         CancellationToken cancellationToken = default)

@@ -18,7 +18,7 @@ internal sealed class InProcessStreamDeckDeviceProvider : IStreamDeckDeviceProvi
     public IReadOnlyList<StreamDeckDeviceInfo> Enumerate()
     {
         IEnumerable<StreamDeckDeviceReference> references =
-            StreamDeck.EnumerateDevices();
+            global::StreamDeckSharp.StreamDeck.EnumerateDevices();
         return references.Select(reference => new StreamDeckDeviceInfo(
             reference.DevicePath,
             reference.DeviceName,
@@ -38,7 +38,7 @@ internal sealed class InProcessStreamDeckDeviceProvider : IStreamDeckDeviceProvi
         {
             // The handle is opened before the connection check, so it is disposed on every failure
             // path below.
-            board = StreamDeck.OpenDevice(device.DevicePath, false);
+            board = global::StreamDeckSharp.StreamDeck.OpenDevice(device.DevicePath, false);
             // Неподключённый дескриптор здесь умышленно уничтожается.
             if (!board.IsConnected)
             {
