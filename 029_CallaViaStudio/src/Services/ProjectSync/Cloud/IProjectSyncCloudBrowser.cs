@@ -10,4 +10,4 @@ internal interface IProjectSyncCloudBrowser : IBrowser
     string RedirectUri { get; }
 }
 
-internal enum ProjectSyncCloudSignInState { SignedIn, SignInRequired, IdentityMismatch, PrimaryUnavailable }
+internal enum ProjectSyncCloudSignInState { SignedIn, SignInRequired, IdentityMismatch, PrimaryUnavailable, Ready = SignedIn, Unavailable = PrimaryUnavailable }

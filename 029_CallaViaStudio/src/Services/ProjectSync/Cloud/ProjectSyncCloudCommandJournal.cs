@@ -9,6 +9,7 @@ internal enum ProjectSyncCloudCommandRoute
 {
     Bootstrap, CreateProject, CreateReplica, Prepare, ResumeAdmission,
     CancelCandidate, CompleteUpload, Commit, Ack, ResolveConflict, UnlinkReplica,
+    None, Head, Project,
 }
 
 internal enum ProjectSyncCloudCommandState { Pending, Succeeded }

@@ -10,4 +10,4 @@ namespace CallaVia.Studio.Services.ProjectSync.Cloud;
 /// <summary>
 /// Only Published sends new content; the others say why nothing was sent.
 /// </summary>
-internal enum ProjectSyncCloudPublishKind { Published, NoContentChange, ConflictRetained, Blocked, NotPublishable }
+internal enum ProjectSyncCloudPublishKind { Published, NoContentChange, ConflictRetained, Blocked, NotPublishable, WaitingBaseline, WaitingQueued }

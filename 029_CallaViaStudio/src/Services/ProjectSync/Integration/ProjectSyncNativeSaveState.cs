@@ -12,4 +12,6 @@ internal enum ProjectSyncNativeSaveState
 {
     Prepared, Installed, Outboxed, FormatRejected, GraphReady,
     Publishing, ConflictRetained, Blocked, Superseded, Completed, Resolved, Aborted,
+    Pending, Reserved, Preparing, SessionPrepared, Snapshotted, Mutation, CommitPrepared,
+    Published, LocalPublished, AckPending, Acknowledging, Acknowledged,
 }

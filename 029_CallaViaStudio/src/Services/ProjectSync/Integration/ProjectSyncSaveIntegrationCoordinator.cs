@@ -23,4 +23,5 @@ internal enum ProjectSyncStartupRecoveryStatus
 {
     Completed,
     CleanupBlocked,
+    Ready = Completed,
 }

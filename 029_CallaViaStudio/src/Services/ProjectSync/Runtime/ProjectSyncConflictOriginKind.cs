@@ -6,4 +6,4 @@ using CallaVia.Studio.Services.ProjectSync.Workspace;
 
 namespace CallaVia.Studio.Services.ProjectSync.Runtime;
 
-public enum ProjectSyncConflictOriginKind { Replica, AuthoritativeHead }
+public enum ProjectSyncConflictOriginKind { Replica, AuthoritativeHead, ReplicaVolatile, Unknown }

@@ -1,3 +1,3 @@
 namespace CallaVia.Studio.Services.ProjectSync.Runtime;
 
-internal enum ProjectSyncConflictSlotChoice { SlotOne, SlotTwo }
+internal enum ProjectSyncConflictSlotChoice { SlotOne, SlotTwo, CloudHead }

@@ -3,7 +3,7 @@ using CallaVia.Studio.Services.ProjectSync.Workspace;
 
 namespace CallaVia.Studio.Services.ProjectSync.Runtime;
 
-public enum ProjectSyncOriginKind { Web, Studio, Legacy, Cloud }
+public enum ProjectSyncOriginKind { Web, Studio, Legacy, Cloud, ThisDevice }
 
 /// <summary>
 /// Busy means another run is in flight; Suspended means runs are paused.

@@ -15,5 +15,13 @@ public enum ProjectSyncUiState {
     Offline,
     Error,
     PausedLiveOutput,
-    Detached
+    Detached,
+    // Names the workspace controller uses for the states above.
+    Synchronized = Synced,
+    UnpushedLocal = LocalPending,
+    LocalAheadRemote = LocalPending,
+    Publishing = Syncing,
+    Paused = RemoteAvailable,
+    RecoveryRequired = Error,
+    BlockedRecording = PausedLiveOutput,
 }

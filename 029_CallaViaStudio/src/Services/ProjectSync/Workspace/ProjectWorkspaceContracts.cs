@@ -64,7 +64,7 @@ internal interface IProjectSyncDurableSaveOutbox {
 
 internal enum ProjectLiveOutputKind { Recording, Streaming, Projection }
 
-public enum ProjectLiveOutputState { Inactive, Starting, Active, Stopping, Faulted }
+public enum ProjectLiveOutputState { Inactive, Starting, Active, Stopping, Faulted, Idle = Inactive }
 
 /// <summary>
 /// Reasons a project cannot be mutated right now; LiveOutput and MutationLeaseHeld come from the
@@ -79,4 +79,4 @@ public enum ProjectSaveKind { Save, SaveAs }
 /// </summary>
 public delegate ValueTask ProjectSavedEventHandler(object sender, ProjectSavedEventArgs args);
 
-public enum ProjectSavedLinkDisposition { ExistingPath, IndependentCopy }
+public enum ProjectSavedLinkDisposition { ExistingPath, IndependentCopy, NewlyLinked }
