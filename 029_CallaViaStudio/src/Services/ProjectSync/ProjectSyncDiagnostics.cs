@@ -12,7 +12,7 @@ namespace CallaVia.Studio.Services.ProjectSync;
 internal static class ProjectSyncDiagnostics
 {
     internal static void Log(
-        string component,
+        string source,
         string eventName,
         ProjectSyncCloudLink? link = null,
         ProjectSyncNativeSaveRecord? save = null,
@@ -22,13 +22,22 @@ internal static class ProjectSyncDiagnostics
         string? stage = null,
         int? attempt = null,
         string? outcome = null,
-        Exception? error = null) =>
+        Exception? error = null,
+        ProjectSyncNativeSaveRecord? record = null,
+        long? headGeneration = null,
+        string? component = null,
+        string? kind = null,
+        string? state = null,
+        string? reason = null,
+        string? failureClass = null,
+        Exception? exception = null) =>
         DiagnosticsLogger.Log(
-            component,
-            Format(eventName, link, save, operationId, revisionId, generation, stage, attempt, outcome, error));
+            source,
+            Format(eventName, link, save ?? record, operationId, revisionId, generation ?? headGeneration, stage, attempt, outcome, error ?? exception)
+                + Extra(("component", component), ("kind", kind), ("state", state), ("reason", reason), ("failure", failureClass)));
 
     internal static void Warn(
-        string component,
+        string source,
         string eventName,
         ProjectSyncCloudLink? link = null,
         ProjectSyncNativeSaveRecord? save = null,
@@ -38,10 +47,19 @@ internal static class ProjectSyncDiagnostics
         string? stage = null,
         int? attempt = null,
         string? outcome = null,
-        Exception? error = null) =>
+        Exception? error = null,
+        ProjectSyncNativeSaveRecord? record = null,
+        long? headGeneration = null,
+        string? component = null,
+        string? kind = null,
+        string? state = null,
+        string? reason = null,
+        string? failureClass = null,
+        Exception? exception = null) =>
         DiagnosticsLogger.Warn(
-            component,
-            Format(eventName, link, save, operationId, revisionId, generation, stage, attempt, outcome, error));
+            source,
+            Format(eventName, link, save ?? record, operationId, revisionId, generation ?? headGeneration, stage, attempt, outcome, error ?? exception)
+                + Extra(("component", component), ("kind", kind), ("state", state), ("reason", reason), ("failure", failureClass)));
 
     /// <summary>
     /// Output starts with event=name, then each supplied field in a fixed order, e.g. "event=push
@@ -121,6 +139,17 @@ internal static class ProjectSyncDiagnostics
             // carry sensitive material.
             Append(text, "error", error.GetType().Name);
         }
+        return text.ToString();
+    }
+
+    /// <summary>
+    /// The free-form fields some callers add, in the same key=value form, after the fixed ones.
+    /// </summary>
+    private static string Extra(params (string Key, string? Value)[] fields)
+    {
+        var text = new StringBuilder();
+        foreach (var (key, value) in fields)
+            if (value is not null) Append(text, key, value);
         return text.ToString();
     }
 

@@ -10,7 +10,18 @@ internal sealed record ProjectSyncCloudCapabilities(
     int SecurityPolicyVersion,
     long AuthorityEpoch,
     string ContractHash,
-    IReadOnlyList<string> RequiredCapabilities);
+    IReadOnlyList<string> RequiredCapabilities)
+{
+    /// <summary>
+    /// The server speaks this client's protocol, format, policy and contract, and asks for no
+    /// capability beyond the ones the client implements.
+    /// </summary>
+    internal bool IsSupported =>
+        ProtocolVersion == ProjectSyncCloudProtocol.ProtocolVersion && FormatVersion == ProjectSyncCloudProtocol.FormatVersion
+        && SecurityPolicyVersion == ProjectSyncCloudProtocol.SecurityPolicyVersion
+        && string.Equals(ContractHash, ProjectSyncCloudProtocol.ContractHash, StringComparison.Ordinal)
+        && RequiredCapabilities.All(ProjectSyncCloudProtocol.RequiredCapabilities.Contains);
+}
 
 internal sealed record ProjectSyncCloudReceipt(
     Guid OperationId,
@@ -26,12 +37,15 @@ internal sealed record ProjectSyncCloudProblem(
     int Status,
     string Code,
     bool Retryable,
-    string? CurrentVersion,
-    long? CurrentUploadOffset,
-    TimeSpan? RetryAfter);
+    string? CurrentVersion = null,
+    long? CurrentUploadOffset = null,
+    TimeSpan? RetryAfter = null);
 
 internal sealed class ProjectSyncCloudProblemException : Exception
 {
+    internal ProjectSyncCloudProblemException(ProjectSyncCloudProblem problem)
+        : base($"Cloud sync request failed with {problem.Status} {problem.Code}.") => Problem = problem;
+
     /// <summary>
     /// Carries the parsed server problem so callers can inspect its retry hints.
     /// </summary>

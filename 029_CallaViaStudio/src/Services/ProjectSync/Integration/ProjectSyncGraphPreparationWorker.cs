@@ -90,7 +90,7 @@ internal sealed class ProjectSyncGraphPreparationWorker : IDisposable
             return;
         }
 
-        using var _ = activity;
+        using var activityScope = activity;
         using var linked = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, applicationStopping);
         // Waiting uses the linked token, so both the caller and application shutdown can abandon
         // the wait. Release happens only after the wait succeeds, inside the finally.

@@ -58,7 +58,7 @@ internal sealed class ProjectSyncNativeSaveJournal
                 capture.SaveOrder,
                 ProjectSyncNativeSaveState.Prepared,
                 opaqueMediaTypes,
-                ArtifactFingerprint: Fingerprint(artifact.ImmutablePath));
+                nativeFingerprint: Fingerprint(artifact.ImmutablePath));
             // The fault hook runs before the journal is written, so an injected failure leaves no
             // prepared entry behind.
             SaveFaults?.Reach(ProjectSyncSaveFaultPoint.JournalPrepareWrite, path);
@@ -97,7 +97,7 @@ internal sealed class ProjectSyncNativeSaveJournal
                 operationId, link.LocalPath,
                 ProjectSyncNativeFileIdentity.Read(link.LocalPath), artifact,
                 link, saveOrder, ProjectSyncNativeSaveState.Outboxed,
-                opaqueMediaTypes, ArtifactFingerprint: fingerprint);
+                opaqueMediaTypes, nativeFingerprint: fingerprint);
             ProjectSyncAtomicFile.Write(path, record, _json);
             return record;
         }

@@ -794,10 +794,12 @@ internal sealed partial class ProjectSyncWorkspaceController : IActiveDocumentCo
             clean ? ProjectSyncUiState.Synchronized :
             ProjectSyncUiState.Checking;
         var capabilities = new ProjectSyncRuntimeCapabilities("2.0", false,
-            Refresh: editable && conflict is null,
-            Pull: gap && !localPending && conflict is null && clean,
-            DiscardRecovery: true, UnlinkCurrent: true, Publish: false,
-            ResolveConflict: conflict is not null && editable, OpenUnboundSelection: true);
+            CanPush: false,
+            CanPull: gap && !localPending && conflict is null && clean,
+            CanAutoSync: editable && conflict is null,
+            CanAcknowledgeApplied: true,
+            CanRefreshConflictSlot: editable && conflict is null,
+            CanResolveConflict: conflict is not null && editable, CanUnlink: true);
         var headProjection = status is null ? null : new ProjectSyncHeadProjection(status.Head.RevisionId,
             status.Head.Generation, status.Head.Root.Sha256,
             status.Head.Root.Length, ProjectSyncOriginKind.Cloud, null, null, DateTimeOffset.MinValue);
@@ -822,7 +824,7 @@ internal sealed partial class ProjectSyncWorkspaceController : IActiveDocumentCo
                 thisDevice ? ProjectSyncOriginKind.ThisDevice : ProjectSyncOriginKind.Cloud,
                 CallaVia.Studio.Localization.LocalizationManager.Instance.Get(thisDevice ? "ProjectSync_Conflict_ThisDevice" : "ProjectSync_Conflict_OtherCopy"),
                 null, DateTimeOffset.MinValue, slot.Root.Length,
-                Generation: slot.IsHead ? status.Head.Generation : null, IsCloudHead: slot.IsHead);
+                revision: slot.IsHead ? status.Head.Generation : null, referencesAuthoritativeHead: slot.IsHead);
         }
 
         var (head, local) = SlotPair(conflict, link);

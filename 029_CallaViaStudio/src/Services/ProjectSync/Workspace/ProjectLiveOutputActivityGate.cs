@@ -34,7 +34,7 @@ public sealed class ProjectLiveOutputActivityGate
         // streaming do.
         ProjectLiveOutputStateHub.StartAdmission admission =
             _stateHub.BeginStartAdmission(
-                waitForQuiescence: kind != ProjectLiveOutputKind.Projection);
+                blocksPresentationActivity: kind != ProjectLiveOutputKind.Projection);
         ProjectLiveOutputStartScope? scope = null;
         try
         {
@@ -50,7 +50,7 @@ public sealed class ProjectLiveOutputActivityGate
                     descriptor.ProviderId,
                     descriptor.DisplayName,
                     ProjectLiveOutputState.Starting,
-                    inProgress: true))
+                    rejectWhileFinalizing: true))
             {
                 return null;
             }
@@ -86,7 +86,7 @@ public sealed class ProjectLiveOutputActivityGate
 
         ProjectLiveOutputStateHub.StartAdmission admission =
             _stateHub.BeginStartAdmission(
-                waitForQuiescence: kind != ProjectLiveOutputKind.Projection);
+                blocksPresentationActivity: kind != ProjectLiveOutputKind.Projection);
         ProjectLiveOutputStartScope? scope = null;
         try
         {
@@ -107,7 +107,7 @@ public sealed class ProjectLiveOutputActivityGate
                     descriptor.ProviderId,
                     descriptor.DisplayName,
                     ProjectLiveOutputState.Starting,
-                    inProgress: true))
+                    rejectWhileFinalizing: true))
             {
                 return null;
             }
