@@ -30,11 +30,12 @@ internal static class ProjectSyncDiagnostics
         string? state = null,
         string? reason = null,
         string? failureClass = null,
+        string? failureKind = null,
         Exception? exception = null) =>
         DiagnosticsLogger.Log(
             source,
             Format(eventName, link, save ?? record, operationId, revisionId, generation ?? headGeneration, stage, attempt, outcome, error ?? exception)
-                + Extra(("component", component), ("kind", kind), ("state", state), ("reason", reason), ("failure", failureClass)));
+                + Extra(("component", component), ("kind", kind), ("state", state), ("reason", reason), ("failure", failureClass ?? failureKind)));
 
     internal static void Warn(
         string source,
@@ -55,11 +56,12 @@ internal static class ProjectSyncDiagnostics
         string? state = null,
         string? reason = null,
         string? failureClass = null,
+        string? failureKind = null,
         Exception? exception = null) =>
         DiagnosticsLogger.Warn(
             source,
             Format(eventName, link, save ?? record, operationId, revisionId, generation ?? headGeneration, stage, attempt, outcome, error ?? exception)
-                + Extra(("component", component), ("kind", kind), ("state", state), ("reason", reason), ("failure", failureClass)));
+                + Extra(("component", component), ("kind", kind), ("state", state), ("reason", reason), ("failure", failureClass ?? failureKind)));
 
     /// <summary>
     /// Output starts with event=name, then each supplied field in a fixed order, e.g. "event=push
