@@ -107,9 +107,9 @@ internal sealed class McpApplicationJobController : IAsyncDisposable
         if (accepted is not null) return accepted;
         var wire = new McpUiDiagnosticsRequest(
             Operation: "application_job_start",
-            Channel: "visual",
-            TimeoutMilliseconds: 100,
-            ApplicationJson: JsonSerializer.Serialize(request),
+            Tree: "visual",
+            Limit: 100,
+            ValueJson: JsonSerializer.Serialize(request),
             ControlSession: request.ControlSession,
             OperationId: request.OperationId);
         var reservation = _authority.ReserveNativeControl(
@@ -259,9 +259,9 @@ internal sealed class McpApplicationJobController : IAsyncDisposable
             if (accepted is not null) return accepted;
             var wire = new McpUiDiagnosticsRequest(
                 Operation: "application_job_cancel",
-                Channel: "visual",
-                TimeoutMilliseconds: 100,
-                ApplicationJson: JsonSerializer.Serialize(new { handle }),
+                Tree: "visual",
+                Limit: 100,
+                ValueJson: JsonSerializer.Serialize(new { handle }),
                 ControlSession: session,
                 OperationId: operationId);
             var reservation = _authority.ReserveNativeControl(
