@@ -22,6 +22,11 @@ internal sealed class McpAvaloniaBindingLogSource : ILogSink
     internal static McpAvaloniaBindingLogSource? Current => Volatile.Read(ref s_current);
 
     /// <summary>
+    /// False once another sink replaced this one, so binding events no longer pass through it.
+    /// </summary>
+    internal bool IsAttached => ReferenceEquals(Logger.Sink, this);
+
+    /// <summary>
     /// Idempotent: a second call, or a sink already installed, leaves the chain as it is.
     /// </summary>
     internal static void Install()
@@ -104,6 +109,11 @@ internal sealed class McpAvaloniaBindingLogSource : ILogSink
 
         internal Task Drain => _drained.Task;
 
+        /// <summary>
+        /// A callback threw; the subscription is then retired and delivers nothing more.
+        /// </summary>
+        internal bool CallbackFailed { get; private set; }
+
         internal void Retire()
         {
             _owner.Remove(this);
@@ -122,6 +132,13 @@ internal sealed class McpAvaloniaBindingLogSource : ILogSink
                 _running++;
             }
             try { _callback(metadata); }
+            catch (Exception)
+            {
+                // A log sink must not throw into Avalonia's logging path.
+                CallbackFailed = true;
+                _owner.Remove(this);
+                using (_gate.EnterScope()) _retired = true;
+            }
             finally
             {
                 using (_gate.EnterScope())

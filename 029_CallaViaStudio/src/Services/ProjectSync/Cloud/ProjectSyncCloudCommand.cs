@@ -194,14 +194,14 @@ internal sealed class ProjectSyncCloudCommandStore
     /// <summary>
     /// Deletes entries in any state; Forget removes only succeeded ones.
     /// </summary>
-    internal void Discard(IEnumerable<Guid> operationIds)
+    internal void Discard(params IEnumerable<Guid> operationIds)
     {
         lock (_gate)
             foreach (var operationId in operationIds.Distinct())
                 ProjectSyncAtomicFile.TryDelete(PathFor(operationId));
     }
 
-    internal void Forget(IEnumerable<Guid> operationIds)
+    internal void Forget(params IEnumerable<Guid> operationIds)
     {
         lock (_gate)
             foreach (var operationId in operationIds.Distinct())

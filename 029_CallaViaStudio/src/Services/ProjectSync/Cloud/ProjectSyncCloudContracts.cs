@@ -17,7 +17,7 @@ internal sealed class ProjectSyncCloudGateway
     internal ProjectSyncCloudCommandStore Commands => _commands;
     internal async Task<ProjectSyncCloudCapabilities> GetCapabilitiesAsync(CancellationToken cancellationToken) =>
         Parse(await Transport(() => _http.GetCapabilitiesAsync(cancellationToken)).ConfigureAwait(false), ProjectSyncCloudWire.ParseCapabilities);
-    internal async Task<ProjectSyncCloudStatus> GetStatusAsync(Guid projectId, Guid? replicaId, CancellationToken cancellationToken)
+    internal async Task<ProjectSyncCloudStatus> GetStatusAsync(Guid projectId, Guid? replicaId = null, CancellationToken cancellationToken = default)
     {
         var status = Parse(await Transport(() => _http.GetStatusAsync(projectId, replicaId, cancellationToken)).ConfigureAwait(false), ProjectSyncCloudWire.ParseStatus);
         // The returned projection is checked against the requested project, so one project's state
