@@ -12,7 +12,6 @@ using CallaVia.Studio.Models;
 using CallaVia.Studio.ViewModels;
 using CallaVia.Studio.Services;
 using CallaVia.Studio.Localization;
-using PPColors = CallaVia.Studio.Services.BrandColors;
 using Avalonia.Animation;
 using Avalonia.Animation.Easings;
 using Avalonia;
@@ -24,7 +23,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Avalonia.Data;
 using Avalonia.Threading;
-using FileDialogs = CallaVia.Studio.Services.IFileDialogBackend;
 using CallaVia.Studio.Services.Notifications;
 using CallaVia.Studio.Engine;
 using CallaVia.Studio.Engine.Diagnostics;
@@ -275,7 +273,7 @@ public partial class MainWindow : Window
             // only, even when no menu ends up shown.
             if (RecordingTakeMenuRouting.Resolve(
                     _appSettings.OpenTakesMenuAfterRecording,
-                    viewModel.ConsumeRecordingStopOrigin()) == RecordingTakeMenuTarget.None)
+                    viewModel.ConsumeRecordingStopOrigin()) == RecordingTakeMenuKind.None)
                 return;
 
             if (SceneNavigator?.GetCurrentSceneCanvas() is not { } canvas)
@@ -373,7 +371,7 @@ public partial class MainWindow : Window
         => _pressedTouchMenuTestKeys.Clear();
 
     private async void OnPostRecordingActionRequested(
-        SceneCanvasHelpers.PostRecordingMenuAction action)
+        Controls.SceneCanvasHelpers.PostRecordingMenuAction action)
     {
         // Busy flag drops clicks that arrive while an action is awaiting, so a take is not
         // completed twice.
@@ -381,7 +379,7 @@ public partial class MainWindow : Window
         _postRecordingActionBusy = true;
         try
         {
-            if (action == SceneCanvasHelpers.PostRecordingMenuAction.KeepAndSee)
+            if (action == Controls.SceneCanvasHelpers.PostRecordingMenuAction.KeepAndSee)
             {
                 DetachPostRecordingMenu();
                 viewModel.RecordedTakes.SelectedTake = take;
@@ -391,11 +389,11 @@ public partial class MainWindow : Window
             }
 
             bool reject = action is
-                SceneCanvasHelpers.PostRecordingMenuAction.Reject or
-                SceneCanvasHelpers.PostRecordingMenuAction.RejectAndRecord;
+                Controls.SceneCanvasHelpers.PostRecordingMenuAction.Reject or
+                Controls.SceneCanvasHelpers.PostRecordingMenuAction.RejectAndRecord;
             bool startNext = action is
-                SceneCanvasHelpers.PostRecordingMenuAction.KeepAndRecord or
-                SceneCanvasHelpers.PostRecordingMenuAction.RejectAndRecord;
+                Controls.SceneCanvasHelpers.PostRecordingMenuAction.KeepAndRecord or
+                Controls.SceneCanvasHelpers.PostRecordingMenuAction.RejectAndRecord;
 
             await CompleteTakeAsync(take, reject, startNext, closeWorkspace: false);
             // Detached only after success; on failure the menu stays up so the user can pick

@@ -13,18 +13,9 @@ public enum GpuFrameSubmissionStatus
     Accepted,
     NotReady,
     Backpressure,
-    SurfaceUnavailable
-}
-
-/// <summary>
-/// Stage at which a GPU output transaction failed, used to pick cleanup.
-/// </summary>
-public enum GpuOutputTransactionStage
-{
-    Prepare,
-    EncoderOpen,
-    SharedSurfaceOpen,
-    ExternalCommit,
-    Publish,
-    Reconnect
+    SurfaceUnavailable,
+    Failed,
+    Busy = Backpressure,
+    BackpressuredLatencyBudget = Backpressure,
+    Rejected = Failed
 }

@@ -16,6 +16,10 @@ public interface IPairedVideoStartTimestampSource
     /// false means the video start time is not yet known.
     /// </summary>
     bool TryGetVideoStartTimestamp(out long videoStartTimestampNs);
+
+    /// <summary>The video start time, or null while it is not yet known.</summary>
+    long? GetFirstVideoStartTimestampNs() =>
+        TryGetVideoStartTimestamp(out var videoStartTimestampNs) ? videoStartTimestampNs : null;
 }
 
 internal interface IProgramAudioWaveSinkHooks
@@ -51,22 +55,13 @@ public enum OutputBackpressurePolicy
 }
 
 /// <summary>
-/// Reaped means the pump thread has been joined.
-/// </summary>
-public enum OutputFramePumpState
-{
-    Running,
-    StopRequested,
-    Reaped
-}
-
-/// <summary>
 /// TimedOutOwned means stop timed out and the caller still owns the pump.
 /// </summary>
 public enum OutputFramePumpStopResult
 {
     Stopped,
-    TimedOutOwned
+    TimedOutOwned,
+    TimedOut = TimedOutOwned
 }
 
 internal enum OutputSinkLeaseState
@@ -79,5 +74,12 @@ internal enum OutputSinkLeaseState
 internal enum OutputSinkLeaseStopResult
 {
     Drained,
-    TimedOutOwned
+    TimedOutOwned,
+    ConfirmedStopped = Drained,
+    TimedOut = TimedOutOwned,
+    TimedOutRetained = TimedOutOwned,
+    LateSink = TimedOutOwned,
+    Draining = TimedOutOwned,
+    AwaitingQuiescence = TimedOutOwned,
+    Performed = TimedOutOwned
 }
