@@ -172,8 +172,8 @@ internal sealed class McpMotionDocumentService
             changed);
         // The same finding can come from compilation and from validation, so duplicates are
         // removed.
-        plan.Findings = compilation.Findings.AddRange(presenterFindings)
-            .AddRange(transitionFindings).Distinct().ToImmutableArray();
+        plan = plan with { Findings = compilation.Findings.AddRange(presenterFindings)
+            .AddRange(transitionFindings).Distinct().ToImmutableArray() };
         return plan;
     }
 

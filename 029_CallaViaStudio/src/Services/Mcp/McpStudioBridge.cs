@@ -135,13 +135,13 @@ public sealed class McpStudioBridge :
         _settings = new McpSettingsMutationService<GeneralSettingsSnapshot, GeneralSettingsChange>(
             getGeneralSettings,
             request => StudioSettingsValueParser.ParseGeneral(request.SectionId, request.FieldId, request.ValueJson),
-            tamperEvidentRetention: 1024, maximumStateBytes: 16 * 1024 * 1024, maximumReceiptBytes: 16 * 1024);
+            receiptCapacity: 1024, receiptByteCapacity: 16 * 1024 * 1024, maximumReceiptBytes: 16 * 1024);
         // Recording path receipts may reach 4 MiB, unlike the 16 KiB cap for general settings. The
         // state cap and the 1024-receipt retention are the same.
         _recordingPath = new McpSettingsMutationService<RecordingPathSettingsSnapshot, RecordingPathChange>(
             getRecordingPath,
             request => StudioSettingsValueParser.ParseRecordingPath(request.SectionId, request.FieldId, request.ValueJson),
-            tamperEvidentRetention: 1024, maximumStateBytes: 16 * 1024 * 1024, maximumReceiptBytes: 4 * 1024 * 1024);
+            receiptCapacity: 1024, receiptByteCapacity: 16 * 1024 * 1024, maximumReceiptBytes: 4 * 1024 * 1024);
         ArgumentNullException.ThrowIfNull(compositor);
         _compositor = compositor;
         // One document mutation service is shared by the slide, motion, workspace and composition

@@ -171,12 +171,13 @@ internal sealed class McpWorkspaceService
             new McpDocumentMutationRequest(
                 request.DocumentToken ?? "",
                 request.ExpectedRevision ?? -1,
-                Tool: "workspace_rename",
-                TextValue: request.Title),
+                IdempotencyKey: null,
+                Kind: "workspace_rename",
+                Payload: request.Title),
             (document, _) => new McpDocumentMutationPlan(
                 new RenameCommand(document, request.Title),
                 Array.Empty<Guid>(),
-                ChangesProject: document.Project.Title != request.Title || document.Title != request.Title),
+                Changed: document.Project.Title != request.Title || document.Title != request.Title),
             cancellationToken);
         return result.Applied ? Success(_mutations.RequireDocument(), result.Changed) : new McpWorkspaceResult(
             false, false, false, GetSnapshot(), null, null, result.Findings);
@@ -185,7 +186,7 @@ internal sealed class McpWorkspaceService
     private async Task<McpWorkspaceResult> SaveAsync(McpWorkspaceRequest request, CancellationToken cancellationToken)
     {
         McpDocumentPreparation prepared = _mutations.Prepare(new McpDocumentMutationRequest(
-            request.DocumentToken ?? "", request.ExpectedRevision ?? -1, Tool: request.Kind, TextValue: ""), cancellationToken);
+            request.DocumentToken ?? "", request.ExpectedRevision ?? -1, IdempotencyKey: null, Kind: request.Kind, Payload: ""), cancellationToken);
         if (prepared.Result is not null) return new McpWorkspaceResult(
             false, false, false, GetSnapshot(), null, null, prepared.Result.Findings);
         PresentationDocumentSession document = prepared.Document!;

@@ -95,7 +95,7 @@ internal static class McpAssetAdmission
             SKEncodedOrigin.LeftBottom => Matrix(0, 1, 0, -1, 0, source.Width),
             _ => throw new InvalidDataException("Unsupported orientation normalization.")
         };
-        using (var canvas = new SKCanvas(transformed)) { canvas.SetMatrix(matrix); canvas.DrawBitmap(source, 0, 0); }
+        using (var canvas = new SKCanvas(transformed)) { canvas.SetMatrix(in matrix); canvas.DrawBitmap(source, 0, 0); }
         cancellationToken.ThrowIfCancellationRequested();
         return EncodePng(transformed, cancellationToken);
     }

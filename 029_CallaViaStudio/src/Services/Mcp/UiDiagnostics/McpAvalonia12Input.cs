@@ -1427,7 +1427,7 @@ internal sealed class McpAvalonia12Input : IDisposable
                 try
                 {
                     route.Send(api.Pointer(
-                        mouse, route.InputRoot, RawPointerEventType.Cancelled, point));
+                        mouse, route.InputRoot, RawPointerEventType.CancelCapture, point));
                 }
                 catch (Exception exception)
                 {
@@ -1562,7 +1562,7 @@ internal sealed class McpAvalonia12Input : IDisposable
                     try
                     {
                         route.Send(api.Pointer(mouse, route.InputRoot,
-                            RawPointerEventType.Cancelled, point));
+                            RawPointerEventType.CancelCapture, point));
                     }
                     catch (Exception exception)
                     {
@@ -1606,7 +1606,7 @@ internal sealed class McpAvalonia12Input : IDisposable
                     try
                     {
                         route.Send(api.Pointer(
-                            mouse, route.InputRoot, RawPointerEventType.Cancelled, point));
+                            mouse, route.InputRoot, RawPointerEventType.CancelCapture, point));
                     }
                     catch (Exception exception)
                     {
@@ -1752,7 +1752,7 @@ internal sealed class McpAvalonia12Input : IDisposable
             {
                 // The capture-loss finish is produced by cancelling the pointer instead of
                 // releasing it.
-                route.Send(api.Pointer(mouse, route.InputRoot, RawPointerEventType.Cancelled, point));
+                route.Send(api.Pointer(mouse, route.InputRoot, RawPointerEventType.CancelCapture, point));
             }
 
             Recheck();
@@ -1776,7 +1776,7 @@ internal sealed class McpAvalonia12Input : IDisposable
                     try
                     {
                         route.Send(api.Pointer(
-                            mouse, route.InputRoot, RawPointerEventType.Cancelled, point));
+                            mouse, route.InputRoot, RawPointerEventType.CancelCapture, point));
                     }
                     catch (Exception exception)
                     {

@@ -57,4 +57,20 @@ internal static partial class McpRuntimeMemoryDiagnostics
         cancellationToken.ThrowIfCancellationRequested();
         return McpUiDiagnosticsResult.Success(data);
     }
+
+    /// <summary>
+    /// The figures of the last completed collection; null before any collection.
+    /// </summary>
+    private static object? LastCollection(GCMemoryInfo info) => info.Index == 0 ? null : new
+    {
+        index = info.Index,
+        generation = info.Generation,
+        compacted = info.Compacted,
+        concurrent = info.Concurrent,
+        heapSizeBytes = info.HeapSizeBytes,
+        fragmentedBytes = info.FragmentedBytes,
+        promotedBytes = info.PromotedBytes,
+        committedBytes = info.TotalCommittedBytes,
+        pauseTimePercentage = info.PauseTimePercentage
+    };
 }
