@@ -122,6 +122,55 @@ internal sealed class McpUiAssetCatalog
         }
     }
 
+    /// <summary>
+    /// One page of the app's embedded assets under the filter path, each with an identifier of the
+    /// current generation that OpenAsync accepts. At most the scan limit is walked and at most the
+    /// capacity of identifiers is kept; both truncations are reported.
+    /// </summary>
+    internal McpUiDiagnosticsResult List(string? filter, int offset, int limit, CancellationToken cancellationToken)
+    {
+        string prefix = filter ?? string.Empty;
+        if (offset < 0 || limit is < 1 or > MaximumPageSize || prefix.Length > 1024 || !SafePath(prefix, allowEmpty: true))
+            return InvalidQuery();
+        var loader = ResolveLoader();
+        if (loader is null) return Unavailable();
+        var found = new List<Asset>();
+        bool scanTruncated = false, capacityTruncated = false;
+        int scanned = 0;
+        try
+        {
+            foreach (Uri uri in loader.GetAssets(s_root, null))
+            {
+                cancellationToken.ThrowIfCancellationRequested();
+                if (++scanned > _scanLimit) { scanTruncated = true; break; }
+                if (!AssetUri(uri, out string path, out Uri canonical) || !path.StartsWith(prefix, StringComparison.Ordinal)) continue;
+                using var _ = _gate.EnterScope();
+                if (!_uris.TryGetValue(canonical.AbsoluteUri, out var asset))
+                {
+                    if (_assets.Count >= _capacity) { capacityTruncated = true; continue; }
+                    asset = new Asset("asset:" + _generation + ":" + Guid.NewGuid().ToString("N"), canonical, path);
+                    _assets.Add(asset.Id, asset);
+                    _uris.Add(canonical.AbsoluteUri, asset);
+                }
+                found.Add(asset);
+            }
+        }
+        catch (AggregateException exception) when (McpUiDiagnosticsReadBoundary.OmittedProperty(exception))
+        {
+            return Unavailable();
+        }
+        found.Sort((left, right) => string.CompareOrdinal(left.Path, right.Path));
+        return McpUiDiagnosticsResult.Success(new
+        {
+            assets = found.Skip(offset).Take(limit).Select(asset => new { assetId = asset.Id, path = asset.Path, mediaType = MediaType(asset.Path) }).ToArray(),
+            total = found.Count,
+            offset,
+            limit,
+            scanTruncated,
+            capacityTruncated
+        });
+    }
+
     internal void Reset()
     {
         using var _ = _gate.EnterScope();
@@ -316,4 +365,31 @@ internal sealed class McpUiAssetCatalog
 internal sealed class McpUiAssetReadException(string code) : Exception("The embedded asset exceeds its byte limit.")
 {
     internal string Code { get; } = code;
+}
+
+/// <summary>
+/// The bytes of one embedded asset as diagnostics return them.
+/// </summary>
+internal sealed record UiAssetPayload(
+    [property: System.Text.Json.Serialization.JsonPropertyName("path")] string Path,
+    [property: System.Text.Json.Serialization.JsonPropertyName("mediaType")] string MediaType,
+    [property: System.Text.Json.Serialization.JsonPropertyName("bytes")] byte[] Bytes);
+
+/// <summary>
+/// Byte budgets a diagnostics caller may ask for.
+/// </summary>
+internal static class McpUiDiagnosticsBoundary
+{
+    internal static bool ValidScreenshotMaximumBytes(int maximumBytes) =>
+        maximumBytes is >= 1 and <= McpUiAssetCatalog.MaximumBytes;
+}
+
+/// <summary>
+/// Reflection reads across Avalonia's internals: a member the trimmed or newer framework no
+/// longer carries surfaces as missing-member failures, which readers report as unavailable.
+/// </summary>
+internal static class McpUiDiagnosticsReadBoundary
+{
+    internal static bool OmittedProperty(AggregateException exception) =>
+        exception.Flatten().InnerExceptions is { Count: > 0 } inner && inner.All(error => error is MissingMemberException or MemberAccessException or TypeLoadException);
 }
