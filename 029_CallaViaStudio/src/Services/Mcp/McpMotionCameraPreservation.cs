@@ -2,6 +2,7 @@ using System.Collections.Immutable;
 using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
+using CallaVia.Studio.Domain;
 using CallaVia.Studio.Domain.Animations;
 using CallaVia.Studio.Domain.Elements;
 using CallaVia.Studio.Domain.Project;
@@ -729,7 +730,7 @@ internal static class McpMotionCameraPreservation
             {
                 // The DTO snapshot is bounded through Fingerprint, so an oversized timeline is
                 // rejected with the 4 MiB snapshot contract rather than being copied.
-                all = pair.Key.ToDtoWithCancellation(cancellationToken: cancellationToken).Animations ?? [];
+                all = pair.Key.ToDtoWithCancellation(elementSerializer: null, cancellationToken: cancellationToken).Animations ?? [];
                 // Measure the native snapshot before copying it into another bounded domain value.
                 Fingerprint(all, path);
             }
@@ -766,7 +767,7 @@ internal static class McpMotionCameraPreservation
         var identities = selected.Zip(remapped, (before, after) => (before, after))
             .ToDictionary(pair => pair.before.Id, pair => pair.after.Id, StringComparer.Ordinal);
         remapped = ElementTransferService.CanonicalizeAnimations(remapped);
-        var existing = target.ToDtoWithCancellation(cancellationToken: cancellationToken).Animations ?? [];
+        var existing = target.ToDtoWithCancellation(elementSerializer: null, cancellationToken: cancellationToken).Animations ?? [];
         // The 1000 cap also applies to the merged result, and a shared entry ID between camera and
         // generated entries would make the one-to-one check meaningless.
         if (remapped.Count + existing.Count > 1000

@@ -86,7 +86,7 @@ internal sealed class McpPlaybackService(
 
             // A successful seek also cancels pending navigation, so a queued slide change cannot
             // override the new position.
-            _ = navigator.CancelPending();
+            navigator.CancelPending();
             return Success();
         }
         if (request.Action is "play" or "restart" && !playback.AnimationsEnabled)
@@ -107,7 +107,7 @@ internal sealed class McpPlaybackService(
         }
 
         // Every action that reaches this point cancels pending navigation before playback changes.
-        _ = navigator.CancelPending();
+        navigator.CancelPending();
         switch (request.Action)
         {
             case "play":
@@ -184,7 +184,7 @@ internal sealed class McpPlaybackService(
 
         // Pending navigation is cancelled only after all checks pass, so a rejected request leaves
         // it running.
-        _ = navigator.CancelPending();
+        navigator.CancelPending();
         // Navigating to the current slide while it is exiting stops playback first, so the exit
         // does not run under the new navigation.
         if (index == project.Project.CurrentSceneIndex && playback.Phase == AnimationPhase.Exit)
