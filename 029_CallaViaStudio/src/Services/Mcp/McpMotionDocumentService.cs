@@ -3,6 +3,8 @@ using System.Diagnostics;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
 using CallaVia.Studio.Commands;
+using CallaVia.Studio.Domain.Project;
+using CallaVia.Studio.Domain.Serialization;
 using CallaVia.Studio.Domain.Slides.Motion;
 using CallaVia.Studio.Mcp;
 using CallaVia.Studio.UI.Serialization;
