@@ -112,6 +112,7 @@ namespace CallaVia.Studio.Domain.Project;
         Speaker,
         Full,
         Foreground,
+        Project,
         CssBackground = Background,
         Off = None,
         WindowSquare = Window,
