@@ -17,6 +17,12 @@ internal sealed class McpConverterJobResources : IAsyncDisposable
         return storage;
     }
 
+    internal T Own<T>(T owner) where T : IAsyncDisposable
+    {
+        _owners.Add((owner, owner.DisposeAsync));
+        return owner;
+    }
+
     internal T OwnDisposable<T>(T owner) where T : IDisposable
     {
         _owners.Add((owner, () => { owner.Dispose(); return ValueTask.CompletedTask; }));

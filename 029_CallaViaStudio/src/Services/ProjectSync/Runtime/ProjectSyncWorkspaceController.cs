@@ -46,10 +46,10 @@ internal sealed partial class ProjectSyncWorkspaceController : IActiveDocumentCo
                                             ProjectSyncCloudLinkStore links, ProjectSyncNativeSaveJournal saves,
                                             ProjectSyncGraphPreparationWorker graphs, ProjectSyncGraphArtifactBuilder builder,
                                             ICommittedProjectArtifactFactory artifacts, IPresentationWriteAdmission admission,
-                                            string workRoot, Func<string, CancellationToken, Task<ProjectSyncFileFingerprint?>>? nativeFingerprintProbe = null)
+                                            string pullStagingRoot, Func<string, CancellationToken, Task<ProjectSyncFileFingerprint?>>? nativeFingerprintProbe = null)
     {
-        ArgumentException.ThrowIfNullOrWhiteSpace(workRoot);
-        _workRoot = Path.GetFullPath(workRoot);
+        ArgumentException.ThrowIfNullOrWhiteSpace(pullStagingRoot);
+        _workRoot = Path.GetFullPath(pullStagingRoot);
         // Without an injected probe, the optional fingerprint capture is used, and it tolerates a
         // missing file.
         _nativeFingerprintProbe = nativeFingerprintProbe ?? ProjectSyncPullWorkspaceTransaction.CaptureOptionalFingerprintAsync;
