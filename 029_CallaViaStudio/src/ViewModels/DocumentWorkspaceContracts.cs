@@ -27,6 +27,6 @@ public interface IResourceAware {
 /// <summary>
 /// Closed is final; a closed session should not be reused.
 /// </summary>
-public enum PresentationDocumentState { Ready, Loading, Saving, Error, Closed }
+public enum PresentationDocumentState { Ready, Loading, Saving, Error, Closed, Open = Ready }
 
 internal enum RecordingStopOrigin { Studio, TouchMenu }

@@ -64,7 +64,7 @@ internal sealed class McpApplicationJobContext
         // storage is not closed, it is still the active tab, its content version equals the
         // admitted revision, and no text edit is open unless already closed.
         if (!document.IsClosing
-            && document.State == PresentationDocumentSessionState.Open
+            && document.State == PresentationDocumentState.Open
             && !document.StorageContext.IsClosed
             && workspace.ActiveDocumentToken == Request.DocumentToken
             && document.Project.ContentVersion == Request.ExpectedRevision
