@@ -1,0 +1,55 @@
+using CallaVia.Studio.Audio;
+using CallaVia.Studio.Engine.Output;
+using CallaVia.Studio.Engine.SceneGraph;
+using Xunit;
+
+namespace CallaVia.Studio.Tests.Engine;
+
+public sealed class EngineProgramAudioTests
+{
+    private const int Rate = 48_000;
+
+    /// <summary>A stereo sine that keeps its phase across reads.</summary>
+    private sealed class Tone(double frequency, double amplitude) : IAudioProvider
+    {
+        private long _frame;
+        public bool IsActive => true;
+
+        public int ReadSamples(Span<float> buffer, int sampleRate, int channels)
+        {
+            for (var i = 0; i < buffer.Length / channels; i++, _frame++)
+            {
+                var value = (float)(amplitude * Math.Sin(2 * Math.PI * frequency * _frame / sampleRate));
+                for (var c = 0; c < channels; c++) buffer[i * channels + c] = value;
+            }
+            return buffer.Length - buffer.Length % channels;
+        }
+    }
+
+    private static (float Peak, AudioBusMetrics Program) Mix(double amplitude, bool limiter, int ticks)
+    {
+        var scene = new RecordingScene { ProgramLimiterEnabled = limiter };
+        scene.AddItem(1, new SceneItem(1) { Name = "tone", Audio = new Tone(997, amplitude), Visible = true, Opacity = 1 });
+        using var mixer = new AudioMixer(scene, Rate, 2, 1, outputLimiter: limiter);
+        var peak = 0f;
+        for (var tick = 0; tick < ticks; tick++)
+        {
+            mixer.MixAllTracks(1_000_000_000L + tick * 10_000_000L);
+            foreach (var sample in mixer.GetProgramBuffer()) peak = Math.Max(peak, Math.Abs(sample));
+        }
+        return (peak, mixer.GetBusMetrics()[0]);
+    }
+
+    [Fact]
+    public void ProgramMixMetersAToneAtItsLoudnessAndTheLimiterHoldsAnOverloadUnderTheCeiling()
+    {
+        // EBU Tech 3341 case: a 1 kHz stereo sine at -23 dBFS reads -23 LUFS.
+        var (_, reference) = Mix(Math.Pow(10, -23 / 20.0), limiter: true, ticks: 500);
+        Assert.InRange(reference.Loudness.IntegratedLufs, -23.2, -22.8);
+        Assert.InRange(reference.Loudness.SamplePeakDbfs, -23.2, -22.8);
+
+        var (peak, overload) = Mix(2.0, limiter: true, ticks: 300);
+        Assert.True(peak <= Math.Pow(10, -1 / 20.0) + 0.01, $"limited peak {peak}");
+        Assert.True(overload.LimiterGain < 1.0);
+    }
+}
