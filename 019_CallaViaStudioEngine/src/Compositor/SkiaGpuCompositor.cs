@@ -675,7 +675,7 @@ public sealed class SkiaGpuCompositor : IDisposable
     private readonly List<int> _unusedNativeSources = [];
 
     public SkiaGpuCompositor(RecordingScene scene, int width, int height, ICompositorBackend backend = null,
-        Size2D? sceneSize = null, OutputColorPlan colorPlan = null)
+        Size2D? presentationSize = null, OutputColorPlan colorPlan = null)
     {
         _backend = backend;
         _renderAccess = backend?.RenderAccess ?? CompositorRenderAccess.ForCurrentThread();
@@ -686,7 +686,7 @@ public sealed class SkiaGpuCompositor : IDisposable
             _scene = scene ?? throw new ArgumentNullException(nameof(scene));
             ArgumentOutOfRangeException.ThrowIfNegativeOrZero(width);
             ArgumentOutOfRangeException.ThrowIfNegativeOrZero(height);
-            _initialSceneSize = sceneSize ?? new Size2D(width, height);
+            _initialSceneSize = presentationSize ?? new Size2D(width, height);
             RecordingScene.ValidatePresentationSize(_initialSceneSize);
             _width = width;
             _height = height;

@@ -27,7 +27,10 @@ public enum FrameFormat
     V210,
     AppleSurface,
     Nv12 = NV12,
-    Bgra32 = BGRA
+    Bgra32 = BGRA,
+    Bgra8888 = BGRA,
+    Uyvy422 = UYVY,
+    Direct3D11Texture = D3D11Texture
 }
 
 public interface IFrameSource
