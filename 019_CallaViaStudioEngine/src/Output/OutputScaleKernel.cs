@@ -11,5 +11,6 @@ public enum OutputScaleKernel
     Bicubic,
     Lanczos,
     Area,
-    Nearest
+    Nearest,
+    None = Bypass
 }

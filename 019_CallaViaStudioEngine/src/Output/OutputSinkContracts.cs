@@ -16,6 +16,10 @@ public interface IPairedVideoStartTimestampSource
     /// false means the video start time is not yet known.
     /// </summary>
     bool TryGetVideoStartTimestamp(out long videoStartTimestampNs);
+
+    /// <summary>The video start time, or null while it is not yet known.</summary>
+    long? GetFirstVideoStartTimestampNs() =>
+        TryGetVideoStartTimestamp(out var videoStartTimestampNs) ? videoStartTimestampNs : null;
 }
 
 internal interface IProgramAudioWaveSinkHooks
@@ -56,7 +60,8 @@ public enum OutputBackpressurePolicy
 public enum OutputFramePumpStopResult
 {
     Stopped,
-    TimedOutOwned
+    TimedOutOwned,
+    TimedOut = TimedOutOwned
 }
 
 internal enum OutputSinkLeaseState
@@ -69,5 +74,12 @@ internal enum OutputSinkLeaseState
 internal enum OutputSinkLeaseStopResult
 {
     Drained,
-    TimedOutOwned
+    TimedOutOwned,
+    ConfirmedStopped = Drained,
+    TimedOut = TimedOutOwned,
+    TimedOutRetained = TimedOutOwned,
+    LateSink = TimedOutOwned,
+    Draining = TimedOutOwned,
+    AwaitingQuiescence = TimedOutOwned,
+    Performed = TimedOutOwned
 }
