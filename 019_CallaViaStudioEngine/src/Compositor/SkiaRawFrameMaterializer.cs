@@ -347,6 +347,21 @@ half4 main(float2 coord) {
     }
 
     /// <summary>
+    /// The colour at (x, y) of a borrowed CPU frame, decoded through the same raster path the
+    /// preview draws it with.
+    /// </summary>
+    internal static SKColor SamplePixel(ref FrameData frame, int x, int y)
+    {
+        using var materializer = new SkiaRawFrameMaterializer(null);
+        using var image = materializer.Materialize(0, frame);
+        var info = new SKImageInfo(1, 1, SKColorType.Bgra8888, SKAlphaType.Unpremul);
+        using var pixel = new SKBitmap(info);
+        if (!image.ReadPixels(info, pixel.GetPixels(), info.RowBytes, x, y))
+            throw new ArgumentOutOfRangeException(nameof(x), "The sample point lies outside the frame.");
+        return pixel.GetPixel(0, 0);
+    }
+
+    /// <summary>
     /// Turns one borrowed CPU frame (BGRA, NV12 or P010) into an image that keeps its pixels after
     /// the producer reuses the buffer: BGRA is copied, the bi-planar formats are drawn through the
     /// YUV shader into this source's surface.

@@ -23,7 +23,8 @@ internal enum CrashRunEvidenceKind
     CorruptMarker,
     UnsupportedSchema,
     UnreadableMarker,
-    ProcessStateIndeterminate
+    ProcessStateIndeterminate,
+    Disappeared = UncleanShutdown
 }
 
 internal enum CrashProcessObservationKind
@@ -42,7 +43,8 @@ internal enum ManagedCrashKind
     TopLevel = 0,
     AppDomainUnhandled = 1,
     AvaloniaDispatcherUnhandled = 2,
-    UnobservedTask = 3
+    UnobservedTask = 3,
+    StartupFailed = 4
 }
 
 internal interface ICrashProcessProbe

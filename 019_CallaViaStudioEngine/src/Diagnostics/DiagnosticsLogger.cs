@@ -562,6 +562,8 @@ public static class DiagnosticsLogger
     public static void Error(string component, string message) { var l = Volatile.Read(ref _logger); l?.Error("[{Component}] {ErrorMessage}", component, message); }
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     public static void Warn(string component, string message) { var l = Volatile.Read(ref _logger); l?.Warning("[{Component}] {Message}", component, message); }
+    public static void Warning(string component, string message) => Warn(component, message);
+    public static void Info(string component, string message) { var l = Volatile.Read(ref _logger); l?.Information("[{Component}] {Message}", component, message); }
     /// <summary>
     /// Counts live while running. After Shutdown it freezes at the value captured there, and
     /// Math.Max guards against a negative result if the start timestamp is not yet visible.

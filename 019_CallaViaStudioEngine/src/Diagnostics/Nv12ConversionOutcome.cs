@@ -8,5 +8,9 @@ public enum Nv12ConversionOutcome
     Ready,
     DeviceUnavailable,
     Exception,
-    NotReady
+    NotReady,
+    Produced = Ready,
+    SkippedNoSurface = DeviceUnavailable,
+    SkippedTransientDrain = NotReady,
+    ConversionFailed = Exception
 }

@@ -9,7 +9,8 @@ internal enum OutputRuntimeMetricsLifecycle
     Running,
     Stopping,
     Terminal,
-    Faulted
+    Faulted,
+    Live = Running
 }
 
 internal enum OutputRuntimeQueueKind

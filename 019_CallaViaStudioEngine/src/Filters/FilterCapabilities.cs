@@ -20,4 +20,5 @@ public enum FilterCapabilities : uint
     /// </summary>
     NeedsPreviousFrame = 1 << 4,
     Srgb             = 1 << 5,
+    Gpu              = 1 << 6,
 }

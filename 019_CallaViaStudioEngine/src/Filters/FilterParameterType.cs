@@ -12,5 +12,7 @@ public enum FilterParameterType
     Color,
     Enum,
     Text,
-    FilePath
+    FilePath,
+    Angle,
+    Choice
 }

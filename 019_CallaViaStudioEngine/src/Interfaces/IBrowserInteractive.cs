@@ -50,7 +50,13 @@ public enum BrowserTouchKind
     Pressed,
     Moved,
     Released,
-    Cancelled
+    Cancelled,
+    Down = Pressed,
+    Move = Moved,
+    Up = Released,
+    Cancel = Cancelled,
+    Began = Pressed,
+    Ended = Released
 }
 
 /// <summary>

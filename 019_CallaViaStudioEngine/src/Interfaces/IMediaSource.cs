@@ -12,7 +12,8 @@ public enum MediaCapabilities
 {
     None = 0,
     Video = 1 << 0,
-    Audio = 1 << 1
+    Audio = 1 << 1,
+    SupportsAudio = Audio
 }
 
 /// <summary>

@@ -7,5 +7,8 @@ public enum Nv12ConversionStatus
 {
     DeviceUnavailable,
     Ready,
-    NotReady
+    NotReady,
+    Published = Ready,
+    SurfaceMissing = DeviceUnavailable,
+    TransientUnavailable = NotReady
 }

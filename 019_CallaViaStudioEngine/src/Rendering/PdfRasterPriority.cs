@@ -6,5 +6,6 @@ namespace CallaVia.Studio.Engine.Rendering;
 internal enum PdfRasterPriority
 {
     Background,
-    Visible
+    Visible,
+    Export
 }

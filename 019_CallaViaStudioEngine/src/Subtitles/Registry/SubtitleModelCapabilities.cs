@@ -11,5 +11,6 @@ public enum SubtitleModelCapabilities
     WordTimestamps = 1 << 1,
     PunctuationCapitalization = 1 << 2,
     GpuAccelerated = 1 << 3,
-    OfflineOnly = 1 << 4
+    OfflineOnly = 1 << 4,
+    Managed = 1 << 5
 }
