@@ -80,3 +80,33 @@ public sealed class EngineCompositionTests : IDisposable
         Assert.True(textPixels > 100, $"text drew {textPixels} white pixels");
     }
 }
+
+public sealed class EngineProgramFrameTests
+{
+    [Fact]
+    public void ProgramFrameIsCroppedScaledAndReadAsLimitedRangeBt709Nv12()
+    {
+        var shape = new SceneElement("left", ElementType.Rectangle, new Rect2D(0, 0, 32, 32), new GeometricProperties
+        {
+            StartX = 0, StartY = 0, EndX = 32, EndY = 32, ShapeKind = GeometricShapeKind.Rectangle,
+            HasFill = true, FillR = 255, FillG = 0, FillB = 0, FillA = 255, ColorR = 255, ColorG = 0, ColorB = 0, ColorA = 255,
+            Thickness = 0
+        });
+        var scene = new RecordingScene { BackgroundColor = new SceneBackgroundColor(0, 0, 255, 255) };
+        scene.AddItem(1, new SceneItem(1) { Name = "left", CanvasRenderer = new GeometricCanvasRenderer(shape), Bounds = new RectF(0, 0, 32, 32), Visible = true, Opacity = 1 });
+        using var compositor = new SkiaGpuCompositor(scene, 64, 32);
+        // The left (red) half, 32x32, delivered at 16x16.
+        compositor.ConfigureProgramFrameTransform(new CallaVia.Studio.Engine.Output.ProgramFrameTransform(16, 16, 0, 0, sourceWidth: 32, sourceHeight: 32));
+        compositor.CompositeFrame();
+        compositor.RetainProgramFrame();
+
+        var nv12 = new byte[16 * 16 * 3 / 2];
+        Assert.True(compositor.TryReadProgramNv12(nv12));
+        Assert.All(nv12[..256], y => Assert.Equal(63, y));
+        for (var i = 256; i < nv12.Length; i += 2)
+        {
+            Assert.Equal(102, nv12[i]);
+            Assert.Equal(240, nv12[i + 1]);
+        }
+    }
+}
