@@ -24,6 +24,7 @@ internal enum CrashRunEvidenceKind
     UnsupportedSchema,
     UnreadableMarker,
     ProcessStateIndeterminate,
+    /// <summary>The name the app's dump recovery reads: a run that ended without a clean shutdown.</summary>
     Disappeared = UncleanShutdown
 }
 
@@ -44,6 +45,7 @@ internal enum ManagedCrashKind
     AppDomainUnhandled = 1,
     AvaloniaDispatcherUnhandled = 2,
     UnobservedTask = 3,
+    /// <summary>Written by the program itself when start-up fails before the crash hooks exist.</summary>
     StartupFailed = 4
 }
 

@@ -5,14 +5,11 @@ using Avalonia.Interactivity;
 using CallaVia.Studio.Domain.Elements;
 using CallaVia.Studio.Controls.SceneCanvasHelpers;
 using CallaVia.Studio.Domain.Project;
-using CallaVia.Studio.Domain.Scripting;
 using CallaVia.Studio.Engine.Rendering;
 using CallaVia.Studio.Domain.Draw;
 using CallaVia.Studio.Domain.Input;
 using CallaVia.Studio.Services;
 using SkiaSharp;
-using CallaVia.Studio.Domain.Timeline;
-using CallaVia.Studio.ViewModels.Timeline;
 using CallaVia.Studio.ViewModels.Animation;
 using CallaVia.Studio.Engine.Projection;
 using System.Timers;
@@ -440,7 +437,7 @@ public sealed partial class SceneCanvas : Control
     public IReadOnlyList<SceneElement> Elements => _scene?.Elements ?? Array.Empty<SceneElement>();
     public IReadOnlyList<SceneElement> PinnedElements => _project?.PinnedElements ?? Array.Empty<SceneElement>();
 
-    public void SetProject(Project? project)
+    public void SetProject(CallaVia.Studio.Domain.Project.Project? project)
     {
         // While detached, only the reference is stored; no providers or subscriptions change.
         if (_domainBindingsDetached)

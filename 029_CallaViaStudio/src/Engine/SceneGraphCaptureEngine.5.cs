@@ -25,14 +25,11 @@ using CallaVia.Studio.ScreenCapture;
 using CallaVia.Studio.Engine.Diagnostics;
 using CallaVia.Studio.Recording;
 using CallaVia.Studio.Core;
-using CallaVia.Studio.Engine.BrowserSource;
-using CallaVia.Studio.Engine.Gpu;
 using CallaVia.Studio.Engine.Interfaces;
 using CallaVia.Studio.Engine.SceneGraph;
 using CallaVia.Studio.Engine.Output;
 using CallaVia.Studio.Services;
 using Vortice.Direct3D11;
-using TextDocumentScheme = CallaVia.Studio.Domain.TextDocumentScheme;
 
 namespace CallaVia.Studio.Engine;
 

@@ -9,12 +9,10 @@ using Material.Icons;
 using Material.Icons.Avalonia;
 using CallaVia.Studio.Controls.Layout;
 using CallaVia.Studio.Engine;
-using CallaVia.Studio.Engine.Abstractions.System;
 using CallaVia.Studio.Domain;
 using SkiaSharp;
 using CallaVia.Studio.Domain.Resources;
 using CallaVia.Studio.Domain.Project;
-using AppMessageBox = CallaVia.Studio.Controls.Common.MessageBoxWindow;
 using MatIcon = Material.Icons.Avalonia.MaterialIcon;
 
 namespace CallaVia.Studio.Controls.Properties;

@@ -9,12 +9,8 @@ using DocumentFormat.OpenXml.Presentation;
 using UglyToad.PdfPig;
 using UglyToad.PdfPig.Content;
 using CallaVia.Studio.Domain.Animations;
-using CallaVia.Studio.Domain.Assets;
-using CallaVia.Studio.Domain.Presentations;
-using CallaVia.Studio.Services.Animations.Definitions;
 using DocNonVisualDrawingProperties = DocumentFormat.OpenXml.Presentation.NonVisualDrawingProperties;
 using DocShape = DocumentFormat.OpenXml.Presentation.Shape;
-using PdfTextSpan = (string Text, UglyToad.PdfPig.Content.PdfRectangle Bounds, string Font, double Size, bool Bold, bool Italic, bool Underline, System.Drawing.Color Color);
 
 namespace CallaVia.Studio.Services.DocumentImport.Parsing;
 
