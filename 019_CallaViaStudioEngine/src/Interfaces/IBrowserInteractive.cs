@@ -50,13 +50,7 @@ public enum BrowserTouchKind
     Pressed,
     Moved,
     Released,
-    Cancelled,
-    Down = Pressed,
-    Move = Moved,
-    Up = Released,
-    Cancel = Cancelled,
-    Began = Pressed,
-    Ended = Released
+    Cancelled
 }
 
 /// <summary>

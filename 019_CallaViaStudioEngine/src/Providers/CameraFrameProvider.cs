@@ -176,13 +176,13 @@ public sealed class CameraFrameProvider : ILeasedFrameProvider, IFrameSource, IF
         ICameraD3D11FrameLeaseSource? d3d11FrameSource = null,
         ICameraBackgroundSource? cameraBackgroundSource = null,
         Func<long>? filterConfigurationVersionGetter = null,
-        Func<bool>? cameraFrameUnavailable = null)
+        Func<bool>? isFrameUnavailableGetter = null)
     {
         // The other required getters are not null-checked here, so a null one fails only on first
         // use.
         ArgumentNullException.ThrowIfNull(sharedSourceKey);
         _filterConfigurationVersionGetter = filterConfigurationVersionGetter;
-        _isFrameUnavailableGetter = cameraFrameUnavailable;
+        _isFrameUnavailableGetter = isFrameUnavailableGetter;
         _d3d11Binding = new D3D11ProviderBindingPublication(sharedSourceKey, d3d11FrameSource);
         _frameLeaseSourceGetter = frameLeaseSourceGetter
             ?? throw new ArgumentNullException(nameof(frameLeaseSourceGetter));

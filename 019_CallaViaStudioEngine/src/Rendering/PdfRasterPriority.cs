@@ -7,5 +7,6 @@ internal enum PdfRasterPriority
 {
     Background,
     Visible,
-    Export
+    // An export render needs the page now, as a visible one does.
+    Export = Visible
 }

@@ -85,8 +85,8 @@ public sealed class SupertonicSynthesizer : IDisposable
     /// <c>unicode_indexer.json</c>, <c>voice_styles/*.json</c>.
     /// </summary>
     /// <param name="modelDir">Каталог бандла Supertonic.</param>
-    /// <param name="totalSteps">Шаги диффузии vector_estimator (default 8).</param>
-    public SupertonicSynthesizer(string modelDir, int totalSteps = DefaultTotalStep)
+    /// <param name="totalStep">Шаги диффузии vector_estimator (default 8).</param>
+    public SupertonicSynthesizer(string modelDir, int totalStep = DefaultTotalStep)
     {
         // A blank path or a missing folder fails before any file is read, so the error names the
         // folder and not a single model file.
@@ -94,8 +94,8 @@ public sealed class SupertonicSynthesizer : IDisposable
             throw new InvalidOperationException($"Бандл Supertonic не найден: '{modelDir}'. Скачайте модель (TtsModelStore.EnsureDownloadedAsync).");
         // At least one diffusion step is required. Zero steps would pass the untouched noise
         // straight to the vocoder.
-        if (totalSteps <= 0) throw new ArgumentOutOfRangeException(nameof(totalSteps), totalSteps, "totalSteps должен быть > 0");
-        _totalStep = totalSteps;
+        if (totalStep <= 0) throw new ArgumentOutOfRangeException(nameof(totalStep), totalStep, "totalStep должен быть > 0");
+        _totalStep = totalStep;
 
         var dpPath = Path.Combine(modelDir, "duration_predictor.onnx");
         var teiPath = Path.Combine(modelDir, "text_encoder.onnx");
