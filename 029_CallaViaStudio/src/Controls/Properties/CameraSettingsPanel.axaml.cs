@@ -12,6 +12,7 @@ using Microsoft.Extensions.DependencyInjection;
 using CallaVia.Studio.Domain.Elements;
 using CallaVia.Studio.Services.AiImages;
 using CallaVia.Studio.ViewModels;
+using Avalonia;
 
 namespace CallaVia.Studio.Controls.Properties;
 
@@ -220,7 +221,7 @@ public partial class CameraSettingsPanel : UserControl
             CanResize = false,
             CanMaximize = false,
             CanMinimize = false,
-            SystemDecorations = SystemDecorations.None
+            WindowDecorations = WindowDecorations.None
         };
 
         try

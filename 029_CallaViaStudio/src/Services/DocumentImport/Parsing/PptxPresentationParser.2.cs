@@ -216,7 +216,7 @@ public sealed partial class PptxPresentationParser
         };
         if (family.Length == 0)
         {
-            acdi.LogWarning("PPTX слайд {Index}: неизвестный animEffect filter '{Filter}' — снапнут к fade.", slideIndex, filter);
+            _logger.LogWarning("PPTX слайд {Index}: неизвестный animEffect filter '{Filter}' — снапнут к fade.", slideIndex, filter);
             return "fade";
         }
         return family;
@@ -265,12 +265,12 @@ public sealed partial class PptxPresentationParser
 
         var solid = bg.GetFirstChild<BackgroundProperties>()?.GetFirstChild<SolidFill>();
         if (solid is not null)
-            return colorCtx?.ResolveColorContainer(solid);
+            return _colorCtx?.ResolveColorContainer(solid);
 
         // p:bgRef — фон из матрицы стилей темы.
         var bgRef = bg.GetFirstChild<BackgroundStyleReference>();
         if (bgRef is not null)
-            return colorCtx?.ResolveColorContainer(bgRef);
+            return _colorCtx?.ResolveColorContainer(bgRef);
 
         return null;
     }
@@ -288,18 +288,18 @@ public sealed partial class PptxPresentationParser
         if (bg is not null && !bg.Descendants<DocumentFormat.OpenXml.Drawing.BlipFill>().Any())
             return null;
 
-        var path = await TryExtractBgImageFromPart(slidePart, slidePart, organizationId, ct);
+        var path = await DumpSlideBackgroundAsync(slidePart, slidePart, organizationId, ct);
         if (path is not null) return path;
 
         var layout = slidePart.SlideLayoutPart;
         if (layout is not null)
         {
-            path = await TryExtractBgImageFromLayout(layout, organizationId, ct);
+            path = await DumpLayoutBackgroundAsync(layout, organizationId, ct);
             if (path is not null) return path;
 
             var master = layout.SlideMasterPart;
             if (master is not null)
-                path = await TryExtractBgImageFromMaster(master, organizationId, ct);
+                path = await DumpMasterBackgroundAsync(master, organizationId, ct);
         }
 
         return path;
@@ -316,12 +316,12 @@ public sealed partial class PptxPresentationParser
             // content type is still uploaded.
             var format = contentType.Contains("jpeg") || contentType.Contains("jpg") ? "jpg" : "png";
             var storageKey = $"import/{organizationId}/{Guid.NewGuid()}.{format}";
-            await acdh.UploadObjectAsync(storageKey, imageStream, contentType, ct);
+            await _storage.UploadObjectAsync(storageKey, imageStream, contentType, ct);
             return storageKey;
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
-            acdi.LogWarning(ex, "Ошибка загрузки фонового изображения в MinIO");
+            _logger.LogWarning(ex, "Ошибка загрузки фонового изображения в MinIO");
             return null;
         }
     }
@@ -341,11 +341,11 @@ public sealed partial class PptxPresentationParser
         // фигура пропускается с предупреждением.
         try
         {
-            var element = await ProcessShapeCore(shape, slidePart, slideWidth, slideHeight, organizationId, zIndex, ct);
+            var element = await ParseShapeAsync(shape, slideWidth, slideHeight, slidePart, zIndex, organizationId, ct);
             if (element is null)
                 return [];
             element = element with { SourceShapeId = GetSourceShapeId(shape) };
-            if (element.Type is not ImportedElementType.Text || UsesTextBackground(shape))
+            if (element.Type is not ElementType.Text || UsesTextBackground(shape))
                 return [element];
 
             // Фон текстовой фигуры — отдельный элемент под текстом, сгруппированный с ним.
@@ -354,11 +354,11 @@ public sealed partial class PptxPresentationParser
             ImportedElement? backgroundElement;
             try
             {
-                backgroundElement = await ProcessShapeCore(backgroundShape, slidePart, slideWidth, slideHeight, organizationId, zIndex, ct);
+                backgroundElement = await ParseShapeAsync(backgroundShape, slideWidth, slideHeight, slidePart, zIndex, organizationId, ct);
             }
             catch (Exception ex) when (ex is not OperationCanceledException)
             {
-                acdi.LogWarning(ex, "Фон фигуры не импортирован; текст сохранён");
+                _logger.LogWarning(ex, "Фон фигуры не импортирован; текст сохранён");
                 return [element];
             }
             if (backgroundElement is null)
@@ -370,7 +370,7 @@ public sealed partial class PptxPresentationParser
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
-            acdi.LogWarning(ex, "Фигура пропущена (битые атрибуты формы/заливки/тени)");
+            _logger.LogWarning(ex, "Фигура пропущена (битые атрибуты формы/заливки/тени)");
             return [];
         }
     }
