@@ -1,5 +1,7 @@
 using System.Text.Json;
 using CallaVia.Studio.Alice;
+using CallaVia.Studio.Services.StreamDeck;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace CallaVia.Studio.Services.Alice;
 
@@ -25,4 +27,25 @@ public abstract class AliceCommandHandlerBase(IServiceProvider services) : IAlic
         action = value.GetString()?.Trim().ToLowerInvariant() ?? string.Empty;
         return action.Length > 0;
     }
+
+    /// <summary>
+    /// Runs a studio command through the same dispatcher the Stream Deck uses; a rejection keeps
+    /// the dispatcher's message and code.
+    /// </summary>
+    protected async Task<AliceCommandResult> DispatchAsync(string actionId, string successMessage, CancellationToken cancellationToken)
+    {
+        var dispatcher = Services.GetRequiredService<IStudioCommandDispatcher>();
+        var result = await dispatcher.ExecuteAsync(new StreamDeckKeyBinding { ActionId = actionId }, cancellationToken).ConfigureAwait(false);
+        return result.Succeeded
+            ? AliceCommandResult.Success(successMessage)
+            : AliceCommandResult.Failure(result.Message ?? result.Code, result.Code.ToUpperInvariant().Replace('.', '_').Replace('-', '_'));
+    }
+
+    /// <summary>On/off verbs shared by the handlers; null for any other word.</summary>
+    protected static bool? ParseSwitch(string action) => action switch
+    {
+        "on" or "enable" or "start" or "включи" or "включить" or "начни" or "начать" or "запусти" => true,
+        "off" or "disable" or "stop" or "выключи" or "выключить" or "останови" or "остановить" or "закончи" => false,
+        _ => null
+    };
 }
