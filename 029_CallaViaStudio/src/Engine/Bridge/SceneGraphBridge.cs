@@ -1392,7 +1392,7 @@ public sealed class SceneGraphBridge : IDisposable
     /// Constructs the transition and has it acquire exclusive retained sources.
     /// Committed transition state is published by the caller afterward.
     /// </summary>
-    private static ISceneTransition? CreateTransition(int type,
+    internal static ISceneTransition? CreateTransition(int type,
         SceneItem[] fromContentItems,
         int durationMs, EasingType easing, TransitionDirection direction,
         List<DisposableRef> resourceRefs,
