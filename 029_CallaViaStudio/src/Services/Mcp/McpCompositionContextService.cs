@@ -141,7 +141,7 @@ internal sealed class McpCompositionContextService
             // Bounds are narrowed to float for the scene item, so resolved coordinates can differ
             // slightly from the double-precision frame.
             var frame = element.Bounds;
-            var item = new SceneItem(SceneItemKind.Camera)
+            var item = new SceneItem(0)
             {
                 ElementId = element.Id,
                 Bounds = new RectF(
