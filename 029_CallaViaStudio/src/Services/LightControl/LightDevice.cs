@@ -23,5 +23,6 @@ public sealed class LightDevice(string name, string ipAddress) : BaseViewModel
     public Guid? GroupId { get => _groupId; set => SetProperty(ref _groupId, value); }
     public Guid? CredentialId { get => _credentialId; set => SetProperty(ref _credentialId, value); }
     [JsonIgnore] public bool? IsOn { get => _isOn; set => SetProperty(ref _isOn, value); }
+    [JsonIgnore] public bool? IsOnState => IsOn;
     [JsonIgnore] public bool IsBusy { get => _isBusy; set => SetProperty(ref _isBusy, value); }
 }

@@ -28,6 +28,43 @@ internal static class ShellyDiscoveryDns
         return packet;
     }
 
+    /// <summary>
+    /// True for an mDNS response that names an instance of the http or shelly service in a PTR
+    /// record of any section; malformed packets are false.
+    /// </summary>
+    internal static bool AnswersService(ReadOnlySpan<byte> packet)
+    {
+        if (packet.Length < 12 || (packet[2] & 0x80) == 0) return false;
+        int questions = BinaryPrimitives.ReadUInt16BigEndian(packet[4..]);
+        int records = BinaryPrimitives.ReadUInt16BigEndian(packet[6..]) + BinaryPrimitives.ReadUInt16BigEndian(packet[8..])
+                      + BinaryPrimitives.ReadUInt16BigEndian(packet[10..]);
+        Span<byte> name = stackalloc byte[256];
+        int cursor = 12;
+        for (int index = 0; index < questions; index++)
+        {
+            if (!ReadName(packet, ref cursor, packet.Length, name, out _) || cursor + 4 > packet.Length) return false;
+            cursor += 4;
+        }
+        for (int index = 0; index < records; index++)
+        {
+            if (!ReadName(packet, ref cursor, packet.Length, name, out _) || cursor + 10 > packet.Length) return false;
+            int type = BinaryPrimitives.ReadUInt16BigEndian(packet[cursor..]);
+            int length = BinaryPrimitives.ReadUInt16BigEndian(packet[(cursor + 8)..]);
+            cursor += 10;
+            if (length > packet.Length - cursor) return false;
+            int next = cursor + length;
+            if (type == 12)
+            {
+                int target = cursor;
+                if (ReadName(packet, ref target, next, name, out int nameLength)
+                    && (IsInstanceName(name[..nameLength], HttpName) || IsInstanceName(name[..nameLength], ShellyName)))
+                    return true;
+            }
+            cursor = next;
+        }
+        return false;
+    }
+
     private static ReadOnlySpan<byte> ServiceName(string service) => service switch
     {
         HttpService => HttpName,
