@@ -203,4 +203,55 @@ internal sealed partial class ProjectSyncWorkspaceController
         var written = await ProjectSyncPullWorkspaceTransaction.CaptureFingerprintAsync(request.TargetPath, token).ConfigureAwait(true);
         return new ProjectSyncPullWorkspaceApplied(request.RevisionId, written);
     }
+
+    /// <summary>
+    /// The user's "sync now": an interactive refresh (signing in if needed), then a worker pass
+    /// for pending publishing.
+    /// </summary>
+    internal async Task SyncNowAsync(CancellationToken cancellationToken)
+    {
+        var runtime = Active;
+        if (runtime is null || _cloud is null || IsBlocked) return;
+        lock (_sync) _retries.Clear();
+        await runtime.SingleFlight.TryRunAsync(ProjectSyncOperationActivity.Refresh, async token =>
+        {
+            await RefreshCoreAsync(runtime, interactive: true, token).ConfigureAwait(false);
+            return true;
+        }, cancellationToken).ConfigureAwait(false);
+        Wake();
+    }
+
+    /// <summary>
+    /// Detaches the active file from its cloud project: the replica is unlinked on the server,
+    /// then the local link is removed. Saves still waiting to publish keep the file linked.
+    /// </summary>
+    internal async Task UnlinkAsync(CancellationToken cancellationToken)
+    {
+        var runtime = Active;
+        if (runtime is null || _cloud is null) return;
+        await runtime.SingleFlight.TryRunAsync(ProjectSyncOperationActivity.Mutation, async token =>
+        {
+            if (CurrentLink(runtime) is not { } link || _actors.CurrentActor != link.Actor) return false;
+            if (RecordsFor(link).Any(IsUnpublishedLocal)) return Reject(runtime, "local_pending");
+            if (!await EnsureSignedInAsync(runtime, interactive: true, token).ConfigureAwait(false)) return false;
+            await _publishGate.WaitAsync(token).ConfigureAwait(false);
+            try
+            {
+                using var actorScope = ProjectSyncCloudActorScope.Enter(link.Actor);
+                byte[] UnlinkBody(Guid id) => ProjectSyncCloudWire.Unlink(id, link.AuthorityEpoch, link.ProjectId, link.ReplicaId, link.BindingEpoch);
+                var operation = await ReusableCommandIdAsync("unlink_replica", link.ProjectId, link.ReplicaId, UnlinkBody, token).ConfigureAwait(false);
+                if (operation is null) return Reject(runtime, "commit_unknown");
+                await _cloud.Gateway.ExecuteAsync(new(operation.Value, "unlink_replica", link.AuthorityEpoch, ProjectSyncCloudCommandRoute.UnlinkReplica,
+                    link.ProjectId, link.ReplicaId, UnlinkBody(operation.Value)), token).ConfigureAwait(false);
+                _cloud.Gateway.Commands.Forget(operation.Value);
+                _pullIntents.Delete(link.ReplicaId);
+                if (!await _links.TryRemoveAsync(link, token).ConfigureAwait(false)) return Reject(runtime, "binding_fenced");
+                lock (_sync) _retries.Remove(link.ReplicaId);
+            }
+            finally { _publishGate.Release(); }
+            runtime.Reset();
+            Publish(runtime);
+            return true;
+        }, cancellationToken).ConfigureAwait(false);
+    }
 }
