@@ -49,11 +49,15 @@ internal sealed class ProjectSyncCloudTokenProvider : IAccessTokenProvider
         IBrowser browser,
         ITokenStore store,
         IProjectSyncActorIdentityProvider actors,
-        Func<DateTimeOffset> clock = null,
-        IPresentationWriteAdmission admission = null,
-        Func<CancellationToken, Task<string>> primaryAccessToken = null,
-        ProjectSyncPrimaryExchangeClient primaryExchange = null)
+        string configuredScopes = null,
+        IPresentationWriteAdmission presentationWriteAdmission = null,
+        Func<CancellationToken, Task<string>> primaryAccessTokenProvider = null,
+        ProjectSyncPrimaryExchangeClient primaryTokenExchange = null,
+        Func<DateTimeOffset> clock = null)
     {
+        var admission = presentationWriteAdmission;
+        var primaryAccessToken = primaryAccessTokenProvider;
+        var primaryExchange = primaryTokenExchange;
         ArgumentException.ThrowIfNullOrWhiteSpace(authority);
         ArgumentException.ThrowIfNullOrWhiteSpace(clientId);
         ArgumentNullException.ThrowIfNull(browser);
@@ -93,7 +97,7 @@ internal sealed class ProjectSyncCloudTokenProvider : IAccessTokenProvider
             Authority = authority.TrimEnd('/'),
             ClientId = clientId,
             RedirectUri = redirectUri,
-            Scope = Scope,
+            Scope = string.IsNullOrWhiteSpace(configuredScopes) ? Scope : configuredScopes,
             Browser = browser,
             LoadProfile = false,
             Policy = new IdentityModel.OidcClient.Policy
