@@ -7,5 +7,7 @@ public enum PdfImportMode
 {
     EditableObjects,
     PageImages,
-    VectorOnly = EditableObjects
+    VectorOnly = EditableObjects,
+    Editable = EditableObjects,
+    AsImages = PageImages
 }
