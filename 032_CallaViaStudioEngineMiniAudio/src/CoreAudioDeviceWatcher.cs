@@ -37,6 +37,7 @@ internal static partial class CoreAudioDeviceWatcher
         internal PropertyAddress(uint selector) => Selector = selector;
     }
     private static long _nextToken;
+    private static readonly unsafe nint Listener = (nint)(delegate* unmanaged[Cdecl]<uint, uint, nint, nint, int>)&OnPropertyChanged;
 
     internal static void Run(Action changed, CancellationToken stop)
     {

@@ -104,6 +104,24 @@ public unsafe struct ma_device_id_ptr
 public delegate void ma_device_data_proc(ma_device_ptr device, IntPtr output, IntPtr input, uint frameCount);
 public delegate void ma_stop_proc(ma_device_ptr device);
 
+public enum ma_device_type
+{
+    playback = 1,
+    capture = 2,
+}
+
+public struct ma_device_config
+{
+    public ma_device_type deviceType;
+    public uint sampleRate;
+    public uint channels;
+    public uint periodSizeInFrames;
+    public ma_device_id_ptr deviceId;
+    public ma_device_data_proc? dataCallback;
+    public ma_stop_proc? stopCallback;
+    public IntPtr userData;
+}
+
 public static unsafe class MiniAudioNative
 {
     public static ulong ma_get_size_of_type(ma_allocation_type type) => type switch
@@ -126,6 +144,13 @@ public static unsafe class MiniAudioNative
 
     public static ma_result ma_context_uninit(ma_context_ptr context) =>
         context.pointer == IntPtr.Zero ? ma_result.invalid_args : ma_result.success;
+
+    /// <summary>There is no audio hardware to open.</summary>
+    public static ma_result ma_device_init(ma_context_ptr context, ma_device_config config, ma_device_ptr device) =>
+        context.pointer == IntPtr.Zero || device.pointer == IntPtr.Zero ? ma_result.invalid_args : ma_result.no_device;
+
+    public static ma_result ma_device_start(ma_device_ptr device) =>
+        device.pointer == IntPtr.Zero ? ma_result.invalid_args : ma_result.no_device;
 
     public static void ma_device_uninit(ma_device_ptr device) { }
 }
