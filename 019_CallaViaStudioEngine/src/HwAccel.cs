@@ -6,7 +6,8 @@ public enum VideoCodec
 {
     H264,
     Hevc,
-    Av1
+    Av1,
+    H265 = Hevc
 }
 
 /// <summary>
@@ -83,7 +84,10 @@ public enum RecordingAudioCodec
     Alac,
     Pcm16,
     Pcm24,
-    PcmFloat32
+    PcmFloat32,
+    DobbyE,
+    Ac3,
+    Mp3
 }
 
 public enum RecordingContainerFormat
@@ -129,7 +133,11 @@ public enum StreamingRateControl
 {
     [Description("CBR (постоянный битрейт)")] CBR,
     [Description("VBR (переменный битрейт)")] VBR,
-    [Description("CQP (постоянное качество)")] CQP
+    [Description("CQP (постоянное качество)")] CQP,
+    [Description("CBR (постоянный битрейт)")] Cbr = CBR,
+    [Description("VBR (переменный битрейт)")] Vbr = VBR,
+    [Description("VBR (переменный битрейт)")] VbrAtStartup = VBR,
+    [Description("CQP (постоянное качество)")] Cqp = CQP
 }
 
 public enum StreamingProtocol

@@ -7,7 +7,7 @@ namespace CallaVia.Studio.Engine.FFmpeg;
 /// Holds the HDR10 surface and its precomputed native color tags and static metadata, built only
 /// through Create.
 /// </summary>
-internal sealed class FfmpegHdr10ColorContract
+internal sealed partial class FfmpegHdr10ColorContract
 {
     private const AVFrameSideDataType MasteringType = AVFrameSideDataType.AV_FRAME_DATA_MASTERING_DISPLAY_METADATA;
     private const AVFrameSideDataType LightType = AVFrameSideDataType.AV_FRAME_DATA_CONTENT_LIGHT_LEVEL;

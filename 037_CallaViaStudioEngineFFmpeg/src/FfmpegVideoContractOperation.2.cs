@@ -21,5 +21,7 @@ namespace CallaVia.Studio.Engine.FFmpeg
         ValidateHdr10Surface = 10,
         ValidateHdr10Metadata = 11,
         AttachHdr10Metadata = 12,
+        Mapping = MapDomainColorDescriptor,
+        NativeMapping = MapNativeColorFields,
     }
 }

@@ -1,6 +1,5 @@
 using System.Runtime.ExceptionServices;
 using FFmpeg.AutoGen;
-using CallaVia.Studio.Core.IO;
 using CallaVia.Studio.Core.Media;
 using CallaVia.Studio.Engine.Compositor;
 using CallaVia.Studio.Engine.Output;

@@ -11,7 +11,7 @@ namespace CallaVia.Studio.Engine.FFmpeg.Components;
 /// device-resident frames to CUDA. CUDA creates the concrete ordinal and exposes
 /// it through the pinned FFmpeg API, avoiding private NVIDIA C++ types.
 /// </summary>
-internal static class HardwareFrameUpload
+internal static partial class HardwareFrameUpload
 {
     /// <summary>
     /// Outputs are null until success. On any failure both references are released in finally. On

@@ -195,7 +195,7 @@ internal sealed class VaapiGpuFramePool : IDisposable
         // target.
         slot.Mapped->format = (int)AVPixelFormat.AV_PIX_FMT_DRM_PRIME;
         result = ffmpeg.av_hwframe_map(
-            slot.Mapped, slot.Frame, ffmpeg.AV_HWFRAME_MAP_WRITE | ffmpeg.AV_HWFRAME_MAP_DIRECT);
+            slot.Mapped, slot.Frame, HwFrameMapWrite | HwFrameMapDirect);
         CheckMapResult(result);
         if (!VaapiDrmInterop.TryDescribeMappedForOutput(
                 slot.Mapped, width, height, _colorPlan.EncoderSurface,
@@ -210,6 +210,10 @@ internal sealed class VaapiGpuFramePool : IDisposable
                 "The direct DRM mapping did not retain exactly one VAAPI surface reference.");
         slot.Target = _backend.CreateBiPlanarRenderTarget(descriptor, _colorPlan);
     }
+
+    // libavutil's AV_HWFRAME_MAP_WRITE and AV_HWFRAME_MAP_DIRECT, which the bindings do not name.
+    private const int HwFrameMapWrite = 1 << 1;
+    private const int HwFrameMapDirect = 1 << 3;
 
     private unsafe void ApplyFrameColor(AVFrame* frame)
     {

@@ -15,7 +15,7 @@ namespace CallaVia.Studio.Engine.FFmpeg.Output;
 /// Accepts interleaved float PCM samples, buffers them to codec frame_size,
 /// encodes AAC or Opus, and outputs packets to a concurrent queue.
 /// </summary>
-public sealed class AvcodecAudioEncoder : IAudioEncoder, IPairedVideoStartTimestampSource
+public sealed partial class AvcodecAudioEncoder : IAudioEncoder, IPairedVideoStartTimestampSource
 {
     private unsafe AVCodecContext* _codecCtx;
     private unsafe AVFrame* _frame;

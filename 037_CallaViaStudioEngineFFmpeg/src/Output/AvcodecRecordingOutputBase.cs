@@ -13,9 +13,7 @@ using Interfaces;
 using CallaVia.Studio.Engine.Compositor;
 using CallaVia.Studio.Engine.Diagnostics;
 using CallaVia.Studio.Engine.FFmpeg.Components;
-using CallaVia.Studio.Engine.FFmpeg.Preview;
 using CallaVia.Studio.Engine.Output;
-using CallaVia.Studio.Shared.Services;
 
 public abstract unsafe partial class AvcodecRecordingOutputBase : IRecordingOutput, IFrameOutput, IDisposable,
     IProgramGpuFrameSink, IProgramFrameReservationOwner

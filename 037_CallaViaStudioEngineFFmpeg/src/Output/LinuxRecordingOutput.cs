@@ -1,7 +1,6 @@
 using System;
 using FFmpeg.AutoGen;
 using CallaVia.Studio.Core;
-using CallaVia.Studio.Engine.Recording;
 using CallaVia.Studio.Engine.FFmpeg.Components;
 
 namespace CallaVia.Studio.Engine.FFmpeg.Output;

@@ -54,6 +54,50 @@ public class LinuxStreamingOutput : StreamingOutputBase
                     : new StreamingEncoderRateCapability(true, StreamingEncoderRateBackend.FfmpegBufferReferenceSwap, false);
     }
 
+    /// <summary>
+    /// VAAPI and NVENC upload hardware frames and take the requested rate control; SVT-AV1,
+    /// Kvazaar and non-CBR OpenH264 configure themselves; any other software encoder must be CBR
+    /// with uncustomized options.
+    /// </summary>
+    protected override unsafe void ConfigureEncoder(string encoderName)
+    {
+        var settings = _settings ?? throw new InvalidOperationException("Streaming settings must be initialized.");
+        bool isVaapi = encoderName.EndsWith("_vaapi", StringComparison.Ordinal);
+        bool isNvenc = encoderName.EndsWith("_nvenc", StringComparison.Ordinal);
+        LinuxStreamingEncoderOptions.Validate(settings, isNvenc);
+        var rateControl = settings.RateControl;
+        if (!Enum.IsDefined(rateControl)) throw new InvalidOperationException($"Unknown streaming rate control '{rateControl}'.");
+        _hardwarePixelFormat = isVaapi ? AVPixelFormat.AV_PIX_FMT_VAAPI
+            : isNvenc ? AVPixelFormat.AV_PIX_FMT_CUDA
+            : AVPixelFormat.AV_PIX_FMT_NV12;
+        if (isVaapi) { FfmpegVaapiEncoderOptions.ConfigureStreaming(_videoCodecCtx, encoderName, settings, _videoBitrate); return; }
+        if (isNvenc)
+        {
+            StreamingRateOverrides.ValidateEncoder(settings, encoderName, _videoBitrate);
+            long bitrate = _videoBitrate * 1000L;
+            if (rateControl == StreamingRateControl.Cqp)
+                FfmpegNvencConstantQp.Configure(_videoCodecCtx, 20);
+            else
+            {
+                SetOption("rc", rateControl == StreamingRateControl.Cbr ? "cbr" : "vbr");
+                _videoCodecCtx->bit_rate = bitrate;
+                _videoCodecCtx->rc_max_rate = rateControl == StreamingRateControl.Cbr ? bitrate : 0;
+                _videoCodecCtx->rc_min_rate = rateControl == StreamingRateControl.Cbr ? bitrate : 0;
+            }
+            LinuxStreamingEncoderOptions.Apply(_videoCodecCtx, settings);
+            FfmpegStreamingRateOverrides.ApplyNvenc(_videoCodecCtx, settings, _videoBitrate);
+            return;
+        }
+        if (encoderName == "libsvtav1") { FfmpegSvtAv1StreamingOptions.Configure(_videoCodecCtx, settings, _videoBitrate); return; }
+        if (encoderName == "libkvazaar") { FfmpegKvazaarStreamingOptions.Configure(_videoCodecCtx, settings, _videoBitrate); return; }
+        if (encoderName == "libopenh264" && rateControl != StreamingRateControl.Cbr)
+        { FfmpegOpenH264StreamingOptions.Configure(_videoCodecCtx, settings, _videoBitrate); return; }
+        if (rateControl != StreamingRateControl.Cbr)
+            throw new NotSupportedException($"Linux encoder '{encoderName}' does not implement streaming rate control '{rateControl}'.");
+        StreamingRateOverrides.ValidateEncoder(settings, encoderName, _videoBitrate);
+        _videoCodecCtx->bit_rate = _videoBitrate * 1000L;
+    }
+
     // Encoder candidates in priority order
     protected override string[] GetEncoderCandidates() => ["h264_vaapi", "h264_nvenc", "libopenh264"];
 

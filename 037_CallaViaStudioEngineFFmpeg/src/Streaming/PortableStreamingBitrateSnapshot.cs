@@ -1,12 +1,7 @@
 #pragma warning disable CA1001, CA1031, CA2000, CA2016, CA2213, IDE0305, VSTHRD002
 using System.Diagnostics.CodeAnalysis;
 using System.Net.Http;
-using CallaVia.Studio.Core.Decode;
-using CallaVia.Studio.Engine.Output.Progress;
 using CallaVia.Studio.Engine.Output.Streaming;
-using CallaVia.Studio.Shared.Diagnostics;
-using CallaVia.Studio.Shared.Errors;
-using CallaVia.Studio.Shared.Streaming;
 
 namespace CallaVia.Studio.Engine.FFmpeg.Streaming;
 
