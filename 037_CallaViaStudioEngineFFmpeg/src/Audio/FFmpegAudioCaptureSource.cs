@@ -1,6 +1,7 @@
 using FFmpeg.AutoGen;
 using CallaVia.Studio.Engine.Diagnostics;
 using CallaVia.Studio.Engine.Interfaces;
+using CallaVia.Studio.Shared;
 
 namespace CallaVia.Studio.Engine.FFmpeg.Audio;
 

@@ -6,7 +6,8 @@ internal static class FfmpegEncoderCandidatePolicy
         VideoCodec requestedCodec,
         IReadOnlyList<string> platformCandidates,
         string? preferredEncoder = null,
-        bool automaticHardware = true)
+        bool automaticHardware = true,
+        bool allowPreferredImplementationMismatch = false)
     {
         ArgumentNullException.ThrowIfNull(platformCandidates);
         ValidateCodec(requestedCodec);
@@ -15,6 +16,11 @@ internal static class FfmpegEncoderCandidatePolicy
         string codecPrefix = HardwareEncoderChoiceMap.CodecPrefix(requestedCodec);
         string software = HardwareEncoderChoiceMap.SoftwareEncoder(requestedCodec);
 
+        // A caller that allows the mismatch drops a preferred encoder of another codec family and
+        // falls back to the platform candidates.
+        if (allowPreferredImplementationMismatch && !string.IsNullOrWhiteSpace(preferredEncoder) &&
+            HardwareEncoderChoiceMap.CodecFromEncoderName(preferredEncoder) != requestedCodec)
+            preferredEncoder = null;
         if (!string.IsNullOrWhiteSpace(preferredEncoder))
         {
             if (HardwareEncoderChoiceMap.CodecFromEncoderName(preferredEncoder) != requestedCodec)

@@ -82,10 +82,14 @@ internal abstract unsafe class ProgramGpuInputFactory : IDisposable
         return automaticHardware;
     }
 
+    /// <summary>
+    /// With allowH264 false, an explicit H.264 hardware encoder gets no GPU preparation.
+    /// </summary>
     internal static bool WantsGpuPreparation(string? preferredEncoder,
-        bool automaticHardware = true) =>
-        WantsCudaPreparation(preferredEncoder, automaticHardware) ||
-        preferredEncoder?.EndsWith("_vaapi", StringComparison.Ordinal) == true;
+        bool automaticHardware = true, bool allowH264 = true) =>
+        (allowH264 || preferredEncoder?.StartsWith("h264_", StringComparison.Ordinal) != true) &&
+        (WantsCudaPreparation(preferredEncoder, automaticHardware) ||
+        preferredEncoder?.EndsWith("_vaapi", StringComparison.Ordinal) == true);
 
     /// <summary>
     /// Prepares GPU render-target ownership for the preferred encoder before the
@@ -93,10 +97,10 @@ internal abstract unsafe class ProgramGpuInputFactory : IDisposable
     /// </summary>
     internal static IProgramEncoderPreparation? PrepareGpuInput(ICompositorBackend backend,
         int width, int height, OutputColorPlan colorPlan, string? preferredEncoder,
-        bool automaticHardware = true)
+        bool automaticHardware = true, bool allowH264 = true)
     {
         ArgumentNullException.ThrowIfNull(colorPlan);
-        if (!WantsGpuPreparation(preferredEncoder, automaticHardware))
+        if (!WantsGpuPreparation(preferredEncoder, automaticHardware, allowH264))
         {
             if (colorPlan.IsHdr)
                 throw new NotSupportedException("HDR10 requires an explicitly supported prepared hardware encoder.");

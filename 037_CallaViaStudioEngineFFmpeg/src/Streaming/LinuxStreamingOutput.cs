@@ -51,7 +51,7 @@ public class LinuxStreamingOutput : StreamingOutputBase
                 : _settings?.MaxBFrames > 0
                     ? new StreamingEncoderRateCapability(false, StreamingEncoderRateBackend.FfmpegBufferReferenceSwap,
                         false, "Runtime bitrate and dynamic bitrate are not qualified with reordered Linux NVENC frames.")
-                    : new StreamingEncoderRateCapability(true, StreamingEncoderRateBackend.FfmpegBufferReferenceSwap, false);
+                    : new StreamingEncoderRateCapability(true, StreamingEncoderRateBackend.FfmpegBufferReferenceSwap, false, null!);
     }
 
     /// <summary>

@@ -168,7 +168,7 @@ public abstract unsafe partial class StreamingOutputBase : IFrameOutput, IDispos
         // bitrate.
         if (((*packet).flags & ffmpeg.AV_PKT_FLAG_KEY) != 0 && !_rateNativeReconfigureObserved)
             throw new InvalidOperationException("The encoder produced a key packet without attempting native bitrate reconfiguration.");
-        var result = _rateController.ObservePacket(_encoderEpoch, isKeyPacket: ((*packet).flags & ffmpeg.AV_PKT_FLAG_KEY) != 0);
+        var result = _rateController.ObservePacket(_encoderEpoch, isKeyframe: ((*packet).flags & ffmpeg.AV_PKT_FLAG_KEY) != 0);
         if (result.Status == StreamingEncoderRatePacketStatus.BoundaryAcknowledged)
             DiagnosticsLogger.Log(nameof(StreamingOutputBase),
                 $"Bitrate boundary acknowledged: {result.AppliedBitrateKbps} kbps; encoder={_selectedEncoder}; epoch={_encoderEpoch}.");
@@ -2200,7 +2200,7 @@ public abstract unsafe partial class StreamingOutputBase : IFrameOutput, IDispos
         bool deadlineChanged = false;
         // If the delay buffer rejects the clone, it is released here before the failure is thrown,
         // so the ledger's outstanding count stays balanced.
-        StreamingDelayPushResult result = delay.TryPush(ref item, clone->size, now, ref deadlineChanged);
+        StreamingDelayPushResult result = delay.TryPush(ref item, clone->size, now, out deadlineChanged);
         if (result != StreamingDelayPushResult.Accepted)
         {
             ReleaseSendPacket(item.Packet);

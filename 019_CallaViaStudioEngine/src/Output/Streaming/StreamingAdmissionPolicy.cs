@@ -24,6 +24,8 @@ internal static class StreamingAdmissionPolicy
         VideoDisposable,
         NonKeyFrame = VideoReference,
         Other = VideoDisposable,
+        ReferenceVideo = VideoReference,
+        DisposableVideo = VideoDisposable,
     }
 
     internal enum Admission
