@@ -555,9 +555,11 @@ public abstract unsafe partial class AvcodecRecordingOutputBase : IRecordingOutp
         failure?.Throw();
     }
 
-    internal void AssertCanWaitForTerminalVideo(bool waitForStart = true)
+    internal void AssertCanWaitForTerminalVideo(bool waitForStart = true, bool allowFaultedOwnerExit = false)
     {
         int managedThreadId = Environment.CurrentManagedThreadId;
+        // A start owner whose start already failed may leave: no drain is left to wait for.
+        if (allowFaultedOwnerExit && Volatile.Read(ref _terminalFailure) is not null) waitForStart = false;
         // Waiting from the encode worker, the drain owner, or the start thread would wait on
         // itself. Those threads are refused with an exception instead.
         if (ReferenceEquals(Thread.CurrentThread, Volatile.Read(ref _videoEncodeThread)) ||
