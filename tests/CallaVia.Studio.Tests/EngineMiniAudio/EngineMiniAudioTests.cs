@@ -36,9 +36,11 @@ public class EngineMiniAudioTests
         using var sink = PulseNullSink.TryLoad();
         if (sink is null)
         {
-            // Without PulseAudio the stream reports its missing library instead of capturing.
+            // Without a PulseAudio server the stream reports its missing library or server instead
+            // of capturing.
             var stream = new PulseAudioStream("absent.monitor", true, (_, _, _) => { }, () => true, _ => { });
-            Assert.ThrowsAny<DllNotFoundException>(stream.Start);
+            var error = Record.Exception(stream.Start);
+            Assert.True(error is DllNotFoundException or NativeAudioUnavailableException, error?.ToString());
             return;
         }
 
