@@ -55,7 +55,12 @@ public enum RecordingStatus
     Processing,
     Remuxing,
     Completed,
-    Error
+    Error,
+    /// <summary>Names the app's views use for the same states.</summary>
+    Preparing = Initializing,
+    Starting = Initializing,
+    Finalizing = Processing,
+    WaitingForRemux = Remuxing
 }
 
 public enum RecordingRateControl
@@ -64,7 +69,11 @@ public enum RecordingRateControl
     CBR,
 
     /// <summary>Constant quality.</summary>
-    CQP
+    CQP,
+
+    // The names the Mini capacity policy uses: a bounded (constant) bitrate, a constant-rate factor.
+    Bounded = CBR,
+    Crf = CQP
 }
 
 public enum RecordingQualityPreset
@@ -85,9 +94,14 @@ public enum RecordingAudioCodec
     Pcm16,
     Pcm24,
     PcmFloat32,
+    Mp3,
     DobbyE,
     Ac3,
-    Mp3
+
+    // Sample-format names for the same PCM codecs.
+    PcmS16le = Pcm16,
+    PcmS24le = Pcm24,
+    PcmF32le = PcmFloat32
 }
 
 public enum RecordingContainerFormat

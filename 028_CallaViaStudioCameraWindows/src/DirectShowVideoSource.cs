@@ -9,6 +9,7 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using CallaVia.Studio.Camera.Abstractions;
 using CallaVia.Studio.Camera.FFmpeg;
+using CallaVia.Studio.Camera.Sources;
 using CallaVia.Studio.Camera.Windows.MediaFoundation;
 using CallaVia.Studio.Core.Media;
 using CallaVia.Studio.Shared;
@@ -186,8 +187,8 @@ public sealed class DirectShowVideoSource : ICameraD3D11FrameLeaseSource, ICamer
     public DirectShowVideoSource(CallaVia.Studio.Camera.FFmpeg.Device camera, CallaVia.Studio.Camera.FFmpeg.Format format)
     {
         _frameRing = new PinnedCameraFrameRing(
-            frameSlotCount: 4,
-            producerSlotCount: 8,
+            slotCount: 4,
+            maxConcurrentReaders: 8,
             telemetry: _telemetry);
         _deviceName = camera.Name;
         _devicePath = camera.Path ?? "";

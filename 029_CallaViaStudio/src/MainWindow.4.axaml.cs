@@ -11,9 +11,7 @@ using CallaVia.Studio.Controls.Project;
 using CallaVia.Studio.Models;
 using CallaVia.Studio.ViewModels;
 using CallaVia.Studio.Services;
-using CallaVia.Studio.Services.Backstage;
 using CallaVia.Studio.Localization;
-using PPColors = CallaVia.Studio.Services.BrandColors;
 using Avalonia.Animation;
 using Avalonia.Animation.Easings;
 using Avalonia;
@@ -25,24 +23,18 @@ using System.Linq;
 using System.Threading.Tasks;
 using Avalonia.Data;
 using Avalonia.Threading;
-using CallaVia.Studio.Services.Platform;
-using FileDialogs = CallaVia.Studio.Services.IFileDialogBackend;
 using CallaVia.Studio.Services.Notifications;
 using CallaVia.Studio.Engine;
 using CallaVia.Studio.Engine.Diagnostics;
 using CallaVia.Studio.Engine.Interfaces;
-using CallaVia.Studio.Engine.Services;
 using CallaVia.Studio.CrashRecovery;
 using Microsoft.Extensions.DependencyInjection;
 using CallaVia.Studio.Subtitles;
 using CallaVia.Studio.Effects;
 using CallaVia.Studio.Effects.Maxine;
-using CallaVia.Studio.Services.Licensing;
 using CallaVia.Studio.Ndi;
 using CallaVia.Studio.WebRtc;
 using CallaVia.Studio.Alice;
-using CallaVia.Studio.Device;
-using CallaVia.Studio.Device.StreamDeck;
 using CallaVia.Studio.Controls.Dialogs;
 using CallaVia.Studio.Controls.Takes;
 using CallaVia.Studio.Services.Windows;
@@ -281,7 +273,7 @@ public partial class MainWindow : Window
             // only, even when no menu ends up shown.
             if (RecordingTakeMenuRouting.Resolve(
                     _appSettings.OpenTakesMenuAfterRecording,
-                    viewModel.ConsumeRecordingStopOrigin()) == RecordingTakeMenuTarget.None)
+                    viewModel.ConsumeRecordingStopOrigin()) == RecordingTakeMenuKind.None)
                 return;
 
             if (SceneNavigator?.GetCurrentSceneCanvas() is not { } canvas)
@@ -379,7 +371,7 @@ public partial class MainWindow : Window
         => _pressedTouchMenuTestKeys.Clear();
 
     private async void OnPostRecordingActionRequested(
-        SceneCanvasHelpers.PostRecordingMenuAction action)
+        Controls.SceneCanvasHelpers.PostRecordingMenuAction action)
     {
         // Busy flag drops clicks that arrive while an action is awaiting, so a take is not
         // completed twice.
@@ -387,7 +379,7 @@ public partial class MainWindow : Window
         _postRecordingActionBusy = true;
         try
         {
-            if (action == SceneCanvasHelpers.PostRecordingMenuAction.KeepAndSee)
+            if (action == Controls.SceneCanvasHelpers.PostRecordingMenuAction.KeepAndSee)
             {
                 DetachPostRecordingMenu();
                 viewModel.RecordedTakes.SelectedTake = take;
@@ -397,11 +389,11 @@ public partial class MainWindow : Window
             }
 
             bool reject = action is
-                SceneCanvasHelpers.PostRecordingMenuAction.Reject or
-                SceneCanvasHelpers.PostRecordingMenuAction.RejectAndRecord;
+                Controls.SceneCanvasHelpers.PostRecordingMenuAction.Reject or
+                Controls.SceneCanvasHelpers.PostRecordingMenuAction.RejectAndRecord;
             bool startNext = action is
-                SceneCanvasHelpers.PostRecordingMenuAction.KeepAndRecord or
-                SceneCanvasHelpers.PostRecordingMenuAction.RejectAndRecord;
+                Controls.SceneCanvasHelpers.PostRecordingMenuAction.KeepAndRecord or
+                Controls.SceneCanvasHelpers.PostRecordingMenuAction.RejectAndRecord;
 
             await CompleteTakeAsync(take, reject, startNext, closeWorkspace: false);
             // Detached only after success; on failure the menu stays up so the user can pick

@@ -4,7 +4,6 @@ using Avalonia.Media;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Material.Icons.Avalonia;
-using CallaVia.Studio.AppShell;
 
 namespace CallaVia.Studio.Controls;
 
@@ -14,8 +13,4 @@ public partial class StudioModeKioskControls : UserControl
     /// The layout comes from the paired XAML, so InitializeComponent must run before named controls
     /// exist.
     /// </summary>
-    public StudioModeKioskControls()
-    {
-        InitializeComponent();
-    }
 }

@@ -11,11 +11,10 @@ using Avalonia.Media.Immutable;
 using Avalonia.Styling;
 using Material.Icons;
 using Material.Icons.Avalonia;
-using CallaVia.Studio.Adapters;
 using CallaVia.Studio.Converters;
 using CallaVia.Studio.Domain.Draw;
-using CallaVia.Studio.Enums;
 using CallaVia.Studio.ViewModels;
+using Avalonia.Input;
 
 namespace CallaVia.Studio.Controls;
 
@@ -223,7 +222,7 @@ public partial class StudioModeToolbar : UserControl
         {
             Width = 320,
             ItemsPanel = CreateColorPanelTemplate(),
-            ItemTemplate = CreateColorItemTemplate()
+            ItemTemplate = CreateColorButtonTemplate()
         };
         palette.Bind(ItemsControl.ItemsSourceProperty, new Binding("Colors"));
 

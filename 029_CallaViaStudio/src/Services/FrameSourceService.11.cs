@@ -9,14 +9,11 @@ using System.Net.Http.Headers;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.RegularExpressions;
-using CallaVia.Studio.Engine.Audio;
 using CallaVia.Studio.Engine.Diagnostics;
 using CallaVia.Studio.Domain.Elements;
 using CallaVia.Studio.Engine.Interfaces;
 using CallaVia.Studio.Services.CameraSources;
 using CallaVia.Studio.Services.Notifications;
-using ScreenCaptureDisplay = CallaVia.Studio.ScreenCapture.ScreenCaptureDisplay;
-using ScreenCaptureService = CallaVia.Studio.ScreenCapture.ScreenCaptureService;
 using CallaVia.Studio.Camera;
 using CallaVia.Studio.Controls;
 

@@ -6,24 +6,9 @@ using CallaVia.Studio.Engine;
 using CallaVia.Studio.Engine.Interfaces;
 using CallaVia.Studio.Engine.Subtitles;
 using CallaVia.Studio.Services.Recording;
-using CallaVia.Studio.Services.Background;
-using CallaVia.Studio.Services.Localization;
-using CallaVia.Studio.Services.MediaConversion;
-using CallaVia.Studio.Services.State;
-using CallaVia.Studio.Services.Startup;
-using CallaVia.Studio.Services.Stt;
-using CallaVia.Studio.Services.Video;
 using CallaVia.Studio.Services.Windows;
-using CallaVia.Studio.Settings;
 using CallaVia.Studio.Services.ProjectSync.Workspace;
 using CallaVia.Studio.Engine.Diagnostics;
-using CallaVia.Studio.Engine.Models;
-using CallaVia.Studio.Engine.Stt;
-using CallaVia.Studio.Engine.Projects;
-using MediaFrameResult = CallaVia.Studio.Engine.MediaFrameResult;
-using MediaPlayer = CallaVia.Studio.Engine.MediaPlayer;
-using MediaPlayerFrameEventArgs = CallaVia.Studio.Engine.MediaPlayerFrameEventArgs;
-using MediaStatus = CallaVia.Studio.Engine.MediaStatus;
 
 namespace CallaVia.Studio.Services;
 

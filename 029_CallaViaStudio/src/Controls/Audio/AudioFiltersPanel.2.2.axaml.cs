@@ -1,19 +1,12 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Data;
-using CallaVia.Studio.Core.Models;
 using CallaVia.Studio.Helpers;
-using CallaVia.Studio.ViewModels.Dialogs;
 
 namespace CallaVia.Studio.Controls.Audio;
 
 public partial class AudioFiltersPanel : UserControl
 {
-    public AudioFiltersPanel()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Builds a detached panel with no DataContext of its own, so all bindings resolve against the
     /// noise gate settings object inherited from the caller's tree.

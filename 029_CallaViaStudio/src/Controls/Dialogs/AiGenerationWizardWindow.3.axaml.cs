@@ -5,10 +5,6 @@ using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
 using Avalonia.Threading;
-using CallaVia.Studio.Ai.AceStep;
-using CallaVia.Studio.Ai.AdClipStudio;
-using CallaVia.Studio.Ai.AdClipStudio.Models;
-using CallaVia.Studio.Ai.FiveSecondVideo;
 using MaterialIcons = Material.Icons;
 
 namespace CallaVia.Studio.Controls.Dialogs;
@@ -16,11 +12,6 @@ namespace CallaVia.Studio.Controls.Dialogs;
 
 public partial class AiGenerationWizardWindow : Window
 {
-    public AiGenerationWizardWindow()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Builds one card for the option list. It carries no data of its own: the title and
     /// description come from bindings resolved against the card's DataContext, so a context without

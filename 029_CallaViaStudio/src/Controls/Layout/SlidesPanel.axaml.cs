@@ -21,11 +21,10 @@ using CallaVia.Studio.Services.Notifications;
 using CallaVia.Studio.ViewModels;
 using CallaVia.Studio.ViewModels.Project;
 using CallaVia.Studio.Engine.Diagnostics;
-using CallaVia.Studio.App;
 
 namespace CallaVia.Studio.Controls.Layout;
 
-public partial class SlidesPanel : UserControl
+public partial class SlidesPanel
 {
     private async void OnSlidesPointerReleased(object? sender, PointerReleasedEventArgs e)
     {

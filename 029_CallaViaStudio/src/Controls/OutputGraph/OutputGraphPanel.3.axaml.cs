@@ -4,9 +4,7 @@ using Avalonia.Controls;
 using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Threading;
-using CallaVia.Studio.Rendering;
 using CallaVia.Studio.ViewModels.OutputGraph;
-using CallaVia.Studio.ViewModels.Settings;
 
 namespace CallaVia.Studio.Controls.OutputGraph;
 
@@ -98,10 +96,4 @@ public partial class OutputGraphPanel : UserControl
         return checkBox;
     }
 
-    private static void BindResource(Control control, AvaloniaProperty property, string resourceKey)
-    {
-        // Binding to the resource observable, rather than reading it once, updates the text when
-        // resources change, such as a language switch.
-        control.Bind(property, control.GetResourceObservable(resourceKey));
-    }
 }

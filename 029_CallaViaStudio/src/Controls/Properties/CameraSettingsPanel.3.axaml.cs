@@ -1,17 +1,11 @@
 using Avalonia.Controls;
 using Avalonia.Data;
 using Avalonia.Media;
-using CallaVia.Studio.ViewModels.Properties;
 
 namespace CallaVia.Studio.Controls.Properties;
 
 public partial class CameraSettingsPanel : UserControl
 {
-    public CameraSettingsPanel()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Builds a text block whose text follows propertyPath on the inherited DataContext, so it
     /// updates when that value changes.

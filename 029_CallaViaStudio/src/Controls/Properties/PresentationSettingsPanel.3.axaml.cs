@@ -5,9 +5,7 @@ using Avalonia.Interactivity;
 using Avalonia.VisualTree;
 using CallaVia.Storage.Client;
 using CallaVia.Studio.Domain.Presentation;
-using CallaVia.Studio.Services.Storage;
 using CallaVia.Studio.ViewModels.Presentation;
-using CallaVia.Studio.ViewModels.Properties;
 
 namespace CallaVia.Studio.Controls.Properties
 {
@@ -16,11 +14,6 @@ namespace CallaVia.Studio.Controls.Properties
     /// </summary>
     public partial class PresentationSettingsPanel : UserControl
     {
-        public PresentationSettingsPanel()
-        {
-            InitializeComponent();
-        }
-        
         /// <summary>
         /// Tab is chosen by the Name of the RadioButton's parent Border; any border not named
         /// "AnimateTabButton" selects the design tab.

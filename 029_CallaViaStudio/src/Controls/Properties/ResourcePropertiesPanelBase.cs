@@ -5,7 +5,6 @@ using Avalonia.Controls;
 using CallaVia.Studio.Domain.Resources;
 using CallaVia.Studio.Domain.Presentation;
 using CallaVia.Studio.ViewModels.Presentation;
-using CallaVia.Studio.Services.Storage;
 using CallaVia.Studio.Domain.Elements;
 
 namespace CallaVia.Studio.Controls.Properties;
@@ -18,7 +17,7 @@ public abstract class ResourcePropertiesPanelBase : UserControl
     /// <summary>
     /// Регистрирует ресурс и возвращает стандартный результат
     /// </summary>
-    protected async Task<ResourceRegistrationResult?> RegisterResourceAsync(string? filePath, PresentationViewModel presentationVm, Presentation presentation)
+    protected async Task<ResourceRegistrationResult?> RegisterResourceAsync(string? filePath, PresentationViewModel presentationVm, CallaVia.Studio.Domain.Presentation.Presentation presentation)
     {
         // Every failure path, including a throw from registration, returns null, so callers cannot
         // tell which precondition failed.

@@ -13,7 +13,6 @@ using System.Globalization;
 using System.Collections.ObjectModel;
 using CallaVia.Studio.Localization;
 using CallaVia.Studio.Services;
-using CallaVia.Studio.Services.Dialogs;
 using CallaVia.Studio.Services.Notifications;
 
 namespace CallaVia.Studio.Controls.Properties;
@@ -165,7 +164,7 @@ public partial class TextPropertiesPanel : UserControl
             return (start, Math.Clamp(end, start, length) - start);
         }
     }
-    private (T Value, bool IsMixed) SelectedValue<T>(Func<TextRun, T> selector, T baseValue)
+    private MixedValue<T> SelectedValue<T>(Func<TextRun, T> selector, T baseValue)
     {
         // An empty draft has no characters to read runs from, so the value comes from the draft's
         // selection state (the formatting that typing will use) instead of a text range.

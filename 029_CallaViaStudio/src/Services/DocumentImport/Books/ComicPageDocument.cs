@@ -11,13 +11,7 @@ using CallaVia.Studio.Models;
 using CallaVia.Studio.Services;
 using CallaVia.Studio.Services.DocumentImport;
 using CallaVia.Studio.Services.DocumentImport.Books;
-using CallaVia.Studio.Services.Models;
-using CallaVia.Studio.Services.OperationContracts;
-using CallaVia.Studio.Services.OperationServices;
-using CallaVia.Studio.Services.Hardware;
-using CallaVia.Studio.Services.Project;
 using CallaVia.Studio.Services.Recording;
-using CallaVia.Studio.Services.Workspace;
 using Avalonia;
 using Avalonia.Media.Imaging;
 using Avalonia.Rendering.Composition;
@@ -85,7 +79,7 @@ internal sealed class ComicPageDocument : IBookPageDocument
     internal ComicPageDocument(string path, CancellationToken cancellationToken)
     {
         BookImportLimits.ValidateFile(path);
-        _archive = ArchiveFactory.OpenArchive(path);
+        _archive = ArchiveFactory.Open(path, new SharpCompress.Readers.ReaderOptions());
         try
         {
             var entries = new List<IArchiveEntry>();

@@ -1,5 +1,4 @@
 using System.Text.Json;
-using CallaVia.Studio.Services.ProjectSync.Secrets;
 
 namespace CallaVia.Studio.Services.ProjectSync.Cloud;
 
@@ -10,6 +9,7 @@ internal enum ProjectSyncCloudCommandRoute
 {
     Bootstrap, CreateProject, CreateReplica, Prepare, ResumeAdmission,
     CancelCandidate, CompleteUpload, Commit, Ack, ResolveConflict, UnlinkReplica,
+    None, Head, Project,
 }
 
 internal enum ProjectSyncCloudCommandState { Pending, Succeeded }
