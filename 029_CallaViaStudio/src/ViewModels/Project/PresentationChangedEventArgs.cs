@@ -8,8 +8,8 @@ namespace CallaVia.Studio.ViewModels.Project;
 /// Carries the project being replaced and its replacement, so handlers can detach from the old one
 /// and attach to the new one.
 /// </summary>
-public class PresentationChangedEventArgs(Project oldPresentation, Project newPresentation) : EventArgs
+public class PresentationChangedEventArgs(Domain.Project.Project? oldPresentation, Domain.Project.Project? newPresentation) : EventArgs
 {
-    public Project OldPresentation { get; } = oldPresentation;
-    public Project NewPresentation { get; } = newPresentation;
+    public Domain.Project.Project? OldPresentation { get; } = oldPresentation;
+    public Domain.Project.Project? NewPresentation { get; } = newPresentation;
 }
