@@ -57,4 +57,8 @@ public abstract class CanvasCommandBase : IUndoRedoCommand
         // Callers must check CanMergeWith first; the base class has nothing to merge.
         throw new NotSupportedException();
     }
+
+    public virtual void Dispose()
+    {
+    }
 }

@@ -63,6 +63,31 @@ internal sealed class CompletedVectorEraseCommand : SceneCommandBase, IAffectsSc
     private readonly IElementSnapshot[] _afterRetained;
     private List<AnimationEntryDto>? _originalAnimations;
     private bool _disposed;
+
+    /// <summary>
+    /// Takes ownership of both snapshot arrays: <paramref name="before"/> runs parallel to
+    /// <paramref name="affected"/>, <paramref name="afterRetained"/> to <paramref name="retained"/>.
+    /// </summary>
+    internal CompletedVectorEraseCommand(
+        Scene scene,
+        IReadOnlyList<SceneElement> affected,
+        IElementSnapshot[] before,
+        IReadOnlyList<SceneElement> retained,
+        IElementSnapshot[] afterRetained,
+        IReadOnlyList<SceneElement> removed,
+        IReadOnlyList<SceneElement> originalSceneElements,
+        List<AnimationEntryDto>? originalAnimations)
+        : base(scene, "Стереть")
+    {
+        _affectedElements = affected;
+        _before = before;
+        _retainedElements = retained;
+        _afterRetained = afterRetained;
+        _removedElements = removed;
+        _originalSceneElements = originalSceneElements;
+        _originalAnimations = originalAnimations;
+    }
+
     public IReadOnlyList<SceneElement> AffectedElements => _affectedElements;
     public override long EstimatedRetainedBytes
     {

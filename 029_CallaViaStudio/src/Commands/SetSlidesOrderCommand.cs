@@ -24,7 +24,7 @@ public sealed class SetSlidesOrderCommand(
 	/// </summary>
 	private readonly Scene? _active = project.CurrentScene;
 	private readonly SlideSelectionModel? _selection = selection;
-	private readonly Guid[] _selected = [.. selection?.SelectedSceneIds ?? []];
+	private readonly Guid[] _selected = [.. selection?.SelectedSceneIds ?? (IReadOnlyCollection<Guid>)Array.Empty<Guid>()];
 
 	public string Description { get; } = description;
 	public DateTime Timestamp { get; } = DateTime.UtcNow;

@@ -41,14 +41,14 @@ internal sealed class SlideCollectionChangeCommand(
 	/// An explicit previous selection wins over the live selection, which may already reflect the
 	/// change.
 	/// </summary>
-	private readonly Guid[] _beforeSelection = [.. previousSelection ?? selection?.SelectedSceneIds ?? []];
+	private readonly Guid[] _beforeSelection = [.. previousSelection ?? selection?.SelectedSceneIds ?? (IReadOnlyCollection<Guid>)Array.Empty<Guid>()];
 	/// <summary>
 	/// If the change inserted scenes (duplicate, or undo of delete), they become the selection;
 	/// otherwise the prior selection is kept minus ids no longer present.
 	/// </summary>
 	private readonly Guid[] _afterSelection = after.Except(before).ToArray() is { Length: > 0 } inserted
 		? [.. inserted.Select(scene => scene.Metadata.Id)]
-		: [.. (previousSelection ?? selection?.SelectedSceneIds ?? [])
+		: [.. (previousSelection ?? selection?.SelectedSceneIds ?? (IReadOnlyCollection<Guid>)Array.Empty<Guid>())
 			.Where(id => after.Any(scene => scene.Metadata.Id == id))];
 	private Action<bool>? _validateBeforeFirstCommit = validateBeforeFirstCommit;
 	private readonly string? _beforeTeleprompterText = beforeTeleprompterText;

@@ -441,6 +441,19 @@ public sealed partial class AnimationPlaybackController : INotifyPropertyChanged
         return true;
     }
 
+    /// <summary>
+    /// True while a step press still has something to do: a paused media action on the current
+    /// click, or a later click boundary in the Entry phase.
+    /// </summary>
+    public bool HasPendingClickSteps =>
+        !_disposed && _animationsEnabled &&
+        _subscribedScheduleScene is { } scene &&
+        Phase is not (AnimationPhase.Exit or AnimationPhase.Emphasis) &&
+        (_sequenceMediaActions.HasPausedAction(scene, PlaybackState.ReleasedClickOrdinal) ||
+            scene.AnimationStore.Schedule.GetNextClickBoundary(
+                AnimationPhase.Entry,
+                _pendingEntryStartTimer is null ? PlaybackState.ReleasedClickOrdinal : _deferredClickOrdinal) is not null);
+
     public bool HasReleasedClickSteps =>
         !_disposed && _animationsEnabled &&
         (_deferredClickOrdinal > 0 ||
@@ -517,7 +530,7 @@ public sealed partial class AnimationPlaybackController : INotifyPropertyChanged
         }
 
         var model = scene.AnimationStore.Schedule;
-        SequenceClickEntry? matchedSchedule = null;
+        EntrySchedule? matchedSchedule = null;
         AnimationPhase phase = AnimationPhase.Entry;
         var state = CapturePlaybackState() with { IsInteractionRunning = false };
         var option = entry.Interaction;
@@ -1067,7 +1080,7 @@ public sealed partial class AnimationPlaybackController : INotifyPropertyChanged
             return;
         }
         _sequenceMediaActions.Apply(
-            _subscribedScheduleScene, PlaybackState, resetActions: false);
+            _subscribedScheduleScene, PlaybackState, restart: false);
         Notify(nameof(HasPendingClickSteps));
     }
 
@@ -1077,7 +1090,7 @@ public sealed partial class AnimationPlaybackController : INotifyPropertyChanged
         var snapshot = _sceneClock.ReadPlayback();
         var state = PlaybackState with
         {
-            Position = snapshot.Time,
+            Position = snapshot.ClockTime,
             InteractionPosition = snapshot.InteractionTime
         };
         var runs = state.InteractiveRuns;
@@ -1503,8 +1516,8 @@ public sealed partial class AnimationPlaybackController : INotifyPropertyChanged
     internal void UpdatePlayback()
     {
         var snapshot = _sceneClock.ReadPlayback();
-        var state = snapshot.Snapshot ?? PlaybackState;
-        var position = snapshot.Time;
+        var state = snapshot.State ?? PlaybackState;
+        var position = snapshot.ClockTime;
         if (state.IsInteractionRunning &&
             !HasActiveInteractiveRuns(state, snapshot.InteractionTime))
         {

@@ -10,6 +10,7 @@ using CallaVia.Studio.Domain.Audio;
 using CallaVia.Studio.Domain.Project;
 using CallaVia.Studio.Serialization;
 using CallaVia.Studio.UI.Serialization;
+using CallaVia.Studio.Commands;
 
 #pragma warning disable CS1591
 namespace CallaVia.Studio.Services;
@@ -36,6 +37,39 @@ public sealed class ElementTransferService
     /// <summary>Application-default service using the concrete editor serializer and factory.</summary>
     public static ElementTransferService Default { get; } =
         new(new UIElementSerializer(), new UIElementFactory());
+
+    /// <summary>
+    /// Packs <paramref name="elements"/> of <paramref name="scene"/> with their animation entries
+    /// and the audio buses they route to; an element without its own resource base path takes
+    /// <paramref name="resourceBasePath"/>.
+    /// </summary>
+    public ElementTransferPackage Capture(
+        AudioRoutingConfiguration routing,
+        Scene scene,
+        IReadOnlyList<SceneElement> elements,
+        string? resourceBasePath)
+    {
+        ArgumentNullException.ThrowIfNull(routing);
+        ArgumentNullException.ThrowIfNull(scene);
+        ArgumentNullException.ThrowIfNull(elements);
+        var size = scene.Metadata.Size;
+        var serializer = CreateSerializer(size);
+        var items = elements
+            .Select(element => new ElementTransferItem(
+                serializer.SerializeElement(element),
+                GetResourceBasePath(element) ?? resourceBasePath ?? string.Empty))
+            .ToList();
+        var animations = CanonicalizeAnimations(
+            AnimationUndoSnapshot.CaptureForElements(scene, elements.Select(element => element.Id)));
+        return new ElementTransferPackage(
+            PackageKind,
+            CurrentVersion,
+            size.Width,
+            size.Height,
+            items,
+            animations,
+            AudioRoutingTransfer.Capture(routing, elements));
+    }
 
     public string Serialize(ElementTransferPackage package)
     {

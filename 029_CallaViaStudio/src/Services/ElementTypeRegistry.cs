@@ -6,6 +6,8 @@ using CallaVia.Studio.Domain;
 using CallaVia.Studio.Domain.Elements;
 using CallaVia.Studio.Domain.Resources;
 using CallaVia.Studio.Engine.SceneGraph;
+using CallaVia.Studio.Handlers;
+using CallaVia.Studio.Services.Handlers;
 
 namespace CallaVia.Studio.Services;
 

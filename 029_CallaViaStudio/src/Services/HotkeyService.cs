@@ -33,7 +33,7 @@ public class KeyBindingDto
 
     public KeyBindingDto() { }
 
-    public KeyBindingDto(KeyBinding binding)
+    public KeyBindingDto(Models.KeyBinding binding)
     {
         Action = binding.Action.ToString();
         InputType = binding.InputType.ToString();
@@ -48,7 +48,7 @@ public class KeyBindingDto
     /// Returns null when any field fails to parse, so callers can drop stale or hand-edited entries
     /// instead of failing the whole load.
     /// </summary>
-    public KeyBinding? ToKeyBinding()
+    public Models.KeyBinding? ToKeyBinding()
     {
         // TryParse accepts numeric strings such as "99", so IsDefined is needed to reject scopes
         // outside the enum. Bindings for ToggleTeleprompter are always discarded.
@@ -70,7 +70,7 @@ public class KeyBindingDto
         if (inputType == Models.InputType.Mouse)
         {
             return Enum.TryParse<MouseInput>(MouseButton, out var mouseButton)
-                ? new KeyBinding(action, mouseButton, modifiers)
+                ? new Models.KeyBinding(action, mouseButton, modifiers)
                 {
                     IsEnabled = IsEnabled,
                     Scope = scope,
@@ -79,7 +79,7 @@ public class KeyBindingDto
         }
 
         return Enum.TryParse<Key>(Key, out var key)
-            ? new KeyBinding(action, key, modifiers)
+            ? new Models.KeyBinding(action, key, modifiers)
             {
                 IsEnabled = IsEnabled,
                 Scope = scope,

@@ -22,7 +22,7 @@ public interface IKeyBindingService
     /// Registers a new key binding.
     /// </summary>
     /// <param name="binding">The key binding to register.</param>
-    void RegisterBinding(KeyBinding binding);
+    void RegisterBinding(Models.KeyBinding binding);
 
     /// <summary>
     /// Unregisters a key binding for the specified action.
@@ -94,20 +94,20 @@ public interface IKeyBindingService
     /// </summary>
     /// <param name="action">The action to look up.</param>
     /// <returns>The key binding or null if not found.</returns>
-    KeyBinding? GetBinding(KeyBindingAction action);
+    Models.KeyBinding? GetBinding(KeyBindingAction action);
 
     /// <summary>
     /// Gets all registered key bindings.
     /// </summary>
     /// <returns>A collection of all registered bindings.</returns>
-    IEnumerable<KeyBinding> GetAllBindings();
+    IEnumerable<Models.KeyBinding> GetAllBindings();
 
     /// <summary>
     /// Gets all registered key bindings for a specific action.
     /// </summary>
     /// <param name="action">The action to look up.</param>
     /// <returns>A collection of bindings that trigger the action.</returns>
-    IEnumerable<KeyBinding> GetBindingsForAction(KeyBindingAction action);
+    IEnumerable<Models.KeyBinding> GetBindingsForAction(KeyBindingAction action);
 
     /// <summary>
     /// Checks if a key combination is already bound to any action.

@@ -22,7 +22,7 @@ public class KeyBindingService : IKeyBindingService
     /// Every read and write of the list goes through _lock. Events are always raised after the lock
     /// is released, so handlers never run while the list is held.
     /// </summary>
-    private readonly List<KeyBinding> _bindings = [];
+    private readonly List<Models.KeyBinding> _bindings = [];
     private readonly Lock _lock = new();
 
     /// <summary>Fires when a key or mouse binding triggers an action.</summary>
@@ -45,7 +45,7 @@ public class KeyBindingService : IKeyBindingService
     /// <summary>Registers a new key binding. The teleprompter toggle cannot be registered.</summary>
     /// <exception cref="ArgumentNullException"><paramref name="binding"/> is null.</exception>
     /// <exception cref="ArgumentOutOfRangeException">The binding targets the teleprompter toggle.</exception>
-    public void RegisterBinding(KeyBinding binding)
+    public void RegisterBinding(Models.KeyBinding binding)
     {
         // The teleprompter toggle is rejected on every path that adds a binding (register, add,
         // import, migration placeholders), so it can never be dispatched from a chord.
@@ -84,53 +84,53 @@ public class KeyBindingService : IKeyBindingService
             _bindings.Clear();
 
             // Navigation
-            _bindings.Add(new KeyBinding(KeyBindingAction.NextSlide, Key.Right));
-            _bindings.Add(new KeyBinding(KeyBindingAction.PreviousSlide, Key.Left));
-            _bindings.Add(new KeyBinding(KeyBindingAction.NextSlide, Key.PageDown));
-            _bindings.Add(new KeyBinding(KeyBindingAction.PreviousSlide, Key.PageUp));
+            _bindings.Add(new Models.KeyBinding(KeyBindingAction.NextSlide, Key.Right));
+            _bindings.Add(new Models.KeyBinding(KeyBindingAction.PreviousSlide, Key.Left));
+            _bindings.Add(new Models.KeyBinding(KeyBindingAction.NextSlide, Key.PageDown));
+            _bindings.Add(new Models.KeyBinding(KeyBindingAction.PreviousSlide, Key.PageUp));
 
             // Recording
-            _bindings.Add(new KeyBinding(KeyBindingAction.StartStopRecording, Key.R, KeyModifiers.Control));
+            _bindings.Add(new Models.KeyBinding(KeyBindingAction.StartStopRecording, Key.R, KeyModifiers.Control));
 
             // Studio Mode
-            _bindings.Add(new KeyBinding(KeyBindingAction.ToggleStudioMode, Key.F1));
-            _bindings.Add(new KeyBinding(KeyBindingAction.ToggleStudioMode, Key.F5, KeyModifiers.Shift));
-            _bindings.Add(new KeyBinding(KeyBindingAction.ToggleStudioMode, Key.Enter,
+            _bindings.Add(new Models.KeyBinding(KeyBindingAction.ToggleStudioMode, Key.F1));
+            _bindings.Add(new Models.KeyBinding(KeyBindingAction.ToggleStudioMode, Key.F5, KeyModifiers.Shift));
+            _bindings.Add(new Models.KeyBinding(KeyBindingAction.ToggleStudioMode, Key.Enter,
                 KeyModifiers.Alt));
             // Studio Mode bindings are subject to shadowing. If an enabled binding for another
             // action is equal to one of these, the Studio binding is skipped at dispatch and in
             // conflict checks.
-            _bindings.Add(new KeyBinding(KeyBindingAction.ExitStudioMode, Key.Escape));
+            _bindings.Add(new Models.KeyBinding(KeyBindingAction.ExitStudioMode, Key.Escape));
 
             // Teleprompter
-            _bindings.Add(new KeyBinding(KeyBindingAction.ToggleTeleprompterPlayback, Key.F2, KeyModifiers.Shift));
+            _bindings.Add(new Models.KeyBinding(KeyBindingAction.ToggleTeleprompterPlayback, Key.F2, KeyModifiers.Shift));
 
             // Drawing tools
-            _bindings.Add(new KeyBinding(KeyBindingAction.SelectSelectionTool, Key.V));
-            _bindings.Add(new KeyBinding(KeyBindingAction.SelectInteractTool, Key.H));
-            _bindings.Add(new KeyBinding(KeyBindingAction.SelectEraserTool, Key.E));
-            _bindings.Add(new KeyBinding(KeyBindingAction.SelectDrawingTool, Key.D));
-            _bindings.Add(new KeyBinding(KeyBindingAction.SelectLineTool, Key.L));
+            _bindings.Add(new Models.KeyBinding(KeyBindingAction.SelectSelectionTool, Key.V));
+            _bindings.Add(new Models.KeyBinding(KeyBindingAction.SelectInteractTool, Key.H));
+            _bindings.Add(new Models.KeyBinding(KeyBindingAction.SelectEraserTool, Key.E));
+            _bindings.Add(new Models.KeyBinding(KeyBindingAction.SelectDrawingTool, Key.D));
+            _bindings.Add(new Models.KeyBinding(KeyBindingAction.SelectLineTool, Key.L));
             // Plain R and Ctrl+R (Cmd+R on macOS) are different chords, so the rectangle tool and
             // recording do not collide.
-            _bindings.Add(new KeyBinding(KeyBindingAction.SelectRectangleTool, Key.R));
+            _bindings.Add(new Models.KeyBinding(KeyBindingAction.SelectRectangleTool, Key.R));
 
             // Thickness
-            _bindings.Add(new KeyBinding(KeyBindingAction.DecreaseThickness, Key.OemOpenBrackets));
-            _bindings.Add(new KeyBinding(KeyBindingAction.IncreaseThickness, Key.OemCloseBrackets));
+            _bindings.Add(new Models.KeyBinding(KeyBindingAction.DecreaseThickness, Key.OemOpenBrackets));
+            _bindings.Add(new Models.KeyBinding(KeyBindingAction.IncreaseThickness, Key.OemCloseBrackets));
 
             // Projection
-            _bindings.Add(new KeyBinding(KeyBindingAction.ToggleProjection, Key.F5));
+            _bindings.Add(new Models.KeyBinding(KeyBindingAction.ToggleProjection, Key.F5));
 
             // Settings (Ctrl+Comma is the customary "preferences" shortcut).
-            _bindings.Add(new KeyBinding(KeyBindingAction.OpenSettings, Key.OemComma, KeyModifiers.Control));
+            _bindings.Add(new Models.KeyBinding(KeyBindingAction.OpenSettings, Key.OemComma, KeyModifiers.Control));
 
             // File operations
-            _bindings.Add(new KeyBinding(KeyBindingAction.NewPresentation, Key.N, KeyModifiers.Control));
-            _bindings.Add(new KeyBinding(KeyBindingAction.OpenPresentation, Key.O, KeyModifiers.Control));
-            _bindings.Add(new KeyBinding(KeyBindingAction.ClosePresentation, Key.W, KeyModifiers.Control));
-            _bindings.Add(new KeyBinding(KeyBindingAction.SavePresentation, Key.S, KeyModifiers.Control));
-            _bindings.Add(new KeyBinding(KeyBindingAction.SavePresentationAs, Key.S,
+            _bindings.Add(new Models.KeyBinding(KeyBindingAction.NewPresentation, Key.N, KeyModifiers.Control));
+            _bindings.Add(new Models.KeyBinding(KeyBindingAction.OpenPresentation, Key.O, KeyModifiers.Control));
+            _bindings.Add(new Models.KeyBinding(KeyBindingAction.ClosePresentation, Key.W, KeyModifiers.Control));
+            _bindings.Add(new Models.KeyBinding(KeyBindingAction.SavePresentation, Key.S, KeyModifiers.Control));
+            _bindings.Add(new Models.KeyBinding(KeyBindingAction.SavePresentationAs, Key.S,
                 KeyModifiers.Control | KeyModifiers.Shift));
 
             // macOS uses Cmd instead of Ctrl: swap Control for Meta on every Control binding.
@@ -140,7 +140,7 @@ public class KeyBindingService : IKeyBindingService
                 // the list. It runs only here, not when loading or importing, because stored
                 // chords already carry the platform modifier. For example, Control|Shift on SaveAs
                 // becomes Meta|Shift.
-                foreach (KeyBinding binding in _bindings)
+                foreach (Models.KeyBinding binding in _bindings)
                 {
                     if (binding.Modifiers.HasFlag(KeyModifiers.Control))
                     {
@@ -178,7 +178,7 @@ public class KeyBindingService : IKeyBindingService
 
             // The first matching binding in list order wins. Later bindings on the same chord and
             // scope never fire.
-            foreach (KeyBinding binding in _bindings)
+            foreach (Models.KeyBinding binding in _bindings)
             {
                 if (binding.Scope == scope && binding.Matches(key, modifiers) && !IsShadowedStudioBinding(binding))
                 {
@@ -264,7 +264,7 @@ public class KeyBindingService : IKeyBindingService
             // Every keyboard binding with this exact action, key and modifiers is updated, not
             // just the first. Modifiers must match exactly, so on macOS the stored chord uses Meta
             // rather than Control.
-            foreach (KeyBinding binding in _bindings
+            foreach (Models.KeyBinding binding in _bindings
                 .Where(binding =>
                     binding.Action == action
                     && binding.InputType == InputType.Keyboard
@@ -284,7 +284,7 @@ public class KeyBindingService : IKeyBindingService
     /// KeyBinding.Equals against enabled bindings of any other action, so a disabled competitor
     /// never shadows.
     /// </summary>
-    private bool IsShadowedStudioBinding(KeyBinding binding)
+    private bool IsShadowedStudioBinding(Models.KeyBinding binding)
     {
         if (binding.Action is not (KeyBindingAction.ToggleStudioMode
             or KeyBindingAction.ExitStudioMode))
@@ -294,7 +294,7 @@ public class KeyBindingService : IKeyBindingService
 
         // This scans the whole list on each call. The callers run it once per candidate binding,
         // so dispatch cost grows with the square of the list size.
-        foreach (KeyBinding other in _bindings)
+        foreach (Models.KeyBinding other in _bindings)
         {
             if (other.IsEnabled
                 && other.Action is not (KeyBindingAction.ToggleStudioMode
@@ -327,7 +327,7 @@ public class KeyBindingService : IKeyBindingService
 
     /// <summary>Returns the binding for a specific action, or null.</summary>
     /// <param name="action">The action to query.</param>
-    public KeyBinding? GetBinding(KeyBindingAction action)
+    public Models.KeyBinding? GetBinding(KeyBindingAction action)
     {
         lock (_lock)
         {
@@ -338,7 +338,7 @@ public class KeyBindingService : IKeyBindingService
     }
 
     /// <summary>Returns a snapshot of all current bindings (for Settings UI).</summary>
-    public IEnumerable<KeyBinding> GetAllBindings()
+    public IEnumerable<Models.KeyBinding> GetAllBindings()
     {
         lock (_lock)
         {
@@ -350,7 +350,7 @@ public class KeyBindingService : IKeyBindingService
 
     /// <summary>Returns all bindings for a specific action (for Settings UI).</summary>
     /// <param name="action">The action to filter by.</param>
-    public IEnumerable<KeyBinding> GetBindingsForAction(KeyBindingAction action)
+    public IEnumerable<Models.KeyBinding> GetBindingsForAction(KeyBindingAction action)
     {
         lock (_lock)
         {
@@ -418,7 +418,7 @@ public class KeyBindingService : IKeyBindingService
         {
             // Mouse dispatch only considers Application-scope bindings and performs no Global
             // reservation check.
-            foreach (KeyBinding binding in _bindings)
+            foreach (Models.KeyBinding binding in _bindings)
             {
                 if (binding.Scope == KeyBindingScope.Application
                     && binding.MatchesMouse(mouseButton, modifiers)
@@ -452,7 +452,7 @@ public class KeyBindingService : IKeyBindingService
         {
             // Only the first exact match is changed. If duplicates exist, the others keep the old
             // chord. The new chord is not checked against HasConflict here.
-            KeyBinding? binding = _bindings.FirstOrDefault(b =>
+            Models.KeyBinding? binding = _bindings.FirstOrDefault(b =>
                 b.Action == action
                 && b.InputType == InputType.Keyboard
                 && b.Key == oldKey
@@ -485,7 +485,7 @@ public class KeyBindingService : IKeyBindingService
     {
         lock (_lock)
         {
-            KeyBinding? binding = _bindings.FirstOrDefault(b =>
+            Models.KeyBinding? binding = _bindings.FirstOrDefault(b =>
                 b.Action == action
                 && b.InputType == InputType.Mouse
                 && b.MouseButton == oldButton
@@ -521,7 +521,7 @@ public class KeyBindingService : IKeyBindingService
                     && b.Key == key
                     && b.Modifiers == modifiers))
             {
-                _bindings.Add(new KeyBinding(action, key, modifiers));
+                _bindings.Add(new Models.KeyBinding(action, key, modifiers));
                 changed = true;
             }
         }
@@ -554,7 +554,7 @@ public class KeyBindingService : IKeyBindingService
                     && b.MouseButton == mouseButton
                     && b.Modifiers == modifiers))
             {
-                _bindings.Add(new KeyBinding(action, mouseButton, modifiers));
+                _bindings.Add(new Models.KeyBinding(action, mouseButton, modifiers));
                 changed = true;
             }
         }
@@ -617,7 +617,7 @@ public class KeyBindingService : IKeyBindingService
         lock (_lock)
         {
             // Only the first exact match is toggled.
-            KeyBinding? binding = _bindings.FirstOrDefault(b =>
+            Models.KeyBinding? binding = _bindings.FirstOrDefault(b =>
                 b.Action == action
                 && b.InputType == InputType.Keyboard
                 && b.Key == key
@@ -641,7 +641,7 @@ public class KeyBindingService : IKeyBindingService
     {
         lock (_lock)
         {
-            KeyBinding? binding = _bindings.FirstOrDefault(b =>
+            Models.KeyBinding? binding = _bindings.FirstOrDefault(b =>
                 b.Action == action
                 && b.InputType == InputType.Mouse
                 && b.MouseButton == mouseButton
@@ -693,7 +693,7 @@ public class KeyBindingService : IKeyBindingService
             _bindings.Clear();
             foreach (KeyBindingDto dto in settings.KeyBindings)
             {
-                KeyBinding? binding = dto.ToKeyBinding();
+                Models.KeyBinding? binding = dto.ToKeyBinding();
                 if (binding is not null)
                 {
                     _bindings.Add(binding);
@@ -752,7 +752,7 @@ public class KeyBindingService : IKeyBindingService
             return;
         }
 
-        _bindings.Add(new KeyBinding(action, key, modifier));
+        _bindings.Add(new Models.KeyBinding(action, key, modifier));
     }
 
     private void AddMissingUnassignedBindings()
@@ -764,7 +764,7 @@ public class KeyBindingService : IKeyBindingService
         {
             if (action != KeyBindingAction.ToggleTeleprompter && !existing.Contains(action))
             {
-                _bindings.Add(new KeyBinding(action, Key.None));
+                _bindings.Add(new Models.KeyBinding(action, Key.None));
             }
         }
     }
@@ -778,7 +778,7 @@ public class KeyBindingService : IKeyBindingService
         var list = new List<Dictionary<string, object?>>();
         lock (_lock)
         {
-            foreach (KeyBinding binding in _bindings)
+            foreach (Models.KeyBinding binding in _bindings)
             {
                 // Enums are written by name, and flag combinations are written as comma-separated
                 // names. LoadBindingsAsync reads them back with Enum.TryParse.
@@ -823,7 +823,7 @@ public class KeyBindingService : IKeyBindingService
 
         // The replacement list is built in full before the lock is taken, so a half-parsed file
         // never becomes visible. A valid empty array clears every binding.
-        var newBindings = new List<KeyBinding>();
+        var newBindings = new List<Models.KeyBinding>();
         foreach (Dictionary<string, JsonElement> item in data)
         {
             // Any entry with a bad or missing field is skipped on its own, and the rest of the
@@ -870,7 +870,7 @@ public class KeyBindingService : IKeyBindingService
                 continue;
             }
 
-            newBindings.Add(new KeyBinding(action, key, modifiers)
+            newBindings.Add(new Models.KeyBinding(action, key, modifiers)
             {
                 Scope = scope,
                 InputType = inputType,

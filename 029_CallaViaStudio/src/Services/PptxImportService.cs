@@ -27,7 +27,7 @@ namespace CallaVia.Studio.Services
             string pptxFilePath,
             string tempResourcesPath,
             PdfImportSettings settings,
-            IProgress<(int CurrentPage, int TotalPages)>? progress = null,
+            IProgress<(int current, int total)>? progress = null,
             CancellationToken cancellationToken = default)
         {
             // Font names are compared case-insensitively, so the same family spelled with
@@ -47,7 +47,7 @@ namespace CallaVia.Studio.Services
             string pptxFilePath,
             string tempResourcesPath,
             int dpi = 200,
-            IProgress<(int CurrentPage, int TotalPages)>? progress = null,
+            IProgress<(int current, int total)>? progress = null,
             CancellationToken cancellationToken = default)
         {
             // Validation runs outside the try block, so its ArgumentException reaches the caller

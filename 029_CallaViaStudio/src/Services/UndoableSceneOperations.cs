@@ -289,6 +289,34 @@ public sealed partial class UndoableSceneOperations(
 		ApplyLayerOrder((IReadOnlyList<SceneElement>)scene.Elements, elements, moveToFront);
 	}
 
+	/// <summary>
+	/// Moves <paramref name="elements"/> above (or below) every other item of
+	/// <paramref name="list"/>, keeping their relative order, as one layer-order command.
+	/// </summary>
+	private void ApplyLayerOrder(IReadOnlyList<SceneElement> list, IReadOnlyList<SceneElement> elements, bool moveToFront)
+	{
+		var moved = elements.Where(list.Contains).Distinct().ToHashSet();
+		if (moved.Count == 0) return;
+		var bottomToTop = ElementLayerOrder.TopToBottom(list).Reverse().ToList();
+		var rest = bottomToTop.Where(element => !moved.Contains(element));
+		var picked = bottomToTop.Where(moved.Contains);
+		var ordered = (moveToFront ? rest.Concat(picked) : picked.Concat(rest)).ToList();
+		// Nothing to do when the order and the z-indices already match.
+		if (ordered.Select((element, index) => element.ZIndex == index).All(same => same)) return;
+		_manager.ExecuteCommand(new Commands.SetElementsLayerOrderCommand(
+			ordered, moveToFront ? "На передний план" : "На задний план"));
+	}
+
+	/// <inheritdoc />
+	public void MoveElementsToScene(Scene source, Scene target, IReadOnlyList<SceneElement> elements)
+	{
+		ArgumentNullException.ThrowIfNull(source);
+		ArgumentNullException.ThrowIfNull(target);
+		ArgumentNullException.ThrowIfNull(elements);
+		if (elements.Count == 0) return;
+		_manager.ExecuteCommand(new Commands.MoveElementsToSceneCommand(source, target, elements));
+	}
+
 	public IReadOnlyList<SceneElement> DuplicateElements(
 		AudioRoutingConfiguration routing,
 		Scene scene,

@@ -8,7 +8,7 @@ namespace CallaVia.Studio.ViewModels;
 /// </summary>
 public sealed record StudioDisplayOption(string Id, string DisplayName, int Width, int Height, bool IsPrimary);
 public sealed record TouchCalibrationLaunchRequest(
-    Monitor TargetMonitor, int Columns, int Rows, string? BackgroundCameraDeviceId);
+    CallaVia.Studio.Camera.Monitor TargetMonitor, int Columns, int Rows, string? BackgroundCameraDeviceId);
 /// <summary>
 /// Devices default to available unless a caller says otherwise.
 /// </summary>

@@ -21,15 +21,15 @@ public sealed class WorkstationSettingsViewModel : BaseViewModel
     private bool _isSystemTouchIsolationEnabled;
     private bool _isSystemTouchChangeInProgress;
     private bool _hasSystemTouchChangeError;
-    private static CalibrationSurfaceDescriptor? CreateCurrentSurfaceDescriptor(Monitor monitor)
+    private static CalibrationSurfaceDescriptor? CreateCurrentSurfaceDescriptor(CallaVia.Studio.Camera.Monitor monitor)
         => CalibrationSurfaceDescriptorFactory.TryCreate(monitor, (Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.MainWindow?.Screens, out var descriptor)
             ? descriptor
             : null;
-    private readonly Func<Monitor, CalibrationSurfaceDescriptor?> _surfaceDescriptorProvider;
+    private readonly Func<CallaVia.Studio.Camera.Monitor, CalibrationSurfaceDescriptor?> _surfaceDescriptorProvider;
     private StudioDisplayOption? _selectedStudioDisplay;
     private StudioDisplayOption? _selectedCalibrationDisplay;
-    private readonly Dictionary<string, Monitor> _studioMonitorsById = new(StringComparer.OrdinalIgnoreCase);
-    private Monitor? _resolvedStudioMonitor;
+    private readonly Dictionary<string, CallaVia.Studio.Camera.Monitor> _studioMonitorsById = new(StringComparer.OrdinalIgnoreCase);
+    private CallaVia.Studio.Camera.Monitor? _resolvedStudioMonitor;
     private StudioDisplayResolutionStatus _resolutionStatus;
     private CalibrationCameraOption? _selectedCalibrationCamera;
     private InputDeviceCaptureTarget _inputDeviceCaptureTarget;
@@ -63,7 +63,7 @@ public sealed class WorkstationSettingsViewModel : BaseViewModel
         AppSettings appSettings,
         ITouchCalibrationService touchCalibrationService,
         IPointerDeviceObservationSource pointerDeviceObservationSource,
-        Func<Monitor, CalibrationSurfaceDescriptor?> surfaceDescriptorProvider,
+        Func<CallaVia.Studio.Camera.Monitor, CalibrationSurfaceDescriptor?> surfaceDescriptorProvider,
         ISystemTouchGate? systemTouchGate = null,
         Func<IReadOnlyCollection<string>>? presentBoardInterfaces = null)
     {
@@ -645,7 +645,7 @@ public sealed class WorkstationSettingsViewModel : BaseViewModel
         });
     }
 
-    private static Dictionary<string, int> CountMonitorIds(IReadOnlyList<Monitor> monitors)
+    private static Dictionary<string, int> CountMonitorIds(IReadOnlyList<CallaVia.Studio.Camera.Monitor> monitors)
     {
         var counts = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
         for (var index = 0; index < monitors.Count; index++)
@@ -1148,7 +1148,7 @@ public sealed class WorkstationSettingsViewModel : BaseViewModel
         Dictionary<string, CalibrationData> TouchCalibrationProfiles,
         string? PendingCalibrationSystemResetMonitorPath,
         StudioDisplayOption? SelectedStudioDisplay,
-        Monitor? ResolvedStudioMonitor,
+        CallaVia.Studio.Camera.Monitor? ResolvedStudioMonitor,
         StudioDisplayResolutionStatus ResolutionStatus);
 
     private enum InputDeviceCaptureTarget

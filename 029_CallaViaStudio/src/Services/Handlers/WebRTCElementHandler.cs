@@ -48,4 +48,20 @@ public class WebRTCElementHandler : IElementTypeHandler
     public void SetProperties(Control control, Dictionary<string, object?> properties)
     {
     }
+
+    // The registry's scene-element side: a WebRTC element is a WebRTC source element that keeps
+    // nothing but its id and bounds, as above.
+    string IElementTypeHandler.TypeName => ElementType;
+
+    Domain.Elements.SceneElement IElementTypeHandler.CreateElement(
+        Dictionary<string, object?> properties, Domain.Rect2D bounds, string? id)
+        => new(id ?? System.Guid.NewGuid().ToString(), Domain.Elements.ElementType.WebRtcSource, bounds,
+            new Domain.Elements.WebRtcSourceProperties());
+
+    Dictionary<string, object?> IElementTypeHandler.GetProperties(Domain.Elements.SceneElement element)
+        => new();
+
+    void IElementTypeHandler.SetProperties(Domain.Elements.SceneElement element, Dictionary<string, object?> properties)
+    {
+    }
 }

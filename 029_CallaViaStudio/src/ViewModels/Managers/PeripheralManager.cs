@@ -17,10 +17,10 @@ public sealed class PeripheralManager : BaseViewModel
             ?? throw new ArgumentNullException(nameof(touchCalibrationService));
     }
 
-    public ObservableCollection<Monitor> AvailableMonitors { get; } = new();
+    public ObservableCollection<CallaVia.Studio.Camera.Monitor> AvailableMonitors { get; } = new();
 
-    private Monitor? _selectedMonitor;
-    public Monitor? SelectedMonitor
+    private CallaVia.Studio.Camera.Monitor? _selectedMonitor;
+    public CallaVia.Studio.Camera.Monitor? SelectedMonitor
     {
         get => _selectedMonitor;
         set => SetProperty(ref _selectedMonitor, value);
@@ -32,7 +32,7 @@ public sealed class PeripheralManager : BaseViewModel
     /// Replaces the whole inventory on each call. With no monitors the collection stays empty and
     /// SelectedMonitor becomes null.
     /// </summary>
-    public IList<Monitor> LoadMonitors()
+    public IList<CallaVia.Studio.Camera.Monitor> LoadMonitors()
     {
         AvailableMonitors.Clear();
 

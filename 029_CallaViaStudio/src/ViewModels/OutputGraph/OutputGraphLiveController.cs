@@ -73,19 +73,19 @@ public sealed class OutputGraphLiveController : IDisposable {
       return OutputNodeLiveState.None;
 
     return kind switch {
-      OutputKind.File =>
+      Domain.Output.OutputKind.File =>
         _fileNodeRecordingIds.TryGetValue(node.Id, out var recId) && _recording.IsRecordingOutputActive(recId)
             ? OutputNodeLiveState.Active
             : _nodeStartFailures.ContainsKey(node.Id) ? OutputNodeLiveState.Failed : OutputNodeLiveState.Available,
-      OutputKind.Rtmp =>
+      Domain.Output.OutputKind.Rtmp =>
         _rtmpNodeStreamingIds.TryGetValue(node.Id, out var result) && _recording.IsStreamingOutputActive(result)
             ? OutputNodeLiveState.Active
             : _nodeStartFailures.ContainsKey(node.Id) ? OutputNodeLiveState.Failed : OutputNodeLiveState.Available,
-      OutputKind.Ndi =>
+      Domain.Output.OutputKind.Ndi =>
         _ndi.IsRunning ? OutputNodeLiveState.Active : OutputNodeLiveState.Available,
-      OutputKind.VirtualCamera =>
+      Domain.Output.OutputKind.VirtualCamera =>
         _vcam.IsRunning ? OutputNodeLiveState.Active : OutputNodeLiveState.Available,
-      OutputKind.Projection =>
+      Domain.Output.OutputKind.Projection =>
         _projection.IsProjectingOnMonitor(ResolveMonitorId(node)) ? OutputNodeLiveState.Active
             : _nodeStartFailures.ContainsKey(node.Id) ? OutputNodeLiveState.Failed : OutputNodeLiveState.Available,
       _ => OutputNodeLiveState.Idle
@@ -107,11 +107,11 @@ public sealed class OutputGraphLiveController : IDisposable {
 
     bool active = GetState(node) == OutputNodeLiveState.Active;
     return kind switch {
-      OutputKind.File => ToggleFile(graph, node, active),
-      OutputKind.Rtmp => ToggleRtmp(graph, node, active),
-      OutputKind.Ndi => ToggleNdi(node, active),
-      OutputKind.VirtualCamera => ToggleVcam(node, active),
-      OutputKind.Projection => ToggleProjection(graph, node),
+      Domain.Output.OutputKind.File => ToggleFile(graph, node, active),
+      Domain.Output.OutputKind.Rtmp => ToggleRtmp(graph, node, active),
+      Domain.Output.OutputKind.Ndi => ToggleNdi(node, active),
+      Domain.Output.OutputKind.VirtualCamera => ToggleVcam(node, active),
+      Domain.Output.OutputKind.Projection => ToggleProjection(graph, node),
       _ => Task.CompletedTask
     };
   }
