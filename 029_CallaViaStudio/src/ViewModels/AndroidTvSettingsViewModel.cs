@@ -9,6 +9,8 @@ using CallaVia.Studio.Localization;
 using CallaVia.Studio.Services;
 using CallaVia.Studio.Services.AndroidTv;
 
+using RelayCommand = CallaVia.Studio.Domain.Presentation.RelayCommand;
+
 namespace CallaVia.Studio.ViewModels;
 
 /// <summary>

@@ -9,6 +9,8 @@ using CallaVia.Studio.Localization;
 using CallaVia.Studio.Services;
 using CallaVia.Studio.Services.LightControl;
 
+using RelayCommand = CallaVia.Studio.Domain.Presentation.RelayCommand;
+
 namespace CallaVia.Studio.ViewModels;
 
 public class LightControlViewModel : BaseViewModel

@@ -9,6 +9,8 @@ using CallaVia.Studio.Engine.Diagnostics;
 using CallaVia.Studio.Localization;
 using CallaVia.Studio.Services.LightControl;
 
+using RelayCommand = CallaVia.Studio.Domain.Presentation.RelayCommand;
+
 namespace CallaVia.Studio.ViewModels;
 
 /// <summary>

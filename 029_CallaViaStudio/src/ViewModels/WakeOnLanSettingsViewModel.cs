@@ -8,6 +8,8 @@ using CallaVia.Studio.Localization;
 using CallaVia.Studio.Services;
 using CallaVia.Studio.Services.WakeOnLan;
 
+using RelayCommand = CallaVia.Studio.Domain.Presentation.RelayCommand;
+
 namespace CallaVia.Studio.ViewModels;
 
 /// <summary>

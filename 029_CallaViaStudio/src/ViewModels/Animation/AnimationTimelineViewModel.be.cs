@@ -1257,6 +1257,19 @@ public sealed partial class AnimationTimelineViewModel : INotifyPropertyChanged,
         return true;
     }
 
+    /// <summary>
+    /// Adds a key at <paramref name="keyTime"/> holding the value the track has there now, with the
+    /// easing of the key before it; -1 when the track has no keys to interpolate between.
+    /// </summary>
+    private static int AddInterpolatedKeyFrame<T>(IUndoableSceneAnimationOperations ops, CallaVia.Studio.Domain.Project.Scene scene, AnimationEntry entry, string path, TimeSpan keyTime)
+    {
+        if (entry.GetTimeline<T>(path) is not { IsEmpty: false } timeline) return -1;
+        var frames = timeline.KeyFrames;
+        var previous = frames.LastOrDefault(frame => frame.KeyTime <= keyTime) ?? frames[0];
+        var value = timeline.Evaluate(keyTime, previous.Value);
+        return ops.AddKeyFrame(scene, entry, path, new KeyFrame<T>(keyTime, value, previous.Easing));
+    }
+
     private sealed record ClipboardKey(int Entry, string Path, Type Type, object Frame, TimeSpan Offset);
 
     public int SelectedKeyFrameCount => SelectedKeys().Count;
