@@ -19,7 +19,7 @@ namespace CallaVia.Studio.ViewModels
     public class GlobalTeleprompterViewModel : INotifyPropertyChanged, IActiveDocumentConsumer
     {
         internal const double BaseScrollPixelsPerSecond = 40.0;
-        private Project? _project;
+        private Domain.Project.Project? _project;
         private string? _legacyGlobalText;
         private Command? _importLegacyTextCommand;
 
@@ -104,7 +104,7 @@ namespace CallaVia.Studio.ViewModels
                 : Text + "\n\n" + _legacyGlobalText!;
         }
 
-        public void BindToProject(Project project)
+        public void BindToProject(Domain.Project.Project project)
         {
             ArgumentNullException.ThrowIfNull(project);
             // Rebinding the same project does nothing and keeps the scroll position and playback.

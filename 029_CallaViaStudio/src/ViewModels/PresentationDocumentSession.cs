@@ -27,7 +27,7 @@ public sealed class PresentationDocumentSession : BaseViewModel,
         Guid sessionId,
         string? filePath,
         string title,
-        Project project,
+        Domain.Project.Project project,
         ProjectStorageContext storageContext,
         Func<string, bool>? externalBusInUse = null,
         bool isNewBlankDocument = false)
@@ -80,7 +80,7 @@ public sealed class PresentationDocumentSession : BaseViewModel,
             SetProperty(ref _title, value);
         }
     }
-    public Project Project { get; }
+    public Domain.Project.Project Project { get; }
     public ProjectStorageContext StorageContext { get; private set; }
     public SlideSelectionModel SlideSelection { get; }
     public UndoServicesBundle UndoServices { get; }
@@ -272,7 +272,7 @@ public sealed class PresentationDocumentSession : BaseViewModel,
             IsClosing));
     }
 
-    private static UndoServicesBundle CreateUndoServices(Project project, Func<string, bool>? externalBusInUse)
+    private static UndoServicesBundle CreateUndoServices(Domain.Project.Project project, Func<string, bool>? externalBusInUse)
     {
         // The history holds at most 100 steps and at most 268435456 bytes, which is 256 MiB.
         var undoManager = new UndoRedoManager(100, 268435456L);

@@ -14,7 +14,7 @@ namespace CallaVia.Studio.ViewModels;
 /// </summary>
 public sealed class SlideSelectionModel : BaseViewModel, IDisposable
 {
-    private readonly Project _project;
+    private readonly Domain.Project.Project _project;
     /// <summary>
     /// The hash set is the source of truth for membership; _orderedSelection is derived from it in
     /// project scene order.
@@ -33,7 +33,7 @@ public sealed class SlideSelectionModel : BaseViewModel, IDisposable
     private bool _isReconcilingProjectMutation;
     private int _isDisposed;
 
-    public SlideSelectionModel(Project project)
+    public SlideSelectionModel(Domain.Project.Project project)
     {
         _project = project ?? throw new ArgumentNullException(nameof(project));
         _readOnlySelection = new ReadOnlyObservableCollection<Guid>(_orderedSelection);

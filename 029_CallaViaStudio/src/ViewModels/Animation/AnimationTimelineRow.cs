@@ -318,7 +318,7 @@ public sealed class AnimationTimelineRow : INotifyPropertyChanged, IDisposable
         // The "" and null names follow the INotifyPropertyChanged convention for "everything
         // changed", so a bulk content update also re-resolves the title. The pattern binds tighter
         // than &&, so the resolver check applies to the whole test.
-        if (!_disposed && e.PropertyName is nameof(TextProperties.Text) or nameof(TextProperties.FriendlyName) or "" or null && _titleResolver is not null)
+        if (!_disposed && e.PropertyName is nameof(TextProperties.Text) or nameof(CameraProperties.FriendlyName) or "" or null && _titleResolver is not null)
         {
             Title = _titleResolver();
         }

@@ -13,7 +13,7 @@ public static class PresetIcons
     public static MaterialIconKind ForPreset(string presetId) => presetId switch
     {
         "fade.in" => MaterialIconKind.AnimationPlay,
-        "fade.out" => MaterialIconKind.AnimationReverse,
+        "fade.out" => MaterialIconKind.RewindOutline,
         "slide.in.bottom" => MaterialIconKind.ArrowUp,
         "slide.in.top" => MaterialIconKind.ArrowDown,
         "slide.in.left" => MaterialIconKind.ArrowRight,
@@ -26,10 +26,10 @@ public static class PresetIcons
         "zoom.out" => MaterialIconKind.MagnifyMinus,
         "pulse.emphasis" => MaterialIconKind.HeartPulse,
         "grow-shrink.emphasis" => MaterialIconKind.MagnifyPlus,
-        "transparency.emphasis" => MaterialIconKind.AnimationReverse,
+        "transparency.emphasis" => MaterialIconKind.RewindOutline,
         "flash.emphasis" => MaterialIconKind.Flash,
         "spin.emphasis" => MaterialIconKind.RotateRight,
-        "none.in" or "none.out" or "none.emphasis" => MaterialIconKind.CursorRestart,
+        "none.in" or "none.out" or "none.emphasis" => MaterialIconKind.Restart,
         _ => MaterialIconKind.Animation,
     };
 }

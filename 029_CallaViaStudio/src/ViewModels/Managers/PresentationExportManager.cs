@@ -19,7 +19,7 @@ public sealed class PresentationExportManager
     /// Only the Pptx exporter is moved onto the thread pool. The other exporters run on the
     /// caller's context, and Pdf and Vlsp report no warnings.
     /// </summary>
-    private static async Task<ExportOutcome> ExportCoreAsync(PresentationExportFormat format, Project project,
+    private static async Task<ExportOutcome> ExportCoreAsync(PresentationExportFormat format, Domain.Project.Project project,
         string outputPath, CancellationToken ct, IProgress<(int scene, int total)> progress, bool compressImages,
         ProjectStorageContext? storageContext)
     {
@@ -51,7 +51,7 @@ public sealed class PresentationExportManager
     private readonly IPresentationExportDialogService _formatDialog;
     private readonly INotificationService _notifications;
     private readonly IFileDialogService _fileDialog;
-    private readonly Func<PresentationExportFormat, Project,
+    private readonly Func<PresentationExportFormat, Domain.Project.Project,
         string, CancellationToken, IProgress<(int scene, int total)>, bool, ProjectStorageContext?, Task<ExportOutcome>> _export;
 
     public PresentationExportManager(IPresentationExportDialogService formatDialog, IFileDialogService fileDialog, INotificationService notifications)
@@ -64,10 +64,10 @@ public sealed class PresentationExportManager
     internal PresentationExportManager(IPresentationExportDialogService formatDialog,
         IFileDialogService fileDialog,
         INotificationService notifications,
-        Func<PresentationExportFormat, Project,
+        Func<PresentationExportFormat, Domain.Project.Project,
             string, CancellationToken, Task<int>> export)
         : this(formatDialog, fileDialog, notifications,
-            new Func<PresentationExportFormat, Project, string, CancellationToken, IProgress<(int scene, int total)>, Task<int>>(
+            new Func<PresentationExportFormat, Domain.Project.Project, string, CancellationToken, IProgress<(int scene, int total)>, Task<int>>(
                 (format, project, path, token, _) => export(format, project, path, token)))
     {
         ArgumentNullException.ThrowIfNull(export);
@@ -80,7 +80,7 @@ public sealed class PresentationExportManager
     internal PresentationExportManager(IPresentationExportDialogService formatDialog,
         IFileDialogService fileDialog,
         INotificationService notifications,
-        Func<PresentationExportFormat, Project,
+        Func<PresentationExportFormat, Domain.Project.Project,
             string, CancellationToken, IProgress<(int scene, int total)>, Task<int>> export)
         : this(formatDialog, fileDialog, notifications,
             async (format, project, path, token, progress, _, _) =>
@@ -92,7 +92,7 @@ public sealed class PresentationExportManager
     private PresentationExportManager(IPresentationExportDialogService formatDialog,
         IFileDialogService fileDialog,
         INotificationService notifications,
-        Func<PresentationExportFormat, Project,
+        Func<PresentationExportFormat, Domain.Project.Project,
             string, CancellationToken, IProgress<(int scene, int total)>, bool, ProjectStorageContext?, Task<ExportOutcome>> export)
     {
         _formatDialog = formatDialog ?? throw new ArgumentNullException(nameof(formatDialog));
@@ -101,11 +101,11 @@ public sealed class PresentationExportManager
         _export = export ?? throw new ArgumentNullException(nameof(export));
     }
 
-    public Task ExportAsync(Project project, CancellationToken ct = default,
+    public Task ExportAsync(Domain.Project.Project project, CancellationToken ct = default,
         string? presentationTitle = null)
         => ExportAsync(project, ct, presentationTitle, null);
 
-    internal async Task ExportAsync(Project project, CancellationToken ct,
+    internal async Task ExportAsync(Domain.Project.Project project, CancellationToken ct,
         string? presentationTitle, ProjectStorageContext? storageContext)
     {
         ArgumentNullException.ThrowIfNull(project);
@@ -170,7 +170,7 @@ public sealed class PresentationExportManager
     /// no intermediate reader ever enumerates the canonical target before it is complete.
     /// Temp → native export → move-atomic.</summary>
     private async Task<ExportOutcome> ExportAtomicallyAsync(
-        PresentationExportFormat format, Project project, string outputPath,
+        PresentationExportFormat format, Domain.Project.Project project, string outputPath,
         CancellationToken ct, IProgress<(int scene, int total)> progress,
         bool compressImages, ProjectStorageContext? storageContext)
     {
