@@ -39,6 +39,8 @@ public static class HardwareEncoderChoiceMap
         HardwareEncoderChoice.Amf => CodecPrefix(codec) + "_amf",
         HardwareEncoderChoice.Vaapi => CodecPrefix(codec) + "_vaapi",
         HardwareEncoderChoice.Software => SoftwareEncoder(codec),
+        HardwareEncoderChoice.CudaNvenc => CodecPrefix(codec) + "_nvenc",
+        HardwareEncoderChoice.Apple => CodecPrefix(codec) + "_videotoolbox",
         _ => null // Auto no preferred name
     };
 

@@ -6,7 +6,8 @@ public enum VideoCodec
 {
     H264,
     Hevc,
-    Av1
+    Av1,
+    H265 = Hevc
 }
 
 /// <summary>
@@ -19,7 +20,14 @@ public enum HardwareEncoderChoice
     Qsv,
     Amf,
     Software,
-    Vaapi
+    Vaapi,
+    CudaNvenc,
+    Apple,
+    Nvidia = Nvenc,
+    QuickSync = Qsv,
+    Intel = Qsv,
+    Amd = Amf,
+    CpuSoftware = Software
 }
 
 /// <summary>
@@ -41,7 +49,11 @@ public enum OutputScaleFilter
     Lanczos = 2,
 
     [Description("Area (точный downscale)")]
-    Area = 3
+    Area = 3,
+
+    /// <summary>Names the app's recording settings use: the engine's default and its fast filter.</summary>
+    Default = Bicubic,
+    FastBilinear = Bilinear
 }
 
 public enum RecordingStatus
@@ -68,7 +80,10 @@ public enum RecordingRateControl
     CBR,
 
     /// <summary>Constant quality.</summary>
-    CQP
+    CQP,
+
+    ConstantBitrate = CBR,
+    ConstantQuality = CQP
 }
 
 public enum RecordingQualityPreset
@@ -77,7 +92,9 @@ public enum RecordingQualityPreset
     Maximum,
     HighQuality,
     Balanced,
-    Compact
+    Compact,
+    High = HighQuality,
+    Normal = Balanced
 }
 
 public enum RecordingAudioCodec
@@ -88,7 +105,10 @@ public enum RecordingAudioCodec
     Alac,
     Pcm16,
     Pcm24,
-    PcmFloat32
+    PcmFloat32,
+    PcmS16 = Pcm16,
+    PcmS24 = Pcm24,
+    PcmF32 = PcmFloat32
 }
 
 public enum RecordingContainerFormat
@@ -96,7 +116,8 @@ public enum RecordingContainerFormat
     Mp4,
     Mkv,
     Mov,
-    Ts
+    Ts,
+    MpegTs = Ts
 }
 
 /// <summary>
@@ -127,7 +148,8 @@ public enum StreamingPlatform
     [Description("Twitch")] Twitch,
     [Description("ВК Видео")] VKVideo,
     [Description("Рутуб")] Rutube,
-    [Description("МТС Линк")] MtsLink
+    [Description("МТС Линк")] MtsLink,
+    VkVideo = VKVideo
 }
 
 public enum StreamingRateControl

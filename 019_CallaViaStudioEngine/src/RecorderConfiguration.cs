@@ -41,6 +41,42 @@ public class RecorderConfiguration
     /// <summary>ISO 639-2 (3-letter) or RFC-5646 language tags per track. Index matches track index. Null entries fall back to "und".</summary>
     public string[] AudioTrackLanguages { get; }
 
+    /// <summary>
+    /// The recording settings page's form: named after the HEVC preset and CRF it edits, the
+    /// separate capture-audio file, and the chosen encoder and codec; audio is always enabled.
+    /// </summary>
+    public RecorderConfiguration(
+        int width,
+        int height,
+        int frameRate,
+        int videoBitrate,
+        int audioBitrate,
+        string hevcPreset,
+        int hevcCrf,
+        bool hardwareAcceleration,
+        string outputDirectory,
+        bool saveSeparateAudioTrack = false,
+        string captureAudioFormat = "wav",
+        int captureAudioBitrateKbps = 192,
+        RecordingContainerFormat containerFormat = RecordingContainerFormat.Mp4,
+        RecordingQualityPreset qualityPreset = RecordingQualityPreset.Balanced,
+        int audioTrackCount = 1,
+        string[]? audioTrackNames = null,
+        string[]? audioTrackLanguages = null,
+        HardwareEncoderChoice hardwareEncoder = HardwareEncoderChoice.Auto,
+        VideoCodec videoCodec = VideoCodec.H264,
+        RecordingRateControl rateControl = RecordingRateControl.CBR,
+        OutputScaleFilter scaleFilter = OutputScaleFilter.Bicubic,
+        RecordingAudioCodec audioCodec = RecordingAudioCodec.Aac,
+        Engine.Output.Hdr10OutputSettings? hdr10Output = null)
+        : this(width, height, frameRate, videoBitrate, audioBitrate, hevcPreset, hevcCrf, true,
+            hardwareAcceleration, outputDirectory, saveSeparateAudioTrack, captureAudioFormat,
+            captureAudioBitrateKbps, containerFormat, qualityPreset, audioTrackCount, audioTrackNames,
+            audioTrackLanguages, false, hardwareEncoder, videoCodec, rateControl, scaleFilter, audioCodec,
+            hdr10Output)
+    {
+    }
+
     public RecorderConfiguration(
         int width,
         int height,

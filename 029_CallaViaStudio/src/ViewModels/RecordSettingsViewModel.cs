@@ -92,7 +92,7 @@ namespace CallaVia.Studio.ViewModels
             {
                 return new CanvasResolutionApplyResult(
                     Committed: false,
-                    EnteredNativeApply: false,
+                    EnteredNative: false,
                     new OperationCanceledException("Canvas control authority has expired."));
             }
             // Only one canvas apply may exist at a time. A debounced draft in flight, an
@@ -104,7 +104,7 @@ namespace CallaVia.Studio.ViewModels
             {
                 return new CanvasResolutionApplyResult(
                     Committed: false,
-                    EnteredNativeApply: false,
+                    EnteredNative: false,
                     new InvalidOperationException(
                         "Canvas apply is unavailable or another canvas draft is pending."));
             }
@@ -119,7 +119,7 @@ namespace CallaVia.Studio.ViewModels
             {
                 return new CanvasResolutionApplyResult(
                     Committed: false,
-                    EnteredNativeApply: false,
+                    EnteredNative: false,
                     new ArgumentOutOfRangeException(
                         nameof(width),
                         "Canvas dimensions must be positive even values."));
@@ -133,7 +133,7 @@ namespace CallaVia.Studio.ViewModels
                 {
                     return new CanvasResolutionApplyResult(
                         Committed: false,
-                        EnteredNativeApply: false,
+                        EnteredNative: false,
                         new InvalidOperationException(
                             "A canvas or HDR draft must be resolved before applying geometry."));
                 }
@@ -142,7 +142,7 @@ namespace CallaVia.Studio.ViewModels
             {
                 return new CanvasResolutionApplyResult(
                     Committed: false,
-                    EnteredNativeApply: false,
+                    EnteredNative: false,
                     exception);
             }
 
@@ -154,7 +154,7 @@ namespace CallaVia.Studio.ViewModels
                 LastCanvasResolutionError = string.Empty;
                 return new CanvasResolutionApplyResult(
                     Committed: true,
-                    EnteredNativeApply: false,
+                    EnteredNative: false,
                     Error: null);
             }
 
@@ -1893,9 +1893,8 @@ namespace CallaVia.Studio.ViewModels
             }
             else
             {
-                Task releaseTask = await Dispatcher.UIThread.InvokeAsync(
-                    RequestReleaseAsync);
-                await releaseTask.ConfigureAwait(false);
+                // The Func<Task> overload completes when the release itself has completed.
+                await Dispatcher.UIThread.InvokeAsync(RequestReleaseAsync);
             }
         }
 
