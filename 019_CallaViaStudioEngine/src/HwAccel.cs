@@ -27,7 +27,13 @@ public enum HardwareEncoderChoice
     QuickSync = Qsv,
     Intel = Qsv,
     Amd = Amf,
-    CpuSoftware = Software
+    CpuSoftware = Software,
+    /// <summary>The output graph's hardware preferences.</summary>
+    ForceNvenc = Nvenc,
+    ForceAmf = Amf,
+    ForceViperIntel = Qsv,
+    ForceVaapiIntel = Vaapi,
+    ForceSoftware = Software
 }
 
 /// <summary>
@@ -94,7 +100,11 @@ public enum RecordingQualityPreset
     Balanced,
     Compact,
     High = HighQuality,
-    Normal = Balanced
+    Normal = Balanced,
+    /// <summary>The output graph's quality levels.</summary>
+    Low = Compact,
+    Medium = Balanced,
+    Lossless = Maximum
 }
 
 public enum RecordingAudioCodec
@@ -117,6 +127,7 @@ public enum RecordingContainerFormat
     Mkv,
     Mov,
     Ts,
+    WebM,
     MpegTs = Ts
 }
 
@@ -166,6 +177,8 @@ public enum StreamingProtocol
     Srt,
     Rist,
     Hls,
+    WebRtcLocal,
+    WebRtcWhip,
 }
 
 internal enum StreamingTransportKind : byte

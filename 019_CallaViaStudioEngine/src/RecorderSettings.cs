@@ -207,6 +207,7 @@ public class RecorderSettings
         RecordingContainerFormat.Mkv => "mkv",
         RecordingContainerFormat.Mov => "mov",
         RecordingContainerFormat.Ts => "ts",
+        RecordingContainerFormat.WebM => "webm",
         _ => "mp4"
     };
 
