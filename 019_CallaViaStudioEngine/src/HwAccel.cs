@@ -160,14 +160,21 @@ public enum StreamingPlatform
     [Description("ВК Видео")] VKVideo,
     [Description("Рутуб")] Rutube,
     [Description("МТС Линк")] MtsLink,
-    VkVideo = VKVideo
+    [Description("Facebook Live")] Facebook,
+    [Description("Kick")] Kick,
+    [Description("TikTok Live")] TikTok,
+    VkVideo = VKVideo,
+    CustomRtMp = Custom
 }
 
 public enum StreamingRateControl
 {
     [Description("CBR (постоянный битрейт)")] CBR,
     [Description("VBR (переменный битрейт)")] VBR,
-    [Description("CQP (постоянное качество)")] CQP
+    [Description("CQP (постоянное качество)")] CQP,
+    Cbr = CBR,
+    Vbr = VBR,
+    Cqp = CQP
 }
 
 public enum StreamingProtocol

@@ -47,14 +47,14 @@ internal static class RichTextHtmlWriter
         // written flat as one span sequence.
         if ((paragraphTypes is not null
                 ? paragraphTypes.Any(type => type != 0)
-                : listState.Mode != 0) ||
+                : listState.Type != 0) ||
             properties.Paragraphs is { Count: > 0 })
         {
             // Counted from the concatenated text; for example "a\nb" gives two paragraphs, which
             // must match the list type and level counts.
             var paragraphCount = TextProperties.EnumerateParagraphs(text).Count();
             if (!TextProperties.AreValidListLevels(
-                    paragraphCount, listState.Mode, paragraphTypes, paragraphLevels))
+                    paragraphCount, listState.Type, paragraphTypes, paragraphLevels))
                 throw new InvalidDataException("Unsupported rich text list hierarchy.");
             var html = new StringBuilder(); var spans = new List<TextRun>();
             var runIndex = 0; var runStart = 0; var openLevel = -1;
@@ -65,7 +65,7 @@ internal static class RichTextHtmlWriter
                 .ToDictionary(paragraph => paragraph.Start);
             var paragraphTag = useDivParagraphs ? "div" : "p";
             foreach (var (paragraphStart, paragraphLength, rawListType, listLevel, _) in
-                     TextProperties.EnumerateListParagraphs(text, listState.Mode,
+                     TextProperties.EnumerateListParagraphs(text, listState.Type,
                          paragraphTypes, paragraphLevels))
             {
                 if (rawListType is < 0 or > 2)

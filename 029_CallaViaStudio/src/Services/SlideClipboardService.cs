@@ -720,7 +720,7 @@ public sealed class SlideClipboardService : ISlideClipboardService, IDisposable
     /// operation pass its own re-check.
     /// </summary>
     private static bool IsReadyForSlidePublication(PresentationDocumentSession document, bool ownsPublication = false)
-        => document is { State: SessionState.Active, IsClosing: false }
+        => document is { State: PresentationDocumentState.Ready, IsClosing: false }
             && !document.StorageContext.IsClosed
             && document.TextEditing.Active is not { IsClosed: false }
             && (ownsPublication
@@ -770,7 +770,7 @@ public sealed class SlideClipboardService : ISlideClipboardService, IDisposable
         var targetCommand = new SlideCollectionChangeCommand(
             target.Project, targetScenes, updatedTargetScenes, target.Project.CurrentScene, target.Project.AudioRouting,
             LocalizationManager.Instance.Get(kind), additions[^1], target.SlideSelection,
-            newRouting: updatedRouting);
+            afterRouting: updatedRouting);
 
         SlideCollectionChangeCommand? sourceCommand = null;
         Scene[]? updatedSourceScenes = null;

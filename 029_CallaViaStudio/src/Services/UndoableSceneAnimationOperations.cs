@@ -29,6 +29,18 @@ public sealed partial class UndoableSceneAnimationOperations : IUndoableSceneAni
     /// The snapshot is taken after GetOrCreateTimeline, so a timeline created here is recorded as
     /// existing but empty in the before state.
     /// </summary>
+    /// <summary>
+    /// A font-scale key must hold a finite scale within the font-size effect's range (1% to
+    /// 10000%); keys of other properties pass unchecked.
+    /// </summary>
+    private static void ValidateFontScale<T>(string propertyPath, T value)
+    {
+        if (!string.Equals(propertyPath, FontSizeEmphasisPreset.PropertyPath, StringComparison.Ordinal)) return;
+        if (value is not float scale || !float.IsFinite(scale)
+            || scale < FontSizeEmphasisPreset.MinScale || scale > FontSizeEmphasisPreset.MaxScale)
+            throw new ArgumentOutOfRangeException(nameof(value), "Font scale must be between 1% and 10000%.");
+    }
+
     public int AddKeyFrame<T>(Scene scene, AnimationEntry entry, string propertyPath, KeyFrame<T> keyFrame)
     {
         ValidateFontScale(propertyPath, keyFrame.Value);

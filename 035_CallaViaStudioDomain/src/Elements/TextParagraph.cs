@@ -15,4 +15,13 @@ public sealed record TextParagraph(
     float LineMultiplier = 1F,
     float LineHeight = 0F,
     float FontSize = 0F,
-    string? Bullet = null);
+    string? Bullet = null)
+{
+    /// <summary>A paragraph's list kind, as stored in the text's per-paragraph list types.</summary>
+    public enum ListType
+    {
+        None = 0,
+        Bullet = 1,
+        Numbered = 2,
+    }
+}

@@ -72,10 +72,10 @@ public sealed class StrokeElementHandler : IElementTypeHandler
             && properties.TryGetValue("eraseContourSpace", out object? eraseSpace)
             && eraseSpace is "normalized")
         {
-            strokeProps.CopyEraseContours(out double[] normalizedContours,
-                out int[] normalizedCounts,
-                out int normalizedContourCount,
-                out int normalizedCoordinateCount);
+            double[] normalizedContours = [];
+            int[] normalizedEnds = [];
+            strokeProps.CopyEraseContours(ref normalizedContours, ref normalizedEnds,
+                out int normalizedCoordinateCount, out _);
             // Contours are stored as interleaved x,y pairs, so step by 2 and scale x by width and
             // y by height.
             for (int i = 0; i < normalizedCoordinateCount; i += 2)
@@ -87,18 +87,18 @@ public sealed class StrokeElementHandler : IElementTypeHandler
             // The unit-to-unit mapping leaves positions unchanged. It only replaces the points and
             // erase contours with the pixel-scaled contour data.
             strokeProps.TransformPointsFromSnapshot(
-                points: strokeProps.Points.ToArray(),
-                eraseContours: normalizedContours.AsSpan(0,
+                snapshotPoints: strokeProps.Points.ToArray(),
+                snapshotEraseContourPoints: normalizedContours.AsSpan(0,
                     normalizedCoordinateCount).ToArray(),
-                sourceLeft: 0d,
-                sourceTop: 0d,
-                sourceWidth: 1d,
-                sourceHeight: 1d,
-                targetLeft: 0d,
-                targetTop: 0d,
-                targetWidth: 1d,
-                targetHeight: 1d,
-                thicknessScale: strokeProps.Thickness);
+                oldLeft: 0d,
+                oldTop: 0d,
+                oldWidth: 1d,
+                oldHeight: 1d,
+                newLeft: 0d,
+                newTop: 0d,
+                newWidth: 1d,
+                newHeight: 1d,
+                thickness: strokeProps.Thickness);
         }
 
         // Once a stroke has been erased, its points no longer describe its visible extent, so
