@@ -113,5 +113,9 @@ public enum KeyBindingAction
     /// <summary>
     /// Save the current presentation under a new path.
     /// </summary>
-    SavePresentationAs
+    SavePresentationAs,
+
+    /// <summary>The keyboard guard's names for the two save actions.</summary>
+    Save = SavePresentation,
+    SaveAs = SavePresentationAs
 }

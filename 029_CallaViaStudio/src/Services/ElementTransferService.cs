@@ -46,7 +46,7 @@ public sealed class ElementTransferService
     public ElementTransferPackage Capture(
         AudioRoutingConfiguration routing,
         Scene scene,
-        IReadOnlyList<SceneElement> elements,
+        IReadOnlyCollection<SceneElement> elements,
         string? resourceBasePath)
     {
         ArgumentNullException.ThrowIfNull(routing);

@@ -103,7 +103,7 @@ public sealed class ProjectResourceTransfer : IProjectResourceTransfer
                     foreach (var key in element.ResourceKeys ?? [])
                     {
                         if (!trustedResourceKeys.Contains(key) &&
-                            ResourcePropertyPath.TryReadString(element.Properties!, key, ref propertyPath) &&
+                            ResourcePropertyPath.TryReadString(element.Properties!, key, out propertyPath) &&
                             !string.IsNullOrWhiteSpace(propertyPath) &&
                             !ResourcePath.IsUrl(propertyPath))
                         {
@@ -134,7 +134,7 @@ public sealed class ProjectResourceTransfer : IProjectResourceTransfer
                 foreach (var key in trustedResourceKeys)
                 {
                     string? propertyPath = null;
-                    if (!ResourcePropertyPath.TryReadString(properties!, key, ref propertyPath))
+                    if (!ResourcePropertyPath.TryReadString(properties!, key, out propertyPath))
                     {
                         continue;
                     }

@@ -70,7 +70,7 @@ internal sealed class RichTextPendingEdit : IDisposable
                 // cancelled.
                 if (_confirmed is null) { Cancel(); return false; }
                 _confirmed.Restore(_element);
-                _selection.RestoreSelection(_confirmedSelection!);
+                _selection.RestoreSelection(_confirmedSelection.Value);
             }
             executed = ElementSnapshot.Capture(_element);
             // No net change: nothing enters history and the model is left as it is.
