@@ -33,7 +33,8 @@ public enum HardwareEncoderChoice
     ForceAmf = Amf,
     ForceViperIntel = Qsv,
     ForceVaapiIntel = Vaapi,
-    ForceSoftware = Software
+    ForceSoftware = Software,
+    VaApi = Vaapi
 }
 
 /// <summary>
@@ -56,6 +57,9 @@ public enum OutputScaleFilter
 
     [Description("Area (точный downscale)")]
     Area = 3,
+
+    [Description("Point (ближайший пиксель)")]
+    Point = 4,
 
     /// <summary>Names the app's recording settings use: the engine's default and its fast filter.</summary>
     Default = Bicubic,
@@ -186,6 +190,8 @@ public enum StreamingProtocol
     Hls,
     WebRtcLocal,
     WebRtcWhip,
+    Rtmps,
+    Whip = WebRtcWhip,
 }
 
 internal enum StreamingTransportKind : byte

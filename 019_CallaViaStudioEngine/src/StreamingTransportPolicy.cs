@@ -130,6 +130,7 @@ internal static class StreamingTransportPolicy
             StreamingProtocol.Auto => ResolveLegacyScheme(scheme),
             StreamingProtocol.Rtmp when scheme == "rtmp" => new StreamingTransportContract(StreamingTransportKind.Rtmp, "flv"),
             StreamingProtocol.Rtmp when scheme == "rtmps" => new StreamingTransportContract(StreamingTransportKind.Rtmps, "flv"),
+            StreamingProtocol.Rtmps when scheme == "rtmps" => new StreamingTransportContract(StreamingTransportKind.Rtmps, "flv"),
             StreamingProtocol.Srt when scheme == "srt" => new StreamingTransportContract(StreamingTransportKind.Srt, "mpegts"),
             StreamingProtocol.Rist when scheme == "rist" => new StreamingTransportContract(StreamingTransportKind.Rist, "mpegts"),
             StreamingProtocol.Hls when scheme == "http" => new StreamingTransportContract(StreamingTransportKind.Hls, "hls"),

@@ -111,6 +111,7 @@ public static class OutputResolutionPlan
             OutputScaleFilter.Bicubic => OutputScaleKernel.Bicubic,
             OutputScaleFilter.Lanczos => OutputScaleKernel.Lanczos,
             OutputScaleFilter.Area => OutputScaleKernel.Area,
+            OutputScaleFilter.Point => OutputScaleKernel.Nearest,
             _ => throw new ArgumentOutOfRangeException(nameof(scaleFilter), scaleFilter, "Unknown output scale filter."),
         };
     }

@@ -935,11 +935,15 @@ public sealed class CameraEffectsSettings : BaseViewModel
         };
         // Only these three auto-frame fields are taken from the editor; every other auto-frame
         // setting keeps the value from CameraAutoFrameSettings.Default.
-        var autoFrameSettings = CameraAutoFrameSettings.Default;
-        autoFrameSettings.MaxZoom = (float)_aiAutoFrameMaxZoom;
-        autoFrameSettings.Headroom = (float)_aiAutoFrameHeadroom;
-        autoFrameSettings.SmoothingSeconds = (float)_aiAutoFrameSmoothingSeconds;
-        snapshot.AutoFrameSettings = autoFrameSettings;
+        snapshot = snapshot with
+        {
+            AutoFrameSettings = CameraAutoFrameSettings.Default with
+            {
+                MaxZoom = (float)_aiAutoFrameMaxZoom,
+                Headroom = (float)_aiAutoFrameHeadroom,
+                SmoothingSeconds = (float)_aiAutoFrameSmoothingSeconds,
+            },
+        };
         // Publishing replaces the whole reference at once, so the render thread sees either the
         // old or the new snapshot and never a mix.
         Volatile.Write(ref _aiRuntimeSettings, snapshot);
