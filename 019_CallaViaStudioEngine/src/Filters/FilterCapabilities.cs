@@ -20,4 +20,6 @@ public enum FilterCapabilities : uint
     /// </summary>
     NeedsPreviousFrame = 1 << 4,
     Srgb             = 1 << 5,
+    /// <summary>The filter editor's name for a filter that runs on the GPU.</summary>
+    Gpu              = GpuOnly,
 }

@@ -12,5 +12,8 @@ public enum FilterParameterType
     Color,
     Enum,
     Text,
-    FilePath
+    FilePath,
+    /// <summary>The filter list's names: an angle is a float, a choice an enum.</summary>
+    Angle = Float,
+    Choice = Enum
 }

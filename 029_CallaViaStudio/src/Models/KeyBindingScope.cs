@@ -13,5 +13,8 @@ public enum KeyBindingScope
     /// <summary>
     /// Active system-wide, including while another application has focus.
     /// </summary>
-    Global
+    Global,
+
+    /// <summary>The settings page's name for a binding that is not global.</summary>
+    Local = Application
 }

@@ -161,7 +161,7 @@ namespace CallaVia.Studio.ViewModels
         {
             // The sender check makes late events from a project that is no longer bound refresh
             // nothing.
-            if (sender != _project || e.PropertyName != nameof(Project.TeleprompterText))
+            if (sender != _project || e.PropertyName != nameof(Domain.Project.Project.TeleprompterText))
                 return;
             OnPropertyChanged(nameof(Text));
             RefreshDisplayText();

@@ -738,7 +738,7 @@ namespace CallaVia.Studio.ViewModels
 
         private void OnPrompterViewerChanged(object? sender, PropertyChangedEventArgs e)
         {
-            if (e.PropertyName == nameof(TeleprompterPresentationModel.HasActiveViewer))
+            if (e.PropertyName == nameof(Managers.TeleprompterManager.HasActiveViewer))
                 OnPropertyChanged(nameof(HasTeleprompterViewer));
         }
 

@@ -2,7 +2,7 @@ namespace CallaVia.Studio.ViewModels.AiGeneration;
 
 public enum AiGenerationWizardStep { Input, EditText, Generating, Done }
 
-public enum AiReferenceKind { File, Url }
+public enum AiReferenceKind { File, Url, Document = File }
 
 public interface IDeckTarget {
     /// <summary>
