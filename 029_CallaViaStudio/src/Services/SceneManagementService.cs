@@ -93,8 +93,8 @@ public sealed class SceneManagementService : ISceneManagementService, ISceneOper
                 // the same project, because duplication never leaves the current project.
                 var copied = await resourceBatch.CopyElementResourcesAsync(
                     elementDto,
-                    sourceResourceBasePath: null,
-                    targetResourceBasePath: targetBasePath,
+                    sourceBasePath: null,
+                    targetBasePath: targetBasePath,
                     cancellationToken);
                 // Every copy gets a fresh Guid so it never collides with the original element
                 // still on the source slide.
@@ -148,7 +148,7 @@ public sealed class SceneManagementService : ISceneManagementService, ISceneOper
                 var bgCopy = await resourceBatch.CopyBackgroundResourceAsync(
                     sceneDto.BackgroundResource,
                     sourceResourceBasePath: null,
-                    targetResourceBasePath: targetBasePath,
+                    targetBasePath: targetBasePath,
                     cancellationToken);
                 // If the background copy returns null, the metadata keeps the snapshot's
                 // background reference.

@@ -10,5 +10,9 @@ internal enum StudioDisplayResolutionStatus
     Unassigned,
     Missing,
     Ambiguous,
-    InvalidBounds
+    InvalidBounds,
+    /// <summary>The workstation page's names for the three unavailable states.</summary>
+    Disconnected = Missing,
+    Duplicate = Ambiguous,
+    Invalid = InvalidBounds
 }
