@@ -1,0 +1,26 @@
+using CallaVia.Studio.Domain.Draw;
+using CallaVia.Studio.Services;
+using CallaVia.Studio.ViewModels.Managers;
+using CallaVia.Studio.ViewModels.Project;
+
+namespace CallaVia.Studio.ViewModels;
+
+/// <summary>
+/// The presentation's settings as one page model: the project and the capture, output, device and
+/// teleprompter view models its settings pages and the teleprompter panel edit.
+/// </summary>
+public sealed record ProjectPropertiesViewModel(
+    ProjectViewModel Project,
+    CameraSettingsViewModel Camera,
+    RecordSettingsViewModel Record,
+    StreamingSettingsViewModel Streaming,
+    DrawingSettings Drawing,
+    VirtualCameraViewModel VirtualCamera,
+    NdiOutputViewModel NdiOutput,
+    LightControlViewModel Light,
+    KeyBindingsSettingsViewModel KeyBindings,
+    GlobalTeleprompterViewModel GlobalTeleprompter,
+    TeleprompterManager Teleprompter,
+    PeripheralManager Peripherals,
+    ProjectionManager Projection,
+    AppSettings AppSettings);
