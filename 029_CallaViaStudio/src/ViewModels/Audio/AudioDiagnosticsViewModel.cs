@@ -61,7 +61,7 @@ public sealed class AudioDiagnosticsViewModel : INotifyPropertyChanged, IDisposa
 
     /// <summary>Observes the production render-thread diagnostic tap.</summary>
     public AudioDiagnosticsViewModel(AudioMixerViewModel mixer)
-        : this(mixer, MetricsExporter.GetAudioDiagnosticsSnapshots, startTimer: true)
+        : this(mixer, () => MetricsExporter.GetAudioDiagnosticsSnapshots(includeHistory: true), startTimer: true)
     {
     }
 

@@ -98,6 +98,13 @@ public sealed class AudioMixerViewModel : BaseViewModel, IDisposable
         return AddAsync(() => applications.AddApplicationAudioAsync(target.ExecutablePath, target.Name));
     }
 
+    /// <summary>The running applications whose sound can be added; refused where the mixer has no per-application capture.</summary>
+    public Task<ApplicationAudioCatalogSnapshot> GetApplicationsAsync(CancellationToken cancellationToken)
+        => _mixer is IApplicationAudioMixer { SupportsApplicationAudio: true } applications
+            ? applications.GetApplicationsAsync(cancellationToken)
+            : Task.FromException<ApplicationAudioCatalogSnapshot>(
+                new NotSupportedException("Application audio capture is not supported on this system."));
+
     public void RemoveChannel(string channelId)
     {
         if (!CanEditSources) return;
