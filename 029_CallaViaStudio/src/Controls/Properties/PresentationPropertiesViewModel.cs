@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Threading.Tasks;
 using CallaVia.Studio.ViewModels;
-using CallaVia.Studio.ViewModels.Presentation;
 using CallaVia.Studio.Recording;
 
 namespace CallaVia.Studio.Controls.Properties;

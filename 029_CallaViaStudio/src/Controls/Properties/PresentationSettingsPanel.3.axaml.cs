@@ -5,7 +5,6 @@ using Avalonia.Interactivity;
 using Avalonia.VisualTree;
 using CallaVia.Storage.Client;
 using CallaVia.Studio.Domain.Presentation;
-using CallaVia.Studio.ViewModels.Presentation;
 
 namespace CallaVia.Studio.Controls.Properties
 {

@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using Avalonia.Controls;
 using CallaVia.Studio.Domain.Resources;
 using CallaVia.Studio.Domain.Presentation;
-using CallaVia.Studio.ViewModels.Presentation;
 using CallaVia.Studio.Domain.Elements;
 
 namespace CallaVia.Studio.Controls.Properties;

@@ -6,7 +6,6 @@ using CallaVia.Studio.Domain.Interfaces;
 using CallaVia.Studio.Interfaces;
 using CallaVia.Studio.Models;
 using CallaVia.Studio.Domain.Elements;
-using CallaVia.Studio.ViewModels.Presentation;
 using CallaVia.Studio.Domain.Resources;
 using Avalonia.Controls;
 using CallaVia.Studio.Infrastructure;

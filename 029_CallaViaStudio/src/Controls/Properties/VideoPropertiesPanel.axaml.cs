@@ -6,7 +6,6 @@ using System.IO;
 using CallaVia.Studio.Domain.Presentation;
 using CallaVia.Studio.Domain.Resources;
 using CallaVia.Studio.ViewModels;
-using CallaVia.Studio.ViewModels.Presentation;
 
 namespace CallaVia.Studio.Controls.Properties;
 
