@@ -93,7 +93,10 @@ public enum RecordingRateControl
     CQP,
 
     ConstantBitrate = CBR,
-    ConstantQuality = CQP
+    ConstantQuality = CQP,
+    // The names the Mini capacity policy uses: a bounded (constant) bitrate, a constant-rate factor.
+    Bounded = CBR,
+    Crf = CQP
 }
 
 public enum RecordingQualityPreset
@@ -122,7 +125,12 @@ public enum RecordingAudioCodec
     PcmFloat32,
     PcmS16 = Pcm16,
     PcmS24 = Pcm24,
-    PcmF32 = PcmFloat32
+    PcmF32 = PcmFloat32,
+    Mp3,
+    // Sample-format names for the same PCM codecs.
+    PcmS16le = Pcm16,
+    PcmS24le = Pcm24,
+    PcmF32le = PcmFloat32
 }
 
 public enum RecordingContainerFormat

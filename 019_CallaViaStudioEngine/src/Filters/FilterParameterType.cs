@@ -13,7 +13,6 @@ public enum FilterParameterType
     Enum,
     Text,
     FilePath,
-    /// <summary>The filter list's names: an angle is a float, a choice an enum.</summary>
-    Angle = Float,
-    Choice = Enum
+    Angle,
+    Choice
 }

@@ -1,13 +1,20 @@
 namespace CallaVia.Studio.Services;
 
-/// <summary>Which files the camera background plays as moving media rather than as a still picture.</summary>
+/// <summary>
+/// File types a camera background accepts: still images, and media (video or animated GIF) that
+/// plays behind the camera.
+/// </summary>
 public static class CameraBackgroundFileTypes
 {
-    private static readonly string[] MediaExtensions = [".mp4", ".mov", ".m4v", ".webm", ".mkv", ".avi", ".wmv", ".gif"];
+    private static readonly string[] ImageExtensions = [".png", ".jpg", ".jpeg", ".bmp", ".webp"];
+    private static readonly string[] MediaExtensions = [".mp4", ".mov", ".webm", ".mkv", ".avi", ".m4v", ".gif"];
 
-    /// <summary>File-picker patterns of the media files.</summary>
     public static IReadOnlyList<string> MediaPatterns { get; } = [.. MediaExtensions.Select(extension => "*" + extension)];
 
-    public static bool IsMedia(string? path) =>
-        !string.IsNullOrEmpty(path) && MediaExtensions.Contains(Path.GetExtension(path), StringComparer.OrdinalIgnoreCase);
+    public static bool IsImage(string? path) => HasExtension(path, ImageExtensions);
+
+    public static bool IsMedia(string? path) => HasExtension(path, MediaExtensions);
+
+    private static bool HasExtension(string? path, string[] extensions) =>
+        !string.IsNullOrWhiteSpace(path) && extensions.Contains(Path.GetExtension(path), StringComparer.OrdinalIgnoreCase);
 }

@@ -19,7 +19,7 @@ namespace CallaVia.Studio.ViewModels
     public class GlobalTeleprompterViewModel : INotifyPropertyChanged, IActiveDocumentConsumer
     {
         internal const double BaseScrollPixelsPerSecond = 40.0;
-        private Domain.Project.Project? _project;
+        private CallaVia.Studio.Domain.Project.Project? _project;
         private string? _legacyGlobalText;
         private Command? _importLegacyTextCommand;
 
@@ -104,7 +104,7 @@ namespace CallaVia.Studio.ViewModels
                 : Text + "\n\n" + _legacyGlobalText!;
         }
 
-        public void BindToProject(Domain.Project.Project project)
+        public void BindToProject(CallaVia.Studio.Domain.Project.Project project)
         {
             ArgumentNullException.ThrowIfNull(project);
             // Rebinding the same project does nothing and keeps the scroll position and playback.
@@ -161,7 +161,7 @@ namespace CallaVia.Studio.ViewModels
         {
             // The sender check makes late events from a project that is no longer bound refresh
             // nothing.
-            if (sender != _project || e.PropertyName != nameof(Domain.Project.Project.TeleprompterText))
+            if (sender != _project || e.PropertyName != nameof(CallaVia.Studio.Domain.Project.Project.TeleprompterText))
                 return;
             OnPropertyChanged(nameof(Text));
             RefreshDisplayText();

@@ -73,7 +73,11 @@ internal static class JpresSvgRasterizer
             using var stream = new MemoryStream(Encode(bitmap));
             await sink.UploadObjectAsync(key, stream, "image/png", ct);
             // The flag is true whenever the visible box is anything other than the whole canvas.
-            return new JpresSvgResult(key, final.Width, final.Height, new ElementBounds((double)final.Left / CanvasWidth, (double)final.Top / CanvasHeight, (double)final.Width / CanvasWidth, (double)final.Height / CanvasHeight, bounds.Rotation), final != new Rectangle(0, 0, CanvasWidth, CanvasHeight), native?.Result);
+            // A figure recognised as a native shape is returned as that shape; otherwise the
+            // uploaded raster, placed at its visible box.
+            return native?.Result is { } shape
+                ? shape
+                : new JpresSvgRasterResult(key, new ElementBounds((double)final.Left / CanvasWidth, (double)final.Top / CanvasHeight, (double)final.Width / CanvasWidth, (double)final.Height / CanvasHeight, bounds.Rotation));
         }
         catch (Exception e) when (e is XmlException or NotSupportedException or FormatException) { log.LogWarning(e, "JPRES: fill_svg не перенесён: {0}", e.Message); return null; }
         catch (InvalidDataException e) { log.LogWarning(e, "JPRES: fill_svg не перенесён: {0}", e.Message); return null; }
@@ -123,7 +127,7 @@ internal static class JpresSvgRasterizer
             }
 
             using var transformed = new SKPath();
-            source.Transform(transform, transformed);
+            source.Transform(in transform, transformed);
             if (!transformed.GetTightBounds(out var bounds) || bounds.Width <= 0 || bounds.Height <= 0)
             {
                 Reject();
@@ -136,7 +140,7 @@ internal static class JpresSvgRasterizer
                 return;
             }
             if (stroke is not null)
-                expected.Transform(transform);
+                expected.Transform(in transform);
 
             var clip = canvas.DeviceClipBounds;
             var included = stroke is null ? bounds : SKRect.Union(bounds, expected.Bounds);

@@ -157,7 +157,7 @@ public sealed partial class PptxPresentationParser
                         }
                         break;
                     case ConnectionShape connShape:
-                        var lineElement = await ProcessConnectionShape(
+                        var lineElement = await ImportConnectorAsync(
                             connShape, slideWidth, slideHeight, organizationId, zIndex, ct);
                         if (lineElement != null)
                         {
@@ -199,7 +199,7 @@ public sealed partial class PptxPresentationParser
             switch (child)
             {
                 case ConnectionShape connShape:
-                    var connEl = await ProcessConnectionShape(connShape, slideWidth, slideHeight, organizationId, zIndex, ct);
+                    var connEl = await ImportConnectorAsync(connShape, slideWidth, slideHeight, organizationId, zIndex, ct);
                     if (connEl != null)
                     {
                         elements.Add(connEl);
@@ -208,7 +208,7 @@ public sealed partial class PptxPresentationParser
                     break;
 
                 case GraphicFrame graphicFrame:
-                    var graphicElements = await ProcessGraphicFrame(graphicFrame, slidePart, slideWidth, slideHeight, organizationId, zIndex, ct);
+                    var graphicElements = await ProcessTable(graphicFrame, slidePart, slideWidth, slideHeight, zIndex, organizationId, ct);
                     elements.AddRange(graphicElements);
                     zIndex += graphicElements.Count;
                     break;
@@ -236,7 +236,7 @@ public sealed partial class PptxPresentationParser
                     // dropped rather than flattened, with one warning per skipped group.
                     if (depth >= MaxGroupNestingDepth)
                     {
-                        acdi.LogWarning("grpSp вложенность превысила {0} уровней — глубже пропущено", MaxGroupNestingDepth);
+                        _logger.LogWarning("grpSp вложенность превысила {0} уровней — глубже пропущено", MaxGroupNestingDepth);
                         break;
                     }
                     var nested = await ProcessGroupShape(nestedGroup, slidePart, slideWidth, slideHeight, organizationId, zIndex, ct, depth + 1);
