@@ -185,9 +185,9 @@ public sealed class ProjectFileService : IProjectImportService
                 return null;
             }
 
-            // Previews are 96 pixels wide. Any failure, including an invalid file, yields null
+            // Previews render at 96 dpi. Any failure, including an invalid file, yields null
             // rather than an exception.
-            return await _pdfImportService.GetFirstPagePreviewAsync(pdfFilePath, previewWidth: 96);
+            return await _pdfImportService.GetFirstPagePreviewAsync(pdfFilePath, dpi: 96);
         }
         catch (Exception ex)
         {
@@ -235,7 +235,7 @@ public sealed class ProjectFileService : IProjectImportService
         // Non-default placement of editable objects applies after import, either to the source canvas
         // or to an explicit percentage-sized bounded container.
         if (settings.ImportMode == PdfImportMode.EditableObjects
-            && (settings.Position != StaticImagePosition.Center
+            && (settings.Position != PdfPagePosition.Center
                 || settings.ContainerSizePercent.HasValue
                 || settings.StretchMode == Stretch.UniformToFill))
         {
@@ -246,7 +246,7 @@ public sealed class ProjectFileService : IProjectImportService
                     cancellationToken.ThrowIfCancellationRequested();
                     PdfSceneLayout.FitToCanvas(
                         scene, settings.TargetCanvasSize, settings.StretchMode == Stretch.UniformToFill,
-                        settings.Position, settings.ContainerSizePercent, containAlreadyFittedPage: true);
+                        settings.Position, settings.ContainerSizePercent);
                 }
             }, cancellationToken);
         }
@@ -282,7 +282,7 @@ public sealed class ProjectFileService : IProjectImportService
                 return null;
             }
 
-            return await _pptxImportService.GetFirstSlidePreviewAsync(pptxFilePath, previewWidth: 96);
+            return await _pptxImportService.GetFirstSlidePreviewAsync(pptxFilePath, dpi: 96);
         }
         catch (Exception ex)
         {

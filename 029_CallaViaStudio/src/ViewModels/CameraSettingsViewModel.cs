@@ -213,7 +213,7 @@ public class CameraSettingsViewModel : BaseViewModel, IDisposable
         properties.Rotation = rotation;
         // Each rotation also resets stretch to Uniform, so a turned frame keeps its aspect instead
         // of filling a box shaped for the other orientation.
-        properties.Stretch = (int)CameraStretchMode.Uniform;
+        properties.Stretch = (int)Domain.ImageStretch.Uniform;
     }
 
     internal static int NormalizeCameraRotation(double rotation)
@@ -1463,8 +1463,8 @@ public class CameraSettingsViewModel : BaseViewModel, IDisposable
             var current = SelectedFormat;
             var betterMatch = current != null 
                 ? formats.FirstOrDefault(f => f.Width == current.Width && f.Height == current.Height && SameCadence(f, current)
-                      && (current.DeckLinkModeId is not { } mode ||
-                          (f.DeckLinkModeId == mode &&
+                      && (current.DeckLinkModeId == 0 ||
+                          (f.DeckLinkModeId == current.DeckLinkModeId &&
                            f.DeckLinkFieldDominance == current.DeckLinkFieldDominance &&
                            f.FrameRateNumerator == current.FrameRateNumerator &&
                            f.FrameRateDenominator == current.FrameRateDenominator)))
