@@ -148,7 +148,7 @@ public sealed class LicenseSettingsViewModel : BaseViewModel
     {
         // Sign-in is non-interactive, so a refresh never opens a login prompt. Without a session
         // or token, this falls through to a plain lease refresh.
-        if (await account.EnsureSignedInAsync(forceInteractive: false, cancellationToken).ConfigureAwait(false)
+        if (await account.EnsureSignedInAsync(interactive: false, cancellationToken).ConfigureAwait(false)
             && !string.IsNullOrWhiteSpace(tokenProvider.AccessToken))
         {
             var synchronizationResult = await manager.SynchronizeAccountLicenseAsync(

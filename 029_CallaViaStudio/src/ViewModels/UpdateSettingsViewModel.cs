@@ -179,13 +179,13 @@ public sealed class UpdateSettingsViewModel : BaseViewModel
         string runtimeIdentifier)
     {
         // Only for a user check that found nothing newer but still got a version: that version is
-        // re-evaluated as a production build.
+        // re-evaluated with the installed version itself allowed.
         if (userInitiated && !decision.IsUpdateAvailable && decision.AvailableVersion is { } available)
             return UpdateDecision.Evaluate(
                 decision.CurrentVersion,
                 runtimeIdentifier,
                 available.ToString(3),
-                isProductionBuild: true);
+                allowSameVersion: true);
         return decision;
     }
 

@@ -27,6 +27,8 @@ public enum ResourceType
     File,
     Mesh3D,
     None = Unknown,
+    /// <summary>The 3D element handlers' name for a mesh resource.</summary>
+    Model3D = Mesh3D,
 }
 
 public enum ResourceEventType
