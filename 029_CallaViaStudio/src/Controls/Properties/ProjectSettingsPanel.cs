@@ -6,6 +6,7 @@ using Avalonia;
 using System;
 using System.Linq;
 
+using CallaVia.Studio.ViewModels;
 namespace CallaVia.Studio.Controls.Properties;
 
 public partial class ProjectSettingsPanel : UserControl
