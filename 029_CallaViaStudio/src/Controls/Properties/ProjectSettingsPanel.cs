@@ -5,8 +5,8 @@ using Avalonia.Platform.Storage;
 using Avalonia;
 using System;
 using System.Linq;
-
 using CallaVia.Studio.ViewModels;
+
 namespace CallaVia.Studio.Controls.Properties;
 
 public partial class ProjectSettingsPanel : UserControl
