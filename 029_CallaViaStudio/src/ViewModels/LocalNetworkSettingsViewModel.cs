@@ -68,14 +68,21 @@ public sealed class LocalNetworkSettingsViewModel : BaseViewModel
         NotifyState();
         try
         {
-            // Captured before the await so the shared path stays known if Stop returns null while
-            // the server is still running.
+            // Captured before the await so the shared path stays known if the server is still
+            // running after a stop.
             string? activePath = _running ? _sharedDirectory : null;
-            string? directory = await Task.Run(() =>
-                _running ? _server.Stop() : _server.Start(_settings.LocalFileServerPort));
+            // The recordings folder is what the server shares; a stop shares nothing.
+            string? directory = null;
+            if (_running)
+                await _server.StopAsync();
+            else
+            {
+                directory = _record.OutputDirectory;
+                await _server.StartAsync(directory, _settings.LocalFileServerPort);
+            }
             // Read back from the server rather than flipped, so a start or stop that did not take
             // effect leaves the state matching reality.
-            _running = _server.IsRunning;
+            _running = _server.Port is not null;
             // Cleared whenever the server is not running; otherwise the returned directory wins,
             // then the previous one.
             _sharedDirectory = _running ? directory ?? activePath ?? "" : "";
