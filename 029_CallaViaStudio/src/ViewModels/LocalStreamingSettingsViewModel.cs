@@ -159,7 +159,7 @@ public sealed class LocalStreamingSettingsViewModel : BaseViewModel, IDisposable
             AppSettingsSaveResult save = await _settings.SaveAsync().ConfigureAwait(true);
             if (!save.Succeeded)
             {
-                _error = string.Join(Environment.NewLine, save.Errors);
+                _error = save.Failure?.Message ?? save.DiagnosticCode ?? string.Empty;
                 message = Text("LocalStream_StartFailed");
             }
         }

@@ -625,7 +625,7 @@ public sealed class AiGenerationWizardViewModel : BaseViewModel
                 NormalizeTopic(Topic, PresentationName), SlideCount, Language, Style, SourceText,
                 GenerateImages: GenerateImages, Mode: Mode, SpeakerZone: Mode is LayoutMode.Speaker ? SpeakerZone : null,
                 ThemeId: SelectedThemeId, Verbosity: Verbosity, PresentationName: NormalizePresentationName(PresentationName),
-                RenderSpeakerZoneTextBackdrop: Mode is LayoutMode.Speaker && !ShowSpeakerTextBackdrop,
+                HideSpeakerTextBackdrop: Mode is LayoutMode.Speaker && !ShowSpeakerTextBackdrop,
                 GeneratePrompterText: GeneratePrompterText);
             // The generated result is disposed when the method leaves the try block, after the
             // target has opened its file, so opening must finish before disposal.

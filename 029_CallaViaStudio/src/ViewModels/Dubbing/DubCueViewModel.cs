@@ -45,7 +45,7 @@ public sealed class DubCueViewModel : BaseViewModel
     /// — judged by <see cref="DubOverflowEstimator"/> against this cue's slot duration at a steady-state
     /// speech rate. ~15 canonical-chars/s is a typical natural-speech average.</summary>
     public bool IsOverflowRisk =>
-        DubOverflowEstimator.IsLikelyOverflow(Text, EndNs - StartNs, targetCharsPerSecond: BaseCharsPerSecond);
+        DubOverflowEstimator.IsLikelyOverflow(Text, EndNs - StartNs, charsPerSecond: BaseCharsPerSecond);
 
     /// <summary>The typical natural-speech average <see cref="IsOverflowRisk"/> compares against.</summary>
     private const double BaseCharsPerSecond = 15;
