@@ -623,6 +623,8 @@ public sealed class AiGenerationWizardViewModel : BaseViewModel
         {
             var request = new AiPresentationGenerationRequest(
                 NormalizeTopic(Topic, PresentationName), SlideCount, Language, Style, SourceText,
+                // The wizard's references are text only; no tables go with them.
+                ReferenceTables: [],
                 GenerateImages: GenerateImages, Mode: Mode, SpeakerZone: Mode is LayoutMode.Speaker ? SpeakerZone : null,
                 ThemeId: SelectedThemeId, Verbosity: Verbosity, PresentationName: NormalizePresentationName(PresentationName),
                 HideSpeakerTextBackdrop: Mode is LayoutMode.Speaker && !ShowSpeakerTextBackdrop,
