@@ -20,7 +20,21 @@ public enum HardwareEncoderChoice
     Qsv,
     Amf,
     Software,
-    Vaapi
+    Vaapi,
+    CudaNvenc,
+    Apple,
+    Nvidia = Nvenc,
+    QuickSync = Qsv,
+    Intel = Qsv,
+    Amd = Amf,
+    CpuSoftware = Software,
+    /// <summary>The output graph's hardware preferences.</summary>
+    ForceNvenc = Nvenc,
+    ForceAmf = Amf,
+    ForceViperIntel = Qsv,
+    ForceVaapiIntel = Vaapi,
+    ForceSoftware = Software,
+    VaApi = Vaapi
 }
 
 /// <summary>
@@ -42,7 +56,14 @@ public enum OutputScaleFilter
     Lanczos = 2,
 
     [Description("Area (точный downscale)")]
-    Area = 3
+    Area = 3,
+
+    [Description("Point (ближайший пиксель)")]
+    Point = 4,
+
+    /// <summary>Names the app's recording settings use: the engine's default and its fast filter.</summary>
+    Default = Bicubic,
+    FastBilinear = Bilinear
 }
 
 public enum RecordingStatus
@@ -71,6 +92,8 @@ public enum RecordingRateControl
     /// <summary>Constant quality.</summary>
     CQP,
 
+    ConstantBitrate = CBR,
+    ConstantQuality = CQP,
     // The names the Mini capacity policy uses: a bounded (constant) bitrate, a constant-rate factor.
     Bounded = CBR,
     Crf = CQP
@@ -82,7 +105,13 @@ public enum RecordingQualityPreset
     Maximum,
     HighQuality,
     Balanced,
-    Compact
+    Compact,
+    High = HighQuality,
+    Normal = Balanced,
+    /// <summary>The output graph's quality levels.</summary>
+    Low = Compact,
+    Medium = Balanced,
+    Lossless = Maximum
 }
 
 public enum RecordingAudioCodec
@@ -94,6 +123,9 @@ public enum RecordingAudioCodec
     Pcm16,
     Pcm24,
     PcmFloat32,
+    PcmS16 = Pcm16,
+    PcmS24 = Pcm24,
+    PcmF32 = PcmFloat32,
     Mp3,
     DobbyE,
     Ac3,
@@ -109,7 +141,9 @@ public enum RecordingContainerFormat
     Mp4,
     Mkv,
     Mov,
-    Ts
+    Ts,
+    WebM,
+    MpegTs = Ts
 }
 
 /// <summary>
@@ -140,7 +174,12 @@ public enum StreamingPlatform
     [Description("Twitch")] Twitch,
     [Description("ВК Видео")] VKVideo,
     [Description("Рутуб")] Rutube,
-    [Description("МТС Линк")] MtsLink
+    [Description("МТС Линк")] MtsLink,
+    [Description("Facebook Live")] Facebook,
+    [Description("Kick")] Kick,
+    [Description("TikTok Live")] TikTok,
+    VkVideo = VKVideo,
+    CustomRtMp = Custom
 }
 
 public enum StreamingRateControl
@@ -161,6 +200,10 @@ public enum StreamingProtocol
     Srt,
     Rist,
     Hls,
+    WebRtcLocal,
+    WebRtcWhip,
+    Rtmps,
+    Whip = WebRtcWhip,
 }
 
 internal enum StreamingTransportKind : byte
