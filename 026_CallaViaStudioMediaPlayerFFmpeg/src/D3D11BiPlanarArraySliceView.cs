@@ -41,14 +41,14 @@ internal readonly record struct D3D11BiPlanarArraySliceViewPlan(
                 yFormat,
                 0,
                 1,
-                arraySlice,
+                (uint)arraySlice,
                 1),
             new ShaderResourceViewDescription(
                 ShaderResourceViewDimension.Texture2DArray,
                 uvFormat,
                 0,
                 1,
-                arraySlice,
+                (uint)arraySlice,
                 1));
     }
 }

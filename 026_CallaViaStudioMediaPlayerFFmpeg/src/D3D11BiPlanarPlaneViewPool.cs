@@ -53,8 +53,8 @@ internal sealed partial class D3D11BiPlanarPlaneViewPool
         _texture = texture;
         _yViews = new ID3D11ShaderResourceView?[description.ArraySize];
         _uvViews = new ID3D11ShaderResourceView?[description.ArraySize];
-        _textureWidth = description.Width;
-        _textureHeight = description.Height;
+        _textureWidth = (int)description.Width;
+        _textureHeight = (int)description.Height;
         // Only NV12 or P010 reach here because TryCreate rejects every other format first.
         _pixelFormat = ToDomainPixelFormat(description.Format);
         _generation = generation;
@@ -156,7 +156,7 @@ internal sealed partial class D3D11BiPlanarPlaneViewPool
                 return false;
             }
 
-            if ((description.BindFlags & BindFlags.VideoDecoder) == 0)
+            if ((description.BindFlags & BindFlags.Decoder) == 0)
             {
                 failure = CreateFailure(
                     generation,

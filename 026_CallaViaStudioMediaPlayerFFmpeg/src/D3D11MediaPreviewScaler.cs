@@ -190,11 +190,11 @@ internal sealed class D3D11MediaPreviewScaler : IDisposable
             {
                 InputFrameFormat = VideoFrameFormat.Progressive,
                 InputFrameRate = new Rational(1, 1),
-                InputWidth = inputWidth,
-                InputHeight = inputHeight,
+                InputWidth = (uint)inputWidth,
+                InputHeight = (uint)inputHeight,
                 OutputFrameRate = new Rational(1, 1),
-                OutputWidth = outputWidth,
-                OutputHeight = outputHeight,
+                OutputWidth = (uint)outputWidth,
+                OutputHeight = (uint)outputHeight,
                 Usage = VideoUsage.OptimalSpeed
             };
 
@@ -230,7 +230,7 @@ internal sealed class D3D11MediaPreviewScaler : IDisposable
                     Texture2D = new Texture2DVideoProcessorInputView
                     {
                         MipSlice = 0,
-                        ArraySlice = inputSlice
+                        ArraySlice = (uint)inputSlice
                     }
                 };
                 _inputViews[inputSlice] = _videoDevice.CreateVideoProcessorInputView(
@@ -244,8 +244,8 @@ internal sealed class D3D11MediaPreviewScaler : IDisposable
             // planes.
             _outputTexture = _device.CreateTexture2D(new Texture2DDescription
             {
-                Width = outputWidth,
-                Height = outputHeight,
+                Width = (uint)outputWidth,
+                Height = (uint)outputHeight,
                 MipLevels = 1,
                 ArraySize = 1,
                 Format = Format.NV12,
@@ -267,8 +267,8 @@ internal sealed class D3D11MediaPreviewScaler : IDisposable
             _currentStage = D3D11MediaPreviewFailureStage.StagingTexture;
             _stagingTexture = _device.CreateTexture2D(new Texture2DDescription
             {
-                Width = outputWidth,
-                Height = outputHeight,
+                Width = (uint)outputWidth,
+                Height = (uint)outputHeight,
                 MipLevels = 1,
                 ArraySize = 1,
                 Format = Format.NV12,

@@ -17,6 +17,8 @@ public enum D3D11BiPlanarPlaneViewRoute
     /// IsDirect also requires views, sizes, format, generation and epoch to be valid.
     /// </summary>
     DirectArraySlice = 1,
+    /// <summary>Array-slice pool telemetry: not (or no longer) on the direct route.</summary>
+    Fallback = 2,
 }
 
 /// <summary>
@@ -45,6 +47,25 @@ public enum D3D11BiPlanarPlaneViewFallbackReason
     VisibleGeometryUnsupported = 15,
     InvalidArraySlice = 16,
     ShaderResourceViewUnavailable = 17,
+
+    // Reasons reported by the array-slice view pool and its decoder.
+    /// <summary>No route decided yet; never recorded as a fallback.</summary>
+    Pending = 18,
+    NullNativeHandle = 19,
+    DeviceOwnershipMismatch = 20,
+    UnsupportedPixelFormat = 21,
+    NotArrayTexture = 22,
+    UnsupportedTextureShape = 23,
+    MissingVideoDecoderBind = 24,
+    MissingShaderResourceBind = 25,
+    P010ShaderSampleUnavailable = 26,
+    Nv12ShaderSampleUnavailable = 27,
+    ViewCreationFailed = 28,
+    ResourceHasNoArraySlices = 29,
+    ArraySliceUnresolved = 30,
+    TextureGeometryInvalid = 31,
+    ArrayTextureReferenceUnavailable = 32,
+    ViewPoolUnavailable = 33,
 }
 
 /// <summary>
