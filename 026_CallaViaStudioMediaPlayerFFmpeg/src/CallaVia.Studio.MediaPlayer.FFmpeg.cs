@@ -9,6 +9,8 @@ namespace CallaVia.Studio.MediaPlayer.FFmpeg
 {
 internal readonly record struct VaapiFrameFailure(VaapiFrameRejection Rejection, int NativeError = 0)
         {
+            internal static VaapiFrameFailure None => default;
+
             /// <summary>
             /// Any rejection not listed here, including values added later, maps to the
             /// DMA-BUF-unsupported reason rather than failing.

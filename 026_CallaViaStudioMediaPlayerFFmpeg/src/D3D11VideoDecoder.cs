@@ -455,11 +455,11 @@ public partial class D3D11VideoDecoder : IDisposable
     /// Wraps a native device pointer in an owned reference (AddRef), releasing
     /// that reference again if wrapping fails.
     /// </summary>
-    private static ID3D11Device OwnD3D11Device(nint pointer)
+    private static Vortice.Direct3D11.ID3D11Device OwnD3D11Device(nint pointer)
     {
         Marshal.AddRef(pointer);
         try {
-            return new ID3D11Device(pointer);
+            return new Vortice.Direct3D11.ID3D11Device(pointer);
         } catch {
             Marshal.Release(pointer);
             throw;
@@ -477,7 +477,7 @@ public partial class D3D11VideoDecoder : IDisposable
         }
 
         try {
-            using ID3D11Device device = OwnD3D11Device(devicePointer);
+            using Vortice.Direct3D11.ID3D11Device device = OwnD3D11Device(devicePointer);
             using ID3D11Multithread multithread = device.QueryInterface<ID3D11Multithread>();
             return multithread.GetMultithreadProtected();
         } catch (Exception ex) {
@@ -496,7 +496,7 @@ public partial class D3D11VideoDecoder : IDisposable
         }
 
         try {
-            using ID3D11Device device = OwnD3D11Device(devicePointer);
+            using Vortice.Direct3D11.ID3D11Device device = OwnD3D11Device(devicePointer);
             return (device.CheckFormatSupport(format) &
                 FormatSupport.ShaderLoad) != 0;
         } catch (Exception ex) {
@@ -1666,7 +1666,7 @@ public partial class D3D11VideoDecoder : IDisposable
                 in biPlanarEvidence,
                 AVPixelFormat.AV_PIX_FMT_NV12,
                 out _,
-                requireExplicitHdr: false))
+                allowHdr: false))
         {
             return CreateBitmapFrame(swFrame, pts);
         }

@@ -17,6 +17,9 @@ public readonly record struct HdrToneMapParameters
         OutputPeakNits = outputPeakNits;
     }
 
+    /// <summary>SDR content: no tone mapping, so no peaks are specified.</summary>
+    public static HdrToneMapParameters Sdr => default;
+
     public float InputPeakNits { get; }
     public float OutputPeakNits { get; }
     /// <summary>
