@@ -129,7 +129,6 @@ public partial class D3D11VideoDecoder
             return *candidate;
         }
 
-        Volatile.Write(ref _hardwareInitializationFailed, 1);
         Volatile.Write(ref _softwareFallbackRequested, 1);
         return ffmpeg.avcodec_default_get_format(ctx, pixelFormats);
     }
@@ -150,6 +149,7 @@ public partial class D3D11VideoDecoder
 
         Trace.TraceWarning($"Hardware video decoding ({HardwareDecoderName}) failed; reopening in software.");
         ReleaseCodecAndHardware();
+        Volatile.Write(ref _hardwareInitializationFailed, 1);
         Volatile.Write(ref _softwareFallbackRequested, 0);
         _hardwarePixelFormat = AVPixelFormat.AV_PIX_FMT_NONE;
         _codecCtx = AllocateCodecContext(codec, videoStream->codecpar);
@@ -159,7 +159,6 @@ public partial class D3D11VideoDecoder
             throw new InvalidOperationException(
                 $"avcodec_open2({videoStream->codecpar->codec_id}) software reopen failed: {openRet}.");
         }
-        Interlocked.Exchange(ref _actualFrameKind, (int)DecodedFrameKind.Software);
     }
 
     private static unsafe bool IsHardwareFrame(AVFrame* frame)

@@ -17,10 +17,8 @@ internal static unsafe class HardwareFramePreview
             if (result < 0) throw new InvalidOperationException($"av_hwframe_transfer_data failed: {result}.");
             result = ffmpeg.av_frame_copy_props(software, source);
             if (result < 0) throw new InvalidOperationException($"av_frame_copy_props failed: {result}.");
-            long bytes = 0;
-            for (uint plane = 0; plane < 4 && software->data[plane] != null; plane++)
-                bytes += (long)Math.Abs(software->linesize[plane]) * (plane == 0 ? software->height : (software->height + 1) / 2);
-            telemetry?.RecordPrimaryHardwareTransfer(bytes);
+            telemetry?.RecordPrimaryHardwareTransfer(ffmpeg.av_image_get_buffer_size(
+                (AVPixelFormat)software->format, software->width, software->height, 1));
             return software;
         }
         catch
