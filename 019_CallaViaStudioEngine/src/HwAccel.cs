@@ -6,7 +6,8 @@ public enum VideoCodec
 {
     H264,
     Hevc,
-    Av1
+    Av1,
+    H265 = Hevc
 }
 
 /// <summary>
@@ -94,6 +95,8 @@ public enum RecordingAudioCodec
     Pcm24,
     PcmFloat32,
     Mp3,
+    DobbyE,
+    Ac3,
 
     // Sample-format names for the same PCM codecs.
     PcmS16le = Pcm16,
@@ -144,7 +147,11 @@ public enum StreamingRateControl
 {
     [Description("CBR (постоянный битрейт)")] CBR,
     [Description("VBR (переменный битрейт)")] VBR,
-    [Description("CQP (постоянное качество)")] CQP
+    [Description("CQP (постоянное качество)")] CQP,
+    [Description("CBR (постоянный битрейт)")] Cbr = CBR,
+    [Description("VBR (переменный битрейт)")] Vbr = VBR,
+    [Description("VBR (переменный битрейт)")] VbrAtStartup = VBR,
+    [Description("CQP (постоянное качество)")] Cqp = CQP
 }
 
 public enum StreamingProtocol
