@@ -133,7 +133,7 @@ internal sealed class McpConverterJobService
                     Domain.Project.Project fresh = _archives.CreateNew(storage);
                     fresh.Title = Path.GetFileNameWithoutExtension(input);
                     Domain.Project.Project.ReplaceSlidesBatch([new(fresh, imported.Scenes,
-                        imported.Scenes[0].Metadata.Id, Teleprompter: teleprompter)],
+                        imported.Scenes[0].Metadata.Id, TeleprompterText: teleprompter)],
                         imported.Commit);
                     return new PreparedConversion(new
                     {
@@ -374,7 +374,7 @@ internal sealed class McpConverterJobService
         Commands.SlideCollectionChangeCommand command = new(
             project, before, after, project.CurrentScene, project.AudioRouting,
             "Import document", resources.Scenes[0], document.SlideSelection,
-            TeleprompterTextBefore: previousText, TeleprompterTextAfter: updatedText);
+            beforeTeleprompterText: previousText, afterTeleprompterText: updatedText);
         using CommandHistoryPublication history = CommandHistoryPublication.Prepare([(document.UndoServices.Manager, command)]);
         void ValidatePublication(bool external)
         {
@@ -386,7 +386,7 @@ internal sealed class McpConverterJobService
             if (external) throw new InvalidOperationException("The document changed during import publication.");
         }
         Domain.Project.Project.ReplaceSlidesBatch([new(project, after, resources.Scenes[0].Metadata.Id,
-            project.AudioRouting, ValidatePublication, Teleprompter: updatedText)], () =>
+            project.AudioRouting, ValidatePublication, TeleprompterText: updatedText)], () =>
         {
             ValidatePublication(false);
             resources.Commit();

@@ -169,7 +169,7 @@ internal sealed class McpMotionDocumentService
         var plan = new McpDocumentMutationPlan(new SlideCollectionChangeCommand(
             document.Project, before, scenes, document.Project.CurrentScene,
             document.Project.AudioRouting, description, first, document.SlideSelection,
-            CompositionValidation: validate),
+            validateBeforeFirstCommit: validate),
             compilation.Scenes.Select(scene => scene.Metadata.Id).ToArray(),
             changed);
         // The same finding can come from compilation and from validation, so duplicates are
