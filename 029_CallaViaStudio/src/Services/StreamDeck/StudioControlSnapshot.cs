@@ -83,10 +83,10 @@ public sealed record StudioControlSnapshot(
 
     public string? LineColorHex { get; init; }
 
-    public bool IsLineCurved { get; init; }
+    public bool IsLineCurved { get; set; }
 
     // This is nullable, while IsLineCurved is not, so an arrow can also report an unknown state.
-    public bool? IsArrowCurved { get; init; }
+    public bool? IsArrowCurved { get; set; }
 
     // This is true only when a teleprompter viewer exists. IsTeleprompterOpen plays no part in it,
     // so a closed teleprompter can still be controlled while it has a viewer.

@@ -56,6 +56,20 @@ internal sealed class McpUiDiagnosticsBridge : IMcpUiDiagnosticsBridge, IDisposa
     private CancellationTokenSource? _nativeControlEpoch;
     private int _nativeCancellationFailures;
 
+    /// <summary>
+    /// The app's bridge: readable while the MCP server and UI diagnostics are both enabled, and
+    /// controllable only when UI control is enabled too.
+    /// </summary>
+    internal McpUiDiagnosticsBridge(AppSettings settings, Application? application = null, RenderDriverWindowTelemetry? frameTiming = null,
+        CallaVia.Studio.Services.ProjectSync.Workspace.ProjectLiveOutputStateHub? projectLiveOutputStateSource = null,
+        Func<ElementClipboardPublicationSnapshot>? capturePublicationState = null)
+        : this(() => settings.EnableMcpServer && settings.EnableMcpUiDiagnostics,
+            controlEnabled: () => settings.EnableMcpServer && settings.EnableMcpUiDiagnostics && settings.EnableMcpUiControl,
+            application: application, runtimeTextLogs: CallaVia.Studio.Engine.Diagnostics.DiagnosticsLogger.RenderedRuntimeLogText,
+            frameTiming: frameTiming, outputAdmission: projectLiveOutputStateSource, clipboardState: capturePublicationState)
+    {
+    }
+
     internal McpUiDiagnosticsBridge(Func<bool> enabled, Func<IReadOnlyList<AvaloniaObject>>? windowSource = null, Func<bool>? controlEnabled = null, Func<McpAvaloniaBindingLogSource>? bindingLogSource = null, RuntimeDiagnosticLogSource? runtimeLogs = null, Application? application = null, RuntimeRenderedLogSource? runtimeTextLogs = null, Func<bool>? privateLogTextReadAllowed = null, RuntimeLogArchiveReader? runtimeLogArchive = null, RenderDriverWindowTelemetry? frameTiming = null, CallaVia.Studio.Services.ProjectSync.Workspace.ProjectLiveOutputStateHub? outputAdmission = null, Func<ElementClipboardPublicationSnapshot>? clipboardState = null)
     {
         _enabled = enabled ?? throw new ArgumentNullException(nameof(enabled));
