@@ -1,0 +1,49 @@
+using CallaVia.Studio.Auth;
+using CallaVia.Studio.Services.ProjectSync.Cloud;
+using CallaVia.Studio.Services.ProjectSync.Integration;
+using CallaVia.Studio.Services.ProjectSync.Workspace;
+using Xunit;
+
+namespace CallaVia.Studio.Tests.App;
+
+public class ProjectSyncLinkTests
+{
+    [Fact]
+    public void HomesArePersonalThenEachActiveOrganizationWithAValidOwner()
+    {
+        var homes = ProjectSyncHomePolicy.GetHomes(
+        [
+            new("b", "Beta", true, "owner-b"),
+            new("a", "Alpha", true, "owner-a"),
+            new("a2", "Alpha again", true, "owner-a"),
+            new("c", "Gone", false, "owner-c"),
+            new("d", "No owner", true, null),
+            new("e", "Bad owner", true, "bad/owner"),
+        ]);
+
+        Assert.Equal(["personal", "organization", "organization"], homes.Select(home => home.Home.Kind));
+        Assert.Equal(["", "Alpha", "Beta"], homes.Select(home => home.OrganizationName));
+        Assert.Equal("owner-a", homes[1].Home.OwnerId);
+    }
+
+    [Fact]
+    public void CommittedArtifactKeepsTheSavedBytesUntilReleased()
+    {
+        var root = Directory.CreateTempSubdirectory("callavia-artifacts-");
+        try
+        {
+            var saved = Path.Combine(root.FullName, "deck.vlsp");
+            File.WriteAllText(saved, "first save");
+            var factory = new ProjectSyncCommittedArtifactFactory(Path.Combine(root.FullName, "artifacts"));
+
+            var artifact = factory.Create(new CommittedProjectArtifactRequest(Guid.NewGuid(), saved, 3, ProjectSaveKind.Save));
+            File.WriteAllText(saved, "second save");
+
+            Assert.Equal("first save", File.ReadAllText(artifact.ImmutablePath));
+            Assert.Equal(3, artifact.CommittedContentVersion);
+            factory.Release(artifact);
+            Assert.False(File.Exists(artifact.ImmutablePath));
+        }
+        finally { root.Delete(recursive: true); }
+    }
+}
