@@ -90,10 +90,10 @@ internal static class McpMotionPreviewService
             foreach (var unsubscribe in result.Unsubscribers ?? []) unsubscribe();
             var item = result.Item;
             item.ElementId = element.Id;
-            item.Rotation = (float)element.Rotation;
+            var rotation = element.Rotation % 360d;
+            item.Rotation = (float)(rotation < 0 ? rotation + 360d : rotation);
             item.Pivot = element.Pivot;
             item.Clips = element.Clips;
-            item.Opacity = (float)element.Opacity;
             item.SetDomainVisibility(element.IsVisible, element.IsIncludedInCapture, element.IsRenderSuppressed);
             items.Add(item);
         }
