@@ -24,7 +24,6 @@ namespace CallaVia.Studio.ViewModels.Managers;
 /// </summary>
 public sealed class ProjectionManager : BaseViewModel, IActiveDocumentConsumer
 {
-    private readonly ITouchCalibrationService _touchCalibration;
     private readonly RecordingStatusViewModel _recordingStatus;
     private readonly StreamingStatusViewModel _streamingStatus;
     private readonly MediaCaptureServiceProvider _mediaCapture;
@@ -41,6 +40,9 @@ public sealed class ProjectionManager : BaseViewModel, IActiveDocumentConsumer
     // RestoreSavedProjectionsAsync reopens it when the screen returns.
     private readonly HashSet<string> _intended = new(StringComparer.Ordinal);
     private readonly HashSet<long> _navigationContacts = [];
+    private readonly Dictionary<ProjectionWindow, IDisposable> _teleprompterViewers = [];
+    private readonly HashSet<ProjectionWindow> _inputAttached = [];
+    private readonly HashSet<string> _closingWithIntent = new(StringComparer.Ordinal);
     private PresentationDocumentSession? _document;
     private bool _shuttingDown;
 
@@ -56,7 +58,6 @@ public sealed class ProjectionManager : BaseViewModel, IActiveDocumentConsumer
         TeleprompterPlaybackController teleprompter,
         IKeyBindingService keyBindings)
     {
-        _touchCalibration = touchCalibration;
         _recordingStatus = recordingStatus;
         _streamingStatus = streamingStatus;
         _mediaCapture = mediaCapture;
@@ -156,11 +157,16 @@ public sealed class ProjectionManager : BaseViewModel, IActiveDocumentConsumer
         if (!_screens.ContainsKey(monitorPath))
             throw new InvalidOperationException($"Monitor '{monitorPath}' is not connected.");
         var wasProjecting = _windows.ContainsKey(monitorPath);
-        var window = wasProjecting ? _windows[monitorPath] : await OpenProjectionAsync(monitorPath, cancellationToken);
+        var window = wasProjecting
+            ? _windows[monitorPath]
+            : await OpenProjectionAsync(monitorPath, cancellationToken, attachInput: false);
+        // The calibration session attaches the window's pointers itself for its lifetime.
+        DetachInput(window);
         return new CalibrationProjectionLease(window, () =>
         {
             window.CalibrationOverlay.Clear();
             if (!wasProjecting) CloseProjection(monitorPath, keepIntent: false);
+            else if (_windows.ContainsValue(window)) AttachInput(window);
             return Task.CompletedTask;
         });
     }
@@ -223,7 +229,8 @@ public sealed class ProjectionManager : BaseViewModel, IActiveDocumentConsumer
         return board && _windows.Count == 1 ? _widgetSettings.Get(_windows.Keys.First()) : null;
     }
 
-    private async Task<ProjectionWindow> OpenProjectionAsync(string monitorId, CancellationToken cancellationToken)
+    private async Task<ProjectionWindow> OpenProjectionAsync(
+        string monitorId, CancellationToken cancellationToken, bool attachInput = true)
     {
         if (_shuttingDown) throw new InvalidOperationException("The application is shutting down.");
         if (!_screens.ContainsKey(monitorId)) RefreshMonitors();
@@ -236,10 +243,14 @@ public sealed class ProjectionManager : BaseViewModel, IActiveDocumentConsumer
 
         var window = new ProjectionWindow(monitorId);
         window.Closed += (_, _) => OnWindowClosed(monitorId, window);
+        // Presenter remotes and keyboards keep working while the projection has focus.
+        window.KeyDown += (_, args) => args.Handled = args.Handled || _keyBindings.HandleKeyPress(args.Key, args.KeyModifiers);
         _windows[monitorId] = window;
         try
         {
             window.ShowOn(screen);
+            if (attachInput) AttachInput(window);
+            _teleprompterViewers[window] = _teleprompter.RegisterViewer(window);
             Publish(monitorId, window);
             await window.Preview.WaitForPortableReadyAsync().WaitAsync(cancellationToken);
         }
@@ -277,17 +288,34 @@ public sealed class ProjectionManager : BaseViewModel, IActiveDocumentConsumer
     {
         if (!keepIntent) _intended.Remove(monitorId);
         if (_windows.TryGetValue(monitorId, out var window))
+        {
+            if (keepIntent) _closingWithIntent.Add(monitorId);
             window.Close();
+        }
     }
 
     private void OnWindowClosed(string monitorId, ProjectionWindow window)
     {
         if (!_windows.TryGetValue(monitorId, out var current) || !ReferenceEquals(current, window)) return;
         _windows.Remove(monitorId);
+        // A projection the user closed directly is not reopened by a later restore.
+        if (!_closingWithIntent.Remove(monitorId) && !_shuttingDown) _intended.Remove(monitorId);
+        DetachInput(window);
+        if (_teleprompterViewers.Remove(window, out var viewer)) viewer.Dispose();
         _ = window.Preview.DetachPortableAsync();
         SetItemProjecting(monitorId, false);
         _liveOutputGate.Refresh(ProjectLiveOutputKind.Projection, () => _windows.Count > 0);
         ProjectionStateChanged?.Invoke();
+    }
+
+    private void AttachInput(ProjectionWindow window)
+    {
+        if (_inputAttached.Add(window)) _pointerSources.Attach(window);
+    }
+
+    private void DetachInput(ProjectionWindow window)
+    {
+        if (_inputAttached.Remove(window)) _pointerSources.Detach(window);
     }
 
     private void SetItemProjecting(string monitorId, bool projecting)
