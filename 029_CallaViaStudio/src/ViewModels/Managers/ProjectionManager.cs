@@ -106,11 +106,12 @@ public sealed class ProjectionManager : BaseViewModel, IActiveDocumentConsumer
         => ProjectionOverlayState.Instance.SetActiveTool(true, LocalizationManager.Instance.Get("Tool" + tool));
 
     /// <summary>Re-reads the screens and rebuilds the monitor rows; projections whose screen is gone close.</summary>
-    public void RefreshMonitors()
+    public void RefreshMonitors() => RefreshMonitors(HostScreens()?.All ?? []);
+
+    internal void RefreshMonitors(IEnumerable<Screen> screens)
     {
         Dispatcher.UIThread.VerifyAccess();
         _screens.Clear();
-        var screens = HostScreens()?.All ?? [];
         var devices = Camera.FFmpegMonitorManager.GetMonitorDevices();
         Monitors.Clear();
         foreach (var screen in screens)
