@@ -10,6 +10,7 @@ using CallaVia.Studio.Domain.Projection;
 using CallaVia.Studio.Engine;
 using CallaVia.Studio.Engine.Projection;
 using CallaVia.Studio.Localization;
+using CallaVia.Studio.Models;
 using CallaVia.Studio.Services;
 using CallaVia.Studio.Services.Input;
 using CallaVia.Studio.Services.Notifications;
@@ -39,7 +40,9 @@ public sealed class ProjectionManager : BaseViewModel, IActiveDocumentConsumer
     // Monitors the user projects on. A monitor that disappears keeps its intent, so
     // RestoreSavedProjectionsAsync reopens it when the screen returns.
     private readonly HashSet<string> _intended = new(StringComparer.Ordinal);
-    private readonly HashSet<long> _navigationContacts = [];
+    // Contacts that went down on a slide navigation arrow, with the action their lift triggers.
+    private readonly Dictionary<int, KeyBindingAction?> _navigationContacts = [];
+    private static readonly Dictionary<OverlayWidgetKind, (int Width, int Height)> WidgetSizes = [];
     private readonly Dictionary<ProjectionWindow, IDisposable> _teleprompterViewers = [];
     private readonly HashSet<ProjectionWindow> _inputAttached = [];
     private readonly HashSet<string> _closingWithIntent = new(StringComparer.Ordinal);
@@ -209,10 +212,28 @@ public sealed class ProjectionManager : BaseViewModel, IActiveDocumentConsumer
     public void CancelNavigationInputs() => _navigationContacts.Clear();
 
     /// <summary>
-    /// Projection navigation gestures are recognised only by the native overlay; the portable
-    /// projection leaves every contact to the canvas.
+    /// A contact that goes down on the slide navigation widget of a projection belongs to it until
+    /// it lifts: lifting on the left arrow goes to the previous slide, on the right arrow to the
+    /// next one. Returns true for every event of such a contact.
     /// </summary>
-    public bool HandleProjectionNavigation(PhysicalPointerContactEventArgs contact) => false;
+    public bool HandleProjectionNavigation(PhysicalPointerContactEventArgs contact)
+    {
+        var id = contact.Pointer.Id;
+        if (contact.Phase != PhysicalPointerContactPhase.Down)
+        {
+            if (!_navigationContacts.TryGetValue(id, out var pressed)) return false;
+            if (contact.Phase == PhysicalPointerContactPhase.Move) return true;
+            _navigationContacts.Remove(id);
+            if (contact.Phase == PhysicalPointerContactPhase.Up && pressed is { } action
+                && NavigationActionAt(contact.ScreenPosition) == action)
+                _keyBindings.TriggerAction(action);
+            return true;
+        }
+
+        if (!IsOnNavigationWidget(contact.ScreenPosition, out var target)) return false;
+        _navigationContacts[id] = target;
+        return true;
+    }
 
     /// <summary>
     /// The overlay options of the projection a contact lands on: the projection whose screen is the
@@ -228,6 +249,54 @@ public sealed class ProjectionManager : BaseViewModel, IActiveDocumentConsumer
         }
 
         return board && _windows.Count == 1 ? _widgetSettings.Get(_windows.Keys.First()) : null;
+    }
+
+    private KeyBindingAction? NavigationActionAt(Point position)
+        => IsOnNavigationWidget(position, out var action) ? action : null;
+
+    /// <summary>
+    /// Places the widgets as the overlay does (desktop widgets in their effective order, laid out
+    /// over the monitor's pixels) and hit-tests the slide navigation widget. The gap between its
+    /// two 76-wide arrows (of 160) belongs to the widget but navigates nowhere.
+    /// </summary>
+    private bool IsOnNavigationWidget(Point position, out KeyBindingAction? action)
+    {
+        action = null;
+        foreach (var monitorId in _windows.Keys)
+        {
+            if (!_screens.TryGetValue(monitorId, out var screen)) continue;
+            var bounds = screen.Bounds;
+            if (!bounds.Contains(new PixelPoint((int)position.X, (int)position.Y))) continue;
+            var config = _widgetSettings.Get(monitorId);
+            if (!config.IsWidgetEnabled(OverlayWidgetKind.SlideNavigation)) return false;
+            var items = config.GetEffectiveWidgetOrder()
+                .Where(kind => config.IsWidgetEnabled(kind)
+                    && kind is not OverlayWidgetKind.Teleprompter and not OverlayWidgetKind.Subtitles)
+                .Select(kind => SizeOf(kind) is var size ? new OverlayLayoutItem(kind, size.Width, size.Height) : default)
+                .ToArray();
+            var placement = ProjectionOverlayLayout.Arrange(bounds.Width, bounds.Height, items, config)
+                .FirstOrDefault(item => item.Kind == OverlayWidgetKind.SlideNavigation);
+            var x = (float)(position.X - bounds.X);
+            var y = (float)(position.Y - bounds.Y);
+            if (placement.Bounds.IsEmpty || !placement.Bounds.Contains(x, y)) return false;
+            var local = (x - placement.Bounds.Left) / placement.Bounds.Width * SizeOf(OverlayWidgetKind.SlideNavigation).Width;
+            action = local < 76 ? KeyBindingAction.PreviousSlide : local >= 84 ? KeyBindingAction.NextSlide : null;
+            return true;
+        }
+
+        return false;
+    }
+
+    private static (int Width, int Height) SizeOf(OverlayWidgetKind kind)
+    {
+        if (!WidgetSizes.TryGetValue(kind, out var size))
+        {
+            var widget = Engine.Projection.Overlay.OverlayWidgetFactory.Create(kind);
+            WidgetSizes[kind] = size = (widget.Width, widget.Height);
+            widget.Dispose();
+        }
+
+        return size;
     }
 
     private async Task<ProjectionWindow> OpenProjectionAsync(
