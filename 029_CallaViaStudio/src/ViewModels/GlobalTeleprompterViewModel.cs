@@ -43,6 +43,29 @@ namespace CallaVia.Studio.ViewModels
         private double? _horizontalPaddingPercent;
         private readonly CallaVia.Studio.Services.AppSettings _appSettings;
 
+        /// <summary>
+        /// Starts from the default teleprompter settings, then loads the stored ones over them.
+        /// </summary>
+        public GlobalTeleprompterViewModel(CallaVia.Studio.Services.AppSettings appSettings)
+        {
+            _appSettings = appSettings ?? throw new ArgumentNullException(nameof(appSettings));
+            var defaults = new CallaVia.Studio.Services.TeleprompterSettingsDto();
+            _isProjectionEnabled = defaults.ProjectionEnabled;
+            _fontSize = defaults.FontSize;
+            _fontFamily = new FontFamily(defaults.FontFamily);
+            _fontWeight = (FontWeight)defaults.FontWeight;
+            _fontStyle = FontStyle.Normal;
+            _color = Color.Parse(defaults.TextColor);
+            _backgroundColor = Color.Parse(defaults.BackgroundColor);
+            _scrollSpeed = defaults.ScrollSpeed;
+            _opacity = 1;
+            _backgroundOpacity = defaults.BackgroundOpacity;
+            _textAlignment = (TextAlignment)defaults.TextAlignment;
+            _lineHeight = defaults.LineHeight;
+            _horizontalPadding = defaults.HorizontalPadding;
+            LoadSettings();
+        }
+
         public event PropertyChangedEventHandler? PropertyChanged;
 
         // --- Визуализация ---

@@ -51,6 +51,10 @@ internal sealed class MiniScenarioFileEditSession : IAsyncDisposable
         }
     }
 
+    internal ScenarioDocument? Document => _store.CurrentDocument;
+
+    internal long Revision => _store.Revision;
+
     internal void EnsureOwner(object owner)
     {
         if (!ReferenceEquals(owner, _owner))
