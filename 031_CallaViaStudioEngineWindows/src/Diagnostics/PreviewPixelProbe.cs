@@ -49,6 +49,14 @@ internal enum RenderFrameAllocationStage
     AfterPreviewAndTrim,
     AfterFlushSubmitted,
     AfterCachePublish,
+    // The names the calibration tick capture uses for the same stages.
+    AfterCameraReadSelectionAndDrain = AfterRenderReadAndDrain,
+    AfterFxPrepassAndSnapshot = AfterPrepassAndSnapshot,
+    AfterItemTraversalAndPrepared = AfterRenderItems,
+    AfterCameraStatusAndPreparation = AfterPreparation,
+    AfterCompositorCoreReturn = AfterCoreReturn,
+    AfterPreviewIncludingStateTrim = AfterPreviewAndTrim,
+    AfterCacheProofPublication = AfterCachePublish,
 }
 
 internal enum PreviewPixelProbeHookKind
