@@ -509,11 +509,12 @@ public static partial class ServiceCollectionExtensions
                 ndiRuntime,
                 webRtcSessionClient,
                 launchPolicy,
+                capabilityObserver: null,
                 notificationService: sp.GetRequiredService<INotificationService>(),
-                programCanvasOutputService: sp.GetRequiredService<ProgramCanvasOutputService>(),
-                backgroundSource: sp.GetRequiredService<ICameraBackgroundSource>(),
-                cameraStatusHub: sp.GetRequiredService<CameraCaptureStatusHub>(),
-                applicationSources: sp.GetService<ApplicationSourceLifetime>());
+                cameraBackgroundSource: sp.GetRequiredService<ICameraBackgroundSource>(),
+                webRtcProgramCanvasOutput: sp.GetRequiredService<ProgramCanvasOutputService>(),
+                cameraCaptureStatus: sp.GetRequiredService<CameraCaptureStatusHub>(),
+                applicationSourceLifetime: sp.GetService<ApplicationSourceLifetime>());
         });
 
         services.AddSingleton<IMediaRemuxService, MediaRemuxService>();
