@@ -92,7 +92,7 @@ public partial class MainWindow
         {
             DiagnosticsLogger.Warn("MiniScenarioPool", selection.Action + " failed with " + exception.GetType().Name + ".");
             App.Services?.GetService<INotificationService>()?.ShowError(
-                LocalizationManager.Instance.Get("MiniScenarioPool"), exception.Message);
+                LocalizationManager.Instance.Get("KioskScenarioPoolTitle"), exception.Message);
             return false;
         }
     }
@@ -105,7 +105,7 @@ public partial class MainWindow
     {
         await using var session = path is null
             ? await runtime.CreateScenarioEditSessionAsync(
-                runtime.CreateEmptyScenario(LocalizationManager.Instance.Get("MiniScenarioNewName")))
+                runtime.CreateEmptyScenario(LocalizationManager.Instance.Get("KioskScenarioNewName")))
             : await runtime.OpenScenarioEditSessionAsync(path, token);
         var document = session.Document
             ?? throw new InvalidOperationException("The scenario edit session holds no document.");
