@@ -53,7 +53,7 @@ public class AccountMembershipAndDataFolderTests
         Assert.Equal(1, signIns);
         Assert.Equal(2, handler.Requests);
         Assert.Equal(
-            [new ProjectSyncOrganizationMembership("o1", "Team", true, "owner-1"), new ProjectSyncOrganizationMembership("o2", "Old", false, null)],
+            new[] { new ProjectSyncOrganizationMembership("o1", "Team", true, "owner-1"), new ProjectSyncOrganizationMembership("o2", "Old", false, null) },
             memberships);
     }
 
