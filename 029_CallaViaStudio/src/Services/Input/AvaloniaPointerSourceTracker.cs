@@ -61,10 +61,11 @@ internal sealed class AvaloniaPointerSourceTracker : IPointerSourceTracker, IPoi
         if (!_topLevels.Add(topLevel))
             return;
         // Tunnelling handlers that also see handled events observe the raw contact before any
-        // control binds or claims it.
+        // control binds or claims it; the release completes the binding only after the controls
+        // have handled it, so they can still look their source up.
         topLevel.AddHandler(InputElement.PointerPressedEvent, OnPointerPressed, RoutingStrategies.Tunnel, handledEventsToo: true);
         topLevel.AddHandler(InputElement.PointerMovedEvent, OnPointerMoved, RoutingStrategies.Tunnel, handledEventsToo: true);
-        topLevel.AddHandler(InputElement.PointerReleasedEvent, OnPointerReleased, RoutingStrategies.Tunnel, handledEventsToo: true);
+        topLevel.AddHandler(InputElement.PointerReleasedEvent, OnPointerReleased, RoutingStrategies.Bubble, handledEventsToo: true);
         topLevel.AddHandler(InputElement.PointerCaptureLostEvent, OnPointerCaptureLost, RoutingStrategies.Direct | RoutingStrategies.Bubble, handledEventsToo: true);
     }
 
@@ -103,10 +104,12 @@ internal sealed class AvaloniaPointerSourceTracker : IPointerSourceTracker, IPoi
         return _registry.TryGet(pointer.Id, out source);
     }
 
+    /// <summary>
+    /// Ends the pointer's binding; its physical contact still reports its release or cancel.
+    /// </summary>
     public void Complete(IPointer pointer)
     {
         ArgumentNullException.ThrowIfNull(pointer);
-        _contacts.Remove(pointer.Id);
         _registry.EndRoutedContact(pointer.Id);
     }
 
@@ -149,6 +152,7 @@ internal sealed class AvaloniaPointerSourceTracker : IPointerSourceTracker, IPoi
         if (!_contacts.TryGetValue(e.Pointer.Id, out var contact))
             return;
         Raise(e, contact.Source, PhysicalPointerContactPhase.Up, contact.IsEraser);
+        _contacts.Remove(e.Pointer.Id);
         Complete(e.Pointer);
     }
 
@@ -160,6 +164,7 @@ internal sealed class AvaloniaPointerSourceTracker : IPointerSourceTracker, IPoi
         var args = new PhysicalPointerContactEventArgs(contact.Source, e.Pointer, PhysicalPointerContactPhase.Cancel,
             default, (ulong)Environment.TickCount64, contact.IsEraser);
         PhysicalPointerContact?.Invoke(this, args);
+        _contacts.Remove(e.Pointer.Id);
         Complete(e.Pointer);
     }
 
