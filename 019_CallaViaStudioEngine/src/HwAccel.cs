@@ -163,4 +163,8 @@ public enum OutputSessionKind
     Streaming,
     VirtualCamera,
     Ndi,
+    // Names the program uses for the same kinds.
+    MainRecording = Recording,
+    Stream = Streaming,
+    VCam = VirtualCamera,
 }
