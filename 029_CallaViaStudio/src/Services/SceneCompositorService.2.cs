@@ -68,7 +68,7 @@ public sealed partial class SceneCompositorService : IDisposable, IAsyncDisposab
             {
                 _driverWarmupComplete = true;
                 const string warmPrefix = "Driver";
-                Diagnostics.DiagnosticsLogger.Log(warmPrefix,
+                DiagnosticsLogger.Log(warmPrefix,
                     $"Warmup complete after {_driverWarmupTicks} ticks " +
                     $"(reason: {(_driverWarmupTicks >= warmTicksMax ? "safety cap" : "all sources ready")})");
             }
@@ -111,6 +111,7 @@ public sealed partial class SceneCompositorService : IDisposable, IAsyncDisposab
             // Pass 1 runs for every sink, even during warm-up. It records which sinks need CPU
             // readback, so that readback demand and its epoch keep tracking demand while output is
             // held.
+            EnsureVideoSinkScratch(sinks.Length);
             Array.Clear(_videoSinkCpuReadbackScratch);
             for (int i = 0; i < sinks.Length; i++)
             {
@@ -181,7 +182,7 @@ public sealed partial class SceneCompositorService : IDisposable, IAsyncDisposab
                             new Nv12PipelineFailure(Nv12PipelineFailureKind.Consume, ex));
                         var dispatchCount = ++_sinkEmitFailures;
                         if (dispatchCount <= 3 || dispatchCount % CanvasFps == 0)
-                            Diagnostics.DiagnosticsLogger.Warn(nameof(SceneCompositorService),
+                            DiagnosticsLogger.Warn(nameof(SceneCompositorService),
                                 $"Sink NV12 admission failed: output={lease.Name} " +
                                 $"#{dispatchCount}: {ex.GetType().Name}: {ex.Message}");
                     }
@@ -282,7 +283,7 @@ public sealed partial class SceneCompositorService : IDisposable, IAsyncDisposab
                                 new Nv12PipelineFailure(Nv12PipelineFailureKind.Consume, inner));
                             var dispatchCount = ++_sinkEmitFailures;
                             if (dispatchCount <= 3 || dispatchCount % CanvasFps == 0)
-                                Diagnostics.DiagnosticsLogger.Warn(nameof(SceneCompositorService),
+                                DiagnosticsLogger.Warn(nameof(SceneCompositorService),
                                     $"Sink emit failed: output={lease.Name} slot={sink.Slot} " +
                                     $"#{dispatchCount}: {inner.GetType().Name}: {inner.Message}");
                         }
@@ -315,7 +316,7 @@ public sealed partial class SceneCompositorService : IDisposable, IAsyncDisposab
                         }
                         catch (Exception readbackException)
                         {
-                            Diagnostics.DiagnosticsLogger.Warn(nameof(SceneCompositorService),
+                            DiagnosticsLogger.Warn(nameof(SceneCompositorService),
                                 $"Immediate NV12 readback failed: {readbackException.GetType().Name}: {readbackException.Message}");
                         }
                     }
@@ -325,7 +326,7 @@ public sealed partial class SceneCompositorService : IDisposable, IAsyncDisposab
                     var failures = ++_nv12ConversionFailures;
                     if (failures <= 3 || failures % 120 == 0)
                     {
-                        Diagnostics.DiagnosticsLogger.Warn(nameof(SceneCompositorService),
+                        DiagnosticsLogger.Warn(nameof(SceneCompositorService),
                             $"NV12 conversion unavailable #{failures}; {emittingSinkCount} admitted GPU output frame(s) dropped.");
                     }
                     // A missing surface is terminal for every admitted sink, including those
@@ -387,7 +388,7 @@ public sealed partial class SceneCompositorService : IDisposable, IAsyncDisposab
             if (_slowTickLog.Observe(in frameTiming, MonotonicClock.NowNs, out var slowTick))
             {
                 var w = slowTick.Worst;
-                Diagnostics.DiagnosticsLogger.Warn(nameof(SceneCompositorService),
+                DiagnosticsLogger.Warn(nameof(SceneCompositorService),
                     $"SLOW TICK {w.TotalMilliseconds:0}ms: render={w.RenderMilliseconds:0} projections={w.ProjectionMilliseconds:0} " +
                     $"admission={w.AdmissionMilliseconds:0} convert={w.ConversionMilliseconds:0} sinks={w.SinkMilliseconds:0} " +
                     $"endFrame={w.EndFrameMilliseconds:0} | sinks rec={w.RecordingSinkMilliseconds:0} stream={w.StreamingSinkMilliseconds:0} " +
@@ -415,7 +416,7 @@ public sealed partial class SceneCompositorService : IDisposable, IAsyncDisposab
             NotifyNv12PipelineFailure(sinks,
                 new Nv12PipelineFailure(Nv12PipelineFailureKind.Consume, ex));
             if (_previewTickFailures++ % CanvasFps == 0)
-                Diagnostics.DiagnosticsLogger.Error(nameof(SceneCompositorService),
+                DiagnosticsLogger.Error(nameof(SceneCompositorService),
                     $"Render-driver tick #{_previewTickFailures} failed: {ex.GetType().Name}: {ex.Message}");
             if (flushRetainedOnly) throw;
         }
@@ -601,7 +602,7 @@ public sealed partial class SceneCompositorService : IDisposable, IAsyncDisposab
             // it also fails.
             try
             {
-                Diagnostics.DiagnosticsLogger.Error(nameof(SceneCompositorService),
+                DiagnosticsLogger.Error(nameof(SceneCompositorService),
                     $"NV12 failure callback failed: output={lease.Name}: {failureException.GetType().Name}: {failureException.Message}");
             }
             catch (Exception diagnosticsException)
@@ -728,7 +729,7 @@ public sealed partial class SceneCompositorService : IDisposable, IAsyncDisposab
             try { await DisposeCoreAsync().ConfigureAwait(false); }
             catch (Exception ex) { failure = MergeTerminalFailure(failure, ex); }
             if (failure is not null)
-                try { Diagnostics.DiagnosticsLogger.Error(nameof(SceneCompositorService), failure); }
+                try { DiagnosticsLogger.Error(nameof(SceneCompositorService), failure); }
                 catch (Exception ex) { failure = MergeTerminalFailure(failure, ex); }
         }
         finally

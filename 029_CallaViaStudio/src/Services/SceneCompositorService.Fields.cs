@@ -1,0 +1,77 @@
+using System.Diagnostics;
+using CallaVia.Studio.Domain.Animations;
+using CallaVia.Studio.Engine;
+using CallaVia.Studio.Engine.Diagnostics;
+using CallaVia.Studio.Engine.Interfaces;
+using CallaVia.Studio.Engine.Output;
+using CallaVia.Studio.Engine.Windows.Compositor;
+
+namespace CallaVia.Studio.Services;
+
+public sealed partial class SceneCompositorService
+{
+    private const int InstrSinkSlots = 8;
+
+    private readonly RecordingScene _scene = new();
+    private readonly OutputAnimationClock _outputClock = new(CanvasFps);
+
+    private readonly Lock _initLock = new();
+    private readonly Lock _videoSinkLock = new();
+    private readonly Lock _previewLifecycleLock = new();
+    private readonly Lock _calibrationPreviewLock = new();
+    // One owner of the canvas renderer at a time: initialization, reconfiguration, recovery.
+    private readonly SemaphoreSlim _rendererOwnership = new(1, 1);
+    private readonly TaskCompletionSource _disposeCompletion = new(TaskCreationOptions.RunContinuationsAsynchronously);
+
+    private readonly List<OutputSinkLease<IGpuOutputSink>> _videoSinks = [];
+    private readonly List<OutputSinkLease<IGpuOutputSink>> _sharedVideoSinks = [];
+    private readonly List<OutputSinkLease<IGpuOutputSink>> _drainingCanvasSinks = [];
+    private readonly List<D3D11SceneRendererFactory> _retiredCanvasOwners = [];
+    private readonly List<D3D11SceneRendererFactory> _failedCanvasOwners = [];
+
+    // Per-tick scratch indexed by sink position; grown with the sink list by the render driver.
+    private bool[] _videoSinkCpuReadbackScratch = [];
+    private bool[] _admittedVideoSinkCpuReadbackScratch = [];
+    private bool[] _admittedVideoSinkNewFrameScratch = [];
+
+    private readonly double[] _instrSinkSlotMs = new double[InstrSinkSlots];
+    private readonly int[] _instrSinkSlotCount = new int[InstrSinkSlots];
+    private readonly double[] _instrTickSinkMs = new double[InstrSinkSlots];
+    private readonly RenderDriverTimingHistory _renderDriverTimingHistory = new();
+    private readonly RenderDriverSlowTickLog _slowTickLog = new(5_000_000_000L);
+
+    private void EnsureVideoSinkScratch(int sinkCount)
+    {
+        if (_videoSinkCpuReadbackScratch.Length >= sinkCount) return;
+        _videoSinkCpuReadbackScratch = new bool[sinkCount];
+        _admittedVideoSinkCpuReadbackScratch = new bool[sinkCount];
+        _admittedVideoSinkNewFrameScratch = new bool[sinkCount];
+    }
+
+    private static double InstrMs(long startTimestamp, long endTimestamp) =>
+        (endTimestamp - startTimestamp) * 1000.0 / Stopwatch.Frequency;
+
+    private static Exception MergeTerminalFailure(Exception? existing, Exception failure) =>
+        existing is null ? failure : new AggregateException(existing, failure).Flatten();
+
+    // Failures the render driver must not swallow: native GPU output faults and exhausted memory.
+    private static bool IsTerminalRenderFailure(Exception failure) => failure switch
+    {
+        OutOfMemoryException or GpuOutputNativeFailureException => true,
+        AggregateException aggregate => aggregate.InnerExceptions.Any(IsTerminalRenderFailure),
+        _ => false,
+    };
+
+    private void LogInstrumentation()
+    {
+        var frames = Math.Max(1, _instrFrames);
+        DiagnosticsLogger.Log(nameof(SceneCompositorService),
+            $"driver avg over {frames} ticks: render={_instrRenderMs / frames:0.00} projections={_instrProjectionMs / frames:0.00} " +
+            $"admission={_instrAdmissionMs / frames:0.00} convert={_instrConvertMs / frames:0.00} sinks={_instrSinkMs / frames:0.00} " +
+            $"endFrame={_instrEndFrameMs / frames:0.00} max={_instrTickMaxMs:0.00}ms");
+        _instrRenderMs = _instrProjectionMs = _instrAdmissionMs = _instrConvertMs = _instrSinkMs = _instrEndFrameMs = _instrTickMaxMs = 0;
+        _instrFrames = 0;
+        Array.Clear(_instrSinkSlotMs);
+        Array.Clear(_instrSinkSlotCount);
+    }
+}
