@@ -8,5 +8,8 @@ enum OutputKind
     Recording,
     Streaming,
     VCam,
-    Projection
+    Projection,
+    // Names used by the audio-attach failure route for the same kinds.
+    Video = Recording,
+    VirtualCamera = VCam,
 }
