@@ -1,3 +1,4 @@
+using CallaVia.Studio.Engine.Diagnostics;
 using CallaVia.Studio.Engine.Output;
 
 namespace CallaVia.Studio.Engine;
@@ -76,4 +77,17 @@ public sealed partial class SceneGraphCaptureEngine
             }
         }
     }
+
+    /// <summary>
+    /// Starts one recording output with the given video encoder; cancellation reaches the start
+    /// transaction. Returns the output id, or 0 when the engine refused the start.
+    /// </summary>
+    internal Task<int> StartRecordingCancellableAsync(
+        string outputPath,
+        IVideoEncoder sink,
+        CancellationToken cancellationToken,
+        RecorderSettings? settings = null,
+        RecordingStartupMetrics? startup = null,
+        RecordingOutputStartAdmission? admission = null) =>
+        PrepareAndStartRecordingAsync(sink, startup, cancellationToken, admission, outputPath, settings);
 }
