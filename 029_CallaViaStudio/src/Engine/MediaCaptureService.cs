@@ -480,7 +480,11 @@ public class MediaCaptureService : IAsyncDisposable, IVirtualCameraCapture {
         {
             cancellationToken.ThrowIfCancellationRequested();
             var engine = EnsureSceneGraphEngine(1920, 1080, settings);
-            var sink = new AvcodecVideoEncoder(outputPath, settings);
+            // The encoder follows the platform, as the device and audio registrations do: the
+            // Windows avcodec encoder there, the cross-platform FFmpeg encoder everywhere else.
+            IVideoEncoder sink = OperatingSystem.IsWindows()
+                ? new AvcodecVideoEncoder(outputPath, settings)
+                : new FFmpeg.Output.CrossPlatformVideoEncoder(outputPath, settings);
             // Set before the native start begins. From then on the admission's abort cleanup is
             // left to the engine's start path, and it is completed here only if failure came
             // earlier.
@@ -522,7 +526,9 @@ public class MediaCaptureService : IAsyncDisposable, IVirtualCameraCapture {
         var engine = EnsureSceneGraphEngine(settings.StreamingWidth > 0 ? settings.StreamingWidth : 1920,
                                              h,
                                              streamingSettings: settings);
-        var sink = new AvcodecStreamingEncoder(settings);
+        IVideoEncoder sink = OperatingSystem.IsWindows()
+            ? new AvcodecStreamingEncoder(settings)
+            : new FFmpeg.Streaming.CrossPlatformStreamingEncoder(settings);
         return await engine.StartStreamingAsync(settings.RtmpUrl ?? "", sink, settings: settings);
     }
 

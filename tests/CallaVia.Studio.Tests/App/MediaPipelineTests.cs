@@ -1,0 +1,142 @@
+using CallaVia.Studio.Domain.Subtitles;
+using CallaVia.Studio.Engine;
+using CallaVia.Studio.Engine.Output;
+using CallaVia.Studio.Engine.Subtitles;
+using Xunit;
+
+namespace CallaVia.Studio.Tests.App;
+
+public class MediaPipelineTests
+{
+    private static OutputPipeline NewPipeline() =>
+        new(new RecordingScene(), new CompositorConfig { Width = 64, Height = 36, Fps = 30 });
+
+    [Fact]
+    public void RegistryAdmitsStartsAndStopsAnOutput()
+    {
+        var registry = new OutputRegistry();
+        using var pipeline = NewPipeline();
+        var recording = new OutputInstance(OutputKind.Recording, pipeline);
+
+        registry.Add(recording);
+        Assert.Equal(1, recording.Id);
+        Assert.Same(recording, registry.FindById(1));
+        Assert.True(registry.ContainsKind(OutputKind.Recording));
+        Assert.False(registry.ContainsRunningKind(OutputKind.Recording));
+
+        recording.CommitRunning(static publish => publish());
+        Assert.True(registry.ContainsRunningKind(OutputKind.Recording));
+        Assert.Equal(new OutputActivitySnapshot(1, 0, 0, 0), registry.GetRunningActivitySnapshot());
+
+        Assert.True(registry.Remove(recording.Id, out var removed));
+        Assert.Same(recording, removed);
+        Assert.Equal(0, registry.Count);
+        Assert.False(registry.Remove(recording.Id, out _));
+    }
+
+    [Fact]
+    public void RegistryNeverReusesIdsAndKeepsTheEarliestAsPrimary()
+    {
+        var registry = new OutputRegistry();
+        using var pipeline = NewPipeline();
+        var first = new OutputInstance(OutputKind.Streaming, pipeline);
+        var second = new OutputInstance(OutputKind.Streaming, pipeline);
+        registry.Add(first);
+        registry.Add(second);
+        Assert.Same(first, registry.FindPrimary(OutputKind.Streaming));
+
+        registry.Remove(first.Id, out _);
+        var third = new OutputInstance(OutputKind.Streaming, pipeline);
+        registry.Add(third);
+
+        Assert.Equal([2, 3], registry.SnapshotIds());
+        Assert.Same(second, registry.FindPrimary(OutputKind.Streaming));
+        Assert.Throws<InvalidOperationException>(() => registry.Add(third));
+    }
+
+    [Fact]
+    public void OutputPublishesRunningOnceAndKeepsItsFirstTerminalFailure()
+    {
+        using var pipeline = NewPipeline();
+        var output = new OutputInstance(OutputKind.VCam, pipeline);
+        output.CommitRunning(static publish => publish());
+        Assert.Throws<InvalidOperationException>(() => output.CommitRunning(static publish => publish()));
+
+        var first = new IOException("disk full");
+        Assert.True(output.TryMarkTerminalFailure(first));
+        Assert.False(output.TryMarkTerminalFailure(new TimeoutException()));
+        Assert.Same(first, output.TerminalFailure);
+    }
+
+    [Fact]
+    public void TerminalGateHoldsAnEarlyFailureUntilPublishAndDropsAfterAbandon()
+    {
+        var routed = new List<(int Id, Exception Failure)>();
+        var gate = new OutputTerminalRouteGate((id, failure) => routed.Add((id, failure)));
+        var early = new InvalidOperationException("encoder died");
+        gate.Observe(early);
+        gate.Observe(new TimeoutException());
+        Assert.Empty(routed);
+
+        gate.Publish(7);
+        gate.Observe(new TimeoutException());
+        Assert.Equal([(7, (Exception)early)], routed);
+
+        var abandoned = new OutputTerminalRouteGate((id, failure) => routed.Add((id, failure)));
+        abandoned.Observe(early);
+        abandoned.Abandon();
+        abandoned.Publish(8);
+        Assert.Single(routed);
+    }
+
+    [Fact]
+    public async Task RecordingStartWithoutFFmpegFailsAndLeavesNoFile()
+    {
+        var directory = Directory.CreateTempSubdirectory("callavia-rec-");
+        try
+        {
+            var path = Path.Combine(directory.FullName, "take.mp4");
+            var capture = new MediaCaptureService();
+
+            var failure = await Record.ExceptionAsync(() => capture.AddRecordingOutput(path, new RecorderSettings()));
+
+            Assert.NotNull(failure);
+            Assert.False(File.Exists(path));
+            Assert.False(File.Exists(RecordingArtifactPathLease.GetMarkerPath(path)));
+            Assert.Empty(directory.GetFiles());
+        }
+        finally
+        {
+            directory.Delete(recursive: true);
+        }
+    }
+
+    [Fact]
+    public void SrtAccumulatorWritesCuesFromTimedSegments()
+    {
+        var accumulator = new SrtAccumulator();
+        var hello = new SubtitleSegment("Hello", 1_500_000_000, 3_250_000_000);
+        var blank = new SubtitleSegment("  ", 3_300_000_000, 3_400_000_000);
+        var world = new SubtitleSegment(" world ", 3_723_004_000_000, 3_724_000_000_000);
+        accumulator.Append(ref hello);
+        accumulator.Append(ref blank);
+        accumulator.Append(in world);
+
+        Assert.Equal(
+            "1\n00:00:01,500 --> 00:00:03,250\nHello\n\n" +
+            "2\n01:02:03,004 --> 01:02:04,000\nworld\n\n",
+            accumulator.ToSrtString());
+    }
+
+    [Fact]
+    public void SrtOffsetDropsCuesEndingBeforeTheRecordingAndClampsStarts()
+    {
+        var accumulator = new SrtAccumulator { OffsetNs = -2_000_000_000 };
+        var before = new SubtitleSegment("before", 0, 1_000_000_000);
+        var straddling = new SubtitleSegment("straddling", 1_000_000_000, 3_000_000_000);
+        accumulator.Append(ref before);
+        accumulator.Append(ref straddling);
+
+        Assert.Equal("1\n00:00:00,000 --> 00:00:01,000\nstraddling\n\n", accumulator.ToSrtString());
+    }
+}
