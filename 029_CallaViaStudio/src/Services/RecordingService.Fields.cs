@@ -21,7 +21,7 @@ public sealed partial class RecordingService
     private readonly VirtualCameraViewModel _virtualCamera;
     private readonly NdiOutputViewModel _ndiOutput;
     private readonly IMediaRemuxService? _remuxService;
-    private readonly Subtitles.SubtitleOverlayService? _subtitleOverlay;
+    private readonly CallaVia.Studio.Subtitles.SubtitleOverlayService? _subtitleOverlay;
     private readonly ProjectLiveOutputActivityGate? _projectLiveOutputs;
     private readonly IRecordingVolumeSpaceReader _volumeSpace;
     private readonly INotificationService? _notifications;

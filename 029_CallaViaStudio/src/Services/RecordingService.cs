@@ -341,7 +341,7 @@ public sealed partial class RecordingService : IRecordingService, IAsyncDisposab
         VirtualCameraViewModel virtualCamera,
         NdiOutputViewModel ndiOutput,
         IMediaRemuxService? remuxService = null,
-        Subtitles.SubtitleOverlayService? subtitleOverlay = null,
+        CallaVia.Studio.Subtitles.SubtitleOverlayService? subtitleOverlay = null,
         ProjectLiveOutputActivityGate? projectLiveOutputs = null,
         LocalStreamingServer? localStreamingServer = null)
         : this(
@@ -375,7 +375,7 @@ public sealed partial class RecordingService : IRecordingService, IAsyncDisposab
         VirtualCameraViewModel virtualCamera,
         NdiOutputViewModel ndiOutput,
         IMediaRemuxService? remuxService,
-        Subtitles.SubtitleOverlayService? subtitleOverlay,
+        CallaVia.Studio.Subtitles.SubtitleOverlayService? subtitleOverlay,
         ProjectLiveOutputActivityGate? projectLiveOutputs,
         IRecordingVolumeSpaceReader volumeSpace,
         INotificationService? notifications,

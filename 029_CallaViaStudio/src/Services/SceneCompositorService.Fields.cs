@@ -4,6 +4,8 @@ using CallaVia.Studio.Engine;
 using CallaVia.Studio.Engine.Diagnostics;
 using CallaVia.Studio.Engine.Interfaces;
 using CallaVia.Studio.Engine.Output;
+using CallaVia.Studio.Engine.SceneGraph;
+using CallaVia.Studio.Engine.Windows;
 using CallaVia.Studio.Engine.Windows.Compositor;
 
 namespace CallaVia.Studio.Services;

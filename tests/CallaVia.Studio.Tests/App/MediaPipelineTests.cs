@@ -1,6 +1,7 @@
 using CallaVia.Studio.Domain.Subtitles;
 using CallaVia.Studio.Engine;
 using CallaVia.Studio.Engine.Output;
+using CallaVia.Studio.Engine.SceneGraph;
 using CallaVia.Studio.Engine.Subtitles;
 using Xunit;
 
