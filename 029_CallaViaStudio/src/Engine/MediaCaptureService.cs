@@ -549,7 +549,7 @@ public class MediaCaptureService : IAsyncDisposable, IVirtualCameraCapture {
     public Task<string?> AddVirtualCameraAsync(string displayName,
         int fps = 0, VCamContentSpec? content = null) =>
         _sgEngine is not null
-            ? _sgEngine.AddVirtualCameraAsync(displayName, fps: fps, content: content)
+            ? _sgEngine.AddVirtualCameraAsync(displayName, fps, content)
             : Task.FromResult<string?>(null);
 
     public bool SetVirtualCameraFilters(string channelId, IReadOnlyList<FilterConfig> filters) =>

@@ -19,7 +19,7 @@ public sealed partial class SceneGraphCaptureEngine : IAsyncDisposable
     /// Registers a virtual camera for <paramref name="displayName"/> and makes sure its sinks run.
     /// Returns the sanitized channel id, or null when the engine cannot host the camera.
     /// </summary>
-    public async Task<string?> AddVirtualCameraAsync(string displayName, int requestedFps, VCamContentSpec? content)
+    private async Task<string?> AddVirtualCameraCoreAsync(string displayName, int requestedFps, VCamContentSpec? content)
     {
         const int canvasFps = 60;
 

@@ -157,14 +157,6 @@ public sealed partial class SceneCompositorService : IDisposable, IAsyncDisposab
             ExceptionDispatchInfo.Capture(teardownFailure).Throw();
     }
 
-    public async ValueTask DisposeAsync()
-    {
-        // Awaiting disposal from inside a renderer execution would wait on that execution's own
-        // retirement and never finish.
-        ValidateAsyncDisposalCaller();
-        await DisposeCoreAsync().ConfigureAwait(false);
-    }
-
     internal void ValidateAsyncDisposalCaller()
     {
         ThrowIfCanvasCallbackOwnsTransaction(nameof(DisposeAsync));
