@@ -53,6 +53,19 @@ public sealed partial class RecordingService
     private ISubtitleStreamCapable? _embeddedSubtitleSink;
     private string? _subtitleSrtSidecarPath;
 
+    // Post-stop work (remux) can outlive the window; its steps go to the diagnostics log.
+    private static void AppendShutdownDiagnostic(string message) =>
+        Engine.Diagnostics.DiagnosticsLogger.Log(nameof(RecordingService), message);
+
+    private static void TryDeleteFile(string path)
+    {
+        try { File.Delete(path); }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+        {
+            Engine.Diagnostics.DiagnosticsLogger.Warn(nameof(RecordingService), $"Could not delete '{path}': {exception.Message}");
+        }
+    }
+
     private sealed partial class RecorderEventSubscription
     {
         private readonly MediaCaptureService _recorder;

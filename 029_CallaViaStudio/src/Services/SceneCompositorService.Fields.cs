@@ -50,6 +50,13 @@ public sealed partial class SceneCompositorService
         _admittedVideoSinkNewFrameScratch = new bool[sinkCount];
     }
 
+    /// <summary>Fails a caller once the render driver has stopped on a terminal failure.</summary>
+    internal void ThrowIfRenderDriverFailed()
+    {
+        if (Volatile.Read(ref _renderDriverFailure) is { } failure)
+            throw new InvalidOperationException("The compositor render driver stopped after a terminal failure.", failure);
+    }
+
     private static double InstrMs(long startTimestamp, long endTimestamp) =>
         (endTimestamp - startTimestamp) * 1000.0 / Stopwatch.Frequency;
 
