@@ -43,7 +43,7 @@ public sealed partial class SceneGraphCaptureEngine : IAsyncDisposable
     /// step does not skip later cleanup; failures are collected and rethrown after the stop
     /// transaction completes.
     /// </summary>
-    private async Task StopAndDisposeProjectionPipelineAsync()
+    private async Task StopStandaloneProjectionPipelineAsync()
     {
         OutputSinkLease<IGpuOutputSink>? programLease;
         lock (_pipelineLock)

@@ -90,4 +90,11 @@ public sealed partial class SceneGraphCaptureEngine
         RecordingStartupMetrics? startup = null,
         RecordingOutputStartAdmission? admission = null) =>
         PrepareAndStartRecordingAsync(sink, startup, cancellationToken, admission, outputPath, settings);
+
+    /// <summary>Keeps the first cleanup failure and folds later ones in beside it.</summary>
+    private static System.Runtime.ExceptionServices.ExceptionDispatchInfo CaptureCleanupFailure(
+        System.Runtime.ExceptionServices.ExceptionDispatchInfo? existing,
+        Exception failure) =>
+        System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(
+            existing is null ? failure : new AggregateException(existing.SourceException, failure));
 }
