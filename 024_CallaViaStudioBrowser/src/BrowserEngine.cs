@@ -68,12 +68,15 @@ public enum BrowserInputModifiers
     RightButton = 1 << 5,
     LeftMouse = LeftButton,
     MiddleMouse = MiddleButton,
-    RightMouse = RightButton
+    RightMouse = RightButton,
+    Left = LeftButton,
+    Middle = MiddleButton,
+    Right = RightButton
 }
 
 public enum BrowserMouseButton { Left, Middle, Right }
 
-public enum BrowserTouchKind { Pressed, Moved, Released, Cancelled }
+public enum BrowserTouchKind { Pressed, Moved, Released, Cancelled, Down = Pressed, Move = Moved, Up = Released, Cancel = Cancelled }
 
 public enum BrowserKeyEventKind { RawKeyDown, KeyDown, KeyUp, Char, Character = Char }
 

@@ -52,7 +52,11 @@ public enum BrowserTouchKind
     Released,
     Cancelled,
     Began = Pressed,
-    Ended = Released
+    Ended = Released,
+    Down = Pressed,
+    Move = Moved,
+    Up = Released,
+    Cancel = Cancelled
 }
 
 /// <summary>

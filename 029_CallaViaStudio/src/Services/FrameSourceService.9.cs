@@ -85,7 +85,7 @@ public sealed partial class FrameSourceService : IDisposable, IAsyncDisposable, 
 
         public bool BrowserUseIsolatedSession { get; init; }
         public readonly SourceType Type;
-        public CaptureRouteSnapshot? CaptureRoute;
+        public CaptureRouteSnapshot CaptureRoute;
 
         public int CaptureRouteGeneration;
         public int CaptureFailedStartGeneration;

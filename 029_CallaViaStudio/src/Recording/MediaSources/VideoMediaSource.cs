@@ -13,6 +13,7 @@ using CallaVia.Studio.Engine.Providers;
 using CallaVia.Studio.Engine.SceneGraph;
 using CallaVia.Studio.Audio;
 using CallaVia.Studio.Interfaces;
+using CallaVia.Studio.WebRtc;
 
 namespace CallaVia.Studio.Recording.MediaSources
 {
