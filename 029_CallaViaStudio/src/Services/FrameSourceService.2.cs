@@ -567,9 +567,9 @@ public sealed partial class FrameSourceService : IDisposable, IAsyncDisposable, 
             props.SourceName,
             new Ndi.NdiReceiverConfig
             {
-                Bandwidth = props.Bandwidth == 1
-                    ? Ndi.NdiBandwidth.Highest
-                    : Ndi.NdiBandwidth.Lowest,
+                Bandwidth = props.Bandwidth == (int)Ndi.NdiBandwidth.Lowest
+                    ? Ndi.NdiBandwidth.Lowest
+                    : Ndi.NdiBandwidth.Highest,
                 AllowVideoFields = props.AllowVideoFields
             });
         // The generation marks this bind attempt. Any later bind or cancellation makes it stale,
