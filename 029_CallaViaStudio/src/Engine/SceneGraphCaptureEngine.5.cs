@@ -29,6 +29,7 @@ using CallaVia.Studio.Engine.Interfaces;
 using CallaVia.Studio.Engine.SceneGraph;
 using CallaVia.Studio.Engine.Output;
 using CallaVia.Studio.Services;
+using CallaVia.Studio.Ndi;
 using Vortice.Direct3D11;
 
 namespace CallaVia.Studio.Engine;
@@ -832,11 +833,8 @@ public sealed partial class SceneGraphCaptureEngine : IAsyncDisposable
                 return;
             }
 
-            var sender = await Task.Run(() => _ndiSenderFactory!(
-                operation.Config.SourceName,
-                operation.Config.Width,
-                operation.Config.Height,
-                operation.Config.Fps))
+            // Frame size and rate travel with each frame the sender is given; it is created by name.
+            var sender = await Task.Run(() => _ndiSenderFactory!.Create(operation.Config.SourceName))
                 .ConfigureAwait(false);
             // The sender is attached to the session before the IsActive check, so a failed start
             // still disposes it through the session.
