@@ -28,7 +28,8 @@ public sealed partial class SceneGraphCaptureEngine : IAsyncDisposable
         Starting,
         Running,
         Stopping,
-        Faulted
+        Faulted,
+        Idle = Stopped
     }
 
     private enum OutputLifecycleOperation

@@ -412,10 +412,10 @@ public sealed partial class SceneGraphCaptureEngine : IAsyncDisposable
         switch (instance.Kind)
         {
             case OutputKind.Recording:
-                ReleaseAudioSceneItems(recording: true);
+                ReleaseAudioSceneItems(forRecording: true);
                 break;
             case OutputKind.Streaming:
-                ReleaseAudioSceneItems(recording: false);
+                ReleaseAudioSceneItems(forRecording: false);
                 break;
             default:
                 DiagnosticsLogger.Warn(

@@ -269,10 +269,10 @@ public sealed partial class FrameSourceService : IDisposable, IAsyncDisposable, 
     {
         var deviceId = props.DeviceId;
         var shared = AcquireSharedCameraSource(element, props);
-        Recording.MediaSources.CameraMediaSource provider;
+        CallaVia.Studio.Recording.MediaSources.CameraMediaSource provider;
         try
         {
-            provider = new Recording.MediaSources.CameraMediaSource(
+            provider = new CallaVia.Studio.Recording.MediaSources.CameraMediaSource(
                 element,
                 shared,
                 () => ReleaseCameraDevice(deviceId),
@@ -385,7 +385,7 @@ public sealed partial class FrameSourceService : IDisposable, IAsyncDisposable, 
         // на месте, без пересоздания.
         if (!string.IsNullOrEmpty(props.DeviceId)
             && _sources.TryGetValue(element, out var current)
-            && current.Provider is Recording.MediaSources.CameraMediaSource activeProvider)
+            && current.Provider is CallaVia.Studio.Recording.MediaSources.CameraMediaSource activeProvider)
         {
             // AcquireSharedCameraSource takes a new reference before the provider rebinds. The
             // provider is handed the matching release callback, so references stay balanced when
@@ -701,7 +701,7 @@ public sealed partial class FrameSourceService : IDisposable, IAsyncDisposable, 
             config,
             msg => DiagnosticsLogger.Warn("NdiReceiver", msg),
             onFrame);
-        return new Recording.MediaSources.NdiMediaSource(receiver);
+        return new CallaVia.Studio.Recording.MediaSources.NdiMediaSource(receiver);
     }
 
 }

@@ -77,7 +77,7 @@ public sealed class CameraCaptureStatusHub
 public readonly record struct CameraCaptureStatus(
     CameraCaptureBackend Backend,
     CameraCaptureSettings SupportedSettings,
-    CameraFrameIngest Ingest = CameraFrameIngest.Polled,
+    CameraFrameIngest Ingest = default,
     CameraCaptureBackend FailedOverFrom = CameraCaptureBackend.Unknown)
 {
     /// <summary>
