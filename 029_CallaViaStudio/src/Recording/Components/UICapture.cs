@@ -226,10 +226,10 @@ public sealed class UICapture : IDisposable
             // Rows are packed at Width*4 bytes with no padding, which is the layout the BGR24
             // converter reads.
             _renderTarget.CopyPixels(
-                pixelRect: new PixelRect(0, 0, Width, Height),
-                buffer: (IntPtr)pBuffer,
-                bufferSize: _pixelBuffer.Length,
-                rowBytes: Width * 4);
+                new PixelRect(0, 0, Width, Height),
+                (IntPtr)pBuffer,
+                _pixelBuffer.Length,
+                Width * 4);
         }
     }
 
