@@ -64,7 +64,7 @@ internal static class RecordingDiskSpaceAdmission
             }
         }
 
-        var required = RecordingDiskSpacePolicy.StopReserve(fileCount, emergencyFloorBytes: null);
+        var required = RecordingDiskSpacePolicy.StopReserve(fileCount, bytesPerSecond: null);
         // Equality refuses too: free space exactly at the reserve leaves nothing for the recording
         // itself.
         if (free <= required)

@@ -262,7 +262,7 @@ internal sealed class RecordingDiskSpaceGuard : IAsyncDisposable
         var level = RecordingDiskSpacePolicy.Classify(freeBytes, reserve, rate);
         var remaining = RecordingDiskSpacePolicy.Remaining(freeBytes, reserve, rate);
         var reading = new RecordingDiskSpaceSnapshot(
-            IsMonitored: true, level, volume, freeBytes, rate, remaining, UnmonitoredPath: null);
+            IsMonitoring: true, level, volume, freeBytes, rate, remaining, UnmonitoredPath: null);
 
         if (level != state.LoggedLevel)
         {

@@ -42,4 +42,4 @@ internal interface IRecordingVolumeSpaceReader {
 /// <summary>
 /// Unknown covers volumes whose free space could not be read.
 /// </summary>
-internal enum RecordingDiskSpaceLevel { Unknown, Normal, Warning, Critical, Exhausted }
+internal enum RecordingDiskSpaceLevel { Unknown, Normal, Warning, Critical, Exhausted, Unmonitored = Unknown }
