@@ -115,7 +115,10 @@ public enum RecordingContainerFormat
 public enum RecordingSource
 {
     None,
-    CallaVia
+    CallaVia,
+    // The primary full-screen recording and a Mini take, as the recording status shows them.
+    FullScreen,
+    Mini
 }
 
 public enum StreamingStatus
