@@ -10,6 +10,11 @@ public sealed partial class ProgramCanvasOutputService : IDisposable
 {
     private sealed partial class ProgramCanvasSink : IGpuOutputSink, INv12ImmediateReadbackSink
     {
+        private readonly ProgramCanvasOutputService _owner;
+        private readonly int _cadenceNumerator;
+        private readonly int _cadenceDenominator;
+        private int _cadenceAccumulator;
+
         public ProgramCanvasSink(ProgramCanvasOutputService owner, OutputFpsPlan.Result cadence)
         {
             _owner = owner ?? throw new ArgumentNullException(nameof(owner));
