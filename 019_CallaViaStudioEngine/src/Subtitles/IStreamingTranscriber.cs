@@ -9,7 +9,8 @@ namespace CallaVia.Studio.Engine.Subtitles;
 public enum TranscriberStreamingMode
 {
     VadSegmented,
-    NativeStreaming
+    NativeStreaming,
+    Native = NativeStreaming
 }
 
 public interface IStreamingTranscriber : IAsyncDisposable

@@ -7,5 +7,7 @@ public enum SubtitleEngine
 {
     Whisper,
     Vosk,
-    GigaAm
+    GigaAm,
+    SherpaOnnx,
+    MoonshineStreaming
 }

@@ -27,7 +27,7 @@ public sealed partial class RecordingService : IRecordingService, IAsyncDisposab
 
     async Task<RecordingOutputOperation> IAgentRecordingServiceOutput.StartAgentRecordingOutputAsync(
         RecorderSettings settings,
-        RecorderConfiguration mainVideoConfiguration,
+        Engine.RecorderConfiguration mainVideoConfiguration,
         string outputPath,
         string displayName,
         CancellationToken cancellationToken,
@@ -60,7 +60,7 @@ public sealed partial class RecordingService : IRecordingService, IAsyncDisposab
 
     private async Task<RecordingOutputOperation> StartAgentRecordingOutputCoreAsync(
         RecorderSettings settings,
-        RecorderConfiguration mainVideoConfiguration,
+        Engine.RecorderConfiguration mainVideoConfiguration,
         string outputPath,
         string displayName,
         CancellationToken cancellationToken,

@@ -19,7 +19,7 @@ public enum SubtitleJobOperation { GenerateSubtitles, AttachSoftSubs }
 /// WaitingForDependency comes before Queued, for example AttachSoftSubs waiting on
 /// GenerateSubtitles.
 /// </summary>
-public enum SubtitleJobState { WaitingForDependency, Queued, Running, Completed, Failed }
+public enum SubtitleJobState { WaitingForDependency, Queued, Running, Completed, Failed, Waiting = WaitingForDependency }
 
 /// <summary>
 /// Records whether a transcript came from an existing SRT or fresh recognition.
