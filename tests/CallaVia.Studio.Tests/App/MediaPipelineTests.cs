@@ -3,6 +3,7 @@ using CallaVia.Studio.Engine;
 using CallaVia.Studio.Engine.Output;
 using CallaVia.Studio.Engine.SceneGraph;
 using CallaVia.Studio.Engine.Subtitles;
+using CallaVia.Studio.Services.CameraSources;
 using Xunit;
 
 namespace CallaVia.Studio.Tests.App;
@@ -139,5 +140,26 @@ public class MediaPipelineTests
         accumulator.Append(ref straddling);
 
         Assert.Equal("1\n00:00:00,000 --> 00:00:01,000\nstraddling\n\n", accumulator.ToSrtString());
+    }
+
+    [Fact]
+    public void CameraWorkerRunsInOrderKeepsTheLatestReconfigureAndDrainsOnDispose()
+    {
+        var ran = new List<string>();
+        using var gate = new ManualResetEventSlim(false);
+        var worker = new CameraDeviceWorker("cam-test");
+        var key = new object();
+        worker.Enqueue(() => { gate.Wait(); ran.Add("open"); });
+        worker.EnqueueLatest(key, () => ran.Add("reconfigure 1"));
+        worker.EnqueueLatest(key, () => ran.Add("reconfigure 2"));
+        worker.Enqueue(() => throw new InvalidOperationException("device lost"));
+        worker.Enqueue(() => ran.Add("close"));
+        worker.Dispose();
+        gate.Set();
+
+        Assert.True(worker.WaitForExit(5000));
+        Assert.Equal(["open", "reconfigure 2", "close"], ran);
+        Assert.IsType<InvalidOperationException>(worker.TerminalFailure);
+        Assert.Throws<ObjectDisposedException>(() => worker.Enqueue(() => { }));
     }
 }
