@@ -552,7 +552,6 @@ public static class DiagnosticsLogger
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     // Label hot data by the minimum Serilog level that makes the call a no-op.
     public static void Log(string component, string message) { var l = Volatile.Read(ref _logger); l?.Information("[{Component}] {Message}", component, message); }
-    public static void Info(string component, string message) => Log(component, message);
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     public static void Frame(string component, long frameNum, double ms) { var l = Volatile.Read(ref _logger); l?.Debug("[{Component}] Frame #{FrameNum}: {FrameMs:F2}ms", component, frameNum, ms); }
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
