@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using CallaVia.Studio.Domain.Animations;
 using CallaVia.Studio.Engine;
+using CallaVia.Studio.Engine.Bridge;
 using CallaVia.Studio.Engine.Diagnostics;
 using CallaVia.Studio.Engine.Interfaces;
 using CallaVia.Studio.Engine.Output;
@@ -41,6 +42,20 @@ public sealed partial class SceneCompositorService
     private readonly double[] _instrTickSinkMs = new double[InstrSinkSlots];
     private readonly RenderDriverTimingHistory _renderDriverTimingHistory = new();
     private readonly RenderDriverSlowTickLog _slowTickLog = new(5_000_000_000L);
+
+    /// <summary>The scene every output of this compositor renders.</summary>
+    public RecordingScene Scene => _scene;
+
+    /// <summary>The current canvas renderer; null until the canvas exists.</summary>
+    public ISceneRenderer? Renderer => _renderer;
+
+    public SceneGraphBridge? Bridge => _bridge;
+
+    /// <summary>The canvas size in pixels.</summary>
+    public (int Width, int Height) RenderSize => (_width, _height);
+
+    /// <summary>Render-driver frames completed so far.</summary>
+    public long CompletedFrameCount => Interlocked.Read(ref _completedFrameCount);
 
     private void EnsureVideoSinkScratch(int sinkCount)
     {
