@@ -57,6 +57,21 @@ public sealed partial class SceneCompositorService
     /// <summary>Render-driver frames completed so far.</summary>
     public long CompletedFrameCount => Interlocked.Read(ref _completedFrameCount);
 
+    // The output animation clock is the compositor's own: the engine hands it the scene's
+    // animations, transitions and playback state.
+    public SceneAnimationStore? OutputAnimationStore
+    {
+        get => _outputClock.AnimationStore;
+        set => _outputClock.AnimationStore = value;
+    }
+
+    public void PrepareOutputSceneTransition(TimeSpan delay) => _outputClock.PrepareForSceneTransition(delay);
+
+    public void ResetOutputSceneAnimationClock() => _outputClock.ResetSceneAnimationClock();
+
+    public void ApplyOutputPlaybackState(SceneAnimationStore? store, AnimationPlaybackState state) =>
+        _outputClock.ApplyPlaybackState(store, state);
+
     private void EnsureVideoSinkScratch(int sinkCount)
     {
         if (_videoSinkCpuReadbackScratch.Length >= sinkCount) return;
