@@ -72,6 +72,16 @@ public sealed partial class SceneCompositorService
     public void ApplyOutputPlaybackState(SceneAnimationStore? store, AnimationPlaybackState state) =>
         _outputClock.ApplyPlaybackState(store, state);
 
+    /// <summary>True while any encoded output sink (own or shared) is registered on the canvas.</summary>
+    public bool HasActiveVideoSinks
+    {
+        get
+        {
+            using var _ = _videoSinkLock.EnterScope();
+            return _videoSinks.Count != 0 || _sharedVideoSinks.Count != 0;
+        }
+    }
+
     private void EnsureVideoSinkScratch(int sinkCount)
     {
         if (_videoSinkCpuReadbackScratch.Length >= sinkCount) return;
