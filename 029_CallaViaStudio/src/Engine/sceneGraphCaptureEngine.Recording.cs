@@ -86,10 +86,11 @@ public sealed partial class SceneGraphCaptureEngine
         string outputPath,
         IVideoEncoder sink,
         CancellationToken cancellationToken,
+        IAudioEncoder? audioEncoder = null,
         RecorderSettings? settings = null,
         RecordingStartupMetrics? startup = null,
         RecordingOutputStartAdmission? admission = null) =>
-        PrepareAndStartRecordingAsync(sink, startup, cancellationToken, admission, outputPath, settings);
+        PrepareAndStartRecordingAsync(sink, startup, cancellationToken, admission, outputPath, settings, audioEncoder);
 
     /// <summary>Keeps the first cleanup failure and folds later ones in beside it.</summary>
     private static System.Runtime.ExceptionServices.ExceptionDispatchInfo CaptureCleanupFailure(
