@@ -126,7 +126,7 @@ public sealed partial class SceneGraphCaptureEngine : IAsyncDisposable
     /// Applies a new canvas size (and optionally a new color plan) under the engine's active
     /// canvas reconfiguration lease. A failure that leaves state uncertain marks the lease for recovery.
     /// </summary>
-    public async Task ReconfigureCanvasAsync(
+    internal async Task ReconfigureCanvasAsync(
         int width,
         int height,
         Action commitSettings,
