@@ -152,7 +152,10 @@ public enum RecordingContainerFormat
 public enum RecordingSource
 {
     None,
-    CallaVia
+    CallaVia,
+    // The primary full-screen recording and a Mini take, as the recording status shows them.
+    FullScreen,
+    Mini
 }
 
 public enum StreamingStatus
@@ -223,4 +226,8 @@ public enum OutputSessionKind
     Streaming,
     VirtualCamera,
     Ndi,
+    // Names the program uses for the same kinds.
+    MainRecording = Recording,
+    Stream = Streaming,
+    VCam = VirtualCamera,
 }

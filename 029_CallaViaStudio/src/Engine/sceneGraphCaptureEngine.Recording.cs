@@ -1,3 +1,4 @@
+using CallaVia.Studio.Engine.Diagnostics;
 using CallaVia.Studio.Engine.Output;
 
 namespace CallaVia.Studio.Engine;
@@ -76,4 +77,25 @@ public sealed partial class SceneGraphCaptureEngine
             }
         }
     }
+
+    /// <summary>
+    /// Starts one recording output with the given video encoder; cancellation reaches the start
+    /// transaction. Returns the output id, or 0 when the engine refused the start.
+    /// </summary>
+    internal Task<int> StartRecordingCancellableAsync(
+        string outputPath,
+        IVideoEncoder sink,
+        CancellationToken cancellationToken,
+        IAudioEncoder? audioEncoder = null,
+        RecorderSettings? settings = null,
+        RecordingStartupMetrics? startup = null,
+        RecordingOutputStartAdmission? admission = null) =>
+        PrepareAndStartRecordingAsync(sink, startup, cancellationToken, admission, outputPath, settings, audioEncoder);
+
+    /// <summary>Keeps the first cleanup failure and folds later ones in beside it.</summary>
+    private static System.Runtime.ExceptionServices.ExceptionDispatchInfo CaptureCleanupFailure(
+        System.Runtime.ExceptionServices.ExceptionDispatchInfo? existing,
+        Exception failure) =>
+        System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(
+            existing is null ? failure : new AggregateException(existing.SourceException, failure));
 }
