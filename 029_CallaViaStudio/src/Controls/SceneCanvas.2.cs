@@ -589,7 +589,7 @@ public sealed partial class SceneCanvas : Control
         CancelSinglePointerToolGesturePreservingPointers();
         // Open gestures are committed rather than rolled back before the arbiter and multi-touch
         // state are reset.
-        CompleteGestureSideEffects(commitOpen: true);
+        CompleteGestureSideEffects(cancel: false);
         _gestureArbiter.Cancel();
         _multiTouch.ResetAll();
         foreach (var activationPointer in _radialMenuActivationPointers)
@@ -656,8 +656,8 @@ public sealed partial class SceneCanvas : Control
         string origin,
         string phase,
         ScenePointerSource? source,
-        Point? position,
-        string? note)
+        Point? position = null,
+        string? reason = null)
     {
         if (!TouchInputDiagnosticCapture.IsCapturing)
             return;
@@ -699,7 +699,7 @@ public sealed partial class SceneCanvas : Control
             _multiTouch.Count,
             _ownedPointers.Count,
             _rejectedPointerIds.Count,
-            note));
+            reason));
     }
 
     private void RecordRoutedPointerDiagnostic(
@@ -707,7 +707,7 @@ public sealed partial class SceneCanvas : Control
         PointerEventArgs e,
         ScenePointerSource? source = null,
         Point? mappedPosition = null,
-        string? note = null)
+        string? reason = null)
     {
         if (!TouchInputDiagnosticCapture.IsCapturing)
             return;
@@ -756,6 +756,6 @@ public sealed partial class SceneCanvas : Control
             _multiTouch.Count,
             _ownedPointers.Count,
             _rejectedPointerIds.Count,
-            note));
+            reason));
     }
 }

@@ -176,13 +176,32 @@ public sealed partial class SceneCanvas : Control
         PublishInteractionState();
     }
 
+    // The flags after cancelTriggerPick come from callers of other generations: the cancel below
+    // never commits, restores or keeps indicators, so restoreOriginal, commitOpen, releasePointers,
+    // fromFocusLoss, notify, userCancelled, suppressClickSelection, preserveTouchIndicators,
+    // preserveContactGeneration, cancelledExternally and cancelVisuals ask for nothing more.
     private void CancelInteraction(
-        bool clearSelection,
-        bool stopTextEditing,
-        bool recreateTool,
+        bool clearSelection = false,
+        bool stopTextEditing = false,
+        bool recreateTool = true,
         int? trackerBindingToPreserve = null,
-        bool cancelTriggerPick = true)
+        bool cancelTriggerPick = true,
+        bool cancelTextEdit = false,
+        bool markPointersRejected = false,
+        bool updatePointerCapture = true,
+        bool restoreOriginal = false,
+        bool commitOpen = false,
+        bool releasePointers = true,
+        bool fromFocusLoss = false,
+        bool notify = true,
+        bool userCancelled = true,
+        bool suppressClickSelection = false,
+        bool preserveTouchIndicators = false,
+        bool preserveContactGeneration = false,
+        bool cancelledExternally = false,
+        bool cancelVisuals = true)
     {
+        stopTextEditing |= cancelTextEdit;
         // Reentrancy guard: the steps below can release capture, which raises capture-lost and
         // would call back in here. The flag is reset in finally so a throw cannot leave the canvas
         // permanently refusing to cancel.
@@ -203,7 +222,15 @@ public sealed partial class SceneCanvas : Control
             _multiTouch.ResetAll();
             _gestureArbiter.Cancel();
             _rejectedPointerIds.Clear();
+            IPointer[] stillDown = markPointersRejected ? _ownedPointers.Values.ToArray() : [];
             CancelOwnedPointers(trackerBindingToPreserve);
+            // Pointers that are still down are ignored until they are released; without
+            // updatePointerCapture the canvas keeps capturing them so their release arrives here.
+            foreach (var pointer in stillDown)
+            {
+                if (updatePointerCapture) _rejectedPointerIds.Add(pointer.Id);
+                else RejectOwnedPointerUntilRelease(pointer);
+            }
             _toolAreaOverlay.HideAll();
             _toolAreaPointerId = null;
             ResetFourFingerMenuGesture();

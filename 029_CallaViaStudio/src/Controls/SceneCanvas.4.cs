@@ -171,36 +171,9 @@ namespace CallaVia.Studio.Controls
                         ? FontStyle.Italic
                         : FontStyle.Normal,
                     FontWeight = FontWeight.Normal,
-                    TextAlignment = textProperties is not null
-                        ? ConvertTextAlignment(textProperties.Alignment)
-                        : ConvertTextAlignment(calloutProperties!.CalloutAlignment),
+                    TextAlignment = ConvertTextAlignment(textProperties?.HAlign ?? 1),
                     Foreground = isTextElement
-                        ? textProperties!.PlainColor is var (r, g, b, a)
-                            ? new SolidColorBrush(
-                                Color.FromArgb(a, r, g, b),
-                                textProperties.Opacity)
-                            : new LinearGradientBrush
-                            {
-                                GradientStops = new GradientStops
-                                {
-                                    new GradientStop(
-                                        Color.FromArgb(
-                                            textProperties.ColorStartA,
-                                            textProperties.ColorStartR,
-                                            textProperties.ColorStartG,
-                                            textProperties.ColorStartB),
-                                        0),
-                                    new GradientStop(
-                                        Color.FromArgb(
-                                            textProperties.ColorEndA,
-                                            textProperties.ColorEndR,
-                                            textProperties.ColorEndG,
-                                            textProperties.ColorEndB),
-                                        1)
-                                },
-                                Transform = new RotateTransform(textProperties.GradientAngle),
-                                Opacity = textProperties.Opacity
-                            }
+                        ? new SolidColorBrush(Color.FromArgb(textProperties!.ColorA, textProperties.ColorR, textProperties.ColorG, textProperties.ColorB))
                         : _editingCalloutForeground,
                     TextWrapping = textWrapping,
                     Background = Brushes.Transparent,
@@ -220,36 +193,9 @@ namespace CallaVia.Studio.Controls
                         ? FontStyle.Italic
                         : FontStyle.Normal,
                     FontWeight = FontWeight.Normal,
-                    TextAlignment = textProperties is not null
-                        ? ConvertTextAlignment(textProperties.Alignment)
-                        : ConvertTextAlignment(calloutProperties!.CalloutAlignment),
+                    TextAlignment = ConvertTextAlignment(textProperties?.HAlign ?? 1),
                     Foreground = isTextElement
-                        ? textProperties!.PlainColor is var (red, green, blue, alpha)
-                            ? new SolidColorBrush(
-                                Color.FromArgb(alpha, red, green, blue),
-                                textProperties.Opacity)
-                            : new LinearGradientBrush
-                            {
-                                GradientStops = new GradientStops
-                                {
-                                    new GradientStop(
-                                        Color.FromArgb(
-                                            textProperties.ColorStartA,
-                                            textProperties.ColorStartR,
-                                            textProperties.ColorStartG,
-                                            textProperties.ColorStartB),
-                                        0),
-                                    new GradientStop(
-                                        Color.FromArgb(
-                                            textProperties.ColorEndA,
-                                            textProperties.ColorEndR,
-                                            textProperties.ColorEndG,
-                                            textProperties.ColorEndB),
-                                        1)
-                                },
-                                Transform = new RotateTransform(textProperties.GradientAngle),
-                                Opacity = textProperties.Opacity
-                            }
+                        ? new SolidColorBrush(Color.FromArgb(textProperties!.ColorA, textProperties.ColorR, textProperties.ColorG, textProperties.ColorB))
                         : _editingCalloutForeground,
                     TextWrapping = textWrapping,
                     Background = Brushes.Transparent,
@@ -479,8 +425,19 @@ namespace CallaVia.Studio.Controls
         /// Ends the editing session. Re-entry is blocked by _stoppingEdit, because detaching and
         /// removing the editor can raise LostFocus, which calls back in here.
         /// </summary>
-        internal void StopTextEditing(bool save)
+        // HAlign as the text model stores it: 0 left, 1 center, 2 right, 3 justify. Callout
+        // labels have no alignment of their own and are centred.
+        private static TextAlignment ConvertTextAlignment(int hAlign) => hAlign switch
         {
+            1 => TextAlignment.Center,
+            2 => TextAlignment.Right,
+            3 => TextAlignment.Justify,
+            _ => TextAlignment.Left
+        };
+
+        internal void StopTextEditing(bool save = false, bool commit = false, bool discard = false)
+        {
+            save = (save || commit) && !discard;
             if (_editingTextBox is null || _editingElement is null || _stoppingEdit)
                 return;
             _stoppingEdit = true;

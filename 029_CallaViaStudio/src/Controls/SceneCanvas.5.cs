@@ -96,7 +96,7 @@ public sealed partial class SceneCanvas : Control
         _currentTool = SceneToolRegistry.Create(tool, this);
         _currentTool.OnActivated();
         ToolChanged?.Invoke(this, tool);
-        PublishInteractionState(requestNodeTextEntry: true);
+        PublishInteractionState(force: true);
         InvalidateVisual();
     }
 
@@ -422,7 +422,7 @@ public sealed partial class SceneCanvas : Control
 
     protected override void OnDetachedFromVisualTree(Avalonia.VisualTreeAttachmentEventArgs e)
     {
-        _radialDrawingMenuOverlay.Hide(closeDrawer: false);
+        _radialDrawingMenuOverlay.Hide(animate: false);
         CancelInteraction(cancelTextEdit: true);
 
         WireInteractionGate(null);

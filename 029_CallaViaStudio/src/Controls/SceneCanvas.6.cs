@@ -357,7 +357,7 @@ public sealed partial class SceneCanvas : Control
 
         var gestureChanged = _multiTouch.PointerMove(source.Contact, pos);
         UpdateTouchIndicator(e.Pointer.Id, pos);
-        UpdateToolAreaIndicator(e.Pointer.Id, pos, isPenOrMouse: false);
+        UpdateToolAreaIndicator(e.Pointer.Id, pos, claimPointer: false);
         if (ShouldTrackRoutedFourFingerGesture(source))
             TrackFourFingerMove(source, GetPointerScreenPosition(e), pos);
         RecordRoutedPointerDiagnostic(

@@ -129,7 +129,7 @@ public sealed partial class SceneCanvas : Control
         // The view is only restored for a session whose source element is still in one of this
         // canvas's two lists. A session for an element shown elsewhere stays untouched.
         if (active is null || active.IsClosed || (!Elements.Contains(active.Source) && !PinnedElements.Contains(active.Source))) return;
-        StartTextEditingCore(active.Source, GeometricCalloutAnchor.None, active, commit: false);
+        StartTextEditingCore(active.Source, GeometricCalloutAnchor.None, active, takeFocus: false);
     }
 
     private void AttachRichTextAppearanceUpdates()

@@ -210,7 +210,7 @@ public sealed partial class SceneCanvas
         _fourFingerMenuCandidateClaimed = false;
         // Hiding with cancel closes the menu without applying any selection made during the
         // gesture.
-        _radialDrawingMenuOverlay.Hide(cancel: true);
+        _radialDrawingMenuOverlay.Hide();
     }
 
     private ScenePointerSource BindPointerSource(IPointer pointer)
@@ -666,7 +666,7 @@ public sealed partial class SceneCanvas
             CompleteOwnedPointer(pointer);
             if (ReferenceEquals(pointer.Captured, this))
                 pointer.Capture(null);
-            PublishInteractionState(forcePublish: true);
+            PublishInteractionState(force: true);
             return;
         }
         // Cancelling a pointer that takes part in the interaction cancels the whole interaction,

@@ -84,6 +84,7 @@ public sealed partial class SceneCanvas : Control
     private Uri? _editingFontCollectionKey;
     private TextPresenter? _editingTextPresenter;
     private double _editingAscent;
+    private TextBox? _editingTextBox;
     private SceneElement? _editingElement;
     private GeometricCalloutAnchor _editingCalloutAnchor;
     private ISceneOperationScope? _editingOperation;

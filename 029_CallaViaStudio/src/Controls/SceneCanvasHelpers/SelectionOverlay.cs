@@ -78,8 +78,8 @@ public sealed class SelectionOverlay : ICanvasOverlay
                 hoverBounds,
                 _hoveredElement.Pivot,
                 _hoveredElement.Rotation,
-                width: 1,
-                height: 1);
+                pixelScaleX: 1,
+                pixelScaleY: 1);
             DrawElementFrame(
                 ctx,
                 hoverBounds,
@@ -98,8 +98,8 @@ public sealed class SelectionOverlay : ICanvasOverlay
                     bounds,
                     e.Pivot,
                     e.Rotation,
-                    width: 1,
-                    height: 1);
+                    pixelScaleX: 1,
+                    pixelScaleY: 1);
                 // A single selection draws a rotated frame with handles.
                 DrawElementFrame(ctx, bounds, e.Rotation, _selectionPen, drawHandles: true);
             }
