@@ -62,7 +62,7 @@ internal sealed class RichTextNamedFontSource : ITextSource
       _paragraphs.Add((Start, Start + Length, resolver.Resolve(text.Substring(Start, Length), 0)));
   }
 
-  public TextRun? GetTextRun(int textSourceIndex)
+  public Avalonia.Media.TextFormatting.TextRun? GetTextRun(int textSourceIndex)
   {
     if (textSourceIndex >= _text.Length)
       return null;
@@ -164,13 +164,14 @@ internal sealed class RichTextNamedFontSource : ITextSource
 
     var shapedBuffer = new ShapedBuffer(_text.AsMemory(shapedStart, shapedEnd - shapedStart), shaped.Codepoints.Length, glyphTypeface, properties.FontRenderingEmSize, level);
     var x = 0d;
+    var letterSpacing = (properties as RichTextTrackingLayout.TrackedRunProperties)?.LetterSpacing ?? 0;
 
     // Clusters are made relative to the buffer text. The shaper returns absolute pen positions, so
     // the running advance is subtracted to leave only the offset. For example, a point at x 12
     // after 10 units of advance gives an offset of 2.
     for (var i = 0; i < shaped.Codepoints.Length; i++)
     {
-      shapedBuffer[i] = new GlyphInfo((ushort)shaped.Codepoints[i], (int)shaped.Clusters[i] - shapedStart, shaped.Advances[i], new Vector(shaped.Points[i].X - x, shaped.Points[i].Y));
+      shapedBuffer[i] = new Avalonia.Media.TextFormatting.GlyphInfo((ushort)shaped.Codepoints[i], (int)shaped.Clusters[i] - shapedStart, shaped.Advances[i] + letterSpacing, new Vector(shaped.Points[i].X - x, shaped.Points[i].Y));
       x += shaped.Advances[i];
     }
 
@@ -212,7 +213,7 @@ internal sealed class RichTextNamedFontSource : ITextSource
         }
       }
 
-      return new ShapedTextRun(shapedBuffer, properties, properties.LetterSpacing ?? 0);
+      return new ShapedTextRun(shapedBuffer, properties);
     }
     catch
     {

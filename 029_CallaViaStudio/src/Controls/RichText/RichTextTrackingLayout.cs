@@ -11,7 +11,7 @@ namespace CallaVia.Studio.Controls.RichText;
 /// Builds a <see cref="TextLayout"/> with per-character letter spacing (character
 /// tracking). The style and tracking spans are split into runs over which the
 /// properties are constant, and the resulting run list is passed to the layout.
-/// Paragraph indents are passed to the layout as well.
+/// Letter spacing per run is applied where the named-face text source shapes the runs.
 /// </summary>
 internal static class RichTextTrackingLayout
 {
@@ -102,17 +102,7 @@ internal static class RichTextTrackingLayout
             // style; a style's own letter spacing is replaced by the tracking value, or 0 outside
             // tracking spans.
             runs.Add(new ValueSpan<TextRunProperties>(position, runEnd - position,
-                new GenericTextRunProperties(props.Typeface,
-                    props.FontRenderingEmSize,
-                    props.TextDecorations,
-                    props.ForegroundBrush,
-                    props.BackgroundBrush,
-                    props.BaselineAlignment,
-                    props.CultureInfo,
-                    props.FontFeatures)
-                {
-                    LetterSpacing = letterSpacing
-                }));
+                new TrackedRunProperties(props, letterSpacing)));
 
             position = runEnd;
         }
@@ -136,15 +126,9 @@ internal static class RichTextTrackingLayout
 
             try
             {
-                // With no indents an empty list is passed, so this path always uses the
-                // indent-aware constructor.
-                layout = new TextLayout(
-                    paragraphIndents ?? Array.Empty<ValueSpan<double>>(),
-                    text.Length,
-                    fontSource,
-                    paragraphProps,
-                    width,
-                    height);
+                // Avalonia 12 lays out a text source with one set of paragraph properties, so
+                // per-paragraph indents are not applied here.
+                layout = new TextLayout(fontSource, paragraphProps, null, width, height);
             }
             finally
             {
@@ -155,17 +139,26 @@ internal static class RichTextTrackingLayout
             return layout;
         }
 
-        // Indent spans are only handed to the layout when non-empty; otherwise the plain
-        // constructor is used.
-        if (paragraphIndents != null && paragraphIndents.Count > 0)
-        {
-            return new TextLayout(paragraphIndents, text, typeface, size,
-                                  foreground, alignment, wrapping, direction,
-                                  width, height, lineHeight, features, runs);
-        }
-
+        // Without named faces Avalonia 12 shapes the runs itself and takes letter spacing and
+        // indents only for the whole layout: a tracking span over all of the text is applied,
+        // other tracking and the paragraph indents are not.
+        var layoutSpacing = tracking.Count == 1 && tracking[0].Start == 0 && tracking[0].Length >= text.Length
+            ? tracking[0].Value
+            : 0;
         return new TextLayout(text, typeface, size, foreground, alignment,
                               wrapping, null, null, direction,
-                              width, height, lineHeight, 0, 0, features, runs, null);
+                              width, height, lineHeight, layoutSpacing, 0, features, runs, null);
+    }
+
+    /// <summary>
+    /// Run properties carrying the run's letter spacing, which the named-face text source adds to
+    /// each glyph advance.
+    /// </summary>
+    internal sealed class TrackedRunProperties(TextRunProperties source, double letterSpacing)
+        : GenericTextRunProperties(source.Typeface, source.FontRenderingEmSize, source.TextDecorations,
+            source.ForegroundBrush, source.BackgroundBrush, source.BaselineAlignment, source.CultureInfo,
+            source.FontFeatures)
+    {
+        public double LetterSpacing { get; } = letterSpacing;
     }
 }
