@@ -3,6 +3,7 @@ using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Controls.Documents;
 using Avalonia.Controls.Primitives;
+using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Input;
 using Avalonia.Interactivity;
@@ -60,6 +61,8 @@ public partial class MiniScenarioEditorWindow : Window
                 _activeFileOperation = null;
         }
     }
+
+    public IDataTemplate MaterialTemplate => new FuncDataTemplate<object>((_, _) => BuildMaterialItem());
 
     private Control BuildMaterialItem()
     {
@@ -123,13 +126,9 @@ public partial class MiniScenarioEditorWindow : Window
         removeButton.Classes.Add("touch");
         removeButton.Classes.Add("muted");
         removeButton.Classes.Add("danger");
-        // The item's DataContext is the material itself, so the command is looked up on the
-        // element named EditorRoot through this window's name scope.
-        removeButton.Bind(Button.CommandProperty, new Binding("DataContext.RemoveMaterialCommand")
-        {
-            ElementName = "EditorRoot",
-            NameScope = new WeakReference<INameScope?>(NameScope.GetNameScope(this))
-        });
+        // The item's DataContext is the material itself, so the command is looked up on this
+        // window's DataContext.
+        removeButton.Bind(Button.CommandProperty, new Binding("DataContext.RemoveMaterialCommand") { Source = this });
         // An empty binding passes the item's own DataContext, the material, as the parameter for
         // removal.
         removeButton.Bind(Button.CommandParameterProperty, new Binding());

@@ -116,20 +116,15 @@ public partial class MiniScenarioEditorWindow : Window
     /// </summary>
     private Control BuildPlanCard(INameScope scope)
     {
-        // The card's DataContext is the plan, so the command is looked up on the DataContext of
-        // the element named EditorRoot in the window's name scope. The empty CommandParameter
-        // binding passes the plan itself.
+        // The card's DataContext is the idea, so the command is looked up on this window's
+        // DataContext. The empty CommandParameter binding passes the idea itself.
         var generateButton = new Button
         {
             Name = "GenerateFromPlanButton",
             Classes = { "Outline", "Small" },
             HorizontalAlignment = HorizontalAlignment.Stretch,
             [!ContentControl.ContentProperty] = new DynamicResourceExtension("MiniScenario_CreateFromPlan"),
-            [!Button.CommandProperty] = new Binding("DataContext.GenerateFromPlanCommand")
-            {
-                ElementName = "EditorRoot",
-                NameScope = new WeakReference<INameScope?>(NameScope.GetNameScope(this)),
-            },
+            [!Button.CommandProperty] = new Binding("DataContext.GenerateFromIdeaCommand") { Source = this },
             [!Button.CommandParameterProperty] = new Binding(),
         };
         // Registers the button in each card's own name scope, so every card can find it by this

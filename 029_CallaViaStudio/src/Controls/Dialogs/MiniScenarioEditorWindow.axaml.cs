@@ -41,6 +41,36 @@ public partial class MiniScenarioEditorWindow : Window
     {
     }
 
+    private MiniScenarioEditorWindow(
+        MiniScenarioMaterialFlow? materialFlow,
+        Func<CancellationToken, Task<MiniScenarioFileDescriptor?>>? pickFileAsync,
+        Func<ScenarioDocument, CancellationToken, Task>? autosaveAsync)
+    {
+        _materialFlow = materialFlow;
+        _pickFileAsync = pickFileAsync ?? PickStorageFileAsync;
+        _autosaveAsync = autosaveAsync;
+        InitializeComponent();
+        DataContextChanged += OnDataContextChanged;
+        Opened += OnOpened;
+        Closing += OnClosing;
+        AddHandler(KeyDownEvent, OnWindowKeyDown, RoutingStrategies.Tunnel);
+        _autosaveTimer.Tick += OnAutosaveTimerTick;
+        ScenarioTextBox.PropertyChanged += OnScenarioTextBoxPropertyChanged;
+    }
+
+    private void OnClosing(object? sender, WindowClosingEventArgs e)
+    {
+        // From here on no autosave, file preparation or material commit starts or completes.
+        _isClosing = true;
+        _autosaveTimer.Stop();
+        _autosaveCancellation.Cancel();
+        CancelFileOperation();
+        if (_historyScrollViewer is not null)
+        {
+            _historyScrollViewer.ScrollChanged -= OnHistoryScrollChanged;
+        }
+    }
+
     /// <param name="viewModel">Scenario editor ViewModel.</param>
     /// <param name="materialFlow">Desktop material import flow.</param>
     /// <param name="pickFileAsync">Optional picker seam for tests.</param>
