@@ -266,7 +266,7 @@ public partial class CommonElementPropertiesPanel : UserControl, IElementPropert
     }
 
     private static bool SupportsAudio(SceneElement element) =>
-        element.MediaSource is IMediaSource source && source.Capabilities.HasFlag(MediaCapabilities.SupportsAudio);
+        element.MediaSource is IMediaSource source && source.Capabilities.HasFlag(MediaCapabilities.Audio);
 
     private static bool SupportsInteractiveControls(SceneElement element) =>
         element.Type is ElementType.YouTube or ElementType.Vimeo or ElementType.YouTubeLive or ElementType.Html;
@@ -340,6 +340,68 @@ public partial class CommonElementPropertiesPanel : UserControl, IElementPropert
         finally
         {
             _syncing = false;
+        }
+    }
+
+    /// <summary>
+    /// The selected elements, or the element the panel is bound to when nothing is selected.
+    /// </summary>
+    private SceneElement[] GetTargets() =>
+        SelectedElements is { Count: > 0 } selected ? selected.Distinct().ToArray()
+        : Element is { } element ? [element]
+        : [];
+
+    /// <summary>
+    /// While a property path is being authored, that path shows the authored elements.
+    /// </summary>
+    private SceneElement[] GetDisplayedTargets(SceneElement[] targets, string propertyPath) =>
+        AuthoringElements is { } authoring && _authoringPropertyPath == propertyPath ? authoring.ToArray() : targets;
+
+    /// <summary>
+    /// Writes the value to every target that passes the filter and differs from it. The project's
+    /// history recorder records the writes: continuous controls (sliders, marked rightClickReset)
+    /// leave the record pending so a drag stays one entry; other edits flush at once. A write
+    /// without mergeWithPending, or on other elements, first closes the pending record.
+    /// </summary>
+    private void Apply<T>(
+        T value,
+        Func<SceneElement, T> read,
+        Action<SceneElement, T> write,
+        Func<SceneElement, bool>? filter = null,
+        bool mergeWithPending = true,
+        bool rightClickReset = false)
+    {
+        if (!_isAttached || _syncing)
+            return;
+        var targets = (AuthoringElements?.ToArray() ?? GetTargets())
+            .Where(element => filter?.Invoke(element) ?? true)
+            .Where(element => !EqualityComparer<T>.Default.Equals(read(element), value))
+            .ToArray();
+        if (targets.Length == 0)
+            return;
+        if (!mergeWithPending || !ReferenceEquals(_pendingAnchor, targets[0]))
+            FlushPending();
+        _applying = true;
+        try
+        {
+            foreach (var element in targets)
+                write(element, value);
+        }
+        finally
+        {
+            _applying = false;
+        }
+        // Authored writes belong to the open auto-key scope, not to the panel's history record.
+        if (AuthoringElements is not null || Pvm?.HistoryRecorder is not { } recorder)
+            return;
+        if (rightClickReset)
+        {
+            _pendingRecorder = recorder;
+            _pendingAnchor = targets[0];
+        }
+        else
+        {
+            recorder.Flush();
         }
     }
 
