@@ -13,12 +13,82 @@ using Avalonia.Styling;
 using Material.Icons;
 using Material.Icons.Avalonia;
 using CallaVia.Studio.Helpers;
+using CallaVia.Studio.Models;
+using CallaVia.Studio.ViewModels;
 using Avalonia.Input;
 
 namespace CallaVia.Studio.Dialogs;
 
 public partial class DocumentImportSettingsDialog : Window
 {
+    public DocumentImportSettingsDialog()
+    {
+        InitializeComponent(null!, this);
+    }
+
+    private DocumentImportSettingsViewModel? ViewModel => DataContext as DocumentImportSettingsViewModel;
+
+    private static Control CreateOptionContent(string text) =>
+        new TextBlock { Text = text, TextWrapping = TextWrapping.Wrap, HorizontalAlignment = HorizontalAlignment.Left };
+
+    private async void OnRetryPreviewClick(object? sender, RoutedEventArgs e)
+    {
+        if (ViewModel is { } viewModel) await viewModel.LoadPreviewAsync();
+    }
+
+    private async void OnPreviewPreviousClick(object? sender, RoutedEventArgs e)
+    {
+        if (ViewModel is { } viewModel) await viewModel.ChangePreviewPageAsync(-1);
+    }
+
+    private async void OnPreviewNextClick(object? sender, RoutedEventArgs e)
+    {
+        if (ViewModel is { } viewModel) await viewModel.ChangePreviewPageAsync(1);
+    }
+
+    /// <summary>
+    /// The slider is bound one way, so only a user move that lands on another page loads it.
+    /// </summary>
+    private async void OnPreviewPageChanged(object? sender, RangeBaseValueChangedEventArgs e)
+    {
+        var page = (int)Math.Round(e.NewValue);
+        if (ViewModel is { } viewModel && page != viewModel.PreviewPage) await viewModel.GoToPreviewPageAsync(page);
+    }
+
+    // The option buttons carry the enum member's name in Tag.
+    private void OnDestinationClick(object? sender, RoutedEventArgs e)
+    {
+        if (ViewModel is { } viewModel && TagValue<DocumentImportDestination>(sender) is { } value) viewModel.Destination = value;
+    }
+
+    private void OnInsertPositionClick(object? sender, RoutedEventArgs e)
+    {
+        if (ViewModel is { } viewModel && TagValue<SlideInsertPosition>(sender) is { } value) viewModel.InsertPosition = value;
+    }
+
+    private void OnImportModeClick(object? sender, RoutedEventArgs e)
+    {
+        if (ViewModel is { } viewModel && TagValue<PdfImportMode>(sender) is { } value) viewModel.ImportMode = value;
+    }
+
+    private void OnStretchModeClick(object? sender, RoutedEventArgs e)
+    {
+        if (ViewModel is { } viewModel && TagValue<Stretch>(sender) is { } value) viewModel.StretchMode = value;
+    }
+
+    private void OnPositionClick(object? sender, RoutedEventArgs e)
+    {
+        if (ViewModel is { } viewModel && TagValue<PdfPagePosition>(sender) is { } value) viewModel.Position = value;
+    }
+
+    private void OnImportClick(object? sender, RoutedEventArgs e)
+    {
+        if (ViewModel is { } viewModel) Close(viewModel.CreateSettings());
+    }
+
+    private static T? TagValue<T>(object? sender) where T : struct, Enum =>
+        (sender as Control)?.Tag is string tag && Enum.TryParse<T>(tag, out var value) ? value : null;
+
     /// <summary>
     /// Builds the whole window in code: a style set, a two-column grid (preview left, 440-wide
     /// settings right) and the import button overlaid on the settings column. The name scope is
