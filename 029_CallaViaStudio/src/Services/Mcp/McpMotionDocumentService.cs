@@ -3,6 +3,8 @@ using System.Diagnostics;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
 using CallaVia.Studio.Commands;
+using CallaVia.Studio.Domain.Project;
+using CallaVia.Studio.Domain.Serialization;
 using CallaVia.Studio.Domain.Slides.Motion;
 using CallaVia.Studio.Mcp;
 using CallaVia.Studio.UI.Serialization;
@@ -172,8 +174,8 @@ internal sealed class McpMotionDocumentService
             changed);
         // The same finding can come from compilation and from validation, so duplicates are
         // removed.
-        plan.Findings = compilation.Findings.AddRange(presenterFindings)
-            .AddRange(transitionFindings).Distinct().ToImmutableArray();
+        plan = plan with { Findings = compilation.Findings.AddRange(presenterFindings)
+            .AddRange(transitionFindings).Distinct().ToImmutableArray() };
         return plan;
     }
 
