@@ -211,7 +211,7 @@ namespace CallaVia.Studio.Controls
                 if (frameWidth <= 0 || frameHeight <= 0)
                     return SetUnavailable();
 
-                var renderContext = _targetCanvas?.BuildDisplayedContext()
+                var renderContext = _targetCanvas?.BuildDisplayedContext(CallaVia.Studio.Domain.Animations.SceneRenderAudience.Preview)
                     ?? SceneItemRenderContext.NoAnimation;
                 var canvasSize = _targetCanvas is null
                     ? default(CallaVia.Studio.Domain.Size2D)

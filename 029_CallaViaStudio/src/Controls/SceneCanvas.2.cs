@@ -349,7 +349,8 @@ public sealed partial class SceneCanvas : Control
 
         // The projection mapping is applied last, after clamping, so it always receives a point
         // within the margin.
-        mappedPosition = MapProjectionInput(mappedPosition, source.Contact);
+        mappedPosition = MapProjectionInput(mappedPosition, source.Contact, surface: null,
+            board: source.Role == SceneInputDeviceRole.HollyBoard);
         return true;
     }
 

@@ -392,7 +392,7 @@ public sealed partial class SceneCanvas : Control
         // Moves that did not change the tracked contact are swallowed, except hovering mouse
         // moves, which the tools use for hover feedback.
         if (!gestureChanged
-            && (source.Kind != ScenePointerSourceKind.Mouse || physicalButtonIsPressed))
+            && (source.Kind != ScenePointerKind.Mouse || physicalButtonIsPressed))
         {
             e.Handled = true;
             return;
@@ -471,7 +471,7 @@ public sealed partial class SceneCanvas : Control
     {
         base.OnPointerExited(e);
         _animationPickerHover = null;
-        _selectionOverlay.SetTriggerTarget(null);
+        _selectionOverlay.SetTriggerTarget(null, 0);
         _radialDrawingMenuOverlay.NotifyPointerExited(e.Pointer.Id);
 
         // 鼠标离开时清 hover 效果

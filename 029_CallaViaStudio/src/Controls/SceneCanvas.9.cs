@@ -40,6 +40,12 @@ public sealed partial class SceneCanvas : Control
     internal static readonly RoutedEvent<RoutedEventArgs> InputContextChangedEvent =
         RoutedEvent.Register<SceneCanvas, RoutedEventArgs>(nameof(InputContextChanged), RoutingStrategies.Bubble);
 
+    internal event EventHandler<RoutedEventArgs>? InputContextChanged
+    {
+        add => AddHandler(InputContextChangedEvent, value);
+        remove => RemoveHandler(InputContextChangedEvent, value);
+    }
+
     internal Controls.SceneCanvasHelpers.DisplayedElementPose ResolveDisplayedPose(
         SceneElement element,
         SceneRenderAudience audience = SceneRenderAudience.Display)

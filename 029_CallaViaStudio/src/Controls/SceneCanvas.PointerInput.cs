@@ -192,14 +192,14 @@ public sealed partial class SceneCanvas
             ShapeOutlineColorHex = DrawingSettings.ShapeOutlineColorHex,
             ShapeFillColorHex = StudioCommandDispatcher
                 .GetShapeFillColor(DrawingSettings),
-            LineColorHex = DrawingSettings.LineColorHex
+            LineColorHex = DrawingSettings.LineColorHex,
+            // A tool's own routing takes precedence, and the shared line routing is used when that
+            // tool has none.
+            IsLineCurved = (DrawingSettings.LineToolRouting
+                ?? DrawingSettings.LineRouting) == GeometricLineRouting.Curved,
+            IsArrowCurved = (DrawingSettings.ArrowRouting
+                ?? DrawingSettings.LineRouting) == GeometricLineRouting.Curved
         };
-        // A tool's own routing takes precedence, and the shared line routing is used when that
-        // tool has none.
-        snapshot.IsLineCurved = (DrawingSettings.LineToolRouting
-            ?? DrawingSettings.LineRouting) == GeometricLineRouting.Curved;
-        snapshot.IsArrowCurved = (DrawingSettings.ArrowRouting
-            ?? DrawingSettings.LineRouting) == GeometricLineRouting.Curved;
         return snapshot;
     }
 
@@ -718,14 +718,15 @@ public sealed partial class SceneCanvas
             _ => throw new ArgumentOutOfRangeException(nameof(pointer), pointer.Type,
                 "Unknown Avalonia pointer type.")
         };
-        var resolution = SceneInputDeviceRoleResolver.Resolve(kind);
+        // A routed pointer carries no persistent device id, so no device assignment can match it.
+        var resolution = SceneInputDeviceRoleResolver.Resolve(kind, null, null, null);
         // Every mouse shares one key, while any other unresolved pointer gets a key built from its
         // id.
         return new(new PointerContactKey(
             kind == ScenePointerKind.Mouse
                 ? "avalonia:mouse"
                 : $"pointer-unresolved:routed:{pointer.Id}", pointer.Id),
-            kind, resolution.Role, resolution.Status);
+            kind, resolution.Role, resolution.Status, null);
     }
 
     private SceneInputRoutingDecision EvaluatePointerRouting(ScenePointerSource source)

@@ -125,7 +125,7 @@ public sealed partial class SceneCanvas : Control
     private System.Timers.Timer? _wheelScaleIdleTimer;
     private const int WheelScaleIdleMs = 500;
     private ProjectionManager? _projectionInteraction;
-    private readonly Dictionary<PointerContactKey, (float, float)> _projectionInputMappings;
+    private readonly Dictionary<PointerContactKey, (float Scale, float Offset)> _projectionInputMappings;
     internal bool _isDragging;
     internal Point _dragStartPoint;
     internal Rect? _selectionRect;

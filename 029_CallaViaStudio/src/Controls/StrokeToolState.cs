@@ -70,7 +70,7 @@ internal sealed class StrokeToolState : ToolStateBase
         // still has non-zero bounds to hit-test and draw.
         var bounds = new Rect2D(pos.X - pad, pos.Y - pad, pad * 2, pad * 2);
         var element = new SceneElement(
-            Guid.NewGuid().ToString(), ElementType.Stroke, bounds, props) { ZIndex = Canvas.GetFrontZIndexForNewElement() };
+            Guid.NewGuid().ToString(), ElementType.Stroke, bounds, props) { ZIndex = Canvas.GetFrontZIndexForNewElement(SceneElement.LayerHintContent) };
 
         // Selection is cleared before the stroke starts so the new stroke is not drawn or edited
         // together with a previous selection.
@@ -274,8 +274,8 @@ internal sealed class StrokeToolState : ToolStateBase
         }
 
         props.IsComplete = true;
-        // keepElement false drops a stroke that still has a single point.
-        Canvas.CompleteActiveStroke(pointerId, keepElement: props.PointCount > 1);
+        // Without commit a stroke that still has a single point is dropped.
+        Canvas.CompleteActiveStroke(pointerId, commit: props.PointCount > 1);
     }
 
     public override void OnDeactivated()

@@ -13,4 +13,10 @@ public enum ResizeBehavior
 
     /// <summary>StartPoint → EndPoint（双向端点；线段、曲线、箭头）</summary>
     Endpoints,
+
+    /// <summary>Resized only with its aspect ratio kept.</summary>
+    ProportionalOnly,
+
+    /// <summary>Not resized.</summary>
+    Locked,
 }

@@ -64,7 +64,7 @@ public sealed class ElementSnapshot
                     // The buffers start empty and are passed by ref, so the callee can grow them;
                     // only the first pointCount entries are valid.
                     stroke.CopyEraseContours(ref contourPoints, ref ranges,
-                        ref pointCount, ref rangeCount);
+                        out pointCount, out rangeCount);
                     // Trimmed to pointCount because the buffer may be longer than the data written
                     // into it.
                     StrokeEraseContourPoints =

@@ -9,5 +9,9 @@ enum GestureTargetKind
     SelectionPinchEligible,
     InteractiveImage,
     InteractiveMap,
-    Blocked
+    Blocked,
+    // Names the arbiter uses for the same targets.
+    EmptyCanvas = FreeCanvas,
+    MediaPinchCandidate = InteractiveImage,
+    CameraPinchCandidate = InteractiveMap
 }

@@ -54,7 +54,7 @@ internal sealed class PortableProgramPreviewFrame : IDisposable
             ?? throw new InvalidOperationException(
                 "This Program consumer requires an IOSurface source.");
         DmaBufFrameReadLease lease = default;
-        if (!source.TryAcquireDmaBufFrame(ref lease))
+        if (!source.TryAcquireDmaBufFrame(out lease))
         {
             // When no frame is available, the cached image is dropped, so a stale frame is never
             // shown again.
@@ -127,7 +127,7 @@ internal sealed class PortableProgramPreviewFrame : IDisposable
             ?? throw new InvalidOperationException(
                 "This Program consumer requires a DMA-BUF source.");
         IosurfaceFrameReadLease lease = default;
-        if (!source.TryAcquireIosurfaceFrame(ref lease))
+        if (!source.TryAcquireIosurfaceFrame(out lease))
         {
             InvalidateImage();
             return null;

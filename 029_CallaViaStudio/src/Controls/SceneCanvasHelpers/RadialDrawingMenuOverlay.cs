@@ -887,4 +887,7 @@ internal sealed class RadialDrawingMenuOverlay : ICanvasOverlay
         InkTool Tool, string? Value, double Delta);
     private enum ItemKind { Back, Close, Page, Tool, Preset, Color, Thickness, Action }
     private enum MenuPage { Home, Drawing, Shapes, Colors, PostRecording }
+
+    // The page number the projection mirror shows for the post-recording menu.
+    internal const int PostRecordingPage = (int)MenuPage.PostRecording;
 }

@@ -535,7 +535,7 @@ namespace CallaVia.Studio.Controls.SceneCanvasHelpers
                 return;
             }
 
-            if (!provider.TryAcquirePreviewRead(ref lease))
+            if (!provider.TryAcquirePreviewRead(out lease))
                 return;
 
             try

@@ -77,7 +77,7 @@ internal sealed class TextScrollbarOverlay : IDisposable
             var properties = element.GetProperties<TextProperties>();
             // Only text that clips or shrinks on overflow can scroll; hidden mode and PDF
             // appearances never get a bar.
-            if (properties.ScrollbarMode == TextScrollbarMode.Hidden ||
+            if ((TextScrollbarMode)properties.ScrollbarMode == TextScrollbarMode.Hidden ||
                 properties.PdfAppearance is not null ||
                 (!properties.ClipOverflow &&
                 properties.AutoFit != TextAutoFit.ShrinkOnOverflow))
@@ -130,15 +130,7 @@ internal sealed class TextScrollbarOverlay : IDisposable
                 .CenteredRotationBounds(
                     bounds,
                     element.Pivot,
-                    rotation,
-                    AnimatedValueResolver.GetFlipHorizontal(
-                        element.Id,
-                        element.FlipHorizontal,
-                        context) ? -1 : 1,
-                    AnimatedValueResolver.GetFlipVertical(
-                        element.Id,
-                        element.FlipVertical,
-                        context) ? -1 : 1);
+                    rotation);
             // Maps the layout's local space into the rotated, scaled on-screen bounds: scale, move
             // the centre to the origin, rotate by degrees, move back.
             double pivotX = bounds.X + bounds.Width / 2;
