@@ -214,22 +214,22 @@ public sealed partial class SceneCanvas : Control
                 switch (element.Properties)
                 {
                     case CameraProperties camera:
-                        camera.Stretch = StrokeStretch.Fill;
+                        camera.Stretch = (int)CallaVia.Studio.Domain.ImageStretch.Fill;
                         break;
                     case ImageProperties image:
-                        image.Stretch = StrokeStretch.Fill;
+                        image.Stretch = (int)CallaVia.Studio.Domain.ImageStretch.Fill;
                         break;
                     case MediaProperties media:
-                        media.Stretch = StrokeStretch.Fill;
+                        media.Stretch = (int)CallaVia.Studio.Domain.ImageStretch.Fill;
                         break;
                     case ScreenCaptureProperties capture:
-                        capture.Stretch = StrokeStretch.Fill;
+                        capture.Stretch = (int)CallaVia.Studio.Domain.ImageStretch.Fill;
                         break;
                     case NdiSourceProperties ndi:
-                        ndi.Stretch = StrokeStretch.Fill;
+                        ndi.Stretch = (int)CallaVia.Studio.Domain.ImageStretch.Fill;
                         break;
                     case WebRtcSourceProperties webRtc:
-                        webRtc.Stretch = StrokeStretch.Fill;
+                        webRtc.Stretch = (int)CallaVia.Studio.Domain.ImageStretch.Fill;
                         break;
                 }
             }
@@ -337,7 +337,7 @@ public sealed partial class SceneCanvas : Control
             pinOverlay.Click += (_, _) =>
             {
                 foreach (var el in pinnable)
-                    _undoableOps.PinElement(_project, el, PinnedPlacement.Overlay);
+                    _undoableOps.PinElement(_project, el, SceneElement.LayerHintOverlay);
                 _selection.Clear();
             };
             menu.Items.Add(pinOverlay);
@@ -346,7 +346,7 @@ public sealed partial class SceneCanvas : Control
             pinBg.Click += (_, _) =>
             {
                 foreach (var el in pinnable)
-                    _undoableOps.PinElement(_project, el, PinnedPlacement.Background);
+                    _undoableOps.PinElement(_project, el, SceneElement.LayerHintBackground);
                 _selection.Clear();
             };
             menu.Items.Add(pinBg);

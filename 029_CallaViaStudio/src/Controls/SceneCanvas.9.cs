@@ -326,6 +326,19 @@ public sealed partial class SceneCanvas : Control
         InvalidateVisual();
     }
 
+    private struct TextBoxCreationInput
+    {
+        public string? text;
+        public TextProperties? textProperties;
+        public GeometricProperties? calloutProperties;
+        public double fontSize;
+        public double lineHeight;
+        public bool isCallout;
+        public bool isTextElement;
+        public TextWrapping textWrapping;
+        public Rect bounds;
+    }
+
     private TextBox CreateTransientTextBox<T>(ref TextBoxCreationInput input) where T : TextBox, new()
     {
         // Line endings are normalised to LF before the text reaches the box: CRLF first, then any

@@ -773,7 +773,7 @@ internal sealed class ElementControlsOverlay : ICanvasOverlay
                 }
                 // Groups the image edit into one history entry, labelled with the button's text.
                 using var operation = _canvas.OperationScopes?.BeginPropertyOperation(scene,
-                    new HistoryEntity<SceneElement>(element), _snapshot!.Buttons[index].Label);
+                    [element], _snapshot!.Buttons[index].Label);
                 int actionIndex = IsAnimatedImage(element) ? index - 2 : index;
                 switch (actionIndex)
                 {

@@ -178,7 +178,7 @@ internal sealed class RadialDrawingMenuOverlay : ICanvasOverlay
             // swaps between a recording icon and a pencil-plus icon according to IsRecording.
             MaterialIconKind iconKind = visual is null || item.Kind == ItemKind.Close ? ResolveMaterialIcon(item)
                 : visual.Icon == "record" ? state.IsRecording
-                    ? MaterialIconKind.Recording
+                    ? MaterialIconKind.RecordRec
                     : MaterialIconKind.PencilPlusOutline
                 : StreamDeckKeyRenderer.ResolveMaterialIcon(visual.Icon);
             var isScene = item.Kind == ItemKind.Page && (item.Page is MenuPage.Colors or MenuPage.Shapes);
@@ -838,7 +838,7 @@ internal sealed class RadialDrawingMenuOverlay : ICanvasOverlay
 
     private static MaterialIconKind ResolveMaterialIcon(MenuItem item) => item.Value switch
     {
-        "post-recording-preview" => MaterialIconKind.PictureInPicture,
+        "post-recording-preview" => MaterialIconKind.PictureInPictureBottomRight,
         "post-recording-accept" => MaterialIconKind.CheckCircleOutline,
         "post-recording-reject" => MaterialIconKind.Close,
         "post-recording-accept-and-record" => MaterialIconKind.RecordCircle,
