@@ -74,7 +74,7 @@ internal sealed class PlacementToolState(
             _element.Bounds = new Rect2D(_startPoint.X, _startPoint.Y, 200, 200);
 
         Canvas.AddElement(_element);
-        Canvas._selection.Set(_element);
+        Canvas._selection.Set([_element]);
         _element = null;
         _activePointerId = null;
         Canvas.SetPlacementPreview(null);

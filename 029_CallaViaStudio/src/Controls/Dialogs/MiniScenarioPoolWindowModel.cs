@@ -23,4 +23,4 @@ internal sealed class MiniScenarioPoolWindowModel
 /// </summary>
 internal sealed record MiniScenarioPoolSelection(
     MiniScenarioPoolAction Action,
-    string Path);
+    string? Path = null);

@@ -46,7 +46,7 @@ internal static class ToolShortcutHints
             var bindings = source?.GetBindingsForAction(action)
                 .Where(binding => binding.IsEnabled &&
                                   (binding.InputType == InputType.Mouse
-                                      ? binding.MouseButton != MouseButton.None
+                                      ? binding.MouseButton != CallaVia.Studio.Models.MouseInput.None
                                       : binding.Key != AvaloniaKey.None))
                 .Select(binding => binding.GetKeyCombo())
                 .Distinct()

@@ -1,4 +1,5 @@
 using Avalonia.Controls;
+using Avalonia.Platform.Storage;
 using Avalonia.Interactivity;
 using System;
 using System.Collections.Generic;
@@ -31,40 +32,23 @@ public partial class VideoPropertiesPanel : UserControl
             return;
 
         var app = Avalonia.Application.Current!;
-        var dialog = new Avalonia.Controls.OpenFileDialog
+        var files = await topLevel.StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
         {
             Title = "Выберите медиа файл",
             AllowMultiple = false,
-            Filters = new List<Avalonia.Controls.FileDialogFilter>
-            {
-                new()
-                {
-                    // Each filter label comes from application resources and falls back to the
-                    // English text when the key is missing or not a string.
-                    Name = GetResourceString(app, "MediaFiles", "Media Files"),
-                    Extensions = { "mp4", "avi", "mkv", "webm", "mov", "wmv", "flv", "m4v", "mpg", "mpeg", "3gp", "ogv", "mp3", "wav", "ogg", "flac", "aac", "wma", "m4a", "opus", "oga", "aiff", "ape", "mka" }
-                },
-                new()
-                {
-                    Name = GetResourceString(app, "VideoFiles", "Video Files"),
-                    Extensions = { "mp4", "avi", "mkv", "webm", "mov", "wmv", "flv", "m4v", "mpg", "mpeg", "3gp", "ogv" }
-                },
-                new()
-                {
-                    Name = GetResourceString(app, "AudioFiles", "Audio Files"),
-                    Extensions = { "mp3", "wav", "ogg", "flac", "aac", "wma", "m4a", "opus", "oga", "aiff", "ape", "mka" }
-                },
-                new()
-                {
-                    Name = GetResourceString(app, "AllFiles", "All Files"),
-                    Extensions = { "*" }
-                }
-            }
-        };
-
-        var result = await dialog.ShowAsync(topLevel);
-        // A cancelled dialog gives null and an empty pick gives an empty array; both leave the
-        // view model untouched.
+            // Each filter label comes from application resources and falls back to the English
+            // text when the key is missing or not a string.
+            FileTypeFilter =
+            [
+                new(GetResourceString(app, "MediaFiles", "Media Files")) { Patterns = ["*.mp4", "*.avi", "*.mkv", "*.webm", "*.mov", "*.wmv", "*.flv", "*.m4v", "*.mpg", "*.mpeg", "*.3gp", "*.ogv", "*.mp3", "*.wav", "*.ogg", "*.flac", "*.aac", "*.wma", "*.m4a", "*.opus", "*.oga", "*.aiff", "*.ape", "*.mka"] },
+                new(GetResourceString(app, "VideoFiles", "Video Files")) { Patterns = ["*.mp4", "*.avi", "*.mkv", "*.webm", "*.mov", "*.wmv", "*.flv", "*.m4v", "*.mpg", "*.mpeg", "*.3gp", "*.ogv"] },
+                new(GetResourceString(app, "AudioFiles", "Audio Files")) { Patterns = ["*.mp3", "*.wav", "*.ogg", "*.flac", "*.aac", "*.wma", "*.m4a", "*.opus", "*.oga", "*.aiff", "*.ape", "*.mka"] },
+                new(GetResourceString(app, "AllFiles", "All Files")) { Patterns = ["*"] }
+            ]
+        });
+        // Picked items without a local path are skipped like a cancelled dialog.
+        var result = files.Select(file => file.TryGetLocalPath()).OfType<string>().ToArray();
+        // A cancelled or empty pick leaves the view model untouched.
         if (result is { Length: > 0 })
         {
             if (DataContext is VideoPropertiesViewModel vm)
