@@ -26,6 +26,7 @@ public enum ResourceType
     Font,
     File,
     Mesh3D,
+    Model3D = Mesh3D,
     None = Unknown,
 }
 

@@ -41,7 +41,7 @@ public partial class WorkstationSettingsPanel : UserControl
             return;
         viewModel.RefreshSystemTouchState();
 
-        viewModel.RefreshDisplays(resetCalibration: true);
+        viewModel.RefreshDisplays(persistDefault: true);
     }
 
     private async void OnToggleSystemTouchIsolation(object? sender, RoutedEventArgs e)
