@@ -28,6 +28,8 @@ public enum ResourceType
     Mesh3D,
     Model3D = Mesh3D,
     None = Unknown,
+    /// <summary>The 3D element handlers' name for a mesh resource.</summary>
+    Model3D = Mesh3D,
 }
 
 public enum ResourceEventType

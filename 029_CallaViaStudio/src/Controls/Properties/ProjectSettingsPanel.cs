@@ -5,6 +5,7 @@ using Avalonia.Platform.Storage;
 using Avalonia;
 using System;
 using System.Linq;
+using CallaVia.Studio.ViewModels;
 
 namespace CallaVia.Studio.Controls.Properties;
 
