@@ -26,7 +26,6 @@ public enum ResourceType
     Font,
     File,
     Mesh3D,
-    Model3D = Mesh3D,
     None = Unknown,
     /// <summary>The 3D element handlers' name for a mesh resource.</summary>
     Model3D = Mesh3D,
