@@ -21,7 +21,7 @@ public sealed class LinearVolumeToDbConverter : IValueConverter
         else if (value is double d) linear = (float)d;
         else return "";
 
-        var db = MeterBallistics.LinearToDb(linear);
+        var db = CallaVia.Studio.Audio.Filters.FilterMeterValue.ToDb(linear);
         // Anything at or below -60 dB counts as silence and shows "-∞", which also covers zero or
         // negative input.
         if (db <= -60f)
