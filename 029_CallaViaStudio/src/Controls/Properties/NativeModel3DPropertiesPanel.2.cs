@@ -25,7 +25,7 @@ public partial class NativeModel3DPropertiesPanel : UserControl
     internal async Task ImportModelAsync(
         PresentationDocumentSession document,
         Domain.Elements.SceneElement element,
-        Func<ProjectStorageContext, CancellationToken, Task<NativeModel3DImportedResource>> import,
+        Func<ProjectStorageContext, CancellationToken, Task<NativeModel3DImportedResource?>> import,
         NativeModel3DProceduralDefinition? definition)
     {
         var scene = document.Project.CurrentScene;

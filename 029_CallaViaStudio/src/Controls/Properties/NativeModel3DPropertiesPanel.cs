@@ -11,6 +11,7 @@ using CallaVia.Studio.Engine;
 using CallaVia.Studio.Localization;
 using CallaVia.Studio.ViewModels;
 using CallaVia.Studio.Services;
+using NativeModel3DMaterialTextures = CallaVia.Studio.Domain.Model3D.NativeModel3DTextureChannels;
 using System.Globalization;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -67,7 +68,7 @@ public partial class NativeModel3DPropertiesPanel
             MaterialSpecularRed.Text = (material.SpecularRed ?? imported.SpecularRed).ToString("R", System.Globalization.CultureInfo.InvariantCulture);
             MaterialSpecularGreen.Text = (material.SpecularGreen ?? imported.SpecularGreen).ToString("R", System.Globalization.CultureInfo.InvariantCulture);
             MaterialSpecularBlue.Text = (material.SpecularBlue ?? imported.SpecularBlue).ToString("R", System.Globalization.CultureInfo.InvariantCulture);
-            MaterialSpecularMapsHint.IsVisible = (imported.Textures & (NativeModel3DMaterialTextures.Specular | NativeModel3DMaterialTextures.SpecularColor)) != 0;
+            MaterialSpecularMapsHint.IsVisible = (imported.Textures & (NativeModel3DMaterialTextures.SpecularWeight | NativeModel3DMaterialTextures.SpecularColor)) != 0;
             DataValidationErrors.ClearErrors(MaterialIor);
             DataValidationErrors.ClearErrors(MaterialSpecularRed);
             DataValidationErrors.ClearErrors(MaterialSpecularGreen);
@@ -410,7 +411,7 @@ public partial class NativeModel3DPropertiesPanel
         {
             return;
         }
-        await ImportModelAsync((storage, token) => NativeModel3DResourceImporter.ImportAsync(owner, storage, token));
+        await ImportModelAsync((storage, token) => ImportModelAsync(owner, storage, token));
     }
 
     private Task ImportModelAsync(
