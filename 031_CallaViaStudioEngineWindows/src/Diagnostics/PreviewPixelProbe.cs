@@ -16,6 +16,11 @@ internal enum PreviewPixelProbeReceiptKind
     Discarded,
     ExternalUpdateFaulted,
     ExternalUpdateCanceled,
+    // Names the app's preview swapchain uses for the same outcomes.
+    FrameDiscarded = Discarded,
+    CompositionCompleted = ExternalUpdateCompleted,
+    Faulted = ExternalUpdateFaulted,
+    Canceled = ExternalUpdateCanceled,
 }
 
 /// <summary>
@@ -32,6 +37,14 @@ internal enum PreviewPixelProbeDiscardReason
     PublicationAbandoned,
     ExternalPresentDeadline,
     PublicationFailed,
+    AcquireFailure,
+    RenderFailure,
+    ConsumerFailure,
+    UnpublishedUpdateFailure,
+    Exception,
+    // Names the app's preview swapchain uses for the same reasons.
+    OwnerClosed = OwnerDisposed,
+    ExternalPresentDeadlineExceeded = ExternalPresentDeadline,
 }
 
 /// <summary>

@@ -93,8 +93,8 @@ internal sealed class D3D11PreviewSwapchainImage : IAsyncDisposable
         Height = height;
         _texture = device.CreateTexture2D(new Texture2DDescription
         {
-            Width = width,
-            Height = height,
+            Width = (uint)width,
+            Height = (uint)height,
             MipLevels = 1,
             ArraySize = 1,
             Format = Format.B8G8R8A8_UNorm,
@@ -156,6 +156,19 @@ internal sealed class D3D11PreviewSwapchainImage : IAsyncDisposable
     public void ReleaseToConsumer() => _mutex.ReleaseSync(1);
 
     /// <summary>
+    /// Takes key 0, which the consumer releases after its update, for drawing the next frame.
+    /// Returns the HRESULT: 0 on success, WaitTimeoutResult while the consumer still holds it.
+    /// </summary>
+    internal unsafe int AcquireForProducer(int timeoutMilliseconds)
+    {
+        // The wrapper's AcquireSync hides WAIT_TIMEOUT, a success code, so the method is called
+        // through its slot in the COM table (IUnknown 3, IDXGIObject 4, IDXGIDeviceSubObject 1).
+        var native = _mutex.NativePointer;
+        var acquireSync = (delegate* unmanaged[Stdcall]<nint, ulong, uint, int>)(*(void***)native)[8];
+        return acquireSync(native, 0, (uint)timeoutMilliseconds);
+    }
+
+    /// <summary>
     /// Returns this producer's never-published keyed-mutex ownership to its
     /// immutable acquisition key when rendering fails or its outer drawing scope
     /// closes before <see cref="ReleaseToConsumer"/>. No consumer receives this
@@ -189,11 +202,10 @@ internal sealed class D3D11PreviewSwapchainImage : IAsyncDisposable
         // frame's trace.
         _cameraTrace.AsSpan(0, _cameraTraceCount).Clear();
         _cameraTraceCount = 0;
-        long omitted = 0;
         // Without camera timing, the trace counts as complete only when no camera was drawn.
         bool complete = identity.CameraTiming.IsSpecified
-            ? identity.CameraTiming.TryCopyFrameTrace(_cameraTrace, ref _cameraTraceCount,
-                ref omitted)
+            ? identity.CameraTiming.TryCopyFrameTrace(_cameraTrace, out _cameraTraceCount,
+                out _)
             : identity.CameraDrawCount == 0;
         _traceEvent = new PreviewFrameTraceEvent(identity, _imageId, targetRevision,
             System.Diagnostics.Stopwatch.GetTimestamp(), complete);
@@ -455,8 +467,9 @@ internal sealed class D3D11PreviewSwapchainImage : IAsyncDisposable
         var observation = _externalPresentTelemetry.Observe(
             ticket, completion, System.Diagnostics.Stopwatch.GetTimestamp());
         if (completion == PreviewExternalImageWaitCompletion.Succeeded
-            && observation is PreviewExternalImageWaitObservation.FirstCompletion
-                or PreviewExternalImageWaitObservation.DuplicateCompletion)
+            && observation is PreviewExternalImageWaitObservation.Completed
+                or PreviewExternalImageWaitObservation.CompletedAfterDeadline
+                or PreviewExternalImageWaitObservation.AlreadyCompleted)
         {
             var completedTrace = _traceEvent with
             {
@@ -465,8 +478,9 @@ internal sealed class D3D11PreviewSwapchainImage : IAsyncDisposable
             _frameTrace.RecordExternalUpdateCompleted(completedTrace,
                 _cameraTrace.AsSpan(0, _cameraTraceCount));
         }
-        if (observation is PreviewExternalImageWaitObservation.FirstCompletion
-            or PreviewExternalImageWaitObservation.DuplicateCompletion)
+        if (observation is PreviewExternalImageWaitObservation.Completed
+            or PreviewExternalImageWaitObservation.CompletedAfterDeadline
+            or PreviewExternalImageWaitObservation.AlreadyCompleted)
         {
             var outcome = completion switch
             {
