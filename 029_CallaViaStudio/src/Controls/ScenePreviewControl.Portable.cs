@@ -173,7 +173,7 @@ public sealed partial class ScenePreviewControl
             null, registerProgramDisplay, overlayConfig.Clone(),
             getAnimationContext,
             ColorPlan: colorPlan,
-            ProjectionCalibration: _projectionCalibrationOverlay);
+            CalibrationOverlay: _projectionCalibrationOverlay);
         InitializePortableVisual();
         PublishPortableGeometry();
     }

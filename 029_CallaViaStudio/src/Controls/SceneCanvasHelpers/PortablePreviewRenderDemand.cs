@@ -29,7 +29,7 @@ internal sealed class PortablePreviewRenderDemand
             _state.DocumentIdentity != state.DocumentIdentity ||
             _state != state ||
             _animationVersion != (state.Animation.AnimationStore?.Version ?? 0) ||
-            state.Animation.Phase != PlaybackPhase.Stopped ||
+            state.Animation.Phase != CallaVia.Studio.Domain.Animations.AnimationPhase.None ||
             state.Scene.HasPendingRenderRetirements)
         {
             return true;
@@ -169,8 +169,8 @@ internal sealed class PortablePreviewRenderDemand
                 item.Rotation,
                 item.Visible,
                 visibility.RenderSuppressed,
-                visibility.ProjectionVisible,
-                visibility.IncludedInCapture,
+                visibility.IsVisible,
+                visibility.IsIncludedInCapture,
                 item.Stretch,
                 item.NativeWidth,
                 item.NativeHeight,

@@ -99,9 +99,9 @@ internal sealed class PortableScenePreviewVisual : CompositionCustomVisualHandle
     internal void Quarantine(Exception failure)
     {
         if (NativeResourceQuarantine.Retain(this, failure,
-            nameof(PortablePreview)))
+            nameof(PortableScenePreviewVisual)))
         {
-            DiagnosticsLogger.Error(nameof(PortablePreview), failure);
+            DiagnosticsLogger.Error(nameof(PortableScenePreviewVisual), failure);
         }
     }
 
@@ -296,7 +296,7 @@ internal sealed class PortableScenePreviewVisual : CompositionCustomVisualHandle
                 _scene.ItemRemoved += _renderer.EvictItemCaches;
 
                 DiagnosticsLogger.Log(
-                    nameof(PortablePreview),
+                    nameof(PortableScenePreviewVisual),
                     $"Same-context preview: {latest.Width}x{latest.Height}; " +
                     $"{nativeContext.GetType().Name}");
             }
@@ -387,10 +387,10 @@ internal sealed class PortableScenePreviewVisual : CompositionCustomVisualHandle
             return state;
 
         SceneItemRenderContext context = state.GetAnimationContext();
-        PortablePreviewState copy = state;
-        copy.Animation = context.WithAudience(
-            SceneRenderAudience.Projection);
-        return copy;
+        return state with
+        {
+            Animation = context.WithAudience(SceneRenderAudience.Projection)
+        };
     }
 
     internal static SKRect GetSceneDestination(
@@ -593,7 +593,7 @@ internal sealed class PortableScenePreviewVisual : CompositionCustomVisualHandle
                         : state.RegisterProgramDisplay!(null);
                 }
                 DiagnosticsLogger.Log(
-                    nameof(PortablePreview),
+                    nameof(PortableScenePreviewVisual),
                     operatorPreview
                         ? "Attaching operator preview to the shared Program owner."
                         : "Attaching projector to the shared Program owner.");
@@ -662,7 +662,7 @@ internal sealed class PortableScenePreviewVisual : CompositionCustomVisualHandle
             {
                 _ready = true;
                 DiagnosticsLogger.Log(
-                    nameof(PortablePreview),
+                    nameof(PortableScenePreviewVisual),
                     operatorPreview
                         ? "Shared Program GPU preview is presenting completed operator frames."
                         : "Shared Program GPU projector is presenting completed Program frames.");
@@ -728,7 +728,7 @@ internal sealed class PortableScenePreviewVisual : CompositionCustomVisualHandle
         }
         _programUnavailable = true;
         DiagnosticsLogger.Warn(
-            nameof(PortablePreview),
+            nameof(PortableScenePreviewVisual),
             $"Shared Program transport unavailable; retaining same-context GPU preview: {_programCapabilityFailure}");
         return true;
     }
