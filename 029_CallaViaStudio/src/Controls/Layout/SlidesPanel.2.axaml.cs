@@ -260,7 +260,7 @@ public partial class SlidesPanel
         contextMenu.Items.Add(selectAllItem);
 
         SlidesList.ItemsPanel = new FuncTemplate<Panel>(BuildSlidesItemsPanel);
-        SlidesList.ItemTemplate = new FuncDataTemplate<Scene>(BuildSlideCard);
+        SlidesList.ItemTemplate = new FuncDataTemplate<Scene>((_, nameScope) => BuildSlideCard(nameScope));
 
         DropIndicator = new Border
         {

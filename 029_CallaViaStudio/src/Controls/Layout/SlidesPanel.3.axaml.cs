@@ -31,6 +31,9 @@ public partial class SlidesPanel
     /// <summary>
     /// Virtualizing creates containers only for items in view.
     /// </summary>
-    private static VirtualizingStackPanel BuildStackPanel() =>
+    private static Control BuildSlideItemContainer(ListBoxItem item, INameScope nameScope) =>
+        BuildContentPresenter(nameScope);
+
+    private static VirtualizingStackPanel BuildSlidesItemsPanel() =>
         new() { Orientation = Orientation.Vertical };
 }

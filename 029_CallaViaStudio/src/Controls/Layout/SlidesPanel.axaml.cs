@@ -26,6 +26,149 @@ namespace CallaVia.Studio.Controls.Layout;
 
 public partial class SlidesPanel
 {
+    private const double GhostWidth = 160;
+    private const double DragStartDistance = 6;
+    private static readonly TimeSpan TabHoverDelay = TimeSpan.FromMilliseconds(600);
+    private readonly DispatcherTimer _tabHoverTimer = new() { Interval = TabHoverDelay };
+    private TopLevel? _dragCaptureOwner;
+    private ProjectTabsControl? _dragTabs;
+    private OverlayLayer? _overlay;
+    private Border? _ghost;
+    private IPointer? _dragPointer;
+    private Point _slidesDragStart;
+    private bool _dragging;
+    private bool _slidesDragArmed;
+    private bool _changingDragCapture;
+    private bool _collapseSelectionOnRelease;
+    private bool _transferInProgress;
+    private int _slidesDragFromIndex = -1;
+    private Guid _slidesDragSessionId;
+    private Guid _slidesDragSceneId;
+    private Guid[] _slidesDragSceneIds = [];
+    private PresentationDocumentSession? _dragSourceDocument;
+    private PresentationDocumentSession? _hoverDocument;
+    private PresentationDocumentSession? _dropDocument;
+
+    public SlidesPanel()
+    {
+        InitializeComponent();
+        _dropIndicator = DropIndicator;
+        _tabHoverTimer.Tick += OnTabHover;
+        // Tunnel and handled events too: the list items handle presses for their own selection.
+        SlidesList.AddHandler(PointerPressedEvent, OnSlidesPointerPressed, RoutingStrategies.Tunnel, handledEventsToo: true);
+        SlidesList.AddHandler(PointerMovedEvent, OnSlidesPointerMoved, RoutingStrategies.Bubble, handledEventsToo: true);
+        SlidesList.AddHandler(PointerReleasedEvent, OnSlidesPointerReleased, RoutingStrategies.Bubble, handledEventsToo: true);
+        SlidesList.AddHandler(PointerCaptureLostEvent, OnSlidesPointerCaptureLost, RoutingStrategies.Direct, handledEventsToo: true);
+        DataContextChanged += (_, _) => SyncListSelection();
+    }
+
+    /// <summary>Raised when the slide list or its selection may have renumbered the slides.</summary>
+    internal event EventHandler? SlideNumbersChanged;
+
+    private ListBox? _slidesList => SlidesList;
+    private MainViewModel? ViewModel => DataContext as MainViewModel;
+    private ProjectViewModel? CurrentProjectViewModel => ViewModel?.Project;
+    private PresentationDocumentSession? CurrentDocument => CurrentProjectViewModel?.ActiveDocument;
+    private CallaVia.Studio.Domain.Project.Project? CurrentProject => CurrentProjectViewModel?.Project;
+
+    /// <summary>
+    /// A press selects like a list (Shift extends, Ctrl toggles) and arms a drag of the selection;
+    /// a plain press inside a multiple selection keeps it until release, so it can be dragged.
+    /// </summary>
+    private void OnSlidesPointerPressed(object? sender, PointerPressedEventArgs e)
+    {
+        if (_dragging || _transferInProgress || !e.GetCurrentPoint(SlidesList).Properties.IsLeftButtonPressed)
+            return;
+        if (CurrentDocument is not { } document || ResolveScene(e.Source as Control) is not { } scene)
+            return;
+        var sceneId = scene.Metadata.Id;
+        var selection = document.SlideSelection;
+        if (e.KeyModifiers.HasFlag(KeyModifiers.Shift))
+            selection.SelectRange(sceneId);
+        else if (e.KeyModifiers.HasFlag(KeyModifiers.Control))
+            selection.Toggle(sceneId);
+        else if (selection.IsSelected(sceneId) && selection.SelectedSceneIds.Count > 1)
+        {
+            selection.ActivateWithinSelection(sceneId);
+            _collapseSelectionOnRelease = true;
+        }
+        else
+            selection.SelectSingle(sceneId);
+        SyncListSelection();
+        e.Handled = true;
+        if (!selection.IsSelected(sceneId) || !TryResolveDragSource(document, document.SessionId, sceneId, out var index))
+            return;
+        _slidesDragArmed = true;
+        _slidesDragStart = e.GetPosition(this);
+        _slidesDragFromIndex = index;
+        _slidesDragSessionId = document.SessionId;
+        _slidesDragSceneId = sceneId;
+        // The dragged slides keep their order in the presentation.
+        _slidesDragSceneIds = document.Project.Scenes.Select(item => item.Metadata.Id)
+            .Where(selection.IsSelected).ToArray();
+        _dragSourceDocument = document;
+    }
+
+    private void OnSlidesPointerMoved(object? sender, PointerEventArgs e)
+    {
+        if (_dragging)
+        {
+            UpdateDrag(e);
+            return;
+        }
+        if (!_slidesDragArmed)
+            return;
+        if (!e.GetCurrentPoint(this).Properties.IsLeftButtonPressed)
+        {
+            _slidesDragArmed = false;
+            return;
+        }
+        var delta = e.GetPosition(this) - _slidesDragStart;
+        if (Math.Abs(delta.X) + Math.Abs(delta.Y) < DragStartDistance)
+            return;
+        // A drag keeps the whole selection.
+        _collapseSelectionOnRelease = false;
+        BeginDrag(e);
+    }
+
+    /// <summary>Shows the document's slide selection in the list.</summary>
+    private void SyncListSelection()
+    {
+        var selectedItems = SlidesList.SelectedItems;
+        if (selectedItems is null)
+            return;
+        selectedItems.Clear();
+        if (CurrentDocument is { } document)
+        {
+            foreach (var scene in document.Project.Scenes)
+            {
+                if (document.SlideSelection.IsSelected(scene.Metadata.Id))
+                    selectedItems.Add(scene);
+            }
+        }
+        SlideNumbersChanged?.Invoke(this, EventArgs.Empty);
+    }
+
+    private void OnSelectAllSlides(object? sender, RoutedEventArgs e)
+    {
+        if (CurrentDocument is not { Project.Scenes: { Count: > 0 } scenes } document)
+            return;
+        document.SlideSelection.SelectSingle(scenes[0].Metadata.Id);
+        document.SlideSelection.SelectRange(scenes[^1].Metadata.Id);
+        SyncListSelection();
+    }
+
+    private async void OnRenameSlideClick(object? sender, RoutedEventArgs e)
+    {
+        if (CurrentProjectViewModel is not { } project || project.Project?.CurrentScene is not { } scene
+            || TopLevel.GetTopLevel(this) is not Window owner)
+            return;
+        var dialog = new CallaVia.Studio.Controls.Dialogs.SlideRenameDialog(scene.Metadata.Title);
+        await dialog.ShowDialog(owner);
+        if (dialog.SlideTitle is { } title && project.RenameSlideCommand.CanExecute(title))
+            project.RenameSlideCommand.Execute(title);
+    }
+
     private async void OnSlidesPointerReleased(object? sender, PointerReleasedEventArgs e)
     {
         if (_dragging)
@@ -67,7 +210,7 @@ public partial class SlidesPanel
                         // SelectRange returns.
                         dropDocument.SlideSelection.SelectSingle(pasted[0].Metadata.Id);
                         var index = dropDocument.SlideSelection.SelectRange(pasted[^1].Metadata.Id);
-                        dropDocument.Project.Navigate(index);
+                        dropDocument.Project.Navigate(index, CallaVia.Studio.Domain.Project.NavigationKind.JumpToSlide);
                     }
                 }
                 catch (OperationCanceledException)
@@ -154,7 +297,7 @@ public partial class SlidesPanel
         _changingDragCapture = true;
         // Falls back to the list when no top level is found; the handlers above are then not
         // attached.
-        try { e.Pointer.Capture(_dragCaptureOwner ?? _slidesList); }
+        try { e.Pointer.Capture((IInputElement?)_dragCaptureOwner ?? _slidesList); }
         finally { _changingDragCapture = false; }
         _overlay = OverlayLayer.GetOverlayLayer(this);
         var fromIndex = _slidesDragFromIndex;

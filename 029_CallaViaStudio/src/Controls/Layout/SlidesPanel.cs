@@ -57,18 +57,18 @@ public partial class SlidesPanel : ServiceUserControl
     /// 選択順序リスト。タイムラインのルーラーのスタイルFunctionと
     /// 同じ事項で、先頭が「最初に選択」、末尾が「最後に選択」を表す。
     /// </summary>
-    private readonly List<StudioProjectSlide> _selectionOrder = [];
+    private readonly List<CallaVia.Studio.Domain.Project.Scene> _selectionOrder = [];
     /// <summary>
     /// 最後に選択されたスライド。末尾のシフト選択（範囲選択）の起点に使用。
     /// </summary>
-    private StudioProjectSlide? _lastClickedSlide;
+    private CallaVia.Studio.Domain.Project.Scene? _lastClickedSlide;
 
     /// <summary>
     /// スライドクリック時の短いフィードバック表示中の印を ClearSelection から守る期限。
     /// 空き領域クリックや DataContext 通知でも瞬間消失しないように保持する。
     /// </summary>
     private static readonly TimeSpan ClickFeedbackBadgeTtl = TimeSpan.FromMilliseconds(180);
-    private StudioProjectSlide? _clickFeedbackSlide;
+    private CallaVia.Studio.Domain.Project.Scene? _clickFeedbackSlide;
     private DateTime _clickFeedbackExpiresAtUtc;
 
     // ========================================================================
