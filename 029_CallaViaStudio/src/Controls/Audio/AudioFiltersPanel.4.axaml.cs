@@ -17,6 +17,66 @@ namespace CallaVia.Studio.Controls.Audio;
 
 public partial class AudioFiltersPanel : UserControl
 {
+    private object BuildDenoiseBackendDisplay(IServiceProvider? _) => new CallaVia.Studio.Converters.DenoiseBackendDisplayConverter();
+
+    private object BuildSidechainSelection(IServiceProvider? _) => new CallaVia.Studio.Converters.SidechainSelectionConverter();
+
+    private Control BuildFilterRow(IAudioFilter filter, INameScope scope) => (Control)XamlClosure_7.Build_3(new RowServices(this));
+
+    /// <summary>Hands the row builders this panel as their root object.</summary>
+    private sealed class RowServices(AudioFiltersPanel panel) : IServiceProvider, IRootObjectProvider
+    {
+        public object RootObject => panel;
+        public object IntermediateRootObject => panel;
+        public object? GetService(Type serviceType) => serviceType == typeof(IRootObjectProvider) ? this : null;
+    }
+
+    private partial class XamlClosure_7
+    {
+        private static AudioFiltersPanel Panel(IServiceProvider serviceProvider) =>
+            (AudioFiltersPanel)((IRootObjectProvider)serviceProvider.GetService(typeof(IRootObjectProvider))!).RootObject;
+
+        // One parameter editor per filter type.
+        private static object Build_4(IServiceProvider serviceProvider) => BuildGainRow();
+        private static object Build_5(IServiceProvider serviceProvider) => BuildNoiseGateSettings();
+        private static object Build_6(IServiceProvider serviceProvider) => Panel(serviceProvider).BuildCompressorEditor();
+        private static object Build_8(IServiceProvider serviceProvider) => BuildEqBands();
+
+        /// <summary>Denoise: backend choice, intensity, and the backend's state with a retry.</summary>
+        private static object Build_9(IServiceProvider serviceProvider)
+        {
+            var panel = Panel(serviceProvider);
+            var editor = new StackPanel { Spacing = 4 };
+            var backend = new ComboBox
+            {
+                ItemsSource = DenoiseFilter.BackendKinds,
+                HorizontalAlignment = HorizontalAlignment.Stretch,
+                ItemTemplate = new FuncDataTemplate<CallaVia.Studio.Audio.Denoise.DenoiseBackendKind>((_, _) =>
+                {
+                    var text = new TextBlock();
+                    text.Bind(TextBlock.TextProperty, new Binding { Converter = panel.FindResource("DenoiseBackendDisplay") as Avalonia.Data.Converters.IValueConverter });
+                    return text;
+                }),
+            };
+            backend.Bind(SelectingItemsControl.SelectedItemProperty, new Binding(nameof(DenoiseFilter.BackendKind)) { Mode = BindingMode.TwoWay });
+            backend.DropDownOpened += panel.OnDenoiseDropdownOpened;
+            editor.Children.Add(backend);
+            var intensity = new Slider { Minimum = 0, Maximum = 1 };
+            intensity.Bind(RangeBase.ValueProperty, new Binding(nameof(DenoiseFilter.Intensity)) { Mode = BindingMode.TwoWay });
+            editor.Children.Add(intensity);
+            var status = new TextBlock { TextWrapping = Avalonia.Media.TextWrapping.Wrap };
+            status.Bind(TextBlock.TextProperty, new Binding(nameof(DenoiseFilter.FailureReason)) { FallbackValue = null });
+            status.Bind(Visual.IsVisibleProperty, new Binding(nameof(DenoiseFilter.IsUnavailable)));
+            editor.Children.Add(status);
+            var retry = new Button();
+            BindResource(retry, ContentControl.ContentProperty, "AudioFilters_Denoise_Retry");
+            retry.Bind(Visual.IsVisibleProperty, new Binding(nameof(DenoiseFilter.IsUnavailable)));
+            retry.Click += panel.OnRetryDenoiseClick;
+            editor.Children.Add(retry);
+            return editor;
+        }
+    }
+
 	private partial class XamlClosure_7
 	{
 		/// <summary>

@@ -38,6 +38,13 @@ public partial class AudioFiltersPanel : UserControl
     /// <summary>
     /// Construye el editor del compresor: sidechain, medidores y parametros.
     /// </summary>
+    private static Control BuildSidechainSourceItem()
+    {
+        var name = new TextBlock { TextTrimming = Avalonia.Media.TextTrimming.CharacterEllipsis };
+        name.Bind(TextBlock.TextProperty, new Binding(nameof(AudioSidechainSourceOption.Name)));
+        return name;
+    }
+
     private Control BuildCompressorEditor()
     {
         // Eight rows: sidechain, the two meters, then the five sliders; each helper call must use
@@ -140,7 +147,7 @@ public partial class AudioFiltersPanel : UserControl
         sidechainSource.Bind(ComboBox.PlaceholderTextProperty, new DynamicResourceExtension("AudioFilters_Compressor_SidechainMissing"));
         sidechainSource.Bind(ToolTip.TipProperty, new DynamicResourceExtension("AudioFilters_Compressor_SidechainHint"));
         sidechainSource.Bind(AutomationProperties.NameProperty, new DynamicResourceExtension("AudioFilters_Compressor_Sidechain"));
-        sidechainSource.ItemTemplate = new FuncDataTemplate<SidechainSourceOption>((_, _) => BuildSidechainSourceItem());
+        sidechainSource.ItemTemplate = new FuncDataTemplate<AudioSidechainSourceOption>((_, _) => BuildSidechainSourceItem());
 
         // Nivel del detector
         AddLabel(1, "AudioFilters_Compressor_Level");
