@@ -17,7 +17,76 @@ namespace CallaVia.Studio.Controls.ProjectSync;
 internal sealed partial class ProjectSyncLinkDialog : Window
 {
     private readonly TextBlock _validationText;
+    private readonly TextBox _titleTextBox;
     private Control? _initialFocus;
+
+    /// <summary>
+    /// Publishing (a title and one button per home) is offered unless the request only opens an
+    /// existing project; existing projects are listed unless it only publishes a new one.
+    /// </summary>
+    internal ProjectSyncLinkDialog(ProjectSyncLinkDialogRequest request)
+    {
+        ArgumentNullException.ThrowIfNull(request);
+        var openExisting = request.Purpose == ProjectSyncLinkDialogPurpose.OpenExisting;
+        Title = Localize(openExisting ? "ProjectSync_Open_Title" : "ProjectSync_Link_Title");
+        Width = 640;
+        SizeToContent = SizeToContent.Height;
+        MaxHeight = 800;
+        CanResize = false;
+        WindowStartupLocation = WindowStartupLocation.CenterOwner;
+        ConfigureStyles();
+
+        _titleTextBox = new TextBox { Name = "ProjectTitleTextBox", Text = request.DefaultTitle, MaxLength = 200 };
+        _validationText = new TextBlock
+        {
+            Text = Localize("ProjectSync_Link_TitleRequired"),
+            Classes = { "cloud-error" },
+            TextWrapping = TextWrapping.Wrap,
+            IsVisible = false
+        };
+        var content = new StackPanel { Spacing = 16, Margin = new Thickness(24) };
+        content.Children.Add(CreateWarning(request));
+        if (!openExisting)
+        {
+            var publish = new StackPanel { Spacing = 8 };
+            publish.Children.Add(CreateSectionTitle("ProjectSync_Link_PublishTitle"));
+            publish.Children.Add(CreateDescription("ProjectSync_Link_PublishDescription"));
+            publish.Children.Add(_titleTextBox);
+            publish.Children.Add(_validationText);
+            foreach (var home in request.Homes)
+                publish.Children.Add(CreatePublishButton(home));
+            content.Children.Add(CreateSection(publish));
+            _initialFocus = _titleTextBox;
+        }
+        if (request.Purpose != ProjectSyncLinkDialogPurpose.PublishNew)
+        {
+            var existing = new StackPanel { Spacing = 8 };
+            existing.Children.Add(CreateSectionTitle(openExisting ? "ProjectSync_Open_ExistingTitle" : "ProjectSync_Link_ExistingTitle"));
+            if (request.Projects.Count == 0)
+                existing.Children.Add(CreateDescription("ProjectSync_Link_NoProjects"));
+            foreach (var project in request.Projects)
+            {
+                var homeOption = request.Homes.FirstOrDefault(home => home.Home == project.Home) ?? request.Homes[0];
+                var button = CreateProjectButton(project, homeOption, openExisting);
+                _initialFocus ??= button;
+                existing.Children.Add(button);
+            }
+            content.Children.Add(CreateSection(existing));
+        }
+        var cancel = new Button
+        {
+            Name = "CancelButton",
+            Content = Localize("Cancel"),
+            MinHeight = 44,
+            MinWidth = 96,
+            HorizontalAlignment = HorizontalAlignment.Right
+        };
+        cancel.Click += OnCancelClick;
+        content.Children.Add(cancel);
+        Content = new ScrollViewer { Content = content };
+        Opened += OnOpened;
+        KeyDown += OnDialogKeyDown;
+    }
 
     /// <summary>
     /// A null result means no selection; Escape, the cancel button and token cancellation all end

@@ -40,7 +40,7 @@ public partial class CameraSettingsPanel : UserControl
                         // 让窗口重新激活
                         window.Activate();
 
-                        var overlay = new CallaVia.Studio.Controls.Properties.ColorPickerOverlay(recordingArea, cameraElement);
+                        var overlay = new CallaVia.Studio.Controls.ColorPickerOverlay(recordingArea, cameraElement);
                         
                         // 开启 active 类
                         button?.Classes.Add("active");
