@@ -19,7 +19,7 @@ public sealed partial class SceneGraphCaptureEngine : IAsyncDisposable
     /// Registers a virtual camera for <paramref name="displayName"/> and makes sure its sinks run.
     /// Returns the sanitized channel id, or null when the engine cannot host the camera.
     /// </summary>
-    public async Task<string?> AddVirtualCameraAsync(string displayName, int requestedFps, VCamContentSpec? content)
+    private async Task<string?> AddVirtualCameraCoreAsync(string displayName, int requestedFps, VCamContentSpec? content)
     {
         const int canvasFps = 60;
 
@@ -126,7 +126,7 @@ public sealed partial class SceneGraphCaptureEngine : IAsyncDisposable
     /// Applies a new canvas size (and optionally a new color plan) under the engine's active
     /// canvas reconfiguration lease. A failure that leaves state uncertain marks the lease for recovery.
     /// </summary>
-    public async Task ReconfigureCanvasAsync(
+    internal async Task ReconfigureCanvasAsync(
         int width,
         int height,
         Action commitSettings,
