@@ -40,6 +40,12 @@ public sealed partial class SceneCanvas : Control
     internal static readonly RoutedEvent<RoutedEventArgs> InputContextChangedEvent =
         RoutedEvent.Register<SceneCanvas, RoutedEventArgs>(nameof(InputContextChanged), RoutingStrategies.Bubble);
 
+    internal event EventHandler<RoutedEventArgs>? InputContextChanged
+    {
+        add => AddHandler(InputContextChangedEvent, value);
+        remove => RemoveHandler(InputContextChangedEvent, value);
+    }
+
     internal Controls.SceneCanvasHelpers.DisplayedElementPose ResolveDisplayedPose(
         SceneElement element,
         SceneRenderAudience audience = SceneRenderAudience.Display)
@@ -129,7 +135,7 @@ public sealed partial class SceneCanvas : Control
         // The view is only restored for a session whose source element is still in one of this
         // canvas's two lists. A session for an element shown elsewhere stays untouched.
         if (active is null || active.IsClosed || (!Elements.Contains(active.Source) && !PinnedElements.Contains(active.Source))) return;
-        StartTextEditingCore(active.Source, GeometricCalloutAnchor.None, active, commit: false);
+        StartTextEditingCore(active.Source, GeometricCalloutAnchor.None, active, takeFocus: false);
     }
 
     private void AttachRichTextAppearanceUpdates()
@@ -318,6 +324,19 @@ public sealed partial class SceneCanvas : Control
     {
         SelectionChanged?.Invoke(this, elements);
         InvalidateVisual();
+    }
+
+    private struct TextBoxCreationInput
+    {
+        public string? text;
+        public TextProperties? textProperties;
+        public GeometricProperties? calloutProperties;
+        public double fontSize;
+        public double lineHeight;
+        public bool isCallout;
+        public bool isTextElement;
+        public TextWrapping textWrapping;
+        public Rect bounds;
     }
 
     private TextBox CreateTransientTextBox<T>(ref TextBoxCreationInput input) where T : TextBox, new()
