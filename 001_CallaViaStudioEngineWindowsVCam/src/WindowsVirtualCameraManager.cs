@@ -789,6 +789,24 @@ public sealed partial class WindowsVirtualCameraManager : IVirtualCameraManager,
                || (crop.SrcX == 0 && crop.SrcY == 0 && canvasWidth == frame.Width && canvasHeight == frame.Height);
     }
 
+    // Пишет NV12-полотно (или его кроп) в общий буфер канала.
+    private static unsafe bool WriteCanvasFrame(in CameraChannel channel, in VCamCpuCanvasFrame frame)
+    {
+        if (!IsCanvasGeometryCompatible(in channel, in frame))
+        {
+            return false;
+        }
+
+        int srcX = channel.Crop?.SrcX ?? 0;
+        int srcY = channel.Crop?.SrcY ?? 0;
+        long yOffset = (long)srcY * frame.Width + srcX;
+        long uvOffset = (long)frame.Width * frame.Height + (long)(srcY / 2) * frame.Width + srcX;
+        using System.Buffers.MemoryHandle pin = frame.Data.Pin();
+        byte* basePtr = (byte*)pin.Pointer;
+        return channel.Backend.WritePixels((IntPtr)(basePtr + yOffset), frame.Width,
+            (IntPtr)(basePtr + uvOffset), frame.Width, frame.PresentationTimestampNs, frame.SourceMetadata);
+    }
+
     // Реактор разводит кадр всем GPU-каналам снапшота.
     public void PublishAllGpuFrames(long ptsNs) =>
         PublishAllGpuFrames(ptsNs, null);

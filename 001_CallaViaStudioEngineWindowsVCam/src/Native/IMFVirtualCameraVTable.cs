@@ -13,6 +13,20 @@ internal static class IMFVirtualCameraVTable
     private const int VTableIdx_Stop = 37;
     private const int VTableIdx_Remove = 38;
 
+    public static unsafe int Start(IntPtr camera, IntPtr callback) =>
+        ((delegate* unmanaged[Stdcall]<IntPtr, IntPtr, int>)Slot(camera, VTableIdx_Start))(camera, callback);
+
+    public static unsafe int Stop(IntPtr camera) =>
+        ((delegate* unmanaged[Stdcall]<IntPtr, int>)Slot(camera, VTableIdx_Stop))(camera);
+
+    public static unsafe int Remove(IntPtr camera) =>
+        ((delegate* unmanaged[Stdcall]<IntPtr, int>)Slot(camera, VTableIdx_Remove))(camera);
+
+    public static unsafe uint Release(IntPtr camera) =>
+        ((delegate* unmanaged[Stdcall]<IntPtr, uint>)Slot(camera, VTableIdx_Release))(camera);
+
+    private static unsafe IntPtr Slot(IntPtr comObject, int index) => (*(IntPtr**)comObject)[index];
+
     /// <summary>
     /// Negative HRESULTs are failures; zero and positive success codes such as S_FALSE return
     /// without throwing.
