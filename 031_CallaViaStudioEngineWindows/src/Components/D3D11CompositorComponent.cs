@@ -12,17 +12,8 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.Extensions.ObjectPool;
 using SkiaSharp;
-using CallaVia.Studio.Abstractions;
-using CallaVia.Studio.Abstractions.Filters;
-using CallaVia.Studio.Abstractions.MultiTrack;
-using CallaVia.Studio.Core.AI;
-using CallaVia.Studio.Domain.Element;
 using CallaVia.Studio.Domain.Filters;
-using CallaVia.Studio.Engine.Video;
-using CallaVia.Studio.Engine.Video.Filters.Rendering;
-using CallaVia.Studio.Engine.Windows.AI;
 using CallaVia.Studio.Engine.Windows.Interfaces;
-using CallaVia.Studio.Engine.Windows.Security;
 
 #pragma warning disable CA1416 // Vortice.Direct3D11 — Windows-only API
 

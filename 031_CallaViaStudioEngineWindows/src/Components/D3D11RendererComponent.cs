@@ -9,7 +9,6 @@ using Vortice.Mathematics;
 using GdiColor = System.Drawing.Color;
 using GdiRectangleF = System.Drawing.RectangleF;
 using SkiaSharp;
-using CallaVia.Studio.Abstractions.Fonts;
 using CallaVia.Studio.Engine.Windows.Interfaces;
 
 #pragma warning disable CA1416 // Vortice.Direct3D11 — Windows-only API

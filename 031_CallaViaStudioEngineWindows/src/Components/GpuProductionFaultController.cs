@@ -67,6 +67,9 @@ internal enum GpuFaultOperation
     Present,
     EncoderSubmit,
     DeviceRemovedEvent,
+    Flush,
+    Texture2DCreate,
+    Playback,
 }
 
 /// <summary>

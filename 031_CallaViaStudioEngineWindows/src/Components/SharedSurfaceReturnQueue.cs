@@ -1,5 +1,4 @@
 using CallaVia.Studio.Engine.Diagnostics;
-using CallaVia.Studio.Engine.Windows.Interop;
 
 namespace CallaVia.Studio.Engine.Windows.Components;
 

@@ -1,7 +1,6 @@
 using System.Runtime.ExceptionServices;
 using CallaVia.Studio.Core.Diagnostics;
 using CallaVia.Studio.Core.Media;
-using CallaVia.Studio.Domain.Projects;
 using CallaVia.Studio.Engine.Output;
 using CallaVia.Studio.Engine.Windows.Output;
 using CallaVia.Studio.Engine.Windows.Components.Platform;

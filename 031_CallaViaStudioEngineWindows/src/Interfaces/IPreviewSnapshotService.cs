@@ -1,4 +1,3 @@
-using CallaVia.Studio.Domain.Projects;
 
 namespace CallaVia.Studio.Engine.Windows.Interfaces;
 

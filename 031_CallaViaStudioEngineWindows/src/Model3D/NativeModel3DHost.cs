@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using System.Threading;
-using CallaVia.Studio.Core.VectorGraphics;
 using CallaVia.Studio.Engine.Windows.Components;
 
 namespace CallaVia.Studio.Engine.Windows.Model3D;

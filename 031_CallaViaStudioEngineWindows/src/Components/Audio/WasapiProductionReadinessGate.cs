@@ -1,7 +1,5 @@
 using NAudio.CoreAudioApi;
 using NAudio.Wave;
-using CallaVia.Studio.Audio.Components.Audio;
-using CallaVia.Studio.Core.Time;
 using CallaVia.Studio.Engine.Components.Audio;
 
 namespace CallaVia.Studio.Engine.Windows.Components.Audio;

@@ -127,11 +127,11 @@ public sealed class WindowsApplicationAudioCatalog : IApplicationAudioCatalog
         }
 
         var target = new ApplicationAudioTarget(
-            Path: path,
+            ExecutablePath: path,
             Name: Path.GetFileNameWithoutExtension(path),
             Availability: availability,
             ProcessId: resolution.Process?.ProcessId ?? 0,
-            ProcessCreationTimeUtcTicks: resolution.Process?.CreationTimeUtcTicks ?? 0)
+            CreationTimeUtcTicks: resolution.Process?.CreationTimeUtcTicks ?? 0)
         {
             Ancestors = ancestors.ToArray(),
             UnverifiedAncestorProcessIds = unverifiedAncestors.ToArray()
@@ -141,12 +141,10 @@ public sealed class WindowsApplicationAudioCatalog : IApplicationAudioCatalog
         if (includeDescendants &&
             resolution.Process is { } root)
         {
-            target.Descendants = GetDescendants(root, snapshot);
-            return target;
+            return target with { Descendants = GetDescendants(root, snapshot) };
         }
 
-        target.Descendants = Array.Empty<ApplicationAudioProcessLifetime>();
-        return target;
+        return target with { Descendants = Array.Empty<ApplicationAudioProcessLifetime>() };
     }
 
     private static ApplicationAudioProcessLifetime[] GetDescendants(

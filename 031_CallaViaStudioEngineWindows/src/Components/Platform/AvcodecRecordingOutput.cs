@@ -8,13 +8,11 @@ using CallaVia.Studio.Core;
 using CallaVia.Studio.Core.Diagnostics;
 using CallaVia.Studio.Engine;
 using CallaVia.Studio.Engine.Diagnostics;
-using CallaVia.Studio.Core.Video;
 using CallaVia.Studio.Engine.FFmpeg;
 using CallaVia.Studio.Engine.FFmpeg.Output;
 using CallaVia.Studio.Engine.Interfaces;
 using CallaVia.Studio.Engine.Output;
-using CallaVia.Studio.Engine.WinUI.Rendering;
-using RecordingEncodeCore = CallaVia.Studio.Engine.Windows.Components.Platform.D3D11NvencEncodeCore;
+using RecordingEncodeCore = CallaVia.Studio.Engine.Windows.Components.D3D11NvencEncodeCore;
 using System.Diagnostics.CodeAnalysis;
 using System.Runtime.ExceptionServices;
 
