@@ -49,7 +49,7 @@ public unsafe partial class AvcodecRecordingOutput : IRecordingOutput, ISubtitle
     private long _cloneFailures;
     private long _muxEpochCount;
     private long _successfulMuxVideoPackets;
-    private RecordingOutputArtifact? _recordingArtifact;
+    private RetainedOutputArtifact? _recordingArtifact;
     private RetainedFileAvioContext? _retainedOutputAvio;
 
     // Terminal failure state
