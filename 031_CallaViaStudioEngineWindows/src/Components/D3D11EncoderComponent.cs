@@ -5,7 +5,6 @@ using Vortice.Direct3D;
 using Vortice.Direct3D11;
 using Vortice.DXGI;
 using Vortice.Mathematics;
-using Microsoft.Extensions.ObjectPool;
 using CallaVia.Studio.Engine.Windows.Interfaces;
 
 #pragma warning disable CA1416 // Vortice.Direct3D11 — Windows-only API

@@ -4,6 +4,8 @@ using System.Runtime.InteropServices;
 using FFmpeg.AutoGen;
 using Vortice.Direct3D11;
 using Vortice.DXGI;
+using ID3D11DeviceContext = Vortice.Direct3D11.ID3D11DeviceContext;
+using ID3D11Texture2D = Vortice.Direct3D11.ID3D11Texture2D;
 using CallaVia.Studio.Core.Media;
 using static CallaVia.Studio.Core.Media.VideoSurfaceDescriptor;
 using CallaVia.Studio.Engine.Diagnostics;

@@ -78,7 +78,7 @@ public sealed class WasapiAudioPlayback : IAudioPlaybackDevice, IMonitoringPlayb
         var buffer = new MonitoringAudioBuffer(
             QueueCapacityFrames,
             QueueMaxLatencyFrames,
-            initialPrimingFrames: 960);
+            resumeMarginFrames: 960);
         // Only a device this instance owns gets disposed when output creation or initialization
         // fails.
         Action? ownedDeviceCleanup = ownsDevice ? device.Dispose : null;
@@ -180,6 +180,17 @@ public sealed class WasapiAudioPlayback : IAudioPlaybackDevice, IMonitoringPlayb
     /// Runs teardown once. Calls after success return at once, a concurrent call throws, and after
     /// a failure another call retries.
     /// </summary>
+    public void Dispose()
+    {
+        _active = false;
+        var ownedDevice = _ownedDevice;
+        DisposeRetryableCore(
+            ref _disposeState,
+            _wasapiOut.Stop,
+            _wasapiOut.Dispose,
+            ownedDevice is null ? null : ownedDevice.Dispose);
+    }
+
     internal static void DisposeRetryableCore(
         ref int disposeState,
         Action stopOutput,

@@ -336,4 +336,24 @@ internal sealed partial class WasapiCaptureBackend : IDisposable
         primaryFailure is null
             ? additionalFailure
             : new AggregateException(message, primaryFailure, additionalFailure);
+
+    /// <summary>
+    /// Stops the worker, then releases the wait handles once no start call still uses them.
+    /// </summary>
+    public void Dispose()
+    {
+        if (Interlocked.Exchange(ref _disposed, 1) != 0)
+        {
+            return;
+        }
+
+        try
+        {
+            Stop();
+        }
+        finally
+        {
+            DisposeSynchronizationPrimitives();
+        }
+    }
 }

@@ -88,6 +88,7 @@ internal enum WasapiCaptureFailureReason
     WorkerStartupTimeout,
     WorkerStoppedUnexpectedly,
     FatalRuntimeFailure,
+    DeviceRemoved,
 }
 
 internal enum WasapiDataFlow

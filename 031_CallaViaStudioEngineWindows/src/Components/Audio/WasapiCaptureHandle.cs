@@ -21,8 +21,8 @@ public sealed partial class WasapiCaptureHandle : IAudioCaptureHandle, IDisposab
 
         AudioEndpointIdentity.ThrowIfInvalid(identity, nameof(identity));
         _identity = identity;
-        // The source is shared through the registry lease; the retain value is passed on as given.
-        _lease = registry.Acquire(_identity, defaultRetainSeconds: 1);
+        // The source is shared through the registry lease.
+        _lease = registry.Acquire(_identity);
         // The handle counts as running from construction, so Start is only needed after a Stop.
         Volatile.Write(ref _isRunning, 1);
     }
@@ -33,7 +33,7 @@ public sealed partial class WasapiCaptureHandle : IAudioCaptureHandle, IDisposab
         // connect.
         using var _ = _lifecycleLock.EnterScope();
         ObjectDisposedException.ThrowIf(Volatile.Read(ref _disposed) != 0, this);
-        return _lease.Session.Connect(consumerName, initialBufferSeconds: 2);
+        return _lease.Session.Connect(consumerName, bufferSeconds: 2);
     }
 
     /// <summary>

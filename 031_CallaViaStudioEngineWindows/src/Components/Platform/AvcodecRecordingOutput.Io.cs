@@ -46,4 +46,29 @@ public unsafe partial class AvcodecRecordingOutput
         io.Dispose();
         return error < 0 ? error : 0;
     }
+
+    /// <summary>Writes one SubRip cue into the subtitle stream; times are nanoseconds on the recording timeline.</summary>
+    public bool WriteSubtitleCue(string text, long startNs, long endNs)
+    {
+        if (string.IsNullOrEmpty(text) || endNs <= startNs || startNs < 0)
+            return false;
+        using (_writeLock.EnterScope())
+        {
+            var stream = _subtitleStream;
+            var packet = _subtitlePacket;
+            if (!_isRecording || !_headerWritten || _formatCtx == null || stream == null || packet == null)
+                return false;
+            var bytes = System.Text.Encoding.UTF8.GetBytes(text);
+            if (ffmpeg.av_new_packet(packet, bytes.Length) < 0)
+                return false;
+            System.Runtime.InteropServices.Marshal.Copy(bytes, 0, (nint)packet->data, bytes.Length);
+            packet->stream_index = stream->index;
+            packet->pts = ffmpeg.av_rescale_q(startNs / 1_000_000, SrtTimeBase, stream->time_base);
+            packet->dts = packet->pts;
+            packet->duration = ffmpeg.av_rescale_q((endNs - startNs) / 1_000_000, SrtTimeBase, stream->time_base);
+            int result = ffmpeg.av_interleaved_write_frame(_formatCtx, packet);
+            ffmpeg.av_packet_unref(packet);
+            return result >= 0;
+        }
+    }
 }
