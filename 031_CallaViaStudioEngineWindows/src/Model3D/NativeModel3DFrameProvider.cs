@@ -13,7 +13,7 @@ namespace CallaVia.Studio.Engine.Windows.Model3D;
 /// A parent offscreen may defer the single acquired read inside one GPU render/readback envelope.
 /// </summary>
 internal sealed class NativeModel3DFrameProvider
-    : IBgraGpuFrameProvider, ICpuReadbackDemandProvider, ILeasedFrameProvider
+    : IBgraGpuFrameProvider, ICpuReadbackDemandProvider, ILeasedFrameProvider, IFrameLeaseOwner
 {
     /// <summary>
     /// Caps a single CPU frame at 256 MiB, e.g. 8192 x 8192 x 4 bytes.
