@@ -19,7 +19,7 @@ internal sealed partial class NativeModel3DFrameLease : SafeHandle
     {
         _module = module;
         _frame = frame;
-        SetHandle(frame.Lease);
+        SetHandle(unchecked((nint)frame.Lease));
     }
 
     public override bool IsInvalid => handle == 0;
