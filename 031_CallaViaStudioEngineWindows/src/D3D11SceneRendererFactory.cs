@@ -1414,7 +1414,7 @@ public sealed class D3D11SceneRendererFactory : ISceneRendererFactory, IDisposab
                 // to CPU readback.
                 if (outputId == 0)
                 {
-                    Diagnostics.DiagnosticsLogger.Warn("D3D11SceneRendererFactory",
+                    Engine.Diagnostics.DiagnosticsLogger.Warn("D3D11SceneRendererFactory",
                         "VCam GPU-publish: named texture creation failed → CPU readback fallback");
                     return false;
                 }

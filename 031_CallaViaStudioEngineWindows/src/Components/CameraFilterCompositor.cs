@@ -2,6 +2,7 @@ using SkiaSharp;
 using Vortice.Direct3D;
 using Vortice.Direct3D11;
 using Vortice.DXGI;
+using MapFlags = Vortice.Direct3D11.MapFlags;
 using CallaVia.Studio.Engine.Windows.Interfaces;
 using CallaVia.Studio.Camera.Abstractions;
 using CallaVia.Studio.Camera.Backgrounds;

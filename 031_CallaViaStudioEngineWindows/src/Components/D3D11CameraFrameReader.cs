@@ -2,6 +2,8 @@ using System.Diagnostics;
 using System.Runtime.InteropServices;
 using Vortice.Direct3D11;
 using Vortice.DXGI;
+using MapFlags = Vortice.Direct3D11.MapFlags;
+using ResultCode = Vortice.DXGI.ResultCode;
 using CallaVia.Studio.Camera.Abstractions;
 using CallaVia.Studio.Core.Media;
 using CallaVia.Studio.Engine.Diagnostics;

@@ -526,8 +526,9 @@ internal sealed class D3D11DeviceRemovedEventMonitor :
 
             var diagnostic = GpuFaultClassifier.Classify(
                 GpuFaultOperation.DeviceRemovedEvent,
-                deviceRemovedReason: hresult,
-                deviceRemovedEventReported: true);
+                operationHResult: null,
+                deviceRemovedReasonHResult: hresult,
+                deviceRemovedEventSignaled: true);
             Interlocked.Increment(ref _notificationCount);
             _notificationHandler(new GpuDeviceRemovedEventNotification(
                 _generation,

@@ -18,4 +18,7 @@ internal enum EncoderFrameAdmissionStatus
 
     /// <summary>The selected encoder cannot take another upload yet.</summary>
     Retryable,
+
+    /// <summary>The frame was refused without closing the encoder attempt.</summary>
+    NotAccepted,
 }

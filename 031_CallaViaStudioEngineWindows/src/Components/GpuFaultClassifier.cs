@@ -116,11 +116,11 @@ internal static class GpuFaultClassifier
     {
         return exception switch
         {
-            Output.GpuOutputNativeFailureException output => Classify(
+            Engine.Output.GpuOutputNativeFailureException output => Classify(
                 operation,
                 output.RawHResult,
                 output.DeviceRemovedReasonHResult),
-            Output.GpuOutputCapabilityException outputCapability => Classify(
+            Engine.Output.GpuOutputCapabilityException outputCapability => Classify(
                 operation,
                 outputCapability.Diagnostic.RawHResult,
                 outputCapability.Diagnostic.DeviceRemovedReasonHResult),

@@ -167,7 +167,7 @@ internal static class OutputTerminalFailurePolicy
         // Passing the primary again is not logged, so re-reporting one exception leaves no
         // duplicate entry.
         if (!ReferenceEquals(primary.SourceException, failure))
-            Diagnostics.DiagnosticsLogger.Error(
+            Engine.Diagnostics.DiagnosticsLogger.Error(
                 owner,
                 $"Secondary terminal failure during {phase}; primary retained: {failure}");
         return false;

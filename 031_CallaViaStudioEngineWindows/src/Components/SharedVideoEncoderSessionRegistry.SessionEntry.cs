@@ -264,7 +264,7 @@ namespace CallaVia.Studio.Engine.Windows.Components;
                     // logged again; any other cleanup failure is logged, because the task can
                     // carry only the terminal failure.
                     if (!ReferenceEquals(failure, observedFailure))
-                        Diagnostics.DiagnosticsLogger.Error(
+                        Engine.Diagnostics.DiagnosticsLogger.Error(
                             nameof(SharedVideoEncoderReservation),
 	                            $"Reservation cleanup after {observedFailure.GetType().Name} failed: {failure}");
 	                }
@@ -331,7 +331,7 @@ namespace CallaVia.Studio.Engine.Windows.Components;
         }
         catch (Exception cleanupFailure)
         {
-            Diagnostics.DiagnosticsLogger.Error(
+            Engine.Diagnostics.DiagnosticsLogger.Error(
                 nameof(SharedVideoEncoderReservation),
                 $"Reservation cleanup after {originalFailure.GetType().Name} failed: {cleanupFailure}");
         }
@@ -369,7 +369,7 @@ namespace CallaVia.Studio.Engine.Windows.Components;
         }
         catch (Exception cleanupFailure)
         {
-            Diagnostics.DiagnosticsLogger.Error(
+            Engine.Diagnostics.DiagnosticsLogger.Error(
                 nameof(SharedVideoEncoderReservation),
                 $"Faulted reservation cleanup after {originalFailure.GetType().Name} failed: {cleanupFailure}");
         }

@@ -1,6 +1,8 @@
 using System;
 using Vortice.Direct3D11;
 using Vortice.DXGI;
+using MapFlags = Vortice.Direct3D11.MapFlags;
+using ResultCode = Vortice.DXGI.ResultCode;
 using CallaVia.Studio.Core.Media;
 using CallaVia.Studio.Engine.Windows.Components;
 

@@ -58,7 +58,7 @@ internal sealed partial class NativeModel3DFrameLease : SafeHandle
             : base(0, ownsHandle: true)
         {
             _owner = owner;
-            Texture = frame.Resource;
+            Texture = unchecked((nint)frame.Resource);
             Width = checked((int)frame.Width);
             Height = checked((int)frame.Height);
             Version = frame.Version;

@@ -169,7 +169,7 @@ public sealed class WasapiAudioPlayback : IAudioPlaybackDevice, IMonitoringPlayb
             // fault does not flood the log.
             if (failures <= 3 || failures % 100 == 0)
             {
-                Diagnostics.DiagnosticsLogger.Warn(
+                Engine.Diagnostics.DiagnosticsLogger.Warn(
                     nameof(WasapiAudioPlayback),
                     $"WriteSamples failed #{failures}: {ex.GetType().Name}: {ex.Message}");
             }

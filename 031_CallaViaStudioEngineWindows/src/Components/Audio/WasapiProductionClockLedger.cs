@@ -1,3 +1,4 @@
+using AudioTimingFlags = CallaVia.Studio.Audio.AudioPacketFlags;
 using CallaVia.Studio.Audio;
 
 namespace CallaVia.Studio.Engine.Windows.Components.Audio;
@@ -191,7 +192,7 @@ internal sealed class WasapiProductionClockLedger
             FragmentIntegrityFailureCount: _fragmentIntegrityFailureCount,
             PacketContractFailureCount: _packetContractFailureCount,
             LeadingPartialPacketCount: _leadingPartialPacketCount,
-            CompletedIncompletePacketCount: incompletePacketCount,
+            IncompleteTrailingPacketCount: incompletePacketCount,
             GenerationTransitionCount: _generationTransitionCount,
             GenerationRegressionCount: _generationRegressionCount,
             PacketSequenceGapCount: _packetSequenceGapCount,
@@ -840,9 +841,9 @@ internal sealed class WasapiProductionClockLedger
         {
             return new WasapiProductionLongRangeSnapshot(
                 Count: _count,
-                MinimumNanoseconds: _count == 0 ? 0L : _minimum,
-                AverageNanoseconds: _count == 0 ? 0d : (double)_total / _count,
-                MaximumNanoseconds: _count == 0 ? 0L : _maximum);
+                Minimum: _count == 0 ? 0L : _minimum,
+                Average: _count == 0 ? 0d : (double)_total / _count,
+                Maximum: _count == 0 ? 0L : _maximum);
         }
     }
 
