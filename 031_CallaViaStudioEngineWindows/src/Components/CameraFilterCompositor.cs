@@ -225,10 +225,10 @@ public sealed class CameraFilterCompositor : ICameraFilterCompositor, IDisposabl
                 using var device3 = device.QueryInterface<ID3D11Device3>();
                 var lumaDescription = new ShaderResourceViewDescription1(
                     borrowedTexture, ShaderResourceViewDimension.Texture2DArray, Format.R8_UNorm,
-                    0, 1, frame.ArraySlice, 1, 0);
+                    0, 1, (uint)frame.ArraySlice, 1, 0);
                 var chromaDescription = new ShaderResourceViewDescription1(
                     borrowedTexture, ShaderResourceViewDimension.Texture2DArray, Format.R8G8_UNorm,
-                    0, 1, frame.ArraySlice, 1, planeSlice: 1);
+                    0, 1, (uint)frame.ArraySlice, 1, planeSlice: 1);
                 luma = device3.CreateShaderResourceView1(borrowedTexture, lumaDescription);
                 // Chroma is only attempted once luma exists, so a failure leaves at most one view
                 // to dispose.
@@ -276,7 +276,7 @@ public sealed class CameraFilterCompositor : ICameraFilterCompositor, IDisposabl
         }
         var srv = _device.RawDevice.CreateShaderResourceView(texture,
             new ShaderResourceViewDescription(ShaderResourceViewDimension.Texture2D, description.Format,
-                mostDetailedMip: 0, mipLevels: 1, firstArraySlice: 0, arraySize: -1));
+                mostDetailedMip: 0, mipLevels: 1, firstArraySlice: 0, arraySize: uint.MaxValue));
         if (srv is null)
         {
             PublishD3D11AdmissionFailure(in frame, in consumerBinding,
@@ -414,7 +414,7 @@ public sealed class CameraFilterCompositor : ICameraFilterCompositor, IDisposabl
             dev.AiMaskTex?.Dispose(); dev.AiMaskTex = null;
             dev.AiMaskTex = device.CreateTexture2D(new Texture2DDescription
             {
-                Width = width, Height = height, MipLevels = 1, ArraySize = 1,
+                Width = (uint)width, Height = (uint)height, MipLevels = 1, ArraySize = 1,
                 Format = Format.A8_UNorm, SampleDescription = new SampleDescription(1, 0),
                 Usage = ResourceUsage.Dynamic, BindFlags = BindFlags.ShaderResource,
                 CPUAccessFlags = CpuAccessFlags.Write,
@@ -430,7 +430,7 @@ public sealed class CameraFilterCompositor : ICameraFilterCompositor, IDisposabl
             // A8 rows are width bytes in the source. CopyPlane adapts them to the mapped row
             // pitch.
             try { D3D11CompositorDevice.CopyPlane(source, width, height, (byte*)mapped.DataPointer,
-                mapped.RowPitch, 1); }
+                (int)mapped.RowPitch, 1); }
             finally { ctx.Unmap(dev.AiMaskTex, 0); }
         }
         dev.AiMaskVersion = maskVersion;
@@ -631,7 +631,7 @@ public sealed class CameraFilterCompositor : ICameraFilterCompositor, IDisposabl
             el.LutTex?.Dispose(); el.LutTex = null;
             el.LutTex = device.CreateTexture2D(new Texture2DDescription
             {
-                Width = width, Height = height, MipLevels = 1, ArraySize = 1,
+                Width = (uint)width, Height = (uint)height, MipLevels = 1, ArraySize = 1,
                 Format = Format.R8G8B8A8_UNorm,
                 SampleDescription = new SampleDescription(1, 0),
                 Usage = ResourceUsage.Dynamic,
@@ -646,7 +646,7 @@ public sealed class CameraFilterCompositor : ICameraFilterCompositor, IDisposabl
         var mapped = ctx.Map(el.LutTex, 0, MapMode.WriteDiscard, MapFlags.None);
         // Source rows are taken as tightly packed, width*4 bytes per row.
         D3D11CompositorDevice.CopyPlane((byte*)bgraPtr, width * 4, height,
-            (byte*)mapped.DataPointer, mapped.RowPitch, 1);
+            (byte*)mapped.DataPointer, (int)mapped.RowPitch, 1);
         ctx.Unmap(el.LutTex, 0);
         return true;
     }
@@ -663,7 +663,7 @@ public sealed class CameraFilterCompositor : ICameraFilterCompositor, IDisposabl
             el.MaskTex?.Dispose(); el.MaskTex = null;
             el.MaskTex = device.CreateTexture2D(new Texture2DDescription
             {
-                Width = width, Height = height, MipLevels = 1, ArraySize = 1,
+                Width = (uint)width, Height = (uint)height, MipLevels = 1, ArraySize = 1,
                 Format = Format.R8G8B8A8_UNorm, SampleDescription = new SampleDescription(1, 0),
                 Usage = ResourceUsage.Dynamic, BindFlags = BindFlags.ShaderResource,
                 CPUAccessFlags = CpuAccessFlags.Write,
@@ -675,7 +675,7 @@ public sealed class CameraFilterCompositor : ICameraFilterCompositor, IDisposabl
         }
         var mapped = ctx.Map(el.MaskTex, 0, MapMode.WriteDiscard, MapFlags.None);
         D3D11CompositorDevice.CopyPlane((byte*)rgbaPtr, width * 4, height,
-            (byte*)mapped.DataPointer, mapped.RowPitch, 1);
+            (byte*)mapped.DataPointer, (int)mapped.RowPitch, 1);
         ctx.Unmap(el.MaskTex, 0);
         return true;
     }
@@ -709,7 +709,7 @@ public sealed class CameraFilterCompositor : ICameraFilterCompositor, IDisposabl
             ReleaseBackgroundTexture();
             _backgroundTexture = device.CreateTexture2D(new Texture2DDescription
             {
-                Width = width, Height = height, MipLevels = 1, ArraySize = 1,
+                Width = (uint)width, Height = (uint)height, MipLevels = 1, ArraySize = 1,
                 Format = Format.R8G8B8A8_UNorm,
                 SampleDescription = new SampleDescription(1, 0),
                 Usage = ResourceUsage.Dynamic,
@@ -725,7 +725,7 @@ public sealed class CameraFilterCompositor : ICameraFilterCompositor, IDisposabl
         {
             var mapped = context.Map(_backgroundTexture, 0, MapMode.WriteDiscard, MapFlags.None);
             try { D3D11CompositorDevice.CopyPlane(source, width * 4, height, (byte*)mapped.DataPointer,
-                mapped.RowPitch, 1); }
+                (int)mapped.RowPitch, 1); }
             finally { context.Unmap(_backgroundTexture, 0); }
         }
         _backgroundVersion = snapshot.Version;
@@ -834,7 +834,7 @@ public sealed class CameraFilterCompositor : ICameraFilterCompositor, IDisposabl
         ctx.OMSetRenderTargets((ID3D11RenderTargetView?)null);
         var staging = device.CreateTexture2D(new Texture2DDescription
         {
-            Width = srcWidth, Height = srcHeight, MipLevels = 1, ArraySize = 1,
+            Width = (uint)srcWidth, Height = (uint)srcHeight, MipLevels = 1, ArraySize = 1,
             Format = Format.B8G8R8A8_UNorm,
             SampleDescription = new SampleDescription(1, 0),
             Usage = ResourceUsage.Staging,
@@ -977,7 +977,7 @@ public sealed class CameraFilterCompositor : ICameraFilterCompositor, IDisposabl
         ID3D11ShaderResourceView? inputSrv = null;
         inputTexture = rawDevice.CreateTexture2D(new Texture2DDescription
         {
-            Width = width, Height = height, MipLevels = 1, ArraySize = 1,
+            Width = (uint)width, Height = (uint)height, MipLevels = 1, ArraySize = 1,
             Format = Format.B8G8R8A8_UNorm, SampleDescription = new SampleDescription(1, 0),
             Usage = ResourceUsage.Default,
             BindFlags = BindFlags.RenderTarget | BindFlags.ShaderResource,
@@ -995,7 +995,7 @@ public sealed class CameraFilterCompositor : ICameraFilterCompositor, IDisposabl
 
         var maskDescription = new Texture2DDescription
         {
-            Width = width, Height = height, MipLevels = 1, ArraySize = 1,
+            Width = (uint)width, Height = (uint)height, MipLevels = 1, ArraySize = 1,
             Format = Format.A8_UNorm, SampleDescription = new SampleDescription(1, 0),
             Usage = ResourceUsage.Default, BindFlags = BindFlags.ShaderResource,
             CPUAccessFlags = CpuAccessFlags.None,
@@ -1047,7 +1047,7 @@ public sealed class CameraFilterCompositor : ICameraFilterCompositor, IDisposabl
             EvictLruRt();
         var tex = device.CreateTexture2D(new Texture2DDescription
         {
-            Width = w, Height = h, MipLevels = 1, ArraySize = 1,
+            Width = (uint)w, Height = (uint)h, MipLevels = 1, ArraySize = 1,
             Format = Format.B8G8R8A8_UNorm, SampleDescription = new SampleDescription(1, 0),
             Usage = ResourceUsage.Default,
             BindFlags = BindFlags.RenderTarget | BindFlags.ShaderResource,
@@ -1348,7 +1348,7 @@ public sealed class CameraFilterCompositor : ICameraFilterCompositor, IDisposabl
         {
             texture = device.CreateTexture2D(new Texture2DDescription
             {
-                Width = width, Height = height, MipLevels = 1, ArraySize = 1,
+                Width = (uint)width, Height = (uint)height, MipLevels = 1, ArraySize = 1,
                 Format = Format.B8G8R8A8_UNorm, SampleDescription = new SampleDescription(1, 0),
                 Usage = ResourceUsage.Default,
                 BindFlags = BindFlags.RenderTarget | BindFlags.ShaderResource,
@@ -1552,7 +1552,7 @@ public sealed class CameraFilterCompositor : ICameraFilterCompositor, IDisposabl
         ReleaseBackgroundTexture(releaseMediaLifetime: false);
         _backgroundTexture = device.CreateTexture2D(new Texture2DDescription
         {
-            Width = width, Height = height, MipLevels = 1, ArraySize = 1,
+            Width = (uint)width, Height = (uint)height, MipLevels = 1, ArraySize = 1,
             Format = Format.B8G8R8A8_UNorm, SampleDescription = new SampleDescription(1, 0),
             Usage = usage, BindFlags = BindFlags.ShaderResource,
             CPUAccessFlags = usage == ResourceUsage.Dynamic ? CpuAccessFlags.Write : CpuAccessFlags.None,

@@ -245,7 +245,7 @@ internal sealed class CameraPlaneNormalizer : IDisposable
             context.CSSetUnorderedAccessView(1, _uvUav!);
             // Thread groups are 16x16 units, rounded up. For 960x1080 units that gives 60x68
             // groups.
-            context.Dispatch((int)((unitsX + 15) / 16), (int)((unitsY + 15) / 16), 1);
+            context.Dispatch((uint)((unitsX + 15) / 16), (uint)((unitsY + 15) / 16), 1);
         }
         finally
         {
@@ -330,7 +330,7 @@ internal sealed class CameraPlaneNormalizer : IDisposable
     {
         var texture = device.CreateTexture2D(new Texture2DDescription
         {
-            Width = width, Height = height, MipLevels = 1, ArraySize = 1,
+            Width = (uint)width, Height = (uint)height, MipLevels = 1, ArraySize = 1,
             Format = format, SampleDescription = new SampleDescription(1, 0),
             Usage = ResourceUsage.Dynamic, BindFlags = BindFlags.ShaderResource,
             CPUAccessFlags = CpuAccessFlags.Write
@@ -353,7 +353,7 @@ internal sealed class CameraPlaneNormalizer : IDisposable
         unordered = null;
         texture = device.CreateTexture2D(new Texture2DDescription
         {
-            Width = width, Height = height, MipLevels = 1, ArraySize = 1,
+            Width = (uint)width, Height = (uint)height, MipLevels = 1, ArraySize = 1,
             Format = format, SampleDescription = new SampleDescription(1, 0),
             Usage = ResourceUsage.Default,
             BindFlags = BindFlags.ShaderResource | BindFlags.UnorderedAccess

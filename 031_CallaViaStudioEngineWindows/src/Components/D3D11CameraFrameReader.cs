@@ -118,7 +118,7 @@ public sealed class D3D11CameraFrameReader : ICameraD3D11FrameReader
             context.CopySubresourceRegion(
                 staging, 0,
                 0, 0, 0,
-                texture, subresource,
+                texture, (uint)subresource,
                 new Vortice.Mathematics.Box(0, 0, 0, frame.Width, frame.Height, 1));
             // This counts the bytes copied. NV12 is 1.5 bytes per pixel: 1920x1080 gives 3,110,400
             // bytes, while BGRA gives 8,294,400. The long cast keeps the product from overflowing
@@ -171,7 +171,7 @@ public sealed class D3D11CameraFrameReader : ICameraD3D11FrameReader
                 mapped.DataPointer,
                 frame.Width,
                 frame.Height,
-                mapped.RowPitch,
+                (int)mapped.RowPitch,
                 surface);
             failure = null;
             return true;
@@ -366,8 +366,8 @@ public sealed class D3D11CameraFrameReader : ICameraD3D11FrameReader
         _staging = null;
         _staging = _device!.CreateTexture2D(new Texture2DDescription
         {
-            Width = width,
-            Height = height,
+            Width = (uint)width,
+            Height = (uint)height,
             MipLevels = 1,
             ArraySize = 1,
             Format = format,

@@ -121,7 +121,7 @@ internal static class DxgiProcessVideoMemory
         using IDXGIFactory1 factory = DXGI.CreateDXGIFactory1<IDXGIFactory1>();
         // Enumeration stops at the first unsuccessful HRESULT, which normally means the index has
         // run past the last adapter.
-        for (int i = 0; factory.EnumAdapters1(i, out IDXGIAdapter1 adapter).Success; i++)
+        for (int i = 0; factory.EnumAdapters1((uint)i, out IDXGIAdapter1 adapter).Success; i++)
         {
             // Each enumerated adapter is disposed. The returned IDXGIAdapter3 is a separate
             // reference obtained by QueryInterface, so it outlives this scope.

@@ -389,7 +389,7 @@ public sealed class GpuFilterChain : IDisposable {
         ctx.OMSetRenderTargets((ID3D11RenderTargetView?)null);
         // Readback
         using var staging = device.CreateTexture2D(new Texture2DDescription {
-            Width = w, Height = h, MipLevels = 1, ArraySize = 1,
+            Width = (uint)w, Height = (uint)h, MipLevels = 1, ArraySize = 1,
             Format = Format.B8G8R8A8_UNorm, SampleDescription = new SampleDescription(1, 0),
             Usage = ResourceUsage.Staging, CPUAccessFlags = CpuAccessFlags.Read,
         });
@@ -428,7 +428,7 @@ public sealed class GpuFilterChain : IDisposable {
         if (_inputTex is null || _inputW != w || _inputH != h) {
             _inputSrv?.Dispose(); _inputTex?.Dispose();
             _inputTex = device.CreateTexture2D(new Texture2DDescription {
-                Width = w, Height = h, MipLevels = 1, ArraySize = 1,
+                Width = (uint)w, Height = (uint)h, MipLevels = 1, ArraySize = 1,
                 Format = Format.R8G8B8A8_UNorm, SampleDescription = new SampleDescription(1, 0),
                 Usage = ResourceUsage.Dynamic, BindFlags = BindFlags.ShaderResource,
                 CPUAccessFlags = CpuAccessFlags.Write,

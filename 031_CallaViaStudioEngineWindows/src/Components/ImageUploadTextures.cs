@@ -46,8 +46,8 @@ internal sealed class ImageUploadTextures
         var texture = _device.CreateTexture2D(
             new Texture2DDescription
             {
-                Width = width,
-                Height = height,
+                Width = (uint)width,
+                Height = (uint)height,
                 MipLevels = 1,
                 ArraySize = 1,
                 Format = Format.B8G8R8A8_UNorm,

@@ -652,7 +652,7 @@ public static class SharedGpuDevice
                         AdapterLuid,
                         changeReason,
                         access,
-                        ref publishedSnapshot);
+                        out publishedSnapshot);
                 }
                 catch (Exception publicationFailure)
                 {
@@ -799,14 +799,14 @@ public static class SharedGpuDevice
                 ? GpuDeviceProvider.PublishPreparedOwned(
                     preparedPublication,
                     preparationAnchor,
-                    ref candidateSnapshot)
+                    out candidateSnapshot)
                 : GpuDeviceProvider.PublishOwned(
                     access.DevicePointer,
                     access.ContextPointer,
                     luid,
                     GpuDeviceChangeReason.HandleRestored,
                     access,
-                    ref candidateSnapshot);
+                    out candidateSnapshot);
             Volatile.Write(ref _publishedAccess, access);
             return publishedSnapshot;
         }
@@ -1100,7 +1100,7 @@ public static class SharedGpuDevice
             // Adapters are walked from index 0 until EnumAdapters1 stops succeeding; every
             // software adapter is disposed and skipped, so WARP is reached only through the
             // explicit fallback in CreateDevice.
-            while (factory.EnumAdapters1(adapterIndex, out var candidate).Success)
+            while (factory.EnumAdapters1((uint)adapterIndex, out var candidate).Success)
             {
                 var desc = candidate.Description1;
                 if ((desc.Flags & AdapterFlags.Software) != 0)
@@ -1161,7 +1161,7 @@ public static class SharedGpuDevice
         {
             using var factory = DXGI.CreateDXGIFactory1<IDXGIFactory1>();
             var i = 0;
-            while (factory.EnumAdapters1(i, out var adapter).Success)
+            while (factory.EnumAdapters1((uint)i, out var adapter).Success)
             {
                 var desc = adapter.Description1;
                 if ((desc.Flags & AdapterFlags.Software) == 0)

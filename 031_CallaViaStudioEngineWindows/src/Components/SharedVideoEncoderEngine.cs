@@ -79,6 +79,8 @@ internal enum SharedGpuDeviceAdapterKind
     Unknown,
     Physical,
     Warp,
+    Software,
+    Hardware,
 }
 
 internal enum SharedGpuDeviceCreationMode

@@ -21,4 +21,5 @@ public enum ProjectionPresentResult
     RetryableNotReady,
     BusySkipped,
     Fatal,
+    Presented,
 }
