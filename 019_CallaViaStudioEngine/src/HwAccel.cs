@@ -6,7 +6,9 @@ public enum VideoCodec
 {
     H264,
     Hevc,
-    Av1
+    Av1,
+    H264Nvenc,
+    HevcNvenc,
 }
 
 /// <summary>
@@ -81,7 +83,12 @@ public enum RecordingQualityPreset
     Maximum,
     HighQuality,
     Balanced,
-    Compact
+    Compact,
+    Fast,
+    Best,
+    UltraFast,
+    Quality,
+    Speed,
 }
 
 public enum RecordingAudioCodec

@@ -45,6 +45,14 @@ public enum D3D11BiPlanarPlaneViewFallbackReason
     VisibleGeometryUnsupported = 15,
     InvalidArraySlice = 16,
     ShaderResourceViewUnavailable = 17,
+    MissingStorageOrTargetBind = 18,
+    DecoderSurfaceAlias = 19,
+    ActiveResourceAlreadyHasSrv = 20,
+    ActiveResourceAlreadyHasRtv = 21,
+    ActiveResourceAlreadyHasUav = 22,
+    SharedSurfaceSlotAlreadyHasBinding = 23,
+    DriverReadbackCapabilityUnsupported = 24,
+    DeviceEpochMismatch = 25,
 }
 
 /// <summary>

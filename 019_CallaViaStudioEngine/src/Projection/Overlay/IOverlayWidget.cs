@@ -6,7 +6,8 @@ internal enum OverlayBandRegion
 {
     Left,
     Center,
-    Right
+    Right,
+    BandTwo,
 }
 
 /// <summary>
