@@ -7,7 +7,8 @@ public enum FrameTimingMode
 {
     Sync,
     Async,
-    AsyncUnbuffered
+    AsyncUnbuffered,
+    TimedVideo,
 }
 
 public enum FrameFormat
@@ -27,7 +28,10 @@ public enum FrameFormat
     V210,
     AppleSurface,
     Nv12 = NV12,
-    Bgra32 = BGRA
+    Bgra32 = BGRA,
+    Bgra8888 = BGRA,
+    Uyvy422 = UYVY,
+    Direct3D11Texture = D3D11Texture,
 }
 
 public interface IFrameSource

@@ -1729,7 +1729,7 @@ public sealed partial class D3D11SceneGraphRenderer : ISceneRenderer, IDisposabl
         // The GPU image raster is tried first, then GPU SVG, then the Skia CPU path below.
         if (!DisableGpuImageRasterization
             && renderer is ImageCanvasRenderer gpuImageRenderer
-            && ((gpuImageRenderer.TryGetGpuRaster(ref gpuRaster) && _device.RasterizeImageToCache(
+            && ((gpuImageRenderer.TryGetGpuRaster(out gpuRaster) && _device.RasterizeImageToCache(
                     item.Id, publication, in gpuRaster,
                     surfW, surfH, drawScaleX, drawScaleY,
                     rasterOffsetX, rasterOffsetY))
@@ -1906,7 +1906,7 @@ public sealed partial class D3D11SceneGraphRenderer : ISceneRenderer, IDisposabl
         var traceIdentity = default(CameraFrameTraceIdentity);
         try
         {
-            usedD3D11DeviceFrame = provider.TryAcquireD3D11Frame(ref binding, ref acquiredD3D11Lease);
+            usedD3D11DeviceFrame = provider.TryAcquireD3D11Frame(ref binding, out acquiredD3D11Lease);
             if (usedD3D11DeviceFrame)
                 deviceKey = acquiredD3D11Lease.SharedSourceKey;
             if (usedD3D11DeviceFrame)
@@ -1956,7 +1956,7 @@ public sealed partial class D3D11SceneGraphRenderer : ISceneRenderer, IDisposabl
             }
             else
             {
-                if (!provider.TryAcquireCameraFrame(ref backendLease))
+                if (!provider.TryAcquireCameraFrame(out backendLease))
                 {
                     rejectedByCamera = provider.IsFrameUnavailable;
                     return;
@@ -2020,7 +2020,7 @@ public sealed partial class D3D11SceneGraphRenderer : ISceneRenderer, IDisposabl
                 provider.GpuD3D11CameraDenoiseProcessor);
             // Defaults: mode 2 and opaque, meaning no background replacement.
             float bgMode = 2, bgBlur = 0, bgR = 0, bgG = 0, bgB = 0, bgA = 1;
-            if (provider.TryGetCameraBackground(ref cameraBackground)
+            if (provider.TryGetCameraBackground(out cameraBackground)
                 && cameraBackground is { } cameraBackgroundSnapshot)
             {
                 var materialUploaded = _cameraFilter.UploadCameraBackground(
@@ -2104,7 +2104,7 @@ public sealed partial class D3D11SceneGraphRenderer : ISceneRenderer, IDisposabl
                     aiMaskRotation = auxiliaryResult.Rotation;
                 }
             }
-            else if (provider.TryAcquireAiMask(ref maskLease))
+            else if (provider.TryAcquireAiMask(out maskLease))
             {
                 try
                 {
@@ -2448,7 +2448,7 @@ public sealed partial class D3D11SceneGraphRenderer : ISceneRenderer, IDisposabl
         TrackGenericSourceOwner(item.Id, videoProvider);
         var hasFilterChain = GpuFilterChain.HasApplicableFilters(item.Filters);
         var frame = default(FrameData);
-        if (!videoProvider.TryGetFrame(ref frame)) return;
+        if (!videoProvider.TryGetFrame(out frame)) return;
         // A new frame replaces any canvas raster cached under the same primary key.
         InvalidateCanvasSource(item.Id);
         nint texturePointer = 0;
@@ -2459,9 +2459,9 @@ public sealed partial class D3D11SceneGraphRenderer : ISceneRenderer, IDisposabl
         var toneMap = default(HdrToneMapParameters);
         if (frame.Format == FrameFormat.Direct3D11Texture
             && videoProvider.TryEnterD3D11Read(
-                ref texturePointer, ref subresourceIndex, ref texWidth, ref texHeight,
-                ref surfaceVersion, ref biPlanarView, ref surfaceDescriptor,
-                ref toneMap, ref frameVersion))
+                out texturePointer, out subresourceIndex, out texWidth, out texHeight,
+                out surfaceVersion, out biPlanarView, out surfaceDescriptor,
+                out toneMap, out frameVersion))
         {
             try
             {
@@ -2505,7 +2505,7 @@ public sealed partial class D3D11SceneGraphRenderer : ISceneRenderer, IDisposabl
         }
 
         var lease = default(FrameReadLease);
-        if (!FrameSourceReadExtensions.TryAcquireRead(videoProvider, ref lease))
+        if (!FrameSourceReadExtensions.TryAcquireRead(videoProvider, out lease))
             return;
         try
         {
@@ -2696,7 +2696,7 @@ public sealed partial class D3D11SceneGraphRenderer : ISceneRenderer, IDisposabl
             }
         }
 
-        if (!FrameSourceReadExtensions.TryAcquireRead(bgraProvider, ref lease)) return;
+        if (!FrameSourceReadExtensions.TryAcquireRead(bgraProvider, out lease)) return;
         try
         {
             var frame = lease.Frame;
@@ -2756,7 +2756,7 @@ public sealed partial class D3D11SceneGraphRenderer : ISceneRenderer, IDisposabl
         var sbProvider = (StaticBitmapFrameProvider)item.Video!;
         TrackGenericSourceOwner(item.Id, sbProvider);
         var lease = default(FrameReadLease);
-        if (!sbProvider.TryAcquireFrame(ref lease)) return;
+        if (!sbProvider.TryAcquireFrame(out lease)) return;
         try
         {
             var frame = lease.Frame;
@@ -2828,7 +2828,7 @@ public sealed partial class D3D11SceneGraphRenderer : ISceneRenderer, IDisposabl
         }
 
         var lease = default(FrameReadLease);
-        if (!FrameSourceReadExtensions.TryAcquireRead(provider, ref lease))
+        if (!FrameSourceReadExtensions.TryAcquireRead(provider, out lease))
         {
             source.IsUnavailable = true;
             source.UnavailableVersion = providerVersion;
