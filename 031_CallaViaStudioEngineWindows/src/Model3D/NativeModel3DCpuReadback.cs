@@ -86,7 +86,7 @@ internal sealed class NativeModel3DCpuReadback : IDisposable
                     // The last row needs only its pixels, not a full pitch, e.g. height 2, pitch
                     // 1024, width 200: 1024 + 800 = 1824 bytes.
                     var extent = checked(
-                        (pending.Height - 1) * mapped.RowPitch + pending.Width * 4);
+                        (int)((pending.Height - 1) * mapped.RowPitch + pending.Width * 4));
                     provider.PublishCpuFrame(
                         new ReadOnlySpan<byte>((void*)mapped.DataPointer, extent),
                         pending.Width,

@@ -206,7 +206,7 @@ internal sealed class WasapiProductionClockLedger
             UnknownFlagsPacketCount: _unknownFlagsPacketCount,
             FuturePacketQpcCount: _futurePacketQpcCount,
             HardwareTimestampInFutureFallbackCount: _hardwareTimestampInFutureFallbackCount,
-            Fallbacks: _fallbackCounts.Snapshot(),
+            FallbackCounts: _fallbackCounts.Snapshot(),
             PacketQpcRegressionCount: _packetQpcRegressionCount,
             DevicePositionRegressionCount: _devicePositionRegressionCount,
             FirstSampleTimestampRegressionCount: _firstSampleTimestampRegressionCount,

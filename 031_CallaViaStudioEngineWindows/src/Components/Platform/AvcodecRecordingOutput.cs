@@ -348,7 +348,7 @@ public unsafe partial class AvcodecRecordingOutput : IRecordingOutput, ISubtitle
         observation = default;
         if (encoder is null)
             return false;
-        return encoder.TryGetPairedStartObservation(ref observation);
+        return encoder.TryGetPairedStartObservation(out observation);
     }
 
     public AvcodecRecordingOutput()
@@ -2833,7 +2833,7 @@ public unsafe partial class AvcodecRecordingOutput : IRecordingOutput, ISubtitle
             if (encoder == null || stream == null || packet == null) continue;
 
             EncodedPacket encoded = default;
-            while (encoder.TryGetPacket(ref encoded))
+            while (encoder.TryGetPacket(out encoded))
             {
             // Audio timestamps arrive in nanoseconds and are rescaled into the stream's time base.
             // Example: 20,000,000 ns in 1/48000 becomes 960.

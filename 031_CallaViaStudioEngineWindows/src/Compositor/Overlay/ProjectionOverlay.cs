@@ -667,7 +667,7 @@ internal sealed partial class ProjectionOverlay : IDisposable
 
     internal (int Width, int Height)? WidgetTextureSizeForTest(int index) =>
         index >= 0 && index < _states.Length && _states[index].Tex is { } texture
-            ? (texture.Description.Width, texture.Description.Height)
+            ? ((int)texture.Description.Width, (int)texture.Description.Height)
             : null;
 
     internal int WidgetTextureAllocationCountForTest(int index) =>
@@ -736,8 +736,8 @@ internal sealed partial class ProjectionOverlay : IDisposable
             // WriteDiscard every frame.
             st.Tex = _device.CreateTexture2D(new Texture2DDescription
             {
-                Width = w,
-                Height = h,
+                Width = (uint)w,
+                Height = (uint)h,
                 MipLevels = 1,
                 ArraySize = 1,
                 Format = Vortice.DXGI.Format.B8G8R8A8_UNorm,
@@ -932,9 +932,9 @@ internal sealed partial class ProjectionOverlay : IDisposable
                 // height. The scrolling text goes to the taller TextTex below.
                 _teleprompterRenderer.Configure(
                     widget,
-                    rasterizeAtIntegerOffset: true,
-                    integerOffsetOverride: 0,
-                    rasterHeight: logicalHeight);
+                    background: true,
+                    offset: 0,
+                    height: logicalHeight);
                 _teleprompterCanvas.Rasterize(
                     _teleprompterRenderer,
                     logicalWidth,
@@ -954,9 +954,9 @@ internal sealed partial class ProjectionOverlay : IDisposable
             {
                 _teleprompterRenderer.Configure(
                     widget,
-                    rasterizeAtIntegerOffset: false,
-                    integerOffsetOverride: (float)(integerOffset - 1),
-                    rasterHeight: checked(logicalHeight + 2));
+                    background: false,
+                    offset: (float)(integerOffset - 1),
+                    height: checked(logicalHeight + 2));
                 _teleprompterCanvas.Rasterize(
                     _teleprompterRenderer,
                     logicalWidth,
@@ -991,8 +991,8 @@ internal sealed partial class ProjectionOverlay : IDisposable
     {
         return _device.CreateTexture2D(new Texture2DDescription
         {
-            Width = width,
-            Height = height,
+            Width = (uint)width,
+            Height = (uint)height,
             MipLevels = 1,
             ArraySize = 1,
             Format = Vortice.DXGI.Format.B8G8R8A8_UNorm,
