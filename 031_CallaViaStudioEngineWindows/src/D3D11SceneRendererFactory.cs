@@ -761,6 +761,16 @@ public sealed class D3D11SceneRendererFactory : ISceneRendererFactory, IDisposab
         }
     }
 
+    /// <summary>
+    /// Closes admission at the start of a terminal recovery transition: nothing new is created on
+    /// this factory afterwards.
+    /// </summary>
+    internal void CloseForTerminalTransition()
+    {
+        using (_initLock.EnterScope())
+            Volatile.Write(ref _retiring, true);
+    }
+
     internal D3D11SceneRendererFactory.TerminalOwner BindTerminalOwner(
         Task completion,
         Func<Exception?> beginDisposal,
