@@ -70,6 +70,16 @@ public sealed class GpuOutputNativeFailureException : Exception
         FfmpegErrorCode = ffmpegErrorCode;
     }
 
+    /// <summary>A failure with no HRESULT or device-removed reason to report.</summary>
+    public GpuOutputNativeFailureException(
+        string operation,
+        string detail,
+        Exception? innerException = null,
+        int? ffmpegErrorCode = null)
+        : this(operation, detail, null, null, innerException, ffmpegErrorCode)
+    {
+    }
+
     public string Operation { get; }
     public int? RawHResult { get; }
     public int? DeviceRemovedReasonHResult { get; }

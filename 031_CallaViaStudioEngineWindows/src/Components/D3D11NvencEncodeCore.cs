@@ -590,8 +590,8 @@ public sealed unsafe partial class D3D11NvencEncodeCore : IDisposable
             _frameRate,
             checked((long)_width * _height * _frameRate),
             "FFmpeg D3D11 hardware context",
-            rawHResult: rawHResult,
-            deviceRemovedReasonHResult: deviceRemovedReasonHResult);
+            RawHResult: rawHResult,
+            DeviceRemovedReasonHResult: deviceRemovedReasonHResult);
     }
 
     /// <summary>
@@ -982,7 +982,7 @@ public sealed unsafe partial class D3D11NvencEncodeCore : IDisposable
             SendFrameToEncoder(frame);
             return EncoderFrameAdmissionResult.Accepted(
                 EncoderFailureOperation.None,
-                freshSourceFrame: true);
+                surfaceProgress: true);
         }
         // Checked again here because RepeatLastCpuProgramFrame also enters this path with its own
         // PTS.
@@ -1013,7 +1013,7 @@ public sealed unsafe partial class D3D11NvencEncodeCore : IDisposable
         _hasSubmittedCpuProgramFrame = true;
         return EncoderFrameAdmissionResult.Accepted(
             EncoderFailureOperation.None,
-            freshSourceFrame: true);
+            surfaceProgress: true);
     }
 
     /// <summary>
@@ -1052,7 +1052,7 @@ public sealed unsafe partial class D3D11NvencEncodeCore : IDisposable
         Interlocked.Increment(ref _lifetimeDuplicateFrameCount);
         return EncoderFrameAdmissionResult.Accepted(
             EncoderFailureOperation.None,
-            freshSourceFrame: false);
+            surfaceProgress: false);
     }
 
     private void ResetCpuProgramSubmissionState(bool encoderFlushed)
@@ -1139,7 +1139,7 @@ public sealed unsafe partial class D3D11NvencEncodeCore : IDisposable
         sharedSurfaceOwnershipConsumed = true;
         var submissionResult = EncoderFrameAdmissionResult.Accepted(
             EncoderFailureOperation.None,
-            freshSourceFrame: true);
+            surfaceProgress: true);
         try
         {
             // Lease ownership moves to the encoder only after the mutex is held. If the transfer
@@ -1267,7 +1267,7 @@ public sealed unsafe partial class D3D11NvencEncodeCore : IDisposable
         _hasSubmittedGpuFrame = true;
         return EncoderFrameAdmissionResult.Accepted(
             EncoderFailureOperation.None,
-            freshSourceFrame: true);
+            surfaceProgress: true);
     }
 
     internal static long ValidateGpuPresentationPts(
@@ -1349,7 +1349,7 @@ public sealed unsafe partial class D3D11NvencEncodeCore : IDisposable
         Interlocked.Increment(ref _lifetimeDuplicateFrameCount);
         return EncoderFrameAdmissionResult.Accepted(
             EncoderFailureOperation.None,
-            freshSourceFrame: false);
+            surfaceProgress: false);
     }
 
     private EncoderFrameAdmissionResult DuplicateLastFrameOnStall(

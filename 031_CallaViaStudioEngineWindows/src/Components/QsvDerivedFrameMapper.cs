@@ -49,7 +49,7 @@ internal sealed unsafe class QsvDerivedFrameMapper : IDisposable
             throw new GpuOutputNativeFailureException(
                 "av_hwdevice_ctx_create_derived(QSV)",
                 $"FFmpeg could not derive the QSV device: {Err(ret)}.",
-                nativeReturnCode: ret);
+                ffmpegErrorCode: ret);
         // Assigned as soon as it exists, so Dispose releases it if the frames derivation below
         // throws.
         _qsvDeviceCtx = qsvDev;
@@ -63,7 +63,7 @@ internal sealed unsafe class QsvDerivedFrameMapper : IDisposable
             throw new GpuOutputNativeFailureException(
                 "av_hwframe_ctx_create_derived(QSV frames)",
                 $"FFmpeg could not derive the QSV frame context: {Err(ret)}.",
-                nativeReturnCode: ret);
+                ffmpegErrorCode: ret);
         _qsvFramesCtx = qsvFrames;
 
         _qsvMapFrame = av_frame_alloc();
@@ -103,7 +103,7 @@ internal sealed unsafe class QsvDerivedFrameMapper : IDisposable
             // Clears the partial state, including the context reference taken above, so nothing
             // leaks on failure.
             av_frame_unref(_qsvMapFrame);
-            return EncoderFrameAdmissionResult.TerminalFfmpeg(EncoderFailureOperation.MapQsvFrame, ret);
+            return EncoderFrameAdmissionResult.TerminalFfmpeg(EncoderFailureOperation.MapQsvFrame, ret, 0);
         }
         _qsvMapFrame->pts = pts;
         mappedFrame = _qsvMapFrame;

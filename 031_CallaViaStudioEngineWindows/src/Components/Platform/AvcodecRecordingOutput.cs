@@ -2731,14 +2731,14 @@ public unsafe partial class AvcodecRecordingOutput : IRecordingOutput, ISubtitle
         long requiredRate = checked((long)_width * _height * _frameRate);
         return new GpuOutputCapabilityException(
             new GpuOutputCapabilityDiagnostic(
-                Stream: "Recording",
+                OutputKind: "Recording",
                 Stage: GpuOutputTransactionStage.Start,
                 Capability: GpuOutputCapability.HardwareVideoEncoder,
-                RequestedWidth: _width,
-                RequestedHeight: _height,
-                RequestedFps: _frameRate,
-                RequiredResourceRate: requiredRate,
-                EncoderId: encoderName,
+                Width: _width,
+                Height: _height,
+                Fps: _frameRate,
+                PixelRate: requiredRate,
+                EncoderBackend: encoderName,
                 FfmpegErrorCode: ffmpegErrorCode),
             detail);
     }
