@@ -10,6 +10,16 @@ namespace CallaVia.Studio.Engine.Windows.Components;
 /// </summary>
 internal readonly record struct SharedGpuFrameSubmissionResult
 {
+    public SharedGpuFrameSubmissionResult(
+        GpuFrameSubmissionResult admission,
+        long latestQueuedGeneration,
+        bool currentFrameQueued)
+    {
+        Admission = admission;
+        LatestQueuedGeneration = latestQueuedGeneration;
+        CurrentFrameQueued = currentFrameQueued;
+    }
+
     /// <summary>
     /// These three values are taken from a single presentation, so they always describe the same
     /// frame.

@@ -181,6 +181,14 @@ internal readonly record struct EncoderFrameAdmissionResult
 
 internal sealed class EncoderFrameAdmissionException : InvalidOperationException
 {
+    internal EncoderFrameAdmissionException(string context, EncoderFrameAdmissionResult admission)
+        : base($"{context}: encoder frame admission ended with {admission.Status} during {admission.Operation} " +
+               $"(domain {admission.Domain}, native 0x{admission.NativeCode:X8}, device-removed reason 0x{admission.DeviceRemovedReason:X8}).",
+               admission.ManagedException)
+    {
+        Admission = admission;
+    }
+
     internal EncoderFrameAdmissionResult Admission { get; }
 }
 

@@ -91,7 +91,7 @@ internal sealed class NativeModel3DCpuReadback : IDisposable
                         new ReadOnlySpan<byte>((void*)mapped.DataPointer, extent),
                         pending.Width,
                         pending.Height,
-                        mapped.RowPitch,
+                        (int)mapped.RowPitch,
                         sourceIsRgba: false,
                         checked((long)pending.Version),
                         slot.TimestampNs);

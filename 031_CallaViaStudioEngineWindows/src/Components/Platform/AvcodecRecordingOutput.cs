@@ -1479,7 +1479,7 @@ public unsafe partial class AvcodecRecordingOutput : IRecordingOutput, ISubtitle
         {
             long token = _programReservation.Open(
                 ArrayPool<byte>.Shared,
-                inputLength: expectedLength,
+                length: expectedLength,
                 isNv12: isNv12,
                 captureTimestampNs: captureTimestampNs,
                 presentation: presentation,
@@ -1582,7 +1582,7 @@ public unsafe partial class AvcodecRecordingOutput : IRecordingOutput, ISubtitle
         Interlocked.Exchange(ref _videoEncodeWorkSamples, 0);
         // The depth is capped at 10 frames. Producers are refused instead of queuing without limit
         // when encoding falls behind.
-        _videoEncodeQueue = new BoundedVideoFrameQueue(maxDepth: 10);
+        _videoEncodeQueue = new BoundedVideoFrameQueue(capacity: 10);
         var runtimeMetrics = Volatile.Read(ref _runtimeMetrics);
         if (runtimeMetrics != null)
         {
