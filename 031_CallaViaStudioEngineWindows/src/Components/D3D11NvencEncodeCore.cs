@@ -245,6 +245,16 @@ public sealed unsafe partial class D3D11NvencEncodeCore : IDisposable
         }
     }
 
+    /// <summary>Copies a shared surface into FFmpeg's hardware frame texture on the encoder context.</summary>
+    private static void CopyNativeResource(ID3D11DeviceContext? context, nint nativeTexture, ID3D11Texture2D source)
+    {
+        ArgumentNullException.ThrowIfNull(context);
+        // The wrapper releases what it holds, so it takes its own reference on FFmpeg's texture.
+        Marshal.AddRef(nativeTexture);
+        using var destination = new ID3D11Resource(nativeTexture);
+        context.CopyResource(destination, source);
+    }
+
     private void ValidateTextureStorage(ID3D11Texture2D texture)
     {
         var description = texture.Description;

@@ -162,6 +162,11 @@ public sealed partial class D3D11SceneGraphRenderer : ISceneRenderer, IDisposabl
             ? _cameraTiming
             : _operatorCameraTiming;
 
+    /// <summary>Adds a drawn camera frame's timing to the frame being rendered.</summary>
+    private void AddCameraTiming(CameraGpuPathTelemetry? telemetry, in CameraFrameTiming timing,
+        CameraFrameTraceIdentity identity) =>
+        CurrentCameraTimingJournal?.Add(telemetry, in timing, identity);
+
     private SceneItemRenderContext _animationContext = SceneItemRenderContext.NoAnimation;
     private D3D11SceneGraphRenderer.NativeProjectionStack? _nativeStack;
     private long _projectionPreviewSourceFrameId;
