@@ -1106,8 +1106,8 @@ public sealed class CameraFilterCompositor : ICameraFilterCompositor, IDisposabl
         }
         catch (Exception original)
         {
-            var cleanup = new Compositor.CompositorRenderCleanupException(original);
-            Compositor.CompositorResourceQuarantine.Retain(this, cleanup);
+            var cleanup = new Engine.Compositor.CompositorRenderCleanupException(original);
+            Engine.Compositor.CompositorResourceQuarantine.Retain(this, cleanup);
             throw cleanup;
         }
         finally { _staleDeviceKeys.Clear(); }
@@ -1140,8 +1140,8 @@ public sealed class CameraFilterCompositor : ICameraFilterCompositor, IDisposabl
         }
         catch (Exception original)
         {
-            var cleanup = new Compositor.CompositorRenderCleanupException(original);
-            Compositor.CompositorResourceQuarantine.Retain(this, cleanup);
+            var cleanup = new Engine.Compositor.CompositorRenderCleanupException(original);
+            Engine.Compositor.CompositorResourceQuarantine.Retain(this, cleanup);
             throw cleanup;
         }
     }

@@ -211,8 +211,7 @@ internal sealed partial class CameraGpuReadRetirement : IDisposable
             // Two reads of the same underlying frame share one hold even if their identities
             // differ outside the two generations: the stored frame takes the new identity before
             // the equality test, so only the remaining fields must match.
-            CameraD3D11FrameReadAccess aliasedFrame = entry.Hold.Frame;
-            aliasedFrame.Identity = frame.Identity;
+            CameraD3D11FrameReadAccess aliasedFrame = entry.Hold.Frame with { Identity = frame.Identity };
             if (aliasedFrame != frame) continue;
             ++entry.References;
             slot = index;
