@@ -294,7 +294,7 @@ internal sealed unsafe partial class D3D11SharedVideoEncoderBackend : ID3D11Shar
                     queue.ReturnPublishedSurfaceTracked(
                         pending.ReturnPublishedSurface,
                         pending.IsPublishedSurfaceEpochInvalid,
-                        abandonedByTeardown: true);
+                        allowTerminalAbandon: true);
                 }
             }
 
