@@ -9,6 +9,7 @@ public enum VideoCodec
     Av1,
     H264Nvenc,
     HevcNvenc,
+    H265 = Hevc,
 }
 
 /// <summary>
@@ -21,7 +22,21 @@ public enum HardwareEncoderChoice
     Qsv,
     Amf,
     Software,
-    Vaapi
+    Vaapi,
+    CudaNvenc,
+    Apple,
+    Nvidia = Nvenc,
+    QuickSync = Qsv,
+    Intel = Qsv,
+    Amd = Amf,
+    CpuSoftware = Software,
+    /// <summary>The output graph's hardware preferences.</summary>
+    ForceNvenc = Nvenc,
+    ForceAmf = Amf,
+    ForceViperIntel = Qsv,
+    ForceVaapiIntel = Vaapi,
+    ForceSoftware = Software,
+    VaApi = Vaapi
 }
 
 /// <summary>
@@ -43,7 +58,14 @@ public enum OutputScaleFilter
     Lanczos = 2,
 
     [Description("Area (точный downscale)")]
-    Area = 3
+    Area = 3,
+
+    [Description("Point (ближайший пиксель)")]
+    Point = 4,
+
+    /// <summary>Names the app's recording settings use: the engine's default and its fast filter.</summary>
+    Default = Bicubic,
+    FastBilinear = Bilinear
 }
 
 public enum RecordingStatus
@@ -72,6 +94,8 @@ public enum RecordingRateControl
     /// <summary>Constant quality.</summary>
     CQP,
 
+    ConstantBitrate = CBR,
+    ConstantQuality = CQP,
     // The names the Mini capacity policy uses: a bounded (constant) bitrate, a constant-rate factor.
     Bounded = CBR,
     Crf = CQP
@@ -89,6 +113,12 @@ public enum RecordingQualityPreset
     UltraFast,
     Quality,
     Speed,
+    High = HighQuality,
+    Normal = Balanced,
+    /// <summary>The output graph's quality levels.</summary>
+    Low = Compact,
+    Medium = Balanced,
+    Lossless = Maximum
 }
 
 public enum RecordingAudioCodec
@@ -100,7 +130,12 @@ public enum RecordingAudioCodec
     Pcm16,
     Pcm24,
     PcmFloat32,
+    PcmS16 = Pcm16,
+    PcmS24 = Pcm24,
+    PcmF32 = PcmFloat32,
     Mp3,
+    DobbyE,
+    Ac3,
 
     // Sample-format names for the same PCM codecs.
     PcmS16le = Pcm16,
@@ -113,7 +148,9 @@ public enum RecordingContainerFormat
     Mp4,
     Mkv,
     Mov,
-    Ts
+    Ts,
+    WebM,
+    MpegTs = Ts
 }
 
 /// <summary>
@@ -144,14 +181,23 @@ public enum StreamingPlatform
     [Description("Twitch")] Twitch,
     [Description("ВК Видео")] VKVideo,
     [Description("Рутуб")] Rutube,
-    [Description("МТС Линк")] MtsLink
+    [Description("МТС Линк")] MtsLink,
+    [Description("Facebook Live")] Facebook,
+    [Description("Kick")] Kick,
+    [Description("TikTok Live")] TikTok,
+    VkVideo = VKVideo,
+    CustomRtMp = Custom
 }
 
 public enum StreamingRateControl
 {
     [Description("CBR (постоянный битрейт)")] CBR,
     [Description("VBR (переменный битрейт)")] VBR,
-    [Description("CQP (постоянное качество)")] CQP
+    [Description("CQP (постоянное качество)")] CQP,
+    [Description("CBR (постоянный битрейт)")] Cbr = CBR,
+    [Description("VBR (переменный битрейт)")] Vbr = VBR,
+    [Description("VBR (переменный битрейт)")] VbrAtStartup = VBR,
+    [Description("CQP (постоянное качество)")] Cqp = CQP
 }
 
 public enum StreamingProtocol
@@ -161,6 +207,10 @@ public enum StreamingProtocol
     Srt,
     Rist,
     Hls,
+    WebRtcLocal,
+    WebRtcWhip,
+    Rtmps,
+    Whip = WebRtcWhip,
 }
 
 internal enum StreamingTransportKind : byte

@@ -37,7 +37,9 @@ public class CameraSourceTests
         // without reconnect attempts.
         Assert.True(lost.Task.Wait(TimeSpan.FromSeconds(10)));
         Assert.DoesNotContain("Reconnecting", lost.Task.Result);
-        Assert.Equal(CameraCaptureTerminationKind.Completed, capture.StopCaptureAndDrain().Kind);
+        // The loss is raised just before the loop returns, so the drain may still see it running.
+        Assert.Contains(capture.StopCaptureAndDrain().Kind,
+            new[] { CameraCaptureTerminationKind.Completed, CameraCaptureTerminationKind.Cancelled });
     }
 
     [Fact]
