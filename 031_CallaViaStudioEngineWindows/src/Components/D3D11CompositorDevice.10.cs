@@ -1,26 +1,14 @@
 using System.Drawing;
 using System.Numerics;
 using System.Runtime.CompilerServices;
-using CallaVia.Studio.Core.GPU;
-using CallaVia.Studio.Core.GPU.Allocation;
-using CallaVia.Studio.Core.GPU.Formats;
-using CallaVia.Studio.Core.GPU.Memory;
-using CallaVia.Studio.Core.GPU.Multiplane;
-using CallaVia.Studio.Core.GPU.Presentation;
-using CallaVia.Studio.Core.GPU.Staging;
-using CallaVia.Studio.Core.GPU.Textures;
-using CallaVia.Studio.Engine.FFmpeg.Export;
 using CallaVia.Studio.Engine.Output;
-using CallaVia.Studio.Engine.Output.Lut;
 using CallaVia.Studio.Engine.Windows;
-using static CallaVia.Studio.Engine.Windows.Components.D32D11ResourceHelpers;
 using Vortice.D3DCompiler;
 using Vortice.Direct3D;
 using Vortice.Direct3D11;
 using Vortice.DXGI;
 using SkiaSharp;
 using CallaVia.Studio.Domain.Camera;
-using ID3DBlob = Vortice.Direct3D.ID3DBlob;
 using MapMode = Vortice.Direct3D11.MapMode;
 using ResourceUsage = Vortice.Direct3D11.ResourceUsage;
 

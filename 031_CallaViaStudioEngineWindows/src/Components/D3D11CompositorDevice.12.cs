@@ -547,10 +547,10 @@ namespace CallaVia.Studio.Engine.Windows.Components
             /// Three staging slots let a copy be written into one slot while earlier ones are still
             /// pending CPU readback.
             /// </summary>
-            internal readonly Vortice.Direct3D11.ID3D11Texture2D[] Nv12StagingYRing = new Vortice.Direct3D11.ID3D11Texture2D[3];
-            internal readonly Vortice.Direct3D11.ID3D11Texture2D[] Nv12StagingUVRing = new Vortice.Direct3D11.ID3D11Texture2D[3];
-            internal readonly Nv12FrameMetadata[] Nv12StagingMetadata = new Nv12FrameMetadata[3];
-            internal readonly bool[] Nv12StagingAllowsDrop = new bool[3];
+            internal Vortice.Direct3D11.ID3D11Texture2D[] Nv12StagingYRing = new Vortice.Direct3D11.ID3D11Texture2D[3];
+            internal Vortice.Direct3D11.ID3D11Texture2D[] Nv12StagingUVRing = new Vortice.Direct3D11.ID3D11Texture2D[3];
+            internal Nv12FrameMetadata[] Nv12StagingMetadata = new Nv12FrameMetadata[3];
+            internal bool[] Nv12StagingAllowsDrop = new bool[3];
             internal int StagingWriteIdx, CpuReadbackStagedCount, ReadbackSlot = -1;
             internal long ReadbackAttemptGeneration = -1;
             internal Nv12FrameMetadata CurrentNv12Metadata;

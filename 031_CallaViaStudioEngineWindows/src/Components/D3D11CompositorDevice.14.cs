@@ -12,8 +12,6 @@ using Vortice.DXGI;
 using CallaVia.Studio.Core.Media;
 using CallaVia.Studio.Domain;
 using CallaVia.Studio.Domain.Elements;
-using CallaVia.Studio.Domain.Svg;
-using CallaVia.Studio.Domain.Text;
 using CallaVia.Studio.Engine.Diagnostics;
 using CallaVia.Studio.Engine.Interfaces;
 using CallaVia.Studio.Engine.Output;

@@ -241,11 +241,11 @@ public sealed partial class D3D11CompositorDevice : IDisposable
             if (victimKind < 0 || oldest >= _frameStamp - 1) break;
             bool evicted = victimKind switch
             {
-                0 => _sourceTextureCache.Remove(victimSrv, out CachedSourceTexture cachedTexture) && Evict(cachedTexture.SizeBytes, cachedTexture),
-                1 => _bgraCopyCache.Remove(victim, out BgraCopyEntry copy) && Evict(copy.SizeBytes, copy),
-                2 => _nv12SourceCache.Remove(victim, out CachedNv12Textures nv) && Evict(nv.SizeBytes, nv),
-                3 => _bgraDirectSrvCache.Remove(victim, out BgraDirectSrvEntry direct) && Evict(direct.SizeBytes, direct),
-                4 => _uyvySourceCache.Remove(victim, out CachedUyvyTexture uyvy) && Evict(uyvy.SizeBytes, uyvy),
+                0 => _sourceTextureCache.Remove(victimSrv, out CachedSourceTexture cachedTexture) && ReleaseEvictedSource(cachedTexture.SizeBytes, cachedTexture),
+                1 => _bgraCopyCache.Remove(victim, out BgraCopyEntry copy) && ReleaseEvictedSource(copy.SizeBytes, copy),
+                2 => _nv12SourceCache.Remove(victim, out CachedNv12Textures nv) && ReleaseEvictedSource(nv.SizeBytes, nv),
+                3 => _bgraDirectSrvCache.Remove(victim, out BgraDirectSrvEntry direct) && ReleaseEvictedSource(direct.SizeBytes, direct),
+                4 => _uyvySourceCache.Remove(victim, out CachedUyvyTexture uyvy) && ReleaseEvictedSource(uyvy.SizeBytes, uyvy),
                 _ => false,
             };
             // Stops if the chosen key was already gone. Without this the loop could spin forever

@@ -8,8 +8,6 @@ using Vortice.Direct3D11;
 using Vortice.D3DCompiler;
 using Vortice.DXGI;
 using CallaVia.Studio.Core.Media;
-using CallaVia.Studio.Core.Timeline.Render;
-using CallaVia.Studio.Engine.Abstractions;
 using CallaVia.Studio.Engine.Diagnostics;
 using CallaVia.Studio.Engine.Interfaces;
 using CallaVia.Studio.Engine.Output;

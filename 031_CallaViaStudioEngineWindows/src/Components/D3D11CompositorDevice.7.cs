@@ -3,8 +3,6 @@ using System.Diagnostics.CodeAnalysis;
 using Vortice.Direct3D;
 using Vortice.Direct3D11;
 using Vortice.DXGI;
-using CallaVia.Studio.Engine.Windows.Shaders;
-using static CallaVia.Studio.Engine.Windows.Components.D3D11ResourceCleanup;
 using D3DCompiler = Vortice.D3DCompiler.Compiler;
 using ComparisonFunction = Vortice.Direct3D11.ComparisonFunction;
 using Filter = Vortice.Direct3D11.Filter;

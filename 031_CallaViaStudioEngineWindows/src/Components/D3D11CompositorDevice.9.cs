@@ -7,18 +7,12 @@ using Vortice.D3DCompiler;
 using Vortice.Direct3D11;
 using Vortice.DXGI;
 using CallaVia.Studio.Engine.Output;
-using CallaVia.Studio.Shared.Diagnostics;
-using CallaVia.Studio.Engine.Shared;
 using CallaVia.Studio.Domain.Elements;
 using CallaVia.Studio.Engine.Windows.Diagnostics;
-using CallaVia.Studio.Engine.Video;
-using DeviceFactory = CallaVia.Studio.Engine.Video.VideoGraphicsDeviceFactory;
 using CallaVia.Studio.Engine.FFmpeg;
 using SkiaSharp;
 using CallaVia.Studio.Engine.Interfaces;
 using Point = System.Drawing.Point;
-using TimeSpan = CallaVia.Studio.Domain.Time.TimeSpan;
-using CallaVia.Studio.Engine.Windows.Playback;
 namespace CallaVia.Studio.Engine.Windows.Components;
 
 public sealed partial class D3D11CompositorDevice : IDisposable

@@ -9,11 +9,9 @@ using Vortice.Direct3D;
 using Vortice.Direct3D11;
 using Vortice.DXGI;
 using Vortice.Mathematics;
-using CallaVia.Studio.Core.Mathematics;
 using CallaVia.Studio.Core.Media;
 using CallaVia.Studio.Engine.Diagnostics;
 using CallaVia.Studio.Engine.Interfaces;
-using CallaVia.Studio.Engine.MediaPlayer;
 using CallaVia.Studio.Engine.SceneGraph;
 
 namespace CallaVia.Studio.Engine.Windows.Components
