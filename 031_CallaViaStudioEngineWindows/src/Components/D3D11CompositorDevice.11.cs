@@ -170,8 +170,8 @@ public sealed partial class D3D11CompositorDevice : IDisposable
         created.Converter = new D3D11Hdr10Converter(device, context);
         created.RgbTexture = device.CreateTexture2D(new Texture2DDescription
         {
-            Width = entry.VideoTransform.Width,
-            Height = entry.VideoTransform.Height,
+            Width = (uint)(entry.VideoTransform.Width),
+            Height = (uint)(entry.VideoTransform.Height),
             MipLevels = 1,
             ArraySize = 1,
             Format = Format.R16G16B16A16_Float,
@@ -184,8 +184,8 @@ public sealed partial class D3D11CompositorDevice : IDisposable
         created.Input = created.Converter.CreateInput(created.RgbTexture);
         created.P010Texture = device.CreateTexture2D(new Texture2DDescription
         {
-            Width = entry.VideoTransform.Width,
-            Height = entry.VideoTransform.Height,
+            Width = (uint)(entry.VideoTransform.Width),
+            Height = (uint)(entry.VideoTransform.Height),
             MipLevels = 1,
             ArraySize = 1,
             Format = Format.P010,
@@ -285,7 +285,7 @@ public sealed partial class D3D11CompositorDevice : IDisposable
             }
             using var _ = EnterImmediateContextScope();
             // Unbinding render targets keeps both resources off the output merger during the copy.
-            _context.OMSetRenderTargets(null!, null!);
+            _context.UnsetRenderTargets();
             _context.CopyResource(resources.RgbTexture!, scene.Texture!);
         }
         else
@@ -332,7 +332,7 @@ public sealed partial class D3D11CompositorDevice : IDisposable
                 _context.PSSetShaderResource(0, null!);
                 // Leaves no target bound, so the scene texture is not bound as output while the
                 // converter runs.
-                _context.OMSetRenderTargets(null!, null!);
+                _context.UnsetRenderTargets();
             }
         }
         resources.Converter.Convert(
@@ -386,7 +386,7 @@ public sealed partial class D3D11CompositorDevice : IDisposable
         _imageRasterPS = _device.CreatePixelShader(psCode.Span);
         _imageRasterCB = _device.CreateBuffer(new BufferDescription
         {
-            ByteWidth = Unsafe.SizeOf<ImageRasterConstants>(),
+            ByteWidth = (uint)(Unsafe.SizeOf<ImageRasterConstants>()),
             Usage = ResourceUsage.Dynamic,
             BindFlags = BindFlags.ConstantBuffer,
             CPUAccessFlags = CpuAccessFlags.Write
@@ -441,7 +441,7 @@ public sealed partial class D3D11CompositorDevice : IDisposable
         // WriteDiscard replaces the pooled texture contents. The row pitch can exceed the source
         // row bytes, so CopyTo gets the pitch.
         var mapped = _context.Map(pooled.Texture, 0, MapMode.WriteDiscard);
-        try { upload.CopyTo(mapped.DataPointer, mapped.RowPitch); }
+        try { upload.CopyTo(mapped.DataPointer, (int)mapped.RowPitch); }
         finally { _context.Unmap(pooled.Texture, 0); }
         ID3D11RenderTargetView restoreTarget = SceneDrawTarget ??
             throw new InvalidOperationException("The scene draw target is unavailable.");
@@ -531,7 +531,7 @@ public sealed partial class D3D11CompositorDevice : IDisposable
             existing.RasterTarget is not null && existing.Width >= width && existing.Height >= height) return existing;
         var texture = _device.CreateTexture2D(new Texture2DDescription
         {
-            Width = width, Height = height, MipLevels = 1, ArraySize = 1,
+            Width = (uint)width, Height = (uint)height, MipLevels = 1, ArraySize = 1,
             Format = Format.B8G8R8A8_UNorm, SampleDescription = new SampleDescription(1, 0),
             Usage = ResourceUsage.Default, BindFlags = BindFlags.ShaderResource | BindFlags.RenderTarget
         });

@@ -274,7 +274,7 @@ namespace CallaVia.Studio.Engine.Windows.Components
             {
                 using var tempTexture = _device.CreateTexture2D(new Texture2DDescription
                 {
-                    Width = width, Height = height, MipLevels = 1, ArraySize = 1,
+                    Width = (uint)width, Height = (uint)height, MipLevels = 1, ArraySize = 1,
                     Format = Format.B8G8R8A8_UNorm,
                     SampleDescription = new SampleDescription(1, 0),
                     Usage = ResourceUsage.Default,
@@ -612,7 +612,7 @@ namespace CallaVia.Studio.Engine.Windows.Components
             {
                 Staging = device.CreateTexture2D(new Texture2DDescription
                 {
-                    Width = Width, Height = Height, MipLevels = 1, ArraySize = 1, Format = Format.B8G8R8A8_UNorm,
+                    Width = (uint)Width, Height = (uint)Height, MipLevels = 1, ArraySize = 1, Format = Format.B8G8R8A8_UNorm,
                     SampleDescription = new SampleDescription(1, 0), Usage = ResourceUsage.Staging,
                     CPUAccessFlags = CpuAccessFlags.Read
                 });
@@ -622,7 +622,7 @@ namespace CallaVia.Studio.Engine.Windows.Components
             {
                 Nv12OutY = device.CreateTexture2D(new Texture2DDescription
                 {
-                    Width = Width, Height = Height, MipLevels = 1, ArraySize = 1, Format = Format.R8_UNorm,
+                    Width = (uint)Width, Height = (uint)Height, MipLevels = 1, ArraySize = 1, Format = Format.R8_UNorm,
                     SampleDescription = new SampleDescription(1, 0), Usage = ResourceUsage.Default,
                     BindFlags = BindFlags.UnorderedAccess | BindFlags.ShaderResource
                 });
@@ -632,7 +632,7 @@ namespace CallaVia.Studio.Engine.Windows.Components
                 // last column or row for odd sizes.
                 Nv12OutUV = device.CreateTexture2D(new Texture2DDescription
                 {
-                    Width = Width / 2, Height = Height / 2, MipLevels = 1, ArraySize = 1, Format = Format.R8G8_UNorm,
+                    Width = (uint)(Width / 2), Height = (uint)(Height / 2), MipLevels = 1, ArraySize = 1, Format = Format.R8G8_UNorm,
                     SampleDescription = new SampleDescription(1, 0), Usage = ResourceUsage.Default,
                     BindFlags = BindFlags.UnorderedAccess | BindFlags.ShaderResource
                 });
@@ -642,13 +642,13 @@ namespace CallaVia.Studio.Engine.Windows.Components
                 {
                     Nv12StagingYRing[j] = device.CreateTexture2D(new Texture2DDescription
                     {
-                        Width = Width, Height = Height, MipLevels = 1, ArraySize = 1, Format = Format.R8_UNorm,
+                        Width = (uint)Width, Height = (uint)Height, MipLevels = 1, ArraySize = 1, Format = Format.R8_UNorm,
                         SampleDescription = new SampleDescription(1, 0), Usage = ResourceUsage.Staging,
                         CPUAccessFlags = CpuAccessFlags.Read
                     });
                     Nv12StagingUVRing[j] = device.CreateTexture2D(new Texture2DDescription
                     {
-                        Width = Width / 2, Height = Height / 2, MipLevels = 1, ArraySize = 1, Format = Format.R8G8_UNorm,
+                        Width = (uint)(Width / 2), Height = (uint)(Height / 2), MipLevels = 1, ArraySize = 1, Format = Format.R8G8_UNorm,
                         SampleDescription = new SampleDescription(1, 0), Usage = ResourceUsage.Staging,
                         CPUAccessFlags = CpuAccessFlags.Read
                     });
@@ -676,7 +676,7 @@ namespace CallaVia.Studio.Engine.Windows.Components
             {
                 VcamRtNv12 = device.CreateTexture2D(new Texture2DDescription
                 {
-                    Width = Width, Height = Height, MipLevels = 1, ArraySize = 1,
+                    Width = (uint)Width, Height = (uint)Height, MipLevels = 1, ArraySize = 1,
                     Format = Format.NV12, SampleDescription = new SampleDescription(1, 0),
                     Usage = ResourceUsage.Default,
                     BindFlags = BindFlags.RenderTarget,
@@ -684,7 +684,7 @@ namespace CallaVia.Studio.Engine.Windows.Components
                 });
                 VcamStagingNv12 = device.CreateTexture2D(new Texture2DDescription
                 {
-                    Width = Width, Height = Height, MipLevels = 1, ArraySize = 1,
+                    Width = (uint)Width, Height = (uint)Height, MipLevels = 1, ArraySize = 1,
                     Format = Format.NV12, SampleDescription = new SampleDescription(1, 0),
                     Usage = ResourceUsage.Staging, CPUAccessFlags = CpuAccessFlags.Read,
                     BindFlags = 0,
@@ -710,7 +710,7 @@ namespace CallaVia.Studio.Engine.Windows.Components
                 if (TransRT_A != null) return;
                 var desc = new Texture2DDescription
                 {
-                    Width = Width, Height = Height, MipLevels = 1, ArraySize = 1,
+                    Width = (uint)Width, Height = (uint)Height, MipLevels = 1, ArraySize = 1,
                     Format = hdr ? Format.R16G16B16A16_Float : Format.B8G8R8A8_UNorm,
                     SampleDescription = new SampleDescription(1, 0),
                     Usage = ResourceUsage.Default,

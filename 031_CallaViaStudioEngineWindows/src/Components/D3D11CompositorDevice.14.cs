@@ -43,8 +43,8 @@ public sealed partial class D3D11CompositorDevice : IDisposable
             // unchanged.
             var texture = device.CreateTexture2D(new Texture2DDescription
             {
-                Width = width,
-                Height = height,
+                Width = (uint)width,
+                Height = (uint)height,
                 MipLevels = 1,
                 ArraySize = 1,
                 Format = hdr ? Format.R16G16B16A16_Float : Format.B8G8R8A8_Typeless,

@@ -246,7 +246,7 @@ public sealed partial class D3D11CompositorDevice : IDisposable
             // D3D-owned AVFrame pool and must not claim decoder/video-processor binds.
             yTex = _device!.CreateTexture2D(new Texture2DDescription
             {
-                Width = srcW, Height = srcH,
+                Width = (uint)srcW, Height = (uint)srcH,
                 MipLevels = 1, ArraySize = 1,
                 Format = Format.R8_UNorm,
                 SampleDescription = new SampleDescription(1, 0),
@@ -259,7 +259,7 @@ public sealed partial class D3D11CompositorDevice : IDisposable
 
             uvTex = _device.CreateTexture2D(new Texture2DDescription
             {
-                Width = srcW / 2, Height = srcH / 2,
+                Width = (uint)(srcW / 2), Height = (uint)(srcH / 2),
                 MipLevels = 1, ArraySize = 1,
                 Format = Format.R8G8_UNorm,
                 SampleDescription = new SampleDescription(1, 0),

@@ -83,8 +83,8 @@ public sealed partial class D3D11CompositorDevice : IDisposable
             || !D3D11Nv12SourceRegionPlan.TryCreate(
                 srcW,
                 srcH,
-                description.Width,
-                description.Height,
+                (int)description.Width,
+                (int)description.Height,
                 out D3D11Nv12SourceRegionPlan fallbackRegion))
         {
             return false;
@@ -103,7 +103,7 @@ public sealed partial class D3D11CompositorDevice : IDisposable
             0,
             0,
             sourceArray,
-            arrayIndex,
+            (uint)arrayIndex,
             fallbackRegion.SourceBox);
         // A fallback reason of None still means a copy took place, so telemetry records it as a
         // requested compatibility copy rather than as no reason.
@@ -399,7 +399,7 @@ public sealed partial class D3D11CompositorDevice : IDisposable
         {
             // Rows are copied one at a time because the source stride and the mapped RowPitch can
             // differ.
-            CopyPlane((byte*)bgraPtr, stride, srcH, (byte*)mapped.DataPointer, mapped.RowPitch, 1);
+            CopyPlane((byte*)bgraPtr, stride, srcH, (byte*)mapped.DataPointer, (int)mapped.RowPitch, 1);
         }
         _context.Unmap(_bgraUploadTex, 0);
 
@@ -641,7 +641,7 @@ public sealed partial class D3D11CompositorDevice : IDisposable
         // and is recreated when either one changes.
         var tex = _device.CreateTexture2D(new Texture2DDescription
         {
-            Width = w, Height = h, MipLevels = 1, ArraySize = 1,
+            Width = (uint)w, Height = (uint)h, MipLevels = 1, ArraySize = 1,
             Format = format,
             SampleDescription = new SampleDescription(1, 0),
             Usage = ResourceUsage.Default,

@@ -53,7 +53,7 @@ public sealed partial class D3D11CompositorDevice : IDisposable
             try
             {
                 MappedSubresource mapped = _context.Map(entry.Texture, 0, MapMode.WriteDiscard);
-                try { source.CopyTo(mapped.DataPointer, mapped.RowPitch); }
+                try { source.CopyTo(mapped.DataPointer, (int)mapped.RowPitch); }
                 finally { _context.Unmap(entry.Texture, 0); }
             }
             catch
@@ -116,8 +116,8 @@ public sealed partial class D3D11CompositorDevice : IDisposable
         ID3D11Device device = _device;
         Texture2DDescription textureDescription = new Texture2DDescription
         {
-            Width = width,
-            Height = height,
+            Width = (uint)width,
+            Height = (uint)height,
             MipLevels = 1,
             ArraySize = 1,
             Format = Format.B8G8R8A8_UNorm,
@@ -311,7 +311,7 @@ public sealed partial class D3D11CompositorDevice : IDisposable
         MappedSubresource mapped = _context.Map(_staging, 0, MapMode.Read);
         try
         {
-            int pitch = mapped.RowPitch;
+            int pitch = (int)mapped.RowPitch;
             // Row pitch may be padded past width*4, so padded rows are copied one at a time. A
             // tight pitch allows a single block copy.
             if (pitch == rowBytes)
@@ -432,7 +432,7 @@ public sealed partial class D3D11CompositorDevice : IDisposable
     {
         return device.CreateTexture2D(new Texture2DDescription
         {
-            Width = width, Height = height, MipLevels = 1, ArraySize = 1,
+            Width = (uint)width, Height = (uint)height, MipLevels = 1, ArraySize = 1,
             Format = format, SampleDescription = new SampleDescription(1, 0),
             Usage = ResourceUsage.Staging, CPUAccessFlags = CpuAccessFlags.Read
         });
@@ -578,7 +578,7 @@ public sealed partial class D3D11CompositorDevice : IDisposable
         // read through a linear UNorm view without extra conversion.
         entry.RgbTexture = device.CreateTexture2D(new Texture2DDescription
         {
-            Width = transform.Width, Height = transform.Height, MipLevels = 1, ArraySize = 1,
+            Width = (uint)transform.Width, Height = (uint)transform.Height, MipLevels = 1, ArraySize = 1,
             Format = Format.B8G8R8A8_Typeless,
             SampleDescription = new SampleDescription(1, 0), Usage = ResourceUsage.Default,
             BindFlags = BindFlags.RenderTarget | BindFlags.ShaderResource
@@ -597,7 +597,7 @@ public sealed partial class D3D11CompositorDevice : IDisposable
         });
         entry.YTexture = device.CreateTexture2D(new Texture2DDescription
         {
-            Width = transform.Width, Height = transform.Height, MipLevels = 1, ArraySize = 1,
+            Width = (uint)transform.Width, Height = (uint)transform.Height, MipLevels = 1, ArraySize = 1,
             Format = Format.R8_UNorm, SampleDescription = new SampleDescription(1, 0),
             Usage = ResourceUsage.Default, BindFlags = BindFlags.UnorderedAccess | BindFlags.ShaderResource
         });
@@ -607,7 +607,7 @@ public sealed partial class D3D11CompositorDevice : IDisposable
         // division.
         entry.UvTexture = device.CreateTexture2D(new Texture2DDescription
         {
-            Width = transform.Width / 2, Height = transform.Height / 2, MipLevels = 1, ArraySize = 1,
+            Width = (uint)(transform.Width / 2), Height = (uint)(transform.Height / 2), MipLevels = 1, ArraySize = 1,
             Format = Format.R8G8_UNorm, SampleDescription = new SampleDescription(1, 0),
             Usage = ResourceUsage.Default, BindFlags = BindFlags.UnorderedAccess | BindFlags.ShaderResource
         });

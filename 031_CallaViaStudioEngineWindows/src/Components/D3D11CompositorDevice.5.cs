@@ -100,7 +100,7 @@ public sealed partial class D3D11CompositorDevice : IDisposable
                 // groups and a width of 1000 gives 63, so the edge pixels are still covered.
                 var dispatchX = (transform.VideoTransform.Width + 15) / 16;
                 var dispatchY = (transform.VideoTransform.Height + 15) / 16;
-                _context.Dispatch(dispatchX, dispatchY, 1);
+                _context.Dispatch((uint)dispatchX, (uint)dispatchY, 1);
             }
             finally
             {
@@ -289,7 +289,7 @@ public sealed partial class D3D11CompositorDevice : IDisposable
                 var mapped = _context.Map(cached.Texture!, 0, D3D11.MapMode.WriteDiscard, 0);
                 try
                 {
-                    CopyPlane((byte*)uyvyPtr, stride, srcH, (byte*)mapped.DataPointer, mapped.RowPitch, 1);
+                    CopyPlane((byte*)uyvyPtr, stride, srcH, (byte*)mapped.DataPointer, (int)mapped.RowPitch, 1);
                 }
                 finally
                 {

@@ -224,8 +224,8 @@ public sealed partial class D3D11CompositorDevice : IDisposable
         {
             ch.RgbaTex = _device.CreateTexture2D(new Texture2DDescription
             {
-                Width = ch.W,
-                Height = ch.H,
+                Width = (uint)ch.W,
+                Height = (uint)ch.H,
                 MipLevels = 1,
                 ArraySize = 1,
                 Format = Vortice.DXGI.Format.B8G8R8A8_UNorm,
@@ -238,8 +238,8 @@ public sealed partial class D3D11CompositorDevice : IDisposable
 
             ch.TexY = _device.CreateTexture2D(new Texture2DDescription
             {
-                Width = ch.W,
-                Height = ch.H,
+                Width = (uint)ch.W,
+                Height = (uint)ch.H,
                 MipLevels = 1,
                 ArraySize = 1,
                 Format = Vortice.DXGI.Format.R8_UNorm,
@@ -254,8 +254,8 @@ public sealed partial class D3D11CompositorDevice : IDisposable
             // so 1281x721 gives a 640x360 UV plane.
             ch.TexUV = _device.CreateTexture2D(new Texture2DDescription
             {
-                Width = ch.W / 2,
-                Height = ch.H / 2,
+                Width = (uint)(ch.W / 2),
+                Height = (uint)(ch.H / 2),
                 MipLevels = 1,
                 ArraySize = 1,
                 Format = Vortice.DXGI.Format.R8G8_UNorm,
@@ -288,8 +288,8 @@ public sealed partial class D3D11CompositorDevice : IDisposable
         {
             ch.StagingY = _device.CreateTexture2D(new Texture2DDescription
             {
-                Width = ch.W,
-                Height = ch.H,
+                Width = (uint)ch.W,
+                Height = (uint)ch.H,
                 MipLevels = 1,
                 ArraySize = 1,
                 Format = Vortice.DXGI.Format.R8_UNorm,
@@ -299,8 +299,8 @@ public sealed partial class D3D11CompositorDevice : IDisposable
             });
             ch.StagingUV = _device.CreateTexture2D(new Texture2DDescription
             {
-                Width = ch.W / 2,
-                Height = ch.H / 2,
+                Width = (uint)(ch.W / 2),
+                Height = (uint)(ch.H / 2),
                 MipLevels = 1,
                 ArraySize = 1,
                 Format = Vortice.DXGI.Format.R8G8_UNorm,
@@ -408,7 +408,7 @@ public sealed partial class D3D11CompositorDevice : IDisposable
             finally
             {
                 _context.PSSetShaderResource(0, null);
-                _context.OMSetRenderTargets(null, null);
+                _context.UnsetRenderTargets();
                 // Restore the alpha blend state that other compositor passes expect.
                 _context.OMSetBlendState(_alphaBlend);
             }
@@ -425,21 +425,21 @@ public sealed partial class D3D11CompositorDevice : IDisposable
             {
                 // Unbind the render targets before the compute pass. Otherwise the filter output
                 // could still be bound as a render target while it is read as an SRV.
-                _context.OMSetRenderTargets(null, null);
+                _context.UnsetRenderTargets();
                 _context.SetPredication(null, false);
                 _context.CSSetShader(_rgbaToNv12CS);
                 _context.CSSetShaderResource(0, final);
-                _context.CSSetUnorderedAccessView(0, ch.YUav!, -1);
-                _context.CSSetUnorderedAccessView(1, ch.UVUav!, -1);
+                _context.CSSetUnorderedAccessView(0, ch.YUav!, uint.MaxValue);
+                _context.CSSetUnorderedAccessView(1, ch.UVUav!, uint.MaxValue);
                 // One thread group per 16x16 block, rounded up. For 1920x1080 that is 120x68
                 // groups, because (1080+15)/16 is 68.
-                _context.Dispatch((ch.W + 15) / 16, (ch.H + 15) / 16, 1);
+                _context.Dispatch((uint)(ch.W + 15) / 16, (uint)(ch.H + 15) / 16, 1);
             }
             finally
             {
                 _context.CSSetShaderResource(0, null);
-                _context.CSSetUnorderedAccessView(0, null, -1);
-                _context.CSSetUnorderedAccessView(1, null, -1);
+                _context.CSSetUnorderedAccessView(0, null, uint.MaxValue);
+                _context.CSSetUnorderedAccessView(1, null, uint.MaxValue);
             }
         }
         return true;
@@ -568,7 +568,7 @@ public sealed partial class D3D11CompositorDevice : IDisposable
                     }
                     finally
                     {
-                        _context.OMSetRenderTargets(null, null);
+                        _context.UnsetRenderTargets();
                         _context.PSSetShaderResource(0, null);
                     }
                 }
@@ -655,8 +655,8 @@ public sealed partial class D3D11CompositorDevice : IDisposable
                 {
                     // The pointers are only valid until Unmap, so the writer must consume or copy
                     // the planes before it returns.
-                    return writer(mapY.DataPointer, mapY.RowPitch,
-                                  mapUV.DataPointer, mapUV.RowPitch, ptsNs, sourceMetadata);
+                    return writer(mapY.DataPointer, (int)mapY.RowPitch,
+                                  mapUV.DataPointer, (int)mapUV.RowPitch, ptsNs, sourceMetadata);
                 }
                 finally { _context.Unmap(channel.StagingUV!, 0); }
             }

@@ -119,29 +119,29 @@ public sealed partial class D3D11CompositorDevice : IDisposable
 
         _sourceCB = _device.CreateBuffer(new BufferDescription
         {
-            ByteWidth = System.Runtime.CompilerServices.Unsafe.SizeOf<SourceConstants>(), BindFlags = BindFlags.ConstantBuffer, Usage = ResourceUsage.Dynamic, CPUAccessFlags = CpuAccessFlags.Write
+            ByteWidth = (uint)(System.Runtime.CompilerServices.Unsafe.SizeOf<SourceConstants>()), BindFlags = BindFlags.ConstantBuffer, Usage = ResourceUsage.Dynamic, CPUAccessFlags = CpuAccessFlags.Write
         });
         _uyvyCB = _device.CreateBuffer(new BufferDescription
         {
-            ByteWidth = System.Runtime.CompilerServices.Unsafe.SizeOf<UyvyConstants>(), BindFlags = BindFlags.ConstantBuffer, Usage = ResourceUsage.Dynamic, CPUAccessFlags = CpuAccessFlags.Write
+            ByteWidth = (uint)(System.Runtime.CompilerServices.Unsafe.SizeOf<UyvyConstants>()), BindFlags = BindFlags.ConstantBuffer, Usage = ResourceUsage.Dynamic, CPUAccessFlags = CpuAccessFlags.Write
         });
         _cameraPlaneCB = _device.CreateBuffer(new BufferDescription
         {
-            ByteWidth = CameraPlaneNormalizer.ConstantsSize,
+            ByteWidth = (uint)CameraPlaneNormalizer.ConstantsSize,
             BindFlags = BindFlags.ConstantBuffer,
             Usage = ResourceUsage.Dynamic,
             CPUAccessFlags = CpuAccessFlags.Write
         });
         _mediaToneMapCB = _device.CreateBuffer(new BufferDescription
         {
-            ByteWidth = System.Runtime.CompilerServices.Unsafe.SizeOf<MediaToneMapConstants>(),
+            ByteWidth = (uint)(System.Runtime.CompilerServices.Unsafe.SizeOf<MediaToneMapConstants>()),
             BindFlags = BindFlags.ConstantBuffer,
             Usage = ResourceUsage.Dynamic,
             CPUAccessFlags = CpuAccessFlags.Write
         });
         _outputScaleCB = _device.CreateBuffer(new BufferDescription
         {
-            ByteWidth = System.Runtime.CompilerServices.Unsafe.SizeOf<OutputScaleConstants>(),
+            ByteWidth = (uint)(System.Runtime.CompilerServices.Unsafe.SizeOf<OutputScaleConstants>()),
             BindFlags = BindFlags.ConstantBuffer,
             Usage = ResourceUsage.Dynamic,
             CPUAccessFlags = CpuAccessFlags.Write
@@ -152,7 +152,7 @@ public sealed partial class D3D11CompositorDevice : IDisposable
 
         _filterCB = _device.CreateBuffer(new BufferDescription
         {
-            ByteWidth = System.Runtime.CompilerServices.Unsafe.SizeOf<CameraFilterConstants>(), BindFlags = BindFlags.ConstantBuffer, Usage = ResourceUsage.Dynamic, CPUAccessFlags = CpuAccessFlags.Write
+            ByteWidth = (uint)(System.Runtime.CompilerServices.Unsafe.SizeOf<CameraFilterConstants>()), BindFlags = BindFlags.ConstantBuffer, Usage = ResourceUsage.Dynamic, CPUAccessFlags = CpuAccessFlags.Write
         });
         // 80 bytes is a multiple of 16, as Direct3D 11 constant buffers require.
         _transitionCB = _device.CreateBuffer(new BufferDescription
@@ -185,7 +185,7 @@ public sealed partial class D3D11CompositorDevice : IDisposable
         _nv12CopyTex?.Dispose();
         _nv12CopyTex = _device.CreateTexture2D(new Texture2DDescription
         {
-            Width = w, Height = h, MipLevels = 1, ArraySize = 1,
+            Width = (uint)w, Height = (uint)h, MipLevels = 1, ArraySize = 1,
             Format = Format.NV12,
             SampleDescription = new SampleDescription(1, 0),
             Usage = ResourceUsage.Default,
@@ -209,7 +209,7 @@ public sealed partial class D3D11CompositorDevice : IDisposable
         _bgraUploadTex?.Dispose();
         _bgraUploadTex = _device.CreateTexture2D(new Texture2DDescription
         {
-            Width = w, Height = h, MipLevels = 1, ArraySize = 1,
+            Width = (uint)w, Height = (uint)h, MipLevels = 1, ArraySize = 1,
             Format = Format.B8G8R8A8_UNorm,
             SampleDescription = new SampleDescription(1, 0),
             Usage = ResourceUsage.Dynamic,
@@ -249,7 +249,7 @@ public sealed partial class D3D11CompositorDevice : IDisposable
         var (sin, cosv) = CallaVia.Studio.Domain.ElementTransformGeometry.NativeRotationComponents(rotationDeg);
         // WriteDiscard hands back fresh memory, so the whole struct must be written each time. Any
         // field left unset would be undefined.
-        MappedSubresource map = _context.Map(_sourceCB, 0, MapMode.WriteDiscard, MapFlags.None);
+        MappedSubresource map = _context.Map(_sourceCB, 0, MapMode.WriteDiscard, Vortice.Direct3D11.MapFlags.None);
         SourceConstants sc = new()
         {
             DstX = dx, DstY = dy, DstW = dw, DstH = dh, Opacity = opacity,
@@ -302,7 +302,7 @@ public sealed partial class D3D11CompositorDevice : IDisposable
 
     private unsafe void UpdateOutputScaleCB()
     {
-        MappedSubresource map = _context.Map(_outputScaleCB, 0, MapMode.WriteDiscard, MapFlags.None);
+        MappedSubresource map = _context.Map(_outputScaleCB, 0, MapMode.WriteDiscard, Vortice.Direct3D11.MapFlags.None);
         OutputScaleConstants value = new()
         {
             SourceWidth = _width,
@@ -670,8 +670,8 @@ public sealed partial class D3D11CompositorDevice : IDisposable
 
         var texture = _device.CreateTexture2D(new Texture2DDescription
         {
-            Width = width,
-            Height = height,
+            Width = (uint)width,
+            Height = (uint)height,
             MipLevels = 1,
             ArraySize = 1,
             Format = Format.R8_UNorm,

@@ -308,7 +308,7 @@ namespace CallaVia.Studio.Engine.Windows.Components
             }
             // WriteDiscard replaces the whole buffer, so the full struct is written every time and
             // never patched in part.
-            var mapped = _context.Map(_filterCB, 0, MapMode.WriteDiscard, MapFlags.None);
+            var mapped = _context.Map(_filterCB, 0, MapMode.WriteDiscard, Vortice.Direct3D11.MapFlags.None);
             Unsafe.Write(mapped.DataPointer.ToPointer(), filters);
             _context.Unmap(_filterCB, 0);
             _lastWrittenFilterCB = filters;
@@ -464,8 +464,8 @@ namespace CallaVia.Studio.Engine.Windows.Components
         {
             ID3D11Texture2D texture = _device.CreateTexture2D(new Texture2DDescription
             {
-                Width = width,
-                Height = height,
+                Width = (uint)width,
+                Height = (uint)height,
                 MipLevels = 1,
                 ArraySize = 1,
                 Format = format,
@@ -493,7 +493,7 @@ namespace CallaVia.Studio.Engine.Windows.Components
 
         private unsafe void UploadCpuBiPlanarPlane(ID3D11Texture2D texture, nint source, int stride, int rowBytes, int rows)
         {
-            var mapped = _context.Map(texture, 0, MapMode.WriteDiscard, MapFlags.None);
+            var mapped = _context.Map(texture, 0, MapMode.WriteDiscard, Vortice.Direct3D11.MapFlags.None);
             try
             {
                 // A pitch narrower than the visible row would make each row copy overrun into the
