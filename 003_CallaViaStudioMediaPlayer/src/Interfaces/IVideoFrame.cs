@@ -45,6 +45,15 @@ public enum D3D11BiPlanarPlaneViewFallbackReason
     VisibleGeometryUnsupported = 15,
     InvalidArraySlice = 16,
     ShaderResourceViewUnavailable = 17,
+    RenderCompatibilityRequested = 18,
+    MissingStorageOrTargetBind = 19,
+    DecoderSurfaceAlias = 20,
+    ActiveResourceAlreadyHasSrv = 21,
+    ActiveResourceAlreadyHasRtv = 22,
+    ActiveResourceAlreadyHasUav = 23,
+    SharedSurfaceSlotAlreadyHasBinding = 24,
+    DriverReadbackCapabilityUnsupported = 25,
+    DeviceEpochMismatch = 26,
 }
 
 /// <summary>

@@ -317,11 +317,11 @@ public sealed partial class D3D11CompositorDevice : IDisposable
                 UpdateSourceCB(
                     0f, 0f, 1f, 1f,
                     1f,
-                    aspectSourceRect.srcScaleX, aspectSourceRect.srcScaleY,
+                    aspectSourceRect.TexScaleX, aspectSourceRect.TexScaleY,
                     0f,
                     1f,
-                    aspectSourceRect.offsetX,
-                    aspectSourceRect.offsetY);
+                    aspectSourceRect.TexOffsetX,
+                    aspectSourceRect.TexOffsetY);
                 _context.PSSetShader(shader);
                 _context.PSSetConstantBuffer(2, _outputScaleCB);
                 _context.PSSetShaderResource(0, scene.LinearView);

@@ -345,14 +345,14 @@ namespace CallaVia.Studio.Engine.Windows.Components
         private GpuFrameSubmissionResult ObserveVcamPublicationFailure(
             SharedNv12Output output, int outputId, Action beforePublish,
             string boundary, GpuFrameSubmissionResult result,
-            int? nativeResult = null, Exception failure = null, bool cropped = false)
+            int? nativeResult = null, Exception failure = null, bool cropSource = false)
         {
             _testHooks?.SharedOutputPublicationRejected?.Invoke(outputId, boundary,
                 nativeResult, failure);
             if (beforePublish != null && !result.IsAccepted)
             {
                 RecordVcamPublicationFailure(output, outputId, boundary,
-                    result.Status, nativeResult, failure, null, cropped);
+                    result.Status, nativeResult, failure, null, cropSource);
             }
             return result;
         }

@@ -509,8 +509,8 @@ public sealed partial class D3D11CompositorDevice : IDisposable
             D3D11RenderTargetPool owner = new(
                 _device,
                 "ElementClip",
-                initialCapacity: 1,
-                maxCapacity: 1,
+                surfacesPerSet: 1,
+                maxSets: 1,
                 ClipSurfaceByteBudget,
                 _pixelBytes == 4 ? Format.B8G8R8A8_UNorm : Format.R16G16B16A16_Float);
             try

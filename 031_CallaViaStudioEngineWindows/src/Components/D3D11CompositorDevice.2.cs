@@ -55,7 +55,7 @@ public sealed partial class D3D11CompositorDevice : IDisposable
             // failure.
             if (!_contextMultithread.GetMultithreadProtected())
                 throw new InvalidOperationException("The compositor requires a multithread-protected immediate context.");
-            _canvas.Initialize(_device!, SceneHdr10Output is not null, linearExportDiagnostic: false, mediaOutputJ2k: false);
+            _canvas.Initialize(_device!, SceneHdr10Output is not null, retained: true, transitions: true);
 
             CompileShaders();
             CreatePipelineStates();

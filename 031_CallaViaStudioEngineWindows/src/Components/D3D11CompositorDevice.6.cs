@@ -415,8 +415,7 @@ public sealed partial class D3D11CompositorDevice : IDisposable
         }
 
         // A null result from the chain falls back to the unfiltered channel texture.
-        var final = ch.FilterChain!.ApplyChain(ch.RgbaSrv!, ch.W, ch.H,
-                        previewW: 1f, previewH: 1f, chain, allowModuleCaching: false)
+        var final = ch.FilterChain!.ApplyChain(ch.RgbaSrv!, ch.W, ch.H, 1f, 1f, chain)
                     ?? ch.RgbaSrv!;
 
         using (EnterImmediateContextScope())
@@ -595,7 +594,7 @@ public sealed partial class D3D11CompositorDevice : IDisposable
                 // On any failure after the acquire, the mutex is released through the unpublished
                 // path instead of leaking ownership.
                 if (!published)
-                    ReleaseUnpublishedSharedOutput(output, failure, markReconnectHandoff: true);
+                    ReleaseUnpublishedSharedOutput(output, failure, propagateFailure: true);
             }
         }
         finally

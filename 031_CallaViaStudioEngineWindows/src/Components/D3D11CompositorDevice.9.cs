@@ -224,7 +224,7 @@ public sealed partial class D3D11CompositorDevice : IDisposable
     /// Acquires a keyed mutex and reports success only when the acquisition
     /// returned zero, so a timeout is never treated as lock ownership.
     /// </summary>
-    internal static bool TryAcquireKeyedMutex(IDXGIKeyedMutex? mutex, ulong key, int timeoutMs)
+    internal static bool TryAcquireKeyedMutex(IDXGIKeyedMutex? mutex, ulong key, int timeoutMs = 0)
         => AcquireKeyedMutex(mutex, key, timeoutMs) == 0;
     #endregion
 

@@ -329,7 +329,7 @@ namespace CallaVia.Studio.Engine.Windows.Components
         /// </summary>
         public bool TryInitialize(int width, int height) => TryInitializeCore(width, height, false);
 
-        internal bool TryInitializeUnpublishedRecoveryCandidate(int width, int height) => TryInitializeCore(width, height, isRecoveryCandidate: true);
+        internal bool TryInitializeUnpublishedRecoveryCandidate(int width, int height) => TryInitializeCore(width, height, unpublishedRecoveryCandidate: true);
 
         internal bool RenderCpuP010ToBackground(long frameVersion, in FrameData frame, ref CachedNv12Textures? cached, ID3D11Texture2D destination)
         {
