@@ -1,5 +1,5 @@
 using CallaVia.Studio.Domain.Animations;
-using CallaVia.Studio.Engine.Rendering;
+using CallaVia.Studio.Engine.SceneGraph;
 using CallaVia.Studio.Engine.Windows.Compositor;
 using SkiaSharp;
 using Vortice.Direct3D11;
@@ -8,7 +8,7 @@ using Vortice.Mathematics;
 namespace CallaVia.Studio.Engine.Windows.Components;
 
 /// <summary>
-/// Rasterizes an image renderer's SVG content with Skia into a reusable surface and uploads the
+/// Rasterizes a canvas renderer's content (SVG images, the teleprompter) with Skia into a reusable surface and uploads the
 /// pixels into the cached D3D11 texture of the source.
 /// </summary>
 internal sealed class D3D11SkiaCanvas : IDisposable
@@ -25,6 +25,12 @@ internal sealed class D3D11SkiaCanvas : IDisposable
         _hooks?.Stage("Constructed");
     }
 
+    // D3D11_REQ_TEXTURE2D_U_OR_V_DIMENSION.
+    private const int MaximumExtent = 16384;
+
+    internal static bool SupportsSize(int width, int height) =>
+        width is > 0 and <= MaximumExtent && height is > 0 and <= MaximumExtent;
+
     internal long Rasterizations { get; private set; }
     internal long SurfaceRebuilds => _retiredReplacements + _surfaces.Replacements;
     internal long SurfaceBytes => _surfaces.RetainedBytes;
@@ -33,13 +39,15 @@ internal sealed class D3D11SkiaCanvas : IDisposable
     internal int RetiredSurfaces => 0;
     internal bool CleanupCompleted { get; private set; }
 
-    internal void Rasterize(ImageCanvasRenderer renderer, int width, int height,
+    internal void Rasterize(IDirectCanvasRenderer renderer, int width, int height,
         float scaleX, float scaleY, float offsetX, float offsetY,
         SceneItemRenderContext animation, ID3D11Texture2D target)
     {
         ArgumentNullException.ThrowIfNull(renderer);
         ArgumentNullException.ThrowIfNull(target);
         ObjectDisposedException.ThrowIf(CleanupCompleted, this);
+        if (!SupportsSize(width, height))
+            throw new ArgumentOutOfRangeException(nameof(width), $"Unsupported raster size {width}x{height}.");
         SKSurface surface = _surfaces.Acquire(width, height, width, height);
         _hooks?.Stage("SurfaceAcquired");
         SKCanvas canvas = surface.Canvas;
