@@ -14,6 +14,7 @@ using Material.Icons.Avalonia;
 using CallaVia.Studio.Converters;
 using CallaVia.Studio.Domain.Draw;
 using CallaVia.Studio.ViewModels;
+using Avalonia.Input;
 
 namespace CallaVia.Studio.Controls;
 
@@ -221,7 +222,7 @@ public partial class StudioModeToolbar : UserControl
         {
             Width = 320,
             ItemsPanel = CreateColorPanelTemplate(),
-            ItemTemplate = CreateColorItemTemplate()
+            ItemTemplate = CreateColorButtonTemplate()
         };
         palette.Bind(ItemsControl.ItemsSourceProperty, new Binding("Colors"));
 

@@ -24,10 +24,9 @@ namespace CallaVia.Studio.Controls.Layout;
 
 public partial class ToolOptionsBar : UserControl
 {
-    public ToolOptionsBar()
-    {
-        InitializeComponent();
-    }
+    private ScrollViewer ToolOptionsScroll = null!;
+    private MaterialIcon ToolIcon = null!;
+    private TextBlock ToolTitle = null!;
 
     private void InitializeComponent()
     {
@@ -94,7 +93,7 @@ public partial class ToolOptionsBar : UserControl
                 new Setter(TemplatedControl.PaddingProperty, new Thickness(4, 0, 0, 0)),
                 new Setter(TemplatedControl.FontSizeProperty, 12d),
                 new Setter(TemplatedControl.CornerRadiusProperty, new CornerRadius(2)),
-                new Setter(TemplatedControl.TemplateProperty, new FuncControlTemplate<CheckBox>(BuildCheckBoxTemplate))
+                new Setter(TemplatedControl.TemplateProperty, new FuncControlTemplate<CheckBox>((_, scope) => BuildCheckBoxTemplate(scope)))
             }
         });
         Styles.Add(new Style(x => x.OfType<TextBlock>().Class("option-label"))
@@ -133,7 +132,7 @@ public partial class ToolOptionsBar : UserControl
                 new Setter(Layoutable.HeightProperty, 16d),
                 new Setter(Layoutable.MinHeightProperty, 16d),
                 new Setter(TemplatedControl.CornerRadiusProperty, new CornerRadius(8)),
-                new Setter(ColorPicker.ContentProperty, new FuncTemplate<Control>(BuildColorSwatch))
+                new Setter(ColorPicker.ContentProperty, new FuncTemplate<Control>(BuildColorPreviewTemplate))
             }
         });
         Styles.Add(new Style(x => x.OfType<ColorPicker>().Template().OfType<DropDownButton>())
@@ -144,7 +143,7 @@ public partial class ToolOptionsBar : UserControl
                 new Setter(Layoutable.MinHeightProperty, 0d),
                 new Setter(TemplatedControl.PaddingProperty, new Thickness(0)),
                 new Setter(TemplatedControl.BorderThicknessProperty, new Thickness(0)),
-                new Setter(TemplatedControl.TemplateProperty, new FuncControlTemplate<DropDownButton>(BuildColorPickerButtonTemplate))
+                new Setter(TemplatedControl.TemplateProperty, new FuncControlTemplate<DropDownButton>((_, scope) => BuildContentPresenterTemplate(scope)))
             }
         });
         Styles.Add(new Style(x => x.OfType<ColorPicker>().Template().OfType<DropDownButton>().Class(":pointerover")
@@ -174,7 +173,7 @@ public partial class ToolOptionsBar : UserControl
         root.Bind(IsEnabledProperty, new ReflectionBinding("IsEditingEnabled"));
         Content = root;
 
-        var scroll = Named(new ScrollViewer
+        var scroll = ToolOptionsScroll = Named(new ScrollViewer
         {
             HorizontalScrollBarVisibility = ScrollBarVisibility.Hidden,
             VerticalScrollBarVisibility = ScrollBarVisibility.Disabled
@@ -216,11 +215,11 @@ public partial class ToolOptionsBar : UserControl
         var toolGroup = new StackPanel { Classes = { "group" }, Margin = new Thickness(12, 0, 12, 0) };
         options.Children.Add(toolGroup);
 
-        var toolIcon = Named(new MaterialIcon { Kind = MaterialIconKind.Selection, Width = 18, Height = 18 }, "ToolIcon");
+        var toolIcon = ToolIcon = Named(new MaterialIcon { Kind = MaterialIconKind.Selection, Width = 18, Height = 18 }, "ToolIcon");
         BindResource(toolIcon, TemplatedControl.ForegroundProperty, "PrimaryColor");
         toolGroup.Children.Add(toolIcon);
 
-        toolGroup.Children.Add(Named(new TextBlock
+        toolGroup.Children.Add(ToolTitle = Named(new TextBlock
         {
             FontSize = 12,
             FontWeight = FontWeight.Normal,
@@ -531,106 +530,5 @@ public partial class ToolOptionsBar : UserControl
         // The Tag is the value written back through SelectedValueBinding, not the localized text.
         item.Tag = tag;
         return item;
-    }
-
-    private void OnAllSettingsClick(object? sender, RoutedEventArgs e)
-    {
-        // If the popup is open, close it
-        var allSettings = this.GetVisualDescendants().OfType<AllToolSettingsView>().FirstOrDefault();
-        // A second click while the panel is open closes it instead of stacking another instance on
-        // top.
-        if (allSettings is { IsOpen: true })
-        {
-            allSettings.IsOpen = false;
-            return;
-        }
-
-        // Create and show the popup
-        var popup = new AllToolSettingsView();
-        
-        // Ensure the DataContext is passed correctly for bindings
-        var vm = DataContext;
-        // With no DataContext the panel keeps whatever it inherits once attached, so nothing is
-        // assigned.
-        if (vm != null)
-        {
-            popup.DataContext = vm;
-        }
-
-        Grid.SetColumn(popup, 1);
-        var grid = this.FindControl<Grid>("MainGrid");
-        // Nothing is shown when no Grid named "MainGrid" is found in this control's name scope.
-        if (grid != null)
-        {
-            grid.Children.Add(popup);
-            if (grid.ColumnDefinitions.Count > 1)
-            {
-                // The second column is forced to Auto so it sizes to the panel instead of keeping
-                // a fixed width.
-                grid.ColumnDefinitions[1].Width = GridLength.Auto;
-            }
-            // Opened only after it is in the tree, so it lays out inside the grid it was added to.
-            popup.IsOpen = true;
-        }
-    }
-
-    private void OnPresetPencilClick(object? sender, RoutedEventArgs e)
-    {
-        if (DataContext is MainWindowViewModel vm)
-        {
-            var p = Project;
-            if (p != null)
-            {
-                // Each preset turns pressure off and switches to the drawing tool, so any earlier
-                // pressure choice is cleared.
-                p.Style = PenStyle.Pencil;
-                p.PressureSensitive = false;
-                vm.SelectToolCommand.Execute(MenuTool.Drawing);
-            }
-        }
-    }
-
-    private void OnPresetPenClick(object? sender, RoutedEventArgs e)
-    {
-        if (DataContext is MainWindowViewModel vm)
-        {
-            var p = Project;
-            if (p != null)
-            {
-                p.Style = PenStyle.Pen;
-                p.PressureSensitive = false;
-                vm.SelectToolCommand.Execute(MenuTool.Drawing);
-            }
-        }
-    }
-
-    private void OnPresetMarkerClick(object? sender, RoutedEventArgs e)
-    {
-        if (DataContext is MainWindowViewModel vm)
-        {
-            var p = Project;
-            if (p != null)
-            {
-                p.Style = PenStyle.Marker;
-                p.PressureSensitive = false;
-                vm.SelectToolCommand.Execute(MenuTool.Drawing);
-            }
-        }
-    }
-
-    private void OnTeleprompterPlaybackClick(object? sender, RoutedEventArgs e)
-    {
-        if (DataContext is MainWindowViewModel vm)
-        {
-            vm.ToggleTeleprompterPlaybackCommand.Execute(null);
-        }
-    }
-
-    private void OnTeleprompterResetClick(object? sender, RoutedEventArgs e)
-    {
-        if (DataContext is MainWindowViewModel vm)
-        {
-            vm.ResetTeleprompterCommand.Execute(null);
-        }
     }
 }
