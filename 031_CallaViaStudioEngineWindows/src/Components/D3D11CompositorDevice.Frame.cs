@@ -484,6 +484,8 @@ public sealed partial class D3D11CompositorDevice : IDisposable
             _nv12ConversionGeneration = _outputFrameGeneration;
             _hasCurrentNv12Conversion = true;
             _currentNv12Metadata = metadata;
+            _currentProgramFrame = new GpuProgramFrameMetadata(metadata.Generation, request.TimestampNs, SceneSurface,
+                SceneHdr10Output?.SdrWhiteNits ?? 0f, request.ProgramSpan, request.CameraTiming);
             _gpuSubmissionPending = true;
             if (request.CpuReadbackActive && _nv12StagingYRing[_stagingWriteIdx] is { } stagingY &&
                 _nv12StagingUVRing[_stagingWriteIdx] is { } stagingUv)
@@ -500,7 +502,7 @@ public sealed partial class D3D11CompositorDevice : IDisposable
                 _nv12ConversionStatus = Nv12ReadbackStatus.Ready;
             }
         }
-        return Nv12ConversionResult.Ready(metadata, true, _canvas.CurrentProgramFrame);
+        return Nv12ConversionResult.Ready(metadata, true, _currentProgramFrame);
     }
 
     private Nv12ReadbackResult ReadBackNv12FromGpuCore(Memory<byte> destination)
