@@ -14,6 +14,7 @@ namespace CallaVia.Studio.Engine.Windows.Components;
 /// </summary>
 internal sealed class D3D11Hdr10Converter : IDisposable
 {
+    private readonly ID3D11Device _device;
     private readonly ID3D11DeviceContext _context;
     private ID3D11VertexShader? _vertexShader;
     private ID3D11PixelShader? _lumaShader;
@@ -31,7 +32,7 @@ internal sealed class D3D11Hdr10Converter : IDisposable
 
     internal D3D11Hdr10Converter(ID3D11Device device, ID3D11DeviceContext context)
     {
-        ArgumentNullException.ThrowIfNull(device);
+        _device = device ?? throw new ArgumentNullException(nameof(device));
         _context = context ?? throw new ArgumentNullException(nameof(context));
         try
         {
@@ -57,7 +58,7 @@ internal sealed class D3D11Hdr10Converter : IDisposable
     {
         ArgumentNullException.ThrowIfNull(linearRec709);
         var description = linearRec709.Description;
-        return new Input(linearRec709.Device.CreateShaderResourceView(linearRec709), (int)description.Width, (int)description.Height);
+        return new Input(_device.CreateShaderResourceView(linearRec709), (int)description.Width, (int)description.Height);
     }
 
     internal Target CreateTarget(ID3D11Texture2D p010)
@@ -66,15 +67,14 @@ internal sealed class D3D11Hdr10Converter : IDisposable
         var description = p010.Description;
         if (description.Format != Format.P010)
             throw new ArgumentException("The HDR10 target must be a P010 texture.", nameof(p010));
-        var device = p010.Device;
-        var luma = device.CreateRenderTargetView(p010, new RenderTargetViewDescription
+        var luma = _device.CreateRenderTargetView(p010, new RenderTargetViewDescription
         {
             Format = Format.R16_UNorm,
             ViewDimension = RenderTargetViewDimension.Texture2D
         });
         try
         {
-            var chroma = device.CreateRenderTargetView(p010, new RenderTargetViewDescription
+            var chroma = _device.CreateRenderTargetView(p010, new RenderTargetViewDescription
             {
                 Format = Format.R16G16_UNorm,
                 ViewDimension = RenderTargetViewDimension.Texture2D

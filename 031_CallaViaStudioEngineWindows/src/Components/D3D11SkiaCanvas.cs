@@ -68,7 +68,8 @@ internal sealed class D3D11SkiaCanvas : IDisposable
         using SKPixmap pixmap = surface.PeekPixels()
             ?? throw new InvalidOperationException("The SVG raster surface has no readable pixels.");
         // Only the requested region is uploaded; the cached texture may be larger.
-        _device.ImmediateContext.UpdateSubresource(target, 0, new Box(0, 0, 0, width, height, 1),
+        using ID3D11DeviceContext context = _device.ImmediateContext;
+        context.UpdateSubresource(target, 0, new Box(0, 0, 0, width, height, 1),
             pixmap.GetPixels(), (uint)pixmap.RowBytes, 0);
         _hooks?.Stage("Uploaded");
         Rasterizations++;
