@@ -74,6 +74,7 @@ public enum D3D11BiPlanarPlaneViewFallbackReason
     SharedSurfaceSlotAlreadyHasBinding = 39,
     DriverReadbackCapabilityUnsupported = 40,
     DeviceEpochMismatch = 41,
+    RenderCompatibilityRequested = 42,
 }
 
 /// <summary>
