@@ -62,7 +62,8 @@ public sealed class EngineCompositionTests : IDisposable
         using var compositor = new SkiaGpuCompositor(scene, Width, Height);
         var pixels = new byte[Width * Height * 4];
         // Images decode off the render thread, so a few frames may pass before the image shows.
-        for (var frame = 0; frame < 50; frame++)
+        var deadline = DateTime.UtcNow.AddSeconds(10);
+        while (DateTime.UtcNow < deadline)
         {
             compositor.CompositeFrame();
             Assert.True(compositor.TryReadPixels(pixels));

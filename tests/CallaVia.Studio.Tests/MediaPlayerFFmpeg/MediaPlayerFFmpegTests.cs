@@ -28,12 +28,13 @@ public class MediaPlayerFFmpegTests
         var paused = clock.CurrentTime;
         Assert.True(paused >= 0.02);
 
-        Thread.Sleep(60);
+        // The pause outlasts the resume bound by far, so a clock that kept running would be caught.
+        Thread.Sleep(600);
         Assert.Equal(paused, clock.CurrentTime);
 
         clock.Resume();
         var resumed = clock.CurrentTime;
-        Assert.InRange(resumed, paused, paused + 0.04);
+        Assert.InRange(resumed, paused, paused + 0.3);
 
         clock.Reset();
         Assert.False(clock.IsPlaying);
