@@ -32,6 +32,7 @@ namespace CallaVia.Studio.Controls.Dialogs
 		private Slider SpeakerWidthSlider;
 		private Border SpeakerZonePreview;
 		private Button PrimaryButton;
+		private TextBox ReferenceUrlsTextBox;
 
 		private static DynamicResourceExtension Resource(string key) => new DynamicResourceExtension(key);
 
@@ -101,17 +102,17 @@ namespace CallaVia.Studio.Controls.Dialogs
 			{
 				[!ContentControl.ContentProperty] = Resource("AiGen_AddFiles"),
 				MinHeight = 40,
-				[!InputElement.IsEnabledProperty] = new Binding("CanAddReferences"),
+				[!InputElement.IsEnabledProperty] = new Binding("CanAcceptReferences"),
 			};
 			addFilesButton.Click += OnPickFiles;
 
-			var referenceUrlBox = new TextBox
+			var referenceUrlBox = ReferenceUrlsTextBox = new TextBox
 			{
 				[Grid.ColumnProperty] = 1,
 				[!TextBox.TextProperty] = new Binding("ReferenceUrl"),
 				[!TextBox.PlaceholderTextProperty] = Resource("AiGen_Url_Placeholder"),
 				[!AutomationProperties.NameProperty] = Resource("AiGen_Url_Input_Name"),
-				[!InputElement.IsEnabledProperty] = new Binding("CanAddReferences"),
+				[!InputElement.IsEnabledProperty] = new Binding("CanAcceptReferences"),
 				MinHeight = 40,
 			};
 			referenceUrlBox.PastingFromClipboard += OnReferenceUrlPastingFromClipboard;
@@ -131,7 +132,7 @@ namespace CallaVia.Studio.Controls.Dialogs
 			{
 				[Grid.ColumnProperty] = 2,
 				[!ContentControl.ContentProperty] = Resource("AiGen_Close"),
-				[!Visual.IsVisibleProperty] = new Binding("IsDone"),
+				[!Visual.IsVisibleProperty] = new Binding("IsDoneStep"),
 				MinHeight = 44,
 			};
 			closeButton.Click += OnClose;
@@ -145,7 +146,7 @@ namespace CallaVia.Studio.Controls.Dialogs
 				LargeChange = 0.05,
 				TickFrequency = 0.01,
 				IsSnapToTickEnabled = true,
-				[!RangeBase.ValueProperty] = new Binding("SpeakerWidth"),
+				[!RangeBase.ValueProperty] = new Binding("SpeakerWidthPct"),
 			};
 			SliderReset.SetDefaultValue(SpeakerWidthSlider, 0.4);
 
@@ -277,7 +278,7 @@ namespace CallaVia.Studio.Controls.Dialogs
 															{
 																new Run { [!Run.TextProperty] = new Binding("ReferenceCount") },
 																new Run { Text = " / " },
-																new Run { [!Run.TextProperty] = new Binding("MaxReferences") },
+																new Run { [!Run.TextProperty] = new Binding("ReferenceLimit") },
 															},
 														},
 													}
@@ -353,7 +354,7 @@ namespace CallaVia.Studio.Controls.Dialogs
 												{
 													[Grid.ColumnProperty] = 1,
 													[!ItemsControl.ItemsSourceProperty] = new Binding("VerbosityOptions"),
-													[!SelectingItemsControl.SelectedItemProperty] = new Binding("SelectedVerbosity"),
+													[!SelectingItemsControl.SelectedItemProperty] = new Binding("Verbosity"),
 													MinHeight = 40,
 												},
 											}
@@ -376,9 +377,9 @@ namespace CallaVia.Studio.Controls.Dialogs
 														},
 														new ComboBox
 														{
-															[!ItemsControl.ItemsSourceProperty] = new Binding("Languages"),
-															[!SelectingItemsControl.SelectedValueProperty] = new Binding("SelectedLanguage"),
-															SelectedValueBinding = new Binding("Code"),
+															[!ItemsControl.ItemsSourceProperty] = new Binding("LanguageOptions"),
+															[!SelectingItemsControl.SelectedValueProperty] = new Binding("Language"),
+															SelectedValueBinding = new Binding("Value"),
 															MinHeight = 40,
 														},
 													}
@@ -396,8 +397,8 @@ namespace CallaVia.Studio.Controls.Dialogs
 														},
 														new ComboBox
 														{
-															[!ItemsControl.ItemsSourceProperty] = new Binding("Styles"),
-															[!SelectingItemsControl.SelectedValueProperty] = new Binding("SelectedStyle"),
+															[!ItemsControl.ItemsSourceProperty] = new Binding("StyleOptions"),
+															[!SelectingItemsControl.SelectedValueProperty] = new Binding("Style"),
 															SelectedValueBinding = new Binding("Value"),
 															MinHeight = 40,
 														},
@@ -418,8 +419,8 @@ namespace CallaVia.Studio.Controls.Dialogs
 												(ModePicker = new ComboBox
 												{
 													Name = "ModePicker",
-													[!ItemsControl.ItemsSourceProperty] = new Binding("Modes"),
-													[!SelectingItemsControl.SelectedValueProperty] = new Binding("SelectedMode"),
+													[!ItemsControl.ItemsSourceProperty] = new Binding("ModeOptions"),
+													[!SelectingItemsControl.SelectedValueProperty] = new Binding("Mode"),
 													SelectedValueBinding = new Binding("Value"),
 													MinHeight = 40,
 												}),
@@ -428,7 +429,7 @@ namespace CallaVia.Studio.Controls.Dialogs
 										(SpeakerZonePanel = new Border
 										{
 											Name = "SpeakerZonePanel",
-											[!Visual.IsVisibleProperty] = new Binding("IsSpeakerZoneVisible"),
+											[!Visual.IsVisibleProperty] = new Binding("IsSpeakerMode"),
 											BorderBrush = new ImmutableSolidColorBrush(0x334A5568u),
 											BorderThickness = new Thickness(1),
 											CornerRadius = new CornerRadius(8),
@@ -457,8 +458,8 @@ namespace CallaVia.Studio.Controls.Dialogs
 																	(SpeakerPositionPicker = new ComboBox
 																	{
 																		Name = "SpeakerPositionPicker",
-																		[!ItemsControl.ItemsSourceProperty] = new Binding("SpeakerPositions"),
-																		[!SelectingItemsControl.SelectedValueProperty] = new Binding("SelectedSpeakerPosition"),
+																		[!ItemsControl.ItemsSourceProperty] = new Binding("SpeakerPositionOptions"),
+																		[!SelectingItemsControl.SelectedValueProperty] = new Binding("SpeakerPosition"),
 																		SelectedValueBinding = new Binding("Value"),
 																		MinHeight = 40,
 																	}),
@@ -483,7 +484,7 @@ namespace CallaVia.Studio.Controls.Dialogs
 																			new TextBlock
 																			{
 																				[Grid.ColumnProperty] = 1,
-																				[!TextBlock.TextProperty] = new Binding("SpeakerWidthText"),
+																				[!TextBlock.TextProperty] = new Binding("SpeakerWidthPercentText"),
 																				FontSize = 13,
 																				FontWeight = FontWeight.SemiBold,
 																			},
@@ -532,8 +533,8 @@ namespace CallaVia.Studio.Controls.Dialogs
 																},
 																new Border
 																{
-																	[!Canvas.LeftProperty] = new Binding("SpeakerZoneLeft"),
-																	[!Layoutable.WidthProperty] = new Binding("SpeakerZoneWidth"),
+																	[!Canvas.LeftProperty] = new Binding("SpeakerZonePreviewLeft"),
+																	[!Layoutable.WidthProperty] = new Binding("SpeakerZonePreviewWidth"),
 																	Height = 180,
 																	Background = new ImmutableSolidColorBrush(0x5963B3EDu),
 																},
@@ -588,7 +589,7 @@ namespace CallaVia.Studio.Controls.Dialogs
 							}),
 							new Grid
 							{
-								[!Visual.IsVisibleProperty] = new Binding("IsEditStep"),
+								[!Visual.IsVisibleProperty] = new Binding("IsEditTextStep"),
 								RowDefinitions = new RowDefinitions("Auto,*,Auto"),
 								RowSpacing = 8,
 								Children =
@@ -603,7 +604,7 @@ namespace CallaVia.Studio.Controls.Dialogs
 									new TextBox
 									{
 										[Grid.RowProperty] = 1,
-										[!TextBox.TextProperty] = new Binding("EditableText"),
+										[!TextBox.TextProperty] = new Binding("SourceText"),
 										AcceptsReturn = true,
 										TextWrapping = TextWrapping.Wrap,
 										VerticalContentAlignment = VerticalAlignment.Top,
@@ -616,7 +617,7 @@ namespace CallaVia.Studio.Controls.Dialogs
 										[!TextBlock.ForegroundProperty] = Resource("MutedColor"),
 										Inlines = new InlineCollection
 										{
-											new Run { [!Run.TextProperty] = new Binding("EditableTextLength") },
+											new Run { [!Run.TextProperty] = new Binding("SourceCharCount") },
 											new Run { [!Run.TextProperty] = Resource("AiGen_CharsSuffix") },
 										},
 									},
@@ -624,7 +625,7 @@ namespace CallaVia.Studio.Controls.Dialogs
 							},
 							new StackPanel
 							{
-								[!Visual.IsVisibleProperty] = new Binding("IsGenerating"),
+								[!Visual.IsVisibleProperty] = new Binding("IsGeneratingStep"),
 								Spacing = 16,
 								VerticalAlignment = VerticalAlignment.Center,
 								Children =
@@ -639,7 +640,7 @@ namespace CallaVia.Studio.Controls.Dialogs
 									{
 										Minimum = 0,
 										[!RangeBase.MaximumProperty] = new Binding("ProgressTotal"),
-										[!RangeBase.ValueProperty] = new Binding("ProgressValue"),
+										[!RangeBase.ValueProperty] = new Binding("ProgressCompleted"),
 										Height = 8,
 										[!ProgressBar.IsIndeterminateProperty] = new Binding("!ProgressTotal"),
 									},
@@ -656,7 +657,7 @@ namespace CallaVia.Studio.Controls.Dialogs
 									new Button
 									{
 										[!ContentControl.ContentProperty] = Resource("AiGen_Stop"),
-										[!Button.CommandProperty] = new Binding("StopCommand"),
+										[!Button.CommandProperty] = new Binding("CancelCommand"),
 										MinHeight = 44,
 										HorizontalAlignment = HorizontalAlignment.Center,
 									},
@@ -664,7 +665,7 @@ namespace CallaVia.Studio.Controls.Dialogs
 							},
 							new StackPanel
 							{
-								[!Visual.IsVisibleProperty] = new Binding("IsDone"),
+								[!Visual.IsVisibleProperty] = new Binding("IsDoneStep"),
 								Spacing = 12,
 								VerticalAlignment = VerticalAlignment.Center,
 								HorizontalAlignment = HorizontalAlignment.Center,
@@ -686,7 +687,7 @@ namespace CallaVia.Studio.Controls.Dialogs
 										{
 											new Run { [!Run.TextProperty] = Resource("AiGen_SlidesAddedPrefix") },
 											new Run { Text = " " },
-											new Run { [!Run.TextProperty] = new Binding("AddedSlideCount") },
+											new Run { [!Run.TextProperty] = new Binding("SlidesAdded") },
 										},
 									},
 								}
@@ -753,6 +754,7 @@ namespace CallaVia.Studio.Controls.Dialogs
 			nameScope.Register("SpeakerWidthSlider", SpeakerWidthSlider);
 			nameScope.Register("SpeakerZonePreview", SpeakerZonePreview);
 			nameScope.Register("PrimaryButton", PrimaryButton);
+			nameScope.Register("ReferenceUrlsTextBox", ReferenceUrlsTextBox);
 
 			NameScope.SetNameScope(this, nameScope);
 			nameScope.Complete();

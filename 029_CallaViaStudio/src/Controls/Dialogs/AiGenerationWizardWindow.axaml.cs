@@ -176,9 +176,9 @@ public partial class AiGenerationWizardWindow : Window
                 return;
 
             string? text;
-            // Files are read only when the command can run and the clipboard holds files.
+            // Files are read only when more sources can be taken and the clipboard holds files.
             // Otherwise the paste falls through to plain-text URL handling.
-            if (_vm.AddSourcesFromClipboardCommand.CanExecute(null))
+            if (_vm.CanAcceptReferences)
             {
                 var storageItems = await clipboard.TryGetFilesAsync();
                 if (storageItems?.Length > 0)
@@ -187,7 +187,7 @@ public partial class AiGenerationWizardWindow : Window
                     // The box is cleared so the raw pasted text does not stay in it once the items
                     // become sources.
                     ReferenceUrlsTextBox.Clear();
-                    await _vm.AddSourcesFromClipboardCommand.ExecuteAsync(null);
+                    await _vm.AddFilesAsync(storageItems.Select(item => item.Path.LocalPath));
                     return;
                 }
             }
@@ -195,12 +195,11 @@ public partial class AiGenerationWizardWindow : Window
             text = await clipboard.TryGetTextAsync();
             // Empty or whitespace text, or text with no URL the view model accepts, leaves the
             // paste alone.
-            if (string.IsNullOrWhiteSpace(text) || !_vm.TryExtractReferenceUrls(text, out var urls))
+            if (string.IsNullOrWhiteSpace(text) || !_vm.CanAutoAddPastedUrl)
                 return;
 
             _isHandlingReferenceUrlPaste = true;
-            ReferenceUrlsTextBox.Clear();
-            await _vm.AddReferenceUrlsAsync(urls);
+            await _vm.TryAutoAddPastedUrlAsync(text);
         }
         finally
         {
