@@ -630,6 +630,9 @@ public class LightControlViewModel : BaseViewModel
         finally { Volatile.Write(ref _stateRefreshActive, 0); }
     }
 
+    /// <summary>Reads the selected device's state again; a device with a command in flight is left alone.</summary>
+    public void SyncExpressFromEngine_Selected(LightDevice device) => _ = RefreshDeviceStateAsync(device);
+
     private async Task RefreshDeviceStateAsync(LightDevice device)
     {
         // A busy device is skipped so a refresh cannot overwrite the result of a command in

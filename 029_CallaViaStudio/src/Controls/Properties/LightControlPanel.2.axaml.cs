@@ -103,8 +103,8 @@ public partial class LightControlPanel : UserControl
 
         // Error message
         var errorText = new TextBlock { TextWrapping = TextWrapping.Wrap };
-        errorText.Bind(TextBlock.TextProperty, new Binding("ErrorMessage"));
-        errorText.Bind(Visual.IsVisibleProperty, new Binding("HasError"));
+        errorText.Bind(TextBlock.TextProperty, new Binding("ConfigurationError"));
+        errorText.Bind(Visual.IsVisibleProperty, new Binding("HasConfigurationError"));
         errorText.Bind(TextBlock.ForegroundProperty, Res("ErrorColor"));
         root.Children.Add(errorText);
 
@@ -128,13 +128,13 @@ public partial class LightControlPanel : UserControl
         {
             ItemTemplate = new FuncDataTemplate<LightDeviceGroup>((_, _) => BuildGroupItem()),
         };
-        groupList.Bind(ItemsControl.ItemsSourceProperty, new Binding("Groups"));
+        groupList.Bind(ItemsControl.ItemsSourceProperty, new Binding("DeviceGroups"));
         groupsPanel.Children.Add(groupList);
 
         var groupEditor = new StackPanel { Spacing = 8 };
         groupEditor.Bind(Visual.IsVisibleProperty, new Binding("IsEditingGroup"));
         var groupNameBox = new TextBox { MaxLength = 128, MinHeight = 44 };
-        groupNameBox.Bind(TextBox.TextProperty, new Binding("EditingGroupName"));
+        groupNameBox.Bind(TextBox.TextProperty, new Binding("GroupName"));
         groupNameBox.Bind(TextBox.PlaceholderTextProperty, Res("SmartDevices_GroupName"));
         groupEditor.Children.Add(groupNameBox);
         var groupEditorButtons = new Grid { ColumnDefinitions = new ColumnDefinitions("*,8,*") };
@@ -142,7 +142,7 @@ public partial class LightControlPanel : UserControl
         saveGroupButton.Bind(ContentControl.ContentProperty, Res("Save"));
         saveGroupButton.MinHeight = 44;
         groupEditorButtons.Children.Add(saveGroupButton);
-        var cancelGroupButton = ActionButton("CancelGroupEditCommand");
+        var cancelGroupButton = ActionButton("CancelGroupCommand");
         Grid.SetColumn(cancelGroupButton, 2);
         cancelGroupButton.Bind(ContentControl.ContentProperty, Res("Cancel"));
         cancelGroupButton.MinHeight = 44;
@@ -213,12 +213,12 @@ public partial class LightControlPanel : UserControl
 
         var discoveryStatus = new TextBlock { TextWrapping = TextWrapping.Wrap };
         discoveryStatus.Bind(TextBlock.TextProperty, new Binding("Discovery.StatusText"));
-        discoveryStatus.Bind(Visual.IsVisibleProperty, new Binding("Discovery.HasStatusText"));
+        discoveryStatus.Bind(Visual.IsVisibleProperty, new Binding("Discovery.HasStatus"));
         discoveryPanel.Children.Add(discoveryStatus);
 
         var candidates = new ItemsControl
         {
-            ItemTemplate = new FuncDataTemplate<ShellyDiscoveryCandidate>((_, _) => BuildDiscoveryCandidateItem()),
+            ItemTemplate = new FuncDataTemplate<ShellyDiscoveryCandidate>((_, _) => BuildDiscoveredDeviceRow()),
         };
         candidates.Bind(ItemsControl.ItemsSourceProperty, new Binding("Discovery.Candidates"));
         discoveryPanel.Children.Add(candidates);
@@ -229,8 +229,8 @@ public partial class LightControlPanel : UserControl
 
         devicesPanel.Children.Add(ResourceText("AddLightDevice", "section-title"));
 
-        var addDeviceButton = WideTextButton("StartAddDeviceCommand", "AddLightDevice");
-        addDeviceButton.Bind(Visual.IsVisibleProperty, new Binding("!IsEditorOpen"));
+        var addDeviceButton = WideTextButton("ShowAddDeviceFormCommand", "AddLightDevice");
+        addDeviceButton.Bind(Visual.IsVisibleProperty, new Binding("!IsAddingDevice"));
         devicesPanel.Children.Add(addDeviceButton);
 
         var editorPanel = new StackPanel { Spacing = 8 };
@@ -240,8 +240,8 @@ public partial class LightControlPanel : UserControl
             BorderThickness = new Thickness(1),
             Child = editorPanel,
         };
-        editor.Bind(Visual.IsVisibleProperty, new Binding("IsEditorOpen"));
-        editor.Bind(InputElement.IsEnabledProperty, new Binding("!IsBusy"));
+        editor.Bind(Visual.IsVisibleProperty, new Binding("IsAddingDevice"));
+        editor.Bind(InputElement.IsEnabledProperty, new Binding("!IsDeviceEditorBusy"));
         editor.Bind(Border.BackgroundProperty, Res("GhostColor"));
         editor.Bind(Border.CornerRadiusProperty, Res("SmCornerRadius"));
         editor.Bind(Border.BorderBrushProperty, Res("BorderColor"));
@@ -250,13 +250,13 @@ public partial class LightControlPanel : UserControl
         var addTitle = ResourceText("AddNewDevice");
         addTitle.FontWeight = FontWeight.Medium;
         addTitle.FontSize = 12;
-        addTitle.Bind(Visual.IsVisibleProperty, new Binding("!IsEditingExistingDevice"));
+        addTitle.Bind(Visual.IsVisibleProperty, new Binding("!IsEditingDevice"));
         editorPanel.Children.Add(addTitle);
 
         var editTitle = ResourceText("SmartDevices_EditDevice");
         editTitle.FontWeight = FontWeight.Medium;
         editTitle.FontSize = 12;
-        editTitle.Bind(Visual.IsVisibleProperty, new Binding("IsEditingExistingDevice"));
+        editTitle.Bind(Visual.IsVisibleProperty, new Binding("IsEditingDevice"));
         editorPanel.Children.Add(editTitle);
 
         var deviceNameBox = new TextBox { AcceptsReturn = false, MaxLength = 128, MinHeight = 44 };
@@ -265,36 +265,36 @@ public partial class LightControlPanel : UserControl
         editorPanel.Children.Add(Labeled("DeviceName", deviceNameBox));
 
         var deviceAddressBox = new TextBox { AcceptsReturn = false, MaxLength = 512, MinHeight = 44 };
-        deviceAddressBox.Bind(TextBox.TextProperty, new Binding("NewDeviceAddress"));
+        deviceAddressBox.Bind(TextBox.TextProperty, new Binding("NewDeviceIpAddress"));
         deviceAddressBox.Bind(TextBox.PlaceholderTextProperty, Res("IpAddressPlaceholder"));
         editorPanel.Children.Add(Labeled("DeviceIpAddress", deviceAddressBox));
 
         var groupCombo = new ComboBox
         {
             HorizontalAlignment = HorizontalAlignment.Stretch,
-            ItemTemplate = new FuncDataTemplate<LightControlViewModel.DeviceGroupItem>((_, _) => BuildDeviceGroupOptionItem()),
+            ItemTemplate = new FuncDataTemplate<LightControlViewModel.DeviceGroupItem>((_, _) => BuildItemDisplayNameText()),
         };
-        groupCombo.Bind(ItemsControl.ItemsSourceProperty, new Binding("DeviceGroupOptions"));
-        groupCombo.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedDeviceGroup"));
+        groupCombo.Bind(ItemsControl.ItemsSourceProperty, new Binding("AvailableDeviceGroups"));
+        groupCombo.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("NewDeviceGroup"));
         editorPanel.Children.Add(Labeled("LightGroups", groupCombo));
 
         var iconCombo = new ComboBox
         {
             HorizontalAlignment = HorizontalAlignment.Stretch,
             MinHeight = 44,
-            ItemTemplate = new FuncDataTemplate<LightControlViewModel.DeviceIconItem>((_, _) => BuildDeviceIconItem()),
+            ItemTemplate = new FuncDataTemplate<LightControlViewModel.DeviceIconItem>((_, _) => BuildItemDisplayNameText()),
         };
-        iconCombo.Bind(ItemsControl.ItemsSourceProperty, new Binding("DeviceIcons"));
-        iconCombo.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedDeviceIcon"));
+        iconCombo.Bind(ItemsControl.ItemsSourceProperty, new Binding("AvailableDeviceIcons"));
+        iconCombo.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("NewDeviceIcon"));
         editorPanel.Children.Add(Labeled("SmartDevices_Icon", iconCombo));
 
         var authCheck = new CheckBox { MinHeight = 44 };
         authCheck.Bind(ContentControl.ContentProperty, Res("SmartDevices_Authentication"));
-        authCheck.Bind(ToggleButton.IsCheckedProperty, new Binding("UseAuthentication"));
+        authCheck.Bind(ToggleButton.IsCheckedProperty, new Binding("NewDeviceRequiresAuthentication"));
         editorPanel.Children.Add(authCheck);
 
         var authPanel = new StackPanel { Spacing = 8 };
-        authPanel.Bind(Visual.IsVisibleProperty, new Binding("UseAuthentication"));
+        authPanel.Bind(Visual.IsVisibleProperty, new Binding("NewDeviceRequiresAuthentication"));
 
         var userNameBox = new TextBox { MaxLength = 256, MinHeight = 44 };
         userNameBox.Bind(TextBox.TextProperty, new Binding("NewDeviceUserName"));
@@ -318,14 +318,14 @@ public partial class LightControlPanel : UserControl
             ColumnDefinitions = new ColumnDefinitions("*,8,*"),
             Margin = new Thickness(0, 4, 0, 0),
         };
-        var saveDeviceButton = ActionButton("SaveDeviceCommand");
+        var saveDeviceButton = ActionButton("AddDeviceCommand");
         Grid.SetColumn(saveDeviceButton, 0);
         saveDeviceButton.Bind(ContentControl.ContentProperty, Res("Save"));
         saveDeviceButton.MinHeight = 44;
         saveDeviceButton.HorizontalAlignment = HorizontalAlignment.Stretch;
         saveDeviceButton.HorizontalContentAlignment = HorizontalAlignment.Center;
         editorButtons.Children.Add(saveDeviceButton);
-        var cancelDeviceButton = ActionButton("CancelDeviceCommand");
+        var cancelDeviceButton = ActionButton("CancelAddDeviceCommand");
         Grid.SetColumn(cancelDeviceButton, 2);
         cancelDeviceButton.Bind(ContentControl.ContentProperty, Res("Cancel"));
         cancelDeviceButton.MinHeight = 44;
@@ -336,7 +336,7 @@ public partial class LightControlPanel : UserControl
 
         var deviceList = new ItemsControl
         {
-            ItemTemplate = new FuncDataTemplate<LightDevice>((_, _) => BuildDeviceItem()),
+            ItemTemplate = new FuncDataTemplate<LightDevice>((_, _) => BuildLightCard()),
         };
         deviceList.Bind(ItemsControl.ItemsSourceProperty, new Binding("Devices"));
         devicesPanel.Children.Add(deviceList);
@@ -404,7 +404,7 @@ public partial class LightControlPanel : UserControl
     {
         if (DataContext is not LightControlViewModel vm)
             return;
-        if (vm.Root.Selection.SelectedItem is not LightDevice device)
+        if (vm.SelectedDevice is not LightDevice device)
             return;
 
         vm.SyncExpressFromEngine_Selected(device);

@@ -53,7 +53,7 @@ public partial class LightControlPanel : UserControl
         selectButton.Bind(ContentControl.ContentProperty, selectButton.GetResourceObservable("SmartDevices_DiscoverySelect"));
         // The row's own DataContext is the device, so the command is looked up on the nearest
         // ItemsControl's DataContext, the panel's view model.
-        selectButton.Bind(Button.CommandProperty, new Binding("DataContext." + nameof(LightControlViewModel.SelectDiscoveredDeviceCommand))
+        selectButton.Bind(Button.CommandProperty, new Binding("DataContext." + nameof(LightControlViewModel.UseDiscoveredDeviceCommand))
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
             {

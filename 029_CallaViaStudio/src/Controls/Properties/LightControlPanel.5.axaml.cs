@@ -12,6 +12,7 @@ using Avalonia.Media;
 using Material.Icons;
 using Material.Icons.Avalonia;
 using global::CallaVia.Studio.ViewModels;
+using CallaVia.Studio.Services.LightControl;
 
 namespace CallaVia.Studio.Controls.Properties;
 
@@ -38,14 +39,14 @@ public partial class LightControlPanel : UserControl
 
         var nameText = new TextBlock();
         header.Children.Add(nameText);
-        nameText.Bind(TextBlock.TextProperty, new Binding(nameof(LightControlViewModel.Name)));
+        nameText.Bind(TextBlock.TextProperty, new Binding(nameof(LightDevice.Name)));
         nameText.FontWeight = FontWeight.Medium;
         nameText.FontSize = 12;
         nameText.TextWrapping = TextWrapping.Wrap;
 
         var subTypeText = new TextBlock();
         header.Children.Add(subTypeText);
-        subTypeText.Bind(TextBlock.TextProperty, new Binding(nameof(LightControlViewModel.SubTypeText)));
+        subTypeText.Bind(TextBlock.TextProperty, new Binding(nameof(LightDevice.IpAddress)));
         subTypeText.FontSize = 10;
         subTypeText.Bind(TextBlock.ForegroundProperty, subTypeText.GetResourceObservable("MutedColor"));
         subTypeText.Bind(TextBlock.FontFamilyProperty, subTypeText.GetResourceObservable("MonospaceFontFamily"));
@@ -69,7 +70,7 @@ public partial class LightControlPanel : UserControl
         // Tag carries the card's own item, so the selection handler can tell which light the combo
         // belongs to.
         groupCombo.Bind(Control.TagProperty, new Binding());
-        groupCombo.Bind(ItemsControl.ItemsSourceProperty, AncestorBinding(nameof(LightControlViewModel.DeviceGroupMenuItems)));
+        groupCombo.Bind(ItemsControl.ItemsSourceProperty, AncestorBinding(nameof(LightControlViewModel.AvailableDeviceGroups)));
         // Direct and Bubble routing catches the event whether it is raised on the combo itself or
         // bubbles up from inside it.
         groupCombo.AddHandler(SelectingItemsControl.SelectionChangedEvent, OnRoleComboSelectionChanged, RoutingStrategies.Direct | RoutingStrategies.Bubble);
@@ -82,13 +83,13 @@ public partial class LightControlPanel : UserControl
         };
         // The converter receives the item's group key, the list of groups and the display-name
         // path; each changing input re-runs the converter.
-        selection.Bindings.Add(new Binding(nameof(LightControlViewModel.DeviceGroupItem.GroupKey)));
-        selection.Bindings.Add(AncestorBinding(nameof(LightControlViewModel.DeviceGroupMenuItems)));
+        selection.Bindings.Add(new Binding(nameof(LightDevice.GroupId)));
+        selection.Bindings.Add(AncestorBinding(nameof(LightControlViewModel.AvailableDeviceGroups)));
         // This path points into the collection, so changes to the group names also refresh the
         // selected item.
-        selection.Bindings.Add(AncestorBinding(nameof(LightControlViewModel.DeviceGroupMenuItems) + "." + nameof(LightControlViewModel.DeviceGroupItem.DisplayName)));
+        selection.Bindings.Add(AncestorBinding(nameof(LightControlViewModel.AvailableDeviceGroups) + "." + nameof(LightControlViewModel.DeviceGroupItem.DisplayName)));
         groupCombo.Bind(SelectingItemsControl.SelectedItemProperty, selection);
-        groupCombo.ItemTemplate = new FuncDataTemplate<LightControlViewModel.DeviceGroupItem>((_, _) => BuildDeviceGroupItem());
+        groupCombo.ItemTemplate = new FuncDataTemplate<LightControlViewModel.DeviceGroupItem>((_, _) => BuildItemDisplayNameText());
 
         var editButton = new Button();
         grid.Children.Add(editButton);
@@ -111,8 +112,8 @@ public partial class LightControlPanel : UserControl
         Grid.SetColumn(powerButton, 2);
         // OneWay means the checked state only follows IsSwitchOn; clicking does not write it back,
         // so the shown state changes only when the view model reports it.
-        powerButton.Bind(ToggleButton.IsCheckedProperty, new Binding(nameof(LightControlViewModel.IsSwitchOn)) { Mode = BindingMode.OneWay });
-        powerButton.Bind(Button.CommandProperty, AncestorBinding(nameof(LightControlViewModel.TogglePowerCommand)));
+        powerButton.Bind(ToggleButton.IsCheckedProperty, new Binding(nameof(LightDevice.IsOnState)) { Mode = BindingMode.OneWay });
+        powerButton.Bind(Button.CommandProperty, AncestorBinding(nameof(LightControlViewModel.ToggleCommand)));
         powerButton.Bind(Button.CommandParameterProperty, new Binding());
         powerButton.ClickMode = ClickMode.Press;
         // This handler runs alongside the bound command on the same click.
