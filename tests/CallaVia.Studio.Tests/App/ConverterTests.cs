@@ -3,7 +3,11 @@ using Avalonia.Controls.Documents;
 using Avalonia.Data;
 using Avalonia.Headless.XUnit;
 using Avalonia.Media;
+using Avalonia.Input;
 using CallaVia.Studio.Converters;
+using CallaVia.Studio.Models;
+using CallaVia.Studio.Services;
+using CallaVia.Studio.ViewModels;
 using Xunit;
 
 namespace CallaVia.Studio.Tests.App;
@@ -78,5 +82,24 @@ public class ConverterTests
 
         Assert.True(selectedSize > otherSize);
         Assert.Equal(new Avalonia.CornerRadius(selectedSize / 2), radius.Convert(selected, typeof(Avalonia.CornerRadius), null, CultureInfo.InvariantCulture));
+    }
+
+    [Fact]
+    public void HasConflictsConverterShowsTheWarningOnlyWhenTwoActionsShareAChord()
+    {
+        var service = new KeyBindingService();
+        var converter = new HasConflictsConverter();
+        var clean = new KeyBindingsSettingsViewModel(service, new AppSettings());
+        var before = (bool)converter.Convert(clean.Bindings, typeof(bool), null, CultureInfo.InvariantCulture)!;
+
+        var taken = service.GetAllBindings().First(binding => binding.InputType == InputType.Keyboard && binding.Key != Key.None);
+        var other = Enum.GetValues<KeyBindingAction>().First(action =>
+            action != taken.Action && action != KeyBindingAction.ToggleTeleprompter);
+        service.RegisterBinding(new CallaVia.Studio.Models.KeyBinding(other, taken.Key, taken.Modifiers));
+        var conflicted = new KeyBindingsSettingsViewModel(service, new AppSettings());
+
+        Assert.Equal(clean.Bindings.Any(binding => binding.HasConflict), before);
+        Assert.True((bool)converter.Convert(conflicted.Bindings, typeof(bool), null, CultureInfo.InvariantCulture)!);
+        Assert.False((bool)converter.Convert(null, typeof(bool), null, CultureInfo.InvariantCulture)!);
     }
 }

@@ -90,4 +90,37 @@ public class RichTextEditingTests
         Assert.Equal(1, history.UndoCount);
         Assert.Equal("Two2", ((TextProperties)second.Properties).Text);
     }
+
+    [Fact]
+    public async Task CopiedSelectionPastesBackWithItsFormattingAndLists()
+    {
+        var properties = new TextProperties();
+        properties.SetRuns([new TextRun("Bold", Bold: true), new TextRun(" plain\nsecond")]);
+        properties.SetParagraphListType(0, properties.Text.Length, 1);
+
+        using var data = RichTextClipboardTransfer.Create(properties, 0, properties.Text.Length);
+        var content = await RichTextClipboardTransfer.ReadAsync(data);
+
+        Assert.NotNull(content);
+        Assert.Equal("Bold plain\nsecond", content.Text);
+        Assert.Null(content.Warning);
+        Assert.Equal(700, content.Runs![0].FontWeight);
+        Assert.Equal([1, 1], content.ParagraphListTypes);
+    }
+
+    [Fact]
+    public async Task UnreadableRichPayloadFallsBackToPlainTextWithAWarning()
+    {
+        var item = new Avalonia.Input.DataTransferItem();
+        item.Set(RichTextClipboardTransfer.RichTextFormat, "{not json"u8.ToArray());
+        item.SetText("plain");
+        using var data = new Avalonia.Input.DataTransfer();
+        data.Add(item);
+
+        var content = await RichTextClipboardTransfer.ReadAsync(data);
+
+        Assert.Equal("plain", content!.Text);
+        Assert.Null(content.Runs);
+        Assert.NotNull(content.Warning);
+    }
 }
