@@ -1,7 +1,11 @@
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Controls.Primitives;
 using Avalonia.Input;
+using Avalonia.VisualTree;
+using CallaVia.Studio.Services;
+using CallaVia.Studio.Services.LightControl;
 using CallaVia.Studio.Controls.Properties;
 using CallaVia.Studio.ViewModels;
 using Xunit;
@@ -66,5 +70,34 @@ public class PropertyPanelTests
 
         Assert.Equal(600, vm.StreamingHeight);
         Assert.Equal(width, vm.StreamingWidth);
+    }
+
+    private sealed class RecordingLights : ILightControlService
+    {
+        public List<(string Address, bool On)> Calls { get; } = [];
+        public Task<bool> TurnOnAsync(LightDevice device, CancellationToken cancellationToken = default) { Calls.Add((device.IpAddress, true)); return Task.FromResult(true); }
+        public Task<bool> TurnOffAsync(LightDevice device, CancellationToken cancellationToken = default) { Calls.Add((device.IpAddress, false)); return Task.FromResult(true); }
+        public Task<bool?> GetStateAsync(LightDevice device) => Task.FromResult<bool?>(null);
+    }
+
+    [AvaloniaFact]
+    public void LightPanelListsSavedDevicesAndItsPowerButtonSwitchesTheLight()
+    {
+        var lights = new RecordingLights();
+        var settings = new AppSettings { LightDevices = [new LightDevice("Key light", "127.0.0.1")] };
+        var vm = new LightControlViewModel(settings, lights);
+        var panel = new LightControlPanel { DataContext = vm };
+        var window = new Window { Content = panel };
+        window.Show();
+
+        var texts = panel.GetVisualDescendants().OfType<TextBlock>().Select(text => text.Text).ToList();
+        Assert.Contains("Key light", texts);
+        Assert.Contains("127.0.0.1", texts);
+
+        var power = panel.GetVisualDescendants().OfType<ToggleButton>().Single(toggle => toggle.CommandParameter is LightDevice);
+        power.Command!.Execute(power.CommandParameter);
+
+        Assert.Equal([("127.0.0.1", true)], lights.Calls);
+        Assert.True(vm.Devices[0].IsOn);
     }
 }
