@@ -5,6 +5,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Input;
+using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
@@ -214,7 +215,8 @@ public partial class ElementsLayersPanel : UserControl
 
     private async void CopyRow(ElementLayerRowViewModel row)
     {
-        if (ViewModel is { } vm) await vm.Copy(row);
+        if (ViewModel is { } vm && TopLevel.GetTopLevel(this)?.Clipboard is { } clipboard)
+            await vm.CopyAsync(row, text => clipboard.SetTextAsync(text));
     }
 
     /// <summary>Rename flyout anchored to the group row; opening a new one closes the previous one.</summary>
