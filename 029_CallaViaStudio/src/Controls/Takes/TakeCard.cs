@@ -45,7 +45,7 @@ public sealed class TakeCard : UserControl
         actions.Children.Add(Action(MaterialIconKind.Check, (takes, take) => takes.Accept(take)));
         var reject = Action(MaterialIconKind.Close, (takes, take) => takes.Reject(take));
         reject.Bind(IsEnabledProperty, new Binding(nameof(RecordedTakeItem.CanReject)));
-        reject[!ToolTip.TipProperty] = reject.GetResourceObservable("TakesReject").ToBinding();
+        reject.Bind(ToolTip.TipProperty, reject.GetResourceObservable("TakesReject"));
         actions.Children.Add(reject);
 
         var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto"), ColumnSpacing = 8, Margin = new Thickness(4) };
