@@ -12,7 +12,12 @@ public sealed class RecordedTakesViewModel : BaseViewModel
     internal const string RejectedFolderName = "Rejected";
     private RecordedTakeItem? _selectedTake;
 
+    public RecordedTakesViewModel(Services.AppSettings? settings = null) => Subtitles = new(settings);
+
     public ObservableCollection<RecordedTakeItem> Takes { get; } = [];
+
+    /// <summary>The recognition model that the workspace's subtitle jobs use.</summary>
+    public TakeSubtitleModelsViewModel Subtitles { get; }
 
     public RecordedTakeItem? SelectedTake
     {

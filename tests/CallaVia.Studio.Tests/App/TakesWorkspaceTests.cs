@@ -4,6 +4,7 @@ using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using CallaVia.Studio.Controls.Takes;
+using CallaVia.Studio.Services;
 using CallaVia.Studio.ViewModels;
 using Xunit;
 
@@ -55,6 +56,26 @@ public class TakesWorkspaceTests
 
         Assert.Empty(takes.Takes);
         Assert.True(File.Exists(Path.Combine(folder, "Rejected", "take.mp4")));
+        await workspace.DisposeAsync();
+    }
+
+    [AvaloniaFact]
+    public async Task ChoosingAModelInTheWorkspaceWritesTheSubtitleSettings()
+    {
+        var settings = new AppSettings();
+        var takes = new RecordedTakesViewModel(settings);
+        var workspace = new TakesWorkspace();
+        workspace.Bind(takes);
+        var window = new Window { Content = workspace };
+        window.Show();
+        Dispatcher.UIThread.RunJobs();
+
+        var selector = workspace.FindControl<ComboBox>("TakeSubtitleModelSelector")!;
+        var other = takes.Subtitles.Models.First(model => model.Id != settings.SubtitleSettings.ModelId);
+        selector.SelectedItem = other;
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.Equal(other.Id, settings.SubtitleSettings.ModelId);
         await workspace.DisposeAsync();
     }
 }

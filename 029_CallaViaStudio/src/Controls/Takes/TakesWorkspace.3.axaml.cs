@@ -44,16 +44,16 @@ public partial class TakesWorkspace : UserControl, IAsyncDisposable
             // Plain Binding paths like this one resolve against the inherited DataContext, not
             // through ViewModelBinding, so they depend on what DataContext the workspace hands
             // down.
-            status.Bind(TextBlock.TextProperty, new Binding("SubtitlesStatusText"));
+            status.Bind(TextBlock.TextProperty, new Binding("SubtitleStatusText"));
             status.Classes.Add("action-description");
-            status.Bind(Visual.IsVisibleProperty, new Binding("HasSubtitlesStatus"));
+            status.Bind(Visual.IsVisibleProperty, new Binding("HasSubtitleStatus"));
             sectionContent.Children.Add(status);
 
             // Model picker + create
             var modelPanel = new StackPanel { Spacing = 6 };
             // Disabling the panel also disables the picker and the create button inside it,
             // whatever their own IsEnabled bindings say.
-            modelPanel.Bind(InputElement.IsEnabledProperty, new Binding("CanSelectSubtitleModel"));
+            modelPanel.Bind(InputElement.IsEnabledProperty, new Binding("IsGenerateSubtitlesEnabled"));
 
             var modelLabel = new TextBlock();
             BindResource(modelLabel, TextBlock.TextProperty, "Subtitles_ModelLabel");
@@ -90,7 +90,7 @@ public partial class TakesWorkspace : UserControl, IAsyncDisposable
             modelPanel.Children.Add(modelRequired);
 
             var createButton = RowAction("CreateSubtitlesButton", nameScope, "Primary");
-            createButton.Bind(ContentControl.ContentProperty, new Binding("CreateSubtitlesLabel"));
+            createButton.Bind(ContentControl.ContentProperty, new Binding("SubtitleActionText"));
             createButton.Click += owner.OnCreateSubtitlesClick;
             createButton.Bind(InputElement.IsEnabledProperty, ViewModelBinding("HasSelectedModel"));
             modelPanel.Children.Add(createButton);
@@ -106,9 +106,9 @@ public partial class TakesWorkspace : UserControl, IAsyncDisposable
             // Style classes are case-sensitive, so "ghost" matches only a selector written in
             // lower case, unlike "Primary" and "Outline".
             var attachButton = RowAction("AttachSoftSubsButton", nameScope, "ghost");
-            attachButton.Bind(ContentControl.ContentProperty, new Binding("AttachSoftSubsLabel"));
+            attachButton.Bind(ContentControl.ContentProperty, new Binding("SoftSubsActionText"));
             attachButton.Click += owner.OnAttachSoftSubsClick;
-            attachButton.Bind(InputElement.IsEnabledProperty, new Binding("CanAttachSoftSubs"));
+            attachButton.Bind(InputElement.IsEnabledProperty, new Binding("IsAttachSoftSubsEnabled"));
             sectionContent.Children.Add(attachButton);
 
             root.Children.Add(section);
