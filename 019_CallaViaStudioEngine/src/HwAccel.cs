@@ -7,7 +7,9 @@ public enum VideoCodec
     H264,
     Hevc,
     Av1,
-    H265 = Hevc
+    H264Nvenc,
+    HevcNvenc,
+    H265 = Hevc,
 }
 
 /// <summary>
@@ -106,6 +108,11 @@ public enum RecordingQualityPreset
     HighQuality,
     Balanced,
     Compact,
+    Fast,
+    Best,
+    UltraFast,
+    Quality,
+    Speed,
     High = HighQuality,
     Normal = Balanced,
     /// <summary>The output graph's quality levels.</summary>

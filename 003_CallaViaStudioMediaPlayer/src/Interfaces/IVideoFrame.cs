@@ -66,6 +66,15 @@ public enum D3D11BiPlanarPlaneViewFallbackReason
     TextureGeometryInvalid = 31,
     ArrayTextureReferenceUnavailable = 32,
     ViewPoolUnavailable = 33,
+    MissingStorageOrTargetBind = 34,
+    DecoderSurfaceAlias = 35,
+    ActiveResourceAlreadyHasSrv = 36,
+    ActiveResourceAlreadyHasRtv = 37,
+    ActiveResourceAlreadyHasUav = 38,
+    SharedSurfaceSlotAlreadyHasBinding = 39,
+    DriverReadbackCapabilityUnsupported = 40,
+    DeviceEpochMismatch = 41,
+    RenderCompatibilityRequested = 42,
 }
 
 /// <summary>

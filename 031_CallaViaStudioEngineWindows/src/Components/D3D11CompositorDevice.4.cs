@@ -53,7 +53,7 @@ public sealed partial class D3D11CompositorDevice : IDisposable
             try
             {
                 MappedSubresource mapped = _context.Map(entry.Texture, 0, MapMode.WriteDiscard);
-                try { source.CopyTo(mapped.DataPointer, mapped.RowPitch); }
+                try { source.CopyTo(mapped.DataPointer, (int)mapped.RowPitch); }
                 finally { _context.Unmap(entry.Texture, 0); }
             }
             catch
@@ -116,8 +116,8 @@ public sealed partial class D3D11CompositorDevice : IDisposable
         ID3D11Device device = _device;
         Texture2DDescription textureDescription = new Texture2DDescription
         {
-            Width = width,
-            Height = height,
+            Width = (uint)width,
+            Height = (uint)height,
             MipLevels = 1,
             ArraySize = 1,
             Format = Format.B8G8R8A8_UNorm,
@@ -241,11 +241,11 @@ public sealed partial class D3D11CompositorDevice : IDisposable
             if (victimKind < 0 || oldest >= _frameStamp - 1) break;
             bool evicted = victimKind switch
             {
-                0 => _sourceTextureCache.Remove(victimSrv, out CachedSourceTexture cachedTexture) && Evict(cachedTexture.SizeBytes, cachedTexture),
-                1 => _bgraCopyCache.Remove(victim, out BgraCopyEntry copy) && Evict(copy.SizeBytes, copy),
-                2 => _nv12SourceCache.Remove(victim, out CachedNv12Textures nv) && Evict(nv.SizeBytes, nv),
-                3 => _bgraDirectSrvCache.Remove(victim, out BgraDirectSrvEntry direct) && Evict(direct.SizeBytes, direct),
-                4 => _uyvySourceCache.Remove(victim, out CachedUyvyTexture uyvy) && Evict(uyvy.SizeBytes, uyvy),
+                0 => _sourceTextureCache.Remove(victimSrv, out CachedSourceTexture cachedTexture) && ReleaseEvictedSource(cachedTexture.SizeBytes, cachedTexture),
+                1 => _bgraCopyCache.Remove(victim, out BgraCopyEntry copy) && ReleaseEvictedSource(copy.SizeBytes, copy),
+                2 => _nv12SourceCache.Remove(victim, out CachedNv12Textures nv) && ReleaseEvictedSource(nv.SizeBytes, nv),
+                3 => _bgraDirectSrvCache.Remove(victim, out BgraDirectSrvEntry direct) && ReleaseEvictedSource(direct.SizeBytes, direct),
+                4 => _uyvySourceCache.Remove(victim, out CachedUyvyTexture uyvy) && ReleaseEvictedSource(uyvy.SizeBytes, uyvy),
                 _ => false,
             };
             // Stops if the chosen key was already gone. Without this the loop could spin forever
@@ -311,7 +311,7 @@ public sealed partial class D3D11CompositorDevice : IDisposable
         MappedSubresource mapped = _context.Map(_staging, 0, MapMode.Read);
         try
         {
-            int pitch = mapped.RowPitch;
+            int pitch = (int)mapped.RowPitch;
             // Row pitch may be padded past width*4, so padded rows are copied one at a time. A
             // tight pitch allows a single block copy.
             if (pitch == rowBytes)
@@ -432,7 +432,7 @@ public sealed partial class D3D11CompositorDevice : IDisposable
     {
         return device.CreateTexture2D(new Texture2DDescription
         {
-            Width = width, Height = height, MipLevels = 1, ArraySize = 1,
+            Width = (uint)width, Height = (uint)height, MipLevels = 1, ArraySize = 1,
             Format = format, SampleDescription = new SampleDescription(1, 0),
             Usage = ResourceUsage.Staging, CPUAccessFlags = CpuAccessFlags.Read
         });
@@ -578,7 +578,7 @@ public sealed partial class D3D11CompositorDevice : IDisposable
         // read through a linear UNorm view without extra conversion.
         entry.RgbTexture = device.CreateTexture2D(new Texture2DDescription
         {
-            Width = transform.Width, Height = transform.Height, MipLevels = 1, ArraySize = 1,
+            Width = (uint)transform.Width, Height = (uint)transform.Height, MipLevels = 1, ArraySize = 1,
             Format = Format.B8G8R8A8_Typeless,
             SampleDescription = new SampleDescription(1, 0), Usage = ResourceUsage.Default,
             BindFlags = BindFlags.RenderTarget | BindFlags.ShaderResource
@@ -597,7 +597,7 @@ public sealed partial class D3D11CompositorDevice : IDisposable
         });
         entry.YTexture = device.CreateTexture2D(new Texture2DDescription
         {
-            Width = transform.Width, Height = transform.Height, MipLevels = 1, ArraySize = 1,
+            Width = (uint)transform.Width, Height = (uint)transform.Height, MipLevels = 1, ArraySize = 1,
             Format = Format.R8_UNorm, SampleDescription = new SampleDescription(1, 0),
             Usage = ResourceUsage.Default, BindFlags = BindFlags.UnorderedAccess | BindFlags.ShaderResource
         });
@@ -607,7 +607,7 @@ public sealed partial class D3D11CompositorDevice : IDisposable
         // division.
         entry.UvTexture = device.CreateTexture2D(new Texture2DDescription
         {
-            Width = transform.Width / 2, Height = transform.Height / 2, MipLevels = 1, ArraySize = 1,
+            Width = (uint)(transform.Width / 2), Height = (uint)(transform.Height / 2), MipLevels = 1, ArraySize = 1,
             Format = Format.R8G8_UNorm, SampleDescription = new SampleDescription(1, 0),
             Usage = ResourceUsage.Default, BindFlags = BindFlags.UnorderedAccess | BindFlags.ShaderResource
         });

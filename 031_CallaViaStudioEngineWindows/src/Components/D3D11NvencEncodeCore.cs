@@ -4,6 +4,8 @@ using System.Runtime.InteropServices;
 using FFmpeg.AutoGen;
 using Vortice.Direct3D11;
 using Vortice.DXGI;
+using ID3D11DeviceContext = Vortice.Direct3D11.ID3D11DeviceContext;
+using ID3D11Texture2D = Vortice.Direct3D11.ID3D11Texture2D;
 using CallaVia.Studio.Core.Media;
 using static CallaVia.Studio.Core.Media.VideoSurfaceDescriptor;
 using CallaVia.Studio.Engine.Diagnostics;
@@ -241,6 +243,16 @@ public sealed unsafe partial class D3D11NvencEncodeCore : IDisposable
         {
             _hdrColor.Apply(frame);
         }
+    }
+
+    /// <summary>Copies a shared surface into FFmpeg's hardware frame texture on the encoder context.</summary>
+    private static void CopyNativeResource(ID3D11DeviceContext? context, nint nativeTexture, ID3D11Texture2D source)
+    {
+        ArgumentNullException.ThrowIfNull(context);
+        // The wrapper releases what it holds, so it takes its own reference on FFmpeg's texture.
+        Marshal.AddRef(nativeTexture);
+        using var destination = new ID3D11Resource(nativeTexture);
+        context.CopyResource(destination, source);
     }
 
     private void ValidateTextureStorage(ID3D11Texture2D texture)
@@ -588,8 +600,8 @@ public sealed unsafe partial class D3D11NvencEncodeCore : IDisposable
             _frameRate,
             checked((long)_width * _height * _frameRate),
             "FFmpeg D3D11 hardware context",
-            rawHResult: rawHResult,
-            deviceRemovedReasonHResult: deviceRemovedReasonHResult);
+            RawHResult: rawHResult,
+            DeviceRemovedReasonHResult: deviceRemovedReasonHResult);
     }
 
     /// <summary>
@@ -980,7 +992,7 @@ public sealed unsafe partial class D3D11NvencEncodeCore : IDisposable
             SendFrameToEncoder(frame);
             return EncoderFrameAdmissionResult.Accepted(
                 EncoderFailureOperation.None,
-                freshSourceFrame: true);
+                surfaceProgress: true);
         }
         // Checked again here because RepeatLastCpuProgramFrame also enters this path with its own
         // PTS.
@@ -1011,7 +1023,7 @@ public sealed unsafe partial class D3D11NvencEncodeCore : IDisposable
         _hasSubmittedCpuProgramFrame = true;
         return EncoderFrameAdmissionResult.Accepted(
             EncoderFailureOperation.None,
-            freshSourceFrame: true);
+            surfaceProgress: true);
     }
 
     /// <summary>
@@ -1050,7 +1062,7 @@ public sealed unsafe partial class D3D11NvencEncodeCore : IDisposable
         Interlocked.Increment(ref _lifetimeDuplicateFrameCount);
         return EncoderFrameAdmissionResult.Accepted(
             EncoderFailureOperation.None,
-            freshSourceFrame: false);
+            surfaceProgress: false);
     }
 
     private void ResetCpuProgramSubmissionState(bool encoderFlushed)
@@ -1137,7 +1149,7 @@ public sealed unsafe partial class D3D11NvencEncodeCore : IDisposable
         sharedSurfaceOwnershipConsumed = true;
         var submissionResult = EncoderFrameAdmissionResult.Accepted(
             EncoderFailureOperation.None,
-            freshSourceFrame: true);
+            surfaceProgress: true);
         try
         {
             // Lease ownership moves to the encoder only after the mutex is held. If the transfer
@@ -1265,7 +1277,7 @@ public sealed unsafe partial class D3D11NvencEncodeCore : IDisposable
         _hasSubmittedGpuFrame = true;
         return EncoderFrameAdmissionResult.Accepted(
             EncoderFailureOperation.None,
-            freshSourceFrame: true);
+            surfaceProgress: true);
     }
 
     internal static long ValidateGpuPresentationPts(
@@ -1347,7 +1359,7 @@ public sealed unsafe partial class D3D11NvencEncodeCore : IDisposable
         Interlocked.Increment(ref _lifetimeDuplicateFrameCount);
         return EncoderFrameAdmissionResult.Accepted(
             EncoderFailureOperation.None,
-            freshSourceFrame: false);
+            surfaceProgress: false);
     }
 
     private EncoderFrameAdmissionResult DuplicateLastFrameOnStall(

@@ -8,13 +8,11 @@ using CallaVia.Studio.Core;
 using CallaVia.Studio.Core.Diagnostics;
 using CallaVia.Studio.Engine;
 using CallaVia.Studio.Engine.Diagnostics;
-using CallaVia.Studio.Core.Video;
 using CallaVia.Studio.Engine.FFmpeg;
 using CallaVia.Studio.Engine.FFmpeg.Output;
 using CallaVia.Studio.Engine.Interfaces;
 using CallaVia.Studio.Engine.Output;
-using CallaVia.Studio.Engine.WinUI.Rendering;
-using RecordingEncodeCore = CallaVia.Studio.Engine.Windows.Components.Platform.D3D11NvencEncodeCore;
+using RecordingEncodeCore = CallaVia.Studio.Engine.Windows.Components.D3D11NvencEncodeCore;
 using System.Diagnostics.CodeAnalysis;
 using System.Runtime.ExceptionServices;
 
@@ -51,7 +49,7 @@ public unsafe partial class AvcodecRecordingOutput : IRecordingOutput, ISubtitle
     private long _cloneFailures;
     private long _muxEpochCount;
     private long _successfulMuxVideoPackets;
-    private RecordingOutputArtifact? _recordingArtifact;
+    private RetainedOutputArtifact? _recordingArtifact;
     private RetainedFileAvioContext? _retainedOutputAvio;
 
     // Terminal failure state
@@ -350,7 +348,7 @@ public unsafe partial class AvcodecRecordingOutput : IRecordingOutput, ISubtitle
         observation = default;
         if (encoder is null)
             return false;
-        return encoder.TryGetPairedStartObservation(ref observation);
+        return encoder.TryGetPairedStartObservation(out observation);
     }
 
     public AvcodecRecordingOutput()
@@ -1481,7 +1479,7 @@ public unsafe partial class AvcodecRecordingOutput : IRecordingOutput, ISubtitle
         {
             long token = _programReservation.Open(
                 ArrayPool<byte>.Shared,
-                inputLength: expectedLength,
+                length: expectedLength,
                 isNv12: isNv12,
                 captureTimestampNs: captureTimestampNs,
                 presentation: presentation,
@@ -1584,7 +1582,7 @@ public unsafe partial class AvcodecRecordingOutput : IRecordingOutput, ISubtitle
         Interlocked.Exchange(ref _videoEncodeWorkSamples, 0);
         // The depth is capped at 10 frames. Producers are refused instead of queuing without limit
         // when encoding falls behind.
-        _videoEncodeQueue = new BoundedVideoFrameQueue(maxDepth: 10);
+        _videoEncodeQueue = new BoundedVideoFrameQueue(capacity: 10);
         var runtimeMetrics = Volatile.Read(ref _runtimeMetrics);
         if (runtimeMetrics != null)
         {
@@ -2733,14 +2731,14 @@ public unsafe partial class AvcodecRecordingOutput : IRecordingOutput, ISubtitle
         long requiredRate = checked((long)_width * _height * _frameRate);
         return new GpuOutputCapabilityException(
             new GpuOutputCapabilityDiagnostic(
-                Stream: "Recording",
+                OutputKind: "Recording",
                 Stage: GpuOutputTransactionStage.Start,
                 Capability: GpuOutputCapability.HardwareVideoEncoder,
-                RequestedWidth: _width,
-                RequestedHeight: _height,
-                RequestedFps: _frameRate,
-                RequiredResourceRate: requiredRate,
-                EncoderId: encoderName,
+                Width: _width,
+                Height: _height,
+                Fps: _frameRate,
+                PixelRate: requiredRate,
+                EncoderBackend: encoderName,
                 FfmpegErrorCode: ffmpegErrorCode),
             detail);
     }
@@ -2835,7 +2833,7 @@ public unsafe partial class AvcodecRecordingOutput : IRecordingOutput, ISubtitle
             if (encoder == null || stream == null || packet == null) continue;
 
             EncodedPacket encoded = default;
-            while (encoder.TryGetPacket(ref encoded))
+            while (encoder.TryGetPacket(out encoded))
             {
             // Audio timestamps arrive in nanoseconds and are rescaled into the stream's time base.
             // Example: 20,000,000 ns in 1/48000 becomes 960.
