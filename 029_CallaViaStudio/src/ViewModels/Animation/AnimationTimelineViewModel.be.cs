@@ -1314,7 +1314,7 @@ public sealed partial class AnimationTimelineViewModel : INotifyPropertyChanged,
         ScheduleChanged?.Invoke(this, EventArgs.Empty);
     }
 
-    public void SelectKeyFrames(IEnumerable<(AnimationTimelineRow Row, int Index)> keys, bool additive)
+    public void SelectKeyFrames(IEnumerable<(AnimationTimelineRow Row, int Index)> keys, bool addToSelection)
     {
         var candidates = keys.Where(item => Rows.Contains(item.Row) && KeyAddressFor(item.Row, item.Index) is not null).ToArray();
         if (candidates.Length > 0)
@@ -1324,7 +1324,7 @@ public sealed partial class AnimationTimelineViewModel : INotifyPropertyChanged,
             _selection.SelectedElements = candidates.Select(item => item.Row.Element).OfType<SceneElement>().Distinct().ToArray();
             ApplySelection();
         }
-        if (!additive) ClearKeyFrameSelection();
+        if (!addToSelection) ClearKeyFrameSelection();
         foreach (var item in candidates) if (KeyAddressFor(item.Row, item.Index) is { } key) _selectedKeys.Add(key);
         if (candidates.Length > 0) SetPrimaryKeyFrame(candidates[^1].Row, candidates[^1].Index);
         Notify(nameof(SelectedKeyFrameCount));
