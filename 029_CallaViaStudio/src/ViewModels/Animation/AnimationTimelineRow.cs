@@ -241,6 +241,21 @@ public sealed class AnimationTimelineRow : INotifyPropertyChanged, IDisposable
         }
     }
 
+    // The label row template binds these names.
+    public double RowHeight => Height;
+    public double IndentWidth => Indent;
+    public bool HasChildren => CanExpand;
+    public bool IsGroup => IsFolderRow;
+    public bool IsElement => IsElementRow;
+    public bool IsAnimation => IsEntryRow;
+    public string Name => Title;
+    /// <summary>Hidden layers are greyed out.</summary>
+    public bool IsMuted => Element is { IsVisible: false };
+    /// <summary>The entry's step number in the scene's play order.</summary>
+    public string PhaseLabel => IsEntryRow ? (Order + 1).ToString(CultureInfo.CurrentCulture) : string.Empty;
+    public string Detail => TriggerLabel;
+    public string BadgeText => EntryCountLabel;
+
     /// <summary>The animation's keyframe curve on this track row (property rows only; else
     /// empty). The snapshot is rebuilt only by <see cref="RefreshKeyFrames"/>.</summary>
     public IReadOnlyList<TimelineKeyFrameSnapshot> KeyFrames { get; private set; } = [];
@@ -305,6 +320,10 @@ public sealed class AnimationTimelineRow : INotifyPropertyChanged, IDisposable
         {
             Notify(nameof(ZIndex));
         }
+        if (!_disposed && e.PropertyName == nameof(SceneElement.IsVisible))
+        {
+            Notify(nameof(IsMuted));
+        }
         if (!_disposed && e.PropertyName == nameof(SceneElement.Name) && _titleResolver is not null)
         {
             // A layer rename changes an element row's label.
@@ -330,7 +349,21 @@ public sealed class AnimationTimelineRow : INotifyPropertyChanged, IDisposable
     /// CallerMemberName fills in the calling property's name, so a bare Notify() inside a setter
     /// raises that property.
     /// </summary>
-    private void Notify([CallerMemberName] string? name = null) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
+    private void Notify([CallerMemberName] string? name = null)
+    {
+        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
+        // The label template's names follow the properties they mirror.
+        var alias = name switch
+        {
+            nameof(Title) => nameof(Name),
+            nameof(TriggerLabel) => nameof(Detail),
+            nameof(CanExpand) => nameof(HasChildren),
+            nameof(Order) => nameof(PhaseLabel),
+            nameof(EntryCountLabel) => nameof(BadgeText),
+            _ => null
+        };
+        if (alias is not null) PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(alias));
+    }
 
     /// <summary>
     /// Detaches this row's subscriptions from the model. Idempotent.
