@@ -38,7 +38,7 @@ public class SlideAndAnimationViewModelTests
             new SceneOperationScopes(manager, recorder, project), new UndoableSceneAnimationOperations(manager));
     }
 
-    private static ProjectViewModel NewProjectViewModel()
+    internal static ProjectViewModel NewProjectViewModel()
     {
         var scenes = new SceneManagementService(new UIElementSerializer(), new UIElementFactory());
         return new ProjectViewModel(
