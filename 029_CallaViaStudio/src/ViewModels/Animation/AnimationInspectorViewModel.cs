@@ -998,7 +998,11 @@ public sealed partial class AnimationInspectorViewModel : INotifyPropertyChanged
     public event PropertyChangedEventHandler? PropertyChanged;
 
     private void Notify([System.Runtime.CompilerServices.CallerMemberName] string? name = null)
-        => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
+    {
+        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
+        foreach (var alias in AliasesOf(name))
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(alias));
+    }
 
     public void Dispose()
     {

@@ -11,6 +11,8 @@ public sealed record AnimationTriggerOption(
     int? ReferenceOrder,
     string Label)
 {
+    public string DisplayName => Label;
+
     /// <summary>
     /// Human-readable summary of the animation's start condition.
     /// </summary>

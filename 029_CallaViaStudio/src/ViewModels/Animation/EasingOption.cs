@@ -21,6 +21,9 @@ public sealed class EasingOption(
     /// </summary>
     public EasingType TypeOrFallback => Type ?? EasingType.EaseInOut;
     public string LocalizedName => LocalizationManager.Instance.Get(LocalizationKey);
+    public string DisplayName => LocalizedName;
+    /// <summary>The curve the option's preview draws.</summary>
+    public EasingType Easing => TypeOrFallback;
 }
 
 /// <summary>
