@@ -10,4 +10,7 @@ public sealed partial class AnimationTimelineViewModel
     {
         if (row.IsFolderRow && row.FolderId is not null) FolderRenameRequested?.Invoke(this, row);
     }
+
+    /// <summary>The toolbar's auto-key toggle binds this name.</summary>
+    public bool IsAutoKeyEnabled { get => AutoKeyEnabled; set => AutoKeyEnabled = value; }
 }

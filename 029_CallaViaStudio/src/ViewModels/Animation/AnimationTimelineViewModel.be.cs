@@ -133,6 +133,7 @@ public sealed partial class AnimationTimelineViewModel : INotifyPropertyChanged,
             // _authoringScene and _authoringEntry are filled in for the next scope.
             if (value && !_playback.IsPlaying) SetAuthoringTime(AuthoringTime);
             Notify();
+            Notify(nameof(IsAutoKeyEnabled));
         }
     }
 
