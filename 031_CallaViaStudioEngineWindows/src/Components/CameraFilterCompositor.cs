@@ -1528,7 +1528,7 @@ public sealed class CameraFilterCompositor : ICameraFilterCompositor, IDisposabl
         // The background is unbound from slot 5 before it is mapped for writing.
         context.PSSetShaderResource(5, null);
         var mapped = context.Map(_backgroundTexture!, 0, MapMode.WriteDiscard, MapFlags.None);
-        try { pixels.CopyStraightTo(mapped.DataPointer, mapped.RowPitch); }
+        try { pixels.CopyStraightTo(mapped.DataPointer, (int)mapped.RowPitch); }
         finally { context.Unmap(_backgroundTexture!, 0); }
         return true;
     }

@@ -328,6 +328,26 @@ internal readonly ref struct D3D11CpuUploadSource
         destinationSurface.Flush();
     }
 
+    /// <summary>
+    /// Like <see cref="CopyTo"/>, then un-premultiplies the mapped rows so they hold straight-alpha
+    /// sRGB BGRA.
+    /// </summary>
+    internal unsafe void CopyStraightTo(nint destination, int destinationStride)
+    {
+        CopyTo(destination, destinationStride);
+        for (var y = 0; y < Height; y++)
+        {
+            var row = new Span<byte>((byte*)destination + (long)y * destinationStride, Width * 4);
+            for (var x = 0; x < row.Length; x += 4)
+            {
+                int a = row[x + 3];
+                if (a is 0 or 255) continue;
+                row[x] = (byte)Math.Min(255, (row[x] * 255 + a / 2) / a);
+                row[x + 1] = (byte)Math.Min(255, (row[x + 1] * 255 + a / 2) / a);
+                row[x + 2] = (byte)Math.Min(255, (row[x + 2] * 255 + a / 2) / a);
+            }
+        }
+    }
 }
 
 internal sealed class D3D11CompositorDeviceTestHooks

@@ -304,7 +304,7 @@ public sealed partial class D3D11CompositorDevice : IDisposable
     /// then skipped.
     /// </summary>
     internal bool BeginElementClip(ElementClipChain clips, in ResolvedSceneItemProperties effective,
-        int baseWidth, int baseHeight, bool groupOpacity, float opacity)
+        float baseWidth, float baseHeight, bool groupOpacity, float opacity)
     {
         if (_device == null || _context == null || _clipCaptureActive || baseWidth <= 0 || baseHeight <= 0)
             return false;

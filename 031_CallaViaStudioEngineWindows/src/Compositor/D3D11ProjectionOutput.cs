@@ -52,6 +52,11 @@ public sealed class D3D11ProjectionOutput : IDisposable, IProjectionBackbufferOp
         _calibration = calibration;
     }
 
+    /// <summary>Backbuffer size, or the window's client size before the first present.</summary>
+    public int Width => _lifecycle?.Width ?? GetClientSize().W;
+
+    public int Height => _lifecycle?.Height ?? GetClientSize().H;
+
     /// <summary>Raised once the GPU resources are released.</summary>
     public Action? OnDisposed { get; set; }
 

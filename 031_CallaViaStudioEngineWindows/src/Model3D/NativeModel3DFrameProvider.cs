@@ -372,7 +372,7 @@ internal sealed class NativeModel3DFrameProvider
             var identity = new FrameLeaseIdentity(
                 token,
                 _generation,
-                FrameLeaseKind.CpuRead,
+                0,
                 _cpuPublicationVersion);
             lease = FrameReadLease.CreateOwned(_cpuFrame, _cpuPublicationVersion, this, identity);
             _activeCpuRead = identity;

@@ -1,8 +1,11 @@
+using System.Diagnostics.CodeAnalysis;
 using FFmpeg.AutoGen;
 using CallaVia.Studio.Domain;
 using CallaVia.Studio.Engine.FFmpeg.Components;
 using CallaVia.Studio.Engine.FFmpeg.Streaming;
 using CallaVia.Studio.Engine.Interfaces;
+using CallaVia.Studio.Engine.Output;
+using CallaVia.Studio.Engine.Windows.Components;
 
 namespace CallaVia.Studio.Engine.Windows.Output;
 
@@ -74,6 +77,44 @@ public unsafe class AvcodecStreamingOutput : StreamingOutputBase
 
     public override bool TryWriteNv12Frame(ReadOnlySpan<byte> data, long ptsNs) =>
         Volatile.Read(ref _videoAdmissionFrozen) == 0 && base.TryWriteNv12Frame(data, ptsNs);
+
+    // The streaming base encodes CPU frames only: it opens no D3D11 hardware-frame lane and no
+    // shared encoder session, so the GPU entry points report that and callers take the CPU path.
+    private SharedVideoEncoderSessionRegistry? _sharedEncoderRegistry;
+
+    public bool IsUsingHwFrames => false;
+
+    public bool UseZeroCopy => false;
+
+    /// <summary>Never raised: no shared surface pool is bound to this output.</summary>
+    public event Func<bool>? ReconnectNeedsSharedSurfacePool { add { } remove { } }
+
+    internal void ConfigureSharedVideoEncoder(
+        SharedVideoEncoderSessionRegistry registry, long adapterLuid, OutputVideoTransform videoTransform)
+    {
+        ArgumentNullException.ThrowIfNull(registry);
+        if (Interlocked.CompareExchange(ref _sharedEncoderRegistry, registry, null) != null)
+            throw new InvalidOperationException("Streaming shared encoder registry is already configured.");
+    }
+
+    internal bool TryGetSharedGpuSink([NotNullWhen(true)] out D3D11SharedVideoEncoderGpuSink? sink)
+    {
+        sink = null;
+        return false;
+    }
+
+    /// <summary>No shared encoder reservation exists to observe.</summary>
+    internal void ObserveSharedGpuSubmission(SharedGpuFrameSubmissionResult result) { }
+
+    public void SetupSharedTextures(IReadOnlyList<IntPtr> sharedNv12Handles)
+        => throw new NotSupportedException("Windows streaming output has no hardware-frame lane.");
+
+    internal GpuFrameSubmissionResult TryReserveGpuFrame(
+        long captureTimestampNs, out GpuFrameReservation reservation, CameraProgramTimingStamp cameraTiming = default)
+    {
+        reservation = default;
+        return GpuFrameSubmissionResult.SurfaceUnavailable();
+    }
 
     internal bool TryWriteTimedNv12Frame(ReadOnlySpan<byte> data, in Nv12FrameMetadata metadata) =>
         TryWriteNv12Frame(data, metadata.TimestampNs);

@@ -253,7 +253,7 @@ public sealed class AvcodecVideoEncoder : IVideoEncoder,
     {
         // Direct encoder callers normally use Flush() or StopAsync explicitly;
         // fail closed below if neither completed first.
-        _output.AssertCanWaitForTerminalVideo(terminalAdmissionClosed: true);
+        _output.AssertCanWaitForTerminalVideo();
         _disposed = true;
         _output.Dispose();
     }

@@ -220,7 +220,7 @@ internal sealed class WasapiProductionClockLedger
             ProgressingAudioClockSegmentCount: progressingSegmentCount,
             NonProgressingAudioClockSegmentCount: nonProgressingSegmentCount,
             FirstObserverTimestampNs: _hasObserverEvidence ? _firstObserverTimestampNs : 0L,
-            LastObservedPacketTimestampNs: _hasObserverEvidence ? _lastObservedPacketTimestampNs : 0L,
+            LastObserverTimestampNs: _hasObserverEvidence ? _lastObservedPacketTimestampNs : 0L,
             PacketQpcCadenceNs: _packetQpcCadenceNs.Snapshot(),
             ObserverCadenceNs: _observerCadenceNs.Snapshot(),
             PacketQpcMinusObserverNs: _packetQpcMinusObserverNs.Snapshot(),

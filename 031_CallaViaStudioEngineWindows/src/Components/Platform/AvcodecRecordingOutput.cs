@@ -1133,7 +1133,7 @@ public unsafe partial class AvcodecRecordingOutput : IRecordingOutput, ISubtitle
         SetupAudio();
         try { SetupSubtitleStream(); } catch { }
 
-        _core.AllocateEncodeBuffers();
+        _core.AllocateEncodeBuffers(alwaysAllocSws: false);
     }
 
     private void PrepareSharedVideoEncoder()

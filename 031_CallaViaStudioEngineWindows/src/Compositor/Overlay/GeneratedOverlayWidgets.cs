@@ -50,7 +50,7 @@ internal sealed class RadialDrawingMenuWidget : IPositionedOverlayWidget
 
 internal sealed class ToolAreaWidget : IPositionedOverlayWidget
 {
-    private readonly ToolAreaIndicator _painter = new(includeMouseCursorVisual: false);
+    private readonly ToolAreaIndicator _painter = new();
 
     public OverlayBandRegion Region => OverlayBandRegion.BandTwo;
     public int Width => 128;
