@@ -36,6 +36,7 @@ public sealed class D3D11ProjectionOutput : IDisposable, IProjectionBackbufferOp
     private ProjectionBackbufferLifecycle? _lifecycle;
     private RetryableDisposalEscrow? _retirement;
     private bool _disposed;
+    private readonly List<CleanPreviewSubscription> _cleanPreviews = [];
 
     internal D3D11ProjectionOutput(
         IntPtr hwnd, int renderWidth, int renderHeight,
@@ -85,6 +86,44 @@ public sealed class D3D11ProjectionOutput : IDisposable, IProjectionBackbufferOp
     internal void StageCleanPreview(
         ID3D11Texture2D source, ID3D11RenderTargetView destination, int width, int height)
         => Volatile.Read(ref _compositor)?.BlitSceneToPreview(source, destination, width, height);
+
+    /// <summary>
+    /// Subscribes an operator preview to the clean scene frames of the device presenting this
+    /// projection; the subscription follows the output onto a new device.
+    /// </summary>
+    internal IDisposable AcquireCleanPreview(Action<PreviewFrameSource> callback)
+    {
+        ArgumentNullException.ThrowIfNull(callback);
+        var subscription = new CleanPreviewSubscription(this, callback);
+        lock (_gate)
+        {
+            ObjectDisposedException.ThrowIf(_disposed, this);
+            _cleanPreviews.Add(subscription);
+            if (_compositor is { } compositor) subscription.Bind(compositor);
+        }
+        return subscription;
+    }
+
+    private sealed class CleanPreviewSubscription(D3D11ProjectionOutput owner, Action<PreviewFrameSource> callback) : IDisposable
+    {
+        private IDisposable? _lease;
+
+        internal void Bind(D3D11CompositorDevice compositor)
+        {
+            _lease?.Dispose();
+            _lease = compositor.AcquirePreviewConsumerLease(callback);
+        }
+
+        public void Dispose()
+        {
+            lock (owner._gate)
+            {
+                owner._cleanPreviews.Remove(this);
+                _lease?.Dispose();
+                _lease = null;
+            }
+        }
+    }
 
     public ProjectionPresentResult PresentLetterboxed(D3D11CompositorDevice device, int sceneWidth, int sceneHeight)
     {
@@ -163,6 +202,7 @@ public sealed class D3D11ProjectionOutput : IDisposable, IProjectionBackbufferOp
         _swapChain = factory.CreateSwapChainForHwnd(device, _hwnd, desc);
         _device = device;
         _compositor = compositor;
+        foreach (var preview in _cleanPreviews) preview.Bind(compositor);
         Acquire();
         _lifecycle = new ProjectionBackbufferLifecycle(this, w, h, acquired: true);
         _overlay = new ProjectionOverlay(device, context, _config);
