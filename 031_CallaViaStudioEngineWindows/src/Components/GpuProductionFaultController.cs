@@ -41,7 +41,7 @@ internal enum GpuDeviceRecoveryState
 /// <summary>
 /// Classifies how a device loss showed itself; None means no loss was classified.
 /// </summary>
-internal enum GpuFaultKind
+public enum GpuFaultKind
 {
     None,
     DeviceRemoved,

@@ -1,4 +1,5 @@
 using FluentAssertions;
+using Xunit;
 using CallaVia.Studio.Engine.Windows.Components;
 
 namespace CallaVia.Studio.Engine.Windows.Tests;
