@@ -469,7 +469,7 @@ public sealed partial class SceneCompositorService : IDisposable, IAsyncDisposab
         {
             // The program frame is ended without being retained first, so the operator redraw
             // cannot replace the program frame that was already retained.
-            renderer.EndFrame(retainProgramFrame: false);
+            renderer.EndFrame(false);
             renderer.SetAnimationContext(previewContext);
             renderer.RenderFrame();
         }

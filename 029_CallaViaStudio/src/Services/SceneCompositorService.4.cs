@@ -80,7 +80,7 @@ public sealed partial class SceneCompositorService : IDisposable, IAsyncDisposab
         var receipt = AdmitGpuRecoveryCanvasOperation(admission, rebuilding: false);
         // Runs detached; the caller observes the outcome only through the receipt, and
         // cancellation stops only the wait, not the release.
-        _ = CompleteGpuRecoveryCanvasReleaseAsync(admission, detachPreview, receipt);
+        _ = RebuildGpuFactoryAsync(admission, detachPreview, receipt);
         return receipt.Task.WaitAsync(cancellationToken);
     }
 
@@ -89,7 +89,7 @@ public sealed partial class SceneCompositorService : IDisposable, IAsyncDisposab
     {
         ArgumentNullException.ThrowIfNull(candidate);
         var receipt = AdmitGpuRecoveryCanvasOperation(admission, rebuilding: true);
-        return AwaitGpuRecoveryCanvasRebuildAsync(admission, candidate, receipt, cancellationToken);
+        return RebuildCanvasOnUnpublishedCandidateAsync(admission, candidate, receipt, cancellationToken);
     }
 
     private TaskCompletionSource AdmitGpuRecoveryCanvasOperation(

@@ -440,6 +440,10 @@ public sealed partial class SceneCompositorService : IDisposable, IAsyncDisposab
         internal TaskCompletionSource? NativeOperation;
         internal int NativeShutdownWon;
         internal int NativeFailureCleanupConfirmed;
+
+        // Runs on the graphics owner: the primary factory hands its native chain to the payload.
+        internal void BeginRecovery() =>
+            Payload = ((D3D11SceneRendererFactory)Owner._factory).DetachGpuRecoveryPayload();
     }
 
     private sealed class GpuRecoveryShutdownWonException()

@@ -28,7 +28,7 @@ public sealed partial class SceneCompositorService
 
     private readonly List<OutputSinkLease<IGpuOutputSink>> _videoSinks = [];
     private readonly List<OutputSinkLease<IGpuOutputSink>> _sharedVideoSinks = [];
-    private readonly List<OutputSinkLease<IGpuOutputSink>> _drainingCanvasSinks = [];
+    private readonly HashSet<OutputSinkLease<IGpuOutputSink>> _drainingCanvasSinks = [];
     private readonly List<D3D11SceneRendererFactory> _retiredCanvasOwners = [];
     private readonly List<D3D11SceneRendererFactory> _failedCanvasOwners = [];
 

@@ -91,7 +91,7 @@ public sealed partial class SceneCompositorService : IDisposable, IAsyncDisposab
 
     private readonly SceneAudioMixDriver _audioMixDriver;
     private TaskCompletionSource? _initialRendererAdmissionsDrained;
-    private readonly D3D11SceneRendererFactory.TerminalOwner _primaryFactoryOwner = new();
+    private readonly D3D11SceneRendererFactory.TerminalOwner? _primaryFactoryOwner;
     private TaskCompletionSource<bool>? _rendererInitializationCompletion;
 
     private CalibrationCameraGpuPreview? _calibrationPreview;

@@ -145,7 +145,7 @@ internal sealed partial class SceneGraphicsOwner : IAsyncDisposable
     internal Exception? WorkerFailure => Volatile.Read(in _workerFailure);
 
     internal Task ScheduleAsync(
-        Action operation, CancellationToken cancellationToken,
+        Action operation, CancellationToken cancellationToken = default,
         Func<OperationCanceledException, bool>? expectedCancellation = null)
     {
         using var logicalScope = new ExecutionScope(this);

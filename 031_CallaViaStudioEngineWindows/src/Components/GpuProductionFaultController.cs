@@ -67,6 +67,7 @@ internal enum GpuFaultOperation
     Present,
     EncoderSubmit,
     DeviceRemovedEvent,
+    Playback,
 }
 
 /// <summary>
