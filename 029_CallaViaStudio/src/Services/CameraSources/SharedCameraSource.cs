@@ -13,7 +13,8 @@ namespace CallaVia.Studio.Services.CameraSources;
 /// Device work (open, start, stop, close) runs on the device's own worker; consumers hold
 /// references and activity leases, and read the newest CPU frame (BGRA) under a read lease.
 /// </summary>
-public sealed class SharedCameraSource : ICameraFrameLeaseSource, ICameraFrameLeaseOwner
+public sealed class SharedCameraSource : ICameraFrameLeaseSource, ICameraFrameLeaseOwner,
+    ICameraD3D11FrameLeaseSource, ICpuReadbackDemandProvider
 {
     private readonly object _gate = new();
     private readonly object _frameGate = new();
@@ -28,6 +29,7 @@ public sealed class SharedCameraSource : ICameraFrameLeaseSource, ICameraFrameLe
     private static long s_ownerGenerations;
 
     private int _referenceCount;
+    private int _cpuReadbackLeases;
     private INativeCameraSource? _native;
     private CameraHardwareDto? _hardware;
     private int _formatWidth, _formatHeight, _formatFps;
@@ -106,20 +108,44 @@ public sealed class SharedCameraSource : ICameraFrameLeaseSource, ICameraFrameLe
 
     internal IDisposable AcquireActive() => AcquireActivity(CameraSourceActivityKind.Active);
     internal IDisposable AcquireShowing() => AcquireActivity(CameraSourceActivityKind.Showing);
-    internal IDisposable AcquireCalibrationShowing() => AcquireActivity(CameraSourceActivityKind.Calibration);
+    /// <summary>Calibration reads pixels on the CPU, so its lease also holds CPU readback demand.</summary>
+    internal IDisposable AcquireCalibrationShowing() =>
+        AcquireActivity(CameraSourceActivityKind.Calibration, AcquireCpuReadbackLease());
 
-    private CameraSourceActivityLease AcquireActivity(CameraSourceActivityKind kind)
+    public int ActiveCpuReadbackLeaseCount => Volatile.Read(ref _cpuReadbackLeases);
+
+    public IDisposable AcquireCpuReadbackLease()
+    {
+        Interlocked.Increment(ref _cpuReadbackLeases);
+        return new CpuReadbackLease(this);
+    }
+
+    private sealed class CpuReadbackLease(SharedCameraSource owner) : IDisposable
+    {
+        private SharedCameraSource? _owner = owner;
+        public void Dispose()
+        {
+            if (Interlocked.Exchange(ref _owner, null) is { } source)
+                Interlocked.Decrement(ref source._cpuReadbackLeases);
+        }
+    }
+
+    private CameraSourceActivityLease AcquireActivity(CameraSourceActivityKind kind, IDisposable? cpuReadback = null)
     {
         bool showingStarted;
         lock (_gate)
         {
-            ObjectDisposedException.ThrowIf(_disposed || _closing, this);
+            if (_disposed || _closing)
+            {
+                cpuReadback?.Dispose();
+                throw new ObjectDisposedException(nameof(SharedCameraSource), $"Camera '{DeviceId}' is closing.");
+            }
             showingStarted = ShowingDemandLocked() == 0 && kind != CameraSourceActivityKind.Active;
             _activityCounts[(int)kind]++;
         }
         if (kind == CameraSourceActivityKind.Active) _enqueue(ActivateIfShowing);
         if (showingStarted) ShowingDemandChanged?.Invoke(this, true);
-        return new CameraSourceActivityLease(this, kind);
+        return new CameraSourceActivityLease(this, kind, cpuReadback);
     }
 
     internal void ReleaseActivity(CameraSourceActivityKind kind)
