@@ -239,6 +239,8 @@ public sealed class SharedCameraSource : ICameraFrameLeaseSource, ICameraFrameLe
                 }
                 _native = native;
             }
+            // The settings dialog shows which backend captures and what it can change.
+            _captureStatus?.Publish(DeviceId, this, new CameraCaptureStatus(native.Backend, native.SupportedSettings));
             Volatile.Write(ref _initializationFailure, null);
             SetStatus(null);
             ActivateIfShowing();
@@ -332,7 +334,11 @@ public sealed class SharedCameraSource : ICameraFrameLeaseSource, ICameraFrameLe
             native = _native;
             _native = null;
         }
-        try { CloseNative(native); }
+        try
+        {
+            CloseNative(native);
+            _captureStatus?.Remove(DeviceId, this);
+        }
         catch (Exception error)
         {
             Volatile.Write(ref _terminalTeardownFailure, error);
