@@ -282,7 +282,7 @@ public sealed partial class FrameSourceService : IDisposable, IAsyncDisposable,
             ArgumentNullException.ThrowIfNull(action);
             // The TaskCompletionSource state is the pending owner, or this source when there is
             // none, so the tracked task can be attributed.
-            var completion = new TaskCompletionSource(pendingOwner ?? this,
+            var completion = new TaskCompletionSource((object?)pendingOwner ?? this,
                 TaskCreationOptions.RunContinuationsAsynchronously);
             Exception? registrationFailure = null;
             try { TrackOwnedTask(completion.Task); }

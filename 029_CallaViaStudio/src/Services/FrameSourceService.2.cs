@@ -421,7 +421,7 @@ public sealed partial class FrameSourceService : IDisposable, IAsyncDisposable, 
     internal async Task<IDisposable?> AcquireCalibrationCameraPreviewAsync(
         string deviceId,
         CancellationToken cancellationToken,
-        bool requireCpuReadback = true)
+        bool includeCpuFallback = true)
     {
         if (_isDisposed || string.IsNullOrWhiteSpace(deviceId) || _cameraEffectsService == null)
             return null;
@@ -459,7 +459,7 @@ public sealed partial class FrameSourceService : IDisposable, IAsyncDisposable, 
         try
         {
             return new CalibrationCameraPreviewLease(
-                requireCpuReadback ? shared.AcquireCalibrationShowing() : shared.AcquireShowing(), () => ReleaseCameraDevice(deviceId));
+                includeCpuFallback ? shared.AcquireCalibrationShowing() : shared.AcquireShowing(), () => ReleaseCameraDevice(deviceId));
         }
         catch
         {

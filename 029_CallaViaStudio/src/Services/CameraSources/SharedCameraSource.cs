@@ -106,10 +106,10 @@ public sealed class SharedCameraSource : ICameraFrameLeaseSource, ICameraFrameLe
     /// <summary>Drops the final reference only if it is the last one.</summary>
     public bool TryReleaseLastReference() => Interlocked.CompareExchange(ref _referenceCount, 0, 1) == 1;
 
-    internal IDisposable AcquireActive() => AcquireActivity(CameraSourceActivityKind.Active);
-    internal IDisposable AcquireShowing() => AcquireActivity(CameraSourceActivityKind.Showing);
+    internal CameraSourceActivityLease AcquireActive() => AcquireActivity(CameraSourceActivityKind.Active);
+    internal CameraSourceActivityLease AcquireShowing() => AcquireActivity(CameraSourceActivityKind.Showing);
     /// <summary>Calibration reads pixels on the CPU, so its lease also holds CPU readback demand.</summary>
-    internal IDisposable AcquireCalibrationShowing() =>
+    internal CameraSourceActivityLease AcquireCalibrationShowing() =>
         AcquireActivity(CameraSourceActivityKind.Calibration, AcquireCpuReadbackLease());
 
     public int ActiveCpuReadbackLeaseCount => Volatile.Read(ref _cpuReadbackLeases);
