@@ -52,6 +52,46 @@ internal sealed class SceneAudioMixDriver : IDisposable
         return lease;
     }
 
+    /// <summary>Registers several sinks at once, so they all receive the same first tick; leases in order.</summary>
+    internal OutputSinkLease<IAudioOutputSink>[] RegisterAudioSinks(IReadOnlyList<AudioSinkRegistration> registrations)
+    {
+        ArgumentNullException.ThrowIfNull(registrations);
+        var leases = new OutputSinkLease<IAudioOutputSink>[registrations.Count];
+        for (var i = 0; i < leases.Length; i++)
+        {
+            var registration = registrations[i];
+            ArgumentNullException.ThrowIfNull(registration.Sink);
+            leases[i] = new OutputSinkLease<IAudioOutputSink>(
+                string.IsNullOrWhiteSpace(registration.Label) ? registration.Sink.GetType().Name : registration.Label,
+                registration.Sink, null, registration.MediaAdmission, registration.RuntimeMetrics);
+        }
+        using (_gate.EnterScope())
+        {
+            ObjectDisposedException.ThrowIf(_disposed, this);
+            _sinks.AddRange(leases);
+            if (leases.Length != 0) EnsureLoopLocked();
+        }
+        return leases;
+    }
+
+    /// <summary>
+    /// Lets the sink receive audio through the cutoff, then stops it. A cutoff the mix does not
+    /// reach within the timeout stops the sink anyway and reports it as late.
+    /// </summary>
+    internal async Task<OutputSinkLeaseStopResult> StopAudioSinkAtCutoffAsync(
+        OutputSinkLease<IAudioOutputSink> lease, long cutoffTimestampNs, TimeSpan timeout)
+    {
+        ArgumentNullException.ThrowIfNull(lease);
+        var reached = true;
+        if (cutoffTimestampNs > 0)
+        {
+            try { await lease.WaitForProcessedMediaThroughAsync(cutoffTimestampNs).WaitAsync(timeout).ConfigureAwait(false); }
+            catch (TimeoutException) { reached = false; }
+        }
+        var result = StopAudioSink(lease, timeout);
+        return reached ? result : OutputSinkLeaseStopResult.LateSink;
+    }
+
     internal OutputSinkLeaseStopResult StopAudioSink(OutputSinkLease<IAudioOutputSink> lease, TimeSpan timeout)
     {
         ArgumentNullException.ThrowIfNull(lease);
