@@ -12,7 +12,12 @@ namespace CallaVia.Studio.Engine.Output;
 /// </summary>
 internal sealed class SceneAudioMixDriver : IDisposable
 {
+    private static readonly AudioDiagnosticsRegistry s_diagnostics = new();
+
     private readonly AudioMixer _mixer;
+    private readonly int _diagnosticsId;
+    private readonly AudioDiagnosticsJournal _journal;
+    private long _monitorWriteFailures;
     private readonly Lock _gate = new();
     // Held for the length of one tick; DrainInFlightTicks passes it once the tick in flight ends.
     private readonly Lock _tickGate = new();
@@ -28,7 +33,12 @@ internal sealed class SceneAudioMixDriver : IDisposable
     {
         ArgumentNullException.ThrowIfNull(scene);
         _mixer = new AudioMixer(scene, 48_000, 2, 1, outputLimiter: !sourceSubmix, sourceSubmix);
+        (_diagnosticsId, _journal) = s_diagnostics.Register();
     }
+
+    /// <summary>The mix as the driver last published it: program, sources and loop health.</summary>
+    internal AudioDiagnosticsSnapshot CaptureDiagnostics(bool includeHistory) =>
+        _journal.CaptureSnapshot(MonotonicClock.NowNs, includeHistory);
 
     internal AudioMixer Mixer => _mixer;
 
@@ -166,6 +176,7 @@ internal sealed class SceneAudioMixDriver : IDisposable
         foreach (var lease in sinks) lease.StopAccepting();
         monitor?.StopAccepting();
         if (thread is not null && thread != Thread.CurrentThread) thread.Join();
+        s_diagnostics.Unregister(_diagnosticsId);
         _mixer.Dispose();
     }
 
@@ -203,6 +214,7 @@ internal sealed class SceneAudioMixDriver : IDisposable
         var framesPerTick = _mixer.SamplesPerFrame / _mixer.Channels;
         var intervals = 0L;
         _mixer.BeginReaderEpoch();
+        _journal.BeginLoop();
         try
         {
             while (!ct.IsCancellationRequested)
@@ -219,6 +231,14 @@ internal sealed class SceneAudioMixDriver : IDisposable
                     var tickTimestampNs = AudioMixDeadlinePolicy.GetTickTimestampNs(
                         startTimestampNs, intervals, _mixer.SampleRate, framesPerTick);
                     var mixTimestampNs = _mixer.MixAllTracks(tickTimestampNs);
+                    _journal.TryPublish(MonotonicClock.NowNs,
+                        _mixer.CaptureProgramDiagnostics(_mixer.LastMixHasOutput),
+                        new AudioMonitorDiagnostics(monitor is not null, null,
+                            Interlocked.Read(ref _monitorWriteFailures), 0, _mixer.ProgramMonitoringBlocked),
+                        LoudnessReading.None,
+                        _mixer.CaptureSourceDiagnostics(),
+                        _mixer.CaptureBusDiagnostics(),
+                        _mixer.UnresolvedSendCount);
                     foreach (var lease in sinks) EmitTo(lease, mixTimestampNs);
                     if (monitor is not null && monitor.TryAcquire())
                     {
@@ -229,6 +249,7 @@ internal sealed class SceneAudioMixDriver : IDisposable
                         }
                         catch (Exception error)
                         {
+                            Interlocked.Increment(ref _monitorWriteFailures);
                             monitor.StopAccepting();
                             DiagnosticsLogger.Warn(nameof(SceneAudioMixDriver), $"Audio monitor write failed: {error.Message}");
                         }
@@ -244,6 +265,7 @@ internal sealed class SceneAudioMixDriver : IDisposable
         }
         finally
         {
+            _journal.EndLoop();
             Volatile.Write(ref _mixThreadId, 0);
         }
     }
