@@ -361,6 +361,29 @@ public sealed partial class SceneCompositorService
         StartPreviewLoopCore();
     }
 
+    /// <summary>Program consumers that are not encoded sinks yet need the render driver to tick.</summary>
+    [Flags]
+    internal enum ProgramParticipant
+    {
+        None = 0,
+        Projection = 1 << 0,
+    }
+
+    /// <summary>
+    /// Keeps the render driver running for a participant (projection windows draw from its
+    /// frames); a driver suspended for a canvas change starts again when the change ends.
+    /// </summary>
+    internal void EnableParticipation(ProgramParticipant participant)
+    {
+        if (participant == ProgramParticipant.None) return;
+        using var _ = _previewLifecycleLock.EnterScope();
+        ObjectDisposedException.ThrowIf(_disposed || Volatile.Read(ref _disposeStarted) != 0, this);
+        ThrowIfRenderDriverFailed();
+        _previewRequested = true;
+        if (_renderer is null || _previewSuspendedForCanvas || _previewTask is not null) return;
+        StartPreviewLoopCore();
+    }
+
     /// <summary>Cancels the render driver and waits for its epoch to end.</summary>
     public void StopPreviewLoop()
     {
