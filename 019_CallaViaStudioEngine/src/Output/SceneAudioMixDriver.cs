@@ -5,290 +5,229 @@ using CallaVia.Studio.Engine.SceneGraph;
 namespace CallaVia.Studio.Engine.Output;
 
 /// <summary>
-/// The one audio clock of a scene: every 10 ms it mixes the scene once and hands the mix to each
-/// registered sink and to the monitor device, so every source is consumed exactly once however many
-/// outputs listen. The mix thread runs only while a sink, a monitor or meter demand exists.
-/// A source-submix driver mixes the sources alone, without the program limiter.
+/// Drives one scene's <see cref="AudioMixer"/> on a 10 ms clock and hands every mixed window to the
+/// registered sinks and monitors, so each source is consumed exactly once however many outputs
+/// listen. The loop runs only while a sink, a monitor or the meters need it.
 /// </summary>
 internal sealed class SceneAudioMixDriver : IDisposable
 {
-    private static readonly AudioDiagnosticsRegistry s_diagnostics = new();
+    private const long WindowNs = 10_000_000;
+    private static int s_nextDriverId;
 
     private readonly AudioMixer _mixer;
-    private readonly int _diagnosticsId;
-    private readonly AudioDiagnosticsJournal _journal;
-    private long _monitorWriteFailures;
+    private readonly AudioDiagnosticsJournal _journal = new(Interlocked.Increment(ref s_nextDriverId));
     private readonly Lock _gate = new();
-    // Held for the length of one tick; DrainInFlightTicks passes it once the tick in flight ends.
-    private readonly Lock _tickGate = new();
+    private readonly Lock _tickLock = new();
     private readonly List<OutputSinkLease<IAudioOutputSink>> _sinks = [];
-    private OutputSinkLease<IAudioPlaybackDevice>? _monitor;
+    private readonly List<OutputSinkLease<IAudioPlaybackDevice>> _monitors = [];
+    private readonly AutoResetEvent _wake = new(false);
+    private Thread? _thread;
     private bool _metersDemand;
     private bool _disposed;
-    private Thread? _thread;
-    private CancellationTokenSource? _loopCancellation;
-    private int _mixThreadId;
 
     internal SceneAudioMixDriver(RecordingScene scene, bool sourceSubmix)
     {
-        ArgumentNullException.ThrowIfNull(scene);
-        _mixer = new AudioMixer(scene, 48_000, 2, 1, outputLimiter: !sourceSubmix, sourceSubmix);
-        (_diagnosticsId, _journal) = s_diagnostics.Register();
+        _mixer = new AudioMixer(scene, 48000, 2, 1, outputLimiter: false, sourceSubmix);
     }
 
-    /// <summary>The mix as the driver last published it: program, sources and loop health.</summary>
-    internal AudioDiagnosticsSnapshot CaptureDiagnostics(bool includeHistory) =>
-        _journal.CaptureSnapshot(MonotonicClock.NowNs, includeHistory);
-
-    internal AudioMixer Mixer => _mixer;
-
-    internal bool IsRunning
-    {
-        get { using var _ = _gate.EnterScope(); return _thread is not null; }
-    }
-
-    internal OutputSinkLease<IAudioOutputSink> RegisterAudioSink(IAudioOutputSink sink, string? routeId = null,
+    internal OutputSinkLease<IAudioOutputSink> RegisterAudioSink(
+        IAudioOutputSink sink, string? routeId = null,
         OutputMediaAdmissionGate? mediaAdmission = null, OutputRuntimeMetricsSession? runtimeMetrics = null)
-    {
-        ArgumentNullException.ThrowIfNull(sink);
-        var lease = new OutputSinkLease<IAudioOutputSink>(
-            string.IsNullOrWhiteSpace(routeId) ? sink.GetType().Name : routeId, sink, null, mediaAdmission, runtimeMetrics);
-        using (_gate.EnterScope())
-        {
-            ObjectDisposedException.ThrowIf(_disposed, this);
-            _sinks.Add(lease);
-            EnsureLoopLocked();
-        }
-        return lease;
-    }
+        => RegisterAudioSinks([new AudioSinkRegistration(sink, routeId, mediaAdmission, runtimeMetrics)])[0];
 
-    /// <summary>Registers several sinks at once, so they all receive the same first tick; leases in order.</summary>
+    /// <summary>Leases come back in registration order and join the mix on the same window.</summary>
     internal OutputSinkLease<IAudioOutputSink>[] RegisterAudioSinks(IReadOnlyList<AudioSinkRegistration> registrations)
     {
         ArgumentNullException.ThrowIfNull(registrations);
         var leases = new OutputSinkLease<IAudioOutputSink>[registrations.Count];
         for (var i = 0; i < leases.Length; i++)
         {
-            var registration = registrations[i];
-            ArgumentNullException.ThrowIfNull(registration.Sink);
+            var r = registrations[i];
+            ArgumentNullException.ThrowIfNull(r.Sink);
             leases[i] = new OutputSinkLease<IAudioOutputSink>(
-                string.IsNullOrWhiteSpace(registration.Label) ? registration.Sink.GetType().Name : registration.Label,
-                registration.Sink, null, registration.MediaAdmission, registration.RuntimeMetrics);
+                r.Label ?? r.Sink.GetType().Name, r.Sink, null, r.MediaAdmission, r.RuntimeMetrics);
         }
-        using (_gate.EnterScope())
+        lock (_gate)
         {
             ObjectDisposedException.ThrowIf(_disposed, this);
             _sinks.AddRange(leases);
-            if (leases.Length != 0) EnsureLoopLocked();
+            EnsureLoopLocked();
         }
         return leases;
     }
 
-    /// <summary>
-    /// Lets the sink receive audio through the cutoff, then stops it. A cutoff the mix does not
-    /// reach within the timeout stops the sink anyway and reports it as late.
-    /// </summary>
-    internal async Task<OutputSinkLeaseStopResult> StopAudioSinkAtCutoffAsync(
-        OutputSinkLease<IAudioOutputSink> lease, long cutoffTimestampNs, TimeSpan timeout)
-    {
-        ArgumentNullException.ThrowIfNull(lease);
-        var reached = true;
-        if (cutoffTimestampNs > 0)
-        {
-            try { await lease.WaitForProcessedMediaThroughAsync(cutoffTimestampNs).WaitAsync(timeout).ConfigureAwait(false); }
-            catch (TimeoutException) { reached = false; }
-        }
-        var result = StopAudioSink(lease, timeout);
-        return reached ? result : OutputSinkLeaseStopResult.LateSink;
-    }
-
-    internal OutputSinkLeaseStopResult StopAudioSink(OutputSinkLease<IAudioOutputSink> lease, TimeSpan timeout)
-    {
-        ArgumentNullException.ThrowIfNull(lease);
-        using (_gate.EnterScope())
-        {
-            _sinks.Remove(lease);
-            StopLoopIfIdleLocked();
-        }
-        return StopLease(lease, timeout);
-    }
-
-    /// <summary>The monitor device plays the mix's monitor bus; one device at a time.</summary>
     internal OutputSinkLease<IAudioPlaybackDevice> RegisterAudioMonitor(IAudioPlaybackDevice playback)
     {
-        ArgumentNullException.ThrowIfNull(playback);
         var lease = new OutputSinkLease<IAudioPlaybackDevice>("audio-monitor", playback);
-        using (_gate.EnterScope())
+        lock (_gate)
         {
             ObjectDisposedException.ThrowIf(_disposed, this);
-            if (_monitor is not null)
-                throw new InvalidOperationException("An audio monitor is already registered.");
-            _monitor = lease;
+            _monitors.Add(lease);
             EnsureLoopLocked();
         }
         return lease;
     }
 
+    internal OutputSinkLeaseStopResult StopAudioSink(OutputSinkLease<IAudioOutputSink> lease, TimeSpan timeout)
+    {
+        lock (_gate) _sinks.Remove(lease);
+        return lease.Stop(timeout);
+    }
+
+    /// <summary>
+    /// Keeps the sink in the mix until it has processed media through <paramref name="cutoffTimestampNs"/>
+    /// (or <paramref name="timeout"/> passes), then stops it.
+    /// </summary>
+    internal async Task<OutputSinkLeaseStopResult> StopAudioSinkAtCutoffAsync(
+        OutputSinkLease<IAudioOutputSink> lease, long cutoffTimestampNs, TimeSpan timeout)
+    {
+        if (cutoffTimestampNs > 0)
+        {
+            try { await lease.WaitForProcessedMediaThroughAsync(cutoffTimestampNs).WaitAsync(timeout).ConfigureAwait(false); }
+            catch (TimeoutException) { }
+            catch (InvalidOperationException) { }
+        }
+        return StopAudioSink(lease, timeout);
+    }
+
     internal OutputSinkLeaseStopResult StopAudioMonitor(OutputSinkLease<IAudioPlaybackDevice> lease, TimeSpan timeout)
     {
-        ArgumentNullException.ThrowIfNull(lease);
-        using (_gate.EnterScope())
-        {
-            if (ReferenceEquals(_monitor, lease)) _monitor = null;
-            StopLoopIfIdleLocked();
-        }
-        return StopLease(lease, timeout);
+        lock (_gate) _monitors.Remove(lease);
+        return lease.Stop(timeout);
     }
 
-    /// <summary>Meters read the mixer's levels, so a visible meter keeps the mix running.</summary>
+    /// <summary>Meters need the mix even when no output listens.</summary>
     internal void SetMetersDemand(bool demand)
     {
-        using var _ = _gate.EnterScope();
-        if (_disposed) return;
-        _metersDemand = demand;
-        if (demand) EnsureLoopLocked();
-        else StopLoopIfIdleLocked();
+        lock (_gate)
+        {
+            _metersDemand = demand;
+            if (demand && !_disposed) EnsureLoopLocked();
+        }
     }
 
-    /// <summary>Waits for the tick in flight, so a source exchanged afterwards is never read by it.</summary>
+    /// <summary>Returns once the window being mixed, if any, has been handed to every sink.</summary>
     internal void DrainInFlightTicks()
     {
-        if (Volatile.Read(ref _mixThreadId) == Environment.CurrentManagedThreadId) return;
-        _tickGate.Enter();
-        _tickGate.Exit();
+        using (_tickLock.EnterScope()) { }
+    }
+
+    internal AudioDiagnosticsSnapshot CaptureDiagnostics(bool includeHistory)
+        => _journal.CaptureSnapshot(MonotonicClock.NowNs, includeHistory);
+
+    private bool HasDemandLocked() => _sinks.Count > 0 || _monitors.Count > 0 || _metersDemand;
+
+    private void EnsureLoopLocked()
+    {
+        if (_thread is null)
+        {
+            _thread = new Thread(RunLoop) { IsBackground = true, Name = "SceneAudioMixDriver" };
+            _thread.Start();
+        }
+        _wake.Set();
+    }
+
+    private void RunLoop()
+    {
+        while (true)
+        {
+            bool idle;
+            lock (_gate)
+            {
+                if (_disposed) return;
+                idle = !HasDemandLocked();
+            }
+            if (idle) { _wake.WaitOne(); continue; }
+
+            _journal.BeginLoop();
+            _mixer.BeginReaderEpoch();
+            var next = MonotonicClock.NowNs;
+            while (true)
+            {
+                OutputSinkLease<IAudioOutputSink>[] sinks;
+                OutputSinkLease<IAudioPlaybackDevice>[] monitors;
+                lock (_gate)
+                {
+                    if (_disposed || !HasDemandLocked()) break;
+                    sinks = [.. _sinks];
+                    monitors = [.. _monitors];
+                }
+                using (_tickLock.EnterScope()) Tick(next, sinks, monitors);
+                next += WindowNs;
+                var waitMs = (next - MonotonicClock.NowNs) / 1_000_000;
+                // After a stall the clock restarts from now instead of mixing a backlog.
+                if (waitMs < -100) next = MonotonicClock.NowNs;
+                else if (waitMs > 0) Thread.Sleep((int)waitMs);
+            }
+            _journal.EndLoop();
+        }
+    }
+
+    private void Tick(
+        long outputTimestampNs,
+        OutputSinkLease<IAudioOutputSink>[] sinks,
+        OutputSinkLease<IAudioPlaybackDevice>[] monitors)
+    {
+        _mixer.MixAllTracks(outputTimestampNs);
+        foreach (var lease in sinks)
+        {
+            if (!lease.TryAcquireMedia(outputTimestampNs)) continue;
+            try
+            {
+                lease.Sink.Emit(_mixer, outputTimestampNs);
+                lease.PublishProcessedMediaThrough(outputTimestampNs + WindowNs);
+            }
+            catch (Exception ex)
+            {
+                lease.ReportMediaProcessingFailure(ex);
+                if (lease.Sink is IAudioOutputTerminalSink terminal) terminal.ReportTerminalFailure(ex);
+                DiagnosticsLogger.Error(nameof(SceneAudioMixDriver), ex);
+            }
+            finally { lease.Release(); }
+        }
+
+        var monitorRegistered = monitors.Length > 0;
+        long writeFailures = 0;
+        foreach (var lease in monitors)
+        {
+            if (!lease.TryAcquire()) continue;
+            try { lease.Sink.WriteSamples(_mixer.LastMonitorFrame); }
+            catch (Exception ex)
+            {
+                writeFailures++;
+                DiagnosticsLogger.Error(nameof(SceneAudioMixDriver), ex);
+            }
+            finally { lease.Release(); }
+        }
+
+        var program = _mixer.CaptureProgramDiagnostics(sinks.Length > 0);
+        var monitor = new AudioMonitorDiagnostics(monitorRegistered, null, writeFailures, 0, false);
+        LoudnessReading loudness = default;
+        _journal.TryPublish(outputTimestampNs, in program, in monitor, in loudness,
+            _mixer.CaptureSourceDiagnostics(), _mixer.CaptureBusDiagnostics());
     }
 
     public void Dispose()
     {
-        Thread? thread;
         OutputSinkLease<IAudioOutputSink>[] sinks;
-        OutputSinkLease<IAudioPlaybackDevice>? monitor;
-        using (_gate.EnterScope())
+        OutputSinkLease<IAudioPlaybackDevice>[] monitors;
+        Thread? thread;
+        lock (_gate)
         {
             if (_disposed) return;
             _disposed = true;
             sinks = [.. _sinks];
+            monitors = [.. _monitors];
             _sinks.Clear();
-            monitor = _monitor;
-            _monitor = null;
-            thread = StopLoopLocked();
+            _monitors.Clear();
+            thread = _thread;
         }
+        _wake.Set();
         foreach (var lease in sinks) lease.StopAccepting();
-        monitor?.StopAccepting();
+        foreach (var lease in monitors) lease.StopAccepting();
         if (thread is not null && thread != Thread.CurrentThread) thread.Join();
-        s_diagnostics.Unregister(_diagnosticsId);
+        _journal.EndLoop();
         _mixer.Dispose();
-    }
-
-    private static OutputSinkLeaseStopResult StopLease<TSink>(OutputSinkLease<TSink> lease, TimeSpan timeout)
-        where TSink : class => lease.Stop(timeout);
-
-    private void EnsureLoopLocked()
-    {
-        if (_thread is not null) return;
-        var cancellation = new CancellationTokenSource();
-        _loopCancellation = cancellation;
-        _thread = new Thread(() => MixLoop(cancellation.Token)) { IsBackground = true, Name = "CallaVia-SceneAudioMix" };
-        _thread.Start();
-    }
-
-    private void StopLoopIfIdleLocked()
-    {
-        if (_sinks.Count == 0 && _monitor is null && !_metersDemand) StopLoopLocked();
-    }
-
-    private Thread? StopLoopLocked()
-    {
-        var thread = _thread;
-        _thread = null;
-        _loopCancellation?.Cancel();
-        _loopCancellation = null;
-        return thread;
-    }
-
-    private void MixLoop(CancellationToken ct)
-    {
-        Volatile.Write(ref _mixThreadId, Environment.CurrentManagedThreadId);
-        var clock = new StopwatchAudioMixDeadlineClock();
-        var startTimestampNs = MonotonicClock.NowNs;
-        var framesPerTick = _mixer.SamplesPerFrame / _mixer.Channels;
-        var intervals = 0L;
-        _mixer.BeginReaderEpoch();
-        _journal.BeginLoop();
-        try
-        {
-            while (!ct.IsCancellationRequested)
-            {
-                OutputSinkLease<IAudioOutputSink>[] sinks;
-                OutputSinkLease<IAudioPlaybackDevice>? monitor;
-                using (_gate.EnterScope())
-                {
-                    sinks = [.. _sinks];
-                    monitor = _monitor;
-                }
-                using (_tickGate.EnterScope())
-                {
-                    var tickTimestampNs = AudioMixDeadlinePolicy.GetTickTimestampNs(
-                        startTimestampNs, intervals, _mixer.SampleRate, framesPerTick);
-                    var mixTimestampNs = _mixer.MixAllTracks(tickTimestampNs);
-                    _journal.TryPublish(MonotonicClock.NowNs,
-                        _mixer.CaptureProgramDiagnostics(_mixer.LastMixHasOutput),
-                        new AudioMonitorDiagnostics(monitor is not null, null,
-                            Interlocked.Read(ref _monitorWriteFailures), 0, _mixer.ProgramMonitoringBlocked),
-                        LoudnessReading.None,
-                        _mixer.CaptureSourceDiagnostics(),
-                        _mixer.CaptureBusDiagnostics(),
-                        _mixer.UnresolvedSendCount);
-                    foreach (var lease in sinks) EmitTo(lease, mixTimestampNs);
-                    if (monitor is not null && monitor.TryAcquire())
-                    {
-                        try
-                        {
-                            var monitorMix = _mixer.LastMonitorFrame;
-                            if (!monitorMix.IsEmpty) monitor.Sink.WriteSamples(monitorMix);
-                        }
-                        catch (Exception error)
-                        {
-                            Interlocked.Increment(ref _monitorWriteFailures);
-                            monitor.StopAccepting();
-                            DiagnosticsLogger.Warn(nameof(SceneAudioMixDriver), $"Audio monitor write failed: {error.Message}");
-                        }
-                        finally { monitor.Release(); }
-                    }
-                }
-                intervals++;
-                AudioMixDeadlinePolicy.WaitUntilNextDeadline(clock, intervals, _mixer.SampleRate, framesPerTick, ct);
-            }
-        }
-        catch (OperationCanceledException) when (ct.IsCancellationRequested)
-        {
-        }
-        finally
-        {
-            _journal.EndLoop();
-            Volatile.Write(ref _mixThreadId, 0);
-        }
-    }
-
-    private void EmitTo(OutputSinkLease<IAudioOutputSink> lease, long mixTimestampNs)
-    {
-        if (!lease.TryAcquireMedia(mixTimestampNs)) return;
-        try
-        {
-            lease.Sink.Emit(_mixer, mixTimestampNs);
-            lease.PublishProcessedMediaThrough(mixTimestampNs);
-        }
-        catch (Exception error)
-        {
-            // A failing sink stops receiving; it alone learns of its failure.
-            lease.StopAccepting();
-            lease.ReportMediaProcessingFailure(error);
-            if (lease.Sink is IAudioOutputTerminalSink terminal)
-            {
-                try { terminal.ReportTerminalFailure(error); }
-                catch (Exception report) { DiagnosticsLogger.Error(nameof(SceneAudioMixDriver), report); }
-            }
-        }
-        finally { lease.Release(); }
+        _wake.Dispose();
     }
 }

@@ -7,7 +7,8 @@ public enum FrameTimingMode
 {
     Sync,
     Async,
-    AsyncUnbuffered
+    AsyncUnbuffered,
+    TimedVideo,
 }
 
 public enum FrameFormat
@@ -30,7 +31,7 @@ public enum FrameFormat
     Bgra32 = BGRA,
     Bgra8888 = BGRA,
     Uyvy422 = UYVY,
-    Direct3D11Texture = D3D11Texture
+    Direct3D11Texture = D3D11Texture,
 }
 
 public interface IFrameSource

@@ -357,7 +357,7 @@ public sealed partial class SceneCanvas : Control
 
         var gestureChanged = _multiTouch.PointerMove(source.Contact, pos);
         UpdateTouchIndicator(e.Pointer.Id, pos);
-        UpdateToolAreaIndicator(e.Pointer.Id, pos, isPenOrMouse: false);
+        UpdateToolAreaIndicator(e.Pointer.Id, pos, claimPointer: false);
         if (ShouldTrackRoutedFourFingerGesture(source))
             TrackFourFingerMove(source, GetPointerScreenPosition(e), pos);
         RecordRoutedPointerDiagnostic(
@@ -392,7 +392,7 @@ public sealed partial class SceneCanvas : Control
         // Moves that did not change the tracked contact are swallowed, except hovering mouse
         // moves, which the tools use for hover feedback.
         if (!gestureChanged
-            && (source.Kind != ScenePointerSourceKind.Mouse || physicalButtonIsPressed))
+            && (source.Kind != ScenePointerKind.Mouse || physicalButtonIsPressed))
         {
             e.Handled = true;
             return;
@@ -471,7 +471,7 @@ public sealed partial class SceneCanvas : Control
     {
         base.OnPointerExited(e);
         _animationPickerHover = null;
-        _selectionOverlay.SetTriggerTarget(null);
+        _selectionOverlay.SetTriggerTarget(null, 0);
         _radialDrawingMenuOverlay.NotifyPointerExited(e.Pointer.Id);
 
         // 鼠标离开时清 hover 效果

@@ -25,41 +25,41 @@ public sealed partial class SceneCanvas
         var timestamp = Stopwatch.GetTimestamp();
         var snapshot = _fourFingerHoldGesture.GetDiagnosticSnapshot(timestamp);
         TouchInputDiagnosticCapture.Record(new(
-            Stage: "physical",
+            Origin: "physical",
             CanvasInstance: GetDiagnosticCanvasInstance(),
             CanvasWidth: Bounds.Width,
             CanvasHeight: Bounds.Height,
-            IsStudioInputRoutingEnabled: _isStudioInputRoutingEnabled,
-            IsBoardInputRoutingEnabled: _isBoardInputRoutingEnabled,
-            HasCalibrationTransform: _calibrationTransform?.IsValid == true,
+            StudioInputRoutingEnabled: _isStudioInputRoutingEnabled,
+            BoardInputRoutingEnabled: _isBoardInputRoutingEnabled,
+            CalibrationTransformValid: _calibrationTransform?.IsValid == true,
             Phase: e.Phase.ToString(),
-            ContactTimestamp: e.Timestamp,
-            AvaloniaPointerId: e.Pointer.Id,
-            PointerKind: e.Source.Kind.ToString(),
-            NativeSessionId: e.Source.Contact.DeviceSessionId,
+            SourceTimestamp: e.Timestamp,
+            PointerId: e.Pointer.Id,
+            PointerType: e.Source.Kind.ToString(),
+            DeviceSessionId: e.Source.Contact.DeviceSessionId,
             PersistentDeviceId: e.Source.PersistentDeviceId,
-            SourceRole: e.Source.Role.ToString(),
-            CalibrationStatus: e.Source.AssignmentStatus.ToString(),
-            RawNormalizedX: null,
-            RawNormalizedY: null,
-            ScreenX: e.ScreenPosition.X,
-            ScreenY: e.ScreenPosition.Y,
+            Role: e.Source.Role.ToString(),
+            AssignmentStatus: e.Source.AssignmentStatus.ToString(),
             LocalX: position.X,
             LocalY: position.Y,
-            BoardX: null,
-            ActiveContactCount: snapshot.ContactCount,
-            IsMenuArmed: snapshot.IsArmed,
-            FourFingerChordComplete: snapshot.HasCompleteChord,
-            IsFourFingerChordInvalidated: snapshot.IsInvalidated,
-            FourFingerMovementWithinTolerance: snapshot.MovementWithinTolerance,
-            FourFingerInvalidationReason: snapshot.InvalidationReason,
-            MillisecondsSinceFirstFourFingerContact: snapshot.MillisecondsSinceFirstContact,
-            MillisecondsSinceFourFingerChord: snapshot.MillisecondsSinceCompleteChord,
-            FourFingerMenuCandidateClaimed: _fourFingerMenuCandidateClaimed,
-            MultiTouchContactCount: _multiTouch.Count,
+            ScreenX: e.ScreenPosition.X,
+            ScreenY: e.ScreenPosition.Y,
+            MappedX: null,
+            MappedY: null,
+            Pressure: null,
+            GestureContactCount: snapshot.ContactCount,
+            GestureArmed: snapshot.IsArmed,
+            GestureCompleteChord: snapshot.HasCompleteChord,
+            GestureInvalidated: snapshot.IsInvalidated,
+            GestureMovementWithinTolerance: snapshot.MovementWithinTolerance,
+            GestureInvalidationReason: snapshot.InvalidationReason,
+            MillisecondsSinceFirstContact: snapshot.MillisecondsSinceFirstContact,
+            MillisecondsSinceCompleteChord: snapshot.MillisecondsSinceCompleteChord,
+            GestureCandidateClaimed: _fourFingerMenuCandidateClaimed,
+            MultiTouchCount: _multiTouch.Count,
             OwnedPointerCount: _ownedPointers.Count,
             RejectedPointerCount: _rejectedPointerIds.Count,
-            PhysicalAction: e.IsEraser ? "physical-eraser" : null));
+            Note: e.IsEraser ? "physical-eraser" : null));
     }
 
     private string GetDiagnosticCanvasInstance()
@@ -192,14 +192,14 @@ public sealed partial class SceneCanvas
             ShapeOutlineColorHex = DrawingSettings.ShapeOutlineColorHex,
             ShapeFillColorHex = StudioCommandDispatcher
                 .GetShapeFillColor(DrawingSettings),
-            LineColorHex = DrawingSettings.LineColorHex
+            LineColorHex = DrawingSettings.LineColorHex,
+            // A tool's own routing takes precedence, and the shared line routing is used when that
+            // tool has none.
+            IsLineCurved = (DrawingSettings.LineToolRouting
+                ?? DrawingSettings.LineRouting) == GeometricLineRouting.Curved,
+            IsArrowCurved = (DrawingSettings.ArrowRouting
+                ?? DrawingSettings.LineRouting) == GeometricLineRouting.Curved
         };
-        // A tool's own routing takes precedence, and the shared line routing is used when that
-        // tool has none.
-        snapshot.IsLineCurved = (DrawingSettings.LineToolRouting
-            ?? DrawingSettings.LineRouting) == GeometricLineRouting.Curved;
-        snapshot.IsArrowCurved = (DrawingSettings.ArrowRouting
-            ?? DrawingSettings.LineRouting) == GeometricLineRouting.Curved;
         return snapshot;
     }
 
@@ -210,7 +210,7 @@ public sealed partial class SceneCanvas
         _fourFingerMenuCandidateClaimed = false;
         // Hiding with cancel closes the menu without applying any selection made during the
         // gesture.
-        _radialDrawingMenuOverlay.Hide(cancel: true);
+        _radialDrawingMenuOverlay.Hide();
     }
 
     private ScenePointerSource BindPointerSource(IPointer pointer)
@@ -666,7 +666,7 @@ public sealed partial class SceneCanvas
             CompleteOwnedPointer(pointer);
             if (ReferenceEquals(pointer.Captured, this))
                 pointer.Capture(null);
-            PublishInteractionState(forcePublish: true);
+            PublishInteractionState(force: true);
             return;
         }
         // Cancelling a pointer that takes part in the interaction cancels the whole interaction,
@@ -718,14 +718,15 @@ public sealed partial class SceneCanvas
             _ => throw new ArgumentOutOfRangeException(nameof(pointer), pointer.Type,
                 "Unknown Avalonia pointer type.")
         };
-        var resolution = SceneInputDeviceRoleResolver.Resolve(kind);
+        // A routed pointer carries no persistent device id, so no device assignment can match it.
+        var resolution = SceneInputDeviceRoleResolver.Resolve(kind, null, null, null);
         // Every mouse shares one key, while any other unresolved pointer gets a key built from its
         // id.
         return new(new PointerContactKey(
             kind == ScenePointerKind.Mouse
                 ? "avalonia:mouse"
                 : $"pointer-unresolved:routed:{pointer.Id}", pointer.Id),
-            kind, resolution.Role, resolution.Status);
+            kind, resolution.Role, resolution.Status, null);
     }
 
     private SceneInputRoutingDecision EvaluatePointerRouting(ScenePointerSource source)

@@ -12,8 +12,6 @@ using Vortice.DXGI;
 using CallaVia.Studio.Core.Media;
 using CallaVia.Studio.Domain;
 using CallaVia.Studio.Domain.Elements;
-using CallaVia.Studio.Domain.Svg;
-using CallaVia.Studio.Domain.Text;
 using CallaVia.Studio.Engine.Diagnostics;
 using CallaVia.Studio.Engine.Interfaces;
 using CallaVia.Studio.Engine.Output;
@@ -45,8 +43,8 @@ public sealed partial class D3D11CompositorDevice : IDisposable
             // unchanged.
             var texture = device.CreateTexture2D(new Texture2DDescription
             {
-                Width = width,
-                Height = height,
+                Width = (uint)width,
+                Height = (uint)height,
                 MipLevels = 1,
                 ArraySize = 1,
                 Format = hdr ? Format.R16G16B16A16_Float : Format.B8G8R8A8_Typeless,
@@ -330,6 +328,26 @@ internal readonly ref struct D3D11CpuUploadSource
         destinationSurface.Flush();
     }
 
+    /// <summary>
+    /// Like <see cref="CopyTo"/>, then un-premultiplies the mapped rows so they hold straight-alpha
+    /// sRGB BGRA.
+    /// </summary>
+    internal unsafe void CopyStraightTo(nint destination, int destinationStride)
+    {
+        CopyTo(destination, destinationStride);
+        for (var y = 0; y < Height; y++)
+        {
+            var row = new Span<byte>((byte*)destination + (long)y * destinationStride, Width * 4);
+            for (var x = 0; x < row.Length; x += 4)
+            {
+                int a = row[x + 3];
+                if (a is 0 or 255) continue;
+                row[x] = (byte)Math.Min(255, (row[x] * 255 + a / 2) / a);
+                row[x + 1] = (byte)Math.Min(255, (row[x + 1] * 255 + a / 2) / a);
+                row[x + 2] = (byte)Math.Min(255, (row[x + 2] * 255 + a / 2) / a);
+            }
+        }
+    }
 }
 
 internal sealed class D3D11CompositorDeviceTestHooks

@@ -7,18 +7,12 @@ using Vortice.D3DCompiler;
 using Vortice.Direct3D11;
 using Vortice.DXGI;
 using CallaVia.Studio.Engine.Output;
-using CallaVia.Studio.Shared.Diagnostics;
-using CallaVia.Studio.Engine.Shared;
 using CallaVia.Studio.Domain.Elements;
 using CallaVia.Studio.Engine.Windows.Diagnostics;
-using CallaVia.Studio.Engine.Video;
-using DeviceFactory = CallaVia.Studio.Engine.Video.VideoGraphicsDeviceFactory;
 using CallaVia.Studio.Engine.FFmpeg;
 using SkiaSharp;
 using CallaVia.Studio.Engine.Interfaces;
 using Point = System.Drawing.Point;
-using TimeSpan = CallaVia.Studio.Domain.Time.TimeSpan;
-using CallaVia.Studio.Engine.Windows.Playback;
 namespace CallaVia.Studio.Engine.Windows.Components;
 
 public sealed partial class D3D11CompositorDevice : IDisposable
@@ -125,29 +119,29 @@ public sealed partial class D3D11CompositorDevice : IDisposable
 
         _sourceCB = _device.CreateBuffer(new BufferDescription
         {
-            ByteWidth = System.Runtime.CompilerServices.Unsafe.SizeOf<SourceConstants>(), BindFlags = BindFlags.ConstantBuffer, Usage = ResourceUsage.Dynamic, CPUAccessFlags = CpuAccessFlags.Write
+            ByteWidth = (uint)(System.Runtime.CompilerServices.Unsafe.SizeOf<SourceConstants>()), BindFlags = BindFlags.ConstantBuffer, Usage = ResourceUsage.Dynamic, CPUAccessFlags = CpuAccessFlags.Write
         });
         _uyvyCB = _device.CreateBuffer(new BufferDescription
         {
-            ByteWidth = System.Runtime.CompilerServices.Unsafe.SizeOf<UyvyConstants>(), BindFlags = BindFlags.ConstantBuffer, Usage = ResourceUsage.Dynamic, CPUAccessFlags = CpuAccessFlags.Write
+            ByteWidth = (uint)(System.Runtime.CompilerServices.Unsafe.SizeOf<UyvyConstants>()), BindFlags = BindFlags.ConstantBuffer, Usage = ResourceUsage.Dynamic, CPUAccessFlags = CpuAccessFlags.Write
         });
         _cameraPlaneCB = _device.CreateBuffer(new BufferDescription
         {
-            ByteWidth = CameraPlaneNormalizer.ConstantsSize,
+            ByteWidth = (uint)CameraPlaneNormalizer.ConstantsSize,
             BindFlags = BindFlags.ConstantBuffer,
             Usage = ResourceUsage.Dynamic,
             CPUAccessFlags = CpuAccessFlags.Write
         });
         _mediaToneMapCB = _device.CreateBuffer(new BufferDescription
         {
-            ByteWidth = System.Runtime.CompilerServices.Unsafe.SizeOf<MediaToneMapConstants>(),
+            ByteWidth = (uint)(System.Runtime.CompilerServices.Unsafe.SizeOf<MediaToneMapConstants>()),
             BindFlags = BindFlags.ConstantBuffer,
             Usage = ResourceUsage.Dynamic,
             CPUAccessFlags = CpuAccessFlags.Write
         });
         _outputScaleCB = _device.CreateBuffer(new BufferDescription
         {
-            ByteWidth = System.Runtime.CompilerServices.Unsafe.SizeOf<OutputScaleConstants>(),
+            ByteWidth = (uint)(System.Runtime.CompilerServices.Unsafe.SizeOf<OutputScaleConstants>()),
             BindFlags = BindFlags.ConstantBuffer,
             Usage = ResourceUsage.Dynamic,
             CPUAccessFlags = CpuAccessFlags.Write
@@ -158,7 +152,7 @@ public sealed partial class D3D11CompositorDevice : IDisposable
 
         _filterCB = _device.CreateBuffer(new BufferDescription
         {
-            ByteWidth = System.Runtime.CompilerServices.Unsafe.SizeOf<CameraFilterConstants>(), BindFlags = BindFlags.ConstantBuffer, Usage = ResourceUsage.Dynamic, CPUAccessFlags = CpuAccessFlags.Write
+            ByteWidth = (uint)(System.Runtime.CompilerServices.Unsafe.SizeOf<CameraFilterConstants>()), BindFlags = BindFlags.ConstantBuffer, Usage = ResourceUsage.Dynamic, CPUAccessFlags = CpuAccessFlags.Write
         });
         // 80 bytes is a multiple of 16, as Direct3D 11 constant buffers require.
         _transitionCB = _device.CreateBuffer(new BufferDescription
@@ -191,7 +185,7 @@ public sealed partial class D3D11CompositorDevice : IDisposable
         _nv12CopyTex?.Dispose();
         _nv12CopyTex = _device.CreateTexture2D(new Texture2DDescription
         {
-            Width = w, Height = h, MipLevels = 1, ArraySize = 1,
+            Width = (uint)w, Height = (uint)h, MipLevels = 1, ArraySize = 1,
             Format = Format.NV12,
             SampleDescription = new SampleDescription(1, 0),
             Usage = ResourceUsage.Default,
@@ -215,7 +209,7 @@ public sealed partial class D3D11CompositorDevice : IDisposable
         _bgraUploadTex?.Dispose();
         _bgraUploadTex = _device.CreateTexture2D(new Texture2DDescription
         {
-            Width = w, Height = h, MipLevels = 1, ArraySize = 1,
+            Width = (uint)w, Height = (uint)h, MipLevels = 1, ArraySize = 1,
             Format = Format.B8G8R8A8_UNorm,
             SampleDescription = new SampleDescription(1, 0),
             Usage = ResourceUsage.Dynamic,
@@ -230,7 +224,7 @@ public sealed partial class D3D11CompositorDevice : IDisposable
     /// Acquires a keyed mutex and reports success only when the acquisition
     /// returned zero, so a timeout is never treated as lock ownership.
     /// </summary>
-    internal static bool TryAcquireKeyedMutex(IDXGIKeyedMutex? mutex, ulong key, int timeoutMs)
+    internal static bool TryAcquireKeyedMutex(IDXGIKeyedMutex? mutex, ulong key, int timeoutMs = 0)
         => AcquireKeyedMutex(mutex, key, timeoutMs) == 0;
     #endregion
 
@@ -255,7 +249,7 @@ public sealed partial class D3D11CompositorDevice : IDisposable
         var (sin, cosv) = CallaVia.Studio.Domain.ElementTransformGeometry.NativeRotationComponents(rotationDeg);
         // WriteDiscard hands back fresh memory, so the whole struct must be written each time. Any
         // field left unset would be undefined.
-        MappedSubresource map = _context.Map(_sourceCB, 0, MapMode.WriteDiscard, MapFlags.None);
+        MappedSubresource map = _context.Map(_sourceCB, 0, MapMode.WriteDiscard, Vortice.Direct3D11.MapFlags.None);
         SourceConstants sc = new()
         {
             DstX = dx, DstY = dy, DstW = dw, DstH = dh, Opacity = opacity,
@@ -308,7 +302,7 @@ public sealed partial class D3D11CompositorDevice : IDisposable
 
     private unsafe void UpdateOutputScaleCB()
     {
-        MappedSubresource map = _context.Map(_outputScaleCB, 0, MapMode.WriteDiscard, MapFlags.None);
+        MappedSubresource map = _context.Map(_outputScaleCB, 0, MapMode.WriteDiscard, Vortice.Direct3D11.MapFlags.None);
         OutputScaleConstants value = new()
         {
             SourceWidth = _width,
@@ -676,8 +670,8 @@ public sealed partial class D3D11CompositorDevice : IDisposable
 
         var texture = _device.CreateTexture2D(new Texture2DDescription
         {
-            Width = width,
-            Height = height,
+            Width = (uint)width,
+            Height = (uint)height,
             MipLevels = 1,
             ArraySize = 1,
             Format = Format.R8_UNorm,

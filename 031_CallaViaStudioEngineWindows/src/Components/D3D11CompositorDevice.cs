@@ -9,11 +9,9 @@ using Vortice.Direct3D;
 using Vortice.Direct3D11;
 using Vortice.DXGI;
 using Vortice.Mathematics;
-using CallaVia.Studio.Core.Mathematics;
 using CallaVia.Studio.Core.Media;
 using CallaVia.Studio.Engine.Diagnostics;
 using CallaVia.Studio.Engine.Interfaces;
-using CallaVia.Studio.Engine.MediaPlayer;
 using CallaVia.Studio.Engine.SceneGraph;
 
 namespace CallaVia.Studio.Engine.Windows.Components
@@ -310,7 +308,7 @@ namespace CallaVia.Studio.Engine.Windows.Components
             }
             // WriteDiscard replaces the whole buffer, so the full struct is written every time and
             // never patched in part.
-            var mapped = _context.Map(_filterCB, 0, MapMode.WriteDiscard, MapFlags.None);
+            var mapped = _context.Map(_filterCB, 0, MapMode.WriteDiscard, Vortice.Direct3D11.MapFlags.None);
             Unsafe.Write(mapped.DataPointer.ToPointer(), filters);
             _context.Unmap(_filterCB, 0);
             _lastWrittenFilterCB = filters;
@@ -331,7 +329,7 @@ namespace CallaVia.Studio.Engine.Windows.Components
         /// </summary>
         public bool TryInitialize(int width, int height) => TryInitializeCore(width, height, false);
 
-        internal bool TryInitializeUnpublishedRecoveryCandidate(int width, int height) => TryInitializeCore(width, height, isRecoveryCandidate: true);
+        internal bool TryInitializeUnpublishedRecoveryCandidate(int width, int height) => TryInitializeCore(width, height, unpublishedRecoveryCandidate: true);
 
         internal bool RenderCpuP010ToBackground(long frameVersion, in FrameData frame, ref CachedNv12Textures? cached, ID3D11Texture2D destination)
         {
@@ -466,8 +464,8 @@ namespace CallaVia.Studio.Engine.Windows.Components
         {
             ID3D11Texture2D texture = _device.CreateTexture2D(new Texture2DDescription
             {
-                Width = width,
-                Height = height,
+                Width = (uint)width,
+                Height = (uint)height,
                 MipLevels = 1,
                 ArraySize = 1,
                 Format = format,
@@ -495,7 +493,7 @@ namespace CallaVia.Studio.Engine.Windows.Components
 
         private unsafe void UploadCpuBiPlanarPlane(ID3D11Texture2D texture, nint source, int stride, int rowBytes, int rows)
         {
-            var mapped = _context.Map(texture, 0, MapMode.WriteDiscard, MapFlags.None);
+            var mapped = _context.Map(texture, 0, MapMode.WriteDiscard, Vortice.Direct3D11.MapFlags.None);
             try
             {
                 // A pitch narrower than the visible row would make each row copy overrun into the

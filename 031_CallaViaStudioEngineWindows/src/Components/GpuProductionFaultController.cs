@@ -67,6 +67,8 @@ internal enum GpuFaultOperation
     Present,
     EncoderSubmit,
     DeviceRemovedEvent,
+    Flush,
+    Texture2DCreate,
     Playback,
 }
 

@@ -1,6 +1,8 @@
 using System;
 using Vortice.Direct3D11;
 using Vortice.DXGI;
+using MapFlags = Vortice.Direct3D11.MapFlags;
+using ResultCode = Vortice.DXGI.ResultCode;
 using CallaVia.Studio.Core.Media;
 using CallaVia.Studio.Engine.Windows.Components;
 
@@ -84,12 +86,12 @@ internal sealed class NativeModel3DCpuReadback : IDisposable
                     // The last row needs only its pixels, not a full pitch, e.g. height 2, pitch
                     // 1024, width 200: 1024 + 800 = 1824 bytes.
                     var extent = checked(
-                        (pending.Height - 1) * mapped.RowPitch + pending.Width * 4);
+                        (int)((pending.Height - 1) * mapped.RowPitch + pending.Width * 4));
                     provider.PublishCpuFrame(
                         new ReadOnlySpan<byte>((void*)mapped.DataPointer, extent),
                         pending.Width,
                         pending.Height,
-                        mapped.RowPitch,
+                        (int)mapped.RowPitch,
                         sourceIsRgba: false,
                         checked((long)pending.Version),
                         slot.TimestampNs);

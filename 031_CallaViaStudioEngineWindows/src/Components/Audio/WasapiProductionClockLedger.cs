@@ -1,3 +1,4 @@
+using AudioTimingFlags = CallaVia.Studio.Audio.AudioPacketFlags;
 using CallaVia.Studio.Audio;
 
 namespace CallaVia.Studio.Engine.Windows.Components.Audio;
@@ -191,7 +192,7 @@ internal sealed class WasapiProductionClockLedger
             FragmentIntegrityFailureCount: _fragmentIntegrityFailureCount,
             PacketContractFailureCount: _packetContractFailureCount,
             LeadingPartialPacketCount: _leadingPartialPacketCount,
-            CompletedIncompletePacketCount: incompletePacketCount,
+            IncompleteTrailingPacketCount: incompletePacketCount,
             GenerationTransitionCount: _generationTransitionCount,
             GenerationRegressionCount: _generationRegressionCount,
             PacketSequenceGapCount: _packetSequenceGapCount,
@@ -205,7 +206,7 @@ internal sealed class WasapiProductionClockLedger
             UnknownFlagsPacketCount: _unknownFlagsPacketCount,
             FuturePacketQpcCount: _futurePacketQpcCount,
             HardwareTimestampInFutureFallbackCount: _hardwareTimestampInFutureFallbackCount,
-            Fallbacks: _fallbackCounts.Snapshot(),
+            FallbackCounts: _fallbackCounts.Snapshot(),
             PacketQpcRegressionCount: _packetQpcRegressionCount,
             DevicePositionRegressionCount: _devicePositionRegressionCount,
             FirstSampleTimestampRegressionCount: _firstSampleTimestampRegressionCount,
@@ -216,10 +217,10 @@ internal sealed class WasapiProductionClockLedger
             AudioClockPositionRepeatCount: _audioClockPositionRepeatCount,
             InvalidClockRateObservationCount: _invalidClockRateObservationCount,
             AccurateAudioClockSampleCount: _accurateAudioClockSampleCount,
-            CompletedProgressingAudioClockSegmentCount: progressingSegmentCount,
-            CompletedNonProgressingAudioClockSegmentCount: nonProgressingSegmentCount,
+            ProgressingAudioClockSegmentCount: progressingSegmentCount,
+            NonProgressingAudioClockSegmentCount: nonProgressingSegmentCount,
             FirstObserverTimestampNs: _hasObserverEvidence ? _firstObserverTimestampNs : 0L,
-            LastObservedPacketTimestampNs: _hasObserverEvidence ? _lastObservedPacketTimestampNs : 0L,
+            LastObserverTimestampNs: _hasObserverEvidence ? _lastObservedPacketTimestampNs : 0L,
             PacketQpcCadenceNs: _packetQpcCadenceNs.Snapshot(),
             ObserverCadenceNs: _observerCadenceNs.Snapshot(),
             PacketQpcMinusObserverNs: _packetQpcMinusObserverNs.Snapshot(),
@@ -840,9 +841,9 @@ internal sealed class WasapiProductionClockLedger
         {
             return new WasapiProductionLongRangeSnapshot(
                 Count: _count,
-                MinimumNanoseconds: _count == 0 ? 0L : _minimum,
-                AverageNanoseconds: _count == 0 ? 0d : (double)_total / _count,
-                MaximumNanoseconds: _count == 0 ? 0L : _maximum);
+                Minimum: _count == 0 ? 0L : _minimum,
+                Average: _count == 0 ? 0d : (double)_total / _count,
+                Maximum: _count == 0 ? 0L : _maximum);
         }
     }
 
