@@ -52,9 +52,9 @@ public partial class GifPropertiesPanel : UserControl
                 var mainViewModel = window.DataContext as CallaVia.Studio.ViewModels.MainViewModel;
                 if (mainViewModel != null)
                 {
-                    var presentation = mainViewModel.Presentation;
+                    var presentation = mainViewModel.Project;
                     // Presentation - это обертка над Domain.Presentation, нужно получить вложенный Presentation
-                    var domainPresentation = presentation?.Presentation;
+                    var domainPresentation = presentation?.Project;
                     
                     // Registration needs both the resource manager and the base path; without
                     // either the absolute path is stored as picked.

@@ -16,7 +16,7 @@ public abstract class ResourcePropertiesPanelBase : UserControl
     /// <summary>
     /// Регистрирует ресурс и возвращает стандартный результат
     /// </summary>
-    protected async Task<ResourceRegistrationResult?> RegisterResourceAsync(string? filePath, PresentationViewModel presentationVm, CallaVia.Studio.Domain.Presentation.Presentation presentation)
+    protected async Task<ResourceRegistrationResult?> RegisterResourceAsync(string? filePath, CallaVia.Studio.ViewModels.Project.ProjectViewModel presentationVm, CallaVia.Studio.Domain.Project.Project presentation)
     {
         // Every failure path, including a throw from registration, returns null, so callers cannot
         // tell which precondition failed.

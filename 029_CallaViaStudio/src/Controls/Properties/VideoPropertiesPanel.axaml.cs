@@ -57,8 +57,8 @@ public partial class VideoPropertiesPanel : UserControl
                 // Получаем Presentation через MainViewModel
                 if (topLevel.DataContext is MainViewModel mainViewModel)
                 {
-                    var presentationViewModel = mainViewModel.Presentation;
-                    var presentation = presentationViewModel?.Presentation;
+                    var presentationViewModel = mainViewModel.Project;
+                    var presentation = presentationViewModel?.Project;
 
                     // Для UI используем Presentation.ResourceBasePath и создаем ResourceReference
                     if (presentationViewModel?.ResourceManager != null && presentation != null)
