@@ -64,6 +64,7 @@ public sealed class AccountSettingsViewModel : BaseViewModel
     public string SessionExpirationText => FormatSessionExpiration();
     public string AccountIdentifierText => _session.AccountIdentifier ?? LocalizationManager.Instance.Get("Account_IdentifierUnknown");
     public string IdleRemainingText => string.Format(LocalizationManager.Instance.Get("Account_IdleTimeoutRemaining"), FormatRemaining(_session.IdleRemaining));
+    public bool HasIdleRemaining => _session.IdleRemaining is not null;
     public IdleTimeoutOption SelectedIdleTimeout
     {
         get => _selectedIdleTimeout;
@@ -261,6 +262,7 @@ public sealed class AccountSettingsViewModel : BaseViewModel
         OnPropertyChanged("HasIdleTimeout");
         OnPropertyChanged(nameof(SessionExpirationText));
         OnPropertyChanged(nameof(AccountIdentifierText));
+        OnPropertyChanged(nameof(HasIdleRemaining));
         OnPropertyChanged(nameof(IdleRemainingText));
     }
 
