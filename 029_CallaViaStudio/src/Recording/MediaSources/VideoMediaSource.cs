@@ -190,13 +190,11 @@ public sealed class VideoMediaSource : IMediaSource, IMediaControllable, IMediaP
             provider.ClearDecodedFrame();
             provider.ClearD3D11Frame();
 
-            byte[]? nv12Bytes = null;
-            int yStride = 0, uvStride = 0;
             // A true result is not enough on its own; the buffer must also be non-null before it
             // is published.
-            if (frame.TryGetNv12Bytes(ref nv12Bytes, ref yStride, ref uvStride) && nv12Bytes != null)
+            if (frame.TryGetNv12Bytes(out byte[]? nv12Bytes, out int width, out int height) && nv12Bytes != null)
             {
-                provider.SetNv12Frame(nv12Bytes, yStride, uvStride, (long)(frame.PresentationTime * 1_000_000_000), frame.SurfaceDescriptor);
+                provider.SetNv12Frame(nv12Bytes, width, height, (long)(frame.PresentationTime * 1_000_000_000), frame.SurfaceDescriptor);
                 onFrameReceived?.Invoke();
                 return;
             }

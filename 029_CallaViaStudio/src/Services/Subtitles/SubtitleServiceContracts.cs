@@ -13,13 +13,13 @@ public interface IVideoTranscriptService {
     Task<VideoTranscriptResult> GetTranscriptAsync(VideoTranscriptRequest request, CancellationToken cancellationToken = default);
 }
 
-public enum SubtitleJobOperation { GenerateSubtitles, AttachSoftSubs }
+public enum SubtitleJobOperation { GenerateSubtitles, AttachSoftSubs, Generate = GenerateSubtitles }
 
 /// <summary>
 /// WaitingForDependency comes before Queued, for example AttachSoftSubs waiting on
 /// GenerateSubtitles.
 /// </summary>
-public enum SubtitleJobState { WaitingForDependency, Queued, Running, Completed, Failed, Waiting = WaitingForDependency }
+public enum SubtitleJobState { WaitingForDependency, Queued, Running, Completed, Failed, Waiting = WaitingForDependency, WaitingForSubtitleFile = WaitingForDependency }
 
 /// <summary>
 /// Records whether a transcript came from an existing SRT or fresh recognition.
