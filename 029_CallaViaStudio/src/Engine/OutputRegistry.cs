@@ -1,15 +1,6 @@
 namespace CallaVia.Studio.Engine;
 
 /// <summary>
-/// Running-output counts for the metrics exporter; shared-surface outputs hold a shared GPU output lease.
-/// </summary>
-internal readonly record struct OutputActivitySnapshot(
-    int RecordingCount,
-    int StreamingCount,
-    int SharedSurfaceRecordingCount,
-    int SharedSurfaceStreamingCount);
-
-/// <summary>
 /// The engine's outputs in registration order. Ids start at 1 (0 is the Program sentinel and the
 /// "not started" value) and are never reused. The caller serializes access (the engine's pipeline lock).
 /// </summary>

@@ -70,7 +70,7 @@ internal sealed partial class TaskbarToolbarNative : IDisposable
         var mask = CreateBitmap(source.Width, source.Height, 1, 1, 0);
         try
         {
-            var info = new IconInfo { IsIcon = true, Mask = mask, Color = color };
+            var info = new IconInfo { IsIcon = 1, Mask = mask, Color = color };
             var icon = CreateIconIndirect(ref info);
             return icon != 0 ? icon : throw new System.ComponentModel.Win32Exception(Marshal.GetLastPInvokeError());
         }
@@ -91,7 +91,7 @@ internal sealed partial class TaskbarToolbarNative : IDisposable
     [StructLayout(LayoutKind.Sequential)]
     private struct IconInfo
     {
-        [MarshalAs(UnmanagedType.Bool)] public bool IsIcon;
+        public int IsIcon;
         public int HotspotX;
         public int HotspotY;
         public nint Mask;
