@@ -236,5 +236,6 @@ public enum OutputSessionKind
     // Names the program uses for the same kinds.
     MainRecording = Recording,
     Stream = Streaming,
+    NetworkStream = Streaming,
     VCam = VirtualCamera,
 }

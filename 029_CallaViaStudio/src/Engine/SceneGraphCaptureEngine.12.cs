@@ -367,6 +367,9 @@ public sealed partial class SceneGraphCaptureEngine : IAsyncDisposable
         }
     }
 
+    // Zero-copy streaming submits GPU surfaces, so its sink never asks for an NV12 readback.
+    private static bool StreamingSkipFrameGate() => false;
+
     private sealed class SharedStreamingSubmissionObserver
     {
         public GpuFrameSubmissionTracker submissionTracker;

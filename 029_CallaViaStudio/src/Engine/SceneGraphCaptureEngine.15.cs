@@ -28,9 +28,9 @@ public sealed partial class SceneGraphCaptureEngine : IAsyncDisposable
         string rtmpUrl,
         IVideoEncoder videoEncoder,
         IAudioEncoder? audioEncoder = null,
-        StreamingSettings? perCallSettings = null)
+        StreamingSettings? settings = null)
     {
-        StreamingSettings settings = perCallSettings ?? _streamingSettings;
+        settings ??= _streamingSettings;
         ValidateAudioOutputSelectionForAdmission(settings.AudioOutputSelection, _scene.AudioRouting);
 
         int streamingOutputId = 0;
@@ -87,7 +87,7 @@ public sealed partial class SceneGraphCaptureEngine : IAsyncDisposable
 
             bool admitted = false;
             IAudioEncoder? admittedAudioEncoder = audioEncoder;
-            InstancePrivateGpuLeaseMap? streamingSharedOutputLease = null;
+            IDisposable? streamingSharedOutputLease = null;
             PortableProgramDriver.EncoderPreparationRegistration? portableEncoderPreparation = null;
             bool streamingPortablePresentationNeeded = false;
             bool streamingCommitted = false;
@@ -117,7 +117,7 @@ public sealed partial class SceneGraphCaptureEngine : IAsyncDisposable
                     streamingScaleKernel,
                     streamingSettings.ScaleFilter,
                     VideoSurfaceDescriptor.SdrNv12Bt709Limited,
-                    hdr10Settings: null);
+                    hdr10Output: null);
                 if (streamWidth != requestedWidth || streamHeight != requestedHeight)
                 {
                     DiagnosticsLogger.Warn(nameof(SceneGraphCaptureEngine),
@@ -208,7 +208,7 @@ public sealed partial class SceneGraphCaptureEngine : IAsyncDisposable
                         if (streamingCompositor is not null)
                         {
                             gpuStreamingEncoder.InnerOutput.SetGpuPreparationScope(work =>
-                                ExternalRendererRegistration.Execute(streamingCompositor.RegisterOutputPipeline(), work, throwFaults: true));
+                                ExternalRendererRegistration.Execute(streamingCompositor.RegisterOutputPipeline(), work));
                         }
 
                         // Only the D3D11 factory is checked; under any other factory this step is
@@ -255,8 +255,7 @@ public sealed partial class SceneGraphCaptureEngine : IAsyncDisposable
                     {
                         ExternalRendererRegistration.Execute(
                             _compositorService?.RegisterOutputPipeline(),
-                            () => videoEncoder.Initialize(encoderConfig),
-                            throwFaults: true);
+                            () => videoEncoder.Initialize(encoderConfig));
                         streamingFinalCapabilityGate();
                         return Task.CompletedTask;
                     }).ConfigureAwait(false);
@@ -384,7 +383,7 @@ public sealed partial class SceneGraphCaptureEngine : IAsyncDisposable
 
                     streamingOutputId = streamingInst.Id;
                     AttachOutputRuntimeMetrics(streamingInst, videoEncoder);
-                    streamingInst.RuntimeMetricsSession!.PublishVideoFormat(config.Width, config.Height, config.Fps, surfaceCount: 1);
+                    streamingInst.RuntimeMetricsSession!.PublishVideoFormat(config.Width, config.Height, config.Fps, 1);
                     // Publish comes only after the instance has an id; before this point a
                     // terminal failure has no output to fault.
                     terminalRouteGate.Publish(streamingOutputId);
@@ -436,7 +435,7 @@ public sealed partial class SceneGraphCaptureEngine : IAsyncDisposable
                         ExternalRendererRegistration.Execute(_compositorService?.RegisterOutputPipeline(), () =>
                         {
                             streamingPipeline.Start();
-                        }, throwFaults: true);
+                        });
                     else
                         streamingPipeline.Start();
 
@@ -450,7 +449,7 @@ public sealed partial class SceneGraphCaptureEngine : IAsyncDisposable
                     }
 
                     streamingInst.CommitRunning(
-                        work => ExternalRendererRegistration.Execute(_compositorService?.RegisterOutputPipeline(), work, throwFaults: true),
+                        work => ExternalRendererRegistration.Execute(_compositorService?.RegisterOutputPipeline(), work),
                         () => FinalizeRenderedSurfaceCapability(useGpuStreaming));
                 }
                 catch (Exception publishFailure)
@@ -579,6 +578,52 @@ public sealed partial class SceneGraphCaptureEngine : IAsyncDisposable
         {
             preparedVideoEncoderWithGpuAdmission?.Dispose();
         }
+    }
+
+    /// <summary>
+    /// Faults an output whose start was already published: waits for its abort, then reports the
+    /// failure to the streaming terminal handler and observers under the published id.
+    /// </summary>
+    private async Task FaultStartedOutputAsync(int outputId, Task abort, string source, string message)
+    {
+        Exception failure = new InvalidOperationException(message);
+        try
+        {
+            await abort.ConfigureAwait(false);
+        }
+        catch (Exception abortFailure)
+        {
+            failure = new AggregateException(message, failure, abortFailure);
+        }
+
+        DiagnosticsLogger.Error(source, $"Output #{outputId} faulted after publish: {failure}");
+        _streamingTerminalSink.Notify(outputId, failure);
+        TerminalEventDispatcher.NotifyObservers(
+            StreamingError,
+            outputId,
+            failure,
+            "scene-graph streaming terminal observer");
+    }
+
+    /// <summary>Logs the fault of a task nobody awaits.</summary>
+    private static void ObserveBackground(Task task, string context) =>
+        task.ContinueWith(
+            static (completed, state) => DiagnosticsLogger.Error(nameof(SceneGraphCaptureEngine),
+                $"{state}: background task failed: {completed.Exception!.GetBaseException()}"),
+            context,
+            CancellationToken.None,
+            TaskContinuationOptions.OnlyOnFaulted | TaskContinuationOptions.ExecuteSynchronously,
+            TaskScheduler.Default);
+
+    /// <summary>
+    /// Last check before an output is admitted: the compositor's render driver must still be alive,
+    /// and a GPU-driven output needs the GPU renderer that renders its surfaces.
+    /// </summary>
+    private void FinalizeRenderedSurfaceCapability(bool gpuDriven)
+    {
+        _compositorService?.ThrowIfRenderDriverFailed();
+        if (gpuDriven && _gpuRenderer is null)
+            throw new InvalidOperationException("A GPU-driven output has no GPU renderer for its surfaces.");
     }
 
     #endregion

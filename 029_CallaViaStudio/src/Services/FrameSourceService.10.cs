@@ -36,6 +36,11 @@ public sealed partial class FrameSourceService : IDisposable, IAsyncDisposable,
     /// </summary>
     internal sealed class SourceConstructionCleanupException : AggregateException
     {
+        internal SourceConstructionCleanupException(
+            Exception constructionFailure, Exception cleanupFailure, Task retirement)
+            : base("Source construction and its cleanup failed.", constructionFailure, cleanupFailure)
+            => Retirement = retirement;
+
         internal Task Retirement { get; }
     }
 

@@ -234,8 +234,22 @@ namespace CallaVia.Studio.Services
                 return _routeTelemetry?.GetCaptureRouteSnapshot() ?? default;
             }
 
+            private int _renderCallbacksInFlight;
+
             private void OnFrameReady(Core.Media.BrowserCpuFrame frame)
-                => System.Threading.Volatile.Read(ref _rawFrameAvailable)?.Invoke(frame);
+            {
+                Interlocked.Increment(ref _renderCallbacksInFlight);
+                try { System.Threading.Volatile.Read(ref _rawFrameAvailable)?.Invoke(frame); }
+                finally { Interlocked.Decrement(ref _renderCallbacksInFlight); }
+            }
+
+            /// <summary>Waits until the frame callbacks already running have returned.</summary>
+            internal void CompleteRenderCallbacks()
+            {
+                var spin = new SpinWait();
+                while (System.Threading.Volatile.Read(ref _renderCallbacksInFlight) != 0)
+                    spin.SpinOnce();
+            }
 
             public void Dispose()
             {

@@ -19,6 +19,7 @@ public sealed partial class FrameSourceService : IDisposable, IAsyncDisposable, 
     private enum SourceType
     {
         AnimatedImage,
+        Animated = AnimatedImage,
         Video,
         Audio,
         ScreenCapture,

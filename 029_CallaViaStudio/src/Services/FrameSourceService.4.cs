@@ -65,7 +65,7 @@ public sealed partial class FrameSourceService : IDisposable, IAsyncDisposable, 
             UpdateScreenCaptureSource(
                 element,
                 resolution,
-                allowSameConfiguration: false);
+                useSystemPicker: false);
             return true;
         }
         finally
@@ -129,7 +129,7 @@ public sealed partial class FrameSourceService : IDisposable, IAsyncDisposable, 
         UpdateScreenCaptureSource(
             element,
             explicitlySelectedWindow: null,
-            allowSameConfiguration: true);
+            useSystemPicker: true);
         return true;
     }
 
@@ -238,7 +238,7 @@ public sealed partial class FrameSourceService : IDisposable, IAsyncDisposable, 
     {
         // A claim that can no longer run, such as one already superseded, is still completed to
         // release it.
-        if (!source.CanRunClaimedAsyncStart(generation))
+        if (!source.CanRunClaimedAsyncStart(generation, requireUnpublished: false))
         {
             source.CompleteAsyncStart(generation);
             return;
@@ -751,7 +751,7 @@ public sealed partial class FrameSourceService : IDisposable, IAsyncDisposable, 
                     startRequest.Url,
                     startRequest.Width,
                     startRequest.Height,
-                    startRequest.Fps));
+                    startRequest.FrameRate));
                 mediaSource = new CallaVia.Studio.Recording.MediaSources.BrowserMediaSource(wrapper);
 
                 Dispatcher.UIThread.Post(() =>

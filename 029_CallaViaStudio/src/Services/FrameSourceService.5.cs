@@ -76,7 +76,7 @@ public sealed partial class FrameSourceService : IDisposable, IAsyncDisposable, 
                 // ElementChanged can report other elements and other properties; only this
                 // element's Bounds or Size are handled.
                 if (el != element) return;
-                if (prop != nameof(SceneElement.Bounds) && prop != nameof(SceneElement.Size)) return;
+                if (prop != nameof(SceneElement.Bounds) && prop != "Size") return;
                 var size = BrowserViewportSize.Constrain(element.Bounds.Width, element.Bounds.Height);
                 if (size.Width == lastViewport.Width && size.Height == lastViewport.Height) return;
                 lastViewport = size;
@@ -85,6 +85,47 @@ public sealed partial class FrameSourceService : IDisposable, IAsyncDisposable, 
             element.ElementChanged += OnElemChanged;
             managed.ElementChangedHandler = (element, OnElemChanged);
         }
+    }
+
+    private Task HandleBrowserNavAction(SceneElement element, BrowserNavAction action)
+    {
+        if (_isDisposed || !_sources.TryGetValue(element, out var source) || source.Cancelled
+            || source.Disposable is not HeadlessBrowserSource browser)
+            return Task.CompletedTask;
+        return Task.Run(() =>
+        {
+            try
+            {
+                switch (action)
+                {
+                    case BrowserNavAction.Back: browser.GoBack(); break;
+                    case BrowserNavAction.Forward: browser.GoForward(); break;
+                    case BrowserNavAction.Reload: browser.Reload(false); break;
+                }
+            }
+            catch (Exception ex)
+            {
+                DiagnosticsLogger.Warn("FrameSourceService", $"Browser {action} failed: element={element.Id}: {ex.Message}");
+            }
+        });
+    }
+
+    private Task ResizeBrowserSourceAsync(SceneElement element, int width, int height)
+    {
+        if (_isDisposed || !_sources.TryGetValue(element, out var source) || source.Cancelled
+            || source.Disposable is not HeadlessBrowserSource browser)
+            return Task.CompletedTask;
+        return Task.Run(() =>
+        {
+            try
+            {
+                browser.Resize(width, height);
+            }
+            catch (Exception ex)
+            {
+                DiagnosticsLogger.Warn("FrameSourceService", $"Browser resize to {width}x{height} failed: element={element.Id}: {ex.Message}");
+            }
+        });
     }
 
     private static string CameraConfigSignature(CameraProperties? props)
@@ -363,7 +404,7 @@ public sealed partial class FrameSourceService : IDisposable, IAsyncDisposable, 
         var newMpc = new NewMediaPlayerControl { IsLooping = props?.Loop ?? true, Autoplay = props?.Autoplay ?? true };
         var sub = WirePlaybackAudio(element, newMpc);
         PublishFileMediaSource(element, newMpc, sub,
-            SourceType.Video, url, suppressVideo: false, existingManaged);
+            SourceType.Video, url, audioOnly: false, existingManaged);
     }
 
     private void UpdateAnimatedImageSource(SceneElement element)
@@ -452,7 +493,7 @@ public sealed partial class FrameSourceService : IDisposable, IAsyncDisposable, 
         var newMpc = new NewMediaPlayerControl { IsLooping = props?.Loop ?? true, Autoplay = props?.Autoplay ?? true };
         var sub = WirePlaybackAudio(element, newMpc);
         PublishFileMediaSource(element, newMpc, sub,
-            SourceType.Audio, url, suppressVideo: true, existingManaged);
+            SourceType.Audio, url, audioOnly: true, existingManaged);
     }
 
     private void UpdateScreenCaptureSource(

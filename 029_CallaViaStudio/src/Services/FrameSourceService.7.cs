@@ -78,8 +78,8 @@ public sealed partial class FrameSourceService : IDisposable, IAsyncDisposable, 
                     NativeResourceQuarantine.RetainDeferredNotification(
                         this,
                         launchFailure,
-                        operation: "capture-input-recovery-launch",
-                        owningThreadId: 0);
+                        "capture-input-recovery-launch",
+                        0);
                 }
                 catch (Exception retentionFailure)
                 {

@@ -83,6 +83,9 @@ public sealed partial class FrameSourceService : IDisposable, IAsyncDisposable,
         internal sealed class CaptureInputReleaseException :
             InvalidOperationException
         {
+            internal CaptureInputReleaseException(CaptureInputReleaseOutcome outcome)
+                : base("Pressed capture input could not be released for recovery.") => Outcome = outcome;
+
             internal CaptureInputReleaseOutcome Outcome { get; }
         }
 
@@ -343,7 +346,7 @@ public sealed partial class FrameSourceService : IDisposable, IAsyncDisposable,
                                     // A resumed recovery may end only if no lease slipped in. The
                                     // admission is then cleared, which reopens TryEnterInputCall.
                                     ValidateInputRecoveryAdmissionLocked(
-                                        resumingAdmission, surrenderExclusivity: true);
+                                        resumingAdmission, requireCurrent: true);
                                     if (_activeInputCallCount != 0)
                                     {
                                         throw new InvalidOperationException(

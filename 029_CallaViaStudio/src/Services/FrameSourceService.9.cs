@@ -90,6 +90,7 @@ public sealed partial class FrameSourceService : IDisposable, IAsyncDisposable, 
         public int CaptureRouteGeneration;
         public int CaptureFailedStartGeneration;
         public long NativeCaptureRouteTransition;
+        public nint PendingWindowHandle;
         public IMediaSource? Provider;
         public Action? OnUnsubscribe;
         public (IElementProperties Properties, Action Handler)? ChangedHandler;

@@ -133,7 +133,7 @@ public sealed partial class FrameSourceService : IDisposable, IAsyncDisposable, 
         ManagedSource source,
         int generation,
         CallaVia.Studio.Core.CaptureFallbackReason reason,
-        string? detail)
+        string? detail = null)
     {
         Avalonia.Threading.Dispatcher.UIThread.Post(() =>
         {

@@ -86,6 +86,17 @@ public unsafe class AvcodecStreamingOutput : StreamingOutputBase
 
     public bool UseZeroCopy => false;
 
+    public bool UsesSharedVideoEncoder => false;
+
+    /// <summary>No hardware-frame lane opens, so <see cref="IsUsingHwFrames"/> stays false and the CPU path is taken.</summary>
+    internal void EnableHwFrames() { }
+
+    /// <summary>No GPU preparation runs on this output, so the scope is not kept.</summary>
+    internal void SetGpuPreparationScope(Action<Action> scope) => ArgumentNullException.ThrowIfNull(scope);
+
+    internal void ActivateSharedGpuOutput()
+        => throw new NotSupportedException("Windows streaming output has no shared encoder session.");
+
     /// <summary>Never raised: no shared surface pool is bound to this output.</summary>
     public event Func<bool>? ReconnectNeedsSharedSurfacePool { add { } remove { } }
 

@@ -87,6 +87,8 @@ public class ImageProperties : IElementProperties
     /// <summary>Animation is transient; writing it must not mark a project dirty.</summary>
     public bool IsAnimatedSource => Volatile.Read(ref _isAnimatedSource);
     public bool IsAnimated => IsAnimatedSource;
+    /// <summary>An animated image whose playback runs by itself.</summary>
+    public bool IsActive => IsAnimatedSource && Autoplay;
     /// <summary>Runtime hand-off flag: the element's own audio is muted while a player owns it; never marks the project dirty.</summary>
     public bool SuppressAudio { get; set; }
     public void SetAnimatedSource(bool animated)

@@ -14,6 +14,9 @@ public sealed class ScreenCaptureProperties : IElementProperties, INotifyPropert
     public event Action? Changed;
     public event PropertyChangedEventHandler? PropertyChanged;
 
+    public const int ModeScreen = 0;
+    public const int ModeWindow = 1;
+
     private int _captureMode;
     private string _selectedDeviceId = string.Empty;
     private string _inputWindowId = string.Empty;
