@@ -161,269 +161,179 @@ public sealed partial class SceneGraphCaptureEngine : IAsyncDisposable
         }
     }
 
-    private sealed class StreamingEncoderScope
+    /// <summary>
+    /// An encoder with start publication decides when the running state becomes visible; any other
+    /// encoder publishes right away.
+    /// </summary>
+    private static void PublishStreamingRunning(IVideoEncoder videoEncoder, Action publishGraphRunning)
     {
-        public SceneGraphCaptureEngine engine;
-        public IVideoEncoder videoEncoder;
-
-        internal void PublishRunning(Action publishGraphRunning)
+        if (videoEncoder is IOutputStartPublication publication)
         {
-            // An encoder with start publication decides when the running state becomes visible.
-            // Any other encoder publishes right away.
-            if (videoEncoder is IOutputStartPublication publication)
-            {
-                publication.CommitRunning(publishGraphRunning);
-                return;
-            }
-            publishGraphRunning();
+            publication.CommitRunning(publishGraphRunning);
+            return;
         }
+        publishGraphRunning();
     }
 
-    private sealed class StreamingInstanceScope
+    /// <summary>
+    /// Decides whether the stream takes the GPU zero-copy path and, when it does, sets up the
+    /// zero-copy submission; the callback and lease are handed out before any capability failure
+    /// so the caller's cleanup owns them.
+    /// </summary>
+    private bool PrepareStreamingZeroCopy(
+        AvcodecStreamingEncoder? gpuEncoder,
+        IVideoEncoder videoEncoder,
+        OutputVideoTransform videoTransform,
+        CompositorConfig config,
+        out Func<Nv12FrameMetadata, GpuFrameSubmissionResult>? zeroCopyCallback,
+        out IDisposable? sharedOutputLease)
     {
-        public OutputInstance? streamingInstance;
-        public Func<Nv12FrameMetadata, GpuFrameSubmissionResult>? streamingZeroCopyCallback;
-        public IDisposable? streamingSharedOutputLease;
-        public int streamingOutputId;
-        public StreamingEncoderScope encoderScope;
+        zeroCopyCallback = null;
+        sharedOutputLease = null;
+        _compositorService?.ThrowIfRenderDriverFailed();
+        // Zero-copy is used only when the GPU encoder really runs on hardware frames.
+        // Otherwise setup is skipped and the CPU path is used.
+        if (gpuEncoder is null || !gpuEncoder.InnerOutput.IsUsingHwFrames)
+            return false;
 
-        internal void RouteTerminal(int outputId, Exception failure)
+        Func<Nv12FrameMetadata, GpuFrameSubmissionResult>? callback = null;
+        IDisposable? lease = null;
+        try
         {
-            var instance = streamingInstance;
-            // The terminal route must belong to the same output instance. If the id differs, the
-            // output has been replaced, and reporting the failure against the new instance would
-            // end the wrong session.
-            if (instance is null || instance.Id != outputId)
-                throw new InvalidOperationException($"Streaming terminal route lost its exact output instance for id {outputId}.");
-            encoderScope.engine.ReportStreamingTerminal(instance, outputId, failure);
-        }
-
-        internal void PublishInstanceRunning()
-        {
-            encoderScope.engine.PublishOutputRunning(streamingInstance);
-        }
-    }
-
-    private sealed class StreamingSetupScope
-    {
-        public bool useGpuStreaming;
-        public AvcodecStreamingEncoder? sEncGpu;
-        public OutputVideoTransform streamingVideoTransform;
-        public CompositorConfig config;
-        public IExternalCommitGatedVideoEncoder transactionalStreamingEncoder;
-        public EncoderConfig encoderConfig;
-        public Action streamingFinalCapabilityGate;
-        public OutputPipeline pipeline;
-        public OutputFpsPlan.Result streamingFpsPlan;
-        public int streamWidth;
-        public int streamHeight;
-        public StreamingInstanceScope instanceScope;
-
-        internal void PrepareZeroCopy()
-        {
-            instanceScope.encoderScope.engine._compositorService?.ThrowIfRenderDriverFailed();
-            // Zero-copy is used only when the GPU encoder really runs on hardware frames.
-            // Otherwise setup is skipped and the CPU path is used.
-            useGpuStreaming = sEncGpu is not null && sEncGpu.InnerOutput.IsUsingHwFrames;
-            if (!useGpuStreaming)
-                return;
-
             ExternalRendererRegistration.Execute(
-                instanceScope.encoderScope.engine._compositorService?.RegisterOutputPipeline(),
-                SetupZeroCopy,
+                _compositorService?.RegisterOutputPipeline(),
+                () =>
+                {
+                    var succeeded = false;
+                    Exception? setupFailure = null;
+                    try
+                    {
+                        // Success also requires a non-null callback. A factory that returns true but
+                        // no callback still counts as failed.
+                        succeeded = _rendererFactory is not null
+                                    && _gpuRenderer is not null
+                                    && _rendererFactory.TrySetupStreamingZeroCopy(
+                                        _gpuRenderer, videoEncoder, videoTransform, out callback, out lease)
+                                    && callback is not null;
+                    }
+                    catch (GpuOutputCapabilityException)
+                    {
+                        throw;
+                    }
+                    catch (Exception ex)
+                    {
+                        setupFailure = ex;
+                        DiagnosticsLogger.Warn("SceneGraphCaptureEngine", $"Streaming zero-copy setup failed: {ex.Message}");
+                    }
+                    RequireStreamingZeroCopySurface(succeeded, config.Width, config.Height, config.Fps, setupFailure);
+                },
                 true);
         }
-
-        internal void SetupZeroCopy()
+        finally
         {
-            var engine = instanceScope.encoderScope.engine;
-            var streamingZeroCopySucceeded = false;
-            Exception? streamingZeroCopySetupFailure = null;
-            try
-            {
-                // Success also requires a non-null callback. A factory that returns true but no
-                // callback still counts as failed.
-                streamingZeroCopySucceeded = engine._rendererFactory is not null
-                                             && engine._gpuRenderer is not null
-                                             && engine._rendererFactory.TrySetupStreamingZeroCopy(
-                                                 engine._gpuRenderer, instanceScope.encoderScope.videoEncoder, streamingVideoTransform,
-                                                 out instanceScope.streamingZeroCopyCallback,
-                                                 out instanceScope.streamingSharedOutputLease)
-                                             && instanceScope.streamingZeroCopyCallback is not null;
-            }
-            catch (GpuOutputCapabilityException)
-            {
-                throw;
-            }
-            catch (Exception ex)
-            {
-                streamingZeroCopySetupFailure = ex;
-                DiagnosticsLogger.Warn("SceneGraphCaptureEngine", $"Streaming zero-copy setup failed: {ex.Message}");
-            }
-            RequireStreamingZeroCopySurface(
-                streamingZeroCopySucceeded,
-                config.Width,
-                config.Height,
-                config.Fps,
-                streamingZeroCopySetupFailure);
+            zeroCopyCallback = callback;
+            sharedOutputLease = lease;
         }
-
-        internal async Task PrepareEncoderAsync()
-        {
-            var engine = instanceScope.encoderScope.engine;
-            // A preparation registration is taken only when a GPU renderer exists. With no
-            // renderer, preparation runs without one.
-            var streamingPreparation = engine._gpuRenderer is not null
-                ? engine._compositorService?.RegisterOutputPreparation()
-                : null;
-            await ExecuteNativeEncoderPreparationAsync(
-                streamingPreparation,
-                () => transactionalStreamingEncoder.InitializeWithExternalCommitGateAsync(
-                    encoderConfig,
-                    streamingFinalCapabilityGate)).ConfigureAwait(false);
-        }
-
-        internal void InitializeEncoder()
-        {
-            instanceScope.encoderScope.videoEncoder.Initialize(encoderConfig);
-        }
-
-        internal bool MatchesSceneSize()
-        {
-            return streamWidth == instanceScope.encoderScope.engine._width
-                   && streamHeight == instanceScope.encoderScope.engine._height;
-        }
+        return true;
     }
 
-    private sealed class StreamingStartScope
+    /// <summary>
+    /// Starts a GPU-driven streaming pipeline, then feeds it: a shared encoder is observed through
+    /// its production GPU sink, anything else gets a cadence sink over the zero-copy callback.
+    /// </summary>
+    private void StartStreamingPipelineAndRegisterSink(
+        OutputInstance instance,
+        AvcodecStreamingEncoder? gpuEncoder,
+        IVideoEncoder videoEncoder,
+        Func<Nv12FrameMetadata, GpuFrameSubmissionResult>? zeroCopyCallback,
+        Action<Exception> terminalRoute,
+        OutputFpsPlan.Result fpsPlan,
+        int streamWidth,
+        int streamHeight)
     {
-        public Action<Exception> streamingTerminalRoute;
-        public StreamingSetupScope setup;
+        int outputId = instance.Id;
+        // The pipeline is started before any sink is registered, so frames delivered to the
+        // sink always have a running pipeline.
+        instance.Pipeline.Start();
 
-        internal void StartPipelineAndRegisterSink()
+        // The shared-encoder path subscribes to GPU sink results instead of registering a
+        // cadence sink. It returns early, so the two paths never both run.
+        if (gpuEncoder?.InnerOutput.UsesSharedVideoEncoder ?? false)
         {
-            var instanceScope = setup.instanceScope;
-            var engine = instanceScope.encoderScope.engine;
-            // The pipeline is started before any sink is registered, so frames delivered to the
-            // sink always have a running pipeline.
-            setup.pipeline.Start();
+            if (_rendererFactory is not D3D11SceneRendererFactory factory
+                || !factory.TryGetSharedVideoEncoderGpuSink(videoEncoder, out var sharedSink)
+                || sharedSink is not D3D11SharedVideoEncoderGpuSink sharedVideoSink)
+                throw new InvalidOperationException("The prepared shared streaming session did not expose its production GPU sink.");
 
-            // The shared-encoder path subscribes to GPU sink results instead of registering a
-            // cadence sink. Its method returns early, so the two paths never both run.
-            if (setup.sEncGpu?.InnerOutput.UsesSharedVideoEncoder ?? false)
+            var submissionTracker = new GpuFrameSubmissionTracker($"streaming #{outputId} shared GPU submission");
+            var sharedSubmitFailures = 0;
+            void OnSharedSubmission(Nv12FrameMetadata frame, SharedGpuFrameSubmissionResult result)
             {
-                var sharedObserver = new SharedStreamingSubmissionObserver { start = this };
-                if (engine._rendererFactory is not D3D11SceneRendererFactory factory
-                    || !factory.TryGetSharedVideoEncoderGpuSink(instanceScope.encoderScope.videoEncoder, out var sharedSink)
-                    || sharedSink is not D3D11SharedVideoEncoderGpuSink sharedVideoSink)
-                    throw new InvalidOperationException("The prepared shared streaming session did not expose its production GPU sink.");
+                MetricsExporter.ReportGpuFrameSubmission(OutputSessionKind.Stream, result.Admission.Status);
+                var admission = result.Admission;
+                ReportSharedProgramGpuSubmission(instance.RuntimeMetricsSession, in frame, in admission, result.CurrentFrameQueued);
 
-                sharedObserver.submissionTracker = new GpuFrameSubmissionTracker(
-                    $"streaming #{instanceScope.streamingOutputId} shared GPU submission");
-                sharedObserver.streamingSubmitFailures = 0;
-                // The observer is subscribed and its lease stored on the instance before the
-                // shared output is activated. This way no submission result comes in without being
-                // observed.
-                var observerLease = sharedVideoSink.Subscribe(sharedObserver.OnSharedSubmission);
-                instanceScope.streamingInstance!.SharedSubmissionObserverLease = observerLease;
-                setup.sEncGpu!.InnerOutput.ActivateSharedGpuOutput();
-                var compositorService = engine._compositorService
-                    ?? throw new InvalidOperationException("Shared streaming requires the compositor render driver.");
-                instanceScope.streamingInstance.SharedVideoSinkLease = compositorService.RegisterSharedVideoSink(sharedSink);
-                return;
+                var terminal = submissionTracker.Observe(result.Admission, frame);
+                if (terminal is not null)
+                    terminalRoute(terminal);
+
+                // Only rejected admissions count toward the throttled backpressure log. Terminal
+                // escalation is decided separately by the tracker above.
+                if (result.Admission.Status == GpuFrameSubmissionStatus.Rejected)
+                {
+                    var failures = ++sharedSubmitFailures;
+                    if (failures <= 3 || failures % 120 == 0)
+                        DiagnosticsLogger.Warn("SceneGraphCaptureEngine",
+                            $"Streaming zero-copy backpressure #{failures}: generation={frame.Generation}");
+                }
             }
 
-            var callbacks = new StreamingSubmissionCallbacks { streamingSubmitFailures = 0 };
-            callbacks.trackedStreamEmit = CreateTrackedGpuSubmissionCallback(
-                $"streaming #{instanceScope.streamingOutputId} GPU submission",
-                OutputSessionKind.Stream,
-                instanceScope.streamingZeroCopyCallback,
-                streamingTerminalRoute,
-                callbacks.OnBackpressure);
-            // The cadence numerator and denominator come from the fps plan, so the output rate can
-            // differ from the compositor rate. MatchesSceneSize lets the sink check that the
-            // stream size matches the scene.
-            var sink = new FrameCadenceGpuOutputSink(
-                1,
-                callbacks.Emit,
-                setup.streamingFpsPlan.CadenceNumerator,
-                setup.streamingFpsPlan.CadenceDenominator,
-                StreamingSkipFrameGate,
-                setup.MatchesSceneSize,
-                RoutePipelineFailure,
-                null,
-                true);
-            instanceScope.streamingInstance!.VideoSinkLease = engine._compositorService?.RegisterVideoSink(
-                sink,
-                $"stream#{instanceScope.streamingInstance.Id}",
-                instanceScope.streamingInstance.MediaAdmission,
-                instanceScope.streamingInstance.RuntimeMetricsSession);
+            // The observer is subscribed and its lease stored on the instance before the shared
+            // output is activated, so no submission result comes in without being observed.
+            instance.SharedSubmissionObserverLease = sharedVideoSink.Subscribe(OnSharedSubmission);
+            gpuEncoder!.InnerOutput.ActivateSharedGpuOutput();
+            var compositorService = _compositorService
+                ?? throw new InvalidOperationException("Shared streaming requires the compositor render driver.");
+            instance.SharedVideoSinkLease = compositorService.RegisterSharedVideoSink(sharedSink);
+            return;
         }
 
-        internal void RoutePipelineFailure(Nv12PipelineFailure failure)
-        {
-            streamingTerminalRoute(CreateNv12PipelineException(
-                $"streaming #{setup.instanceScope.streamingOutputId}", failure));
-        }
+        var submitFailures = 0;
+        var trackedStreamEmit = CreateTrackedGpuSubmissionCallback(
+            $"streaming #{outputId} GPU submission",
+            OutputSessionKind.Stream,
+            zeroCopyCallback!,
+            terminalRoute,
+            frame =>
+            {
+                var failures = ++submitFailures;
+                if (failures <= 3 || failures % 120 == 0)
+                    DiagnosticsLogger.Warn("SceneGraphCaptureEngine",
+                        $"Streaming zero-copy backpressure #{failures}: generation={frame.Generation}");
+            });
+        // The cadence comes from the fps plan, so the output rate can differ from the compositor
+        // rate. The size check lets the sink know whether the stream matches the scene. The bool
+        // result of an emit is dropped: rejections already reach the backpressure log and the
+        // terminal route.
+        var sink = new FrameCadenceGpuOutputSink(
+            1,
+            frame => trackedStreamEmit(frame),
+            fpsPlan.CadenceNumerator,
+            fpsPlan.CadenceDenominator,
+            StreamingSkipFrameGate,
+            () => streamWidth == _width && streamHeight == _height,
+            failure => terminalRoute(CreateNv12PipelineException($"streaming #{outputId}", failure)),
+            null,
+            true);
+        instance.VideoSinkLease = _compositorService?.RegisterVideoSink(
+            sink,
+            $"stream#{outputId}",
+            instance.MediaAdmission,
+            instance.RuntimeMetricsSession);
     }
 
     // Zero-copy streaming submits GPU surfaces, so its sink never asks for an NV12 readback.
     private static bool StreamingSkipFrameGate() => false;
-
-    private sealed class SharedStreamingSubmissionObserver
-    {
-        public GpuFrameSubmissionTracker submissionTracker;
-        public int streamingSubmitFailures;
-        public StreamingStartScope start;
-
-        internal void OnSharedSubmission(Nv12FrameMetadata frame, SharedGpuFrameSubmissionResult result)
-        {
-            MetricsExporter.ReportGpuFrameSubmission(OutputSessionKind.Stream, result.Admission.Status);
-            var admission = result.Admission;
-            ReportSharedProgramGpuSubmission(
-                start.setup.instanceScope.streamingInstance!.RuntimeMetricsSession,
-                in frame,
-                in admission,
-                result.CurrentFrameQueued);
-
-            var terminal = submissionTracker.Observe(result.Admission, frame);
-            if (terminal is not null)
-                start.streamingTerminalRoute(terminal);
-
-            // Only rejected admissions count toward the throttled backpressure log. Terminal
-            // escalation is decided separately by the tracker above.
-            if (result.Admission.Status == GpuFrameSubmissionStatus.Rejected)
-            {
-                var failures = ++streamingSubmitFailures;
-                if (failures <= 3 || failures % 120 == 0)
-                    DiagnosticsLogger.Warn(
-                        "SceneGraphCaptureEngine",
-                        $"Streaming zero-copy backpressure #{failures}: generation={frame.Generation}");
-            }
-        }
-    }
-
-    private sealed class StreamingSubmissionCallbacks
-    {
-        public int streamingSubmitFailures;
-        public Func<Nv12FrameMetadata, bool> trackedStreamEmit;
-
-        internal void OnBackpressure(Nv12FrameMetadata frame)
-        {
-            var failures = ++streamingSubmitFailures;
-            if (failures <= 3 || failures % 120 == 0)
-                DiagnosticsLogger.Warn(
-                    "SceneGraphCaptureEngine",
-                    $"Streaming zero-copy backpressure #{failures}: generation={frame.Generation}");
-        }
-
-        internal void Emit(Nv12FrameMetadata frame)
-        {
-            // The bool result is dropped. Rejections are already handled by the tracked callback
-            // through OnBackpressure and the terminal route.
-            trackedStreamEmit(frame);
-        }
-    }
 
     /// <summary>
     /// Tears down an output in a fixed order: stop the pipeline, dispose it, release the shared GPU

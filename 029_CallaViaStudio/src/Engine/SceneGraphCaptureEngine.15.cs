@@ -196,6 +196,8 @@ public sealed partial class SceneGraphCaptureEngine : IAsyncDisposable
                 }
 
                 bool useGpuStreaming = false;
+                AvcodecStreamingEncoder? streamingGpuEncoder = null;
+                Func<Interfaces.Nv12FrameMetadata, GpuFrameSubmissionResult>? streamingZeroCopyCallback = null;
 
                 EnsureGpuRendererCore();
 
@@ -221,12 +223,18 @@ public sealed partial class SceneGraphCaptureEngine : IAsyncDisposable
                         }
 
                         gpuStreamingEncoder.InnerOutput.EnableHwFrames();
+                        streamingGpuEncoder = gpuStreamingEncoder;
                     }
                 }
 
                 // Verifies the rendered-surface capability before the output is admitted.
                 Action streamingFinalCapabilityGate = () =>
+                {
+                    useGpuStreaming = PrepareStreamingZeroCopy(
+                        streamingGpuEncoder, videoEncoder, streamingVideoTransform, config,
+                        out streamingZeroCopyCallback, out streamingSharedOutputLease);
                     FinalizeRenderedSurfaceCapability(useGpuStreaming);
+                };
 
                 bool streamingTransactionalExternalCommit = false;
                 var transactionalStreamingEncoder =
@@ -434,7 +442,9 @@ public sealed partial class SceneGraphCaptureEngine : IAsyncDisposable
                     if (useGpuStreaming)
                         ExternalRendererRegistration.Execute(_compositorService?.RegisterOutputPipeline(), () =>
                         {
-                            streamingPipeline.Start();
+                            StartStreamingPipelineAndRegisterSink(
+                                streamingInst, streamingGpuEncoder, videoEncoder, streamingZeroCopyCallback,
+                                streamingTerminalRoute, effectiveFps, streamWidth, streamHeight);
                         });
                     else
                         streamingPipeline.Start();
@@ -449,7 +459,8 @@ public sealed partial class SceneGraphCaptureEngine : IAsyncDisposable
                     }
 
                     streamingInst.CommitRunning(
-                        work => ExternalRendererRegistration.Execute(_compositorService?.RegisterOutputPipeline(), work),
+                        work => ExternalRendererRegistration.Execute(_compositorService?.RegisterOutputPipeline(),
+                            () => PublishStreamingRunning(videoEncoder, work)),
                         () => FinalizeRenderedSurfaceCapability(useGpuStreaming));
                 }
                 catch (Exception publishFailure)
