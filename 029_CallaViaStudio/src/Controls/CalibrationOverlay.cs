@@ -407,8 +407,7 @@ namespace CallaVia.Studio.Controls
                 NativeResourceQuarantine.Retain(
                     this,
                     exception,
-                    "calibration-overlay-preview",
-                    synchronizationFlags: 0L);
+                    "calibration-overlay-preview");
                 ObserveLateCameraPreviewRetirementAsync(_cameraPreviewRetirementTask);
                 throw;
             }

@@ -91,6 +91,37 @@ namespace CallaVia.Studio.Controls
             Func<CallaVia.Studio.Services.CameraSources.SharedCameraSource, int, int, SkiaSharp.SKColor?> gpuPixelSampler)
             : this(element, sourceResolver) => _gpuPixelSampler = gpuPixelSampler;
 
+        // Builds the overlay in code: a transparent hit surface with a magnifier that follows the
+        // pointer and shows the sampled colour, its values and the hint.
+        private void Initialize()
+        {
+            _taskCompletionSource = new TaskCompletionSource<Color?>(TaskCreationOptions.RunContinuationsAsynchronously);
+            Focusable = true;
+            Background = Brushes.Transparent;
+            Cursor = new Cursor(StandardCursorType.Cross);
+            ZIndex = OverlayZIndex;
+            _colorPreview = new Rectangle { Height = 80, Fill = _previewBrush, Stroke = Brushes.White, StrokeThickness = 1 };
+            _colorDisplay = new TextBlock { Foreground = Brushes.White, FontSize = 12, TextWrapping = TextWrapping.Wrap };
+            _hintDisplay = new TextBlock { Foreground = Brushes.LightGray, FontSize = 11, TextWrapping = TextWrapping.Wrap };
+            _magnifier = new Border
+            {
+                Width = 160,
+                Height = 150,
+                HorizontalAlignment = HorizontalAlignment.Left,
+                VerticalAlignment = VerticalAlignment.Top,
+                Margin = new Thickness(10),
+                Padding = new Thickness(6),
+                CornerRadius = new CornerRadius(6),
+                Background = new SolidColorBrush(Color.FromArgb(0xE0, 0x20, 0x20, 0x20)),
+                IsHitTestVisible = false,
+                Child = new StackPanel { Spacing = 4, Children = { _colorPreview, _colorDisplay, _hintDisplay } },
+            };
+            Content = new Grid { Children = { _magnifier } };
+            PointerMoved += OnPointerMoved;
+            PointerPressed += OnPointerPressed;
+            KeyDown += OnKeyDown;
+        }
+
         // 摄像头元素级取色目标（null = 无取色目标）。
         private SceneElement? _cameraElement;
         // 显示映射上下文（含内容窗 transition 的有效 Opacity）。

@@ -27,6 +27,24 @@ public class TeleprompterViewModel : ElementViewModelBase
     private TextAlignment _textAlignment;
     private double _lineHeight;
 
+    public TeleprompterViewModel(IPlatformCompatibilityService? compatibilityService = null) : base(compatibilityService)
+    {
+        _text = string.Empty;
+        _fontSize = 48;
+        _fontFamily = new FontFamily("Arial");
+        _fontWeight = FontWeight.Normal;
+        _fontStyle = FontStyle.Normal;
+        _color = Colors.White;
+        _backgroundColor = Colors.Black;
+        _scrollSpeed = 1.0;
+        _opacity = 1.0;
+        _textAlignment = TextAlignment.Center;
+        _lineHeight = 1.5;
+        FontFamilies = GetSystemFontFamilies();
+        SimpleFontWeights = [FontWeight.Light, FontWeight.Normal, FontWeight.SemiBold, FontWeight.Bold];
+        InitializeTimer();
+    }
+
     /// <summary>
     /// Текст для телесуфлёра
     /// </summary>

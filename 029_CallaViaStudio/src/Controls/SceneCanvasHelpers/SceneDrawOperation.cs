@@ -964,6 +964,22 @@ namespace CallaVia.Studio.Controls.SceneCanvasHelpers
             }
         }
 
+        /// <summary>
+        /// Releases the resources whose frames have already been superseded, as the next
+        /// PrepareFrame would. Nothing is released while a transition snapshot still refers to them.
+        /// </summary>
+        public void DrainDeferredResources()
+        {
+            lock (_renderGate)
+            {
+                if (_retired || _snapshotFrames is not null) return;
+                for (int i = 0; i < _disposeReady.Count; i++) _disposeReady[i]?.Dispose();
+                _disposeReady.Clear();
+                for (int i = 0; i < _rendererDisposeReady.Count; i++) _rendererDisposeReady[i]?.Dispose();
+                _rendererDisposeReady.Clear();
+            }
+        }
+
         private void ReplaceActiveTransition(ISceneTransition replacement)
         {
             var current = _transition;

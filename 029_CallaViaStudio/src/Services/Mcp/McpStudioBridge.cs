@@ -83,7 +83,7 @@ public sealed class McpStudioBridge :
         if (compositor.D3D11Device is { } device)
         {
             var geometry = device.CanvasGeometrySnapshot;
-            nativeWidth = geometry.Width; nativeHeight = geometry.Height; generation = geometry.Generation;
+            nativeWidth = geometry.Width; nativeHeight = geometry.Height; generation = geometry.Sequence;
         }
         // Cleanup counts as confirmed only when both the capture provider and the compositor
         // confirm it.
@@ -365,13 +365,13 @@ public sealed class McpStudioBridge :
         return await InvokeOnUiThreadAsync(() =>
         {
             // Renderers created during this one render are collected here and disposed in the
-            // finally block. Because useCache is false, nothing is kept between thumbnails.
+            // finally block, so nothing is kept between thumbnails.
             var cache = new Dictionary<SceneElement, IDirectCanvasRenderer>();
             var handledThisFrame = new List<SceneElement>(scene.Elements.Count);
             try
             {
                 using var image = SlideThumbnailRenderer.RenderToSKImage(
-                    scene, w, h, cache, handledThisFrame, CancellationToken.None, useCache: false);
+                    scene, w, h, cache, handledThisFrame, CancellationToken.None);
                 // A null image yields a null result rather than an empty PNG.
                 if (image == null) return null;
                 using var png = image.Encode(SKEncodedImageFormat.Png, quality: 90);

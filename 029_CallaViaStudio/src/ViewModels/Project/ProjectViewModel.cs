@@ -987,7 +987,7 @@ public class ProjectViewModel : INotifyPropertyChanged, IActiveDocumentConsumer,
                 List<Scene> imported;
                 try
                 {
-                    imported = settings.ImportMode == BookImportMode.ExactReproduction
+                    imported = settings.ImportMode == PdfImportMode.VectorOnly
                         ? await book.ImportEditableAsync(
                             _import.PdfImportService, GetDocumentResourcesPath(document),
                             settings, progress, cancellation.Token)

@@ -131,7 +131,8 @@ public sealed class CloudSyncStatusProjection
         bool? shouldWarnOnClose = null,
         long? accessVersion = null,
         string? problemCode = null,
-        bool isReadOnly = false)
+        bool isReadOnly = false,
+        bool showRevertAffordance = false)
     {
         ArgumentOutOfRangeException.ThrowIfNegative(bindingEpoch);
         ArgumentOutOfRangeException.ThrowIfNegative(sequence);
@@ -152,6 +153,7 @@ public sealed class CloudSyncStatusProjection
         AccessVersion = accessVersion;
         ProblemCode = problemCode;
         IsReadOnly = isReadOnly;
+        ShowRevertAffordance = showRevertAffordance;
         // When not given, the close warning is on only in Conflict state.
         ShouldWarnOnClose = shouldWarnOnClose ?? state == CloudSyncVisualState.Conflict;
     }
@@ -165,6 +167,7 @@ public sealed class CloudSyncStatusProjection
     public string? ProblemText { get; }
     public string? ProblemCode { get; }
     public bool IsReadOnly { get; }
+    public bool ShowRevertAffordance { get; }
     public long? AccessVersion { get; }
     public bool ShouldWarnOnClose { get; }
 

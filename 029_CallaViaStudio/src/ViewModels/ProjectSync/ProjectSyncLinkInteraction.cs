@@ -331,7 +331,7 @@ public sealed class ProjectSyncScriptedPreviewHarness
             state is CloudSyncVisualState.Unlinked or CloudSyncVisualState.Detached ? null : head,
             conflict,
             null,
-            ShowRevertAffordance: state is CloudSyncVisualState.RemoteAvailable or CloudSyncVisualState.Syncing or CloudSyncVisualState.Conflict);
+            showRevertAffordance: state is CloudSyncVisualState.RemoteAvailable or CloudSyncVisualState.Syncing or CloudSyncVisualState.Conflict);
     }
 
     /// <summary>Applies one revision-bearing visual snapshot through the owner-checked ViewModel seam.</summary>
@@ -359,7 +359,7 @@ public sealed class ProjectSyncScriptedPreviewHarness
     private static CloudSyncRevisionViewModel CreateRevision(
         string source, string device, string actor, string revision, long sizeBytes,
         CloudSyncRevisionOrigin origin = CloudSyncRevisionOrigin.Cloud, bool isHead = false) =>
-        new(source, device, actor, new DateTimeOffset(2026, 8, 18, 12, 30, 0, TimeSpan.Zero), sizeBytes, revision, Origin: origin, IsHead: isHead);
+        new(source, device, actor, new DateTimeOffset(2026, 8, 18, 12, 30, 0, TimeSpan.Zero), sizeBytes, revision, origin: origin, isHead: isHead);
 
     /// <summary>
     /// Positional flags for each visual state; any state not listed here gets the last default set.

@@ -66,15 +66,22 @@ internal static class McpAvalonia12Diagnostics
                     description = McpUiSafeValue.IsSensitive(property.Name)
                         ? "[redacted]"
                         : late.GetType().Assembly == typeof(AvaloniaObject).Assembly
-                            ? McpUiSafeValue.Text(late.Description)
+                            ? McpUiSafeValue.Text(ExpressionValue(late, "Description") as string ?? string.Empty)
                             : "[opaque-binding]",
-                    status = late.ErrorType.ToString(),
-                    running = late.IsRunning,
-                    dataValidation = late.IsDataValidationEnabled,
-                    priority = late.Priority.ToString()
+                    status = ExpressionValue(late, "ErrorType")?.ToString(),
+                    running = ExpressionValue(late, "IsRunning") as bool?,
+                    dataValidation = ExpressionValue(late, "IsDataValidationEnabled") as bool?,
+                    priority = ExpressionValue(late, "Priority")?.ToString()
                 }
                 : new { hasBinding = true, available = false };
     }
+
+    // Avalonia 12 keeps these members out of its reference surface; the runtime assembly still
+    // exposes them.
+    private static object? ExpressionValue(UntypedBindingExpressionBase expression, string name) =>
+        typeof(UntypedBindingExpressionBase)
+            .GetProperty(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
+            ?.GetValue(expression);
 
     internal static object Styles(AvaloniaObject node, int offset, int limit, System.Threading.CancellationToken cancellationToken = default) => McpAvalonia12ValueSource.Styles(node, offset, limit, cancellationToken);
 }

@@ -181,6 +181,18 @@ internal sealed class McpUiAssetCatalog
         _uris.Clear();
     }
 
+    // Avalonia 12 keeps the locator out of its reference surface; the runtime assembly still
+    // exposes it, so the registered loader is read through reflection.
+    private static object? RegisteredAssetLoader()
+    {
+        var locator = typeof(AvaloniaLocator)
+            .GetProperty("Current", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)
+            ?.GetValue(null);
+        return locator?.GetType()
+            .GetMethod("GetService", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, [typeof(Type)])
+            ?.Invoke(locator, [typeof(IAssetLoader)]);
+    }
+
     private StandardAssetLoader? ResolveLoader()
     {
         // The loader is used only when diagnostics are supported and this assembly's name and
@@ -201,7 +213,7 @@ internal sealed class McpUiAssetCatalog
             }
         }
 
-        var candidate = AvaloniaLocator.Current.GetService<IAssetLoader>() as StandardAssetLoader;
+        var candidate = RegisteredAssetLoader() as StandardAssetLoader;
         // The exact-type check excludes subclasses. The assembly check requires the root avares
         // authority to resolve to this app's assembly.
         if (candidate is null ||
