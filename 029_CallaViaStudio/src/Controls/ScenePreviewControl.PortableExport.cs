@@ -39,7 +39,7 @@ public sealed partial class ScenePreviewControl
                 ? failure.InnerExceptions[0] : failure).Throw();
     }
 
-    private void RestorePortableSource(PortablePreviewState source, bool rebuild)
+    private void RestorePortableSource(PortablePreviewState source)
     {
         // A source published during the suppression is newer and wins.
         if (_portableDesired is not null) return;
@@ -49,7 +49,6 @@ public sealed partial class ScenePreviewControl
             PortablePreviewFailure = null;
         }
         _portableDesired = source;
-        if (rebuild) _portableTargetWidth = _portableTargetHeight = 0;
         InitializePortableVisual();
         PublishPortableGeometry();
     }
@@ -68,8 +67,9 @@ public sealed partial class ScenePreviewControl
         internal ScenePreviewControl Target { get; }
 
         /// <summary>
-        /// Republishes the source detached for the export once the retirement has finished;
-        /// rebuildFont re-allocates the target so text is laid out afresh.
+        /// Republishes the source detached for the export once the retirement has finished. The
+        /// detach retired the visual, so a new one lays its text out afresh whatever rebuildFont
+        /// asks.
         /// </summary>
         internal async Task ResumeAsync(bool rebuildFont)
         {
@@ -82,7 +82,7 @@ public sealed partial class ScenePreviewControl
                 ConfigureAwaitOptions.SuppressThrowing | ConfigureAwaitOptions.ContinueOnCapturedContext);
             // A failed retirement blocks the visual for good; DrainDeferredResources reports it.
             if (retirement.IsCompletedSuccessfully && source is { } state)
-                Target.RestorePortableSource(state, rebuildFont);
+                Target.RestorePortableSource(state);
         }
 
         public void Dispose()
