@@ -498,6 +498,85 @@ public sealed partial class SubtitleOverlayService : BaseViewModel, IAsyncDispos
         }
     }
 
+    /// <summary>
+    /// Загрузка модели (с таймаутом <see cref="ModelLoadTimeout"/>), переводчик, захват микрофона
+    /// и новый accumulator. Сессия публикуется под _lifecycleLock, только если её не отменили;
+    /// иначе всё поднятое разбирается здесь же.
+    /// </summary>
+    private async Task StartInternalAsync(SubtitleSettings settings, long recordingStartTicks, CancellationToken token)
+    {
+        var entry = settings.ResolveCurrentModel();
+        var status = new ModelLoadStatusGate();
+        SetState(SubtitleEngineState.LoadingModel, $"Загрузка {entry.DisplayName}…");
+        var microphone = await ResolveMicrophoneAsync(settings.MicrophoneDeviceName).ConfigureAwait(false)
+            ?? throw new InvalidOperationException("Микрофон не найден.");
+        var transcriber = _transcriberFactory.Create(entry);
+        SubtitleAudioCapture? capture = null;
+        try
+        {
+            using (var loadTimeout = CancellationTokenSource.CreateLinkedTokenSource(token))
+            {
+                loadTimeout.CancelAfter(ModelLoadTimeout);
+                var progress = new Progress<float>(fraction => status.TryPublishProgress(() => SetState(
+                    SubtitleEngineState.LoadingModel, $"Загрузка {entry.DisplayName}… {(int)(fraction * 100)}%")));
+                try
+                {
+                    await transcriber.StartAsync(entry, settings.Language, progress, loadTimeout.Token).ConfigureAwait(false);
+                }
+                catch (OperationCanceledException) when (!token.IsCancellationRequested)
+                {
+                    throw new TimeoutException($"Модель {entry.DisplayName} не загрузилась за {ModelLoadTimeout.TotalSeconds:F0} с.");
+                }
+            }
+            await TryStartTranslatorAsync(settings, token).ConfigureAwait(false);
+            capture = await SubtitleAudioCapture.CreateAsync(
+                _audioRegistry,
+                transcriber,
+                new VadTuning(settings.VadSpeechThreshold, settings.VadMinSilenceMs, settings.VadMinSpeechMs, settings.VadSpeechPadMs),
+                token).ConfigureAwait(false);
+            capture.SegmentEmitted += OnSegmentEmitted;
+            capture.PartialTextEmitted += OnPartialEmitted;
+            capture.FatalErrorOccurred += OnCaptureFatalError;
+            capture.AudioLevelChanged += OnAudioLevelChanged;
+
+            lock (_lifecycleLock)
+            {
+                token.ThrowIfCancellationRequested();
+                _accumulator = new SrtAccumulator();
+                _subtitleSessionStartTicks = Stopwatch.GetTimestamp();
+                if (recordingStartTicks > 0)
+                    ApplyRetroactiveSrtOffset(recordingStartTicks);
+                capture.Start(microphone);
+                Interlocked.Exchange(ref _captureStartedTicks, Stopwatch.GetTimestamp());
+                _transcriber = transcriber;
+                _capture = capture;
+                _holdTimer = new Timer(OnHoldTimerCallback, null, 500, 500);
+                IsActive = true;
+                _startupTask = null;
+            }
+        }
+        catch
+        {
+            status.PublishFinal(() => { });
+            if (capture is not null)
+            {
+                capture.SegmentEmitted -= OnSegmentEmitted;
+                capture.PartialTextEmitted -= OnPartialEmitted;
+                capture.FatalErrorOccurred -= OnCaptureFatalError;
+                capture.AudioLevelChanged -= OnAudioLevelChanged;
+                await SafeDisposeAsync(capture, transcriber).ConfigureAwait(false);
+            }
+            else
+            {
+                try { await transcriber.DisposeAsync().ConfigureAwait(false); }
+                catch (Exception ex) { CallaVia.Studio.Engine.Diagnostics.DiagnosticsLogger.Warn("Subtitles", "transcriber dispose: " + ex.Message); }
+            }
+            DisposeTranslator();
+            throw;
+        }
+        status.PublishFinal(() => SetState(SubtitleEngineState.Ready, entry.DisplayName + " готова"));
+    }
+
     private async Task RestartAfterCancelledLoadAsync(
         Task retiring,
         SubtitleOwner owner,

@@ -39,6 +39,57 @@ public sealed class SubtitleSettingsViewModel : BaseViewModel
     public ObservableCollection<TranslationTargetItem> AvailableTranslationTargets { get; }
     public ObservableCollection<SubtitleMicrophoneOption> Microphones { get; }
 
+    public SubtitleSettingsViewModel(
+        AppSettings appSettings,
+        IAudioDeviceService audioDevices,
+        ISubtitleModelStore modelStore,
+        SubtitleOverlayService? overlay,
+        SileroVadModelStore vadModelStore)
+    {
+        _appSettings = appSettings ?? throw new ArgumentNullException(nameof(appSettings));
+        _audioDevices = audioDevices ?? throw new ArgumentNullException(nameof(audioDevices));
+        _modelStore = modelStore ?? throw new ArgumentNullException(nameof(modelStore));
+        _vadModelStore = vadModelStore ?? throw new ArgumentNullException(nameof(vadModelStore));
+        _overlay = overlay;
+        AvailableModels = [];
+        AvailableLanguages = [];
+        AvailableTranslationTargets = [];
+        Microphones = [];
+        ToggleLiveCaptionsCommand = new AsyncCommand(ToggleLiveCaptionsAsync, () => CanToggleLiveCaptions);
+
+        _selectedModel = appSettings.SubtitleSettings.ResolveCurrentModel();
+        _selectedLanguage = FindLanguage(appSettings.SubtitleSettings.Language);
+        RefreshInstalledModels();
+        RefreshAvailableLanguages();
+        RefreshTranslationTargets();
+        RefreshMicrophones();
+
+        _audioDevices.DevicesChanged += OnDevicesChanged;
+        if (_overlay is not null)
+        {
+            _overlay.PropertyChanged += OnOverlayChanged;
+            _overlay.AudioLevelChanged += OnMicLevelChanged;
+        }
+    }
+
+    /// <summary>
+    /// Rebuilds the installed-model list from what the model store finds on disk.
+    /// </summary>
+    public void RefreshInstalledModels()
+    {
+        AvailableModels.Clear();
+        foreach (var entry in SubtitleModelRegistry.All.Values.OrderBy(e => e.DisplayName, StringComparer.Ordinal))
+        {
+            if (_modelStore.IsDownloaded(entry)) AvailableModels.Add(entry);
+        }
+        OnPropertyChanged(nameof(HasInstalledModels));
+        OnPropertyChanged(nameof(CanToggleLiveCaptions));
+        OnPropertyChanged(nameof(IsSelectedModelDownloaded));
+        OnPropertyChanged(nameof(SelectedModelStatus));
+        OnPropertyChanged(nameof(SelectedInstalledModel));
+        OnPropertyChanged(nameof(HasSelectedInstalledModel));
+    }
+
     /// <summary>True when the transient preview overlay is on screen.</summary>
     public bool IsLiveOverlayActive => _overlay?.IsRequested ?? false;
 

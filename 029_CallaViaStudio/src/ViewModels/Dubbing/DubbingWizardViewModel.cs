@@ -50,7 +50,7 @@ public sealed partial class DubbingWizardViewModel : BaseViewModel
         Languages = DubLanguageOption.Supported;
         _sourceLanguage = FindLanguage("ru");
         _targetLanguage = FindLanguage("en");
-        Voices = TtsModelRegistry.VoiceStyleIds;
+        Voices = [.. TtsModelRegistry.VoiceStyleIds];
         _voice = "M1";
         var downloadedAsrModels = GetDownloadedAsrModels();
         AsrModels = new ObservableCollection<SubtitleModelEntry>(downloadedAsrModels);
@@ -636,6 +636,14 @@ public sealed partial class DubbingWizardViewModel : BaseViewModel
             return false;
         }
     }
+
+    /// <summary>
+    /// The recognition models already on disk, in a stable order for the picker.
+    /// </summary>
+    private IReadOnlyList<SubtitleModelEntry> GetDownloadedAsrModels() =>
+        [.. SubtitleModelRegistry.All.Values
+            .Where(_modelStore.IsDownloaded)
+            .OrderBy(model => model.DisplayName, StringComparer.Ordinal)];
 
     private void RefreshAsrModels()
     {
