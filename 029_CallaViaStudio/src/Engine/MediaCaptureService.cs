@@ -223,7 +223,7 @@ public class MediaCaptureService : IAsyncDisposable, IVirtualCameraCapture {
                 _sgEngine = new SceneGraphCaptureEngine(
                 _project, ew, eh,
                 settings, streamingSettings,
-                invokeOnUi: action => Avalonia.Threading.Dispatcher.UIThread.Post(action),
+                uiDispatch: action => Avalonia.Threading.Dispatcher.UIThread.Post(action),
                 rendererFactory: _rendererFactory,
                 audioMixerService: _audioMixerService,
                 vcamManager: _vcamManager,
@@ -232,7 +232,7 @@ public class MediaCaptureService : IAsyncDisposable, IVirtualCameraCapture {
                 ndiRuntime: _ndiRuntime,
                 ndiSenderFactory: _ndiSenderFactory,
                 compositorBackendFactory: _compositorBackendFactory,
-                configuredCanvasPlan: _configuredCanvasColorPlan?.Invoke());
+                sceneColorPlan: _configuredCanvasColorPlan?.Invoke());
                 // Engine events and terminal handlers are wired once per engine instance. Status
                 // is posted through the observer dispatcher, while progress and level events are
                 // raised directly.
@@ -297,7 +297,7 @@ public class MediaCaptureService : IAsyncDisposable, IVirtualCameraCapture {
         Exception? outcome = null;
         try {
             if (engine is not null)
-                await engine.ApplyCanvasResolutionAsync(lease!, width, height, replaceCanvas, CommitCanvasSettings, targetColorPlan);
+                await engine.ReconfigureCanvasAsync(width, height, CommitCanvasSettings, replaceCanvas, lease!, targetColorPlan);
             else
                 await replaceCanvas(CommitCanvasSettings);
             // The replace callback must invoke CommitCanvasSettings exactly once. Returning
@@ -529,7 +529,7 @@ public class MediaCaptureService : IAsyncDisposable, IVirtualCameraCapture {
         IVideoEncoder sink = OperatingSystem.IsWindows()
             ? new AvcodecStreamingEncoder(settings)
             : new FFmpeg.Streaming.CrossPlatformStreamingEncoder(settings);
-        return await engine.StartStreamingAsync(settings.RtmpUrl ?? "", sink, settings: settings);
+        return await engine.StartStreamingAsync(settings.RtmpUrl ?? "", sink, perCallSettings: settings);
     }
 
     public Task StopStreamingOutputById(int id) => _sgEngine?.StopStreamingByIdAsync(id) ?? Task.CompletedTask;

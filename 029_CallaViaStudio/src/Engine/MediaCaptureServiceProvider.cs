@@ -169,9 +169,9 @@ public sealed class MediaCaptureServiceProvider :
                 _playbackController,
                 _compositorService,
                 _ndiRuntime,
-                canvasResolutionProvider: GetConfiguredCanvasResolution,
+                configuredCanvasResolution: GetConfiguredCanvasResolution,
                 compositorBackendFactory: _compositorBackendFactory,
-                canvasColorPlanProvider: GetConfiguredCanvasColorPlan);
+                configuredCanvasColorPlan: GetConfiguredCanvasColorPlan);
             // Demand set while no service existed was only stored. It is replayed here, before
             // publication, so the new service starts with the current state.
             service.SetLiveAudioDemand(_liveAudioDemand);

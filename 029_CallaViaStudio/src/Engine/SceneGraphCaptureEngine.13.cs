@@ -85,7 +85,7 @@ public sealed partial class SceneGraphCaptureEngine : IAsyncDisposable
                 // GPU publishing is attempted unless the variable is exactly "0"; on failure the
                 // handle stays zero and the CPU writer path is used.
                 if (DevelopmentEnvironment.GetVariable("CALLAVIA_VCAM_GPU") != "0")
-                    _rendererFactory?.TrySetupVCamGpuPublish(_gpuRenderer, channelId, sharedTextureName, crop, spec.FlipHorizontal, ref sharedHandle, ref sharedKey, ref gpuCopy);
+                    _rendererFactory?.TrySetupVCamGpuPublish(_gpuRenderer, channelId, sharedTextureName, crop, spec.FlipHorizontal, out sharedHandle, out sharedKey, out gpuCopy);
 
                 Func<VCamCpuFrameWriter, long, Nv12FrameMetadata, bool>? cpuWriter = null;
                 IReadOnlyList<FilterConfig>? filterConfigs = spec.Filters;
@@ -93,7 +93,7 @@ public sealed partial class SceneGraphCaptureEngine : IAsyncDisposable
                 IReadOnlyList<IFilterInstance>? filters = filterConfigs != null && filterConfigs.Count > 0
                     ? FilterRegistry.Instance.BuildChain(filterConfigs)
                     : null;
-                _rendererFactory?.SetVCamChannelFilters(_gpuRenderer, channelId, filters, width, height, crop, spec.FlipHorizontal, ref cpuWriter);
+                _rendererFactory?.SetVCamChannelFilters(_gpuRenderer, channelId, filters, width, height, crop, spec.FlipHorizontal, out cpuWriter);
 
                 var config = new VCamConfig(width, height, fps, displayName, sharedHandle, sharedKey, false, "");
                 await _vcamManager.AddCameraAsync(config, gpuCopy, null, cpuWriter).ConfigureAwait(false);

@@ -493,8 +493,8 @@ public sealed partial class SceneGraphCaptureEngine : IAsyncDisposable {
                 project,
                 _width,
                 _height,
-                recordAudioReadEpochs: DrainAudioReadEpochs,
-                audioChains: _audioMixerService as IElementAudioChains);
+                drainAudioMixEpoch: DrainAudioReadEpochs,
+                elementAudio: _audioMixerService as IElementAudioChains);
             _bridge.Initialize();
             _ownsBridge = true;
         }

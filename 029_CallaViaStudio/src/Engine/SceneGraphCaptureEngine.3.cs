@@ -74,9 +74,8 @@ public sealed partial class SceneGraphCaptureEngine : IAsyncDisposable
             width,
             height,
             fps,
-            synchronizationAvailable: false,
-            failure,
-            preflightAvailable: true);
+            sharedSurfaceActive: false,
+            failure);
     }
 
     /// <summary>
@@ -291,7 +290,7 @@ public sealed partial class SceneGraphCaptureEngine : IAsyncDisposable
 
     internal static string CreateSeparateAudioOutputPath(string videoOutputPath)
     {
-        return RecordingTrackWaveSink.CreateOutputPath(videoOutputPath, trackIndex: 1);
+        return RecordingTrackWaveSink.CreateOutputPath(videoOutputPath, trackNumber: 1);
     }
 
     internal static int ComputeAudioTrackCount(

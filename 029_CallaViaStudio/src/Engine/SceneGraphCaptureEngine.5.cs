@@ -65,7 +65,7 @@ public sealed partial class SceneGraphCaptureEngine : IAsyncDisposable
         {
             return new ProgramSummaryReport(
                 $"output={instance.Kind}#{instance.Id} program bus: not read: the audio callback drain was not proven",
-                IndicatesPossibleCorruption: true);
+                IsProblem: true);
         }
         // Выбранная аудиошина и оценка целостности присоединены к тому же видеозавершению. Обе функции
         // читают только те же принятые owner-образцы: ни одна из них не меняет порядок конвейера.
@@ -241,7 +241,7 @@ public sealed partial class SceneGraphCaptureEngine : IAsyncDisposable
             {
                 ObserveGpuRecoveryCleanup(StopCoreAsync());
             }
-        }, suppressCompositionFailure: false).ConfigureAwait(false);
+        }).ConfigureAwait(false);
     }
 
     private void DisposeSharedVideoSinkLease(OutputInstance instance)
@@ -852,11 +852,11 @@ public sealed partial class SceneGraphCaptureEngine : IAsyncDisposable
             var stride = outW;
 
             // GPU path: render beginning as GPU texture, NV12-encode on GPU (single BGRA,
-            // ToneMap → NV12), asynchronously read back a single-stream managed NV12 frame.
+            // ToneMap → NV12), then read back a fixed-size NV12 frame for each admitted interval.
+            Func<Nv12FrameMetadata, Nv12ReadbackResult>? readback = null;
             ExternalRendererRegistration.Execute(
                 _compositorService.RegisterOutputPipeline(),
-                () => EnableCaptureOutput(renderer, outW, outH),
-                suppressCompositionFailure: true);
+                () => readback = EnableCaptureOutput(renderer, outW, outH, session));
 
             // NDI's typed sender lease owns the settled metadata contract while its own video/
             // audio/preview leases keep the sender open because video remains mandatory.
@@ -864,24 +864,19 @@ public sealed partial class SceneGraphCaptureEngine : IAsyncDisposable
                 throw new InvalidOperationException("NDI output requires a timestamp-aware program sender.");
             var pump = new OutputFramePump(
                 "NdiVideoSend",
-                frameBytes: checked(outH * stride * 3) / 2,
-                consumeFrame: (payload, span, _) =>
+                bufferBytes: checked(outH * stride * 3) / 2,
+                consume: (payload, span, slot) =>
                 {
-                    var program = new OutputProgramFrameView(
-                        (nint)payload,
-                        OutputPixelFormat.Nv12,
-                        outW,
-                        outH,
-                        stride,
-                        span.OutputFrameNumber,
-                        span.OutputDurationTimestamp,
-                        span.ColorimetrySettled)
-                    {
-                        ProgramIndex = span.ProgramIndex
-                    };
-                    programSender.SendProgram(program);
+                    // Only the first slot of a span sends pixels; later slots repeat that frame
+                    // at their own timestamps.
+                    var timestampNs = span.TimestampNs(slot);
+                    if (slot == span.FirstSlot)
+                        programSender.SendProgramVideoNv12(payload, outW, outH, stride, fps, 1, timestampNs);
+                    else
+                        programSender.RepeatProgramVideoFrame(timestampNs);
                 },
-                faulted: exception => OnNdiPipelineFault(operation, session, exception));
+                terminalFailure: exception => ScheduleNdiPipelineFailure(operation, session,
+                    new Nv12PipelineFailure(Nv12PipelineFailureKind.Fatal, exception)));
             pump.AttachRuntimeMetrics(runtimeMetrics);
             session.Pump = pump;
 
@@ -895,52 +890,28 @@ public sealed partial class SceneGraphCaptureEngine : IAsyncDisposable
                 {
                     // The readback tracker raises a fault only once per session, and only after a
                     // repeated failure. Isolated failures just drop that frame.
-                    if (!ndiReadbackTracker.TrySucceed(metadata, out var repeatedFailure))
+                    var result = readback!(metadata);
+                    if (ndiReadbackTracker.Observe(result.Status) is { } repeatedFailure
+                        && ndiReadbackException is null)
                     {
-                        if (repeatedFailure is not null && ndiReadbackException is null)
-                        {
-                            var exception = new IOException(repeatedFailure);
-                            ndiReadbackException = exception;
-                            ObserveSinkFault(
-                                operation,
-                                session,
-                                exception,
-                                "NDI consecutive NV12 readback failure");
-                        }
-                        // The ownership lease is disposed on every path where the frame is not
-                        // handed to the pump; otherwise the readback slot would never be freed.
-                        metadata.OwnershipLease.Dispose();
-                        return false;
+                        ndiReadbackException = new IOException(repeatedFailure.Message, repeatedFailure);
+                        ScheduleNdiPipelineFailure(operation, session,
+                            new Nv12PipelineFailure(Nv12PipelineFailureKind.Fatal, ndiReadbackException));
                     }
-                    try
-                    {
-                        return pump.TryReserveWriter(
-                            span,
-                            metadata.OwnershipLease,
-                            out _);
-                    }
-                    catch
-                    {
-                        metadata.OwnershipLease.Dispose();
-                        throw;
-                    }
+                    if (!result.IsReady) return false;
+                    result.Data.Span.CopyTo(pump.BeginWrite());
+                    pump.Commit(span);
+                    return true;
                 },
-                isLive: () => true,
-                faulted: failure =>
+                requiresCanonicalNv12Surface: () => true,
+                pipelineFailure: failure =>
                 {
                     DiagnosticsLogger.Warn(
                         nameof(SceneGraphCaptureEngine),
-                        $"NDI-выход: ошибка кадра #{Interlocked.Increment(ref ndiFailures)}: {failure.Classification}/{failure.StateCause}");
-                    if (failure.StateCause == Nv12PipelineFaultCause.Lifecycle)
-                    {
-                        ObserveSinkFault(
-                            operation,
-                            session,
-                            new IOException(failure.ErrorMessage),
-                            "NDI no-lease ownership invariant failure");
-                    }
+                        $"NDI-выход: ошибка кадра #{Interlocked.Increment(ref ndiFailures)}: {failure.Kind}/{failure.Exception.Message}");
+                    ScheduleNdiPipelineFailure(operation, session, failure);
                 },
-                countQueueDrop: runtimeMetrics.AddSinkQueueDropped);
+                presentationsDropped: runtimeMetrics.AddSinkQueueDropped);
             session.VideoLease = _compositorService.RegisterVideoSink(
                 outputSink,
                 $"ndi#{outputId}",
@@ -959,7 +930,7 @@ public sealed partial class SceneGraphCaptureEngine : IAsyncDisposable
             if (operation.Config.AudioOutputSelection is not null)
             {
                 await WaitForSelectedAudioBusReadinessAsync(
-                    session.AudioLease,
+                    [session.AudioLease],
                     operation.Cancellation.Token).ConfigureAwait(false);
             }
 
@@ -1021,5 +992,25 @@ public sealed partial class SceneGraphCaptureEngine : IAsyncDisposable
                 FailNdiBootstrap(operation, exception);
             }
         }
+    }
+
+    /// <summary>
+    /// Sets up NDI's fixed-size transformed CPU readback; the output lease is held by the session
+    /// and released with it. A missing factory or readback fails the NDI start.
+    /// </summary>
+    private Func<Nv12FrameMetadata, Nv12ReadbackResult> EnableCaptureOutput(
+        ISceneRenderer renderer, int width, int height, NdiOutputSession session)
+    {
+        var outputTransform = OutputVideoTransform.Create(
+            width, height,
+            OutputResolutionPlan.ResolveScaleKernel(_width, _height, width, height, OutputScaleFilter.Bicubic),
+            OutputScaleFilter.Bicubic,
+            CallaVia.Studio.Core.Media.VideoSurfaceDescriptor.SdrNv12Bt709Limited,
+            null);
+        if (_rendererFactory is null
+            || !_rendererFactory.TrySetupTransformedCpuReadback(renderer, outputTransform, out var readback, out session.ReadbackLease)
+            || readback is null)
+            throw new InvalidOperationException("NDI requires an owned fixed-size GPU readback.");
+        return readback;
     }
 }

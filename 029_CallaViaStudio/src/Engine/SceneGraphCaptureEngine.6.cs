@@ -701,7 +701,7 @@ public sealed partial class SceneGraphCaptureEngine : IAsyncDisposable
         var pipeline = new Output.OutputPipeline(_scene, outputCfg, _gpuRenderer);
         var instance = new OutputInstance(OutputKind.VCam, pipeline, null, channelId);
         var fixedRenderer = _gpuRenderer!;
-        Output.Nv12ReadbackTexture? fixedReadback = null;
+        byte[]? fixedReadback = null;
         long timestampBaseNs = -1L;
         long currentTimestampNs = 0L;
         var readbackFailures = 0;
@@ -729,62 +729,29 @@ public sealed partial class SceneGraphCaptureEngine : IAsyncDisposable
             (metadata, span) =>
             {
                 // All cameras share one renderer; locking it serializes device use and the lazily
-                // created shared readback texture.
+                // created shared readback buffer.
                 lock (fixedRenderer)
                 {
                     if (!publisher.IsActive) return false;
-                    // The readback texture is created once at the first frame, at the publisher's
-                    // fixed size, and reused for every later frame.
-                    fixedReadback ??= Output.Nv12ReadbackTexture.Create(
-                        fixedRenderer.Device, surfaceWidth, surfaceHeight);
-                    var readback = fixedReadback;
-
-                    // The compositor snapshot selects the exact NV12 image captured
-                    // in this render generation. The shared readback texture is then
-                    // copied, mapped and published as one short critical section so
-                    // neither another output nor history replay can interleave.
-                    var mapped = readback.CopyFromAndMapForCpuRead(
-                        fixedRenderer.Device, metadata.ReadbackImage);
-                    var deadlineNs = span.ConsumeTimeoutNs();
-                    // A deadline of zero means no consume timeout and waits forever. Otherwise the
-                    // remaining nanoseconds become whole milliseconds, clamped to 0..int.MaxValue,
-                    // so an expired deadline tries the lock once without waiting.
-                    var waitMs = deadlineNs == 0
-                        ? Timeout.Infinite
-                        : (int)Math.Min(int.MaxValue, Math.Max(0L,
-                            (deadlineNs - Diagnostics.MonotonicClock.NowNs) / 1_000_000L));
                     var lockWon = false;
                     Nv12PublicationOutcome outcome = Nv12PublicationOutcome.Success;
-                    long mappedSequence = 0L;
-                    CallaVia.Studio.Engine.Output.CpuVideoFormatDescriptor? mappedFormat = null;
-                    var cpuPayload = default(Output.OutputCpuVideoFormatPayload);
                     long timestamp = 0L;
                     try
                     {
-                        lockWon = _pipelineLock.TryEnter(waitMs);
-                        if (!lockWon)
-                        {
-                            outcome = Nv12PublicationOutcome.LockDeadlineExpired;
-                        }
-                        else if (!publisher.IsActive)
+                        lockWon = _pipelineLock.TryEnter(Timeout.Infinite);
+                        if (!publisher.IsActive)
                         {
                             outcome = Nv12PublicationOutcome.Inactive;
                         }
                         else
                         {
-                            var source = mapped.Layout.Source;
-                            if (source.Format != CallaVia.Studio.Engine.Output.CpuVideoPixelFormat.Nv12)
-                            {
-                                outcome = Nv12PublicationOutcome.IncompatibleFormat;
-                                return false;
-                            }
                             // First published frame anchors the timeline at the running timestamp;
-                            // later frames derive from OutputIndex, e.g. index 90 at 30 fps gives
+                            // later frames derive from the output slot, e.g. slot 90 at 30 fps gives
                             // 3_000_000_000 ns minus the base. checked() turns a multiply overflow
                             // into OverflowException, reported as SizeOverflow below.
                             timestamp = timestampBaseNs < 0
                                 ? currentTimestampNs
-                                : checked(((metadata.OutputIndex * 1_000_000_000L)
+                                : checked(((span.FirstSlot * 1_000_000_000L)
                                     / publisher.Fps) - timestampBaseNs);
                             // A publication earlier than the last accepted one plus a frame period
                             // is rejected, so consumers only ever see strictly increasing
@@ -793,53 +760,46 @@ public sealed partial class SceneGraphCaptureEngine : IAsyncDisposable
                             {
                                 outcome = Nv12PublicationOutcome.InvalidTimestamp;
                             }
+                            else if (!publisher.RequiresCanvasReadback)
+                            {
+                                // GPU channels copy the shared texture and filtered CPU channels
+                                // fill from the renderer; the manager reports consume failures.
+                                outcome = publisher.PublishCurrent(timestamp, metadata,
+                                        channel => reportConsumeFailure($"VCam '{channel}' frame consume failed."))
+                                    ? Nv12PublicationOutcome.Success
+                                    : Nv12PublicationOutcome.ConsumerClosed;
+                            }
                             else
                             {
-                                try
+                                // Virtual-camera consumers do not receive DX11 texture ownership.
+                                // The canvas is read back into a caller-owned buffer at the
+                                // publisher's fixed size, so a later writer cannot mutate
+                                // retained memory.
+                                fixedReadback ??= new byte[checked(surfaceWidth * surfaceHeight * 3) / 2];
+                                var mapped = fixedRenderer.ReadBackNv12(fixedReadback);
+                                if (readbackFailureTracker.Observe(
+                                        windowsVcam.ConsumerEpoch, true, mapped.Status) is { } trackerFailure)
                                 {
-                                    // Virtual-camera consumers do not receive DX11
-                                    // texture ownership. Copy the private staging
-                                    // image into a caller-owned contiguous CPU format
-                                    // descriptor now, so a later writer cannot mutate
-                                    // retained memory.
-                                    cpuPayload = CallaVia.Studio.Engine.Output
-                                        .Nv12CpuFormatPayload
-                                        .CopyFromReadbackLayout(mapped.Layout);
-                                    mappedFormat = cpuPayload.Descriptor;
-                                    outcome = publisher.TryPublish(
-                                        cpuPayload.Descriptor,
-                                        timestamp,
-                                        () =>
-                                        {
-                                            bool canCommit;
-                                            lock (_pipelineLock)
-                                            {
-                                                canCommit = publisher.IsActive;
-                                            }
-                                            // Returning null declines the commit when the camera
-                                            // went inactive between readback and publication.
-                                            if (!canCommit) return null;
-                                            // The sequence is read only after the commit check
-                                            // passes, so the lease carries the renderer generation
-                                            // current at commit time.
-                                            mappedSequence = fixedRenderer.CommittedSequence;
-                                            mappedSequence = System.Threading.Volatile.Read(
-                                                ref mappedSequence);
-                                            return new Output.OutputImageLease(
-                                                mappedSequence, mapped.Release);
-                                        });
-                                }
-                                catch (OverflowException ex)
-                                {
-                                    outcome = Nv12PublicationOutcome.SizeOverflow;
-                                    var oversize = new InvalidOperationException(
-                                        $"VCam '{channelId}' NV12 publication size overflow: {ex.Message}",
-                                        ex);
-                                    reportConsumeFailure(oversize.Message);
+                                    reportConsumeFailure(trackerFailure.Message);
                                     return false;
                                 }
+                                outcome = !mapped.IsReady
+                                    ? Nv12PublicationOutcome.StaleSurface
+                                    : publisher.PublishCanvas(VirtualCamera.VCamCpuCanvasFrame.Ready(
+                                        mapped.Data, surfaceWidth, surfaceHeight, timestamp, metadata))
+                                        ? Nv12PublicationOutcome.Success
+                                        : Nv12PublicationOutcome.IncompatibleFormat;
                             }
                         }
+                    }
+                    catch (OverflowException ex)
+                    {
+                        outcome = Nv12PublicationOutcome.SizeOverflow;
+                        var oversize = new InvalidOperationException(
+                            $"VCam '{channelId}' NV12 publication size overflow: {ex.Message}",
+                            ex);
+                        reportConsumeFailure(oversize.Message);
+                        return false;
                     }
                     finally
                     {
@@ -874,7 +834,7 @@ public sealed partial class SceneGraphCaptureEngine : IAsyncDisposable
                                 $"VCam '{channelId}' readback was committed but publication is inactive."),
                         Nv12PublicationOutcome.IncompatibleFormat =>
                             new InvalidOperationException(
-                                $"VCam '{channelId}' requires native CPU NV12 layout at {surfaceWidth}x{surfaceHeight}; received {mappedFormat!.PixelFormat} {mappedFormat.Width}x{mappedFormat.Height} stride {mappedFormat.Planes[0].RowByteSize}/{mappedFormat.Planes[1].RowByteSize}."),
+                                $"VCam '{channelId}' requires native CPU NV12 layout at {surfaceWidth}x{surfaceHeight}."),
                         Nv12PublicationOutcome.InvalidTimestamp =>
                             new InvalidOperationException(
                                 $"VCam '{channelId}' generated a non-monotonic publication timestamp."),
@@ -889,8 +849,8 @@ public sealed partial class SceneGraphCaptureEngine : IAsyncDisposable
             failure => publisher.ReportFailure(
                 CreateNv12PipelineException($"VCam '{channelId}'", failure), false),
             null,
-            dropped => publisher.AddDroppedInterval(dropped),
-            () => !publisher.IsActive);
+            dropped => instance.RuntimeMetricsSession?.AddSinkQueueDropped(dropped),
+            () => publisher.IsActive);
         var cpuSink = readbackSink;
         var registered = false;
         var pipelineStarted = false;
@@ -898,7 +858,7 @@ public sealed partial class SceneGraphCaptureEngine : IAsyncDisposable
         {
             Services.ExternalRendererRegistration.Execute(
                 _compositorService.RegisterOutputPipeline(),
-                () => ((IDisposable)readbackSink).Dispose(),
+                static () => { },
                 true);
 
             WireAnimationStore(pipeline);
@@ -922,7 +882,7 @@ public sealed partial class SceneGraphCaptureEngine : IAsyncDisposable
                 publisher.Width,
                 publisher.Height,
                 publisher.Fps,
-                consumerRequired: 1);
+                frameRateDenominator: 1);
             instance.VideoSinkLease = _compositorService.RegisterVideoSink(
                 cpuSink,
                 $"vcam#{instance.Id}:{channelId}",
@@ -1063,5 +1023,17 @@ public sealed partial class SceneGraphCaptureEngine : IAsyncDisposable
         {
             _vcamOpLock.Release();
         }
+    }
+
+    /// <summary>Result of one virtual-camera frame publication.</summary>
+    private enum Nv12PublicationOutcome
+    {
+        Success,
+        Inactive,
+        IncompatibleFormat,
+        InvalidTimestamp,
+        SizeOverflow,
+        ConsumerClosed,
+        StaleSurface,
     }
 }

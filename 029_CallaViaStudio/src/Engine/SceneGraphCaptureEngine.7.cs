@@ -823,4 +823,27 @@ public sealed partial class SceneGraphCaptureEngine : IAsyncDisposable
             DiagnosticsLogger.Error(nameof(SceneGraphCaptureEngine), ex);
         }
     }
+
+    /// <summary>
+    /// Attributes a projection retirement to the engine's GPU recovery scope in the diagnostics
+    /// log, so a failure seen while recovery is open is read against that recovery.
+    /// </summary>
+    private static class GpuRecoveryFailureAttribution
+    {
+        internal static void RecordScope(SceneGraphCaptureEngine engine)
+        {
+            ArgumentNullException.ThrowIfNull(engine);
+            bool recovering, sealedAdmission;
+            Exception? cleanupFailure;
+            lock (engine._pipelineLock)
+            {
+                recovering = engine._gpuRecoveryAdmission is not null;
+                sealedAdmission = engine._gpuRecoveryAdmissionSealed;
+                cleanupFailure = Volatile.Read(ref engine._gpuRecoveryCleanupFailure);
+            }
+            DiagnosticsLogger.Log(nameof(GpuRecoveryFailureAttribution), recovering
+                ? $"Projection retirement inside GPU recovery (sealed={sealedAdmission}, cleanupFailure={cleanupFailure?.GetType().Name ?? "none"})."
+                : "Projection retirement outside GPU recovery.");
+        }
+    }
 }

@@ -79,7 +79,7 @@ public sealed partial class SceneGraphCaptureEngine : IAsyncDisposable
     private bool _ndiDisposeRequested;
     private int _nextNdiOutputId;
     private NdiOutputPumpDiagnostics? _lastNdiOutputPumpDiagnostics;
-    private readonly TerminalFailureSink _ndiTerminalSink = new();
+    private readonly TerminalFailureSink _ndiTerminalSink = new("NDI");
     // Number of active audio output sinks; while above zero the spectrum tap stays registered.
     private int _audioOutputSinkCount;
     // Projection-side spectrum demand (0/1). While it or any audio output sink is active, a SpectrumTapSink is registered
@@ -116,9 +116,9 @@ public sealed partial class SceneGraphCaptureEngine : IAsyncDisposable
     private Action<double>? _audioLevelSubscriberDelegate;
     private Action<double>[] _audioLevelSubscribers = [];
     private bool _audioLevelSubscriberRegistrationClosed;
-    private readonly TerminalFailureSink _recordingTerminalSink = new();
-    private readonly TerminalFailureSink _streamingTerminalSink = new();
-    private readonly OutputCompletionSink _recordingCompletionSink = new();
+    private readonly TerminalFailureSink _recordingTerminalSink = new("Recording");
+    private readonly TerminalFailureSink _streamingTerminalSink = new("Streaming");
+    private readonly OutputCompletionSink _recordingCompletionSink = new("Recording");
     private readonly ObserverEventDispatcher _observerEvents;
     private readonly IAudioMixerService _audioMixerService;
     private readonly IAudioMixerMasterVolumeNotifier _masterVolumeNotifier;
@@ -134,7 +134,7 @@ public sealed partial class SceneGraphCaptureEngine : IAsyncDisposable
     private readonly List<IAudioProvider> _audioSceneConsumers = [];
     private int _liveAudioRefCount;
     private readonly Dictionary<string, SceneItem> _audioItemMap = [];
-    private readonly List<(int outputId, D3D11ProjectionOutput output, Task renderTask)> _projectionOutputs = [];
+    private readonly List<(int MonitorIndex, D3D11ProjectionOutput Output, Task Retirement)> _projectionOutputs = [];
     private OutputSinkLease<IGpuOutputSink>? _projectionProgramLease;
     private int _nextAudioSceneItemId;
 
@@ -328,6 +328,23 @@ public sealed partial class SceneGraphCaptureEngine : IAsyncDisposable
         }
         _ = ResumeProjectionCloseAsync(completion, close);
         return null;
+    }
+
+    /// <summary>
+    /// Replays a queued projection close once the reconfiguration it waited for has completed;
+    /// the close admits itself again, so a newer reconfiguration queues it once more.
+    /// </summary>
+    private static async Task ResumeProjectionCloseAsync(Task reconfiguration, Action close)
+    {
+        try
+        {
+            await reconfiguration.ConfigureAwait(false);
+            close();
+        }
+        catch (Exception ex)
+        {
+            DiagnosticsLogger.Error(nameof(SceneGraphCaptureEngine), $"Queued projection close failed: {ex}");
+        }
     }
 
     /// <summary>

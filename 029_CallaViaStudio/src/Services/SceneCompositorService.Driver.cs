@@ -60,6 +60,32 @@ public sealed partial class SceneCompositorService
 
     internal SceneAudioMixDriver AudioMixDriver => _audioMixDriver;
 
+    /// <summary>The video side of the render driver: the sampling of its registered video sinks.</summary>
+    internal SceneVideoMixDriver VideoMixDriver =>
+        LazyInitializer.EnsureInitialized(ref field, () => new SceneVideoMixDriver(this));
+
+    internal sealed class SceneVideoMixDriver(SceneCompositorService owner)
+    {
+        internal VideoSamplingAdmission SamplingAdmission { get; } = new(owner);
+    }
+
+    /// <summary>
+    /// A sampling epoch lasts while the set of registered video sinks is unchanged; one failure
+    /// report is admitted per epoch and later ones in that epoch are refused.
+    /// </summary>
+    internal sealed class VideoSamplingAdmission(SceneCompositorService owner)
+    {
+        private long _openedFailureEpoch = -1;
+
+        internal bool TryOpenFailureEpoch()
+        {
+            long epoch = Volatile.Read(ref owner._videoSinkVersion);
+            long opened = Volatile.Read(ref _openedFailureEpoch);
+            return opened != epoch
+                && Interlocked.CompareExchange(ref _openedFailureEpoch, epoch, opened) == opened;
+        }
+    }
+
     /// <summary>Completes once the compositor's disposal has retired every native owner it held.</summary>
     internal Task ApplicationRetirementCompletion => _disposeCompletion.Task;
 

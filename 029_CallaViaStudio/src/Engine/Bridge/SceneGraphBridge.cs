@@ -723,7 +723,7 @@ public sealed class SceneGraphBridge : IDisposable
             // Taking and releasing one read lease warms up the video source before the item is
             // published. Pending registrations skip this step.
             if (warmUp && item.Video is { } video
-                && FrameSourceReadExtensions.TryAcquireRead(video, ref warmUpRead))
+                && FrameSourceReadExtensions.TryAcquireRead(video, out warmUpRead))
             {
                 warmUpRead.Dispose();
             }
@@ -1028,13 +1028,13 @@ public sealed class SceneGraphBridge : IDisposable
                 // The filter chain is rebuilt only when filters or a batch change, because
                 // building it costs more than the plain field updates above.
                 if (propertyName == nameof(SceneElement.Filters)
-                    || propertyName == nameof(SceneElement.Batch))
+                    || propertyName == "Batch")
                 {
                     item.Filters = Engine.Filters.FilterRegistry.Instance.BuildChain(el.Filters);
                 }
             });
             if (propertyName == nameof(SceneElement.LayerHint)
-                || propertyName == nameof(SceneElement.Batch))
+                || propertyName == "Batch")
             {
                 _scene.MoveItemToLayer(itemId, Math.Clamp(el.LayerHint, 0, 2));
             }
