@@ -220,10 +220,9 @@ public sealed partial class SceneGraphCaptureEngine : IAsyncDisposable
 
     private async Task StopAndDisposePipelineAsync(OutputInstance instance)
     {
-        // The registration scope wraps both Stop and DisposeAsync, so the renderer cannot
-        // composite into this pipeline while it is being torn down. A GPU-disconnect failure
-        // during dispose is not rethrown; it starts a full engine stop whose outcome goes through
-        // the recovery cleanup observer instead.
+        // The registration scope wraps both Stop and Dispose, so the renderer cannot composite
+        // into this pipeline while it is being torn down. A dispose failure is recorded for GPU
+        // recovery before it reaches the caller.
         ExternalRendererRegistration? registration = instance.ExternalRendererRegistration;
         await ExternalRendererRegistration.ExecuteAsync(registration, async () =>
         {
@@ -232,15 +231,8 @@ public sealed partial class SceneGraphCaptureEngine : IAsyncDisposable
                 return;
             }
 
-            instance.Pipeline.Stop();
-            try
-            {
-                await instance.Pipeline.DisposeAsync().ConfigureAwait(false);
-            }
-            catch (Exception exception) when (LooksLikeGpuDisconnect(exception))
-            {
-                ObserveGpuRecoveryCleanup(StopCoreAsync());
-            }
+            await instance.Pipeline.StopAsync().ConfigureAwait(false);
+            DisposeOutputPipelineForRecovery(instance.Pipeline);
         }).ConfigureAwait(false);
     }
 
@@ -856,7 +848,7 @@ public sealed partial class SceneGraphCaptureEngine : IAsyncDisposable
             Func<Nv12FrameMetadata, Nv12ReadbackResult>? readback = null;
             ExternalRendererRegistration.Execute(
                 _compositorService.RegisterOutputPipeline(),
-                () => readback = EnableCaptureOutput(renderer, outW, outH, session));
+                () => readback = EnableCaptureOutput(renderer, outW, outH, out session.ReadbackLease));
 
             // NDI's typed sender lease owns the settled metadata contract while its own video/
             // audio/preview leases keep the sender open because video remains mandatory.
@@ -995,11 +987,11 @@ public sealed partial class SceneGraphCaptureEngine : IAsyncDisposable
     }
 
     /// <summary>
-    /// Sets up NDI's fixed-size transformed CPU readback; the output lease is held by the session
-    /// and released with it. A missing factory or readback fails the NDI start.
+    /// Sets up a fixed-size transformed CPU readback of the canvas; the caller holds the output
+    /// lease and releases it with its output. A missing factory or readback throws.
     /// </summary>
     private Func<Nv12FrameMetadata, Nv12ReadbackResult> EnableCaptureOutput(
-        ISceneRenderer renderer, int width, int height, NdiOutputSession session)
+        ISceneRenderer renderer, int width, int height, out IDisposable? outputLease)
     {
         var outputTransform = OutputVideoTransform.Create(
             width, height,
@@ -1008,9 +1000,9 @@ public sealed partial class SceneGraphCaptureEngine : IAsyncDisposable
             CallaVia.Studio.Core.Media.VideoSurfaceDescriptor.SdrNv12Bt709Limited,
             null);
         if (_rendererFactory is null
-            || !_rendererFactory.TrySetupTransformedCpuReadback(renderer, outputTransform, out var readback, out session.ReadbackLease)
+            || !_rendererFactory.TrySetupTransformedCpuReadback(renderer, outputTransform, out var readback, out outputLease)
             || readback is null)
-            throw new InvalidOperationException("NDI requires an owned fixed-size GPU readback.");
+            throw new InvalidOperationException($"An owned fixed-size {width}x{height} GPU readback is unavailable.");
         return readback;
     }
 }

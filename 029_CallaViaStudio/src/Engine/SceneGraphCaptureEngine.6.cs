@@ -701,7 +701,7 @@ public sealed partial class SceneGraphCaptureEngine : IAsyncDisposable
         var pipeline = new Output.OutputPipeline(_scene, outputCfg, _gpuRenderer);
         var instance = new OutputInstance(OutputKind.VCam, pipeline, null, channelId);
         var fixedRenderer = _gpuRenderer!;
-        byte[]? fixedReadback = null;
+        Func<Interfaces.Nv12FrameMetadata, Interfaces.Nv12ReadbackResult>? fixedReadback = null;
         long timestampBaseNs = -1L;
         long currentTimestampNs = 0L;
         var readbackFailures = 0;
@@ -729,7 +729,7 @@ public sealed partial class SceneGraphCaptureEngine : IAsyncDisposable
             (metadata, span) =>
             {
                 // All cameras share one renderer; locking it serializes device use and the lazily
-                // created shared readback buffer.
+                // created shared readback.
                 lock (fixedRenderer)
                 {
                     if (!publisher.IsActive) return false;
@@ -772,11 +772,17 @@ public sealed partial class SceneGraphCaptureEngine : IAsyncDisposable
                             else
                             {
                                 // Virtual-camera consumers do not receive DX11 texture ownership.
-                                // The canvas is read back into a caller-owned buffer at the
-                                // publisher's fixed size, so a later writer cannot mutate
-                                // retained memory.
-                                fixedReadback ??= new byte[checked(surfaceWidth * surfaceHeight * 3) / 2];
-                                var mapped = fixedRenderer.ReadBackNv12(fixedReadback);
+                                // The readback is created once at the first canvas frame, at the
+                                // publisher's fixed size, reads the exact NV12 image of this
+                                // metadata and is reused for every later frame; the output owns
+                                // its lease.
+                                if (fixedReadback is null)
+                                {
+                                    fixedReadback = EnableCaptureOutput(
+                                        fixedRenderer, surfaceWidth, surfaceHeight, out var readbackLease);
+                                    instance.SharedOutputLease = readbackLease;
+                                }
+                                var mapped = fixedReadback(metadata);
                                 if (readbackFailureTracker.Observe(
                                         windowsVcam.ConsumerEpoch, true, mapped.Status) is { } trackerFailure)
                                 {
