@@ -22,9 +22,11 @@ using CallaVia.Studio.Domain.Audio;
 using CallaVia.Studio.Engine;
 using CallaVia.Studio.Engine.Diagnostics;
 using CallaVia.Studio.Engine.FFmpeg.Output;
+using CallaVia.Studio.Engine.Interfaces;
 using CallaVia.Studio.Engine.Rendering;
 using CallaVia.Studio.Engine.Output;
 using CallaVia.Studio.Engine.Windows;
+using CallaVia.Studio.Engine.Windows.Components;
 using CallaVia.Studio.Engine.Windows.Output;
 using CallaVia.Studio.Licensing;
 using CallaVia.Studio.Mcp;
@@ -64,17 +66,11 @@ public sealed partial class SceneGraphCaptureEngine : IAsyncDisposable
         var separateProgramAudio = effectiveSettings.SaveSeparateAudioTrack;
         var recordingElapsed = new Stopwatch();
         var recordingOutputId = 0;
-        RecordingOutputInstance? recordingInstance = null;
-        // Terminal failures reported before publication are kept in a shared slot. The ??= keeps
-        // only the first one, so later failures cannot overwrite the cause.
-        var recordingTerminalGate = new OutputTerminalRouteGate((_, exception) =>
-        {
-            lock (_recordingStartupFailureGate)
-            {
-                _preStartRecordingFailure ??=
-                    ExceptionDispatchInfo.Capture(exception);
-            }
-        });
+        OutputInstance? recordingInstance = null;
+        // The gate keeps the first failure reported before publication and routes it, or any
+        // later one, to the recording's terminal report once the output id is published.
+        var recordingTerminalGate = new OutputTerminalRouteGate((outputId, exception) =>
+            ReportRecordingTerminal(recordingInstance!, outputId, exception));
         // A null transaction means the engine refused a new start while disposing. When the video
         // encoder supports start cancellation, its hook is passed in so a cancelled transaction
         // can reach the encoder.
@@ -107,9 +103,9 @@ public sealed partial class SceneGraphCaptureEngine : IAsyncDisposable
             ExceptionDispatchInfo? preStartFailure = null;
             PortableProgramDriver.EncoderPreparationRegistration? recordingGpuPreparation = null;
             List<Exception>? abortCleanupFailures = null;
-            RecordingZeroCopyOutputCallback? recordingZeroCopyCallback = null;
-            RecordingTransformedReadbackCallback? recordingTransformedReadback = null;
-            Output.IOutputResourceLease? recordingSharedOutputLease = null;
+            Func<Nv12FrameMetadata, GpuFrameSubmissionResult>? recordingZeroCopyCallback = null;
+            Func<Nv12FrameMetadata, Nv12ReadbackResult>? recordingTransformedReadback = null;
+            IDisposable? recordingSharedOutputLease = null;
             Exception? recordingZeroCopySetupFailure = null;
             // A caller-supplied audio encoder is tracked from the start. If the start fails, the
             // finally block disposes it together with any encoders created here.
@@ -181,7 +177,7 @@ public sealed partial class SceneGraphCaptureEngine : IAsyncDisposable
                         _height,
                         effectiveSettings.OutputWidth,
                         effectiveSettings.OutputHeight,
-                        recordingUsesGpuScene: true,
+                        scalingAvailable: true,
                         effectiveSettings.ScaleFilter,
                         recordingColorPlan.Hdr10Output);
                     var recordingOutW = recordingResolutionPlan.Width;
@@ -284,8 +280,7 @@ public sealed partial class SceneGraphCaptureEngine : IAsyncDisposable
                                     ExternalRendererRegistration.Execute(
                                         recordingCompositor
                                             .RegisterOutputPipeline(),
-                                        action,
-                                        waitForAffinity: true));
+                                        action));
                         if (_gpuRenderer is not null &&
                             _rendererFactory
                                 is D3D11SceneRendererFactory
@@ -313,53 +308,80 @@ public sealed partial class SceneGraphCaptureEngine : IAsyncDisposable
                         .ConfigureAwait(false);
 
                     // This gate runs later: right after preparation for ordinary encoders, and at
-                    // the encoder's own commit point for transactional encoders. It demands
-                    // audio-muxing capability only when mixer audio must go into the container and
-                    // the project's audio source is not owned by something other than the mixer.
+                    // the encoder's own commit point for transactional encoders. It sets up the GPU
+                    // handoff route and checks it before the encoders commit.
                     Action recordingFinalCapabilityGate = () =>
                     {
-                        var transactionalRecordingAudio =
-                            transactionalRecordingEncoder is not null
-                            ? activeAudioMixerChannels
-                            : Array.Empty<IAudioChannel>();
-                        var combinedRecordingAudioEncoder = audioTrackCount == 1 &&
-                                                            activeAudioMixerChannels.Count > 0 &&
-                                                            SceneGraphCaptureEngine
-                                                                .IsCombinedAudioMuxRequested(
-                                                                    effectiveSettings,
-                                                                    audioOutputSelection);
-                        var mixerAudioRequired =
-                            activeAudioMixerChannels.Count > 0 &&
-                            !separateProgramAudio &&
-                            !combinedRecordingAudioEncoder;
-                        if (ShouldRequireRecordingAudioCapability(
-                                _audioMixerService,
-                                separateProgramAudio,
-                                transactionalRecordingAudio.Count,
-                                effectiveSettings.AudioTrackCount,
-                                RecordingAudioRequiredEarly: false,
-                                recordingColorPlan.IsHdr,
-                                mixerAudioRequired) &&
-                            (!effectiveSettings.AudioSource.IsProject(out var ownerId) ||
-                             !_scene.AudioSources.TryGetValue(ownerId, out var owner) ||
-                             owner.Disposition == AudioSourceDisposition.MixerOwned))
-                            RequireEncoderCapability(
-                                nameof(IVideoEncoder.SupportsAudioMuxing),
-                                audioEncoder,
-                                videoEncoder.SupportsAudioMuxing);
+            try
+            {
+                if (_rendererFactory is not null && _gpuRenderer is not null)
+                    _rendererFactory.TrySetupZeroCopy(_gpuRenderer, videoEncoder, recordingResolutionPlan.VideoTransform, out recordingZeroCopyCallback, out recordingSharedOutputLease);
+            }
+            catch (GpuOutputCapabilityException)
+            {
+                // A capability exception is rethrown so the recording stops here; other zero-copy
+                // failures are recorded and only logged, so the CPU readback can still be tried.
+                throw;
+            }
+            catch (Exception ex)
+            {
+                recordingZeroCopySetupFailure = ex;
+                DiagnosticsLogger.Warn("SceneGraphCaptureEngine", "Zero-copy setup failed; evaluating final output fallback policy: " + ex.Message);
+            }
+
+            // The CPU readback is tried only when zero-copy produced no callback, so at most one
+            // GPU handoff route is set up.
+            if (recordingZeroCopyCallback == null)
+            {
+                try
+                {
+                    if (_rendererFactory is not null && _gpuRenderer is not null)
+                        _rendererFactory.TrySetupTransformedCpuReadback(_gpuRenderer, recordingResolutionPlan.VideoTransform, out recordingTransformedReadback, out recordingSharedOutputLease);
+                }
+                catch (Exception ex)
+                {
+                    // This overwrites any zero-copy failure, so the policy check below sees the
+                    // most recent setup failure.
+                    recordingZeroCopySetupFailure = ex;
+                    DiagnosticsLogger.Warn("SceneGraphCaptureEngine", "Transformed CPU-readback setup failed: " + ex.Message);
+                }
+            }
+
+            var avcodecEncoder = videoEncoder as AvcodecVideoEncoder;
+            bool hardwareRequested = avcodecEncoder is not null && HardwareEncoderChoiceMap.IsHardwareEncodingRequested(effectiveSettings);
+            string? openedEncoder = avcodecEncoder?.InnerOutput.GetRuntimeSnapshot().OpenedEncoder;
+            bool usesSharedEncoder = avcodecEncoder?.InnerOutput.UsesSharedVideoEncoder ?? false;
+            string? gpuName = avcodecEncoder is not null ? SharedGpuDevice.GpuName : null;
+            // This runs at the commit stage and is given whether a zero-copy callback exists and
+            // the last setup failure, so the route chosen above is checked before the encoders
+            // commit.
+            GpuOutputCapabilityPolicy.EnsureSharedSurface(
+                "Recording", recordingOutW, recordingOutH, config.Fps,
+                recordingZeroCopyCallback != null, recordingZeroCopySetupFailure,
+                usesSharedEncoder, hardwareRequested, GpuOutputTransactionStage.Commit,
+                openedEncoder, gpuName, null, null, null);
                     };
 
                     var phaseStopwatch = Stopwatch.StartNew();
 
                     var transactionalStart = false;
                     transactionalRecordingEncoder = videoEncoder as IExternalCommitGatedVideoEncoder;
-                    PooledInt32ImageProducer? recordingImageProducer = null;
                     // Three start paths: a transactional encoder commits externally, a prepared
-                    // encoder receives GPU-prepared input, and everything else falls back to CPU
-                    // frame production.
+                    // encoder receives GPU-prepared input, and everything else is initialized
+                    // directly.
                     if (transactionalRecordingEncoder is not null)
                     {
                         transactionalStart = true;
+            // A preparation handle is requested only when a GPU renderer exists; otherwise null is
+            // passed on.
+            IDisposable? preparation = _gpuRenderer is not null
+                ? _compositorService?.RegisterOutputPreparation()
+                : null;
+            // The final capability check is passed in as the external commit gate, so the
+            // transactional encoder runs it at commit time.
+            await ExecuteNativeEncoderPreparationAsync(
+                preparation,
+                () => transactionalRecordingEncoder.InitializeWithExternalCommitGateAsync(encoderConfig, recordingFinalCapabilityGate)).ConfigureAwait(false);
                     }
                     else if (videoEncoder is IPreparedProgramVideoEncoder preparedRecorder &&
                         preparedRecorder.WantsGpuPreparation)
@@ -380,14 +402,7 @@ public sealed partial class SceneGraphCaptureEngine : IAsyncDisposable
                     }
                     else
                     {
-                        // CPU fallback: produce BGRA buffers per frame (e.g. no GPU adapter).
-                        #pragma warning disable CS0618
-                        recordingImageProducer = new PooledInt32ImageProducer(dirty =>
-                            _compositorService!.BorrowForRender(dirty).Image);
-                        #pragma warning restore CS0618
-                        await Task.Run(
-                            () => recordingImageProducer!.InitializeOrThrowAsync(),
-                            cancellationToken);
+                        await videoEncoder.InitializeAsync(encoderConfig);
                     }
                     // Cancellation is checked again after the slow initialization and before the
                     // capability gate and the GPU binding.
@@ -410,459 +425,701 @@ public sealed partial class SceneGraphCaptureEngine : IAsyncDisposable
                         recordingRegistration,
                         async () =>
                         {
-                    // The content color space is fixed to the one the output requires before the
-                    // preparation plan and the callbacks are built from it.
-                    recordingColorPlan = recordingColorPlan.WithContentColorSpace(
-                        recordingColorPlan.RequiredOutputContentColorSpace);
-                    recordingGpuPreparation!.UpdateTargetOutputPlan(recordingColorPlan);
-                    useZeroCopy = _gpuRenderer is not null &&
-                                  recordingResolutionPlan.RuntimeCanUseZeroCopy;
-                    Output.IOutputResourceLease? capturedOutputLease = null;
-                    if (useZeroCopy)
-                    {
-                        if (videoEncoder is AvcodecVideoEncoder recordingArtifactEncoder)
-                        {
-                            if (!AvcodecVideoEncoder.TryRegisterSceneOutputResource(
-                                    recordingInstance!.Id,
-                                    out capturedOutputLease))
-                                throw new OperationCanceledException();
-                            cancellationToken.ThrowIfCancellationRequested();
-                            recordingZeroCopyCallback = capturedOutputLease
-                                .CreateZeroCopyCallback(
-                                    (device, output, resources) =>
-                                        AvcodecVideoEncoder.AcquireProjectionOnlyGpuOutputSlotForInnerOutput(
-                                            device,
-                                            output,
-                                            resources,
-                                            recordingColorPlan,
-                                            () => recordingArtifactPathLease!.HoldCommit(),
-                                            recordingColorPlan.RequiredOutputContentColorSpace),
-                                    (device, output, resource) =>
-                                        AvcodecVideoEncoder
-                                            .FinishCommittedProjectionOnlyGpuOutputSlotForInnerOutput(
-                                                device,
-                                                output,
-                                                resource,
-                                                recordingResolutionPlan.VideoTransform));
-                            recordingTransformedReadback = capturedOutputLease
-                                .CreateTransformedReadbackCallback(
-                                    (device, output, resources) =>
-                                        AvcodecVideoEncoder
-                                            .AcquireProjectionOnlyTransformedReadbackSlotForInnerOutput(
-                                                device,
-                                                output,
-                                                resources),
-                                    (device, output, resource, bindings, snapshot, layout,
-                                     destination) =>
-                                        AvcodecVideoEncoder
-                                            .RenderProjectionOnlyTransformedReadbackSlotForInnerOutput(
-                                                device,
-                                                output,
-                                                resource,
-                                                bindings,
-                                                snapshot,
-                                                layout,
-                                                destination,
-                                                recordingResolutionPlan.VideoTransform),
-                                    (device, output, resource) =>
-                                        AvcodecVideoEncoder
-                                            .FinishCommittedProjectionOnlyTransformedReadbackSlotForInnerOutput(
-                                                device,
-                                                output,
-                                                resource));
-                            recordingSharedOutputLease = capturedOutputLease;
-                        }
-                    }
+        Func<Nv12FrameMetadata, bool>? recordingEmit = null;
+        bool driverDrivenOutput = false;
+        OutputPipeline pipeline;
+        ExceptionDispatchInfo? recordingStartFailure = null;
+        List<Exception>? recordingAbortCleanupFailures = null;
 
-                    if (videoEncoder is AvcodecVideoEncoder recordingReadinessGuard)
-                        recordingInstance!.ReadinessGuard =
-                            recordingReadinessGuard.DetachLivenessGuard();
-
-                    // The content slice is taken from the renderer's latest frame identity, so the
-                    // readback fallback starts from the current frame.
-                    var callbackSlice = OutputColorPlan.GetContentSlice(
-                        _gpuRenderer!.LatestFrameIdentity,
-                        encoderConfig.Width,
-                        encoderConfig.Height,
-                        recordingColorPlan.RequiredOutputContentColorSpace,
-                        recordingColorPlan);
-                    // Callback priority: zero-copy first, then transformed readback, then plain
-                    // readback. Plain readback uses linear SDR only when the filter needs a linear
-                    // carrier, the size differs from the renderer's, and the renderer can provide
-                    // that plan.
-                    var callback = useZeroCopy
-                        ? recordingZeroCopyCallback!
-                        : recordingTransformedReadback != null
-                        ? recordingTransformedReadback
-                        : SceneRenderCallbackFactory.CreateReadbackCallback(
-                            callbackSlice.Df11BaseNumerator,
-                            callbackSlice.Df11BaseDenominator,
-                            encoderConfig.Width,
-                            encoderConfig.Height,
-                            recordingResolutionPlan.AntiAliasingAllowed,
-                            recordingColorPlan.RequiredOutputContentColorSpace,
-                            recordingColorPlan.IsHdr
-                                ? recordingColorPlan.Hdr10Output
-                                : (OutputColorPlan.FilterUsesLinearCarrier(effectiveSettings.ScaleFilter) &&
-                                   (encoderConfig.Width != _gpuRenderer.Width ||
-                                    encoderConfig.Height != _gpuRenderer.Height) &&
-                                   _rendererFactory is D3D11SceneRendererFactory recordingLinearRenderer &&
-                                   OutputColorPlan.TryResolveLinearSdrReadback(
-                                       recordingLinearRenderer.SceneHdr10Output,
-                                       _gpuRenderer.RenderPipelinePath,
-                                       out var linearReadbackPlan)
-                                    ? linearReadbackPlan
-                                    : null));
-
-                    _gpuRenderer!.SetZeroCopyOutput(
-                        capturedOutputLease?.AcquireZeroCopySlot,
-                        callback,
-                        recordingResolutionPlan.VideoTransform);
-                    FinishPortableProgramOutputBinding(recordingGpuPreparation);
-                    recordingRegistration?.StartReserved();
-                    var sceneRenderCallback = callback;
-                    // Each generation's sequence is checked before the earlier callback runs, so a
-                    // frame from a stale generation is rejected.
-                    callback = generation =>
-                    {
-                        generation.RequireValidSequence(generation.Sequence);
-                        return sceneRenderCallback(generation);
-                    };
-
-                    // When a CPU image producer exists it supplies frames; otherwise the GPU
-                    // renderer produces frames at the encoder size and waits for the exact
-                    // sequence. Audio is not passed to the sink here.
-                    var recordingSink = SilentProgramGeneration.CreateOutputSink(
-                        () => callback(default),
-                        produceImage: () => recordingImageProducer ?? _gpuRenderer
-                            .ProduceFrameWithGeneration(
-                                dirty: null,
-                                sliceOwner: SilentProgramGeneration.Slice2d,
-                                encoderConfig.Width,
-                                encoderConfig.Height,
-                                waitForExactSequence: true,
-                                slicePurpose: CanvasPipelineOwner.BufferedOutput,
-                                outputTransform: recordingResolutionPlan.VideoTransform,
-                                outputColorPlan: recordingColorPlan)
-                            .BoundImage,
-                        audioEncoder: null,
-                        encoderConfig: encoderConfig,
-                        outputColorPlan: recordingColorPlan,
-                        helper: _helper,
-                        outputGeneration: _gpuRenderer.OutputGenerationCallbackSource!,
-                        terminalSink: recordingTerminalGate);
-
-                    // A render is requested before the compositor starts, so a first frame is
-                    // ready for the sink.
-                    _gpuRenderer!.RequestRender();
-
-                    _compositorService!.StartRecording(
-                        outputWidth: encoderConfig.Width,
-                        outputHeight: encoderConfig.Height,
-                        fps: config.Fps,
-                        videoEncoder: videoEncoder,
-                        audioEncoder: audioEncoder,
-                        startFailsOnEncoderFault: true,
-                        gpuRenderer: false,
-                        surface: _videoSurface,
-                        sink: recordingSink,
-                        preparedOutputProducer: recordingImageProducer is null,
-                        cancellationToken: cancellationToken);
-
-                    await Task.Run(() => _helper.StartRecording(encoderConfig), cancellationToken)
-                        .ConfigureAwait(false);
-                    startupMetrics!.MarkRendererStart(MonotonicClock.NowNs);
-                    CompositorStartupException? startupFailure = null;
-            var recordingGeneration =
-                recordingGpuPreparation?.Generation ?? default;
-            var separateAudioEncoder =
-                separateAudioOutputPath is null
-                    ? null
-                    : new AvcodecAudioEncoder();
-            OutputTerminalRouteGate? publicationTerminalGate = null;
-            // Output installation happens under the transition lock. If a newer transition
-            // replaced this generation, the start is cancelled instead of installing a stale
-            // output.
-            lock (_outputTransitionGate)
+        try
+        {
+            if (_gpuRenderer != null)
             {
-                if (!IsCurrentOutputTransition(recordingGeneration))
-                    throw new OperationCanceledException();
-                cancellationToken.ThrowIfCancellationRequested();
+                pipeline = new OutputPipeline(_scene, config, _gpuRenderer);
+                if (recordingZeroCopyCallback != null)
+                {
+                    recordingEmit = CreateTrackedGpuSubmissionCallback(
+                        "recording GPU submission",
+                        OutputSessionKind.Recording,
+                        recordingZeroCopyCallback,
+                        recordingTerminalGate.Observe,
+                        null);
+                    useZeroCopy = true;
+                }
+                if (!useZeroCopy)
+                {
+                    if (recordingTransformedReadback == null)
+                        throw new InvalidOperationException(
+                            $"Per-output разрешение {config.Width}x{config.Height} не получило ни shared GPU surface, ни transformed CPU-readback; canvas имеет размер {_width}x{_height}.");
+                    var encoderRef = videoEncoder;
+                    int cpuReadbackFailures = 0;
+                    var readbackFailureTracker = new Nv12ReadbackFailureTracker(
+                        $"recording #{recordingOutputId} CPU readback");
+                    var readRecordingFrame = recordingTransformedReadback;
+                    recordingEmit = metadata =>
+                    {
+            var readback = readRecordingFrame(metadata);
+            // CPU-readback path for files: NV12 comes back as Y-then-UV planes with stride.
+            if (readback.IsReady)
+            {
+                readbackFailureTracker.Observe(Nv12ReadbackStatus.Ready);
+                if (encoderRef is IProgramFrameNv12Encoder programEncoder)
+                {
+                    recordingInstance?.RuntimeMetricsSession?.ReportProgramCpuReadback();
+                    // The program encoder needs the source interval to time repeated slots.
+                    // Metadata without one is treated as a broken invariant, not as a dropped
+                    // frame.
+                    var span = readback.Metadata.ProgramSpan
+                        ?? throw new InvalidOperationException("Program recording readback lost its source interval.");
+                    return programEncoder.TryEncodeProgramNv12Frame(
+                        readback.Data.Span, config.Width,
+                        config.Height, readback.Metadata.TimestampNs, span);
+                }
 
-                recordingInstance = startTransaction.InstallAuthorizedOutput(
-                    OutputKind.Recording,
-                    outputPath,
-                    recordingElapsed,
-                    startupMetrics,
-                    audio: new RecordingAudioRuntime(
-                        audioEncoder,
-                        trackEncoders,
-                        SceneGraphCaptureEngine.ComputeRecordingAudioBitsPerSecond(
-                            effectiveSettings)),
-                    separateAudioEncoder: separateAudioEncoder,
-                    separateAudioOutputPath:
-                        separateProgramAudio ? separateAudioOutputPath : null,
-                    separateAudioBitrate:
-                        separateProgramAudio
-                            ? effectiveSettings.SeparateAudioBitrateBitsPerSecond
-                            : 0,
-                    audioOutputSelection: audioOutputSelection);
-                // Id 0 is reserved as the Program sentinel and is also the "not started" return
-                // value, so an installed recording can never hold it.
-                recordingOutputId = recordingInstance.Id;
-                if (recordingOutputId == 0)
-                    throw new InvalidOperationException(
-                        "Recorder route reserved the sole owner-0 Program sentinel.");
-                publicationTerminalGate = recordingTerminalGate;
-                // Removing the handler before adding it keeps exactly one subscription, even if
-                // this code runs again on the same gate.
-                publicationTerminalGate.Yield -= RetainStartupDiedFailure;
-                publicationTerminalGate.Yield += RetainStartupDiedFailure;
-                recordingInstance!.StartupConfigurationCompleted = true;
+                // Encoders without program-span support get only the timestamp, so any span
+                // information is lost on this path.
+                recordingInstance?.RuntimeMetricsSession?.ReportLegacyCpuFallbackFrame();
+                return encoderRef.TryEncodeNv12Frame(
+                    readback.Data.Span, readback.Metadata.TimestampNs);
             }
-            // The source color plan is set only now, after the content color space has been fixed.
-            encoderConfig.SourceColorPlan = recordingColorPlan;
-            await videoEncoder.OpenAsync(encoderConfig, cancellationToken)
-                .ConfigureAwait(false);
-            startupMetrics!.MarkEncodeOpen(MonotonicClock.NowNs);
-            cancellationToken.ThrowIfCancellationRequested();
 
-            var activeRecording = _recordingRuntime.ActiveRecording;
-            var recordingPreparationAdmissionWait = Stopwatch.StartNew();
-            var recordingPreparationAdmissionWaitResult = EncoderPreparationAdmissionWaitResult.Completed;
-            var videoEncoderHasLivenessGuard = videoEncoder is IEncoderLivenessGuard;
-            // Encoders that have their own liveness guard skip this wait. For the rest, a failure
-            // other than cancellation is logged and startup continues to the capability gate,
-            // while cancellation still aborts the start.
-            if (!videoEncoderHasLivenessGuard)
+            // Pending means the GPU copy is not finished yet. The frame is not encoded and not
+            // counted as a download failure, but the tracker still sees it.
+            if (readback.Status == Nv12ReadbackStatus.Pending)
             {
+                readbackFailureTracker.Observe(Nv12ReadbackStatus.Pending);
+                return false;
+            }
+
+            recordingInstance?.RuntimeMetricsSession?.ReportDownloadFailed();
+            var failures = ++cpuReadbackFailures;
+            // Logs the first three failures and then every 120th one (#1, #2, #3, #120, #240 ...).
+            // This keeps the log readable when failures happen on every frame.
+            if (failures <= 3 || failures % 120 == 0)
+                DiagnosticsLogger.Warn("SceneGraphCaptureEngine", $"CPU-readback sink (rec): {readback.Status} #{failures} — кадр записи потерян (download_failed)");
+            // Only non-pending failures reach the tracker here. A terminal result ends the whole
+            // recording through the gate instead of just dropping this frame.
+            var terminal = readbackFailureTracker.Observe(readback.Status);
+            if (terminal is not null)
+                recordingTerminalGate.Observe(terminal);
+            return false;
+                    };
+                }
+                // On the GPU path, video is pushed by the compositor driver. The portable path
+                // instead attaches the portable program driver under the lock below.
+                pipeline.MarkVideoDriverDriven();
+                driverDrivenOutput = true;
+            }
+            else
+            {
+                pipeline = new OutputPipeline(_scene, config, _compositorBackendFactory);
+                pipeline.ConfigurePortableOutputScale(effectiveSettings.ScaleFilter);
+            }
+            recordingInstance = new OutputInstance(
+                OutputKind.Recording,
+                pipeline,
+                null,
+                null)
+            {
+                RecordingElapsed = recordingElapsed,
+                RecordingStartup = startupMetrics,
+                RecordingTerminalGate = recordingTerminalGate,
+                SharedOutputLease = recordingSharedOutputLease
+            };
+            recordingInstance.AttachRecordingArtifactPathLease(
+                recordingArtifactPathLease ?? throw new InvalidOperationException(
+                    "Recording artifact path lease was not acquired."));
+            // Ownership of both leases has moved to recordingInstance. Nulling the locals keeps
+            // any outer cleanup from releasing them a second time.
+            recordingArtifactPathLease = null;
+            recordingSharedOutputLease = null;
+            pipeline.SetVideoEncoder(videoEncoder!);
+            // From here the pipeline holds the video encoder, so it must not also be disposed as a
+            // standalone resource.
+            videoEncoderOwnedByPipeline = true;
+            for (int i = 0; i < trackEncoders.Length; i++)
+            {
+                if (trackEncoders[i] == null)
+                    continue;
+                pipeline.SetAudioEncoder(i, trackEncoders[i]);
+                // Each attached track encoder leaves the awaiting set, so only encoders never
+                // handed to the pipeline remain for separate cleanup.
+                audioEncodersAwaitingPipelineOwnership.Remove(trackEncoders[i]!);
+            }
+            phaseStopwatch.Restart();
+
+            // With requireWholeSuccess set, a partial audio acquisition counts as a failure rather
+            // than a degraded start.
+            if (audioTrackCount > 0)
+                recordingInstance.AcquiredAudioItems = AcquireAudioSceneItems(
+                    mixerAudioTrackCount,
+                    forRecording: true);
+
+            var recordingAudioPtsOffsetNs = _audioMixerService != null
+                ? CallaVia.Studio.Recording.AudioSyncOffsetConverter
+                    .ToNanoseconds(_audioMixerService.MasterSyncOffsetSeconds)
+                : 0L;
+            // The shared mix driver is used only when it exists and at least one audio track is
+            // recorded.
+            bool driverDrivenAudio = _compositorService?.AudioMixDriver != null
+                && audioTrackCount > 0;
+            IPairedVideoStartTimestampSource? separateAudioAlignmentEncoder = null;
+            if (separateProgramAudio)
+            {
+                // Separate WAV files are refused without the shared driver, since each source must
+                // be consumed exactly once.
+                if (!driverDrivenAudio)
+                    throw new NotSupportedException(
+                        "Separate track WAV files require the shared SceneAudioMixDriver so every source is consumed exactly once.");
+                // WAV alignment uses track encoder 0. It must expose the first video-start
+                // timestamp, or the start fails before anything is published.
+                separateAudioAlignmentEncoder = trackEncoders[0] as IPairedVideoStartTimestampSource
+                    ?? throw new NotSupportedException(
+                        "Separate track WAV files require a paired video-start timestamp contract.");
+            }
+            // With the driver, the PTS offset travels to the audio sinks; otherwise it is set on
+            // the pipeline, and only when it is non-zero.
+            if (driverDrivenAudio)
+                pipeline.MarkAudioDriverDriven();
+            else if (recordingAudioPtsOffsetNs != 0)
+                pipeline.AudioPtsOffsetNs = recordingAudioPtsOffsetNs;
+
+            bool engineDisposing;
+            lock (_pipelineLock)
+            {
+                // The disposing check and the publish share one lock hold, so engine disposal or
+                // GPU recovery cannot slip in between them.
+                engineDisposing = _engineDisposeRequested || _gpuRecoveryAdmission != null;
+                if (!engineDisposing)
+                {
+                    cancellationToken.ThrowIfCancellationRequested();
+
+                    // Only the portable path needs the program driver. GPU output was already
+                    // marked driver-driven.
+                    if (!driverDrivenOutput)
+                        pipeline.AttachPortableProgramDriver(GetOrCreatePortableProgramDriver());
+
+                    WireAnimationStore(pipeline);
+                    AddOutputInstanceLocked(recordingInstance);
+                }
+            }
+
+            if (engineDisposing)
+            {
+                DiagnosticsLogger.Warn("SceneGraphCaptureEngine",
+                    "StartRecordingAsync: publish отклонён (движок disposing) — старт откатывается.");
+                // Returning here leaves pipelineStartedSuccessfully false, so the finally block
+                // rolls back, but the caller sees no exception.
+                return;
+            }
+
+            recordingOutputId = recordingInstance.Id;
+            AttachOutputRuntimeMetrics(recordingInstance!, videoEncoder);
+            recordingInstance.RuntimeMetricsSession!.PublishVideoFormat(
+                config.Width, config.Height, config.Fps, 1);
+
+            RecordingOutputStartAdmission.Publish(
+                admission, recordingTerminalGate, recordingOutputId);
+
+            // One route feeds pipeline, sink and WAV failures into the same terminal gate.
+            var recordFailure = new Action<Exception>(recordingTerminalGate.Observe);
+            pipeline.SetTerminalFailureRoute(recordFailure);
+            RecordingTrackWaveSink? recordingTrackWavSink = null;
+            if (separateProgramAudio)
+            {
+                var alignmentEncoder = separateAudioAlignmentEncoder
+                    ?? throw new InvalidOperationException(
+                        "Separate track audio alignment encoder was not retained.");
+                // Blocks of 960 frames at 48,000 Hz stereo are 20 ms each (960 / 48,000 = 0.02 s).
+                recordingTrackWavSink = new RecordingTrackWaveSink(
+                    outputPath,
+                    audioTrackCount,
+                    48_000,
+                    2,
+                    960,
+                    recordingAudioPtsOffsetNs,
+                    () => alignmentEncoder.TryGetVideoStartTimestamp(out var timestamp)
+                        ? timestamp
+                        : null,
+                    recordFailure,
+                    audioOutputSelection);
+                recordingInstance.AttachSeparateAudioSink(recordingTrackWavSink);
+            }
+
+            if (driverDrivenAudio)
+            {
+                var recordingAudioSink = audioOutputSelection != null
+                    ? EncoderAudioSink.CreateProgram(
+                        trackEncoders[0] ?? throw new InvalidOperationException(
+                            "A selected audio output bus requires one recording encoder."),
+                        recordingAudioPtsOffsetNs,
+                        pipeline.MarkEncodedAudioFrame,
+                        recordFailure,
+                        audioOutputSelection)
+                    : new EncoderAudioSink(
+                        trackEncoders,
+                        recordingAudioPtsOffsetNs,
+                        pipeline.MarkEncodedAudioFrame,
+                        recordFailure);
+                // The summary sink wraps the encoder sink with the same 48 kHz stereo format used
+                // by the WAV sink.
+                var recordingProgramSummary = new ProgramSummarySink(
+                    recordingAudioSink,
+                    $"rec-audio#{recordingOutputId}", 48_000, 2,
+                    audioOutputSelection);
+                var recordingAudioRegistration = new AudioSinkRegistration(
+                    recordingProgramSummary,
+                    "rec-audio",
+                    recordingInstance.MediaAdmission!,
+                    recordingInstance.RuntimeMetricsSession);
+                AudioSinkRegistration[] audioRegistrations =
+                    recordingTrackWavSink == null
+                        ? [recordingAudioRegistration]
+                        :
+                        [
+                            recordingAudioRegistration,
+                            new AudioSinkRegistration(
+                                recordingTrackWavSink,
+                                $"rec-audio-wav#{recordingOutputId}",
+                                recordingInstance.MediaAdmission!,
+                                recordingInstance.RuntimeMetricsSession)
+                        ];
+                var recordingAudioLeases = _compositorService!.AudioMixDriver!
+                    .RegisterAudioSinks(audioRegistrations);
+                // Leases come back in registration order: [0] is the program sink, and [1] is the
+                // WAV sink when one was registered.
+                recordingInstance.AudioSinkLease = recordingAudioLeases[0];
+                recordingInstance.ProgramSummary = recordingProgramSummary;
+                if (recordingTrackWavSink != null)
+                    recordingInstance.SeparateAudioSinkLease = recordingAudioLeases[1];
+
+                if (audioOutputSelection != null)
+                {
+                    await WaitForSelectedAudioBusReadinessAsync(
+                        recordingAudioLeases,
+                        cancellationToken).ConfigureAwait(false);
+                }
+
+                Interlocked.Increment(ref _audioOutputSinkCount);
+                EnsureSpectrumTap();
+
+                recordingInstance.AcquiredAudioLevelTap =
+                    await AcquireAudioLevelTapAsync().ConfigureAwait(false);
+            }
+
+            if (_gpuRenderer != null)
+            {
+                phaseStopwatch.Restart();
                 try
                 {
-                    await EncoderPreparationAdmission.Shared
-                        .WaitForNoActivePreparationAsync(cancellationToken)
-                        .ConfigureAwait(false);
-                    recordingPreparationAdmissionWaitResult = EncoderPreparationAdmissionWaitResult.Completed;
+                    _gpuRenderer.RenderFrame();
+                    _gpuRenderer.RenderFrame();
                 }
-                catch (OperationCanceledException)
+                catch (Exception)
                 {
-                    recordingPreparationAdmissionWaitResult = EncoderPreparationAdmissionWaitResult.Canceled;
-                    throw;
-                }
-                catch (Exception ex)
-                {
-                    recordingPreparationAdmissionWaitResult = EncoderPreparationAdmissionWaitResult.Completed;
-                    DiagnosticsLogger.Warn(
-                        "SceneGraphCaptureEngine",
-                        $"Recording preparation admission wait failed ({ex.GetType().Name}); recorder startup continues to the capability gate.");
-                }
-                finally
-                {
-                    recordingPreparationAdmissionWait.Stop();
                 }
             }
 
-            activeRecording.StartPhaseSummary(
-                callbackProvenance: useZeroCopy
-                    ? RecordingPhaseProvenanceSchema.RecordingZeroCopyCallbackFraming
-                    : RecordingPhaseProvenanceSchema.RecordingReadbackCallbackFraming,
-                inputProvenance: RecordingPhaseProvenanceSchema.SceneRenderSource,
-                outputProvenance: RecordingPhaseProvenanceSchema.FfmpegMuxSink,
-                startupProvenance: RecordingPhaseProvenanceSchema.RecordingStartupPrepare);
-            activeRecording.StartAudioMetrics();
-            // The audio margin is derived from one frame at the encoder fps, and the same value is
-            // passed to the runtime pacing below.
-            var audioSyncMarginNs =
-                RecordingTimingContract.DeriveAudioSourceMarginNs(1, encoderConfig.Fps);
-            RecordingTimingContract timing;
-            try
+            phaseStopwatch.Restart();
+
+            pipeline.Start();
+            if (recordingGpuPreparation != null)
             {
-                timing = activeRecording.PipelineOrchestrator.Start(
-                    outputWidth: config.Width,
-                    outputHeight: config.Height,
-                    fps: config.Fps,
-                    councilEffective: videoEncoder.SupportsAudioMuxing || audioEncoder is not null,
-                    audioSourceMarginNsOverride: audioSyncMarginNs,
-                    projectTotalLatencyNsHint: activeRecording.ProjectTotalLatencyNsHint,
-                    audioBaseLatencyNs: 0,
-                    videoDeviceBeforeRenderBoundaryNsSnapshot:
-                        useZeroCopy
-                            ? activeRecording.FixedVideoBoundaryLatencyNs
-                            : 0,
-                    videoRenderNsSource: () => MonotonicClock.NowNs,
-                    framePacingTriggerNsSource: useZeroCopy
-                        ? () => activeRecording.SourceDispatchNs
-                        : null,
-                    framePacingTriggerNsAtEncodeNsSource: useZeroCopy
-                        ? renderReadyNs => activeRecording.FirstSubmittedSourceDispatchAtOrBeforeRenderReadyNs(
-                            renderReadyNs)
-                        : null)!;
+                var preparation = recordingGpuPreparation;
+                // The field is cleared before the await, so the preparation is disposed once even
+                // if disposal throws.
+                recordingGpuPreparation = null;
+                await preparation.DisposeAsync().ConfigureAwait(false);
             }
-            catch (Exception timingEx)
+
+            // Путь записи фиксируется только после успешного предзапуска:
+            // отказавший старт не оставляет ложный Path.
+            recordingInstance.Path = outputPath;
+            // Elapsed time starts only after the pipeline has started and the path is set.
+            recordingElapsed.Restart();
+            startupMetrics.MarkDurationStarted(MonotonicClock.NowNs);
+
+            if (driverDrivenOutput)
             {
-                DiagnosticsLogger.Error(
-                    nameof(SceneGraphCaptureEngine),
-                    $"Endpoint-timing authority fault: {timingEx.Message}");
-                activeRecording.StopAudioMetrics();
-                activeRecording.StopPhaseSummary();
-                try { videoEncoder.Abort(); }
-                catch
+                // Both GPU branches above assign recordingEmit, so a null here means neither emit
+                // route was built.
+                if (recordingEmit == null)
+                    throw new InvalidOperationException(
+                        "Driver-driven recording requires an emit callback (zero-copy or CPU-readback)");
+
+                var recordingPipeline = pipeline;
+                if (videoEncoder is AvcodecVideoEncoder avcodecOutput
+                    && avcodecOutput.InnerOutput.UsesSharedVideoEncoder)
                 {
-                    try { videoEncoder.Dispose(); }
-                    catch (Exception cleanupEx)
+                    // A shared encoder requires the D3D11 factory to supply a
+                    // D3D11SharedVideoEncoderGpuSink; any other outcome aborts the start.
+                    if (!(_rendererFactory is D3D11SceneRendererFactory d3d11RendererFactory
+                            && d3d11RendererFactory.TryGetSharedVideoEncoderGpuSink(
+                                videoEncoder, out var sharedGpuSink))
+                        || sharedGpuSink is not D3D11SharedVideoEncoderGpuSink
+                            committedSharedGpuSink)
                     {
-                        abortCleanupFailures ??= [];
-                        abortCleanupFailures.Add(cleanupEx);
-                        RecordGpuRecoveryCleanupFailure(
-                            cleanupEx,
-                            videoEncoder);
+                        throw new InvalidOperationException(
+                            "The prepared shared recording session did not expose its production GPU sink.");
                     }
+                    var submissionTracker = new GpuFrameSubmissionTracker(
+                        "recording shared GPU submission");
+                    // The observer is subscribed before activation and sink registration, so
+                    // results for the first submitted frames reach the terminal gate.
+                    recordingInstance.SharedSubmissionObserverLease =
+                        committedSharedGpuSink.Subscribe((currentFrame, result) =>
+                        {
+            MetricsExporter.ReportGpuFrameSubmission(OutputSessionKind.Recording, result.Admission.Status);
+            var admission = result.Admission;
+            ReportSharedProgramGpuSubmission(
+                recordingInstance.RuntimeMetricsSession,
+                in currentFrame,
+                in admission,
+                result.CurrentFrameQueued);
+            // The tracker turns a run of rejections into a terminal failure. That failure is sent
+            // to the recording gate, not thrown on the submission callback.
+            var terminal = submissionTracker.Observe(result.Admission, currentFrame);
+            if (terminal is not null)
+                recordingTerminalGate.Observe(terminal);
+            // MarkRecordedFrame is called only when the frame was really queued. A rejected or
+            // deferred frame must not count as recorded.
+            if (result.CurrentFrameQueued)
+                recordingPipeline.MarkRecordedFrame();
+                        });
+                    avcodecOutput.InnerOutput.ActivateSharedGpuOutput();
+                    recordingInstance.SharedVideoSinkLease = (_compositorService
+                        ?? throw new InvalidOperationException(
+                            "Shared recording requires the compositor render driver."))
+                        .RegisterSharedVideoSink(sharedGpuSink);
                 }
-                throw;
+                else
+                {
+                    int recordingSubmitFailures = 0;
+                    IGpuOutputSink recordingGpuSink;
+                    if (!useZeroCopy
+                        && recordingTransformedReadback != null
+                        && videoEncoder is IProgramFrameNv12Encoder)
+                    {
+                        // One bounded program frame is copied into a slot the
+                        // encoder consumes directly.
+                        recordingGpuSink = new SynchronousProgramFrameGpuOutputSink(
+                            0,
+                            config.Fps,
+                            (frame, span) => recordingEmit(frame),
+                            () => config.Width == _width && config.Height == _height,
+                            failure => recordingTerminalGate.Observe(CreateNv12PipelineException(
+                                $"recording #{recordingOutputId}", failure)),
+                            presentationsAccepted: recordingPipeline.MarkRecordedFrames);
+                    }
+                    else
+                    {
+                        recordingGpuSink = new FrameCadenceGpuOutputSink(
+                            0,
+                            currentFrame =>
+                            {
+            // The frame counts as recorded only when the emit callback returns true.
+            if (recordingEmit(currentFrame))
+            {
+                recordingPipeline.MarkRecordedFrame();
+                return;
             }
-            // Runtime compensation and pacing are configured before the encoder starts. Pacing is
-            // activated only after StartAsync succeeds.
+            // Without zero-copy, a rejected frame that was already admitted is a hard error. With
+            // zero-copy, a rejection only means backpressure and is logged with throttling.
+            if (!useZeroCopy)
+                throw new InvalidOperationException(
+                    "Recording encoder rejected an admitted NV12 frame.");
             if (useZeroCopy)
             {
-                if (videoEncoder is AvcodecVideoEncoder recordingAvcodecVideo)
-                {
-                    var recordingPlan =
-                        RecordingTimingContract.RuntimeAudioVideoRenderingPlan(
-                            activeRecording.TimingMode,
-                            1,
-                            encoderConfig.Fps,
-                            activeRecording.FixedVideoBoundaryLatencyNs,
-                            activeRecording.RuntimeCompensationPolicyVersion);
-                    recordingAvcodecVideo.InnerOutput.StartRuntimeCompensationPolicy(
-                        activeRecording.RuntimeCompensationPolicyVersion,
-                        FallbackCallbackPresentationBoundaryBeforeRenderReadyNs:
-                            recordingPlan.EffectiveFixedVideoBoundaryLatencyNs,
-                        absoluteRobustPacingDeadlineIncludesPresentationBoundaryBeforeRenderReady: false,
-                        FramePacer.VariableJitterCoverageNs(1, config.Fps));
-                    recordingAvcodecVideo.InnerOutput.ConfigureRecordingRuntimePacing(
-                        activeRecording.TimingMode,
-                        1,
-                        recordingPlan.EffectiveFixedVideoBoundaryLatencyNs,
-                        FramePacer.VariableJitterCoverageNs(1, config.Fps),
-                        recordingPlan.VideoPresentationPeriodNs,
-                        audioReceiveMarginNs: audioSyncMarginNs,
-                        effectiveFrameDurationNanoseconds:
-                            timing.EffectiveOutputFrameDurationNanoseconds);
-                    recordingGpuPreparation?.EnableRuntimePacing(
-                        recordingAvcodecVideo.InnerOutput
-                            .TryAcquireRuntimeFrameSlot);
-                }
+                var failures = ++recordingSubmitFailures;
+                if (failures <= 3 || failures % 120 == 0)
+                    DiagnosticsLogger.Warn("SceneGraphCaptureEngine", $"Recording zero-copy frame submit failed #{failures}: generation={currentFrame.Generation}");
             }
-            try
-            {
-                await videoEncoder.StartAsync(cancellationToken).ConfigureAwait(false);
-                if (useZeroCopy)
-                    recordingGpuPreparation?.ActivateRuntimePacing();
-            }
-            catch
-            {
-                activeRecording.StopAudioMetrics();
-                activeRecording.StopPhaseSummary();
-                try { videoEncoder.Abort(); }
-                catch
-                {
-                    try { videoEncoder.Dispose(); }
-                    catch (Exception cleanupEx)
-                    {
-                        abortCleanupFailures ??= [];
-                        abortCleanupFailures.Add(cleanupEx);
-                        RecordGpuRecoveryCleanupFailure(
-                            cleanupEx,
-                            videoEncoder);
+                            },
+                            recordingFpsPlan.CadenceNumerator,
+                            recordingFpsPlan.CadenceDenominator,
+                            static () => false,
+                            () => config.Width == _width && config.Height == _height,
+                            failure => recordingTerminalGate.Observe(CreateNv12PipelineException(
+                                $"recording #{recordingOutputId}", failure)));
                     }
+                    recordingInstance.VideoSinkLease = _compositorService?
+                        .RegisterVideoSink(
+                            recordingGpuSink,
+                            $"rec#{recordingInstance.Id}",
+                            recordingInstance.MediaAdmission!,
+                            recordingInstance.RuntimeMetricsSession);
                 }
-                throw;
+                startupMetrics.MarkSinkReady(MonotonicClock.NowNs);
+                // The registration is released once the sink is ready. Rollback disposes it too,
+                // in case the start fails before this point.
+                recordingRegistration?.Dispose();
             }
-            cancellationToken.ThrowIfCancellationRequested();
-            // A fault the compositor recorded during startup fails the start even when the encoder
-            // started without error.
-            startupFailure = _compositorService!.StartupFailure;
-            if (startupFailure is not null)
-                throw startupFailure;
-            _recordingPreparationHardeningController =
-                PipelineHardeningController.AttachDiagnostics(
-                    "recording:preparation",
-                    recordingInstance!.Id,
-                    [
-                        recordingInstance.AudioGenerationArbiter,
-                        recordingInstance.CompletionGeneration,
-                        recordingInstance.MuxCompletion
-                    ]);
-            // Cancellation during the settle wait downgrades the hardening controller to
-            // unavailable. Startup preparation is always marked complete in the finally block.
-            var completionRegistration = cancellationToken.UnsafeRegister(static state =>
-                ((PipelineHardeningController)state!).Downgrade(
-                    new OperationCanceledException(),
-                    PipelineHardeningMode.Unavailable), _recordingPreparationHardeningController);
-            try
-            {
-                await ReserveProgramJitterSlotAfterStableDelayAsync(
-                        activeRecording,
-                        PerformanceHostDetector
-                            .MinimumActiveSettleDurationForIsolatedJitterSlot(),
-                        requireActivePreparationWindow: true,
-                        cancellationToken)
-                    .ConfigureAwait(false);
-                if (useZeroCopy)
-                    await WaitForRuntimePreparationAsync(
-                            activeRecording,
-                            cancellationToken,
-                            requireActivePipelines: false)
-                        .ConfigureAwait(false);
-                ExternalRendererRegistration.Reserve(recordingRegistration!);
-                // The flag is set before terminal registration, so a route that dies after
-                // publication is treated as an owned recording and its artifacts are not
-                // abandoned.
-                pipelineStartedSuccessfully = true;
-                switch (recordingTerminalGate
-                            .RegisterAfterStartPublication())
-                {
-                    case TerminalRouteRegistration.Registered:
-                        publicationTerminalGate = null;
-                        break;
 
-                    case TerminalRouteRegistration.RouteDead:
-                        throw new InvalidOperationException(
-                            "Recording route became terminal after atomic publication.");
+            PublishOutputRunning(recordingInstance);
 
-                    // An unknown registration result records a failure for later reporting and
-                    // aborts the encoder, but the start itself still returns the id.
-                    default:
-                        DiagnosticsLogger.Error(
-                            nameof(SceneGraphCaptureEngine),
-                            "Recording publication lost terminal-route custody before route registration.");
-                        lock (_recordingStartupFailureGate)
-                        {
-                            _preStartRecordingFailure ??=
-                                ExceptionDispatchInfo.Capture(
-                                    new InvalidOperationException(
-                                        "Recording publication lost terminal-route custody."));
-                        }
-                        videoEncoder.Abort();
-                        publicationTerminalGate = null;
-                        break;
-                }
-                if (transactionalRecordingEncoder is not null &&
-                    transactionalRecordingEncoder.MediaActivationStarted)
-                    activeRecording.OutputRuntimeActive = true;
-            }
-            finally
-            {
-                completionRegistration.Dispose();
-                activeRecording.CompleteStartupPreparation();
-            }
-            await WaitForRecordingMuxingReadyAsync(
-                    activeRecording,
-                    cancellationToken)
-                .ConfigureAwait(false);
+            // Only after this flag is set does the finally block skip rollback. Any throw or early
+            // return before it tears down everything acquired so far.
+            pipelineStartedSuccessfully = true;
+            // Failures kept by the gate before this point, and any later one, now reach the
+            // recording's terminal report.
+            recordingTerminalGate.Publish(recordingOutputId);
+            EnsureMetricsTimerRunning();
+            EnsurePropertySyncTimerRunning();
             DiagnosticsLogger.Info(nameof(SceneGraphCaptureEngine),
                 $"Запись — Format=Output ({config.Width}×{config.Height} @ {config.Fps} fps, {(useZeroCopy ? "GPU-direct" : "Managed byte[]")})");
+        }
+        catch (Exception ex)
+        {
+            // The start failure is captured so rollback errors can be attached to it instead of
+            // replacing it. The original exception still propagates through the rethrow.
+            recordingStartFailure = ExceptionDispatchInfo.Capture(ex);
+            throw;
+        }
+        finally
+        {
+            if (!pipelineStartedSuccessfully)
+            {
+                if (recordingInstance != null)
+                {
+                    OutputInstance? removed;
+                    lock (_pipelineLock)
+                        RemoveOutputInstanceLocked(recordingInstance.Id, out removed);
+                    // Media admission is stopped after the instance leaves the output list, so no
+                    // further media enters the failed recording.
+                    recordingInstance.StopMediaAdmission();
+                }
+
+                // Clean each sink lease by its own reference, so neither can make
+                // the rollback abandon the remaining resource.
+                if (recordingInstance?.SharedVideoSinkLease != null)
+                {
+                    try { DisposeSharedVideoSinkLease(recordingInstance); }
+                    catch (Exception ex)
+                    {
+                        DiagnosticsLogger.Warn("SceneGraphCaptureEngine",
+                            $"StartRecording abort: shared video-sink detach failed: {ex.Message}");
+                        (recordingAbortCleanupFailures ??= []).Add(ex);
+                    }
+                }
+
+                if (recordingInstance?.VideoSinkLease is { } recordingVideoLease)
+                {
+                    try
+                    {
+                        // A stop that reports Performed leaves a drain to wait for. If stopping
+                        // throws, admission is closed and its drain is still retained, so disposal
+                        // never races the sink.
+                        if (_compositorService?.StopVideoSink(
+                                recordingVideoLease, TimeSpan.FromSeconds(2))
+                            == OutputSinkLeaseStopResult.Performed)
+                        {
+                            (recordingAbortDrainTasks ??= []).Add(recordingVideoLease.DrainCompletion);
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        DiagnosticsLogger.Warn("SceneGraphCaptureEngine",
+                            $"StartRecording abort: video-sink detach failed: {ex.Message}");
+                        (recordingAbortDrainTasks ??= []).Add(CloseSinkAdmissionAndRetainDrain(
+                            recordingVideoLease, "recording-start-abort-video"));
+                    }
+                    finally
+                    {
+                        recordingInstance.VideoSinkLease = null;
+                    }
+                }
+
+                if (recordingInstance?.AudioSinkLease is { } recordingAudioLease)
+                {
+                    try
+                    {
+                        if (_compositorService?.AudioMixDriver.StopAudioSink(
+                                recordingAudioLease, TimeSpan.FromSeconds(2))
+                            == OutputSinkLeaseStopResult.Performed)
+                        {
+                            (recordingAbortDrainTasks ??= []).Add(recordingAudioLease.DrainCompletion);
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        DiagnosticsLogger.Warn("SceneGraphCaptureEngine",
+                            $"StartRecording abort: audio-sink detach failed: {ex.Message}");
+                        (recordingAbortDrainTasks ??= []).Add(CloseSinkAdmissionAndRetainDrain(
+                            recordingAudioLease, "recording-start-abort-audio"));
+                    }
+                    finally
+                    {
+                        recordingInstance.AudioSinkLease = null;
+                        // Keep the engine-level sink count and spectrum tap ownership
+                        // balanced for every aborted attempt.
+                        DecrementAudioOutputSinkCount();
+                        ReleaseSpectrumTapIfIdle();
+                    }
+                }
+
+                if (recordingInstance?.SeparateAudioSinkLease is { } recordingWavLease)
+                {
+                    try
+                    {
+                        if (_compositorService?.AudioMixDriver.StopAudioSink(
+                                recordingWavLease, TimeSpan.FromSeconds(2))
+                            == OutputSinkLeaseStopResult.Performed)
+                        {
+                            (recordingAbortDrainTasks ??= []).Add(recordingWavLease.DrainCompletion);
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        DiagnosticsLogger.Warn("SceneGraphCaptureEngine",
+                            $"StartRecording abort: separate-audio sink detach failed: {ex.Message}");
+                        (recordingAbortDrainTasks ??= []).Add(CloseSinkAdmissionAndRetainDrain(
+                            recordingWavLease, "recording-start-abort-separate-audio"));
+                    }
+                    finally
+                    {
+                        recordingInstance.SeparateAudioSinkLease = null;
+                    }
+                }
+
+                // Exception filters cannot await; keep ownership release in the finally.
+                if (recordingInstance != null)
+                {
+                    try
+                    {
+                        await ReleaseOutputInstanceAudioLevelTapOwnershipAsync(recordingInstance).ConfigureAwait(false);
+                    }
+                    catch (Exception ex)
+                    {
+                        DiagnosticsLogger.Warn("SceneGraphCaptureEngine",
+                            $"StartRecording abort: audio-level tap release failed: {ex.Message}");
+                        (recordingAbortCleanupFailures ??= []).Add(ex);
+                    }
+                }
+
+                try { recordingRegistration?.Dispose(); }
+                catch (Exception ex)
+                {
+                    (recordingAbortCleanupFailures ??= []).Add(ex);
+                    // A failure to dispose the registration is attached to the start failure and
+                    // also logged.
+                    if (recordingStartFailure != null)
+                        AttachOutputRollbackFailure(recordingStartFailure.SourceException,
+                            ex, "recording renderer return");
+                    DiagnosticsLogger.Warn("SceneGraphCaptureEngine",
+                        $"StartRecording abort: driver-pause unregister failed: {ex.Message}");
+                }
+
+                if (recordingInstance != null)
+                {
+                    // Sink callbacks can already hold lease references, so the pipeline
+                    // is disposed only after every lease has drained.
+                    if (recordingAbortDrainTasks is { Count: > 0 })
+                    {
+                        try
+                        {
+                            await SchedulePipelineDisposeAfterDrain(
+                                recordingInstance,
+                                Task.WhenAll(recordingAbortDrainTasks),
+                                "recording-start-abort",
+                                false,
+                                true).ConfigureAwait(false);
+                        }
+                        catch (Exception ex)
+                        {
+                            (recordingAbortCleanupFailures ??= []).Add(ex);
+                            if (recordingStartFailure != null)
+                                AttachOutputRollbackFailure(recordingStartFailure.SourceException,
+                                    ex, "recording start");
+                        }
+                    }
+                    else
+                    {
+                        try
+                        {
+                            DisposeSharedSubmissionObserverLease(recordingInstance);
+                            DisposeTrackedOutputPipeline(recordingInstance);
+                        }
+                        catch (Exception ex)
+                        {
+                            (recordingAbortCleanupFailures ??= []).Add(ex);
+                            DiagnosticsLogger.Error("SceneGraphCaptureEngine",
+                                $"StartRecording abort dispose failed: {ex}");
+                            if (recordingStartFailure != null)
+                                AttachOutputRollbackFailure(recordingStartFailure.SourceException,
+                                    ex, "recording start");
+                        }
+                        finally
+                        {
+                            try
+                            {
+                                // This runs in a finally, so the shared output lease is released
+                                // even when pipeline disposal fails.
+                                if (DisposeSharedOutputLease(recordingInstance, out _)
+                                    is { } sharedReleaseFailure)
+                                    ExceptionDispatchInfo.Capture(sharedReleaseFailure).Throw();
+                            }
+                            catch (Exception ex)
+                            {
+                                (recordingAbortCleanupFailures ??= []).Add(ex);
+                                if (recordingStartFailure != null)
+                                    AttachOutputRollbackFailure(
+                                        recordingStartFailure.SourceException,
+                                        ex, "recording shared output lease");
+                            }
+
+                            // Audio scene items acquired at startup are returned here even if
+                            // earlier release steps failed.
+                            try { ReleaseOutputInstanceAudioItemsOwnership(recordingInstance); }
+                            catch (Exception ex)
+                            {
+                                (recordingAbortCleanupFailures ??= []).Add(ex);
+                                if (recordingStartFailure != null)
+                                    AttachOutputRollbackFailure(recordingStartFailure.SourceException,
+                                        ex, "recording audio items");
+                            }
+                        }
+                    }
+                }
+
+                try { await RollbackSeparateAudioSinkAsync(recordingInstance).ConfigureAwait(false); }
+                catch (Exception ex)
+                {
+                    (recordingAbortCleanupFailures ??= []).Add(ex);
+                    if (recordingStartFailure != null)
+                        AttachOutputRollbackFailure(recordingStartFailure.SourceException,
+                            ex, "recording separate audio start");
+                }
+
+                // A single rollback error is kept as is; two or more are wrapped in one
+                // AggregateException.
+                Exception? rollbackFailure = recordingAbortCleanupFailures is { Count: > 0 }
+                    ? recordingAbortCleanupFailures.Count == 1
+                        ? recordingAbortCleanupFailures[0]
+                        : new AggregateException(
+                            "Recording start rollback failed.",
+                            recordingAbortCleanupFailures)
+                    : null;
+                // Metrics are completed with the start failure, if any, unless rollback itself
+                // failed. In that case the rollback error is recorded instead.
+                if (rollbackFailure == null)
+                {
+                    CompleteOutputRuntimeMetrics(
+                        recordingInstance, recordingStartFailure?.SourceException);
+                }
+                else
+                {
+                    FailOutputRuntimeMetrics(recordingInstance, rollbackFailure);
+                }
+
+                // A rollback failure is thrown only when the start itself did not fail. Otherwise
+                // the original exception propagates and the rollback errors ride along via
+                // AttachOutputRollbackFailure.
+                if (rollbackFailure != null && recordingStartFailure == null)
+                    ExceptionDispatchInfo.Capture(rollbackFailure).Throw();
+            }
+        }
                         },
-                        waitForAffinity: true).ConfigureAwait(false);
+                        returnRegistration: false).ConfigureAwait(false);
 
                     // The result is 0 unless the pipeline started, so callers check the id rather
                     // than relying on an exception.
