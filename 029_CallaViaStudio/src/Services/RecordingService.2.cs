@@ -294,7 +294,11 @@ public sealed partial class RecordingService : IRecordingService, IAsyncDisposab
         return outcome.Artifacts;
     }
 
-    private Task<RecordingStartOutcome> StartCallaViaRecordingCoreAsync(
+    /// <summary>
+    /// Starts one recording output (its own settings, the shared capture). A failure is not thrown
+    /// but returned in the outcome together with whether its cleanup was confirmed.
+    /// </summary>
+    private async Task<RecordingStartOutcome> StartCallaViaRecordingCoreAsync(
         RecorderSettings settings,
         RecorderConfiguration mainVideoConfiguration,
         string outputPath,
@@ -302,14 +306,116 @@ public sealed partial class RecordingService : IRecordingService, IAsyncDisposab
         CancellationToken cancellationToken = default,
         RecordingOutputAudience audience = RecordingOutputAudience.Graph,
         RecordedTakeOrigin? takeOrigin = null)
-        => _graphRecordingStart.StartAsync(
-            settings,
-            mainVideoConfiguration,
-            outputPath,
-            displayName,
-            cancellationToken,
-            audience,
-            takeOrigin);
+    {
+        const int hardwareRecordingWarningThreshold = 3;
+        ArgumentNullException.ThrowIfNull(settings);
+        ArgumentNullException.ThrowIfNull(mainVideoConfiguration);
+        ArgumentException.ThrowIfNullOrWhiteSpace(outputPath);
+        // When the caller gives no origin, the current one is captured here. The path is
+        // registered before any step that can fail, so the catch block can end it.
+        takeOrigin ??= _takeOrigins?.Capture();
+        if (takeOrigin is not null) _takeOrigins?.BeginRecording(outputPath, takeOrigin);
+
+        MediaCaptureService? capture = null;
+        long rgen = 0; int id = 0;
+        RecordingOutputOperation? operation = null;
+        RecordingOutputStartAdmission? nativeAdmission = null;
+        var harness = false;
+        try
+        {
+            cancellationToken.ThrowIfCancellationRequested();
+            // The disk-space check runs before capture starts, against the paths of the active
+            // recordings, so a full volume fails the start before any encoder exists.
+            RecordingDiskSpaceAdmission.EnsureCanStart(_volumeSpace, outputPath, GetActiveRecordingPaths());
+            capture = await EnsureCaptureServiceAsync().ConfigureAwait(false)
+                ?? throw new InvalidOperationException("CaptureService is unavailable.");
+            cancellationToken.ThrowIfCancellationRequested();
+            if (IsHardwareRecording(settings))
+            {
+                var activeHw = CountActiveHardwareRecordings();
+                // Reaching the threshold only logs a warning. The start goes ahead, and the
+                // encoder may fall back to software.
+                if (activeHw >= hardwareRecordingWarningThreshold)
+                    DiagnosticsLogger.Warn(nameof(RecordingService),
+                        $"Запуск записи «{displayName}»: уже активно {activeHw} HW-записей " +
+                        $"(≥{hardwareRecordingWarningThreshold}). Возможен лимит NVENC-сессий → запись может " +
+                        "перейти на программный энкодер (CPU). Это ожидаемо, не ошибка.");
+            }
+
+            // Subscribe RECORDER-ID-aware handler ДО первого Start call so RecorderStarted /
+            // RecorderError events arrive в the global router.
+            rgen = WireRecorderEvents(capture);
+            var lease = _recorderEvents.Retain(rgen);
+
+            try
+            {
+                await capture.StartCaptureAsync(mainVideoConfiguration.Width, mainVideoConfiguration.Height,
+                    settings.FrameRate, ct: cancellationToken).ConfigureAwait(false);
+
+                // AddRecordingOutput — дополнительный кодировщик + файл.
+                nativeAdmission = new RecordingOutputStartAdmission(publishedId => id = publishedId);
+                // The admission is passed in so the id is known from the moment the engine
+                // publishes it. That lets the catch block roll back an output that started before
+                // a later step threw.
+                var addedId = await capture.AddRecordingOutput(outputPath, settings, cancellationToken, nativeAdmission).ConfigureAwait(false);
+                if (addedId <= 0) throw new InvalidOperationException("Recording engine returned an invalid output id.");
+                // The admission callback sets id while AddRecordingOutput runs. If the returned id
+                // differs from the published one, the session would be keyed to the wrong output.
+                if (id != addedId)
+                    throw new InvalidOperationException("Native output publication changed its assigned identity.");
+                cancellationToken.ThrowIfCancellationRequested();
+                var pendingRemuxMkv = settings.NeedsPostRecordingRemux
+                    ? outputPath
+                    : null;
+                if (!TryCreateEngineSession(rgen, capture, OutputSessionKind.Recording, id,
+                        session =>
+                        {
+                            session.EngineOutputId = id;
+                            session.IsPrimary = audience == RecordingOutputAudience.Primary || IsPrimaryAudience(audience);
+                            session.Source = RecordingSource.CallaVia;
+                            session.OutputPath = outputPath;
+                            session.PendingRemuxMkvPath = pendingRemuxMkv;
+                            session.RecorderSettings = settings;
+                        },
+                        out var engineSessionException))
+                {
+                    // Harness is set only when the engine reported an exception. A session that
+                    // simply completed before publication leaves it false.
+                    harness = engineSessionException != null;
+                    throw engineSessionException ?? new InvalidOperationException($"Recording id={id} completed before service-session publication.");
+                }
+                // The Mini and Agent audiences own the output's exact terminal operation.
+                if (audience is RecordingOutputAudience.Mini or RecordingOutputAudience.Agent)
+                    operation = OwnedRecordingCoordinator(audience).Register(rgen, id);
+                cancellationToken.ThrowIfCancellationRequested();
+
+                // Success reports no failure, no harness and confirmed cleanup. Errors are never
+                // thrown from this method; they come back in the outcome.
+                return new(id, rgen, capture, null!, false, operation!, true);
+            }
+            finally { lease?.Dispose(); }
+        }
+        catch (Exception ex)
+        {
+            // Cleanup counts as confirmed when no native admission was ever created, or when the
+            // admission reports that abort cleanup finished. Only an explicit true from
+            // AbortCleanupConfirmed counts.
+            var nativeCleanupConfirmed = nativeAdmission is null || nativeAdmission.AbortCleanupConfirmed == true;
+            // A published id, a recorder generation and a capture together mean the engine output
+            // really started, so it has to be rolled back. The rollback result is ANDed with the
+            // admission's answer, and an explicit false from the admission keeps cleanup
+            // unconfirmed even when the rollback succeeds.
+            if (id > 0 && rgen > 0 && capture != null)
+                nativeCleanupConfirmed = await RollbackStartedRecordingOutputAsync(
+                    rgen, capture, id, ex).ConfigureAwait(false) & (nativeAdmission?.AbortCleanupConfirmed != false);
+            if (operation != null)
+                OwnedRecordingCoordinator(audience).FailAndForget(operation, ex, nativeCleanupConfirmed);
+            // The take origin is released only after native cleanup is confirmed. Otherwise the
+            // output path stays registered as recording.
+            if (nativeCleanupConfirmed) _takeOrigins?.EndRecording(outputPath);
+            return new(id, rgen, capture!, ex, harness, operation!, nativeCleanupConfirmed);
+        }
+    }
 
     private async Task<bool> RollbackStartedRecordingOutputAsync(
         long recorderGeneration,

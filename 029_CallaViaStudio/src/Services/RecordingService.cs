@@ -42,7 +42,7 @@ public sealed partial class RecordingService : IRecordingService, IAsyncDisposab
                     outputPath,
                     displayName,
                     cancellationToken,
-                    validate: null,
+                    origin: null,
                     validateDocument)
                 .ConfigureAwait(false);
         }
