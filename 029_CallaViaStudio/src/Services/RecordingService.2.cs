@@ -567,8 +567,8 @@ public sealed partial class RecordingService : IRecordingService, IAsyncDisposab
                 ? Volatile.Read(ref _remuxSessionId)
                 : Interlocked.Increment(ref _remuxSessionId);
             await AutoRemuxAsync(
-                    owner.Generation,
                     completion,
+                    owner.Generation,
                     pendingMkv!,
                     recSettings!.GetTargetExtension(),
                     recSettings.DeleteSourceAfterRemux,
@@ -605,7 +605,7 @@ public sealed partial class RecordingService : IRecordingService, IAsyncDisposab
     }
 
     internal static RemuxCompletionRouting RouteSuccessfulRemuxCompletion(bool isStale)
-        => new(PublishToBrowser: true, PublishToIntentiveSink: !isStale);
+        => new(PublishCompleted: true, UpdateLatestStatus: !isStale);
 
     public bool IsRecordingOutputActive(int outputId)
     {

@@ -10,7 +10,7 @@ namespace CallaVia.Studio.Services;
 
 public sealed partial class RecordingService
 {
-    private static readonly TimeSpan StopObservationTimeout;
+    internal static readonly TimeSpan StopObservationTimeout;
 
     private readonly RecordingStatusViewModel _recordingStatus;
     private readonly StreamingStatusViewModel _streamingStatus;

@@ -630,103 +630,142 @@ public sealed partial class RecordingService : IRecordingService, IAsyncDisposab
         }
     }
 
-    /// <summary>
-    /// Fire-and-forget remux of a fresh MKV into MP4 (or another chosen container).
-    /// Not awaited by the caller - the recording completes and the UI unblocks while this
-    /// runs in the background.
-    /// </summary>
     private async Task AutoRemuxAsync(
+        RecordingOutputCompletion sourceCompletion,
         long recorderGeneration,
-        Engine.Output.RecordingOutputCompletion sourceCompletion,
         string mkvPath,
         string targetExtension,
         bool deleteSource,
-        int sessionId)
+        long sessionId)
     {
-        if (_remuxService is null) return;
-        // The semaphore for the current stop flight is preferred, so the remux and the completion
-        // publish use the same semaphore.
-        var remuxSemaphore = _recordingStopSingleFlight.Current?.RemuxSemaphore
-            ?? _remuxSemaphore;
-        var remuxStartedAt = TimeProvider.System.GetTimestamp();
+        ArgumentNullException.ThrowIfNull(sourceCompletion);
+        ArgumentOutOfRangeException.ThrowIfNegativeOrZero(recorderGeneration);
 
-        // Only one background remux at a time - concurrent FFmpeg processes compete for I/O.
-        await remuxSemaphore.WaitAsync().ConfigureAwait(false);
+        var mp4Path = Path.ChangeExtension(mkvPath, "." + targetExtension);
+        var isAgentAudience = _agentRecordingOutputs.IsAudience(recorderGeneration, sourceCompletion.OutputId);
+        // The result is discarded; only the agent audience decides whether UI status updates are
+        // suppressed.
+        _ = _miniRecordingOutputs.IsAudience(recorderGeneration, sourceCompletion.OutputId);
+        // Agent-owned recordings never touch the shared status, so agent remuxes leave the
+        // user-visible progress alone.
+        if (!isAgentAudience)
+        {
+            DispatchUI(() =>
+            {
+                _recordingStatus.Status = Engine.RecordingStatus.Remuxing;
+                _recordingStatus.RemuxProgress = 0d;
+            });
+        }
+
         try
         {
-            AppendShutdownDiagnostic(
-                $"post-stop remux started source='{mkvPath}' target='{targetExtension}'");
-            // For example, C:\rec\take.mkv with ".mp4" becomes C:\rec\take.mp4, written next to
-            // the source.
-            var mp4Path = System.IO.Path.ChangeExtension(mkvPath, targetExtension!);
-            var result = await _remuxService.RemuxAsync(mkvPath, mp4Path);
-            if (result.Success)
+            RecordingDiskSpaceAdmission.EnsureCanRemux(_volumeSpace, mkvPath, targetExtension);
+            var progress = new Progress<double>(p =>
             {
-                // Delete the MKV source only when the user picked a non-MKV container;
-                // otherwise the fallback MKV IS the user's preferred container and must stay.
-                if (deleteSource && _remuxService.CanDelete(result.SourcePath, result.TargetPath))
-                    TryDeleteFile(result.SourcePath);
-                DiagnosticsLogger.Info(nameof(RecordingService),
-                    $"Авто-перемуксинг MP4 завершён: {result.TargetPath}");
+                if (!isAgentAudience)
+                    DispatchUI(() => _recordingStatus.RemuxProgress = p);
+            });
+            var remuxSucceeded = await _remuxService.RemuxAsync(
+                mkvPath,
+                mp4Path,
+                new MediaRemuxOptions(deleteSource) { UseAacPresentationTiming = true },
+                progress,
+                CancellationToken.None);
+            // Read the session id only after the remux finishes. A newer stop may have started its
+            // own remux meanwhile, and the routing below then treats this completion as
+            // superseded.
+            var superseded = Volatile.Read(ref _remuxSessionId) != sessionId;
+            // Check success before any completion is published, so a failed remux goes through the
+            // catch path and keeps the source artifacts.
+            RequireSuccessfulPostStopRemux(remuxSucceeded, mkvPath, mp4Path);
+
+            if (_takeOrigins != null)
+            {
+                await _takeOrigins.CompleteAsync(
+                        RecordingCompletionPublisher.BindRemuxCompletion(sourceCompletion, mkvPath, mp4Path).Artifacts)
+                    .ConfigureAwait(false);
+            }
+
+            var routing = RouteSuccessfulRemuxCompletion(superseded);
+            var miniCompletion = _miniRecordingOutputs.CompleteRemuxIfOwned(
+                recorderGeneration,
+                sourceCompletion,
+                mkvPath,
+                mp4Path);
+            RecordingOutputCompletion targetCompletion;
+            // An agent output that was the audience must still own the remux here. A null means
+            // ownership was lost, and that is treated as a failure rather than silently skipped.
+            if (isAgentAudience)
+            {
+                targetCompletion = _agentRecordingOutputs.CompleteRemuxIfOwned(
+                                       recorderGeneration,
+                                       sourceCompletion,
+                                       mkvPath,
+                                       mp4Path)
+                                   ?? throw new InvalidOperationException(
+                                       "Agent recording lost its committed remux owner.");
+            }
+            else if (miniCompletion is not null)
+            {
+                targetCompletion = _recordingCompletionPublisher.PublishRemuxCompletion(
+                    sourceCompletion,
+                    mkvPath,
+                    mp4Path,
+                    RecordingArtifactsCompleted,
+                    RecordingCompleted);
+            }
+            else if (routing.PublishCompleted)
+            {
+                targetCompletion = _recordingCompletionPublisher.PublishRemuxCompletion(
+                    sourceCompletion,
+                    mkvPath,
+                    mp4Path,
+                    RecordingArtifactsCompleted,
+                    RecordingCompleted);
             }
             else
             {
-                DiagnosticsLogger.Warn(nameof(RecordingService),
-                    $"Авто-перемуксинг MP4 прерван: {result.Error ?? result.ExitCode!.Value.ToString()}");
+                // A superseded remux binds the converted artifacts without raising the completion
+                // events, so listeners see only the newest recording.
+                targetCompletion = RecordingCompletionPublisher.BindRemuxCompletion(sourceCompletion, mkvPath, mp4Path);
             }
-            var remuxElapsed = TimeProvider.System.GetElapsedTime(remuxStartedAt).TotalSeconds;
-            AppendShutdownDiagnostic(
-                $"post-stop remux completed source='{result.SourcePath}' target='{result.TargetPath}' " +
-                $"success={result.Success} exitCode={result.ExitCode?.ToString(CultureInfo.InvariantCulture) ?? "none"} " +
-                $"sourceExists={File.Exists(result.SourcePath)} targetExists={File.Exists(result.TargetPath)} elapsedSeconds={remuxElapsed:0.0}"
-                + (string.IsNullOrWhiteSpace(result.Error) ? string.Empty : $" error='{result.Error}'"));
 
-            // Only a verified remux is published; a failure keeps the source and is
-            // reported as a recording error.
-            RequireSuccessfulPostStopRemux(
-                result.Success, result.SourcePath, result.TargetPath);
-            // Both the take origin and the generation's completion must be claimed. If either
-            // claim fails, this remux publishes nothing.
-            if (_takeOrigins!.TryClaim(sessionId, out var origin)
-                && _recordingCompletionPublisher.TryClaim(
-                    recorderGeneration,
-                    nameof(RecordingService),
-                    out var ownership))
+            if (routing.UpdateLatestStatus && !isAgentAudience)
             {
-                try {
-                    await _recordingCompletionPublisher.PublishSuccessAsync(
-                        recorderGeneration,
-                        sourceCompletion,
-                        batch => sourceCompletion.ReplaceVideo(
-                            this,
-                            result.TargetPath,
-                            batch,
-                            origin),
-                        remuxSemaphore,
-                        ownership);
-                }
-                finally {
-                    ownership.Dispose();
-                }
+                DispatchUI(() =>
+                {
+                    _recordingStatus.Status = Engine.RecordingStatus.Completed;
+                    _recordingStatus.SetLastRecordingArtifacts(targetCompletion.Artifacts);
+                    _recordingStatus.RemuxProgress = 1d;
+                });
             }
         }
         catch (Exception ex)
         {
-            // An AggregateException is flattened so that subscribers receive its inner exception,
-            // not the wrapper.
-            if (ex is AggregateException aggregate && aggregate.Flatten().InnerException is { })
-                ex = aggregate.Flatten().InnerException!;
-            _takeOrigins!.Release(
-                sessionId,
-                nameof(RecordingService),
-                "автоперемуксинг завершился без ремукнутого события");
-            RecordingError?.Invoke(ex);
-        }
-        finally
-        {
-            // The semaphore is released on every path, so a failed remux does not block the next
-            // one.
-            remuxSemaphore.Release();
+            // Complete take origins with the source artifacts, because the converted file cannot
+            // be relied on after a failure.
+            if (_takeOrigins != null)
+                await _takeOrigins.CompleteAsync(sourceCompletion.Artifacts).ConfigureAwait(false);
+
+            DiagnosticsLogger.Error(
+                "RecordingService",
+                "AutoRemux failed; recoverable source retained: " + FormatTelemetryFailure(ex));
+            // Failure is reported to the first owner that accepts it. The shared status is changed
+            // only when neither mini nor agent output owns the output and no newer remux session
+            // has started.
+            if (!_miniRecordingOutputs.TryFail(recorderGeneration, sourceCompletion.OutputId, ex) &&
+                !_agentRecordingOutputs.TryFail(recorderGeneration, sourceCompletion.OutputId, ex) &&
+                Volatile.Read(ref _remuxSessionId) == sessionId)
+            {
+                DispatchUI(() =>
+                {
+                    _recordingStatus.SetFailure(ex);
+                    _recordingStatus.SetLastRecordingArtifacts(sourceCompletion.Artifacts);
+                });
+            }
+
+            // Rethrow after recording the failure so the caller still observes the fault.
+            throw;
         }
     }
 
