@@ -510,6 +510,43 @@ public class MediaCaptureService : IAsyncDisposable, IVirtualCameraCapture {
 
     public Task StopRecordingOutputById(int id) => _sgEngine?.StopRecordingByIdAsync(id) ?? Task.CompletedTask;
 
+    /// <summary>
+    /// A start stopped before its acceptance point: its start is settled first, then the output is
+    /// released through the engine's stop, each step bounded by its grace.
+    /// </summary>
+    internal async Task SettleAsyncStopThenReleaseOutputAsync(int outputId,
+        Task<Services.Recording.RecordingOutputStartSettlement> startSettlement,
+        TimeSpan stopFinishGrace, TimeSpan releaseGrace)
+    {
+        await startSettlement.WaitAsync(stopFinishGrace).ConfigureAwait(false);
+        await StopRecordingOutputById(outputId).WaitAsync(releaseGrace).ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// A start that failed after a stop was performed: the engine's stop of that id awaits the
+    /// rollback's own stop, so its failure reaches this caller.
+    /// </summary>
+    internal async Task ObserveStoppedOutputStartFailureAsync(int outputId,
+        Task<Services.Recording.RecordingOutputStartSettlement> startSettlement)
+    {
+        await startSettlement.ConfigureAwait(false);
+        await StopRecordingOutputById(outputId).ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// An output that reached its acceptance point is stopped so its file is finalized, within the
+    /// drain limit.
+    /// </summary>
+    internal Task PreserveOutputGraphAfterStartReachedACAsync(int outputId, TimeSpan drainTimeLimit) =>
+        StopRecordingOutputById(outputId).WaitAsync(drainTimeLimit);
+
+    /// <summary>
+    /// Releases an output that already failed terminally; the engine removes it and, having seen
+    /// the failure, publishes no completion for it.
+    /// </summary>
+    internal Task ReleaseOutputWithoutStoppingAsync(Services.Recording.RecordingOutputReleaseWithoutStopRequest request) =>
+        StopRecordingOutputById(request.OutputId);
+
     public ISubtitleStreamCapable? GetSubtitleSink() => _sgEngine?.GetRecordingSubtitleSink();
 
     public async Task DisableRecordingAsync()

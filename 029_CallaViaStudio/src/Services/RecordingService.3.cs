@@ -647,7 +647,7 @@ public sealed partial class RecordingService
                     }
                     else
                     {
-                        await recorder.RecordingService.StopAndWaitAsync().ConfigureAwait(false);
+                        await recorder.DisableRecordingAsync().ConfigureAwait(false);
                     }
                     return true;
                 }
