@@ -548,8 +548,8 @@ public sealed partial class SceneGraphCaptureEngine : IAsyncDisposable
             }
             phaseStopwatch.Restart();
 
-            // With requireWholeSuccess set, a partial audio acquisition counts as a failure rather
-            // than a degraded start.
+            // The scene's audio items are acquired under the recording demand; the instance records
+            // whether it owns them, so rollback returns only what was taken.
             if (audioTrackCount > 0)
                 recordingInstance.AcquiredAudioItems = AcquireAudioSceneItems(
                     mixerAudioTrackCount,
