@@ -28,9 +28,9 @@ public sealed partial class SceneGraphCaptureEngine : IAsyncDisposable
         string rtmpUrl,
         IVideoEncoder videoEncoder,
         IAudioEncoder? audioEncoder = null,
-        StreamingSettings? settings = null)
+        StreamingSettings? perCallSettings = null)
     {
-        settings ??= _streamingSettings;
+        StreamingSettings settings = perCallSettings ?? _streamingSettings;
         ValidateAudioOutputSelectionForAdmission(settings.AudioOutputSelection, _scene.AudioRouting);
 
         int streamingOutputId = 0;
