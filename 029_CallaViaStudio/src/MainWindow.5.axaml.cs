@@ -261,7 +261,7 @@ public partial class MainWindow : Window
         recordingArea.Children.Add(subtitleOverlay);
         subtitleOverlay.ZIndex = 20;
         subtitleOverlay.Bind(DataContextProperty,
-            new Binding("DataContext.Subtitles") { Source = this, FallbackValue = null });
+            new Binding("DataContext.SubtitleOverlay") { Source = this, FallbackValue = null });
 
         var browserNav = Register(nameScope, new BrowserNavBar(), "BrowserNav");
         canvasOverlayGrid.Children.Add(browserNav);

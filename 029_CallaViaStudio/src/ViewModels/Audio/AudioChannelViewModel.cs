@@ -1,5 +1,6 @@
 using System.Collections.ObjectModel;
 using CallaVia.Studio.Audio;
+using CallaVia.Studio.Audio.Channels;
 using CallaVia.Studio.Audio.Denoise;
 using CallaVia.Studio.Audio.Filters;
 using CallaVia.Studio.Domain.Elements;
@@ -69,6 +70,29 @@ public sealed class AudioChannelViewModel : BaseViewModel
     }
 
     public bool IsUnavailable => !UnderlyingChannel.IsAvailable;
+
+    public bool IsSystemAudioUnavailable => IsUnavailable && UnderlyingChannel.Kind == AudioChannelKind.DesktopAudio;
+
+    public static IReadOnlyList<AudioMonitoring> MonitoringValues { get; } =
+        [AudioMonitoring.Off, AudioMonitoring.MonitorOnly, AudioMonitoring.MonitorAndOutput];
+
+    public static IReadOnlyList<AudioInputChannelMode> InputChannelModeValues { get; } =
+        [AudioInputChannelMode.Stereo, AudioInputChannelMode.Input1Mono, AudioInputChannelMode.Input2Mono, AudioInputChannelMode.MixMono];
+
+    /// <summary>Only a microphone has an input mode.</summary>
+    public bool ShowInputChannelMode => UnderlyingChannel is MicrophoneAudioChannel;
+
+    public AudioInputChannelMode InputChannelMode
+    {
+        get => (UnderlyingChannel as MicrophoneAudioChannel)?.InputChannelMode ?? AudioInputChannelMode.Mono;
+        set
+        {
+            if (UnderlyingChannel is not MicrophoneAudioChannel microphone || microphone.InputChannelMode == value) return;
+            microphone.InputChannelMode = value;
+            _mixer.Save();
+            OnPropertyChanged();
+        }
+    }
 
     public ObservableCollection<IAudioFilter> FilterChain => UnderlyingChannel.Filters;
 
