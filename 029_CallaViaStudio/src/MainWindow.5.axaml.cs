@@ -145,7 +145,7 @@ public partial class MainWindow : Window
 
         var conflictBanner = new ProjectSyncConflictBanner();
         conflictBannerBorder.Child = conflictBanner;
-        conflictBanner.Bind(DataContextProperty, new Binding("ProjectSyncConflict"));
+        conflictBanner.Bind(DataContextProperty, new Binding("CloudSyncStatus"));
 
         var toolsRail = new ToolsRail();
         slidesBodyGrid.Children.Add(toolsRail);

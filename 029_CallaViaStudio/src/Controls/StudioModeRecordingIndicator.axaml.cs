@@ -14,7 +14,7 @@ public partial class StudioModeRecordingIndicator : UserControl
     public StudioModeRecordingIndicator()
     {
         // The XAML sets DataContext to null, so bindings stay empty until a
-        // StudioModeRecordingViewModel is assigned.
+        // StudioModePanelViewModel is assigned.
         InitializeComponent();
     }
 }

@@ -96,6 +96,10 @@ public sealed class AudioChannelViewModel : BaseViewModel
 
     public ObservableCollection<IAudioFilter> FilterChain => UnderlyingChannel.Filters;
 
+    /// <summary>The six recording tracks, each a bit of the source's track mask.</summary>
+    public IReadOnlyList<AudioTrackSlotViewModel> TrackSlots =>
+        field ??= [.. Enumerable.Range(0, 6).Select(i => new AudioTrackSlotViewModel(UnderlyingChannel, i, _mixer.Save))];
+
     /// <summary>The other sources a ducking compressor can follow.</summary>
     public ObservableCollection<AudioSidechainSourceOption> SidechainSources { get; } = [];
 

@@ -1,0 +1,12 @@
+using Avalonia.Controls;
+
+namespace CallaVia.Studio.Controls.ProjectSync;
+
+/// <summary>Toolbar chip with the cloud sync state of the open project; a click syncs now.</summary>
+public partial class ProjectSyncStatusControl : UserControl
+{
+    public ProjectSyncStatusControl()
+    {
+        InitializeComponent();
+    }
+}
