@@ -145,7 +145,7 @@ public partial class MainWindow : Window
 
         var conflictBanner = new ProjectSyncConflictBanner();
         conflictBannerBorder.Child = conflictBanner;
-        conflictBanner.Bind(DataContextProperty, new Binding("ProjectSyncConflict"));
+        conflictBanner.Bind(DataContextProperty, new Binding("CloudSyncStatus"));
 
         var toolsRail = new ToolsRail();
         slidesBodyGrid.Children.Add(toolsRail);
@@ -261,7 +261,7 @@ public partial class MainWindow : Window
         recordingArea.Children.Add(subtitleOverlay);
         subtitleOverlay.ZIndex = 20;
         subtitleOverlay.Bind(DataContextProperty,
-            new Binding("DataContext.Subtitles") { Source = this, FallbackValue = null });
+            new Binding("DataContext.SubtitleOverlay") { Source = this, FallbackValue = null });
 
         var browserNav = Register(nameScope, new BrowserNavBar(), "BrowserNav");
         canvasOverlayGrid.Children.Add(browserNav);

@@ -1,5 +1,6 @@
 using System.Collections.ObjectModel;
 using CallaVia.Studio.Audio;
+using CallaVia.Studio.Audio.Channels;
 using CallaVia.Studio.Audio.Denoise;
 using CallaVia.Studio.Audio.Filters;
 using CallaVia.Studio.Domain.Elements;
@@ -70,7 +71,34 @@ public sealed class AudioChannelViewModel : BaseViewModel
 
     public bool IsUnavailable => !UnderlyingChannel.IsAvailable;
 
+    public bool IsSystemAudioUnavailable => IsUnavailable && UnderlyingChannel.Kind == AudioChannelKind.DesktopAudio;
+
+    public static IReadOnlyList<AudioMonitoring> MonitoringValues { get; } =
+        [AudioMonitoring.Off, AudioMonitoring.MonitorOnly, AudioMonitoring.MonitorAndOutput];
+
+    public static IReadOnlyList<AudioInputChannelMode> InputChannelModeValues { get; } =
+        [AudioInputChannelMode.Stereo, AudioInputChannelMode.Input1Mono, AudioInputChannelMode.Input2Mono, AudioInputChannelMode.MixMono];
+
+    /// <summary>Only a microphone has an input mode.</summary>
+    public bool ShowInputChannelMode => UnderlyingChannel is MicrophoneAudioChannel;
+
+    public AudioInputChannelMode InputChannelMode
+    {
+        get => (UnderlyingChannel as MicrophoneAudioChannel)?.InputChannelMode ?? AudioInputChannelMode.Mono;
+        set
+        {
+            if (UnderlyingChannel is not MicrophoneAudioChannel microphone || microphone.InputChannelMode == value) return;
+            microphone.InputChannelMode = value;
+            _mixer.Save();
+            OnPropertyChanged();
+        }
+    }
+
     public ObservableCollection<IAudioFilter> FilterChain => UnderlyingChannel.Filters;
+
+    /// <summary>The six recording tracks, each a bit of the source's track mask.</summary>
+    public IReadOnlyList<AudioTrackSlotViewModel> TrackSlots =>
+        field ??= [.. Enumerable.Range(0, 6).Select(i => new AudioTrackSlotViewModel(UnderlyingChannel, i, _mixer.Save))];
 
     /// <summary>The other sources a ducking compressor can follow.</summary>
     public ObservableCollection<AudioSidechainSourceOption> SidechainSources { get; } = [];
