@@ -147,11 +147,12 @@ class Program
 
             // The native crash handler and its UI hang watchdog are installed only after the
             // single-instance gate, so a second instance never contends for them.
-            var nativeCrashHandler = WindowsNativeCrashHandler.Install(
+            // Native crash capture exists only on Windows; elsewhere the managed hooks below report.
+            var nativeCrashHandler = !OperatingSystem.IsWindows() ? null : WindowsNativeCrashHandler.Install(
                 Path.Combine(crashRecoveryRoot, "dumps"),
                 crashSentinel.CurrentRun.RunId,
                 NativeCrashHelperLaunch.ForCurrentProcess(typeof(Program).Assembly));
-            nativeCrashHandler.ArmHangWatchdog(UiHangTimeout);
+            nativeCrashHandler?.ArmHangWatchdog(UiHangTimeout);
             // Publishing with a volatile write lets the static pulse and disarm helpers, called
             // from other threads, see the installed handler.
             Volatile.Write(ref _nativeCrashHandler, nativeCrashHandler);
@@ -166,7 +167,7 @@ class Program
                     exception => ReportTopLevelFailure(crashHooks, exception),
                     () =>
                     {
-                        nativeCrashHandler.CompleteCleanShutdown();
+                        nativeCrashHandler?.CompleteCleanShutdown();
                     });
             }
             finally
