@@ -34,6 +34,14 @@ public partial class PresenterWorkspaceWindow : Window
     private bool _closeRequested;
     private bool _closed;
 
+    /// <summary>
+    /// Avalonia's XAML loader and designer need this public parameterless constructor.
+    /// </summary>
+    public PresenterWorkspaceWindow()
+    {
+        InitializeComponent();
+    }
+
     internal PresenterWorkspaceWindow(MiniScenarioCatalog catalog, Func<Window, MiniScenarioPoolSelection, Task> execute)
     {
         _catalog = catalog;
