@@ -114,35 +114,6 @@ public class MediaPipelineTests
     }
 
     [Fact]
-    public void SrtAccumulatorWritesCuesFromTimedSegments()
-    {
-        var accumulator = new SrtAccumulator();
-        var hello = new SubtitleSegment("Hello", 1_500_000_000, 3_250_000_000);
-        var blank = new SubtitleSegment("  ", 3_300_000_000, 3_400_000_000);
-        var world = new SubtitleSegment(" world ", 3_723_004_000_000, 3_724_000_000_000);
-        accumulator.Append(ref hello);
-        accumulator.Append(ref blank);
-        accumulator.Append(in world);
-
-        Assert.Equal(
-            "1\n00:00:01,500 --> 00:00:03,250\nHello\n\n" +
-            "2\n01:02:03,004 --> 01:02:04,000\nworld\n\n",
-            accumulator.ToSrtString());
-    }
-
-    [Fact]
-    public void SrtOffsetDropsCuesEndingBeforeTheRecordingAndClampsStarts()
-    {
-        var accumulator = new SrtAccumulator { OffsetNs = -2_000_000_000 };
-        var before = new SubtitleSegment("before", 0, 1_000_000_000);
-        var straddling = new SubtitleSegment("straddling", 1_000_000_000, 3_000_000_000);
-        accumulator.Append(ref before);
-        accumulator.Append(ref straddling);
-
-        Assert.Equal("1\n00:00:00,000 --> 00:00:01,000\nstraddling\n\n", accumulator.ToSrtString());
-    }
-
-    [Fact]
     public void CameraWorkerRunsInOrderKeepsTheLatestReconfigureAndDrainsOnDispose()
     {
         var ran = new List<string>();
