@@ -25,6 +25,8 @@ public sealed partial class SceneCanvas
         _interactiveKeyOwners = [];
         _invalidateMediaFrame = InvalidateMediaFrame;
         _publishPendingPortablePreview = PublishPendingPortablePreview;
+        _providerFactory = new();
+        _sceneDrawOp = new();
 
         _selection = new SceneSelectionManager();
         _selection.SelectionChanged += RenderingNotifySelection;
@@ -74,6 +76,7 @@ public sealed partial class SceneCanvas
         PointerCaptureLost += OnCanvasPointerCaptureLost;
         Focusable = true;
         ClipToBounds = true;
-        SetDrawingSettings(new DrawingSettings());
+        DrawingSettings = new DrawingSettings();
+        DrawingSettings.PropertyChanged += OnDrawingSettingsPropertyChanged;
     }
 }

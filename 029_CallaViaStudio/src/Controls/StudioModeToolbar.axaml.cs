@@ -8,7 +8,8 @@ public partial class StudioModeToolbar : UserControl
 {
     public StudioModeToolbar()
     {
-        InitializeComponent();
+        // The toolbar has no XAML: its layout is built in code.
+        InitializeLayout();
     }
 
     [System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.4.0")]

@@ -24,7 +24,7 @@ public static class OutputConnectionRules
     /// connection.
     /// </summary>
     public static bool IsReadbackSink(OutputKind? kind) =>
-        kind is OutputKind.Preview or OutputKind.Virtual or OutputKind.Sdl;
+        kind is OutputKind.Preview or OutputKind.Virtual or OutputKind.Sdl or OutputKind.Ndi;
 
     public static bool IsEncodedSink(OutputKind? kind) =>
         kind is OutputKind.Raw or OutputKind.Transport;

@@ -115,22 +115,19 @@ public partial class ToolOptionsBar : UserControl
         var checkeredBorder = new Border { CornerRadius = new CornerRadius(8) };
         checkeredBorder.Bind(Border.BackgroundProperty, checkeredBorder.GetResourceObservable("ColorControlCheckeredBackgroundBrush"));
 
-        var colorBrush = new SolidColorBrush();
+        var colorFill = new Border { CornerRadius = new CornerRadius(8) };
         // Color comes from the nearest ColorPicker ancestor; without one the binding finds no
-        // source and the brush keeps its default color.
-        colorBrush.Bind(SolidColorBrush.ColorProperty, new ReflectionBinding("Color")
+        // source and the fill stays empty. A brush has no tree to search from, so the fill binds.
+        colorFill.Bind(Border.BackgroundProperty, new ReflectionBinding("Color")
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
             {
                 AncestorType = typeof(ColorPicker)
-            }
+            },
+            Converter = new Avalonia.Controls.Converters.ToBrushConverter()
         });
 
-        checkeredBorder.Child = new Border
-        {
-            CornerRadius = new CornerRadius(8),
-            Background = colorBrush
-        };
+        checkeredBorder.Child = colorFill;
 
         return checkeredBorder;
     }

@@ -38,7 +38,10 @@ public sealed class ProjectArchiveOperations(
     public Project CreateNew(ProjectStorageContext storageContext)
     {
         ArgumentNullException.ThrowIfNull(storageContext);
-        return new Project { ResourceBasePath = storageContext.ResourceBasePath };
+        // A new presentation has its default title and one blank slide, as the editor starts with.
+        var project = new Project { ResourceBasePath = storageContext.ResourceBasePath, Title = "Новая презентация" };
+        project.CreateNewSlide();
+        return project;
     }
 
     public async Task<Project?> LoadAutoSaveAsync(ProjectStorageContext storageContext, CancellationToken cancellationToken)
