@@ -68,8 +68,9 @@ public class AnimationTimelinePanelTests
         Dispatcher.UIThread.RunJobs();
 
         Assert.Equal(before + TimeSpan.FromSeconds(1), entry.Delay);
+        // Undo rebuilds the scene's entries from the recorded set, so the live entry is found by id.
         document.UndoServices.Manager.Undo();
-        Assert.Equal(before, entry.Delay);
+        Assert.Equal(before, Assert.Single(document.Project.CurrentScene!.AnimationStore.Entries, e => e.Id == entry.Id).Delay);
         window.Close();
     }
 }

@@ -53,14 +53,14 @@ public class EditingHistoryTests
     }
 
     [Fact]
-    public void CancelledScopeRestoresTheElementAndLeavesNoStep()
+    public void RolledBackScopeRestoresTheElementAndLeavesNoStep()
     {
         var (history, scopes, _, scene, element) = Editor();
 
         using (var scope = scopes.BeginMoveOperation(scene, [element]))
         {
             element.Move(new Vector2D(30, 30));
-            scope.Cancel();
+            scope.Rollback();
         }
 
         Assert.Equal(new Rect2D(10, 20, 100, 50), element.Bounds);

@@ -105,8 +105,9 @@ public class SlideAndAnimationViewModelTests
         Assert.Equal(TimeSpan.FromSeconds(2.5), entry.Duration);
 
         // The edit is one history step: undo gives the default duration back, and the entry stays.
+        // Undo rebuilds the scene's entries from the recorded set, so the live entry is found by id.
         document.UndoServices.Manager.Undo();
-        Assert.NotEqual(TimeSpan.FromSeconds(2.5), entry.Duration);
-        Assert.Contains(entry, document.Project.CurrentScene!.AnimationStore.Entries);
+        var restored = Assert.Single(document.Project.CurrentScene!.AnimationStore.Entries, e => e.Id == entry.Id);
+        Assert.NotEqual(TimeSpan.FromSeconds(2.5), restored.Duration);
     }
 }
