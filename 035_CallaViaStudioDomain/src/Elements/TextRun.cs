@@ -42,9 +42,10 @@ public sealed record TextRun(
 
     /// <summary>
     /// Authoring form: <paramref name="isUnderline"/> and <paramref name="isStrikethrough"/> are
-    /// explicit overrides, null inheriting the box style.
+    /// explicit overrides, null inheriting the box style. Internal, so System.Text.Json binds the
+    /// primary constructor, the only public one.
     /// </summary>
-    public TextRun(string text, string? color, float? fontSize = null, float baselineShift = 0f,
+    internal TextRun(string text, string? color, float? fontSize = null, float baselineShift = 0f,
         string? fontFamily = null, float? kerningMinimumSize = null, int? fontWeight = null,
         bool? isUnderline = null, bool? isStrikethrough = null, TextFontSlant? fontSlant = null)
         : this(text, ColorHex: color, FontSize: fontSize, BaselineShift: baselineShift, FontFamily: fontFamily,

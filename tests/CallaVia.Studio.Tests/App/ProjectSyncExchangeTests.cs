@@ -17,7 +17,7 @@ public class ProjectSyncExchangeTests : IDisposable
     public void Dispose() => Directory.Delete(_root, recursive: true);
 
     private static readonly string Slide = Guid.NewGuid().ToString("D"), Element = Guid.NewGuid().ToString("D");
-    private static byte[] Project => Encoding.UTF8.GetBytes($$"""{"slides":[{"id":"{{Slide}}","elements":[{"id":"{{Element}}","source":"resources/logo.png"}]}]}""");
+    private static byte[] Project => Encoding.UTF8.GetBytes($$"""{"slides":[{"id":"{{Slide}}","elements":[{"id":"{{Element}}","type":"image","x":0,"y":0,"width":64,"height":64,"rotation":0,"zIndex":0,"isVisible":true,"source":"resources/logo.png"}]}]}""");
     private static readonly byte[] Logo = [0x89, 0x50, 0x4E, 0x47, 1, 2, 3, 4];
 
     [Fact]

@@ -158,7 +158,7 @@ internal sealed class RadialDrawingMenuOverlay : ICanvasOverlay
         // live values, so the key renderer sees this menu's own state.
         StudioControlSnapshot source = _currentSnapshot?.Invoke() ?? StudioControlSnapshot.Detached with
         { DrawingColorHex = _currentColor(), ToolColorHex = _currentColor() };
-        var state = source with { IsAttached = true, CurrentTool = _currentTool().ToString(),
+        var state = source with { IsAttached = true, CurrentTool = _currentTool().Name(),
             DrawingThickness = _currentThickness(), CanUndo = _canUndo, CanRedo = _canRedo,
             IsRecording = _isRecording(), IsRecordingChanging = _isRecordingChanging() };
         string culture = CultureInfo.CurrentUICulture.Name;
@@ -206,7 +206,7 @@ internal sealed class RadialDrawingMenuOverlay : ICanvasOverlay
     /// </summary>
     private static StreamDeckKeyBinding? CreateBinding(MenuItem item) => item.Kind switch
     {
-        ItemKind.Tool => new() { ActionId = "callavia.tool.select", Argument = item.Tool.ToString(), Label = item.Label },
+        ItemKind.Tool => new() { ActionId = "callavia.tool.select", Argument = item.Tool.Name(), Label = item.Label },
         ItemKind.Preset => new() { ActionId = "callavia.drawing.preset.apply", Argument = item.Value, Label = item.Label },
         ItemKind.Page => new()
         {

@@ -37,6 +37,10 @@ public static class StreamDeckProfileValidator
     /// </summary>
     private static readonly HashSet<InkTool> SupportedTools =
     [
+        InkTool.Interact, InkTool.Selection, InkTool.VectorEraser,
+        InkTool.Line, InkTool.Arrow, InkTool.Rectangle, InkTool.Circle,
+        InkTool.Image, InkTool.Browser, InkTool.Map, InkTool.Model3D,
+        InkTool.Media, InkTool.ScreenCapture, InkTool.Camera, InkTool.WebRTC,
         InkTool.EllipseFilled, InkTool.EllipseOutline,
         InkTool.LineSolid, InkTool.LineArrow, InkTool.RectangleSolid,
         InkTool.Freehand, InkTool.PolygonLasso, InkTool.Eraser,
@@ -254,13 +258,13 @@ public static class StreamDeckProfileValidator
                     keyIndex));
                 break;
             case "callavia.tool.select":
-                // Beyond the two pair names, the name must parse to an enum value whose ToString
-                // equals the text exactly, which rejects numeric strings such as "3" and comma
+                // Beyond the two pair names, the name must parse to an enum value whose declared
+                // name equals the text exactly, which rejects numeric strings such as "3" and comma
                 // lists that Enum.TryParse would accept.
                 if (!(string.Equals(key.Argument, "NavigationPair", StringComparison.Ordinal)
                     || string.Equals(key.Argument, "EraserPair", StringComparison.Ordinal)
                     || Enum.TryParse(key.Argument, ignoreCase: false, out InkTool tool)
-                    && string.Equals(key.Argument, tool.ToString(), StringComparison.Ordinal)
+                    && string.Equals(key.Argument, tool.Name(), StringComparison.Ordinal)
                     && SupportedTools.Contains(tool)))
                 {
                     issues.Add(new StreamDeckProfileIssue(

@@ -55,7 +55,7 @@ public sealed partial class StudioCommandDispatcher
         var order = scene?.Elements.OrderBy(element => element.ZIndex).ToList() ?? [];
         var drawing = main.DrawingSettings;
         var teleprompter = main.Teleprompter.GlobalTeleprompter;
-        string tool = main.CurrentTool.ToString();
+        string tool = main.CurrentTool.Name();
         return new StudioControlSnapshot(
             IsAttached: true,
             CurrentSlideIndex: project.CurrentSceneIndex,

@@ -488,10 +488,10 @@ public sealed partial class StudioCommandDispatcher : IStudioCommandDispatcher, 
         string? argument,
         bool toggleShapeFill = false)
     {
-        // The round trip through ToString rejects numeric strings and other spellings that
+        // The round trip through the declared name rejects numeric strings and other spellings that
         // Enum.TryParse would accept, such as "3" or a different case of the name.
         if (!Enum.TryParse<InkTool>(argument, false, out var tool)
-            || !string.Equals(argument, tool.ToString(), StringComparison.Ordinal)
+            || !string.Equals(argument, tool.Name(), StringComparison.Ordinal)
             || !main.SetToolCommand.CanExecute(tool))
         {
             return StudioCommandResult.Rejected("tool.unavailable", $"Инструмент '{argument}' недоступен.");
@@ -499,7 +499,7 @@ public sealed partial class StudioCommandDispatcher : IStudioCommandDispatcher, 
         // Selecting the selection tool while it is already active switches to Interact, so the
         // same key toggles between the two.
         if (tool == InkTool.Selection && main.CurrentTool == InkTool.Selection) tool = InkTool.Interact;
-        if (StreamDeckSettings.IsShapeTool(tool.ToString()))
+        if (StreamDeckSettings.IsShapeTool(tool.Name()))
         {
             _applyingShape = true;
             try
@@ -1254,7 +1254,7 @@ public sealed partial class StudioCommandDispatcher : IStudioCommandDispatcher, 
             drawing.SetActiveTool(requestedTool);
             drawing.ShapeHasFill = fill;
         }
-        preferences.SelectedShapeTool = requestedTool.ToString();
+        preferences.SelectedShapeTool = requestedTool.Name();
     }
 
     /// <summary>
@@ -1263,9 +1263,9 @@ public sealed partial class StudioCommandDispatcher : IStudioCommandDispatcher, 
     /// </summary>
     private void RememberObservedShape()
     {
-        if (_main is null || !StreamDeckSettings.IsShapeTool(_main.CurrentTool.ToString())) return;
+        if (_main is null || !StreamDeckSettings.IsShapeTool(_main.CurrentTool.Name())) return;
         var preferences = _appSettings.StreamDeck;
-        var current = _main.CurrentTool.ToString();
+        var current = _main.CurrentTool.Name();
         if (preferences.SelectedShapeTool == current) return;
         preferences.SelectedShapeTool = current;
         ScheduleShapeSettingsSave();
