@@ -64,7 +64,7 @@ public sealed partial class SceneGraphCaptureEngine : IAsyncDisposable
     private TaskCompletionSource? _canvasReconfigurationCompletion;
     private volatile Exception? _canvasReconfigurationFailure;
     private int _transientLifecycleOperations;
-    private Task? _initializationPrewarmTask;
+    private Task? _initializationPrewarmTask = Task.CompletedTask;
     private int _pendingProjectionDisposals;
     private readonly ConcurrentQueue<Exception> _projectionRetirementFailures = [];
     private readonly List<OutputLifecycleTransaction> _outputLifecycleTransactions = [];
@@ -119,7 +119,7 @@ public sealed partial class SceneGraphCaptureEngine : IAsyncDisposable
     private readonly TerminalFailureSink _recordingTerminalSink = new("Recording");
     private readonly TerminalFailureSink _streamingTerminalSink = new("Streaming");
     private readonly OutputCompletionSink _recordingCompletionSink = new("Recording");
-    private readonly ObserverEventDispatcher _observerEvents;
+    private readonly ObserverEventDispatcher _observerEvents = new(nameof(SceneGraphCaptureEngine));
     private readonly IAudioMixerService _audioMixerService;
     private readonly IAudioMixerMasterVolumeNotifier _masterVolumeNotifier;
     private readonly IAudioMixerMasterBus _masterBus;
