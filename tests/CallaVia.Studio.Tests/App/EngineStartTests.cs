@@ -1,13 +1,52 @@
+using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
 using CallaVia.Studio.Domain.Project;
 using CallaVia.Studio.Engine;
 using CallaVia.Studio.Engine.Output;
 using CallaVia.Studio.Services;
+using CallaVia.Studio.Services.DependencyInjection;
+using CallaVia.Studio.Startup;
+using CallaVia.Studio.ViewModels;
+using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
 namespace CallaVia.Studio.Tests.App;
 
 public class EngineStartTests
 {
+    [AvaloniaFact]
+    public async Task AppStreamingStartWithoutFFmpegShowsTheFailureAndStaysOffAir()
+    {
+        var profile = Directory.CreateTempSubdirectory("callavia-profile-");
+        try
+        {
+            Environment.SetEnvironmentVariable("CALLAVIA_WEB_API_BASE_URL", "http://127.0.0.1:9/");
+            using var profileScope = StudioDataPaths.UseProfileRoot(profile.FullName);
+            var services = new ServiceCollection().AddBrireVia(
+                ApplicationLaunchPolicy.CreateNormalMode(ApplicationLaunchReason.NormalLaunch), AppSettings.Load());
+            await using var provider = services.BuildServiceProvider();
+            var recording = (RecordingService)provider.GetRequiredService<CallaVia.Studio.Engine.Interfaces.IRecordingService>();
+            var status = provider.GetRequiredService<StreamingStatusViewModel>();
+            var settings = provider.GetRequiredService<StreamingSettingsViewModel>().Settings;
+            settings.RtmpUrl = "rtmp://127.0.0.1:1/live";
+            settings.StreamKey = "key";
+
+            // The primary start reports its failure through the streaming status, not to the caller.
+            await recording.StartStreamingAsync();
+            Dispatcher.UIThread.RunJobs();
+
+            Assert.IsType<NotSupportedException>(status.Failure);
+            Assert.False(status.IsLive);
+            Assert.False(status.IsChangingState);
+            Assert.False(recording.IsStreaming);
+            AssertNoOutputLeft(provider.GetRequiredService<MediaCaptureServiceProvider>().CaptureService.CaptureEngine!);
+        }
+        finally
+        {
+            profile.Delete(recursive: true);
+        }
+    }
+
     [Fact]
     public async Task StreamingStartWithoutFFmpegFailsAndLeavesNoOutput()
     {
@@ -22,17 +61,50 @@ public class EngineStartTests
         // The streaming output's own start report, over the unbound FFmpeg call.
         var startFailure = Assert.IsType<InvalidOperationException>(failure);
         Assert.Equal("Streaming start failed.", startFailure.Message);
-        Assert.NotNull(startFailure.InnerException);
-        var engine = capture.CaptureEngine!;
-        Assert.False(engine.IsStreaming);
-        // A colour-plan change is refused while any output is registered or a start is still open.
-        using (var lease = engine.TryAcquireCanvasReconfigurationLease(
-                   OutputColorPlan.Resolve(Hdr10OutputSettings.Create(203, 1000))))
-            Assert.NotNull(lease);
+        Assert.IsType<NotSupportedException>(startFailure.InnerException);
+        Assert.False(capture.CaptureEngine!.IsStreaming);
+        AssertNoOutputLeft(capture.CaptureEngine);
 
         await capture.DisposeAsync();
         // The failure was returned to the caller; no output id existed to report it under.
         Assert.Empty(reported);
+    }
+
+    [Fact]
+    public async Task RecordingStartReachingTheEngineWithoutFFmpegFailsAndWritesNoMedia()
+    {
+        var directory = Directory.CreateTempSubdirectory("callavia-rec-");
+        try
+        {
+            await using var compositor = new SceneCompositorService(null, null);
+            var capture = new MediaCaptureService(new Project(), compositorService: compositor);
+            var reported = new List<(int Id, Exception Failure)>();
+            capture.RecordingError += (id, error) => { lock (reported) reported.Add((id, error)); };
+            var path = Path.Combine(directory.FullName, "take.mp4");
+
+            var failure = await Record.ExceptionAsync(() => capture.AddRecordingOutput(path, new RecorderSettings()));
+
+            // The recording output throws its first cause itself: the unbound FFmpeg call.
+            Assert.IsType<NotSupportedException>(failure);
+            Assert.False(File.Exists(path));
+            Assert.False(capture.CaptureEngine!.IsRecording);
+            AssertNoOutputLeft(capture.CaptureEngine);
+
+            await capture.DisposeAsync();
+            Assert.Empty(reported);
+        }
+        finally
+        {
+            directory.Delete(recursive: true);
+        }
+    }
+
+    // A colour-plan change is refused while any output is registered or a start is still open.
+    private static void AssertNoOutputLeft(SceneGraphCaptureEngine engine)
+    {
+        using var lease = engine.TryAcquireCanvasReconfigurationLease(
+            OutputColorPlan.Resolve(Hdr10OutputSettings.Create(203, 1000)));
+        Assert.NotNull(lease);
     }
 
     [Fact]
