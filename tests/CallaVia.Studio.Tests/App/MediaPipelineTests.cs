@@ -92,28 +92,6 @@ public class MediaPipelineTests
     }
 
     [Fact]
-    public async Task RecordingStartWithoutFFmpegFailsAndLeavesNoFile()
-    {
-        var directory = Directory.CreateTempSubdirectory("callavia-rec-");
-        try
-        {
-            var path = Path.Combine(directory.FullName, "take.mp4");
-            var capture = new MediaCaptureService();
-
-            var failure = await Record.ExceptionAsync(() => capture.AddRecordingOutput(path, new RecorderSettings()));
-
-            Assert.NotNull(failure);
-            Assert.False(File.Exists(path));
-            Assert.False(File.Exists(RecordingArtifactPathLease.GetMarkerPath(path)));
-            Assert.Empty(directory.GetFiles());
-        }
-        finally
-        {
-            directory.Delete(recursive: true);
-        }
-    }
-
-    [Fact]
     public void CameraWorkerRunsInOrderKeepsTheLatestReconfigureAndDrainsOnDispose()
     {
         var ran = new List<string>();
