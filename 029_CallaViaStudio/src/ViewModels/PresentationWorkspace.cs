@@ -361,16 +361,20 @@ public sealed class PresentationWorkspace : BaseViewModel, IAsyncDisposable
     public async ValueTask DisposeAsync()
     {
         if (Interlocked.Exchange(ref _disposing, 1) != 0) return;
-        foreach (var document in Documents.ToArray())
+        // The document list and the active document are bound to views, so they change on the UI
+        // thread even when the service container is disposed from another one.
+        await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() =>
         {
-            document.State = PresentationDocumentState.Closed;
-            // Owned storage is preserved so the autosave restores the session on the next start.
-            document.DisposePreservingOwnedStorage();
-        }
-        Documents.Clear();
-        ActiveDocument = null;
-        _gate.Dispose();
-        await Task.CompletedTask.ConfigureAwait(false);
+            foreach (var document in Documents.ToArray())
+            {
+                document.State = PresentationDocumentState.Closed;
+                // Owned storage is preserved so the autosave restores the session on the next start.
+                document.DisposePreservingOwnedStorage();
+            }
+            Documents.Clear();
+            ActiveDocument = null;
+            _gate.Dispose();
+        });
     }
 
     private async Task RegisterAsync(PresentationDocumentSession document, Action? afterRegistration)

@@ -71,6 +71,9 @@ public class StartupTests
         {
             window?.Close();
             await PumpUntil(() => false, TimeSpan.FromSeconds(1));
+            var disposal = ((IAsyncDisposable)StudioApp.Services).DisposeAsync().AsTask();
+            await PumpUntil(() => disposal.IsCompleted);
+            await disposal;
             // App.Services is process-wide; the other tests run without the program's services.
             typeof(StudioApp).GetProperty(nameof(StudioApp.Services))!.SetValue(null, previousServices);
             scope.Dispose();
