@@ -13,6 +13,7 @@ using Xunit;
 namespace CallaVia.Studio.Tests.App;
 
 /// <summary>Camera background, dub transcript and live-subtitle start, through the services as App builds them.</summary>
+[Collection(AppProfileCollection.Name)]
 public sealed class CameraBackgroundAndTranscriptTests : IAsyncDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("cv-t2-").FullName;

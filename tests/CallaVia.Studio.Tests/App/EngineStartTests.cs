@@ -12,6 +12,7 @@ using Xunit;
 
 namespace CallaVia.Studio.Tests.App;
 
+[Collection(AppProfileCollection.Name)]
 public class EngineStartTests
 {
     [AvaloniaFact]

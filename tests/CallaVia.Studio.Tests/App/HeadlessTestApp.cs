@@ -1,6 +1,7 @@
 using Avalonia;
 using Avalonia.Headless;
 using Avalonia.Themes.Fluent;
+using Xunit;
 
 [assembly: AvaloniaTestApplication(typeof(CallaVia.Studio.Tests.App.HeadlessTestApp))]
 
@@ -13,4 +14,14 @@ public sealed class HeadlessTestApp : Application
 
     public static AppBuilder BuildAvaloniaApp() =>
         AppBuilder.Configure<HeadlessTestApp>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+}
+
+/// <summary>
+/// Tests that build the program's services share process-wide state (the profile root, the web API
+/// variable, App.Services), so they run one at a time.
+/// </summary>
+[CollectionDefinition(Name, DisableParallelization = true)]
+public sealed class AppProfileCollection
+{
+    public const string Name = "App profile";
 }

@@ -1,3 +1,4 @@
+using Avalonia.Threading;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
@@ -89,6 +90,8 @@ public class PropertyPanelTests
         var panel = new LightControlPanel { DataContext = vm };
         var window = new Window { Content = panel };
         window.Show();
+        // Loading refreshes the device states; the user's click comes after it.
+        Dispatcher.UIThread.RunJobs();
 
         var texts = panel.GetVisualDescendants().OfType<TextBlock>().Select(text => text.Text).ToList();
         Assert.Contains("Key light", texts);

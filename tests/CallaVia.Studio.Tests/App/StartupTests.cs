@@ -21,6 +21,7 @@ using StudioApp = CallaVia.Studio.App;
 
 namespace CallaVia.Studio.Tests.App;
 
+[Collection(AppProfileCollection.Name)]
 public class StartupTests
 {
     // Behind the licence gate: App builds the services as at start, then the window the gate opens.
