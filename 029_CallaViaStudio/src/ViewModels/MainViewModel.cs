@@ -258,9 +258,12 @@ public sealed class MainViewModel : BaseViewModel
     public bool IsStudioMode
     {
         get => _isStudioMode;
-        set { if (SetProperty(ref _isStudioMode, value)) OnPropertyChanged(nameof(IsNotStudioMode)); }
+        set { if (SetProperty(ref _isStudioMode, value)) { OnPropertyChanged(nameof(IsNotStudioMode)); OnPropertyChanged(nameof(ShowEditorChrome)); } }
     }
     public bool IsNotStudioMode => !_isStudioMode;
+
+    /// <summary>The editor's toolbars, splitters, banner and status bar, hidden in studio mode.</summary>
+    public bool ShowEditorChrome => !_isStudioMode;
 
     public ICommand SetToolCommand { get; }
     public ICommand OpenSupportCommand => new Command(OpenSupport);
