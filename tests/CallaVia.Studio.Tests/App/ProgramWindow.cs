@@ -1,0 +1,72 @@
+using System.Net;
+using System.Net.Sockets;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Headless;
+using Avalonia.Markup.Xaml.Styling;
+using Avalonia.Threading;
+using CallaVia.Studio.Services;
+using CallaVia.Studio.Services.EditorApi;
+using CallaVia.Studio.ViewModels;
+using Microsoft.Extensions.DependencyInjection;
+using Xunit;
+using StudioApp = CallaVia.Studio.App;
+
+namespace CallaVia.Studio.Tests.App;
+
+/// <summary>
+/// Behind the licence gate: App builds the services as at start, then the window the gate opens, on a
+/// temporary profile with the web API on an unused loopback port. Tests using it are in AppProfileCollection.
+/// </summary>
+internal static class ProgramWindow
+{
+    public static async Task RunAsync(Func<MainWindow, MainViewModel, Task> use)
+    {
+        var profile = Directory.CreateTempSubdirectory("callavia-start-").FullName;
+        var previousUrl = Environment.GetEnvironmentVariable(CallaViaWebApiOptions.BaseUrlEnvironmentVariable);
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        Environment.SetEnvironmentVariable(CallaViaWebApiOptions.BaseUrlEnvironmentVariable, $"http://127.0.0.1:{port}/");
+        var scope = StudioDataPaths.UseProfileRoot(profile);
+        var previousServices = StudioApp.Services;
+        var app = new StudioApp { ApplicationLifetime = new ClassicDesktopStyleApplicationLifetime() };
+        MainWindow? window = null;
+        try
+        {
+            app.OnFrameworkInitializationCompleted();
+            window = StudioApp.Services.GetRequiredService<MainWindow>();
+            // The program's own styles (App.axaml), which the headless test application lacks.
+            window.Styles.Add(new StyleInclude(new Uri("avares://BrireVia/")) { Source = new Uri("avares://BrireVia/Themes/Styles.axaml") });
+            window.Show();
+            var viewModel = Assert.IsType<MainViewModel>(window.DataContext);
+            // Once loaded, the window opens the workspace: with nothing to restore, a new presentation.
+            await PumpUntil(() => viewModel.Workspace.Documents.Count == 1);
+            await use(window, viewModel);
+        }
+        finally
+        {
+            window?.Close();
+            await PumpUntil(() => false, TimeSpan.FromSeconds(1));
+            var disposal = ((IAsyncDisposable)StudioApp.Services).DisposeAsync().AsTask();
+            await PumpUntil(() => disposal.IsCompleted);
+            await disposal;
+            // App.Services is process-wide; the other tests run without the program's services.
+            typeof(StudioApp).GetProperty(nameof(StudioApp.Services))!.SetValue(null, previousServices);
+            scope.Dispose();
+            Environment.SetEnvironmentVariable(CallaViaWebApiOptions.BaseUrlEnvironmentVariable, previousUrl);
+            Directory.Delete(profile, recursive: true);
+        }
+    }
+
+    public static async Task PumpUntil(Func<bool> done, TimeSpan? timeout = null)
+    {
+        var deadline = DateTime.UtcNow + (timeout ?? TimeSpan.FromSeconds(20));
+        while (!done() && DateTime.UtcNow < deadline)
+        {
+            AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+            Dispatcher.UIThread.RunJobs();
+            await Task.Delay(20);
+        }
+    }
+}
