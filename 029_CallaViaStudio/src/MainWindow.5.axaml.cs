@@ -210,7 +210,7 @@ public partial class MainWindow : Window
 
         var slideBackground = Register(nameScope, new SceneBackgroundView(), "SlideBackground");
         recordingArea.Children.Add(slideBackground);
-        slideBackground.Bind(DataContextProperty, new Binding("Project.Background"));
+        slideBackground.Bind(DataContextProperty, new Binding("Project.Project"));
 
         var scenePreview = Register(nameScope, new ScenePreviewControl(), "ScenePreview");
         recordingArea.Children.Add(scenePreview);
@@ -234,9 +234,9 @@ public partial class MainWindow : Window
         sceneNavigator.Bind(SceneNavigator.SpeakerGuidePositionProperty,
             new Binding("DataContext.SpeakerGuide.Position") { Source = this });
         sceneNavigator.Bind(SceneNavigator.SpeakerGuideBoundsProperty,
-            new Binding("DataContext.SpeakerGuide.Bounds") { Source = this });
+            new Binding("DataContext.SpeakerGuide.NormalizedBounds") { Source = this });
         sceneNavigator.Bind(SceneNavigator.SpeakerGuideColorProperty,
-            new Binding("DataContext.SpeakerGuide.Color") { Source = this });
+            new Binding("DataContext.SpeakerGuide.GuideColor") { Source = this });
         sceneNavigator.Bind(SceneNavigator.SpeakerGuideInvertedProperty,
             new Binding("DataContext.SpeakerGuide.IsInverted") { Source = this });
         sceneNavigator.Bind(SceneNavigator.SpeakerGuideVisibleProperty,
@@ -244,17 +244,17 @@ public partial class MainWindow : Window
         sceneNavigator.Bind(SceneNavigator.SpeakerGuideHideInFullscreenProperty,
             new Binding("DataContext.SpeakerGuide.HideInFullscreen") { Source = this });
         sceneNavigator.Bind(SceneNavigator.PlaybackControllerProperty,
-            new Binding("DataContext.Animation.PlaybackController") { Source = this, FallbackValue = null });
+            new Binding("DataContext.AnimationTimelineVm.Playback") { Source = this, FallbackValue = null });
         sceneNavigator.Bind(SceneNavigator.AnimationInspectorProperty,
-            new Binding("DataContext.AnimationInspector") { Source = this, FallbackValue = null });
+            new Binding("DataContext.AnimationInspectorVm") { Source = this, FallbackValue = null });
         sceneNavigator.Bind(SceneNavigator.AnimationTimelineProperty,
-            new Binding("DataContext.AnimationTimeline") { Source = this, FallbackValue = null });
+            new Binding("DataContext.AnimationTimelineVm") { Source = this, FallbackValue = null });
         sceneNavigator.Bind(SceneNavigator.EnableSelectionPinchGestureProperty,
-            new Binding("DataContext.Settings.EnableSelectionPinchGesture") { Source = this });
+            new Binding("DataContext.Settings.Gestures.EnableSelectionPinchGesture") { Source = this });
         sceneNavigator.Bind(SceneNavigator.EnableTwoFingerRotationGestureProperty,
-            new Binding("DataContext.Settings.EnableTwoFingerRotationGesture") { Source = this });
+            new Binding("DataContext.Settings.Gestures.EnableTwoFingerRotationGesture") { Source = this });
         sceneNavigator.Bind(SceneNavigator.EnableTwoFingerSwipeNavigationProperty,
-            new Binding("DataContext.Settings.EnableTwoFingerSwipeNavigation") { Source = this });
+            new Binding("DataContext.Settings.Gestures.EnableTwoFingerSwipeNavigation") { Source = this });
         sceneNavigator.HideBackground = true;
 
         var subtitleOverlay = Register(nameScope, new SubtitleOverlayControl(), "SubtitleOverlay");
@@ -378,7 +378,7 @@ public partial class MainWindow : Window
         var conflictDialog = new ProjectSyncConflictDialog();
         contentGrid.Children.Add(conflictDialog);
         conflictDialog.ZIndex = 2000;
-        conflictDialog.Bind(DataContextProperty, new Binding("ProjectSyncConflict"));
+        conflictDialog.Bind(DataContextProperty, new Binding("CloudSyncStatus"));
 
         var fileDropOverlay = Register(nameScope, new FileDropOverlay(), "FileDropOverlay");
         contentGrid.Children.Add(fileDropOverlay);

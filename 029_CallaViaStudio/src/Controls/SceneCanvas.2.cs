@@ -56,6 +56,8 @@ public sealed partial class SceneCanvas : Control
 
     private void OnPlaybackTick(object? sender, EventArgs e)
     {
+        // The controller's last tick comes from its disposal, which may run off the UI thread.
+        if (!Avalonia.Threading.Dispatcher.UIThread.CheckAccess()) { Avalonia.Threading.Dispatcher.UIThread.Post(() => OnPlaybackTick(sender, e)); return; }
         RefreshAnimationPickerHover();
         if (ActiveBrowserElement is not null) ActiveBrowserChanged?.Invoke(this, EventArgs.Empty);
         InvalidateVisual();

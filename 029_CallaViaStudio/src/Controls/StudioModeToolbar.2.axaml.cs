@@ -44,7 +44,7 @@ public partial class StudioModeToolbar : UserControl
         var root = new WrapPanel();
         // The same IsVertical flag also sets each group's width through CreateGroup, so
         // orientation and group width always switch together.
-        root.Bind(WrapPanel.OrientationProperty, new Binding("IsVertical") { Converter = BoolToOrientationConverter.Instance });
+        root.Bind(WrapPanel.OrientationProperty, new Binding("IsVerticalOrientation") { Converter = BoolToOrientationConverter.Instance });
         root.Children.Add(CreateToolGroup());
         root.Children.Add(CreateColorGroup());
         root.Children.Add(CreateThicknessGroup());
@@ -181,14 +181,14 @@ public partial class StudioModeToolbar : UserControl
     {
         var group = CreateGroup();
 
-        var pen = CreateToolButton("IsPenActive", "SelectToolCommand", MaterialIconKind.Draw);
+        var pen = CreateToolButton("IsDrawingActive", "SetToolCommand", MaterialIconKind.Draw);
         pen.CommandParameter = InkTool.Pen;
         group.Children.Add(pen);
 
-        var vectorEraser = CreateToolButton("IsEraserActive", "SelectToolCommand", MaterialIconKind.Eraser);
+        var vectorEraser = CreateToolButton("IsEraserActive", "SetToolCommand", MaterialIconKind.Eraser);
         // The eraser's parameter is bound instead of fixed, so the view model picks which eraser
         // tool a click selects. Its tooltip is only set here; the other tool buttons get none.
-        vectorEraser.Bind(Button.CommandParameterProperty, new Binding("EraserTool"));
+        vectorEraser.Bind(Button.CommandParameterProperty, new Binding("CurrentEraserTool"));
         vectorEraser.Bind(ToolTip.TipProperty, new DynamicResourceExtension("ToolVectorEraser"));
         group.Children.Add(vectorEraser);
 
@@ -197,20 +197,20 @@ public partial class StudioModeToolbar : UserControl
         // The whole-stroke option only shows while the eraser is the active tool. Its two-way
         // binding writes the choice back to the view model.
         strokeEraser.Bind(Visual.IsVisibleProperty, new Binding("IsEraserActive"));
-        strokeEraser.Bind(ToggleButton.IsCheckedProperty, new Binding("EraseWholeStrokes") { Mode = BindingMode.TwoWay });
+        strokeEraser.Bind(ToggleButton.IsCheckedProperty, new Binding("EraserDeletesElements") { Mode = BindingMode.TwoWay });
         group.Children.Add(strokeEraser);
 
-        var shape = CreateToolButton("IsShapeActive", "SelectToolCommand", MaterialIconKind.Shape);
+        var shape = CreateToolButton("IsShapeActive", "SetToolCommand", MaterialIconKind.Shape);
         shape.CommandParameter = InkTool.Shape;
         group.Children.Add(shape);
 
-        var select = CreateToolButton("IsSelectActive", "SelectToolCommand", MaterialIconKind.CursorDefault);
+        var select = CreateToolButton("IsSelectionActive", "SetToolCommand", MaterialIconKind.CursorDefault);
         select.CommandParameter = InkTool.Select;
         group.Children.Add(select);
 
         // No active path, so the clear button never takes the active class and acts as a plain
         // command button.
-        group.Children.Add(CreateToolButton(null, "ClearCommand", MaterialIconKind.Delete));
+        group.Children.Add(CreateToolButton(null, "ClearSlideCommand", MaterialIconKind.Delete));
         return group;
     }
 
@@ -234,7 +234,7 @@ public partial class StudioModeToolbar : UserControl
             BorderThickness = new Thickness(3)
         };
         swatch.Bind(Border.BorderBrushProperty, new DynamicResourceExtension("ForegroundColor"));
-        swatch.Bind(Border.BackgroundProperty, new Binding("CurrentColorBrush"));
+        swatch.Bind(Border.BackgroundProperty, new Binding("SelectedColorBrush"));
 
         var button = new Button
         {
@@ -284,10 +284,10 @@ public partial class StudioModeToolbar : UserControl
     {
         var group = CreateGroup();
         // Paging controls are hidden entirely for single-page content rather than disabled.
-        group.Bind(Visual.IsVisibleProperty, new Binding("HasMultiplePages"));
-        group.Children.Add(CreateNavButton("PreviousPageCommand", MaterialIconKind.ChevronLeft));
-        group.Children.Add(CreateValueLabel("PageText"));
-        group.Children.Add(CreateNavButton("NextPageCommand", MaterialIconKind.ChevronRight));
+        group.Bind(Visual.IsVisibleProperty, new Binding("HasMultipleSlides"));
+        group.Children.Add(CreateNavButton("PreviousSlideCommand", MaterialIconKind.ChevronLeft));
+        group.Children.Add(CreateValueLabel("NavigationText"));
+        group.Children.Add(CreateNavButton("NextSlideCommand", MaterialIconKind.ChevronRight));
         return group;
     }
 
@@ -328,7 +328,7 @@ public partial class StudioModeToolbar : UserControl
     private static WrapPanel CreateGroup()
     {
         var group = new WrapPanel { Margin = new Thickness(3) };
-        group.Bind(Layoutable.WidthProperty, new Binding("IsVertical") { Converter = BoolToToolbarGroupWidthConverter.Instance });
+        group.Bind(Layoutable.WidthProperty, new Binding("IsVerticalOrientation") { Converter = BoolToToolbarGroupWidthConverter.Instance });
         return group;
     }
 

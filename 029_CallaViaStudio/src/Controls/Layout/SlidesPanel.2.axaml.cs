@@ -238,7 +238,7 @@ public partial class SlidesPanel
             Icon = new MaterialIcon { Kind = MaterialIconKind.Plus },
         };
         newSlideItem[!MenuItem.HeaderProperty] = new DynamicResourceExtension("NewSlide");
-        newSlideItem[!MenuItem.CommandProperty] = new Binding("Project.AddSceneCommand");
+        newSlideItem[!MenuItem.CommandProperty] = new Binding("Project.CreateSlideCommand");
         contextMenu.Items.Add(newSlideItem);
 
         var pasteItem = new MenuItem
@@ -304,7 +304,7 @@ public partial class SlidesPanel
             Background = Brushes.Transparent,
         };
         nameScope.Register("NewSlideButton", NewSlideButton);
-        NewSlideButton[!Button.CommandProperty] = new Binding("Project.AddSceneCommand");
+        NewSlideButton[!Button.CommandProperty] = new Binding("Project.CreateSlideCommand");
         NewSlideButton[!ToolTip.TipProperty] = new DynamicResourceExtension("NewSlide");
         NewSlideButton[!AutomationProperties.NameProperty] = new DynamicResourceExtension("NewSlide");
         var newSlideIcon = new MaterialIcon
@@ -335,7 +335,7 @@ public partial class SlidesPanel
         };
         nameScope.Register("DeleteSlideButton", DeleteSlideButton);
         Grid.SetColumn(DeleteSlideButton, 1);
-        DeleteSlideButton[!Button.CommandProperty] = new Binding("Project.DeleteSelectedScenesCommand");
+        DeleteSlideButton[!Button.CommandProperty] = new Binding("Project.DeleteSelectedSlidesCommand");
         DeleteSlideButton[!ToolTip.TipProperty] = new DynamicResourceExtension("SlideMenuDeleteSelected");
         DeleteSlideButton[!AutomationProperties.NameProperty] = new DynamicResourceExtension("DeleteSlide");
         toolbarGrid.Children.Add(DeleteSlideButton);

@@ -131,13 +131,13 @@ public partial class SlidesPanel : ServiceUserControl
     // ========================================================================
 
     /// <summary>パネルの DataContext 上でスライド操作コマンドを公開するプロパティへのパス。</summary>
-    private const string SlideCommandsPath = "DataContext.SlideCommands";
+    private const string SlideCommandsPath = "DataContext.Project";
     /// <summary>スピーカーガイド表示設定へのパス。</summary>
     private const string ShowSpeakerGuidePath = "DataContext.SlideSettings.ShowSpeakerGuide";
     /// <summary>カード項目の要素数表示へのパス。</summary>
-    private const string ElementCountPath = "Stats.ElementCount";
+    private const string ElementCountPath = "Elements.Length";
     /// <summary>カード項目のタイトル表示へのパス。</summary>
-    private const string SlideTitlePath = "Slide.Title";
+    private const string SlideTitlePath = "Metadata.Title";
 
     /// <summary>
     /// スライド一覧の 1 項目分のカードを構築する。
@@ -158,14 +158,14 @@ public partial class SlidesPanel : ServiceUserControl
         menu.Items.Add(CreateCommandMenuItem("SlideMenuDuplicate", "DuplicateSlideCommand"));
         menu.Items.Add(CreateCommandMenuItem("SlideMenuCopy", "CopySlideCommand"));
         menu.Items.Add(CreateCommandMenuItem("SlideMenuPaste", "PasteSlideCommand"));
-        menu.Items.Add(CreateCommandMenuItem("ClearSlide", "ClearSlideCommand"));
-        var clearAllItem = CreateCommandMenuItem("SlideMenuClearAll", "ClearSlideCommand");
+        menu.Items.Add(CreateCommandMenuItem("ClearSlide", "ClearCurrentSlideCommand"));
+        var clearAllItem = CreateCommandMenuItem("SlideMenuClearAll", "ClearCurrentSlideCommand");
         // Both items bind to ClearSlideCommand. This one passes true as its CommandParameter while
         // the plain "clear" item passes none, so the command can tell the two menu entries apart
         // only by that parameter.
         clearAllItem.CommandParameter = true;
         menu.Items.Add(clearAllItem);
-        menu.Items.Add(CreateCommandMenuItem("SlideMenuDeleteCurrent", "DeleteCurrentSlideCommand"));
+        menu.Items.Add(CreateCommandMenuItem("SlideMenuDeleteCurrent", "DeleteSlideCommand"));
         menu.Items.Add(CreateCommandMenuItem("SlideMenuDeleteSelected", "DeleteSelectedSlidesCommand"));
         menu.Items.Add(new Separator());
         // Rename and export are wired to click handlers on the panel instead of to commands on
@@ -179,8 +179,8 @@ public partial class SlidesPanel : ServiceUserControl
         menu.Items.Add(CreateCommandMenuItem("SlideMenuMoveToStart", "MoveSlideToStartCommand"));
         menu.Items.Add(CreateCommandMenuItem("SlideMenuMoveToEnd", "MoveSlideToEndCommand"));
         menu.Items.Add(new Separator());
-        menu.Items.Add(CreateCommandMenuItem("SlideMenuNewBefore", "NewSlideBeforeCommand"));
-        menu.Items.Add(CreateCommandMenuItem("SlideMenuNewAfter", "NewSlideAfterCommand"));
+        menu.Items.Add(CreateCommandMenuItem("SlideMenuNewBefore", "InsertSlideBeforeCommand"));
+        menu.Items.Add(CreateCommandMenuItem("SlideMenuNewAfter", "InsertSlideAfterCommand"));
         menu.Items.Add(new Separator());
         var exportItem = CreateMenuItem("SlideMenuExportImage");
         exportItem.Click += OnExportSlideImage;

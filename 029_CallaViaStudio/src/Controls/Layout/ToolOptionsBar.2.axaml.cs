@@ -194,16 +194,16 @@ public partial class ToolOptionsBar : UserControl
         options.Children.Add(history);
 
         var undoButton = Named(new Button { Classes = { "icon" } }, "UndoButton");
-        undoButton.Bind(IsEnabledProperty, new ReflectionBinding("History.CanUndo"));
-        undoButton.Bind(Button.CommandProperty, new ReflectionBinding("History.UndoCommand"));
+        undoButton.Bind(IsEnabledProperty, new ReflectionBinding("Project.CanUndo"));
+        undoButton.Bind(Button.CommandProperty, new ReflectionBinding("Project.UndoCommand"));
         BindResource(undoButton, ToolTip.TipProperty, "UndoTooltip");
         BindResource(undoButton, AutomationProperties.NameProperty, "UndoTooltip");
         undoButton.Content = new MaterialIcon { Kind = MaterialIconKind.Undo, Width = 18, Height = 18 };
         history.Children.Add(undoButton);
 
         var redoButton = Named(new Button { Classes = { "icon" } }, "RedoButton");
-        redoButton.Bind(IsEnabledProperty, new ReflectionBinding("History.CanRedo"));
-        redoButton.Bind(Button.CommandProperty, new ReflectionBinding("History.RedoCommand"));
+        redoButton.Bind(IsEnabledProperty, new ReflectionBinding("Project.CanRedo"));
+        redoButton.Bind(Button.CommandProperty, new ReflectionBinding("Project.RedoCommand"));
         BindResource(redoButton, ToolTip.TipProperty, "RedoTooltip");
         BindResource(redoButton, AutomationProperties.NameProperty, "RedoTooltip");
         redoButton.Content = new MaterialIcon { Kind = MaterialIconKind.Redo, Width = 18, Height = 18 };
@@ -265,13 +265,13 @@ public partial class ToolOptionsBar : UserControl
         presets.Children.Add(new Border { Classes = { "separator-v" } });
 
         freehand.Children.Add(OptionLabel("ToolOptionsColor"));
-        freehand.Children.Add(ColorOption("ToolSettings.Color"));
+        freehand.Children.Add(ColorOption("DrawingSettings.ColorHex"));
         freehand.Children.Add(OptionLabel("ToolOptionsThickness"));
         freehand.Children.Add(ThicknessSlider(10, 1));
-        freehand.Children.Add(OptionValue("ToolSettings.Thickness", "{0:F0}"));
+        freehand.Children.Add(OptionValue("DrawingSettings.Thickness", "{0:F0}"));
 
         var pressureStroke = Named(new CheckBox(), "PressureStrokeCheckBox");
-        pressureStroke.Bind(ToggleButton.IsCheckedProperty, new ReflectionBinding("ToolSettings.PressureSensitive") { Mode = BindingMode.TwoWay });
+        pressureStroke.Bind(ToggleButton.IsCheckedProperty, new ReflectionBinding("DrawingSettings.UsePressureStroke") { Mode = BindingMode.TwoWay });
         BindResource(pressureStroke, ContentControl.ContentProperty, "DrawingPressureStroke");
         BindResource(pressureStroke, ToolTip.TipProperty, "DrawingPressureStrokeTooltip");
         freehand.Children.Add(pressureStroke);
@@ -282,7 +282,7 @@ public partial class ToolOptionsBar : UserControl
         options.Children.Add(shapes);
 
         var shapeKind = new ComboBox { Width = 170 };
-        shapeKind.Bind(SelectingItemsControl.SelectedValueProperty, new ReflectionBinding("ToolSettings.ShapeKind") { Mode = BindingMode.TwoWay });
+        shapeKind.Bind(SelectingItemsControl.SelectedValueProperty, new ReflectionBinding("DrawingSettings.ShapeKind") { Mode = BindingMode.TwoWay });
         shapeKind.SelectedValueBinding = new ReflectionBinding("Tag");
         BindResource(shapeKind, ToolTip.TipProperty, "GeometricShapeKind");
         shapeKind.Items.Add(Item("GeometricShapeRectangle", GeometricShapeKind.Rectangle));
@@ -301,20 +301,20 @@ public partial class ToolOptionsBar : UserControl
         shapes.Children.Add(shapeKind);
 
         shapes.Children.Add(OptionLabel("GeometricOutlineColor"));
-        shapes.Children.Add(ColorOption("ToolSettings.Color"));
+        shapes.Children.Add(ColorOption("DrawingSettings.ColorHex"));
         shapes.Children.Add(OptionLabel("ToolOptionsThickness"));
         shapes.Children.Add(ThicknessSlider(0, 0));
-        shapes.Children.Add(OptionValue("ToolSettings.Thickness", "{0:F0}"));
+        shapes.Children.Add(OptionValue("DrawingSettings.Thickness", "{0:F0}"));
 
         var noFill = new CheckBox();
         BindResource(noFill, ContentControl.ContentProperty, "GeometricNoFill");
-        noFill.Bind(ToggleButton.IsCheckedProperty, new ReflectionBinding("ToolSettings.NoFill") { Mode = BindingMode.TwoWay });
+        noFill.Bind(ToggleButton.IsCheckedProperty, new ReflectionBinding("DrawingSettings.ShapeNoFill") { Mode = BindingMode.TwoWay });
         shapes.Children.Add(noFill);
 
         var fill = new StackPanel { Classes = { "group" } };
-        fill.Bind(IsVisibleProperty, new ReflectionBinding("ToolSettings.HasFill"));
+        fill.Bind(IsVisibleProperty, new ReflectionBinding("DrawingSettings.ShapeHasFill"));
         fill.Children.Add(OptionLabel("GeometricFillColor"));
-        fill.Children.Add(ColorOption("ToolSettings.FillColor"));
+        fill.Children.Add(ColorOption("DrawingSettings.FillColorHex"));
         shapes.Children.Add(fill);
 
         // Lines
@@ -323,7 +323,7 @@ public partial class ToolOptionsBar : UserControl
         options.Children.Add(lines);
 
         var lineRouting = new ComboBox { Width = 140 };
-        lineRouting.Bind(SelectingItemsControl.SelectedValueProperty, new ReflectionBinding("ToolSettings.LineRouting") { Mode = BindingMode.TwoWay });
+        lineRouting.Bind(SelectingItemsControl.SelectedValueProperty, new ReflectionBinding("DrawingSettings.LineRouting") { Mode = BindingMode.TwoWay });
         lineRouting.SelectedValueBinding = new ReflectionBinding("Tag");
         BindResource(lineRouting, ToolTip.TipProperty, "GeometricLineRouting");
         lineRouting.Items.Add(Item("GeometricLineStraight", GeometricLineRouting.Straight));
@@ -331,10 +331,10 @@ public partial class ToolOptionsBar : UserControl
         lines.Children.Add(lineRouting);
 
         lines.Children.Add(OptionLabel("ToolOptionsColor"));
-        lines.Children.Add(ColorOption("ToolSettings.Color"));
+        lines.Children.Add(ColorOption("DrawingSettings.ColorHex"));
         lines.Children.Add(OptionLabel("ToolOptionsThickness"));
         lines.Children.Add(ThicknessSlider(10, 1));
-        lines.Children.Add(OptionValue("ToolSettings.Thickness", "{0:F0}"));
+        lines.Children.Add(OptionValue("DrawingSettings.Thickness", "{0:F0}"));
 
         // Eraser
         var eraser = Named(new StackPanel { Classes = { "group" }, Margin = new Thickness(8, 0, 8, 0) }, "EraserOptions");
@@ -348,7 +348,7 @@ public partial class ToolOptionsBar : UserControl
 
         eraser.Children.Add(OptionLabel("ToolOptionsThickness"));
         eraser.Children.Add(ThicknessSlider(10, 1));
-        eraser.Children.Add(OptionValue("ToolSettings.Thickness", "{0:F0}"));
+        eraser.Children.Add(OptionValue("DrawingSettings.Thickness", "{0:F0}"));
 
         // Teleprompter
         var teleprompter = Named(new StackPanel { Classes = { "group" } }, "TeleprompterOptions");
@@ -363,10 +363,10 @@ public partial class ToolOptionsBar : UserControl
         BindResource(playbackButton, AutomationProperties.NameProperty, "KioskTeleprompterPlayPause");
         var playbackIcons = new Grid();
         var playIcon = new MaterialIcon { Kind = MaterialIconKind.Play };
-        playIcon.Bind(IsVisibleProperty, new ReflectionBinding("!Teleprompter.Playback.IsPlaying"));
+        playIcon.Bind(IsVisibleProperty, new ReflectionBinding("!Teleprompter.GlobalTeleprompter.IsPlaying"));
         playbackIcons.Children.Add(playIcon);
         var pauseIcon = new MaterialIcon { Kind = MaterialIconKind.Pause };
-        pauseIcon.Bind(IsVisibleProperty, new ReflectionBinding("Teleprompter.Playback.IsPlaying"));
+        pauseIcon.Bind(IsVisibleProperty, new ReflectionBinding("Teleprompter.GlobalTeleprompter.IsPlaying"));
         playbackIcons.Children.Add(pauseIcon);
         playbackButton.Content = playbackIcons;
         teleprompter.Children.Add(playbackButton);
@@ -390,12 +390,12 @@ public partial class ToolOptionsBar : UserControl
             TickFrequency = 0.1,
             IsSnapToTickEnabled = true
         };
-        speedSlider.Bind(RangeBase.ValueProperty, new ReflectionBinding("Teleprompter.Playback.Speed"));
+        speedSlider.Bind(RangeBase.ValueProperty, new ReflectionBinding("Teleprompter.GlobalTeleprompter.ScrollSpeed"));
         SliderReset.SetDefaultValue(speedSlider, 1d);
         BindResource(speedSlider, AutomationProperties.NameProperty, "TeleprompterScrollSpeed");
         teleprompter.Children.Add(speedSlider);
 
-        teleprompter.Children.Add(OptionValue("Teleprompter.Playback.Speed", "{0:0.0}×"));
+        teleprompter.Children.Add(OptionValue("Teleprompter.GlobalTeleprompter.ScrollSpeed", "{0:0.0}×"));
 
         var scenariosButton = new Button { Classes = { "ghost" } };
         scenariosButton.Click += OnTeleprompterScenariosClick;
@@ -405,7 +405,7 @@ public partial class ToolOptionsBar : UserControl
         // Speaker silhouette
         var silhouette = Named(new StackPanel { Classes = { "group" }, Margin = new Thickness(8, 0, 8, 0) }, "SilhouetteOptions");
         silhouette.Bind(IsVisibleProperty, new ReflectionBinding("IsSilhouetteToolActive"));
-        silhouette.Bind(IsEnabledProperty, new ReflectionBinding("SpeakerGuide.CanEdit"));
+        silhouette.Bind(IsEnabledProperty, new ReflectionBinding("SpeakerGuide.HasScene"));
         options.Children.Add(silhouette);
 
         var position = Named(new ComboBox { Width = 160 }, "SilhouettePosition");
@@ -429,7 +429,7 @@ public partial class ToolOptionsBar : UserControl
         BindResource(silhouetteColorLabel, TextBlock.TextProperty, "ToolOptionsColor");
         silhouette.Children.Add(silhouetteColorLabel);
 
-        var silhouetteColor = ColorOption("SpeakerGuide.Color");
+        var silhouetteColor = ColorOption("SpeakerGuide.ColorHex");
         BindResource(silhouetteColor, ToolTip.TipProperty, "ToolOptionsColor");
         silhouette.Children.Add(silhouetteColor);
 
@@ -513,7 +513,7 @@ public partial class ToolOptionsBar : UserControl
         // The reset value must lie within the minimum set below; callers pass 10 with minimum 1,
         // or 0 with minimum 0 for shapes, where zero draws no outline.
         SliderReset.SetDefaultValue(slider, defaultValue);
-        slider.Bind(RangeBase.ValueProperty, new ReflectionBinding("ToolSettings.Thickness") { Mode = BindingMode.TwoWay });
+        slider.Bind(RangeBase.ValueProperty, new ReflectionBinding("DrawingSettings.Thickness") { Mode = BindingMode.TwoWay });
         // Minimum and maximum are set after binding, so a bound value outside 1..50 is clamped by
         // the slider range.
         slider.Minimum = minimum;

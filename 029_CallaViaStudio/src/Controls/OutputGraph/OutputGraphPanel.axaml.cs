@@ -91,7 +91,7 @@ public partial class OutputGraphPanel : UserControl
         addPanel.Children.Add(CreateQuickAddButton("OutputGraph_AddRecording", "AddRecordingCommand"));
         addPanel.Children.Add(CreateQuickAddButton("OutputGraph_AddStreaming", "AddStreamingCommand"));
         addPanel.Children.Add(CreateQuickAddButton("OutputGraph_AddNdi", "AddNdiCommand"));
-        addPanel.Children.Add(CreateQuickAddButton("OutputGraph_AddVCam", "AddVCamCommand"));
+        addPanel.Children.Add(CreateQuickAddButton("OutputGraph_AddVCam", "AddVirtualCameraCommand"));
         addPanel.Children.Add(CreateQuickAddButton("OutputGraph_AddProjection", "AddProjectionCommand"));
 
         // Width 1 with a background turns the separator into a vertical rule within the horizontal
@@ -124,9 +124,9 @@ public partial class OutputGraphPanel : UserControl
         resetGraphButton.Classes.Add("touch");
         resetGraphButton.Classes.Add("quick-add");
         BindResource(resetGraphButton, ContentControl.ContentProperty, "OutputGraph_Reset");
-        resetGraphButton.Bind(Button.CommandProperty, new Binding("ResetGraphCommand"));
+        resetGraphButton.Bind(Button.CommandProperty, new Binding("ResetCommand"));
         // The button has both a bound command and a Click handler; both run on a click, so
-        // anything OnResetGraphClick does happens alongside ResetGraphCommand rather than instead
+        // anything OnResetGraphClick does happens alongside ResetCommand rather than instead
         // of it.
         resetGraphButton.Click += OnResetGraphClick;
         actionPanel.Children.Add(resetGraphButton);
@@ -233,10 +233,10 @@ public partial class OutputGraphPanel : UserControl
             HorizontalContentAlignment = HorizontalAlignment.Center,
         };
         BindResource(toggleLiveButton, ContentControl.ContentProperty, "OutputGraph_ToggleLive");
-        toggleLiveButton.Bind(Button.CommandProperty, new Binding("ToggleLiveCommand"));
-        // Only shown for nodes where CanToggleLive holds, while its command is bound
+        toggleLiveButton.Bind(Button.CommandProperty, new Binding("ToggleSelectedLiveCommand"));
+        // Only shown for output nodes (SelectedIsOutput), while its command is bound
         // independently.
-        toggleLiveButton.Bind(Visual.IsVisibleProperty, new Binding("CanToggleLive"));
+        toggleLiveButton.Bind(Visual.IsVisibleProperty, new Binding("SelectedIsOutput"));
         selectionPanel.Children.Add(toggleLiveButton);
 
         var errorText = new TextBlock
@@ -244,11 +244,10 @@ public partial class OutputGraphPanel : UserControl
             TextWrapping = TextWrapping.Wrap,
             Margin = new Thickness(0, 8, 0, 0),
         };
-        // LastError is read through SelectedNodeState, while visibility hangs on
-        // HasSelectedNodeError, so the text shows only when the view model reports an error even
-        // if LastError holds stale text.
-        errorText.Bind(TextBlock.TextProperty, new Binding("SelectedNodeState.LastError"));
-        errorText.Bind(Visual.IsVisibleProperty, new Binding("HasSelectedNodeError"));
+        // The message is read through SelectedLiveDiagnostic, while visibility hangs on
+        // HasSelectedLiveDiagnostic, so the text shows only when the view model reports a diagnostic.
+        errorText.Bind(TextBlock.TextProperty, new Binding("SelectedLiveDiagnostic.Message"));
+        errorText.Bind(Visual.IsVisibleProperty, new Binding("HasSelectedLiveDiagnostic"));
         BindResource(errorText, TextBlock.ForegroundProperty, "ErrorColor");
         selectionPanel.Children.Add(errorText);
 

@@ -76,7 +76,7 @@ public partial class GeometricPropertiesPanel : UserControl
         OutlineColorLabel = Register(scope, Caption("GeometricOutlineColor"), "OutlineColorLabel");
         var picker = new ColorPicker();
         AnimationPropertyAuthoring.SetPath(picker, "Properties.Color");
-        BindColor(picker, "Color", BindingMode.Default);
+        BindColor(picker, "ColorHex", BindingMode.Default);
         return Field(OutlineColorLabel, picker);
     }
 
@@ -121,11 +121,11 @@ public partial class GeometricPropertiesPanel : UserControl
         Resource(LegacyCircleKindLabel, ContentControl.ContentProperty, "GeometricShapeEllipse");
 
         ShapeSettingsSection.Children.Add(Field(Caption("GeometricShapeKind"), ShapeKindPicker, LegacyCircleKindLabel));
-        ShapeSettingsSection.Children.Add(Toggle("GeometricNoFill", "NoFill"));
+        ShapeSettingsSection.Children.Add(Toggle("GeometricNoFill", "IsNoFill"));
 
         var fillPicker = new ColorPicker();
         AnimationPropertyAuthoring.SetPath(fillPicker, "Properties.Fill");
-        BindColor(fillPicker, "Fill", BindingMode.Default);
+        BindColor(fillPicker, "FillColorHex", BindingMode.Default);
         ShapeSettingsSection.Children.Add(VisibleWhen(Field(Caption("GeometricFillColor"), fillPicker), "HasFill"));
 
         return ShapeSettingsSection;
@@ -137,15 +137,15 @@ public partial class GeometricPropertiesPanel : UserControl
         LineSettingsSection = Register(scope, new StackPanel { Spacing = 8, IsVisible = false }, "LineSettingsSection");
 
         var colorPicker = new ColorPicker();
-        BindColor(colorPicker, "LineColor", BindingMode.TwoWay);
+        BindColor(colorPicker, "LineOutlineColorHex", BindingMode.TwoWay);
         LineSettingsSection.Children.Add(Field(Caption("GeometricOutlineColor"), colorPicker));
 
         // Line thickness is limited to 0 to 300 in whole steps, unlike the unbounded shape outline
         // thickness.
         var thicknessBox = new NumericUpDown { Minimum = 0, Maximum = 300, Increment = 1 };
-        thicknessBox.Bind(NumericUpDown.ValueProperty, new ReflectionBinding("LineThickness") { Mode = BindingMode.TwoWay });
+        thicknessBox.Bind(NumericUpDown.ValueProperty, new ReflectionBinding("LineOutlineThickness") { Mode = BindingMode.TwoWay });
         LineSettingsSection.Children.Add(Field(
-            CaptionRow(Caption("GeometricOutlineThickness"), ValueLabel("LineThickness", "{0:F1}")),
+            CaptionRow(Caption("GeometricOutlineThickness"), ValueLabel("LineOutlineThickness", "{0:F1}")),
             thicknessBox));
 
         var routingPicker = Picker("LineRouting",
@@ -295,7 +295,7 @@ public partial class GeometricPropertiesPanel : UserControl
         callout.Children.Add(Field(Caption("FontWeight"), weightBox));
 
         var colorPicker = new ColorPicker();
-        BindColor(colorPicker, "CalloutColor", BindingMode.TwoWay);
+        BindColor(colorPicker, "CalloutColorHex", BindingMode.TwoWay);
         callout.Children.Add(Field(Caption("Color"), colorPicker));
 
         return callout;

@@ -69,13 +69,13 @@ public partial class TextPropertiesPanel : UserControl
         var chooseFontHint = new TextBlock { TextWrapping = TextWrapping.Wrap };
         // The hint and the make-editable button appear only while imported PDF text is locked.
         // They share this binding with the button below.
-        chooseFontHint.Bind(Visual.IsVisibleProperty, new Binding("IsPdfTextReadOnly"));
+        chooseFontHint.Bind(Visual.IsVisibleProperty, new Binding("RequiresReplacementFont"));
         BindResource(chooseFontHint, TextBlock.TextProperty, "PdfTextChooseFont");
         BindResource(chooseFontHint, TextBlock.ForegroundProperty, "MutedColor");
         groupPanel.Children.Add(chooseFontHint);
 
         var editPdfTextButton = Register(new Button(), "EditPdfTextBtn");
-        editPdfTextButton.Bind(Visual.IsVisibleProperty, new Binding("IsPdfTextReadOnly"));
+        editPdfTextButton.Bind(Visual.IsVisibleProperty, new Binding("RequiresReplacementFont"));
         editPdfTextButton.MinHeight = 44;
         editPdfTextButton.HorizontalAlignment = HorizontalAlignment.Stretch;
         editPdfTextButton.Click += rootInstance.OnEditPdfTextClick;
@@ -90,7 +90,7 @@ public partial class TextPropertiesPanel : UserControl
         var scrollbarModeEditor = Register(new ComboBox(), "ScrollbarModeEditor");
         // The "!" prefix negates the bound value, so scrolling mode can be edited only when the
         // text is not read-only PDF text.
-        scrollbarModeEditor.Bind(InputElement.IsEnabledProperty, new Binding("!IsPdfTextReadOnly"));
+        scrollbarModeEditor.Bind(InputElement.IsEnabledProperty, new Binding("!RequiresReplacementFont"));
         scrollbarModeEditor.HorizontalAlignment = HorizontalAlignment.Stretch;
         scrollbarModeEditor.Items.Add(CreateItem("ElementScrollbarsAuto"));
         scrollbarModeEditor.Items.Add(CreateItem("ElementScrollbarsShow"));
@@ -112,7 +112,7 @@ public partial class TextPropertiesPanel : UserControl
         BindResource(textEditBox, TextBox.CaretBrushProperty, "ForegroundColor");
         // The text box stays visible but read-only for locked PDF text, so the text can still be
         // read and selected while only editing is blocked.
-        textEditBox.Bind(TextBox.IsReadOnlyProperty, new Binding("IsPdfTextReadOnly"));
+        textEditBox.Bind(TextBox.IsReadOnlyProperty, new Binding("RequiresReplacementFont"));
         AnimationPropertyAuthoring.SetPath(textEditBox, "Properties.Text");
         Register(textEditBox, "TextEditBox");
         // A Binding with no path binds the editor's Document to the DataContext object itself, not
@@ -124,7 +124,7 @@ public partial class TextPropertiesPanel : UserControl
         groupPanel.Children.Add(textPanel);
 
         var improveTextButton = Register(new Button(), "ImproveTextBtn");
-        improveTextButton.Bind(InputElement.IsEnabledProperty, new Binding("!IsPdfTextReadOnly"));
+        improveTextButton.Bind(InputElement.IsEnabledProperty, new Binding("!RequiresReplacementFont"));
         improveTextButton.HorizontalAlignment = HorizontalAlignment.Stretch;
         improveTextButton.HorizontalContentAlignment = HorizontalAlignment.Center;
         BindResource(improveTextButton, ContentControl.ContentProperty, "AiText_Improve");
@@ -143,7 +143,7 @@ public partial class TextPropertiesPanel : UserControl
         var formattingPanel = new StackPanel { Spacing = 12 };
         // Every formatting control sits inside this panel, so a single negated binding disables
         // all of them while PDF text is read-only.
-        formattingPanel.Bind(InputElement.IsEnabledProperty, new Binding("!IsPdfTextReadOnly"));
+        formattingPanel.Bind(InputElement.IsEnabledProperty, new Binding("!RequiresReplacementFont"));
         groupPanel.Children.Add(formattingPanel);
 
         // Font size
