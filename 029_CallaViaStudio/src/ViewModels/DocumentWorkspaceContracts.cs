@@ -9,7 +9,7 @@ public interface IActiveDocumentRouter {
     /// <summary>
     /// Returns false with the error set when the switch fails.
     /// </summary>
-    bool TrySwitch(PresentationDocumentSession previous, PresentationDocumentSession next, out Exception? error);
+    bool TrySwitch(PresentationDocumentSession? previous, PresentationDocumentSession? next, out Exception? error);
 }
 
 public interface IPresentationWorkspaceInteraction {

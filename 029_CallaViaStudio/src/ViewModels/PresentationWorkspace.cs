@@ -241,7 +241,7 @@ public sealed class PresentationWorkspace : BaseViewModel, IAsyncDisposable
         if (ReferenceEquals(previous, document)) return true;
         using (var detach = _detachScope is null || previous is null ? null : await _detachScope().ConfigureAwait(true))
         {
-            if (previous is not null && !_router.TrySwitch(previous, document, out var error))
+            if (!_router.TrySwitch(previous, document, out var error))
             {
                 if (error is not null) DiagnosticsLogger.Error("Workspace", error);
                 return false;
@@ -304,6 +304,11 @@ public sealed class PresentationWorkspace : BaseViewModel, IAsyncDisposable
                     if (next is not null && !await ActivateAsync(next, cancellationToken).ConfigureAwait(true)) return false;
                     if (next is null)
                     {
+                        if (!_router.TrySwitch(document, null, out var error))
+                        {
+                            if (error is not null) DiagnosticsLogger.Error("Workspace", error);
+                            return false;
+                        }
                         document.IsActive = false;
                         ActiveDocument = null;
                     }

@@ -77,11 +77,13 @@ public sealed class ProjectArchiveOperations(
         ArgumentNullException.ThrowIfNull(storageContext);
         ArgumentNullException.ThrowIfNull(project);
         ArgumentException.ThrowIfNullOrWhiteSpace(canonicalFilePath);
-        // The snapshot is taken on the calling thread; the archive is written from it.
+        // The snapshot is taken on the calling thread; the archive is written from it. The content
+        // version it holds is returned, so the document counts as saved at that version.
+        var version = project.ContentVersion;
         var snapshot = CreateSerializer().CaptureSnapshotWithCancellation(project, cancellationToken);
         await CreateArchiveService().SaveAsync(canonicalFilePath, snapshot, project.ResourceBasePath, ct: cancellationToken)
             .ConfigureAwait(false);
-        return new FileInfo(canonicalFilePath).Length;
+        return version;
     }
 
     public Task SaveForCloudAsync(ProjectStorageContext storageContext, Project project, string? canonicalFilePath,

@@ -1,0 +1,138 @@
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.LogicalTree;
+using Avalonia.Threading;
+using CallaVia.Studio.Controls.Layout;
+using CallaVia.Studio.Domain;
+using CallaVia.Studio.Domain.Elements;
+using CallaVia.Studio.Services;
+using CallaVia.Studio.Services.DependencyInjection;
+using CallaVia.Studio.Services.EditorApi;
+using CallaVia.Studio.Startup;
+using CallaVia.Studio.ViewModels;
+using Microsoft.Extensions.DependencyInjection;
+using Xunit;
+using StudioApp = CallaVia.Studio.App;
+
+namespace CallaVia.Studio.Tests.App;
+
+/// <summary>The title bar's file menu and the second-start relay, behind the licence gate on the program's services.</summary>
+[Collection(AppProfileCollection.Name)]
+public sealed class ProjectFileTests
+{
+    private sealed class ChosenPath : IFileDialogService
+    {
+        public string? Path { get; set; }
+        public Task<string?> ShowSaveDialogAsync(string title, string defaultExtension,
+            IReadOnlyList<(string Name, string Extension)> filters, string? suggestedFileName = null) => Task.FromResult(Path);
+        public Task<string?> ShowOpenDialogAsync(string title, IReadOnlyList<(string Name, string Extensions)> filters) => Task.FromResult(Path);
+    }
+
+    private static async Task WithMainWindow(Func<MainWindow, MainViewModel, ChosenPath, string, Task> body)
+    {
+        var folder = Directory.CreateTempSubdirectory("callavia-file-").FullName;
+        var previousUrl = Environment.GetEnvironmentVariable(CallaViaWebApiOptions.BaseUrlEnvironmentVariable);
+        Environment.SetEnvironmentVariable(CallaViaWebApiOptions.BaseUrlEnvironmentVariable, "http://127.0.0.1:9/");
+        var scope = StudioDataPaths.UseProfileRoot(Path.Combine(folder, "profile"));
+        var previousServices = StudioApp.Services;
+        var dialogs = new ChosenPath();
+        var services = new ServiceCollection()
+            .AddBrireVia(ApplicationLaunchPolicy.CreateNormalMode(), AppSettings.Load())
+            .AddSingleton<IFileDialogService>(dialogs)
+            .BuildServiceProvider();
+        var servicesProperty = typeof(StudioApp).GetProperty(nameof(StudioApp.Services))!;
+        servicesProperty.SetValue(null, services);
+        MainWindow? window = null;
+        try
+        {
+            window = services.GetRequiredService<MainWindow>();
+            window.Show();
+            var viewModel = Assert.IsType<MainViewModel>(window.DataContext);
+            await PumpUntil(() => viewModel.Workspace.Documents.Count == 1);
+            await body(window, viewModel, dialogs, folder);
+        }
+        finally
+        {
+            window?.Close();
+            await PumpUntil(() => false, TimeSpan.FromSeconds(1));
+            var disposal = services.DisposeAsync().AsTask();
+            await PumpUntil(() => disposal.IsCompleted);
+            await disposal;
+            servicesProperty.SetValue(null, previousServices);
+            scope.Dispose();
+            Environment.SetEnvironmentVariable(CallaViaWebApiOptions.BaseUrlEnvironmentVariable, previousUrl);
+            Directory.Delete(folder, recursive: true);
+        }
+    }
+
+    private static async Task PumpUntil(Func<bool> done, TimeSpan? timeout = null)
+    {
+        var deadline = DateTime.UtcNow + (timeout ?? TimeSpan.FromSeconds(20));
+        while (!done() && DateTime.UtcNow < deadline)
+        {
+            AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+            Dispatcher.UIThread.RunJobs();
+            await Task.Delay(20);
+        }
+    }
+
+    private static async Task Click(MenuItem item)
+    {
+        var command = item.Command!;
+        command.Execute(null);
+        await PumpUntil(() => command.CanExecute(null));
+    }
+
+    [AvaloniaFact]
+    public async Task SavedPresentationClosesAndOpensAgainWithItsText()
+    {
+        await WithMainWindow(async (window, viewModel, dialogs, folder) =>
+        {
+            var menu = window.GetLogicalDescendants().OfType<TitleBarFileMenu>().First(m => m.Name == "TitleBarFileMenu");
+            var items = menu.GetLogicalDescendants().OfType<MenuItem>().Where(item => item.Command is not null).ToList();
+            MenuItem Item(string commandName) => items.Single(item => ReferenceEquals(item.Command,
+                typeof(MainViewModel).GetProperty(commandName)!.GetValue(viewModel)));
+
+            var text = new SceneElement("title", ElementType.Text, new Rect2D(100, 100, 400, 120), new TextProperties { Text = "Hello file" });
+            viewModel.Project.UndoableOps.AddElement(viewModel.Project.CurrentScene!, text);
+            dialogs.Path = Path.Combine(folder, "talk.vlsp");
+
+            await Click(Item(nameof(MainViewModel.SaveProjectCommand)));
+            Assert.True(File.Exists(dialogs.Path));
+            Assert.Equal(dialogs.Path, viewModel.Workspace.ActiveDocument!.FilePath);
+            var saved = viewModel.Workspace.ActiveDocument;
+
+            await Click(Item(nameof(MainViewModel.ClosePresentationCommand)));
+            Assert.DoesNotContain(saved, viewModel.Workspace.Documents);
+            Assert.Null(viewModel.Workspace.ActiveDocument!.FilePath);
+
+            await Click(Item(nameof(MainViewModel.OpenProjectCommand)));
+            var opened = viewModel.Workspace.ActiveDocument!;
+            Assert.Equal(dialogs.Path, opened.FilePath);
+            var scene = Assert.Single(opened.Project.Scenes);
+            var element = Assert.Single(scene.Elements, e => e.Id == "title");
+            Assert.Equal("Hello file", element.GetProperties<TextProperties>().Text);
+        });
+    }
+
+    [AvaloniaFact]
+    public async Task FileFromASecondStartOpensAsAnotherActiveDocument()
+    {
+        await WithMainWindow(async (_, viewModel, _, folder) =>
+        {
+            var path = Path.Combine(folder, "second.vlsp");
+            var first = viewModel.Workspace.ActiveDocument!;
+            var document = await viewModel.Workspace.NewAsync(TestContext.Current.CancellationToken);
+            Assert.True(await viewModel.Workspace.SaveAsAsync(document, path, TestContext.Current.CancellationToken));
+            Assert.True(await viewModel.Workspace.CloseAsync(document, TestContext.Current.CancellationToken));
+            Assert.Same(first, viewModel.Workspace.ActiveDocument);
+
+            Assert.True(await viewModel.OpenPresentationFromExternalRequestAsync(path));
+
+            Assert.Equal(2, viewModel.Workspace.Documents.Count);
+            Assert.Equal(path, viewModel.Workspace.ActiveDocument!.FilePath);
+            Assert.Same(viewModel.Workspace.ActiveDocument, viewModel.Project.ActiveDocument);
+        });
+    }
+}
