@@ -40,8 +40,10 @@ internal static class ProgramWindow
             window.Styles.Add(new StyleInclude(new Uri("avares://BrireVia/")) { Source = new Uri("avares://BrireVia/Themes/Styles.axaml") });
             window.Show();
             var viewModel = Assert.IsType<MainViewModel>(window.DataContext);
-            // Once loaded, the window opens the workspace: with nothing to restore, a new presentation.
-            await PumpUntil(() => viewModel.Workspace.Documents.Count == 1);
+            // Once loaded, the window opens the workspace: with nothing to restore, a new presentation,
+            // which the editor then attaches.
+            await PumpUntil(() => viewModel.Workspace.Documents.Count == 1
+                && ReferenceEquals(viewModel.Project.ActiveDocument, viewModel.Workspace.Documents[0]));
             await use(window, viewModel);
         }
         finally
