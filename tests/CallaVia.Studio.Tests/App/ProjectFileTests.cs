@@ -1,8 +1,6 @@
 using Avalonia.Controls;
-using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.LogicalTree;
-using Avalonia.Threading;
 using CallaVia.Studio.Controls.Layout;
 using CallaVia.Studio.Domain;
 using CallaVia.Studio.Domain.Elements;
@@ -49,15 +47,15 @@ public sealed class ProjectFileTests
             window = services.GetRequiredService<MainWindow>();
             window.Show();
             var viewModel = Assert.IsType<MainViewModel>(window.DataContext);
-            await PumpUntil(() => viewModel.Workspace.Documents.Count == 1);
+            await ProgramWindow.PumpUntil(() => viewModel.Workspace.Documents.Count == 1);
             await body(window, viewModel, dialogs, folder);
         }
         finally
         {
             window?.Close();
-            await PumpUntil(() => false, TimeSpan.FromSeconds(1));
+            await ProgramWindow.PumpUntil(() => false, TimeSpan.FromSeconds(1));
             var disposal = services.DisposeAsync().AsTask();
-            await PumpUntil(() => disposal.IsCompleted);
+            await ProgramWindow.PumpUntil(() => disposal.IsCompleted);
             await disposal;
             servicesProperty.SetValue(null, previousServices);
             scope.Dispose();
@@ -66,22 +64,11 @@ public sealed class ProjectFileTests
         }
     }
 
-    private static async Task PumpUntil(Func<bool> done, TimeSpan? timeout = null)
-    {
-        var deadline = DateTime.UtcNow + (timeout ?? TimeSpan.FromSeconds(20));
-        while (!done() && DateTime.UtcNow < deadline)
-        {
-            AvaloniaHeadlessPlatform.ForceRenderTimerTick();
-            Dispatcher.UIThread.RunJobs();
-            await Task.Delay(20);
-        }
-    }
-
     private static async Task Click(MenuItem item)
     {
         var command = item.Command!;
         command.Execute(null);
-        await PumpUntil(() => command.CanExecute(null));
+        await ProgramWindow.PumpUntil(() => command.CanExecute(null));
     }
 
     [AvaloniaFact]
