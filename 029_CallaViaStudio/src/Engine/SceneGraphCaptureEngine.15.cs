@@ -608,12 +608,7 @@ public sealed partial class SceneGraphCaptureEngine : IAsyncDisposable
         }
 
         DiagnosticsLogger.Error(source, $"Output #{outputId} faulted after publish: {failure}");
-        _streamingTerminalSink.Notify(outputId, failure);
-        TerminalEventDispatcher.NotifyObservers(
-            StreamingError,
-            outputId,
-            failure,
-            "scene-graph streaming terminal observer");
+        NotifyStreamingTerminal(outputId, failure);
     }
 
     /// <summary>Logs the fault of a task nobody awaits.</summary>

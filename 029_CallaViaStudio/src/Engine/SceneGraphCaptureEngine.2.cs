@@ -732,6 +732,11 @@ public sealed partial class SceneGraphCaptureEngine : IAsyncDisposable {
             return;
         }
 
+        NotifyStreamingTerminal(outputId, failure);
+    }
+
+    private void NotifyStreamingTerminal(int outputId, Exception failure)
+    {
         _streamingTerminalSink.Notify(outputId, failure);
         TerminalEventDispatcher.NotifyObservers(
             StreamingError,
