@@ -38,8 +38,8 @@ public sealed class ProjectArchiveOperations(
     public Project CreateNew(ProjectStorageContext storageContext)
     {
         ArgumentNullException.ThrowIfNull(storageContext);
-        // A new presentation has its default title and one blank slide, as the editor starts with.
-        var project = new Project { ResourceBasePath = storageContext.ResourceBasePath, Title = "Новая презентация" };
+        // A new presentation has its default title in the UI language and one blank slide, as the editor starts with.
+        var project = new Project { ResourceBasePath = storageContext.ResourceBasePath, Title = Localization.LocalizationManager.Instance.Get("ProjectTabs_NewPresentation") };
         project.CreateNewSlide();
         return project;
     }

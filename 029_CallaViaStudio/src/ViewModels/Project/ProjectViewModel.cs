@@ -433,7 +433,7 @@ public class ProjectViewModel : INotifyPropertyChanged, IActiveDocumentConsumer,
 
     public string PresentationTitle
     {
-        get => Project?.Title ?? "Новая презентация";
+        get => Project?.Title ?? LocalizationManager.Instance.Get("ProjectTabs_NewPresentation");
         set
         {
             if (Project != null && Project.Title != value)
