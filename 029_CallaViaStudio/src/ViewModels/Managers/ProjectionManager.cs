@@ -106,7 +106,7 @@ public sealed class ProjectionManager : BaseViewModel, IActiveDocumentConsumer
     }
 
     public void SetActiveTool(InkTool tool)
-        => ProjectionOverlayState.Instance.SetActiveTool(true, LocalizationManager.Instance.Get("Tool" + tool));
+        => ProjectionOverlayState.Instance.SetActiveTool(true, LocalizationManager.Instance.Get("Tool" + tool.Name()));
 
     /// <summary>Re-reads the screens and rebuilds the monitor rows; projections whose screen is gone close.</summary>
     public void RefreshMonitors() => RefreshMonitors(HostScreens()?.All ?? []);
