@@ -192,7 +192,7 @@ public static partial class ServiceCollectionExtensions
                         .ProjectSyncCloudLinkStore>(),
                     sp.GetRequiredService<CallaVia.Studio.Services.ProjectSync.Integration
                         .ProjectSyncNativeSaveJournal>(),
-                    recovery: sp.GetRequiredService<CallaVia.Studio.Services.ProjectSync
+                    startupRecovery: sp.GetRequiredService<CallaVia.Studio.Services.ProjectSync
                         .Integration.ProjectSyncStartupRecovery>()));
             services.AddSingleton(static sp => new CallaVia.Studio.Services
                 .ProjectSync.Integration.ProjectSyncGraphPreparationWorker(
@@ -348,10 +348,10 @@ public static partial class ServiceCollectionExtensions
                     sp.GetService<CallaVia.Studio.Subtitles.SubtitleOverlayService>(),
                     sp.GetRequiredService<CallaVia.Studio.Services.ProjectSync.Workspace
                         .ProjectLiveOutputActivityGate>(),
-                    recordingVolumeSpaceReader: CallaVia.Studio.Services.Recording.SystemRecordingVolumeSpaceReader.Instance,
+                    volumeSpace: CallaVia.Studio.Services.Recording.SystemRecordingVolumeSpaceReader.Instance,
                     notifications: sp.GetRequiredService<CallaVia.Studio.Services.Notifications.INotificationService>(),
                     takeOrigins: sp.GetRequiredService<CallaVia.Studio.Services.Recording.RecordedTakeOrigins>(),
-                    hostedPublicationIntent: () => localStreaming.Current?.PublishPort);
+                    localStreamingPublishPort: () => localStreaming.Current?.PublishPort);
             });
             return services;
         }
