@@ -219,6 +219,7 @@ public class ElementTypeRegistry
 
         // Media elements
         RegisterHandler(new ImageElementHandler(), ElementType.Image);
+        RegisterHandler(new GifElementHandler(), ElementType.Gif);
         RegisterHandler(new VideoElementHandler(), ElementType.Video);
         RegisterHandler(new AudioElementHandler(), ElementType.Audio);
         RegisterHandler(new ScreenCaptureElementHandler(), ElementType.ScreenCapture);

@@ -23,6 +23,8 @@ public sealed partial class FrameSourceService : IDisposable, IAsyncDisposable, 
 
         switch (element.Type)
         {
+            // An image gets its animated source (an animated file) here as when its path changes.
+            case ElementType.Image:
             case ElementType.AnimatedImage:
                 CreateAnimatedImageSource(element);
                 break;

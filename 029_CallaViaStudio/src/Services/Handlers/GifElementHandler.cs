@@ -90,6 +90,38 @@ public class GifElementHandler : IElementTypeHandler
         }
     }
     
+    // The registry's scene-element side: a GIF element keeps image properties (exported as an image's,
+    // which is how a saved "gif" opens), also read from the resource path and stretch name above; the
+    // image renderer draws it and the frame-source service gives it its animated source.
+    string IElementTypeHandler.TypeName => ElementType;
+
+    Domain.Elements.SceneElement IElementTypeHandler.CreateElement(
+        Dictionary<string, object?> properties, Domain.Rect2D bounds, string? id)
+    {
+        var element = new Domain.Elements.SceneElement(id ?? Guid.NewGuid().ToString(),
+            Domain.Elements.ElementType.Gif, bounds, new Domain.Elements.ImageProperties());
+        ((IElementTypeHandler)this).SetProperties(element, properties);
+        return element;
+    }
+
+    Dictionary<string, object?> IElementTypeHandler.GetProperties(Domain.Elements.SceneElement element)
+        => new CallaVia.Studio.Handlers.ImageElementHandler().GetProperties(element);
+
+    void IElementTypeHandler.SetProperties(Domain.Elements.SceneElement element, Dictionary<string, object?> properties)
+    {
+        new CallaVia.Studio.Handlers.ImageElementHandler().SetProperties(element, properties);
+        var image = element.GetProperties<Domain.Elements.ImageProperties>();
+        if (properties.TryGetValue("resourcePath", out var pathObj) && ExtractStringFromObject(pathObj) is { } path)
+            image.ImagePath = path;
+        if (properties.TryGetValue("stretch", out var stretchObj) && stretchObj is string)
+            image.Stretch = (int)ExtractEnumFromObject(stretchObj, Stretch.Uniform);
+    }
+
+    bool IElementTypeHandler.IsCanvasRendered => true;
+
+    Engine.SceneGraph.IDirectCanvasRenderer IElementTypeHandler.CreateCanvasRenderer(Domain.Elements.SceneElement element)
+        => new Engine.Rendering.ImageCanvasRenderer(element);
+
     private static string? ExtractStringFromObject(object? obj)
     {
         if (obj == null) return null;

@@ -10,7 +10,9 @@ namespace CallaVia.Studio.Services.Handlers;
 /// <summary>
 /// Handler for teleprompter elements.
 /// </summary>
-public class TeleprompterElementHandler : IElementTypeHandler
+// A control-element handler only: no scene element kind holds a teleprompter (the serializers fold a
+// "teleprompter" element into the scene's teleprompter text), so the registry has no place for it.
+public class TeleprompterElementHandler
 {
     /// <summary>
     /// Key written with saved property sets; renaming it breaks matching of stored teleprompter
