@@ -42,6 +42,17 @@ public static class SceneToolRegistry
             InkTool.VectorEraser       => new VectorEraserToolState(canvas),
             InkTool.Silhouette         => new SilhouetteToolState(canvas),
             InkTool.Teleprompter       => new SceneToolRegistry.TeleprompterToolState(canvas),
+            InkTool.Text               => new PlacementToolState(canvas, ElementType.Text),
+            InkTool.Image              => new PlacementToolState(canvas, ElementType.Image),
+            InkTool.Gif                => new PlacementToolState(canvas, ElementType.Gif),
+            InkTool.Video
+                or InkTool.Media       => new PlacementToolState(canvas, ElementType.Video),
+            InkTool.Audio              => new PlacementToolState(canvas, ElementType.Audio),
+            InkTool.Camera             => new PlacementToolState(canvas, ElementType.Camera),
+            InkTool.NdiSource          => new PlacementToolState(canvas, ElementType.NdiSource),
+            InkTool.WebRTC             => new PlacementToolState(canvas, ElementType.WebRtcSource),
+            InkTool.Model3D            => new PlacementToolState(canvas, ElementType.Model3D),
+            InkTool.NativeModel3D      => new PlacementToolState(canvas, ElementType.NativeModel3D),
             InkTool.Bubble             => new PlacementToolState(canvas, ElementType.Bubble),
             InkTool.Emoji
                 or InkTool.EmojiFlyer  => new PlacementToolState(canvas, ElementType.Emoji),
