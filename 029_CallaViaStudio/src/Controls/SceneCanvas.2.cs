@@ -190,6 +190,8 @@ public sealed partial class SceneCanvas : Control
         _undoableOps = undoableOps ?? throw new ArgumentNullException(nameof(undoableOps));
         _transformOverlay.OperationScopes = operationScopes;
         _transformOverlay.SceneAccessor = () => _scene;
+        _selectionOverlay.OperationScopes = operationScopes;
+        _selectionOverlay.SceneAccessor = () => _scene;
     }
 
     internal void WireTextEditing(RichTextEditingCoordinator? coordinator)

@@ -252,6 +252,7 @@ public sealed partial class SceneCanvas : Control
             _currentTool?.OnDeactivated();
             _currentTool = null;
             _transformOverlay.CancelInteraction();
+            _selectionOverlay.EndResize();
             _curveControlOverlay.CancelInteraction();
             _overlays.ReleaseCapture();
 
@@ -301,6 +302,7 @@ public sealed partial class SceneCanvas : Control
             CancelActiveStrokes();
             _currentTool?.OnDeactivated();
             _transformOverlay.CancelInteraction();
+            _selectionOverlay.EndResize();
             _curveControlOverlay.CancelInteraction();
             _overlays.ReleaseCapture();
             _isDragging = false;

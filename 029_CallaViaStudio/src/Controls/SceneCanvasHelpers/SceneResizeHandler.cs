@@ -62,6 +62,28 @@ public sealed class SceneResizeHandler
     }
 
     /// <summary>
+    /// Finds the handle drawn at a corner, given clockwise from the top-left, or at the middle of
+    /// a side, within the hit tolerance; corners win over sides.
+    /// </summary>
+    internal static ResizeHandle HitTestHandle(Point point, Point topLeft, Point topRight, Point bottomRight, Point bottomLeft)
+    {
+        (ResizeHandle Handle, Point At)[] handles =
+        [
+            (ResizeHandle.TopLeft, topLeft), (ResizeHandle.TopRight, topRight),
+            (ResizeHandle.BottomRight, bottomRight), (ResizeHandle.BottomLeft, bottomLeft),
+            (ResizeHandle.Top, (topLeft + topRight) / 2), (ResizeHandle.Right, (topRight + bottomRight) / 2),
+            (ResizeHandle.Bottom, (bottomRight + bottomLeft) / 2), (ResizeHandle.Left, (bottomLeft + topLeft) / 2),
+        ];
+        foreach (var (handle, at) in handles)
+        {
+            if (GetDistance(point, at) <= HandleHitTestTolerance)
+                return handle;
+        }
+
+        return ResizeHandle.None;
+    }
+
+    /// <summary>
     /// Ends the resize operation.
     /// </summary>
     public void EndResize()

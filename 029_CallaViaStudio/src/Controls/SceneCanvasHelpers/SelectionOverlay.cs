@@ -5,6 +5,8 @@ using Avalonia.Input;
 using Avalonia.Media;
 using CallaVia.Studio.Domain;
 using CallaVia.Studio.Domain.Elements;
+using CallaVia.Studio.Domain.Project;
+using CallaVia.Studio.Services;
 
 namespace CallaVia.Studio.Controls.SceneCanvasHelpers;
 
@@ -263,8 +265,80 @@ public sealed class SelectionOverlay : ICanvasOverlay
         return new Point(cx + dx * cos - dy * sin, cy + dx * sin + dy * cos);
     }
 
-    // Return false so the canvas continues processing unhandled events.
-    public bool OnPointerPressed(PointerPressedEventArgs e, Point position) => false;
-    public bool OnPointerMoved(PointerEventArgs e, Point position) => false;
-    public bool OnPointerReleased(PointerReleasedEventArgs e, Point position) => false;
+    /// <summary>
+    /// Set by the canvas: a handle drag runs through this handler, in one scale scope of the
+    /// current scene, and reports each step through Changed.
+    /// </summary>
+    internal SceneResizeHandler? ResizeHandler { get; set; }
+    internal ISceneOperationScopes? OperationScopes { get; set; }
+    internal Func<Scene?>? SceneAccessor { get; set; }
+    internal Action? Changed { get; set; }
+    private ISceneOperationScope? _resizeScope;
+    private int? _resizePointerId;
+
+    // A press off the handles returns false so the canvas continues processing it.
+    public bool OnPointerPressed(PointerPressedEventArgs e, Point position)
+    {
+        if (ResizeHandler is not { } resizer || _selection.Count == 0 || _resizePointerId is not null)
+            return false;
+        var movable = _selection.Selected.Where(static element => !element.IsLocked).ToList();
+        if (movable.Count == 0)
+            return false;
+        Point[] corners;
+        Rect initialBounds;
+        if (_selection.Count == 1)
+        {
+            var element = _selection.Selected[0];
+            var drawn = ElementTransformGeometry.CenteredRotationBounds(
+                EffectiveBoundsResolver?.Invoke(element) ?? element.Bounds,
+                element.Pivot, element.Rotation, pixelScaleX: 1, pixelScaleY: 1);
+            corners = [.. Enumerable.Range(0, 4).Select(i => GetRotatedCorner(drawn, element.Rotation, i))];
+            initialBounds = new Rect(element.Bounds.X, element.Bounds.Y, element.Bounds.Width, element.Bounds.Height);
+        }
+        else
+        {
+            if (SceneSelectionManager.CalculateBoundingBox(_selection.Selected) is not Rect group)
+                return false;
+            initialBounds = group;
+            var box = ComputeEffectiveBoundingBox() ?? group;
+            corners = [box.TopLeft, box.TopRight, box.BottomRight, box.BottomLeft];
+        }
+        var handle = SceneResizeHandler.HitTestHandle(position, corners[0], corners[1], corners[2], corners[3]);
+        if (handle == ResizeHandle.None)
+            return false;
+
+        resizer.BeginResize(handle, initialBounds, movable);
+        _resizePointerId = e.Pointer.Id;
+        if (OperationScopes is { } scopes && SceneAccessor?.Invoke() is { } scene)
+            _resizeScope = scopes.BeginScaleOperation(scene, movable);
+        return true;
+    }
+
+    public bool OnPointerMoved(PointerEventArgs e, Point position)
+    {
+        if (_resizePointerId != e.Pointer.Id || ResizeHandler is not { IsResizing: true } resizer)
+            return false;
+        resizer.PerformResize(position, e.KeyModifiers.HasFlag(KeyModifiers.Shift));
+        Changed?.Invoke();
+        return true;
+    }
+
+    public bool OnPointerReleased(PointerReleasedEventArgs e, Point position)
+    {
+        if (_resizePointerId != e.Pointer.Id || ResizeHandler is not { IsResizing: true } resizer)
+            return false;
+        resizer.PerformResize(position, e.KeyModifiers.HasFlag(KeyModifiers.Shift));
+        EndResize();
+        Changed?.Invoke();
+        return true;
+    }
+
+    /// <summary>Ends a handle drag; the scope commits what the drag applied as one step.</summary>
+    internal void EndResize()
+    {
+        ResizeHandler?.EndResize();
+        _resizePointerId = null;
+        _resizeScope?.Dispose();
+        _resizeScope = null;
+    }
 }
