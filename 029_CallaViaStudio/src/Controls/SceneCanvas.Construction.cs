@@ -63,7 +63,11 @@ public sealed partial class SceneCanvas
             (_, _) => InvalidateVisual(),
             CaptureRadialControlSnapshot);
         _elementControlsOverlay = new ElementControlsOverlay(this);
-        _selectionOverlay = new SelectionOverlay(_selection);
+        _selectionOverlay = new SelectionOverlay(_selection)
+        {
+            ResizeHandler = _resizeHandler,
+            Changed = () => { MarkMutationOccurred(); InvalidateVisual(); },
+        };
         _transformOverlay = new TransformOverlay();
         _curveControlOverlay = new CurveControlOverlay(_selection, () => RenderingScene()!, () => RenderingOperationScopes()!, InvalidateVisual);
         ICanvasOverlay[] overlays =
@@ -74,6 +78,7 @@ public sealed partial class SceneCanvas
         foreach (var overlay in overlays) _overlays.Add(overlay);
 
         PointerCaptureLost += OnCanvasPointerCaptureLost;
+        KeyUp += OnKeyUp;
         Focusable = true;
         ClipToBounds = true;
         DrawingSettings = new DrawingSettings();
