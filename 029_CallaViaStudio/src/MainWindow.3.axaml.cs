@@ -8,6 +8,7 @@ using Avalonia;
 using Material.Icons;
 using Avalonia.Controls;
 using Avalonia.Input;
+using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
 using Avalonia.Reactive;
 using Avalonia.Threading;
@@ -353,6 +354,10 @@ public partial class MainWindow
                 canvas.ActiveBrowserChanged += (_, _) => UpdateBrowserNav(canvas);
                 RecordingViewbox.SizeChanged += (_, _) => UpdateBrowserNav(canvas);
                 UpdateBrowserNav(canvas);
+                // The canvas menu's copy, cut and paste run through the element clipboard.
+                canvas.CopyRequested += (_, _) => _ = TransferCanvasElementsAsync(canvas, cut: false, paste: false);
+                canvas.CutRequested += (_, _) => _ = TransferCanvasElementsAsync(canvas, cut: true, paste: false);
+                canvas.PasteRequested += (_, _) => _ = TransferCanvasElementsAsync(canvas, cut: false, paste: true);
             }
 
             WireTouchCalibration();
@@ -380,6 +385,38 @@ public partial class MainWindow
         }
 
         RequestStudioModeTransition(StudioModeLifecycleCommand.Toggle);
+    }
+
+    /// <summary>
+    /// Copies or cuts the canvas selection to the clipboard, or pastes the clipboard into the
+    /// canvas scene and selects what was pasted; failures are reported, never thrown.
+    /// </summary>
+    private async Task TransferCanvasElementsAsync(SceneCanvas canvas, bool cut, bool paste)
+    {
+        var session = App.Services?.GetService<ElementClipboardSession>();
+        if (session is null || viewModel.Project.ActiveDocument is not { } document
+            || canvas.Scene is not { } scene || Clipboard is not { } clipboard)
+            return;
+        try
+        {
+            var selected = canvas._selection.Selected.ToArray();
+            if (paste)
+            {
+                var result = await session.PasteAsync(document.Project, document.StorageContext, scene,
+                    viewModel.Project.UndoableOps, () => clipboard.TryGetTextAsync());
+                if (result is { Elements.Count: > 0 })
+                    viewModel.Selection.SelectedElements = result.Elements.ToArray();
+            }
+            else if (cut)
+                await session.CutAsync(document.Project, document.StorageContext, scene, selected,
+                    viewModel.Project.UndoableOps, clipboard.SetTextAsync);
+            else
+                await session.CopyAsync(document.Project, document.StorageContext, scene, selected, clipboard.SetTextAsync);
+        }
+        catch (Exception ex)
+        {
+            App.Services?.GetService<INotificationService>()?.ShowError("Буфер обмена", ex.Message);
+        }
     }
 
     private async Task NotifyMissingAccountSessionAsync()

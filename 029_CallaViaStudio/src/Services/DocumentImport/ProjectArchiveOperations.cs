@@ -29,10 +29,11 @@ public sealed class ProjectArchiveOperations(
         var folder = _tempFolders.GetTempFolderPath(id);
         Directory.CreateDirectory(folder);
         var resources = new ResourceManager(new FileSystemResourceStorage(folder), new InMemoryResourceRepository());
-        // The folder belongs to this context alone: it is removed when the context releases it.
+        // The folder belongs to this context alone: it is removed when the context releases it,
+        // off the caller's context, so a release on the UI thread does not wait on itself.
         return new ProjectStorageContext(sessionId, id, folder, resources,
             new AutoSaveManager(_tempFolders, CreateSerializer()),
-            () => _tempFolders.CleanupTempFolderAsync(id).GetAwaiter().GetResult());
+            () => Task.Run(() => _tempFolders.CleanupTempFolderAsync(id)).GetAwaiter().GetResult());
     }
 
     public Project CreateNew(ProjectStorageContext storageContext)
