@@ -37,9 +37,10 @@ public sealed partial class FrameSourceService : IDisposable, IAsyncDisposable, 
                 break;
             case ElementType.BrowserVideo:
             case ElementType.BrowserAudio:
+            case ElementType.Model3D:
                 CreateBrowserSource(element);
                 break;
-            case ElementType.Model3D:
+            case ElementType.NativeModel3D:
                 CreateNativeModel3DSource(element);
                 break;
             case ElementType.Camera:
