@@ -1,6 +1,10 @@
 using Avalonia;
 using Avalonia.Headless;
+using Avalonia.Controls;
 using Avalonia.Input;
+using Avalonia.Input.Raw;
+using Avalonia.Interactivity;
+using Avalonia.Platform.Storage;
 using Avalonia.LogicalTree;
 using Avalonia.Threading;
 using CallaVia.Studio.Controls;
@@ -56,12 +60,138 @@ public class CanvasEditingTests
         Assert.Equal(new Rect2D(200, 200, 400, 120), text.Bounds);
     });
 
-    private static Task OnCanvas(Action<MainWindow, MainViewModel, SceneCanvas> edit) => ProgramWindow.RunAsync((window, viewModel) =>
+    [AvaloniaFact]
+    public Task EachRailPlacementToolPlacesItsElement() => OnCanvas((window, viewModel, canvas) =>
+    {
+        (InkTool Tool, ElementType Type)[] tools =
+        [
+            (InkTool.Text, ElementType.Text), (InkTool.Image, ElementType.Image), (InkTool.Media, ElementType.Video),
+            (InkTool.Camera, ElementType.Camera), (InkTool.NdiSource, ElementType.NdiSource),
+            (InkTool.WebRtc, ElementType.WebRtcSource), (InkTool.Model3D, ElementType.Model3D),
+        ];
+        foreach (var (tool, type) in tools)
+        {
+            viewModel.SetToolCommand.Execute(tool);
+            Dispatcher.UIThread.RunJobs();
+            Drag(window, canvas, new Point(100, 100), new Point(500, 400));
+            var placed = canvas.Scene!.Elements.Last();
+            Assert.Equal((type, new Rect2D(100, 100, 400, 300)), (placed.Type, placed.Bounds));
+        }
+    });
+
+    [AvaloniaFact]
+    public Task DraggingACornerHandleResizesAsOneUndoStep() => OnCanvas((window, viewModel, canvas) =>
+    {
+        var history = viewModel.Project.UndoRedoManager;
+        var image = AddSelectedImage(window, viewModel, canvas);
+        var undoSteps = history.UndoCount;
+
+        Drag(window, canvas, new Point(600, 400), new Point(700, 500));
+
+        var b = image.Bounds;
+        Assert.Equal([200d, 200d, 500d, 300d], new[] { b.X, b.Y, b.Width, b.Height }.Select(v => Math.Round(v, 6)));
+        Assert.Equal(undoSteps + 1, history.UndoCount);
+        history.Undo();
+        Assert.Equal(new Rect2D(200, 200, 400, 200), image.Bounds);
+    });
+
+    [AvaloniaFact]
+    public Task CanvasKeysDuplicateSelectAllAndDelete() => OnCanvas((window, viewModel, canvas) =>
+    {
+        AddSelectedImage(window, viewModel, canvas);
+        void Press(PhysicalKey key, RawInputModifiers modifiers)
+        {
+            window.KeyPressQwerty(key, modifiers);
+            window.KeyReleaseQwerty(key, modifiers);
+            Dispatcher.UIThread.RunJobs();
+        }
+
+        Press(PhysicalKey.D, RawInputModifiers.Control);
+        Assert.Equal(2, canvas.Scene!.Elements.Count);
+        Press(PhysicalKey.A, RawInputModifiers.Control);
+        Assert.Equal(2, canvas._selection.Count);
+        Press(PhysicalKey.Delete, RawInputModifiers.None);
+        Assert.Empty(canvas.Scene.Elements);
+    });
+
+    [AvaloniaFact]
+    public Task CanvasMenuCopiesPastesAndCuts() => OnCanvas(async (window, viewModel, canvas) =>
+    {
+        var image = AddSelectedImage(window, viewModel, canvas);
+        var scene = canvas.Scene!;
+
+        ChooseFromCanvasMenu(window, canvas, "Копировать");
+        await ProgramWindow.PumpUntil(() => false, TimeSpan.FromMilliseconds(300));
+        ChooseFromCanvasMenu(window, canvas, "Вставить");
+        await ProgramWindow.PumpUntil(() => scene.Elements.Count == 2);
+        var pasted = scene.Elements.Last();
+        Assert.Equal(ElementType.Image, pasted.Type);
+        Assert.NotSame(image, pasted);
+        Assert.Same(pasted, Assert.Single(viewModel.Selection.SelectedElements));
+
+        ChooseFromCanvasMenu(window, canvas, "Вырезать");
+        await ProgramWindow.PumpUntil(() => scene.Elements.Count == 1);
+        Assert.Same(image, Assert.Single(scene.Elements));
+    });
+
+    [AvaloniaFact]
+    public Task DroppingAnObjFileAddsA3DModelElement() => OnCanvas(async (window, viewModel, canvas) =>
+    {
+        var path = Path.Combine(Path.GetTempPath(), $"callavia-drop-{Guid.NewGuid():N}.obj");
+        await File.WriteAllTextAsync(path, "v 0 0 0\nv 1 0 0\nv 0 1 0\nf 1 2 3\n");
+        try
+        {
+            var file = await window.StorageProvider.TryGetFileFromPathAsync(path);
+            using var data = new DataTransfer();
+            data.Add(DataTransferItem.CreateFile(file!));
+            var at = canvas.TranslatePoint(new Point(960, 540), window)!.Value;
+            foreach (var step in new[] { RawDragEventType.DragEnter, RawDragEventType.DragOver, RawDragEventType.Drop })
+                window.DragDrop(at, step, data, DragDropEffects.Copy, RawInputModifiers.None);
+            await ProgramWindow.PumpUntil(() => canvas.Scene!.Elements.Count > 0);
+
+            var model = Assert.Single(canvas.Scene!.Elements);
+            Assert.Equal((ElementType.Model3D, path), (model.Type, model.GetProperties<Model3DProperties>().SourcePath));
+            Assert.Equal(1, viewModel.Project.UndoRedoManager.UndoCount);
+        }
+        finally
+        {
+            File.Delete(path);
+        }
+    });
+
+    // Adds an image at 200,200 (400x200) and selects it with a click, which also focuses the canvas.
+    private static SceneElement AddSelectedImage(MainWindow window, MainViewModel viewModel, SceneCanvas canvas)
+    {
+        var image = ElementTypeRegistry.Instance.CreateNewElement(ElementType.Image, new Rect2D(200, 200, 400, 200))!;
+        viewModel.Project.UndoableOps.AddElement(canvas.Scene!, image);
+        viewModel.SetToolCommand.Execute(InkTool.Selection);
+        Dispatcher.UIThread.RunJobs();
+        Drag(window, canvas, new Point(400, 300), new Point(400, 300));
+        Assert.Equal([image], viewModel.Selection.SelectedElements);
+        return image;
+    }
+
+    // Opens the canvas menu with a right click on the selection and clicks the item of that header.
+    private static void ChooseFromCanvasMenu(MainWindow window, SceneCanvas canvas, string header)
+    {
+        var at = canvas.TranslatePoint(new Point(400, 300), window)!.Value;
+        window.MouseDown(at, MouseButton.Right);
+        window.MouseUp(at, MouseButton.Right);
+        Dispatcher.UIThread.RunJobs();
+        var item = canvas.ContextMenu!.Items.OfType<MenuItem>().Single(i => Equals(i.Header, header));
+        item.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        canvas.ContextMenu.Close();
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    private static Task OnCanvas(Action<MainWindow, MainViewModel, SceneCanvas> edit)
+        => OnCanvas((window, viewModel, canvas) => { edit(window, viewModel, canvas); return Task.CompletedTask; });
+
+    private static Task OnCanvas(Func<MainWindow, MainViewModel, SceneCanvas, Task> edit) => ProgramWindow.RunAsync((window, viewModel) =>
     {
         var canvas = window.GetLogicalDescendants().OfType<SceneNavigator>().Single().GetCurrentSceneCanvas();
         Assert.NotNull(canvas);
-        edit(window, viewModel, canvas);
-        return Task.CompletedTask;
+        return edit(window, viewModel, canvas);
     });
 
     // Presses, moves in steps and releases the left button at canvas coordinates.
