@@ -74,11 +74,13 @@ internal sealed class PlacementToolState(
             _element.Bounds = new Rect2D(_startPoint.X, _startPoint.Y, 200, 200);
 
         Canvas.AddElement(_element);
-        Canvas._selection.Set([_element]);
+        var placed = _element;
         _element = null;
         _activePointerId = null;
         Canvas.SetPlacementPreview(null);
+        // Switching tools clears the selection, so the placed element is selected after the switch.
         Canvas.SetTool(InkTool.Select);
+        Canvas._selection.Set([placed]);
     }
 
     private void UpdatePlacementBounds(Point position, KeyModifiers modifiers)

@@ -76,6 +76,7 @@ public class CanvasEditingTests
             Drag(window, canvas, new Point(100, 100), new Point(500, 400));
             var placed = canvas.Scene!.Elements.Last();
             Assert.Equal((type, new Rect2D(100, 100, 400, 300)), (placed.Type, placed.Bounds));
+            Assert.Same(placed, Assert.Single(viewModel.Selection.SelectedElements));
         }
     });
 
