@@ -104,8 +104,8 @@ namespace CallaVia.Studio.Controls.Animation {
 			};
 			Grid.SetColumn(elementIcon, 2);
 			elementIcon.Bind(IsVisibleProperty, new Binding("IsElement"));
-			elementIcon.Bind(MaterialIcon.KindProperty, new Binding("Element.ElementType") { Converter = ElementTypeToIconConverter.Instance });
-			elementIcon.Bind(MaterialIcon.ForegroundProperty, new Binding("Element.ElementType") { Converter = ElementTypeToColorConverter.Instance });
+			elementIcon.Bind(MaterialIcon.KindProperty, new Binding("Element.Type") { Converter = ElementTypeToIconConverter.Instance });
+			elementIcon.Bind(MaterialIcon.ForegroundProperty, new Binding("Element.Type") { Converter = ElementTypeToColorConverter.Instance });
 			grid.Children.Add(elementIcon);
 
 			var phasePanel = new StackPanel {

@@ -246,7 +246,7 @@ public partial class SlidesPanel
             Icon = new MaterialIcon { Kind = MaterialIconKind.ContentPaste },
         };
         pasteItem[!MenuItem.HeaderProperty] = new DynamicResourceExtension("SlideMenuPaste");
-        pasteItem[!MenuItem.CommandProperty] = new Binding("Project.PasteSceneCommand");
+        pasteItem[!MenuItem.CommandProperty] = new Binding("Project.PasteSlideCommand");
         contextMenu.Items.Add(pasteItem);
 
         contextMenu.Items.Add(new Separator());

@@ -83,17 +83,24 @@ public partial class SlidesPanel
             return;
         var sceneId = scene.Metadata.Id;
         var selection = document.SlideSelection;
+        int target;
         if (e.KeyModifiers.HasFlag(KeyModifiers.Shift))
-            selection.SelectRange(sceneId);
+            target = selection.SelectRange(sceneId);
         else if (e.KeyModifiers.HasFlag(KeyModifiers.Control))
-            selection.Toggle(sceneId);
+            target = selection.Toggle(sceneId);
         else if (selection.IsSelected(sceneId) && selection.SelectedSceneIds.Count > 1)
         {
-            selection.ActivateWithinSelection(sceneId);
+            target = selection.ActivateWithinSelection(sceneId);
             _collapseSelectionOnRelease = true;
         }
         else
-            selection.SelectSingle(sceneId);
+            target = selection.SelectSingle(sceneId);
+        // The gesture's slide opens; with no navigation the pending gesture is dropped.
+        if (target != document.Project.CurrentSceneIndex && CurrentProjectViewModel?.GoToSlideCommand is { } goToSlide
+            && goToSlide.CanExecute(target))
+            goToSlide.Execute(target);
+        else
+            selection.CompleteSelectionWithoutNavigation();
         SyncListSelection();
         e.Handled = true;
         if (!selection.IsSelected(sceneId) || !TryResolveDragSource(document, document.SessionId, sceneId, out var index))

@@ -133,7 +133,7 @@ public partial class SlidesPanel : ServiceUserControl
     /// <summary>パネルの DataContext 上でスライド操作コマンドを公開するプロパティへのパス。</summary>
     private const string SlideCommandsPath = "DataContext.Project";
     /// <summary>スピーカーガイド表示設定へのパス。</summary>
-    private const string ShowSpeakerGuidePath = "DataContext.SlideSettings.ShowSpeakerGuide";
+    private const string ShowSpeakerGuidePath = "DataContext.SpeakerGuide.IsVisible";
     /// <summary>カード項目の要素数表示へのパス。</summary>
     private const string ElementCountPath = "Elements.Length";
     /// <summary>カード項目のタイトル表示へのパス。</summary>

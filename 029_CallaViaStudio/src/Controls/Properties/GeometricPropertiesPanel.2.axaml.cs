@@ -286,7 +286,7 @@ public partial class GeometricPropertiesPanel : UserControl
         sizeBox.Bind(NumericUpDown.ValueProperty, new ReflectionBinding("CalloutFontSize") { Mode = BindingMode.TwoWay });
         callout.Children.Add(Field(CaptionRow(Caption("FontSize"), ValueLabel("CalloutFontSize", "{0:F0}")), sizeBox));
 
-        callout.Children.Add(Toggle("Bold", "CalloutBold"));
+        callout.Children.Add(Toggle("Bold", "CalloutIsBold"));
 
         // Weight moves in whole hundreds from 100 to 900, so only the nine standard weights can be
         // chosen.

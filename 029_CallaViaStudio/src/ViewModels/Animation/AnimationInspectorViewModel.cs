@@ -499,11 +499,6 @@ public sealed partial class AnimationInspectorViewModel : INotifyPropertyChanged
                     playbackMode: AnimationPlaybackMode.Effect)
                 {
                     Interaction = source,
-                    // Акцент по умолчанию восстанавливает исходное состояние;
-                    // вход и выход используют стандартные параметры.
-                    Timing = preset.Kind == AnimationPresetKind.Emphasis
-                        ? new(1, false, AnimationFillMode.Restore)
-                        : AnimationTimingOptions.Default,
                 };
                 created.Add(_entryService.AddEntry(scene, entry));
             }

@@ -1,0 +1,130 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
+using Avalonia.Markup.Xaml.Styling;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using CallaVia.Studio.Controls.Animation;
+using CallaVia.Studio.Controls.Layout;
+using CallaVia.Studio.Controls.Properties;
+using CallaVia.Studio.Domain;
+using CallaVia.Studio.Domain.Elements;
+using CallaVia.Studio.Services;
+using CallaVia.Studio.ViewModels;
+using CallaVia.Studio.ViewModels.Layers;
+using Xunit;
+
+namespace CallaVia.Studio.Tests.App;
+
+/// <summary>The slides list, the layers list, the Properties tab and the animation menu on the main window.</summary>
+[Collection(AppProfileCollection.Name)]
+public class SidebarAndInspectorTests
+{
+    [AvaloniaFact]
+    public Task ClickingASlideCardOpensThatSlide() => ProgramWindow.RunAsync(async (window, viewModel) =>
+    {
+        viewModel.Project.CreateSlideCommand.Execute(null);
+        viewModel.Project.CreateSlideCommand.Execute(null);
+        await ProgramWindow.PumpUntil(() => viewModel.Project.Scenes.Count == 3 && viewModel.Project.CurrentSceneIndex == 2);
+        var list = window.GetLogicalDescendants().OfType<SlidesPanel>().Single().FindControl<ListBox>("SlidesList")!;
+
+        Click(window, list.ContainerFromIndex(0)!, MouseButton.Left);
+        await ProgramWindow.PumpUntil(() => viewModel.Project.CurrentSceneIndex == 0);
+
+        Assert.Equal(0, viewModel.Project.CurrentSceneIndex);
+    });
+
+    [AvaloniaFact]
+    public Task ALayerRowSelectsDragsToReorderAndOpensItsMenu() => ProgramWindow.RunAsync(async (window, viewModel) =>
+    {
+        AddElement(viewModel, ElementType.Shape);
+        AddElement(viewModel, ElementType.Text);
+        // The program's theme (App.axaml), whose row shades make the rows pressable across their width.
+        window.Resources.MergedDictionaries.Add(new ResourceInclude(new Uri("avares://BrireVia/")) { Source = new Uri("avares://BrireVia/Themes/Theme.axaml") });
+        window.GetLogicalDescendants().OfType<WorkspaceSidebar>().Single().ActiveTabIndex = WorkspaceSidebar.ElementsTabIndex;
+        var panel = window.GetLogicalDescendants().OfType<ElementsLayersPanel>().Single();
+        await ProgramWindow.PumpUntil(() => panel.IsEffectivelyVisible && Row(panel, 1) is not null);
+        var rows = ((ElementsPanelViewModel)panel.DataContext!).DisplayRows;
+
+        // A press selects the row; moving on drags it above the top row.
+        var dragged = rows[1].Element;
+        var from = Center(window, Row(panel, 1)!);
+        var to = Center(window, Row(panel, 0)!) - new Vector(0, 10);
+        window.MouseDown(from, MouseButton.Left);
+        Dispatcher.UIThread.RunJobs();
+        Assert.Same(dragged, Assert.Single(viewModel.Selection.SelectedElements));
+        window.MouseMove(from - new Vector(0, 10), RawInputModifiers.LeftMouseButton);
+        window.MouseMove(to, RawInputModifiers.LeftMouseButton);
+        window.MouseUp(to, MouseButton.Left);
+        Dispatcher.UIThread.RunJobs();
+        Assert.Same(dragged, rows[0].Element);
+
+        await ProgramWindow.PumpUntil(() => false, TimeSpan.FromMilliseconds(200));
+        ContextMenu? opened = null;
+        using (MenuBase.OpenedEvent.AddClassHandler<ContextMenu>((menu, _) => opened = menu))
+        {
+            Click(window, Row(panel, 0)!, MouseButton.Right);
+            await ProgramWindow.PumpUntil(() => opened is not null, TimeSpan.FromSeconds(2));
+        }
+        Assert.True(opened?.IsOpen);
+    });
+
+    [AvaloniaFact]
+    public Task SelectingShapeThenTextThenShapeShowsEachPropertiesPanel() => ProgramWindow.RunAsync(async (window, viewModel) =>
+    {
+        var shape = AddElement(viewModel, ElementType.Shape);
+        var text = AddElement(viewModel, ElementType.Text);
+        var properties = window.GetLogicalDescendants().OfType<ElementPropertiesPanel>().Single();
+
+        foreach (var (element, panelType) in new[] { (shape, typeof(GeometricPropertiesPanel)), (text, typeof(TextPropertiesPanel)), (shape, typeof(GeometricPropertiesPanel)) })
+        {
+            viewModel.Selection.SelectedElements = [element];
+            await ProgramWindow.PumpUntil(() => properties.GetVisualDescendants().Any(c => c.GetType() == panelType));
+            Assert.Contains(properties.GetVisualDescendants(), c => c.GetType() == panelType && c.IsEffectivelyVisible);
+        }
+    });
+
+    [AvaloniaFact]
+    public Task ChoosingThePulseEmphasisAddsItToTheTimeline() => ProgramWindow.RunAsync(async (window, viewModel) =>
+    {
+        var shape = AddElement(viewModel, ElementType.Shape);
+        viewModel.Selection.SelectedElements = [shape];
+        Dispatcher.UIThread.RunJobs();
+
+        var emphasis = AnimationInspectorPanel.BuildAddMenuItems(viewModel.AnimationInspectorVm)[1];
+        var pulse = emphasis.Items.OfType<MenuItem>().Single(item => Equals(item.Header, "Пульсация") || Equals(item.Header, "Pulse"));
+        pulse.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        await ProgramWindow.PumpUntil(() => viewModel.AnimationTimelineVm.Rows.Any(row => row.IsEntryRow));
+
+        var entry = Assert.Single(viewModel.Project.CurrentScene!.AnimationStore.Entries);
+        Assert.Equal("pulse.emphasis", entry.PresetId);
+        Assert.Contains(viewModel.AnimationTimelineVm.Rows, row => ReferenceEquals(row.Entry, entry) && row.IsEmphasisPhase);
+    });
+
+    private static SceneElement AddElement(MainViewModel viewModel, ElementType type)
+    {
+        var element = ElementTypeRegistry.Instance.CreateNewElement(type, new Rect2D(100, 100, 300, 150))!;
+        viewModel.Project.UndoableOps.AddElement(viewModel.Project.CurrentScene!, element);
+        Dispatcher.UIThread.RunJobs();
+        return element;
+    }
+
+    private static Control? Row(ElementsLayersPanel panel, int index) =>
+        (panel.FindControl<ItemsControl>("LayersList")!.ContainerFromIndex(index) as Control)?
+            .GetVisualDescendants().OfType<Border>().FirstOrDefault(b => b.Classes.Contains("layer-row"));
+
+    private static Point Center(Window window, Visual target) =>
+        target.TranslatePoint(new Point(target.Bounds.Width / 3, target.Bounds.Height / 2), window)!.Value;
+
+    private static void Click(Window window, Visual target, MouseButton button)
+    {
+        var at = Center(window, target);
+        window.MouseDown(at, button);
+        window.MouseUp(at, button);
+        Dispatcher.UIThread.RunJobs();
+    }
+}
