@@ -83,7 +83,7 @@ public class SidebarAndInspectorTests
         foreach (var (element, panelType) in new[] { (shape, typeof(GeometricPropertiesPanel)), (text, typeof(TextPropertiesPanel)), (shape, typeof(GeometricPropertiesPanel)) })
         {
             viewModel.Selection.SelectedElements = [element];
-            await ProgramWindow.PumpUntil(() => properties.GetVisualDescendants().Any(c => c.GetType() == panelType));
+            await ProgramWindow.PumpUntil(() => false, TimeSpan.FromMilliseconds(300));
             Assert.Contains(properties.GetVisualDescendants(), c => c.GetType() == panelType && c.IsEffectivelyVisible);
         }
     });

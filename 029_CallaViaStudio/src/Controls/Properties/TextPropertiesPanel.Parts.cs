@@ -17,9 +17,12 @@ public partial class TextPropertiesPanel
     /// <summary>The panel's tree is built in code and registered in its name scope.</summary>
     private void InitializeComponent() => Populate(null!, this);
 
-    /// <summary>Each font in the picker is shown in its own face.</summary>
-    private static Control CreateFontFamilyItem(string family, INameScope scope) =>
-        new TextBlock { Text = family, FontFamily = new FontFamily(family) };
+    /// <summary>
+    /// Each font in the picker is shown in its own face. The selection box shows no family, and is
+    /// built with none, when the selection mixes families or the panel has no text properties.
+    /// </summary>
+    private static Control CreateFontFamilyItem(string? family, INameScope scope) =>
+        string.IsNullOrWhiteSpace(family) ? new TextBlock() : new TextBlock { Text = family, FontFamily = new FontFamily(family) };
 
     /// <summary>A run without its own family uses the text's family.</summary>
     private string GetRunFontFamily(TextRun run) => run.FontFamily ?? Props?.FontFamily ?? string.Empty;
