@@ -351,6 +351,7 @@ public partial class MainWindow
             if (canvas != null)
             {
                 canvas.ActiveBrowserChanged += (_, _) => UpdateBrowserNav(canvas);
+                canvas.ActiveMediaChanged += (_, _) => viewModel.Workspace.MediaSelection = canvas.ActiveMediaElement;
                 RecordingViewbox.SizeChanged += (_, _) => UpdateBrowserNav(canvas);
                 UpdateBrowserNav(canvas);
             }

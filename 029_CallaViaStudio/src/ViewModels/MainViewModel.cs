@@ -172,6 +172,15 @@ public sealed class MainViewModel : BaseViewModel
 
     public bool HasOpenPresentation => Workspace.ActiveDocument is not null;
 
+    /// <summary>The tool options edit the open presentation, so they are disabled while none is open.</summary>
+    public bool IsEditingEnabled => HasOpenPresentation;
+
+    /// <summary>The slide list shows the open presentation's slides.</summary>
+    public bool IsSlidesPanelVisible => HasOpenPresentation;
+
+    /// <summary>The tool options show the media selection's controls while there is one.</summary>
+    public bool IsMediaSelectionVisible => Workspace.MediaSelection is not null;
+
     public PeripheralManager Peripherals { get; }
 
     public TeleprompterManager Teleprompter { get; }
@@ -439,8 +448,12 @@ public sealed class MainViewModel : BaseViewModel
     /// </summary>
     private void OnWorkspacePropertyChanged(object? sender, PropertyChangedEventArgs e)
     {
+        if (e.PropertyName == nameof(PresentationWorkspace.MediaSelection))
+            OnPropertyChanged(nameof(IsMediaSelectionVisible));
         if (e.PropertyName != nameof(PresentationWorkspace.ActiveDocument)) return;
         OnPropertyChanged(nameof(HasOpenPresentation));
+        OnPropertyChanged(nameof(IsEditingEnabled));
+        OnPropertyChanged(nameof(IsSlidesPanelVisible));
         (SetToolCommand as Command<InkTool>)?.RaiseCanExecuteChanged();
         if (!ShouldPersistWorkspaceSession(Workspace))
             return;

@@ -27,6 +27,7 @@ public sealed class PresentationWorkspace : BaseViewModel, IAsyncDisposable
     private readonly Func<string, bool>? _externalBusInUse;
     private readonly SemaphoreSlim _gate = new(1, 1);
     private PresentationDocumentSession? _activeDocument;
+    private CallaVia.Studio.Domain.Elements.SceneElement? _mediaSelection;
     private Func<Task<IDisposable?>>? _closeScope;
     private Func<Task<IDisposable>>? _detachScope;
     private long _revision;
@@ -58,6 +59,13 @@ public sealed class PresentationWorkspace : BaseViewModel, IAsyncDisposable
     {
         get => _activeDocument;
         private set => SetProperty(ref _activeDocument, value);
+    }
+
+    /// <summary>The media element the canvas has given play controls to, or null.</summary>
+    public CallaVia.Studio.Domain.Elements.SceneElement? MediaSelection
+    {
+        get => _mediaSelection;
+        set => SetProperty(ref _mediaSelection, value);
     }
 
     public long WorkspaceRevision => Interlocked.Read(ref _revision);

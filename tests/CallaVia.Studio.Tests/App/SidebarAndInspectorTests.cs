@@ -12,6 +12,7 @@ using CallaVia.Studio.Controls.Animation;
 using CallaVia.Studio.Controls.Layout;
 using CallaVia.Studio.Controls.Properties;
 using CallaVia.Studio.Domain;
+using CallaVia.Studio.Domain.Draw;
 using CallaVia.Studio.Domain.Elements;
 using CallaVia.Studio.Services;
 using CallaVia.Studio.ViewModels;
@@ -103,6 +104,20 @@ public class SidebarAndInspectorTests
         var entry = Assert.Single(viewModel.Project.CurrentScene!.AnimationStore.Entries);
         Assert.Equal("pulse.emphasis", entry.PresetId);
         Assert.Contains(viewModel.AnimationTimelineVm.Rows, row => ReferenceEquals(row.Entry, entry) && row.IsEmphasisPhase);
+    });
+
+    [AvaloniaFact]
+    public Task TeleprompterPlaybackIsEnabledOnlyOnceThePresentationHasAScript() => ProgramWindow.RunAsync(async (window, viewModel) =>
+    {
+        viewModel.SetToolCommand.Execute(InkTool.Teleprompter);
+        var options = window.GetLogicalDescendants().OfType<ToolOptionsBar>().Single().FindControl<StackPanel>("TeleprompterOptions")!;
+        await ProgramWindow.PumpUntil(() => options.IsEffectivelyVisible);
+        var play = options.Children.OfType<Button>().First();
+        Assert.False(play.IsEffectivelyEnabled);
+
+        viewModel.Teleprompter.GlobalTeleprompter.Text = "Добрый день";
+        Dispatcher.UIThread.RunJobs();
+        Assert.True(play.IsEffectivelyEnabled);
     });
 
     private static SceneElement AddElement(MainViewModel viewModel, ElementType type)

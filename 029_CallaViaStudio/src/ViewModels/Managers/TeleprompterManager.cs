@@ -15,6 +15,7 @@ public sealed class TeleprompterManager : BaseViewModel, IDisposable
       GlobalTeleprompter = globalTeleprompter ?? throw new ArgumentNullException(nameof(globalTeleprompter));
       this.playback = playback ?? throw new ArgumentNullException(nameof(playback));
       this.playback.ViewerAvailabilityChanged += OnViewerAvailabilityChanged;
+      GlobalTeleprompter.PropertyChanged += OnGlobalTeleprompterChanged;
    }
 
    public GlobalTeleprompterViewModel GlobalTeleprompter { get; }
@@ -22,6 +23,9 @@ public sealed class TeleprompterManager : BaseViewModel, IDisposable
    /// Reports false after disposal even if viewers remain, so bound controls disable.
    /// </summary>
    public bool HasActiveViewer => !disposed && playback.HasViewers;
+
+   /// <summary>True while the open presentation has teleprompter text to play or rewind.</summary>
+   public bool HasScript => !disposed && GlobalTeleprompter.Text.Length > 0;
 
    public bool TogglePlayback()
    {
@@ -36,6 +40,12 @@ public sealed class TeleprompterManager : BaseViewModel, IDisposable
 
    private void OnViewerAvailabilityChanged() => OnPropertyChanged(nameof(HasActiveViewer));
 
+   private void OnGlobalTeleprompterChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+   {
+      if (e.PropertyName == nameof(GlobalTeleprompterViewModel.Text))
+         OnPropertyChanged(nameof(HasScript));
+   }
+
    public void Dispose()
    {
       if (disposed)
@@ -43,7 +53,9 @@ public sealed class TeleprompterManager : BaseViewModel, IDisposable
 
       disposed = true;
       playback.ViewerAvailabilityChanged -= OnViewerAvailabilityChanged;
+      GlobalTeleprompter.PropertyChanged -= OnGlobalTeleprompterChanged;
       // Notifies once more so bindings see the value go false.
       OnPropertyChanged(nameof(HasActiveViewer));
+      OnPropertyChanged(nameof(HasScript));
    }
 }
