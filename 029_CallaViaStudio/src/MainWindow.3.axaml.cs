@@ -352,6 +352,7 @@ public partial class MainWindow
             if (canvas != null)
             {
                 canvas.ActiveBrowserChanged += (_, _) => UpdateBrowserNav(canvas);
+                canvas.ActiveMediaChanged += (_, _) => viewModel.Workspace.MediaSelection = canvas.ActiveMediaElement;
                 RecordingViewbox.SizeChanged += (_, _) => UpdateBrowserNav(canvas);
                 UpdateBrowserNav(canvas);
                 // The canvas menu's copy, cut and paste run through the element clipboard.
