@@ -10,6 +10,10 @@ public partial class RecordSettingsPanel : UserControl
     public RecordSettingsPanel()
     {
         InitializeComponent();
+        ContainerFormatInput.ItemTemplate = ContainerFormatTemplate;
+        QualityPresetInput.ItemTemplate = QualityPresetTemplate;
+        EncoderInput.ItemTemplate = EncoderTemplate;
+        AudioTracksList.ItemTemplate = AudioTrackTemplate;
     }
 
     private void ResolutionInput_LostFocus(object? sender, RoutedEventArgs e)
