@@ -140,7 +140,7 @@ public sealed class AppSettings : INotifyPropertyChanged
 
     // Streaming and outputs
     public StreamingSettings Streaming { get; set => Set(ref field, value ?? new()); } = new();
-    public VirtualCameraSettings? VirtualCameraSettings { get; set => Set(ref field, value); }
+    public VirtualCameraSettings VirtualCameraSettings { get; set => Set(ref field, value ?? new()); } = new();
     public string NdiOutputSourceName { get; set => Set(ref field, value); } = "CallaVia Studio";
     public int LocalFileServerPort { get; set => Set(ref field, value); } = 8088;
     public int LocalStreamingPublishPort { get; set => Set(ref field, value); } = 1935;
