@@ -126,9 +126,9 @@ public partial class AudioFiltersPanel : UserControl
 			};
 			Grid.SetColumn(enableToggle, 0);
 			enableToggle.Classes.AddRange(new[] { "icon", "touch", "muted", "filter-enable" });
-			// Two-way, so flipping the switch writes IsEnabled back to the filter and an external
+			// Two-way, so flipping the switch writes Enabled back to the filter and an external
 			// change updates the switch.
-			enableToggle.Bind(ToggleButton.IsCheckedProperty, new Binding("IsEnabled") { Mode = BindingMode.TwoWay });
+			enableToggle.Bind(ToggleButton.IsCheckedProperty, new Binding("Enabled") { Mode = BindingMode.TwoWay });
 			BindResource(enableToggle, ToolTip.TipProperty, "AudioFilters_Enable");
 			BindResource(enableToggle, AutomationProperties.NameProperty, "AudioFilters_Enable");
 			header.Children.Add(enableToggle);
