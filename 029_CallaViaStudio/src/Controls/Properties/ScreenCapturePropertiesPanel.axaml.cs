@@ -26,6 +26,7 @@ public partial class ScreenCapturePropertiesPanel : UserControl
     private bool _monitorsLoaded;
     private bool _windowsLoaded;
     private int _discoveryGeneration;
+    private string? _discoveryStatusKey;
     private int _captureStatusGeneration;
     private CallaVia.Studio.Services.FrameSourceService? _captureStatusService;
     private SceneElement? _captureStatusElement;
@@ -57,6 +58,8 @@ public partial class ScreenCapturePropertiesPanel : UserControl
     {
         base.OnLoaded(e);
         _isLoaded = true;
+        // A status set before the panel was in a window could not find its text; it is set again.
+        SetDiscoveryStatus(_discoveryStatusKey);
         AttachProperties(Props);
         RebindToProperties();
     }
@@ -604,6 +607,7 @@ public partial class ScreenCapturePropertiesPanel : UserControl
 
     private void SetDiscoveryStatus(string? resourceKey)
     {
+        _discoveryStatusKey = resourceKey;
         // If the resource key is missing, the status stays visible with empty text.
         DiscoveryStatus.IsVisible = resourceKey != null;
         DiscoveryStatus.Text = resourceKey != null && this.TryFindResource(resourceKey, out var text)
