@@ -1,4 +1,5 @@
-// Stand-in for the MiniAudioEx native binding (not served here): the context finds no devices and opens none.
+// Stand-in for the MiniAudioEx native binding (not served here): the context lists PulseAudio's devices
+// (PulseDeviceList) and opens none.
 using System.Runtime.InteropServices;
 
 namespace MiniAudioEx.Native;
@@ -134,11 +135,10 @@ public static unsafe class MiniAudioNative
     public static ma_result ma_context_init(ma_backend[] backends, ma_context_ptr context) =>
         context.pointer == IntPtr.Zero || backends.Length == 0 ? ma_result.invalid_args : ma_result.success;
 
-    /// <summary>No audio hardware is reachable here: both lists are empty.</summary>
+    /// <summary>The running PulseAudio server's sinks and sources; none without one.</summary>
     public static ma_result ma_context_get_devices(ma_context_ptr context, out ma_device_info[] playbackDevices, out ma_device_info[] captureDevices)
     {
-        playbackDevices = [];
-        captureDevices = [];
+        (playbackDevices, captureDevices) = context.pointer == IntPtr.Zero ? ([], []) : PulseDeviceList.List();
         return context.pointer == IntPtr.Zero ? ma_result.invalid_args : ma_result.success;
     }
 
