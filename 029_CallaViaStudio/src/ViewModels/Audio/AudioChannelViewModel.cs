@@ -16,13 +16,15 @@ public sealed class AudioChannelViewModel : BaseViewModel
     internal const float MeterFloorDb = -60f;
     private static readonly TimeSpan PeakHoldTime = TimeSpan.FromSeconds(1.5);
     private readonly IAudioMixerService _mixer;
+    private readonly Func<int> _usedTrackCount;
     private (float Db, DateTime At) _holdL = (MeterFloorDb, DateTime.MinValue);
     private (float Db, DateTime At) _holdR = (MeterFloorDb, DateTime.MinValue);
 
-    public AudioChannelViewModel(IAudioChannel channel, IAudioMixerService mixer)
+    public AudioChannelViewModel(IAudioChannel channel, IAudioMixerService mixer, Func<int> usedTrackCount)
     {
         UnderlyingChannel = channel ?? throw new ArgumentNullException(nameof(channel));
         _mixer = mixer ?? throw new ArgumentNullException(nameof(mixer));
+        _usedTrackCount = usedTrackCount;
         RefreshSidechainSources();
     }
 
@@ -98,7 +100,7 @@ public sealed class AudioChannelViewModel : BaseViewModel
 
     /// <summary>The six recording tracks, each a bit of the source's track mask.</summary>
     public IReadOnlyList<AudioTrackSlotViewModel> TrackSlots =>
-        field ??= [.. Enumerable.Range(0, 6).Select(i => new AudioTrackSlotViewModel(UnderlyingChannel, i, _mixer.Save))];
+        field ??= [.. Enumerable.Range(0, 6).Select(i => new AudioTrackSlotViewModel(UnderlyingChannel, i, _mixer.Save, _usedTrackCount))];
 
     /// <summary>The other sources a ducking compressor can follow.</summary>
     public ObservableCollection<AudioSidechainSourceOption> SidechainSources { get; } = [];

@@ -15,6 +15,7 @@ public sealed class AudioMixerViewModel : BaseViewModel, IDisposable
 {
     private readonly IAudioMixerService _mixer;
     private readonly IAudioMixerSettingsStore _settings;
+    private readonly AppSettings _appSettings;
     private readonly RecordingStatusViewModel? _recording;
     private readonly ProjectViewModel _project;
     private readonly Func<string, bool>? _canRemoveBus;
@@ -31,6 +32,7 @@ public sealed class AudioMixerViewModel : BaseViewModel, IDisposable
         _mixer = mixer ?? throw new ArgumentNullException(nameof(mixer));
         Devices = devices ?? throw new ArgumentNullException(nameof(devices));
         _settings = new AppSettingsAudioMixerStore(appSettings ?? throw new ArgumentNullException(nameof(appSettings)));
+        _appSettings = appSettings;
         _recording = recording;
         _project = project ?? throw new ArgumentNullException(nameof(project));
         _canRemoveBus = canRemoveBus;
@@ -136,7 +138,7 @@ public sealed class AudioMixerViewModel : BaseViewModel, IDisposable
         var existing = Channels.ToDictionary(row => row.UnderlyingChannel);
         Channels.Clear();
         foreach (var channel in _mixer.Channels)
-            Channels.Add(existing.GetValueOrDefault(channel) ?? new AudioChannelViewModel(channel, _mixer));
+            Channels.Add(existing.GetValueOrDefault(channel) ?? new AudioChannelViewModel(channel, _mixer, () => _appSettings.RecordingAudioTrackCount));
         foreach (var row in Channels) row.RefreshSidechainSources();
         OnPropertyChanged(nameof(HasChannels));
         OnPropertyChanged(nameof(HasNoChannels));

@@ -2,10 +2,15 @@ using CallaVia.Studio.Audio;
 
 namespace CallaVia.Studio.ViewModels.Audio;
 
-/// <summary>One of the six recording tracks a mixer source can be routed to: a bit of its track mask.</summary>
-public sealed class AudioTrackSlotViewModel(IAudioChannel channel, int index, Action save) : BaseViewModel
+/// <summary>
+/// One of the six recording tracks a mixer source can be routed to: a bit of its track mask. A track
+/// past the recording's track count is not used.
+/// </summary>
+public sealed class AudioTrackSlotViewModel(IAudioChannel channel, int index, Action save, Func<int> usedTrackCount) : BaseViewModel
 {
     public int Index { get; } = index;
+
+    public bool IsUsed => Index < usedTrackCount();
 
     public bool IsEnabled
     {
