@@ -62,7 +62,7 @@ public class EngineMiniAudioTests
     /// A null sink in a PulseAudio daemon: the daemon is started when none answers, the sink is
     /// unloaded again on dispose. Null when PulseAudio is not installed.
     /// </summary>
-    private sealed class PulseNullSink : IDisposable
+    internal sealed class PulseNullSink : IDisposable
     {
         private readonly string _module;
         internal string Name { get; }

@@ -1,0 +1,202 @@
+using System.Net;
+using System.Net.Sockets;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
+using Avalonia.VisualTree;
+using Avalonia.Controls.Primitives;
+using CallaVia.Studio.Audio;
+using CallaVia.Studio.Controls;
+using CallaVia.Studio.Controls.Audio;
+using CallaVia.Studio.Controls.Properties;
+using CallaVia.Studio.Domain;
+using CallaVia.Studio.Domain.Elements;
+using CallaVia.Studio.Engine;
+using CallaVia.Studio.Services;
+using CallaVia.Studio.Services.WebRtc;
+using CallaVia.Studio.Tests.EngineMiniAudio;
+using CallaVia.Studio.ViewModels;
+using CallaVia.Studio.ViewModels.Audio;
+using Microsoft.Extensions.DependencyInjection;
+using Xunit;
+using StudioApp = CallaVia.Studio.App;
+
+namespace CallaVia.Studio.Tests.App;
+
+/// <summary>The output settings pages and the source panels, as the main window opens them.</summary>
+[Collection(AppProfileCollection.Name)]
+public class OutputsAndSourcesTests
+{
+    private static T Find<T>(Window root, Func<T, bool>? match = null) where T : Control =>
+        root.GetLogicalDescendants().OfType<T>().First(control => match?.Invoke(control) ?? true);
+
+    private static Window SettingsWindow(MainWindow window) => window.OwnedWindows.OfType<SettingsWindow>().Single();
+
+    [AvaloniaFact]
+    public Task TheLiveButtonRefusesAnEmptyUrlAndStartsTheEnteredStreamToTheFFmpegFailure() => ProgramWindow.RunAsync(async (window, viewModel) =>
+    {
+        var live = Find<Button>(window, button => button.GetLogicalDescendants().OfType<TextBlock>()
+            .Any(text => text.Text == (string?)window.FindResource("ToolbarLive")));
+        live.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await ProgramWindow.PumpUntil(() => viewModel.Settings.SelectedPage is StreamingSettingsViewModel);
+        var settings = SettingsWindow(window);
+        await ProgramWindow.PumpUntil(() => settings.GetLogicalDescendants().OfType<StreamingSettingsPanel>().Any());
+
+        Find<CheckBox>(settings, box => box.DataContext is StreamingSettingsViewModel).IsChecked = true;
+        Assert.False(viewModel.StreamingSettings.CanStream);
+        Find<TextBox>(settings, box => box.Name == "RtmpUrlInput").Text = "rtmp://127.0.0.1:1/live";
+        Find<TextBox>(settings, box => box.Name == "StreamKeyInput").Text = "key";
+        live.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await ProgramWindow.PumpUntil(() => viewModel.StreamingStatus.Failure is not null);
+
+        Assert.IsType<NotSupportedException>(viewModel.StreamingStatus.Failure);
+        Assert.False(viewModel.StreamingStatus.IsLive);
+    });
+
+    [AvaloniaFact]
+    public Task TheRecordingPageSavesTheChosenContainerAndEncoder() => ProgramWindow.RunAsync(async (window, viewModel) =>
+    {
+        var record = viewModel.Settings.Pages.Select(page => page.ViewModel).OfType<RecordSettingsViewModel>().Single();
+        window.OpenSettingsWindow(record);
+        var settings = SettingsWindow(window);
+        await ProgramWindow.PumpUntil(() => settings.GetLogicalDescendants().OfType<RecordSettingsPanel>().Any());
+
+        Find<ComboBox>(settings, box => box.Name == "ContainerFormatInput").SelectedItem = RecordingContainerFormat.Mkv;
+        Find<ComboBox>(settings, box => box.Name == "EncoderInput").SelectedItem = HardwareEncoderChoice.Software;
+        var saved = StudioApp.Services.GetRequiredService<AppSettings>();
+        await ProgramWindow.PumpUntil(() => saved.RecordingContainerFormat == "Mkv");
+
+        Assert.Equal("Mkv", saved.RecordingContainerFormat);
+        Assert.Equal(HardwareEncoderChoice.Software.ToString(), saved.RecordingHardwareEncoder);
+    });
+
+    [AvaloniaFact]
+    public Task TwoVirtualCamerasAreAddedOnANewProfile() => ProgramWindow.RunAsync(async (window, viewModel) =>
+    {
+        window.OpenSettingsWindow(viewModel.Settings.Pages.First(page => page.ViewModel is InterfacesSettingsPageViewModel).ViewModel);
+        var settings = SettingsWindow(window);
+        await ProgramWindow.PumpUntil(() => settings.GetLogicalDescendants().OfType<VirtualCameraPanel>().Any());
+        var cameras = (VirtualCameraViewModel)Find<VirtualCameraPanel>(settings).DataContext!;
+        var before = cameras.Cameras.Count;
+
+        var add = Find<Button>(settings, button => ReferenceEquals(button.Command, cameras.AddCameraCommand));
+        add.Command!.Execute(null);
+        add.Command.Execute(null);
+        await ProgramWindow.PumpUntil(() => cameras.Cameras.Count == before + 2);
+
+        Assert.Equal(before + 2, cameras.Cameras.Count);
+        Assert.Equal(before + 2, StudioApp.Services.GetRequiredService<AppSettings>().VirtualCameraSettings.Cameras.Count);
+    });
+
+    [AvaloniaFact]
+    public async Task AWebRtcSourceAsksTheSessionServerAndShowsItsRefusal()
+    {
+        using var server = new TcpListener(IPAddress.Loopback, 0);
+        server.Start();
+        var previous = Environment.GetEnvironmentVariable(WebRtcSessionClient.BaseUrlEnvironmentVariable);
+        Environment.SetEnvironmentVariable(WebRtcSessionClient.BaseUrlEnvironmentVariable, $"http://127.0.0.1:{((IPEndPoint)server.LocalEndpoint).Port}/");
+        var request = AnswerOnceAsync(server);
+        try
+        {
+            await ProgramWindow.RunAsync(async (window, viewModel) =>
+            {
+                var source = AddToCurrentScene(window, viewModel, ElementType.WebRtcSource);
+                var properties = source.GetProperties<WebRtcSourceProperties>();
+                await ProgramWindow.PumpUntil(() => properties.RuntimeState == WebRtcRuntimeState.Failed);
+
+                Assert.StartsWith($"POST /api/v1/sources/{properties.SourceId}/sessions ", await request);
+                Assert.Contains("403", properties.RuntimeError);
+                Assert.Null(properties.RuntimeSessionId);
+            });
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable(WebRtcSessionClient.BaseUrlEnvironmentVariable, previous);
+        }
+    }
+
+    [AvaloniaFact]
+    public Task TheCameraPanelShowsTheDeviceListAndTheAiEffects() => ProgramWindow.RunAsync(async (window, viewModel) =>
+    {
+        viewModel.Selection.SelectedElements = [AddToCurrentScene(window, viewModel, ElementType.Camera)];
+        await ProgramWindow.PumpUntil(() => window.GetLogicalDescendants().OfType<CameraSettingsPanel>().Any(panel => panel.IsVisible));
+        var panel = window.GetLogicalDescendants().OfType<CameraSettingsPanel>().First(panel => panel.IsVisible);
+        var camera = Assert.IsType<CameraSettingsViewModel>(panel.DataContext);
+
+        Assert.Same(camera.Cameras, panel.GetLogicalDescendants().OfType<ComboBox>().Single(box => box.Name == "CameraDeviceInput").ItemsSource);
+        // The first of the effect switches: AI background removal.
+        panel.GetLogicalDescendants().OfType<CheckBox>().First().IsChecked = true;
+        Assert.True(camera.Effects.EnableAiBackgroundRemoval);
+    });
+
+    [AvaloniaFact]
+    public Task TheScreenCapturePanelShowsThatSelectionIsUnavailable() => ProgramWindow.RunAsync(async (window, viewModel) =>
+    {
+        viewModel.Selection.SelectedElements = [AddToCurrentScene(window, viewModel, ElementType.ScreenCapture)];
+        await ProgramWindow.PumpUntil(() => window.GetLogicalDescendants().OfType<ScreenCapturePropertiesPanel>().Any());
+        var status = window.GetLogicalDescendants().OfType<ScreenCapturePropertiesPanel>().First()
+            .GetLogicalDescendants().OfType<TextBlock>().Single(text => text.Name == "DiscoveryStatus");
+
+        Assert.True(status.IsVisible);
+        Assert.Equal(window.FindResource("ScreenCaptureSelectionUnavailable"), status.Text);
+    });
+
+    [AvaloniaFact]
+    public async Task TheMixerAddsANullSinkFromItsMenuAndItsChannelTakesFaderFilterToggleAndRemoval()
+    {
+        using var sink = EngineMiniAudioTests.PulseNullSink.TryLoad();
+        Assert.NotNull(sink);
+        await ProgramWindow.RunAsync(async (window, viewModel) =>
+        {
+            var dock = Find<AudioMixerDock>(window);
+            var mixer = (AudioMixerViewModel)dock.DataContext!;
+            var microphones = dock.GetLogicalDescendants().OfType<MenuItem>()
+                .Single(item => Equals(item.Header, dock.FindResource("AudioMixer_AddMicrophone")));
+            ((MenuItem)microphones.Parent!).IsSubMenuOpen = true;
+            microphones.IsSubMenuOpen = true;
+            await ProgramWindow.PumpUntil(() => microphones.GetRealizedContainers().Any());
+            var monitor = microphones.GetRealizedContainers().OfType<MenuItem>()
+                .Single(item => ((AudioDevice)item.DataContext!).Path == $"pulseaudio:{sink!.Name}.monitor");
+            monitor.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+            await ProgramWindow.PumpUntil(() => mixer.Channels.Count == 1);
+            var channel = Assert.Single(mixer.Channels);
+            await ProgramWindow.PumpUntil(() => dock.GetLogicalDescendants().OfType<Slider>().Any());
+
+            dock.GetLogicalDescendants().OfType<Slider>().Single().Value = 0.25;
+            Assert.Equal(0.25f, channel.UnderlyingChannel.Volume);
+
+            channel.AddGainFilter();
+            Find<Button>(window, button => ReferenceEquals(button.Tag, channel)).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            var editor = window.OwnedWindows.OfType<AudioFilterEditorWindow>().Single();
+            await ProgramWindow.PumpUntil(() => editor.GetVisualDescendants().OfType<ToggleButton>().Any(toggle => toggle.Classes.Contains("filter-enable")));
+            editor.GetVisualDescendants().OfType<ToggleButton>().Single(toggle => toggle.Classes.Contains("filter-enable")).IsChecked = false;
+            Assert.False(channel.FilterChain.Single().Enabled);
+            editor.Close();
+
+            Find<Button>(window, button => Equals(button.Tag, channel.Id)).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            await ProgramWindow.PumpUntil(() => mixer.Channels.Count == 0);
+            Assert.Empty(mixer.Channels);
+        });
+    }
+
+    private static SceneElement AddToCurrentScene(MainWindow window, MainViewModel viewModel, ElementType type)
+    {
+        var canvas = window.GetLogicalDescendants().OfType<SceneNavigator>().Single().GetCurrentSceneCanvas()!;
+        var element = ElementTypeRegistry.Instance.CreateNewElement(type, new Rect2D(100, 100, 640, 360))!;
+        viewModel.Project.UndoableOps.AddElement(canvas.Scene!, element);
+        return element;
+    }
+
+    // Reads one request line and refuses the request, as a session server that turns the source away.
+    private static async Task<string> AnswerOnceAsync(TcpListener server)
+    {
+        using var client = await server.AcceptTcpClientAsync();
+        using var stream = client.GetStream();
+        using var reader = new StreamReader(stream);
+        var requestLine = await reader.ReadLineAsync() ?? "";
+        while (!string.IsNullOrEmpty(await reader.ReadLineAsync())) { }
+        await stream.WriteAsync("HTTP/1.1 403 Forbidden\r\nContent-Length: 0\r\nConnection: close\r\n\r\n"u8.ToArray());
+        return requestLine;
+    }
+}
