@@ -8,14 +8,15 @@ namespace CallaVia.Studio.Tests.EngineMiniAudio;
 public class EngineMiniAudioTests
 {
     [Fact]
-    public void DeviceServiceListsNoDevicesWithoutAudioHardware()
+    public void DeviceServiceListsAPulseAudioNullSinkAndItsMonitor()
     {
-        // Registered as the app's IAudioDeviceService on Linux; miniaudio's stand-in sees no devices.
+        using var sink = PulseNullSink.TryLoad();
+        Assert.NotNull(sink);
+        // Registered as the app's IAudioDeviceService on Linux.
         using var service = new NativeAudioDeviceService();
 
-        Assert.Empty(service.InputDevices);
-        Assert.Empty(service.OutputDevices);
-        Assert.Null(service.DefaultInput);
+        Assert.Contains(service.OutputDevices, device => device.Path == $"pulseaudio:{sink.Name}" && !device.IsInput);
+        Assert.Contains(service.InputDevices, device => device.Path == $"pulseaudio:{sink.Name}.monitor" && device.IsInput);
     }
 
     [Fact]
