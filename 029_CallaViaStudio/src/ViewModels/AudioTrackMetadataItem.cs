@@ -46,6 +46,21 @@ namespace CallaVia.Studio.ViewModels
             }
         }
 
+        /// <summary>The names the recording page's track row binds.</summary>
+        public int AudioTrackNumber => DisplayIndex;
+
+        public string AudioTrackName
+        {
+            get => Name;
+            set => Name = value;
+        }
+
+        public string SelectedLanguage
+        {
+            get => Language;
+            set => Language = value;
+        }
+
         /// <summary>Common ISO 639 language codes with "und" for undetermined.</summary>
         public static ObservableCollection<string> LanguageOptions { get; } = new ObservableCollection<string>
         {
