@@ -152,6 +152,8 @@ public sealed class CameraBackgroundAndTranscriptTests : IAsyncDisposable
     public async Task LiveSubtitlesWithoutAMicrophoneEndInErrorAndACancelledStartEndsIdle()
     {
         var overlay = _services.GetRequiredService<SubtitleOverlayService>();
+        // The chosen microphone is not among the devices (PulseAudio's, where a server runs).
+        _services.GetRequiredService<AppSettings>().SubtitleSettings.MicrophoneDeviceName = "pulseaudio:absent";
 
         await overlay.StartAsync();
         await SettleAsync(overlay, SubtitleEngineState.Error);
