@@ -38,6 +38,8 @@ public partial class MainWindow : Window
         Title = "CallaVia Studio";
         Register(nameScope, this, "This");
         Padding = new Thickness(0, 0, 0, 0);
+        // The title bar below draws into the window decorations: its height is the decoration margin.
+        ExtendClientAreaToDecorationsHint = true;
         BindResource(this, BackgroundProperty, "WindowBackgroundColor");
 
         var rootGrid = new Grid();
@@ -107,8 +109,11 @@ public partial class MainWindow : Window
         var macOutputActions = new ToolbarPanel();
         toolbarDock.Children.Add(macOutputActions);
         DockPanel.SetDock(macOutputActions, Dock.Right);
-        macOutputActions.IsVisible = OperatingSystem.IsMacOS();
         macOutputActions.StreamingSettingsRequested += OnStreamingSettingsRequested;
+        // The toolbar holds the File menu and the output actions wherever the title bar is not
+        // drawn into the decorations: on macOS, and where the platform does not extend (X11).
+        this.GetObservable(IsExtendedIntoWindowDecorationsProperty).Subscribe(new Avalonia.Reactive.AnonymousObserver<bool>(extended =>
+            nativeFileMenu.IsVisible = macOutputActions.IsVisible = OperatingSystem.IsMacOS() || !extended));
 
         var sceneControlsToolbar = new SceneControlsToolbar();
         toolbarDock.Children.Add(sceneControlsToolbar);

@@ -7,7 +7,7 @@ namespace CallaVia.Studio.Controls.Layout;
 /// The File menu (new, open, save, import, export, close) bound to the main view model's
 /// commands. The title-bar copy is used where the window draws its own title bar; the copy with
 /// <see cref="NativeFallback"/> set sits in the toolbar on macOS, whose native title bar has no
-/// room for it.
+/// room for it, and wherever the window does not extend into its decorations (the main window shows it).
 /// </summary>
 public class TitleBarFileMenu : UserControl
 {
