@@ -8,5 +8,5 @@ internal static class McpDiscoveryLocation
     /// Resolves under the per-user local app data folder, giving CallaVia/Studio/mcp.json.
     /// </summary>
     internal static string DefaultPath => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "CallaVia", "Studio", "mcp.json");
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "CallaVia", "Studio", "mcp.json");
 }

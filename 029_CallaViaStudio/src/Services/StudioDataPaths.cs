@@ -13,7 +13,7 @@ internal static class StudioDataPaths
     internal static string Root => Volatile.Read(ref s_profileRoot) ?? DefaultRoot;
 
     internal static string DefaultRoot => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "CallaVia", "Studio");
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "CallaVia", "Studio");
 
     internal static string LogsDirectory => Path.Combine(Root, "Logs");
 
