@@ -157,9 +157,11 @@ public sealed class UpdateSettingsViewModel : BaseViewModel
             {
                 IsUpdateAvailable = false;
                 ChangelogMarkdown = "";
-                // Startup checks stay silent when up to date; only a user check reports it.
+                // Startup checks stay silent; a user check reports up to date, or why no version was read.
                 if (userInitiated)
-                    StatusText = Loc("Update_UpToDate", "Установлена актуальная версия");
+                    StatusText = decision.AvailableVersion is null && decision.UnavailableReason is { } reason
+                        ? reason
+                        : Loc("Update_UpToDate", "Установлена актуальная версия");
             }
         }
         finally
