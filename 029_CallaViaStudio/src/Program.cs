@@ -137,6 +137,7 @@ class Program
             using var fileOpenRelay = SingleInstanceFileOpenRelay.StartServer(
                 localSyncTestProfile.PipeName);
 
+            DiagnosticsLogger.Initialize(logDirectory: StudioDataPaths.LogsDirectory);
             crashRecoveryRoot = GetCrashRecoveryRoot();
             // The sentinel must exist before artifact recovery and launch policy, because both
             // read what it recorded about earlier runs.
@@ -212,6 +213,7 @@ class Program
                     DiagnosticsLogger.Error("ApplicationRestart", exception);
                 }
             }
+            DiagnosticsLogger.Shutdown();
         }
     }
 
