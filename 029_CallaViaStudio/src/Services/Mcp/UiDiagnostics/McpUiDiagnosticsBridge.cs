@@ -92,6 +92,17 @@ internal sealed class McpUiDiagnosticsBridge : IMcpUiDiagnosticsBridge, IDisposa
     public async Task<McpUiDiagnosticsResult> ExecuteAsync(McpUiDiagnosticsRequest request, CancellationToken cancellationToken)
     {
         if (!Valid(request)) return McpUiDiagnosticsResult.Error("INVALID_UI_QUERY", "Unknown node/tree or field, session or request limit.");
+        // Binding-log and watch leases are served without waiting for the UI thread.
+        var unqueued = request.Operation switch
+        {
+            "binding_log_start" => StartBindingLog(request, cancellationToken),
+            "binding_log_poll" when request.Mode is null => _bindingLogs.Poll(request.CaptureId ?? "", request.AfterSequence, request.Limit, cancellationToken),
+            "binding_log_end" => _bindingLogs.Stop(request.CaptureId ?? "", cancellationToken),
+            "watch_poll" => _watches.Poll(request.WatchId ?? "", request.AfterSequence, request.Limit, cancellationToken),
+            "watch_end" => _watches.Stop(request.WatchId ?? "", cancellationToken),
+            _ => null
+        };
+        if (unqueued is not null) return unqueued;
         var queueState = 0;
         // RunContinuationsAsynchronously keeps the caller's wait from resuming inline on the UI
         // thread when the callback signals that it has started.
