@@ -12,6 +12,7 @@ using CallaVia.Studio.Engine.Diagnostics;
 using CallaVia.Studio.Localization;
 using CallaVia.Studio.Services;
 using CallaVia.Studio.Services.DependencyInjection;
+using CallaVia.Studio.Services.StreamDeck;
 using CallaVia.Studio.Startup;
 using CallaVia.Studio.ViewModels;
 using Microsoft.Extensions.DependencyInjection;
@@ -108,6 +109,8 @@ public partial class App : Application
         _licensedStartupCompleted = true;
         Services.GetRequiredService<AppSettingsPersistenceCoordinator>().Start();
         Services.GetRequiredService<LicenseMaintenanceService>().Start();
+        Services.GetRequiredService<StreamDeckIntegrationService>().Start();
+        _ = Services.GetRequiredService<AiIntegrationSettingsViewModel>().ApplySavedStateAsync();
     }
 
     /// <summary>Files sent by later launches open in this window from now on.</summary>

@@ -37,7 +37,7 @@ public sealed class AiIntegrationSettingsViewModel : BaseViewModel
 
         // The host is resolved lazily from the service provider.
         _host = new Lazy<McpServerHost?>(() => serviceProvider.GetService(typeof(McpServerHost)) as McpServerHost);
-        // Initial state comes from saved settings; the server is not started or stopped here.
+        // Initial state comes from saved settings; the licensed start applies it (ApplySavedStateAsync).
         _enableMcpServer = _appSettings.EnableMcpServer;
         LocalizationManager.Instance.CultureChanged += () => OnPropertyChanged(nameof(StatusDescription));
 
@@ -124,6 +124,9 @@ public sealed class AiIntegrationSettingsViewModel : BaseViewModel
             return GetLocalized(_enableMcpServer && host is null ? "AiIntegration_StatusUnavailable" : "AiIntegration_StatusStopped");
         }
     }
+
+    /// <summary>At the licensed start, starts the server when the saved setting has it on.</summary>
+    internal Task ApplySavedStateAsync() => _enableMcpServer ? ApplyDesiredStateAsync() : Task.CompletedTask;
 
     private async Task ApplyDesiredStateAsync()
     {

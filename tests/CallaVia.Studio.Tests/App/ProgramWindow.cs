@@ -19,9 +19,12 @@ namespace CallaVia.Studio.Tests.App;
 /// </summary>
 internal static class ProgramWindow
 {
-    public static async Task RunAsync(Func<MainWindow, MainViewModel, Task> use)
+    /// <param name="settingsJson">The profile's saved settings, when the test needs some.</param>
+    public static async Task RunAsync(Func<MainWindow, MainViewModel, Task> use, string? settingsJson = null)
     {
         var profile = Directory.CreateTempSubdirectory("callavia-start-").FullName;
+        if (settingsJson is not null)
+            File.WriteAllText(Path.Combine(profile, AppSettings.FileName), settingsJson);
         var previousUrl = Environment.GetEnvironmentVariable(CallaViaWebApiOptions.BaseUrlEnvironmentVariable);
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
@@ -36,6 +39,8 @@ internal static class ProgramWindow
         {
             app.OnFrameworkInitializationCompleted();
             window = StudioApp.Services.GetRequiredService<MainWindow>();
+            // As the gate does once a lease validates.
+            app.CompleteLicensedStartup();
             // The program's own styles (App.axaml), which the headless test application lacks.
             window.Styles.Add(new StyleInclude(new Uri("avares://BrireVia/")) { Source = new Uri("avares://BrireVia/Themes/Styles.axaml") });
             window.Show();
