@@ -59,5 +59,6 @@ public class McpStartTests
             Assert.False((await bridge.ExecuteAsync(new McpUiDiagnosticsRequest(operation) { CaptureId = captureId }, ct)).IsError, operation);
         var watch = await bridge.ExecuteAsync(new McpUiDiagnosticsRequest("watch_poll") { WatchId = "unknown" }, ct);
         Assert.Equal("UI_WATCH_UNKNOWN", watch.Data.GetProperty("error").GetProperty("code").GetString());
+        Assert.False((await bridge.ExecuteAsync(new McpUiDiagnosticsRequest("runtime_memory"), ct)).IsError);
     }, McpOn);
 }

@@ -92,7 +92,7 @@ internal sealed class McpUiDiagnosticsBridge : IMcpUiDiagnosticsBridge, IDisposa
     public async Task<McpUiDiagnosticsResult> ExecuteAsync(McpUiDiagnosticsRequest request, CancellationToken cancellationToken)
     {
         if (!Valid(request)) return McpUiDiagnosticsResult.Error("INVALID_UI_QUERY", "Unknown node/tree or field, session or request limit.");
-        // Binding-log and watch leases are served without waiting for the UI thread.
+        // Binding-log and watch leases and the published diagnostics are served without waiting for the UI thread.
         var unqueued = request.Operation switch
         {
             "binding_log_start" => StartBindingLog(request, cancellationToken),
@@ -100,9 +100,13 @@ internal sealed class McpUiDiagnosticsBridge : IMcpUiDiagnosticsBridge, IDisposa
             "binding_log_end" => _bindingLogs.Stop(request.CaptureId ?? "", cancellationToken),
             "watch_poll" => _watches.Poll(request.WatchId ?? "", request.AfterSequence, request.Limit, cancellationToken),
             "watch_end" => _watches.Stop(request.WatchId ?? "", cancellationToken),
+            "published_metrics" or "runtime_memory" or "published_outputs" or "published_audio" or "published_runtime_events"
+                or "runtime_log_text" or "published_bundle" or "native_process_liveness" or "clipboard_state" => ReadPublishedDiagnostics(request, cancellationToken),
             _ => null
         };
         if (unqueued is not null) return unqueued;
+        if (request.Operation is "runtime_log_files" or "runtime_log_file_read" or "runtime_log_file_release") return await ReadArchiveAsync(request, cancellationToken);
+        if (request.Operation == "capture_frame_timing") return await CaptureFrameTimingAsync(request, cancellationToken);
         var queueState = 0;
         // RunContinuationsAsynchronously keeps the caller's wait from resuming inline on the UI
         // thread when the callback signals that it has started.
