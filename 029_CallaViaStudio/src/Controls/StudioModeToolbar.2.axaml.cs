@@ -224,7 +224,7 @@ public partial class StudioModeToolbar : UserControl
             ItemsPanel = CreateColorPanelTemplate(),
             ItemTemplate = CreateColorButtonTemplate()
         };
-        palette.Bind(ItemsControl.ItemsSourceProperty, new Binding("Colors"));
+        palette.Bind(ItemsControl.ItemsSourceProperty, new Binding("PresetColors"));
 
         var swatch = new Border
         {
@@ -358,13 +358,13 @@ public partial class StudioModeToolbar : UserControl
     private Button CreateThicknessButton(string resourceKey, double dotSize)
     {
         // The button's CommandParameter is the same object stored in Resources, and the
-        // active-class binding compares StrokeThickness against it. Stroke widths and dot sizes
+        // active-class binding compares SelectedThickness against it. Stroke widths and dot sizes
         // must stay in step with the three resources added in InitializeLayout.
         var thickness = Resources[resourceKey];
 
         var button = new Button { CommandParameter = thickness };
         button.Classes.Add("thickness-button");
-        button.BindClass("active", new Binding("StrokeThickness")
+        button.BindClass("active", new Binding("SelectedThickness")
         {
             Converter = EqualityConverter.Instance,
             ConverterParameter = thickness

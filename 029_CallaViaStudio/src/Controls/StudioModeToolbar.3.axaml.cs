@@ -19,7 +19,7 @@ public partial class StudioModeToolbar : UserControl
         button.Classes.Add("color-button-wrapper");
         // A template item's DataContext is the colour itself, so the command is looked up on the
         // DataContext of the nearest enclosing UserControl.
-        button.Bind(Button.CommandProperty, CreateToolbarBinding("SelectColorCommand"));
+        button.Bind(Button.CommandProperty, CreateToolbarBinding("SetColorCommand"));
         // An empty binding passes the item's own Color as the command parameter.
         button.Bind(Button.CommandParameterProperty, new Binding());
 
@@ -51,13 +51,15 @@ public partial class StudioModeToolbar : UserControl
 
     /// <summary>
     /// Binds through the ancestor's DataContext rather than the ancestor itself, so the property
-    /// path has to name a view-model member.
+    /// path has to name a view-model member. The logical tree leads out of the flyout's popup to
+    /// the toolbar; the visual tree ends at the popup.
     /// </summary>
     private static Binding CreateToolbarBinding(string property) => new($"DataContext.{property}")
     {
         RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
         {
             AncestorType = typeof(UserControl),
+            Tree = TreeType.Logical,
         },
     };
 }

@@ -125,6 +125,7 @@ namespace CallaVia.Studio.ViewModels
 
         public bool IsDrawingActive => CurrentTool == InkTool.Pen;
         public bool IsEraserActive => _mainViewModel.IsEraserToolActive;
+        public bool IsShapeActive => _mainViewModel.IsShapeToolActive;
         public Domain.Draw.InkTool CurrentEraserTool => _mainViewModel.CurrentEraserTool;
         public bool EraserDeletesElements
         {
@@ -249,6 +250,18 @@ namespace CallaVia.Studio.ViewModels
         }
         public string TeleprompterSpeedText => $"{Prompter.ScrollSpeed:0.0}×";
 
+        // The toolbar's countdown: set a minute at a time with − and +, started and stopped by
+        // the toggle; it stops by itself at zero.
+        private static readonly TimeSpan TimerStep = TimeSpan.FromMinutes(1);
+        private readonly DispatcherTimer _countdown = new() { Interval = TimeSpan.FromSeconds(1) };
+        private TimeSpan _timerRemaining;
+        public bool IsTimerRunning => _countdown.IsEnabled;
+        public bool CanToggleTimer => _timerRemaining > TimeSpan.Zero;
+        public string TimerText => $"{(int)_timerRemaining.TotalMinutes:00}:{_timerRemaining.Seconds:00}";
+        public ICommand ToggleTimerCommand { get; }
+        public ICommand DecreaseTimerCommand { get; }
+        public ICommand IncreaseTimerCommand { get; }
+
         public StudioModePanelViewModel(
             MainViewModel mainViewModel,
             ProjectViewModel presentationViewModel,
@@ -355,8 +368,27 @@ namespace CallaVia.Studio.ViewModels
             StartKioskRecordingOverCommand = _miniKiosk.StartOverCommand;
             StopKioskRecordingCommand = new Command(StopUnifiedKioskRecording);
             ExitKioskCommand = new Command(_ => _mainViewModel.RequestStudioModeExit());
+            ToggleTimerCommand = new Command(_ => SetTimerRunning(!IsTimerRunning && CanToggleTimer));
+            DecreaseTimerCommand = new Command(_ => SetTimerRemaining(_timerRemaining - TimerStep));
+            IncreaseTimerCommand = new Command(_ => SetTimerRemaining(_timerRemaining + TimerStep));
+            _countdown.Tick += (_, _) => SetTimerRemaining(_timerRemaining - _countdown.Interval);
             Prompter.PropertyChanged += OnPrompterPropertyChanged;
             _mainViewModel.Teleprompter.PropertyChanged += OnPrompterViewerChanged;
+        }
+
+        private void SetTimerRemaining(TimeSpan remaining)
+        {
+            _timerRemaining = remaining > TimeSpan.Zero ? remaining : TimeSpan.Zero;
+            OnPropertyChanged(nameof(TimerText));
+            OnPropertyChanged(nameof(CanToggleTimer));
+            if (!CanToggleTimer)
+                SetTimerRunning(false);
+        }
+
+        private void SetTimerRunning(bool running)
+        {
+            _countdown.IsEnabled = running;
+            OnPropertyChanged(nameof(IsTimerRunning));
         }
 
         private void OnPresentationPropertyChanged(object? sender, PropertyChangedEventArgs e)
@@ -389,6 +421,7 @@ namespace CallaVia.Studio.ViewModels
                 OnPropertyChanged(nameof(CurrentTool));
                 OnPropertyChanged(nameof(IsDrawingActive));
                 OnPropertyChanged(nameof(IsEraserActive));
+                OnPropertyChanged(nameof(IsShapeActive));
                 OnPropertyChanged(nameof(IsVectorEraserActive));
                 OnPropertyChanged(nameof(IsSelectionActive));
                 OnPropertyChanged(nameof(IsInteractActive));
@@ -817,6 +850,7 @@ namespace CallaVia.Studio.ViewModels
                 _recordingStatus.CountdownSeconds = 0;
             }
             StopSystemMonitoring();
+            _countdown.Stop();
             _presentationViewModel.PropertyChanged -= OnPresentationPropertyChanged;
             _mainViewModel.PropertyChanged -= OnMainViewModelPropertyChanged;
             _drawingSettings.PropertyChanged -= OnDrawingSettingsPropertyChanged;
