@@ -202,6 +202,8 @@ public sealed class PresentationWorkspace : BaseViewModel, IAsyncDisposable
         string? canonical = filePath is null ? null : Path.GetFullPath(filePath);
         var document = new PresentationDocumentSession(sessionId, canonical,
             canonical is null ? project.Title : Path.GetFileNameWithoutExtension(canonical), project, storage, _externalBusInUse);
+        // The autosave is newer than the file: the document stays unsaved until the user saves it.
+        document.MarkSaveNeedsRetry();
         await RegisterAsync(document, null).ConfigureAwait(true);
         if (ActiveDocument is null) await ActivateAsync(document, cancellationToken).ConfigureAwait(true);
         return document;

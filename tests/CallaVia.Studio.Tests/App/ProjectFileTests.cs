@@ -1,11 +1,17 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
+using Avalonia.VisualTree;
 using CallaVia.Studio.Controls.Layout;
+using CallaVia.Studio.Dialogs;
 using CallaVia.Studio.Domain;
 using CallaVia.Studio.Domain.Elements;
+using CallaVia.Studio.Localization;
+using CallaVia.Studio.Models;
 using CallaVia.Studio.Services;
 using CallaVia.Studio.Services.DependencyInjection;
+using CallaVia.Studio.Services.DocumentImport;
 using CallaVia.Studio.Services.EditorApi;
 using CallaVia.Studio.Startup;
 using CallaVia.Studio.ViewModels;
@@ -120,6 +126,27 @@ public sealed class ProjectFileTests
             Assert.Equal(2, viewModel.Workspace.Documents.Count);
             Assert.Equal(path, viewModel.Workspace.ActiveDocument!.FilePath);
             Assert.Same(viewModel.Workspace.ActiveDocument, viewModel.Project.ActiveDocument);
+        });
+    }
+    [AvaloniaFact]
+    public async Task DocumentRecoveredFromItsAutoSaveAsksToSaveOnClose()
+    {
+        await WithMainWindow(async (window, viewModel, _, folder) =>
+        {
+            var cancellation = TestContext.Current.CancellationToken;
+            var path = Path.Combine(folder, "recovered.vlsp");
+            var document = viewModel.Workspace.ActiveDocument!;
+            Assert.True(await viewModel.Workspace.SaveAsAsync(document, path, cancellation));
+            document.Project.AddSlide(new global::CallaVia.Studio.Domain.Project.Scene());
+            await viewModel.Project.FlushAutoSaveAsync();
+
+            // What the next start does with the session entry a killed session left.
+            var restored = await viewModel.Workspace.RestoreAutoSaveAsync(document.StorageContext.PresentationId, path, cancellation);
+            Assert.Equal(2, restored!.Project.Scenes.Count);
+            var closing = viewModel.Workspace.CloseAsync(restored, cancellation);
+            await ProgramWindow.PumpUntil(() => window.OwnedWindows.Count > 0);
+            Assert.Single(window.OwnedWindows).Close(CloseDocumentDecision.Cancel);
+            Assert.False(await closing);
         });
     }
 }
