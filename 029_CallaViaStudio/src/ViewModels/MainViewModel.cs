@@ -757,8 +757,7 @@ public sealed class MainViewModel : BaseViewModel
             await TryOpenPresentationAsync(filePath);
             return;
         }
-        if (extension is not ".pdf" and not ".pptx" and not ".jpres"
-            && !BookDocumentFormats.Matches(filePath))
+        if (!IsImportableDocument(filePath))
         {
             _notifications.ShowError(localization.Get("OpenProject"), localization.Get("UnsupportedPresentationFormat"));
             return;
@@ -766,6 +765,9 @@ public sealed class MainViewModel : BaseViewModel
 
         await ImportDocumentAsync(filePath, DocumentImportDestination.NewPresentation);
     }
+
+    private static bool IsImportableDocument(string filePath)
+        => Path.GetExtension(filePath).ToLowerInvariant() is ".pdf" or ".pptx" or ".jpres" || BookDocumentFormats.Matches(filePath);
 
     private async Task<bool> TryOpenPresentationAsync(string filePath)
     {
@@ -799,6 +801,12 @@ public sealed class MainViewModel : BaseViewModel
             ("Все файлы", "*")
         ]);
         if (string.IsNullOrEmpty(filePath)) return;
+        if (!IsImportableDocument(filePath))
+        {
+            var localization = LocalizationManager.Instance;
+            _notifications.ShowError(localization.Get("OpenProject"), localization.Get("UnsupportedPresentationFormat"));
+            return;
+        }
         await ImportDocumentFromPathAsync(filePath);
     }
 

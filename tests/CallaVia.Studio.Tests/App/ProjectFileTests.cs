@@ -149,4 +149,20 @@ public sealed class ProjectFileTests
             Assert.False(await closing);
         });
     }
+    [AvaloniaFact]
+    public async Task ImportOfAnotherKindOfFileSaysItsFormatIsNotSupported()
+    {
+        await WithMainWindow(async (window, viewModel, dialogs, folder) =>
+        {
+            var menu = window.GetLogicalDescendants().OfType<TitleBarFileMenu>().First(m => m.Name == "TitleBarFileMenu");
+            dialogs.Path = Path.Combine(folder, "notes.txt");
+            File.WriteAllText(dialogs.Path, "notes");
+
+            await Click(menu.GetLogicalDescendants().OfType<MenuItem>().Single(item => ReferenceEquals(item.Command, viewModel.ImportDocumentCommand)));
+
+            var message = LocalizationManager.Instance.Get("UnsupportedPresentationFormat");
+            await ProgramWindow.PumpUntil(() => window.GetVisualDescendants().OfType<TextBlock>().Any(text => text.Text == message));
+            Assert.Contains(window.GetVisualDescendants().OfType<TextBlock>(), text => text.Text == message);
+        });
+    }
 }
