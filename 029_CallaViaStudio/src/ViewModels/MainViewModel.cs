@@ -772,6 +772,14 @@ public sealed class MainViewModel : BaseViewModel
     private async Task<bool> TryOpenPresentationAsync(string filePath)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(filePath);
+        // An editor-format .vlsp (presentation.json, no project.json) opens through its bridge as a
+        // new presentation, as .jpres does.
+        if (VlspBridgeImporter.IsEditorVlsp(filePath))
+        {
+            await ImportJpresAsync(filePath, new DocumentImportTargets(Workspace.ActiveDocument,
+                CreateImportDocumentAsync, DiscardImportDocumentAsync, DocumentImportDestination.NewPresentation));
+            return true;
+        }
         try
         {
             await Workspace.OpenAsync(filePath);

@@ -165,4 +165,23 @@ public sealed class ProjectFileTests
             Assert.Contains(window.GetVisualDescendants().OfType<TextBlock>(), text => text.Text == message);
         });
     }
+    [AvaloniaFact]
+    public async Task EditorVlspOpensAsANewPresentationOfItsSlides()
+    {
+        await WithMainWindow(async (window, viewModel, dialogs, folder) =>
+        {
+            var menu = window.GetLogicalDescendants().OfType<TitleBarFileMenu>().First(m => m.Name == "TitleBarFileMenu");
+            var text = new SceneElement("title", ElementType.Text, new Rect2D(100, 100, 400, 120), new TextProperties { Text = "Hello editor" });
+            viewModel.Project.UndoableOps.AddElement(viewModel.Project.CurrentScene!, text);
+            dialogs.Path = Path.Combine(folder, "editor.vlsp");
+            await new VlspExportService().ExportAsync(viewModel.Project.Project, dialogs.Path, TestContext.Current.CancellationToken);
+
+            await Click(menu.GetLogicalDescendants().OfType<MenuItem>().Single(item => ReferenceEquals(item.Command, viewModel.OpenProjectCommand)));
+
+            Assert.Equal(2, viewModel.Workspace.Documents.Count);
+            var opened = viewModel.Workspace.ActiveDocument!;
+            Assert.Null(opened.FilePath);
+            Assert.Contains(Assert.Single(opened.Project.Scenes).Elements, e => e.Properties is TextProperties { Text: "Hello editor" });
+        });
+    }
 }

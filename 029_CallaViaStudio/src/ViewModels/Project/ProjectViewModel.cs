@@ -1394,7 +1394,9 @@ public class ProjectViewModel : INotifyPropertyChanged, IActiveDocumentConsumer,
         ArgumentException.ThrowIfNullOrEmpty(jpresFilePath);
         ArgumentNullException.ThrowIfNull(document);
         var resourcesPath = GetDocumentResourcesPath(document);
-        var imported = await _import.ImportJpresAsSlidesAsync(jpresFilePath, resourcesPath);
+        var imported = VlspBridgeImporter.IsEditorVlsp(jpresFilePath)
+            ? await ImportEditorVlspAsync(jpresFilePath, resourcesPath)
+            : await _import.ImportJpresAsSlidesAsync(jpresFilePath, resourcesPath);
         if (imported.WarningCount > 0)
         {
             _notifications.ShowWarning(
@@ -1415,6 +1417,12 @@ public class ProjectViewModel : INotifyPropertyChanged, IActiveDocumentConsumer,
             imported.TeleprompterText);
         await AutoSaveDocumentAsync(document);
         return true;
+    }
+
+    private static async Task<ImportedPresentation> ImportEditorVlspAsync(string path, string resourcesPath)
+    {
+        var (_, scenes, prompterText) = await new VlspBridgeImporter().ImportPresentationAsync(path, resourcesPath);
+        return new ImportedPresentation(scenes, prompterText);
     }
 
     /// <summary>
