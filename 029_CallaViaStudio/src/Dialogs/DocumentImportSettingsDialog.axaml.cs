@@ -31,6 +31,12 @@ public partial class DocumentImportSettingsDialog : Window
     private static Control CreateOptionContent(string text) =>
         new TextBlock { Text = text, TextWrapping = TextWrapping.Wrap, HorizontalAlignment = HorizontalAlignment.Left };
 
+    protected override async void OnOpened(EventArgs e)
+    {
+        base.OnOpened(e);
+        if (ViewModel is { } viewModel) await viewModel.LoadPreviewAsync();
+    }
+
     private async void OnRetryPreviewClick(object? sender, RoutedEventArgs e)
     {
         if (ViewModel is { } viewModel) await viewModel.LoadPreviewAsync();
@@ -99,7 +105,7 @@ public partial class DocumentImportSettingsDialog : Window
     {
         var nameScope = new NameScope();
 
-        rootObject.Bind(TitleProperty, new Binding("ImportDialogTitle"));
+        rootObject.Bind(TitleProperty, new Binding("DialogTitle"));
         BindResource(rootObject, BackgroundProperty, "WindowBackgroundColor");
         BindResource(rootObject, ForegroundProperty, "ForegroundLeadColor");
         rootObject.UseLayoutRounding = true;
@@ -165,7 +171,7 @@ public partial class DocumentImportSettingsDialog : Window
         previewPanel.Children.Add(previewBorder);
 
         // Uniform stretch keeps the page aspect ratio whatever the window size; the canvas below
-        // has a fixed logical size from PreviewWidth/PreviewHeight, and the Viewbox scales it as a
+        // has a fixed logical size from PreviewCanvasWidth/PreviewCanvasHeight, and the Viewbox scales it as a
         // whole.
         var viewbox = new Viewbox
         {
@@ -176,19 +182,19 @@ public partial class DocumentImportSettingsDialog : Window
         previewBorder.Child = viewbox;
 
         var previewCanvas = Named(nameScope, "PreviewCanvas", new Grid());
-        previewCanvas.Bind(Layoutable.WidthProperty, new Binding("PreviewWidth"));
-        previewCanvas.Bind(Layoutable.HeightProperty, new Binding("PreviewHeight"));
+        previewCanvas.Bind(Layoutable.WidthProperty, new Binding("PreviewCanvasWidth"));
+        previewCanvas.Bind(Layoutable.HeightProperty, new Binding("PreviewCanvasHeight"));
         viewbox.Child = previewCanvas;
 
         // The loading panel and the preview content sit in the same grid cell and are shown by
-        // opposite bindings on IsPreviewLoading, so exactly one of them is visible at a time.
+        // opposite bindings on IsLoadingPreview, so exactly one of them is visible at a time.
         var loadingPanel = new StackPanel
         {
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center,
             Spacing = 10
         };
-        loadingPanel.Bind(Visual.IsVisibleProperty, new Binding("IsPreviewLoading"));
+        loadingPanel.Bind(Visual.IsVisibleProperty, new Binding("IsLoadingPreview"));
         var loadingText = new TextBlock
         {
             FontSize = 14,
@@ -208,7 +214,7 @@ public partial class DocumentImportSettingsDialog : Window
             ClipToBounds = true,
             ColumnDefinitions = new ColumnDefinitions("*,*")
         };
-        previewContent.Bind(Visual.IsVisibleProperty, new Binding("!IsPreviewLoading"));
+        previewContent.Bind(Visual.IsVisibleProperty, new Binding("!IsLoadingPreview"));
         previewCanvas.Children.Add(previewContent);
 
         // Image-mode preview: stretch, alignment, width and opacity all follow the settings, so
@@ -216,30 +222,30 @@ public partial class DocumentImportSettingsDialog : Window
         var previewImage = Named(nameScope, "PreviewImage", new Image());
         Grid.SetColumn(previewImage, 0);
         // Hidden while the editable preview is shown, so the bitmap is never drawn twice.
-        previewImage.Bind(Visual.IsVisibleProperty, new Binding("!IsEditablePreviewVisible"));
+        previewImage.Bind(Visual.IsVisibleProperty, new Binding("!IsEditablePdfPreview"));
         Grid.SetColumnSpan(previewImage, 2);
-        previewImage.Bind(Layoutable.WidthProperty, new Binding("PreviewFitWidth"));
-        previewImage.Bind(Image.SourceProperty, new Binding("PreviewBitmap"));
-        previewImage.Bind(Image.StretchProperty, new Binding("PreviewStretch"));
+        previewImage.Bind(Layoutable.WidthProperty, new Binding("PreviewContainerWidth"));
+        previewImage.Bind(Image.SourceProperty, new Binding("PreviewImage"));
+        previewImage.Bind(Image.StretchProperty, new Binding("StretchMode"));
         previewImage.Bind(Layoutable.HorizontalAlignmentProperty, new Binding("PreviewHorizontalAlignment"));
         previewImage.VerticalAlignment = VerticalAlignment.Stretch;
-        previewImage.Bind(Visual.OpacityProperty, new Binding("PreviewOpacity"));
+        previewImage.Bind(Visual.OpacityProperty, new Binding("Opacity"));
         previewContent.Children.Add(previewImage);
 
-        // Editable-mode preview places the same bitmap at absolute coordinates from EditPreview
+        // Editable-mode preview places the same bitmap at absolute coordinates from EditablePreviewBounds
         // instead of using alignment, which is why a Canvas is used here.
         var editableCanvas = new Canvas();
         Grid.SetColumnSpan(editableCanvas, 2);
-        editableCanvas.Bind(Visual.IsVisibleProperty, new Binding("IsEditablePreviewVisible"));
+        editableCanvas.Bind(Visual.IsVisibleProperty, new Binding("IsEditablePdfPreview"));
         previewContent.Children.Add(editableCanvas);
 
         var editableImage = Named(nameScope, "EditablePreviewImage", new Image());
-        editableImage.Bind(Image.SourceProperty, new Binding("PreviewBitmap"));
-        editableImage.Bind(Canvas.LeftProperty, new Binding("EditPreview.Left"));
-        editableImage.Bind(Canvas.TopProperty, new Binding("EditPreview.Top"));
-        editableImage.Bind(Layoutable.WidthProperty, new Binding("EditPreview.Width"));
-        editableImage.Bind(Layoutable.HeightProperty, new Binding("EditPreview.Height"));
-        // Fill, because the width and height already come from EditPreview; any other stretch
+        editableImage.Bind(Image.SourceProperty, new Binding("PreviewImage"));
+        editableImage.Bind(Canvas.LeftProperty, new Binding("EditablePreviewBounds.X"));
+        editableImage.Bind(Canvas.TopProperty, new Binding("EditablePreviewBounds.Y"));
+        editableImage.Bind(Layoutable.WidthProperty, new Binding("EditablePreviewBounds.Width"));
+        editableImage.Bind(Layoutable.HeightProperty, new Binding("EditablePreviewBounds.Height"));
+        // Fill, because the width and height already come from EditablePreviewBounds; any other stretch
         // would shrink or crop the page inside that box.
         editableImage.Stretch = Stretch.Fill;
         editableCanvas.Children.Add(editableImage);
@@ -248,7 +254,7 @@ public partial class DocumentImportSettingsDialog : Window
         // layers.
         var unavailablePanel = Named(nameScope, "PreviewUnavailablePanel", new StackPanel());
         Grid.SetColumnSpan(unavailablePanel, 2);
-        unavailablePanel.Bind(Visual.IsVisibleProperty, new Binding("IsPreviewUnavailable"));
+        unavailablePanel.Bind(Visual.IsVisibleProperty, new Binding("HasNoPreview"));
         unavailablePanel.HorizontalAlignment = HorizontalAlignment.Center;
         unavailablePanel.VerticalAlignment = VerticalAlignment.Center;
         unavailablePanel.MaxWidth = 400;
@@ -280,7 +286,7 @@ public partial class DocumentImportSettingsDialog : Window
             MaxHeight = 120,
             TextAlignment = TextAlignment.Center
         };
-        errorText.Bind(TextBlock.TextProperty, new Binding("PreviewErrorMessage"));
+        errorText.Bind(TextBlock.TextProperty, new Binding("PreviewError"));
         BindResource(errorText, TextBlock.ForegroundProperty, "MutedColor");
         unavailablePanel.Children.Add(errorText);
 
@@ -294,17 +300,17 @@ public partial class DocumentImportSettingsDialog : Window
 
         var previousButton = CreateIconButton(nameScope, "PreviewPrevious", "DocumentImport_PreviousPage",
             MaterialIconKind.ChevronLeft, rootObject.OnPreviewPreviousClick);
-        previousButton.Bind(InputElement.IsEnabledProperty, new Binding("CanGoPreviousPage"));
+        previousButton.Bind(InputElement.IsEnabledProperty, new Binding("CanPreviewPrevious"));
         navigation.Children.Add(previousButton);
 
         // The slider is 1-based to match page numbers, so Minimum is 1 and Maximum is the page
-        // count. Its Value binding is one-way, so it only follows PreviewPageValue; user moves
+        // count. Its Value binding is one-way, so it only follows PreviewPage; user moves
         // reach the dialog only through OnPreviewPageChanged.
         var pageSlider = Named(nameScope, "PreviewPageSlider", new Slider());
         Grid.SetColumn(pageSlider, 1);
         pageSlider.Minimum = 1;
-        pageSlider.Bind(RangeBase.MaximumProperty, new Binding("PreviewPageCount"));
-        pageSlider.Bind(RangeBase.ValueProperty, new Binding("PreviewPageValue") { Mode = BindingMode.OneWay });
+        pageSlider.Bind(RangeBase.MaximumProperty, new Binding("PageNumberMaximum"));
+        pageSlider.Bind(RangeBase.ValueProperty, new Binding("PreviewPage") { Mode = BindingMode.OneWay });
         // Snapping to a tick of 1 keeps the value a whole page number. For example, dragging to
         // 3.4 yields 3.
         pageSlider.TickFrequency = 1;
@@ -318,12 +324,12 @@ public partial class DocumentImportSettingsDialog : Window
         var nextButton = CreateIconButton(nameScope, "PreviewNext", "DocumentImport_NextPage",
             MaterialIconKind.ChevronRight, rootObject.OnPreviewNextClick);
         Grid.SetColumn(nextButton, 2);
-        nextButton.Bind(InputElement.IsEnabledProperty, new Binding("CanGoNextPage"));
+        nextButton.Bind(InputElement.IsEnabledProperty, new Binding("CanPreviewNext"));
         navigation.Children.Add(nextButton);
 
         var pageCounter = Named(nameScope, "PreviewPageCounter", new TextBlock());
         Grid.SetColumn(pageCounter, 3);
-        pageCounter.Bind(TextBlock.TextProperty, new Binding("PreviewPageCounterText"));
+        pageCounter.Bind(TextBlock.TextProperty, new Binding("PreviewPageText"));
         pageCounter.MinWidth = 60;
         pageCounter.TextAlignment = TextAlignment.Right;
         pageCounter.VerticalAlignment = VerticalAlignment.Center;
@@ -351,8 +357,8 @@ public partial class DocumentImportSettingsDialog : Window
         scrollViewer.Content = settings;
 
         var sectionTitle = new TextBlock { TextWrapping = TextWrapping.Wrap };
-        sectionTitle.Bind(Visual.IsVisibleProperty, new Binding("SupportsPresentationsTabs"));
-        sectionTitle.Bind(TextBlock.TextProperty, new Binding("PresentationsSectionTitle"));
+        sectionTitle.Bind(Visual.IsVisibleProperty, new Binding("IsPageRangeVisible"));
+        sectionTitle.Bind(TextBlock.TextProperty, new Binding("PageCountText"));
         BindResource(sectionTitle, TextBlock.ForegroundProperty, "MutedColor");
         settings.Children.Add(sectionTitle);
 
@@ -365,9 +371,9 @@ public partial class DocumentImportSettingsDialog : Window
         // Option buttons carry their choice in Tag, and the column index places them in the grid.
         // The shared click handler tells the choices apart by that Tag.
         var currentButton = CreateOptionButton(nameScope, "BtnDestinationCurrent", 0, "CurrentPresentation", rootObject.OnDestinationClick);
-        currentButton.Bind(InputElement.IsEnabledProperty, new Binding("SlidesDestinationEnabled"));
+        currentButton.Bind(InputElement.IsEnabledProperty, new Binding("HasCurrentPresentation"));
         BindResource(currentButton, ContentControl.ContentProperty, "DocumentImport_DestinationCurrent");
-        currentButton.Bind(ToolTip.TipProperty, new Binding("SlidesDestinationEnabledToolTip"));
+        currentButton.Bind(ToolTip.TipProperty, new Binding("CurrentPresentationTitle"));
         destinationGrid.Children.Add(currentButton);
 
         var newButton = CreateOptionButton(nameScope, "BtnDestinationNew", 1, "NewPresentation", rootObject.OnDestinationClick);
@@ -385,7 +391,7 @@ public partial class DocumentImportSettingsDialog : Window
 
         // Insert position
         var insertPositionPanel = Named(nameScope, "InsertPositionPanel", new StackPanel { Spacing = 10 });
-        insertPositionPanel.Bind(Visual.IsVisibleProperty, new Binding("IsInsertPositionVisible"));
+        insertPositionPanel.Bind(Visual.IsVisibleProperty, new Binding("IsCurrentPresentationDestination"));
         insertPositionPanel.Children.Add(CreateHeader("DocumentImport_InsertPosition"));
         var insertGrid = new Grid { ColumnDefinitions = new ColumnDefinitions("*,*,*"), ColumnSpacing = 8 };
         insertPositionPanel.Children.Add(insertGrid);
@@ -420,15 +426,15 @@ public partial class DocumentImportSettingsDialog : Window
         // within 1..count. Nothing here keeps From at or below To.
         var fromPage = new NumericUpDown { Minimum = 1, FormatString = "0", MinHeight = 44 };
         Grid.SetRow(fromPage, 1);
-        fromPage.Bind(NumericUpDown.MaximumProperty, new Binding("PreviewPageCount"));
-        fromPage.Bind(NumericUpDown.ValueProperty, new Binding("PresentationsImportFromPageIndex"));
+        fromPage.Bind(NumericUpDown.MaximumProperty, new Binding("PageNumberMaximum"));
+        fromPage.Bind(NumericUpDown.ValueProperty, new Binding("FirstPage"));
         pageRangeGrid.Children.Add(fromPage);
 
         var toPage = new NumericUpDown { Minimum = 1, FormatString = "0", MinHeight = 44 };
         Grid.SetRow(toPage, 1);
         Grid.SetColumn(toPage, 1);
-        toPage.Bind(NumericUpDown.MaximumProperty, new Binding("PreviewPageCount"));
-        toPage.Bind(NumericUpDown.ValueProperty, new Binding("PresentationsImportToPageIndex"));
+        toPage.Bind(NumericUpDown.MaximumProperty, new Binding("PageNumberMaximum"));
+        toPage.Bind(NumericUpDown.ValueProperty, new Binding("LastPage"));
         pageRangeGrid.Children.Add(toPage);
         settings.Children.Add(pageRangeGrid);
 
@@ -442,12 +448,12 @@ public partial class DocumentImportSettingsDialog : Window
         // before any click.
         var editableButton = CreateOptionButton(nameScope, "BtnEditableObjects", 0, "EditableObjects", rootObject.OnImportModeClick);
         editableButton.Classes.Add("active");
-        editableButton.Bind(InputElement.IsEnabledProperty, new Binding("CanImportEditableObjects"));
+        editableButton.Bind(InputElement.IsEnabledProperty, new Binding("SupportsEditableObjects"));
         BindResource(editableButton, ContentControl.ContentProperty, "DocumentImport_EditableObjects");
         modeGrid.Children.Add(editableButton);
 
         var pageImagesButton = CreateOptionButton(nameScope, "BtnPageImages", 1, "PageImages", rootObject.OnImportModeClick);
-        pageImagesButton.Bind(ContentControl.ContentProperty, new Binding("PageImagesLabel"));
+        pageImagesButton.Bind(ContentControl.ContentProperty, new Binding("ImagesModeText"));
         modeGrid.Children.Add(pageImagesButton);
 
         var editableHint = new TextBlock { TextWrapping = TextWrapping.Wrap };
@@ -457,7 +463,7 @@ public partial class DocumentImportSettingsDialog : Window
         modePanel.Children.Add(editableHint);
 
         var imagesHint = Named(nameScope, "ImagesModeHint", new TextBlock());
-        imagesHint.Bind(TextBlock.TextProperty, new Binding("ImagesModeHintText"));
+        imagesHint.Bind(TextBlock.TextProperty, new Binding("ImagesModeHint"));
         imagesHint.TextWrapping = TextWrapping.Wrap;
         BindResource(imagesHint, TextBlock.ForegroundProperty, "MutedColor");
         imagesHint.Bind(Visual.IsVisibleProperty, new Binding("IsPageImagesMode"));
@@ -466,7 +472,7 @@ public partial class DocumentImportSettingsDialog : Window
 
         // Placement
         var placementPanel = Named(nameScope, "PlacementPanel", new StackPanel { Spacing = 10 });
-        placementPanel.Bind(Visual.IsVisibleProperty, new Binding("IsPlacementVisible"));
+        placementPanel.Bind(Visual.IsVisibleProperty, new Binding("CanConfigurePlacement"));
         placementPanel.Children.Add(CreateHeader("DocumentImport_Placement"));
         var placementGrid = new Grid { ColumnDefinitions = new ColumnDefinitions("*,*"), ColumnSpacing = 8 };
         placementPanel.Children.Add(placementGrid);
@@ -484,7 +490,7 @@ public partial class DocumentImportSettingsDialog : Window
 
         // Position
         var positionPanel = Named(nameScope, "PositionPanel", new StackPanel { Spacing = 10 });
-        positionPanel.Bind(Visual.IsVisibleProperty, new Binding("IsPlacementVisible"));
+        positionPanel.Bind(Visual.IsVisibleProperty, new Binding("CanConfigurePlacement"));
         positionPanel.Children.Add(CreateHeader("Position"));
         var positionButtons = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4 };
         positionPanel.Children.Add(positionButtons);
@@ -509,7 +515,7 @@ public partial class DocumentImportSettingsDialog : Window
 
         // Container size
         var containerPanel = new StackPanel { Spacing = 10 };
-        containerPanel.Bind(Visual.IsVisibleProperty, new Binding("IsPlacementVisible"));
+        containerPanel.Bind(Visual.IsVisibleProperty, new Binding("CanConfigurePlacement"));
         var containerHeaderGrid = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto") };
         containerHeaderGrid.Children.Add(CreateHeader("DocumentImport_ContainerSize"));
         var containerValue = new TextBlock();
@@ -538,7 +544,7 @@ public partial class DocumentImportSettingsDialog : Window
         // Item order matters: TransitionIndex is a plain index into this list, with index 0
         // meaning the existing transition is kept. Reordering or inserting keys changes which
         // transition each stored index selects.
-        transitionPicker.Bind(SelectingItemsControl.SelectedIndexProperty, new Binding("TransitionIndex"));
+        transitionPicker.Bind(SelectingItemsControl.SelectedIndexProperty, new Binding("TransitionSelection"));
         transitionPicker.HorizontalAlignment = HorizontalAlignment.Stretch;
         foreach (var key in new[]
                  {
@@ -558,14 +564,14 @@ public partial class DocumentImportSettingsDialog : Window
         imageSettingsPanel.Bind(Visual.IsVisibleProperty, new Binding("IsPageImagesMode"));
 
         var opacityPanel = new StackPanel { Spacing = 10 };
-        opacityPanel.Children.Add(CreateValueHeader("Opacity", new Binding("ImageOpacity") { StringFormat = "{0}%" }));
+        opacityPanel.Children.Add(CreateValueHeader("Opacity", new Binding("OpacityPercent") { StringFormat = "{0}%" }));
         var opacitySlider = new Slider();
         // Registers the value the slider returns to when reset: full opacity on a 0..100 scale.
         SliderReset.SetDefaultValue(opacitySlider, 100d);
         Named(nameScope, "OpacitySlider", opacitySlider);
         opacitySlider.Minimum = 0;
         opacitySlider.Maximum = 100;
-        opacitySlider.Bind(RangeBase.ValueProperty, new Binding("ImageOpacity"));
+        opacitySlider.Bind(RangeBase.ValueProperty, new Binding("OpacityPercent"));
         // Snapping in steps of 5 limits opacity to multiples of 5 (0, 5, ..., 100).
         opacitySlider.TickFrequency = 5;
         opacitySlider.IsSnapToTickEnabled = true;
@@ -573,7 +579,7 @@ public partial class DocumentImportSettingsDialog : Window
         imageSettingsPanel.Children.Add(opacityPanel);
 
         var dpiPanel = new StackPanel { Spacing = 10 };
-        dpiPanel.Bind(Visual.IsVisibleProperty, new Binding("IsDpiVisible"));
+        dpiPanel.Bind(Visual.IsVisibleProperty, new Binding("CanConfigureDpi"));
         dpiPanel.Children.Add(CreateValueHeader("DocumentImport_Dpi", new Binding("Dpi")));
         var dpiSlider = new Slider();
         // The reset value is 200 within a 96..300 range.
@@ -598,8 +604,8 @@ public partial class DocumentImportSettingsDialog : Window
         var groupPages = Named(nameScope, "GroupPagesCheckBox", new CheckBox());
         groupPages.Bind(ToggleButton.IsCheckedProperty, new Binding("GroupPages"));
         groupPages.MinHeight = 44;
-        groupPages.Bind(ContentControl.ContentProperty, new Binding("GroupPagesLabel"));
-        groupPages.Bind(ToolTip.TipProperty, new Binding("GroupPagesToolTip"));
+        groupPages.Bind(ContentControl.ContentProperty, new Binding("GroupPagesText"));
+        groupPages.Bind(ToolTip.TipProperty, new Binding("GroupPagesHint"));
         synchronizationPanel.Children.Add(groupPages);
         imageSettingsPanel.Children.Add(synchronizationPanel);
         settings.Children.Add(imageSettingsPanel);

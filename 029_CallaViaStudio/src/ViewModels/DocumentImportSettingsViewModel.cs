@@ -100,6 +100,7 @@ public sealed class DocumentImportSettingsViewModel : BaseViewModel, IDisposable
     public int PreviewPage => _previewPage;
     public string PreviewPageText => PageCount > 0 ? $"{PreviewPage} / {PageCount}" : "—";
     public int PageNumberMaximum => Math.Max(1, PageCount);
+    public bool IsPageRangeVisible => PageCount > 0;
     public bool CanPreviewPrevious => !IsLoadingPreview && PreviewPage > 1;
     public bool CanPreviewNext => !IsLoadingPreview && PreviewPage < PageCount;
 
@@ -345,6 +346,7 @@ public sealed class DocumentImportSettingsViewModel : BaseViewModel, IDisposable
     {
         OnPropertyChanged(nameof(CanImport));
         OnPropertyChanged(nameof(PageNumberMaximum));
+        OnPropertyChanged(nameof(IsPageRangeVisible));
         OnPropertyChanged(nameof(PreviewPageText));
         OnPropertyChanged(nameof(CanPreviewPrevious));
         OnPropertyChanged(nameof(CanPreviewNext));
@@ -483,7 +485,7 @@ public sealed class DocumentImportSettingsViewModel : BaseViewModel, IDisposable
         Opacity = Opacity,
         Dpi = Dpi,
         FirstPage = FirstPage,
-        LastPage = IsBook ? LastPage : null,
+        LastPage = LastPage,
         Destination = Destination,
         InsertPosition = InsertPosition
     };
@@ -524,11 +526,11 @@ public sealed class DocumentImportSettingsViewModel : BaseViewModel, IDisposable
             token.ThrowIfCancellationRequested();
             if (_disposed)
                 return;
-            // LastPage is set to the whole document only on the first count for a book, so a page
-            // range the user set survives page changes.
+            // LastPage is set to the whole document only on the first count, so a page range the
+            // user set survives page changes.
             var isInitialLoad = PageCount == 0;
             PageCount = count;
-            if (IsBook && isInitialLoad) LastPage = count;
+            if (isInitialLoad) LastPage = count;
             if (_book is not null)
             {
                 var substitutions = await _book.GetSubstitutedFontsAsync(token);

@@ -184,4 +184,28 @@ public sealed class ProjectFileTests
             Assert.Contains(Assert.Single(opened.Project.Scenes).Elements, e => e.Properties is TextProperties { Text: "Hello editor" });
         });
     }
+    [AvaloniaFact]
+    public async Task ImportDialogOpensOnThePdfPreviewAndRangeAndImportsPagesTwoToThree()
+    {
+        await WithMainWindow(async (window, viewModel, _, folder) =>
+        {
+            var path = DocumentImportTests.WritePdf(folder, 3);
+            var document = viewModel.Workspace.ActiveDocument!;
+            // The dialog as File > Import builds it for a PDF.
+            using var settings = new DocumentImportSettingsViewModel(StudioApp.Services.GetRequiredService<IProjectImportService>().PdfImportService) { FilePath = path };
+            settings.ConfigureDestination(document.Title, DocumentImportDestination.CurrentPresentation);
+            var dialog = new DocumentImportSettingsDialog { DataContext = settings };
+            var closing = dialog.ShowDialog<PdfImportSettings?>(window);
+            await ProgramWindow.PumpUntil(() => dialog.GetVisualDescendants().OfType<Image>().Any(image => image.IsEffectivelyVisible && image.Source is not null));
+            var range = dialog.GetLogicalDescendants().OfType<NumericUpDown>().ToList();
+            Assert.Equal([1m, 3m], range.Select(box => box.Value));
+
+            range[0].Value = 2;
+            dialog.FindControl<Button>("BtnImport")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+            Assert.True(await viewModel.Project.ImportPdfWithSettingsAsync(document, path, (await closing)!,
+                new ImportPlacement(SlideInsertPosition.End, null, IntoNewPresentation: false)));
+            Assert.Equal(["Страница 2", "Страница 3"], document.Project.Scenes.Select(scene => scene.Metadata.Title));
+        });
+    }
 }

@@ -1130,6 +1130,8 @@ public class ProjectViewModel : INotifyPropertyChanged, IActiveDocumentConsumer,
                 // dialog never stays open.
                 completeProgress?.Invoke();
             }
+            // Page images are rendered for the range alone; editable objects come for every page.
+            if (settings.ImportMode == PdfImportMode.EditableObjects) imported = InPageRange(imported, settings);
             // Returning false for an empty result lets ImportIntoAsync discard a presentation
             // created for it.
             if (imported.Count == 0)
@@ -1141,6 +1143,10 @@ public class ProjectViewModel : INotifyPropertyChanged, IActiveDocumentConsumer,
         catch (OperationCanceledException) { return false; }
         catch (Exception ex) { ReportPdfImportFailure(ex); return false; }
     }
+
+    /// <summary>The dialog's page range, for an importer that yields every page.</summary>
+    private static List<Scene> InPageRange(List<Scene> scenes, PdfImportSettings settings)
+        => [.. scenes.Skip(settings.FirstPage - 1).Take((settings.LastPage ?? int.MaxValue) - settings.FirstPage + 1)];
 
     private void ReportPdfImportFailure(Exception exception)
     {
@@ -1342,6 +1348,7 @@ public class ProjectViewModel : INotifyPropertyChanged, IActiveDocumentConsumer,
             {
                 completeProgress?.Invoke();
             }
+            imported = InPageRange(imported, settings);
             if (imported.Count == 0)
                 return false;
             CommitImportedSlides(document, imported, placement, null, settings.TransitionType);
