@@ -208,4 +208,17 @@ public sealed class ProjectFileTests
             Assert.Equal(["Страница 2", "Страница 3"], document.Project.Scenes.Select(scene => scene.Metadata.Title));
         });
     }
+    [AvaloniaFact]
+    public async Task FileMenuOffersTheAiPresentationWizardBesideNew()
+    {
+        await WithMainWindow(async (window, viewModel, _, _) =>
+        {
+            var menu = window.GetLogicalDescendants().OfType<TitleBarFileMenu>().First(m => m.Name == "TitleBarFileMenu");
+            var items = menu.GetLogicalDescendants().OfType<MenuItem>().Where(item => item.Command is not null).ToList();
+            await ProgramWindow.PumpUntil(() => items[1].Command?.CanExecute(null) == true);
+            Assert.Same(viewModel.NewPresentationCommand, items[0].Command);
+            Assert.Same(viewModel.Project.GenerateWithAiCommand, items[1].Command);
+            Assert.True(items[1].Command!.CanExecute(null));
+        });
+    }
 }

@@ -18,6 +18,7 @@ public class TitleBarFileMenu : UserControl
         var file = new MenuItem();
         file.Bind(MenuItem.HeaderProperty, file.GetResourceObservable("FileMenu"));
         file.Items.Add(Item("FileMenu_New", "NewPresentationCommand"));
+        file.Items.Add(Item("AiGen_Title", "Project.GenerateWithAiCommand"));
         file.Items.Add(Item("FileMenu_Open", "OpenProjectCommand"));
         file.Items.Add(Item("FileMenu_Save", "SaveProjectCommand"));
         file.Items.Add(Item("FileMenu_SaveAs", "SaveProjectAsCommand"));
