@@ -221,4 +221,21 @@ public sealed class ProjectFileTests
             Assert.True(items[1].Command!.CanExecute(null));
         });
     }
+    [AvaloniaFact]
+    public async Task SyncChipOfAnUnlinkedProjectOffersEverySyncAction()
+    {
+        await WithMainWindow(async (window, viewModel, _, _) =>
+        {
+            var chip = window.GetLogicalDescendants().OfType<CallaVia.Studio.Controls.ProjectSync.ProjectSyncStatusControl>().First();
+            await ProgramWindow.PumpUntil(() => chip.IsEffectivelyVisible);
+            var button = Assert.IsType<Button>(chip.Content);
+            Assert.True(viewModel.CloudSyncStatus.IsUnlinked && button.IsEffectivelyVisible);
+            button.Flyout!.ShowAt(button);
+            await ProgramWindow.PumpUntil(() => false, TimeSpan.FromMilliseconds(300));
+            var sync = viewModel.CloudSyncStatus;
+            Assert.Equal([sync.SyncNowCommand, sync.LinkCommand, sync.OpenOtherCommand, sync.ApplyCommand, sync.ReviewPublishCommand,
+                    sync.ReviewApplyCommand, sync.PostponeConflictCommand, sync.UnlinkCommand],
+                Assert.IsType<MenuFlyout>(button.Flyout).Items.Cast<MenuItem>().Select(item => item.Command));
+        });
+    }
 }
