@@ -46,4 +46,36 @@ public class ProjectSyncLinkTests
         }
         finally { root.Delete(recursive: true); }
     }
+    [Fact]
+    public async Task PublishBootstrapCommandReachesTheCloudsBootstrapRoute()
+    {
+        var root = Directory.CreateTempSubdirectory("callavia-sync-");
+        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        probe.Start();
+        var origin = new Uri($"http://127.0.0.1:{((System.Net.IPEndPoint)probe.LocalEndpoint).Port}/");
+        probe.Stop();
+        using var listener = new System.Net.HttpListener();
+        listener.Prefixes.Add(origin.ToString());
+        listener.Start();
+        var served = Task.Run(async () =>
+        {
+            var context = await listener.GetContextAsync();
+            context.Response.StatusCode = 500;
+            context.Response.Close();
+            return context.Request.HttpMethod + " " + context.Request.Url!.AbsolutePath;
+        }, TestContext.Current.CancellationToken);
+        try
+        {
+            using var control = new HttpClient { BaseAddress = origin };
+            using var http = new ProjectSyncCloudHttpClient(control, new HttpClient(), origin, new ProjectLiveOutputStateHub());
+            var gateway = new ProjectSyncCloudGateway(http, new ProjectSyncCloudCommandStore(root.FullName));
+
+            // The route the linker gives a personal publish's first command.
+            await Record.ExceptionAsync(() => gateway.ExecuteAsync(new ProjectSyncCloudCommand(Guid.NewGuid(), "prepare_bootstrap", 1,
+                ProjectSyncCloudCommandRoute.None, null, null, "{}"u8.ToArray()), TestContext.Current.CancellationToken));
+
+            Assert.Equal("POST /api/v2/project-sync/bootstrap", await served.WaitAsync(TimeSpan.FromSeconds(10), TestContext.Current.CancellationToken));
+        }
+        finally { root.Delete(recursive: true); }
+    }
 }

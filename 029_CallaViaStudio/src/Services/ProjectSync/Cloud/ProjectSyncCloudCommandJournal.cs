@@ -9,7 +9,8 @@ internal enum ProjectSyncCloudCommandRoute
 {
     Bootstrap, CreateProject, CreateReplica, Prepare, ResumeAdmission,
     CancelCandidate, CompleteUpload, Commit, Ack, ResolveConflict, UnlinkReplica,
-    None, Head, Project,
+    // The linker's names for the bootstrap, create-project and create-replica routes.
+    None = Bootstrap, Head = CreateProject, Project = CreateReplica,
 }
 
 internal enum ProjectSyncCloudCommandState { Pending, Succeeded }
