@@ -770,8 +770,7 @@ public sealed class MainViewModel : BaseViewModel
             await TryOpenPresentationAsync(filePath);
             return;
         }
-        if (extension is not ".pdf" and not ".pptx" and not ".jpres"
-            && !BookDocumentFormats.Matches(filePath))
+        if (!IsImportableDocument(filePath))
         {
             _notifications.ShowError(localization.Get("OpenProject"), localization.Get("UnsupportedPresentationFormat"));
             return;
@@ -780,9 +779,20 @@ public sealed class MainViewModel : BaseViewModel
         await ImportDocumentAsync(filePath, DocumentImportDestination.NewPresentation);
     }
 
+    private static bool IsImportableDocument(string filePath)
+        => Path.GetExtension(filePath).ToLowerInvariant() is ".pdf" or ".pptx" or ".jpres" || BookDocumentFormats.Matches(filePath);
+
     private async Task<bool> TryOpenPresentationAsync(string filePath)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(filePath);
+        // An editor-format .vlsp (presentation.json, no project.json) opens through its bridge as a
+        // new presentation, as .jpres does.
+        if (VlspBridgeImporter.IsEditorVlsp(filePath))
+        {
+            await ImportJpresAsync(filePath, new DocumentImportTargets(Workspace.ActiveDocument,
+                CreateImportDocumentAsync, DiscardImportDocumentAsync, DocumentImportDestination.NewPresentation));
+            return true;
+        }
         try
         {
             await Workspace.OpenAsync(filePath);
@@ -812,6 +822,12 @@ public sealed class MainViewModel : BaseViewModel
             ("Все файлы", "*")
         ]);
         if (string.IsNullOrEmpty(filePath)) return;
+        if (!IsImportableDocument(filePath))
+        {
+            var localization = LocalizationManager.Instance;
+            _notifications.ShowError(localization.Get("OpenProject"), localization.Get("UnsupportedPresentationFormat"));
+            return;
+        }
         await ImportDocumentFromPathAsync(filePath);
     }
 

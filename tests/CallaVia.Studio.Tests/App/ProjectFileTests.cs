@@ -1,11 +1,17 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
+using Avalonia.VisualTree;
 using CallaVia.Studio.Controls.Layout;
+using CallaVia.Studio.Dialogs;
 using CallaVia.Studio.Domain;
 using CallaVia.Studio.Domain.Elements;
+using CallaVia.Studio.Localization;
+using CallaVia.Studio.Models;
 using CallaVia.Studio.Services;
 using CallaVia.Studio.Services.DependencyInjection;
+using CallaVia.Studio.Services.DocumentImport;
 using CallaVia.Studio.Services.EditorApi;
 using CallaVia.Studio.Startup;
 using CallaVia.Studio.ViewModels;
@@ -120,6 +126,116 @@ public sealed class ProjectFileTests
             Assert.Equal(2, viewModel.Workspace.Documents.Count);
             Assert.Equal(path, viewModel.Workspace.ActiveDocument!.FilePath);
             Assert.Same(viewModel.Workspace.ActiveDocument, viewModel.Project.ActiveDocument);
+        });
+    }
+    [AvaloniaFact]
+    public async Task DocumentRecoveredFromItsAutoSaveAsksToSaveOnClose()
+    {
+        await WithMainWindow(async (window, viewModel, _, folder) =>
+        {
+            var cancellation = TestContext.Current.CancellationToken;
+            var path = Path.Combine(folder, "recovered.vlsp");
+            var document = viewModel.Workspace.ActiveDocument!;
+            Assert.True(await viewModel.Workspace.SaveAsAsync(document, path, cancellation));
+            document.Project.AddSlide(new global::CallaVia.Studio.Domain.Project.Scene());
+            await viewModel.Project.FlushAutoSaveAsync();
+
+            // What the next start does with the session entry a killed session left.
+            var restored = await viewModel.Workspace.RestoreAutoSaveAsync(document.StorageContext.PresentationId, path, cancellation);
+            Assert.Equal(2, restored!.Project.Scenes.Count);
+            var closing = viewModel.Workspace.CloseAsync(restored, cancellation);
+            await ProgramWindow.PumpUntil(() => window.OwnedWindows.Count > 0);
+            Assert.Single(window.OwnedWindows).Close(CloseDocumentDecision.Cancel);
+            Assert.False(await closing);
+        });
+    }
+    [AvaloniaFact]
+    public async Task ImportOfAnotherKindOfFileSaysItsFormatIsNotSupported()
+    {
+        await WithMainWindow(async (window, viewModel, dialogs, folder) =>
+        {
+            var menu = window.GetLogicalDescendants().OfType<TitleBarFileMenu>().First(m => m.Name == "TitleBarFileMenu");
+            dialogs.Path = Path.Combine(folder, "notes.txt");
+            File.WriteAllText(dialogs.Path, "notes");
+
+            await Click(menu.GetLogicalDescendants().OfType<MenuItem>().Single(item => ReferenceEquals(item.Command, viewModel.ImportDocumentCommand)));
+
+            var message = LocalizationManager.Instance.Get("UnsupportedPresentationFormat");
+            await ProgramWindow.PumpUntil(() => window.GetVisualDescendants().OfType<TextBlock>().Any(text => text.Text == message));
+            Assert.Contains(window.GetVisualDescendants().OfType<TextBlock>(), text => text.Text == message);
+        });
+    }
+    [AvaloniaFact]
+    public async Task EditorVlspOpensAsANewPresentationOfItsSlides()
+    {
+        await WithMainWindow(async (window, viewModel, dialogs, folder) =>
+        {
+            var menu = window.GetLogicalDescendants().OfType<TitleBarFileMenu>().First(m => m.Name == "TitleBarFileMenu");
+            var text = new SceneElement("title", ElementType.Text, new Rect2D(100, 100, 400, 120), new TextProperties { Text = "Hello editor" });
+            viewModel.Project.UndoableOps.AddElement(viewModel.Project.CurrentScene!, text);
+            dialogs.Path = Path.Combine(folder, "editor.vlsp");
+            await new VlspExportService().ExportAsync(viewModel.Project.Project, dialogs.Path, TestContext.Current.CancellationToken);
+
+            await Click(menu.GetLogicalDescendants().OfType<MenuItem>().Single(item => ReferenceEquals(item.Command, viewModel.OpenProjectCommand)));
+
+            Assert.Equal(2, viewModel.Workspace.Documents.Count);
+            var opened = viewModel.Workspace.ActiveDocument!;
+            Assert.Null(opened.FilePath);
+            Assert.Contains(Assert.Single(opened.Project.Scenes).Elements, e => e.Properties is TextProperties { Text: "Hello editor" });
+        });
+    }
+    [AvaloniaFact]
+    public async Task ImportDialogOpensOnThePdfPreviewAndRangeAndImportsPagesTwoToThree()
+    {
+        await WithMainWindow(async (window, viewModel, _, folder) =>
+        {
+            var path = DocumentImportTests.WritePdf(folder, 3);
+            var document = viewModel.Workspace.ActiveDocument!;
+            // The dialog as File > Import builds it for a PDF.
+            using var settings = new DocumentImportSettingsViewModel(StudioApp.Services.GetRequiredService<IProjectImportService>().PdfImportService) { FilePath = path };
+            settings.ConfigureDestination(document.Title, DocumentImportDestination.CurrentPresentation);
+            var dialog = new DocumentImportSettingsDialog { DataContext = settings };
+            var closing = dialog.ShowDialog<PdfImportSettings?>(window);
+            await ProgramWindow.PumpUntil(() => dialog.GetVisualDescendants().OfType<Image>().Any(image => image.IsEffectivelyVisible && image.Source is not null));
+            var range = dialog.GetLogicalDescendants().OfType<NumericUpDown>().ToList();
+            Assert.Equal([1m, 3m], range.Select(box => box.Value));
+
+            range[0].Value = 2;
+            dialog.FindControl<Button>("BtnImport")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+            Assert.True(await viewModel.Project.ImportPdfWithSettingsAsync(document, path, (await closing)!,
+                new ImportPlacement(SlideInsertPosition.End, null, IntoNewPresentation: false)));
+            Assert.Equal(["Страница 2", "Страница 3"], document.Project.Scenes.Select(scene => scene.Metadata.Title));
+        });
+    }
+    [AvaloniaFact]
+    public async Task FileMenuOffersTheAiPresentationWizardBesideNew()
+    {
+        await WithMainWindow(async (window, viewModel, _, _) =>
+        {
+            var menu = window.GetLogicalDescendants().OfType<TitleBarFileMenu>().First(m => m.Name == "TitleBarFileMenu");
+            var items = menu.GetLogicalDescendants().OfType<MenuItem>().Where(item => item.Command is not null).ToList();
+            await ProgramWindow.PumpUntil(() => items[1].Command?.CanExecute(null) == true);
+            Assert.Same(viewModel.NewPresentationCommand, items[0].Command);
+            Assert.Same(viewModel.Project.GenerateWithAiCommand, items[1].Command);
+            Assert.True(items[1].Command!.CanExecute(null));
+        });
+    }
+    [AvaloniaFact]
+    public async Task SyncChipOfAnUnlinkedProjectOffersEverySyncAction()
+    {
+        await WithMainWindow(async (window, viewModel, _, _) =>
+        {
+            var chip = window.GetLogicalDescendants().OfType<CallaVia.Studio.Controls.ProjectSync.ProjectSyncStatusControl>().First();
+            await ProgramWindow.PumpUntil(() => chip.IsEffectivelyVisible);
+            var button = Assert.IsType<Button>(chip.Content);
+            Assert.True(viewModel.CloudSyncStatus.IsUnlinked && button.IsEffectivelyVisible);
+            button.Flyout!.ShowAt(button);
+            await ProgramWindow.PumpUntil(() => false, TimeSpan.FromMilliseconds(300));
+            var sync = viewModel.CloudSyncStatus;
+            Assert.Equal([sync.SyncNowCommand, sync.LinkCommand, sync.OpenOtherCommand, sync.ApplyCommand, sync.ReviewPublishCommand,
+                    sync.ReviewApplyCommand, sync.PostponeConflictCommand, sync.UnlinkCommand],
+                Assert.IsType<MenuFlyout>(button.Flyout).Items.Cast<MenuItem>().Select(item => item.Command));
         });
     }
 }
