@@ -12,6 +12,7 @@ using CallaVia.Studio.Controls.Animation;
 using CallaVia.Studio.Controls.Layout;
 using CallaVia.Studio.Controls.Properties;
 using CallaVia.Studio.Domain;
+using CallaVia.Studio.Domain.Animations;
 using CallaVia.Studio.Domain.Draw;
 using CallaVia.Studio.Domain.Elements;
 using CallaVia.Studio.Services;
@@ -104,6 +105,22 @@ public class SidebarAndInspectorTests
         var entry = Assert.Single(viewModel.Project.CurrentScene!.AnimationStore.Entries);
         Assert.Equal("pulse.emphasis", entry.PresetId);
         Assert.Contains(viewModel.AnimationTimelineVm.Rows, row => ReferenceEquals(row.Entry, entry) && row.IsEmphasisPhase);
+    });
+
+    [AvaloniaFact]
+    public Task TheEntryEditorOffersNoTimingForAnEffectEntry() => ProgramWindow.RunAsync(async (window, viewModel) =>
+    {
+        viewModel.Selection.SelectedElements = [AddElement(viewModel, ElementType.Shape)];
+        Dispatcher.UIThread.RunJobs();
+        AnimationInspectorPanel.BuildAddMenuItems(viewModel.AnimationInspectorVm)[0].Items.OfType<MenuItem>().First()
+            .RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        await ProgramWindow.PumpUntil(() => viewModel.AnimationInspectorVm.HasSelectedEntry);
+        // The timeline's edit button shows this editor in a flyout.
+        var restore = new AnimationEntryEditor { DataContext = viewModel.AnimationInspectorVm }.FindControl<CheckBox>("RestoreAfterEffectInput")!;
+
+        Assert.False(restore.IsEffectivelyEnabled);
+        viewModel.AnimationInspectorVm.RestoreAfterEffect = true;
+        Assert.Equal(AnimationTimingOptions.Default, Assert.Single(viewModel.Project.CurrentScene!.AnimationStore.Entries).Timing);
     });
 
     [AvaloniaFact]

@@ -9,6 +9,8 @@ namespace CallaVia.Studio.Controls.Animation;
 
 public partial class AnimationEntryEditor : UserControl
 {
+    public AnimationEntryEditor() => InitializeComponent();
+
     private AnimationInspectorViewModel? ViewModel => DataContext as AnimationInspectorViewModel;
     private void OnApplyEffectOptions(object? sender, RoutedEventArgs e) => ViewModel?.ApplyEffectOptions();
     private void OnRepeatCountKeyDown(object? sender, KeyEventArgs e)

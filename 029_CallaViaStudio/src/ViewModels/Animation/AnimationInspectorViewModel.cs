@@ -169,7 +169,7 @@ public sealed partial class AnimationInspectorViewModel : INotifyPropertyChanged
 
     public bool HasSelectedEntry => SelectedEntry is not null;
 
-    public bool HasTimingOptions => SelectedEntry?.Entry.PlaybackMode == AnimationPlaybackMode.Effect;
+    public bool HasTimingOptions => SelectedEntry?.Entry.PlaybackMode == AnimationPlaybackMode.PropertySequence;
 
     public IReadOnlyList<IAnimationPreset> EffectOptions => _effectOptions;
 
