@@ -16,9 +16,10 @@ internal static class Framing
     /// </summary>
     public const int MaxMessageBytes = 4 * 1024 * 1024;
 
-    public static byte[] Encode(IMessage message)
+    public static byte[] Encode(IMessage message) => Encode(message.ToByteArray());
+
+    public static byte[] Encode(byte[] body)
     {
-        var body = message.ToByteArray();
         // The prefix size is computed first so the frame is allocated once; a 300 byte body needs
         // a 2 byte prefix, giving 302 bytes.
         var frame = new byte[VarintSize((uint)body.Length) + body.Length];

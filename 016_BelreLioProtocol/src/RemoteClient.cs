@@ -105,15 +105,33 @@ public sealed class RemoteClient : IAsyncDisposable
         if (_ssl is not null)
             throw new InvalidOperationException("This client is already connected.");
 
+        var (tcp, ssl) = await OpenTlsAsync(_host, _port, _certificate,
+            (_, peer, _, _) => peer is not null
+                && CryptographicOperations.FixedTimeEquals(
+                    _serverFingerprint, peer.GetCertHash(HashAlgorithmName.SHA256)),
+            cancellationToken).ConfigureAwait(false);
+
+        _tcp = tcp;
+        _ssl = ssl;
+        // The pump gets the stream it was started with and the lifetime token, not the caller's
+        // token. Cancelling the connect call therefore doesn't tear down an established session.
+        _pump = Task.Run(() => PumpAsync(ssl, _lifetime.Token), CancellationToken.None);
+        // The TLS session is already stored when this wait runs, so a timeout here leaves the
+        // client holding a connection. A second ConnectAsync then throws instead of reconnecting.
+        await _ready.Task.WaitAsync(handshakeTimeout ?? TimeSpan.FromSeconds(10), cancellationToken)
+            .ConfigureAwait(false);
+    }
+
+    /// <summary>Opens TCP and TLS with the client certificate; <paramref name="validate"/> judges the device's.</summary>
+    internal static async Task<(TcpClient Tcp, SslStream Ssl)> OpenTlsAsync(string host, int port,
+        X509Certificate2 certificate, RemoteCertificateValidationCallback validate, CancellationToken cancellationToken)
+    {
         var tcp = new TcpClient();
         SslStream ssl;
         try
         {
-            await tcp.ConnectAsync(_host, _port, cancellationToken).ConfigureAwait(false);
-            ssl = new SslStream(tcp.GetStream(), leaveInnerStreamOpen: false,
-                (_, peer, _, _) => peer is not null
-                    && CryptographicOperations.FixedTimeEquals(
-                        _serverFingerprint, peer.GetCertHash(HashAlgorithmName.SHA256)));
+            await tcp.ConnectAsync(host, port, cancellationToken).ConfigureAwait(false);
+            ssl = new SslStream(tcp.GetStream(), leaveInnerStreamOpen: false, validate);
         }
         catch
         {
@@ -128,12 +146,12 @@ public sealed class RemoteClient : IAsyncDisposable
                 {
                     // Fingerprint pinning does not match host names; the
                     // literal host is only the TLS SNI value.
-                    TargetHost = _host,
-                    ClientCertificates = new X509CertificateCollection { _certificate },
+                    TargetHost = host,
+                    ClientCertificates = new X509CertificateCollection { certificate },
                     EnabledSslProtocols = SslProtocols.Tls12 | SslProtocols.Tls13,
 
-                    // Trust rests on the fingerprint pin above — which rejects any
-                    // certificate other than the paired device's — not on CRL reachability.
+                    // Trust rests on validate — for the command session the fingerprint pin,
+                    // which rejects any certificate other than the paired device's — not on CRL reachability.
                     CertificateRevocationCheckMode = X509RevocationMode.NoCheck,
                 }, cancellationToken).ConfigureAwait(false);
         }
@@ -144,15 +162,7 @@ public sealed class RemoteClient : IAsyncDisposable
             throw;
         }
 
-        _tcp = tcp;
-        _ssl = ssl;
-        // The pump gets the stream it was started with and the lifetime token, not the caller's
-        // token. Cancelling the connect call therefore doesn't tear down an established session.
-        _pump = Task.Run(() => PumpAsync(ssl, _lifetime.Token), CancellationToken.None);
-        // The TLS session is already stored when this wait runs, so a timeout here leaves the
-        // client holding a connection. A second ConnectAsync then throws instead of reconnecting.
-        await _ready.Task.WaitAsync(handshakeTimeout ?? TimeSpan.FromSeconds(10), cancellationToken)
-            .ConfigureAwait(false);
+        return (tcp, ssl);
     }
 
     /// <summary>

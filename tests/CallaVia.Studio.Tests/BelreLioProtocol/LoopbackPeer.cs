@@ -74,15 +74,18 @@ internal sealed class LoopbackPeer : IAsyncDisposable
         return reply;
     }
 
-    public async Task SendAsync(RemoteMessage message)
+    public Task SendAsync(RemoteMessage message) => SendFrameAsync(Framing.Encode(message));
+
+    public async Task SendFrameAsync(byte[] frame)
     {
-        await _ssl!.WriteAsync(Framing.Encode(message), _timeout.Token);
+        await _ssl!.WriteAsync(frame, _timeout.Token);
         await _ssl.FlushAsync(_timeout.Token);
     }
 
-    public async Task<RemoteMessage> ReadAsync() =>
-        RemoteMessage.Parser.ParseFrom(await _reader!.ReadAsync(_timeout.Token)
-            ?? throw new EndOfStreamException("The client closed the connection."));
+    public async Task<RemoteMessage> ReadAsync() => RemoteMessage.Parser.ParseFrom(await ReadFrameAsync());
+
+    public async Task<byte[]> ReadFrameAsync() =>
+        await _reader!.ReadAsync(_timeout.Token) ?? throw new EndOfStreamException("The client closed the connection.");
 
     /// <summary>Pings and waits for the answer, so every message sent before it has been handled.</summary>
     public async Task BarrierAsync(int value = 42)

@@ -12,11 +12,32 @@ public sealed class AndroidTvService(AndroidTvCredentialStore credentials) : IAn
 {
     private static readonly TimeSpan StateTimeout = TimeSpan.FromSeconds(3);
 
-    public Task<IAndroidTvPairingSession> BeginPairingAsync(AndroidTvDevice device, CancellationToken cancellationToken)
+    public async Task<IAndroidTvPairingSession> BeginPairingAsync(AndroidTvDevice device, CancellationToken cancellationToken)
     {
         ArgumentNullException.ThrowIfNull(device);
-        // 016 carries the command session only; the pairing exchange on PairingPort is not part of it.
-        throw new PairingException($"Pairing with {device.Host} on port {RemoteClient.PairingPort} is not supported by this build.");
+        var certificate = credentials.GetOrCreate(device.Id);
+        try
+        {
+            var client = await PairingClient.BeginAsync(device.Host, certificate, Environment.MachineName, cancellationToken: cancellationToken).ConfigureAwait(false);
+            return new PairingSession(client, certificate);
+        }
+        catch
+        {
+            certificate.Dispose();
+            throw;
+        }
+    }
+
+    /// <summary>The TV shows its code while this session is open; the certificate lives as long.</summary>
+    private sealed class PairingSession(PairingClient client, System.Security.Cryptography.X509Certificates.X509Certificate2 certificate) : IAndroidTvPairingSession
+    {
+        public Task<string> CompleteAsync(string code, CancellationToken cancellationToken) => client.CompleteAsync(code, cancellationToken);
+
+        public async ValueTask DisposeAsync()
+        {
+            await client.DisposeAsync().ConfigureAwait(false);
+            certificate.Dispose();
+        }
     }
 
     public async Task<AndroidTvPowerResult> SetPowerAsync(AndroidTvDevice device, bool enabled, CancellationToken cancellationToken)
