@@ -2,10 +2,18 @@ using CallaVia.Studio.Auth;
 using CallaVia.Studio.Services.ProjectSync.Cloud;
 using CallaVia.Studio.Services.ProjectSync.Integration;
 using CallaVia.Studio.Services.ProjectSync.Workspace;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
+using CallaVia.Studio.Controls.ProjectSync;
 using Xunit;
 
 namespace CallaVia.Studio.Tests.App;
 
+[Collection(AppProfileCollection.Name)]
 public class ProjectSyncLinkTests
 {
     [Fact]
@@ -77,5 +85,103 @@ public class ProjectSyncLinkTests
             Assert.Equal("POST /api/v2/project-sync/bootstrap", await served.WaitAsync(TimeSpan.FromSeconds(10), TestContext.Current.CancellationToken));
         }
         finally { root.Delete(recursive: true); }
+    }
+
+    [AvaloniaFact]
+    public async Task SavedProjectPublishedToThePersonalSpaceBecomesLinked()
+    {
+        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        probe.Start();
+        var origin = $"http://127.0.0.1:{((System.Net.IPEndPoint)probe.LocalEndpoint).Port}/";
+        probe.Stop();
+        using var listener = new System.Net.HttpListener();
+        listener.Prefixes.Add(origin);
+        listener.Start();
+        var received = new System.Collections.Concurrent.ConcurrentQueue<string>();
+        _ = Task.Run(() => ServeCloud(listener, received), TestContext.Current.CancellationToken);
+        var previous = Environment.GetEnvironmentVariable(ProjectSyncCloudEndpointOptions.BaseUrlEnvironmentVariable);
+        Environment.SetEnvironmentVariable(ProjectSyncCloudEndpointOptions.BaseUrlEnvironmentVariable, origin);
+        try
+        {
+            await ProgramWindow.RunAsync(async (window, viewModel) =>
+            {
+                // Stands in for a finished Studio sign-in: the session the sign-in service restores.
+                var store = (ITokenStore)typeof(OidcAuthService).GetField("_tokenStore", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(AuthManager.Service)!;
+                await store.SaveAsync(new TokenSet { AccessToken = "a", RefreshToken = "r", AccessTokenExpiration = DateTimeOffset.UtcNow.AddHours(1),
+                    ProjectSyncActorIssuer = AuthManager.Authority, ProjectSyncActorSubject = "user-1" });
+                Assert.True(await AuthManager.Service.TrySilentLoginAsync());
+                var path = Path.Combine(Path.GetTempPath(), $"linked-{Guid.NewGuid():N}.vlsp");
+                Assert.True(await viewModel.Workspace.SaveAsAsync(viewModel.Workspace.ActiveDocument!, path, TestContext.Current.CancellationToken));
+                await ProgramWindow.PumpUntil(() => viewModel.CloudSyncStatus.CanLink);
+                Assert.True(viewModel.CloudSyncStatus.CanLink);
+
+                viewModel.CloudSyncStatus.LinkCommand.Execute(null);
+                await ProgramWindow.PumpUntil(() => window.OwnedWindows.OfType<ProjectSyncLinkDialog>().Any());
+                window.OwnedWindows.OfType<ProjectSyncLinkDialog>().Single().GetLogicalDescendants().OfType<Button>().Single(button => button.Name == "PublishPersonalButton")
+                    .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+                await ProgramWindow.PumpUntil(() => !viewModel.CloudSyncStatus.IsUnlinked && !viewModel.CloudSyncStatus.IsChecking);
+
+                Assert.Contains("POST /api/v2/project-sync/projects", received);
+                // Linked; the cloud token itself is traded at the Studio authority, which no test reaches.
+                Assert.False(viewModel.CloudSyncStatus.IsUnlinked);
+                File.Delete(path);
+                await AuthManager.Service.ResetLocalSessionAsync();
+            });
+        }
+        finally { Environment.SetEnvironmentVariable(ProjectSyncCloudEndpointOptions.BaseUrlEnvironmentVariable, previous); }
+    }
+
+    // Answers the link flow as the client's models read it: the cloud already holds every object.
+    private static async Task ServeCloud(System.Net.HttpListener listener, System.Collections.Concurrent.ConcurrentQueue<string> received)
+    {
+        string project = Guid.NewGuid().ToString(), replica = Guid.NewGuid().ToString(), revision = Guid.NewGuid().ToString();
+        JsonNode? root = null, key = null;
+        JsonObject Status() => new()
+        {
+            ["protocolVersion"] = "2.0", ["projectId"] = project, ["authorityEpoch"] = "1", ["home"] = new JsonObject { ["kind"] = "personal" },
+            ["state"] = "active", ["accessVersion"] = "1", ["replica"] = Binding(),
+            ["head"] = new JsonObject { ["revisionId"] = revision, ["root"] = root?.DeepClone(), ["generation"] = "1", ["headToken"] = "head-1" },
+        };
+        JsonObject Binding() => new() { ["replicaId"] = replica, ["clientReplicaKey"] = key?.DeepClone(), ["bindingEpoch"] = "1", ["state"] = "active",
+            ["lastAppliedRevisionId"] = revision, ["lastAcknowledgedGeneration"] = "1" };
+        while (listener.IsListening)
+        {
+            var context = await listener.GetContextAsync();
+            var request = JsonNode.Parse(context.Request.HasEntityBody ? new StreamReader(context.Request.InputStream).ReadToEnd() : "{}")!;
+            var route = context.Request.HttpMethod + " " + context.Request.Url!.AbsolutePath;
+            received.Enqueue(route);
+            JsonNode? answer = route.Replace(project, "{project}") switch
+            {
+                "GET /api/v2/project-sync/capabilities" => new JsonObject
+                {
+                    ["protocolVersion"] = ProjectSyncCloudProtocol.ProtocolVersion, ["formatVersion"] = ProjectSyncCloudProtocol.FormatVersion,
+                    ["securityPolicyVersion"] = ProjectSyncCloudProtocol.SecurityPolicyVersion, ["authorityEpoch"] = "1",
+                    ["contractHash"] = ProjectSyncCloudProtocol.ContractHash, ["requiredCapabilities"] = new JsonArray(),
+                },
+                "POST /api/v2/project-sync/bootstrap" => new JsonObject
+                {
+                    ["projectId"] = project, ["replicaId"] = replica, ["bindingEpoch"] = "1",
+                    ["prepared"] = new JsonObject
+                    {
+                        ["operationId"] = request["operationId"]!.DeepClone(), ["candidateId"] = Guid.NewGuid().ToString(), ["retentionId"] = Guid.NewGuid().ToString(),
+                        ["leaseExpiresAt"] = DateTimeOffset.UtcNow.AddHours(1).ToString("O"), ["state"] = "prepared",
+                        ["missingObjects"] = new JsonArray(), ["uploadSessions"] = new JsonArray(),
+                    },
+                },
+                "POST /api/v2/project-sync/projects" => new JsonObject { ["status"] = Status(), ["binding"] = Binding() },
+                "GET /api/v2/project-sync/projects/{project}/status" => Status(),
+                "GET /api/v2/project-sync/projects/{project}/access" => new JsonObject
+                {
+                    ["projectId"] = project, ["accessVersion"] = "1", ["effective"] = new JsonObject { ["role"] = "owner", ["canRead"] = true, ["canEdit"] = true,
+                        ["canExport"] = true, ["canOpenInApp"] = true, ["canManageAccess"] = true, ["canDeleteProject"] = true },
+                },
+                _ => null,
+            };
+            if (route.EndsWith("/bootstrap")) (root, key) = (request["root"]!.DeepClone(), request["clientReplicaKey"]!.DeepClone());
+            context.Response.StatusCode = answer is null ? 404 : 200;
+            context.Response.ContentType = "application/json";
+            await context.Response.OutputStream.WriteAsync(JsonSerializer.SerializeToUtf8Bytes(answer ?? new JsonObject { ["code"] = "not_found" }));
+            context.Response.Close();
+        }
     }
 }
