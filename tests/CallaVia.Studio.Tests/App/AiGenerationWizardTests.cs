@@ -16,29 +16,50 @@ using CallaVia.Studio.ViewModels;
 using CallaVia.Studio.ViewModels.AiGeneration;
 using Xunit;
 
+[assembly: AssemblyFixture(typeof(CallaVia.Studio.Tests.App.LoopbackFileHostRoot))]
+
 namespace CallaVia.Studio.Tests.App;
 
-/// <summary>The File menu's AI wizard against a loopback web API, for an account whose session the program restores.</summary>
-[Collection(AppProfileCollection.Name)]
-public sealed class AiGenerationWizardTests
+/// <summary>
+/// The file host's certificate, trusted by this user as a root before any certificate chain is built in the
+/// test process (chains read the user's roots once).
+/// </summary>
+public sealed class LoopbackFileHostRoot : IDisposable
 {
-    [AvaloniaFact]
-    public async Task TheWizardAddsTheGeneratedPresentationToTheWorkspace()
+    private readonly X509Store _roots = new(StoreName.Root, StoreLocation.CurrentUser);
+    private readonly X509Certificate2 _trusted;
+
+    public LoopbackFileHostRoot()
     {
-        // The file host's certificate, trusted by this user as a root before the program starts.
         using var key = RSA.Create(2048);
         var request = new CertificateRequest("CN=127.0.0.1", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
         var names = new SubjectAlternativeNameBuilder();
         names.AddIpAddress(IPAddress.Loopback);
         request.CertificateExtensions.Add(names.Build());
-        using var certificate = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddMinutes(-5), DateTimeOffset.UtcNow.AddHours(1));
-        using var trusted = X509CertificateLoader.LoadCertificate(certificate.RawData);
-        using var roots = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
-        roots.Open(OpenFlags.ReadWrite);
-        roots.Add(trusted);
-        try { await ProgramWindow.RunAsync((window, viewModel) => GenerateAsync(window, viewModel, certificate)); }
-        finally { roots.Remove(trusted); }
+        Certificate = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddMinutes(-5), DateTimeOffset.UtcNow.AddHours(2));
+        _trusted = X509CertificateLoader.LoadCertificate(Certificate.RawData);
+        _roots.Open(OpenFlags.ReadWrite);
+        _roots.Add(_trusted);
     }
+
+    public X509Certificate2 Certificate { get; }
+
+    public void Dispose()
+    {
+        _roots.Remove(_trusted);
+        _roots.Dispose();
+        _trusted.Dispose();
+        Certificate.Dispose();
+    }
+}
+
+/// <summary>The File menu's AI wizard against a loopback web API, for an account whose session the program restores.</summary>
+[Collection(AppProfileCollection.Name)]
+public sealed class AiGenerationWizardTests(LoopbackFileHostRoot root)
+{
+    [AvaloniaFact]
+    public Task TheWizardAddsTheGeneratedPresentationToTheWorkspace()
+        => ProgramWindow.RunAsync((window, viewModel) => GenerateAsync(window, viewModel, root.Certificate));
 
     private static async Task GenerateAsync(MainWindow window, MainViewModel viewModel, X509Certificate2 certificate)
     {
@@ -52,10 +73,9 @@ public sealed class AiGenerationWizardTests
         var deck = File.ReadAllBytes(deckPath);
 
         // A session an earlier sign-in left in the store; the program restores it and the web API checks its bearer.
-        var store = (ITokenStore)typeof(OidcAuthService).GetField("_tokenStore", System.Reflection.BindingFlags.NonPublic
-            | System.Reflection.BindingFlags.Instance)!.GetValue(AuthManager.Service)!;
-        await store.SaveAsync(new TokenSet { AccessToken = "loopback-token", RefreshToken = "loopback-refresh",
-            AccessTokenExpiration = DateTimeOffset.UtcNow.AddHours(1), ProjectSyncActorIssuer = "http://127.0.0.1/auth", ProjectSyncActorSubject = "user-1" });
+        await ProgramWindow.SaveSessionAsync(new TokenSet { AccessToken = "loopback-token", RefreshToken = "loopback-refresh",
+            AccessTokenExpiration = DateTimeOffset.UtcNow.AddHours(1), ProjectSyncActorIssuer = AuthManager.Authority, ProjectSyncActorSubject = "user-1" });
+        Assert.True(await AuthManager.Service.TrySilentLoginAsync());
 
         var files = new TcpListener(IPAddress.Loopback, 0);
         files.Start();

@@ -124,7 +124,8 @@ public class CanvasEditingTests
         ChooseFromCanvasMenu(window, canvas, "Копировать");
         await ProgramWindow.PumpUntil(() => false, TimeSpan.FromMilliseconds(300));
         ChooseFromCanvasMenu(window, canvas, "Вставить");
-        await ProgramWindow.PumpUntil(() => scene.Elements.Count == 2);
+        // The paste selects what it pasted once the elements are in.
+        await ProgramWindow.PumpUntil(() => scene.Elements.Count == 2 && viewModel.Selection.SelectedElements.Contains(scene.Elements.Last()));
         var pasted = scene.Elements.Last();
         Assert.Equal(ElementType.Image, pasted.Type);
         Assert.NotSame(image, pasted);

@@ -19,6 +19,16 @@ namespace CallaVia.Studio.Tests.App;
 /// </summary>
 internal static class ProgramWindow
 {
+    /// <summary>Stands in for a finished sign-in: a session left in the sign-in service's own store, which the program restores.</summary>
+    public static Task SaveSessionAsync(CallaVia.Studio.Auth.TokenSet session)
+    {
+        const System.Reflection.BindingFlags Private = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
+        var service = CallaVia.Studio.Auth.AuthManager.Service;
+        // As at a new start: an earlier test's sign-out does not carry over in this shared process.
+        typeof(CallaVia.Studio.Auth.OidcAuthService).GetField("_localSessionCleared", Private)!.SetValue(service, false);
+        return ((CallaVia.Studio.Auth.ITokenStore)typeof(CallaVia.Studio.Auth.OidcAuthService).GetField("_tokenStore", Private)!.GetValue(service)!).SaveAsync(session);
+    }
+
     /// <param name="settingsJson">The profile's saved settings, when the test needs some.</param>
     public static async Task RunAsync(Func<MainWindow, MainViewModel, Task> use, string? settingsJson = null)
     {

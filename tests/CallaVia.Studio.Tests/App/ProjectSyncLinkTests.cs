@@ -105,9 +105,7 @@ public class ProjectSyncLinkTests
         {
             await ProgramWindow.RunAsync(async (window, viewModel) =>
             {
-                // Stands in for a finished Studio sign-in: the session the sign-in service restores.
-                var store = (ITokenStore)typeof(OidcAuthService).GetField("_tokenStore", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(AuthManager.Service)!;
-                await store.SaveAsync(new TokenSet { AccessToken = "a", RefreshToken = "r", AccessTokenExpiration = DateTimeOffset.UtcNow.AddHours(1),
+                await ProgramWindow.SaveSessionAsync(new TokenSet { AccessToken = "a", RefreshToken = "r", AccessTokenExpiration = DateTimeOffset.UtcNow.AddHours(1),
                     ProjectSyncActorIssuer = AuthManager.Authority, ProjectSyncActorSubject = "user-1" });
                 Assert.True(await AuthManager.Service.TrySilentLoginAsync());
                 var path = Path.Combine(Path.GetTempPath(), $"linked-{Guid.NewGuid():N}.vlsp");
