@@ -435,14 +435,24 @@ public sealed class PresentationWorkspace : BaseViewModel, IAsyncDisposable
             bool samePath = document.FilePath is { } current && string.Equals(Path.GetFullPath(current), canonical, ProjectSyncPersistenceValidation.PathComparison());
             var capture = await _outbox.CaptureAsync(canonical, linked.Token).ConfigureAwait(true);
             document.State = PresentationDocumentState.Saving;
+            CommittedProjectArtifact? prepared = null;
+            // A linked save is journaled Prepared from its staging file before that file replaces the
+            // canonical one, and Installed after, so the outbox finds its record.
             long version = condition is not null && _archives is IProjectArchiveConditionalSaveOperations conditional
                 ? await conditional.SaveConditionalAsync(document.StorageContext, document.Project, canonical, condition, null, guard, linked.Token).ConfigureAwait(true)
+                : capture is not null && _archives is IProjectArchiveStagedSaveOperations staged
+                ? await staged.SaveWithStagingAsync(document.StorageContext, document.Project, canonical, (staging, written, token) =>
+                {
+                    prepared = _artifacts.Create(new CommittedProjectArtifactRequest(document.SessionId, staging, written, kind, token));
+                    _journal.Prepare(capture, prepared, staging, document.StorageContext.PreservedOpaqueResourceMediaTypes);
+                    return Task.CompletedTask;
+                }, () => _journal.ConfirmInstalled(capture.OperationId), linked.Token).ConfigureAwait(true)
                 : await _archives.SaveAsync(document.StorageContext, document.Project, canonical, linked.Token).ConfigureAwait(true);
             document.MarkSaved(version);
             document.FilePath = canonical;
             document.Title = Path.GetFileNameWithoutExtension(canonical);
             document.State = PresentationDocumentState.Ready;
-            await PublishSavedAsync(document, canonical, version, kind, samePath, capture).ConfigureAwait(true);
+            await PublishSavedAsync(document, canonical, version, kind, samePath, capture, prepared).ConfigureAwait(true);
             RecoveryStatePreserving?.Invoke(this, EventArgs.Empty);
             return true;
         }
@@ -461,12 +471,12 @@ public sealed class PresentationWorkspace : BaseViewModel, IAsyncDisposable
     }
 
     private async Task PublishSavedAsync(PresentationDocumentSession document, string canonical, long version, ProjectSaveKind kind, bool samePath,
-        ProjectSyncDurableSaveCapture? capture)
+        ProjectSyncDurableSaveCapture? capture, CommittedProjectArtifact? prepared)
     {
         CommittedProjectArtifact artifact;
         try
         {
-            artifact = _artifacts.Create(new CommittedProjectArtifactRequest(document.SessionId, canonical, version, kind));
+            artifact = prepared ?? _artifacts.Create(new CommittedProjectArtifactRequest(document.SessionId, canonical, version, kind));
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or InvalidDataException)
         {

@@ -122,6 +122,13 @@ public class ProjectSyncLinkTests
                 Assert.Contains("POST /api/v2/project-sync/projects", received);
                 // Linked; the cloud token itself is traded at the Studio authority, which no test reaches.
                 Assert.False(viewModel.CloudSyncStatus.IsUnlinked);
+
+                // A second save of the linked file goes through the save journal and is committed to the cloud.
+                viewModel.Workspace.ActiveDocument!.Project.CreateNewSlide();
+                Assert.True(await viewModel.Workspace.SaveAsync(viewModel.Workspace.ActiveDocument!, TestContext.Current.CancellationToken));
+                await ProgramWindow.PumpUntil(() => received.Any(route => route.EndsWith("/ack")) && viewModel.CloudSyncStatus.IsSynced, TimeSpan.FromSeconds(30));
+                Assert.Contains(received, route => route.EndsWith("/commit"));
+                Assert.True(viewModel.CloudSyncStatus.IsSynced);
                 File.Delete(path);
                 await AuthManager.Service.ResetLocalSessionAsync();
             });
@@ -132,23 +139,31 @@ public class ProjectSyncLinkTests
     // Answers the link flow as the client's models read it: the cloud already holds every object.
     private static async Task ServeCloud(System.Net.HttpListener listener, System.Collections.Concurrent.ConcurrentQueue<string> received)
     {
-        string project = Guid.NewGuid().ToString(), replica = Guid.NewGuid().ToString(), revision = Guid.NewGuid().ToString();
+        string project = Guid.NewGuid().ToString(), replica = Guid.NewGuid().ToString(), revision = Guid.NewGuid().ToString(), generation = "1";
         JsonNode? root = null, key = null;
         JsonObject Status() => new()
         {
             ["protocolVersion"] = "2.0", ["projectId"] = project, ["authorityEpoch"] = "1", ["home"] = new JsonObject { ["kind"] = "personal" },
             ["state"] = "active", ["accessVersion"] = "1", ["replica"] = Binding(),
-            ["head"] = new JsonObject { ["revisionId"] = revision, ["root"] = root?.DeepClone(), ["generation"] = "1", ["headToken"] = "head-1" },
+            ["head"] = new JsonObject { ["revisionId"] = revision, ["root"] = root?.DeepClone(), ["generation"] = generation, ["headToken"] = "head-" + generation },
+        };
+        JsonObject Prepared(JsonNode request) => new()
+        {
+            ["operationId"] = request["operationId"]!.DeepClone(), ["candidateId"] = request["candidateId"]?.DeepClone() ?? Guid.NewGuid().ToString(),
+            ["retentionId"] = Guid.NewGuid().ToString(), ["leaseExpiresAt"] = DateTimeOffset.UtcNow.AddHours(1).ToString("O"), ["state"] = "prepared",
+            ["missingObjects"] = new JsonArray(), ["uploadSessions"] = new JsonArray(),
         };
         JsonObject Binding() => new() { ["replicaId"] = replica, ["clientReplicaKey"] = key?.DeepClone(), ["bindingEpoch"] = "1", ["state"] = "active",
-            ["lastAppliedRevisionId"] = revision, ["lastAcknowledgedGeneration"] = "1" };
+            ["lastAppliedRevisionId"] = revision, ["lastAcknowledgedGeneration"] = generation };
         while (listener.IsListening)
         {
             var context = await listener.GetContextAsync();
             var request = JsonNode.Parse(context.Request.HasEntityBody ? new StreamReader(context.Request.InputStream).ReadToEnd() : "{}")!;
             var route = context.Request.HttpMethod + " " + context.Request.Url!.AbsolutePath;
             received.Enqueue(route);
-            JsonNode? answer = route.Replace(project, "{project}") switch
+            // A commit makes its root the head.
+            if (route.EndsWith("/commit")) (root, revision, generation) = (request["root"]!.DeepClone(), Guid.NewGuid().ToString(), "2");
+            JsonNode? answer = route.Replace(project, "{project}").Replace(replica, "{replica}") switch
             {
                 "GET /api/v2/project-sync/capabilities" => new JsonObject
                 {
@@ -159,14 +174,12 @@ public class ProjectSyncLinkTests
                 "POST /api/v2/project-sync/bootstrap" => new JsonObject
                 {
                     ["projectId"] = project, ["replicaId"] = replica, ["bindingEpoch"] = "1",
-                    ["prepared"] = new JsonObject
-                    {
-                        ["operationId"] = request["operationId"]!.DeepClone(), ["candidateId"] = Guid.NewGuid().ToString(), ["retentionId"] = Guid.NewGuid().ToString(),
-                        ["leaseExpiresAt"] = DateTimeOffset.UtcNow.AddHours(1).ToString("O"), ["state"] = "prepared",
-                        ["missingObjects"] = new JsonArray(), ["uploadSessions"] = new JsonArray(),
-                    },
+                    ["prepared"] = Prepared(request),
                 },
                 "POST /api/v2/project-sync/projects" => new JsonObject { ["status"] = Status(), ["binding"] = Binding() },
+                "POST /api/v2/project-sync/projects/{project}/prepare" => Prepared(request),
+                "POST /api/v2/project-sync/projects/{project}/commit" => new JsonObject { ["outcome"] = "published", ["candidateRevisionId"] = revision, ["status"] = Status() },
+                "POST /api/v2/project-sync/projects/{project}/replicas/{replica}/ack" => Status(),
                 "GET /api/v2/project-sync/projects/{project}/status" => Status(),
                 "GET /api/v2/project-sync/projects/{project}/access" => new JsonObject
                 {

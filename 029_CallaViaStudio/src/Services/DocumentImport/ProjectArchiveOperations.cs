@@ -17,7 +17,7 @@ public sealed class ProjectArchiveOperations(
     IElementSerializer elementSerializer,
     IElementFactory elementFactory,
     TempFolderManager tempFolders,
-    IProjectSnapshotProtector? snapshotProtector = null) : IProjectArchiveOperations, IProjectCloudArchiveOperations
+    IProjectSnapshotProtector? snapshotProtector = null) : IProjectArchiveOperations, IProjectCloudArchiveOperations, IProjectArchiveStagedSaveOperations
 {
     private readonly IElementSerializer _elementSerializer = elementSerializer ?? throw new ArgumentNullException(nameof(elementSerializer));
     private readonly IElementFactory _elementFactory = elementFactory ?? throw new ArgumentNullException(nameof(elementFactory));
@@ -85,6 +85,25 @@ public sealed class ProjectArchiveOperations(
         await CreateArchiveService().SaveAsync(canonicalFilePath, snapshot, project.ResourceBasePath, ct: cancellationToken)
             .ConfigureAwait(false);
         return version;
+    }
+
+    public async Task<long> SaveWithStagingAsync(ProjectStorageContext storageContext, Project project, string canonicalFilePath,
+        Func<string, long, CancellationToken, Task>? beforeReplaceAsync, Action? afterReplace, CancellationToken cancellationToken)
+    {
+        ArgumentException.ThrowIfNullOrWhiteSpace(canonicalFilePath);
+        // The archive is written beside the target and renamed over it, so the installed file is the
+        // staging file itself; the callbacks run just before and just after that replace.
+        var staging = Path.Combine(Path.GetDirectoryName(Path.GetFullPath(canonicalFilePath))!,
+            $".{Path.GetFileName(canonicalFilePath)}.{Guid.NewGuid():N}.staging");
+        try
+        {
+            var version = await SaveAsync(storageContext, project, staging, cancellationToken).ConfigureAwait(false);
+            if (beforeReplaceAsync is not null) await beforeReplaceAsync(staging, version, cancellationToken).ConfigureAwait(false);
+            File.Move(staging, canonicalFilePath, overwrite: true);
+            afterReplace?.Invoke();
+            return version;
+        }
+        finally { ProjectSync.ProjectSyncAtomicFile.TryDelete(staging); }
     }
 
     public Task SaveForCloudAsync(ProjectStorageContext storageContext, Project project, string? canonicalFilePath,

@@ -13,5 +13,7 @@ internal enum ProjectSyncNativeSaveState
     Prepared, Installed, Outboxed, FormatRejected, GraphReady,
     Publishing, ConflictRetained, Blocked, Superseded, Completed, Resolved, Aborted,
     Pending, Reserved, Preparing, SessionPrepared, Snapshotted, Mutation, CommitPrepared,
-    Published, LocalPublished, AckPending, Acknowledging, Acknowledged,
+    Published, LocalPublished, AckPending, Acknowledged,
+    // The publisher's name for a committed save waiting for its ACK, the state the journal calls AckPending.
+    Acknowledging = AckPending,
 }

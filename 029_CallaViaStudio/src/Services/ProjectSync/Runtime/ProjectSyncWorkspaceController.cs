@@ -137,10 +137,9 @@ internal sealed partial class ProjectSyncWorkspaceController : IActiveDocumentCo
     internal void NotifyDocumentSaved(ProjectSavedResult result)
     {
         ArgumentNullException.ThrowIfNull(result);
-        // Graph preparation is queued only for a save that newly linked the file and whose
-        // artifact is durably owned; any save republishes, as a first save gives the file its path.
-        if (result.LinkDisposition == ProjectSavedLinkDisposition.NewlyLinked &&
-            result.Artifact.Status == CommittedProjectArtifactStatus.DurablyOwned) _graphs.Queue();
+        // Graph preparation is queued for a save whose artifact is durably owned, that is, held by
+        // a link's outbox; any save republishes, as a first save gives the file its path.
+        if (result.Artifact.Status == CommittedProjectArtifactStatus.DurablyOwned) _graphs.Queue();
         DocumentRuntime? runtime;
         lock (_sync) _runtimes.TryGetValue(result.SessionId, out runtime);
         if (runtime is not null)
