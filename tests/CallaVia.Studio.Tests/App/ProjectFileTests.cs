@@ -185,6 +185,24 @@ public sealed class ProjectFileTests
         });
     }
     [AvaloniaFact]
+    public async Task ExportedJpresOpensAsANewPresentationOfItsSlides()
+    {
+        await WithMainWindow(async (window, viewModel, dialogs, folder) =>
+        {
+            var menu = window.GetLogicalDescendants().OfType<TitleBarFileMenu>().First(m => m.Name == "TitleBarFileMenu");
+            var text = new SceneElement("title", ElementType.Text, new Rect2D(100, 100, 400, 120), new TextProperties { Text = "Hello jpres" });
+            viewModel.Project.UndoableOps.AddElement(viewModel.Project.CurrentScene!, text);
+            dialogs.Path = Path.Combine(folder, "talk.jpres");
+            await new JpresExportService().ExportAsync(viewModel.Project.Project, dialogs.Path, TestContext.Current.CancellationToken);
+
+            await Click(menu.GetLogicalDescendants().OfType<MenuItem>().Single(item => ReferenceEquals(item.Command, viewModel.OpenProjectCommand)));
+
+            Assert.Equal(2, viewModel.Workspace.Documents.Count);
+            Assert.Contains(Assert.Single(viewModel.Workspace.ActiveDocument!.Project.Scenes).Elements,
+                e => e.Properties is TextProperties { Text: "Hello jpres" });
+        });
+    }
+    [AvaloniaFact]
     public async Task ImportDialogOpensOnThePdfPreviewAndRangeAndImportsPagesTwoToThree()
     {
         await WithMainWindow(async (window, viewModel, _, folder) =>

@@ -1401,7 +1401,9 @@ public class ProjectViewModel : INotifyPropertyChanged, IActiveDocumentConsumer,
         ArgumentException.ThrowIfNullOrEmpty(jpresFilePath);
         ArgumentNullException.ThrowIfNull(document);
         var resourcesPath = GetDocumentResourcesPath(document);
-        var imported = VlspBridgeImporter.IsEditorVlsp(jpresFilePath)
+        // Only a .vlsp is probed for the editor format: every .jpres holds presentation.json too.
+        var imported = Path.GetExtension(jpresFilePath).Equals(".vlsp", StringComparison.OrdinalIgnoreCase)
+            && VlspBridgeImporter.IsEditorVlsp(jpresFilePath)
             ? await ImportEditorVlspAsync(jpresFilePath, resourcesPath)
             : await _import.ImportJpresAsSlidesAsync(jpresFilePath, resourcesPath);
         if (imported.WarningCount > 0)
@@ -1428,8 +1430,9 @@ public class ProjectViewModel : INotifyPropertyChanged, IActiveDocumentConsumer,
 
     private static async Task<ImportedPresentation> ImportEditorVlspAsync(string path, string resourcesPath)
     {
-        var (_, scenes, prompterText) = await new VlspBridgeImporter().ImportPresentationAsync(path, resourcesPath);
-        return new ImportedPresentation(scenes, prompterText);
+        var log = new DocumentImportDiagnostics(new DiagnosticsImportLog());
+        var (_, scenes, prompterText) = await new VlspBridgeImporter(log).ImportPresentationAsync(path, resourcesPath);
+        return new ImportedPresentation(scenes, prompterText) { Diagnostics = log.Snapshot(), WarningCount = log.WarningCount };
     }
 
     /// <summary>
