@@ -203,6 +203,22 @@ public sealed class ProjectFileTests
         });
     }
     [AvaloniaFact]
+    public async Task NewPresentationIsUnchangedAndAFailedImportIntoOneLeavesNoTab()
+    {
+        await WithMainWindow(async (window, viewModel, dialogs, folder) =>
+        {
+            Assert.False(viewModel.Workspace.ActiveDocument!.IsDirty);
+            dialogs.Path = Path.Combine(folder, "broken.vlsp");
+            using (var archive = System.IO.Compression.ZipFile.Open(dialogs.Path, System.IO.Compression.ZipArchiveMode.Create))
+                using (var entry = new StreamWriter(archive.CreateEntry("presentation.json").Open())) entry.Write("{");
+
+            await Click(window.GetLogicalDescendants().OfType<TitleBarFileMenu>().First(m => m.Name == "TitleBarFileMenu")
+                .GetLogicalDescendants().OfType<MenuItem>().Single(item => ReferenceEquals(item.Command, viewModel.OpenProjectCommand)));
+
+            Assert.Single(viewModel.Workspace.Documents);
+        });
+    }
+    [AvaloniaFact]
     public async Task ImportDialogOpensOnThePdfPreviewAndRangeAndImportsPagesTwoToThree()
     {
         await WithMainWindow(async (window, viewModel, _, folder) =>

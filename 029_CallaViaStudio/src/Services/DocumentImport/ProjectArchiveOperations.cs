@@ -39,9 +39,11 @@ public sealed class ProjectArchiveOperations(
     public Project CreateNew(ProjectStorageContext storageContext)
     {
         ArgumentNullException.ThrowIfNull(storageContext);
-        // A new presentation has its default title in the UI language and one blank slide, as the editor starts with.
+        // A new presentation has its default title in the UI language, one blank slide and the standard output graph,
+        // as the editor starts with; all are in place before its session takes the saved version, so it starts clean.
         var project = new Project { ResourceBasePath = storageContext.ResourceBasePath, Title = Localization.LocalizationManager.Instance.Get("ProjectTabs_NewPresentation") };
         project.CreateNewSlide();
+        ViewModels.OutputGraph.OutputGraphPresets.PopulateStandardGraph(project.OutputGraph);
         return project;
     }
 
