@@ -69,10 +69,7 @@ public sealed partial class WebRtcReceiver : IDisposable
     private readonly Lock _sessionDeadlineGate = new();
     private WebRtcSessionDeadline? _sessionDeadline;
     private ITimer? _sessionDeadlineTimer;
-    internal static VideoSurfaceDescriptor OutputSurfaceDescriptor => VideoSurfaceDescriptor.Create(
-        VideoPixelFormat.Nv12,
-        VideoColorDescriptor.SrgbFull,
-        VideoAlphaMode.Opaque);
+    internal static VideoSurfaceDescriptor OutputSurfaceDescriptor => VideoSurfaceDescriptor.SdrBgra8SrgbFullPremultiplied;
     public event Action? FrameReady;
     public event Action<WebRtcConnectionState, string>? StateChanged;
     public event Action<WebRtcTransportRoute>? TransportChanged;

@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
@@ -117,6 +118,35 @@ public class OutputsAndSourcesTests
     }
 
     [AvaloniaFact]
+    public async Task AWebRtcSourceWhoseSessionServerAnswersStaysOnTheCanvasAndAsksForItsToken()
+    {
+        using var server = new TcpListener(IPAddress.Loopback, 0);
+        server.Start();
+        var previous = Environment.GetEnvironmentVariable(WebRtcSessionClient.BaseUrlEnvironmentVariable);
+        Environment.SetEnvironmentVariable(WebRtcSessionClient.BaseUrlEnvironmentVariable, $"http://127.0.0.1:{((IPEndPoint)server.LocalEndpoint).Port}/");
+        var requests = AnswerSessionThenRefuseTokenAsync(server);
+        try
+        {
+            await ProgramWindow.RunAsync(async (window, viewModel) =>
+            {
+                var source = AddToCurrentScene(window, viewModel, ElementType.WebRtcSource);
+                var properties = source.GetProperties<WebRtcSourceProperties>();
+                // The canvas draws the receiver's pairing frame while the token is asked for.
+                await ProgramWindow.PumpUntil(() => properties.RuntimeState == WebRtcRuntimeState.Failed);
+
+                Assert.Equal("POST /api/v1/sessions/s1/subscriber-token HTTP/1.1", (await requests)[1]);
+                Assert.Equal("s1", properties.RuntimeSessionId);
+                Assert.Contains("403", properties.RuntimeError);
+                Assert.Contains(source, window.GetLogicalDescendants().OfType<SceneNavigator>().Single().GetCurrentSceneCanvas()!.Scene!.Elements);
+            });
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable(WebRtcSessionClient.BaseUrlEnvironmentVariable, previous);
+        }
+    }
+
+    [AvaloniaFact]
     public Task TheCameraPanelShowsTheDeviceListAndTheAiEffects() => ProgramWindow.RunAsync(async (window, viewModel) =>
     {
         viewModel.Selection.SelectedElements = [AddToCurrentScene(window, viewModel, ElementType.Camera)];
@@ -188,15 +218,23 @@ public class OutputsAndSourcesTests
         return element;
     }
 
-    // Reads one request line and refuses the request, as a session server that turns the source away.
-    private static async Task<string> AnswerOnceAsync(TcpListener server)
+    private static async Task<string[]> AnswerSessionThenRefuseTokenAsync(TcpListener server) =>
+    [
+        await AnswerOnceAsync(server, "{\"sessionId\":\"s1\",\"expiresAt\":\"2030-01-01T00:00:00Z\",\"deviceUrl\":\"https://device.example/s1\"}"),
+        await AnswerOnceAsync(server),
+    ];
+
+    // Reads one request line and answers it with the JSON given, or refuses the request, as a session
+    // server that turns the source away.
+    private static async Task<string> AnswerOnceAsync(TcpListener server, string? json = null)
     {
         using var client = await server.AcceptTcpClientAsync();
         using var stream = client.GetStream();
         using var reader = new StreamReader(stream);
         var requestLine = await reader.ReadLineAsync() ?? "";
         while (!string.IsNullOrEmpty(await reader.ReadLineAsync())) { }
-        await stream.WriteAsync("HTTP/1.1 403 Forbidden\r\nContent-Length: 0\r\nConnection: close\r\n\r\n"u8.ToArray());
+        await stream.WriteAsync(Encoding.UTF8.GetBytes(json is null ? "HTTP/1.1 403 Forbidden\r\nContent-Length: 0\r\nConnection: close\r\n\r\n"
+            : $"HTTP/1.1 200 OK\r\nContent-Type: application/json\r\nContent-Length: {json.Length}\r\nConnection: close\r\n\r\n{json}"));
         return requestLine;
     }
 }
