@@ -34,6 +34,9 @@ internal static partial class AudioEncoderFormatPolicy
             RecordingAudioCodec.Mp3 => AVSampleFormat.AV_SAMPLE_FMT_S16,
             RecordingAudioCodec.Flac => AVSampleFormat.AV_SAMPLE_FMT_S32,
             RecordingAudioCodec.Opus => AVSampleFormat.AV_SAMPLE_FMT_FLT,
+            RecordingAudioCodec.Pcm16 => AVSampleFormat.AV_SAMPLE_FMT_S16,
+            RecordingAudioCodec.Pcm24 => AVSampleFormat.AV_SAMPLE_FMT_S32,
+            RecordingAudioCodec.PcmFloat32 => AVSampleFormat.AV_SAMPLE_FMT_FLT,
             _ => throw new ArgumentOutOfRangeException(
                 nameof(codec),
                 codec,

@@ -24,6 +24,8 @@ public sealed partial class AvcodecAudioEncoder
             "alac" => (RecordingAudioCodec.Alac, "alac"),
             "mp3" => (RecordingAudioCodec.Mp3, "libmp3lame"),
             "ac3" => (RecordingAudioCodec.Ac3, "ac3"),
+            // The recording start hands over the FFmpeg encoder name its codec map gives.
+            var name when name is "libopus" or "pcm_s16le" or "pcm_s24le" or "pcm_f32le" => (RecordingAudioCodecMap.FromEncoderName(name), name),
             _ => throw new NotSupportedException($"Audio codec '{config.AudioCodec}' is not supported."),
         };
         _sampleRate = config.AudioSampleRate;

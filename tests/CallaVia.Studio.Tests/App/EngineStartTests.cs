@@ -48,6 +48,36 @@ public class EngineStartTests
         }
     }
 
+    [AvaloniaTheory]
+    [InlineData(RecordingAudioCodec.Aac)]
+    [InlineData(RecordingAudioCodec.Opus)]
+    [InlineData(RecordingAudioCodec.PcmS24)]
+    public async Task AppRecordingStartWithEachAudioCodecReachesTheFFmpegFailure(RecordingAudioCodec audioCodec)
+    {
+        var profile = Directory.CreateTempSubdirectory("callavia-profile-");
+        try
+        {
+            Environment.SetEnvironmentVariable("CALLAVIA_WEB_API_BASE_URL", "http://127.0.0.1:9/");
+            using var profileScope = StudioDataPaths.UseProfileRoot(profile.FullName);
+            var services = new ServiceCollection().AddBrireVia(
+                ApplicationLaunchPolicy.CreateNormalMode(ApplicationLaunchReason.NormalLaunch), AppSettings.Load());
+            await using var provider = services.BuildServiceProvider();
+            var recording = (RecordingService)provider.GetRequiredService<CallaVia.Studio.Engine.Interfaces.IRecordingService>();
+            provider.GetRequiredService<RecordSettingsViewModel>().SelectedAudioCodec = audioCodec;
+
+            var failure = await Record.ExceptionAsync(recording.StartRecordingAsync);
+            Dispatcher.UIThread.RunJobs();
+
+            // The encoder takes the codec's encoder name and goes on to the FFmpeg call, unbound here.
+            Assert.Equal(new NotSupportedException().Message, Assert.IsType<NotSupportedException>(failure).Message);
+            Assert.Equal(failure.Message, provider.GetRequiredService<RecordingStatusViewModel>().LastErrorText);
+        }
+        finally
+        {
+            profile.Delete(recursive: true);
+        }
+    }
+
     [Fact]
     public async Task StreamingStartWithoutFFmpegFailsAndLeavesNoOutput()
     {
