@@ -7,6 +7,7 @@ using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using CallaVia.Studio.Auth;
 using CallaVia.Studio.Controls.Dialogs;
+using CallaVia.Studio.Localization;
 using CallaVia.Studio.Services;
 using CallaVia.Studio.Services.EditorApi;
 using CallaVia.Studio.ViewModels;
@@ -20,8 +21,9 @@ namespace CallaVia.Studio.Tests.App;
 public sealed class AiGenerationWizardTests
 {
     /// <summary>
-    /// Generation, export and the fetch of the exported file run through; the file host here is one no
-    /// certificate check trusts, so the fetch fails and the wizard adds nothing.
+    /// In English the wizard's button reads the English text; generation, export and the fetch of the
+    /// exported file run through; the file host here is one no certificate check trusts, so the fetch
+    /// fails and the wizard adds nothing.
     /// </summary>
     [AvaloniaFact]
     public Task TheWizardGeneratesExportsAndFetchesThePresentation() => ProgramWindow.RunAsync(GenerateAsync);
@@ -75,6 +77,7 @@ public sealed class AiGenerationWizardTests
                 context.Response.Close();
             }
         }, ct);
+        var language = LocalizationManager.Instance.CaptureState();
         var lifetime = typeof(Avalonia.Application).GetField("_applicationLifetime", System.Reflection.BindingFlags.NonPublic
             | System.Reflection.BindingFlags.Instance)!;
         try
@@ -82,11 +85,13 @@ public sealed class AiGenerationWizardTests
             // The wizard's owner is the lifetime's main window, as the licence gate leaves it; the headless
             // application has no lifetime and takes none once set up.
             lifetime.SetValue(Avalonia.Application.Current, new Avalonia.Controls.ApplicationLifetimes.ClassicDesktopStyleApplicationLifetime { MainWindow = window });
+            LocalizationManager.Instance.SetCulture("en");
             viewModel.Project.GenerateWithAiCommand.Execute(null);
             AiGenerationWizardWindow? wizard = null;
             await ProgramWindow.PumpUntil(() => (wizard = window.OwnedWindows.OfType<AiGenerationWizardWindow>().FirstOrDefault()) is not null);
             var wizardModel = Assert.IsType<AiGenerationWizardViewModel>(wizard!.DataContext);
             var primary = wizard.GetLogicalDescendants().OfType<Button>().Single(button => button.Name == "PrimaryButton");
+            Assert.Equal("Continue", primary.Content);
             wizardModel.Topic = "Photosynthesis";
             primary.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
             await ProgramWindow.PumpUntil(() => wizardModel.CanGenerate);
@@ -103,6 +108,7 @@ public sealed class AiGenerationWizardTests
         finally
         {
             lifetime.SetValue(Avalonia.Application.Current, null);
+            LocalizationManager.Instance.RestoreState(language);
             api.Stop();
             files.Stop();
             await AuthManager.Service.ResetLocalSessionAsync();

@@ -214,5 +214,5 @@ public partial class AiGenerationWizardWindow : Window
     /// fallback text.
     /// </summary>
     private string GetString(string key, string fallback)
-        => TryGetResource(key, null, out var value) && value is string text ? text : fallback;
+        => this.TryFindResource(key, out var value) && value is string text ? text : fallback;
 }
