@@ -2,7 +2,9 @@ using System.Text.RegularExpressions;
 using Avalonia;
 using Avalonia.Headless.XUnit;
 using Avalonia.Styling;
+using CallaVia.Studio.Domain.Draw;
 using CallaVia.Studio.Domain.Projection;
+using CallaVia.Studio.Services.StreamDeck;
 using Xunit;
 
 namespace CallaVia.Studio.Tests.App;
@@ -12,7 +14,8 @@ public class StringKeyTests
     /// <summary>
     /// The string keys the app's built files use (markup resources no other dictionary or the theme
     /// holds, literal LocalizationManager look-ups, Prefix_Name literals of a prefix the files know,
-    /// the projection widget names) are in both Strings.ru.axaml and Strings.en.axaml.
+    /// the projection widget names, the problems of the local sync failures, the names of the tools the
+    /// rail and a Stream Deck key select) are in both Strings.ru.axaml and Strings.en.axaml.
     /// </summary>
     [AvaloniaFact]
     public void EveryUsedStringKeyIsInBothLanguages()
@@ -41,6 +44,18 @@ public class StringKeyTests
                     .Where(m => m.Groups[1].Success || prefixes.Contains(m.Value[1..(m.Value.IndexOf('_') + 1)]))
                     .Select(m => m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value));
         }
+
+        used.UnionWith(files.Where(f => f.Key.Contains(Path.Combine("Services", "ProjectSync")))
+            .SelectMany(f => Regex.Matches(f.Value, "\"(local_\\w+)\"")).Select(m => "ProjectSync_Problem_" + m.Groups[1].Value));
+        var profile = StreamDeckProfileFactory.CreateCallaViaDefault();
+        var deckTools = Enum.GetValues<InkTool>().Where(tool =>
+        {
+            profile.Pages[0].Keys[1] = new() { ActionId = StreamDeckActionIds.SelectTool, Argument = tool.Name() };
+            return StreamDeckProfileValidator.Validate(profile).All(issue => issue.Code != "streamdeck.profile.tool.invalid");
+        });
+        var railTools = Regex.Matches(files[Path.Combine(root, "src", "Controls", "Layout", "ToolsRail.axaml")], @"InkTool\.(\w+)\}")
+            .Select(m => Enum.Parse<InkTool>(m.Groups[1].Value));
+        used.UnionWith(deckTools.Concat(railTools).Select(tool => "Tool" + tool.Name()));
 
         var missing = used.Where(key => !ru.Contains(key) || !en.Contains(key)).ToList();
         Assert.True(missing.Count == 0, "Missing: " + string.Join(", ", missing));
