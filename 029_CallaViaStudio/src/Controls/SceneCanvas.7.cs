@@ -437,6 +437,18 @@ public sealed partial class SceneCanvas : Control
             case Avalonia.Input.Key.H:
                 SetTool(InkTool.Interact);
                 break;
+            case Avalonia.Input.Key.C when PlatformShortcutPolicy.HasPrimaryModifier(e.KeyModifiers):
+                CopyRequested?.Invoke(this, EventArgs.Empty);
+                e.Handled = true;
+                break;
+            case Avalonia.Input.Key.X when PlatformShortcutPolicy.HasPrimaryModifier(e.KeyModifiers):
+                CutRequested?.Invoke(this, EventArgs.Empty);
+                e.Handled = true;
+                break;
+            case Avalonia.Input.Key.V when PlatformShortcutPolicy.HasPrimaryModifier(e.KeyModifiers):
+                PasteRequested?.Invoke(this, EventArgs.Empty);
+                e.Handled = true;
+                break;
             case Avalonia.Input.Key.V:
                 SetTool(InkTool.Selection);
                 break;

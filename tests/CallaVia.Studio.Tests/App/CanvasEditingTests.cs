@@ -100,19 +100,35 @@ public class CanvasEditingTests
     public Task CanvasKeysDuplicateSelectAllAndDelete() => OnCanvas((window, viewModel, canvas) =>
     {
         AddSelectedImage(window, viewModel, canvas);
-        void Press(PhysicalKey key, RawInputModifiers modifiers)
-        {
-            window.KeyPressQwerty(key, modifiers);
-            window.KeyReleaseQwerty(key, modifiers);
-            Dispatcher.UIThread.RunJobs();
-        }
 
-        Press(PhysicalKey.D, RawInputModifiers.Control);
+        Press(window, PhysicalKey.D, RawInputModifiers.Control);
         Assert.Equal(2, canvas.Scene!.Elements.Count);
-        Press(PhysicalKey.A, RawInputModifiers.Control);
+        Press(window, PhysicalKey.A, RawInputModifiers.Control);
         Assert.Equal(2, canvas._selection.Count);
-        Press(PhysicalKey.Delete, RawInputModifiers.None);
+        Press(window, PhysicalKey.Delete, RawInputModifiers.None);
         Assert.Empty(canvas.Scene.Elements);
+    });
+
+    [AvaloniaFact]
+    public Task CanvasKeysCopyPasteAndCutAndPlainVPicksSelection() => OnCanvas(async (window, viewModel, canvas) =>
+    {
+        var image = AddSelectedImage(window, viewModel, canvas);
+        var scene = canvas.Scene!;
+
+        Press(window, PhysicalKey.C, RawInputModifiers.Control);
+        await ProgramWindow.PumpUntil(() => false, TimeSpan.FromMilliseconds(300));
+        Press(window, PhysicalKey.V, RawInputModifiers.Control);
+        await ProgramWindow.PumpUntil(() => scene.Elements.Count == 2 && viewModel.Selection.SelectedElements.Contains(scene.Elements.Last()));
+        Assert.NotSame(image, scene.Elements.Last());
+
+        Press(window, PhysicalKey.X, RawInputModifiers.Control);
+        await ProgramWindow.PumpUntil(() => scene.Elements.Count == 1);
+        Assert.Same(image, Assert.Single(scene.Elements));
+
+        viewModel.SetToolCommand.Execute(InkTool.GeometricShape);
+        Dispatcher.UIThread.RunJobs();
+        Press(window, PhysicalKey.V, RawInputModifiers.None);
+        Assert.Equal(InkTool.Selection, canvas.CurrentTool);
     });
 
     [AvaloniaFact]
@@ -171,6 +187,13 @@ public class CanvasEditingTests
         Drag(window, canvas, new Point(400, 300), new Point(400, 300));
         Assert.Equal([image], viewModel.Selection.SelectedElements);
         return image;
+    }
+
+    private static void Press(MainWindow window, PhysicalKey key, RawInputModifiers modifiers)
+    {
+        window.KeyPressQwerty(key, modifiers);
+        window.KeyReleaseQwerty(key, modifiers);
+        Dispatcher.UIThread.RunJobs();
     }
 
     // Opens the canvas menu with a right click on the selection and clicks the item of that header.
