@@ -172,6 +172,7 @@ public class OutputsAndSourcesTests
             await ProgramWindow.PumpUntil(() => editor.GetVisualDescendants().OfType<ToggleButton>().Any(toggle => toggle.Classes.Contains("filter-enable")));
             editor.GetVisualDescendants().OfType<ToggleButton>().Single(toggle => toggle.Classes.Contains("filter-enable")).IsChecked = false;
             Assert.False(channel.FilterChain.Single().Enabled);
+            Assert.Contains("bypassed", editor.GetVisualDescendants().OfType<Border>().Single(row => row.Classes.Contains("filter-row")).Classes);
             editor.Close();
 
             Find<Button>(window, button => Equals(button.Tag, channel.Id)).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));

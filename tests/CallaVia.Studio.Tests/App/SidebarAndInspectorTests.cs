@@ -76,6 +76,17 @@ public class SidebarAndInspectorTests
     });
 
     [AvaloniaFact]
+    public Task AGroupsLayerRowsAreIndented() => ProgramWindow.RunAsync(async (window, viewModel) =>
+    {
+        viewModel.Project.UndoableOps.GroupElements([AddElement(viewModel, ElementType.Shape), AddElement(viewModel, ElementType.Text)]);
+        window.GetLogicalDescendants().OfType<WorkspaceSidebar>().Single().ActiveTabIndex = WorkspaceSidebar.ElementsTabIndex;
+        var panel = window.GetLogicalDescendants().OfType<ElementsLayersPanel>().Single();
+        await ProgramWindow.PumpUntil(() => panel.IsEffectivelyVisible && Row(panel, 1) is not null);
+
+        Assert.All([Row(panel, 0)!, Row(panel, 1)!], row => Assert.Equal(26, ((Grid)((Border)row).Child!).Margin.Left));
+    });
+
+    [AvaloniaFact]
     public Task SelectingShapeThenTextThenShapeShowsEachPropertiesPanel() => ProgramWindow.RunAsync(async (window, viewModel) =>
     {
         var shape = AddElement(viewModel, ElementType.Shape);

@@ -104,7 +104,7 @@ public partial class AudioFiltersPanel : UserControl
 			border.Classes.Add("filter-row");
 			// Adds the "bypassed" class exactly when the filter is disabled, letting styles mark a
 			// switched-off filter.
-			border.BindClass("bypassed", new Binding("!IsEnabled"), null);
+			border.BindClass("bypassed", new Binding("!Enabled"), null);
 
 			var stackPanel = new StackPanel { Spacing = 4.0 };
 			border.Child = stackPanel;
