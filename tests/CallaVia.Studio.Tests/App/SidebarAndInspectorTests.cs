@@ -148,6 +148,16 @@ public class SidebarAndInspectorTests
         Assert.True(play.IsEffectivelyEnabled);
     });
 
+    [AvaloniaFact]
+    public Task TheMediaToolsOptionsBarNamesTheMediaTool() => ProgramWindow.RunAsync(async (window, viewModel) =>
+    {
+        viewModel.SetToolCommand.Execute(InkTool.Media);
+        var bar = window.GetLogicalDescendants().OfType<ToolOptionsBar>().Single();
+        await ProgramWindow.PumpUntil(() => false, TimeSpan.FromMilliseconds(200));
+
+        Assert.Equal(bar.FindResource("ToolMedia"), bar.FindControl<TextBlock>("ToolTitle")!.Text);
+    });
+
     private static SceneElement AddElement(MainViewModel viewModel, ElementType type)
     {
         var element = ElementTypeRegistry.Instance.CreateNewElement(type, new Rect2D(100, 100, 300, 150))!;

@@ -140,7 +140,7 @@ public partial class ToolOptionsBar : UserControl
 
             InkTool.AddImage or InkTool.EditImage => (MaterialIconKind.Image, "ToolImage"),
 
-            InkTool.AddAudio or InkTool.AddVideo or InkTool.EditVideo
+            InkTool.Media or InkTool.AddAudio or InkTool.AddVideo or InkTool.EditVideo
                 => (MaterialIconKind.PlayCircle, "ToolMedia"),
 
             InkTool.AddBrowser => (MaterialIconKind.Web, "ToolBrowser"),
