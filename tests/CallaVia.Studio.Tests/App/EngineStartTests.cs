@@ -16,16 +16,8 @@ namespace CallaVia.Studio.Tests.App;
 public class EngineStartTests
 {
     [AvaloniaFact]
-    public async Task AppStreamingStartWithoutFFmpegShowsTheFailureAndStaysOffAir()
-    {
-        var profile = Directory.CreateTempSubdirectory("callavia-profile-");
-        try
+    public Task AppStreamingStartWithoutFFmpegShowsTheFailureAndStaysOffAir() => WithAppServices(async provider =>
         {
-            Environment.SetEnvironmentVariable("CALLAVIA_WEB_API_BASE_URL", "http://127.0.0.1:9/");
-            using var profileScope = StudioDataPaths.UseProfileRoot(profile.FullName);
-            var services = new ServiceCollection().AddBrireVia(
-                ApplicationLaunchPolicy.CreateNormalMode(ApplicationLaunchReason.NormalLaunch), AppSettings.Load());
-            await using var provider = services.BuildServiceProvider();
             var recording = (RecordingService)provider.GetRequiredService<CallaVia.Studio.Engine.Interfaces.IRecordingService>();
             var status = provider.GetRequiredService<StreamingStatusViewModel>();
             var settings = provider.GetRequiredService<StreamingSettingsViewModel>().Settings;
@@ -41,27 +33,14 @@ public class EngineStartTests
             Assert.False(status.IsChangingState);
             Assert.False(recording.IsStreaming);
             AssertNoOutputLeft(provider.GetRequiredService<MediaCaptureServiceProvider>().CaptureService.CaptureEngine!);
-        }
-        finally
-        {
-            profile.Delete(recursive: true);
-        }
-    }
+        });
 
     [AvaloniaTheory]
     [InlineData(RecordingAudioCodec.Aac)]
     [InlineData(RecordingAudioCodec.Opus)]
     [InlineData(RecordingAudioCodec.PcmS24)]
-    public async Task AppRecordingStartWithEachAudioCodecReachesTheFFmpegFailure(RecordingAudioCodec audioCodec)
-    {
-        var profile = Directory.CreateTempSubdirectory("callavia-profile-");
-        try
+    public Task AppRecordingStartWithEachAudioCodecReachesTheFFmpegFailure(RecordingAudioCodec audioCodec) => WithAppServices(async provider =>
         {
-            Environment.SetEnvironmentVariable("CALLAVIA_WEB_API_BASE_URL", "http://127.0.0.1:9/");
-            using var profileScope = StudioDataPaths.UseProfileRoot(profile.FullName);
-            var services = new ServiceCollection().AddBrireVia(
-                ApplicationLaunchPolicy.CreateNormalMode(ApplicationLaunchReason.NormalLaunch), AppSettings.Load());
-            await using var provider = services.BuildServiceProvider();
             var recording = (RecordingService)provider.GetRequiredService<CallaVia.Studio.Engine.Interfaces.IRecordingService>();
             provider.GetRequiredService<RecordSettingsViewModel>().SelectedAudioCodec = audioCodec;
 
@@ -71,6 +50,20 @@ public class EngineStartTests
             // The encoder takes the codec's encoder name and goes on to the FFmpeg call, unbound here.
             Assert.Equal(new NotSupportedException().Message, Assert.IsType<NotSupportedException>(failure).Message);
             Assert.Equal(failure.Message, provider.GetRequiredService<RecordingStatusViewModel>().LastErrorText);
+        });
+
+    // The program's services as App builds them, on a profile of their own.
+    private static async Task WithAppServices(Func<ServiceProvider, Task> test)
+    {
+        var profile = Directory.CreateTempSubdirectory("callavia-profile-");
+        try
+        {
+            Environment.SetEnvironmentVariable("CALLAVIA_WEB_API_BASE_URL", "http://127.0.0.1:9/");
+            using var profileScope = StudioDataPaths.UseProfileRoot(profile.FullName);
+            var services = new ServiceCollection().AddBrireVia(
+                ApplicationLaunchPolicy.CreateNormalMode(ApplicationLaunchReason.NormalLaunch), AppSettings.Load());
+            await using var provider = services.BuildServiceProvider();
+            await test(provider);
         }
         finally
         {
