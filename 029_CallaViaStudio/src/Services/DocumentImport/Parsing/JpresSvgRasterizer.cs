@@ -34,9 +34,11 @@ internal static class JpresSvgRasterizer
             var root = XDocument.Load(reader).Root ?? throw new NotSupportedException("SVG без корневого элемента");
             Validate(root, ct);
             var width = (float)(bounds.Width * CanvasWidth); var height = (float)(bounds.Height * CanvasHeight);
+            var x = (float)(bounds.X * CanvasWidth); var y = (float)(bounds.Y * CanvasHeight);
             using var picture = new SKPictureRecorder();
-            using var canvas = picture.BeginRecording(new SKRect(0, 0, width, height));
-            canvas.ClipRect(new SKRect(0, 0, width, height));
+            using var canvas = picture.BeginRecording(new SKRect(0, 0, CanvasWidth, CanvasHeight));
+            canvas.ClipRect(SKRect.Create(x, y, width, height));
+            canvas.Translate(x, y);
             var viewport = ApplyViewport(canvas, root, width, height);
 
             var gradients = root.Descendants().Where(e => e.Name.LocalName == "linearGradient")
@@ -70,7 +72,9 @@ internal static class JpresSvgRasterizer
             if (final.Width <= 0 || final.Height <= 0) { log.LogWarning("JPRES: fill_svg не попал в canvas"); return null; }
             ct.ThrowIfCancellationRequested();
             var key = $"import/{organizationId}/{Guid.NewGuid():N}.png";
-            using var stream = new MemoryStream(Encode(bitmap));
+            using var visibleBitmap = new SKBitmap();
+            bitmap.ExtractSubset(visibleBitmap, SKRectI.Create(final.Left, final.Top, final.Width, final.Height));
+            using var stream = new MemoryStream(Encode(visibleBitmap));
             await sink.UploadObjectAsync(key, stream, "image/png", ct);
             // The flag is true whenever the visible box is anything other than the whole canvas.
             // A figure recognised as a native shape is returned as that shape; otherwise the
