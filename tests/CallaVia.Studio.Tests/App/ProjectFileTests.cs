@@ -192,14 +192,17 @@ public sealed class ProjectFileTests
             var menu = window.GetLogicalDescendants().OfType<TitleBarFileMenu>().First(m => m.Name == "TitleBarFileMenu");
             var text = new SceneElement("title", ElementType.Text, new Rect2D(100, 100, 400, 120), new TextProperties { Text = "Hello jpres" });
             viewModel.Project.UndoableOps.AddElement(viewModel.Project.CurrentScene!, text);
+            viewModel.Project.UndoableOps.AddElement(viewModel.Project.CurrentScene!, new SceneElement("box", ElementType.Shape, new Rect2D(600, 400, 300, 200),
+                new GeometricProperties { StartX = 600, StartY = 400, EndX = 900, EndY = 600, ShapeKind = GeometricShapeKind.Rectangle, HasFill = true, FillR = 255, FillG = 0, FillB = 0 }));
             dialogs.Path = Path.Combine(folder, "talk.jpres");
             await new JpresExportService().ExportAsync(viewModel.Project.Project, dialogs.Path, TestContext.Current.CancellationToken);
 
             await Click(menu.GetLogicalDescendants().OfType<MenuItem>().Single(item => ReferenceEquals(item.Command, viewModel.OpenProjectCommand)));
 
             Assert.Equal(2, viewModel.Workspace.Documents.Count);
-            Assert.Contains(Assert.Single(viewModel.Workspace.ActiveDocument!.Project.Scenes).Elements,
-                e => e.Properties is TextProperties { Text: "Hello jpres" });
+            var elements = Assert.Single(viewModel.Workspace.ActiveDocument!.Project.Scenes).Elements;
+            Assert.Contains(elements, e => e.Properties is TextProperties { Text: "Hello jpres" });
+            Assert.Equal(new Rect2D(600, 400, 300, 200), Assert.Single(elements, e => e.Properties is not TextProperties).Bounds);
         });
     }
     [AvaloniaFact]
