@@ -437,16 +437,23 @@ public sealed class PresentationWorkspace : BaseViewModel, IAsyncDisposable
             document.State = PresentationDocumentState.Saving;
             CommittedProjectArtifact? prepared = null;
             // A linked save is journaled Prepared from its staging file before that file replaces the
-            // canonical one, and Installed after, so the outbox finds its record.
-            long version = condition is not null && _archives is IProjectArchiveConditionalSaveOperations conditional
-                ? await conditional.SaveConditionalAsync(document.StorageContext, document.Project, canonical, condition, null, guard, linked.Token).ConfigureAwait(true)
-                : capture is not null && _archives is IProjectArchiveStagedSaveOperations staged
-                ? await staged.SaveWithStagingAsync(document.StorageContext, document.Project, canonical, (staging, written, token) =>
+            // canonical one, and Installed after, so the outbox finds its record; a conditional save is
+            // journaled the same way around its install.
+            Func<string, long, CancellationToken, Task>? prepare = capture is null ? null : (staging, written, token) =>
                 {
                     prepared = _artifacts.Create(new CommittedProjectArtifactRequest(document.SessionId, staging, written, kind, token));
                     _journal.Prepare(capture, prepared, staging, document.StorageContext.PreservedOpaqueResourceMediaTypes);
                     return Task.CompletedTask;
-                }, () => _journal.ConfirmInstalled(capture.OperationId), linked.Token).ConfigureAwait(true)
+                };
+            long version = condition is not null && _archives is IProjectArchiveConditionalSaveOperations conditional
+                ? await conditional.SaveConditionalAsync(document.StorageContext, document.Project, canonical, condition, prepare, () =>
+                {
+                    if (capture is not null) _journal.ConfirmInstalled(capture.OperationId);
+                    guard?.Invoke();
+                }, linked.Token).ConfigureAwait(true)
+                : capture is not null && _archives is IProjectArchiveStagedSaveOperations staged
+                ? await staged.SaveWithStagingAsync(document.StorageContext, document.Project, canonical, prepare,
+                    () => _journal.ConfirmInstalled(capture.OperationId), linked.Token).ConfigureAwait(true)
                 : await _archives.SaveAsync(document.StorageContext, document.Project, canonical, linked.Token).ConfigureAwait(true);
             document.MarkSaved(version);
             document.FilePath = canonical;

@@ -17,7 +17,8 @@ public sealed class ProjectArchiveOperations(
     IElementSerializer elementSerializer,
     IElementFactory elementFactory,
     TempFolderManager tempFolders,
-    IProjectSnapshotProtector? snapshotProtector = null) : IProjectArchiveOperations, IProjectCloudArchiveOperations, IProjectArchiveStagedSaveOperations
+    IProjectSnapshotProtector? snapshotProtector = null) : IProjectArchiveOperations, IProjectCloudArchiveOperations, IProjectArchiveStagedSaveOperations,
+    IProjectArchiveConditionalSaveOperations
 {
     private readonly IElementSerializer _elementSerializer = elementSerializer ?? throw new ArgumentNullException(nameof(elementSerializer));
     private readonly IElementFactory _elementFactory = elementFactory ?? throw new ArgumentNullException(nameof(elementFactory));
@@ -89,19 +90,30 @@ public sealed class ProjectArchiveOperations(
         return version;
     }
 
-    public async Task<long> SaveWithStagingAsync(ProjectStorageContext storageContext, Project project, string canonicalFilePath,
-        Func<string, long, CancellationToken, Task>? beforeReplaceAsync, Action? afterReplace, CancellationToken cancellationToken)
+    public Task<long> SaveWithStagingAsync(ProjectStorageContext storageContext, Project project, string canonicalFilePath,
+        Func<string, long, CancellationToken, Task>? beforeReplaceAsync, Action? afterReplace, CancellationToken cancellationToken) =>
+        SaveInstalledAsync(storageContext, project, canonicalFilePath, null, beforeReplaceAsync, afterReplace, cancellationToken);
+
+    Task<long> IProjectArchiveConditionalSaveOperations.SaveConditionalAsync(ProjectStorageContext storageContext, Project project,
+        string? canonicalFilePath, ProjectArchiveWriteCondition condition, Func<string, long, CancellationToken, Task>? beforeReplaceAsync,
+        Action? afterReplace, CancellationToken cancellationToken) =>
+        SaveInstalledAsync(storageContext, project, canonicalFilePath, condition, beforeReplaceAsync, afterReplace, cancellationToken);
+
+    private async Task<long> SaveInstalledAsync(ProjectStorageContext storageContext, Project project, string? canonicalFilePath,
+        ProjectArchiveWriteCondition? condition, Func<string, long, CancellationToken, Task>? beforeReplaceAsync, Action? afterReplace,
+        CancellationToken cancellationToken)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(canonicalFilePath);
-        // The archive is written beside the target and renamed over it, so the installed file is the
-        // staging file itself; the callbacks run just before and just after that replace.
+        // The archive is written beside the target and installed over it under the write condition
+        // when one is given, so the installed file is the staging file itself; the callbacks run
+        // just before and just after that install.
         var staging = Path.Combine(Path.GetDirectoryName(Path.GetFullPath(canonicalFilePath))!,
             $".{Path.GetFileName(canonicalFilePath)}.{Guid.NewGuid():N}.staging");
         try
         {
             var version = await SaveAsync(storageContext, project, staging, cancellationToken).ConfigureAwait(false);
             if (beforeReplaceAsync is not null) await beforeReplaceAsync(staging, version, cancellationToken).ConfigureAwait(false);
-            File.Move(staging, canonicalFilePath, overwrite: true);
+            ProjectArchiveWriteCondition.Install(staging, canonicalFilePath, condition!, cancellationToken);
             afterReplace?.Invoke();
             return version;
         }
