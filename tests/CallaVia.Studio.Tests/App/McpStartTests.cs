@@ -16,7 +16,38 @@ public class McpStartTests
     private const string McpOn = """{"enableMcpServer":true,"enableMcpUiDiagnostics":true}""";
 
     [AvaloniaFact]
-    public async Task SavedMcpSettingStartsTheServerAtTheLicensedStart()
+    public Task SavedMcpSettingStartsTheServerAtTheLicensedStart() =>
+        WithClient(client =>
+        {
+            Assert.Equal("callavia-studio", client.ServerInfo.Name);
+            return Task.CompletedTask;
+        });
+
+    [AvaloniaFact]
+    public Task McpSaveIsRefusedOnAWrongFileHash() => WithClient(async client =>
+    {
+        async Task<JsonElement> Call(string tool, Dictionary<string, object?> arguments)
+        {
+            var call = client.CallToolAsync(tool, arguments).AsTask();
+            await ProgramWindow.PumpUntil(() => call.IsCompleted);
+            return (await call).StructuredContent!.Value;
+        }
+        var path = Path.Combine(Path.GetTempPath(), $"mcp-{Guid.NewGuid():N}.vlsp");
+        var list = await Call("project_list", new());
+        var document = list.GetProperty("activeDocumentToken").GetString();
+        var revision = list.GetProperty("documents")[0].GetProperty("revision").GetInt64();
+        var saved = await Call("project_save_as", new() { ["documentToken"] = document, ["expectedRevision"] = revision, ["idempotencyKey"] = "as", ["path"] = path });
+        var bytes = File.ReadAllBytes(path);
+
+        var refused = await Call("project_save", new() { ["documentToken"] = document, ["expectedRevision"] = revision, ["idempotencyKey"] = "wrong", ["expectedFileSha256"] = new string('0', 64) });
+        Assert.False(refused.GetProperty("applied").GetBoolean());
+        Assert.Equal(bytes, File.ReadAllBytes(path));
+        var again = await Call("project_save", new() { ["documentToken"] = document, ["expectedRevision"] = revision, ["idempotencyKey"] = "right", ["expectedFileSha256"] = saved.GetProperty("fileSha256").GetString() });
+        Assert.Equal(Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(File.ReadAllBytes(path))), again.GetProperty("fileSha256").GetString());
+        File.Delete(path);
+    });
+
+    private static async Task WithClient(Func<McpClient, Task> use)
     {
         var data = Directory.CreateTempSubdirectory("callavia-xdg-").FullName;
         var previous = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
@@ -36,7 +67,7 @@ public class McpStartTests
                 }));
                 await ProgramWindow.PumpUntil(() => connect.IsCompleted);
                 await using var client = await connect;
-                Assert.Equal("callavia-studio", client.ServerInfo.Name);
+                await use(client);
             }, McpOn);
         }
         finally
