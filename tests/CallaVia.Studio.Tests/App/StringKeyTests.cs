@@ -4,6 +4,8 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Styling;
 using CallaVia.Studio.Domain.Draw;
 using CallaVia.Studio.Domain.Projection;
+using CallaVia.Studio.Localization;
+using CallaVia.Studio.Services.ProjectSync.Runtime;
 using CallaVia.Studio.Services.StreamDeck;
 using Xunit;
 
@@ -14,7 +16,7 @@ public class StringKeyTests
     /// <summary>
     /// The string keys the app's built files use (markup resources no other dictionary or the theme
     /// holds, literal LocalizationManager look-ups, Prefix_Name literals of a prefix the files know,
-    /// the projection widget names, the problems of the local sync failures, the names of the tools the
+    /// the projection widget names, the problems the sync code sets, the names of the tools the
     /// rail and a Stream Deck key select) are in both Strings.ru.axaml and Strings.en.axaml.
     /// </summary>
     [AvaloniaFact]
@@ -46,7 +48,8 @@ public class StringKeyTests
         }
 
         used.UnionWith(files.Where(f => f.Key.Contains(Path.Combine("Services", "ProjectSync")))
-            .SelectMany(f => Regex.Matches(f.Value, "\"(local_\\w+)\"")).Select(m => "ProjectSync_Problem_" + m.Groups[1].Value));
+            .SelectMany(f => Regex.Matches(f.Value, "\"(local_\\w+)\"|(?<=(?:(?:Problem|_failures\\[\\w+\\.\\w+\\]) = [^;]*|Problem\\(|RefreshRuntimesFor\\(link, |MarkBlocked\\(\\w+, |CanonicalizationException\\(|\\d{3}(?:,| =>) ))\"([a-z]\\w*)\""))
+            .Select(m => "ProjectSync_Problem_" + (m.Groups[1].Success ? m.Groups[1] : m.Groups[2]).Value));
         var profile = StreamDeckProfileFactory.CreateCallaViaDefault();
         var deckTools = Enum.GetValues<InkTool>().Where(tool =>
         {
@@ -59,6 +62,10 @@ public class StringKeyTests
 
         var missing = used.Where(key => !ru.Contains(key) || !en.Contains(key)).ToList();
         Assert.True(missing.Count == 0, "Missing: " + string.Join(", ", missing));
+        var language = LocalizationManager.Instance.CaptureState();
+        LocalizationManager.Instance.SetCulture("en");
+        try { Assert.Equal("No connection to the cloud", ProjectSyncProblemCodes.Localize("offline")); }
+        finally { LocalizationManager.Instance.RestoreState(language); }
         Assert.Equal(ru.Order(), en.Order());
     }
 }
