@@ -1014,7 +1014,7 @@ internal sealed partial class ProjectSyncWorkspaceController : IActiveDocumentCo
                 // which keeps saves in order.
                 if (RecordsFor(link).Any(record => record.State is ProjectSyncNativeSaveState.Blocked or ProjectSyncNativeSaveState.FormatRejected)) return;
                 var next = RecordsFor(link)
-                    .Where(record => record.State is ProjectSyncNativeSaveState.Outboxed or ProjectSyncNativeSaveState.GraphReady)
+                    .Where(record => record.State is ProjectSyncNativeSaveState.Publishing or ProjectSyncNativeSaveState.Outboxed or ProjectSyncNativeSaveState.GraphReady)
                     .OrderBy(record => record.State == ProjectSyncNativeSaveState.Publishing ? 0 : 1)
                     .ThenBy(record => record.SaveOrder?.Sequence ?? long.MaxValue).FirstOrDefault();
                 // When only Outboxed records remain, their graphs are prepared once more.
