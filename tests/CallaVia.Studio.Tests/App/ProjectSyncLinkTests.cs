@@ -129,12 +129,23 @@ public class ProjectSyncLinkTests
                 await ProgramWindow.PumpUntil(() => received.Any(route => route.EndsWith("/ack")) && viewModel.CloudSyncStatus.IsSynced, TimeSpan.FromSeconds(30));
                 Assert.Contains(received, route => route.EndsWith("/commit"));
                 Assert.True(viewModel.CloudSyncStatus.IsSynced);
+
+                // A save made while the cloud is down stays Publishing; once it is back, the next wake resumes it.
+                _cloudDown = true;
+                viewModel.Workspace.ActiveDocument!.Project.CreateNewSlide();
+                Assert.True(await viewModel.Workspace.SaveAsync(viewModel.Workspace.ActiveDocument!, TestContext.Current.CancellationToken));
+                await ProgramWindow.PumpUntil(() => viewModel.CloudSyncStatus.IsOffline, TimeSpan.FromSeconds(30));
+                _cloudDown = false;
+                await ProgramWindow.PumpUntil(() => received.Count(route => route.EndsWith("/commit")) == 2 && viewModel.CloudSyncStatus.IsSynced, TimeSpan.FromSeconds(30));
+                Assert.True(viewModel.CloudSyncStatus.IsSynced);
                 File.Delete(path);
                 await AuthManager.Service.ResetLocalSessionAsync();
             });
         }
         finally { Environment.SetEnvironmentVariable(ProjectSyncCloudEndpointOptions.BaseUrlEnvironmentVariable, previous); }
     }
+
+    private static volatile bool _cloudDown;
 
     // Answers the link flow as the client's models read it: the cloud already holds every object.
     private static async Task ServeCloud(System.Net.HttpListener listener, System.Collections.Concurrent.ConcurrentQueue<string> received)
@@ -158,11 +169,12 @@ public class ProjectSyncLinkTests
         while (listener.IsListening)
         {
             var context = await listener.GetContextAsync();
+            if (_cloudDown) { context.Response.StatusCode = 503; context.Response.Close(); continue; }
             var request = JsonNode.Parse(context.Request.HasEntityBody ? new StreamReader(context.Request.InputStream).ReadToEnd() : "{}")!;
             var route = context.Request.HttpMethod + " " + context.Request.Url!.AbsolutePath;
             received.Enqueue(route);
             // A commit makes its root the head.
-            if (route.EndsWith("/commit")) (root, revision, generation) = (request["root"]!.DeepClone(), Guid.NewGuid().ToString(), "2");
+            if (route.EndsWith("/commit")) (root, revision, generation) = (request["root"]!.DeepClone(), Guid.NewGuid().ToString(), (int.Parse(generation) + 1).ToString());
             JsonNode? answer = route.Replace(project, "{project}").Replace(replica, "{replica}") switch
             {
                 "GET /api/v2/project-sync/capabilities" => new JsonObject
