@@ -654,6 +654,11 @@ public sealed partial class FrameSourceService : IDisposable, IAsyncDisposable,
                 ChangedHandler = null;
             }
             {
+                if (WebRtcRuntimeHandler is var (p, h))
+                    p.PropertyChanged -= h;
+                WebRtcRuntimeHandler = null;
+            }
+            {
                 if (ElementChangedHandler is var (e, handler))
                     e.ElementChanged -= handler;
                 ElementChangedHandler = null;

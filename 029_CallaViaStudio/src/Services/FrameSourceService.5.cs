@@ -58,6 +58,13 @@ public sealed partial class FrameSourceService : IDisposable, IAsyncDisposable, 
         // The properties instance is stored with the handler so Unsubscribe can detach from the
         // same object even if element.Properties is replaced later.
         managed.ChangedHandler = (properties, OnChanged);
+        // The Runtime* members raise PropertyChanged only, so the session they carry is followed there.
+        if (properties is WebRtcSourceProperties webRtcProps)
+        {
+            void OnRuntimeChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e) => OnChanged();
+            webRtcProps.PropertyChanged += OnRuntimeChanged;
+            managed.WebRtcRuntimeHandler = (webRtcProps, OnRuntimeChanged);
+        }
 
         if (properties is BrowserProperties browserProps)
         {

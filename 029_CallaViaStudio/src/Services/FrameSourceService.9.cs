@@ -96,6 +96,7 @@ public sealed partial class FrameSourceService : IDisposable, IAsyncDisposable, 
         public (IElementProperties Properties, Action Handler)? ChangedHandler;
         public (SceneElement Element, Action<SceneElement, string?> Handler)? ElementChangedHandler;
         public (BrowserProperties Properties, Action<BrowserNavAction> Handler)? BrowserNavigationHandler;
+        public (WebRtcSourceProperties Properties, System.ComponentModel.PropertyChangedEventHandler Handler)? WebRtcRuntimeHandler;
         public volatile bool Cancelled;
         private readonly Lock _asyncGate = new();
         private readonly HashSet<Task> _ownedAsyncTasks = [];

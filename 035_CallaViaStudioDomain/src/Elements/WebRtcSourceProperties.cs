@@ -22,6 +22,7 @@ public sealed class WebRtcSourceProperties : IElementProperties, INotifyProperty
     private WebRtcRuntimeRoute _runtimeRoute;
     private string? _runtimeError;
     private int _suppressCount;
+    private bool _batchChangedContent;
 
     public event Action? Changed;
     public event PropertyChangedEventHandler? PropertyChanged;
@@ -43,12 +44,12 @@ public sealed class WebRtcSourceProperties : IElementProperties, INotifyProperty
     /// Out-of-range values are pulled to the nearest end of None..Zoom rather than rejected.
     /// </summary>
     public int Stretch { get => _stretch; set { var normalized = Math.Clamp(value, (int)StretchType.None, (int)StretchType.Zoom); if (_stretch == normalized) return; _stretch = normalized; Notify(); } }
-    public string? RuntimeSessionId { get => _runtimeSessionId; set { if (Equals(_runtimeSessionId, value)) return; _runtimeSessionId = value; Notify(); } }
-    public string? RuntimePairingUrl { get => _runtimePairingUrl; set { if (Equals(_runtimePairingUrl, value)) return; _runtimePairingUrl = value; Notify(); } }
-    public DateTimeOffset? RuntimeExpiresAt { get => _runtimeExpiresAt; set { if (Nullable.Equals(_runtimeExpiresAt, value)) return; _runtimeExpiresAt = value; Notify(); } }
-    public WebRtcRuntimeState RuntimeState { get => _runtimeState; set { if (_runtimeState == value) return; _runtimeState = value; Notify(); } }
-    public WebRtcRuntimeRoute RuntimeRoute { get => _runtimeRoute; set { if (_runtimeRoute == value) return; _runtimeRoute = value; Notify(); } }
-    public string? RuntimeError { get => _runtimeError; set { if (Equals(_runtimeError, value)) return; _runtimeError = value; Notify(); } }
+    public string? RuntimeSessionId { get => _runtimeSessionId; set { if (Equals(_runtimeSessionId, value)) return; _runtimeSessionId = value; NotifyPropertyChangedOnly(); } }
+    public string? RuntimePairingUrl { get => _runtimePairingUrl; set { if (Equals(_runtimePairingUrl, value)) return; _runtimePairingUrl = value; NotifyPropertyChangedOnly(); } }
+    public DateTimeOffset? RuntimeExpiresAt { get => _runtimeExpiresAt; set { if (Nullable.Equals(_runtimeExpiresAt, value)) return; _runtimeExpiresAt = value; NotifyPropertyChangedOnly(); } }
+    public WebRtcRuntimeState RuntimeState { get => _runtimeState; set { if (_runtimeState == value) return; _runtimeState = value; NotifyPropertyChangedOnly(); } }
+    public WebRtcRuntimeRoute RuntimeRoute { get => _runtimeRoute; set { if (_runtimeRoute == value) return; _runtimeRoute = value; NotifyPropertyChangedOnly(); } }
+    public string? RuntimeError { get => _runtimeError; set { if (Equals(_runtimeError, value)) return; _runtimeError = value; NotifyPropertyChangedOnly(); } }
 
     /// <summary>
     /// Stretch is written as a double so that ImportProperties, which only accepts doubles for
@@ -72,6 +73,7 @@ public sealed class WebRtcSourceProperties : IElementProperties, INotifyProperty
     public void ImportProperties(Dictionary<string, object?> dict)
     {
         using var _ = BeginBatch();
+        _batchChangedContent = true;
         if (dict.TryGetValue("sourceId", out var sid) && sid is string s) _sourceId = NormalizeSourceId(s, _sourceId);
         if (dict.TryGetValue("displayName", out var dn) && dn is string d) _displayName = Cap(d, 128);
         // A non-finite stored volume falls back to 1.0 instead of leaving the old value.
@@ -108,7 +110,9 @@ public sealed class WebRtcSourceProperties : IElementProperties, INotifyProperty
 
             if (remaining == 0)
             {
-                ContentNotificationDispatch.Publish(_properties.Changed);
+                // A batch that set only Runtime* members changed nothing persisted: no Changed.
+                if (Interlocked.Exchange(ref _properties._batchChangedContent, false))
+                    ContentNotificationDispatch.Publish(_properties.Changed);
                 // One event with PropertyChangedCache.Empty tells listeners that any property may
                 // have changed.
                 _properties.PropertyChanged?.Invoke(_properties, PropertyChangedCache.Empty);
@@ -137,8 +141,19 @@ public sealed class WebRtcSourceProperties : IElementProperties, INotifyProperty
     private void Notify([System.Runtime.CompilerServices.CallerMemberName] string? propertyName = null)
     {
         if (Volatile.Read(ref _suppressCount) > 0)
+        {
+            _batchChangedContent = true;
             return;
+        }
         ContentNotificationDispatch.Publish(Changed);
+        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+    }
+
+    // The Runtime* members are not persisted, so they raise PropertyChanged only, not a content change.
+    private void NotifyPropertyChangedOnly([System.Runtime.CompilerServices.CallerMemberName] string? propertyName = null)
+    {
+        if (Volatile.Read(ref _suppressCount) > 0)
+            return;
         PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
     }
 }

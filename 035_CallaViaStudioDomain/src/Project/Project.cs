@@ -666,6 +666,9 @@ public class Project : INotifyPropertyChanged
     /// </summary>
     private void OnElementChangedForVersion(SceneElement element, string property)
     {
+        // A published media source is the current session's, not saved content.
+        if (property == nameof(SceneElement.MediaSource))
+            return;
         BumpContentVersion();
     }
 

@@ -147,6 +147,42 @@ public class OutputsAndSourcesTests
     }
 
     [AvaloniaFact]
+    public async Task ASavedDocumentWithTwoWebRtcSourcesReopensUnchangedOnceItsSessionsAnswer()
+    {
+        using var server = new TcpListener(IPAddress.Loopback, 0);
+        server.Start();
+        var previous = Environment.GetEnvironmentVariable(WebRtcSessionClient.BaseUrlEnvironmentVariable);
+        Environment.SetEnvironmentVariable(WebRtcSessionClient.BaseUrlEnvironmentVariable, $"http://127.0.0.1:{((IPEndPoint)server.LocalEndpoint).Port}/");
+        // Every request gets the session: the subscriber-token request then fails, as the session server has no token.
+        _ = Task.Run(async () => { while (true) await AnswerOnceAsync(server, "{\"sessionId\":\"s1\",\"expiresAt\":\"2030-01-01T00:00:00Z\",\"deviceUrl\":\"https://device.example/s1\"}"); });
+        var path = Path.Combine(Path.GetTempPath(), $"callavia-webrtc-{Guid.NewGuid():N}.vlsp");
+        try
+        {
+            await ProgramWindow.RunAsync(async (window, viewModel) =>
+            {
+                var cancellation = TestContext.Current.CancellationToken;
+                var document = await viewModel.Workspace.NewAsync(cancellation);
+                var added = new[] { AddToCurrentScene(window, viewModel, ElementType.WebRtcSource), AddToCurrentScene(window, viewModel, ElementType.WebRtcSource) };
+                await ProgramWindow.PumpUntil(() => added.All(element => element.GetProperties<WebRtcSourceProperties>().RuntimeState == WebRtcRuntimeState.Failed));
+                Assert.True(await viewModel.Workspace.SaveAsAsync(document, path, cancellation));
+                Assert.True(await viewModel.Workspace.CloseAsync(document, cancellation));
+
+                var reopened = await viewModel.Workspace.OpenAsync(path, cancellation);
+                var sources = reopened.Project.Scenes.SelectMany(scene => scene.Elements).Select(element => element.GetProperties<WebRtcSourceProperties>()).ToList();
+                await ProgramWindow.PumpUntil(() => sources.All(properties => properties.RuntimeState == WebRtcRuntimeState.Failed));
+
+                Assert.Equal(2, sources.Count(properties => properties.RuntimePairingUrl == "https://device.example/s1"));
+                Assert.False(reopened.IsDirty);
+            });
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable(WebRtcSessionClient.BaseUrlEnvironmentVariable, previous);
+            File.Delete(path);
+        }
+    }
+
+    [AvaloniaFact]
     public Task TheCameraPanelShowsTheDeviceListAndTheAiEffects() => ProgramWindow.RunAsync(async (window, viewModel) =>
     {
         viewModel.Selection.SelectedElements = [AddToCurrentScene(window, viewModel, ElementType.Camera)];
