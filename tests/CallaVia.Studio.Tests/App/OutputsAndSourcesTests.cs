@@ -91,68 +91,42 @@ public class OutputsAndSourcesTests
     });
 
     [AvaloniaFact]
-    public async Task AWebRtcSourceAsksTheSessionServerAndShowsItsRefusal()
+    public Task AWebRtcSourceAsksTheSessionServerAndShowsItsRefusal() => WithWebRtcSessionServer(async server =>
     {
-        using var server = new TcpListener(IPAddress.Loopback, 0);
-        server.Start();
-        var previous = Environment.GetEnvironmentVariable(WebRtcSessionClient.BaseUrlEnvironmentVariable);
-        Environment.SetEnvironmentVariable(WebRtcSessionClient.BaseUrlEnvironmentVariable, $"http://127.0.0.1:{((IPEndPoint)server.LocalEndpoint).Port}/");
         var request = AnswerOnceAsync(server);
-        try
+        await ProgramWindow.RunAsync(async (window, viewModel) =>
         {
-            await ProgramWindow.RunAsync(async (window, viewModel) =>
-            {
-                var source = AddToCurrentScene(window, viewModel, ElementType.WebRtcSource);
-                var properties = source.GetProperties<WebRtcSourceProperties>();
-                await ProgramWindow.PumpUntil(() => properties.RuntimeState == WebRtcRuntimeState.Failed);
+            var source = AddToCurrentScene(window, viewModel, ElementType.WebRtcSource);
+            var properties = source.GetProperties<WebRtcSourceProperties>();
+            await ProgramWindow.PumpUntil(() => properties.RuntimeState == WebRtcRuntimeState.Failed);
 
-                Assert.StartsWith($"POST /api/v1/sources/{properties.SourceId}/sessions ", await request);
-                Assert.Contains("403", properties.RuntimeError);
-                Assert.Null(properties.RuntimeSessionId);
-            });
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable(WebRtcSessionClient.BaseUrlEnvironmentVariable, previous);
-        }
-    }
+            Assert.StartsWith($"POST /api/v1/sources/{properties.SourceId}/sessions ", await request);
+            Assert.Contains("403", properties.RuntimeError);
+            Assert.Null(properties.RuntimeSessionId);
+        });
+    });
 
     [AvaloniaFact]
-    public async Task AWebRtcSourceWhoseSessionServerAnswersStaysOnTheCanvasAndAsksForItsToken()
+    public Task AWebRtcSourceWhoseSessionServerAnswersStaysOnTheCanvasAndAsksForItsToken() => WithWebRtcSessionServer(async server =>
     {
-        using var server = new TcpListener(IPAddress.Loopback, 0);
-        server.Start();
-        var previous = Environment.GetEnvironmentVariable(WebRtcSessionClient.BaseUrlEnvironmentVariable);
-        Environment.SetEnvironmentVariable(WebRtcSessionClient.BaseUrlEnvironmentVariable, $"http://127.0.0.1:{((IPEndPoint)server.LocalEndpoint).Port}/");
         var requests = AnswerSessionThenRefuseTokenAsync(server);
-        try
+        await ProgramWindow.RunAsync(async (window, viewModel) =>
         {
-            await ProgramWindow.RunAsync(async (window, viewModel) =>
-            {
-                var source = AddToCurrentScene(window, viewModel, ElementType.WebRtcSource);
-                var properties = source.GetProperties<WebRtcSourceProperties>();
-                // The canvas draws the receiver's pairing frame while the token is asked for.
-                await ProgramWindow.PumpUntil(() => properties.RuntimeState == WebRtcRuntimeState.Failed);
+            var source = AddToCurrentScene(window, viewModel, ElementType.WebRtcSource);
+            var properties = source.GetProperties<WebRtcSourceProperties>();
+            // The canvas draws the receiver's pairing frame while the token is asked for.
+            await ProgramWindow.PumpUntil(() => properties.RuntimeState == WebRtcRuntimeState.Failed);
 
-                Assert.Equal("POST /api/v1/sessions/s1/subscriber-token HTTP/1.1", (await requests)[1]);
-                Assert.Equal("s1", properties.RuntimeSessionId);
-                Assert.Contains("403", properties.RuntimeError);
-                Assert.Contains(source, window.GetLogicalDescendants().OfType<SceneNavigator>().Single().GetCurrentSceneCanvas()!.Scene!.Elements);
-            });
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable(WebRtcSessionClient.BaseUrlEnvironmentVariable, previous);
-        }
-    }
+            Assert.Equal("POST /api/v1/sessions/s1/subscriber-token HTTP/1.1", (await requests)[1]);
+            Assert.Equal("s1", properties.RuntimeSessionId);
+            Assert.Contains("403", properties.RuntimeError);
+            Assert.Contains(source, window.GetLogicalDescendants().OfType<SceneNavigator>().Single().GetCurrentSceneCanvas()!.Scene!.Elements);
+        });
+    });
 
     [AvaloniaFact]
-    public async Task ASavedDocumentWithTwoWebRtcSourcesReopensUnchangedOnceItsSessionsAnswer()
+    public Task ASavedDocumentWithTwoWebRtcSourcesReopensUnchangedOnceItsSessionsAnswer() => WithWebRtcSessionServer(async server =>
     {
-        using var server = new TcpListener(IPAddress.Loopback, 0);
-        server.Start();
-        var previous = Environment.GetEnvironmentVariable(WebRtcSessionClient.BaseUrlEnvironmentVariable);
-        Environment.SetEnvironmentVariable(WebRtcSessionClient.BaseUrlEnvironmentVariable, $"http://127.0.0.1:{((IPEndPoint)server.LocalEndpoint).Port}/");
         // Every request gets the session: the subscriber-token request then fails, as the session server has no token.
         _ = Task.Run(async () => { while (true) await AnswerOnceAsync(server, "{\"sessionId\":\"s1\",\"expiresAt\":\"2030-01-01T00:00:00Z\",\"deviceUrl\":\"https://device.example/s1\"}"); });
         var path = Path.Combine(Path.GetTempPath(), $"callavia-webrtc-{Guid.NewGuid():N}.vlsp");
@@ -177,8 +151,23 @@ public class OutputsAndSourcesTests
         }
         finally
         {
-            Environment.SetEnvironmentVariable(WebRtcSessionClient.BaseUrlEnvironmentVariable, previous);
             File.Delete(path);
+        }
+    });
+
+    private static async Task WithWebRtcSessionServer(Func<TcpListener, Task> run)
+    {
+        using var server = new TcpListener(IPAddress.Loopback, 0);
+        server.Start();
+        var previous = Environment.GetEnvironmentVariable(WebRtcSessionClient.BaseUrlEnvironmentVariable);
+        Environment.SetEnvironmentVariable(WebRtcSessionClient.BaseUrlEnvironmentVariable, $"http://127.0.0.1:{((IPEndPoint)server.LocalEndpoint).Port}/");
+        try
+        {
+            await run(server);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable(WebRtcSessionClient.BaseUrlEnvironmentVariable, previous);
         }
     }
 
