@@ -217,8 +217,8 @@ public partial class CommonElementPropertiesPanel : UserControl, IElementPropert
 
     private void OnElementChanged(SceneElement element, string property)
     {
-        // Changes made by this panel's own Apply are skipped. The UI already holds the value, and
-        // a resync would feed it back into the controls.
+        // Changes made by this panel's own Apply are skipped. Apply resyncs the controls itself
+        // once its writes are done, so a mid-write resync would feed values back into them.
         if (!_applying && property is nameof(SceneElement.Opacity) or nameof(SceneElement.GroupId)
             or nameof(SceneElement.Rotation) or nameof(SceneElement.IsLocked) or nameof(SceneElement.IsVisible)
             or nameof(SceneElement.LayerHint) or nameof(SceneElement.IsIncludedInCapture) or nameof(SceneElement.ShowInteractiveControls)
@@ -390,6 +390,7 @@ public partial class CommonElementPropertiesPanel : UserControl, IElementPropert
         finally
         {
             _applying = false;
+            SyncAllUi();
         }
         // Authored writes belong to the open auto-key scope, not to the panel's history record.
         if (AuthoringElements is not null || Pvm?.HistoryRecorder is not { } recorder)

@@ -94,7 +94,7 @@ public sealed class AnimationEntryItemViewModel : INotifyPropertyChanged, IDispo
     });
 
     /// <summary>The entry's place in the slide's animation order, counted from one.</summary>
-    public string OrderLabel => (Entry.Order + 1).ToString(CultureInfo.CurrentCulture);
+    public string OrderLabel => Entry.Order.ToString(CultureInfo.CurrentCulture);
 
     public double DelaySeconds => Entry.Delay.TotalSeconds;
 

@@ -252,7 +252,7 @@ public sealed class AnimationTimelineRow : INotifyPropertyChanged, IDisposable
     /// <summary>Hidden layers are greyed out.</summary>
     public bool IsMuted => Element is { IsVisible: false };
     /// <summary>The entry's step number in the scene's play order.</summary>
-    public string PhaseLabel => IsEntryRow ? (Order + 1).ToString(CultureInfo.CurrentCulture) : string.Empty;
+    public string PhaseLabel => IsEntryRow ? Order.ToString(CultureInfo.CurrentCulture) : string.Empty;
     public string Detail => TriggerLabel;
     public string BadgeText => EntryCountLabel;
 
