@@ -47,6 +47,7 @@ public class AnimationTimelinePanelTests
         selection.SelectedElements = [element];
         var entry = Assert.Single(inspector.AddAnimation(AnimationPresetCatalog.FindById("fade.in")!));
         var before = entry.Delay;
+        Assert.Equal("1", timeline.Rows.Single(row => ReferenceEquals(row.Entry, entry) && row.IsEntryRow).PhaseLabel);
 
         var panel = new AnimationTimelinePanel { DataContext = timeline };
         var window = new Window { Width = 1000, Height = 400, Content = panel };
