@@ -33,7 +33,7 @@ public partial class OutputGraphPanel : UserControl
         root.Children.Add(CreateFieldLabel("OutputGraph_Codec"));
         root.Children.Add(CreateComboBox(OutputEnumSources.Codecs, "Codec"));
         root.Children.Add(CreateFieldLabel("OutputGraph_Hardware"));
-        root.Children.Add(CreateComboBox(OutputEnumSources.HardwarePreferences, "HardwarePreference"));
+        root.Children.Add(CreateComboBox(OutputEnumSources.HardwarePreferences, "Hardware"));
         root.Children.Add(CreateFieldLabel("OutputGraph_QualityPreset"));
         root.Children.Add(CreateComboBox(OutputEnumSources.QualityPresets, "QualityPreset"));
 
@@ -73,7 +73,7 @@ public partial class OutputGraphPanel : UserControl
         // fields appear directly under the choice that reveals them.
         advanced.Children.Add(customResolution);
         advanced.Children.Add(CreateFieldLabel("OutputGraph_Bitrate"));
-        advanced.Children.Add(CreateTextBox("Bitrate"));
+        advanced.Children.Add(CreateTextBox("BitrateKbps"));
 
         var expander = new Expander();
         expander.Bind(HeaderedContentControl.HeaderProperty, expander.GetResourceObservable("OutputGraph_Advanced"));

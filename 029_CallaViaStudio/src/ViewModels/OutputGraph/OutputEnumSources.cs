@@ -8,10 +8,10 @@ namespace CallaVia.Studio.ViewModels.OutputGraph;
 /// </summary>
 public static class OutputEnumSources
 {
-    public static OutputVideoCodec[] Codecs { get; } = Enum.GetValues<OutputVideoCodec>();
-    public static OutputHardwarePreference[] HardwarePreferences { get; } = Enum.GetValues<OutputHardwarePreference>();
+    public static OutputVideoCodec[] Codecs { get; } = Enum.GetValues<OutputVideoCodec>().Distinct().ToArray();
+    public static OutputHardwarePreference[] HardwarePreferences { get; } = Enum.GetValues<OutputHardwarePreference>().Distinct().ToArray();
     public static OutputContainerFormat[] Containers { get; } = Enum.GetValues<OutputContainerFormat>();
     public static OutputStreamingProtocol[] StreamingProtocols { get; } = Enum.GetValues<OutputStreamingProtocol>();
-    public static OutputQualityPreset[] QualityPresets { get; } = Enum.GetValues<OutputQualityPreset>();
-    public static OutputResolutionMode[] ResolutionModes { get; } = Enum.GetValues<OutputResolutionMode>();
+    public static OutputQualityPreset[] QualityPresets { get; } = Enum.GetValues<OutputQualityPreset>().Distinct().ToArray();
+    public static OutputResolutionMode[] ResolutionModes { get; } = Enum.GetValues<OutputResolutionMode>().Distinct().ToArray();
 }
