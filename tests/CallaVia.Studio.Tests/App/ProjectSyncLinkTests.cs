@@ -130,13 +130,15 @@ public class ProjectSyncLinkTests
                 Assert.Contains(received, route => route.EndsWith("/commit"));
                 Assert.True(viewModel.CloudSyncStatus.IsSynced);
 
-                // A save made while the cloud is down stays Publishing; once it is back, the next wake resumes it.
+                // A save made while the cloud is down stays Publishing; once it is back, the next save's wake resumes it first.
                 _cloudDown = true;
                 viewModel.Workspace.ActiveDocument!.Project.CreateNewSlide();
                 Assert.True(await viewModel.Workspace.SaveAsync(viewModel.Workspace.ActiveDocument!, TestContext.Current.CancellationToken));
                 await ProgramWindow.PumpUntil(() => viewModel.CloudSyncStatus.IsOffline, TimeSpan.FromSeconds(30));
                 _cloudDown = false;
-                await ProgramWindow.PumpUntil(() => received.Count(route => route.EndsWith("/commit")) == 2 && viewModel.CloudSyncStatus.IsSynced, TimeSpan.FromSeconds(30));
+                viewModel.Workspace.ActiveDocument!.Project.CreateNewSlide();
+                Assert.True(await viewModel.Workspace.SaveAsync(viewModel.Workspace.ActiveDocument!, TestContext.Current.CancellationToken));
+                await ProgramWindow.PumpUntil(() => received.Count(route => route.EndsWith("/commit")) == 3 && viewModel.CloudSyncStatus.IsSynced, TimeSpan.FromSeconds(30));
                 Assert.True(viewModel.CloudSyncStatus.IsSynced);
                 File.Delete(path);
                 await AuthManager.Service.ResetLocalSessionAsync();
