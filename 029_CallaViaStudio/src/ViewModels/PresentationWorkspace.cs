@@ -383,8 +383,10 @@ public sealed class PresentationWorkspace : BaseViewModel, IAsyncDisposable
             foreach (var document in Documents.ToArray())
             {
                 document.State = PresentationDocumentState.Closed;
-                // Owned storage is preserved so the autosave restores the session on the next start.
-                document.DisposePreservingOwnedStorage();
+                // An unsaved document's owned storage is preserved so the autosave restores it on the next
+                // start; a saved one has nothing to recover and reopens clean from its file.
+                if (document.IsDirty) document.DisposePreservingOwnedStorage();
+                else document.Dispose();
             }
             Documents.Clear();
             ActiveDocument = null;

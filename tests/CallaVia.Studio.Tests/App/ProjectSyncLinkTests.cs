@@ -138,6 +138,12 @@ public class ProjectSyncLinkTests
                 _cloudDown = false;
                 await ProgramWindow.PumpUntil(() => received.Count(route => route.EndsWith("/commit")) == 2 && viewModel.CloudSyncStatus.IsSynced, TimeSpan.FromSeconds(30));
                 Assert.True(viewModel.CloudSyncStatus.IsSynced);
+
+                // Exit leaves no autosave of the saved document (the periodic tick writes one), so the next start opens its file clean.
+                var document = viewModel.Workspace.ActiveDocument!;
+                await document.StorageContext.AutoSaveManager.AutoSaveAsync(document.Project, document.StorageContext.PresentationId, cancellationToken: TestContext.Current.CancellationToken);
+                await viewModel.Workspace.DisposeAsync();
+                Assert.Null(document.StorageContext.AutoSaveManager.GetAutoSaveInfo(document.StorageContext.PresentationId));
                 File.Delete(path);
                 await AuthManager.Service.ResetLocalSessionAsync();
             });
