@@ -54,16 +54,20 @@ public sealed partial class FrameSourceService : IDisposable, IAsyncDisposable, 
         // The last-seen values live in this closure and are passed by ref, so HandleChanged can
         // update them and compare each later change against them.
         void OnChanged() => HandleChanged(element, ref lastVideoUrl, ref lastCaptureMode, ref lastDeviceId, ref lastBrowserUrl, ref lastCameraDeviceId, ref lastCameraConfig, ref lastNdiConfig, ref lastWebRtcSession);
-        properties.Changed += OnChanged;
-        // The properties instance is stored with the handler so Unsubscribe can detach from the
-        // same object even if element.Properties is replaced later.
-        managed.ChangedHandler = (properties, OnChanged);
-        // The Runtime* members raise PropertyChanged only, so the session they carry is followed there.
+        // A WebRTC source's Runtime* members raise PropertyChanged only, and each of its Changed comes
+        // with a PropertyChanged, so it is followed there alone.
         if (properties is WebRtcSourceProperties webRtcProps)
         {
             void OnRuntimeChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e) => OnChanged();
             webRtcProps.PropertyChanged += OnRuntimeChanged;
             managed.WebRtcRuntimeHandler = (webRtcProps, OnRuntimeChanged);
+        }
+        else
+        {
+            properties.Changed += OnChanged;
+            // The properties instance is stored with the handler so Unsubscribe can detach from the
+            // same object even if element.Properties is replaced later.
+            managed.ChangedHandler = (properties, OnChanged);
         }
 
         if (properties is BrowserProperties browserProps)
