@@ -427,6 +427,7 @@ public sealed class PresentationWorkspace : BaseViewModel, IAsyncDisposable
         ArgumentException.ThrowIfNullOrWhiteSpace(filePath);
         await _gate.WaitAsync(cancellationToken).ConfigureAwait(true);
         var previousState = document.State;
+        ProjectSyncDurableSaveCapture? capture = null;
         try
         {
             guard?.Invoke();
@@ -435,7 +436,7 @@ public sealed class PresentationWorkspace : BaseViewModel, IAsyncDisposable
             using var linked = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, admissionToken);
             string canonical = Path.GetFullPath(filePath);
             bool samePath = document.FilePath is { } current && string.Equals(Path.GetFullPath(current), canonical, ProjectSyncPersistenceValidation.PathComparison());
-            var capture = await _outbox.CaptureAsync(canonical, linked.Token).ConfigureAwait(true);
+            capture = await _outbox.CaptureAsync(canonical, linked.Token).ConfigureAwait(true);
             document.State = PresentationDocumentState.Saving;
             CommittedProjectArtifact? prepared = null;
             // A linked save is journaled Prepared from its staging file before that file replaces the
@@ -468,6 +469,8 @@ public sealed class PresentationWorkspace : BaseViewModel, IAsyncDisposable
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
         {
             DiagnosticsLogger.Error("Workspace", exception);
+            // A linked save whose install was refused or failed aborts its Prepared record now.
+            if (capture is not null) _journal.AbortIfUninstalled(capture.OperationId);
             document.MarkSaveNeedsRetry();
             document.State = previousState == PresentationDocumentState.Saving ? PresentationDocumentState.Ready : previousState;
             return false;

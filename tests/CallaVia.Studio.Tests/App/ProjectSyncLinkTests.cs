@@ -9,6 +9,7 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using CallaVia.Studio.Controls.ProjectSync;
+using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
 namespace CallaVia.Studio.Tests.App;
@@ -129,6 +130,10 @@ public class ProjectSyncLinkTests
                 await ProgramWindow.PumpUntil(() => received.Any(route => route.EndsWith("/ack")) && viewModel.CloudSyncStatus.IsSynced, TimeSpan.FromSeconds(30));
                 Assert.Contains(received, route => route.EndsWith("/commit"));
                 Assert.True(viewModel.CloudSyncStatus.IsSynced);
+
+                // A linked save refused at its install (a wrong file hash, as an MCP save sends) leaves its journal record Aborted.
+                Assert.False(await viewModel.Workspace.SaveGuardedAsync(viewModel.Workspace.ActiveDocument!, path, () => { }, new(true, new string('0', 64)), TestContext.Current.CancellationToken));
+                Assert.Contains(Studio.App.Services.GetRequiredService<ProjectSyncNativeSaveJournal>().Snapshot(), record => record.State == ProjectSyncNativeSaveState.Aborted);
 
                 // A save made while the cloud is down stays Publishing; once it is back, the next save's wake resumes it first.
                 _cloudDown = true;
