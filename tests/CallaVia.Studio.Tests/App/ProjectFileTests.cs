@@ -203,6 +203,17 @@ public sealed class ProjectFileTests
             var elements = Assert.Single(viewModel.Workspace.ActiveDocument!.Project.Scenes).Elements;
             Assert.Contains(elements, e => e.Properties is TextProperties { Text: "Hello jpres" });
             Assert.Equal(new Rect2D(600, 400, 300, 200), Assert.Single(elements, e => e.Properties is not TextProperties).Bounds);
+
+            // A plain figure whose edges fall between pixels still comes back as a shape in its place.
+            dialogs.Path = Path.Combine(folder, "plain.jpres");
+            using (var archive = System.IO.Compression.ZipFile.Open(dialogs.Path, System.IO.Compression.ZipArchiveMode.Create))
+                using (var entry = new StreamWriter(archive.CreateEntry("presentation.json").Open()))
+                    entry.Write("""{"Slides":[{"Groups":[{"Objects":[{"$type":"FigureSlideObject","X":0.0962,"Y":0.4463,"Width":0.2,"Height":0.15,"Body":"<svg xmlns='http://www.w3.org/2000/svg' viewBox='0 0 10 10' preserveAspectRatio='none'><rect width='10' height='10' fill='red'/></svg>"}]}]}]}""");
+            await Click(menu.GetLogicalDescendants().OfType<MenuItem>().Single(item => ReferenceEquals(item.Command, viewModel.OpenProjectCommand)));
+            var plain = Assert.Single(Assert.Single(viewModel.Workspace.ActiveDocument!.Project.Scenes).Elements);
+            Assert.Equal(ElementType.Shape, plain.Type);
+            Assert.Equal(184.704, plain.Bounds.X, 3);
+            Assert.Equal(482.004, plain.Bounds.Y, 3);
         });
     }
     [AvaloniaFact]

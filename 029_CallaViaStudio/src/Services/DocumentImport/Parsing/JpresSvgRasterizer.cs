@@ -37,7 +37,8 @@ internal static class JpresSvgRasterizer
             var x = (float)(bounds.X * CanvasWidth); var y = (float)(bounds.Y * CanvasHeight);
             using var picture = new SKPictureRecorder();
             using var canvas = picture.BeginRecording(new SKRect(0, 0, CanvasWidth, CanvasHeight));
-            canvas.ClipRect(SKRect.Create(x, y, width, height));
+            var box = SKRect.Create(x, y, width, height);
+            canvas.ClipRect(box);
             canvas.Translate(x, y);
             var viewport = ApplyViewport(canvas, root, width, height);
 
@@ -46,7 +47,7 @@ internal static class JpresSvgRasterizer
             // A native figure is looked for only when the caller asks, the object is fully opaque
             // and no parameters restyle the shape, since each of these changes what the drawn
             // pixels would mean.
-            var native = preferNativeFigure && objectOpacity == 1 && parameters == null ? new NativeFigureCandidate(objectOpacity) : null;
+            var native = preferNativeFigure && objectOpacity == 1 && parameters == null ? new NativeFigureCandidate(objectOpacity, SKRect.Inflate(SKRect.Intersect(box, new SKRect(0, 0, CanvasWidth, CanvasHeight)), 1f / 256, 1f / 256)) : null;
             DrawNode(canvas, root, new Dictionary<string, string>(), gradients, parameters, viewport, ct, native);
             using var pictureData = picture.EndRecording();
             using var bitmap = new SKBitmap(CanvasWidth, CanvasHeight, SKColorType.Rgba8888, SKAlphaType.Premul);
@@ -87,7 +88,7 @@ internal static class JpresSvgRasterizer
         catch (InvalidDataException e) { log.LogWarning(e, "JPRES: fill_svg не перенесён: {0}", e.Message); return null; }
     }
 
-    private sealed class NativeFigureCandidate(double objectOpacity)
+    private sealed class NativeFigureCandidate(double objectOpacity, SKRect clip)
     {
         public JpresSvgShapeResult? Result { get; private set; }
         private bool _rejected;
@@ -146,10 +147,10 @@ internal static class JpresSvgRasterizer
             if (stroke is not null)
                 expected.Transform(in transform);
 
-            var clip = canvas.DeviceClipBounds;
             var included = stroke is null ? bounds : SKRect.Union(bounds, expected.Bounds);
-            // The shape and its stroke must lie inside the device clip, otherwise the native
-            // figure would show parts the image hides.
+            // The shape and its stroke must lie inside the figure's box within the canvas, otherwise
+            // the native figure would show parts the image hides; the box has 1/256 px of slack for
+            // the float rounding of the viewBox scale.
             if (included.Left < clip.Left || included.Top < clip.Top ||
                 included.Right > clip.Right || included.Bottom > clip.Bottom)
             {
@@ -347,7 +348,7 @@ internal static class JpresSvgRasterizer
             using var stroke = CreatePaint(style, true, path.Bounds, gradients, parameters, viewport);
             if (stroke is not null) canvas.DrawPath(path, stroke);
             // Observe must run after drawing, while the node transform is still on the canvas,
-            // because it reads TotalMatrix and the clip.
+            // because it reads TotalMatrix.
             native?.Observe(canvas, path, fill, stroke);
         }
         finally { canvas.RestoreToCount(saved); }
