@@ -130,15 +130,13 @@ public class ProjectSyncLinkTests
                 Assert.Contains(received, route => route.EndsWith("/commit"));
                 Assert.True(viewModel.CloudSyncStatus.IsSynced);
 
-                // A save made while the cloud is down stays Publishing; once it is back, the next save's wake resumes it first.
+                // A save made while the cloud is down stays Publishing; its retries, a second apart as the cloud asks, go on and publish it once it is back.
                 _cloudDown = true;
                 viewModel.Workspace.ActiveDocument!.Project.CreateNewSlide();
                 Assert.True(await viewModel.Workspace.SaveAsync(viewModel.Workspace.ActiveDocument!, TestContext.Current.CancellationToken));
-                await ProgramWindow.PumpUntil(() => viewModel.CloudSyncStatus.IsOffline, TimeSpan.FromSeconds(30));
+                await ProgramWindow.PumpUntil(() => viewModel.CloudSyncStatus.IsOffline && received.Count(route => route == "503") >= 6, TimeSpan.FromSeconds(30));
                 _cloudDown = false;
-                viewModel.Workspace.ActiveDocument!.Project.CreateNewSlide();
-                Assert.True(await viewModel.Workspace.SaveAsync(viewModel.Workspace.ActiveDocument!, TestContext.Current.CancellationToken));
-                await ProgramWindow.PumpUntil(() => received.Count(route => route.EndsWith("/commit")) == 3 && viewModel.CloudSyncStatus.IsSynced, TimeSpan.FromSeconds(30));
+                await ProgramWindow.PumpUntil(() => received.Count(route => route.EndsWith("/commit")) == 2 && viewModel.CloudSyncStatus.IsSynced, TimeSpan.FromSeconds(30));
                 Assert.True(viewModel.CloudSyncStatus.IsSynced);
 
                 // Exit leaves no autosave of the saved document (the periodic tick writes one), so the next start opens its file clean.
@@ -177,7 +175,7 @@ public class ProjectSyncLinkTests
         while (listener.IsListening)
         {
             var context = await listener.GetContextAsync();
-            if (_cloudDown) { context.Response.StatusCode = 503; context.Response.Close(); continue; }
+            if (_cloudDown) { received.Enqueue("503"); context.Response.StatusCode = 503; context.Response.Headers["Retry-After"] = "1"; context.Response.Close(); continue; }
             var request = JsonNode.Parse(context.Request.HasEntityBody ? new StreamReader(context.Request.InputStream).ReadToEnd() : "{}")!;
             var route = context.Request.HttpMethod + " " + context.Request.Url!.AbsolutePath;
             received.Enqueue(route);

@@ -1064,7 +1064,17 @@ internal sealed partial class ProjectSyncWorkspaceController : IActiveDocumentCo
         RefreshRuntimesFor(link, code);
     }
 
-    private bool RetryDue(ProjectSyncCloudLink link) { lock (_sync) return !_retries.TryGetValue(link.ReplicaId, out var retry) || retry.DueAt <= DateTimeOffset.UtcNow; }
+    private bool RetryDue(ProjectSyncCloudLink link)
+    {
+        lock (_sync)
+        {
+            var left = _retries.TryGetValue(link.ReplicaId, out var retry) ? retry.DueAt - DateTimeOffset.UtcNow : TimeSpan.Zero;
+            if (left <= TimeSpan.Zero) return true;
+            // A retry not yet due gets a wake for the time left: its own delay may end a little before DueAt by the wall clock.
+            _ = DelayThenWakeAsync(left, _timers.Token);
+            return false;
+        }
+    }
 
     private void ScheduleRetry(ProjectSyncCloudLink link, TimeSpan? retryAfter)
     {
