@@ -312,7 +312,7 @@ public partial class TextPropertiesPanel : UserControl
         lineHeightPanel.Children.Add(customLineHeightRow);
         var lineHeightValue = CreateValueLabel();
         // With F2, 1.5 shows as "1.50×".
-        lineHeightValue.Bind(ContentControl.ContentProperty, new Binding("LineHeightFactor") { StringFormat = "{0:F2}×" });
+        lineHeightValue.Bind(ContentControl.ContentProperty, new Binding("CustomLineHeightFactor") { StringFormat = "{0:F2}×" });
         lineHeightPanel.Children.Add(CreateHeader(CreateCaption("TextLineHeightFactor"), lineHeightValue));
         var lineHeightEditor = new Slider();
         // A slider reset returns the factor to 1, which is plain line height.
