@@ -341,6 +341,10 @@ public sealed partial class UndoableSceneOperations(
 		// If capture or restore yields nothing, no command is pushed and the caller gets an empty
 		// list rather than an empty undo step.
 		if (restored.Elements.Count == 0) return Array.Empty<SceneElement>();
+		// Copies are stacked above everything on the scene, keeping their originals' order, as new
+		// elements are: with ZIndexes 0..4, copies of the elements at 1 and 3 get 5 and 6.
+		var zIndex = scene.Elements.Max(element => element.ZIndex) + 1;
+		foreach (var copy in restored.Elements.OrderBy(element => element.ZIndex)) copy.ZIndex = zIndex++;
 		_manager.ExecuteCommand(new Commands.AddedMultipleElementsCommand(
 			scene,
 			restored.Elements,

@@ -103,6 +103,7 @@ public class CanvasEditingTests
 
         Press(window, PhysicalKey.D, RawInputModifiers.Control);
         Assert.Equal(2, canvas.Scene!.Elements.Count);
+        Assert.True(canvas.Scene.Elements[1].ZIndex > canvas.Scene.Elements[0].ZIndex);
         Press(window, PhysicalKey.A, RawInputModifiers.Control);
         Assert.Equal(2, canvas._selection.Count);
         Press(window, PhysicalKey.Delete, RawInputModifiers.None);

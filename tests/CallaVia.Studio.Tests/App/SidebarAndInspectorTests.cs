@@ -38,6 +38,9 @@ public class SidebarAndInspectorTests
         await ProgramWindow.PumpUntil(() => viewModel.Project.CurrentSceneIndex == 0);
 
         Assert.Equal(0, viewModel.Project.CurrentSceneIndex);
+        // A right-click opens that slide too, so its card menu acts on it.
+        Click(window, list.ContainerFromIndex(1)!, MouseButton.Right);
+        Assert.Equal(1, viewModel.Project.CurrentSceneIndex);
     });
 
     [AvaloniaFact]

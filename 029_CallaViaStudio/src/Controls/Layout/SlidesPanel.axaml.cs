@@ -77,14 +77,18 @@ public partial class SlidesPanel
     /// </summary>
     private void OnSlidesPointerPressed(object? sender, PointerPressedEventArgs e)
     {
-        if (_dragging || _transferInProgress || !e.GetCurrentPoint(SlidesList).Properties.IsLeftButtonPressed)
+        var buttons = e.GetCurrentPoint(SlidesList).Properties;
+        if (_dragging || _transferInProgress || !buttons.IsLeftButtonPressed && !buttons.IsRightButtonPressed)
             return;
         if (CurrentDocument is not { } document || ResolveScene(e.Source as Control) is not { } scene)
             return;
         var sceneId = scene.Metadata.Id;
         var selection = document.SlideSelection;
         int target;
-        if (e.KeyModifiers.HasFlag(KeyModifiers.Shift))
+        // A right press opens the card's menu on its slide, keeping a selection that holds it.
+        if (buttons.IsRightButtonPressed)
+            target = selection.ActivateWithinSelection(sceneId);
+        else if (e.KeyModifiers.HasFlag(KeyModifiers.Shift))
             target = selection.SelectRange(sceneId);
         else if (e.KeyModifiers.HasFlag(KeyModifiers.Control))
             target = selection.Toggle(sceneId);
@@ -103,7 +107,7 @@ public partial class SlidesPanel
             selection.CompleteSelectionWithoutNavigation();
         SyncListSelection();
         e.Handled = true;
-        if (!selection.IsSelected(sceneId) || !TryResolveDragSource(document, document.SessionId, sceneId, out var index))
+        if (buttons.IsRightButtonPressed || !selection.IsSelected(sceneId) || !TryResolveDragSource(document, document.SessionId, sceneId, out var index))
             return;
         _slidesDragArmed = true;
         _slidesDragStart = e.GetPosition(this);
