@@ -190,6 +190,12 @@ public sealed partial class SceneCanvas : Control
             return;
         }
 
+        // A right press on an unselected element selects it (with its group), as a left press
+        // would, so the menu acts on it; a press on the selection keeps it.
+        if (props.IsRightButtonPressed && _currentTool is SelectionToolState selectMenuTool
+            && selectMenuTool.HitTestSelectableElement(pos) is { } menuHit && !_selection.Contains(menuHit))
+            _selection.Set(selectMenuTool.GroupMembers(menuHit));
+
         if (props.IsRightButtonPressed && ShowCanvasContextMenu(pos))
         {
             CompleteOwnedPointer(e.Pointer);

@@ -279,7 +279,7 @@ internal sealed class SelectionToolState : ToolStateBase
         return GeometricCalloutAnchor.None;
     }
 
-    private SceneElement[] GroupMembers(SceneElement el)
+    internal SceneElement[] GroupMembers(SceneElement el)
     {
         // An ungrouped element is its own group of one.
         if (el.GroupId is null) return [el];
@@ -485,7 +485,7 @@ internal sealed class SelectionToolState : ToolStateBase
     // Bounds-based hit test used for selection and hover: returns the visually topmost
     // visible, unlocked element whose interaction bounds (tested in unrotated coordinates
     // around its pivot) and clip region contain the point.
-    private SceneElement? HitTestSelectableElement(Point pos)
+    internal SceneElement? HitTestSelectableElement(Point pos)
     {
         var elements = Canvas.Elements;
         var docPoint = new Domain.Point2D(pos.X, pos.Y);

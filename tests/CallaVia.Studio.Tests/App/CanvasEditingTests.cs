@@ -151,6 +151,9 @@ public class CanvasEditingTests
         ChooseFromCanvasMenu(window, canvas, "Вырезать");
         await ProgramWindow.PumpUntil(() => scene.Elements.Count == 1);
         Assert.Same(image, Assert.Single(scene.Elements));
+        // A right click on the unselected image selects it, so its menu duplicates it.
+        ChooseFromCanvasMenu(window, canvas, "Дублировать");
+        Assert.Equal(2, scene.Elements.Count);
     });
 
     [AvaloniaFact]
