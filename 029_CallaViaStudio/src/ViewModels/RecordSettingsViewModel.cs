@@ -36,7 +36,7 @@ namespace CallaVia.Studio.ViewModels
         private RecorderConfiguration recorderConfiguration;
         private RecordingContainerFormat containerFormat;
         private RecordingRateControl rateControl;
-        private HardwareEncoderChoice selectedEncoder;
+        private HardwareEncoderChoice selectedEncoder = HardwareEncoderChoice.CpuSoftware;
         private VideoCodec selectedCodec;
         private RecordingAudioCodec selectedAudioCodec;
         private readonly DispatcherTimer _saveDebounceTimer;

@@ -158,6 +158,7 @@ namespace CallaVia.Studio.ViewModels
         public System.Collections.ObjectModel.ObservableCollection<CallaVia.Studio.Engine.StreamingProtocol> AvailableProtocols { get; } =
             new()
             {
+                CallaVia.Studio.Engine.StreamingProtocol.Auto,
                 CallaVia.Studio.Engine.StreamingProtocol.Rtmp,
                 CallaVia.Studio.Engine.StreamingProtocol.Rtmps,
                 CallaVia.Studio.Engine.StreamingProtocol.Srt,

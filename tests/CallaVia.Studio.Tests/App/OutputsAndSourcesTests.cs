@@ -63,13 +63,14 @@ public class OutputsAndSourcesTests
         var settings = SettingsWindow(window);
         await ProgramWindow.PumpUntil(() => settings.GetLogicalDescendants().OfType<RecordSettingsPanel>().Any());
 
+        Assert.Equal(HardwareEncoderChoice.Software, Find<ComboBox>(settings, box => box.Name == "EncoderInput").SelectedItem);
         Find<ComboBox>(settings, box => box.Name == "ContainerFormatInput").SelectedItem = RecordingContainerFormat.Mkv;
-        Find<ComboBox>(settings, box => box.Name == "EncoderInput").SelectedItem = HardwareEncoderChoice.Software;
+        Find<ComboBox>(settings, box => box.Name == "EncoderInput").SelectedItem = HardwareEncoderChoice.Amf;
         var saved = StudioApp.Services.GetRequiredService<AppSettings>();
         await ProgramWindow.PumpUntil(() => saved.RecordingContainerFormat == "Mkv");
 
         Assert.Equal("Mkv", saved.RecordingContainerFormat);
-        Assert.Equal(HardwareEncoderChoice.Software.ToString(), saved.RecordingHardwareEncoder);
+        Assert.Equal(HardwareEncoderChoice.Amf.ToString(), saved.RecordingHardwareEncoder);
     });
 
     [AvaloniaFact]

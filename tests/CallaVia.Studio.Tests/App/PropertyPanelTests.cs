@@ -39,6 +39,7 @@ public class PropertyPanelTests
         var vm = (StreamingSettingsViewModel)panel.DataContext!;
         var input = panel.FindControl<TextBox>("FrameRateInput")!;
         Assert.Equal(vm.StreamingFrameRate.ToString(), input.Text);
+        Assert.Contains(vm.SelectedProtocol, vm.AvailableProtocols);
 
         Type(window, input, "25");
 
