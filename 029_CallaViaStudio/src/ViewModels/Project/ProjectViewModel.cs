@@ -1212,6 +1212,9 @@ public class ProjectViewModel : INotifyPropertyChanged, IActiveDocumentConsumer,
         if (scene is null || scene.Metadata.BackgroundColor == color)
             return;
         scene.Metadata.BackgroundColor = color;
+        // Project hears no slide-metadata notice; reading ContentVersion runs its metadata check
+        // now, so the tab shows the change unsaved at once rather than at the next read.
+        _ = _project.ContentVersion;
         NotifySlideBackgroundPropertiesChanged();
         // The document is captured at change time, so a save pending for one tab cannot save
         // whichever tab is active later.
@@ -1238,6 +1241,7 @@ public class ProjectViewModel : INotifyPropertyChanged, IActiveDocumentConsumer,
         // debounced.
         foreach (var scene in Project.Scenes)
             scene.Metadata.BackgroundColor = color;
+        _ = _project.ContentVersion;
         NotifySlideBackgroundPropertiesChanged();
         _ = AutoSaveCurrentProjectAsync();
     }
