@@ -194,9 +194,11 @@ public partial class MainWindow
                         {
                             applied = isCurrentTarget();
                             if (applied)
-                                targetDocument.UndoServices.UndoableOps.AddElement(
-                                    targetScene,
-                                    BrowserDropRouting.CreateElement(file.Item1, targetScene.Metadata.Size, position));
+                            {
+                                var browser = BrowserDropRouting.CreateElement(file.Item1, targetScene.Metadata.Size, position);
+                                browser.ZIndex = targetScene.Elements.Select(e => e.ZIndex + 1).DefaultIfEmpty().Max();
+                                targetDocument.UndoServices.UndoableOps.AddElement(targetScene, browser);
+                            }
                         }
                         else if (file.Item2 == FileDropKind.Model)
                         {
@@ -213,7 +215,8 @@ public partial class MainWindow
                                         Guid.NewGuid().ToString(),
                                         ElementType.Model3D,
                                         new Rect2D(position.X - width / 2d, position.Y - height / 2d, width, height),
-                                        new Model3DProperties { SourcePath = file.Item1 }));
+                                        new Model3DProperties { SourcePath = file.Item1 })
+                                    { ZIndex = targetScene.Elements.Select(e => e.ZIndex + 1).DefaultIfEmpty().Max() });
                             }
                         }
                         else if (file.Item2 == FileDropKind.Image)

@@ -146,6 +146,7 @@ public class CanvasEditingTests
         var pasted = scene.Elements.Last();
         Assert.Equal(ElementType.Image, pasted.Type);
         Assert.NotSame(image, pasted);
+        Assert.True(pasted.ZIndex > image.ZIndex);
         Assert.Same(pasted, Assert.Single(viewModel.Selection.SelectedElements));
 
         ChooseFromCanvasMenu(window, canvas, "Вырезать");
