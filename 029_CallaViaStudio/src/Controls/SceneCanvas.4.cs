@@ -204,6 +204,8 @@ namespace CallaVia.Studio.Controls
                     Width = bounds.Width,
                     Height = bounds.Height
                 };
+            // Enter breaks the line in a text element (a callout commits on it instead).
+            _editingTextBox.AcceptsReturn = isTextElement && textProperties!.AcceptsReturn;
             if (_editingDraft is not null)
                 ((RichTextBox)(object)_editingTextBox).AttachEditingSession(_editingDraft);
             // The caret takes the text brush so it matches plain or gradient text. Callouts keep
