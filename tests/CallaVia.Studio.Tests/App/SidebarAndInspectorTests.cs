@@ -33,6 +33,8 @@ public class SidebarAndInspectorTests
         viewModel.Project.CreateSlideCommand.Execute(null);
         await ProgramWindow.PumpUntil(() => viewModel.Project.Scenes.Count == 3 && viewModel.Project.CurrentSceneIndex == 2);
         var list = window.GetLogicalDescendants().OfType<SlidesPanel>().Single().FindControl<ListBox>("SlidesList")!;
+        // The card of the slide a new slide opened is highlighted.
+        Assert.Same(viewModel.Project.Project.CurrentScene, Assert.Single(list.SelectedItems!.Cast<object>()));
 
         Click(window, list.ContainerFromIndex(0)!, MouseButton.Left);
         await ProgramWindow.PumpUntil(() => viewModel.Project.CurrentSceneIndex == 0);

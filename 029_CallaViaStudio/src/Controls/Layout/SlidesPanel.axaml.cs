@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Globalization;
 using System.Linq;
 using Avalonia;
@@ -48,6 +49,7 @@ public partial class SlidesPanel
     private PresentationDocumentSession? _dragSourceDocument;
     private PresentationDocumentSession? _hoverDocument;
     private PresentationDocumentSession? _dropDocument;
+    private SlideSelectionModel? _shownSelection;
 
     public SlidesPanel()
     {
@@ -59,7 +61,33 @@ public partial class SlidesPanel
         SlidesList.AddHandler(PointerMovedEvent, OnSlidesPointerMoved, RoutingStrategies.Bubble, handledEventsToo: true);
         SlidesList.AddHandler(PointerReleasedEvent, OnSlidesPointerReleased, RoutingStrategies.Bubble, handledEventsToo: true);
         SlidesList.AddHandler(PointerCaptureLostEvent, OnSlidesPointerCaptureLost, RoutingStrategies.Direct, handledEventsToo: true);
-        DataContextChanged += (_, _) => SyncListSelection();
+        DataContextChanged += (_, _) =>
+        {
+            if (CurrentProjectViewModel is { } project)
+            {
+                project.PropertyChanged -= OnShownSelectionChanged;
+                project.PropertyChanged += OnShownSelectionChanged;
+            }
+            OnShownSelectionChanged(this, new PropertyChangedEventArgs(nameof(ProjectViewModel.SlideSelection)));
+        };
+    }
+
+    /// <summary>
+    /// Follows the active document's slide selection: a document switch, an import, a new slide or
+    /// any navigation shows the selection again.
+    /// </summary>
+    private void OnShownSelectionChanged(object? sender, PropertyChangedEventArgs e)
+    {
+        if (sender is ProjectViewModel && e.PropertyName != nameof(ProjectViewModel.SlideSelection))
+            return;
+        if (!ReferenceEquals(_shownSelection, CurrentProjectViewModel?.SlideSelection))
+        {
+            if (_shownSelection is not null) _shownSelection.PropertyChanged -= OnShownSelectionChanged;
+            _shownSelection = CurrentProjectViewModel?.SlideSelection;
+            if (_shownSelection is not null) _shownSelection.PropertyChanged += OnShownSelectionChanged;
+        }
+        // Posted: the list first takes the new document's slides or the collection change.
+        Dispatcher.UIThread.Post(SyncListSelection);
     }
 
     /// <summary>Raised when the slide list or its selection may have renumbered the slides.</summary>
