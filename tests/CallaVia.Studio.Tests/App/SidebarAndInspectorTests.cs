@@ -30,10 +30,13 @@ public class SidebarAndInspectorTests
     public Task ClickingASlideCardOpensThatSlide() => ProgramWindow.RunAsync(async (window, viewModel) =>
     {
         viewModel.Project.CreateSlideCommand.Execute(null);
+        // The command ignores a second run while the first still saves.
+        await ProgramWindow.PumpUntil(() => viewModel.Project.CreateSlideCommand.CanExecute(null));
         viewModel.Project.CreateSlideCommand.Execute(null);
         await ProgramWindow.PumpUntil(() => viewModel.Project.Scenes.Count == 3 && viewModel.Project.CurrentSceneIndex == 2);
         var list = window.GetLogicalDescendants().OfType<SlidesPanel>().Single().FindControl<ListBox>("SlidesList")!;
         // The card of the slide a new slide opened is highlighted.
+        await ProgramWindow.PumpUntil(() => list.SelectedItems is [var only] && only == viewModel.Project.Project.CurrentScene);
         Assert.Same(viewModel.Project.Project.CurrentScene, Assert.Single(list.SelectedItems!.Cast<object>()));
 
         Click(window, list.ContainerFromIndex(0)!, MouseButton.Left);
