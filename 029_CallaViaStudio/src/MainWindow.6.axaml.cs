@@ -196,7 +196,7 @@ public partial class MainWindow
                             if (applied)
                             {
                                 var browser = BrowserDropRouting.CreateElement(file.Item1, targetScene.Metadata.Size, position);
-                                browser.ZIndex = targetScene.Elements.Select(e => e.ZIndex + 1).DefaultIfEmpty().Max();
+                                browser.ZIndex = UndoableSceneOperations.TopZIndex(targetScene);
                                 targetDocument.UndoServices.UndoableOps.AddElement(targetScene, browser);
                             }
                         }
@@ -216,7 +216,7 @@ public partial class MainWindow
                                         ElementType.Model3D,
                                         new Rect2D(position.X - width / 2d, position.Y - height / 2d, width, height),
                                         new Model3DProperties { SourcePath = file.Item1 })
-                                    { ZIndex = targetScene.Elements.Select(e => e.ZIndex + 1).DefaultIfEmpty().Max() });
+                                    { ZIndex = UndoableSceneOperations.TopZIndex(targetScene) });
                             }
                         }
                         else if (file.Item2 == FileDropKind.Image)

@@ -311,7 +311,7 @@ public sealed class ElementClipboardSession : IDisposable
                 }
 
                 var element = ClipboardContentRouting.CreateTextOrBrowser(json, targetScene.Metadata.Size);
-                element.ZIndex = targetScene.Elements.Select(e => e.ZIndex + 1).DefaultIfEmpty().Max();
+                element.ZIndex = UndoableSceneOperations.TopZIndex(targetScene);
                 beginMutation?.Invoke();
                 try { undoableOperations.AddElement(targetScene, element); }
                 finally { endMutation?.Invoke(); }
@@ -382,8 +382,7 @@ public sealed class ElementClipboardSession : IDisposable
                 }
 
                 // Pasted elements are stacked above everything on the scene, keeping their copied order.
-                var zIndex = targetScene.Elements.Select(e => e.ZIndex + 1).DefaultIfEmpty().Max();
-                foreach (var pasted in result.Elements.OrderBy(e => e.ZIndex)) pasted.ZIndex = zIndex++;
+                UndoableSceneOperations.StackOnTop(targetScene, result.Elements);
                 // Every check, including disposal, cancellation, target closed and canCommit, runs
                 // before beginMutation, so endMutation is only ever paired with a begun mutation.
                 // Staged resources are committed through the undo operation, not here.

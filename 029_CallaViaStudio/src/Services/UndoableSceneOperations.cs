@@ -317,6 +317,16 @@ public sealed partial class UndoableSceneOperations(
 		_manager.ExecuteCommand(new Commands.MoveElementsToSceneCommand(source, target, elements));
 	}
 
+	/// <summary>The ZIndex just above every element on the scene (0 on an empty one), where a new element goes.</summary>
+	public static int TopZIndex(Scene scene) => scene.Elements.Select(element => element.ZIndex + 1).DefaultIfEmpty().Max();
+
+	/// <summary>Stacks new elements above everything on the scene, keeping their own order.</summary>
+	public static void StackOnTop(Scene scene, IEnumerable<SceneElement> elements)
+	{
+		var zIndex = TopZIndex(scene);
+		foreach (var element in elements.OrderBy(element => element.ZIndex)) element.ZIndex = zIndex++;
+	}
+
 	public IReadOnlyList<SceneElement> DuplicateElements(
 		AudioRoutingConfiguration routing,
 		Scene scene,
@@ -343,8 +353,7 @@ public sealed partial class UndoableSceneOperations(
 		if (restored.Elements.Count == 0) return Array.Empty<SceneElement>();
 		// Copies are stacked above everything on the scene, keeping their originals' order, as new
 		// elements are: with ZIndexes 0..4, copies of the elements at 1 and 3 get 5 and 6.
-		var zIndex = scene.Elements.Max(element => element.ZIndex) + 1;
-		foreach (var copy in restored.Elements.OrderBy(element => element.ZIndex)) copy.ZIndex = zIndex++;
+		StackOnTop(scene, restored.Elements);
 		_manager.ExecuteCommand(new Commands.AddedMultipleElementsCommand(
 			scene,
 			restored.Elements,

@@ -68,7 +68,7 @@ public sealed class SceneImageInsertTarget : ImagePickerTargetBase
             CenteredBounds(sourcePath,
                 _center ?? new Vector2D(scene.Metadata.Size.Width / 2d, scene.Metadata.Size.Height / 2d),
                 scene.Metadata.Size),
-            properties) { ZIndex = scene.Elements.Select(e => e.ZIndex + 1).DefaultIfEmpty().Max() };
+            properties) { ZIndex = UndoableSceneOperations.TopZIndex(scene) };
 
         _undoableOps.AddElement(scene, element);
         return true;

@@ -237,7 +237,7 @@ public sealed class SceneMediaInsertTarget : MediaPickerTargetBase
             Guid.NewGuid().ToString(),
             type,
             Center(bounds, _center ?? new Vector2D(scene.Metadata.Size.Width / 2d, scene.Metadata.Size.Height / 2d)),
-            properties) { ZIndex = scene.Elements.Select(e => e.ZIndex + 1).DefaultIfEmpty().Max() };
+            properties) { ZIndex = UndoableSceneOperations.TopZIndex(scene) };
         _undoableOps.AddElement(scene, element);
         return true;
     }
