@@ -84,6 +84,25 @@ public class SidebarAndInspectorTests
     });
 
     [AvaloniaFact]
+    public Task ADeletedElementsRowIsBackAfterUndo() => ProgramWindow.RunAsync(async (window, viewModel) =>
+    {
+        var shape = AddElement(viewModel, ElementType.Shape);
+        AddElement(viewModel, ElementType.Shape);
+        var rows = ((ElementsPanelViewModel)window.GetLogicalDescendants().OfType<ElementsLayersPanel>().Single().DataContext!).DisplayRows;
+        string[] Names() => rows.Select(row => row.DisplayName).ToArray();
+        await ProgramWindow.PumpUntil(() => rows.Count == 2);
+        var before = Names();
+
+        viewModel.Project.UndoableOps.RemoveElement(viewModel.Project.CurrentScene!, shape);
+        await ProgramWindow.PumpUntil(() => rows.Count == 1);
+        viewModel.Project.UndoRedoManager.Undo();
+        await ProgramWindow.PumpUntil(() => rows.Count == 2, TimeSpan.FromSeconds(2));
+
+        Assert.Contains(rows, row => ReferenceEquals(row.Element, shape));
+        Assert.Equal(before, Names());
+    });
+
+    [AvaloniaFact]
     public Task AGroupsLayerRowsAreIndented() => ProgramWindow.RunAsync(async (window, viewModel) =>
     {
         viewModel.Project.UndoableOps.GroupElements([AddElement(viewModel, ElementType.Shape), AddElement(viewModel, ElementType.Text)]);

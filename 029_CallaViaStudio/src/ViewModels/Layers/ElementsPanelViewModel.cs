@@ -207,7 +207,7 @@ public sealed class ElementsPanelViewModel : INotifyPropertyChanged, IDisposable
     }
 
     /// <summary>Добавленные и удалённые элементы сверяются со строками точечно; смена порядка
-    /// слоёв и имён пересобирает список целиком. Прочие изменения обновляет сама
+    /// слоёв, имён или всего списка элементов пересобирает список целиком. Прочие изменения обновляет сама
     /// <see cref="ElementLayerRowViewModel"/>.</summary>
     private void OnSceneElementsChanged(object? sender, SceneElementChangedEventArgs e)
     {
@@ -222,6 +222,7 @@ public sealed class ElementsPanelViewModel : INotifyPropertyChanged, IDisposable
                 break;
             case SceneElementChangeType.LayerOrderChanged:
             case SceneElementChangeType.ElementNameChanged:
+            case SceneElementChangeType.BulkUpdate:
                 RebuildRows();
                 break;
         }
