@@ -56,8 +56,10 @@ public partial class ToolOptionsBar : UserControl
             UseLayoutRounding = false
         };
         nameScope.Register("NormalRectangle", normalRectangle);
-        normalRectangle.Bind(Border.BorderBrushProperty, normalRectangle.GetResourceObservable("CheckBoxCheckBackgroundStrokeUnchecked"));
-        normalRectangle.Bind(Border.BackgroundProperty, normalRectangle.GetResourceObservable("CheckBoxCheckBackgroundFillUnchecked"));
+        // The unchecked look sits at template priority, so the theme's checked and pointer-over
+        // styles can replace it.
+        normalRectangle.Bind(Border.BorderBrushProperty, normalRectangle.GetResourceObservable("CheckBoxCheckBackgroundStrokeUnchecked"), BindingPriority.Template);
+        normalRectangle.Bind(Border.BackgroundProperty, normalRectangle.GetResourceObservable("CheckBoxCheckBackgroundFillUnchecked"), BindingPriority.Template);
         normalRectangle.Bind(Border.BorderThicknessProperty, normalRectangle.GetResourceObservable("CheckBoxBorderThemeThickness"));
         normalRectangle.Bind(Border.CornerRadiusProperty, new TemplateBinding(TemplatedControl.CornerRadiusProperty));
         checkGrid.Children.Add(normalRectangle);
@@ -71,18 +73,18 @@ public partial class ToolOptionsBar : UserControl
         // scales within a 16-unit square instead of to its own path bounds.
         glyphPanel.Children.Add(new Panel { Width = 16, Height = 16 });
 
-        // The glyph starts fully transparent; only a change to Opacity elsewhere makes the check
-        // visible. Left-to-right flow keeps it from mirroring in right-to-left layouts.
+        // The glyph starts fully transparent at template priority; the theme's checked style makes
+        // the check visible. Left-to-right flow keeps it from mirroring in right-to-left layouts.
         var checkGlyph = new Avalonia.Controls.Shapes.Path
         {
             Name = "CheckGlyph",
-            Opacity = 0,
             Stretch = Stretch.Uniform,
             VerticalAlignment = VerticalAlignment.Center,
             FlowDirection = FlowDirection.LeftToRight
         };
         nameScope.Register("CheckGlyph", checkGlyph);
-        checkGlyph.Bind(Avalonia.Controls.Shapes.Shape.FillProperty, checkGlyph.GetResourceObservable("CheckBoxCheckGlyphForegroundUnchecked"));
+        checkGlyph.SetValue(Visual.OpacityProperty, 0d, BindingPriority.Template);
+        checkGlyph.Bind(Avalonia.Controls.Shapes.Shape.FillProperty, checkGlyph.GetResourceObservable("CheckBoxCheckGlyphForegroundUnchecked"), BindingPriority.Template);
         glyphPanel.Children.Add(checkGlyph);
 
         var contentPresenter = new ContentPresenter
