@@ -18,7 +18,7 @@ public sealed class HeadlessTestApp : Application
 
 /// <summary>
 /// Tests that build the program's services share process-wide state (the profile root, the web API
-/// variable, App.Services), so they run one at a time.
+/// variable, App.Services, the camera registry's device check), so they run one at a time.
 /// </summary>
 [CollectionDefinition(Name, DisableParallelization = true)]
 public sealed class AppProfileCollection

@@ -7,6 +7,8 @@ using Xunit;
 
 namespace CallaVia.Studio.Tests.Camera;
 
+// The device check is process-wide: a camera factory built by another test replaces it.
+[Collection(App.AppProfileCollection.Name)]
 public class CameraSourceTests
 {
     private sealed class Factory(CameraCaptureBackend backend, int priority, string? owned = null) : ICameraSourceFactory
