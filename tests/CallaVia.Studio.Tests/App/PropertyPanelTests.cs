@@ -104,4 +104,23 @@ public class PropertyPanelTests
         Assert.Equal([("127.0.0.1", true)], lights.Calls);
         Assert.True(vm.Devices[0].IsOn);
     }
+
+    [AvaloniaFact]
+    public void TransitionListPicksTheStoredTransitionKindItNames()
+    {
+        var project = SlideAndAnimationViewModelTests.NewProjectViewModel();
+        var panel = new ProjectSettingsPanel { DataContext = new { Project = project } };
+        var window = new Window { Content = panel };
+        window.Resources.MergedDictionaries.Add(new Avalonia.Markup.Xaml.Styling.ResourceInclude(new Uri("avares://BrireVia/"))
+            { Source = new Uri("avares://BrireVia/Localization/Strings.en.axaml") });
+        window.Show();
+        var list = panel.GetVisualDescendants().OfType<ComboBox>().First();
+
+        foreach (var kind in new[] { "Slide", "Fade", "Zoom", "Wipe", "ZoomAndSlide", "Scale" })
+        {
+            window.TryFindResource("Transition" + kind, out var name);
+            list.SelectedIndex = list.Items.Cast<ComboBoxItem>().ToList().FindIndex(item => Equals(item.Content, name));
+            Assert.Equal((int)Enum.Parse<CallaVia.Studio.Domain.Project.SceneTransitionKind>(kind), project.Project!.TransitionType);
+        }
+    }
 }
