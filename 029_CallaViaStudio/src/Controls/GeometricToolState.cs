@@ -182,7 +182,7 @@ internal sealed class GeometricToolState(SceneCanvas canvas, InkTool shapeType) 
                 _startPoint.X, _startPoint.Y, end.X, end.Y);
             props.SetCurveControlPointSilently(defaultControl.X, defaultControl.Y);
         }
-        _element.Bounds = props.ComputeBounds(ElementType.Line);
+        _element.Bounds = props.ComputeBounds(_element.Type);
         Canvas.MarkMutationOccurred();
         Canvas.InvalidateVisual();
         return end;

@@ -36,6 +36,8 @@ public class CanvasEditingTests
         var shape = Assert.Single(canvas.Scene!.Elements, e => e.Type == ElementType.Shape);
         var geometry = shape.GetProperties<GeometricProperties>();
         Assert.Equal([100d, 100d, 300d, 250d], new[] { geometry.StartX, geometry.StartY, geometry.EndX, geometry.EndY }.Select(v => Math.Round(v, 6)));
+        // The bounds a reopened file rebuilds from the endpoints: other bounds refit the shape to them.
+        Assert.Equal(geometry.ComputeBounds(shape.Type), shape.Bounds);
         Assert.Equal(undoSteps + 1, history.UndoCount);
         history.Undo();
         Assert.DoesNotContain(shape, canvas.Scene.Elements);
