@@ -114,6 +114,7 @@ public sealed class GeometricShapePath : IDisposable
                 BuildMessagePath(rect);
                 break;
 
+            case GeometricShapeKind.Bullet:
             case GeometricShapeKind.Pentagon:
             {
                 float r = Math.Min(w, h) * 0.5f;
@@ -121,6 +122,8 @@ public sealed class GeometricShapePath : IDisposable
                 break;
             }
 
+            case GeometricShapeKind.Donut:
+            case GeometricShapeKind.Ring:
             case GeometricShapeKind.RegularPolygon:
             case GeometricShapeKind.Star:
             {
@@ -132,6 +135,7 @@ public sealed class GeometricShapePath : IDisposable
                 break;
             }
 
+            case GeometricShapeKind.DiagonalStripe:
             case GeometricShapeKind.Arrow:
             {
                 // The diagonal band is 30% of the shorter side wide. It runs from the top-left

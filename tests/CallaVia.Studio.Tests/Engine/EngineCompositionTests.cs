@@ -80,6 +80,20 @@ public sealed class EngineCompositionTests : IDisposable
             if (Pixel(pixels, x, y).Red > 200 && Pixel(pixels, x, y).Green > 200) textPixels++;
         Assert.True(textPixels > 100, $"text drew {textPixels} white pixels");
     }
+
+    [Fact]
+    public void ShapeKindsOfTheShapePickerDrawTheirOwnOutline()
+    {
+        using var shape = new GeometricShapePath();
+        var bounds = new SKRect(0, 0, 100, 100);
+        shape.Update(bounds, new GeometricProperties { ShapeKind = GeometricShapeKind.Bullet });
+        Assert.False(shape.Path.Contains(3, 3));
+        shape.Update(bounds, new GeometricProperties { ShapeKind = GeometricShapeKind.Donut });
+        Assert.False(shape.Path.Contains(50, 50));
+        Assert.True(shape.Path.Contains(50, 10));
+        shape.Update(bounds, new GeometricProperties { ShapeKind = GeometricShapeKind.DiagonalStripe });
+        Assert.False(shape.Path.Contains(95, 5));
+    }
 }
 
 public sealed class EngineProgramFrameTests
