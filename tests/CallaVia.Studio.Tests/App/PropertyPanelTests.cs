@@ -32,6 +32,14 @@ public class PropertyPanelTests
         window.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.None);
     }
 
+    [Fact]
+    public void SelectionPanelChoiceListsOfferEachValueOnce()
+    {
+        foreach (var type in new[] { CallaVia.Studio.Domain.Elements.ElementType.Geometric, CallaVia.Studio.Domain.Elements.ElementType.Line })
+        foreach (var field in SelectionPropertyCatalog.For(type).Where(field => field.Choices.Length > 0))
+            Assert.Equal(field.Choices.Length, field.Choices.Select(choice => choice.Value).Distinct().Count());
+    }
+
     [AvaloniaFact]
     public void PanelShowsViewModelValueAndWritesEditedFrameRateBack()
     {

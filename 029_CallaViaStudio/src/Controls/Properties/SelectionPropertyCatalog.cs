@@ -133,7 +133,7 @@ internal static class SelectionPropertyCatalog
             // shape picker at all, so this picker cannot switch between a polyline and a closed
             // shape.
             if(type!=ElementType.Polyline)fields.Add(Choice<GeometricProperties,GeometricShapeKind>(type,"ShapeKind","GeometricShapeKind",p=>p.ShapeKind,(p,v)=>p.ShapeKind=v,
-                Enum.GetValues<GeometricShapeKind>().Where(value=>value is not (GeometricShapeKind.Polyline or GeometricShapeKind.Free)).Select(value=>new SelectionPropertyChoice(value,"GeometricShape"+value.ToString())).ToArray(),geometry:true));
+                Enum.GetValues<GeometricShapeKind>().Distinct().Where(value=>value is not (GeometricShapeKind.Polyline or GeometricShapeKind.Free)).Select(value=>new SelectionPropertyChoice(value,"GeometricShape"+value.ToString())).ToArray(),geometry:true));
             fields.Add(Toggle<GeometricProperties>(type,"IsNoFill","GeometricNoFill",p=>p.IsNoFill,(p,v)=>p.IsNoFill=v));
             fields.Add(Field<GeometricProperties,Color>(type,"Fill","GeometricFillColor",SelectionPropertyEditorKind.Color,p=>ParseColor(p.FillColorHex),(p,v)=>p.FillColorHex=v.ToString()));
             // Corner radius is offered only for rectangle kinds on Geometric elements. Its range
@@ -144,8 +144,8 @@ internal static class SelectionPropertyCatalog
             // but write the separate LineOutline members.
             fields.Add(Field<GeometricProperties,Color>(type,"LineOutlineColorHex","GeometricOutlineColor",SelectionPropertyEditorKind.Color,p=>ParseColor(p.LineOutlineColorHex),(p,v)=>p.LineOutlineColorHex=v.ToString()));
             fields.Add(Number<GeometricProperties>(type,"LineOutlineThickness","GeometricOutlineThickness",p=>p.LineOutlineThickness,(p,v)=>p.LineOutlineThickness=(float)v,0,10000,1,geometry:true));
-            fields.Add(Choice<GeometricProperties,GeometricLineRouting>(type,"LineRouting","GeometricLineRouting",p=>p.LineRouting,(p,v)=>p.LineRouting=v,Enum.GetValues<GeometricLineRouting>().Select(value=>new SelectionPropertyChoice(value,"GeometricLine"+value.ToString())).ToArray(),geometry:true));
-            fields.Add(Choice<GeometricProperties,GeometricLineStyle>(type,"LineStyle","GeometricLineStyle",p=>p.LineStyle,(p,v)=>p.LineStyle=v,Enum.GetValues<GeometricLineStyle>().Select(value=>new SelectionPropertyChoice(value,"GeometricLine"+value.ToString())).ToArray(),geometry:true));
+            fields.Add(Choice<GeometricProperties,GeometricLineRouting>(type,"LineRouting","GeometricLineRouting",p=>p.LineRouting,(p,v)=>p.LineRouting=v,Enum.GetValues<GeometricLineRouting>().Distinct().Select(value=>new SelectionPropertyChoice(value,"GeometricLine"+value.ToString())).ToArray(),geometry:true));
+            fields.Add(Choice<GeometricProperties,GeometricLineStyle>(type,"LineStyle","GeometricLineStyle",p=>p.LineStyle,(p,v)=>p.LineStyle=v,Enum.GetValues<GeometricLineStyle>().Distinct().Select(value=>new SelectionPropertyChoice(value,"GeometricLine"+value.ToString())).ToArray(),geometry:true));
             fields.Add(Choice<GeometricProperties,GeometricLineEnding>(type,"StartEnding","GeometricLineStartPart",p=>p.StartEnding,(p,v)=>p.StartEnding=v,EndingChoices,geometry:true));
             fields.Add(Choice<GeometricProperties,GeometricLineEnding>(type,"EndEnding","GeometricLineEndPart",p=>p.EndEnding,(p,v)=>p.EndEnding=v,EndingChoices,geometry:true));
             fields.Add(Number<GeometricProperties>(type,"Roughness","GeometricLineRoughness",p=>p.Roughness,(p,v)=>p.Roughness=(float)v,0,10,.1,geometry:true));
