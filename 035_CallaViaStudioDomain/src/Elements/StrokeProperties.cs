@@ -818,7 +818,7 @@ public sealed class StrokeProperties : IElementProperties, INotifyPropertyChange
         {
             // Keys that are missing or of the wrong type keep the current value, except the
             // dynamics fields below, which reset to their defaults.
-            if (dict.TryGetValue("points", out var pointsObj) && pointsObj is double[] pts)
+            if (dict.TryGetValue("points", out var pointsObj) && ReadNumberArray(pointsObj) is { } pts)
             {
                 _points.Clear();
                 _points.AddRange(pts);

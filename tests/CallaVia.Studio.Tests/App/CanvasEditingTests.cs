@@ -194,6 +194,27 @@ public class CanvasEditingTests
         return image;
     }
 
+    [AvaloniaFact]
+    public Task AStrokeCutByTheAreaEraserOpensAgainWithItsPointsAndCut() => OnCanvas((window, viewModel, canvas) =>
+    {
+        viewModel.SetToolCommand.Execute(InkTool.VectorBrush);
+        Dispatcher.UIThread.RunJobs();
+        Drag(window, canvas, new Point(100, 200), new Point(500, 200));
+        viewModel.SetToolCommand.Execute(InkTool.EraserArea);
+        Dispatcher.UIThread.RunJobs();
+        Drag(window, canvas, new Point(300, 150), new Point(300, 250));
+        var stroke = Assert.Single(canvas.Scene!.Elements, e => e.Type == ElementType.Stroke).GetProperties<StrokeProperties>();
+        Assert.True(stroke.EraseContourCount > 0);
+
+        var serializer = new CallaVia.Studio.Domain.Serialization.ProjectSerializer(new CallaVia.Studio.UI.Serialization.UIElementSerializer());
+        var json = serializer.SerializeToJson(viewModel.Project.ActiveDocument!.Project);
+        var reopened = new CallaVia.Studio.Domain.Serialization.ProjectDeserializer(new CallaVia.Studio.Serialization.UIElementFactory())
+            .CreatePresentation(serializer.DeserializeFromJson(json));
+        var loaded = reopened.Scenes.SelectMany(scene => scene.Elements).Single(e => e.Type == ElementType.Stroke).GetProperties<StrokeProperties>();
+        Assert.Equal(stroke.Points.ToArray(), loaded.Points.ToArray());
+        Assert.Equal(stroke.EraseContourCount, loaded.EraseContourCount);
+    });
+
     private static void Press(MainWindow window, PhysicalKey key, RawInputModifiers modifiers)
     {
         window.KeyPressQwerty(key, modifiers);

@@ -12,13 +12,15 @@ internal static class ElementHandlerHelpers
 {
     /// <summary>
     /// The points of a [{x,y},...] value (parsed JSON or deserialized dictionaries); null when the
-    /// value is no such list. Entries without two finite coordinates are skipped.
+    /// value is no such list (a flat x,y number list, as a stroke saves its points, is not). Entries
+    /// without two finite coordinates are skipped.
     /// </summary>
     internal static List<Point2D>? ExtractPoints(object? value)
     {
         switch (value)
         {
-            case JsonElement { ValueKind: JsonValueKind.Array } array:
+            case JsonElement { ValueKind: JsonValueKind.Array } array
+                when !array.EnumerateArray().Any(item => item.ValueKind == JsonValueKind.Number):
                 var fromJson = new List<Point2D>(array.GetArrayLength());
                 foreach (var item in array.EnumerateArray())
                     if (item.ValueKind == JsonValueKind.Object
@@ -27,7 +29,7 @@ internal static class ElementHandlerHelpers
                         && double.IsFinite(px) && double.IsFinite(py))
                         fromJson.Add(new Point2D(px, py));
                 return fromJson;
-            case IEnumerable<object?> items when value is not string:
+            case IEnumerable<object?> items when value is not string && !items.Any(item => item is double):
                 var fromObjects = new List<Point2D>();
                 foreach (var item in items)
                     if (item is IReadOnlyDictionary<string, object?> point
