@@ -4,6 +4,7 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Styling;
 using CallaVia.Studio.Domain.Draw;
 using CallaVia.Studio.Domain.Projection;
+using CallaVia.Studio.Engine.Subtitles.Registry;
 using CallaVia.Studio.Localization;
 using CallaVia.Studio.Services.ProjectSync.Runtime;
 using CallaVia.Studio.Services.StreamDeck;
@@ -17,7 +18,8 @@ public class StringKeyTests
     /// The string keys the app's built files use (markup resources no other dictionary or the theme
     /// holds, literal LocalizationManager look-ups, Prefix_Name literals of a prefix the files know,
     /// the projection widget names, the problems the sync code sets, the names of the tools the
-    /// rail and a Stream Deck key select) are in both Strings.ru.axaml and Strings.en.axaml.
+    /// rail and a Stream Deck key select, the subtitle models' descriptions) are in both
+    /// Strings.ru.axaml and Strings.en.axaml.
     /// </summary>
     [AvaloniaFact]
     public void EveryUsedStringKeyIsInBothLanguages()
@@ -59,6 +61,7 @@ public class StringKeyTests
         var railTools = Regex.Matches(files[Path.Combine(root, "src", "Controls", "Layout", "ToolsRail.axaml")], @"InkTool\.(\w+)\}")
             .Select(m => Enum.Parse<InkTool>(m.Groups[1].Value));
         used.UnionWith(deckTools.Concat(railTools).Select(tool => "Tool" + tool.Name()));
+        used.UnionWith(SubtitleModelRegistry.All.Values.Select(model => "SubtitleModel_" + model.Id));
 
         var missing = used.Where(key => !ru.Contains(key) || !en.Contains(key)).ToList();
         Assert.True(missing.Count == 0, "Missing: " + string.Join(", ", missing));
