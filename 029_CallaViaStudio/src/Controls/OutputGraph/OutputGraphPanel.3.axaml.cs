@@ -28,7 +28,7 @@ public partial class OutputGraphPanel : UserControl
         var audioBusBox = new ComboBox();
         // The bus list lives on the enclosing UserControl's view model rather than on the
         // per-output item, so it is reached through the ancestor instead of the local DataContext.
-        audioBusBox.Bind(ItemsControl.ItemsSourceProperty, new Binding("DataContext.AudioBuses")
+        audioBusBox.Bind(ItemsControl.ItemsSourceProperty, new Binding("DataContext.AudioBusOptions")
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(UserControl) }
         });

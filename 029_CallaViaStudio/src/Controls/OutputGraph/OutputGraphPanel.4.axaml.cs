@@ -68,7 +68,7 @@ namespace CallaVia.Studio.Controls.OutputGraph
             // Bus list comes from the enclosing UserControl's DataContext, not the row's own
             // DataContext, which holds only the output's settings. Without the ancestor lookup the
             // list would be empty.
-            comboBox.Bind(ItemsControl.ItemsSourceProperty, new Binding("DataContext.AudioBuses")
+            comboBox.Bind(ItemsControl.ItemsSourceProperty, new Binding("DataContext.AudioBusOptions")
             {
                 RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(UserControl) }
             });
