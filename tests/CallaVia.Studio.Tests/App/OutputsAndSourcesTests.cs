@@ -10,9 +10,11 @@ using Avalonia.Controls.Primitives;
 using CallaVia.Studio.Audio;
 using CallaVia.Studio.Controls;
 using CallaVia.Studio.Controls.Audio;
+using CallaVia.Studio.Controls.OutputGraph;
 using CallaVia.Studio.Controls.Properties;
 using CallaVia.Studio.Domain;
 using CallaVia.Studio.Domain.Elements;
+using CallaVia.Studio.Domain.Output;
 using CallaVia.Studio.Engine;
 using CallaVia.Studio.Services;
 using CallaVia.Studio.Services.WebRtc;
@@ -89,6 +91,36 @@ public class OutputsAndSourcesTests
 
         Assert.Equal(before + 2, cameras.Cameras.Count);
         Assert.Equal(before + 2, StudioApp.Services.GetRequiredService<AppSettings>().VirtualCameraSettings.Cameras.Count);
+    });
+
+    [AvaloniaFact]
+    public Task TheOutputGraphKeepsTheBusChosenOnEachOutputWhenAnotherIsSelectedOrThePageIsLeft() => ProgramWindow.RunAsync(async (window, viewModel) =>
+    {
+        var graph = viewModel.Settings.OutputGraph;
+        window.OpenSettingsWindow(graph);
+        var settings = SettingsWindow(window);
+        var recording = graph.Graph.Nodes.First(node => node.Config is FileOutputConfig);
+        var streaming = graph.Graph.Nodes.First(node => node.Config is RtmpOutputConfig);
+        var track1 = graph.AudioBusOptions.Single(bus => bus.Name == "Track 1");
+        var program = graph.AudioBusOptions.Single(bus => bus.Name == "Program");
+        async Task<ComboBox> BusBox(OutputNode node)
+        {
+            graph.SelectedNode = node;
+            await ProgramWindow.PumpUntil(() => settings.GetLogicalDescendants().OfType<ComboBox>()
+                .Any(box => box.SelectedValueBinding is not null && box.DataContext == node.Config && box.ItemCount > 0));
+            return Find<ComboBox>(settings, box => box.SelectedValueBinding is not null && box.DataContext == node.Config);
+        }
+
+        (await BusBox(recording)).SelectedItem = track1;
+        (await BusBox(streaming)).SelectedItem = program;
+        Assert.Same(track1, (await BusBox(recording)).SelectedItem);
+        viewModel.Settings.SelectedPageIndex = 0;
+        await ProgramWindow.PumpUntil(() => !settings.GetLogicalDescendants().OfType<OutputGraphPanel>().Any());
+        window.OpenSettingsWindow(graph);
+
+        Assert.Same(program, (await BusBox(streaming)).SelectedItem);
+        Assert.Same(track1, (await BusBox(recording)).SelectedItem);
+        Assert.Equal(program.Id, ((RtmpOutputConfig)streaming.Config).AudioBusId);
     });
 
     [AvaloniaFact]

@@ -4,6 +4,7 @@ using Avalonia.Controls;
 using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using CallaVia.Studio.ViewModels.OutputGraph;
 
 namespace CallaVia.Studio.Controls.OutputGraph;
@@ -27,11 +28,11 @@ public partial class OutputGraphPanel : UserControl
         root.Children.Add(CreateFieldLabel("OutputGraph_AudioBus"));
         var audioBusBox = new ComboBox();
         // The bus list lives on the enclosing UserControl's view model rather than on the
-        // per-output item, so it is reached through the ancestor instead of the local DataContext.
-        audioBusBox.Bind(ItemsControl.ItemsSourceProperty, new Binding("DataContext.AudioBusOptions")
-        {
-            RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(UserControl) }
-        });
+        // per-output item, so it is taken from the ancestor once the editor is attached, and kept
+        // when it leaves the tree: a dropped list would clear the selection and write a null
+        // AudioBusId back to the output.
+        audioBusBox.AttachedToVisualTree += (_, _) => audioBusBox.ItemsSource ??=
+            (audioBusBox.FindAncestorOfType<UserControl>()?.DataContext as OutputGraphViewModel)?.AudioBusOptions;
         // Selection is matched and written back by bus Id, so AudioBusId stays a plain identifier
         // even if the bus objects are rebuilt.
         audioBusBox.SelectedValueBinding = new Binding("Id");
@@ -54,7 +55,7 @@ public partial class OutputGraphPanel : UserControl
 
         var advancedPanel = new StackPanel { Spacing = 6 };
         advancedPanel.Children.Add(CreateOptionCheckBox("OutputGraph_AutoRemux", "AutoRemux"));
-        advancedPanel.Children.Add(CreateOptionCheckBox("OutputGraph_DeleteSource", "DeleteSource"));
+        advancedPanel.Children.Add(CreateOptionCheckBox("OutputGraph_DeleteSource", "DeleteSourceAfterRemux"));
         advancedPanel.Children.Add(CreateOptionCheckBox("OutputGraph_UseFastStart", "UseFastStart"));
         advancedPanel.Children.Add(CreateOptionCheckBox("OutputGraph_SaveSeparateAudioTrack", "SaveSeparateAudioTrack"));
 

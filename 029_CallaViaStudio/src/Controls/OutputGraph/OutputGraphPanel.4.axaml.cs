@@ -5,6 +5,7 @@ using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
+using Avalonia.VisualTree;
 using CallaVia.Studio.Services;
 using CallaVia.Studio.ViewModels.OutputGraph;
 
@@ -67,11 +68,10 @@ namespace CallaVia.Studio.Controls.OutputGraph
             var comboBox = new ComboBox();
             // Bus list comes from the enclosing UserControl's DataContext, not the row's own
             // DataContext, which holds only the output's settings. Without the ancestor lookup the
-            // list would be empty.
-            comboBox.Bind(ItemsControl.ItemsSourceProperty, new Binding("DataContext.AudioBusOptions")
-            {
-                RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(UserControl) }
-            });
+            // list would be empty. It is taken once attached and kept when the editor leaves the
+            // tree, so the selection is not cleared and written back as a null bus.
+            comboBox.AttachedToVisualTree += (_, _) => comboBox.ItemsSource ??=
+                (comboBox.FindAncestorOfType<UserControl>()?.DataContext as OutputGraphViewModel)?.AudioBusOptions;
             // Selection is matched by the bus Id, so the bound AudioBusId stays an identifier and
             // the item objects can be rebuilt without losing the choice.
             comboBox.SelectedValueBinding = new Binding("Id");
