@@ -110,6 +110,30 @@ public sealed class ProjectFileTests
     }
 
     [AvaloniaFact]
+    public async Task StreamingOutputKeepsItsAddressAndKeyThroughSaveAndOpenButTheFileHoldsNoKey()
+    {
+        await WithMainWindow(async (_, viewModel, _, folder) =>
+        {
+            var cancellation = TestContext.Current.CancellationToken;
+            var path = Path.Combine(folder, "stream.vlsp");
+            var document = viewModel.Workspace.ActiveDocument!;
+            var rtmp = document.Project.OutputGraph.Nodes.Select(node => node.Config).OfType<global::CallaVia.Studio.Domain.Output.RtmpOutputConfig>().Single();
+            rtmp.Url = "rtmp://127.0.0.1:1935/live";
+            rtmp.StreamKey = "secret-key-42";
+
+            Assert.True(await viewModel.Workspace.SaveAsAsync(document, path, cancellation));
+            Assert.True(await viewModel.Workspace.CloseAsync(document, cancellation));
+            using (var archive = System.IO.Compression.ZipFile.OpenRead(path))
+                Assert.DoesNotContain(archive.Entries, entry => new StreamReader(entry.Open()).ReadToEnd().Contains("secret-key-42"));
+
+            var opened = await viewModel.Workspace.OpenAsync(path, cancellation);
+            var reopened = opened.Project.OutputGraph.Nodes.Select(node => node.Config).OfType<global::CallaVia.Studio.Domain.Output.RtmpOutputConfig>().Single();
+            Assert.Equal(("rtmp://127.0.0.1:1935/live", "secret-key-42"), (reopened.Url, reopened.StreamKey));
+            Assert.False(opened.IsDirty);
+        });
+    }
+
+    [AvaloniaFact]
     public async Task FileFromASecondStartOpensAsAnotherActiveDocument()
     {
         await WithMainWindow(async (_, viewModel, _, folder) =>

@@ -110,6 +110,7 @@ public static partial class ServiceCollectionExtensions
         // Only the ProjectFileService registration builds an instance; the interface forwards to
         // it so that one import service is shared.
         services.AddSingleton<IProjectImportService>(sp => sp.GetRequiredService<ProjectFileService>());
+        services.AddSingleton<IProjectSnapshotProtector>(StreamingSecretPersistence.Shared);
         services.AddSingleton<ProjectArchiveOperations>();
         services.AddSingleton<IProjectArchiveOperations>(sp => sp.GetRequiredService<ProjectArchiveOperations>());
         services.AddSingleton<IProjectCloudArchiveOperations>(sp => sp.GetRequiredService<ProjectArchiveOperations>());

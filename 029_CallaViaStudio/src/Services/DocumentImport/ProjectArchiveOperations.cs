@@ -55,6 +55,7 @@ public sealed class ProjectArchiveOperations(
             .LoadAutoSaveAsync(storageContext.PresentationId, _elementFactory, cancellationToken).ConfigureAwait(false);
         if (project is not null && string.IsNullOrEmpty(project.ResourceBasePath))
             project.ResourceBasePath = storageContext.ResourceBasePath;
+        if (project is not null) HydrateStreamingSecrets(project);
         return project;
     }
 
@@ -72,6 +73,7 @@ public sealed class ProjectArchiveOperations(
             .ConfigureAwait(false);
         var project = new ProjectDeserializer(_elementFactory).CreatePresentation(dto);
         project.ResourceBasePath = extractedPath;
+        HydrateStreamingSecrets(project);
         return project;
     }
 
@@ -128,6 +130,9 @@ public sealed class ProjectArchiveOperations(
             storageContext.PresentationId + ".cloud.vlsp");
         return SaveAsync(storageContext, project, Path.GetFullPath(target), cancellationToken);
     }
+
+    // The file holds a streaming output's secret id only: its address and key come back from the protector's vault.
+    private void HydrateStreamingSecrets(Project project) => (snapshotProtector as StreamingSecretPersistence)?.HydrateProject(project);
 
     private ProjectSerializer CreateSerializer() => new(_elementSerializer, true, snapshotProtector);
 

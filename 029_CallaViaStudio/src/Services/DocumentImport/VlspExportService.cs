@@ -25,7 +25,7 @@ public sealed class VlspExportService
             return SaveNativeWithContextAsync(
                 new ProjectArchiveOperations(
                     new UIElementSerializer(), new UIElementFactory(),
-                    new TempFolderManager(null), null),
+                    new TempFolderManager(null), StreamingSecretPersistence.Shared),
                 storageContext, project, outputPath, sceneCount, ct, progress);
         }
         // The snapshot is taken on the calling thread before Task.Run, so the project is
