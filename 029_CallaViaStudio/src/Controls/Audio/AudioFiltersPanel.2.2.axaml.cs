@@ -34,9 +34,9 @@ public partial class AudioFiltersPanel : UserControl
         // inside their ranges.
         AddParameterRow(grid, 0, "AudioFilters_NoiseGate_OpenThreshold", "OpenThresholdDb", -26d, -96d, 0d, 1d, "{0:F0} dB");
         AddParameterRow(grid, 1, "AudioFilters_NoiseGate_CloseThreshold", "CloseThresholdDb", -32d, -96d, 0d, 1d, "{0:F0} dB");
-        AddParameterRow(grid, 2, "AudioFilters_NoiseGate_Attack", "AttackMs", 25d, 1d, 500d, 1d, "{0} ms");
-        AddParameterRow(grid, 3, "AudioFilters_NoiseGate_Hold", "HoldMs", 200d, 0d, 1000d, 10d, "{0} ms");
-        AddParameterRow(grid, 4, "AudioFilters_NoiseGate_Release", "ReleaseMs", 150d, 1d, 1000d, 10d, "{0} ms");
+        AddParameterRow(grid, 2, "AudioFilters_NoiseGate_Attack", "AttackTimeMs", 25d, 1d, 500d, 1d, "{0} ms");
+        AddParameterRow(grid, 3, "AudioFilters_NoiseGate_Hold", "HoldTimeMs", 200d, 0d, 1000d, 10d, "{0} ms");
+        AddParameterRow(grid, 4, "AudioFilters_NoiseGate_Release", "ReleaseTimeMs", 150d, 1d, 1000d, 10d, "{0} ms");
 
         return panel;
     }

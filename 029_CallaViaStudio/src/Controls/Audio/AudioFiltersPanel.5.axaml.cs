@@ -7,6 +7,7 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Material.Icons;
+using CallaVia.Studio.Audio.Filters;
 using CallaVia.Studio.Domain;
 using CallaVia.Studio.Domain.Filters;
 using CallaVia.Studio.Helpers;
@@ -145,11 +146,11 @@ public partial class AudioFiltersPanel : UserControl
         slider.Minimum = -32;
         slider.Maximum = 32;
         slider.TickFrequency = 1;
-        // The binding has no source here, so it resolves Db against the DataContext the row
-        // inherits. That context has to be a GainControl.
-        slider.Bind(RangeBase.ValueProperty, new Binding(nameof(GainControl.Db)) { Mode = BindingMode.TwoWay });
+        // The binding has no source here, so it resolves GainDb against the DataContext the row
+        // inherits: the filter row's GainFilter.
+        slider.Bind(RangeBase.ValueProperty, new Binding(nameof(GainFilter.GainDb)) { Mode = BindingMode.TwoWay });
         // The tooltip uses one decimal and no forced sign, unlike the readout on the right.
-        slider.Bind(ToolTip.TipProperty, new Binding(nameof(GainControl.Db)) { StringFormat = "{0:F1} dB" });
+        slider.Bind(ToolTip.TipProperty, new Binding(nameof(GainFilter.GainDb)) { StringFormat = "{0:F1} dB" });
 
         var value = new TextBlock();
         grid.Children.Add(value);
@@ -157,7 +158,7 @@ public partial class AudioFiltersPanel : UserControl
         value.Classes.Add("param-value");
         // Custom format with three sections: positive, negative, zero. 2.5 shows "+2.5 dB", -2.5
         // shows "-2.5 dB", and 0 shows "0.0 dB" with no sign.
-        value.Bind(TextBlock.TextProperty, new Binding(nameof(GainControl.Db)) { StringFormat = "{0:+0.0;-0.0;0.0} dB" });
+        value.Bind(TextBlock.TextProperty, new Binding(nameof(GainFilter.GainDb)) { StringFormat = "{0:+0.0;-0.0;0.0} dB" });
 
         return grid;
     }

@@ -183,15 +183,15 @@ public partial class AudioFiltersPanel : UserControl
 
         // Ataque
         AddLabel(5, "AudioFilters_Compressor_Attack");
-        AddSlider(5, 6, 1, 500, 1, "AttackMs");
+        AddSlider(5, 6, 1, 500, 1, "AttackTimeMs");
         // No numeric format, so the text is the value's default string and can show fractions a
         // dragged slider produces.
-        AddValue(5, new Binding("AttackMs") { StringFormat = "{0} ms" });
+        AddValue(5, new Binding("AttackTimeMs") { StringFormat = "{0} ms" });
 
         // Liberacion
         AddLabel(6, "AudioFilters_Compressor_Release");
-        AddSlider(6, 60, 1, 1000, 10, "ReleaseMs");
-        AddValue(6, new Binding("ReleaseMs") { StringFormat = "{0} ms" });
+        AddSlider(6, 60, 1, 1000, 10, "ReleaseTimeMs");
+        AddValue(6, new Binding("ReleaseTimeMs") { StringFormat = "{0} ms" });
 
         // Ganancia de salida
         AddLabel(7, "AudioFilters_Compressor_OutputGain");

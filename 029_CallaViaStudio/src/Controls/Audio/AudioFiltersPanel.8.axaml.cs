@@ -61,9 +61,9 @@ public partial class AudioFiltersPanel : UserControl
 
         // The row index must match the band's position, since each band fills all three columns of
         // its own row.
-        AddEqBand(grid, 0, "AudioFilters_Eq_Low", "AudioFilters_Eq_Low_Hint", "EqLowGain");
-        AddEqBand(grid, 1, "AudioFilters_Eq_Mid", "AudioFilters_Eq_Mid_Hint", "EqMidGain");
-        AddEqBand(grid, 2, "AudioFilters_Eq_High", "AudioFilters_Eq_High_Hint", "EqHighGain");
+        AddEqBand(grid, 0, "AudioFilters_Eq_Low", "AudioFilters_Eq_Low_Hint", "LowGainDb");
+        AddEqBand(grid, 1, "AudioFilters_Eq_Mid", "AudioFilters_Eq_Mid_Hint", "MidGainDb");
+        AddEqBand(grid, 2, "AudioFilters_Eq_High", "AudioFilters_Eq_High_Hint", "HighGainDb");
 
         return grid;
     }
