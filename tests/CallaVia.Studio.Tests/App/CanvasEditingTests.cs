@@ -83,6 +83,24 @@ public class CanvasEditingTests
     });
 
     [AvaloniaFact]
+    public Task ANativeModelPlacedWithItsToolOpensAgainAsANativeModel() => OnCanvas((window, viewModel, canvas) =>
+    {
+        viewModel.SetToolCommand.Execute(InkTool.NativeModel3D);
+        Dispatcher.UIThread.RunJobs();
+        Drag(window, canvas, new Point(100, 100), new Point(500, 400));
+        var placed = Assert.Single(canvas.Scene!.Elements);
+        Assert.Equal(ElementType.NativeModel3D, placed.Type);
+        placed.GetProperties<NativeModel3DProperties>().Zoom = 2.5f;
+
+        var serializer = new CallaVia.Studio.Domain.Serialization.ProjectSerializer(new CallaVia.Studio.UI.Serialization.UIElementSerializer());
+        var json = serializer.SerializeToJson(viewModel.Project.ActiveDocument!.Project);
+        var reopened = new CallaVia.Studio.Domain.Serialization.ProjectDeserializer(new CallaVia.Studio.Serialization.UIElementFactory())
+            .CreatePresentation(serializer.DeserializeFromJson(json));
+        var loaded = Assert.Single(reopened.Scenes.SelectMany(scene => scene.Elements));
+        Assert.Equal((ElementType.NativeModel3D, 2.5f), (loaded.Type, loaded.GetProperties<NativeModel3DProperties>().Zoom));
+    });
+
+    [AvaloniaFact]
     public Task DraggingACornerHandleResizesAsOneUndoStep() => OnCanvas((window, viewModel, canvas) =>
     {
         var history = viewModel.Project.UndoRedoManager;

@@ -33,7 +33,7 @@ public sealed class NativeModel3DElementHandler : IElementTypeHandler
 
         var element = new SceneElement(
             id ?? Guid.NewGuid().ToString(),
-            ElementType.Model3D,
+            ElementType.NativeModel3D,
             bounds,
             props);
         element.ImportProperties(properties);
