@@ -8,6 +8,7 @@ using Avalonia.LogicalTree;
 using Avalonia.VisualTree;
 using Avalonia.Controls.Primitives;
 using CallaVia.Studio.Audio;
+using CallaVia.Studio.Audio.Filters;
 using CallaVia.Studio.Controls;
 using CallaVia.Studio.Controls.Audio;
 using CallaVia.Studio.Controls.OutputGraph;
@@ -268,6 +269,32 @@ public class OutputsAndSourcesTests
             Assert.Empty(mixer.Channels);
         });
     }
+
+    [AvaloniaFact]
+    public Task TheFilterEditorsGateAndCompressorPresetsAddTheirThresholdsAndRatio() => ProgramWindow.RunAsync(async (window, viewModel) =>
+    {
+        var dock = Find<AudioMixerDock>(window);
+        var mixer = (AudioMixerViewModel)dock.DataContext!;
+        dock.GetLogicalDescendants().OfType<MenuItem>().Single(item => Equals(item.Header, dock.FindResource("AudioMixer_AddSystemAudio")))
+            .RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        await ProgramWindow.PumpUntil(() => mixer.Channels.Count == 1);
+        var channel = Assert.Single(mixer.Channels);
+        await ProgramWindow.PumpUntil(() => window.GetLogicalDescendants().OfType<Button>().Any(button => ReferenceEquals(button.Tag, channel)));
+        Find<Button>(window, button => ReferenceEquals(button.Tag, channel)).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        var editor = window.OwnedWindows.OfType<AudioFilterEditorWindow>().Single();
+        await ProgramWindow.PumpUntil(() => editor.GetLogicalDescendants().OfType<Button>().Any(button => button.Name == "AddFilterButton"));
+        var presets = ((MenuFlyout)editor.GetLogicalDescendants().OfType<Button>().Single(button => button.Name == "AddFilterButton").Flyout!)
+            .Items.OfType<MenuItem>().SelectMany(item => item.Items.OfType<MenuItem>()).ToList();
+        presets.Single(item => Equals(item.Tag, "-20,-30")).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        presets.Single(item => Equals(item.Tag, "10,-18,6,60,0")).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        editor.Close();
+
+        var gate = Assert.IsType<NoiseGateFilter>(channel.FilterChain[0]);
+        Assert.Equal((-20f, -30f, 200), (gate.OpenThresholdDb, gate.CloseThresholdDb, gate.HoldTimeMs));
+        var compressor = Assert.IsType<CompressorFilter>(channel.FilterChain[1]);
+        Assert.Equal((10f, -18f), (compressor.Ratio, compressor.ThresholdDb));
+        mixer.RemoveChannel(channel.Id);
+    });
 
     private static SceneElement AddToCurrentScene(MainWindow window, MainViewModel viewModel, ElementType type)
     {

@@ -78,17 +78,17 @@ public partial class AudioFiltersPanel : UserControl
         {
             return;
         }
-        // Tag = "thresholdDb,holdSec" — invariant-culture parse for
+        // Tag = "openThresholdDb,closeThresholdDb" — invariant-culture parse for
         // safety against locales with comma decimal separators.
         try
         {
             var parts = tag.Split(',');
             // Any other count, including a tag with no comma, adds nothing and gives no feedback;
-            // "-40,0.2" parses to threshold -40 dB and hold 0.2 s.
+            // "-26,-32" parses to open at -26 dB and close at -32 dB.
             if (parts.Length != 2) return;
             if (!float.TryParse(parts[0], NumberStyles.Float, CultureInfo.InvariantCulture, out var threshold)) return;
-            if (!float.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out var hold)) return;
-            vm.AddNoiseGateFilter(threshold, hold);
+            if (!float.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out var close)) return;
+            vm.AddNoiseGateFilter(threshold, close);
         }
         catch (Exception)
         {
@@ -106,17 +106,17 @@ public partial class AudioFiltersPanel : UserControl
         {
             return;
         }
-        // Tag = "thresholdDb,ratio,attackMs,releaseMs,makeupGainDb"
+        // Tag = "ratio,thresholdDb,attackMs,releaseMs,makeupGainDb"
         try
         {
             var parts = tag.Split(',');
-            // Attack and release are parsed as integers, so a tag like "-18,4,5.5,100,3" stops
-            // here without adding a compressor; "-18,4,5,100,3" adds threshold -18 dB, ratio 4, 5
+            // Attack and release are parsed as integers, so a tag like "4,-18,5.5,100,3" stops
+            // here without adding a compressor; "4,-18,5,100,3" adds ratio 4, threshold -18 dB, 5
             // ms attack, 100 ms release, 3 dB makeup.
             if (parts.Length != 5) return;
             var inv = CultureInfo.InvariantCulture;
-            if (!float.TryParse(parts[0], NumberStyles.Float, inv, out var threshold)) return;
-            if (!float.TryParse(parts[1], NumberStyles.Float, inv, out var ratio)) return;
+            if (!float.TryParse(parts[1], NumberStyles.Float, inv, out var threshold)) return;
+            if (!float.TryParse(parts[0], NumberStyles.Float, inv, out var ratio)) return;
             if (!int.TryParse(parts[2], NumberStyles.Integer, inv, out var attack)) return;
             if (!int.TryParse(parts[3], NumberStyles.Integer, inv, out var release)) return;
             if (!float.TryParse(parts[4], NumberStyles.Float, inv, out var makeup)) return;

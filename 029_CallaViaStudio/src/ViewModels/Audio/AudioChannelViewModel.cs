@@ -118,10 +118,10 @@ public sealed class AudioChannelViewModel : BaseViewModel
 
     public void AddGainFilter() => Add(new GainFilter());
 
-    public void AddNoiseGateFilter(float thresholdDb, float holdSeconds) => Add(new NoiseGateFilter
+    public void AddNoiseGateFilter(float openThresholdDb, float closeThresholdDb) => Add(new NoiseGateFilter
     {
-        OpenThresholdDb = thresholdDb,
-        HoldTimeMs = (int)Math.Round(Math.Max(0, holdSeconds) * 1000),
+        OpenThresholdDb = openThresholdDb,
+        CloseThresholdDb = closeThresholdDb,
     });
 
     public void AddCompressorFilter(float thresholdDb, float ratio, int attackMs, int releaseMs, float makeupDb) => Add(new CompressorFilter
