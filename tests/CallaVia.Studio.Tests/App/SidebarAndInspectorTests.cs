@@ -162,6 +162,22 @@ public class SidebarAndInspectorTests
     });
 
     [AvaloniaFact]
+    public Task DeleteInTheEntryEditorRemovesTheSelectedAnimation() => ProgramWindow.RunAsync(async (window, viewModel) =>
+    {
+        viewModel.Selection.SelectedElements = [AddElement(viewModel, ElementType.Shape)];
+        Dispatcher.UIThread.RunJobs();
+        AnimationInspectorPanel.BuildAddMenuItems(viewModel.AnimationInspectorVm)[0].Items.OfType<MenuItem>().First()
+            .RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        await ProgramWindow.PumpUntil(() => viewModel.AnimationInspectorVm.HasSelectedEntry);
+        var editor = new AnimationEntryEditor { DataContext = viewModel.AnimationInspectorVm };
+
+        editor.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Delete });
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.Empty(viewModel.Project.CurrentScene!.AnimationStore.Entries);
+    });
+
+    [AvaloniaFact]
     public Task TeleprompterPlaybackIsEnabledOnlyOnceThePresentationHasAScript() => ProgramWindow.RunAsync(async (window, viewModel) =>
     {
         viewModel.SetToolCommand.Execute(InkTool.Teleprompter);
