@@ -108,9 +108,7 @@ public partial class GeneralSettingsPanel : UserControl
             Vm is { } vm)
         {
             TextBox textBox = this.FindControl<TextBox>("OutputDirectoryBox")!;
-            int selectionStart = textBox.SelectionStart;
-            int selectionLength = textBox.SelectionEnd - selectionStart;
-            int caretIndex = vm.InsertOutputPathPlaceholder(placeholder, selectionStart, selectionLength);
+            int caretIndex = vm.InsertOutputPathPlaceholder(placeholder, textBox.SelectionStart, textBox.SelectionEnd);
             // Push the edited path back into the box at once, so setting the caret below works on
             // the new text and not the old one.
             textBox.SetCurrentValue(TextBox.TextProperty, vm.OutputDirectory);
