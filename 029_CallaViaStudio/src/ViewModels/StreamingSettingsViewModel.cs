@@ -1145,12 +1145,6 @@ namespace CallaVia.Studio.ViewModels
             // throws here. That property-changed event does not save, because the PropertyChanged
             // handler is attached only after LoadFromSettings returns.
             ScaleFilter = _settings.ScaleFilter;
-            // Only CustomRtMp reapplies its preset at load. Its preset holds the full set of
-            // custom values, while the other platforms keep the values that were stored.
-            if (_selectedPlatform == CallaVia.Studio.Engine.StreamingPlatform.CustomRtMp)
-            {
-                ApplyPlatformPreset(_selectedPlatform);
-            }
             RefreshStreamingPresets(SelectedEncoder);
             // An empty property name tells the binding engine that every property changed. The
             // fields above were written directly, with no notifications, so this one call

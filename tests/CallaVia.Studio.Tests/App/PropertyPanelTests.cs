@@ -82,6 +82,19 @@ public class PropertyPanelTests
         Assert.Equal(width, vm.StreamingWidth);
     }
 
+    [AvaloniaFact]
+    public void CustomPlatformPanelShowsStoredResolutionAndFrameRate()
+    {
+        var settings = new CallaVia.Studio.Engine.StreamingSettings { StreamingWidth = 1920, StreamingHeight = 1080, StreamingFrameRate = 60 };
+        var panel = new StreamingSettingsPanel { DataContext = new StreamingSettingsViewModel(settings) };
+        new Window { Content = panel }.Show();
+
+        Assert.Equal("1920", panel.FindControl<TextBox>("ResolutionWidthInput")!.Text);
+        Assert.Equal("1080", panel.FindControl<TextBox>("ResolutionHeightInput")!.Text);
+        Assert.Equal("60", panel.FindControl<TextBox>("FrameRateInput")!.Text);
+        Assert.Equal(60, settings.StreamingFrameRate);
+    }
+
     private sealed class RecordingLights : ILightControlService
     {
         public List<(string Address, bool On)> Calls { get; } = [];
