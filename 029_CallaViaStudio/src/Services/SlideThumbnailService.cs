@@ -467,7 +467,6 @@ public sealed class SlideThumbnailService : IDisposable
     public bool ExportPng(Scene? scene, PixelSize size, string filePath)
     {
         if (scene is null || string.IsNullOrEmpty(filePath)) return false;
-        size = Clamp(size);
         var renderers = new Dictionary<SceneElement, IDirectCanvasRenderer>();
         try
         {
