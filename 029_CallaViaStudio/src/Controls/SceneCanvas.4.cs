@@ -206,6 +206,7 @@ namespace CallaVia.Studio.Controls
                 };
             // Enter breaks the line in a text element (a callout commits on it instead).
             _editingTextBox.AcceptsReturn = isTextElement && textProperties!.AcceptsReturn;
+            _editingTextBox.RenderTransformOrigin = new RelativePoint(0, 0, RelativeUnit.Absolute);
             if (_editingDraft is not null)
                 ((RichTextBox)(object)_editingTextBox).AttachEditingSession(_editingDraft);
             // The caret takes the text brush so it matches plain or gradient text. Callouts keep

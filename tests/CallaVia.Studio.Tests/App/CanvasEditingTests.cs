@@ -1,12 +1,14 @@
 using Avalonia;
 using Avalonia.Headless;
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
 using Avalonia.Input;
 using Avalonia.Input.Raw;
 using Avalonia.Interactivity;
 using Avalonia.Platform.Storage;
 using Avalonia.LogicalTree;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using CallaVia.Studio.Controls;
 using CallaVia.Studio.Domain;
 using CallaVia.Studio.Domain.Draw;
@@ -60,6 +62,22 @@ public class CanvasEditingTests
         Assert.Equal((260d, 240d), (Math.Round(text.Bounds.X, 6), Math.Round(text.Bounds.Y, 6)));
         viewModel.Project.UndoRedoManager.Undo();
         Assert.Equal(new Rect2D(200, 200, 400, 120), text.Bounds);
+    });
+
+    [AvaloniaFact]
+    public Task TheEditorOfARotatedTextTurnsAboutTheTextsCentre() => OnCanvas((window, viewModel, canvas) =>
+    {
+        var text = ElementTypeRegistry.Instance.CreateNewElement(ElementType.Text, new Rect2D(200, 200, 400, 120))!;
+        text.Rotation = 90;
+        viewModel.Project.UndoableOps.AddElement(canvas.Scene!, text);
+        canvas.StartTextEditing(text);
+        Dispatcher.UIThread.RunJobs();
+        window.UpdateLayout();
+
+        var editor = Assert.Single(AdornerLayer.GetAdornerLayer(canvas)!.GetVisualDescendants().OfType<TextBox>());
+        // The editor stands at the text's bounds in its layer and turns about its own centre, as the text does.
+        var centre = editor.TranslatePoint(new Point(editor.Bounds.Width / 2, editor.Bounds.Height / 2), (Visual)editor.GetVisualParent()!)!.Value;
+        Assert.Equal((400d, 260d), (Math.Round(centre.X, 3), Math.Round(centre.Y, 3)));
     });
 
     [AvaloniaFact]
