@@ -4,7 +4,6 @@ using Avalonia.Controls;
 using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Threading;
-using Avalonia.VisualTree;
 using CallaVia.Studio.ViewModels.OutputGraph;
 
 namespace CallaVia.Studio.Controls.OutputGraph;
@@ -26,18 +25,7 @@ public partial class OutputGraphPanel : UserControl
         root.Children.Add(directoryBox);
 
         root.Children.Add(CreateFieldLabel("OutputGraph_AudioBus"));
-        var audioBusBox = new ComboBox();
-        // The bus list lives on the enclosing UserControl's view model rather than on the
-        // per-output item, so it is taken from the ancestor once the editor is attached, and kept
-        // when it leaves the tree: a dropped list would clear the selection and write a null
-        // AudioBusId back to the output.
-        audioBusBox.AttachedToVisualTree += (_, _) => audioBusBox.ItemsSource ??=
-            (audioBusBox.FindAncestorOfType<UserControl>()?.DataContext as OutputGraphViewModel)?.AudioBusOptions;
-        // Selection is matched and written back by bus Id, so AudioBusId stays a plain identifier
-        // even if the bus objects are rebuilt.
-        audioBusBox.SelectedValueBinding = new Binding("Id");
-        audioBusBox.Bind(ComboBox.SelectedValueProperty, new Binding("AudioBusId") { Mode = BindingMode.TwoWay });
-        root.Children.Add(audioBusBox);
+        root.Children.Add(CreateAudioBusSelector("AudioBusId"));
 
         root.Children.Add(CreateFieldLabel("OutputGraph_Container"));
         var containerBox = new ComboBox
