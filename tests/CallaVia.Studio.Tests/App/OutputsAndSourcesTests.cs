@@ -114,6 +114,8 @@ public class OutputsAndSourcesTests
 
         (await BusBox(recording)).SelectedItem = track1;
         (await BusBox(streaming)).SelectedItem = program;
+        var document = viewModel.Workspace.ActiveDocument!;
+        document.MarkSaved(document.Project.ContentVersion);
         Assert.Same(track1, (await BusBox(recording)).SelectedItem);
         viewModel.Settings.SelectedPageIndex = 0;
         await ProgramWindow.PumpUntil(() => !settings.GetLogicalDescendants().OfType<OutputGraphPanel>().Any());
@@ -122,6 +124,7 @@ public class OutputsAndSourcesTests
         Assert.Same(program, (await BusBox(streaming)).SelectedItem);
         Assert.Same(track1, (await BusBox(recording)).SelectedItem);
         Assert.Equal(program.Id, ((RtmpOutputConfig)streaming.Config).AudioBusId);
+        Assert.False(document.IsDirty);
     });
 
     [AvaloniaFact]

@@ -69,13 +69,18 @@ namespace CallaVia.Studio.Controls.OutputGraph
             // Bus list comes from the enclosing UserControl's DataContext, not the row's own
             // DataContext, which holds only the output's settings. Without the ancestor lookup the
             // list would be empty. It is taken once attached and kept when the editor leaves the
-            // tree, so the selection is not cleared and written back as a null bus.
-            comboBox.AttachedToVisualTree += (_, _) => comboBox.ItemsSource ??=
-                (comboBox.FindAncestorOfType<UserControl>()?.DataContext as OutputGraphViewModel)?.AudioBusOptions;
+            // tree, so the selection is not cleared and written back as a null bus; the selection
+            // is bound only after the list is in, as setting the list would reset it and write the
+            // bus back.
+            comboBox.AttachedToVisualTree += (_, _) =>
+            {
+                if (comboBox.ItemsSource is not null) return;
+                comboBox.ItemsSource = (comboBox.FindAncestorOfType<UserControl>()?.DataContext as OutputGraphViewModel)?.AudioBusOptions;
+                comboBox.Bind(ComboBox.SelectedValueProperty, new Binding(selectedBusPath) { Mode = BindingMode.TwoWay });
+            };
             // Selection is matched by the bus Id, so the bound AudioBusId stays an identifier and
             // the item objects can be rebuilt without losing the choice.
             comboBox.SelectedValueBinding = new Binding("Id");
-            comboBox.Bind(ComboBox.SelectedValueProperty, new Binding(selectedBusPath) { Mode = BindingMode.TwoWay });
             return comboBox;
         }
     }
