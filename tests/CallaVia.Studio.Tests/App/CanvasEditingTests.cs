@@ -81,6 +81,22 @@ public class CanvasEditingTests
     });
 
     [AvaloniaFact]
+    public Task TheEditorOfAFormattedTextLaysOutItsBoldRedWordBoldAndRed() => OnCanvas((window, viewModel, canvas) =>
+    {
+        var text = ElementTypeRegistry.Instance.CreateNewElement(ElementType.Text, new Rect2D(200, 200, 800, 200))!;
+        text.GetProperties<TextProperties>()!.SetRuns([new TextRun("Hello "), new TextRun("world", Bold: true, ColorHex: "#FF0000"), new TextRun(" red")]);
+        viewModel.Project.UndoableOps.AddElement(canvas.Scene!, text);
+        canvas.StartTextEditing(text);
+        Dispatcher.UIThread.RunJobs();
+        window.UpdateLayout();
+
+        var editor = Assert.Single(AdornerLayer.GetAdornerLayer(canvas)!.GetVisualDescendants().OfType<RichTextBox>());
+        var runs = editor.GetVisualDescendants().OfType<RichTextPresenter>().Single().TextLayout.TextLines.SelectMany(line => line.TextRuns);
+        var world = Assert.Single(runs, run => run.Text.ToString() == "world").Properties!;
+        Assert.Equal((Avalonia.Media.FontWeight.Bold, Avalonia.Media.Colors.Red), (world.Typeface.Weight, ((Avalonia.Media.ISolidColorBrush)world.ForegroundBrush!).Color));
+    });
+
+    [AvaloniaFact]
     public Task EachRailPlacementToolPlacesItsElement() => OnCanvas((window, viewModel, canvas) =>
     {
         (InkTool Tool, ElementType Type)[] tools =
