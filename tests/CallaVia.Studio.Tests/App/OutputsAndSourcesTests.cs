@@ -128,6 +128,45 @@ public class OutputsAndSourcesTests
     });
 
     [AvaloniaFact]
+    public Task TheOutputGraphShowsTheMainBusOnAnOutputWithoutABus() => ProgramWindow.RunAsync(async (window, viewModel) =>
+    {
+        var graph = viewModel.Settings.OutputGraph;
+        window.OpenSettingsWindow(graph);
+        var settings = SettingsWindow(window);
+        var recording = graph.Graph.Nodes.First(node => node.Config is FileOutputConfig);
+        var document = viewModel.Workspace.ActiveDocument!;
+        document.MarkSaved(document.Project.ContentVersion);
+        graph.SelectedNode = recording;
+        await ProgramWindow.PumpUntil(() => settings.GetLogicalDescendants().OfType<ComboBox>()
+            .Any(box => box.SelectedValueBinding is not null && box.DataContext == recording.Config && box.ItemCount > 0));
+
+        Assert.Same(graph.AudioBusOptions[0], Find<ComboBox>(settings, box => box.SelectedValueBinding is not null && box.DataContext == recording.Config).SelectedItem);
+        Assert.Null(((FileOutputConfig)recording.Config).AudioBusId);
+        Assert.False(document.IsDirty);
+    });
+
+    [AvaloniaFact]
+    public Task TheOutputGraphStillShowsTheChosenBusAfterABusIsAdded() => ProgramWindow.RunAsync(async (window, viewModel) =>
+    {
+        var graph = viewModel.Settings.OutputGraph;
+        window.OpenSettingsWindow(graph);
+        var settings = SettingsWindow(window);
+        var recording = graph.Graph.Nodes.First(node => node.Config is FileOutputConfig);
+        graph.SelectedNode = recording;
+        await ProgramWindow.PumpUntil(() => settings.GetLogicalDescendants().OfType<ComboBox>()
+            .Any(box => box.SelectedValueBinding is not null && box.DataContext == recording.Config && box.ItemCount > 0));
+        var busBox = Find<ComboBox>(settings, box => box.SelectedValueBinding is not null && box.DataContext == recording.Config);
+        busBox.SelectedItem = graph.AudioBusOptions.Single(bus => bus.Name == "Track 1");
+
+        var count = graph.AudioBusOptions.Count;
+        using var routing = viewModel.AudioMixerVm.CreateRoutingEditor();
+        routing.AddBusCommand.Execute(null);
+        await ProgramWindow.PumpUntil(() => graph.AudioBusOptions.Count == count + 1);
+
+        Assert.Same(graph.AudioBusOptions.Single(bus => bus.Name == "Track 1"), busBox.SelectedItem);
+    });
+
+    [AvaloniaFact]
     public Task AWebRtcSourceAsksTheSessionServerAndShowsItsRefusal() => WithWebRtcSessionServer(async server =>
     {
         var request = AnswerOnceAsync(server);

@@ -81,6 +81,11 @@ namespace CallaVia.Studio.Controls.OutputGraph
             // Selection is matched by the bus Id, so the bound AudioBusId stays an identifier and
             // the item objects can be rebuilt without losing the choice.
             comboBox.SelectedValueBinding = new Binding("Id");
+            // A null bound value never selects an item by value, though the default bus's Id is
+            // null, and refilling the list when the buses change drops the selection but keeps the
+            // value; so whenever the list changes the option with the bound value is selected.
+            comboBox.ItemsView.CollectionChanged += (_, _) => comboBox.SelectedItem ??=
+                comboBox.Items.OfType<AudioOutputBusOption>().FirstOrDefault(bus => bus.Id == comboBox.SelectedValue as string);
             return comboBox;
         }
     }
