@@ -15,10 +15,13 @@ namespace CallaVia.Studio.Services;
 internal sealed class RichTextEditingCoordinator : IDisposable
 {
     private readonly IUndoRedoManager _documentHistory;
+    private readonly IHistoryRecorder? _recorder;
+    private IDisposable? _recordingSuppression;
 
-    public RichTextEditingCoordinator(IUndoRedoManager documentHistory)
+    public RichTextEditingCoordinator(IUndoRedoManager documentHistory, IHistoryRecorder? recorder = null)
     {
         _documentHistory = documentHistory ?? throw new ArgumentNullException(nameof(documentHistory));
+        _recorder = recorder;
         _documentHistory.PropertyChanged += OnHistoryChanged;
     }
 
@@ -58,6 +61,9 @@ internal sealed class RichTextEditingCoordinator : IDisposable
         if (Active is { IsClosed: false } current && ReferenceEquals(current.Source, element)) return current;
         Commit();
         var draft = new RichTextDraftSession(element, scene);
+        // The draft's edits reach the document history only through Commit, so the recorder
+        // leaves them alone while it is open.
+        _recordingSuppression = _recorder?.Suppress();
         draft.History.PropertyChanged += OnHistoryChanged;
         Active = draft;
         ActiveChanged?.Invoke(this, EventArgs.Empty);
@@ -114,6 +120,9 @@ internal sealed class RichTextEditingCoordinator : IDisposable
         draft.History.PropertyChanged -= OnHistoryChanged;
         draft.Close();
         draft.Before.Dispose();
+        _recordingSuppression?.Dispose();
+        _recordingSuppression = null;
+        _recorder?.RefreshShadows([draft.Source]);
         Active = null;
         ActiveChanged?.Invoke(this, EventArgs.Empty);
         StateChanged?.Invoke(this, EventArgs.Empty);

@@ -53,7 +53,7 @@ public sealed class PresentationDocumentSession : BaseViewModel,
         _isNewBlankDocument = isNewBlankDocument;
         SlideSelection = new SlideSelectionModel(project);
         UndoServices = CreateUndoServices(project, externalBusInUse);
-        TextEditing = new RichTextEditingCoordinator(UndoServices.Manager);
+        TextEditing = new RichTextEditingCoordinator(UndoServices.Manager, UndoServices.Recorder);
         RefreshMutationSnapshot();
         Project.ContentVersionChanged += OnProjectContentVersionChanged;
     }

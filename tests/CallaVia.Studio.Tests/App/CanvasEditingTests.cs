@@ -97,6 +97,30 @@ public class CanvasEditingTests
     });
 
     [AvaloniaFact]
+    public Task AnEditInTheCanvasEditorIsOneUndoStep() => OnCanvas(async (window, viewModel, canvas) =>
+    {
+        var text = ElementTypeRegistry.Instance.CreateNewElement(ElementType.Text, new Rect2D(200, 200, 400, 120))!;
+        var properties = text.GetProperties<TextProperties>();
+        viewModel.Project.UndoableOps.AddElement(canvas.Scene!, text);
+        var before = properties.Text;
+        canvas.StartTextEditing(text);
+        Dispatcher.UIThread.RunJobs();
+
+        Press(window, PhysicalKey.End, RawInputModifiers.None);
+        window.KeyTextInput(" abc");
+        // Past the history recorder's pause, which ends a burst of property changes as a step.
+        await ProgramWindow.PumpUntil(() => false, TimeSpan.FromMilliseconds(700));
+        Press(window, PhysicalKey.Escape, RawInputModifiers.None);
+        await ProgramWindow.PumpUntil(() => false, TimeSpan.FromMilliseconds(700));
+        Assert.Equal(before + " abc", properties.Text);
+
+        viewModel.Project.Undo();
+        Assert.Equal(before, properties.Text);
+        viewModel.Project.Undo();
+        Assert.DoesNotContain(text, canvas.Scene!.Elements);
+    });
+
+    [AvaloniaFact]
     public Task EachRailPlacementToolPlacesItsElement() => OnCanvas((window, viewModel, canvas) =>
     {
         (InkTool Tool, ElementType Type)[] tools =
