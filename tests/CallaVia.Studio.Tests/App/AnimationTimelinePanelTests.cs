@@ -3,8 +3,11 @@ using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
+using Avalonia.LogicalTree;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using CallaVia.Studio.Controls.Animation;
+using CallaVia.Studio.Controls.Layout;
 using CallaVia.Studio.Domain;
 using CallaVia.Studio.Domain.Animations.Presets;
 using CallaVia.Studio.Domain.Elements;
@@ -20,6 +23,7 @@ using Xunit;
 
 namespace CallaVia.Studio.Tests.App;
 
+[Collection(AppProfileCollection.Name)]
 public class AnimationTimelinePanelTests
 {
     [AvaloniaFact]
@@ -74,4 +78,35 @@ public class AnimationTimelinePanelTests
         Assert.Equal(before, Assert.Single(document.Project.CurrentScene!.AnimationStore.Entries, e => e.Id == entry.Id).Delay);
         window.Close();
     }
+
+    [AvaloniaFact]
+    public Task PressingAndDraggingOnTheRulerMovesThePlayhead() => ProgramWindow.RunAsync(async (window, viewModel) =>
+    {
+        var element = ElementTypeRegistry.Instance.CreateNewElement(ElementType.Shape, new Rect2D(100, 100, 300, 150))!;
+        viewModel.Project.UndoableOps.AddElement(viewModel.Project.CurrentScene!, element);
+        viewModel.Selection.SelectedElements = [element];
+        Dispatcher.UIThread.RunJobs();
+        Assert.Single(viewModel.AnimationInspectorVm.AddAnimation(AnimationPresetCatalog.FindById("fade.in")!));
+        var playback = viewModel.AnimationTimelineVm.Playback;
+        await ProgramWindow.PumpUntil(() => !playback.IsPlaying);
+        window.GetLogicalDescendants().OfType<BottomDock>().Single().GetLogicalDescendants().OfType<TabControl>().First().SelectedIndex = 1;
+        await ProgramWindow.PumpUntil(() => window.GetVisualDescendants().OfType<AnimationTimelineCanvas>().Any());
+        var canvas = window.GetVisualDescendants().OfType<AnimationTimelineCanvas>().Single();
+        canvas.PixelsPerSecond = 100;
+        Dispatcher.UIThread.RunJobs();
+        Point Ruler(double seconds) => canvas.TranslatePoint(new Point(seconds * 100, AnimationTimelineCanvas.RulerHeight / 2), window)!.Value;
+
+        window.MouseDown(Ruler(0.5), MouseButton.Left);
+        Dispatcher.UIThread.RunJobs();
+        var pressed = playback.CurrentTime;
+        window.MouseMove(Ruler(0.2));
+        window.MouseUp(Ruler(0.2), MouseButton.Left);
+        Dispatcher.UIThread.RunJobs();
+        var dragged = playback.CurrentTime;
+        // The services are disposed off the UI thread after the test: the canvas lets go of the playback first.
+        canvas.DataContext = null;
+
+        Assert.Equal(500, pressed.TotalMilliseconds, 1);
+        Assert.Equal(200, dragged.TotalMilliseconds, 1);
+    });
 }
