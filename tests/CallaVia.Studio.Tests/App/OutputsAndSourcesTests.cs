@@ -112,9 +112,13 @@ public class OutputsAndSourcesTests
             return Find<ComboBox>(settings, box => box.SelectedValueBinding is not null && box.DataContext == node.Config);
         }
 
+        var document = viewModel.Workspace.ActiveDocument!;
+        document.MarkSaved(document.Project.ContentVersion);
+        // An output without a bus shows the main bus, whose Id is null.
+        Assert.Same(graph.AudioBusOptions[0], (await BusBox(recording)).SelectedItem);
+        Assert.False(document.IsDirty);
         (await BusBox(recording)).SelectedItem = track1;
         (await BusBox(streaming)).SelectedItem = program;
-        var document = viewModel.Workspace.ActiveDocument!;
         document.MarkSaved(document.Project.ContentVersion);
         Assert.Same(track1, (await BusBox(recording)).SelectedItem);
         viewModel.Settings.SelectedPageIndex = 0;
@@ -125,45 +129,14 @@ public class OutputsAndSourcesTests
         Assert.Same(track1, (await BusBox(recording)).SelectedItem);
         Assert.Equal(program.Id, ((RtmpOutputConfig)streaming.Config).AudioBusId);
         Assert.False(document.IsDirty);
-    });
 
-    [AvaloniaFact]
-    public Task TheOutputGraphShowsTheMainBusOnAnOutputWithoutABus() => ProgramWindow.RunAsync(async (window, viewModel) =>
-    {
-        var graph = viewModel.Settings.OutputGraph;
-        window.OpenSettingsWindow(graph);
-        var settings = SettingsWindow(window);
-        var recording = graph.Graph.Nodes.First(node => node.Config is FileOutputConfig);
-        var document = viewModel.Workspace.ActiveDocument!;
-        document.MarkSaved(document.Project.ContentVersion);
-        graph.SelectedNode = recording;
-        await ProgramWindow.PumpUntil(() => settings.GetLogicalDescendants().OfType<ComboBox>()
-            .Any(box => box.SelectedValueBinding is not null && box.DataContext == recording.Config && box.ItemCount > 0));
-
-        Assert.Same(graph.AudioBusOptions[0], Find<ComboBox>(settings, box => box.SelectedValueBinding is not null && box.DataContext == recording.Config).SelectedItem);
-        Assert.Null(((FileOutputConfig)recording.Config).AudioBusId);
-        Assert.False(document.IsDirty);
-    });
-
-    [AvaloniaFact]
-    public Task TheOutputGraphStillShowsTheChosenBusAfterABusIsAdded() => ProgramWindow.RunAsync(async (window, viewModel) =>
-    {
-        var graph = viewModel.Settings.OutputGraph;
-        window.OpenSettingsWindow(graph);
-        var settings = SettingsWindow(window);
-        var recording = graph.Graph.Nodes.First(node => node.Config is FileOutputConfig);
-        graph.SelectedNode = recording;
-        await ProgramWindow.PumpUntil(() => settings.GetLogicalDescendants().OfType<ComboBox>()
-            .Any(box => box.SelectedValueBinding is not null && box.DataContext == recording.Config && box.ItemCount > 0));
-        var busBox = Find<ComboBox>(settings, box => box.SelectedValueBinding is not null && box.DataContext == recording.Config);
-        busBox.SelectedItem = graph.AudioBusOptions.Single(bus => bus.Name == "Track 1");
-
+        // Adding a bus refills the list; the box still shows its bus.
+        var recordingBox = await BusBox(recording);
         var count = graph.AudioBusOptions.Count;
         using var routing = viewModel.AudioMixerVm.CreateRoutingEditor();
         routing.AddBusCommand.Execute(null);
         await ProgramWindow.PumpUntil(() => graph.AudioBusOptions.Count == count + 1);
-
-        Assert.Same(graph.AudioBusOptions.Single(bus => bus.Name == "Track 1"), busBox.SelectedItem);
+        Assert.Same(graph.AudioBusOptions.Single(bus => bus.Name == "Track 1"), recordingBox.SelectedItem);
     });
 
     [AvaloniaFact]
