@@ -7,6 +7,7 @@ using Avalonia.LogicalTree;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using CallaVia.Studio.Controls.Animation;
+using CallaVia.Studio.Controls.Animation.Timeline;
 using CallaVia.Studio.Controls.Layout;
 using CallaVia.Studio.Domain;
 using CallaVia.Studio.Domain.Animations.Presets;
@@ -14,6 +15,7 @@ using CallaVia.Studio.Domain.Elements;
 using CallaVia.Studio.Domain.Resources;
 using CallaVia.Studio.Domain.Resources.Repository;
 using CallaVia.Studio.Domain.Resources.Storage;
+using CallaVia.Studio.Localization;
 using CallaVia.Studio.Services;
 using CallaVia.Studio.ViewModels;
 using CallaVia.Studio.ViewModels.Animation;
@@ -108,5 +110,42 @@ public class AnimationTimelinePanelTests
 
         Assert.Equal(500, pressed.TotalMilliseconds, 1);
         Assert.Equal(200, dragged.TotalMilliseconds, 1);
+    });
+
+    [AvaloniaFact]
+    public Task AKeyFramesEasingSubmenuListsTheLocalizedCurveNames() => ProgramWindow.RunAsync(async (window, viewModel) =>
+    {
+        var element = ElementTypeRegistry.Instance.CreateNewElement(ElementType.Shape, new Rect2D(100, 100, 300, 150))!;
+        viewModel.Project.UndoableOps.AddElement(viewModel.Project.CurrentScene!, element);
+        viewModel.Selection.SelectedElements = [element];
+        Dispatcher.UIThread.RunJobs();
+        var entry = Assert.Single(viewModel.AnimationInspectorVm.AddAnimation(AnimationPresetCatalog.FindById("fade.in")!));
+        var timeline = viewModel.AnimationTimelineVm;
+        await ProgramWindow.PumpUntil(() => !timeline.Playback.IsPlaying);
+        timeline.ToggleExpanded(timeline.Rows.Single(row => ReferenceEquals(row.Entry, entry) && row.IsEntryRow));
+        window.GetLogicalDescendants().OfType<BottomDock>().Single().GetLogicalDescendants().OfType<TabControl>().First().SelectedIndex = 1;
+        await ProgramWindow.PumpUntil(() => window.GetVisualDescendants().OfType<AnimationTimelineCanvas>().Any());
+        var canvas = window.GetVisualDescendants().OfType<AnimationTimelineCanvas>().Single();
+        canvas.PixelsPerSecond = 100;
+        Dispatcher.UIThread.RunJobs();
+        var track = timeline.Rows.First(row => row.IsPropertyRow);
+        var y = AnimationTimelineCanvas.RulerHeight + timeline.Rows.TakeWhile(row => row != track).Sum(row => row.Height) + track.Height / 2;
+        Assert.True(AnimationTimelineGeometry.TryGetClip(viewModel.Project.CurrentScene!.AnimationStore.Schedule, entry, out var clip));
+        var key = canvas.TranslatePoint(new Point((clip.Start + track.KeyFrames[0].KeyTime).TotalSeconds * 100, y), window)!.Value;
+
+        ContextMenu? opened = null;
+        using (MenuBase.OpenedEvent.AddClassHandler<ContextMenu>((menu, _) => opened = menu))
+        {
+            window.MouseDown(key, MouseButton.Right);
+            window.MouseUp(key, MouseButton.Right);
+            await ProgramWindow.PumpUntil(() => opened is not null, TimeSpan.FromSeconds(2));
+        }
+        var easing = opened!.Items.OfType<MenuItem>().Single(item => Equals(item.Header, LocalizationManager.Instance.Get("AnimationEditEasing")));
+        var headers = easing.Items.OfType<MenuItem>().Select(item => item.Header).ToList();
+        opened.Close();
+        canvas.DataContext = null;
+
+        Assert.Contains(LocalizationManager.Instance.Get("EasingSmoothStep"), headers);
+        Assert.DoesNotContain(nameof(CallaVia.Studio.Domain.Animations.EasingType.EaseInOut), headers);
     });
 }
