@@ -84,18 +84,8 @@ public class AnimationTimelinePanelTests
     [AvaloniaFact]
     public Task PressingAndDraggingOnTheRulerMovesThePlayhead() => ProgramWindow.RunAsync(async (window, viewModel) =>
     {
-        var element = ElementTypeRegistry.Instance.CreateNewElement(ElementType.Shape, new Rect2D(100, 100, 300, 150))!;
-        viewModel.Project.UndoableOps.AddElement(viewModel.Project.CurrentScene!, element);
-        viewModel.Selection.SelectedElements = [element];
-        Dispatcher.UIThread.RunJobs();
-        Assert.Single(viewModel.AnimationInspectorVm.AddAnimation(AnimationPresetCatalog.FindById("fade.in")!));
+        var (canvas, _) = await ShapeWithAFadeInOnTheTimeline(window, viewModel, expand: false);
         var playback = viewModel.AnimationTimelineVm.Playback;
-        await ProgramWindow.PumpUntil(() => !playback.IsPlaying);
-        window.GetLogicalDescendants().OfType<BottomDock>().Single().GetLogicalDescendants().OfType<TabControl>().First().SelectedIndex = 1;
-        await ProgramWindow.PumpUntil(() => window.GetVisualDescendants().OfType<AnimationTimelineCanvas>().Any());
-        var canvas = window.GetVisualDescendants().OfType<AnimationTimelineCanvas>().Single();
-        canvas.PixelsPerSecond = 100;
-        Dispatcher.UIThread.RunJobs();
         Point Ruler(double seconds) => canvas.TranslatePoint(new Point(seconds * 100, AnimationTimelineCanvas.RulerHeight / 2), window)!.Value;
 
         window.MouseDown(Ruler(0.5), MouseButton.Left);
@@ -115,19 +105,8 @@ public class AnimationTimelinePanelTests
     [AvaloniaFact]
     public Task AKeyFramesEasingSubmenuListsTheLocalizedCurveNames() => ProgramWindow.RunAsync(async (window, viewModel) =>
     {
-        var element = ElementTypeRegistry.Instance.CreateNewElement(ElementType.Shape, new Rect2D(100, 100, 300, 150))!;
-        viewModel.Project.UndoableOps.AddElement(viewModel.Project.CurrentScene!, element);
-        viewModel.Selection.SelectedElements = [element];
-        Dispatcher.UIThread.RunJobs();
-        var entry = Assert.Single(viewModel.AnimationInspectorVm.AddAnimation(AnimationPresetCatalog.FindById("fade.in")!));
+        var (canvas, entry) = await ShapeWithAFadeInOnTheTimeline(window, viewModel, expand: true);
         var timeline = viewModel.AnimationTimelineVm;
-        await ProgramWindow.PumpUntil(() => !timeline.Playback.IsPlaying);
-        timeline.ToggleExpanded(timeline.Rows.Single(row => ReferenceEquals(row.Entry, entry) && row.IsEntryRow));
-        window.GetLogicalDescendants().OfType<BottomDock>().Single().GetLogicalDescendants().OfType<TabControl>().First().SelectedIndex = 1;
-        await ProgramWindow.PumpUntil(() => window.GetVisualDescendants().OfType<AnimationTimelineCanvas>().Any());
-        var canvas = window.GetVisualDescendants().OfType<AnimationTimelineCanvas>().Single();
-        canvas.PixelsPerSecond = 100;
-        Dispatcher.UIThread.RunJobs();
         var track = timeline.Rows.First(row => row.IsPropertyRow);
         var y = AnimationTimelineCanvas.RulerHeight + timeline.Rows.TakeWhile(row => row != track).Sum(row => row.Height) + track.Height / 2;
         Assert.True(AnimationTimelineGeometry.TryGetClip(viewModel.Project.CurrentScene!.AnimationStore.Schedule, entry, out var clip));
@@ -148,4 +127,23 @@ public class AnimationTimelinePanelTests
         Assert.Contains(LocalizationManager.Instance.Get("EasingSmoothStep"), headers);
         Assert.DoesNotContain(nameof(CallaVia.Studio.Domain.Animations.EasingType.EaseInOut), headers);
     });
+
+    /// <summary>A shape with a fade-in on the current slide, its entry expanded if asked, on the timeline tab at 100 px a second.</summary>
+    static async Task<(AnimationTimelineCanvas Canvas, CallaVia.Studio.Domain.Animations.AnimationEntry Entry)> ShapeWithAFadeInOnTheTimeline(MainWindow window, MainViewModel viewModel, bool expand)
+    {
+        var element = ElementTypeRegistry.Instance.CreateNewElement(ElementType.Shape, new Rect2D(100, 100, 300, 150))!;
+        viewModel.Project.UndoableOps.AddElement(viewModel.Project.CurrentScene!, element);
+        viewModel.Selection.SelectedElements = [element];
+        Dispatcher.UIThread.RunJobs();
+        var entry = Assert.Single(viewModel.AnimationInspectorVm.AddAnimation(AnimationPresetCatalog.FindById("fade.in")!));
+        var timeline = viewModel.AnimationTimelineVm;
+        await ProgramWindow.PumpUntil(() => !timeline.Playback.IsPlaying);
+        if (expand) timeline.ToggleExpanded(timeline.Rows.Single(row => ReferenceEquals(row.Entry, entry) && row.IsEntryRow));
+        window.GetLogicalDescendants().OfType<BottomDock>().Single().GetLogicalDescendants().OfType<TabControl>().First().SelectedIndex = 1;
+        await ProgramWindow.PumpUntil(() => window.GetVisualDescendants().OfType<AnimationTimelineCanvas>().Any());
+        var canvas = window.GetVisualDescendants().OfType<AnimationTimelineCanvas>().Single();
+        canvas.PixelsPerSecond = 100;
+        Dispatcher.UIThread.RunJobs();
+        return (canvas, entry);
+    }
 }
