@@ -849,7 +849,7 @@ namespace CallaVia.Studio.Engine.Rendering
             return _shaper;
         }
 
-        private static SKFontStyleSlant ToSkiaSlant(TextFontSlant slant) => slant switch
+        internal static SKFontStyleSlant ToSkiaSlant(TextFontSlant slant) => slant switch
         {
             TextFontSlant.Italic => SKFontStyleSlant.Italic,
             TextFontSlant.Oblique => SKFontStyleSlant.Oblique,
@@ -1153,7 +1153,7 @@ namespace CallaVia.Studio.Engine.Rendering
         }
 
         /// <summary>#RRGGBB / #RRGGBBAA / bare hex. Bad input falls back to the box color.</summary>
-        private static SKColor? TryParseRunColor(string? hex)
+        internal static SKColor? TryParseRunColor(string? hex)
         {
             if (string.IsNullOrEmpty(hex)) return null;
             string s = hex[0] == '#' ? hex[1..] : hex;
