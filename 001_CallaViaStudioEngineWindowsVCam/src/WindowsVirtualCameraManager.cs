@@ -117,6 +117,7 @@ public sealed partial class WindowsVirtualCameraManager : IVirtualCameraManager,
         string channelId = VCamProtocol.SanitizeChannelId(config.DisplayName);
         TaskCompletionSource transition;
         WindowsMfVirtualCameraBackend? faultedToRetry;
+        CameraEntry? staleEntry;
         // Each pass re-checks state under the lock, because a finished transaction may have added,
         // removed or faulted the channel.
         while (true)
@@ -133,8 +134,8 @@ public sealed partial class WindowsVirtualCameraManager : IVirtualCameraManager,
                 else if (_cameras.TryGetValue(channelId, out CameraEntry? existing) && existing.Backend.IsRunning)
                 {
                     // Идемпотентность: повтор с тем же именем возвращает тот же канал — иначе
-                    // дубликат держался бы отдельным стейл-ресурсом. Stopped — fall through и
-                    // заменить запись под одним локом.
+                    // дубликат держался бы отдельным стейл-ресурсом. Stopped — fall through:
+                    // старая запись снимается и освобождается перед новым стартом.
                     return channelId;
                 }
                 else if (_transitions.TryGetValue(channelId, out Task? pend) && pend is not null)
@@ -150,6 +151,13 @@ public sealed partial class WindowsVirtualCameraManager : IVirtualCameraManager,
                     // A faulted backend for this id is taken out so it can be disposed before a
                     // new device is created for the same id.
                     _faulted.Remove(channelId, out faultedToRetry);
+                    // A stopped entry for this id leaves _cameras and the snapshot here, and its
+                    // backend is released before the new one starts.
+                    if (_cameras.Remove(channelId, out staleEntry))
+                    {
+                        RebuildSnapshotUnderLock();
+                    }
+
                     break;
                 }
             }
@@ -162,6 +170,30 @@ public sealed partial class WindowsVirtualCameraManager : IVirtualCameraManager,
         Action<Exception>? handler = null;
         try
         {
+            if (staleEntry is not null)
+            {
+                staleEntry.Backend.ErrorOccurred -= staleEntry.ErrorHandler;
+                try
+                {
+                    await WaitForFanOutQuiescenceAsync().ConfigureAwait(false);
+                    if (staleEntry.Backend.IsRunning)
+                    {
+                        await staleEntry.Backend.StopAsync().ConfigureAwait(false);
+                    }
+
+                    staleEntry.Backend.Dispose();
+                }
+                catch (Exception ex)
+                {
+                    lock (_lock)
+                    {
+                        _faulted[channelId] = staleEntry.Backend;
+                    }
+
+                    throw new InvalidOperationException($"Канал '{channelId}' удерживает ресурсы после сбоя cleanup; старт запрещён до успешного освобождения.", ex);
+                }
+            }
+
             if (faultedToRetry is not null)
             {
                 try
