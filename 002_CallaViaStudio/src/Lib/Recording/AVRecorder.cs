@@ -361,7 +361,8 @@ public partial class AVRecorder : IDisposable
             // Захват кадров и аудио
             InitializeCapturers();
 
-            _frameTimer.Start();
+            if (_highPrecisionFrameTimer == null || !_highPrecisionFrameTimer.IsEnabled)
+                _frameTimer.Start();
             _progressTimer.Start();
 
             // Recording is set last, so tick and capture handlers, which check for Recording,
