@@ -20,6 +20,7 @@ public class AVSyncDiagnostics
     private long _audioPtsBase;
     private long _lastVideoTimestamp;
     private long _lastAudioTimestamp;
+    private bool _samplesTrimmed;
 
     /// <summary>
     /// Создает новый экземпляр диагностики синхронизации
@@ -39,7 +40,7 @@ public class AVSyncDiagnostics
         // second share one log file and the second header overwrites the first.
         _logFilePath = Path.Combine(logDir, $"sync-log-{DateTime.Now:yyyy-MM-dd-HH-mm-ss}.csv");
         // The header is written at construction, so a file exists even if Start is never called;
-        // Stop later rewrites it with only the samples still kept in memory.
+        // Stop later rewrites it with the samples kept in memory, unless some were dropped.
         File.WriteAllText(_logFilePath, "RecordingTime,VideoTimestamp,AudioTimestamp,VideoPts,AudioPts,DeltaTime,DriftRatio\n");
     }
 
@@ -51,6 +52,7 @@ public class AVSyncDiagnostics
         _samples.Clear();
         _recordingTimer.Restart();
         _isActive = true;
+        _samplesTrimmed = false;
         _videoPtsBase = 0;
         _audioPtsBase = 0;
         _lastVideoTimestamp = 0;
@@ -151,11 +153,12 @@ public class AVSyncDiagnostics
         AppendSampleToLog(sample);
 
         // Memory is capped at 1000 samples: on the 1001st, the oldest 500 are dropped, leaving
-        // 501. The report and the final rewrite in Stop see only this window, while the
-        // incremental log keeps every line.
+        // 501. The report sees only this window, while the incremental log keeps every line
+        // and is then left as is by Stop.
         if (_samples.Count > 1000)
         {
             _samples.RemoveRange(0, 500);
+            _samplesTrimmed = true;
         }
     }
 
@@ -198,6 +201,11 @@ public class AVSyncDiagnostics
     /// </summary>
     private void SaveAllSamples()
     {
+        if (_samplesTrimmed)
+        {
+            return;
+        }
+
         try
         {
             var sb = new StringBuilder();
@@ -220,8 +228,7 @@ public class AVSyncDiagnostics
             }
 
             string header = "RecordingTime,VideoTimestamp,AudioTimestamp,VideoPts,AudioPts,DeltaTime,DriftRatio\n";
-            // Rewrites the whole file, replacing the per-sample lines appended during recording
-            // with only the retained window.
+            // Rewrites the whole file with the samples in memory; only reached when none were dropped.
             File.WriteAllText(_logFilePath, header + sb.ToString());
         }
         catch (Exception)
