@@ -124,17 +124,20 @@ namespace CallaVia.Studio.Lib.Sources
             var options = new List<CameraOption>();
             // Compressed formats often carry a description after the format name, which the greedy
             // middle part absorbs; FPS is not part of v4l2 format listings.
-            string pattern = @"(?<type>Raw|Compressed)\s+:\s+(?<format>\w+)\s+:\s+.*\s+:\s+(?<resolution>\d+x\d+)";
+            string pattern = @"(?<type>Raw|Compressed)\s+:\s+(?<format>\w+)\s+:\s+.*\s+:\s+(?<resolution>\d+x\d+(?:[ \t]+\d+x\d+)*)";
 
             foreach (Match match in Regex.Matches(ffmpegOutput, pattern))
             {
-                options.Add(new CameraOption
+                foreach (Match size in Regex.Matches(match.Groups["resolution"].Value, @"\d+x\d+"))
                 {
-                    Type = match.Groups["type"].Value,
-                    PixelFormat = match.Groups["format"].Value,
-                    Resolution = match.Groups["resolution"].Value,
-                    Fps = "N/A"
-                });
+                    options.Add(new CameraOption
+                    {
+                        Type = match.Groups["type"].Value,
+                        PixelFormat = match.Groups["format"].Value,
+                        Resolution = size.Value,
+                        Fps = "N/A"
+                    });
+                }
             }
 
             return options;
