@@ -227,8 +227,9 @@ namespace CallaVia.Studio.Lib.Sources
                 return false;
 
             // The codec gets its own reference to the device context; the local reference from
-            // av_hwdevice_ctx_create is not kept in _hwDeviceCtx.
+            // av_hwdevice_ctx_create is kept in _hwDeviceCtx.
             codecContext->hw_device_ctx = ffmpeg.av_buffer_ref(hwDeviceCtx);
+            _hwDeviceCtx = hwDeviceCtx;
             return true;
         }
 
