@@ -18,6 +18,7 @@ namespace CallaVia.Studio
         private uint _deviceId;
         private SDL.SDL_AudioSpec _obtainedSpec;
         private bool _initialized = false;
+        private SDL.SDL_AudioCallback _callback;
 
         public SdlAudioPlayer()
         {
@@ -34,7 +35,7 @@ namespace CallaVia.Studio
                 format = SDL.AUDIO_S16, // 16-bit signed samples (native endianness)
                 channels = 2,      // Stereo
                 samples = 512,     // Buffer size of 512 frames (approx 11.6ms at 44.1 kHz)
-                callback = AudioCallback
+                callback = _callback = AudioCallback
             };
 
             // The obtained spec may differ from the requested one, yet incoming bytes are copied
