@@ -31,9 +31,9 @@ internal static class VideoSkiaColorSpace
             SKColorSpacePrimaries sourcePrimaries = primaries switch
             {
                 VideoColorPrimaries.Bt2020 => new(
-                    0.640f, 0.330f,
-                    0.290f, 0.600f,
-                    0.150f, 0.060f,
+                    0.708f, 0.292f,
+                    0.170f, 0.797f,
+                    0.131f, 0.046f,
                     0.3127f, 0.3290f),
                 VideoColorPrimaries.DciP3 => new(
                     0.680f, 0.320f,
@@ -57,7 +57,7 @@ internal static class VideoSkiaColorSpace
         {
             VideoTransferCharacteristic.Srgb => SKColorSpaceTransferFn.Srgb,
             VideoTransferCharacteristic.Linear => new(
-                2.8f, 1f, 0f, 0f, 0f, 0f, 0f),
+                1f, 1f, 0f, 0f, 0f, 0f, 0f),
             VideoTransferCharacteristic.Bt709
             or VideoTransferCharacteristic.Bt2020 => new(
                 2.2222223f,
