@@ -23,6 +23,7 @@ namespace NetLibDirectshowCapture
 				DShow.AudioConfig* obj0 = _native;
 				Module1.delete_AudioConfig(obj0);
 				Module1.@delete(obj0, 160ul);
+				_native = null;
 			}
 			// Keeps the wrapper reachable until both native calls have returned.
 			GC.KeepAlive(this);

@@ -17,7 +17,10 @@ namespace NetLibDirectshowCapture
 		private unsafe void DestructNative()
 		{
 			if (_native != null)
+			{
 				Module1.DeleteConfig(_native, 1u);
+				_native = null;
+			}
 			GC.KeepAlive(this);
 		}
 
