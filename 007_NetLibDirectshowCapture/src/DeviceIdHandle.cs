@@ -27,7 +27,10 @@ namespace NetLibDirectshowCapture
 		private unsafe void DestructNative()
 		{
 			if (_native != null)
+			{
 				Module1.DeleteDeviceId(_native, 1u);
+				_native = null;
+			}
 			GC.KeepAlive(this);
 		}
 
