@@ -26,6 +26,7 @@ namespace NetLibDirectshowCapture
 				// Native teardown runs before the memory is freed, since teardown still uses the
 				// object.
 				DShow.Device* obj0 = _native;
+				_native = null;
 				Module1.DestroyDevice(obj0);
 				Module1.@delete(obj0, 8ul);
 			}
