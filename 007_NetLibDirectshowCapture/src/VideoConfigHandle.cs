@@ -28,6 +28,7 @@ namespace NetLibDirectshowCapture
 				DShow.VideoConfig* obj0 = _native;
 				Module1.delete_VideoConfig(obj0);
 				Module1.@delete(obj0, 232ul);
+				_native = null;
 			}
 			// Keeps the wrapper reachable until both native calls have returned.
 			GC.KeepAlive(this);
