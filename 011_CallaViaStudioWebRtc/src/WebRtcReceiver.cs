@@ -525,10 +525,14 @@ public sealed partial class WebRtcReceiver : IDisposable
         if (stride < checked(width * 4)) throw new ArgumentOutOfRangeException(nameof(stride));
         var required = checked(stride * height);
         if (bgra.Length < required) throw new ArgumentException("BGRA buffer is shorter than the declared frame.", nameof(bgra));
-        _placeholderPixels = bgra[..required].ToArray();
-        _placeholderWidth = width;
-        _placeholderHeight = height;
-        _placeholderStride = stride;
+        var copy = bgra[..required].ToArray();
+        lock (_videoGate)
+        {
+            _placeholderPixels = copy;
+            _placeholderWidth = width;
+            _placeholderHeight = height;
+            _placeholderStride = stride;
+        }
         fixed (byte* pixels = &bgra.GetPinnableReference())
             PublishVideo(pixels, width, height, stride, 0, true);
         _p2pSink?.SetPlaceholderFrame(bgra, width, height, stride);
@@ -777,10 +781,15 @@ public sealed partial class WebRtcReceiver : IDisposable
     /// </summary>
     private unsafe void OnP2pMediaStopped()
     {
-        var placeholder = _placeholderPixels;
-        var width = _placeholderWidth;
-        var height = _placeholderHeight;
-        var stride = _placeholderStride;
+        byte[]? placeholder;
+        int width, height, stride;
+        lock (_videoGate)
+        {
+            placeholder = _placeholderPixels;
+            width = _placeholderWidth;
+            height = _placeholderHeight;
+            stride = _placeholderStride;
+        }
         lock (_transportGate)
         {
             if (Volatile.Read(ref _disposeState) != 0) return;
@@ -1110,7 +1119,7 @@ public sealed partial class WebRtcReceiver : IDisposable
             firstAudio = Interlocked.Exchange(ref _audioStartedPublished, 1) == 0;
         }
         if (firstAudio && !IsMediaInactive)
-            AudioStarted?.Invoke(sampleRate, channels);
+            AudioStarted?.Invoke(sampleRate, AudioChannels);
     }
 
     /// <summary>
