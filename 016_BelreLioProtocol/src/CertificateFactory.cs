@@ -30,9 +30,9 @@ public static class CertificateFactory
         {
             CertificateExtensions =
             {
-                // Basic constraints with the CA bit set make this look like a
-                // certificate authority rather than a leaf.
-                new X509BasicConstraintsExtension(certificateAuthority: true, hasPathLengthConstraint: true,
+                // Basic constraints with the CA bit clear mark this as a leaf
+                // rather than a certificate authority.
+                new X509BasicConstraintsExtension(certificateAuthority: false, hasPathLengthConstraint: false,
                     pathLengthConstraint: 0, critical: false),
             },
         };
