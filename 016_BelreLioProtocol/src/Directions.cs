@@ -15,8 +15,12 @@ public static class Directions
         }
 
         // Underscores are dropped and case is ignored, so "start_long", "STARTLONG" and
-        // "StartLong" all match; KEY_DIR_ prefixed spellings match only after the same cleaning.
+        // "StartLong" all match; KEY_DIR_ prefixed spellings match once the cleaned prefix is dropped.
         var cleaned = value.Replace("_", string.Empty, StringComparison.Ordinal).ToUpperInvariant();
+        if (cleaned.StartsWith("KEYDIR", StringComparison.Ordinal))
+        {
+            cleaned = cleaned.Substring("KEYDIR".Length);
+        }
 
         direction = cleaned switch
         {

@@ -33,6 +33,7 @@ public class KeyNameTests
     [InlineData(null, KeyDirection.Short)]
     [InlineData("start_long", KeyDirection.StartLong)]
     [InlineData("EndLong", KeyDirection.EndLong)]
+    [InlineData("KEY_DIR_SHORT", KeyDirection.Short)]
     public void Directions_Parse(string? value, KeyDirection expected)
     {
         Assert.True(Directions.TryParse(value, out var direction));
