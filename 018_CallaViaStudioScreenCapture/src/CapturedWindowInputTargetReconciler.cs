@@ -260,7 +260,10 @@ internal sealed class CapturedWindowInputTargetReconciler
             _dispatcher.CloseAdmissionAndReleasePressedInput();
         if (!release.Succeeded)
         {
-            return FailClosedRelease(current, authoritativeEpoch, release);
+            return FailClosedRelease(
+                current,
+                authoritativeEpoch > 0 ? authoritativeEpoch : Math.Max(_activeAuthorityEpoch, 1),
+                release);
         }
 
         if (!authoritativeTargetMatches)
