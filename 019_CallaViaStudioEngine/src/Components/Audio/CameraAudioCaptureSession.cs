@@ -148,10 +148,10 @@ public sealed class CameraAudioCaptureSession : IAudioCaptureSession, IAudioPack
         }
 
         // Any earlier authoritative timestamp is handed to the timing policy; only packets it
-        // marks Authoritative move that anchor forward.
+        // marks Authoritative or Refreshed move that anchor forward.
         var timing = CameraAudioPacketTimingPolicy.Create(packet, SampleRate, _lastAuthoritativeNs);
         Interlocked.Increment(ref _packets);
-        if (timing.Status == AudioTimingStatus.Authoritative)
+        if (timing.Status is AudioTimingStatus.Authoritative or AudioTimingStatus.Refreshed)
         {
             _lastAuthoritativeNs = timing.FirstSampleTimestampNs;
             Interlocked.Increment(ref _authoritativePackets);
