@@ -406,7 +406,6 @@ public sealed class SkiaGpuCompositor : IDisposable
             (present &&
              ((parameters.AiBackgroundRemovalEnabled || parameters.AutoFrameEnabled) && source.Mask.Image == null ||
               (parameters.AutoFrameEnabled && !CameraAutoFrameMapping.IsReady(ref autoFrame, source.Version, source.Rotation)) ||
-              parameters.AiDenoiseEnabled ||
               provider.FilterConfigurationVersion != configuration)))
             return;
 
