@@ -105,7 +105,7 @@ internal static class SkiaHdrDisplayShader
         "    if (value.a <= 0.0) return half4(0);\n" +
         "    float3 nits = value.rgb * (whiteNits / value.a);\n" +
         "    float maximum = max(max(nits.r, nits.g), nits.b);\n" +
-        "    float scale = peakNits <= whiteNits ? 1.0 :\n" +
+        "    float scale = peakNits <= whiteNits || maximum <= 6.10352e-5 * 10000.0 ? 1.0 :\n" +
         "        pqToNits(targetPq(nitsToPq(maximum))) / max(6.10352e-5 * 10000.0, maximum);\n" +
         "    float3 normalized = nits * (scale / whiteNits);\n" +
         "    return half4(float3(linearToSrgb(normalized.r), linearToSrgb(normalized.g),\n" +

@@ -105,7 +105,7 @@ internal sealed class SkiaHdrDisplayConverter : IDisposable
                     if (value.a <= 0.0) return half4(0);
                     float3 nits = value.rgb * (whiteNits / value.a);
                     float maximum = max(max(nits.r, nits.g), nits.b);
-                    float scale = peakNits <= whiteNits ? 1.0 :
+                    float scale = peakNits <= whiteNits || maximum <= 6.10352e-5 * 10000.0 ? 1.0 :
                         pqToNits(targetPq(nitsToPq(maximum))) / max(6.10352e-5 * 10000.0, maximum);
                     float3 normalized = nits * (scale / whiteNits);
                     return half4(float3(linearToSrgb(normalized.r), linearToSrgb(normalized.g),

@@ -204,7 +204,7 @@ half4 main(float2 coord) {
     if (linearOutput > 0.5)
         return half4(toRec709(nits) / whiteNits, 1);
     float maximum = max(max(nits.r, nits.g), nits.b);
-    float scale = peakNits <= whiteNits ? 1.0 :
+    float scale = peakNits <= whiteNits || maximum <= 6.10352e-5 * 10000.0 ? 1.0 :
         pqToNits(targetPq(nitsToPq(maximum))) / max(6.10352e-5 * 10000.0, maximum);
     float3 normalized = clamp(toRec709(nits * (scale / whiteNits)), float3(0), float3(1));
     return half4(pow(normalized, float3(1.0 / 2.4)), 1);

@@ -508,7 +508,7 @@ public sealed partial class D3D11CompositorDevice : IDisposable
             "    float maximumOutputLinear =\n" +
             "        PqToNits(EvaluateMaxRgbTargetPq(\n" +
             "            NitsToPq(maximumInputNits))) / 10000.0;\n" +
-            "    float scale = InputPeakNits <= OutputPeakNits\n" +
+            "    float scale = InputPeakNits <= OutputPeakNits || maximumInputLinear <= MaxRgbMinimumLinear\n" +
             "        ? 1.0\n" +
             "        : maximumOutputLinear /\n" +
             "          max(MaxRgbMinimumLinear, maximumInputLinear);\n" +
@@ -670,7 +670,7 @@ public sealed partial class D3D11CompositorDevice : IDisposable
             "    if (value.a <= 0.0) return 0.0;\n" +
             "    float3 rgbNits = value.rgb * (HdrSceneWhiteNits / value.a);\n" +
             "    float maximum = max(max(rgbNits.r, rgbNits.g), rgbNits.b);\n" +
-            "    float scale = InputPeakNits <= OutputPeakNits ? 1.0 :\n" +
+            "    float scale = InputPeakNits <= OutputPeakNits || maximum <= MaxRgbMinimumLinear * 10000.0 ? 1.0 :\n" +
             "        PqToNits(EvaluateMaxRgbTargetPq(NitsToPq(maximum))) / max(MaxRgbMinimumLinear * 10000.0, maximum);\n" +
             "    float3 normalized = rgbNits * (scale / OutputPeakNits);\n" +
             "    return float4(float3(LinearToSrgb(normalized.r), LinearToSrgb(normalized.g),\n" +

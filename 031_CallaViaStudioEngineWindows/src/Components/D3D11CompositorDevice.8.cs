@@ -339,7 +339,7 @@ float3 ToneMapPqRec2020ToSdrBgra(float3 pqRec2020)
     float maximumOutputLinear =
         PqToNits(EvaluateMaxRgbTargetPq(
             NitsToPq(maximumInputNits))) / 10000.0;
-    float scale = InputPeakNits <= OutputPeakNits
+    float scale = InputPeakNits <= OutputPeakNits || maximumInputLinear <= MaxRgbMinimumLinear
         ? 1.0
         : maximumOutputLinear /
           max(MaxRgbMinimumLinear, maximumInputLinear);

@@ -791,7 +791,7 @@ float3 ToneMapPqRec2020ToSdrBgra(float3 pqRec2020)
     float maximumOutputLinear =
         PqToNits(EvaluateMaxRgbTargetPq(
             NitsToPq(maximumInputNits))) / 10000.0;
-    float scale = InputPeakNits <= OutputPeakNits
+    float scale = InputPeakNits <= OutputPeakNits || maximumInputLinear <= MaxRgbMinimumLinear
         ? 1.0
         : maximumOutputLinear /
           max(MaxRgbMinimumLinear, maximumInputLinear);
@@ -811,7 +811,7 @@ float3 ToneMapPqRec2020ToSdrBgra(float3 pqRec2020)
     if (value.a <= 0.0) return 0.0;
     float3 rgbNits = value.rgb * (HdrSceneWhiteNits / value.a);
     float maximum = max(max(rgbNits.r, rgbNits.g), rgbNits.b);
-    float scale = InputPeakNits <= OutputPeakNits ? 1.0 :
+    float scale = InputPeakNits <= OutputPeakNits || maximum <= MaxRgbMinimumLinear * 10000.0 ? 1.0 :
         PqToNits(EvaluateMaxRgbTargetPq(NitsToPq(maximum))) / max(MaxRgbMinimumLinear * 10000.0, maximum);
     float3 normalized = rgbNits * (scale / OutputPeakNits);
     return float4(float3(LinearToSrgb(normalized.r), LinearToSrgb(normalized.g),
