@@ -402,7 +402,8 @@ internal sealed class CrashSessionSentinel
             using JsonDocument document = JsonDocument.Parse(markerBytes, new JsonDocumentOptions());
             // The schema version is checked before typed deserialization, so a file in another
             // schema is never bound to CrashRunMarker.
-            if (!document.RootElement.TryGetProperty("schemaVersion", out JsonElement versionElement) ||
+            if (document.RootElement.ValueKind != JsonValueKind.Object ||
+                !document.RootElement.TryGetProperty("schemaVersion", out JsonElement versionElement) ||
                 versionElement.ValueKind != JsonValueKind.Number ||
                 !versionElement.TryGetInt32(out int schemaVersion))
             {
