@@ -770,7 +770,13 @@ internal sealed class RuntimeLogFileSession : IDisposable
             files = ReadSessionFiles(session.Authority);
         }
         catch (RuntimeLogStorageException exception) when (
-            exception.Reason == RuntimeLogStorageFailureReason.ScanLimitExceeded)
+            exception.Reason is RuntimeLogStorageFailureReason.ScanLimitExceeded or
+                RuntimeLogStorageFailureReason.UnsafeEntry)
+        {
+            return false;
+        }
+        catch (Exception exception) when (
+            exception is IOException or UnauthorizedAccessException or System.Security.SecurityException)
         {
             return false;
         }
@@ -781,19 +787,28 @@ internal sealed class RuntimeLogFileSession : IDisposable
         {
             return false;
         }
-        foreach (var file in session.Files)
+        try
         {
-            if (!string.Equals(file, LeaseName, StringComparison.Ordinal))
+            foreach (var file in session.Files)
             {
-                session.Authority.DeleteRegularFile(file, null);
+                if (!string.Equals(file, LeaseName, StringComparison.Ordinal))
+                {
+                    session.Authority.DeleteRegularFile(file, null);
+                }
             }
+            // The lease is deleted last and by handle, so a failure partway through leaves the session
+            // still marked by its lease.
+            session.Authority.DeleteRegularFile(LeaseName, session.LeaseHandle);
+            session.Lease.Dispose();
+            root.DeleteChildDirectory(session.Name, session.Authority);
+            session.Authority.Dispose();
         }
-        // The lease is deleted last and by handle, so a failure partway through leaves the session
-        // still marked by its lease.
-        session.Authority.DeleteRegularFile(LeaseName, session.LeaseHandle);
-        session.Lease.Dispose();
-        root.DeleteChildDirectory(session.Name, session.Authority);
-        session.Authority.Dispose();
+        catch (Exception exception) when (
+            exception is IOException or UnauthorizedAccessException or System.Security.SecurityException or
+                RuntimeLogStorageException { Reason: RuntimeLogStorageFailureReason.UnsafeEntry })
+        {
+            return false;
+        }
         return true;
     }
 
