@@ -15,7 +15,7 @@ internal sealed class AudioSpectrumWidget : IOverlayWidget
     public int Width => 300;
     public int Height => 84;
 
-    public bool IsVisible(ProjectionOverlaySnapshot s) => true;
+    public bool IsVisible(ProjectionOverlaySnapshot s) => s.ShowSpectrum;
 
     /// <summary>
     /// This tracks the spectrum sequence number rather than the band values, so the producer must
