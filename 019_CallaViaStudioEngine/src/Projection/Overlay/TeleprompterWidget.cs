@@ -33,7 +33,8 @@ internal sealed class TeleprompterWidget : IOverlayWidget
         float padding = (float)TeleprompterPadding.Resolve(clampedWidth, settings.HorizontalPaddingPercent, Math.Min(24 * fontScale, clampedWidth * 0.1f));
         bool layoutChanged = !_configured || _width != clampedWidth || _fontScale != fontScale || _padding != padding
             || _settings.FontFamily != settings.FontFamily || _settings.FontSize != settings.FontSize
-            || _settings.FontWeight != settings.FontWeight || _settings.IsItalic != settings.IsItalic || _settings.LineHeight != settings.LineHeight;
+            || _settings.FontWeight != settings.FontWeight || _settings.IsItalic != settings.IsItalic || _settings.LineHeight != settings.LineHeight
+            || _settings.IsBold != settings.IsBold;
         bool paintChanged = !_configured || _settings.FullWindow != settings.FullWindow
             || _settings.BackgroundOpacity != settings.BackgroundOpacity || _settings.BackgroundColor != settings.BackgroundColor
             || _settings.TextColor != settings.TextColor || _settings.TextOpacity != settings.TextOpacity
