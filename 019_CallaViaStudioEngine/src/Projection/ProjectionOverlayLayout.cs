@@ -32,12 +32,9 @@ public static class ProjectionOverlayLayout
             return [];
         }
 
-        // The band is laid out with only the global widget scale copied in, so per-widget position
-        // settings are applied below rather than inside ArrangeBand.
-        var placements = ArrangeBand(width, items, new ProjectionOverlayConfig
-        {
-            WidgetScale = config.WidgetScale
-        }, height);
+        // The band is laid out with the full config so per-widget scales size the slots; per-widget
+        // position settings are applied below rather than inside ArrangeBand.
+        var placements = ArrangeBand(width, items, config, height);
         // Per-widget presentation sizing and positioning apply once here, after the band arrangement.
         for (var i = 0; i < placements.Length; i++)
         {
