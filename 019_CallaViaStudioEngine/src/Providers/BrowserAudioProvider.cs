@@ -156,7 +156,7 @@ public sealed class BrowserAudioProvider : IAudioProvider, IAudioProviderTimesta
             // reports a discontinuity.
             var segmentStart = !_anchored | discontinuity;
             // Store one monotonic baseline for the whole contiguous source segment.
-            if (!_anchored || pts < _firstPtsNs)
+            if (segmentStart || pts < _firstPtsNs)
             {
                 // A new anchor continues from the previous packet's end when that is still ahead
                 // of now, so clock time does not step backwards.

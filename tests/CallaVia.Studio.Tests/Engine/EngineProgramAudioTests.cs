@@ -1,5 +1,6 @@
 using CallaVia.Studio.Audio;
 using CallaVia.Studio.Engine.Output;
+using CallaVia.Studio.Engine.Providers;
 using CallaVia.Studio.Engine.SceneGraph;
 using Xunit;
 
@@ -51,5 +52,23 @@ public sealed class EngineProgramAudioTests
         var (peak, overload) = Mix(2.0, limiter: true, ticks: 300);
         Assert.True(peak <= Math.Pow(10, -1 / 20.0) + 0.01, $"limited peak {peak}");
         Assert.True(overload.LimiterGain < 1.0);
+    }
+
+    [Fact]
+    public void BrowserAudioAfterAForwardSeekIsTimedFromNowAndNotAheadBySeekDistance()
+    {
+        var now = 10_000_000_000L;
+        var provider = new BrowserAudioProvider(2, () => now);
+        var buffer = new float[960];
+        var packets = new AudioPacketTiming[1];
+        provider.Write(new float[960], 0);
+        provider.ReadSamples(buffer, packets, Rate, 2);
+        Assert.Equal(now, packets[0].FirstSampleTimestampNs);
+
+        // The page seeks 60 s ahead: the next packet starts where the last one ended.
+        now += 10_000_000;
+        provider.Write(new float[960], 60_000);
+        provider.ReadSamples(buffer, packets, Rate, 2);
+        Assert.Equal(now, packets[0].FirstSampleTimestampNs);
     }
 }
