@@ -241,6 +241,7 @@ public sealed class GifFrameProvider : ILeasedFrameProvider, IFrameLeaseOwner, D
         }
 
         // Observer callbacks run outside the codec gate. They must be able to call Stop/Seek.
+        NotifyDecodeFailure();
         if (firstFrameDecoded || hadVisibleFrame) NotifyFrameReceivedObservers();
         if (shouldAutoplay) Play();
         else if (wasAnimating) NotifyPlaybackStateObservers();
@@ -399,6 +400,7 @@ public sealed class GifFrameProvider : ILeasedFrameProvider, IFrameLeaseOwner, D
                 Interlocked.Exchange(ref _positionTicks, 0L);
             }
         }
+        NotifyDecodeFailure();
         if (firstFrameChanged) NotifyFrameReceivedObservers();
         if (wasAnimating || firstFrameChanged) NotifyPlaybackStateObservers();
     }
@@ -441,6 +443,7 @@ public sealed class GifFrameProvider : ILeasedFrameProvider, IFrameLeaseOwner, D
         // block disposal.
         replacedTimer?.Dispose();
         // Observers stay outside the codec lock because they may inspect provider state.
+        NotifyDecodeFailure();
         if (decoded) NotifyFrameReceivedObservers();
         NotifyPlaybackStateObservers();
         return Task.CompletedTask;
