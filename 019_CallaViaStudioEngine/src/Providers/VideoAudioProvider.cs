@@ -28,6 +28,7 @@ public sealed class VideoAudioProvider : IAudioProvider, IAudioProviderTimestamp
     private long _playbackEpoch;
     private long _recordAnchorNs;
     private long _mediaStartPtsNs;
+    private long _lastMediaPtsNs;
     private bool _anchored;
     private long _continuationNs;
     private long _generation;
@@ -148,7 +149,7 @@ public sealed class VideoAudioProvider : IAudioProvider, IAudioProviderTimestamp
                 break;
             // A sink-reported break after anchoring with PTS not moving backward bumps the
             // generation here; the backward case bumps it inside the re-anchor branch instead.
-            if (sinkDiscontinuity && !readerResynchronizing && _anchored && mediaStartPtsNs >= _mediaStartPtsNs)
+            if (sinkDiscontinuity && !readerResynchronizing && _anchored && mediaStartPtsNs >= _lastMediaPtsNs)
                 _generation = checked(_generation + 1);
 
             long recordMonotonicNs;
@@ -171,7 +172,7 @@ public sealed class VideoAudioProvider : IAudioProvider, IAudioProviderTimestamp
             {
                 // Re-anchor on first timed block or when PTS moves backward (seek or restart);
                 // forward jumps keep the old anchor so gaps stay in record time.
-                if (!_anchored || mediaStartPtsNs < _mediaStartPtsNs)
+                if (!_anchored || mediaStartPtsNs < _lastMediaPtsNs)
                 {
                     var captureAnchorNs = captureMonotonicNs;
                     var presentationAnchorPtsNs = mediaStartPtsNs;
@@ -195,6 +196,7 @@ public sealed class VideoAudioProvider : IAudioProvider, IAudioProviderTimestamp
                 // 2_000_000_000 taken at capture 50_000_000_000 ns, so a block at PTS
                 // 2_020_000_000 gets 50_020_000_000.
                 recordMonotonicNs = _recordAnchorNs + (mediaStartPtsNs - _mediaStartPtsNs);
+                _lastMediaPtsNs = mediaStartPtsNs;
                 status = AudioTimingStatus.Trusted;
                 authority = AudioTimestampAuthority.ProducerPresentationTimestamp;
                 fallbackReason = AudioTimingFallbackReason.None;

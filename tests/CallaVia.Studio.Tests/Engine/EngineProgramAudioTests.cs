@@ -1,6 +1,7 @@
 using CallaVia.Studio.Audio;
 using CallaVia.Studio.Engine.Output;
 using CallaVia.Studio.Engine.Providers;
+using CallaVia.Studio.MediaPlayer;
 using CallaVia.Studio.Engine.SceneGraph;
 using Xunit;
 
@@ -70,5 +71,28 @@ public sealed class EngineProgramAudioTests
         provider.Write(new float[960], 60_000);
         provider.ReadSamples(buffer, packets, Rate, 2);
         Assert.Equal(now, packets[0].FirstSampleTimestampNs);
+    }
+
+    [Fact]
+    public void VideoAudioAfterASeekBackKeepsItsRecordTimestampsMovingForward()
+    {
+        var now = 10_000_000_000L;
+        var sink = new TimestampedAudioBuffer();
+        var provider = new VideoAudioProvider(sink, () => now);
+        provider.BeginReaderEpoch();
+        var buffer = new float[960];
+        var packets = new AudioPacketTiming[1];
+        long Read(long ptsNs)
+        {
+            sink.Write(new float[960], ptsNs);
+            provider.ReadSamples(buffer, packets, Rate, 2);
+            return packets[0].FirstSampleTimestampNs!.Value;
+        }
+
+        Read(0);
+        var ahead = Read(3_000_000_000);
+        now += 20_000_000;
+        // Seeking back to 1 s, still after the first anchor's PTS, continues after the last packet.
+        Assert.Equal(ahead + 10_000_000, Read(1_000_000_000));
     }
 }
