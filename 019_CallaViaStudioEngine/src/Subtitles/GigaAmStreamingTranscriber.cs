@@ -20,6 +20,8 @@ public sealed class GigaAmStreamingTranscriber : IStreamingTranscriber, IAsyncDi
     private readonly bool _allowModelDownload;
     private readonly Func<GigaAmModelType, IProgress<float>?, CancellationToken, Task<string>>? _prepareModel;
     private readonly SemaphoreSlim _inferenceLock = new(1, 1);
+    // Serializes TranscribeAsync calls so one call's own start and stop cannot cut across another's.
+    private readonly SemaphoreSlim _transcribeLock = new(1, 1);
     /// <summary>
     /// Longer utterances are dropped through UtteranceDropped and are not cut up.
     /// </summary>
@@ -312,9 +314,20 @@ public sealed class GigaAmStreamingTranscriber : IStreamingTranscriber, IAsyncDi
     {
         // A transcriber that was started here is stopped in finally; one that was already running
         // is left running.
+        await _transcribeLock.WaitAsync(cancellationToken).ConfigureAwait(false);
         bool wasRunning = _running;
         if (!wasRunning)
-            await StartAsync(entry, language, progress, cancellationToken).ConfigureAwait(false);
+        {
+            try
+            {
+                await StartAsync(entry, language, progress, cancellationToken).ConfigureAwait(false);
+            }
+            catch
+            {
+                _transcribeLock.Release();
+                throw;
+            }
+        }
 
         try
         {
@@ -372,6 +385,7 @@ public sealed class GigaAmStreamingTranscriber : IStreamingTranscriber, IAsyncDi
         {
             if (!wasRunning)
                 await StopAsync().ConfigureAwait(false);
+            _transcribeLock.Release();
         }
     }
 
