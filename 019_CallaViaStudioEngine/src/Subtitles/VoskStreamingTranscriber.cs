@@ -469,9 +469,10 @@ public sealed class VoskStreamingTranscriber : IStreamingTranscriber, IAsyncDisp
         int read;
         while ((read = await waveStream.ReadAsync(buffer.AsMemory(), cancellationToken).ConfigureAwait(false)) > 0)
         {
-            // Intermediate results are not collected, so only text still pending at FinalResult
-            // appears in the output.
-            rec.AcceptWaveform(buffer, read);
+            // Each completed utterance is collected as soon as AcceptWaveform reports it; text
+            // still pending at the end comes from FinalResult.
+            if (rec.AcceptWaveform(buffer, read))
+                output.AddRange(ParseVoskResult(rec.Result(), sessionOffsetNs: 0));
         }
 
         var resultJson = rec.FinalResult();
