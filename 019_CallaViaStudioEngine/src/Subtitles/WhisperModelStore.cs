@@ -52,12 +52,13 @@ public sealed class WhisperModelStore
         var ggmlType = ToGgmlType(model);
         var estimated = EstimatedSize(model);
 
-        // Downloads straight to the final path, so a cancelled or failed run leaves a partial
-        // file. That file is deleted on the next call when it is still under the size threshold.
+        // Downloads to a temporary file that is moved to the final path only when the copy
+        // completes, so a cancelled or failed run never leaves a partial file at the final path.
+        var tmpPath = path + ".part";
         using var stream = await Whisper.net.Ggml.WhisperGgmlDownloader.Default
             .GetGgmlModelAsync(ggmlType, Whisper.net.Ggml.QuantizationType.NoQuantization, cancellationToken);
         // 81920 = 5 * 16KB
-        await using var dst = File.Create(path);
+        await using var dst = File.Create(tmpPath);
         var buffer = new byte[81920];
         long total = 0;
         int read;
@@ -70,6 +71,8 @@ public sealed class WhisperModelStore
             progress?.Report(Math.Min(1f, (float)total / estimated));
         }
         await dst.FlushAsync(cancellationToken);
+        await dst.DisposeAsync();
+        File.Move(tmpPath, path, true);
         progress?.Report(1f);
         return path;
     }
@@ -137,7 +140,11 @@ public sealed class WhisperModelStore
                 progress?.Report(1f);
                 return path;
             }
-            catch (OperationCanceledException) { throw; }
+            catch (OperationCanceledException)
+            {
+                try { if (File.Exists(path)) File.Delete(path); } catch { }
+                throw;
+            }
             catch (Exception ex)
             {
                 errors.Add($"#{i + 1} {url}: {ex.Message}");
