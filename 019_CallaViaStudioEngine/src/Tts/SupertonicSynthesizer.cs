@@ -15,7 +15,7 @@ namespace CallaVia.Studio.Engine.Tts;
 /// Сессии ORT загружаются с <c>GraphOptimizationLevel=ORT_ENABLE_ALL</c> и <c>IntraOpNumThreads</c>
 /// ≤8 (см. <c>CreateSession</c>). <b>Статический кэш</b> (<see cref="ClearSessionCache"/>) держит
 /// готовые сессии между синтезаторами в одном процессе, чтобы следующие синтезы переиспользовали
-/// загруженные модели. <see cref="Dispose"/> НЕ удаляет сессии.
+/// загруженные модели. <see cref="Dispose"/> НЕ удаляет кэшированные сессии.
 /// </para>
 /// <para>
 /// <b>Параллельность</b>: внутри одного синтезатора параллельные <see cref="Synthesize"/>
@@ -74,6 +74,11 @@ public sealed class SupertonicSynthesizer : IDisposable
     private static InferenceSession? _cDp, _cTextEnc, _cVectorEst, _cVocoder;
     /// <summary>Счётчик активных <c>Synthesize</c>; <c>ClearSessionCache()</c> спин-ждёт 0.</summary>
     private static int _inFlightRuns;
+    /// <summary>Число живых (не Disposed) синтезаторов; меняется под <c>_cacheLock</c>.</summary>
+    private static int _liveInstances;
+    /// <summary>Сессии, отцепленные от кэша, пока ими ещё владеют живые синтезаторы.</summary>
+    private static readonly List<InferenceSession> _orphaned = new();
+    private bool _released;
 
     /// <summary>Частота дискретизации TTS (Hz) из <c>tts.json</c>.</summary>
     public int SampleRate => _sampleRate;
@@ -128,10 +133,10 @@ public sealed class SupertonicSynthesizer : IDisposable
             if (_cDp is not null && _cTextEnc is not null && _cVectorEst is not null && _cVocoder is not null
                 && string.Equals(_cachedDir, modelDir, StringComparison.OrdinalIgnoreCase))
             {
-                _dp = _cDp; _textEnc = _cTextEnc; _vectorEst = _cVectorEst; _vocoder = _cVocoder; return;
+                _dp = _cDp; _textEnc = _cTextEnc; _vectorEst = _cVectorEst; _vocoder = _cVocoder; _liveInstances++; return;
             }
             // Другой/первый запуск — выгружаем старые и создаём новые.
-            DisposeCachedLocked();
+            ReleaseCachedLocked();
             // These are locals so that sessions created before a failure can be disposed in the
             // catch block.
             InferenceSession? dp = null, textEnc = null, ve = null, voc = null;
@@ -143,6 +148,7 @@ public sealed class SupertonicSynthesizer : IDisposable
                 voc = CreateSession(vocPath);
                 _dp = dp; _textEnc = textEnc; _vectorEst = ve; _vocoder = voc;
                 _cDp = dp; _cTextEnc = textEnc; _cVectorEst = ve; _cVocoder = voc; _cachedDir = modelDir;
+                _liveInstances++;
             }
             catch (Exception ex) when (ex is not InvalidOperationException)
             {
@@ -463,6 +469,16 @@ public sealed class SupertonicSynthesizer : IDisposable
         _cachedDir = null;
     }
 
+    /// <summary>Отцепить кэш под `_cacheLock`. Пока живы синтезаторы, сессии откладываются
+    /// до Dispose последнего из них, иначе выгружаются сразу.</summary>
+    private static void ReleaseCachedLocked()
+    {
+        if (_liveInstances == 0) { DisposeCachedLocked(); return; }
+        foreach (var s in new[] { _cDp, _cTextEnc, _cVectorEst, _cVocoder }) if (s is not null) _orphaned.Add(s);
+        _cVocoder = _cVectorEst = _cTextEnc = _cDp = null;
+        _cachedDir = null;
+    }
+
     /// <summary>
     /// Выгрузить закешированные ONNX-сессии Supertonic. После вызова новый синтезатор
     /// загрузит сессии с нуля.
@@ -487,7 +503,7 @@ public sealed class SupertonicSynthesizer : IDisposable
         // 2) `_cacheLock` — та же блокировка, что в конструкторе (создание/чтение кэша) и DisposeCachedLocked.
         using (_cacheLock.EnterScope())
         {
-            DisposeCachedLocked();
+            ReleaseCachedLocked();
         }
     }
     #endregion
@@ -499,8 +515,19 @@ public sealed class SupertonicSynthesizer : IDisposable
     public void Dispose()
     {
         // Кэшированные сессии (_cDp/_cTextEnc/_cVectorEst/_cVocoder) НЕ Disposed: живут до
-        // ClearSessionCache(). Локальные _inferenceLock/_styleCache — освобождаем сами.
+        // ClearSessionCache() и Dispose последнего синтезатора. Локальные _inferenceLock/_styleCache — освобождаем сами.
         _inferenceLock.Dispose();
         using (_styleLock.EnterScope()) { _styleCache.Clear(); }
+        using (_cacheLock.EnterScope())
+        {
+            if (_released) return;
+            _released = true;
+            if (--_liveInstances > 0) return;
+            foreach (var s in _orphaned)
+            {
+                try { s.Dispose(); } catch (Exception ex) { DiagnosticsLogger.Warn("SupertonicTts", $"session dispose error: {ex.Message}"); }
+            }
+            _orphaned.Clear();
+        }
     }
 }
