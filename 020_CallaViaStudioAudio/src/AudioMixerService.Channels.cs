@@ -372,8 +372,9 @@ public sealed partial class AudioMixerService
     else
     {
       // Untyped elements: identity fallback over the roster.
-      foreach (var ch in _channels)
-        if (ch is ElementAudioChannel element && element.OwnerElement == sceneElement) return element;
+      lock (_pendingCaptureGate)
+        foreach (var ch in _channels)
+          if (ch is ElementAudioChannel element && element.OwnerElement == sceneElement) return element;
     }
 
     var created = new ElementAudioChannel(
@@ -382,9 +383,13 @@ public sealed partial class AudioMixerService
       sceneElement);
     // Replacing in place keeps the row's position, and one Replace notification goes out instead
     // of a Remove and an Add.
-    var index = previous is null ? -1 : _channels.IndexOf(previous);
-    if (index < 0) _channels.Add(created);
-    else _channels[index] = created;
+    int index;
+    lock (_pendingCaptureGate)
+    {
+      index = previous is null ? -1 : _channels.IndexOf(previous);
+      if (index < 0) _channels.Add(created);
+      else _channels[index] = created;
+    }
     if (!string.IsNullOrEmpty(elementId)) _elementChannels[elementId] = created;
     if (previous is null) RaiseChanged(NotifyCollectionChangedAction.Add, created);
     else RetireElementChannel(previous, new NotifyCollectionChangedEventArgs(
@@ -434,7 +439,7 @@ public sealed partial class AudioMixerService
       return;
 
     _elementChannels.Remove(expectedOwner.Id);
-    _channels.Remove(channel);
+    lock (_pendingCaptureGate) _channels.Remove(channel);
     RetireElementChannel(channel, new NotifyCollectionChangedEventArgs(
       NotifyCollectionChangedAction.Remove, channel));
   }

@@ -592,11 +592,14 @@ public sealed partial class AudioMixerService : IAudioMixerService, IDisposable,
 
   public IReadOnlyList<IAudioChannel> GetActiveStandaloneChannels()
   {
-    var result = new List<IAudioChannel>(_channels.Count);
-    foreach (var channel in _channels)
-      if (channel.Kind != AudioChannelKind.ElementAudio && channel.IsAvailable)
-        result.Add(channel);
-    return result;
+    lock (_pendingCaptureGate)
+    {
+      var result = new List<IAudioChannel>(_channels.Count);
+      foreach (var channel in _channels)
+        if (channel.Kind != AudioChannelKind.ElementAudio && channel.IsAvailable)
+          result.Add(channel);
+      return result;
+    }
   }
 
   /// <summary>
@@ -605,10 +608,13 @@ public sealed partial class AudioMixerService : IAudioMixerService, IDisposable,
   /// </summary>
   public IReadOnlyList<IAudioChannel> GetActiveAudioChannels()
   {
-    var result = new List<IAudioChannel>(_channels.Count);
-    foreach (var channel in _channels)
-      if (channel.IsAvailable) result.Add(channel);
-    return result;
+    lock (_pendingCaptureGate)
+    {
+      var result = new List<IAudioChannel>(_channels.Count);
+      foreach (var channel in _channels)
+        if (channel.IsAvailable) result.Add(channel);
+      return result;
+    }
   }
 
   public void Dispose()
