@@ -30,6 +30,7 @@ public sealed class ElementAudioChannel : AudioChannelBase
     /// our own write-back does not trigger a rebuild.
     /// </summary>
     private IReadOnlyList<FilterConfig> _syncedFilters;
+    private readonly List<FilterConfig> _unmappedFilters = new();
     private Timer _writeBackTimer;
     private bool _writeBackPending;
     private bool _rebuilding;
@@ -102,6 +103,7 @@ public sealed class ElementAudioChannel : AudioChannelBase
         {
             var retired = Filters.ToArray();
             Filters.Clear();
+            _unmappedFilters.Clear();
             foreach (var config in element.AudioFilters)
             {
                 var adapter = AudioFilterFactory.FromDomain(config);
@@ -109,6 +111,8 @@ public sealed class ElementAudioChannel : AudioChannelBase
                 // than the element.
                 if (adapter is not null)
                     Filters.Add(adapter);
+                else
+                    _unmappedFilters.Add(config);
             }
             // Old adapters are retired only after the new set is in place.
             foreach (var filter in retired)
@@ -173,7 +177,7 @@ public sealed class ElementAudioChannel : AudioChannelBase
         _writeBackPending = false;
         // The pending flag is cleared even when the write is skipped, so Detach will not retry it.
         if (_detached || OwnerElement is not SceneElement element) return;
-        var filters = Filters.Select(AudioFilterFactory.ToDomain).ToArray();
+        var filters = Filters.Select(AudioFilterFactory.ToDomain).Concat(_unmappedFilters).ToArray();
         // Recorded before ReplaceAudioFilters, because the owner's change event comes back into
         // SyncFiltersFromOwner and must compare equal.
         _syncedFilters = filters;
@@ -190,6 +194,7 @@ public sealed class ElementAudioChannel : AudioChannelBase
         if (string.IsNullOrEmpty(e.PropertyName))
         {
             RaisePropertyChanged(nameof(Volume));
+            Sidechain.SourceMuted = Muted;
             RaisePropertyChanged(nameof(Muted));
             RaisePropertyChanged(nameof(Monitoring));
             RaisePropertyChanged(nameof(AudioTrackMask));
@@ -216,6 +221,7 @@ public sealed class ElementAudioChannel : AudioChannelBase
                 RaisePropertyChanged(nameof(Volume));
                 break;
             case nameof(SceneElement.AudioMuted):
+                Sidechain.SourceMuted = Muted;
                 RaisePropertyChanged(nameof(Muted));
                 break;
             case nameof(SceneElement.AudioMonitoring):

@@ -2,7 +2,9 @@ using System.Text.Json;
 using CallaVia.Studio.Audio;
 using CallaVia.Studio.Audio.Channels;
 using CallaVia.Studio.Audio.Filters;
+using CallaVia.Studio.Domain;
 using CallaVia.Studio.Domain.Elements;
+using CallaVia.Studio.Domain.Filters;
 using Xunit;
 
 namespace CallaVia.Studio.Tests.Audio;
@@ -102,6 +104,19 @@ public sealed class AudioMixerTests : IDisposable
         var channel = Assert.Single(reloaded.Channels);
         Assert.False(channel.IsAvailable);
         Assert.Empty(reloaded.GetActiveAudioChannels());
+    }
+
+    [Fact]
+    public void EditingAnElementsFilters_KeepsTheConfigsNoFilterExistsFor()
+    {
+        using var mixer = NewMixer();
+        var element = new SceneElement("clip", ElementType.Audio, new Rect2D(0, 0, 10, 10), new MediaProperties());
+        element.ReplaceAudioFilters([new FilterConfig("plugin", "Plugin")]);
+        var channel = mixer.RegisterElementChannel(element);
+
+        channel.Filters.Add(new GainFilter { GainDb = -6f });
+
+        Assert.Equal(["gain", "plugin"], element.AudioFilters.Select(filter => filter.Id).Order());
     }
 
     private AudioMixerService NewMixer(AudioDevice[]? inputs = null) =>
