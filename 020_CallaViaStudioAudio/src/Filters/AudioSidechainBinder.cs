@@ -97,9 +97,9 @@ internal sealed class AudioSidechainBinder : IDisposable
 		}
 		if (source_channel is null)
 		{
-			// sourceExists stays true when no channel matches, so a named but missing source is
-			// distinguished from having no source at all.
-			compressor.BindSidechain(null, sourceExists: true);
+			// sourceExists is false when no channel matches; the stored source id still
+			// distinguishes a named but missing source from having no source at all.
+			compressor.BindSidechain(null, sourceExists: false);
 			return;
 		}
 		compressor.SidechainSourceName = source_channel.Name;
