@@ -293,8 +293,7 @@ public sealed class DenoiseFilter : AudioFilterBase
 
         // Zero intensity is transparent, so it skips the DSP exactly like a disabled filter.
         var usable = !_rateUnsupported
-            && !IsBackendFailed()
-            && (hasPending || _backendKind != DenoiseBackendKind.Auto);
+            && !IsBackendFailed();
         var intensity = Intensity;
         // While a swap is pending, wet is not wanted; the mix fades to zero, which makes the swap
         // possible.

@@ -53,6 +53,28 @@ public sealed class AudioDenoiseRegistryTests
         filter.Dispose();
     }
 
+    [Fact]
+    public void DenoiseFilter_OnTheAutoChoice_RunsItsBackend()
+    {
+        var filter = new DenoiseFilter(new SilencingBackend());
+        var samples = Enumerable.Range(0, Rate).Select(i => (float)(0.5 * Math.Sin(2 * Math.PI * 440 * i / Rate))).ToArray();
+        filter.Process(samples, Rate, 1);
+        Assert.All(samples[(Rate / 2)..], s => Assert.Equal(0f, s, 4));
+        filter.Dispose();
+    }
+
+    private sealed class SilencingBackend : IAudioDenoiseBackend
+    {
+        public string Name => "silencing";
+        public int ModelSampleRate => Rate;
+        public int FrameSize => NoiseParameters.ModelFrameSize;
+        public int AlgorithmicLatencyFrames => 0;
+        public void Configure(int channels) { }
+        public void ProcessFrame(Span<float> monoFrame, int channel) => monoFrame.Clear();
+        public void Reset() { }
+        public void Dispose() { }
+    }
+
     private static async Task WaitUntil(Func<bool> condition)
     {
         for (var i = 0; i < 200 && !condition(); i++) await Task.Delay(10);
