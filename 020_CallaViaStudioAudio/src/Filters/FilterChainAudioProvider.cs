@@ -555,7 +555,7 @@ public sealed partial class FilterChainAudioProvider : IAudioBufferedProviderTim
             remaining = latency;
         if (remaining <= 0)
         {
-            _warmupFrames.Remove(filter);
+            _warmupFrames[filter] = 0;
             return false;
         }
 
