@@ -84,8 +84,7 @@ public sealed class ThreeBandEqFilter : AudioFilterBase
             return;
 
         // with more than eight channels the extra ones play back unfiltered
-        if (channels > MaxChannels)
-            channels = MaxChannels;
+        var activeChannels = channels > MaxChannels ? MaxChannels : channels;
 
         // Coefficients are recomputed only when the sample rate changes, and the first call always
         // triggers it because the cached rate starts at zero.
@@ -119,7 +118,7 @@ public sealed class ThreeBandEqFilter : AudioFilterBase
                 highGainNow = _highGain.Next();
             }
             var frame = f * channels;
-            for (var ch = 0; ch < channels; ch++)
+            for (var ch = 0; ch < activeChannels; ch++)
             {
                 ref var ctx = ref _channels[ch];
                 var i = frame + ch;
