@@ -198,8 +198,8 @@ public class PureFFmpegAudioDeviceManager
             {
                 if (formatName == "alsa")
                 {
-                    // Paths built by CreateDeviceFromInfo start with the audio= prefix, so this
-                    // check never matches them and hw: is prepended to every ALSA path.
+                    // ALSA paths get the hw: prefix, which IsDeviceAvailable reads to open them
+                    // through ALSA.
                     if (!device.Path.StartsWith("hw:"))
                     {
                         device.Path = "hw:" + device.Path;
@@ -389,7 +389,7 @@ public class PureFFmpegAudioDeviceManager
             return new AudioDevice
             {
                 Name = !string.IsNullOrEmpty(description) ? description : devicePath,
-                Path = $"audio=\"{devicePath}\"",
+                Path = RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? $"audio=\"{devicePath}\"" : devicePath,
                 IsInput = isInput,
                 AvailableFormats = new List<AudioFormat>()
             };
@@ -571,8 +571,11 @@ public class PureFFmpegAudioDeviceManager
 
         try
         {
-            // Linux checks always go through pulse, even for devices listed by ALSA.
-            var inputFormat = ffmpeg.av_find_input_format(GetInputFormatForCurrentPlatform());
+            // Linux checks go through pulse, except for ALSA devices, whose paths start with hw:.
+            var formatName = GetInputFormatForCurrentPlatform();
+            if (formatName == "pulse" && device.Path != null && device.Path.StartsWith("hw:"))
+                formatName = "alsa";
+            var inputFormat = ffmpeg.av_find_input_format(formatName);
             if (inputFormat == null) return false;
 
             // Availability means opening at 44100 Hz stereo; a device that only works in mono
