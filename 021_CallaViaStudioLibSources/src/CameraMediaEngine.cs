@@ -77,7 +77,7 @@ public class CameraMediaEngine : IDisposable
     public void Dispose()
     {
         // Blocks until capture has stopped before the source is disposed.
-        StopAsync().Wait();
+        Task.Run(() => StopAsync()).Wait();
         _cameraSource?.Dispose();
 
         lock (_lockObject)
