@@ -13,7 +13,7 @@ namespace CallaVia.Studio.Lib.Sources;
 
 /// <summary>
 /// FlashCap-based video source supporting all platform-native camera drivers.
-/// Produces <see cref="SKBitmap"/> frames for zero-copy rendering in SkiaSharp pipeline.
+/// Produces <see cref="SKBitmap"/> frames for rendering in SkiaSharp pipeline.
 /// </summary>
 public sealed partial class FlashCapVideoSource : IDisposable
 {
@@ -194,18 +194,19 @@ public sealed partial class FlashCapVideoSource : IDisposable
                     return Task.CompletedTask;
             }
 
-            // ── Zero-copy install ─────────────────────────────────────────────
+            // ── Pixel install ─────────────────────────────────────────────────
             int w = ch.Width;
             int h = ch.Height;
             // Rows are assumed tightly packed: a 640-pixel-wide 32-bit frame gives a stride of
             // 2560 bytes.
             int stride = w * bytesPerPixel;
 
-            var info = new SKImageInfo(w, h, colorType, SKAlphaType.Premul);
-            // The capture buffer is pinned so its address stays fixed for as long as the bitmap
-            // uses it; ReleasePixels releases the pin.
-            var pinned = GCHandle.Alloc(seg.Array, GCHandleType.Pinned);
-            var ptr = pinned.AddrOfPinnedObject() + seg.Offset;
+            var info = new SKImageInfo(w, h, colorType,
+                ch.PixelFormat == PixelFormats.RGB32 ? SKAlphaType.Opaque : SKAlphaType.Premul);
+            // A copy of the capture buffer is pinned so its address stays fixed for as long as the
+            // bitmap uses it; ReleasePixels releases the pin.
+            var pinned = GCHandle.Alloc(seg.ToArray(), GCHandleType.Pinned);
+            var ptr = pinned.AddrOfPinnedObject();
 
             var skBmp = new SKBitmap();
             skBmp.InstallPixels(info, ptr, stride, ReleasePixels, pinned);
@@ -280,7 +281,7 @@ public sealed partial class FlashCapVideoSource : IDisposable
     public void Dispose()
     {
         // Errors while stopping are ignored so that disposal always completes.
-        try { StopCaptureAsync().Wait(); } catch { /* ignore */ }
+        try { Task.Run(() => StopCaptureAsync()).Wait(); } catch { /* ignore */ }
         _devices = null;
     }
 }
