@@ -64,8 +64,8 @@ namespace CallaVia.Studio.MediaPlayer.FFmpeg
         {
             if (_cts == null) return;
             _cts.Cancel();
-            // The wait is capped at one second, so Dispose can go on to free the resampler while a
-            // slow decode is still running.
+            // The wait is capped at one second. Dispose waits for the loop to end before freeing
+            // the resampler.
             try { _task?.Wait(TimeSpan.FromSeconds(1)); } catch { }
         }
 
@@ -170,6 +170,7 @@ namespace CallaVia.Studio.MediaPlayer.FFmpeg
             _disposed = true;
 
             Stop();
+            try { _task?.Wait(); } catch { }
 
             if (_swrCtx != null)
             {
