@@ -70,10 +70,13 @@ namespace CallaVia.Studio.MediaPlayer.FFmpeg
 
                 if (ret < 0)
                 {
-                    // error or temporary EAGAIN; small sleep to avoid busy-loop
+                    if (ret != ffmpeg.AVERROR(ffmpeg.EAGAIN))
+                    {
+                        break;
+                    }
+                    // temporary EAGAIN; small sleep to avoid busy-loop
                     Thread.Sleep(10);
-                    // Any negative result other than EOF retries forever. A persistent read error
-                    // keeps the loop alive until cancelled.
+                    // Only EAGAIN is retried. Any other read error ends the loop like EOF.
                     continue;
                 }
 
