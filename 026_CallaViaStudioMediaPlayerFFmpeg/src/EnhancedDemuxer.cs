@@ -227,6 +227,22 @@ public unsafe partial class EnhancedDemuxer : IDisposable
                             throw;
                         }
                     }
+                    else if (packet->stream_index == SubtitleStreamIndex)
+                    {
+                        var clone = ClonePacket(packet);
+                        try
+                        {
+                            // Nothing is waited for: a full subtitle queue drops the packet rather
+                            // than stall audio and video.
+                            if (!_subtitlePackets.TryAdd(clone))
+                                FreeClonedPacket(clone);
+                        }
+                        catch
+                        {
+                            FreeClonedPacket(clone);
+                            throw;
+                        }
+                    }
                 }
                 catch (OperationCanceledException)
                 {
