@@ -243,6 +243,12 @@ namespace CallaVia.Studio.MediaPlayer.FFmpeg
                         ffmpeg.av_packet_free(&packet);
                     }
                 }
+
+                // At the end of the stream, a null packet drains the frames the decoder still holds.
+                if (_packets.IsCompleted && !token.IsCancellationRequested)
+                {
+                    DecodePacket(null, frame, codecCtx);
+                }
             }
             finally
             {

@@ -66,6 +66,10 @@ public partial class VideoDecoder : IDisposable
             ffmpeg.av_packet_free(&packet);
         }
 
+        // At the end of the stream, a null packet drains the frames the decoder still holds.
+        if (_queue.IsCompleted && !token.IsCancellationRequested)
+            DecodePacket(null, frame);
+
         ffmpeg.av_frame_free(&frame);
     }
 
