@@ -100,7 +100,7 @@ internal static unsafe class NativeBiPlanarFrameMetadata
         var transfer = frame.color_trc switch
         {
             AVColorTransferCharacteristic.AVCOL_TRC_BT709 => VideoTransferCharacteristic.Bt709,
-            AVColorTransferCharacteristic.AVCOL_TRC_SMPTE170M => VideoTransferCharacteristic.Bt470bg,
+            AVColorTransferCharacteristic.AVCOL_TRC_SMPTE170M => VideoTransferCharacteristic.Smpte170M,
             AVColorTransferCharacteristic.AVCOL_TRC_IEC61966_2_1 => VideoTransferCharacteristic.Srgb,
             _ => VideoTransferCharacteristic.Unknown
         };
