@@ -119,6 +119,13 @@ namespace CallaVia.Studio.MediaPlayer.FFmpeg
 
             _disposed = true;
             Stop();
+            try
+            {
+                _task?.Wait();
+            }
+            catch
+            {
+            }
 
             // A local copy is needed because swr_free takes a pointer to a pointer and nulls it.
             if (_swrCtx != null)
