@@ -41,6 +41,7 @@ namespace CallaVia.Studio.MediaPlayer.FFmpeg
         // 时钟：使用 MasterClock
         private readonly MasterClock _masterClock;
         private bool _isPlaying = false;
+        private bool _isPaused = false;
 
         // 对外接口保持兼容
         public double CurrentAudioClock => _masterClock.CurrentTime;
@@ -182,7 +183,7 @@ namespace CallaVia.Studio.MediaPlayer.FFmpeg
                 }
 
                 // ✅ 自动启动：第一次送数据触发
-                if (!_isPlaying && GetAvailableBytes() >= 8192)
+                if (!_isPlaying && !_isPaused && GetAvailableBytes() >= 8192)
                 {
                     Start();
                 }
@@ -199,6 +200,7 @@ namespace CallaVia.Studio.MediaPlayer.FFmpeg
             lock (_lock)
             {
                 _isPlaying = true;
+                _isPaused = false;
                 _masterClock.Start();
                 _sdl.PauseAudioDevice(_deviceId, 0);
             }
@@ -214,6 +216,7 @@ namespace CallaVia.Studio.MediaPlayer.FFmpeg
             lock (_lock)
             {
                 _isPlaying = false;
+                _isPaused = true;
                 _masterClock.Pause();
                 _sdl.PauseAudioDevice(_deviceId, 1);
             }
@@ -229,6 +232,7 @@ namespace CallaVia.Studio.MediaPlayer.FFmpeg
             lock (_lock)
             {
                 _isPlaying = true;
+                _isPaused = false;
                 _masterClock.Resume();
                 _sdl.PauseAudioDevice(_deviceId, 0);
             }
@@ -244,6 +248,7 @@ namespace CallaVia.Studio.MediaPlayer.FFmpeg
             lock (_lock)
             {
                 _isPlaying = false;
+                _isPaused = false;
                 _masterClock.Reset();
 
                 _sdl.PauseAudioDevice(_deviceId, 1);
