@@ -213,7 +213,8 @@ internal class ManagedAudioSource : IAudioSource
 
                 // Playback starts only once 3 buffers are queued, to avoid an underrun right at
                 // the start.
-                if (!_isPlaying && QueuedBuffersCount >= 3)
+                _al.GetSourceProperty(_source, GetSourceInteger.SourceState, out int state);
+                if ((!_isPlaying || state == (int)SourceState.Stopped) && QueuedBuffersCount >= 3)
                 {
                     Play();
                 }
