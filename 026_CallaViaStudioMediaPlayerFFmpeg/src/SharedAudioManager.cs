@@ -212,9 +212,10 @@ internal class ManagedAudioSource : IAudioSource
                 _queuedBuffers.Enqueue((buffer, samples));
 
                 // Playback starts only once 3 buffers are queued, to avoid an underrun right at
-                // the start.
+                // the start; a paused source is left paused.
                 _al.GetSourceProperty(_source, GetSourceInteger.SourceState, out int state);
-                if ((!_isPlaying || state == (int)SourceState.Stopped) && QueuedBuffersCount >= 3)
+                if ((!_isPlaying || state == (int)SourceState.Stopped) && state != (int)SourceState.Paused
+                    && QueuedBuffersCount >= 3)
                 {
                     Play();
                 }

@@ -136,9 +136,10 @@ namespace CallaVia.Studio.MediaPlayer.FFmpeg
                 _al.GetSourceProperty(_source, GetSourceInteger.BuffersQueued,
                     out int queuedCount);
 
-                // Playback is started only when the source is not already playing, so a running
-                // source is never restarted mid-stream.
-                if (state != (int)SourceState.Playing && queuedCount >= MIN_BUFFERS_QUEUED)
+                // Playback is started only when the source is not already playing or paused, so a
+                // running or paused source is never restarted mid-stream.
+                if (state != (int)SourceState.Playing && state != (int)SourceState.Paused &&
+                    queuedCount >= MIN_BUFFERS_QUEUED)
                 {
                     _al.SourcePlay(_source);
                     _startTime = GetCurrentTime();
