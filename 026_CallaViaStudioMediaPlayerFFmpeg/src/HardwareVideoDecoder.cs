@@ -138,7 +138,7 @@ namespace CallaVia.Studio.MediaPlayer.FFmpeg
 
         /// <summary>
         /// Sizes the BGRA target from the codec dimensions at construction. Frames of a different
-        /// size after a mid-stream change would not fit this buffer.
+        /// size after a mid-stream change are scaled to fit this buffer.
         /// </summary>
         private unsafe void InitializeConverter(AVCodecContext* codecCtx)
         {
@@ -397,19 +397,15 @@ namespace CallaVia.Studio.MediaPlayer.FFmpeg
                 return CreateBitmapFromBGRA(frame);
             }
 
-            // Otherwise convert to BGRA
-            if (_swsCtx == null)
-            {
-                // This is created once from the first non-BGRA frame's size and format. Later
-                // frames are assumed to match.
-                _swsCtx = ffmpeg.sws_getContext(
-                    width, height, currentFormat,
-                    width, height, AVPixelFormat.AV_PIX_FMT_BGRA,
-                    ffmpeg.SWS_BILINEAR,
-                    null, null, null);
+            // Otherwise convert to BGRA. The scaler is rebuilt when the frame's size or format
+            // changes, and always writes the BGRA target's own size.
+            _swsCtx = ffmpeg.sws_getCachedContext(_swsCtx,
+                width, height, currentFormat,
+                _swFrame->width, _swFrame->height, AVPixelFormat.AV_PIX_FMT_BGRA,
+                ffmpeg.SWS_BILINEAR,
+                null, null, null);
 
-                if (_swsCtx == null) return null;
-            }
+            if (_swsCtx == null) return null;
 
             int result = ffmpeg.sws_scale(_swsCtx,
                 frame->data, frame->linesize, 0, height,
@@ -417,7 +413,7 @@ namespace CallaVia.Studio.MediaPlayer.FFmpeg
 
             // A partial scale means an incomplete image, so the frame is dropped rather than shown
             // torn.
-            if (result != height) return null;
+            if (result != _swFrame->height) return null;
 
             // This copies out of the shared _swFrame, so the bitmap stays valid after the next
             // frame overwrites it.

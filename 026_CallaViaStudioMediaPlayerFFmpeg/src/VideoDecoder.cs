@@ -76,10 +76,7 @@ public partial class VideoDecoder : IDisposable
     private unsafe SKBitmap ConvertFrameToBgra(AVFrame* frame, int w, int h)
     {
         // Prepare Context
-        if (_sws == null)
-        {
-            _sws = ffmpeg.sws_getContext(w, h, (AVPixelFormat)frame->format, w, h, AVPixelFormat.AV_PIX_FMT_BGRA, 2, null, null, null);
-        }
+        _sws = ffmpeg.sws_getCachedContext(_sws, w, h, (AVPixelFormat)frame->format, w, h, AVPixelFormat.AV_PIX_FMT_BGRA, 2, null, null, null);
 
         // A new bitmap is made per frame; the video clock takes ownership and disposes it after
         // showing or dropping it.
