@@ -157,9 +157,9 @@ internal static partial class TypeLibConformance
                 bool flags = enumType.GetCustomAttribute<FlagsAttribute>() is not null;
                 foreach (object member in Enum.GetValues(enumType))
                 {
-                    // ToUInt32 on a negative member throws OverflowException, so every enum here
-                    // must hold only non-negative values.
-                    uint value = Convert.ToUInt32(member, CultureInfo.InvariantCulture);
+                    // A negative member is reinterpreted as unsigned, so high-bit flags keep their
+                    // bit pattern.
+                    uint value = unchecked((uint)Convert.ToInt64(member, CultureInfo.InvariantCulture));
                     values++;
                     if (flags && value == 0)
                     {
