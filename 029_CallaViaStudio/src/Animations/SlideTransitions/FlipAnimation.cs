@@ -33,6 +33,7 @@ public class FlipAnimation : ICancellableSlideTransitionAnimation
         // The target stays hidden until the outgoing slide has shrunk to edge-on at the halfway
         // point.
         toView.IsVisible = false;
+        toView.Opacity = 1;
 
         Canvas.SetLeft(fromView, 0);
         Canvas.SetLeft(toView, 0);
@@ -126,5 +127,6 @@ public class FlipAnimation : ICancellableSlideTransitionAnimation
 
         fromView.IsVisible = false;
         toView.IsVisible = true;
+        toView.Opacity = 1;
     }
 }

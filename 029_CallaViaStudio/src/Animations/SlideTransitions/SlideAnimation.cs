@@ -53,6 +53,7 @@ namespace CallaVia.Studio.Animations.SlideTransitions
             // Without a target slide there is nothing to show, so the method returns with no
             // changes.
             if (newCurrentView == null) return;
+            newCurrentView.Opacity = 1;
             // With no outgoing slide or no usable width, the new slide is shown at once with no
             // animation.
             if (oldCurrentView == null || width <= 0)
@@ -151,6 +152,7 @@ namespace CallaVia.Studio.Animations.SlideTransitions
                         newCurrentView?.Bounds.Width ?? 0;
             }
             if (newCurrentView == null) return;
+            newCurrentView.Opacity = 1;
             if (oldCurrentView == null || width <= 0)
             {
                 if (oldCurrentView != null)
