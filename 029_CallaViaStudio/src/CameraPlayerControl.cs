@@ -9,6 +9,7 @@ using Avalonia.Media.Imaging;
 using Avalonia.Platform;
 using Avalonia.Rendering.SceneGraph;
 using Avalonia.Skia;
+using Avalonia.Threading;
 using FlashCap;
 using SkiaSharp;
 using CallaVia.Studio.Lib.Sources;
@@ -105,6 +106,12 @@ public sealed partial class CameraPlayerControl : Control
     {
         try
         {
+            if (_engine == null)
+            {
+                _engine = new CameraMediaEngine();
+                _engine.OnVideoFrame += OnCameraFrame;
+                _engine.OnError += err => UpdatePlaceholder($"Device error: {err.Message}");
+            }
             UpdatePlaceholder("Loading cameras…");
             var cameras = _engine!.GetAvailableCameras();
             if (cameras.Length == 0)
@@ -228,7 +235,7 @@ public sealed partial class CameraPlayerControl : Control
 
             UpdateMetrics(frameStart);
 
-            InvalidateVisual();
+            Dispatcher.UIThread.Post(InvalidateVisual);
         }
         catch (Exception)
         {
