@@ -88,17 +88,17 @@ namespace CallaVia.Studio
                     continue;
                 }
 
-                if (inVideoSection && line.Contains("[") && line.Contains("]"))
+                if (inVideoSection && line.Contains("[") && line.Contains("]") && !line.Contains("AVFoundation audio devices:"))
                 {
-                    // At most three parts: for a line like "[AVFoundation indev @ 0x...] [0]
-                    // FaceTime HD Camera" the split yields the bracketed tag, "[0]" and the rest.
-                    // So Name holds the bracketed index and the description keeps its inner
-                    // spaces.
-                    var parts = line.Split(new[] { ' ' }, 3, StringSplitOptions.RemoveEmptyEntries);
-                    if (parts.Length >= 3)
+                    // At most two parts: for a line like "[AVFoundation indev @ 0x...] [0]
+                    // FaceTime HD Camera" the text after the bracketed tag splits into "[0]" and
+                    // the rest. So Name holds the bracketed index and the description keeps its
+                    // inner spaces.
+                    var parts = line.Substring(line.IndexOf(']') + 1).Split(new[] { ' ' }, 2, StringSplitOptions.RemoveEmptyEntries);
+                    if (parts.Length >= 2)
                     {
-                        var name = parts[1].Trim();
-                        var description = parts[2].Trim();
+                        var name = parts[0].Trim();
+                        var description = parts[1].Trim();
 
                         cameras.Add(new CameraInfo
                         {
