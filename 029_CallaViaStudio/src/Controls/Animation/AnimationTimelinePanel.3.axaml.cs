@@ -138,10 +138,8 @@ namespace CallaVia.Studio.Controls.Animation {
 			phaseText.Bind(TextBlock.ForegroundProperty, phaseText.GetResourceObservable("MutedColor"));
 			phasePanel.Children.Add(phaseText);
 
-			var titlePanel = new StackPanel {
-				VerticalAlignment = VerticalAlignment.Center,
-				Orientation = Orientation.Horizontal,
-				Spacing = 6
+			var titlePanel = new DockPanel {
+				VerticalAlignment = VerticalAlignment.Center
 			};
 			Grid.SetColumn(titlePanel, 3);
 			grid.Children.Add(titlePanel);
@@ -156,6 +154,7 @@ namespace CallaVia.Studio.Controls.Animation {
 
 			var detailText = new TextBlock {
 				FontSize = 11,
+				Margin = new Thickness(6, 0, 0, 0),
 				TextTrimming = TextTrimming.CharacterEllipsis
 			};
 			detailText.Bind(TextBlock.TextProperty, new Binding("Detail"));
