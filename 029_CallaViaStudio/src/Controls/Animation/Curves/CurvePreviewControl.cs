@@ -43,6 +43,10 @@ public sealed class CurvePreviewControl : Control
         // The pen is built once from the property defaults; later StrokeBrush and StrokeThickness
         // changes are copied onto this same pen by the handlers below.
         _curvePen = new Pen(StrokeBrush, StrokeThickness, null, PenLineCap.Round);
+    }
+
+    static CurvePreviewControl()
+    {
         EasingProperty.Changed.AddClassHandler<CurvePreviewControl>((c, _) => c.InvalidateVisual());
         // Mutating Pen.Brush/Thickness does NOT self-invalidate ⇒
         // bindable StrokeBrush/StrokeThickness would silently not redraw.
