@@ -101,7 +101,7 @@ public partial class StudioMaterialSearchWindow : Window
         {
             return new ProcessStartInfo("explorer.exe")
             {
-                ArgumentList = { "/select," + path }
+                Arguments = "/select,\"" + path + "\""
             };
         }
 
