@@ -34,6 +34,7 @@ namespace CallaVia.Studio.Controls.Presentation
         private Slide? _currentSlide;
         private bool _suppressAutoSync;
         private bool _suppressUndoRedo;
+        private bool _loadIncomplete; // 上次加载未完成时不回写幻灯片
         private readonly object _syncLock = new object();
         private OperationTracker? _operationTracker; // 操作跟踪器
 
@@ -154,6 +155,10 @@ namespace CallaVia.Studio.Controls.Presentation
             Unloaded += OnUnloaded;
             DataContextChanged += OnDataContextChanged;
             
+        }
+
+        static SlideContentView()
+        {
             // 监听依赖属性变化
             CurrentToolProperty.Changed.AddClassHandler<SlideContentView>(OnCurrentToolChanged);
             UndoRedoManagerProperty.Changed.AddClassHandler<SlideContentView>(OnUndoRedoManagerChanged);
@@ -296,6 +301,12 @@ namespace CallaVia.Studio.Controls.Presentation
                 }
             }
 
+            if (_presentation != null)
+            {
+                _presentation.PropertyChanged -= OnPresentationPropertyChanged;
+                _presentation.PropertyChanged += OnPresentationPropertyChanged;
+            }
+
             LoadSlideElements();
 
             // 订阅 Slide 属性变化（用于响应 Metadata 变化）
@@ -323,6 +334,16 @@ namespace CallaVia.Studio.Controls.Presentation
             // 清理OperationTracker
             _operationTracker?.Dispose();
             _operationTracker = null;
+
+            if (DrawingSettings != null)
+            {
+                DrawingSettings.PropertyChanged -= OnDrawingSettingsPropertyChanged;
+            }
+
+            if (_presentation != null)
+            {
+                _presentation.PropertyChanged -= OnPresentationPropertyChanged;
+            }
 
             if (DataContext is Slide slide)
             {
@@ -715,6 +736,7 @@ namespace CallaVia.Studio.Controls.Presentation
                 _suppressAutoSync = true;
                 try
                 {
+                    _loadIncomplete = false;
                     // 根据 Slide 的 Size 属性设置 InkCanvas 尺寸
                     var slideSize = slide.Metadata.Size;
                     // A slide with a zero or negative width or height falls back to 1920 by 1080,
@@ -749,7 +771,8 @@ namespace CallaVia.Studio.Controls.Presentation
                 }
                 catch (Exception)
                 {
-                    // 忽略加载错误
+                    // 加载不完整时不回写幻灯片
+                    _loadIncomplete = true;
                 }
                 finally
                 {
@@ -988,7 +1011,7 @@ namespace CallaVia.Studio.Controls.Presentation
         /// </summary>
         private void SyncToSlideImmediate()
         {
-            if (_inkCanvas == null || _currentSlide == null)
+            if (_inkCanvas == null || _currentSlide == null || _loadIncomplete)
                 return;
 
             try
@@ -1023,7 +1046,7 @@ namespace CallaVia.Studio.Controls.Presentation
             // several pending calls end in the same result.
             Dispatcher.UIThread.InvokeAsync(() =>
             {
-                if (_suppressAutoSync || _currentSlide == null || _inkCanvas == null)
+                if (_suppressAutoSync || _currentSlide == null || _inkCanvas == null || _loadIncomplete)
                     return;
 
                 try
@@ -1045,7 +1068,7 @@ namespace CallaVia.Studio.Controls.Presentation
         {
             // It holds the same lock as loading and slide switching, so a save cannot interleave
             // with either one.
-            if (_inkCanvas == null || _currentSlide == null)
+            if (_inkCanvas == null || _currentSlide == null || _loadIncomplete)
                 return;
 
             lock (_syncLock)
