@@ -261,6 +261,9 @@ public partial class CameraSettingsPanel : UserControl
                 overlayWindow.Close();
             };
 
+            // Closing the overlay without a pick completes the task with null.
+            overlayWindow.Closed += (sender, e) => tcs.TrySetResult(null);
+
             overlayWindow.Content = pickerControl;
             overlayWindow.Show();
 
