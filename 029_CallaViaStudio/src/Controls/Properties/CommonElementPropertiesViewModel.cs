@@ -226,9 +226,8 @@ public class CommonElementPropertiesViewModel : BaseViewModel
 
     /// <summary>
     /// Shifts each element by the same delta, keeping their relative order: z-indexes 2 and 5
-    /// become 3 and 6. The shown ZIndex then follows the first element; updates are not suppressed,
-    /// so if it differs from the current value ApplyZIndexChange sets every element to that one
-    /// value.
+    /// become 3 and 6. The shown ZIndex then follows the first element; updates are suppressed
+    /// while it is set, so the shifted values are kept.
     /// </summary>
     private void ChangeZIndex(int delta)
     {
@@ -239,7 +238,15 @@ public class CommonElementPropertiesViewModel : BaseViewModel
 
         if(_selectedElements.Count > 0)
         {
-            ZIndex = _selectedElements[0].ZIndex;
+            _suppressUpdates = true;
+            try
+            {
+                ZIndex = _selectedElements[0].ZIndex;
+            }
+            finally
+            {
+                _suppressUpdates = false;
+            }
         }
     }
 
