@@ -55,6 +55,7 @@ public class SubtitlePropertiesViewModel : BaseViewModel
     private LanguageItem? _selectedLanguage;
     private bool _isModelDownloaded;
     private WhisperModelItem? _selectedWhisperModel;
+    private string? _transcribedVideoPath;
 
     public ObservableCollection<string> AvailableModels { get; } = new();
     public ObservableCollection<LanguageItem> AvailableLanguages { get; } = new();
@@ -121,7 +122,7 @@ public class SubtitlePropertiesViewModel : BaseViewModel
         GenerateTestQuestionsCommand = new AsyncCommand(GenerateTestQuestionsAsync, () => HasTranscription);
         GenerateGlossaryCommand = new AsyncCommand(GenerateGlossaryAsync, () => HasTranscription);
         RefreshModelsCommand = new AsyncCommand(RefreshModelsAsync);
-        DownloadWhisperModelCommand = new AsyncCommand(DownloadWhisperModelAsync);
+        DownloadWhisperModelCommand = new AsyncCommand(DownloadWhisperModelAsync, () => !IsProcessing);
         
         // Start loading models
         _ = RefreshModelsAsync();
@@ -173,6 +174,7 @@ public class SubtitlePropertiesViewModel : BaseViewModel
                 OnPropertyChanged(nameof(CanProcessVideo));
                 ((AsyncCommand)ProcessVideoCommand).RaiseCanExecuteChanged();
                 ((AsyncCommand)CancelProcessingCommand).RaiseCanExecuteChanged();
+                ((AsyncCommand)DownloadWhisperModelCommand).RaiseCanExecuteChanged();
             }
         }
     }
@@ -423,8 +425,9 @@ public class SubtitlePropertiesViewModel : BaseViewModel
             Progress = 30;
 
             // Process video
+            var videoPath = SelectedVideoPath;
             var result = await _subtitleService.ProcessVideoAsync(
-                SelectedVideoPath,
+                videoPath,
                 outputVideoPath,
                 srtPath,
                 Language,
@@ -435,6 +438,7 @@ public class SubtitlePropertiesViewModel : BaseViewModel
 
             // Update result
             GeneratedSrtPath = result.SrtFilePath;
+            _transcribedVideoPath = videoPath;
             GeneratedTranscription = result.FullTranscription;
 
             Progress = 100;
@@ -480,10 +484,9 @@ public class SubtitlePropertiesViewModel : BaseViewModel
             
             var notes = await _contentGenerationService.GenerateLectureNotesAsync(GeneratedTranscription);
             
-            // The output directory is taken from the current SelectedVideoPath, which may have
-            // changed since the transcription was made.
-            var directory = Path.GetDirectoryName(SelectedVideoPath)!;
-            var fileName = Path.GetFileNameWithoutExtension(SelectedVideoPath);
+            // The output directory is taken from the video the transcription was made from.
+            var directory = Path.GetDirectoryName(_transcribedVideoPath ?? SelectedVideoPath)!;
+            var fileName = Path.GetFileNameWithoutExtension(_transcribedVideoPath ?? SelectedVideoPath);
             var notesPath = Path.Combine(directory, $"{fileName}_lecture_notes.md");
             
             // WriteAllTextAsync replaces any existing file of the same name without asking.
@@ -509,8 +512,8 @@ public class SubtitlePropertiesViewModel : BaseViewModel
             // The 5 is the question count passed to the generator.
             var tests = await _contentGenerationService.GenerateTestQuestionsAsync(GeneratedTranscription, 5);
             
-            var directory = Path.GetDirectoryName(SelectedVideoPath)!;
-            var fileName = Path.GetFileNameWithoutExtension(SelectedVideoPath);
+            var directory = Path.GetDirectoryName(_transcribedVideoPath ?? SelectedVideoPath)!;
+            var fileName = Path.GetFileNameWithoutExtension(_transcribedVideoPath ?? SelectedVideoPath);
             var testsPath = Path.Combine(directory, $"{fileName}_test_questions.md");
             
             await File.WriteAllTextAsync(testsPath, tests);
@@ -534,8 +537,8 @@ public class SubtitlePropertiesViewModel : BaseViewModel
             
             var glossary = await _contentGenerationService.GenerateGlossaryAsync(GeneratedTranscription);
             
-            var directory = Path.GetDirectoryName(SelectedVideoPath)!;
-            var fileName = Path.GetFileNameWithoutExtension(SelectedVideoPath);
+            var directory = Path.GetDirectoryName(_transcribedVideoPath ?? SelectedVideoPath)!;
+            var fileName = Path.GetFileNameWithoutExtension(_transcribedVideoPath ?? SelectedVideoPath);
             var glossaryPath = Path.Combine(directory, $"{fileName}_glossary.md");
             
             await File.WriteAllTextAsync(glossaryPath, glossary);
