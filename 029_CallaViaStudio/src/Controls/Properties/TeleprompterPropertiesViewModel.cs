@@ -270,6 +270,7 @@ public class TeleprompterPropertiesViewModel : CommonElementPropertiesViewModel
                 // bindings pick up the loaded values.
                 OnPropertyChanged(nameof(Text));
                 OnPropertyChanged(nameof(FontSize));
+                OnPropertyChanged(nameof(FontFamilies));
                 OnPropertyChanged(nameof(FontFamily));
                 OnPropertyChanged(nameof(FontWeight));
                 OnPropertyChanged(nameof(FontStyle));
