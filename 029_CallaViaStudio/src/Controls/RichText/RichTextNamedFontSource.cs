@@ -27,9 +27,10 @@ internal sealed class RichTextNamedFontSource : ITextSource
   private readonly float _advanceQuantum;
   private readonly int[] _shapingBoundaries;
   /// <summary>
-  /// Keyed by range only, so a given range is shaped once and later requests reuse that result.
+  /// Keyed by range, typeface and size, so each such combination is shaped once and later requests
+  /// reuse that result.
   /// </summary>
-  private readonly Dictionary<(int Start, int End), PresentationTextShaper.ShapedText> _shapes = new();
+  private readonly Dictionary<(int Start, int End, Typeface Typeface, double EmSize), PresentationTextShaper.ShapedText> _shapes = new();
   private readonly Dictionary<(int Start, int End, Typeface Typeface), List<ShapingSegment>> _segments = new();
   private readonly Dictionary<SKTypeface, PresentationTextShaper> _shapers = new();
   /// <summary>
@@ -126,7 +127,7 @@ internal sealed class RichTextNamedFontSource : ITextSource
     if (!supported)
       return new TextCharacters(_text.AsMemory(textSourceIndex, shapedEnd - textSourceIndex), properties);
 
-    var shapesKey = (shapedStart, shapedEnd);
+    var shapesKey = (shapedStart, shapedEnd, properties.Typeface, properties.FontRenderingEmSize);
 
     if (!_shapes.TryGetValue(shapesKey, out var shaped))
     {
