@@ -161,7 +161,9 @@ namespace CallaVia.Studio.Controls
             _editingTextBox = _editingDraft is null
                 ? new TextBox
                 {
-                    Text = text,
+                    Text = isTextElement && textProperties is not null
+                        ? TextProperties.FormatListText(text, textProperties.ListType)
+                        : text,
                     FontFamily = textProperties is not null
                         ? ResolveEditingFontFamily(textProperties)
                         : FontFamily.Default,
