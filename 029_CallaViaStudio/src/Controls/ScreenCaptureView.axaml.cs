@@ -126,7 +126,7 @@ public partial class ScreenCaptureView : UserControl, IMediaControllable
                 if (width > 0 && height > 0)
                 {
                     // A new bitmap is allocated for every frame, so the Image never holds a bitmap
-                    // that is still being written; the previous one is simply replaced.
+                    // that is still being written; the previous one is replaced and then disposed.
                     var writableBitmap = new WriteableBitmap(
                         new PixelSize(width, height),
                         new Vector(96, 96),
@@ -157,7 +157,9 @@ public partial class ScreenCaptureView : UserControl, IMediaControllable
                         }
                     }
 
+                    var previousBitmap = _previewImage.Source as WriteableBitmap;
                     _previewImage.Source = writableBitmap;
+                    previousBitmap?.Dispose();
                 }
             }
             catch
