@@ -143,8 +143,11 @@ internal sealed class SelectionToolState : ToolStateBase
             bool retainForPotentialTouchGroupPinch =
                 e.Pointer.Type == PointerType.Touch &&
                 Canvas.GetSelectionPinchEligibilityBounds() != null;
-            _preserveSelectionForPotentialGroupPinch = retainForPotentialTouchGroupPinch;
-            if (!retainForPotentialTouchGroupPinch)
+            // Shift or Ctrl keeps the existing selection so the marquee can add to it on release.
+            bool additiveMarquee =
+                e.KeyModifiers.HasFlag(KeyModifiers.Shift) || e.KeyModifiers.HasFlag(KeyModifiers.Control);
+            _preserveSelectionForPotentialGroupPinch = retainForPotentialTouchGroupPinch && !additiveMarquee;
+            if (!retainForPotentialTouchGroupPinch && !additiveMarquee)
                 Canvas._selection.Clear();
             _lassoStart = pos;
             Canvas._selectionStartPoint = pos;

@@ -260,6 +260,18 @@ public class CanvasEditingTests
         }
     });
 
+    [AvaloniaFact]
+    public Task AShiftMarqueeAddsItsElementsToTheSelection() => OnCanvas((window, viewModel, canvas) =>
+    {
+        var second = ElementTypeRegistry.Instance.CreateNewElement(ElementType.Image, new Rect2D(800, 450, 200, 100))!;
+        viewModel.Project.UndoableOps.AddElement(canvas.Scene!, second);
+        var first = AddSelectedImage(window, viewModel, canvas);
+
+        Drag(window, canvas, new Point(750, 420), new Point(1050, 600), RawInputModifiers.Shift);
+
+        Assert.Equal(new HashSet<SceneElement> { first, second }, viewModel.Selection.SelectedElements.ToHashSet());
+    });
+
     // Adds an image at 200,200 (400x200) and selects it with a click, which also focuses the canvas.
     private static SceneElement AddSelectedImage(MainWindow window, MainViewModel viewModel, SceneCanvas canvas)
     {
@@ -324,14 +336,14 @@ public class CanvasEditingTests
     });
 
     // Presses, moves in steps and releases the left button at canvas coordinates.
-    private static void Drag(MainWindow window, SceneCanvas canvas, Point from, Point to)
+    private static void Drag(MainWindow window, SceneCanvas canvas, Point from, Point to, RawInputModifiers modifiers = RawInputModifiers.None)
     {
         Point At(Point p) => canvas.TranslatePoint(p, window)!.Value;
-        window.MouseDown(At(from), MouseButton.Left);
+        window.MouseDown(At(from), MouseButton.Left, modifiers);
         Dispatcher.UIThread.RunJobs();
         for (var step = 1; step <= 4; step++)
-            window.MouseMove(At(from + (to - from) * (step / 4.0)));
-        window.MouseUp(At(to), MouseButton.Left);
+            window.MouseMove(At(from + (to - from) * (step / 4.0)), modifiers);
+        window.MouseUp(At(to), MouseButton.Left, modifiers);
         Dispatcher.UIThread.RunJobs();
     }
 }
