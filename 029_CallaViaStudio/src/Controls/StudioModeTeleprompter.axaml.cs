@@ -35,6 +35,7 @@ public partial class StudioModeTeleprompter : UserControl
     private void OnSizeChanged(object? sender, SizeChangedEventArgs args)
     {
         UpdateHorizontalPadding();
+        ApplySessionOffset();
     }
 
     private void UpdateHorizontalPadding()
