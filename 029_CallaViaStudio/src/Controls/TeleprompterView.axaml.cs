@@ -257,6 +257,20 @@ public partial class TeleprompterView : UserControl
         }
     }
 
+    protected override void OnLoaded(RoutedEventArgs e)
+    {
+        base.OnLoaded(e);
+        SizeChanged -= OnSizeChanged;
+        SizeChanged += OnSizeChanged;
+
+        if (DataContext is TeleprompterViewModel vm)
+        {
+            vm.PropertyChanged -= OnViewModelPropertyChanged;
+            vm.PropertyChanged += OnViewModelPropertyChanged;
+            UpdateVisualState();
+        }
+    }
+
     protected override void OnUnloaded(RoutedEventArgs e)
     {
         base.OnUnloaded(e);
