@@ -85,6 +85,13 @@ internal sealed class TouchSafeSlider : Slider
                 // stays free for the ScrollViewer.
                 e.Pointer.Capture(this);
             }
+            else
+            {
+                // Scrolling: stop tracking, since the ScrollViewer may capture the pointer and take its release.
+                _touchPointerId = null;
+                _touchGesture = TouchGestureMode.None;
+                return;
+            }
         }
 
         if (_touchGesture == TouchGestureMode.Editing)
