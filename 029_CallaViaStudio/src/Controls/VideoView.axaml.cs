@@ -9,6 +9,7 @@ namespace CallaVia.Studio.Controls;
 public partial class VideoView : UserControl
 {
    private SDL2MediaPlayerControl? _videoPlayer;
+   private VideoViewModel? _subscribedViewModel;
 
    /// <summary>
    /// Gets the View Model for this UserControl.
@@ -44,12 +45,13 @@ public partial class VideoView : UserControl
         _videoPlayer = this.FindControl<SDL2MediaPlayerControl>("videoPlayer");
         
         // The handler is attached only when the view model is supported and the player exists at
-        // construction, so a later change to IsSupported never wires up updates.
+        // setup, so a later change to IsSupported never wires up updates.
         if (ViewModel?.IsSupported == true && _videoPlayer != null)
         {
-            // Subscribed with no matching unsubscribe, so the view model holds a reference to this
+            // Unsubscribed only when DataContext changes, so the view model otherwise holds a reference to this
             // view for as long as it lives.
             ViewModel.PropertyChanged += OnViewModelPropertyChanged;
+            _subscribedViewModel = ViewModel;
             // Pushes the current values once, since PropertyChanged only reports later changes.
             UpdatePlayerProperties();
         }
@@ -79,6 +81,22 @@ public partial class VideoView : UserControl
         }
     }
     
+    /// <summary>
+    /// Moves the property change subscription to the new View Model when DataContext changes.
+    /// </summary>
+    /// <param name="e">The event arguments.</param>
+    protected override void OnDataContextChanged(System.EventArgs e)
+    {
+        base.OnDataContextChanged(e);
+        if (_subscribedViewModel != null)
+        {
+            _subscribedViewModel.PropertyChanged -= OnViewModelPropertyChanged;
+            _subscribedViewModel = null;
+        }
+        if (_videoPlayer != null)
+            SetupBindings();
+    }
+
     /// <summary>
     /// Does an immediate update of the player if possible
     /// </summary>
