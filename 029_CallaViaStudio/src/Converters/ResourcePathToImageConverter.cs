@@ -70,8 +70,9 @@ public class ResourcePathToImageConverter : IMultiValueConverter
                 {
                     var oldestKey = _lruOrder.Last.Value;
                     _lruOrder.RemoveLast();
-                    if (_cache.Remove(oldestKey, out var evicted))
-                        evicted.Bitmap.Dispose();
+                    // Evicted bitmaps may still be bound to controls, so they are not disposed here
+                    // and are released once nothing references them.
+                    _cache.Remove(oldestKey);
                 }
 
                 return bitmap;
