@@ -453,12 +453,14 @@ public sealed partial class SceneGraphCaptureEngine : IAsyncDisposable
         }
         finally
         {
-            // This runs on every path, including the drain-timeout path. A failed lease dispose is
-            // remembered on the instance, so a later call returns the same failure and does not
-            // dispose the lease again.
-            Exception? sharedLeaseFailure = DisposeSharedOutputLease(
-                instance,
-                out _);
+            // This runs only after the drain completed; an undrained output keeps its lease for GPU
+            // recovery. A failed lease dispose is remembered on the instance, so a later call
+            // returns the same failure and does not dispose the lease again.
+            Exception? sharedLeaseFailure = drainCompleted
+                ? DisposeSharedOutputLease(
+                    instance,
+                    out _)
+                : null;
             if (sharedLeaseFailure is not null)
             {
                 // A shared-lease failure makes the reap a failure even if the pipeline disposed
