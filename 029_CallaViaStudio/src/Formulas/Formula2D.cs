@@ -224,7 +224,7 @@ public class Formula2D
                 Next();
                 var args = new List<Node>();
                 Skip();
-                // Allows an empty list, so "f()" parses with zero arguments.
+                // Allows an empty list here; the argument count is checked against the function below.
                 if (Cur != ')') 
                 {
                     while (true)
@@ -238,6 +238,14 @@ public class Formula2D
                 }
                 if (Cur != ')') throw new Exception("Expected ) after args");
                 Next();
+                int arity = id.ToLowerInvariant() switch
+                {
+                    "sin" or "cos" or "tan" or "sqrt" or "abs" => 1,
+                    "min" or "max" or "pow" => 2,
+                    _ => -1
+                };
+                if (arity < 0) throw new Exception("Unknown function " + id);
+                if (args.Count != arity) throw new Exception($"Function {id} expects {arity} argument(s)");
                 return new FuncNode(id, args.ToArray());
             }
             throw new Exception("Unknown identifier " + id);
