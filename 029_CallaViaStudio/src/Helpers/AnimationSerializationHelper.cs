@@ -97,8 +97,10 @@ public static class AnimationSerializationHelper
     {
         if (properties.TryGetValue(key, out var value))
         {
-            // Parsing ignores case, but a non-string value, including a JsonElement, is never
-            // parsed and always gives the default.
+            // Parsing ignores case; a JsonElement holding a string is read as that string, and
+            // any other non-string value gives the default.
+            if (value is JsonElement { ValueKind: JsonValueKind.String } jsonElement)
+                value = jsonElement.GetString();
             if (value is string strValue && System.Enum.TryParse<T>(strValue, true, out var result))
                 return result;
         }
