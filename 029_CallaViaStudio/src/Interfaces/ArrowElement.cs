@@ -89,8 +89,9 @@ public class ArrowElement : GeometricElement
         var maxX = Math.Max(StartPoint.X, EndPoint.X);
         var maxY = Math.Max(StartPoint.Y, EndPoint.Y);
         
-        // Half the stroke plus 2 on each side. Thickness 4 gives a padding of 4.
-        var padding = Thickness / 2 + 2;
+        // Half the stroke plus 2 on each side, or half the head size when the head spreads wider.
+        var headSize = Math.Min(Math.Max(15, Thickness * 5), Avalonia.Vector.Distance(StartPoint, EndPoint) * 0.3);
+        var padding = Math.Max(Thickness / 2 + 2, headSize / 2);
         return new Rect(minX - padding, minY - padding, 
                        maxX - minX + padding * 2, maxY - minY + padding * 2);
     }
