@@ -137,8 +137,12 @@ public class CircleElement : GeometricElement
         var radiusX = (right - left) / 2;
         var radiusY = (bottom - top) / 2;
 
-        // A zero-width or zero-height ellipse makes this a division by zero, giving infinity or
+        // A zero-width or zero-height ellipse would make this a division by zero, giving infinity or
         // NaN, so such an ellipse is never hit.
+        if (radiusX <= 0 || radiusY <= 0)
+        {
+            return false;
+        }
         var normalizedX = (point.X - centerX) / radiusX;
         var normalizedY = (point.Y - centerY) / radiusY;
         var distance = Math.Sqrt(normalizedX * normalizedX + normalizedY * normalizedY);
