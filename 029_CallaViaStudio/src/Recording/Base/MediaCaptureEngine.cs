@@ -37,6 +37,7 @@ public abstract class MediaCaptureEngine : IAsyncDisposable
     protected RealTimeAudioCapture? _realTimeAudioCapture;
     private Action<string>? _recordingCompletedHandler;
     private Action<Exception>? _recordingErrorHandler;
+    private Task? _pendingStopTask;
 
     public event Action<RecordingStatus>? StatusChanged;
     public event Action<RecordingProgress>? ProgressUpdated;
@@ -183,6 +184,10 @@ public abstract class MediaCaptureEngine : IAsyncDisposable
         
         // Adding the first output raises HasOutputsChanged, which starts capture on the thread
         // pool; capture is not started inline here.
+        if (_captureOrchestrator == null || _outputManager == null)
+        {
+            InitializeComponents();
+        }
         if (_outputManager != null)
         {
             await _outputManager.AddOutputAsync("recording", _recordingOutput);
@@ -209,9 +214,15 @@ public abstract class MediaCaptureEngine : IAsyncDisposable
     
     public async Task StopCaptureAsync()
     {
-        // Outputs are removed first. Removing the last one can also trigger a background stop, and
-        // InternalStopCaptureAsync tolerates either order through its _isRecording guard.
+        // Outputs are removed first. Removing the last one can also trigger a background stop,
+        // which is awaited before the direct stop and Cleanup run.
         await DisableAllOutputsAsync();
+        
+        var pendingStop = _pendingStopTask;
+        if (pendingStop != null)
+        {
+            await pendingStop;
+        }
         
         if (_isRecording)
         {
@@ -417,7 +428,7 @@ public abstract class MediaCaptureEngine : IAsyncDisposable
         }
         else if (!hasOutputs && _isRecording)
         {
-            _ = Task.Run(async () =>
+            _pendingStopTask = Task.Run(async () =>
             {
                 try
                 {
