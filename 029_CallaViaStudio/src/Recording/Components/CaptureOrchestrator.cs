@@ -223,9 +223,11 @@ namespace CallaVia.Studio.Recording.Components
                     var sw = Stopwatch.StartNew();
                     
                     // Захватываем кадр в UI потоке (интегрированный подход)
-                    var frameData = await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() => 
-                        _frameCapture.CaptureFrame()
-                    );
+                    // The wait ends on cancellation, so a caller blocking the UI thread in Dispose
+                    // is not left waiting for a frame that the UI thread cannot capture.
+                    var frameData = await Task.Run(async () => await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() => 
+                        cancellationToken.IsCancellationRequested ? null : _frameCapture.CaptureFrame()
+                    )).WaitAsync(cancellationToken);
                     
                     // A null frame counts as dropped and does not advance the frame number.
                     if (frameData != null)
