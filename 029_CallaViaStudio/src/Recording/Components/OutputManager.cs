@@ -87,7 +87,7 @@ namespace CallaVia.Studio.Recording.Components
                 if (_outputs.TryAdd(outputId, wrapper))
                 {
                     // Add to frame distributor
-                    bool hadOutputsBefore = _outputs.Count > 1; // We just added, so check if we had outputs before this one
+                    bool hadOutputsBefore = this.ActiveOutputCount > 1; // We just added, so check if we had outputs before this one
                     await _frameDistributor.AddOutput(output);
                     OutputAdded?.Invoke(outputId, output);
 
