@@ -188,7 +188,7 @@ public class MacFFmpegRecordingOutput : IFFmpegRecordingOutput
         {
             // Start and the async readers run off the caller's thread; both redirected streams are
             // drained so FFmpeg cannot block on a full output buffer.
-            _ffmpegProcess.Start();
+            try { _ffmpegProcess.Start(); } catch { _ffmpegProcess.Dispose(); _ffmpegProcess = null; throw; }
             _ffmpegProcess.BeginErrorReadLine();
             _ffmpegProcess.BeginOutputReadLine();
         });
@@ -338,7 +338,7 @@ public class MacFFmpegRecordingOutput : IFFmpegRecordingOutput
         }
 
         // Any other encoder name gets libx264-style preset and CRF options.
-        return $"-preset fast -crf {_settings.VideoQuality}";
+        return $"-preset fast -crf {_settings.VideoQuality} ";
     }
 
     /// <summary>
