@@ -363,8 +363,10 @@ public class WindowsAudioOnlyRecordingOutput : IFrameOutput
             {
                 try
                 {
-                    // Closing stdin is the only stop signal sent here, so FFmpeg is given a chance
+                    // Sending 'q' on stdin asks FFmpeg to stop, so FFmpeg is given a chance
                     // to finish the file itself.
+                    _ffmpegProcess.StandardInput.Write("q");
+                    _ffmpegProcess.StandardInput.Flush();
                     _ffmpegProcess.StandardInput.Close();
                 }
                 catch
