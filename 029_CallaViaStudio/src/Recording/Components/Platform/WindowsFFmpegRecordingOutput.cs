@@ -106,7 +106,16 @@ namespace CallaVia.Studio.Recording.Components.Platform
             _ffmpegProcess.ErrorDataReceived += (_, e) => { if (!string.IsNullOrEmpty(e.Data)) { } };
             _ffmpegProcess.OutputDataReceived += (_, e) => { if (!string.IsNullOrEmpty(e.Data)) { } };
 
-            _ffmpegProcess.Start();
+            try
+            {
+                _ffmpegProcess.Start();
+            }
+            catch
+            {
+                _ffmpegProcess.Dispose();
+                _ffmpegProcess = null;
+                throw;
+            }
             _ffmpegProcess.BeginErrorReadLine();
             _ffmpegProcess.BeginOutputReadLine();
 
