@@ -104,7 +104,9 @@ namespace CallaVia.Studio.Recording.Components
             else if (_capture?.WaveFormat.BitsPerSample == 16)
             {
                 // 16-bit PCM
-                _monitor.ProcessSamples(e.Buffer);
+                var pcm = new byte[e.BytesRecorded];
+                Array.Copy(e.Buffer, pcm, e.BytesRecorded);
+                _monitor.ProcessSamples(pcm);
             }
         }
 
