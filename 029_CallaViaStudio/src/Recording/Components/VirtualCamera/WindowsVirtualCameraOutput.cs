@@ -400,8 +400,8 @@ public class WindowsVirtualCameraOutput : IFrameOutput, IDisposable
         // Cleared first so new WriteFrameAsync calls return early while disposal is under way.
         _isRunning = false;
 
-        // 等待当前写入完成（超时 100ms）
-        var acquired = await _frameWriteSemaphore.WaitAsync(100);
+        // 等待当前写入完成
+        var acquired = await _frameWriteSemaphore.WaitAsync(Timeout.Infinite);
         try
         {
             // 在后台线程释放资源，避免死锁
