@@ -21,8 +21,7 @@ public sealed class VisualTreeRenderer : IVisualTreeRenderer, IDisposable
     // 几何缓存：存储变换矩阵及外接框 (AABB)，避免重复的数学运算
     private readonly ConditionalWeakTable<Visual, GeoCache> _geometryCache = new();
     /// <summary>
-    /// Remembers per visual whether any child has a non-zero ZIndex, so the scan runs once until
-    /// ZIndex changes.
+    /// Remembers per visual whether any child had a non-zero ZIndex when it was first scanned.
     /// </summary>
     private readonly ConditionalWeakTable<Visual, StrongBox<bool>> _zIndexFlag = new();
     private readonly ConditionalWeakTable<Visual, IReadOnlyList<Visual>> _sortedChildren = new();
@@ -151,7 +150,7 @@ public sealed class VisualTreeRenderer : IVisualTreeRenderer, IDisposable
 
     private IReadOnlyList<Visual> GetOrderedChildren(Visual visual)
     {
-        if (_zIndexFlag.TryGetValue(visual, out var flag) && flag.Value == false) // 已确定没有 ZIndex => 绕过排序
+        if (_zIndexFlag.TryGetValue(visual, out var flag) && flag.Value == false && visual.GetVisualChildren().All(c => c.ZIndex == 0)) // 已确定没有 ZIndex => 绕过排序
             return visual.GetVisualChildren() is IReadOnlyList<Visual> r ? r : visual.GetVisualChildren().ToList();
 
         var children = visual.GetVisualChildren();
@@ -172,6 +171,8 @@ public sealed class VisualTreeRenderer : IVisualTreeRenderer, IDisposable
             return children is IReadOnlyList<Visual> r ? r : children.ToList();
 
         // 只有发现带显式 ZIndex 的罕见节点，才执行缓存的 LINQ 排序
+        if (_sortedChildren.TryGetValue(visual, out var cached) && !cached.SequenceEqual(children.OrderBy(c => c.ZIndex)))
+            _sortedChildren.AddOrUpdate(visual, children.OrderBy(c => c.ZIndex).ToArray());
         return _sortedChildren.GetValue(visual, _ =>
         {
             // OrderBy is stable, so children with equal ZIndex keep their visual-tree order.
