@@ -111,6 +111,7 @@ public sealed class CameraMediaSource : CallaVia.Studio.Engine.Interfaces.IMedia
         CallaVia.Studio.Services.CameraSources.CameraSourceActivityLease? nextActiveLease = null;
         CallaVia.Studio.Services.CameraSources.CameraSourceActivityLease? nextShowingLease = null;
         bool rejected;
+        bool switched = false;
         try
         {
             lock (_lifecycleLock)
@@ -144,12 +145,13 @@ public sealed class CameraMediaSource : CallaVia.Studio.Engine.Interfaces.IMedia
                     _releaseDeviceRef = releaseNewDeviceRef;
                     _activeLease = nextActiveLease;
                     _showingLease = nextShowingLease;
-                    _videoProvider.RebindD3D11Source(newShared.DeviceId, newShared);
-                    newShared.FrameArrived += OnSharedFrameArrived;
                     // Cleared so the catch block does not dispose leases that now belong to the
                     // fields.
                     nextActiveLease = null;
                     nextShowingLease = null;
+                    switched = true;
+                    _videoProvider.RebindD3D11Source(newShared.DeviceId, newShared);
+                    newShared.FrameArrived += OnSharedFrameArrived;
                 }
             }
         }
@@ -161,7 +163,14 @@ public sealed class CameraMediaSource : CallaVia.Studio.Engine.Interfaces.IMedia
             Interlocked.Decrement(ref _filterPublicationsPending);
             nextShowingLease?.Dispose();
             nextActiveLease?.Dispose();
-            releaseNewDeviceRef();
+            if (switched)
+            {
+                // The new binding now belongs to the fields and is released by Dispose, so the
+                // previous binding is released here instead.
+                try { previous!.RemoveAiEffects(this); }
+                finally { ReleasePreviousBinding(previousShowingLease, previousActiveLease, previousReleaseDeviceRef); }
+            }
+            else releaseNewDeviceRef();
             throw;
         }
         if (rejected)
