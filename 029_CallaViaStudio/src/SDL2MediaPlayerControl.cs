@@ -232,17 +232,19 @@ public class SDL2MediaPlayerControl : Control, IMediaControllable
         {
             // draw play triangle
             var geom = new StreamGeometry();
-            using var g = geom.Open();
             double triangleHeight = radius * 0.9;
             double triangleWidth = radius * 0.9;
             // triangle pointing right
             var p1 = new Avalonia.Point(center.X - triangleWidth * 0.4, center.Y - triangleHeight / 2);
             var p2 = new Avalonia.Point(center.X - triangleWidth * 0.4, center.Y + triangleHeight / 2);
             var p3 = new Avalonia.Point(center.X + triangleWidth * 0.7, center.Y);
-            g.BeginFigure(p1, true);
-            g.LineTo(p2);
-            g.LineTo(p3);
-            g.EndFigure(true);
+            using (var g = geom.Open())
+            {
+                g.BeginFigure(p1, true);
+                g.LineTo(p2);
+                g.LineTo(p3);
+                g.EndFigure(true);
+            }
             context.DrawGeometry(iconBrush, null, geom);
         }
     }
