@@ -62,10 +62,11 @@ public sealed class AnimationOrchestrator : INotifyPropertyChanged
         }
         finally
         {
-            IsPlaying = false;
+            bool noNewerRun;
             // Clears the active source only if it is still ours, because a newer play call may
             // already have replaced it.
-            lock (_lock) { if (ReferenceEquals(_activeCts, cts)) _activeCts = null; }
+            lock (_lock) { if (ReferenceEquals(_activeCts, cts)) _activeCts = null; noNewerRun = _activeCts is null; }
+            if (noNewerRun) IsPlaying = false;
             cts.Dispose();
         }
     }
@@ -83,8 +84,9 @@ public sealed class AnimationOrchestrator : INotifyPropertyChanged
         }
         finally
         {
-            IsPlaying = false;
-            lock (_lock) { if (ReferenceEquals(_activeCts, cts)) _activeCts = null; }
+            bool noNewerRun;
+            lock (_lock) { if (ReferenceEquals(_activeCts, cts)) _activeCts = null; noNewerRun = _activeCts is null; }
+            if (noNewerRun) IsPlaying = false;
             cts.Dispose();
         }
     }
