@@ -810,6 +810,12 @@ public sealed partial class AnimationPlaybackController : INotifyPropertyChanged
             var releasedOrdinal = pendingTimer is null
                 ? state.ReleasedClickOrdinal
                 : _deferredClickOrdinal;
+            if (pendingTimer is not null)
+            {
+                limitPoint = _subscribedScheduleScene?.AnimationStore.Schedule
+                    .GetNextClickBoundary(AnimationPhase.Entry, releasedOrdinal)
+                    ?.StartTime ?? _entryDuration;
+            }
 
             PublishPlayback(
                 state.Phase,
