@@ -184,6 +184,8 @@ public sealed record CameraBackgroundSettings
 
 internal sealed class CameraBackgroundSettingsJsonConverter : JsonConverter<CameraBackgroundSettings>
 {
+    public override bool HandleNull => true;
+
     public override CameraBackgroundSettings Read(
         ref Utf8JsonReader reader,
         Type typeToConvert,
@@ -228,6 +230,11 @@ internal sealed class CameraBackgroundSettingsJsonConverter : JsonConverter<Came
         CameraBackgroundSettings value,
         JsonSerializerOptions options)
     {
+        if (value is null)
+        {
+            writer.WriteNullValue();
+            return;
+        }
         writer.WriteStartObject();
         writer.WriteString("kind", value.Kind);
         // Transparent writes only "kind"; each other kind writes just the one field that its
