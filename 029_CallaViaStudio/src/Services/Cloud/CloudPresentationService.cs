@@ -245,7 +245,7 @@ namespace CallaVia.Studio.Services.Cloud
                 }
 
                 // Generate unique filename
-                var targetPath = Path.Combine(directory, fileInfo.OriginalFileName);
+                var targetPath = Path.Combine(directory, Path.GetFileName(fileInfo.OriginalFileName));
                 var counter = 1;
                 var baseName = Path.GetFileNameWithoutExtension(fileInfo.OriginalFileName);
                 var extension = Path.GetExtension(fileInfo.OriginalFileName);
