@@ -242,16 +242,15 @@ public static partial class ServiceCollectionExtensions
                         () => policy.Status == CallaVia.Studio.Domain.Services.CapabilityAvailability.Available,
                         () =>
                         {
-                            // Each comparison reads project.LinkedPublish again, against `current`
-                            // read a moment before. This fences a change only if one lands between
-                            // those two reads.
+                            // Each comparison checks the link read now, `current`, against the
+                            // `policy` snapshot taken at admission.
                             var current = project.LinkedPublish;
                             var result = current.Status == CallaVia.Studio.Domain.Services.CapabilityAvailability.Available
-                                && current.ProjectSyncId == project.LinkedPublish.ProjectSyncId
-                                && current.ProjectBindingId == project.LinkedPublish.ProjectBindingId
-                                && current.WorkspaceId == project.LinkedPublish.WorkspaceId
-                                && current.OrganizationId == project.LinkedPublish.OrganizationId
-                                && current.IdentityGeneration == project.LinkedPublish.IdentityGeneration;
+                                && current.ProjectSyncId == policy.ProjectSyncId
+                                && current.ProjectBindingId == policy.ProjectBindingId
+                                && current.WorkspaceId == policy.WorkspaceId
+                                && current.OrganizationId == policy.OrganizationId
+                                && current.IdentityGeneration == policy.IdentityGeneration;
                             return new CallaVia.Studio.Services.ProjectSync.Cloud.FencedPublishResult(
                                 result,
                                 current.ProjectSyncId ?? string.Empty,
