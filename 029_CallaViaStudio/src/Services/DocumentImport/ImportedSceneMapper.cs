@@ -1943,7 +1943,7 @@ internal sealed class ImportedSceneMapper
         }
         if (h.Length == 8 && uint.TryParse(h, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out var rgba))
         {
-            color = new ColorRgba((byte)(rgba >> 16), (byte)(rgba >> 8), (byte)rgba, (byte)(rgba >> 24));
+            color = new ColorRgba((byte)(rgba >> 24), (byte)(rgba >> 16), (byte)(rgba >> 8), (byte)rgba);
             return true;
         }
         return false;
