@@ -199,6 +199,7 @@ internal static class JpresHtmlStyles
             foreach (var attr in element.Attributes.ToArray())
             {
                 if (attr.Name is "class" or "id" or "style" or "href" or "src" or "srcdoc"
+                    or "srcset" or "poster" or "action" or "formaction"
                     || attr.Name.StartsWith("on", StringComparison.OrdinalIgnoreCase)
                     || attr.Name.EndsWith(":href", StringComparison.OrdinalIgnoreCase))
                 {
