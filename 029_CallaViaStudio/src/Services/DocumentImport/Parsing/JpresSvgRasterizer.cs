@@ -800,10 +800,10 @@ internal static class JpresSvgRasterizer
             var direction = Parameter(parameters, "gradientDirection") ?? "to right";
             (start, end) = direction switch
             {
-                "to right" => (new SKPoint(bounds.Right, bounds.Top), new SKPoint(bounds.Left, bounds.Top)),
-                "to left" => (new SKPoint(bounds.Left, bounds.Top), new SKPoint(bounds.Right, bounds.Top)),
-                "to bottom" => (new SKPoint(bounds.Left, bounds.Bottom), new SKPoint(bounds.Left, bounds.Top)),
-                "to top" => (new SKPoint(bounds.Left, bounds.Top), new SKPoint(bounds.Left, bounds.Bottom)),
+                "to right" => (new SKPoint(bounds.Left, bounds.Top), new SKPoint(bounds.Right, bounds.Top)),
+                "to left" => (new SKPoint(bounds.Right, bounds.Top), new SKPoint(bounds.Left, bounds.Top)),
+                "to bottom" => (new SKPoint(bounds.Left, bounds.Top), new SKPoint(bounds.Left, bounds.Bottom)),
+                "to top" => (new SKPoint(bounds.Left, bounds.Bottom), new SKPoint(bounds.Left, bounds.Top)),
                 var v => throw new NotSupportedException("gradientDirection=" + v)
             };
             colors = [Color(Parameter(parameters, "backgroundColor1") ?? "black"), Color(Parameter(parameters, "backgroundColor2") ?? "black")];
