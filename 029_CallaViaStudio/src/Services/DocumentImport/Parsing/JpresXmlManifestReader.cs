@@ -460,8 +460,9 @@ internal static class JpresXmlManifestReader
                 // known DTO, becomes a scalar. An untyped, childless element named like a DTO
                 // falls through to an object instead.
                 if (children.Length == 0 && (type is "string" or "double" or "anyURI" or "int" or "float" or "boolean" or "bool" ||
-                    type is null && !KnownTypes.Contains(element.Name.LocalName)))
-                    return Scalar(element.Name.LocalName, element.Value, type);
+                    type is null && (!KnownTypes.Contains(element.Name.LocalName) ||
+                        element.Name.LocalName is "string" or "double" or "anyURI" or "int" or "float" or "boolean" or "bool")))
+                    return Scalar(element.Name.LocalName, element.Value, type ?? element.Name.LocalName);
                 JsonObject result = [];
                 // The DTO type comes from the xsi-style type attribute, or else from the element
                 // name when that name is itself a known type.
