@@ -32,6 +32,8 @@ internal static class SvgPath
         var cur = new Pt(0, 0);
         var start = new Pt(0, 0);
         char cmd = '\0';
+        var ctrl = cur;
+        char prevCmd = '\0';
 
         while (i < tokens.Count)
         {
@@ -43,7 +45,7 @@ internal static class SvgPath
                 i++;
                 // Closing returns the current point to the subpath start, so a following relative
                 // command measures from there.
-                if (cmd is 'Z' or 'z') { segs.Add(new CloseSeg()); cur = start; continue; }
+                if (cmd is 'Z' or 'z') { segs.Add(new CloseSeg()); cur = start; prevCmd = 'Z'; continue; }
             }
             bool rel = char.IsLower(cmd);
             switch (char.ToUpperInvariant(cmd))
@@ -79,6 +81,7 @@ internal static class SvgPath
                     var c2 = Abs(rel, cur, c[2], c[3]);
                     cur = Abs(rel, cur, c[4], c[5]);
                     segs.Add(new CubicSeg(c1, c2, cur));
+                    ctrl = c2;
                     break;
                 case 'Q':
                     if (!TryNums(tokens, ref i, 4, out var q)) return segs;
@@ -92,6 +95,26 @@ internal static class SvgPath
                         new Pt(q2.X + (2.0 / 3.0) * (q1.X - q2.X), q2.Y + (2.0 / 3.0) * (q1.Y - q2.Y)),
                         q2));
                     cur = q2;
+                    ctrl = q1;
+                    break;
+                case 'S':
+                    if (!TryNums(tokens, ref i, 4, out var s)) return segs;
+                    var s1 = prevCmd is 'C' or 'S' ? new Pt(2 * cur.X - ctrl.X, 2 * cur.Y - ctrl.Y) : cur;
+                    var s2 = Abs(rel, cur, s[0], s[1]);
+                    cur = Abs(rel, cur, s[2], s[3]);
+                    segs.Add(new CubicSeg(s1, s2, cur));
+                    ctrl = s2;
+                    break;
+                case 'T':
+                    if (!TryNums(tokens, ref i, 2, out var t)) return segs;
+                    var t1 = prevCmd is 'Q' or 'T' ? new Pt(2 * cur.X - ctrl.X, 2 * cur.Y - ctrl.Y) : cur;
+                    var t2 = Abs(rel, cur, t[0], t[1]);
+                    segs.Add(new CubicSeg(
+                        new Pt(cur.X + (2.0 / 3.0) * (t1.X - cur.X), cur.Y + (2.0 / 3.0) * (t1.Y - cur.Y)),
+                        new Pt(t2.X + (2.0 / 3.0) * (t1.X - t2.X), t2.Y + (2.0 / 3.0) * (t1.Y - t2.Y)),
+                        t2));
+                    cur = t2;
+                    ctrl = t1;
                     break;
                 // Arcs keep only their endpoint (the last two of seven numbers), so every arc is
                 // drawn as a straight line. Radii, rotation and flags are read only to advance the
@@ -107,6 +130,7 @@ internal static class SvgPath
                     i++;
                     break;
             }
+            prevCmd = char.ToUpperInvariant(cmd);
         }
 
         return segs;
