@@ -35,9 +35,9 @@ internal static class TextFit
         // Width per character is the glyph ratio times the safety margin. For example, a normal
         // weight gives 0.55 × 1.18 ≈ 0.649 of the font size.
         double glyphRatio = (bold ? BoldGlyphRatio : NormalGlyphRatio) * FitWidthSafety;
-        // The floor is never below 12, even when fontSize × minScale is smaller. For example, 16 ×
-        // 0.6 gives 9.6, which is raised to 12.
-        double min = Math.Max(12, Math.Floor(fontSize * minScale));
+        // The floor is never below 12 (or fontSize, when that is smaller), even when fontSize ×
+        // minScale is smaller. For example, 16 × 0.6 gives 9.6, which is raised to 12.
+        double min = Math.Min(fontSize, Math.Max(12, Math.Floor(fontSize * minScale)));
         double fs = fontSize;
         // The size steps down by 2 from the original, so an odd minimum can be skipped. If nothing
         // fits before reaching it, the minimum is returned.
