@@ -118,9 +118,14 @@ public sealed class EditorOrganizationProvider : IEditorOrganizationProvider, IE
 
             // Organizations are copied into an array so the cached profile does not share the
             // deserialized collection.
-            _cachedProfile = profile is null
+            Interlocked.Exchange(ref _cachedProfile, profile is null
                 ? null
-                : profile with { Organizations = profile.Organizations.ToArray() };
+                : profile with { Organizations = profile.Organizations.ToArray() });
+            if (stateVersion != Volatile.Read(ref _accountStateVersion))
+            {
+                _cachedProfile = null;
+                return null;
+            }
             if (_cachedProfile is null)
                 DiagnosticsLogger.Warn("EditorApi", "users/me: у пользователя нет организаций");
             return _cachedProfile;
@@ -139,10 +144,10 @@ public sealed class EditorOrganizationProvider : IEditorOrganizationProvider, IE
 
     private void OnAccountStateChanged()
     {
-        // Cleared before the version bump. Calls that captured the old version return null at
+        // Cleared after the version bump. Calls that captured the old version return null at
         // their next check instead of storing a stale profile.
-        _cachedProfile = null;
         Interlocked.Increment(ref _accountStateVersion);
+        _cachedProfile = null;
     }
 
     /// <summary>
