@@ -863,6 +863,10 @@ public sealed partial class FrameSourceService : IDisposable, IAsyncDisposable, 
                                     mediaSource,
                                     wrapper,
                                     null);
+                                CompleteFailedBrowserStart(
+                                    element,
+                                    source,
+                                    generation);
                             }
                             else
                             {
