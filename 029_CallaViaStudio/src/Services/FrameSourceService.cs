@@ -145,10 +145,10 @@ public sealed partial class FrameSourceService : IDisposable, IAsyncDisposable, 
             // reports from the same start that arrive after this failure.
             source.CaptureFailedStartGeneration = generation;
             source.NativeCaptureRouteTransition = 0;
-            // Clearing the route generation means GetScreenCaptureRoute treats the source as
-            // having no current route until a later start sets it again.
+            // Storing the failed generation as the route generation lets GetScreenCaptureRoute
+            // return the fallback status until a later start replaces it.
             source.PendingWindowHandle = 0;
-            source.CaptureRouteGeneration = 0;
+            source.CaptureRouteGeneration = generation;
             SetScreenCaptureRoute(
                 element,
                 source,
@@ -636,8 +636,15 @@ public sealed partial class FrameSourceService : IDisposable, IAsyncDisposable, 
                 break;
 
             case SceneElementChangeType.Reset:
-                // A scene reset re-evaluates which slide-scoped sources to keep instead of
-                // disposing everything.
+                // A scene reset creates sources for the new elements, then releases those of
+                // elements that are neither pinned nor on the scene.
+                if (_currentScene is not null)
+                {
+                    foreach (var element in _currentScene.Elements)
+                    {
+                        TryCreateSource(element);
+                    }
+                }
                 DisposeSlideScopedSources();
                 break;
         }
