@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using Avalonia.Controls;
 using Avalonia.Media;
 using CallaVia.Studio.Controls;
@@ -84,9 +85,8 @@ public class TeleprompterElementHandler
         if (properties.TryGetValue("text", out var text))
             viewModel.Text = text?.ToString() ?? string.Empty;
 
-        // Double parsing uses the current culture, so decimal text written under a different
-        // separator may be skipped.
-        if (properties.TryGetValue("fontSize", out var fontSize) && fontSize != null && double.TryParse(fontSize.ToString(), out var fontSizeValue))
+        // Double parsing uses the invariant culture, so decimal text reads the same on every machine.
+        if (properties.TryGetValue("fontSize", out var fontSize) && fontSize != null && TryParseDouble(fontSize, out var fontSizeValue))
             viewModel.FontSize = fontSizeValue;
 
         if (properties.TryGetValue("fontFamily", out var fontFamily))
@@ -107,10 +107,10 @@ public class TeleprompterElementHandler
         if (properties.TryGetValue("backgroundColor", out var bgColor) && bgColor != null && Avalonia.Media.Color.TryParse(bgColor.ToString(), out var bgColorValue))
             viewModel.BackgroundColor = bgColorValue;
 
-        if (properties.TryGetValue("scrollSpeed", out var scrollSpeed) && scrollSpeed != null && double.TryParse(scrollSpeed.ToString(), out var scrollSpeedValue))
+        if (properties.TryGetValue("scrollSpeed", out var scrollSpeed) && scrollSpeed != null && TryParseDouble(scrollSpeed, out var scrollSpeedValue))
             viewModel.ScrollSpeed = scrollSpeedValue;
 
-        if (properties.TryGetValue("scrollPosition", out var scrollPosition) && scrollPosition != null && double.TryParse(scrollPosition.ToString(), out var scrollPositionValue))
+        if (properties.TryGetValue("scrollPosition", out var scrollPosition) && scrollPosition != null && TryParseDouble(scrollPosition, out var scrollPositionValue))
             viewModel.ScrollPosition = scrollPositionValue;
 
         if (properties.TryGetValue("isPlaying", out var isPlaying) && isPlaying != null && bool.TryParse(isPlaying.ToString(), out var isPlayingValue))
@@ -119,13 +119,18 @@ public class TeleprompterElementHandler
         if (properties.TryGetValue("isMirrored", out var isMirrored) && isMirrored != null && bool.TryParse(isMirrored.ToString(), out var isMirroredValue))
             viewModel.IsMirrored = isMirroredValue;
 
-        if (properties.TryGetValue("opacity", out var opacity) && opacity != null && double.TryParse(opacity.ToString(), out var opacityValue))
+        if (properties.TryGetValue("opacity", out var opacity) && opacity != null && TryParseDouble(opacity, out var opacityValue))
             viewModel.Opacity = opacityValue;
 
         if (properties.TryGetValue("textAlignment", out var textAlignment) && textAlignment != null && int.TryParse(textAlignment.ToString(), out var textAlignmentValue))
             viewModel.TextAlignment = (Avalonia.Media.TextAlignment)textAlignmentValue;
 
-        if (properties.TryGetValue("lineHeight", out var lineHeight) && lineHeight != null && double.TryParse(lineHeight.ToString(), out var lineHeightValue))
+        if (properties.TryGetValue("lineHeight", out var lineHeight) && lineHeight != null && TryParseDouble(lineHeight, out var lineHeightValue))
             viewModel.LineHeight = lineHeightValue;
+    }
+
+    private static bool TryParseDouble(object value, out double result)
+    {
+        return double.TryParse(Convert.ToString(value, CultureInfo.InvariantCulture), NumberStyles.Float, CultureInfo.InvariantCulture, out result);
     }
 }
