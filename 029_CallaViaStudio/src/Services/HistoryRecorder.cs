@@ -180,11 +180,11 @@ public sealed class HistoryRecorder : IHistoryRecorder
                 continue;
             }
 
-            // Only elements that already have a shadow are refreshed. Untracked elements are
-            // skipped, so no shadow is created for them.
+            // Only elements that already have a shadow, or a pending change to discard, are
+            // refreshed. Untracked elements are skipped, so no shadow is created for them.
             lock (_pendingLock)
             {
-                if (!_shadows.ContainsKey(el))
+                if (!_shadows.ContainsKey(el) && !(discardPending && _pending.ContainsKey(el)))
                 {
                     continue;
                 }
@@ -200,7 +200,8 @@ public sealed class HistoryRecorder : IHistoryRecorder
             {
                 // The element was unsubscribed while the capture ran, so the fresh snapshot is
                 // thrown away.
-                if (!_shadows.TryGetValue(el, out replacedShadow))
+                if (!_shadows.TryGetValue(el, out replacedShadow) &&
+                    !(discardPending && _pending.ContainsKey(el)))
                 {
                     freshShadow.Dispose();
                     continue;
@@ -217,7 +218,7 @@ public sealed class HistoryRecorder : IHistoryRecorder
             // Old snapshots are disposed after the lock is released.
             discardedPending?.Before?.Dispose();
             discardedPending?.DisposeRelatedBefore();
-            replacedShadow.Dispose();
+            replacedShadow?.Dispose();
         }
     }
 

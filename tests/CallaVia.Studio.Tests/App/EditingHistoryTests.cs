@@ -1,3 +1,4 @@
+using Avalonia.Headless.XUnit;
 using CallaVia.Studio.Domain;
 using CallaVia.Studio.Domain.Elements;
 using CallaVia.Studio.Domain.Project;
@@ -94,5 +95,23 @@ public class EditingHistoryTests
 
         history.Undo();
         Assert.True(bottom.ZIndex < top.ZIndex);
+    }
+
+    [AvaloniaFact]
+    public void RefreshedShadowDropsAnEditStillWaitingToBeRecorded()
+    {
+        var history = new UndoRedoManager();
+        using var recorder = new HistoryRecorder(history);
+        var scene = new Scene();
+        var element = new SceneElement("box", ElementType.Text, new Rect2D(10, 20, 100, 50), new TextProperties());
+        scene.AddElement(element);
+        recorder.AttachScene(scene);
+
+        // The edit still waits out its debounce when the refresh makes it the new baseline.
+        element.Opacity = 0.25f;
+        recorder.RefreshShadows([element]);
+        recorder.Flush();
+
+        Assert.False(history.CanUndo);
     }
 }
