@@ -281,15 +281,26 @@ public sealed class GlobalHotkeyService : IDisposable, IAsyncDisposable
                 continue;
             }
 
-            // Ids run from 0x1000 up to 0xBFFF and are never reused, so once the range is spent
-            // every new binding reports Failed until the service is recreated.
-            if (_nextId > 0xBFFF)
+            // Ids run from 0x1000 up to 0xBFFF. The search starts after the last id handed out and
+            // wraps, skipping ids still held in _entries, so every new binding reports Failed only
+            // while the whole range is held.
+            var id = -1;
+            for (var i = 0; i < 0xB000; i++)
+            {
+                var candidate = 0x1000 + (_nextId - 0x1000 + i) % 0xB000;
+                if (!_entries.ContainsKey(candidate))
+                {
+                    id = candidate;
+                    break;
+                }
+            }
+            if (id < 0)
             {
                 _statuses[binding] = new GlobalHotkeyRegistration(
                     GlobalHotkeyStatus.Failed);
                 continue;
             }
-            var id = _nextId++;
+            _nextId = id + 1;
             var result = _backend.Register(
                 id, desiredValue.Modifiers, desiredValue.VirtualKey);
             if (result.Success)
