@@ -82,9 +82,9 @@ internal sealed class PointerSourceBindingRegistry
         var matchesCurrentEvent = _currentRawEvent is { } consumedEvent
             && pointerKind != ScenePointerKind.Unknown
             && consumedEvent.PointerKind == pointerKind;
-        if (_currentRawEvent.HasValue && !matchesCurrentEvent)
+        if (_currentRawEvent.HasValue && !matchesCurrentEvent && pointerKind != ScenePointerKind.Unknown)
         {
-            // A raw event that did not match this route must not remain
+            // A raw event that did not match this resolved-kind route must not remain
             // pending. A later route must not borrow it.
             _currentRawEvent = null;
         }
