@@ -80,7 +80,7 @@ internal sealed class WindowsTouchBrokerClient : IDisposable
             // A device that faulted is not restarted by ordinary routing calls. Without this,
             // every settings refresh would relaunch a broker that keeps failing. RetryRouting and
             // TryStartLocked clear the mark.
-            if (enabled && string.Equals(_failedDeviceId, normalized, StringComparison.OrdinalIgnoreCase)) return;
+            if (enabled && normalized != null && string.Equals(_failedDeviceId, normalized, StringComparison.OrdinalIgnoreCase)) return;
             if (_process is { HasExited: false } &&
                 string.Equals(_activeDeviceId, normalized, StringComparison.OrdinalIgnoreCase) &&
                 enabled)
