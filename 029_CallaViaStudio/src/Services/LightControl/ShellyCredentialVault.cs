@@ -113,6 +113,10 @@ internal sealed class ShellyCredentialVault(string? directory = null)
             // outdated file fails instead of returning partial data.
             if (!IsValidMaterial(material!))
                 throw new CryptographicException("Shelly credential material is invalid.");
+            // GetAsync passes no origin, so an entry read for editing is returned for any origin.
+            if (expectedOrigin is not null
+                && !string.Equals(material!.Origin, expectedOrigin.AbsoluteUri, StringComparison.Ordinal))
+                throw new CryptographicException("Shelly credential origin does not match.");
             return material!;
         }
         catch (JsonException exception)
