@@ -240,7 +240,7 @@ internal sealed class McpApplicationJobController : IAsyncDisposable
                 total = snapshot.Total,
                 errorType = snapshot.ErrorType,
                 errorHResult = snapshot.ErrorHResult,
-                terminalObserved = true,
+                terminalObserved = snapshot.State != "running",
                 resultIncluded = false,
                 waitForTerminalMs,
                 terminalWaitTimedOut = timedOut
