@@ -123,6 +123,7 @@ internal sealed class McpCompositionContextService
         }
         var items = new List<object>();
         var occupied = new List<Rect2D>();
+        var contained = new List<Rect2D>();
         var layerVisible = false;
         var outputVisible = false;
         var mediaPresent = false;
@@ -199,11 +200,11 @@ internal sealed class McpCompositionContextService
                 // unassessable.
                 outputVisible |= !geometryAvailable;
                 layerVisible |= inside;
-                // Only footprints that extend past the canvas are recorded as occupied, after
-                // clipping to it. Footprints fully inside the canvas mark layerVisible instead.
-                if (geometryAvailable && !inside && Clip(footprint, expected) is { } clipped)
+                // Footprints are recorded after clipping to the canvas. Those fully inside it also
+                // mark layerVisible and stay free for content when a person region is reserved.
+                if (geometryAvailable && Clip(footprint, expected) is { } clipped)
                 {
-                    occupied.Add(clipped);
+                    (inside ? contained : occupied).Add(clipped);
                 }
             }
             items.Add(new
@@ -251,6 +252,10 @@ internal sealed class McpCompositionContextService
             reserved = speaker.ToBounds(canvas);
         }
         var reservedClipped = reserved is { } area ? Clip(area, expected) : null;
+        if (reservedClipped is null)
+        {
+            occupied.AddRange(contained);
+        }
         // A collision is reported when the reserved area lies entirely off canvas while some
         // camera output cannot be placed.
         var presenterCollision = !projectPresenterComposition &&
