@@ -761,7 +761,7 @@ internal static class McpMotionCameraPreservation
         // IDs in scope.Map.
         var remapped = scope.Owner.Metadata.Id == target.Metadata.Id
             ? selected.ToList()
-            : AnimationSerialization.RemapEntryIdentities(scope.Entries, scope.Map);
+            : AnimationSerialization.RemapEntryIdentities(selected.ToList(), scope.Map);
         // Zip relies on the remap keeping the selected entries in the same order, pairing each old
         // entry ID with its new one.
         var identities = selected.Zip(remapped, (before, after) => (before, after))
