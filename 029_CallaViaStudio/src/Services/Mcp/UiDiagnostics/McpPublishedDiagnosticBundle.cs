@@ -54,7 +54,7 @@ internal static class McpPublishedDiagnosticBundle
                 outputs = "first_registry_page",
                 audio = "oldest_retained_forward_page",
                 outputAdmission = "cached_gate_counters_and_three_known_providers",
-                crossProviderAtomic = true,
+                crossProviderAtomic = false,
             },
             app,
             memory = memory.Data,
