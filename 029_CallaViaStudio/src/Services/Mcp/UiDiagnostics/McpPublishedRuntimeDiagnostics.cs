@@ -82,7 +82,7 @@ internal static class McpPublishedRuntimeDiagnostics
                 streamDelayAvailable = observation.StreamDelayAvailable,
                 videoFormat = snapshot.VideoFormat,
                 openedEncoder = snapshot.OpenedEncoder,
-                inputCoherent = observation.IsTerminal,
+                inputCoherent = "unknown",
                 renderQueue = "unknown",
                 encoderQueue = "unknown",
                 totals = new
