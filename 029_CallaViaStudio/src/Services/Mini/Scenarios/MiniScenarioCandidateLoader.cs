@@ -383,6 +383,7 @@ internal sealed class MiniScenarioCandidateMaterializer
     {
         ArgumentNullException.ThrowIfNull(options);
         ArgumentNullException.ThrowIfNull(commit);
+        MiniScenarioResourceWorkspace? workspace = null;
         MiniScenarioDraftCandidate? candidate = null;
         Exception? primaryFailure = null;
         try
@@ -398,13 +399,14 @@ internal sealed class MiniScenarioCandidateMaterializer
                 .ConfigureAwait(false);
 
             cancellationToken.ThrowIfCancellationRequested();
-            MiniScenarioResourceWorkspace workspace =
-                candidate.DetachWorkspace();
-            return commit(
+            workspace = candidate.DetachWorkspace();
+            ScenarioSessionCommandResult result = commit(
                 candidate.Document,
                 workspace,
                 null,
                 cancellationToken);
+            workspace = null;
+            return result;
         }
         catch (Exception exception)
         {
@@ -413,6 +415,13 @@ internal sealed class MiniScenarioCandidateMaterializer
         }
         finally
         {
+            if (workspace is not null)
+            {
+                await DisposeAfterFailureAsync(
+                    workspace,
+                    primaryFailure,
+                    "Import workspace").ConfigureAwait(false);
+            }
             if (candidate is not null)
             {
                 await DisposeAfterFailureAsync(
