@@ -28,6 +28,7 @@ public class OBSIntegrationService : IDisposable
     private System.Timers.Timer? _reconnectTimer;
     private string? _lastSuccessfulUrl;
     private int _reconnectAttempts;
+    private bool _userDisconnected;
     
     // Интервалы переподключения: 5, 10, 30, 60 секунд
     private static readonly int[] ReconnectIntervals = { 5000, 10000, 30000, 60000 };
@@ -100,6 +101,7 @@ public class OBSIntegrationService : IDisposable
             return false;
 
         _isConnecting = true;
+        _userDisconnected = false;
 
         try
         {
@@ -296,6 +298,8 @@ public class OBSIntegrationService : IDisposable
 
         try
         {
+            _userDisconnected = true;
+            StopReconnectTimer();
             _obs.Disconnect();
         }
         catch (Exception ex)
@@ -644,7 +648,7 @@ public class OBSIntegrationService : IDisposable
         ConnectionStateChanged?.Invoke(false);
         
         // Автоматическое переподключение
-        if (_settings.OBSAutoConnect && !_isDisposed)
+        if (_settings.OBSAutoConnect && !_isDisposed && !_userDisconnected)
         {
             StartReconnectTimer();
         }
@@ -727,7 +731,9 @@ public class OBSIntegrationService : IDisposable
                         {
                             if (level != null)
                             {
-                                var val = level.ToObject<double>();
+                                var val = level.Type == JTokenType.Array
+                                    ? level.Values<double>().DefaultIfEmpty(0).Max()
+                                    : level.ToObject<double>();
                                 if (val > maxLevel) maxLevel = val;
                             }
                         }
