@@ -249,13 +249,16 @@ public class OperationTracker : IDisposable
         if (_scaleStartBounds.TryGetValue(element, out var originalBounds))
         {
             var currentBounds = element.GetBounds();
-            var widthRatio = currentBounds.Width / originalBounds.Width;
-            var heightRatio = currentBounds.Height / originalBounds.Height;
+            var widthRatio = originalBounds.Width > 0 ? currentBounds.Width / originalBounds.Width : double.NaN;
+            var heightRatio = originalBounds.Height > 0 ? currentBounds.Height / originalBounds.Height : double.NaN;
             // Averaging the two ratios: a 100x50 box grown to 150x50 gives (1.5 + 1.0) / 2 = 1.25.
-            var scaleFactor = (widthRatio + heightRatio) / 2; // Average for uniform scaling
+            var scaleFactor = double.IsNaN(widthRatio) ? heightRatio
+                : double.IsNaN(heightRatio) ? widthRatio
+                : (widthRatio + heightRatio) / 2; // Average for uniform scaling
             
             // Update accumulated scale factor
-            _accumulatedScaleFactor = scaleFactor;
+            if (!double.IsNaN(scaleFactor))
+                _accumulatedScaleFactor = scaleFactor;
         }
         
         // Schedule scale completion with timeout  
