@@ -938,6 +938,13 @@ public sealed class ProjectResourceTransfer : IProjectResourceTransfer
             // The root itself is resolved through links, so a source folder that is a link is
             // compared by its real location, the same form the opened handle reports.
             var rootPath = ResolveExistingPath(directory);
+            if (OperatingSystem.IsWindows())
+            {
+                // On Windows the root is read back through its own handle, so a mapped or
+                // substituted drive letter takes the same form as the opened file path.
+                rootPath = GetOpenedWindowsDirectoryPath(rootPath);
+            }
+
             FileStream stream;
             try
             {
@@ -1035,6 +1042,35 @@ public sealed class ProjectResourceTransfer : IProjectResourceTransfer
 
             return NormalizeWindowsHandlePath(new string(buffer, 0, (int)written));
         }
+
+        private static string GetOpenedWindowsDirectoryPath(string directory)
+        {
+            // FILE_READ_ATTRIBUTES access, shared read/write/delete, OPEN_EXISTING, and
+            // FILE_FLAG_BACKUP_SEMANTICS so that a directory can be opened.
+            using var handle = CreateFileW(directory, 0x80, 0x7, IntPtr.Zero, 3, 0x02000000, IntPtr.Zero);
+            if (handle.IsInvalid)
+            {
+                throw new IOException(
+                    $"CreateFileW failed with Win32 error {Marshal.GetLastPInvokeError()}.");
+            }
+
+            return GetOpenedWindowsFilePath(handle);
+        }
+
+        [DllImport(
+            "kernel32.dll",
+            CharSet = CharSet.Unicode,
+            EntryPoint = "CreateFileW",
+            ExactSpelling = true,
+            SetLastError = true)]
+        private static extern Microsoft.Win32.SafeHandles.SafeFileHandle CreateFileW(
+            string lpFileName,
+            uint dwDesiredAccess,
+            uint dwShareMode,
+            IntPtr lpSecurityAttributes,
+            uint dwCreationDisposition,
+            uint dwFlagsAndAttributes,
+            IntPtr hTemplateFile);
 
         private static string NormalizeWindowsHandlePath(string path)
         {
