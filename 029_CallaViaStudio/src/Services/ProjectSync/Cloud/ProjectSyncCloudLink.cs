@@ -89,7 +89,7 @@ public sealed record ProjectSyncCloudLink
     internal bool SameBinding(ProjectSyncCloudLink other) =>
         other is not null && Actor == other.Actor && ProjectId == other.ProjectId
         && ReplicaId == other.ReplicaId && BindingEpoch == other.BindingEpoch
-        && AuthorityEpoch == other.AuthorityEpoch;
+        && AuthorityEpoch == other.AuthorityEpoch && ClientReplicaKey == other.ClientReplicaKey;
 
     /// <summary>
     /// Each actor may hold a replica once and a local path once; path keys include issuer and
