@@ -43,6 +43,8 @@ internal sealed partial class ProjectSyncCloudUploader
         ArgumentNullException.ThrowIfNull(sessions);
         ArgumentNullException.ThrowIfNull(graphObjects);
         ArgumentNullException.ThrowIfNull(persist);
+        var persistOuter = persist;
+        persist = next => { state = next; return persistOuter(next); };
         var attempt = 0;
         while (true)
         {
