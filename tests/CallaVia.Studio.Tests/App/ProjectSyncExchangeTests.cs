@@ -90,6 +90,20 @@ public class ProjectSyncExchangeTests : IDisposable
         Assert.Equal(ProjectSyncArchiveErrorCode.SecretPolicyViolation, error.Code);
     }
 
+    [Fact]
+    public async Task ResourceIndexWithoutAnArrayIsAnInvalidArchive()
+    {
+        string staging = Stage();
+        await ProjectSyncExchangeArchiveWriter.WriteAsync(staging, TestContext.Current.CancellationToken);
+        string index = Path.Combine(staging, "exchange", "resources.json");
+        string generation = JsonDocument.Parse(File.ReadAllBytes(index)).RootElement.GetProperty("generation").GetString()!;
+        await File.WriteAllTextAsync(index, "{\"schemaVersion\":1,\"generation\":\"" + generation + "\",\"resources\":{}}", TestContext.Current.CancellationToken);
+
+        var error = await Assert.ThrowsAsync<ProjectSyncArchiveValidationException>(() =>
+            ProjectSyncExchangeArchiveValidator.ValidateIfPresentAsync(Zip(staging), TestContext.Current.CancellationToken));
+        Assert.Equal(ProjectSyncArchiveErrorCode.InvalidArchive, error.Code);
+    }
+
     private string Stage(byte[]? project = null)
     {
         string staging = Path.Combine(_root, Guid.NewGuid().ToString("N"));

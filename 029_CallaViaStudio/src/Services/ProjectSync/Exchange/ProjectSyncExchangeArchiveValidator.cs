@@ -609,8 +609,12 @@ public static class ProjectSyncExchangeArchiveValidator
                 "resources",
             ]);
         JsonElement resources = document.RootElement.GetProperty("resources");
+        if (resources.ValueKind != JsonValueKind.Array)
+            throw new JsonException("Resource index resources member is not an array.");
         foreach (JsonElement resource in resources.EnumerateArray())
         {
+            if (resource.ValueKind != JsonValueKind.Object)
+                throw new JsonException("Resource index entry is not an object.");
             string[] memberNames = resource.EnumerateObject().Select(static property => property.Name).ToArray();
             // mediaType is optional, but when present it must come last. Its value is checked
             // later in IsValidMediaType.
@@ -672,6 +676,8 @@ public static class ProjectSyncExchangeArchiveValidator
         JsonElement element,
         IReadOnlyList<string> expectedNames)
     {
+        if (element.ValueKind != JsonValueKind.Object)
+            throw new JsonException("Exchange JSON member is not an object.");
         string[] actualNames = element.EnumerateObject()
             .Select(static property => property.Name)
             .ToArray();
