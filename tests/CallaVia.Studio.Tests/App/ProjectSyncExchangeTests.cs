@@ -104,6 +104,16 @@ public class ProjectSyncExchangeTests : IDisposable
         Assert.Equal(ProjectSyncArchiveErrorCode.InvalidArchive, error.Code);
     }
 
+    [Fact]
+    public void WebManifestWithATextZIndexHasNoParity()
+    {
+        byte[] web = Encoding.UTF8.GetBytes(Encoding.UTF8.GetString(Project).Replace("\"zIndex\":0", "\"zIndex\":\"0\""));
+
+        var error = Assert.Throws<ProjectSyncArchiveValidationException>(() =>
+            ProjectSyncExchangeArchiveValidator.ValidateStableIdentities(Project, web));
+        Assert.Equal(ProjectSyncArchiveErrorCode.InvalidManifest, error.Code);
+    }
+
     private string Stage(byte[]? project = null)
     {
         string staging = Path.Combine(_root, Guid.NewGuid().ToString("N"));

@@ -231,7 +231,7 @@ internal static class ProjectSyncLegacyV1Parity
             && widthElement.ValueKind != JsonValueKind.Null
         )
         {
-            if (!widthElement.TryGetDouble(out var width) || !double.IsFinite(width))
+            if (widthElement.ValueKind != JsonValueKind.Number || !widthElement.TryGetDouble(out var width) || !double.IsFinite(width))
             {
                 return false;
             }
@@ -256,7 +256,7 @@ internal static class ProjectSyncLegacyV1Parity
         // Int32 from 0 to 5000 inclusive, so 5000 passes and 5001 fails.
         if (
             element.TryGetProperty("elementAnimationDelay", out var staggerElement)
-            && (!staggerElement.TryGetInt32(out staggerMs) || staggerMs < 0 || staggerMs > 5000)
+            && (staggerElement.ValueKind != JsonValueKind.Number || !staggerElement.TryGetInt32(out staggerMs) || staggerMs < 0 || staggerMs > 5000)
         )
         {
             return false;
@@ -387,6 +387,7 @@ internal static class ProjectSyncLegacyV1Parity
             || height < 0
             || !TryGetFiniteDouble(element, "rotation", out var rotation)
             || !element.TryGetProperty("zIndex", out var zIndexElement)
+            || zIndexElement.ValueKind != JsonValueKind.Number
             || !zIndexElement.TryGetInt32(out var zIndex)
             || !element.TryGetProperty("isVisible", out var visibleElement)
             || visibleElement.ValueKind is not JsonValueKind.True and not JsonValueKind.False
@@ -401,7 +402,8 @@ internal static class ProjectSyncLegacyV1Parity
         if (
             element.TryGetProperty("opacity", out var opacityElement)
             && (
-                !opacityElement.TryGetDouble(out opacity)
+                opacityElement.ValueKind != JsonValueKind.Number
+                || !opacityElement.TryGetDouble(out opacity)
                 || !double.IsFinite(opacity)
                 || opacity < 0
                 || opacity > 1
@@ -599,7 +601,7 @@ internal static class ProjectSyncLegacyV1Parity
         {
             return true;
         }
-        if (!value.TryGetDouble(out var number) || !double.IsFinite(number))
+        if (value.ValueKind != JsonValueKind.Number || !value.TryGetDouble(out var number) || !double.IsFinite(number))
         {
             return false;
         }
@@ -614,7 +616,7 @@ internal static class ProjectSyncLegacyV1Parity
         {
             return true;
         }
-        if (!value.TryGetInt32(out var number))
+        if (value.ValueKind != JsonValueKind.Number || !value.TryGetInt32(out var number))
         {
             return false;
         }
@@ -776,7 +778,7 @@ internal static class ProjectSyncLegacyV1Parity
         // An absent value or a JSON null gives null. Any other value must fit in an Int32.
         return !element.TryGetProperty(propertyName, out var property)
             || property.ValueKind == JsonValueKind.Null
-            || property.TryGetInt32(out var number) && (value = number) is not null;
+            || property.ValueKind == JsonValueKind.Number && property.TryGetInt32(out var number) && (value = number) is not null;
     }
 
     private static bool TryGetFiniteDouble(
@@ -788,6 +790,7 @@ internal static class ProjectSyncLegacyV1Parity
         value = 0;
         // A missing property fails, so every caller of this helper treats the value as required.
         return element.TryGetProperty(propertyName, out var property)
+            && property.ValueKind == JsonValueKind.Number
             && property.TryGetDouble(out value)
             && double.IsFinite(value);
     }
