@@ -48,6 +48,8 @@ public sealed partial class RecordingService : IRecordingService, IAsyncDisposab
             DispatchUI(() => _streamingStatus.MarkConnecting());
 
             var id = await recorder.EnableStreamingAsync(_streamingSettings.Settings).ConfigureAwait(false);
+            if (id == 0)
+                throw new InvalidOperationException("Streaming did not start (engine returned id=0).");
 
             engineId = id;
             var publicEndpoint = _streamingSettings.Settings?.GetPublicEndpoint() ?? string.Empty;
