@@ -106,10 +106,14 @@ public sealed partial class SceneCompositorService : IDisposable, IAsyncDisposab
         // Sink leases are drained only after the preview loop has stopped, so no render pass can
         // still be delivering frames into a sink whose drain is being awaited.
         for (int i = 0; i < leases.Length; i++)
-            await leases[i].DrainCompletion.ConfigureAwait(false);
+        {
+            try { await leases[i].DrainCompletion.ConfigureAwait(false); }
+            catch (Exception failure) { teardownFailure = MergeTerminalFailure(teardownFailure, failure); }
+        }
         // Sinks already retired from an earlier canvas swap were snapshotted under the same lock
         // as the live ones, so every pending drain is awaited here exactly once.
-        await Task.WhenAll(retiredSinkDrains).ConfigureAwait(false);
+        try { await Task.WhenAll(retiredSinkDrains).ConfigureAwait(false); }
+        catch (Exception failure) { teardownFailure = MergeTerminalFailure(teardownFailure, failure); }
 
         try
         {
