@@ -212,9 +212,9 @@ internal class ManagedAudioSource : IAudioSource
                 _queuedBuffers.Enqueue((buffer, samples));
 
                 // Playback starts only once 3 buffers are queued, to avoid an underrun right at
-                // the start; a paused source is left paused.
+                // the start, or again after an underrun stopped it; a paused source is left paused.
                 _al.GetSourceProperty(_source, GetSourceInteger.SourceState, out int state);
-                if ((!_isPlaying || state == (int)SourceState.Stopped) && state != (int)SourceState.Paused
+                if (state != (int)SourceState.Playing && state != (int)SourceState.Paused
                     && QueuedBuffersCount >= 3)
                 {
                     Play();

@@ -225,9 +225,9 @@ namespace CallaVia.Studio.Recording.Components
                     // Захватываем кадр в UI потоке (интегрированный подход)
                     // The wait ends on cancellation, so a caller blocking the UI thread in Dispose
                     // is not left waiting for a frame that the UI thread cannot capture.
-                    var frameData = await Task.Run(async () => await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() => 
+                    var frameData = await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() => 
                         cancellationToken.IsCancellationRequested ? null : _frameCapture.CaptureFrame()
-                    )).WaitAsync(cancellationToken);
+                    ).GetTask().WaitAsync(cancellationToken);
                     
                     // A null frame counts as dropped and does not advance the frame number.
                     if (frameData != null)

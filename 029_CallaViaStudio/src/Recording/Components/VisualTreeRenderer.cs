@@ -171,12 +171,12 @@ public sealed class VisualTreeRenderer : IVisualTreeRenderer, IDisposable
             return children is IReadOnlyList<Visual> r ? r : children.ToList();
 
         // 只有发现带显式 ZIndex 的罕见节点，才执行缓存的 LINQ 排序
-        if (_sortedChildren.TryGetValue(visual, out var cached) && !cached.SequenceEqual(children.OrderBy(c => c.ZIndex)))
-            _sortedChildren.AddOrUpdate(visual, children.OrderBy(c => c.ZIndex).ToArray());
+        // OrderBy is stable, so children with equal ZIndex keep their visual-tree order.
+        var sorted = children.OrderBy(c => c.ZIndex).ToArray();
+        if (_sortedChildren.TryGetValue(visual, out var cached) && !cached.SequenceEqual(sorted))
+            _sortedChildren.AddOrUpdate(visual, sorted);
         return _sortedChildren.GetValue(visual, _ =>
         {
-            // OrderBy is stable, so children with equal ZIndex keep their visual-tree order.
-            var sorted = children.OrderBy(c => c.ZIndex).ToArray();
             // A ZIndex change on this visual clears both caches so the next render sorts again.
             visual.PropertyChanged += (_, args) =>
             {
