@@ -345,7 +345,7 @@ public sealed class SlideThumbnailService : IDisposable
             // All entry and counter state is touched only on the UI thread; the job only posts its
             // result back.
             Dispatcher.UIThread.Post(
-                () => CompleteRender(scene, entry, fp, economy, bitmap, failure),
+                () => CompleteRender(scene, entry, fp, economy, bitmap, failure, size),
                 DispatcherPriority.Background);
         });
     }
@@ -369,7 +369,8 @@ public sealed class SlideThumbnailService : IDisposable
     }
 
     private void CompleteRender(
-        Scene scene, Entry entry, long fp, bool economy, Bitmap? bitmap, Exception? failure)
+        Scene scene, Entry entry, long fp, bool economy, Bitmap? bitmap, Exception? failure,
+        PixelSize size)
     {
         // In-flight bookkeeping is undone first, so a retired or disposed entry still frees its
         // scheduler slot.
@@ -408,7 +409,8 @@ public sealed class SlideThumbnailService : IDisposable
         {
             Bitmap? previous = entry.Bitmap;
             entry.Bitmap = bitmap;
-            entry.RenderedFp = fp;
+            // A render at a size that has since changed stays stale, so the new size is rendered.
+            if (size == entry.Size) entry.RenderedFp = fp;
             ThumbnailUpdated?.Invoke(scene);
             previous?.Dispose(); // AFTER the update: subscribers have already rebound
         }

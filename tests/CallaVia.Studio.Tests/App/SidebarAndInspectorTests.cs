@@ -201,6 +201,24 @@ public class SidebarAndInspectorTests
         Assert.Equal(bar.FindResource("ToolMedia"), bar.FindControl<TextBlock>("ToolTitle")!.Text);
     });
 
+    [AvaloniaFact]
+    public void ASlideCardResizedWhileItsThumbnailRendersIsRenderedAgainAtTheNewSize()
+    {
+        var sizes = new List<PixelSize>();
+        using var service = new SlideThumbnailService(startTimer: false, runJob: job => { job(); return Task.CompletedTask; },
+            render: (_, size, _, _, _) => { sizes.Add(size); return new Avalonia.Media.Imaging.WriteableBitmap(size, new Vector(96, 96)); });
+        var scene = new CallaVia.Studio.Domain.Project.Scene();
+        service.Activate(scene, new PixelSize(160, 90));
+        // The second pass renders the content the first one saw; the card grows meanwhile.
+        service.RunSchedulingPass();
+        service.RunSchedulingPass();
+        service.Activate(scene, new PixelSize(320, 180));
+        Dispatcher.UIThread.RunJobs();
+        service.RunSchedulingPass();
+
+        Assert.Equal([new PixelSize(160, 90), new PixelSize(320, 180)], sizes);
+    }
+
     private static SceneElement AddElement(MainViewModel viewModel, ElementType type)
     {
         var element = ElementTypeRegistry.Instance.CreateNewElement(type, new Rect2D(100, 100, 300, 150))!;
