@@ -1159,7 +1159,7 @@ public sealed class StreamDeckIntegrationService : IAsyncDisposable
         if (_workItems.Reader.TryRead(out WorkItem workItem)) return workItem;
         using var waitCancellation = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
         Task<bool> waitTask = _workItems.Reader.WaitToReadAsync(waitCancellation.Token).AsTask();
-        Task delayTask = Task.Delay(timeout, cancellationToken);
+        Task delayTask = Task.Delay(timeout, waitCancellation.Token);
         Task completed = await Task.WhenAny(waitTask, delayTask).ConfigureAwait(false);
         // The linked token cancels the pending WaitToReadAsync after a timeout so no reader is
         // left waiting on the channel.
