@@ -299,11 +299,12 @@ public sealed class StudioMaterialSearchService
             try { return await task.WaitAsync(observation.Token).ConfigureAwait(false); }
             finally
             {
-                // The finally block cancels the read only when this call started it and it is
-                // still running. The cancel happens under the same gate as the disposal in the
+                // The finally block cancels the read only when this call started it, it is
+                // still running and the caller's own token was not cancelled, so only the budget
+                // ends it. The cancel happens under the same gate as the disposal in the
                 // continuation, so a disposed source is never cancelled.
                 using (_libraryReadGate.EnterScope())
-                    if (!task.IsCompleted) operation.Cancel();
+                    if (!task.IsCompleted && !cancellationToken.IsCancellationRequested) operation.Cancel();
             }
         }
         catch (OperationCanceledException exception) when (!cancellationToken.IsCancellationRequested)
