@@ -182,6 +182,13 @@ public class UndoRedoManager : IUndoRedoManager, INotifyPropertyChanged, IComman
         _isPreparing = true;
         try { RaiseCommandStarting(nextCommand, CommandAction.Redo); }
         finally { _isPreparing = false; }
+        // A boundary addition made by a starting handler is a new edit that discards redo, so the
+        // announced redo no longer exists and nothing is reapplied.
+        if (!_redoStack.TryPeek(out var current) || !ReferenceEquals(current, nextCommand))
+        {
+            OnPropertiesChanged();
+            return;
+        }
         _isExecuting = true;
         IUndoRedoCommand? command = null;
 

@@ -83,6 +83,28 @@ public class EditingHistoryTests
         Assert.True(element.IsLocked);
     }
 
+    [AvaloniaFact]
+    public void RedoWithAnEditStillWaitingToBeRecordedKeepsTheEditAndDropsRedo()
+    {
+        var history = new UndoRedoManager();
+        using var recorder = new HistoryRecorder(history);
+        var scene = new Scene();
+        var element = new SceneElement("box", ElementType.Text, new Rect2D(10, 20, 100, 50), new TextProperties());
+        scene.AddElement(element);
+        recorder.AttachScene(scene);
+        new UndoableSceneOperations(history, recorder).SetElementName(element, "Title");
+        history.Undo();
+
+        // The pending edit is recorded at the redo's start, which makes it a new edit.
+        element.Opacity = 0.25f;
+        history.Redo();
+
+        Assert.NotEqual("Title", element.Name);
+        Assert.Equal(0.25f, element.Opacity);
+        Assert.False(history.CanRedo);
+        Assert.True(history.CanUndo);
+    }
+
     [Fact]
     public void BringToFrontMovesTheElementAboveTheOthersAndUndoRestoresTheOrder()
     {
