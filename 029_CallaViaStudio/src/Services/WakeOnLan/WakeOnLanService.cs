@@ -16,12 +16,13 @@ public sealed class WakeOnLanService : IWakeOnLanService
     {
         if(targets.Count>64)throw new ArgumentOutOfRangeException(nameof(targets));
         // Each slot is written by exactly one parallel iteration, so the array needs no locking.
-        // The ten-second deadline bounds resolving and sending only; the loop itself stops only on
-        // the caller's token.
-        var results=new WakeOnLanResult[targets.Count];using var deadline=CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);deadline.CancelAfter(TimeSpan.FromSeconds(10));
+        // Each target's ten-second deadline bounds its resolving and sending only; the loop itself
+        // stops only on the caller's token.
+        var results=new WakeOnLanResult[targets.Count];
         await Parallel.ForEachAsync(Enumerable.Range(0,targets.Count),new ParallelOptions{MaxDegreeOfParallelism=8,CancellationToken=cancellationToken},async(index,token)=>
         {
             var target=targets[index];string? resolvedMac=null;
+            using var deadline=CancellationTokenSource.CreateLinkedTokenSource(token);deadline.CancelAfter(TimeSpan.FromSeconds(10));
             try
             {
                 IPAddress? address=null;
