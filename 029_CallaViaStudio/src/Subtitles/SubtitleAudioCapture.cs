@@ -165,6 +165,8 @@ public sealed class SubtitleAudioCapture : IDisposable
                 _awaitingAudioDiscontinuityFence = false;
                 Interlocked.Exchange(ref _audioDiscontinuityCount, 0L);
                 _terminalFailure = null;
+                Interlocked.Exchange(ref _consecutiveTranscribeFailures, 0);
+                Interlocked.Exchange(ref _fatalRaised, 0);
                 // The loop task is started before the fields are published, but the lock is still
                 // held, so StopAsync cannot see a half-started state; if anything above throws,
                 // the catch disposes the consumer, the lease and the token source in that order.
