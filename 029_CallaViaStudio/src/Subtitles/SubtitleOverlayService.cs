@@ -551,7 +551,8 @@ public sealed partial class SubtitleOverlayService : BaseViewModel, IAsyncDispos
                 _transcriber = transcriber;
                 _capture = capture;
                 _holdTimer = new Timer(OnHoldTimerCallback, null, 500, 500);
-                IsActive = true;
+                _isActive = true;
+                Dispatcher.UIThread.Post(() => OnPropertyChanged(nameof(IsActive)));
                 _startupTask = null;
             }
         }
@@ -732,7 +733,8 @@ public sealed partial class SubtitleOverlayService : BaseViewModel, IAsyncDispos
             if (!IsActive && startupTask is null)
                 return;
 
-            IsActive = false;
+            _isActive = false;
+            Dispatcher.UIThread.Post(() => OnPropertyChanged(nameof(IsActive)));
             capture = _capture;
             transcriber = _transcriber;
             timer = _holdTimer;
