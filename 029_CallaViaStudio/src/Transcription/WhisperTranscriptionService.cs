@@ -321,40 +321,48 @@ public class WhisperTranscriptionService : ITranscriptionService, IDisposable
             await InitializeAsync(WhisperModelType.Base, cancellationToken);
         }
 
-        // Пересоздаём фабрику для потокобезопасности
-        var modelPath = GetModelPath(_currentModel?.Type ?? WhisperModelType.Base);
-        // The factory is replaced on every call and outside _initializationLock. The path is
-        // rebuilt from the current model type, with Base used when no model is recorded.
-        _whisperFactory?.Dispose();
-        _whisperFactory = WhisperFactory.FromPath(modelPath);
-
-        settings ??= new TranscriptionSettings();
-        
-        using var processor = CreateProcessor(settings);
-        
-        var segments = new List<TranscriptionSegment>();
-        string? detectedLanguage = null;
-
-        await foreach (var segment in processor.ProcessAsync(audioStream, cancellationToken))
+        await _initializationLock.WaitAsync(cancellationToken);
+        try
         {
-            // Определяем язык из первого сегмента если не задан явно
-            if (settings.Language == null || settings.Language == "auto")
+            // Пересоздаём фабрику для потокобезопасности
+            var modelPath = GetModelPath(_currentModel?.Type ?? WhisperModelType.Base);
+            // The factory is replaced on every call, inside _initializationLock. The path is
+            // rebuilt from the current model type, with Base used when no model is recorded.
+            _whisperFactory?.Dispose();
+            _whisperFactory = WhisperFactory.FromPath(modelPath);
+
+            settings ??= new TranscriptionSettings();
+            
+            using var processor = CreateProcessor(settings);
+            
+            var segments = new List<TranscriptionSegment>();
+            string? detectedLanguage = null;
+
+            await foreach (var segment in processor.ProcessAsync(audioStream, cancellationToken))
             {
-                // ??= keeps the first segment's language, and later segments never overwrite it.
-                detectedLanguage ??= segment.Language;
+                // Определяем язык из первого сегмента если не задан явно
+                if (settings.Language == null || settings.Language == "auto")
+                {
+                    // ??= keeps the first segment's language, and later segments never overwrite it.
+                    detectedLanguage ??= segment.Language;
+                }
+
+                // Confidence and Tokens are left at their defaults of 1.0 and null. Word-level data is
+                // not filled in.
+                segments.Add(new TranscriptionSegment
+                {
+                    Text = segment.Text,
+                    Start = segment.Start,
+                    End = segment.End
+                });
             }
 
-            // Confidence and Tokens are left at their defaults of 1.0 and null. Word-level data is
-            // not filled in.
-            segments.Add(new TranscriptionSegment
-            {
-                Text = segment.Text,
-                Start = segment.Start,
-                End = segment.End
-            });
+            return new TranscriptionResult(segments, detectedLanguage);
         }
-
-        return new TranscriptionResult(segments, detectedLanguage);
+        finally
+        {
+            _initializationLock.Release();
+        }
     }
 
     public async Task<ITranscriptionResult> TranscribeFileAsync(
@@ -387,25 +395,33 @@ public class WhisperTranscriptionService : ITranscriptionService, IDisposable
             await InitializeAsync(WhisperModelType.Base, cancellationToken);
         }
 
-        // Пересоздаём фабрику для потокобезопасности
-        var modelPath = GetModelPath(_currentModel?.Type ?? WhisperModelType.Base);
-        _whisperFactory?.Dispose();
-        _whisperFactory = WhisperFactory.FromPath(modelPath);
-
-        settings ??= new TranscriptionSettings();
-
-        // The processor is disposed only when enumeration completes or the caller disposes the
-        // enumerator.
-        using var processor = CreateProcessor(settings);
-
-        await foreach (var segment in processor.ProcessAsync(audioStream, cancellationToken))
+        await _initializationLock.WaitAsync(cancellationToken);
+        try
         {
-            yield return new TranscriptionSegment
+            // Пересоздаём фабрику для потокобезопасности
+            var modelPath = GetModelPath(_currentModel?.Type ?? WhisperModelType.Base);
+            _whisperFactory?.Dispose();
+            _whisperFactory = WhisperFactory.FromPath(modelPath);
+
+            settings ??= new TranscriptionSettings();
+
+            // The processor and the lock are released only when enumeration completes or the
+            // caller disposes the enumerator.
+            using var processor = CreateProcessor(settings);
+
+            await foreach (var segment in processor.ProcessAsync(audioStream, cancellationToken))
             {
-                Text = segment.Text,
-                Start = segment.Start,
-                End = segment.End
-            };
+                yield return new TranscriptionSegment
+                {
+                    Text = segment.Text,
+                    Start = segment.Start,
+                    End = segment.End
+                };
+            }
+        }
+        finally
+        {
+            _initializationLock.Release();
         }
     }
 
@@ -437,8 +453,8 @@ public class WhisperTranscriptionService : ITranscriptionService, IDisposable
 
         var downloader = WhisperGgmlDownloader.Default;
         using var modelStream = await downloader.GetGgmlModelAsync(ggmlType, QuantizationType.NoQuantization, cancellationToken);
-        // File.Create truncates. If the copy is cancelled or fails, a partial file is left behind,
-        // and the size check decides on the next call whether it is reused.
+        // File.Create truncates. If the copy is cancelled or fails, the partial file is deleted
+        // before the error is passed on.
         using var fileStream = File.Create(modelPath);
 
         var buffer = new byte[81920];
@@ -457,15 +473,24 @@ public class WhisperTranscriptionService : ITranscriptionService, IDisposable
         };
 
         int read;
-        while ((read = await modelStream.ReadAsync(buffer, 0, buffer.Length, cancellationToken)) > 0)
+        try
         {
-            await fileStream.WriteAsync(buffer, 0, read, cancellationToken);
-            bytesRead += read;
+            while ((read = await modelStream.ReadAsync(buffer, 0, buffer.Length, cancellationToken)) > 0)
+            {
+                await fileStream.WriteAsync(buffer, 0, read, cancellationToken);
+                bytesRead += read;
 
-            // Clamped at 1.0 because the real file may exceed the estimate. For Base, 71 MiB read
-            // out of 142 MiB estimated gives 0.5.
-            var progress = Math.Min(1.0f, (float)bytesRead / estimatedSize);
-            progressCallback?.Invoke(progress);
+                // Clamped at 1.0 because the real file may exceed the estimate. For Base, 71 MiB read
+                // out of 142 MiB estimated gives 0.5.
+                var progress = Math.Min(1.0f, (float)bytesRead / estimatedSize);
+                progressCallback?.Invoke(progress);
+            }
+        }
+        catch
+        {
+            fileStream.Dispose();
+            File.Delete(modelPath);
+            throw;
         }
     }
 
@@ -524,6 +549,19 @@ public class WhisperTranscriptionService : ITranscriptionService, IDisposable
             {
                 builder.WithPrompt(settings.InitialPrompt);
             }
+
+        builder.WithTemperature(settings.Temperature);
+        builder.WithMaxSegmentLength(settings.MaxSegmentLength);
+
+        if (!settings.SuppressBlanks)
+        {
+            builder.WithoutSuppressBlank();
+        }
+
+        if (settings.EnableWordTimestamps)
+        {
+            builder.WithTokenTimestamps();
+        }
 
         return builder.Build();
     }
