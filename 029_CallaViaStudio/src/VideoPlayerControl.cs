@@ -199,7 +199,11 @@ public class VideoPlayerControl : Control
         {
             lock (_bitmapLock)
             {
-                // The previous bitmap is not disposed here when it is replaced.
+                // The previous bitmap is disposed here when it is replaced.
+                if (!ReferenceEquals(_currentBitmap, newFrame))
+                {
+                    _currentBitmap?.Dispose();
+                }
                 _currentBitmap = newFrame;
             }
 
@@ -222,8 +226,8 @@ public class VideoPlayerControl : Control
         SKBitmap? bitmap;
         lock (_bitmapLock)
         {
-            // Only the reference is taken under the lock; drawing happens later outside it.
-            bitmap = _currentBitmap;
+            // A copy is taken under the lock; drawing happens later outside it.
+            bitmap = _currentBitmap?.Copy();
         }
 
         if (bitmap == null ||
@@ -240,7 +244,7 @@ public class VideoPlayerControl : Control
             _lastControlSize = Bounds.Size;
             _lastDestRect = new Rect(Bounds.Size);
         }
-        // The draw operation receives the shared bitmap, not a copy.
+        // The draw operation receives its own copy of the bitmap.
         context.Custom(new CustomDrawOperation(_lastDestRect, bitmap));
     }
 
@@ -300,8 +304,8 @@ public class VideoPlayerControl : Control
 
         public bool Equals(ICustomDrawOperation? other)
         {
-            // Any two instances compare equal regardless of bitmap or bounds.
-            return other is CustomDrawOperation;
+            // Two instances compare equal only when they share the bitmap and bounds.
+            return other is CustomDrawOperation op && ReferenceEquals(op._bitmap, _bitmap) && op.Bounds == Bounds;
         }
     }
 
