@@ -26,7 +26,7 @@ public sealed class AiImagePickerViewModel : BaseViewModel, IDisposable
     private readonly Action<Action> _dispatch;
 
     private CancellationTokenSource? _cts;
-    private readonly CancellationTokenSource _previewCts = new();
+    private CancellationTokenSource _previewCts = new();
     private bool _disposed;
     private bool _libraryLoaded;
     /// <summary>Completes when the in-flight operation ends — lets <see cref="LoadLibraryIfNeededAsync"/> wait it out.</summary>
@@ -419,9 +419,11 @@ public sealed class AiImagePickerViewModel : BaseViewModel, IDisposable
     {
         if (_disposed) return;
         _cts?.Cancel();
-        // The preview source is shared by all preview loads and is never replaced, so after this
-        // cancel no later preview load can succeed.
-        _previewCts.Cancel();
+        // The preview source is shared by all preview loads, so it is replaced after this cancel
+        // to let later preview loads run.
+        var previews = _previewCts;
+        _previewCts = new CancellationTokenSource();
+        previews.Cancel();
     }
 
     private void Cancel()
