@@ -110,4 +110,31 @@ public class SlideAndAnimationViewModelTests
         var restored = Assert.Single(document.Project.CurrentScene!.AnimationStore.Entries, e => e.Id == entry.Id);
         Assert.NotEqual(TimeSpan.FromSeconds(2.5), restored.Duration);
     }
+
+    [AvaloniaFact]
+    public void InspectorRowsComeBackWhenTheDocumentIsAttachedAgain()
+    {
+        var vm = NewProjectViewModel();
+        var folder = Directory.CreateTempSubdirectory("callavia-inspector-").FullName;
+        var storage = new ProjectStorageContext(Guid.NewGuid(), "test", folder,
+            new ResourceManager(new FileSystemResourceStorage(folder), new InMemoryResourceRepository()));
+        var document = new PresentationDocumentSession(storage.SessionId, null, "Test", new CallaVia.Studio.Domain.Project.Project(), storage);
+        document.Project.CreateNewSlide();
+        var element = new SceneElement("title", ElementType.Text, new Rect2D(0, 0, 200, 80), new TextProperties { Text = "Hello" });
+        document.Project.CurrentScene!.AddElement(element);
+        vm.AttachDocument(document);
+        var selection = new SelectionManager(vm);
+        using var inspector = new AnimationInspectorViewModel(vm, selection,
+            new AnimationEntryService(new SceneAnimationPresetService()),
+            new AnimationPlaybackController(vm), new AnimationEntrySelection());
+        inspector.AttachDocument(document);
+        selection.SelectedElements = [element];
+        inspector.AddAnimation(AnimationPresetCatalog.FindById("fade.in")!);
+
+        // The selection stays while the document is detached and attached again.
+        inspector.DetachDocument(document);
+        inspector.AttachDocument(document);
+
+        Assert.Single(inspector.Entries);
+    }
 }

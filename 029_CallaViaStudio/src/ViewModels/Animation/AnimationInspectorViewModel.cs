@@ -710,6 +710,7 @@ public sealed partial class AnimationInspectorViewModel : INotifyPropertyChanged
         _ops = document.UndoServices.AnimationOps;
         try { BindProject(document.Project); }
         catch { _ops = ops; throw; }
+        UpdateSelection();
     }
 
     public void DetachDocument(PresentationDocumentSession document)
