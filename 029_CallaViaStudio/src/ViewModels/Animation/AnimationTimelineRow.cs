@@ -51,11 +51,14 @@ public sealed class AnimationTimelineRow : INotifyPropertyChanged, IDisposable
         {
             entry.PropertyChanged += OnEntryPropertyChanged;
         }
-        if (titleResolver is not null && element is not null)
+        if (titleResolver is not null)
         {
             // The title is resolved once up front so element rows show a label before any model
             // change; later it only changes through the handlers below.
             _title = titleResolver();
+        }
+        if (titleResolver is not null && element is not null)
+        {
             element.PropertyChanged += OnElementPropertyChanged;
             // Text and camera rows track their content properties so the title follows them.
             if ((_contentSource = element.Properties as TextProperties as INotifyPropertyChanged
