@@ -1480,6 +1480,8 @@ public sealed class CameraEffectsSettings : BaseViewModel
             nameof(AiBackgroundBlurStrength),
             nameof(AiBackgroundImagePath),
             nameof(AbsoluteAiBackgroundImagePath),
+            nameof(AiBackgroundImageFileName),
+            nameof(HasAiBackgroundImage),
             nameof(AiBackgroundColor),
             nameof(AiTemporalSmoothing),
             nameof(AiMaskThresholdU8),
