@@ -6,6 +6,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Input;
 using Avalonia.Platform.Storage;
+using Avalonia.Threading;
 using CallaVia.Storage.Client.Models;
 using CallaVia.Studio.Commands;
 using CallaVia.Studio.Services.Cloud;
@@ -49,9 +50,9 @@ public class CloudPresentationViewModel : BaseViewModel
         CancelCommand = new Command(CancelOperation, () => IsUploading || IsDownloading);
 
         StatusMessage = "Инициализация...";
-        // Initial storage info and list load run in the background; failures end up in
+        // Initial storage info and list load run asynchronously on the UI thread; failures end up in
         // StatusMessage or are swallowed.
-        _ = Task.Run(async () =>
+        _ = Dispatcher.UIThread.InvokeAsync(async () =>
         {
             await RefreshStorageInfoAsync();
             await RefreshPresentationsAsync();
