@@ -120,24 +120,31 @@ namespace CallaVia.Studio.ViewModels
 
         public async Task CheckAsync(bool notifyConsumers = true)
         {
-            _checkGeneration++;
+            var generation = ++_checkGeneration;
             _checkSucceeded = false;
             _state = "Checking";
             Notify();
+            var succeeded = false;
             try
             {
-                _installed = await Task.Run(_probe);
+                var installed = await Task.Run(_probe);
+                if (generation != _checkGeneration)
+                    return;
+                _installed = installed;
                 // With no installer an absent component reads Unsupported instead of Missing,
                 // since it cannot be installed from here.
                 _state = _installed ? "Ready" : (_install == null ? "Unsupported" : "Missing");
+                succeeded = true;
             }
             catch (Exception ex)
             {
+                if (generation != _checkGeneration)
+                    return;
                 SetFailure(ex);
             }
             // A check run with notifyConsumers false leaves CheckSucceeded false even when the
             // probe succeeded.
-            _checkSucceeded = notifyConsumers;
+            _checkSucceeded = succeeded && notifyConsumers;
             Notify();
             if (notifyConsumers && _changed != null)
                 await _changed();
