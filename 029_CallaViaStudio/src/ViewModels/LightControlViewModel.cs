@@ -655,13 +655,13 @@ public class LightControlViewModel : BaseViewModel
     /// </summary>
     private async Task TurnOnAllAsync()
     {
-        foreach (var device in Devices)
+        foreach (var device in Devices.ToArray())
             await TurnOnAsync(device);
     }
 
     private async Task TurnOffAllAsync()
     {
-        foreach (var device in Devices)
+        foreach (var device in Devices.ToArray())
             await TurnOffAsync(device);
     }
 
