@@ -87,9 +87,15 @@ public sealed class LocalStreamingSettingsViewModel : BaseViewModel, IDisposable
             _busy = true;
             _error = "";
             RefreshState();
-            await _server.StopAsync().ConfigureAwait(true);
-            _busy = false;
-            RefreshState();
+            try
+            {
+                await _server.StopAsync().ConfigureAwait(true);
+            }
+            finally
+            {
+                _busy = false;
+                RefreshState();
+            }
             return;
         }
 
@@ -101,6 +107,7 @@ public sealed class LocalStreamingSettingsViewModel : BaseViewModel, IDisposable
         // either no source or this one.
         lock (_cancellationGate)
             _starting = starting;
+        OnPropertyChanged(nameof(CanCancel));
         LocalStreamingStartOptions options = new(PublishPort, ViewerPort);
         string message = "";
         bool saveSettings = false;
