@@ -80,6 +80,7 @@ internal sealed class NativeProjectionRegistration
         }
         catch (Exception exception)
         {
+            Opened = false;
             // A failure from CompleteNativeOpening is kept alongside any earlier failure instead
             // of replacing it.
             OpeningFailure = OpeningFailure is null
