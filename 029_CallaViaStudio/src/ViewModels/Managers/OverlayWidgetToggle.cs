@@ -97,13 +97,13 @@ public sealed class OverlayWidgetToggle : BaseViewModel
       while (_dragOffset >= RowPitch)
       {
          _onMove(Kind, 1);
-         _dragOffset -= RowPitch * 2;
+         _dragOffset -= RowPitch;
       }
 
       while (_dragOffset <= -RowPitch)
       {
          _onMove(Kind, -1);
-         _dragOffset += RowPitch * 2;
+         _dragOffset += RowPitch;
       }
    }
 
