@@ -451,8 +451,9 @@ public sealed class AiImagePickerViewModel : BaseViewModel, IDisposable
         ChromaBackgroundItems.Clear();
     }
 
-    private static void DisposeAndClear(ObservableCollection<PickerImageItemViewModel> items)
+    private void DisposeAndClear(ObservableCollection<PickerImageItemViewModel> items)
     {
+        if (SelectedItem is { } selected && items.Contains(selected)) SelectedItem = null;
         foreach (var item in items) item.Dispose();
         items.Clear();
     }

@@ -174,6 +174,7 @@ public sealed class MediaPickerViewModel : BaseViewModel, System.IDisposable
                 }
 
                 LibraryItems.Clear();
+                SelectedItem = null;
                 foreach (MediaAssetResponse asset in result.Value.Items ?? Array.Empty<MediaAssetResponse>())
                 {
                     if (MediaPickerFileTypes.Accepts(_target.KindFilter, asset.ContentType, asset.FileName))
