@@ -33,9 +33,13 @@ public class SlideItemViewModel : BaseViewModel
     {
         Index = index;
         IsSelected = isSelected;
-        // Title, Index and ElementCount raise no change notification; only IsSelected does.
+        // Title, Index and ElementCount are plain properties, so their changes are raised explicitly.
         Title = title;
         ElementCount = elementCount;
+        OnPropertyChanged(nameof(Index));
+        OnPropertyChanged(nameof(Title));
+        OnPropertyChanged(nameof(ElementCount));
+        OnPropertyChanged(nameof(Description));
     }
 
     /// <summary>
@@ -80,6 +84,7 @@ public class SlideItemViewModel : BaseViewModel
         // Description depends on the background, so it is re-raised together with the background
         // properties.
         OnPropertyChanged(nameof(HasBackgroundImage));
+        OnPropertyChanged(nameof(BackgroundPath));
         OnPropertyChanged(nameof(BackgroundType));
         OnPropertyChanged(nameof(Description));
     }
