@@ -636,6 +636,7 @@ namespace CallaVia.Studio.ViewModels
                 if (SetProperty(ref _preferredEncoder, value))
                 {
                     _settings.PreferredEncoder = value;
+                    OnPropertyChanged(nameof(SelectedEncoder));
                     OnPropertyChanged(nameof(CqpQuantizer));
                     OnPropertyChanged(nameof(IsNativeQuantizerAvailable));
                     OnPropertyChanged(nameof(MinimumCqpQuantizer));
