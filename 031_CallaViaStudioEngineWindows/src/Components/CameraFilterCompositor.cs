@@ -828,7 +828,8 @@ public sealed class CameraFilterCompositor : ICameraFilterCompositor, IDisposabl
         if (!_devices.TryGetValue(deviceKey, out var dev)) return false;
         var outputRt = dev.GpuAiInputRt;
         // The same target RenderElementCanon drew into is looked up again by the same rules.
-        if (outputRt is null && !_rtPool.TryGetValue((srcWidth, srcHeight), out outputRt)) return false;
+        if ((outputRt is null || dev.GpuAiMaskW != srcWidth || dev.GpuAiMaskH != srcHeight)
+            && !_rtPool.TryGetValue((srcWidth, srcHeight), out outputRt)) return false;
 
         // The output target is unbound before CopyResource reads it.
         ctx.OMSetRenderTargets((ID3D11RenderTargetView?)null);
