@@ -82,9 +82,11 @@ public sealed partial class D3D11CompositorDevice : IDisposable
         finally
         {
             _context.PSSetShaderResource(0, null!);
-            // Rebind the scene draw target so later scene draws don't land in the derived SDR
-            // target.
+            // Rebind the scene draw target, scene viewport and premultiplied-alpha blend state so
+            // later scene draws don't land in the derived SDR target.
             _context.OMSetRenderTargets(restoreTarget, null!);
+            SetSceneDrawViewport();
+            _context.OMSetBlendState(_premulAlphaBlend);
         }
         return destination;
     }
