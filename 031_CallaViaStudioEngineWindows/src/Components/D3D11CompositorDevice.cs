@@ -425,14 +425,15 @@ namespace CallaVia.Studio.Engine.Windows.Components
                 _sourceCacheBytes -= cached.SizeBytes;
                 cached.Dispose();
             }
-            // The new entry's bytes are not added to _sourceCacheBytes here, although the removal
-            // path above does subtract them.
+            // The new entry's bytes are added to _sourceCacheBytes once it is in the dictionary,
+            // matching the subtraction on the removal path above.
             cached = CreateCpuP010Cache(width, height);
             try
             {
                 // If Add throws, for example on a duplicate key, the fresh textures are disposed
                 // so they do not leak.
                 _nv12SourceCache.Add(sourceId, cached);
+                _sourceCacheBytes += cached.SizeBytes;
                 return cached;
             }
             catch
@@ -444,7 +445,7 @@ namespace CallaVia.Studio.Engine.Windows.Components
 
         private CachedNv12Textures CreateCpuP010Cache(int width, int height)
         {
-            var cache = new CachedNv12Textures { Width = width, Height = height, PixelFormat = VideoPixelFormat.P010 };
+            var cache = new CachedNv12Textures { Width = width, Height = height, PixelFormat = VideoPixelFormat.P010, SizeBytes = (long)width * height * 3 };
             try
             {
                 (cache.YTex, cache.YSrv) = CreateCpuP010Plane(width, height, Format.R16_UNorm);
