@@ -235,8 +235,8 @@ internal static class SharedVideoEncoderDescriptorResolver
     {
         var tier = settings.QualityPreset switch
         {
-            RecordingQualityPreset.Fast or RecordingQualityPreset.Best => EncoderQualityTier.Quality,
-            RecordingQualityPreset.UltraFast => EncoderQualityTier.Speed,
+            RecordingQualityPreset.Best => EncoderQualityTier.Quality,
+            RecordingQualityPreset.UltraFast or RecordingQualityPreset.Fast => EncoderQualityTier.Speed,
             _ => EncoderQualityTier.Balanced
         };
         if (settings.QualityPreset == RecordingQualityPreset.Custom)
