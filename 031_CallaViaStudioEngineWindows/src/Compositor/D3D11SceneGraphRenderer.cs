@@ -1439,7 +1439,10 @@ public sealed partial class D3D11SceneGraphRenderer : ISceneRenderer, IDisposabl
             // A successful path ends the clip with true (composite). An early return or exception
             // reaches the finally block with false.
             if (clipped)
+            {
+                clipped = false;
                 _device.EndElementClip(true);
+            }
         }
         catch (Exception ex)
         {
