@@ -1557,7 +1557,16 @@ public sealed class D3D11SceneRendererFactory : ISceneRendererFactory, IDisposab
     public bool SetVCamChannelFilterChain(
         string channelId,
         IReadOnlyList<IFilterInstance> chain)
-        => _device?.SetVcamFilterChain(channelId, chain) == true;
+    {
+        using var admission = NativeModel3DGraphicsAdmission.Shared.Enter();
+        lock (_initLock)
+        {
+            if (IsNativeAdmissionClosed)
+                return false;
+
+            return _device?.SetVcamFilterChain(channelId, chain) == true;
+        }
+    }
 
     /// <summary>
     /// Atomically replaces the active publication's crop/flip snapshot and the
