@@ -19,7 +19,7 @@ internal sealed class NativeAudioContext : IDisposable
         Backend = GetBackend();
         // Struct sizes are checked against the native library before any marshalling, so a
         // mismatched binary fails here instead of corrupting memory during enumeration.
-        VerifySize<MiniAudioEx.Native.ma_device_id>(MiniAudioEx.Native.ma_allocation_type.Device);
+        VerifySize<MiniAudioEx.Native.ma_device_id>(MiniAudioEx.Native.ma_allocation_type.DeviceId);
         VerifySize<MiniAudioEx.Native.ma_device_info>(MiniAudioEx.Native.ma_allocation_type.DeviceInfo);
         _context = new MiniAudioEx.Native.ma_context_ptr(true);
         if (_context.pointer == IntPtr.Zero) throw new OutOfMemoryException("Native audio context allocation failed.");

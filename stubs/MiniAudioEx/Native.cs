@@ -41,6 +41,7 @@ public enum ma_allocation_type
 {
     Context,
     Device,
+    DeviceId,
     DeviceInfo,
 }
 
@@ -127,7 +128,7 @@ public static unsafe class MiniAudioNative
 {
     public static ulong ma_get_size_of_type(ma_allocation_type type) => type switch
     {
-        ma_allocation_type.Device => (ulong)sizeof(ma_device_id),
+        ma_allocation_type.DeviceId => (ulong)sizeof(ma_device_id),
         ma_allocation_type.DeviceInfo => (ulong)sizeof(ma_device_info),
         _ => (ulong)sizeof(long),
     };
