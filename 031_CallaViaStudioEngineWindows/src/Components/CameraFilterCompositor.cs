@@ -566,7 +566,7 @@ public sealed class CameraFilterCompositor : ICameraFilterCompositor, IDisposabl
                 GpuD3D11AiMaskDiagnostic.InvalidInput, result.NativeStatus, 0, 0, 0, 0, default);
 
         // Only a ready mask switches the active buffer to the one just written.
-        if (result.Status == GpuD3D11AiMaskProcessStatus.Ready && result.HasMask)
+        if (result.Status == GpuD3D11AiMaskProcessStatus.Produced && result.HasMask)
         {
             result = result with { Rotation = rotation };
             dev.ActiveGpuAiMaskIndex = maskIndex;

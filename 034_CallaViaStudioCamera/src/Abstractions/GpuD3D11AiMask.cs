@@ -28,10 +28,10 @@ public readonly record struct GpuD3D11AiMaskProcessResult(
     int Height,
     GpuD3D11AiMaskSettings Settings) {
     /// <summary>
-    /// True for both Processed and Reused, so a reused mask from an earlier pass still counts as
+    /// True for both Produced and Reused, so a reused mask from an earlier pass still counts as
     /// usable; any other status means no mask.
     /// </summary>
-    public bool HasMask => Status is GpuD3D11AiMaskProcessStatus.Processed or GpuD3D11AiMaskProcessStatus.Reused;
+    public bool HasMask => Status is GpuD3D11AiMaskProcessStatus.Produced or GpuD3D11AiMaskProcessStatus.Reused;
 
     /// <summary>
     /// Set by init, outside the positional constructor, so it is left out of Deconstruct but still
