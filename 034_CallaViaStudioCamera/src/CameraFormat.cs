@@ -52,7 +52,7 @@ public class CameraFormat : IEquatable<CameraFormat>, IComparable<CameraFormat>
 
     public override bool Equals(object? obj) => obj is CameraFormat f && Equals(f);
 
-    public override int GetHashCode() => HashCode.Combine(Width, Height, FrameRate, PixelFormat);
+    public override int GetHashCode() => HashCode.Combine(Width, Height, PixelFormat);
 
     public override string ToString()
     {

@@ -87,6 +87,16 @@ public class CameraSourceTests
     }
 
     [Fact]
+    public void Formats_equal_within_the_frame_rate_tolerance_are_one_set_entry()
+    {
+        var a = new CameraFormat { Width = 1280, Height = 720, FrameRate = 30.0 };
+        var b = new CameraFormat { Width = 1280, Height = 720, FrameRate = 30.05 };
+
+        Assert.Equal(a, b);
+        Assert.Single(new HashSet<CameraFormat> { a, b });
+    }
+
+    [Fact]
     public void The_background_store_keeps_the_last_snapshot_until_disposed()
     {
         using var store = new CameraBackgroundSnapshotStore();
