@@ -247,7 +247,7 @@ public static class EnhancedCameraUtilities
             // Bitrate is estimated with a fixed 0.6 factor for every row.
             var bitrate = CameraUtilities.EstimateBitrate(format, 0.6);
 
-            csv.AppendLine($"{format.Width},{format.Height},{format.FrameRate:F1},{pixelFormat},{quality},{bitrate}");
+            csv.AppendLine($"{format.Width},{format.Height},{format.FrameRate.ToString("F1", System.Globalization.CultureInfo.InvariantCulture)},{pixelFormat},{quality},{bitrate}");
         }
 
         return csv.ToString();
