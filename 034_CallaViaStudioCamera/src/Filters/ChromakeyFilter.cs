@@ -77,7 +77,9 @@ public sealed class ChromakeyFilter : Filter
         if (!string.IsNullOrEmpty(_bgPath))
         {
             // 静态背景图片
-            var bgPath = _bgPath.Replace("'", "\\'");
+            // FFmpeg unquotes the path twice (graph parser, then movie's options), so a quote is
+            // closed, escaped for both levels and reopened.
+            var bgPath = _bgPath.Replace("'", @"'\\\''");
             // This is a multi-part graph joined with ';', which FilterManager uses to decide
             // whether to add a comma after it.
             return $"movie='{bgPath}'[bg];" +

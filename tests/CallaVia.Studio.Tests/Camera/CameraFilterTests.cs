@@ -51,7 +51,7 @@ public class CameraFilterTests
         manager.AddFilter(new FlipFilter(horizontal: false, vertical: false));
 
         Assert.Equal(
-            "movie='/tmp/o\\'brien.png'[bg];[in]chromakey=0x0000FF:0.1:0[ck];[bg][ck]overlay" + "null",
+            @"movie='/tmp/o'\\\''brien.png'[bg];[in]chromakey=0x0000FF:0.1:0[ck];[bg][ck]overlay" + "null",
             manager.GetFilterDescription());
     }
 
