@@ -95,16 +95,25 @@ public class FilterManager
             if (this.filters.Count == 0)
                 return this.baseFilter;
 
-            var sb = new StringBuilder();
-            for (int i = 0; i < this.filters.Count; i++)
+            var parts = new List<string>();
+            foreach (var filter in this.filters)
             {
-                var filterString = this.filters[i].GetFilterString();
+                var s = filter.GetFilterString();
+                if (!string.IsNullOrEmpty(s))
+                    parts.Add(s);
+            }
+            if (parts.Count == 0)
+                return this.baseFilter;
+
+            var sb = new StringBuilder();
+            for (int i = 0; i < parts.Count; i++)
+            {
+                var filterString = parts[i];
                 sb.Append(filterString);
 
                 // A filter string containing ';' is a full graph, so no comma is added after it;
-                // empty strings from the GPU key filters still get a comma, which can leave empty
-                // links in the chain.
-                if (i < this.filters.Count - 1 && !filterString.Contains(';'))
+                // empty strings from the GPU key filters are skipped.
+                if (i < parts.Count - 1 && !filterString.Contains(';'))
                     sb.Append(',');
             }
 

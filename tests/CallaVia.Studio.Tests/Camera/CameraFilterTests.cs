@@ -56,6 +56,18 @@ public class CameraFilterTests
     }
 
     [Fact]
+    public void Gpu_key_filters_leave_no_empty_link_in_the_graph()
+    {
+        var manager = new FilterManager();
+        manager.SetBaseFilter("format=pix_fmts=bgra");
+        manager.AddFilter(new ColorKeyFilter(new SKColor(0, 255, 0)));
+        Assert.Equal("format=pix_fmts=bgra", manager.GetFilterDescription());
+
+        manager.AddFilter(new FlipFilter(horizontal: true, vertical: false));
+        Assert.Equal("hflip", manager.GetFilterDescription());
+    }
+
+    [Fact]
     public void Chromakey_shader_clears_key_coloured_pixels_of_a_bitmap()
     {
         using var shader = GpuChromakeyShader.Create();
