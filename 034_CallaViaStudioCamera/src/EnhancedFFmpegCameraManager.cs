@@ -804,8 +804,7 @@ namespace CallaVia.Studio.Camera
 
         public static bool IsCameraAvailable(CameraDevice camera)
         {
-            // The check succeeds only if a 640x480 at 30 fps open works. A camera without that
-            // mode is reported as unavailable.
+            // Available when one of the camera's known formats opens, or 640x480 at 30 fps.
             if (camera == null) return false;
 
             try
@@ -814,6 +813,14 @@ namespace CallaVia.Studio.Camera
                 var inputFormat = ffmpeg.av_find_input_format(inputFormatName);
                 if (inputFormat == null) return false;
 
+                if (camera.SupportedFormats != null)
+                {
+                    foreach (var f in camera.SupportedFormats)
+                    {
+                        if (TestCameraFormat(camera, inputFormat, f.Width, f.Height, f.FrameRate, f.PixelFormat) != null)
+                            return true;
+                    }
+                }
                 return TestCameraFormat(camera, inputFormat, 640, 480, 30.0, AVPixelFormat.AV_PIX_FMT_NONE) != null;
             }
             catch

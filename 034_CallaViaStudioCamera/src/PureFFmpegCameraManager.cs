@@ -573,9 +573,17 @@ public partial class PureFFmpegCameraManager
             var inputFormat = ffmpeg.av_find_input_format(GetInputFormatForCurrentPlatform());
             if (inputFormat == null) return false;
 
-            // Availability means only that 640x480 at 30 fps in YUV420P opens; a camera lacking
-            // that mode reports false.
-            return TestCameraFormat(camera, inputFormat, 640, 480, 30.0, AVPixelFormat.AV_PIX_FMT_YUV420P) != null;
+            // Availability means that one of the camera's known formats opens, or 640x480 at 30 fps
+            // with the pixel format left to the device.
+            if (camera.SupportedFormats != null)
+            {
+                foreach (var f in camera.SupportedFormats)
+                {
+                    if (TestCameraFormat(camera, inputFormat, f.Width, f.Height, f.FrameRate, f.PixelFormat) != null)
+                        return true;
+                }
+            }
+            return TestCameraFormat(camera, inputFormat, 640, 480, 30.0, AVPixelFormat.AV_PIX_FMT_NONE) != null;
         }
         catch
         {
