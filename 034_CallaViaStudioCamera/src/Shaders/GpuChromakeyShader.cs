@@ -50,7 +50,7 @@ public sealed class GpuChromakeyShader : IDisposable
         "        pixel.rgb = mix(luminance, pixel.rgb, max(spillMask, 1.0 - spillReduction));\n" +
         "    }\n" +
         "\n" +
-        "    return half4(pixel.rgb, pixel.a * mask);\n" +
+        "    return half4(pixel.rgb * mask, pixel.a * mask);\n" +
         "}";
 
     public SKRuntimeEffect Effect => _effect;
