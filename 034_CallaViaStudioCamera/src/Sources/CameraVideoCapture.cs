@@ -772,12 +772,11 @@ public class CameraVideoCapture
                             frm->width,
                             frm->height,
                             _options.ColorSpace);
-                        // Without a pts the wall-clock time is used. Otherwise pts is scaled to
-                        // nanoseconds by multiplying before dividing, which can overflow for very
-                        // large pts values.
+                        // Without a pts the wall-clock time is used. Otherwise pts is rescaled to
+                        // nanoseconds from the stream time base.
                         var timestampNs = frm->pts == ffmpeg.AV_NOPTS_VALUE
                             ? Stopwatch.GetTimestamp() * 1_000_000_000L / Stopwatch.Frequency
-                            : frm->pts * 1_000_000_000L * timeBase.num / timeBase.den;
+                            : ffmpeg.av_rescale_q(frm->pts, timeBase, new AVRational { num = 1, den = 1_000_000_000 });
 
                         var textureBelongsToDecoder = d3d11Source is not null &&
                             decoderDevice is not null &&
@@ -901,7 +900,7 @@ public class CameraVideoCapture
                                 _options.ColorSpace);
                             var timestampNs = _filteredFrame->pts == ffmpeg.AV_NOPTS_VALUE
                                 ? Stopwatch.GetTimestamp() * 1_000_000_000L / Stopwatch.Frequency
-                                : _filteredFrame->pts * 1_000_000_000L * timeBase.num / timeBase.den;
+                                : ffmpeg.av_rescale_q(_filteredFrame->pts, timeBase, new AVRational { num = 1, den = 1_000_000_000 });
 
                             // Planes are exposed only while this receive-frame
                             // iteration still owns FFmpeg's filter output frame.
