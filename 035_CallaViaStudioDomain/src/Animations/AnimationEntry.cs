@@ -129,8 +129,7 @@ public sealed class AnimationEntry : INotifyPropertyChanged
     }
 
     /// <summary>True only for timeline-backed property sequences.</summary>
-    public bool IsSequence => PlaybackMode is AnimationPlaybackMode.PropertySequence
-        or AnimationPlaybackMode.PropertyLifecycle;
+    public bool IsSequence => PlaybackMode is AnimationPlaybackMode.PropertySequence;
 
     /// <summary>True for generic timeline-backed property animations.</summary>
     public bool IsPropertyAnimation => PlaybackMode is AnimationPlaybackMode.PropertySequence
@@ -221,7 +220,7 @@ public sealed class AnimationEntry : INotifyPropertyChanged
         get => _duration;
         set
         {
-            // Both flags test the same playback modes. Timeline-backed entries may have zero
+            // IsPropertyAnimation covers every property playback mode. Timeline-backed entries may have zero
             // length, while lifecycle entries have a 50 ms floor.
             var minimum = IsSequence || IsPropertyAnimation
                 ? TimeSpan.Zero
