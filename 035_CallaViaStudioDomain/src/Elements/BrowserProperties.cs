@@ -124,8 +124,15 @@ public sealed class BrowserProperties : IElementProperties, INotifyPropertyChang
             _isMap = value;
             // Only switching map mode on reads the view from the address; switching it off leaves
             // the last map view in place.
-            if (value) ReadMapViewFromAddress(_address);
-            Notify();
+            if (value)
+            {
+                ReadMapViewFromAddress(_address);
+                Notify(string.Empty);
+            }
+            else
+            {
+                Notify();
+            }
         }
     }
 
