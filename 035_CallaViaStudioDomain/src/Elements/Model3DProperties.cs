@@ -725,16 +725,16 @@ public sealed class Model3DProperties : IElementProperties, INotifyPropertyChang
         if (TryReadNumber(dict, "roughness", out v)) _roughness = Math.Clamp(v, 0, 1);
 
         if (TryReadBool(dict, "wireframe", out var wireframe)) _wireframe = wireframe;
-        // These channels are read only when the value is boxed as double. Any other form leaves
-        // the current byte.
-        if (dict.TryGetValue("meshColorR", out var mv) && mv is double) { var d = (double)mv; _meshColorR = (byte)d; }
-        if (dict.TryGetValue("meshColorG", out mv) && mv is double) { var d = (double)mv; _meshColorG = (byte)d; }
-        if (dict.TryGetValue("meshColorB", out mv) && mv is double) { var d = (double)mv; _meshColorB = (byte)d; }
-        if (dict.TryGetValue("meshColorA", out mv) && mv is double) { var d = (double)mv; _meshColorA = (byte)d; }
-        if (dict.TryGetValue("bgColorR", out mv) && mv is double) { var d = (double)mv; _bgColorR = (byte)d; }
-        if (dict.TryGetValue("bgColorG", out mv) && mv is double) { var d = (double)mv; _bgColorG = (byte)d; }
-        if (dict.TryGetValue("bgColorB", out mv) && mv is double) { var d = (double)mv; _bgColorB = (byte)d; }
-        if (dict.TryGetValue("bgColorA", out mv) && mv is double) { var d = (double)mv; _bgColorA = (byte)d; }
+        // These channels are read only when the value is a boxed double or a JSON number. Any
+        // other form leaves the current byte.
+        if (dict.TryGetValue("meshColorR", out var mv) && TryReadDouble(mv, out v)) { _meshColorR = (byte)v; }
+        if (dict.TryGetValue("meshColorG", out mv) && TryReadDouble(mv, out v)) { _meshColorG = (byte)v; }
+        if (dict.TryGetValue("meshColorB", out mv) && TryReadDouble(mv, out v)) { _meshColorB = (byte)v; }
+        if (dict.TryGetValue("meshColorA", out mv) && TryReadDouble(mv, out v)) { _meshColorA = (byte)v; }
+        if (dict.TryGetValue("bgColorR", out mv) && TryReadDouble(mv, out v)) { _bgColorR = (byte)v; }
+        if (dict.TryGetValue("bgColorG", out mv) && TryReadDouble(mv, out v)) { _bgColorG = (byte)v; }
+        if (dict.TryGetValue("bgColorB", out mv) && TryReadDouble(mv, out v)) { _bgColorB = (byte)v; }
+        if (dict.TryGetValue("bgColorA", out mv) && TryReadDouble(mv, out v)) { _bgColorA = (byte)v; }
     }
 
     // MARK: - Validation
