@@ -2017,7 +2017,9 @@ public sealed class TextProperties : IElementProperties, INotifyPropertyChanged
         _scrollOffsetY = Math.Clamp(original.ScrollOffsetY * factor, 0, 100000);
         _runs = runs;
         _paragraphs = paragraphs;
+        if (Volatile.Read(ref _suppressCount) > 0) return;
         Interlocked.Increment(ref _contentVersion);
+        ContentNotificationDispatch.Publish(Changed);
         PropertyChanged?.Invoke(this, PropertyChangedCache.Empty);
     }
 
