@@ -31,7 +31,13 @@ public sealed class FilterConfig
     /// <summary>
     /// Shallow clone; setting values that are arrays or objects remain shared between the copies.
     /// </summary>
-    public FilterConfig Clone() => new(Id, Name, Enabled, Settings);
+    public FilterConfig Clone() => new()
+    {
+        Id = Id,
+        Name = Name,
+        Enabled = Enabled,
+        Settings = Settings != null ? new Dictionary<string, object>(Settings) : new(),
+    };
 
     public Dictionary<string, object> ToDict() => new()
     {
