@@ -39,7 +39,7 @@ public static class GestureMath
     {
         var dx = a.X - b.X;
         var dy = -(a.Y - b.Y);
-        return Math.Atan2(dx, dy) * (180.0 / Math.PI) + 180.0;
+        return (Math.Atan2(dx, dy) * (180.0 / Math.PI) + 360.0) % 360.0;
     }
 
     public static double Scale(double initialDistance, double currentDistance)
