@@ -347,8 +347,8 @@ public sealed class TouchCalibrationGrid : ICalibrationSurfaceTransform
         double v1 = (-B - sqrtD) / (2 * A);
         double den1 = ab_x + q_x * v1;
         double u1 = Math.Abs(den1) > 1e-12 ? (dx - ad_x * v1) / den1 : (dy - ad_y * v1) / (ab_y + q_y * v1);
-        // The first root is kept only if it lies in the unit cell; otherwise the other root is
-        // returned unchecked, so the caller's range test decides containment.
+        // The first root is kept only if it lies in the unit cell; otherwise the root nearer the
+        // unit cell is returned, so the caller's range test decides containment.
         if (u1 >= -0.000001 && u1 <= 1.000001 && v1 >= -0.000001 && v1 <= 1.000001)
         {
             u = u1; v = v1; return true;
@@ -357,7 +357,21 @@ public sealed class TouchCalibrationGrid : ICalibrationSurfaceTransform
         double v2 = (-B + sqrtD) / (2 * A);
         double den2 = ab_x + q_x * v2;
         double u2 = Math.Abs(den2) > 1e-12 ? (dx - ad_x * v2) / den2 : (dy - ad_y * v2) / (ab_y + q_y * v2);
+        double dist1 = DistanceOutsideUnitCell(u1, v1);
+        double dist2 = DistanceOutsideUnitCell(u2, v2);
+        if (dist1 < dist2 || (double.IsNaN(dist2) && !double.IsNaN(dist1)))
+        {
+            u = u1; v = v1; return true;
+        }
         u = u2; v = v2; return true;
+    }
+
+    /// <summary>Squared distance of (u, v) from the unit cell; zero inside it.</summary>
+    private static double DistanceOutsideUnitCell(double u, double v)
+    {
+        double du = Math.Max(Math.Max(-u, u - 1), 0);
+        double dv = Math.Max(Math.Max(-v, v - 1), 0);
+        return du * du + dv * dv;
     }
 
     /// <summary>Check accuracy of a test point against expected mapping.</summary>

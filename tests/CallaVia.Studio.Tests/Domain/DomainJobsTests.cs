@@ -189,6 +189,21 @@ public sealed class TouchCalibrationTests
         Assert.Equal(50, mapped.X, 6);
         Assert.Equal(50, mapped.Y, 6);
     }
+
+    [Fact]
+    public void A_touch_just_outside_a_mirrored_grid_maps_just_outside_it()
+    {
+        // The panel reports Y upside down, and its lower right corner lies 10 px further out.
+        Point2D[] expected = [new(0, 0), new(100, 0), new(0, 100), new(100, 100)];
+        Point2D[] touched = [new(0, 100), new(100, 100), new(0, 0), new(110, -10)];
+        var grid = new TouchCalibrationGrid();
+        grid.Compute(2, 2, expected, touched);
+
+        var mapped = grid.Transform(new Point2D(50, -20));
+
+        Assert.Equal(44.85, mapped.X, 2);
+        Assert.Equal(114.85, mapped.Y, 2);
+    }
 }
 
 public sealed class OutputAndAudioPersistenceTests
