@@ -4,9 +4,10 @@ namespace CallaVia.Studio.Domain.Input;
 public sealed class TouchCalibrationVerificationSampler
 {
     private readonly List<CalibrationPoint> _retrySamples = [];
+    private bool _awaitingRetry;
 
     /// <summary>True after one target failed and verification waits for exactly three replacements.</summary>
-    public bool HasPendingSamples => _retrySamples.Count > 0;
+    public bool HasPendingSamples => _awaitingRetry;
 
     /// <summary>Evaluate one valid target touch, retaining its retry state until a decision or reset.</summary>
     public CalibrationVerificationSampleResult Add(ICalibrationTransform transform,
@@ -16,11 +17,17 @@ public sealed class TouchCalibrationVerificationSampler
         double error = TouchCalibrationVerification.CalculateError(transform, expected, sample);
         // A failed touch starts a retry round. While samples are pending, every touch is added to
         // the round, even one that would pass on its own.
-        if (_retrySamples.Count == 0 && error <= TouchCalibrationVerification.MaximumAcceptedErrorDip)
+        if (!_awaitingRetry && error <= TouchCalibrationVerification.MaximumAcceptedErrorDip)
             return new CalibrationVerificationSampleResult(CalibrationVerificationSampleStatus.Accepted,
                 sample, error);
 
-        // The failing first touch counts as the first of the three retry samples.
+        // The failing first touch only starts the round; three replacement touches follow.
+        if (!_awaitingRetry)
+        {
+            _awaitingRetry = true;
+            return new CalibrationVerificationSampleResult(CalibrationVerificationSampleStatus.AwaitingRetry,
+                default, error);
+        }
         _retrySamples.Add(sample);
         if (_retrySamples.Count < TouchCalibrationVerification.RetrySampleCount)
             return new CalibrationVerificationSampleResult(CalibrationVerificationSampleStatus.AwaitingRetry,
@@ -30,6 +37,7 @@ public sealed class TouchCalibrationVerificationSampler
         // Cleared before the final decision so the next target starts fresh, whether accepted or
         // rejected.
         _retrySamples.Clear();
+        _awaitingRetry = false;
         error = TouchCalibrationVerification.CalculateError(transform, expected, representative);
         var status = error <= TouchCalibrationVerification.MaximumAcceptedErrorDip
             ? CalibrationVerificationSampleStatus.Accepted
@@ -38,7 +46,11 @@ public sealed class TouchCalibrationVerificationSampler
     }
 
     /// <summary>Discard retry samples when the dialog abandons or restarts the measurement.</summary>
-    public void Reset() => _retrySamples.Clear();
+    public void Reset()
+    {
+        _retrySamples.Clear();
+        _awaitingRetry = false;
+    }
 }
 
 /// <summary>Whether a pending verification sample remains active, completed, or failed.</summary>
