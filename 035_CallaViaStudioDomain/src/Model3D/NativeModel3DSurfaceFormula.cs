@@ -296,7 +296,7 @@ public sealed class NativeModel3DSurfaceFormula
             {
                 position++;
             }
-            return position < _source.Length && (_source[position] == '(' || char.IsAsciiLetter(_source[position]));
+            return position < _source.Length && (_source[position] is '(' or '/' || char.IsAsciiLetter(_source[position]));
         }
 
         private int FindNumberEnd(int position)
