@@ -51,10 +51,10 @@ public class StreamingSettings
             var normalized = value ?? "";
             var changed = !string.Equals(_rtmpUrl, normalized, StringComparison.Ordinal);
             _rtmpUrl = normalized;
-            // A value typed in by the user supersedes a secret that could not be resolved.
-            _hasUnresolvedSecretReference = false;
+            // A changed value typed in by the user supersedes a secret that could not be resolved.
             if (changed)
             {
+                _hasUnresolvedSecretReference = false;
                 _streamingSecretId = "";
             }
             RefreshSecretId();
@@ -85,9 +85,9 @@ public class StreamingSettings
             var normalized = value ?? "";
             var changed = !string.Equals(_streamKey, normalized, StringComparison.Ordinal);
             _streamKey = normalized;
-            _hasUnresolvedSecretReference = false;
             if (changed)
             {
+                _hasUnresolvedSecretReference = false;
                 _streamingSecretId = "";
             }
             RefreshSecretId();

@@ -43,11 +43,13 @@ public sealed class RtmpOutputConfig : OutputNodeConfig
             var next = value ?? string.Empty;
             var changed = !string.Equals(_url, next, StringComparison.Ordinal);
             Set(ref _url, next);
-            // Any assignment ends the unresolved state, even one that changes nothing, so
-            // RefreshSecretId may then clear an id the key vault still held.
-            _hasUnresolvedSecretReference = false;
+            // Only an actual change ends the unresolved state, so re-assigning the same address
+            // keeps an id the key vault still holds.
             if (changed)
+            {
+                _hasUnresolvedSecretReference = false;
                 _streamingSecretId = string.Empty;
+            }
             // This runs after the id reset so that a changed secret-bearing address gets a fresh
             // id rather than keeping the old one.
             RefreshSecretId();
@@ -65,9 +67,11 @@ public sealed class RtmpOutputConfig : OutputNodeConfig
             var next = value ?? string.Empty;
             var changed = !string.Equals(_streamKey, next, StringComparison.Ordinal);
             Set(ref _streamKey, next);
-            _hasUnresolvedSecretReference = false;
             if (changed)
+            {
+                _hasUnresolvedSecretReference = false;
                 _streamingSecretId = string.Empty;
+            }
             RefreshSecretId();
         }
     }

@@ -209,6 +209,18 @@ public sealed class TouchCalibrationTests
 public sealed class OutputAndAudioPersistenceTests
 {
     [Fact]
+    public void Assigning_the_same_stream_address_keeps_an_unresolved_key_reference()
+    {
+        // As reopened from a file whose key-vault entry could not be read: the stored address and
+        // the entry's id only.
+        var rtmp = new RtmpOutputConfig { Url = "rtmp://127.0.0.1:1935", StreamingSecretId = "vault-id" };
+
+        rtmp.Url = rtmp.Url;
+
+        Assert.Equal(("vault-id", true), (rtmp.StreamingSecretId, rtmp.HasUnresolvedSecretReference));
+    }
+
+    [Fact]
     public void Output_graph_and_audio_routing_save_and_load_with_the_project()
     {
         var project = new CallaVia.Studio.Domain.Project.Project();
