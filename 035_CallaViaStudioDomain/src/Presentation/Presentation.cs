@@ -211,6 +211,8 @@ public class Presentation : INotifyPropertyChanged
         }
         
         OnPropertyChanged(nameof(Slides));
+        OnPropertyChanged(nameof(CurrentSlide));
+        OnPropertyChanged(nameof(CurrentSlideDisplay));
         OnPropertyChanged(nameof(HasNextSlide));
         OnPropertyChanged(nameof(HasPreviousSlide));
     }
