@@ -129,7 +129,7 @@ public static class PresentationExtensions
     public static List<string> GetMissingResources(this Domain.Presentation.Presentation presentation)
     {
         // Without a serializer only slide backgrounds are checked. Relative paths resolve against
-        // the process working directory, not ResourceBasePath.
+        // ResourceBasePath, as they do when saving.
         var dto = presentation.ToDto();
         var missingResources = new List<string>();
         
@@ -138,7 +138,10 @@ public static class PresentationExtensions
             if (!resourceRef.IsEmpty)
             {
                 // A path that occurs several times is reported once per occurrence.
-                if (!File.Exists(resourceRef.Path))
+                var fullPath = string.IsNullOrEmpty(presentation.ResourceBasePath)
+                    ? resourceRef.Path
+                    : Path.Combine(presentation.ResourceBasePath, resourceRef.Path);
+                if (!File.Exists(fullPath))
                 {
                     missingResources.Add(resourceRef.Path);
                 }
@@ -190,8 +193,7 @@ public static class PresentationExtensions
     /// <returns>True, если готова к архивированию</returns>
     public static bool IsReadyForArchiving(this Domain.Presentation.Presentation presentation)
     {
-        // Inherits the limits of GetMissingResources: it checks only background resources, and
-        // relative paths resolve against the working directory.
+        // Inherits the limits of GetMissingResources: it checks only background resources.
         var missingResources = presentation.GetMissingResources();
         return missingResources.Count == 0;
     }

@@ -145,10 +145,12 @@ public static class ProjectExtensions
 
         foreach (var resource in dto.GetAllResourceReferences())
         {
-            // Empty references are skipped so unset slots are not reported missing; paths are
-            // checked as stored, so a relative path resolves against the process working
-            // directory.
-            if (!resource.IsEmpty && !File.Exists(resource.Path))
+            // Empty references are skipped so unset slots are not reported missing; a relative
+            // path resolves against the project's resource base path, as it does when saving.
+            string fullPath = string.IsNullOrEmpty(project.ResourceBasePath)
+                ? resource.Path
+                : Path.Combine(project.ResourceBasePath, resource.Path);
+            if (!resource.IsEmpty && !File.Exists(fullPath))
             {
                 missingResources.Add(resource.Path);
             }
