@@ -133,9 +133,9 @@ namespace CallaVia.Studio.Domain.Services
             }
             catch
             {
-                // On any failure the extraction folder is removed, including a caller-supplied
-                // destinationFolder, and the original exception is rethrown.
-                if (Directory.Exists(tempFolder))
+                // On any failure a generated extraction folder is removed; a caller-supplied
+                // destinationFolder is left in place. The original exception is rethrown.
+                if (destinationFolder == null && Directory.Exists(tempFolder))
                 {
                     try { Directory.Delete(tempFolder, true); } catch { }
                 }
