@@ -846,14 +846,25 @@ public class ProjectArchiveService
             manifestPath,
             resourceBasePath);
         var trustRoot = DetermineGltfTrustRoot(manifestPath, resourceBasePath);
+        var manifestDirectory = Path.GetDirectoryName(manifestPath)!;
+        var escapingMissingUris = new List<string>();
         var dependencies = await ReadGltfDependenciesAsync(
             manifestPath,
             trustRoot,
             requireExistingFiles: false,
             cancellationToken,
-            uri => _onWarning?.Invoke(
-                $"Модель '{Path.GetFileName(manifestPath)}': не найден связанный файл " +
-                $"'{uri}' — в архив он не попадёт."));
+            uri =>
+            {
+                _onWarning?.Invoke(
+                    $"Модель '{Path.GetFileName(manifestPath)}': не найден связанный файл " +
+                    $"'{uri}' — в архив он не попадёт.");
+                if (!IsPathInsideDirectory(
+                        Path.Combine(manifestDirectory, DecodeGltfRelativePath(uri)),
+                        manifestDirectory))
+                {
+                    escapingMissingUris.Add(uri);
+                }
+            });
         var packageHash = await ComputeGltfPackageHashAsync(
             manifestPath,
             dependencies,
@@ -868,6 +879,13 @@ public class ProjectArchiveService
         var packagedPaths = await CreatePackagedGltfPathsAsync(
             dependencies,
             cancellationToken);
+        foreach (var uri in escapingMissingUris)
+        {
+            // A missing file outside the manifest folder is given a name inside the package, so
+            // the archived manifest passes the load-time folder check.
+            packagedPaths[uri] = "missing-" + Uri.EscapeDataString(
+                Path.GetFileName(DecodeGltfRelativePath(uri)));
+        }
         // The rewritten manifest is written before its dependency copies. On load, missing
         // dependencies are tolerated, and the content-addressed paths are fixed before any copy
         // takes place.
@@ -1295,8 +1313,8 @@ public class ProjectArchiveService
                 cancellationToken)
             as JsonObject
             ?? throw new InvalidDataException("glTF manifest root must be a JSON object.");
-        // Only URIs that were collected as dependencies are rewritten. data: URIs and missing
-        // files keep their original value.
+        // Only URIs present in packagedPaths are rewritten. data: URIs and missing files inside
+        // the manifest folder keep their original value.
         RewriteGltfUris(root, "buffers", packagedPaths, cancellationToken);
         RewriteGltfUris(root, "images", packagedPaths, cancellationToken);
         await WriteFileIfMissingAtomicallyAsync(

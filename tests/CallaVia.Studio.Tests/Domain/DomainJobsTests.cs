@@ -60,6 +60,22 @@ public sealed class ProjectArchiveTests : IDisposable
         Assert.Equal(imageBytes, await File.ReadAllBytesAsync(Path.Combine(extracted, storedPath)));
     }
 
+    [Fact]
+    public async Task Gltf_missing_a_texture_outside_its_folder_reopens_after_save()
+    {
+        var model = Path.Combine(Directory.CreateDirectory(Path.Combine(_root, "models")).FullName, "m.gltf");
+        await File.WriteAllTextAsync(model, """{"images":[{"uri":"../tex/gone.png"}]}""");
+        var element = Element("model-1", "Model3D", new());
+        element.Resource = new(CallaVia.Studio.Domain.Resources.ResourceType.Mesh3D, model);
+        var service = new ProjectArchiveService(new ProjectSerializer());
+        var archive = Path.Combine(_root, "model.vlsp");
+
+        await service.SaveAsync(archive, new ProjectDto { Title = "m", Scenes = [Scene("scene-1", element)] }, _root);
+        var (loaded, _) = await service.LoadAsync(archive, Path.Combine(_root, "open"));
+
+        Assert.EndsWith("model.gltf", loaded.Scenes[0].Elements[0].Resource?.Path);
+    }
+
     private async Task<string> WriteArchive(string name, params string[] extraEntries)
     {
         var archive = Path.Combine(_root, name);
