@@ -30,6 +30,7 @@ public sealed partial class DubAudioExtractor : IDubAudioExtractor
 
         // The encoder may still hold a reference to the previous buffer, so make it writable
         // before swr_convert writes into it.
+        s.EncFrame->nb_samples = s.EncFrameCapacity;
         ffmpeg.av_frame_make_writable(s.EncFrame);
         byte* outDst = s.EncFrame->data[0];
         int outSamples = ffmpeg.swr_convert(
@@ -57,6 +58,7 @@ public sealed partial class DubAudioExtractor : IDubAudioExtractor
             if (capacity <= 0) capacity = OutSampleRate;
             EnsureEncFrame(ref s, capacity);
 
+            s.EncFrame->nb_samples = s.EncFrameCapacity;
             ffmpeg.av_frame_make_writable(s.EncFrame);
             byte* outDst = s.EncFrame->data[0];
             // Null input flushes samples buffered inside the resampler; the loop ends when nothing
