@@ -175,7 +175,7 @@ public sealed class CrossPlatformVideoEncoder : IVideoEncoder, IProgramFrameCpuE
                 "Recording color settings changed after this encoder was created.");
         ObjectDisposedException.ThrowIf(_disposed, this);
         await _output.StartAsync(_outputPath, config.Width, config.Height, config.Fps,
-                _settings, preparedFrames, _colorPlan);
+                _settings, preparedFrames, _colorPlan).ConfigureAwait(false);
         // Start is not cancelled midway; cancellation and disposal are only checked again after it
         // completes, before the encoder is marked initialized.
         cancellationToken.ThrowIfCancellationRequested();
