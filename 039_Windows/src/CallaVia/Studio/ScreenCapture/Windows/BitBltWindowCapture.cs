@@ -80,13 +80,12 @@ namespace CallaVia.Studio.ScreenCapture.Windows
         public void Stop()
         {
             _stopRequested = true;
-            // The join gives up after two seconds, so the loop may still be running when the GDI
-            // handles are freed here; the finally block in CaptureLoop then frees them a second
-            // time.
-            _captureThread?.Join(TimeSpan.FromSeconds(2));
+            // The join gives up after two seconds; if the loop is still running then, the GDI
+            // handles are left to the finally block in CaptureLoop, which frees them on exit.
+            var joined = _captureThread?.Join(TimeSpan.FromSeconds(2)) ?? true;
             _captureThread = null;
             IsCapturing = false;
-            CleanupGdi();
+            if (joined) CleanupGdi();
         }
 
         private void CaptureLoop()
@@ -142,7 +141,7 @@ namespace CallaVia.Studio.ScreenCapture.Windows
             if (w <= 0 || h <= 0) return;
 
             // 分辨率变更，重建 GDI 资源
-            if (w != _captureWidth || h != _captureHeight)
+            if (w != _captureWidth || h != _captureHeight || _hdcMem == nint.Zero)
             {
                 CleanupGdi();
                 _captureWidth = w;
