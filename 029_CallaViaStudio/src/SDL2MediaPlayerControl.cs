@@ -70,8 +70,8 @@ public class SDL2MediaPlayerControl : Control, IMediaControllable
         // discards its engine.
         StopPlayer();
         _currentUrl = url;
-        // A new address while a start is in progress is not started here; the stale start is
-        // discarded and playback waits for Play or a click.
+        // StopPlayer has cleared the starting flag, so a new address starts even while the stale
+        // start is still being discarded.
         if (!string.IsNullOrEmpty(url) && Autoplay && !_isStarting)
         {
             _ = StartPlayerAsync(url!, play: true);
@@ -86,13 +86,14 @@ public class SDL2MediaPlayerControl : Control, IMediaControllable
 
     private async Task StartPlayerAsync(string url, bool play)
     {
+        int mySeq = 0;
         try
         {
             if (_isStarting) return; // prevent re-entry
             _isStarting = true;
 
             // Captured before the background work; any later StopPlayer or start makes it stale.
-            int mySeq = System.Threading.Interlocked.Increment(ref _startSeq);
+            mySeq = System.Threading.Interlocked.Increment(ref _startSeq);
 
             await Task.Run(() =>
             {
@@ -145,8 +146,8 @@ public class SDL2MediaPlayerControl : Control, IMediaControllable
         finally
         {
             // Cleared even if engine creation throws, otherwise every later start would be
-            // ignored.
-            _isStarting = false;
+            // ignored; a stop or a newer start has already cleared or taken over the flag.
+            if (mySeq == _startSeq) _isStarting = false;
         }
     }
 
@@ -160,6 +161,7 @@ public class SDL2MediaPlayerControl : Control, IMediaControllable
             try { _engine?.Dispose(); } catch { }
             _engine = null;
         }
+        _isStarting = false;
         lock (_bitmapLock)
         {
             _currentWriteable?.Dispose();

@@ -77,55 +77,68 @@ public class UnifiedMediaPlayerControl : Control, IMediaControllable
         if (_isStarting) return;
 
         _isStarting = true;
-        // Bumped each start; StopPlayer here does not bump it, so only a newer start makes this
-        // one stale.
+        // Bumped each start and by StopPlayer, so a newer start or a stop makes this one stale.
         int mySeq = System.Threading.Interlocked.Increment(ref _startSeq);
 
-        await Task.Run(() =>
+        try
         {
-            var engine = new UnifiedMediaEngine(url);
-            
-            engine.OnVideoFrame += (bmp) =>
+            await Task.Run(() =>
             {
-                // Frames are converted from any engine that raised them, including one already
-                // replaced.
-                var wb = ConvertSkBitmapToWriteable(bmp);
-                Dispatcher.UIThread.Post(() =>
+                var engine = new UnifiedMediaEngine(url);
+                
+                engine.OnVideoFrame += (bmp) =>
                 {
-                    lock (_bitmapLock)
+                    // Frames are converted from any engine that raised them, including one already
+                    // replaced.
+                    var wb = ConvertSkBitmapToWriteable(bmp);
+                    Dispatcher.UIThread.Post(() =>
                     {
-                        _currentWriteable?.Dispose();
-                        _currentWriteable = wb;
+                        lock (_bitmapLock)
+                        {
+                            _currentWriteable?.Dispose();
+                            _currentWriteable = wb;
+                        }
+                        InvalidateVisual();
+                    });
+                };
+
+                lock (_engineLock)
+                {
+                    // A newer start or a stop has superseded this one, so its engine is discarded.
+                    if (mySeq != _startSeq)
+                    {
+                        try { engine.Dispose(); } catch { }
+                        return;
                     }
-                    InvalidateVisual();
-                });
-            };
+                    _engine?.Dispose();
+                    _engine = engine;
 
-            lock (_engineLock)
-            {
-                // A newer start has superseded this one, so its engine is discarded.
-                if (mySeq != _startSeq)
-                {
-                    try { engine.Dispose(); } catch { }
-                    return;
+                    if (play)
+                    {
+                        engine.Play();
+                    }
                 }
-                _engine?.Dispose();
-                _engine = engine;
-
-                if (play)
-                {
-                    engine.Play();
-                }
-            }
-        });
-        // Runs only when the background work completes without throwing.
-        _isStarting = false;
+            });
+        }
+        catch (Exception)
+        {
+        }
+        finally
+        {
+            // A stop or a newer start has already cleared or taken over the flag.
+            if (mySeq == _startSeq) _isStarting = false;
+        }
     }
 
     private void StopPlayer()
     {
-        _engine?.Dispose();
-        _engine = null;
+        lock (_engineLock)
+        {
+            System.Threading.Interlocked.Increment(ref _startSeq);
+            _engine?.Dispose();
+            _engine = null;
+        }
+        _isStarting = false;
         lock (_bitmapLock)
         {
             _currentWriteable?.Dispose();
