@@ -287,7 +287,12 @@ public sealed partial class SubtitleOverlayService : BaseViewModel, IAsyncDispos
     public bool IsActive
     {
         get => _isActive;
-        private set => SetProperty(ref _isActive, value);
+        // Set under the lifecycle lock, off the UI thread, so the change is raised on the UI thread.
+        private set
+        {
+            _isActive = value;
+            Dispatcher.UIThread.Post(() => OnPropertyChanged(nameof(IsActive)));
+        }
     }
 
     /// <summary>
@@ -551,8 +556,7 @@ public sealed partial class SubtitleOverlayService : BaseViewModel, IAsyncDispos
                 _transcriber = transcriber;
                 _capture = capture;
                 _holdTimer = new Timer(OnHoldTimerCallback, null, 500, 500);
-                _isActive = true;
-                Dispatcher.UIThread.Post(() => OnPropertyChanged(nameof(IsActive)));
+                IsActive = true;
                 _startupTask = null;
             }
         }
@@ -733,8 +737,7 @@ public sealed partial class SubtitleOverlayService : BaseViewModel, IAsyncDispos
             if (!IsActive && startupTask is null)
                 return;
 
-            _isActive = false;
-            Dispatcher.UIThread.Post(() => OnPropertyChanged(nameof(IsActive)));
+            IsActive = false;
             capture = _capture;
             transcriber = _transcriber;
             timer = _holdTimer;

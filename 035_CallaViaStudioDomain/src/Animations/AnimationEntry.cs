@@ -220,9 +220,9 @@ public sealed class AnimationEntry : INotifyPropertyChanged
         get => _duration;
         set
         {
-            // IsPropertyAnimation covers every property playback mode. Timeline-backed entries may have zero
-            // length, while lifecycle entries have a 50 ms floor.
-            var minimum = IsSequence || IsPropertyAnimation
+            // IsPropertyAnimation covers every property playback mode, sequences included.
+            // Timeline-backed entries may have zero length, while lifecycle entries have a 50 ms floor.
+            var minimum = IsPropertyAnimation
                 ? TimeSpan.Zero
                 : TimeSpan.FromMilliseconds(50);
             if (value < minimum)

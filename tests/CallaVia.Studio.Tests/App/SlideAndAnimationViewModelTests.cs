@@ -75,26 +75,33 @@ public class SlideAndAnimationViewModelTests
         Assert.Equal([first, added], vm.Project.Scenes);
     }
 
-    [AvaloniaFact]
-    public void AnimationIsAddedAndItsDurationEditedThroughTheInspector()
+    /// <summary>A document with a text on its slide, attached to a new project view model and to an inspector that has the text selected.</summary>
+    private static AnimationInspectorViewModel InspectorWithASelectedText(out PresentationDocumentSession document, out SceneElement element)
     {
         var vm = NewProjectViewModel();
         var folder = Directory.CreateTempSubdirectory("callavia-inspector-").FullName;
         var sessionId = Guid.NewGuid();
         var storage = new ProjectStorageContext(sessionId, "test", folder,
             new ResourceManager(new FileSystemResourceStorage(folder), new InMemoryResourceRepository()));
-        var document = new PresentationDocumentSession(sessionId, null, "Test", new CallaVia.Studio.Domain.Project.Project(), storage);
+        document = new PresentationDocumentSession(sessionId, null, "Test", new CallaVia.Studio.Domain.Project.Project(), storage);
         document.Project.CreateNewSlide();
-        var element = new SceneElement("title", ElementType.Text, new Rect2D(0, 0, 200, 80), new TextProperties { Text = "Hello" });
+        element = new SceneElement("title", ElementType.Text, new Rect2D(0, 0, 200, 80), new TextProperties { Text = "Hello" });
         document.Project.CurrentScene!.AddElement(element);
         vm.AttachDocument(document);
 
         var selection = new SelectionManager(vm);
-        using var inspector = new AnimationInspectorViewModel(vm, selection,
+        var inspector = new AnimationInspectorViewModel(vm, selection,
             new AnimationEntryService(new SceneAnimationPresetService()),
             new AnimationPlaybackController(vm), new AnimationEntrySelection());
         inspector.AttachDocument(document);
         selection.SelectedElements = [element];
+        return inspector;
+    }
+
+    [AvaloniaFact]
+    public void AnimationIsAddedAndItsDurationEditedThroughTheInspector()
+    {
+        using var inspector = InspectorWithASelectedText(out var document, out var element);
 
         var created = inspector.AddAnimation(AnimationPresetCatalog.FindById("fade.in")!);
         var entry = Assert.Single(created);
@@ -114,21 +121,7 @@ public class SlideAndAnimationViewModelTests
     [AvaloniaFact]
     public void InspectorRowsComeBackWhenTheDocumentIsAttachedAgain()
     {
-        var vm = NewProjectViewModel();
-        var folder = Directory.CreateTempSubdirectory("callavia-inspector-").FullName;
-        var storage = new ProjectStorageContext(Guid.NewGuid(), "test", folder,
-            new ResourceManager(new FileSystemResourceStorage(folder), new InMemoryResourceRepository()));
-        var document = new PresentationDocumentSession(storage.SessionId, null, "Test", new CallaVia.Studio.Domain.Project.Project(), storage);
-        document.Project.CreateNewSlide();
-        var element = new SceneElement("title", ElementType.Text, new Rect2D(0, 0, 200, 80), new TextProperties { Text = "Hello" });
-        document.Project.CurrentScene!.AddElement(element);
-        vm.AttachDocument(document);
-        var selection = new SelectionManager(vm);
-        using var inspector = new AnimationInspectorViewModel(vm, selection,
-            new AnimationEntryService(new SceneAnimationPresetService()),
-            new AnimationPlaybackController(vm), new AnimationEntrySelection());
-        inspector.AttachDocument(document);
-        selection.SelectedElements = [element];
+        using var inspector = InspectorWithASelectedText(out var document, out _);
         inspector.AddAnimation(AnimationPresetCatalog.FindById("fade.in")!);
 
         // The selection stays while the document is detached and attached again.

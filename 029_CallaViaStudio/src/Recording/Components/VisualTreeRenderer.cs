@@ -20,11 +20,6 @@ public sealed class VisualTreeRenderer : IVisualTreeRenderer, IDisposable
 {
     // 几何缓存：存储变换矩阵及外接框 (AABB)，避免重复的数学运算
     private readonly ConditionalWeakTable<Visual, GeoCache> _geometryCache = new();
-    /// <summary>
-    /// Remembers per visual whether any child had a non-zero ZIndex when it was first scanned.
-    /// </summary>
-    private readonly ConditionalWeakTable<Visual, StrongBox<bool>> _zIndexFlag = new();
-    private readonly ConditionalWeakTable<Visual, IReadOnlyList<Visual>> _sortedChildren = new();
 
     public VisualTreeRenderer() { }
 
@@ -150,9 +145,7 @@ public sealed class VisualTreeRenderer : IVisualTreeRenderer, IDisposable
 
     private IReadOnlyList<Visual> GetOrderedChildren(Visual visual)
     {
-        if (_zIndexFlag.TryGetValue(visual, out var flag) && flag.Value == false && visual.GetVisualChildren().All(c => c.ZIndex == 0)) // 已确定没有 ZIndex => 绕过排序
-            return visual.GetVisualChildren() is IReadOnlyList<Visual> r ? r : visual.GetVisualChildren().ToList();
-
+        // Children are scanned on every call, so a ZIndex change on any child takes effect at once.
         var children = visual.GetVisualChildren();
         
         bool needsSort = false;
@@ -164,30 +157,13 @@ public sealed class VisualTreeRenderer : IVisualTreeRenderer, IDisposable
                 break;
             }
         }
-        // GetValue keeps an existing flag, so this only records the first result for the visual.
-        _zIndexFlag.GetValue(visual, _ => new StrongBox<bool>(needsSort));
 
         if (!needsSort) 
             return children is IReadOnlyList<Visual> r ? r : children.ToList();
 
-        // 只有发现带显式 ZIndex 的罕见节点，才执行缓存的 LINQ 排序
+        // 只有发现带显式 ZIndex 的罕见节点，才执行 LINQ 排序
         // OrderBy is stable, so children with equal ZIndex keep their visual-tree order.
-        var sorted = children.OrderBy(c => c.ZIndex).ToArray();
-        if (_sortedChildren.TryGetValue(visual, out var cached) && !cached.SequenceEqual(sorted))
-            _sortedChildren.AddOrUpdate(visual, sorted);
-        return _sortedChildren.GetValue(visual, _ =>
-        {
-            // A ZIndex change on this visual clears both caches so the next render sorts again.
-            visual.PropertyChanged += (_, args) =>
-            {
-                if (args.Property == Visual.ZIndexProperty)
-                {
-                    _zIndexFlag.Remove(visual);
-                    _sortedChildren.Remove(visual);
-                }
-            };
-            return sorted;
-        });
+        return children.OrderBy(c => c.ZIndex).ToArray();
     }
 
     public void ClearCaches() 

@@ -87,13 +87,7 @@ internal static class SvgPath
                     if (!TryNums(tokens, ref i, 4, out var q)) return segs;
                     var q1 = Abs(rel, cur, q[0], q[1]);
                     var q2 = Abs(rel, cur, q[2], q[3]);
-                    // A quadratic's control point q1 becomes two cubic controls at two thirds of
-                    // the way from each endpoint toward q1. For example, cur (0,0), q1 (3,3), q2
-                    // (6,0) give C1 (2,2) and C2 (4,2).
-                    segs.Add(new CubicSeg(
-                        new Pt(cur.X + (2.0 / 3.0) * (q1.X - cur.X), cur.Y + (2.0 / 3.0) * (q1.Y - cur.Y)),
-                        new Pt(q2.X + (2.0 / 3.0) * (q1.X - q2.X), q2.Y + (2.0 / 3.0) * (q1.Y - q2.Y)),
-                        q2));
+                    segs.Add(Quadratic(cur, q1, q2));
                     cur = q2;
                     ctrl = q1;
                     break;
@@ -109,10 +103,7 @@ internal static class SvgPath
                     if (!TryNums(tokens, ref i, 2, out var t)) return segs;
                     var t1 = prevCmd is 'Q' or 'T' ? new Pt(2 * cur.X - ctrl.X, 2 * cur.Y - ctrl.Y) : cur;
                     var t2 = Abs(rel, cur, t[0], t[1]);
-                    segs.Add(new CubicSeg(
-                        new Pt(cur.X + (2.0 / 3.0) * (t1.X - cur.X), cur.Y + (2.0 / 3.0) * (t1.Y - cur.Y)),
-                        new Pt(t2.X + (2.0 / 3.0) * (t1.X - t2.X), t2.Y + (2.0 / 3.0) * (t1.Y - t2.Y)),
-                        t2));
+                    segs.Add(Quadratic(cur, t1, t2));
                     cur = t2;
                     ctrl = t1;
                     break;
@@ -169,6 +160,14 @@ internal static class SvgPath
 
     private static Pt Abs(bool rel, Pt cur, double x, double y)
         => rel ? new Pt(cur.X + x, cur.Y + y) : new Pt(x, y);
+
+    // A quadratic's control point q1 becomes two cubic controls at two thirds of the way from
+    // each endpoint toward q1. For example, from (0,0), q1 (3,3), to (6,0) give C1 (2,2) and
+    // C2 (4,2).
+    private static CubicSeg Quadratic(Pt from, Pt q1, Pt to) => new(
+        new Pt(from.X + (2.0 / 3.0) * (q1.X - from.X), from.Y + (2.0 / 3.0) * (q1.Y - from.Y)),
+        new Pt(to.X + (2.0 / 3.0) * (q1.X - to.X), to.Y + (2.0 / 3.0) * (q1.Y - to.Y)),
+        to);
 
     // SVG path-data grammar lexer: numbers and command letters only.
     private static List<Token> Tokenize(string d)
