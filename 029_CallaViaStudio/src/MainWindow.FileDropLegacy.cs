@@ -21,7 +21,7 @@ using CallaVia.Studio.Controls.Dialogs;
 namespace CallaVia.Studio;
 
 // An earlier version of MainWindow.OnFileDrop (layer import through the scene service); the
-// handler in MainWindow.6.axaml.cs replaces it. Kept out of the build.
+// handler in MainWindow.FileDrop.axaml.cs replaces it. Kept out of the build.
 public partial class MainWindow
 {
     private async void OnFileDrop(object? sender, DragEventArgs e)
