@@ -37,7 +37,7 @@ internal sealed class SelectionToolState : ToolStateBase
     /// selection is then kept until the pointer either crosses the lasso threshold or is released.
     /// </summary>
     private bool _preserveSelectionForPotentialGroupPinch;
-    // .187 rectangle phase: two-finger touch marquee.
+    // Rectangle phase: two-finger touch marquee.
     private bool _canBeginRectangle;
     private Point _pointerPosition;
     /// <summary>
@@ -307,7 +307,7 @@ internal sealed class SelectionToolState : ToolStateBase
     /// </summary>
     private void CompletePointerInteraction(PointerReleasedEventArgs e, Point pos)
     {
-        // .177 touch empty-space drag preserves an eligible touch selection while the pointer
+        // A touch empty-space drag preserves an eligible touch selection while the pointer
         // decides whether it is a pinch or a marquee. Reaching release without a marquee proves
         // it was a tap, so restore the ordinary empty-space touch behavior.
         if (_preserveSelectionForPotentialGroupPinch && Canvas._selectionRect == null)
@@ -407,7 +407,7 @@ internal sealed class SelectionToolState : ToolStateBase
     }
 
     /// <summary>
-    /// .187 second-finger half of the rectangle phase. A touch press that started on empty
+    /// Second-finger half of the rectangle phase. A touch press that started on empty
     /// space with nothing selected accepts one additional touch; the two contacts then span
     /// the marquee rectangle.
     /// </summary>

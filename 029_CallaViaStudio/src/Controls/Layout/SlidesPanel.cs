@@ -17,13 +17,12 @@ namespace CallaVia.Studio.Controls.Layout;
 
 /// <summary>
 /// スライド一覧パネル。プレゼンテーション概念の Studio 実装。
-/// <para>contextmenu.md §7.4 / §20.40 に従い、空白スペース右クリックでスライド一覧メニューを表示する。</para>
+/// <para>空白スペース右クリックでスライド一覧メニューを表示する。</para>
 /// </summary>
 public partial class SlidesPanel : ServiceUserControl
 {
     // ========================================================================
-    // z_refer/present のコンポーネント仕様に準拠した Studio 固有の定数。
-    // （z_refer/present/spec/components/slide-card.md / thumbnail-surface.md）
+    // Studio 固有の定数。
     // ========================================================================
     /// <summary>ソースサイズ未取得時に使用する標準アスペクト比（16:9）。</summary>
     private const double DefaultThumbnailAspectRatio = 16.0 / 9.0;
