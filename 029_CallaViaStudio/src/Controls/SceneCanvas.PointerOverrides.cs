@@ -99,8 +99,8 @@ public sealed partial class SceneCanvas : Control
 
         // 2) 矢量橡皮整段删除快捷：右键某个元素 => 直接删这一段矢量
         if (props.IsRightButtonPressed
-            && _currentTool is VectorEraserToolState { } vecETool0
-            && vecETool0.TryEraseWholeElement(pos))
+            && _currentTool is VectorEraserToolState { } wholeElementEraser
+            && wholeElementEraser.TryEraseWholeElement(pos))
         {
             CompleteOwnedPointer(e.Pointer);
             e.Handled = true;
@@ -130,18 +130,18 @@ public sealed partial class SceneCanvas : Control
             return;
         }
 
-        if (_currentTool is SelectionToolState selectArea0)
+        if (_currentTool is SelectionToolState selectionTool)
         {
             // Only one rectangle selection may be in progress; further pointers are rejected until
             // release.
-            if (selectArea0.HasRectangleSelection)
+            if (selectionTool.HasRectangleSelection)
             {
                 RejectOwnedPointerUntilRelease(e.Pointer);
                 e.Handled = true;
                 return;
             }
 
-            if (selectArea0.TryBeginRectangle(e, pos))
+            if (selectionTool.TryBeginRectangle(e, pos))
             {
                 e.Handled = true;
                 PublishInteractionState();
@@ -172,8 +172,8 @@ public sealed partial class SceneCanvas : Control
             return;
         }
 
-        if (_currentTool is VectorEraserToolState { } vecETool1
-            && vecETool1.TryBeginRectangle(e, pos))
+        if (_currentTool is VectorEraserToolState { } vectorEraser
+            && vectorEraser.TryBeginRectangle(e, pos))
         {
             e.Handled = true;
             PublishInteractionState();

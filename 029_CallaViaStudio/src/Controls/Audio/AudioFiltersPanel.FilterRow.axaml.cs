@@ -21,7 +21,7 @@ public partial class AudioFiltersPanel : UserControl
 
     private object BuildSidechainSelection(IServiceProvider? _) => new CallaVia.Studio.Converters.SidechainSelectionConverter();
 
-    private Control BuildFilterRow(IAudioFilter filter, INameScope scope) => (Control)XamlClosure_7.Build_3(new RowServices(this));
+    private Control BuildFilterRow(IAudioFilter filter, INameScope scope) => (Control)FilterRowBuilders.BuildRow(new RowServices(this));
 
     /// <summary>Hands the row builders this panel as their root object.</summary>
     private sealed class RowServices(AudioFiltersPanel panel) : IServiceProvider, IRootObjectProvider
@@ -31,19 +31,19 @@ public partial class AudioFiltersPanel : UserControl
         public object? GetService(Type serviceType) => serviceType == typeof(IRootObjectProvider) ? this : null;
     }
 
-    private partial class XamlClosure_7
+    private partial class FilterRowBuilders
     {
         private static AudioFiltersPanel Panel(IServiceProvider serviceProvider) =>
             (AudioFiltersPanel)((IRootObjectProvider)serviceProvider.GetService(typeof(IRootObjectProvider))!).RootObject;
 
         // One parameter editor per filter type.
-        private static object Build_4(IServiceProvider serviceProvider) => BuildGainRow();
-        private static object Build_5(IServiceProvider serviceProvider) => BuildNoiseGateSettings();
-        private static object Build_6(IServiceProvider serviceProvider) => Panel(serviceProvider).BuildCompressorEditor();
-        private static object Build_8(IServiceProvider serviceProvider) => BuildEqBands();
+        private static object BuildGainParams(IServiceProvider serviceProvider) => BuildGainRow();
+        private static object BuildNoiseGateParams(IServiceProvider serviceProvider) => BuildNoiseGateSettings();
+        private static object BuildCompressorParams(IServiceProvider serviceProvider) => Panel(serviceProvider).BuildCompressorEditor();
+        private static object BuildEqParams(IServiceProvider serviceProvider) => BuildEqBands();
 
         /// <summary>Denoise: backend choice, intensity, and the backend's state with a retry.</summary>
-        private static object Build_9(IServiceProvider serviceProvider)
+        private static object BuildDenoiseParams(IServiceProvider serviceProvider)
         {
             var panel = Panel(serviceProvider);
             var editor = new StackPanel { Spacing = 4 };
@@ -77,13 +77,13 @@ public partial class AudioFiltersPanel : UserControl
         }
     }
 
-	private partial class XamlClosure_7
+	private partial class FilterRowBuilders
 	{
 		/// <summary>
 		/// Builds one filter row; its data context is the filter itself, so every path binding
 		/// below resolves against that filter.
 		/// </summary>
-		public static object Build_3(IServiceProvider serviceProvider)
+		public static object BuildRow(IServiceProvider serviceProvider)
 		{
 			var rootProvider = (IRootObjectProvider)serviceProvider.GetService(typeof(IRootObjectProvider))!;
 			var panel = (AudioFiltersPanel)rootProvider.RootObject;
@@ -184,11 +184,11 @@ public partial class AudioFiltersPanel : UserControl
 			// converts to hidden.
 			paramsHost.Bind(Visual.IsVisibleProperty, new Binding(nameof(ToggleButton.IsChecked)) { Source = paramsToggle });
 			// A filter type with no template here has no matching editor in this host.
-			paramsHost.DataTemplates.Add(new FuncDataTemplate<GainFilter>((_, _) => (Control)Build_4(serviceProvider)));
-			paramsHost.DataTemplates.Add(new FuncDataTemplate<NoiseGateFilter>((_, _) => (Control)Build_5(serviceProvider)));
-			paramsHost.DataTemplates.Add(new FuncDataTemplate<CompressorFilter>((_, _) => (Control)Build_6(serviceProvider)));
-			paramsHost.DataTemplates.Add(new FuncDataTemplate<ThreeBandEqFilter>((_, _) => (Control)Build_8(serviceProvider)));
-			paramsHost.DataTemplates.Add(new FuncDataTemplate<DenoiseFilter>((_, _) => (Control)Build_9(serviceProvider)));
+			paramsHost.DataTemplates.Add(new FuncDataTemplate<GainFilter>((_, _) => (Control)BuildGainParams(serviceProvider)));
+			paramsHost.DataTemplates.Add(new FuncDataTemplate<NoiseGateFilter>((_, _) => (Control)BuildNoiseGateParams(serviceProvider)));
+			paramsHost.DataTemplates.Add(new FuncDataTemplate<CompressorFilter>((_, _) => (Control)BuildCompressorParams(serviceProvider)));
+			paramsHost.DataTemplates.Add(new FuncDataTemplate<ThreeBandEqFilter>((_, _) => (Control)BuildEqParams(serviceProvider)));
+			paramsHost.DataTemplates.Add(new FuncDataTemplate<DenoiseFilter>((_, _) => (Control)BuildDenoiseParams(serviceProvider)));
 			stackPanel.Children.Add(paramsHost);
 
 			return border;
