@@ -33,7 +33,7 @@ public partial class MainWindow : Window
         var windows = Application.Current?.ApplicationLifetime
             is Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime desktop
             ? desktop.Windows
-            : (IReadOnlyList<Avalonia.Controls.Window>)OwnedWindows;
+            : OwnedWindows;
         // The list is snapshotted because closing an overlay changes the window collection being
         // enumerated.
         foreach (var calibration in windows.OfType<CallaVia.Studio.Controls.CalibrationOverlay>().ToArray())

@@ -215,7 +215,7 @@ namespace CallaVia.Studio.Controls
         private void OnPointerMoved(object? sender, PointerEventArgs e)
         {
             _currentPosition = e.GetPosition(this);
-            ((Layoutable)_magnifier).Margin = new Thickness(Math.Max(10d, Math.Min(_currentPosition.X + 20, Bounds.Width - 170)), Math.Max(10d, Math.Min(_currentPosition.Y - 75, Bounds.Height - 170)), 0, 0);
+            _magnifier.Margin = new Thickness(Math.Max(10d, Math.Min(_currentPosition.X + 20, Bounds.Width - 170)), Math.Max(10d, Math.Min(_currentPosition.Y - 75, Bounds.Height - 170)), 0, 0);
             var timestamp = Stopwatch.GetTimestamp();
             // CPU sampling on hover is limited to about 30 per second (33 ms apart). A click
             // samples directly and is not limited.

@@ -182,7 +182,7 @@ public sealed partial class SceneCanvas
 
     private StudioControlSnapshot CaptureRadialControlSnapshot()
     {
-        var snapshot = (_radialMenuDispatcher?.CurrentSnapshot
+        return (_radialMenuDispatcher?.CurrentSnapshot
             ?? StudioControlSnapshot.Detached) with
         {
             DrawingPresetId = DrawingSettings.SelectedPresetId,
@@ -200,7 +200,6 @@ public sealed partial class SceneCanvas
             IsArrowCurved = (DrawingSettings.ArrowRouting
                 ?? DrawingSettings.LineRouting) == GeometricLineRouting.Curved
         };
-        return snapshot;
     }
 
     private void ResetFourFingerMenuGesture()
@@ -731,10 +730,9 @@ public sealed partial class SceneCanvas
 
     private SceneInputRoutingDecision EvaluatePointerRouting(ScenePointerSource source)
     {
-        var decision = SceneInputRoutingPolicy.Evaluate(source,
+        return SceneInputRoutingPolicy.Evaluate(source,
             _isStudioInputRoutingEnabled, _isBoardInputRoutingEnabled,
             _calibrationTransform?.IsValid == true);
-        return decision;
     }
 
     internal bool HasActiveGesture =>

@@ -463,7 +463,7 @@ public sealed partial class SceneCanvas : Control
     }
 
     public Scene? Scene => _scene;
-    public IReadOnlyList<SceneElement> Elements => (IReadOnlyList<SceneElement>?)_scene?.Elements ?? Array.Empty<SceneElement>();
+    public IReadOnlyList<SceneElement> Elements => _scene?.Elements ?? Array.Empty<SceneElement>();
     public IReadOnlyList<SceneElement> PinnedElements => (IReadOnlyList<SceneElement>?)_project?.PinnedElements ?? Array.Empty<SceneElement>();
 
     public void SetProject(CallaVia.Studio.Domain.Project.Project? project)

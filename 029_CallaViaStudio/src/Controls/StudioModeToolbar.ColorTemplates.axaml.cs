@@ -27,11 +27,11 @@ public partial class StudioModeToolbar : UserControl
         button.Content = swatch;
         swatch.Classes.Add("color-button");
         swatch.Bind(Border.WidthProperty,
-            CreateSelectedColorBinding((IMultiValueConverter)ToolbarSelectedColorSizeConverter.Instance));
+            CreateSelectedColorBinding(ToolbarSelectedColorSizeConverter.Instance));
         swatch.Bind(Border.HeightProperty,
-            CreateSelectedColorBinding((IMultiValueConverter)ToolbarSelectedColorSizeConverter.Instance));
+            CreateSelectedColorBinding(ToolbarSelectedColorSizeConverter.Instance));
         swatch.Bind(Border.CornerRadiusProperty,
-            CreateSelectedColorBinding((IMultiValueConverter)ToolbarSelectedColorCornerRadiusConverter.Instance));
+            CreateSelectedColorBinding(ToolbarSelectedColorCornerRadiusConverter.Instance));
         // The fill is set once from the item colour and does not follow later changes.
         swatch.Background = new SolidColorBrush(color);
 

@@ -731,7 +731,7 @@ public partial class ElementsLayersPanel : UserControl
     {
         // RowOf walks up the parents until it finds an element whose DataContext is a row. This
         // lets any child inside a row template resolve to its row.
-        for (var current = source as StyledElement; current is not null; current = current.Parent as StyledElement)
+        for (var current = source as StyledElement; current is not null; current = current.Parent)
         {
             if (current.DataContext is ElementLayerRowViewModel row)
                 return row;

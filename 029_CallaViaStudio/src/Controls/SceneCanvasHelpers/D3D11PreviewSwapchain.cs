@@ -440,7 +440,7 @@ internal sealed class D3D11PreviewSwapchain : IAsyncDisposable, IPreviewFramePub
         // Bytes still held by retiring images are included, so the total reflects everything this
         // swapchain keeps alive.
         pendingBytes += retainedPipelineBytes;
-        var snapshot = new PreviewSwapchainTelemetrySnapshot(
+        return new PreviewSwapchainTelemetrySnapshot(
             width,
             height,
             Volatile.Read(in _lastPublishedWidth),
@@ -463,7 +463,6 @@ internal sealed class D3D11PreviewSwapchain : IAsyncDisposable, IPreviewFramePub
         {
             FrameTrace = _frameTrace.Snapshot()
         };
-        return snapshot;
     }
 
     private void ObserveExternalPresentWaits(long observedTimestamp) =>
@@ -501,8 +500,7 @@ internal sealed class D3D11PreviewSwapchain : IAsyncDisposable, IPreviewFramePub
     {
         // Width goes in the high 32 bits. Height is cast through uint so that sign extension
         // cannot overwrite the width. For example, 1920x1080 packs to 0x0000078000000438.
-        var packed = ((long)width << 32) | (uint)height;
-        return packed;
+        return ((long)width << 32) | (uint)height;
     }
 
     private static void UnpackSize(long packed, out int width, out int height)

@@ -30,7 +30,7 @@ internal sealed class D3D11PreviewSwapchainImage : IAsyncDisposable
     /// probe receipts.
     /// </summary>
     private static long s_imageId;
-    internal const int WaitTimeoutResult = unchecked((int)0x102);
+    internal const int WaitTimeoutResult = 0x102;
     private const int WaitAbandonedResult = 0x00000080;
 
     private readonly PreviewFrameTraceTelemetry _frameTrace;
