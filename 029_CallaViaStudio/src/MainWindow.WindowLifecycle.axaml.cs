@@ -182,9 +182,9 @@ public partial class MainWindow
         // Column 1 holds the slides panel; a grid with fewer columns skips persistence. The saved
         // width is clamped to the column limits, so a value from a larger screen cannot exceed
         // them. For example, 900 with a max of 600 gives 600.
-        if (grid == null || grid.ColumnDefinitions.Count <= 1) return;
+        if (grid == null || grid.ColumnDefinitions.Count <= SlidesPanelColumnIndex) return;
 
-        var col = grid.ColumnDefinitions[1];
+        var col = grid.ColumnDefinitions[SlidesPanelColumnIndex];
         var saved = _appSettings?.SlidesPanelWidth ?? 200;
         var clamped = Math.Clamp(saved, col.MinWidth, col.MaxWidth);
         col.Width = new GridLength(clamped, GridUnitType.Pixel);
@@ -218,9 +218,9 @@ public partial class MainWindow
     {
         var grid = SlidesBodyGrid;
         // Column 5 holds the right panel; debounced the same way as the slides panel.
-        if (grid == null || grid.ColumnDefinitions.Count <= 5) return;
+        if (grid == null || grid.ColumnDefinitions.Count <= RightPanelColumnIndex) return;
 
-        var col = grid.ColumnDefinitions[5];
+        var col = grid.ColumnDefinitions[RightPanelColumnIndex];
         var saved = _appSettings?.RightPanelWidth ?? 320;
         var clamped = Math.Clamp(saved, col.MinWidth, col.MaxWidth);
         col.Width = new GridLength(clamped, GridUnitType.Pixel);
@@ -250,9 +250,9 @@ public partial class MainWindow
     private void WireBottomDockHeightPersistence()
     {
         // The dock occupies its own height row.
-        if (SlidesBodyGrid.RowDefinitions.Count <= 3) return;
+        if (SlidesBodyGrid.RowDefinitions.Count <= BottomDockRowIndex) return;
 
-        var row = SlidesBodyGrid.RowDefinitions[3];
+        var row = SlidesBodyGrid.RowDefinitions[BottomDockRowIndex];
         var settings = _appSettings;
         if (settings is null) return;
         // The upper clamp is at least the minimum height, so Math.Clamp does not throw when the

@@ -43,7 +43,7 @@ public sealed partial class SceneCanvas : Control
         {
             // One-shot timer, created once and reused across bursts. AutoReset is false so it
             // fires only once per idle period.
-            _wheelScaleIdleTimer = new System.Timers.Timer(500d)
+            _wheelScaleIdleTimer = new System.Timers.Timer(WheelScaleIdleMs)
             {
                 AutoReset = false
             };
