@@ -30,7 +30,7 @@ public sealed record DubbingMuxRequest(
     /// Where the muxed file should be added as a Media item; when set, the backend
     /// passes it straight through to <c>MediaFileInfo</c> instead of the
     /// engine-assets fallback. The recurring pass flow relies on this to land
-    /// the muxed clip in <c>.passes/passNN/</c> and sync through the PRD-T13
+    /// the muxed clip in <c>.passes/passNN/</c> and sync through the
     /// reference/workspace record. Null means "legacy behavior — produce
     /// <c>{input}.dubbed{ext}</c> next to input".
     /// </summary>

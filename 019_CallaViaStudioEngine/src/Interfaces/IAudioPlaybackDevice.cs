@@ -2,7 +2,7 @@ namespace CallaVia.Studio.Engine.Interfaces;
 
 /// <summary>
 /// Low-latency playback device abstraction for the preview audio monitor path —
-/// pull-model contract (de-sync-spec v8 §5.8): the device's own streaming
+/// pull-model contract: the device's own streaming
 /// thread drives an <c>AudioPlaybackMonitor</c>-bound callback that pulls
 /// exactly the frames the device requests, so steady-state drain is
 /// device-clocked and queue depth converges to the packet-capacity floor.
@@ -20,7 +20,7 @@ public interface IAudioPlaybackDevice : IDisposable
     /// Offline/test helper only: pushes interleaved float32 samples through a
     /// bounded ring for a PULL-mode device (the live callback drains it). NOT
     /// part of the monitor path — the monitor pulls straight from the
-    /// playback-endpoint mixer (de-sync-spec v8 Codex full-review CF-12).
+    /// playback-endpoint mixer.
     /// </summary>
     void WriteSamples(ReadOnlySpan<float> samples);
 

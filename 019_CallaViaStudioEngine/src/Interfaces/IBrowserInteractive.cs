@@ -1,8 +1,8 @@
-// BrowserSource interaction contract (PRD-browser-source.md D-8): the scene's
+// BrowserSource interaction contract: the scene's
 // preview/scene-editor promote a browser source to an interactive surface by
 // forwarding input events straight into the chromium view — callers never
 // touch CEF types, and windowless CEF rejects committed input without these
-// focus calls; following PRD-browser-source-preview.md §6.3, the host may use
+// focus calls; the host may use
 // Chromium's public widget host implementation for that boundary.
 // Coordinates are view pixels at (possibly) fractional device scale — the
 // implementation converts to CEF's DIP coordinate space using the frame's

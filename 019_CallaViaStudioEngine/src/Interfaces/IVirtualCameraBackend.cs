@@ -5,7 +5,7 @@ namespace CallaVia.Studio.Engine.Interfaces;
 /// <summary>
 /// Engine-layer abstraction: real-time NV12 frame writer to a virtual camera device.
 /// Concrete implementations live in Platform projects (e.g. LinuxV4L2VCamBackend).
-/// ADR-CORE-1: never use reflection inside Engine to reach Platform; this interface is the seam.
+/// Never use reflection inside Engine to reach Platform; this interface is the seam.
 /// </summary>
 public interface IVirtualCameraBackend : IDisposable
 {

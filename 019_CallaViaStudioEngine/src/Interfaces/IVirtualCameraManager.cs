@@ -6,12 +6,12 @@ namespace CallaVia.Studio.Engine.Interfaces;
 /// Engine-layer abstraction for the virtual camera subsystem.
 /// Owns N independent VCam channels bound to external sceneObject SR captures.
 /// Per-camera CallaVia crop contracts: each camera carries its own <see cref="VCamCropPlan"/>
-/// and optional filtered fill callback (vcam-crop-fix PRD D-1).
-/// Iteration-04 PRD §5: multi-camera + WGC capture binding planes.
+/// and optional filtered fill callback.
+/// Multi-camera + WGC capture binding planes.
 /// </summary>
 /// <remarks>
 /// <para>concrete impl: <c>CallaVia.Studio.Engine.VirtualCamera.VirtualCameraManager</c>.</para>
-/// <para>I-5 layering note: this interface deliberately does NOT expose the legacy
+/// <para>Layering note: this interface deliberately does NOT expose the legacy
 ///    single-camera <c>Start / Stop / StopAsync / WriteScenePixels</c> API. Those members
 ///    are reserved for internal use within VirtualCameraManager (driven by AddCameraAsync /
 ///    scene layer auto-start hook). External callers (control panel) go through
@@ -28,13 +28,13 @@ public interface IVirtualCameraManager : IDisposable
 
     /// <summary>
     /// Spin up a new channel bound to the supplied config. Returns channelId (= DevicePath
-    /// as decoupling key per PRD I-2 / iteration-04 ADR-08). Pass
+    /// as decoupling key). Pass
     /// <paramref name="gpuCopyCallback"/> for the HardwareCaptureSource fast path (GPU-to-GPU
     /// texture copy from the MLT NV12 texture to the channel's shared texture).
-    /// <paramref name="crop"/> carries per-camera CallaVia.Studio.Core.SourceCropResolver output
-    /// (D-2). <paramref name="cpuFillCallback"/> is the filtered CPU writer invoked when the
+    /// <paramref name="crop"/> carries per-camera CallaVia.Studio.Core.SourceCropResolver output.
+    /// <paramref name="cpuFillCallback"/> is the filtered CPU writer invoked when the
     /// channel runs on the CPU path (nullptr-fd, cpu-write, unfiltered-channel safety gate);
-    /// returning false reports a fill-step failure to CameraError (crop-plan-wiring FR-6).
+    /// returning false reports a fill-step failure to CameraError.
     /// </summary>
     Task<string> AddCameraAsync(
         VCamConfig config,

@@ -4,8 +4,7 @@ namespace CallaVia.Studio.Engine.Output;
 
 /// <summary>
 /// Result of one non-blocking external GPU-frame submission. The owner, not the
-/// submitter, materialises and disposes every accepted descriptor (GPU output
-/// PRD sections 4.2-4.4).
+/// submitter, materialises and disposes every accepted descriptor.
 /// </summary>
 public enum GpuFrameSubmissionStatus
 {

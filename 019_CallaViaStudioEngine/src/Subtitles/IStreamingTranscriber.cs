@@ -53,7 +53,7 @@ public interface IStreamingTranscriber : IAsyncDisposable
     /// <summary>
     /// Offline variant: decode and transcribe a mixed program wave in one call
     /// without touching this transcriber's live streaming session or offsets.
-    /// Used by post-record passes (PRD v3 §4.5) so a second transcriber instance
+    /// Used by post-record passes so a second transcriber instance
     /// can run while live capture continues.
     /// </summary>
     Task<IReadOnlyList<SubtitleSegment>> TranscribeAsync(

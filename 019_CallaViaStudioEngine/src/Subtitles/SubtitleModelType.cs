@@ -5,7 +5,7 @@ namespace CallaVia.Studio.Engine.Subtitles;
 /// </summary>
 public enum SubtitleModelType
 {
-    // ggml-*.bin filenames (PRD-subtitle v3 §4.4): Whisper uses short aliases.
+    // ggml-*.bin filenames: Whisper uses short aliases.
     Tiny,
     Base,
     Small,

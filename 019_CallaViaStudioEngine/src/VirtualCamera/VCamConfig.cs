@@ -3,7 +3,7 @@ namespace CallaVia.Studio.Engine.VirtualCamera;
 /// <summary>
 /// Discriminator for the platform-side shared-handle ABI. The engine-side
 /// abstraction only sees this enum and a u64 handle; per-OS meaning lives in
-/// the platform layer (ADR-CORE-1).
+/// the platform layer.
 /// </summary>
 public enum VCamHandleKind
 {
@@ -17,7 +17,7 @@ public enum VCamHandleKind
 }
 
 /// <summary>
-/// Pixel format of a GPU source frame. Phase 3 Linux constrains to NV12;
+/// Pixel format of a GPU source frame. Linux constrains to NV12;
 /// BGRA copy path defers to a later phase.
 /// </summary>
 public enum VCamTextureFormat

@@ -1,7 +1,7 @@
 namespace CallaVia.Studio.Engine.VirtualCamera;
 
 /// <summary>
-/// Immutable snapshot of the VirtualCamera CPU fan-out surface counters (SC-VCAM-RTM-OOM-FIX-ADDENDUM §6).
+/// Immutable snapshot of the VirtualCamera CPU fan-out surface counters.
 ///
 /// The fallback path writes a single source frame to the sink and to the shared memory canvas
 /// (downstream NDI / Spout / ScreenCapture consumers). The six counters distinguish the three

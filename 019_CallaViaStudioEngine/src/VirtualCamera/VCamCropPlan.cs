@@ -1,8 +1,8 @@
 namespace CallaVia.Studio.Engine.VirtualCamera;
 
 /// <summary>
-/// Computes the source-space sub-rectangle a virtual camera should read from its canvas source
-/// (SC-VCAM-CROP-AND-HFLIP-PLAN.md §2.2). The plan owns all the bounds clamping so the per-frame
+/// Computes the source-space sub-rectangle a virtual camera should read from its canvas source.
+/// The plan owns all the bounds clamping so the per-frame
 /// fallback and filtered paths can pass the result straight to the GPU blit without re-validating.
 ///
 /// Pure-C# helper: no GL, no SkiaSharp, no I/O.

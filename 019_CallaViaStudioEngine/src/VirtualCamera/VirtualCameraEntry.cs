@@ -3,8 +3,8 @@ using CallaVia.Studio.Domain.Filters;
 namespace CallaVia.Studio.Engine.VirtualCamera;
 
 /// <summary>
-/// User-facing per-camera preset for the project-level VirtualCamera panel
-/// (SC-VCAM-02 §3.6 + plan §SC-VCAM-02.3). Lives next to
+/// User-facing per-camera preset for the project-level VirtualCamera panel.
+/// Lives next to
 /// <see cref="VirtualCameraSettings"/> in <c>settings.json</c>.
 ///
 /// New optional fields always default to the pre-option runtime behavior.
@@ -46,7 +46,7 @@ public sealed class VirtualCameraEntry
     /// <summary>Normalized crop height (0–1) of the content source. Defaults to 1 (full height).</summary>
     public double CropHeight { get; set; } = 1.0;
 
-    /// <summary>Horizontal mirror flag (SC-VCAM-CROP-AND-HFLIP-PLAN §3.4). When true the chosen
+    /// <summary>Horizontal mirror flag. When true the chosen
     /// channel renders a left-right mirror of its content source.</summary>
     public bool FlipHorizontal { get; set; }
 

@@ -4,8 +4,8 @@ using System.Text.Json.Serialization;
 namespace CallaVia.Studio.Engine.VirtualCamera;
 
 /// <summary>
-/// Virtual Camera settings — backs the virtual camera panel
-/// (SC-VCAM-02 Phase 1b, plan §1.4). Persisted in <c>settings.json</c>.
+/// Virtual Camera settings — backs the virtual camera panel.
+/// Persisted in <c>settings.json</c>.
 /// </summary>
 public class VirtualCameraSettings
 {
@@ -52,6 +52,6 @@ public class VirtualCameraSettings
     public int ConnectionTimeout { get; set; } = 5000;
 
     /// <summary>Quality preset for virtual camera (Low / Medium / High / Ultra).
-    /// Ultra disables all frame skipping for recording use cases (SC-VCAM-07).</summary>
+    /// Ultra disables all frame skipping for recording use cases.</summary>
     public VirtualCameraQuality Quality { get; set; } = VirtualCameraQuality.Ultra;
 }

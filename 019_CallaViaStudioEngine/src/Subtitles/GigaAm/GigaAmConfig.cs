@@ -7,7 +7,7 @@ using System.Text.Json.Serialization;
 namespace CallaVia.Studio.Engine.Subtitles.GigaAm;
 
 /// <summary>
-/// Фаза 12.5 — конфигурация ONNX-модели GigaAM-E2E CTC (sherpa-onnx layout).
+/// Конфигурация ONNX-модели GigaAM-E2E CTC (sherpa-onnx layout).
 ///
 /// <para>
 /// Архитектура: Conformer-Large v3 encoder + CTC head + SentencePiece 256 vocab + BlankId=256.

@@ -18,7 +18,7 @@ public interface ICtcSession : IDisposable
 
     /// <summary>
     /// Called by the backend once a GPU-encoder run throws — permanent switch
-    /// to the CPU encoder (batching contract §2 of the GigaAM PRD).
+    /// to the CPU encoder.
     /// </summary>
     void FallBackEncoderToCpu();
 }
