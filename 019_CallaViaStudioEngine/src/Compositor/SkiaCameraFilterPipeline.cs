@@ -189,8 +189,8 @@ internal sealed class SkiaCameraFilterPipeline : IDisposable
             _pointBuilder.Children.Reset();
             using var pointImage = _pointSurface.Snapshot()
                 ?? throw new InvalidOperationException("Cannot snapshot the camera point filter.");
-            using var pointShader2 = pointImage.ToShader(SKShaderTileMode.Clamp, SKShaderTileMode.Clamp);
-            _canon.SetSpatialUniforms(_spatialBuilder, pointShader2, inputShader, overlayShader ?? inputShader,
+            using var pointImageShader = pointImage.ToShader(SKShaderTileMode.Clamp, SKShaderTileMode.Clamp);
+            _canon.SetSpatialUniforms(_spatialBuilder, pointImageShader, inputShader, overlayShader ?? inputShader,
                 _width, _height, fp.DenoiseEnabled, fp.DenoiseSigma, fp.DenoiseThreshold, fp.Sharpness,
                 fp.ColorKeyEnabled, fp.ColorKeyR, fp.ColorKeyG, fp.ColorKeyB,
                 fp.ColorKeySimilarity, fp.ColorKeySmoothness, 1f,

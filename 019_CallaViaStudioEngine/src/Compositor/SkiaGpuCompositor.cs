@@ -2236,9 +2236,9 @@ public sealed class SkiaGpuCompositor : IDisposable
         }
         // The CUDA source is read again each frame because the media's provider can change without
         // a new snapshot.
-        prepared.CudaSource = prepared.Snapshot is CameraBackgroundMediaSnapshot media2
-            ? (media2.FrameSource as ICudaFrameSourceProvider)?.CudaFrameSource ??
-                media2.FrameSource as ICudaFrameSource
+        prepared.CudaSource = prepared.Snapshot is CameraBackgroundMediaSnapshot preparedMedia
+            ? (preparedMedia.FrameSource as ICudaFrameSourceProvider)?.CudaFrameSource ??
+                preparedMedia.FrameSource as ICudaFrameSource
             : null;
         // Background media is always prepared as SDR.
         if (prepared.CudaSource != null) PrepareCudaSource(prepared.CudaSource, false);

@@ -228,9 +228,9 @@ internal sealed class ManagedCrashObserver
         {
             return _writeReport(_reportDirectoryPath, kind, exception, isTerminating);
         }
-        catch (Exception exception2)
+        catch (Exception writerException)
         {
-            return new EmergencyCrashReportResult(false, "crash_observer_sink_failed", null, exception2.HResult);
+            return new EmergencyCrashReportResult(false, "crash_observer_sink_failed", null, writerException.HResult);
         }
     }
 }

@@ -244,15 +244,15 @@ internal sealed class RuntimeDiagnosticLogSource
                 : 0;
             // Offset of the first row after the cursor within the ring. Example: oldest 15,
             // afterSequence 20 gives offset 6; a cursor before the oldest clamps to 0.
-            var first2 = oldest is long o
+            var firstRowOffset = oldest is long o
                 ? (int)Math.Clamp(afterSequence - o + 1, 0, _count)
                 : 0;
             var rows = new RuntimeDiagnosticLogEvent[
-                Math.Min(limit, _count - first2)];
+                Math.Min(limit, _count - firstRowOffset)];
             for (var i = 0; i < rows.Length; i++)
             {
                 cancellationToken.ThrowIfCancellationRequested();
-                rows[i] = _events[(_head + first2 + i) % Capacity];
+                rows[i] = _events[(_head + firstRowOffset + i) % Capacity];
             }
             cancellationToken.ThrowIfCancellationRequested();
             // With no rows the cursor is echoed back so the reader can poll again from the same

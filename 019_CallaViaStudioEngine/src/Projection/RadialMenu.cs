@@ -126,16 +126,16 @@ internal sealed class RadialMenuPainter : IDisposable
                     path = SKPath.ParseSvgPathData(button.IconPath);
                     _paths.Add(button.IconPath, path);
                 }
-                var bounds2 = path.Bounds;
-                if (bounds2.Width > 0 && bounds2.Height > 0)
+                var iconBounds = path.Bounds;
+                if (iconBounds.Width > 0 && iconBounds.Height > 0)
                 {
                     var save = canvas.Save();
                     // Fits the icon's larger side to 28 units; a 14x7 path gets scale 2, giving
                     // 28x14.
-                    var scale = Math.Min(28 / bounds2.Width, 28 / bounds2.Height);
+                    var scale = Math.Min(28 / iconBounds.Width, 28 / iconBounds.Height);
                     canvas.Translate(cx, iconCenterY);
                     canvas.Scale(scale);
-                    canvas.Translate(-bounds2.MidX, -bounds2.MidY);
+                    canvas.Translate(-iconBounds.MidX, -iconBounds.MidY);
                     // Near-black icons get a white outline so they stay visible on the dark disc.
                     if (iconColor.Red < 64 && iconColor.Green < 64 && iconColor.Blue < 64)
                     {

@@ -459,20 +459,20 @@ public sealed class GeometricCanvasRenderer : IDirectCanvasRenderer
         // Keeps base plus resolved overflow within 8192 pixels on each side. The clamp stops at 0
         // so that a large shadow pad cannot make the maximum negative.
         var maxCanvasOverflow = Math.Max(0, 8192 - BaseOverflowPadding);
-        var left2 = ToResolvedOverflow(elementBounds.Left - minX, maxCanvasOverflow);
-        var top2 = ToResolvedOverflow(elementBounds.Top - minY, maxCanvasOverflow);
-        var right2 = ToResolvedOverflow(maxX - elementBounds.Right, maxCanvasOverflow);
-        var bottom2 = ToResolvedOverflow(maxY - elementBounds.Bottom, maxCanvasOverflow);
+        var leftInset = ToResolvedOverflow(elementBounds.Left - minX, maxCanvasOverflow);
+        var topInset = ToResolvedOverflow(elementBounds.Top - minY, maxCanvasOverflow);
+        var rightInset = ToResolvedOverflow(maxX - elementBounds.Right, maxCanvasOverflow);
+        var bottomInset = ToResolvedOverflow(maxY - elementBounds.Bottom, maxCanvasOverflow);
         // A rotated element could swing any inset toward any side, so the largest inset is used on
         // all four sides.
         if (_element.Rotation != 0)
         {
-            var uniform = Math.Max(Math.Max(left2, top2), Math.Max(right2, bottom2));
+            var uniform = Math.Max(Math.Max(leftInset, topInset), Math.Max(rightInset, bottomInset));
             _resolvedGeometryOverflow = new CanvasOverflowInsets(uniform, uniform, uniform, uniform);
             return;
         }
 
-        _resolvedGeometryOverflow = new CanvasOverflowInsets(left2, top2, right2, bottom2);
+        _resolvedGeometryOverflow = new CanvasOverflowInsets(leftInset, topInset, rightInset, bottomInset);
     }
 
     private static float ToResolvedOverflow(double value, double maximum)
