@@ -223,9 +223,8 @@ namespace CallaVia.Studio.MediaPlayer.FFmpeg
         private double GetCurrentTime()
         {
             // 使用高精度计时器
-            double currentTime = System.Diagnostics.Stopwatch.GetTimestamp() /
+            return System.Diagnostics.Stopwatch.GetTimestamp() /
                                 (double)System.Diagnostics.Stopwatch.Frequency;
-            return currentTime;
         }
 
         /// <summary>

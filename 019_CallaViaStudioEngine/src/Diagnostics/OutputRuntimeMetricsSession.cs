@@ -536,7 +536,7 @@ internal sealed class OutputRuntimeMetricsSession : IDisposable
             ref _networkQueueDepth,
             ref _networkQueueHighWatermark);
 
-        var snapshot = new OutputRuntimeMetricsSnapshot(
+        return new OutputRuntimeMetricsSnapshot(
             lifecycle,
             Interlocked.Read(ref _renderAttempted),
             Interlocked.Read(ref _renderLagged),
@@ -572,7 +572,6 @@ internal sealed class OutputRuntimeMetricsSession : IDisposable
                 Interlocked.Read(ref _legacyCpuFallbackFrames),
                 Interlocked.Read(ref _rawObserverReadbacks))
         };
-        return snapshot;
     }
 
     private OutputStreamDelayMetrics? ReadStreamDelay()
