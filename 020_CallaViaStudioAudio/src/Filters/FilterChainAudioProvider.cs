@@ -129,9 +129,9 @@ public sealed partial class FilterChainAudioProvider : IAudioBufferedProviderTim
     private readonly HashSet<IAudioFilter> _warmupCounted = new(ReferenceEqualityComparer.Instance);
     private float[] _dry = [];
     private int[] _lcsScratch = new int[17 * 17];
-    private bool[] _keptScratch = new bool[16];
+    private bool[] _keptScratch = new bool[PreallocatedChainLength];
     private readonly HashSet<IAudioFilter> _currentScratch = new(ReferenceEqualityComparer.Instance);
-    private readonly List<IAudioFilter> _releasedScratch = new(16);
+    private readonly List<IAudioFilter> _releasedScratch = new(PreallocatedChainLength);
     private volatile bool _disposed;
     private long _lastGeneration;
     private bool _hasGeneration;
