@@ -256,8 +256,7 @@ internal sealed partial class CudaVideoFrame : ICudaVideoFrame, ICpuBiPlanarVide
 
         internal IVideoFrame CloneBitmap()
         {
-            var preview = (IVideoFrame)_hdrCpu?.CloneBitmap()!;
-            return preview ?? _bitmap?.CloneBitmap()!;
+            return _hdrCpu?.CloneBitmap() ?? _bitmap?.CloneBitmap()!;
         }
 
         public void Dispose()

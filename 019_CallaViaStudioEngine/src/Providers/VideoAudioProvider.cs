@@ -209,7 +209,7 @@ public sealed class VideoAudioProvider : IAudioProvider, IAudioProviderTimestamp
                 // Continuation is the record time just past this block. Example: 480 frames at
                 // 48000 Hz add 10_000_000 ns.
                 _continuationNs = checked(recordMonotonicNs +
-                                          checked((long)(samples * 1_000_000_000L / sampleRate)));
+                                          checked(samples * 1_000_000_000L / sampleRate));
             }
 
             packets[packetCount++] = new AudioPacketTiming(

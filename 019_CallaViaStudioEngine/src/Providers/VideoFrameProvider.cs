@@ -418,8 +418,8 @@ public sealed unsafe partial class VideoFrameProvider : ICpuReadbackDemandProvid
                 _d3d11TextureHeight = planeViews.TextureHeight;
                 _d3d11SurfaceDescriptor = descriptor;
                 _d3d11ToneMapParameters = clone.ToneMapParameters;
-                Interlocked.Exchange(ref _d3d11PoolGeneration, unchecked((long)planeViews.PoolGeneration));
-                Interlocked.Exchange(ref _d3d11DeviceEpoch, unchecked((long)planeViews.DeviceEpoch));
+                Interlocked.Exchange(ref _d3d11PoolGeneration, planeViews.PoolGeneration);
+                Interlocked.Exchange(ref _d3d11DeviceEpoch, planeViews.DeviceEpoch);
                 _d3d11PlaneViewFallbackReason = (int)planeViews.FallbackReason;
                 _d3d11PlaneViewRoute = (int)planeViews.Route;
                 Interlocked.Exchange(ref _ptsNs, ptsNs);

@@ -87,7 +87,7 @@ public sealed class MediaForegroundRenderer : IDirectCanvasRenderer
 
     public CanvasContentKey GetContentKey(in SceneItemRenderContext context)
         => new(1,
-            new((uint)_mode, 0, false),
+            new(_mode, 0, false),
             new(_width, _height, 0, 0, 0, 0),
             (_mode & Name) == 0 ? default : _label!.GetContentKey(TextContext(context)).Text);
 

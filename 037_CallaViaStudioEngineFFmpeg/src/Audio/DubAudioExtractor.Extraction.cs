@@ -78,13 +78,13 @@ public sealed partial class DubAudioExtractor
                 cancellationToken.ThrowIfCancellationRequested();
                 if (inPkt->stream_index == audioIndex && ffmpeg.avcodec_send_packet(decCtx, inPkt) >= 0)
                     while (ffmpeg.avcodec_receive_frame(decCtx, decFrame) >= 0)
-                        ResampleAndEncode(ref s, (byte**)decFrame->extended_data, decFrame->nb_samples);
+                        ResampleAndEncode(ref s, decFrame->extended_data, decFrame->nb_samples);
                 ffmpeg.av_packet_unref(inPkt);
             }
             // Drain the decoder, the resampler and then the encoder, in that order.
             ffmpeg.avcodec_send_packet(decCtx, null);
             while (ffmpeg.avcodec_receive_frame(decCtx, decFrame) >= 0)
-                ResampleAndEncode(ref s, (byte**)decFrame->extended_data, decFrame->nb_samples);
+                ResampleAndEncode(ref s, decFrame->extended_data, decFrame->nb_samples);
             DrainResampler(ref s);
             ffmpeg.avcodec_send_frame(s.EncCtx, null);
             DrainEncoder(s.OutCtx, s.EncCtx, s.EncPkt, s.OutStream);
