@@ -6,7 +6,7 @@ namespace CallaVia.Studio.Commands;
 /// <summary>
 /// Команда для завершенного перемещения элементов.
 /// </summary>
-[Obsolete("MEDIUM-8 fix: используй MultiElementSnapshotCommand через ISceneOperationScopes.BeginMoveOperation. " +
+[Obsolete("Используй MultiElementSnapshotCommand через ISceneOperationScopes.BeginMoveOperation. " +
           "Reverse-Move через одинаковый offset стабилен, но теряет recording integration (ContentVersion, Bridge sync). " +
           "Сохранён только для UndoRedoSceneLifecycleTests backward-compat.")]
 public class CompletedMoveCommand : SceneCommandBase

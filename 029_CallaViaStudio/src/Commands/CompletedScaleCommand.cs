@@ -6,9 +6,9 @@ namespace CallaVia.Studio.Commands;
 /// <summary>
 /// Команда для завершенного масштабирования элементов.
 /// </summary>
-[Obsolete("MEDIUM-8 fix: используй MultiElementSnapshotCommand через ISceneOperationScopes.BeginScaleOperation. " +
+[Obsolete("Используй MultiElementSnapshotCommand через ISceneOperationScopes.BeginScaleOperation. " +
           "Reverse-Scale (1/factor) накапливает float-drift через циклы undo/redo на Stroke points — " +
-          "именно тот баг, который Phase 1 snapshot pattern должен был устранить. " +
+          "именно тот баг, который snapshot pattern должен был устранить. " +
           "Сохранён только для UndoRedoSceneLifecycleTests backward-compat.")]
 public class CompletedScaleCommand : SceneCommandBase
 {

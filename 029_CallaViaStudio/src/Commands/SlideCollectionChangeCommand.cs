@@ -11,7 +11,7 @@ namespace CallaVia.Studio.Commands;
 /// Undoable structural change to the project's slide collection
 /// (duplicate/delete/move) and/or the audio routing configuration.
 /// Holds full snapshots of both scene sets so undo/redo restores
-/// text, animations, keyframes (#113), positions, etc. — not
+/// text, animations, keyframes, positions, etc. — not
 /// just an order. Execute and Undo each swap wholesale.
 /// </summary>
 internal sealed class SlideCollectionChangeCommand(

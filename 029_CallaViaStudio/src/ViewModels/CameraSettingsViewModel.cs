@@ -32,7 +32,7 @@ public class CameraSettingsViewModel : BaseViewModel, IDisposable
     /// binding was established (opened by double click) or the ribbon was
     /// clicked. The query runs a live capture enumeration that reports through
     /// logging, which corrupts the inspector TUI: merely selecting a camera
-    /// must not trigger it (issue #21).
+    /// must not trigger it.
     /// </summary>
     private bool _hardwareControlsObserved;
     private Device? selectedCamera;
