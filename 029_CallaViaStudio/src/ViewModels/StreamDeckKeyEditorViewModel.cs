@@ -56,11 +56,11 @@ public sealed class StreamDeckKeyEditorViewModel : BaseViewModel
                 return;
 
             // Null becomes an empty label, so the label is never null after an edit.
-            var value2 = (value ?? string.Empty).Trim();
-            if (string.Equals(_binding.Label, value2, StringComparison.Ordinal))
+            var label = (value ?? string.Empty).Trim();
+            if (string.Equals(_binding.Label, label, StringComparison.Ordinal))
                 return;
 
-            _binding.Label = value2;
+            _binding.Label = label;
             OnPropertyChanged(nameof(Label));
             _changed();
         }
@@ -107,11 +107,11 @@ public sealed class StreamDeckKeyEditorViewModel : BaseViewModel
 
             // Blank or whitespace input clears the argument to null instead of storing an empty
             // string.
-            var value2 = string.IsNullOrWhiteSpace(value) ? null : value.Trim();
-            if (string.Equals(_binding.Argument, value2, StringComparison.Ordinal))
+            var argument = string.IsNullOrWhiteSpace(value) ? null : value.Trim();
+            if (string.Equals(_binding.Argument, argument, StringComparison.Ordinal))
                 return;
 
-            _binding.Argument = value2;
+            _binding.Argument = argument;
             OnPropertyChanged(nameof(Argument));
             _changed();
         }
