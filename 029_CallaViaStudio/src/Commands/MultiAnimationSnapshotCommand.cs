@@ -137,9 +137,8 @@ public sealed class MultiAnimationSnapshotCommand : ITransactionalHistoryCommand
     {
         if (_disposed) return;
         _disposed = true;
-        // Snapshots are cast to IDisposable without a check, so each must implement it; the
-        // _disposed flag makes a second Dispose a no-op.
-        for (var i = 0; i < _before.Count; i++) ((IDisposable)_before[i]).Dispose();
-        for (var i = 0; i < _after.Count; i++) ((IDisposable)_after[i]).Dispose();
+        // The _disposed flag makes a second Dispose a no-op.
+        for (var i = 0; i < _before.Count; i++) _before[i].Dispose();
+        for (var i = 0; i < _after.Count; i++) _after[i].Dispose();
     }
 }

@@ -22,7 +22,7 @@ public class PdfPageElementHandler : IElementTypeHandler
     public SceneElement CreateElement(Dictionary<string, object> properties, Rect2D bounds, string? id = null)
     {
         var props = new PdfPageProperties();
-        ((ImageProperties)props).ImportProperties(properties);
+        props.ImportProperties(properties);
 
         var element = new SceneElement(id ?? Guid.NewGuid().ToString(), ElementType.PdfPage, bounds, props);
         element.ImportProperties(properties);

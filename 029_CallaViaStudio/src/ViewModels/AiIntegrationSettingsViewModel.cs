@@ -6,7 +6,6 @@ using Avalonia;
 using AppSettings = CallaVia.Studio.Services.AppSettings;
 using Directory = System.IO.Directory;
 using InvalidOperationException = System.InvalidOperationException;
-using IResourceNode = Avalonia.Controls.IResourceNode;
 using LocalizationManager = CallaVia.Studio.Localization.LocalizationManager;
 using McpServerHost = CallaVia.Studio.Mcp.McpServerHost;
 using Process = System.Diagnostics.Process;
@@ -195,7 +194,7 @@ public sealed class AiIntegrationSettingsViewModel : BaseViewModel
         {
             var app = Application.Current;
             if (app is not null &&
-                ((IResourceNode)app.Resources).TryGetResource(key, app.ActualThemeVariant, out var value) &&
+                app.Resources.TryGetResource(key, app.ActualThemeVariant, out var value) &&
                 value is string text)
                 return text;
             return key;

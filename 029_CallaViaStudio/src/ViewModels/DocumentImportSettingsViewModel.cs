@@ -55,7 +55,7 @@ public sealed class DocumentImportSettingsViewModel : BaseViewModel, IDisposable
 
             // Values are clamped to 1–100; once set, the percent is passed on to import settings
             // instead of the position default.
-            if (SetProperty(ref _containerSizePercent, (double?)Math.Clamp(value, 1d, 100d)))
+            if (SetProperty(ref _containerSizePercent, Math.Clamp(value, 1d, 100d)))
             {
                 OnPropertyChanged(nameof(PreviewContainerWidth));
                 OnPropertyChanged(nameof(EditablePreviewBounds));

@@ -245,7 +245,7 @@ namespace CallaVia.Studio.ViewModels
 
             // This relies on D0..D9 being consecutive in the enum, e.g. D7 gives "7".
             if (key >= Key.D0 && key <= Key.D9)
-                return ((int)(key - Key.D0)).ToString();
+                return (key - Key.D0).ToString();
 
             var resourceKey = key switch
             {

@@ -320,7 +320,7 @@ public sealed class AiImagePickerViewModel : BaseViewModel, IDisposable
             await ApplyAsync(async ct =>
             {
                 var ok = await _chromaBackgroundTarget.ApplyPresetAsync(chromaBackground.Id, ct).ConfigureAwait(false);
-                return (ok, (string?)null);
+                return (ok, null);
             }).ConfigureAwait(false);
             return;
         }
@@ -333,7 +333,7 @@ public sealed class AiImagePickerViewModel : BaseViewModel, IDisposable
             // import, fresh download URL), so it happens only on apply, not on selection.
             if (!resolve.Success || resolve.Value is null) return (false, resolve.ErrorMessage);
             var ok = await _target.ApplyFromUrlAsync(resolve.Value, ct).ConfigureAwait(false);
-            return (ok, (string?)null);
+            return (ok, null);
         }).ConfigureAwait(false);
     }
 
@@ -343,7 +343,7 @@ public sealed class AiImagePickerViewModel : BaseViewModel, IDisposable
         return ApplyAsync(async ct =>
         {
             var ok = await _target.ApplyFromFileAsync(filePath, ct).ConfigureAwait(false);
-            return (ok, (string?)null);
+            return (ok, null);
         });
     }
 

@@ -2299,12 +2299,11 @@ public class ProjectViewModel : INotifyPropertyChanged, IActiveDocumentConsumer,
                 {
                     if (affectedElement != null)
                     {
-                        var typedElement = (SceneElementModel)affectedElement;
                         // Contains is checked so an Added event for an element that is already
                         // mirrored cannot create a duplicate.
-                        if (!((IList<SceneElementModel>)_currentSceneElements).Contains(typedElement))
+                        if (!((IList<SceneElementModel>)_currentSceneElements).Contains(affectedElement))
                         {
-                            _currentSceneElements.Add(typedElement);
+                            _currentSceneElements.Add(affectedElement);
                         }
                     }
                 }
@@ -2315,8 +2314,7 @@ public class ProjectViewModel : INotifyPropertyChanged, IActiveDocumentConsumer,
                 {
                     if (affectedElement != null)
                     {
-                        var typedElement = (SceneElementModel)affectedElement;
-                        _currentSceneElements.Remove(typedElement);
+                        _currentSceneElements.Remove(affectedElement);
                     }
                 }
                 break;
