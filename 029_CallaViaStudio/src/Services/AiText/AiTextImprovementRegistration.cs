@@ -4,7 +4,7 @@ using CallaVia.Studio.Services.EditorApi;
 namespace CallaVia.Studio.Services.AiText;
 
 /// <summary>
-/// Регистрация «Улучшить текст (ИИ)» (REQ-0005.5-AI-TEXT-001).
+/// Регистрация «Улучшить текст (ИИ)».
 /// </summary>
 public static class AiTextImprovementRegistration
 {

@@ -4,7 +4,7 @@ using CallaVia.Studio.Domain.Project;
 
 namespace CallaVia.Studio.Services.AiText;
 
-/// <summary>WAI-3 文本改进服务：发起改进、撤销式应用。</summary>
+/// <summary>文本改进服务：发起改进、撤销式应用。</summary>
 public interface ITextImprovementService
 {
     /// <summary>调用 AI 生成改进预览。Cancelled / Failed / InvalidResponse 三态；无瞬发 Ready。</summary>

@@ -9,8 +9,7 @@ using CallaVia.Studio.ViewModels.AiText;
 namespace CallaVia.Studio.Services.AiText;
 
 /// <summary>
-/// Открывает окно «Улучшить текст (ИИ)» над выбранным текстом
-/// (REQ-0005.5-AI-TEXT-001).
+/// Открывает окно «Улучшить текст (ИИ)» над выбранным текстом.
 /// </summary>
 public sealed class TextImprovementLauncher
 {

@@ -11,8 +11,7 @@ using CallaVia.Studio.Services.EditorApi.Contracts;
 namespace CallaVia.Studio.Services.AiText;
 
 /// <summary>
-/// Реализация <see cref="ITextImprovementService"/>: улучшение текста
-/// (REQ-0005.5-AI-TEXT-001).
+/// Реализация <see cref="ITextImprovementService"/>: улучшение текста.
 /// <para>Зависит от интерфейсов, а не конкретных классов — легко подменяется
 /// в тестах без реального сервера и без сцены.</para>
 /// </summary>

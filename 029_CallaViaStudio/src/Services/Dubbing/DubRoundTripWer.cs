@@ -7,8 +7,8 @@ using CallaVia.Studio.Engine.Subtitles.Registry;
 namespace CallaVia.Studio.Services.Dubbing;
 
 /// <summary>
-/// Round-trip WER-гейт дубляжа (спек §7.5): dub-дорожка прогоняется через Whisper
-/// (<see cref="WhisperStreamingTranscriber"/>, <c>whisper-small</c> по F0.18) и сопоставляется с
+/// Round-trip WER-гейт дубляжа: dub-дорожка прогоняется через Whisper
+/// (<see cref="WhisperStreamingTranscriber"/>, <c>whisper-small</c>) и сопоставляется с
 /// эталонным текстом через <see cref="DubbingWerMetric"/>. Транскрайбер подменяется
 /// через <see cref="TranscriberFactory"/>.
 /// </summary>
@@ -21,7 +21,7 @@ public sealed class DubRoundTripWer : IDubRoundTripWer {
     internal Func<IStreamingTranscriber> TranscriberFactory { get; set; }
         = () => new WhisperStreamingTranscriber(null, false);
 
-    /// <summary>asrModel — паспортная запись <c>whisper-small</c> (спек F0.18); по умолчанию из реестра.</summary>
+    /// <summary>asrModel — паспортная запись <c>whisper-small</c>; по умолчанию из реестра.</summary>
     public DubRoundTripWer(IDubAudioExtractor? extractor = null, SubtitleModelEntry? asrModel = null) {
         // Without DI, the default extractor and the registry model are used.
         _extractor  = extractor ?? new DubAudioExtractor();
@@ -36,7 +36,7 @@ public sealed class DubRoundTripWer : IDubRoundTripWer {
 
     /// <summary>
     /// Транскрибирует дубляж-дорожку (декод → 16k mono) и считает WER относительно
-    /// эталонного текста на языке дубляжа (спек §7.5, дельта 3). Отсутствующая дорожка или
+    /// эталонного текста на языке дубляжа. Отсутствующая дорожка или
     /// не извлекаемый аудиопоток — log + <c>null</c>, без throw.
     /// </summary>
     public async Task<DubWerResult?> MeasureAsync(

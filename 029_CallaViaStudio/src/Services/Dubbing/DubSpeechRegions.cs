@@ -10,8 +10,8 @@ internal readonly record struct DubSpeechRegion(long StartNs, long EndNs) {
 }
 
 /// <summary>
-/// Детект регионов речи в аудио дубляж-дорожки (спек §7.5): кьюи SRT/VTT — лишь слоты
-/// (спек §7.4), а настоящие начала речи дают VAD-регионы. Регионы сопоставляет с кьюами
+/// Детект регионов речи в аудио дубляж-дорожки: кьюи SRT/VTT — лишь слоты,
+/// а настоящие начала речи дают VAD-регионы. Регионы сопоставляет с кьюами
 /// <see cref="DubOnsetAligner"/>.
 /// </summary>
 internal static class DubSpeechRegions {

@@ -7,13 +7,13 @@ using CallaVia.Studio.Services.Subtitles;
 namespace CallaVia.Studio.Services.Dubbing;
 
 /// <summary>
-/// Регистрация M6 (спек §11.1): одна-единственная точка добавления сервисов дубляжа в DI —
+/// Регистрация дубляжа: одна-единственная точка добавления сервисов дубляжа в DI —
 /// <c>IDubbingService</c> со всеми зависимостями пайплайна и транскрипт вашего дубляжа.
 /// </summary>
 public static class DubbingServiceRegistration {
 
     /// <summary>
-    /// Транскрипт вашего дубляжа (спек §11.4) регистрируется ОДИН раз и ДВУМЯ интерфейсами над
+    /// Транскрипт вашего дубляжа регистрируется ОДИН раз и ДВУМЯ интерфейсами над
     /// ней: как <see cref="IDubTranscriptProvider"/> — для пайплайна (кэш под dub_*-ключами) —
     /// и как <see cref="IVideoTranscriptService"/> — чтобы dub-Whisper-сегменты были источником
     /// SRT/VTT/TXT и WER.
@@ -42,8 +42,8 @@ public static class DubbingServiceRegistration {
         // The dubbing service depends on the singletons above; DI resolves them on first use, so
         // the order within this method does not matter.
         services.AddSingleton<IDubbingService, DubbingService>();
-        // UI-лаунчер (F4): AddDubbing уже регистрирует модуль дубляжа целиком (спек §11.1) —
-        // лаунчер тянет те же сервисы, что и wizard-VM, и регистрируется тут же (F11.10).
+        // UI-лаунчер: AddDubbing уже регистрирует модуль дубляжа целиком —
+        // лаунчер тянет те же сервисы, что и wizard-VM, и регистрируется тут же.
         services.AddSingleton<DubbingWizardLauncher>();
         return services;
     }

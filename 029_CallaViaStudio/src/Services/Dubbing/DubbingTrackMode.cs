@@ -1,10 +1,10 @@
 namespace CallaVia.Studio.Services.Dubbing;
 
 /// <summary>
-/// Output audio track mode of the dubbing pipeline, per Requirements decision 4:
+/// Output audio track mode of the dubbing pipeline:
 /// AddSecondaryTrack (default) keeps the original audio and appends the dubbing as a second
 /// AAC track; ReplaceOriginalTrack drops the original audio entirely. The local choice lives on
-/// Scene.DubbingTrackMode (ADR-015) and survives restarts.
+/// Scene.DubbingTrackMode and survives restarts.
 /// </summary>
 public enum DubbingTrackMode
 {

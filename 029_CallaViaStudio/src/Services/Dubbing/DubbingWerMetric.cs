@@ -1,7 +1,7 @@
 namespace CallaVia.Studio.Services.Dubbing;
 
 /// <summary>
-/// Метрика WER для гейта round-trip дубляжа (спек к моменту разработки M6, дельта 5):
+/// Метрика WER для гейта round-trip дубляжа:
 /// классический word error rate — взвешенное расстояние Левенштейна на уровне слов,
 /// делённое на длину эталона. Чистая функция без зависимостей; нормализация текста —
 /// нижний регистр + схлопывание пунктуации/пробелов в одиночные пробелы
@@ -37,7 +37,7 @@ public static class DubbingWerMetric {
     }
 
     /// <summary>
-    /// Нормализация по спеке M6 (дельта 5): нижний регистр, пунктуация → пробелы,
+    /// Нормализация: нижний регистр, пунктуация → пробелы,
     /// схлопывание пробелов, trim — затем split по пробелу. Пустой ввод — пустой массив.
     /// </summary>
     internal static string[] Tokenize(string? text) {
@@ -94,7 +94,7 @@ public static class DubbingWerMetric {
         return prev[m];
     }
 
-    // Усечение для диагностических логов (полный текст не логируем — спек §7.5).
+    // Усечение для диагностических логов (полный текст не логируем).
     private static string Preview(string text)
         => string.IsNullOrEmpty(text) ? string.Empty
          : text.Length <= 40 ? text : string.Concat(text.AsSpan(0, 40), "…");

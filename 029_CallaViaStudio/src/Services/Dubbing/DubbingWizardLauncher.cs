@@ -8,7 +8,7 @@ using CallaVia.Studio.ViewModels.Dubbing;
 namespace CallaVia.Studio.Services.Dubbing;
 
 /// <summary>
-/// Пункт меню «Оркестровка AI → Дубляж видео…» (UI-спек F4, форк-инструкция F11.10):
+/// Пункт меню «Оркестровка AI → Дубляж видео…»:
 /// открывает <see cref="DubbingWizardView"/> как workspace-dialog и регистрирует результат
 /// в папке записей через <see cref="RecordedTakesViewModel.RegisterTake"/> — готовый дубляж
 /// появляется в «Записях» без рестарта, как и запись с экрана.
@@ -34,7 +34,7 @@ public sealed class DubbingWizardLauncher {
         _recordedTakes  = recordedTakes  ?? throw new ArgumentNullException(nameof(recordedTakes));
     }
 
-    /// <summary>Пункт меню «Дубляж выбранной записи…» (спек §10.3): файл подставлен сразу.</summary>
+    /// <summary>Пункт меню «Дубляж выбранной записи…»: файл подставлен сразу.</summary>
     public void OpenForRecording(Window owner, string recordingPath)
         => Open(owner, recordingPath);
 

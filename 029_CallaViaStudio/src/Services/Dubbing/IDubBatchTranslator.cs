@@ -3,7 +3,7 @@ using CallaVia.Studio.Domain.Subtitles;
 namespace CallaVia.Studio.Services.Dubbing;
 
 /// <summary>
-/// Translates cues in batches within the shared 16 384-token budget (ADR-016: 50 hours of cues
+/// Translates cues in batches within the shared 16 384-token budget (50 hours of cues
 /// fit in ≤400 calls vs the removed 1×1 path's ~1000).
 /// </summary>
 public interface IDubBatchTranslator

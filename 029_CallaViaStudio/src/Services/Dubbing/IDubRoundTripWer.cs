@@ -1,10 +1,10 @@
 namespace CallaVia.Studio.Services.Dubbing;
 
 /// <summary>
-/// Round-trip WER (ADR-018, Requirements 3 boundary): ASR transcribes the dubbing tracks of the
+/// Round-trip WER: ASR transcribes the dubbing tracks of the
 /// <em>primary recording</em> (track 2, upmixed stereo) and reports WER against the known source text —
 /// diagnostic only, does not gate the output file. 换音频轨的混音缩混结果 does not exist in the current
-/// UI (2026-04-16 sweep), so the alternative reference case is not implemented — ADR-018's "documented"
+/// UI, so the alternative reference case is not implemented — a documented
 /// outcome, not a silent subset of the requirement.
 /// </summary>
 public interface IDubRoundTripWer

@@ -16,7 +16,7 @@ public interface IDubSpeechSynthesizer : IDisposable
     int SampleRate { get; }
 
     /// <summary>
-    /// Synthesizes free text with the voice resolved per segment at the call site (ADR-017):
+    /// Synthesizes free text with the voice resolved per segment at the call site:
     /// a designed manual voice (base prompt + language-instruction suffix) or a cloned base voice.
     /// Returns mono PCM at SampleRate.
     /// </summary>

@@ -3,7 +3,7 @@ using CallaVia.Studio.Engine.Subtitles.Registry;
 namespace CallaVia.Studio.Services.Dubbing;
 
 /// <summary>
-/// Sources the dubbing pipeline's original transcript (ADR-015). Prefers a co-located .srt
+/// Sources the dubbing pipeline's original transcript. Prefers a co-located .srt
 /// sidecar (<see cref="DubTranscriptSource.SrtSidecar"/>) and falls back to a licensed ASR model
 /// (<see cref="DubTranscriptSource.ReAsr"/>) only when no usable sidecar exists; a sidecar
 /// containing exactly one non-blank cue is treated as unusable and falls through to re-ASR.

@@ -3,10 +3,10 @@ using CallaVia.Studio.Engine.Subtitles.Registry;
 namespace CallaVia.Studio.Services.Dubbing;
 
 /// <summary>
-/// Direct and translation-edit dubbing orchestration (ADR-015/017). RunAsync is direct dubbing
+/// Direct and translation-edit dubbing orchestration. RunAsync is direct dubbing
 /// (transcript → translate → synthesize → mux); PrepareTranslationAsync/SynthesizeFromTranslationAsync
 /// split translation editing across two IO-backed phases so the edited SRT goes through the same
-/// cue reader (ADR-001) the transcript came from, and the file path stays on the host-IO side.
+/// cue reader the transcript came from, and the file path stays on the host-IO side.
 /// </summary>
 public interface IDubbingService
 {
@@ -17,10 +17,10 @@ public interface IDubbingService
         CancellationToken cancellationToken = default);
 
     /// <summary>
-    /// Phase 1 of translation-edit dubbing (decision 3): transcript → batch translate → write the
+    /// Phase 1 of translation-edit dubbing: transcript → batch translate → write the
     /// translated mono mix-down segment SRT at <paramref name="outputSrtPath"/> for user editing.
     /// No synthesis — the user edits and reloads the returned SRT without losing the transcript
-    /// or shared session (ADR-017).
+    /// or shared session.
     /// </summary>
     Task<DubTranslationDraft> PrepareTranslationAsync(
         string inputVideoPath,
@@ -35,7 +35,7 @@ public interface IDubbingService
     /// Phase 2 of translation-edit dubbing: resume from the user's edited SRT and synthesize,
     /// align, and mux (no re-transcript, no re-translation). The voice is resolved per-segment
     /// at the synthesis call site — the project-local VoiceProfile library value when the cue's
-    /// name tag hits it, else the global default manual voice we own outright (ADR-017).
+    /// name tag hits it, else the global default manual voice we own outright.
     /// </summary>
     Task<DubbingResult> SynthesizeFromTranslationAsync(
         string inputVideoPath,

@@ -1,7 +1,7 @@
 namespace CallaVia.Studio.Services.EditorApi;
 
 /// <summary>
-/// Single source of truth for the current organization id (review issue 3): sceneimage/sceneai
+/// Single source of truth for the current organization id: sceneimage/sceneai
 /// generation, the organization onboarding guard and the ai/images generation surface all key
 /// off this value.
 /// <para>
