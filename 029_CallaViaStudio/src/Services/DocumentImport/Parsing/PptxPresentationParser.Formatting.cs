@@ -25,11 +25,11 @@ public sealed partial class PptxPresentationParser
             .SelectMany(property => AbsoluteChildElements(property, null)).ToArray();
         var bullet = properties.FirstOrDefault(property => property.LocalName == "buFont")?.GetAttributes()
             .FirstOrDefault(attribute => attribute.LocalName == "typeface").Value;
-        var size1 = properties.FirstOrDefault(property => property.LocalName is "buSzPts" or "buSzPct" or "buSzTx");
+        var sizeElement = properties.FirstOrDefault(property => property.LocalName is "buSzPts" or "buSzPct" or "buSzTx");
         // If no bullet size element parses, the text size passed in is returned unchanged.
-        if (double.TryParse(size1?.GetAttributes().FirstOrDefault(attribute => attribute.LocalName == "val").Value,
+        if (double.TryParse(sizeElement?.GetAttributes().FirstOrDefault(attribute => attribute.LocalName == "val").Value,
                 NumberStyles.Float, CultureInfo.InvariantCulture, out var bulletSize))
-            size = size1?.LocalName == "buSzPts"
+            size = sizeElement?.LocalName == "buSzPts"
                 ? bulletSize / 100
                 : size * bulletSize / 100000;
         return (bullet, size);

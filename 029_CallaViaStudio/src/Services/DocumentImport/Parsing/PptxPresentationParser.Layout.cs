@@ -9,7 +9,7 @@ public sealed partial class PptxPresentationParser
     /// <summary>The four body insets in EMU as found so far; null sides are still open.</summary>
     private struct InsetAccumulator
     {
-        internal long? l, t, r, b;
+        internal long? left, top, right, bottom;
     }
 
     /// <summary>

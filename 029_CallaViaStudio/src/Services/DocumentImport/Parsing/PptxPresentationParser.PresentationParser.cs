@@ -78,19 +78,19 @@ public sealed partial class PptxPresentationParser
         SolidFill solidFill = runProperties?.GetFirstChild<SolidFill>();
         // Each property is filled by the first source that defines it, so later entries never
         // override earlier ones. Null entries in defaults are allowed.
-        foreach (var defaults1 in defaults)
+        foreach (var defaultProperties in defaults)
         {
             fontFamily ??= ResolveThemeFont(
-                defaults1?.GetFirstChild<LatinFont>()?.Typeface?.Value, slide);
-            fontSizePoints ??= defaults1?.FontSize?.Value;
-            bold ??= defaults1?.Bold?.Value;
-            italic ??= defaults1?.Italic?.Value;
-            underline ??= defaults1?.Underline?.Value;
-            strike ??= defaults1?.Strike?.Value;
-            kerning ??= defaults1?.Kerning?.Value;
-            spacing ??= defaults1?.Spacing?.Value;
-            baseline ??= defaults1?.Baseline?.Value;
-            solidFill ??= defaults1?.GetFirstChild<SolidFill>();
+                defaultProperties?.GetFirstChild<LatinFont>()?.Typeface?.Value, slide);
+            fontSizePoints ??= defaultProperties?.FontSize?.Value;
+            bold ??= defaultProperties?.Bold?.Value;
+            italic ??= defaultProperties?.Italic?.Value;
+            underline ??= defaultProperties?.Underline?.Value;
+            strike ??= defaultProperties?.Strike?.Value;
+            kerning ??= defaultProperties?.Kerning?.Value;
+            spacing ??= defaultProperties?.Spacing?.Value;
+            baseline ??= defaultProperties?.Baseline?.Value;
+            solidFill ??= defaultProperties?.GetFirstChild<SolidFill>();
         }
 
         // Font size and spacing come in hundredths of a point, so 2400 becomes 24. Kerning is also

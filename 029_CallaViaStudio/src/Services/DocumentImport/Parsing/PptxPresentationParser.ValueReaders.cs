@@ -90,10 +90,10 @@ public sealed partial class PptxPresentationParser
         if (bp is null) return;
         // The "??=" keeps the first inset found, so callers must pass the most specific body
         // properties first.
-        accumulator.l ??= (long?)bp.LeftInset?.Value;
-        accumulator.t ??= (long?)bp.TopInset?.Value;
-        accumulator.r ??= (long?)bp.RightInset?.Value;
-        accumulator.b ??= (long?)bp.BottomInset?.Value;
+        accumulator.left ??= (long?)bp.LeftInset?.Value;
+        accumulator.top ??= (long?)bp.TopInset?.Value;
+        accumulator.right ??= (long?)bp.RightInset?.Value;
+        accumulator.bottom ??= (long?)bp.BottomInset?.Value;
     }
 
     /// <summary>
@@ -101,20 +101,20 @@ public sealed partial class PptxPresentationParser
     /// </summary>
     private string? ReadLayoutProperty(
         string name,
-        ref LayoutCascade a) =>
-        a.chain.Where(p => p is not null)
+        ref LayoutCascade cascade) =>
+        cascade.chain.Where(p => p is not null)
             .Select(p => p!.GetAttributes().FirstOrDefault(c => c.LocalName == name).Value)
             .FirstOrDefault(v => !string.IsNullOrEmpty(v));
     private double ReadLayoutDouble(
         string name,
-        ref LayoutCascade a) =>
-        double.TryParse(ReadLayoutProperty(name, ref a), NumberStyles.Float,
+        ref LayoutCascade cascade) =>
+        double.TryParse(ReadLayoutProperty(name, ref cascade), NumberStyles.Float,
             CultureInfo.InvariantCulture, out var v) ? v : 0;
 
     private OpenXmlElement? ReadBodyChild(
         string name,
-        ref LayoutCascade a) =>
-        a.chain.Where(p => p is not null)
+        ref LayoutCascade cascade) =>
+        cascade.chain.Where(p => p is not null)
             .SelectMany(p => p!.Elements())
             .FirstOrDefault(c => c.LocalName == name);
 
@@ -126,13 +126,13 @@ public sealed partial class PptxPresentationParser
     private double ReadSpacing(
         string name,
         double defaultValue,
-        ref LayoutCascade a)
+        ref LayoutCascade cascade)
     {
-        var element = ReadBodyChild(name, ref a);
+        var element = ReadBodyChild(name, ref cascade);
         if (element?.GetFirstChild<SpacingPoints>()?.Val?.Value is { } points)
             return points / 100.0 * _ptToDesignPx;
         if (element?.GetFirstChild<SpacingPercent>()?.Val?.Value is { } percent)
-            return percent / 100_000.0 * (a.size ?? 16.0) * _ptToDesignPx * 1.2;
+            return percent / 100_000.0 * (cascade.size ?? 16.0) * _ptToDesignPx * 1.2;
         return defaultValue;
     }
 
