@@ -44,17 +44,17 @@ internal static class PdfSceneLayout
             scene.AddElement(element);
             scene.Metadata.BackgroundResource = null;
         }
-        else if (preserveBackgroundColor && scene.Metadata.BackgroundColor is { A: > 0 } fill1)
+        else if (preserveBackgroundColor && scene.Metadata.BackgroundColor is { A: > 0 } backgroundColor)
         {
             var element = new SceneElement(Guid.NewGuid().ToString(), ElementType.Shape, new Rect2D(0, 0, source.Width, source.Height),
                 new GeometricProperties
                 {
                     ShapeKind = GeometricShapeKind.Rect,
                     Thickness = 0,
-                    FillR = fill1.R,
-                    FillG = fill1.G,
-                    FillB = fill1.B,
-                    FillA = fill1.A,
+                    FillR = backgroundColor.R,
+                    FillG = backgroundColor.G,
+                    FillB = backgroundColor.B,
+                    FillA = backgroundColor.A,
                     StartX = 0,
                     StartY = 0,
                     EndX = source.Width,

@@ -199,12 +199,12 @@ public sealed class VlspBridgeImporter
 
         // ––– 2. presentation.json → ImportedSlide'ы –––
         // Парсинг через JsonDocument прямо из потока записи — без полного string‑слепка.
-        var b = zip.GetEntry(EditorEntryName) ?? throw new InvalidDataException("В архиве нет presentation.json — не editor-.vlsp");
+        var presentationEntry = zip.GetEntry(EditorEntryName) ?? throw new InvalidDataException("В архиве нет presentation.json — не editor-.vlsp");
         // The declared size is checked first for a cheap early reject. The LimitedStream below
         // enforces the same cap on the bytes actually decompressed.
-        if (b.Length > MaxPresentationJsonBytes)
+        if (presentationEntry.Length > MaxPresentationJsonBytes)
             throw new InvalidDataException("presentation.json подозрительно велик — файл отклонён");
-        await using var presStream = new LimitedStream(b.Open(), MaxPresentationJsonBytes, EditorEntryName);
+        await using var presStream = new LimitedStream(presentationEntry.Open(), MaxPresentationJsonBytes, EditorEntryName);
         // ParseAsync reads directly from the limited stream, so the JSON is never buffered as a
         // whole string.
         using var doc = await JsonDocument.ParseAsync(presStream, cancellationToken: ct);

@@ -405,15 +405,15 @@ namespace CallaVia.Studio.Services.Mcp
             }
 
             // These are positions in the project's scene order, which ResolveTransition expects.
-            var from = project.Scenes.ToList().FindIndex(item => item.Metadata.Id == slide.SceneId);
-            var to2 = project.Scenes.ToList().FindIndex(item => item.Metadata.Id == to.SceneId);
-            var settings = project.ResolveTransition(from, to2, NavigationKind.ManualNext);
+            var fromIndex = project.Scenes.ToList().FindIndex(item => item.Metadata.Id == slide.SceneId);
+            var toIndex = project.Scenes.ToList().FindIndex(item => item.Metadata.Id == to.SceneId);
+            var settings = project.ResolveTransition(fromIndex, toIndex, NavigationKind.ManualNext);
             if (sample.TimeMs > settings.DurationMs)
             {
                 throw new ArgumentException("Batch transition time exceeds resolved duration.");
             }
 
-            var incoming = project.Scenes[to2];
+            var incoming = project.Scenes[toIndex];
             // For a transition, the incoming scene is rendered at time zero. The sample's phase,
             // time and click state go to the transition request instead.
             return (incoming, 0, AnimationPhase.Entry, 0,

@@ -281,14 +281,14 @@ public sealed class StudyMaterialsPdfRenderer : IDisposable
                     continue;
                 }
 
-                if (TryHeading(line, out int level2, out string hText))
+                if (TryHeading(line, out int headingLevel, out string hText))
                 {
                     FlushPara();
-                    if (level2 == 1)
+                    if (headingLevel == 1)
                     {
                         Heading1(hText);
                     }
-                    else if (level2 == 2)
+                    else if (headingLevel == 2)
                     {
                         Heading(hText, 15f, 14f, 5f);
                     }

@@ -80,8 +80,8 @@ internal static class JpresSourceData
             foreach (var group in groups.OfType<JsonObject>())
             {
                 if (group["Objects"] is JsonArray objects)
-                    foreach (var object1 in objects.OfType<JsonObject>())
-                        if (object1["Uid"] is { } uid) order.Add(uid.DeepClone());
+                    foreach (var slideObject in objects.OfType<JsonObject>())
+                        if (slideObject["Uid"] is { } uid) order.Add(uid.DeepClone());
                 // Objects are removed even when no Uid was found, so the slide copy never
                 // duplicates element data.
                 group.Remove("Objects");
@@ -123,11 +123,11 @@ internal static class JpresSourceData
             StringComparer.Ordinal);
         if (data.TryGetValue(SceneKey, out var sceneData))
         {
-            var object1 = JsonNode.Parse(sceneData.GetRawText())!.AsObject();
+            var sceneObject = JsonNode.Parse(sceneData.GetRawText())!.AsObject();
             // The animation state at import is stored next to the scene data, so later edits can
             // be compared with it.
-            object1["__callaviaAnimationBaseline"] = JpresRetainedAnimationProjection.CaptureBaseline(scene);
-            data[SceneKey] = JsonSerializer.SerializeToElement(object1);
+            sceneObject["__callaviaAnimationBaseline"] = JpresRetainedAnimationProjection.CaptureBaseline(scene);
+            data[SceneKey] = JsonSerializer.SerializeToElement(sceneObject);
         }
         scene.RestoreCopiedSerializationData(new SceneDto
         {

@@ -603,10 +603,10 @@ internal static class JpresXmlManifestReader
                     // case, so "_scR" and "ScR" are both found.
                     var scalar = FindField(color, "Sc" + channel, "_sc" + channel);
                     if (scalar is not null) color["Sc" + channel] = Number(scalar, "Sc" + channel, 0);
-                    var b = FindField(color, channel, "_" + channel);
-                    if (b is not null)
+                    var byteField = FindField(color, channel, "_" + channel);
+                    if (byteField is not null)
                     {
-                        double number = Number(b, channel, 0);
+                        double number = Number(byteField, channel, 0);
                         // A byte must be a whole number from 0 to 255. A value such as 12.5 or 256
                         // is rejected rather than rounded or clamped.
                         if (number is < 0 or > 255 || Math.Truncate(number) != number)

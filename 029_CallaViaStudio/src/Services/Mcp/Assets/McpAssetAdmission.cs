@@ -224,12 +224,12 @@ internal static class McpAssetAdmission
             if (bytes[position++] != 0xff) throw new InvalidDataException("Invalid JPEG marker.");
             while (position < bytes.Length && bytes[position] == 0xff) position++;
             if (position >= bytes.Length) throw new InvalidDataException("Truncated JPEG marker.");
-            var marker2 = bytes[position++];
+            var markerCode = bytes[position++];
             // Inside entropy-coded data, FF 00 is a stuffed byte and FF D0..D7 are restart
             // markers; both stay in the scan, and any other marker ends it.
-            if (scanning && marker2 is 0 or (>= 0xd0 and <= 0xd7)) continue;
+            if (scanning && markerCode is 0 or (>= 0xd0 and <= 0xd7)) continue;
             scanning = false;
-            if (marker2 == 0xd9)
+            if (markerCode == 0xd9)
             {
                 // Complete means at least one start-of-scan segment was seen. The first
                 // end-of-image marker must also be the last two bytes, so trailing data or a
@@ -237,20 +237,20 @@ internal static class McpAssetAdmission
                 if (!complete || position != bytes.Length) throw new InvalidDataException("JPEG has no scan or has trailing data after its first terminator.");
                 return;
             }
-            if (marker2 is >= 0xd0 and <= 0xd7 or 0 or 0xd8) throw new InvalidDataException("Invalid JPEG standalone marker.");
+            if (markerCode is >= 0xd0 and <= 0xd7 or 0 or 0xd8) throw new InvalidDataException("Invalid JPEG standalone marker.");
             // Marker 0x01 (TEM) has no length field. Every other marker here has a big-endian
             // length that counts its own two bytes but not the marker.
-            if (marker2 != 1)
+            if (markerCode != 1)
             {
                 if (position + 2 > bytes.Length) throw new InvalidDataException("Truncated JPEG segment.");
                 var length = BinaryPrimitives.ReadUInt16BigEndian(bytes.Slice(position, 2));
                 if (length < 2 || length > bytes.Length - position) throw new InvalidDataException("Invalid JPEG segment length.");
                 // An APP2 segment that starts with the MPF tag means more images follow in the
                 // same file, so it is refused as a multi-frame asset.
-                if (marker2 == 0xe2 && length >= 6 && bytes.Slice(position + 2, 4).SequenceEqual("MPF\0"u8))
+                if (markerCode == 0xe2 && length >= 6 && bytes.Slice(position + 2, 4).SequenceEqual("MPF\0"u8))
                     throw new InvalidDataException("Multiple-picture JPEG assets are not supported.");
                 position += length;
-                if (marker2 == 0xda) scanning = complete = true;
+                if (markerCode == 0xda) scanning = complete = true;
             }
         }
         throw new InvalidDataException("JPEG scan data is missing.");

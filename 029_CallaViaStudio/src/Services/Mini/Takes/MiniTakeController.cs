@@ -247,8 +247,8 @@ internal sealed class MiniTakeController : IMiniTakeController, IMiniTakeOutcome
     {
         // Each subscriber is called on its own, so one that throws does not stop the others and
         // does not fail the command.
-        if (!changed || StateChanged is not { } changed1) return;
-        foreach (var subscriber in changed1.GetInvocationList().Cast<Action>())
+        if (!changed || StateChanged is not { } handlers) return;
+        foreach (var subscriber in handlers.GetInvocationList().Cast<Action>())
         {
             try { subscriber(); }
             catch (Exception exception) { DiagnosticsLogger.Warn(nameof(MiniTakeController), "StateChanged subscriber failed with " + exception.GetType().Name + "."); }

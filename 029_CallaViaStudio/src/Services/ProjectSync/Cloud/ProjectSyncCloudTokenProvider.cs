@@ -624,13 +624,13 @@ internal sealed class ProjectSyncCloudTokenProvider : IAccessTokenProvider
                 System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(payload)));
             string issuer = document.RootElement.TryGetProperty(
                     "iss",
-                    out JsonElement part1) && part1.ValueKind == JsonValueKind.String
-                ? part1.GetString()
+                    out JsonElement issuerElement) && issuerElement.ValueKind == JsonValueKind.String
+                ? issuerElement.GetString()
                 : null;
             string subject = document.RootElement.TryGetProperty(
                     "sub",
-                    out JsonElement part2) && part2.ValueKind == JsonValueKind.String
-                ? part2.GetString()
+                    out JsonElement subjectElement) && subjectElement.ValueKind == JsonValueKind.String
+                ? subjectElement.GetString()
                 : null;
             return ProjectSyncActorIdentity.TryCreate(
                     issuer, subject, out ProjectSyncActorIdentity actor)

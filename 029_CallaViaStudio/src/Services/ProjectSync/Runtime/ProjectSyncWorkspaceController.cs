@@ -1055,10 +1055,10 @@ internal sealed partial class ProjectSyncWorkspaceController : IActiveDocumentCo
         // The block is written only if the record is still publishable. If that write itself fails
         // locally, a backoff retry is scheduled instead.
         try { if (_saves.Load(record.OperationId).IsPublishable) _saves.MarkBlocked(record.OperationId, code); }
-        catch (Exception exception2) when (ProjectSyncProblemCodes.ForLocalFailure(exception2) is not null)
+        catch (Exception persistException) when (ProjectSyncProblemCodes.ForLocalFailure(persistException) is not null)
         {
             ProjectSyncDiagnostics.Warn(nameof(ProjectSyncWorkspaceController), "publish_block_not_persisted", link, record,
-                kind: "publish", failureClass: code, exception: exception2);
+                kind: "publish", failureClass: code, exception: persistException);
             ScheduleRetry(link, null);
         }
         RefreshRuntimesFor(link, code);
