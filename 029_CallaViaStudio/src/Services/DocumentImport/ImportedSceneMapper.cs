@@ -1008,7 +1008,7 @@ internal sealed class ImportedSceneMapper
             // level can never exceed what its list type allows.
             var current = parser.CaptureParagraphLists();
             if (list.Count == paragraphCount && TextProperties.AreValidListLevels(
-                paragraphCount, current.Item1, current.Item2, list))
+                paragraphCount, current.Type, current.Types, list))
             {
                 bag["paragraphListLevels"] = list.Select(level => (object?)(double)level).ToList();
                 return;

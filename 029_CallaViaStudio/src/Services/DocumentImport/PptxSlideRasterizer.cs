@@ -220,7 +220,7 @@ internal static class PptxSlideRasterizer
                 recording.Restore();
                 var rasterPage = PdfPageRasterCache.Acquire(
                     PdfPageRasterCache.NormalizeSourcePath(path),
-                    fragment.Page, size.Item1, size.Item2);
+                    fragment.Page, size.Width, size.Height);
                 if (rasterPage is null)
                     continue;
                 lease.Entries.Add(rasterPage);

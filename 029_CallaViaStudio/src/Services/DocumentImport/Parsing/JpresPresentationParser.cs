@@ -735,11 +735,11 @@ internal sealed class JpresPresentationParser
         props["insetOffsetY"] = (padTop - padBottom) / 2;
         props["clipOverflow"] = true;
         props["scrollbarMode"] = GetBool(objEl, "Scrollable") ? 1 : 0;
-        if (parsed.Item2 is { } paragraphListTypesValue)
+        if (parsed.paragraphListTypesOut is { } paragraphListTypesValue)
         {
             props["paragraphListTypes"] = paragraphListTypesValue;
         }
-        if (parsed.Item3 is { } paragraphListLevelsValue)
+        if (parsed.paragraphListLevelsOut is { } paragraphListLevelsValue)
         {
             props["paragraphListLevels"] = paragraphListLevelsValue;
         }

@@ -229,8 +229,8 @@ public sealed partial class PptxPresentationParser : IPptxPresentationParser
                     picture, contentType, bounds, slideHeight, slideWidth, rawStream, organizationId, ct);
                 if (maskedImage is { } masked)
                 {
-                    maskedStorageKey = masked.Item1;
-                    bounds = masked.Item2;
+                    maskedStorageKey = masked.ObjectKey;
+                    bounds = masked.Bounds;
                 }
             }
             catch (InvalidDataException ex)

@@ -268,7 +268,7 @@ internal sealed class ProjectSyncCloudPublisher
                 return Task.CompletedTask;
             },
             cancellationToken).ConfigureAwait(false);
-        return (currentRecord, currentPublication.WithUpload(result.Item1), result.Item2);
+        return (currentRecord, currentPublication.WithUpload(result.State), result.Prepared);
     }
 
     private async Task<(ProjectSyncNativeSaveRecord Record,
