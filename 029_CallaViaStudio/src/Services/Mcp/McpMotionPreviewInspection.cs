@@ -167,7 +167,7 @@ internal static class McpMotionPreviewInspection
         cancellationToken.ThrowIfCancellationRequested();
         var sample = new McpMotionInspectionSample(role, scene.Metadata.Id, context.Time.TotalMilliseconds,
             context.Phase.ToString().ToLowerInvariant(),
-            checked((int)(context.Schedule?.PlaybackState?.ReleasedClickOrdinal ?? 0)),
+            context.Schedule?.PlaybackState?.ReleasedClickOrdinal ?? 0,
             size.Width, size.Height, "scenePose",
             "documentCanvas");
         return new McpMotionInspection([sample], elements.ToImmutable(), findings.ToImmutable(), Unassessed);

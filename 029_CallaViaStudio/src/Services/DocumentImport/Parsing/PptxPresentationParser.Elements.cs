@@ -140,10 +140,10 @@ public sealed partial class PptxPresentationParser : IPptxPresentationParser
                         pptxTextBody.BodyProperties ??= new Drawing.BodyProperties();
                         // When the cell sets no margins, the DrawingML defaults apply: 91440 EMU
                         // (0.1 inch) left and right, and 45720 EMU (0.05 inch) top and bottom.
-                        pptxTextBody.BodyProperties.LeftInset = (int?)cellProps?.LeftMargin?.Value ?? 91440;
-                        pptxTextBody.BodyProperties.RightInset = (int?)cellProps?.RightMargin?.Value ?? 91440;
-                        pptxTextBody.BodyProperties.TopInset = (int?)cellProps?.TopMargin?.Value ?? 45720;
-                        pptxTextBody.BodyProperties.BottomInset = (int?)cellProps?.BottomMargin?.Value ?? 45720;
+                        pptxTextBody.BodyProperties.LeftInset = cellProps?.LeftMargin?.Value ?? 91440;
+                        pptxTextBody.BodyProperties.RightInset = cellProps?.RightMargin?.Value ?? 91440;
+                        pptxTextBody.BodyProperties.TopInset = cellProps?.TopMargin?.Value ?? 45720;
+                        pptxTextBody.BodyProperties.BottomInset = cellProps?.BottomMargin?.Value ?? 45720;
                         pptxTextBody.BodyProperties.Anchor = cellProps?.Anchor?.Value ?? Drawing.TextAnchoringTypeValues.Top;
 
                         var textProps = ExtractTextPropertiesFromPresentationTextBody(pptxTextBody, slidePart);
