@@ -47,9 +47,9 @@ public sealed partial class PptxPresentationParser
             ["start"] = start, ["length"] = length,
             ["alignment"] = GetValue(properties, "algn") is "l" ? 0 : GetValue(properties, "algn") is "ctr" ? 1 :
                 GetValue(properties, "algn") is "r" ? 2 : GetValue(properties, "algn") is "just" ? 3 : -1,
-            ["leftMargin"] = ReadDistance(properties, "marL") / 12700d * _ptToDesignPx,
-            ["rightMargin"] = ReadDistance(properties, "marR") / 12700d * _ptToDesignPx,
-            ["indent"] = ReadDistance(properties, "indent") / 12700d * _ptToDesignPx,
+            ["leftMargin"] = ReadDistance(properties, "marL") / EmuPerPoint * _ptToDesignPx,
+            ["rightMargin"] = ReadDistance(properties, "marR") / EmuPerPoint * _ptToDesignPx,
+            ["indent"] = ReadDistance(properties, "indent") / EmuPerPoint * _ptToDesignPx,
             ["spaceBefore"] = ReadSpacing(properties, "spcBef", 0),
             ["spaceAfter"] = ReadSpacing(properties, "spcAft", 0),
             ["lineMultiplier"] = (spacing?.GetFirstChild<A.SpacingPercent>()?.Val?.Value ?? 100000) / 100000d,
@@ -63,7 +63,7 @@ public sealed partial class PptxPresentationParser
     {
         // Padding in points becomes EMU so it can be divided by the slide size in EMU to give a
         // fraction of the slide.
-        var padding = paddingPoints * 12700d;
+        var padding = paddingPoints * EmuPerPoint;
         var rotation = _preserveCenterPivot ? 0 : bounds.Rotation * System.Math.PI / 180;
         // The origin offset follows the rotation; at 0 degrees this moves X left by the padding
         // and Y up by the padding, and width and height grow by twice the padding.

@@ -38,10 +38,10 @@ public sealed partial class PptxPresentationParser
             || !isRectangle && preset != ShapeTypeValues.Hexagon && preset != ShapeTypeValues.Ellipse && preset != ShapeTypeValues.RoundRectangle
             || isRectangle && !hasNegativeCrop && outlineWidth <= 0)
             return null;
-        var width = Math.Max(1d, bounds.Width * 1280d);
+        var width = Math.Max(1d, bounds.Width * ConverterConstants.DesignWidth);
         // Height is scaled by the slide aspect ratio so both axes share the 1280-wide design
         // scale; each is at least 1.
-        var height = Math.Max(1d, bounds.Height * 1280d * slideHeight / slideWidth);
+        var height = Math.Max(1d, bounds.Height * ConverterConstants.DesignWidth * slideHeight / slideWidth);
         var ns = (XNamespace)"http://www.w3.org/2000/svg";
         XElement clip;
         if (preset == ShapeTypeValues.Hexagon)

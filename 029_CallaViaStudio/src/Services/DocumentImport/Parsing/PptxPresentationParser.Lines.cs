@@ -32,7 +32,7 @@ public sealed partial class PptxPresentationParser
             var color = ExtractColorFromFill(line.GetFirstChild<SolidFill>());
             if (color is null) continue;
             var widthEmu = line.GetAttributes().FirstOrDefault(attribute => attribute.LocalName == "w").Value;
-            var width = double.TryParse(widthEmu, NumberStyles.Integer, CultureInfo.InvariantCulture, out var emu) ? emu / 12700d : 1d;
+            var width = double.TryParse(widthEmu, NumberStyles.Integer, CultureInfo.InvariantCulture, out var emu) ? emu / EmuPerPoint : 1d;
             var bounds = line.LocalName switch
             {
                 "lnL" => new ElementBounds(cell.X, cell.Y, 0, cell.Height),
@@ -65,8 +65,8 @@ public sealed partial class PptxPresentationParser
         Guid organizationId, int zIndex, CancellationToken ct)
     {
         var stroke = Math.Max(strokeWidth * _ptToDesignPx, 0.5);
-        var width = Math.Max(0, bounds.Width * 1280d);
-        var height = Math.Max(0, bounds.Height * 1280d * slideHeight / slideWidth);
+        var width = Math.Max(0, bounds.Width * ConverterConstants.DesignWidth);
+        var height = Math.Max(0, bounds.Height * ConverterConstants.DesignWidth * slideHeight / slideWidth);
         var transform = connShape.ShapeProperties?.Transform2D;
         var flipX = transform?.HorizontalFlip?.Value ?? false;
         var flipY = transform?.VerticalFlip?.Value ?? false;

@@ -346,7 +346,7 @@ public sealed partial class PptxPresentationParser
 
         // 12700 EMU make one point, so this turns EMU into design pixels. For example, the default
         // 91440 EMU is 7.2 pt, and that times ptToDesignPx gives the pixel value.
-        double pxPerEmu = _ptToDesignPx / 12700d;
+        double pxPerEmu = _ptToDesignPx / EmuPerPoint;
         // This returns sums and half-differences, not the four edges. The first two are the total
         // horizontal and vertical padding. The last two are how far the text centre shifts. Left
         // 91440 with right 0 gives a horizontal total of 91440 EMU and a shift of 45720 EMU.

@@ -307,7 +307,7 @@ public sealed partial class PptxPresentationParser
     {
         // The background is rendered on a fixed 1280×720 canvas. A scaled linear angle is
         // therefore stretched by this 16:9 aspect, not by the slide's own size.
-        const double width = 1280, height = 720;
+        const double width = ConverterConstants.DesignWidth, height = ConverterConstants.DesignHeight;
         var gradient = CreateGradient(fill, width, height);
         if (gradient is null) return null;
         var ns = (System.Xml.Linq.XNamespace)"http://www.w3.org/2000/svg";

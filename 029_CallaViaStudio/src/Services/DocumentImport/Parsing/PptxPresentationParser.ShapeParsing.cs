@@ -58,7 +58,7 @@ public sealed partial class PptxPresentationParser
                 // Editor units put the slide at 1280 wide. Bounds are fractions of the slide, so
                 // width scales by 1280 and height by 1280 times the slide aspect ratio, which
                 // keeps both in the same units. A 0.25 by 0.1 box on a 16:9 slide gives 320 by 72.
-                var arrowHeadWidth = PresetArrowHeadWidth(triangle, bounds.Width * 1280, bounds.Height * 1280 * slideHeight / slideWidth) / 2.0;
+                var arrowHeadWidth = PresetArrowHeadWidth(triangle, bounds.Width * ConverterConstants.DesignWidth, bounds.Height * ConverterConstants.DesignWidth * slideHeight / slideWidth) / 2.0;
                 // Half the arrow head's width is added to the horizontal inset, and the text is
                 // then shifted by half of that again. The shift is toward the flat end, and it
                 // flips sign when the shape is mirrored. These casts assume the text properties

@@ -208,7 +208,7 @@ public sealed partial class PptxPresentationParser
         textObj["fontSize"] = fontSizePx;
         textObj["kerningMinimumSize"] = firstParagraphKerning * _ptToDesignPx;
         textObj["glyphAdvanceQuantum"] = _ptToDesignPx / 8d;
-        textObj["fontSizeVh"] = fontSizePx / 720;
+        textObj["fontSizeVh"] = fontSizePx / ConverterConstants.DesignHeight;
 
         if (primaryFontFamily != null)
             textObj["fontFamily"] = primaryFontFamily;
@@ -356,7 +356,7 @@ public sealed partial class PptxPresentationParser
                 var label = new Dictionary<string, object>
                 {
                     ["_frontType"] = "Text", ["text"] = text, ["fontSize"] = size * _ptToDesignPx,
-                    ["fontSizeVh"] = size * _ptToDesignPx / 720d, ["textAlign"] = "center", ["verticalAlign"] = "middle",
+                    ["fontSizeVh"] = size * _ptToDesignPx / ConverterConstants.DesignHeight, ["textAlign"] = "center", ["verticalAlign"] = "middle",
                     ["autoFit"] = true, ["autoFitMinScale"] = FaithfulAutoFitMinScale, ["bold"] = bold, ["opacity"] = 1
                 };
                 if (runFill is not null) label["fill"] = runFill;

@@ -50,8 +50,8 @@ public sealed partial class PptxPresentationParser
                 groupScaleY *= (double)transform.Extents.Cy.Value / transform.ChildExtents.Cy.Value;
             }
         }
-        var viewportWidth = Math.Max(1d, bounds.Width * 1280d * groupScaleX);
-        var viewportHeight = 1280d * slideHeight / slideWidth;
+        var viewportWidth = Math.Max(1d, bounds.Width * ConverterConstants.DesignWidth * groupScaleX);
+        var viewportHeight = ConverterConstants.DesignWidth * slideHeight / slideWidth;
         var renderedHeight = Math.Max(1d, bounds.Height * viewportHeight * groupScaleY);
         var outlineWidth = stroke == null
             ? 0d
@@ -191,9 +191,9 @@ public sealed partial class PptxPresentationParser
         using var stream = new MemoryStream(Encoding.UTF8.GetBytes(svg.ToString(SaveOptions.DisableFormatting)));
         await _storage.UploadObjectAsync(key, stream, "image/svg+xml", ct);
         var outputBounds = bounds with {
-            X = bounds.X - padding / (1280d * groupScaleX),
+            X = bounds.X - padding / (ConverterConstants.DesignWidth * groupScaleX),
             Y = bounds.Y - padding / (viewportHeight * groupScaleY),
-            Width = bounds.Width + 2 * padding / (1280d * groupScaleX),
+            Width = bounds.Width + 2 * padding / (ConverterConstants.DesignWidth * groupScaleX),
             Height = bounds.Height + 2 * padding / (viewportHeight * groupScaleY)
         };
         return new ImportedElement(

@@ -40,7 +40,7 @@ public sealed partial class PptxPresentationParser
         _preserveCenterPivot = preserveCenterPivot;
         // Initial scale assumes the default 16:9 slide width; ParseAsync recomputes it from the
         // actual slide size.
-        _ptToDesignPx = 16256000d / 12192000d;
+        _ptToDesignPx = 16256000d / DefaultSlideWidth;
     }
 
     public async Task<List<ImportedSlide>> ParseAsync(Stream stream, Guid organizationId, CancellationToken ct, IProgress<(int current, int total)> progress = null, int maxSlides = int.MaxValue, int firstSlide = 1)
