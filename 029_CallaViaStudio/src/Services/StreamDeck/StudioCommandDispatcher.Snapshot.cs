@@ -31,18 +31,18 @@ public sealed partial class StudioCommandDispatcher
         var devices = CaptureDeviceStates(_lightControl);
         var lights = (
             Available: IsLightAvailable(null), Enabled: _lightControl.Devices.Count > 0 && _lightControl.Devices.All(device => device.IsOn == true),
-            Main: (IsLightGroupAvailable(LightRole.Main), IsLightGroupEnabled(LightRole.Main)),
-            Background: (IsLightGroupAvailable(LightRole.Background), IsLightGroupEnabled(LightRole.Background)),
-            Rim: (IsLightGroupAvailable(LightRole.Rim), IsLightGroupEnabled(LightRole.Rim)));
+            Main: (Available: IsLightGroupAvailable(LightRole.Main), Enabled: IsLightGroupEnabled(LightRole.Main)),
+            Background: (Available: IsLightGroupAvailable(LightRole.Background), Enabled: IsLightGroupEnabled(LightRole.Background)),
+            Rim: (Available: IsLightGroupAvailable(LightRole.Rim), Enabled: IsLightGroupEnabled(LightRole.Rim)));
         var main = _main;
         if (main is null)
             return StudioControlSnapshot.Detached with
             {
                 Devices = devices,
                 IsLightAvailable = lights.Available, IsLightEnabled = lights.Enabled,
-                IsMainLightAvailable = lights.Main.Item1, IsMainLightEnabled = lights.Main.Item2,
-                IsBackgroundLightAvailable = lights.Background.Item1, IsBackgroundLightEnabled = lights.Background.Item2,
-                IsRimLightAvailable = lights.Rim.Item1, IsRimLightEnabled = lights.Rim.Item2,
+                IsMainLightAvailable = lights.Main.Available, IsMainLightEnabled = lights.Main.Enabled,
+                IsBackgroundLightAvailable = lights.Background.Available, IsBackgroundLightEnabled = lights.Background.Enabled,
+                IsRimLightAvailable = lights.Rim.Available, IsRimLightEnabled = lights.Rim.Enabled,
                 IsChromakeyEnabled = _chromakey.IsEnabled,
                 HasWakeOnLanTargets = _wakeOnLan?.HasTargets ?? false, IsWakeOnLanSending = _wakeOnLan?.IsBusy ?? false,
                 HasAndroidTvTargets = _androidTv?.HasTargets ?? false, IsAndroidTvBusy = _androidTv?.IsBusy ?? false
@@ -100,12 +100,12 @@ public sealed partial class StudioCommandDispatcher
             IsChromakeyEnabled: _chromakey.IsEnabled,
             IsLightEnabled: lights.Enabled,
             IsLightAvailable: lights.Available,
-            IsMainLightEnabled: lights.Main.Item2,
-            IsMainLightAvailable: lights.Main.Item1,
-            IsBackgroundLightEnabled: lights.Background.Item2,
-            IsBackgroundLightAvailable: lights.Background.Item1,
-            IsRimLightEnabled: lights.Rim.Item2,
-            IsRimLightAvailable: lights.Rim.Item1,
+            IsMainLightEnabled: lights.Main.Enabled,
+            IsMainLightAvailable: lights.Main.Available,
+            IsBackgroundLightEnabled: lights.Background.Enabled,
+            IsBackgroundLightAvailable: lights.Background.Available,
+            IsRimLightEnabled: lights.Rim.Enabled,
+            IsRimLightAvailable: lights.Rim.Available,
             CanCreateSlide: main.Project.CreateSlideCommand.CanExecute(null),
             CanDeleteSlide: main.Project.DeleteSlideCommand.CanExecute(null),
             ToolColorHex: GetToolColor(drawing, main.CurrentTool),

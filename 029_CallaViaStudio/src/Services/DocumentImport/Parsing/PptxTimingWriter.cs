@@ -294,7 +294,7 @@ internal static partial class PptxTimingWriter
             var schedule = source.ToArray();
             // Click ordinals must not decrease along the sequence. The first drop fails, naming
             // the later entry.
-            if (schedule.Zip(schedule.Skip(1)).FirstOrDefault(pair => pair.Item1.ClickOrdinal > pair.Item2.ClickOrdinal).Item2.Entry is { } late)
+            if (schedule.Zip(schedule.Skip(1)).FirstOrDefault(pair => pair.First.ClickOrdinal > pair.Second.ClickOrdinal).Second.Entry is { } late)
             {
                 currentEntryId = late.Id;
                 throw Error("Interleaved click groups would change precedence");
