@@ -49,10 +49,10 @@ using CallaVia.Studio.Services.WebRtc;
 
 namespace CallaVia.Studio.Engine;
 
-// The later release's recording start, as SceneGraphCaptureEngine.14.cs held it in the first commit
+// The later release's recording start, as SceneGraphCaptureEngine.RecordingStart.cs held it in the first commit
 // (transactional recording audio, the combined audio encoder, TryRegisterSceneOutputResource, the
-// callback slice ...). It names members that exist nowhere; the built start in .14.cs joins .10, .11
-// and .12 instead. Kept out of the build.
+// callback slice ...). It names members that exist nowhere; the built start in RecordingStart.cs joins RecordingStartGate,
+// RecordingStartBody and OutputWiring instead. Kept out of the build.
 public sealed partial class SceneGraphCaptureEngine : IAsyncDisposable
 {
     private async Task<int> PrepareAndStartRecordingAsync(
