@@ -20,7 +20,7 @@ public interface ISceneClipboard
     /// 带版本校验和取消信号的受护粘贴：每次 await 资源复制的准备阶段后再次检查
     /// <paramref name="canCommit"/>；校验失败（文档已关闭或不再是目标）则中止，
     /// 不写目标项目、不改剪贴板状态，已复制的资源经批量 Dispose 回滚。
-    /// <paramref name="cancellationToken"/> 随每次检查一起参与取消（ADR-027 依赖 IUD）。
+    /// <paramref name="cancellationToken"/> 随每次检查一起参与取消（依赖 IUD）。
     /// </summary>
     Task<Scene?> PasteSceneAsync(
         Project project,

@@ -19,7 +19,7 @@ public interface ISceneOperations
     /// <summary>
     /// 带版本校验和取消信号的受护复制：准备阶段（含资源复制）之后、持久化
     /// 之前通过 <paramref name="canCommit"/> 查询，失败则中止且不写入 Project；
-    /// <paramref name="cancellationToken"/> 随每次检查一起参与取消（ADR-027 依赖 IUD）。
+    /// <paramref name="cancellationToken"/> 随每次检查一起参与取消（依赖 IUD）。
     /// </summary>
     Task<Scene?> DuplicateCurrentSceneAsync(
         Project project,

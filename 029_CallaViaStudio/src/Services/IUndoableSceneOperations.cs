@@ -74,13 +74,13 @@ public interface IUndoableSceneOperations
     /// <summary>Remove a pinned element entirely; undo restores it at its layer hint.</summary>
     void RemovePinnedElement(Project project, SceneElement element);
 
-    /// <summary>Set an element's locked flag through one undoable ESP4 Scene command.</summary>
+    /// <summary>Set an element's locked flag through one undoable Scene command.</summary>
     void SetElementLocked(SceneElement element, bool locked);
 
     /// <summary>Set visibility and/or locked flags for currently surfaced elements as one undoable step.</summary>
     void SetElementsLayerState(IReadOnlyList<SceneElement> elements, bool? visible = null, bool? locked = null);
 
-    /// <summary>Set an element's non-empty user rename through one undoable ESP4 Scene command.</summary>
+    /// <summary>Set an element's non-empty user rename through one undoable Scene command.</summary>
     void SetElementName(SceneElement element, string name);
 
     /// <summary>Move selected elements from one scene into another as one undoable step.</summary>
@@ -109,7 +109,7 @@ public interface IUndoableSceneOperations
     /// <summary>Remove selected element groups, preserving ungrouped stack membership.</summary>
     void UngroupElements(Scene scene, IReadOnlyList<SceneElement> elements);
 
-    /// <summary>深层复制元素：新 Id + 场景内唯一 ScopedKey（R15-7/R33-3：熔断文字块在新键下重建 state.json）。</summary>
+    /// <summary>深层复制元素：新 Id + 场景内唯一 ScopedKey（熔断文字块在新键下重建 state.json）。</summary>
     IReadOnlyList<SceneElement> DuplicateElements(
         AudioRoutingConfiguration routing,
         Scene scene,
