@@ -8,14 +8,14 @@ namespace CallaVia.Studio.Engine;
 
 public sealed partial class SceneGraphCaptureEngine : IAsyncDisposable
 {
-    private sealed partial class ddl
+    private sealed partial class RecordingStartGateScope
     {
         internal void RunRecordingFinalCapabilityGate()
         {
             try
             {
-                if (aeou.aeol.aeoi._rendererFactory is not null && aeou.aeol.aeoi._gpuRenderer is not null)
-                    aeou.aeol.aeoi._rendererFactory.TrySetupZeroCopy(aeou.aeol.aeoi._gpuRenderer, aeou.aeol.videoEncoder, recordingResolutionPlan.VideoTransform, ref aeou.recordingZeroCopyCallback, ref aeou.recordingSharedOutputLease);
+                if (startLocals.startArgs.engine._rendererFactory is not null && startLocals.startArgs.engine._gpuRenderer is not null)
+                    startLocals.startArgs.engine._rendererFactory.TrySetupZeroCopy(startLocals.startArgs.engine._gpuRenderer, startLocals.startArgs.videoEncoder, recordingResolutionPlan.VideoTransform, ref startLocals.recordingZeroCopyCallback, ref startLocals.recordingSharedOutputLease);
             }
             catch (GpuOutputCapabilityException)
             {
@@ -25,30 +25,30 @@ public sealed partial class SceneGraphCaptureEngine : IAsyncDisposable
             }
             catch (Exception ex)
             {
-                aeou.recordingZeroCopySetupFailure = ex;
+                startLocals.recordingZeroCopySetupFailure = ex;
                 DiagnosticsLogger.Warn("SceneGraphCaptureEngine", "Zero-copy setup failed; evaluating final output fallback policy: " + ex.Message);
             }
 
             // The CPU readback is tried only when zero-copy produced no callback, so at most one
             // GPU handoff route is set up.
-            if (aeou.recordingZeroCopyCallback == null)
+            if (startLocals.recordingZeroCopyCallback == null)
             {
                 try
                 {
-                    if (aeou.aeol.aeoi._rendererFactory is not null && aeou.aeol.aeoi._gpuRenderer is not null)
-                        aeou.aeol.aeoi._rendererFactory.TrySetupTransformedCpuReadback(aeou.aeol.aeoi._gpuRenderer, recordingResolutionPlan.VideoTransform, ref aeou.recordingTransformedReadback, ref aeou.recordingSharedOutputLease);
+                    if (startLocals.startArgs.engine._rendererFactory is not null && startLocals.startArgs.engine._gpuRenderer is not null)
+                        startLocals.startArgs.engine._rendererFactory.TrySetupTransformedCpuReadback(startLocals.startArgs.engine._gpuRenderer, recordingResolutionPlan.VideoTransform, ref startLocals.recordingTransformedReadback, ref startLocals.recordingSharedOutputLease);
                 }
                 catch (Exception ex)
                 {
                     // This overwrites any zero-copy failure, so the policy check below sees the
                     // most recent setup failure.
-                    aeou.recordingZeroCopySetupFailure = ex;
+                    startLocals.recordingZeroCopySetupFailure = ex;
                     DiagnosticsLogger.Warn("SceneGraphCaptureEngine", "Transformed CPU-readback setup failed: " + ex.Message);
                 }
             }
 
-            var avcodecEncoder = aeou.aeol.videoEncoder as AvcodecVideoEncoder;
-            bool hardwareRequested = avcodecEncoder is not null && HardwareEncoderChoiceMap.IsHardwareEncodingRequested(aeou.effectiveSettings);
+            var avcodecEncoder = startLocals.startArgs.videoEncoder as AvcodecVideoEncoder;
+            bool hardwareRequested = avcodecEncoder is not null && HardwareEncoderChoiceMap.IsHardwareEncodingRequested(startLocals.effectiveSettings);
             string? openedEncoder = avcodecEncoder?.InnerOutput.GetRuntimeSnapshot().OpenedEncoder;
             bool usesSharedEncoder = avcodecEncoder?.InnerOutput.UsesSharedVideoEncoder ?? false;
             string? gpuName = avcodecEncoder is not null ? SharedGpuDevice.GpuName : null;
@@ -57,7 +57,7 @@ public sealed partial class SceneGraphCaptureEngine : IAsyncDisposable
             // commit.
             GpuOutputCapabilityPolicy.EnsureSharedSurface(
                 "Recording", recordingOutW, recordingOutH, config.Fps,
-                aeou.recordingZeroCopyCallback != null, aeou.recordingZeroCopySetupFailure,
+                startLocals.recordingZeroCopyCallback != null, startLocals.recordingZeroCopySetupFailure,
                 usesSharedEncoder, hardwareRequested, GpuOutputTransactionStage.Commit,
                 openedEncoder, gpuName, null, null, null);
         }
@@ -66,8 +66,8 @@ public sealed partial class SceneGraphCaptureEngine : IAsyncDisposable
         {
             // A preparation handle is requested only when a GPU renderer exists; otherwise null is
             // passed on.
-            IDisposable? preparation = aeou.aeol.aeoi._gpuRenderer is not null
-                ? aeou.aeol.aeoi._compositorService?.RegisterOutputPreparation()
+            IDisposable? preparation = startLocals.startArgs.engine._gpuRenderer is not null
+                ? startLocals.startArgs.engine._compositorService?.RegisterOutputPreparation()
                 : null;
             // The final capability check is passed in as the external commit gate, so the
             // transactional encoder runs it at commit time.
@@ -78,12 +78,12 @@ public sealed partial class SceneGraphCaptureEngine : IAsyncDisposable
 
         internal async Task InitializeVideoEncoderAsync()
         {
-            await aeou.aeol.videoEncoder.InitializeAsync(encoderConfig);
+            await startLocals.startArgs.videoEncoder.InitializeAsync(encoderConfig);
         }
 
         internal bool MatchesEngineSize()
         {
-            return config.Width == aeou.aeol.aeoi._width && config.Height == aeou.aeol.aeoi._height;
+            return config.Width == startLocals.startArgs.engine._width && config.Height == startLocals.startArgs.engine._height;
         }
 
         /// <summary>
@@ -91,7 +91,7 @@ public sealed partial class SceneGraphCaptureEngine : IAsyncDisposable
         /// </summary>
         internal bool MatchesEngineSizeForOutput()
         {
-            return config.Width == aeou.aeol.aeoi._width && config.Height == aeou.aeol.aeoi._height;
+            return config.Width == startLocals.startArgs.engine._width && config.Height == startLocals.startArgs.engine._height;
         }
     }
 }
