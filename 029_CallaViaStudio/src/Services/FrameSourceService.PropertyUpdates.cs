@@ -357,9 +357,9 @@ public sealed partial class FrameSourceService : IDisposable, IAsyncDisposable, 
                 }
                 // The browser or model start is requested on every property change, whether or not
                 // the URL changed.
-                if (_sources.TryGetValue(element, out var browserManaged2))
+                if (_sources.TryGetValue(element, out var currentBrowserManaged))
                 {
-                    StartBrowserSourceAsync(element, browserManaged2);
+                    StartBrowserSourceAsync(element, currentBrowserManaged);
                 }
                 break;
             }
