@@ -118,8 +118,7 @@ public sealed class CameraEffectsRuntimeService : IDisposable
             {
                 // Hardware detection runs once per service; the result, including None, is cached
                 // for later calls.
-                var cached = _maxineArch ??= CallaVia.Studio.Effects.Maxine.Runtime.MaxineInstaller.DetectArch();
-                return cached;
+                return _maxineArch ??= CallaVia.Studio.Effects.Maxine.Runtime.MaxineInstaller.DetectArch();
             }
         }
     }

@@ -289,8 +289,7 @@ public static partial class ServiceCollectionExtensions
             new HashSet<IntPtr> { sp.GetRequiredService<CallaVia.Studio.Services.Preview.PreviewGpuInterop>().Handle },
             sp.GetRequiredService<CallaVia.Studio.Services.Preview.PreviewGpuInterop>()));
         services.AddSingleton(sp => {
-            var pv = new Preview.ScreenCapturePreviewService(sp.GetRequiredService<FfmpegScreenCapturePlatform>(), sp.GetRequiredService<CallaVia.Studio.Services.Preview.PreviewGpuInterop>(), sp.GetRequiredService<Preview.ScreenSelfWindowMask>());
-            return pv;
+            return new Preview.ScreenCapturePreviewService(sp.GetRequiredService<FfmpegScreenCapturePlatform>(), sp.GetRequiredService<CallaVia.Studio.Services.Preview.PreviewGpuInterop>(), sp.GetRequiredService<Preview.ScreenSelfWindowMask>());
         });
         // Forwards the interface to the same concrete singleton.
         services.AddSingleton<IScreenCapturePreviewService>(sp => sp.GetRequiredService<Preview.ScreenCapturePreviewService>());
@@ -456,8 +455,7 @@ public static partial class ServiceCollectionExtensions
         });
 
         services.AddSingleton<IBrowserEngine>(sp => {
-            var engine = new WebView2BrowserEngine(WindowsWebViewEnvironmentFactory.Create());
-            return engine;
+            return new WebView2BrowserEngine(WindowsWebViewEnvironmentFactory.Create());
         });
         // Registered as transient, but the factory ignores url, size and fps and returns the
         // single shared engine.

@@ -148,28 +148,25 @@ public static partial class ServiceCollectionExtensions
         services.AddSingleton<StreamingSettingsViewModel>(sp =>
         {
             var appSettings = sp.GetRequiredService<AppSettings>();
-            var viewModel = new StreamingSettingsViewModel(appSettings.Streaming);
-            return viewModel;
+            return new StreamingSettingsViewModel(appSettings.Streaming);
         });
         services.AddSingleton<AudioSettingsViewModel>(sp =>
         {
             var mixer = sp.GetRequiredService<IAudioMixerService>();
             var devices = sp.GetRequiredService<Audio.IAudioDeviceService>();
-            var viewModel = new AudioSettingsViewModel(mixer, devices);
-            return viewModel;
+            return new AudioSettingsViewModel(mixer, devices);
         });
 
         services.AddSingleton<AudioMixerViewModel>(sp =>
         {
             var compositor = sp.GetRequiredService<SceneCompositorService>();
-            var mixer = new AudioMixerViewModel(
+            return new AudioMixerViewModel(
                 sp.GetRequiredService<IAudioMixerService>(),
                 sp.GetRequiredService<IAudioDeviceService>(),
                 sp.GetRequiredService<AppSettings>(),
                 sp.GetService<RecordingStatusViewModel>(),
                 sp.GetRequiredService<ProjectViewModel>(),
                 busId => !compositor.Scene.IsAudioBusInUse(busId));
-            return mixer;
         });
 
         services.AddSingleton<CallaVia.Studio.Alice.IAliceCommandHandler, Services.Alice.SlideControlAliceCommandHandler>();
@@ -205,8 +202,7 @@ public static partial class ServiceCollectionExtensions
         services.AddSingleton(sp =>
         {
             var appSettings = sp.GetRequiredService<AppSettings>();
-            var vm = new NdiOutputViewModel(appSettings);
-            return vm;
+            return new NdiOutputViewModel(appSettings);
         });
 
         services.AddSingleton<RecordingFileServer>();
@@ -242,8 +238,7 @@ public static partial class ServiceCollectionExtensions
             // resolves the shared singleton.
             var toggleService = sp.GetService<SubtitleOverlayService>();
             var vadStore = sp.GetRequiredService<SileroVadModelStore>();
-            var vm = new SubtitleSettingsViewModel(appSettings, audioDevices, modelStore, toggleService, vadStore);
-            return vm;
+            return new SubtitleSettingsViewModel(appSettings, audioDevices, modelStore, toggleService, vadStore);
         });
 
         services.AddSingleton<IShellyDiscoveryService, ShellyDiscoveryService>();
@@ -313,7 +308,7 @@ public static partial class ServiceCollectionExtensions
         // Project ViewModel
         services.AddSingleton<ProjectViewModel>(sp =>
         {
-            var projectViewModel = new ProjectViewModel(
+            return new ProjectViewModel(
                 sp.GetRequiredService<CallaVia.Studio.Services.Notifications.INotificationService>(),
                 sp.GetRequiredService<IProjectImportService>(),
                 sp.GetRequiredService<IProjectResourceTransfer>(),
@@ -323,7 +318,6 @@ public static partial class ServiceCollectionExtensions
                 sp.GetRequiredService<AppSettings>(),
                 sp.GetRequiredService<UndoServicesBundle>(),
                 sp.GetRequiredService<CallaVia.Studio.Services.ProjectSync.Workspace.ProjectLiveOutputStateHub>());
-            return projectViewModel;
         });
         services.AddSingleton<CallaVia.Studio.Services.CameraSources.ChromakeyControlService>();
         services.AddSingleton<IJpresImportService, JpresImportService>();
@@ -666,7 +660,7 @@ public static partial class ServiceCollectionExtensions
         // ProjectPropertiesViewModel and all the services those pages depend on.
         services.AddSingleton(sp =>
         {
-            var settingsVm = new SettingsViewModel(
+            return new SettingsViewModel(
                 sp.GetRequiredService<ProjectPropertiesViewModel>(),
                 sp.GetRequiredService<AudioSettingsViewModel>(),
                 sp.GetRequiredService<SubtitleSettingsViewModel>(),
@@ -684,7 +678,6 @@ public static partial class ServiceCollectionExtensions
                 sp.GetRequiredService<DependenciesSettingsViewModel>(),
                 sp.GetRequiredService<WakeOnLanSettingsViewModel>(),
                 sp.GetRequiredService<AndroidTvSettingsViewModel>());
-            return settingsVm;
         });
 
         return services;
