@@ -283,7 +283,7 @@ namespace CallaVia.Studio.Services
                     System.Threading.Volatile.Write(ref _captureRouteChanged, null);
                     if (_routeTelemetry != null)
                         _routeTelemetry.CaptureRouteChanged -= OnCaptureRouteChanged;
-                    ((IDisposable)_engine).Dispose();
+                    _engine.Dispose();
                 }
                 catch (Exception failure)
                 {

@@ -636,7 +636,7 @@ public sealed partial class FrameSourceService : IDisposable, IAsyncDisposable,
                 TryHeadlessDisposeStage(UnwireRawFramesForDispose,
                     ref _rawFrameCleanupCompleted, failures,
                     "CPU-frame unsubscribe");
-                TryHeadlessDisposeStage(((IDisposable)_engine).Dispose,
+                TryHeadlessDisposeStage(_engine.Dispose,
                     ref _engineCleanupCompleted, failures,
                     "engine dispose");
                 // The state reaches 2 only when every stage has succeeded. Otherwise it stays 1,

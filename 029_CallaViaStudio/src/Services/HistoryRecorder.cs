@@ -515,8 +515,8 @@ public sealed class HistoryRecorder : IHistoryRecorder
 
         // Track both the specific properties container and the element itself
         // for backward compatibility (tests / legacy commands set el.PropertyChanged).
-        (el.Properties as INotifyPropertyChanged).PropertyChanged -= OnPropertyChanged;
-        (el.Properties as INotifyPropertyChanged).PropertyChanged += OnPropertyChanged;
+        el.Properties.PropertyChanged -= OnPropertyChanged;
+        el.Properties.PropertyChanged += OnPropertyChanged;
 
         // Removing first keeps the handler from being attached twice when an element is subscribed
         // again.
@@ -542,7 +542,7 @@ public sealed class HistoryRecorder : IHistoryRecorder
     {
         if (el.Properties is not null)
         {
-            (el.Properties as INotifyPropertyChanged).PropertyChanged -= OnPropertyChanged;
+            el.Properties.PropertyChanged -= OnPropertyChanged;
         }
 
         el.PropertyChanged -= OnPropertyChanged;

@@ -179,7 +179,7 @@ public sealed partial class RecordingService : IRecordingService, IAsyncDisposab
         finally
         {
             if (liveOutputStart is not null)
-                ((IDisposable)liveOutputStart).Dispose();
+                liveOutputStart.Dispose();
         }
     }
 
@@ -272,7 +272,7 @@ public sealed partial class RecordingService : IRecordingService, IAsyncDisposab
         finally
         {
             if (liveOutputStart is not null)
-                ((IDisposable)liveOutputStart).Dispose();
+                liveOutputStart.Dispose();
         }
     }
 

@@ -107,7 +107,7 @@ public sealed partial class RecordingService : IRecordingService, IAsyncDisposab
             // The scope is disposed on every path, including validation failure, so the gate is
             // never left held.
             if (liveOutputStart is not null)
-                ((IDisposable)liveOutputStart).Dispose();
+                liveOutputStart.Dispose();
         }
     }
 

@@ -56,14 +56,14 @@ public sealed partial class UndoableSceneAnimationOperations : IUndoableSceneAni
     public void RemoveKeyFrame(Scene scene, AnimationEntry entry, string propertyPath, int index, Type valueType)
     {
         InvokeTimelineOp(valueType, scene, entry, propertyPath, "Удалить keyframe",
-            (timeline, _) => ((dynamic)timeline).RemoveAt(index));
+            (timeline, _) => timeline.RemoveAt(index));
     }
 
     public int MoveKeyFrame(Scene scene, AnimationEntry entry, string propertyPath, int index, TimeSpan newKeyTime, Type valueType)
     {
         var newIdx = -1;
         InvokeTimelineOp(valueType, scene, entry, propertyPath, "Переместить keyframe",
-            (timeline, _) => newIdx = (int)((dynamic)timeline).Move(index, newKeyTime));
+            (timeline, _) => newIdx = (int)timeline.Move(index, newKeyTime));
         return newIdx;
     }
 
