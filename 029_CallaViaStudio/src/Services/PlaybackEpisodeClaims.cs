@@ -4,7 +4,7 @@ namespace CallaVia.Studio.Services;
 /// Episode bookkeeping for the player/element audio hand-off in FrameSourceService.
 /// sourceEpisode counts source URL changes; lastReportedEpisode is the player episode last claimed (-1: none).
 /// </summary>
-internal static class PlaybackAcceptalias
+internal static class PlaybackEpisodeClaims
 {
     /// <summary>True when a claimed episode still stands, so the element baseline may be restored.</summary>
     public static bool AcceptRetainedBaseline(ref long sourceEpisode, ref long lastReportedEpisode, Lock gate)
