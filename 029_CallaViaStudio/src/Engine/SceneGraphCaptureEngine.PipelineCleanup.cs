@@ -713,7 +713,7 @@ public sealed partial class SceneGraphCaptureEngine : IAsyncDisposable
 
         // NDI is otherwise a second encoder/video render sink. Bound its delivery cadence and
         // frame state to the public 60 FPS contract instead of honouring arbitrary positive FPS.
-        var fpsPlan = OutputFpsPlan.Compute(60, fps);
+        var fpsPlan = OutputFpsPlan.Compute(SceneCompositorService.CanvasFps, fps);
         if (fpsPlan.WasCapped)
         {
             DiagnosticsLogger.Warn(

@@ -159,7 +159,7 @@ public sealed partial class SceneGraphCaptureEngine : IAsyncDisposable
                     // Output fps is capped at the 60 fps canvas. For example, a request of 120 is
                     // reduced to the plan's effective fps and a warning is logged.
                     var recordingFpsPlan = OutputFpsPlan.Compute(
-                        60,
+                        SceneCompositorService.CanvasFps,
                         config.Fps);
                     if (recordingFpsPlan.WasCapped)
                         DiagnosticsLogger.Warn(

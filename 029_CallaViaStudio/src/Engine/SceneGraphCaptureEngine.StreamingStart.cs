@@ -129,7 +129,7 @@ public sealed partial class SceneGraphCaptureEngine : IAsyncDisposable
                 int streamFps = streamingSettings.StreamingFrameRate > 0 ? streamingSettings.StreamingFrameRate : 30;
                 // With the canvas fixed at 60, a request of 120 gives an effective rate of 60 with
                 // WasCapped set, while 30 passes through unchanged.
-                var effectiveFps = OutputFpsPlan.Compute(60, streamFps);
+                var effectiveFps = OutputFpsPlan.Compute(SceneCompositorService.CanvasFps, streamFps);
                 if (effectiveFps.WasCapped)
                     DiagnosticsLogger.Warn(nameof(SceneGraphCaptureEngine),
                         $"Streaming fps {streamFps} exceeds canvas 60; encoder and surface cadence are capped to {effectiveFps.EffectiveFps}.");
