@@ -921,9 +921,9 @@ public sealed partial class SubtitleOverlayService : BaseViewModel, IAsyncDispos
         {
             // Hops built before the failure are disposed here, because ownership never passed to a
             // ChainedTranslator.
-            foreach (var plece in built)
+            foreach (var hop in built)
             {
-                try { plece.Dispose(); }
+                try { hop.Dispose(); }
                 catch (Exception cleanupException) { CallaVia.Studio.Engine.Diagnostics.DiagnosticsLogger.Warn("Subtitles", "cleanup плеча после сбоя сборки маршрута (" + exception.GetType().Name + "): " + cleanupException.Message); }
             }
             throw;
