@@ -7,35 +7,35 @@ namespace CallaVia.Studio.Browser;
 /// </summary>
 internal static class BrowserPrivacyPolicy
 {
-    private static readonly System.Collections.Frozen.FrozenSet<string> MetricaCollectors = System.Collections.Frozen.FrozenSet.ToFrozenSet<string>((System.Collections.Generic.IEnumerable<string>)new string[20]
+    private static readonly System.Collections.Frozen.FrozenSet<string> MetricaCollectors = System.Collections.Frozen.FrozenSet.ToFrozenSet(new string[20]
     {
         "mc.yandex.ru", "mc.yandex.az", "mc.yandex.by", "mc.yandex.co.il", "mc.yandex.com", "mc.yandex.com.am", "mc.yandex.com.ge", "mc.yandex.com.tr", "mc.yandex.ee", "mc.yandex.fr",
         "mc.yandex.kg", "mc.yandex.kz", "mc.yandex.lt", "mc.yandex.lv", "mc.yandex.md", "mc.yandex.tj", "mc.yandex.tm", "mc.yandex.uz", "mc.webvisor.com", "mc.webvisor.org"
-    }, (System.Collections.Generic.IEqualityComparer<string>)System.StringComparer.OrdinalIgnoreCase);
+    }, System.StringComparer.OrdinalIgnoreCase);
 
     internal static bool ShouldBlockKnownAnalyticsRequest(string url, bool isTopLevelNavigation, bool isDownload)
     {
         // Only absolute http or https URLs qualify, so a user clicking through to a collector host
         // still reaches it.
-        if (isTopLevelNavigation || isDownload || !Uri.TryCreate(url, UriKind.Absolute, out Uri result) || (result.Scheme != Uri.UriSchemeHttp && result.Scheme != Uri.UriSchemeHttps))
+        if (isTopLevelNavigation || isDownload || !Uri.TryCreate(url, UriKind.Absolute, out Uri uri) || (uri.Scheme != Uri.UriSchemeHttp && uri.Scheme != Uri.UriSchemeHttps))
         {
             return false;
         }
         // IdnHost gives the ASCII form, and a trailing dot is trimmed so "mc.yandex.ru." matches
         // the set too.
-        string value = result.IdnHost.TrimEnd('.');
-        string left = result.GetComponents(UriComponents.Path, UriFormat.Unescaped);
-        if (value.Equals("google-analytics.com", StringComparison.OrdinalIgnoreCase) || value.EndsWith(".google-analytics.com", StringComparison.OrdinalIgnoreCase) || value.Equals("analytics.google.com", StringComparison.OrdinalIgnoreCase))
+        string host = uri.IdnHost.TrimEnd('.');
+        string path = uri.GetComponents(UriComponents.Path, UriFormat.Unescaped);
+        if (host.Equals("google-analytics.com", StringComparison.OrdinalIgnoreCase) || host.EndsWith(".google-analytics.com", StringComparison.OrdinalIgnoreCase) || host.Equals("analytics.google.com", StringComparison.OrdinalIgnoreCase))
         {
             // Only the collect endpoint is blocked; other paths on these hosts still load.
-            return left.Equals("g/collect", StringComparison.Ordinal);
+            return path.Equals("g/collect", StringComparison.Ordinal);
         }
-        if (MetricaCollectors.Contains(value))
+        if (MetricaCollectors.Contains(host))
         {
             // Matches "watch" itself or anything under "watch/", but not "watchlist".
-            if (!left.Equals("watch", StringComparison.Ordinal))
+            if (!path.Equals("watch", StringComparison.Ordinal))
             {
-                return left.StartsWith("watch/", StringComparison.Ordinal);
+                return path.StartsWith("watch/", StringComparison.Ordinal);
             }
             return true;
         }

@@ -16,13 +16,13 @@ public readonly record struct BrowserViewportSize(int Width, int Height)
             return new BrowserViewportSize(1, 1);
         }
         // First scale so the longer side is at most 8192, keeping aspect ratio; never scales up.
-        double val = Math.Min(1.0, 8192.0 / Math.Max(width, height));
-        width = Math.Max(1.0, width * val);
-        height = Math.Max(1.0, height * val);
+        double dimensionScale = Math.Min(1.0, MaximumDimension / Math.Max(width, height));
+        width = Math.Max(1.0, width * dimensionScale);
+        height = Math.Max(1.0, height * dimensionScale);
         // Then shrink both sides by the square root of the area ratio, e.g. 4000x4000 gives
         // 2880x2880.
-        double val2 = Math.Min(1.0, Math.Sqrt(8294400.0 / (width * height)));
-        return new BrowserViewportSize(Math.Max(1, (int)Math.Floor(width * val2)), Math.Max(1, (int)Math.Floor(height * val2)));
+        double areaScale = Math.Min(1.0, Math.Sqrt(MaximumPixels / (width * height)));
+        return new BrowserViewportSize(Math.Max(1, (int)Math.Floor(width * areaScale)), Math.Max(1, (int)Math.Floor(height * areaScale)));
     }
 
     /// <summary>
@@ -35,40 +35,40 @@ public readonly record struct BrowserViewportSize(int Width, int Height)
         {
             return 1f;
         }
-        double val = Math.Min(8192.0 / (double)Math.Max(Width, Height), Math.Sqrt(8294400.0 / ((double)Width * (double)Height)));
-        float num = (float)Math.Min(Math.Clamp(scale, 1f, 4f), Math.Max(1.0, val));
+        double maximumScale = Math.Min(MaximumDimension / (double)Math.Max(Width, Height), Math.Sqrt(MaximumPixels / ((double)Width * Height)));
+        float candidate = (float)Math.Min(Math.Clamp(scale, 1f, 4f), Math.Max(1.0, maximumScale));
         // Float rounding and the ceiling in FitsPhysicalPixels can push the estimate just over the
         // limit, so a bisection follows.
-        if (FitsPhysicalPixels(num))
+        if (FitsPhysicalPixels(candidate))
         {
-            return num;
+            return candidate;
         }
-        float num2 = 1f;
-        float num3 = num;
+        float low = 1f;
+        float high = candidate;
         // Twenty-four halvings narrow the gap to float precision; the lower bound always fits, so
         // that is what is returned.
         for (int i = 0; i < 24; i++)
         {
-            float num4 = num2 + (num3 - num2) / 2f;
-            if (FitsPhysicalPixels(num4))
+            float middle = low + (high - low) / 2f;
+            if (FitsPhysicalPixels(middle))
             {
-                num2 = num4;
+                low = middle;
             }
             else
             {
-                num3 = num4;
+                high = middle;
             }
         }
-        return num2;
+        return low;
     }
 
     private bool FitsPhysicalPixels(float scale)
     {
-        double num = Math.Ceiling((double)Width * (double)scale);
-        double num2 = Math.Ceiling((double)Height * (double)scale);
-        if (num <= 8192.0 && num2 <= 8192.0)
+        double physicalWidth = Math.Ceiling((double)Width * scale);
+        double physicalHeight = Math.Ceiling((double)Height * scale);
+        if (physicalWidth <= MaximumDimension && physicalHeight <= MaximumDimension)
         {
-            return num * num2 <= 8294400.0;
+            return physicalWidth * physicalHeight <= MaximumPixels;
         }
         return false;
     }

@@ -44,8 +44,8 @@ internal sealed class DeferredBrowserActionQueue
             _pendingNavigation = url;
             // Each queued navigation gets a new generation, so a late completion for a replaced
             // URL can be recognised as stale.
-            long num = (_pendingNavigationGeneration = _navigationGeneration + 1);
-            _navigationGeneration = num;
+            long generation = (_pendingNavigationGeneration = _navigationGeneration + 1);
+            _navigationGeneration = generation;
             return _navigationGeneration;
         }
     }
@@ -62,8 +62,8 @@ internal sealed class DeferredBrowserActionQueue
 
     internal DeferredBrowserActionKind Drain(bool isDocumentReady, Action<string> navigate, Action<string> executeScript)
     {
-        ArgumentNullException.ThrowIfNull((object)navigate, "navigate");
-        ArgumentNullException.ThrowIfNull((object)executeScript, "executeScript");
+        ArgumentNullException.ThrowIfNull(navigate, "navigate");
+        ArgumentNullException.ThrowIfNull(executeScript, "executeScript");
         if (!isDocumentReady)
         {
             return DeferredBrowserActionKind.None;
@@ -111,8 +111,8 @@ internal sealed class DeferredBrowserActionQueue
         }
         catch
         {
-            TaskCompletionSource? drainCompletion2;
-            using (Lock.Scope scope2 = _gate.EnterScope())
+            TaskCompletionSource? drainCompletion;
+            using (Lock.Scope scope = _gate.EnterScope())
             {
                 // A failed action is put back only if no Clear happened meanwhile and nothing
                 // newer took its slot.
@@ -120,9 +120,9 @@ internal sealed class DeferredBrowserActionQueue
                 {
                     RestoreActionAfterFailureUnderLock(kind, action);
                 }
-                drainCompletion2 = CompleteDrainUnderLock();
+                drainCompletion = CompleteDrainUnderLock();
             }
-            drainCompletion2?.TrySetResult();
+            drainCompletion?.TrySetResult();
             throw;
         }
     }
