@@ -78,15 +78,15 @@ public static class BoundedFitPlanner
                 // Example: a 3 s window for 4 s of speech gives 0.75, clamped to 0.8333; fitted is
                 // about 3.333 s, so it overruns by about 0.333 s.
                 var compressionRatio = (double)sourceWindow / naturalNs;
-                var clamped2 = Math.Clamp(compressionRatio, MinScale, MaxScale);
+                var clampedRatio = Math.Clamp(compressionRatio, MinScale, MaxScale);
                 // Only the too-long case is flagged, and that is the case that can create drift; a
                 // short line that is stretched to 1.2 just leaves silence after it.
                 clamped = compressionRatio < MinScale;
-                rawScale = clamped2;
+                rawScale = clampedRatio;
 
                 // Multiplying by the clamped ratio makes the fitted length equal the source window
                 // whenever the ratio is inside the bounds.
-                fittedNs = (long)Math.Round(naturalNs * clamped2, MidpointRounding.AwayFromZero);
+                fittedNs = (long)Math.Round(naturalNs * clampedRatio, MidpointRounding.AwayFromZero);
             }
 
             // Speed is the inverse of the clamped compression ratio:

@@ -923,8 +923,8 @@ namespace CallaVia.Studio.Domain.Elements;
             else
             {
                 AudioMonitoring monitoring = AudioMonitoring.Off;
-                if (dict.TryGetValue("audioMonitoring", out var am2)
-                    && am2 is string amStr
+                if (dict.TryGetValue("audioMonitoring", out var amRaw)
+                    && amRaw is string amStr
                     && Enum.TryParse<AudioMonitoring>(amStr, out var monParsed))
                     monitoring = monParsed;
 

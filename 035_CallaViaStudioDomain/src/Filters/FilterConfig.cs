@@ -56,7 +56,7 @@ public sealed class FilterConfig
         if (dict.TryGetValue("enabled", out var en) && en is bool b) cfg.Enabled = b;
         // A settings value that is not an IDictionary<string, object>, such as a read-only-only
         // dictionary, is ignored.
-        if (dict.TryGetValue("settings", out var s2) && s2 is IDictionary<string, object> dic)
+        if (dict.TryGetValue("settings", out var settings) && settings is IDictionary<string, object> dic)
         {
             foreach (var (key, value) in dic)
                 cfg.Settings[key] = value;

@@ -296,14 +296,14 @@ public sealed class TouchCalibrationGrid : ICalibrationSurfaceTransform
 
         // Apply bilinear mapping using expected points
         var tl = _expected[row * _cols + col];
-        var tr2 = _expected[row * _cols + col + 1];
+        var tr = _expected[row * _cols + col + 1];
         var bl = _expected[(row + 1) * _cols + col];
         var br = _expected[(row + 1) * _cols + col + 1];
 
         // Forward bilinear map over the expected corners with the (u, v) found in the touched
         // cell.
-        double x = tl.X * (1 - u) * (1 - v) + tr2.X * u * (1 - v) + bl.X * (1 - u) * v + br.X * u * v;
-        double y = tl.Y * (1 - u) * (1 - v) + tr2.Y * u * (1 - v) + bl.Y * (1 - u) * v + br.Y * u * v;
+        double x = tl.X * (1 - u) * (1 - v) + tr.X * u * (1 - v) + bl.X * (1 - u) * v + br.X * u * v;
+        double y = tl.Y * (1 - u) * (1 - v) + tr.Y * u * (1 - v) + bl.Y * (1 - u) * v + br.Y * u * v;
 
         return new Point2D(x, y);
     }
