@@ -301,7 +301,7 @@ public sealed unsafe partial class VCamSharedFrameMetadata : IDisposable
 
             // Constructor validation rejects incoherent publisher metadata.
             metadata = new VCamFrameMetadata(
-                ReadGuid(record + 64),
+                ReadGuid(record + RecordSessionOffset),
                 (ulong)*(long*)(record + 8),
                 *(long*)(record + 16),
                 *(long*)(record + 24),

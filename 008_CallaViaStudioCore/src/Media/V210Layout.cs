@@ -13,7 +13,7 @@ public static class V210Layout
     /// Rounds up to whole groups: 1920 pixels needs 320 groups, 5120 bytes; 1922 needs 321 groups,
     /// 5136 bytes.
     /// </summary>
-    public static long MinimumRowBytes(int width) => (width + 5L) / 6 * 16;
+    public static long MinimumRowBytes(int width) => (width + 5L) / PixelsPerGroup * BytesPerGroup;
 
     public static void UnpackRow(ReadOnlySpan<byte> row, int width,
         Span<ushort> luma, Span<ushort> cb, Span<ushort> cr)
@@ -45,7 +45,7 @@ public static class V210Layout
             Put(cb, pair + 1, chroma, Component(word1, 1)); Put(cr, pair + 1, chroma, Component(word2, 0));
             Put(cb, pair + 2, chroma, Component(word2, 2)); Put(cr, pair + 2, chroma, Component(word3, 1));
 
-            source += BytesPerGroup; target += 6; pair += 3;
+            source += BytesPerGroup; target += PixelsPerGroup; pair += 3;
         }
     }
 
