@@ -42,8 +42,7 @@ internal sealed class NativeNdiSenderBackend : INdiSenderBackend
 
     public int GetConnectionCount(IntPtr sender, uint timeoutMilliseconds)
     {
-        var count = NDIlib.send_get_no_connections(sender, timeoutMilliseconds);
-        return count;
+        return NDIlib.send_get_no_connections(sender, timeoutMilliseconds);
     }
 
     [Conditional("DEBUG_VERBOSE")]

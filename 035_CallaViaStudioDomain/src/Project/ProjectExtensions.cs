@@ -54,8 +54,7 @@ public static class ProjectExtensions
 
         // The presentation ID parameter is not used; the deserializer alone decides the identity
         // of the result.
-        var presentation = deserializer.CreatePresentation(dto);
-        return presentation;
+        return deserializer.CreatePresentation(dto);
     }
 
     /// <summary>
