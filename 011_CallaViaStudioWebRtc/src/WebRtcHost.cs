@@ -529,7 +529,7 @@ internal sealed unsafe class WebRtcOpusDecoder : IDisposable
         // Output capacity in frames covers both the input frame count and the resampler's buffered
         // delay plus input, rescaled to 48 kHz and rounded up. For example 960 input samples at 48
         // kHz with no delay gives 960 frames.
-        var maxFrames = Math.Max((int)_frame->nb_samples,
+        var maxFrames = Math.Max(_frame->nb_samples,
             (int)FFmpeg.AutoGen.ffmpeg.av_rescale_rnd(
                 FFmpeg.AutoGen.ffmpeg.swr_get_delay(_swr, _codec->sample_rate) + _frame->nb_samples,
                 48_000,

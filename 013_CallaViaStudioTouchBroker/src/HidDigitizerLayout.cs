@@ -20,7 +20,7 @@ internal sealed class HidDigitizerLayout : IDisposable
     private readonly ushort _contactCountLink;
     private const uint RidiPreparsedData = 0x2000_0005;
     private const int HidpInput = 0;
-    private const int HidpStatusSuccess = unchecked((int)0x0011_0000);
+    private const int HidpStatusSuccess = 0x0011_0000;
     private const ushort DigitizerPage = 0x0D, GenericDesktopPage = 0x01;
     private const ushort TipSwitchUsage = 0x42, ContactIdentifierUsage = 0x51, ContactCountUsage = 0x54, XUsage = 0x30, YUsage = 0x31;
     private const uint Win32Failure = 0xffff_ffff;

@@ -222,7 +222,7 @@ public readonly record struct VCamProgramFrameSpan
     {
         // Multiplying before dividing keeps precision. Any overflow throws OverflowException
         // rather than wrapping.
-        return checked((long)(EpochTimestampNs +
-            (checked((long)slot * 1_000_000_000) * RateDenominator) / RateNumerator));
+        return checked(EpochTimestampNs +
+            (checked(slot * 1_000_000_000) * RateDenominator) / RateNumerator);
     }
 }

@@ -404,7 +404,7 @@ public sealed class MediaProperties : IElementProperties, INotifyPropertyChanged
             ["loop"] = _loop,
             ["volume"] = _volume,
             ["stretch"] = (double)_stretch,
-            ["rotation"] = (double)_rotation,
+            ["rotation"] = _rotation,
             ["hideOverlay"] = _hideOverlay,
             ["showName"] = _showName,
             ["showSoundIcon"] = _showSoundIcon,

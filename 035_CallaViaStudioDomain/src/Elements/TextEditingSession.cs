@@ -112,7 +112,7 @@ public sealed class TextEditingSession
 
     public void ReplaceSelection(IReadOnlyList<TextRun> runs)
     {
-        ReplaceSelection(runs, (IReadOnlyList<int>?)null);
+        ReplaceSelection(runs, null);
     }
 
     public void ReplaceSelection(IReadOnlyList<TextRun> runs, IReadOnlyList<int>? paragraphTypes)

@@ -126,7 +126,7 @@ public static class NativeModel3DAssetBundle
             // The high 16 bits of the external attributes carry a Unix mode. Only "no mode" (0) or
             // a regular file (0x8000) is accepted, which excludes symlinks and other special
             // entries. Bit 0x10 is the DOS directory attribute.
-            var mode = (int)raw.ExternalAttributes >> 16 & 0xF000;
+            var mode = raw.ExternalAttributes >> 16 & 0xF000;
             if (mode is not (0 or 0x8000) || (raw.ExternalAttributes & 0x10) != 0 ||
                 normalized.Add(raw.FullName.Normalize(NormalizationForm.FormC)) == false ||
                 entries.TryAdd(raw.FullName, raw) == false)

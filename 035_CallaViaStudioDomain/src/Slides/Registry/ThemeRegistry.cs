@@ -19,7 +19,7 @@ public static class ThemeRegistry
     /// theme rather than throw. Keys compare ordinally, so case matters.
     /// </summary>
     private static readonly FrozenDictionary<string, SlideTheme> s_themes = (
-        (IEnumerable<KeyValuePair<string, SlideTheme>>)new Dictionary<string, SlideTheme>(5, StringComparer.Ordinal)
+        new Dictionary<string, SlideTheme>(5, StringComparer.Ordinal)
         {
             [s_editorial.Id] = s_editorial,
             [s_swiss.Id] = s_swiss,
