@@ -183,7 +183,7 @@ public sealed class UiDiagnosticsTools(IMcpUiDiagnosticsBridge bridge)
 
     [McpServerTool(Name = "ui_open_asset", ReadOnly = true, OpenWorld = false)]
     [Description("Read raw bytes of a previously listed compiled Studio asset by opaque assetId. Default byte cap64KiB, maximum1MiB; oversized content is rejected. SVG/JSON/text is UTF8 when valid, other content base64. No markup execution, image decoding, files or arbitrary URI loading.")]
-    public Task<CallToolResult> OpenAsset(string assetId, int maximumBytes = 65536,
+    public Task<CallToolResult> OpenAsset(string assetId, int maximumBytes = McpUiAssetLimits.DefaultMaximumBytes,
         CancellationToken cancellationToken = default)
         => ExecuteAsync(new McpUiDiagnosticsRequest("open_asset",
             AssetId: assetId, MaximumAssetBytes: maximumBytes), cancellationToken);
@@ -191,7 +191,7 @@ public sealed class UiDiagnosticsTools(IMcpUiDiagnosticsBridge bridge)
     [McpServerTool(Name = "ui_begin_watch", ReadOnly = true, OpenWorld = false)]
     [Description("Watch bounded property-change metadata for current UI node IDs. Up to 8 targets/16 property names, duration <=60s, ring <=256 events. No property values, formatting, per-frame polling or OS hooks. Explicit stop/expiry/revoke retires observation; physical cleanup may remain pending. Refresh IDs after recycle/detach. Uses inspection consent only.")]
     public Task<CallToolResult> BeginWatch(string[] nodeIds, string[]? properties = null,
-        int durationMs = 30000, int capacity = 128, CancellationToken cancellationToken = default)
+        int durationMs = McpUiWatchLimits.DefaultDurationMs, int capacity = McpUiWatchLimits.DefaultCapacity, CancellationToken cancellationToken = default)
     {
         // Cancellation is checked first, matching the hit test, so a cancelled request never
         // reports an argument error.
@@ -202,11 +202,11 @@ public sealed class UiDiagnosticsTools(IMcpUiDiagnosticsBridge bridge)
         // be 1..16 non-blank names of at most 64 characters. durationMs must be 1..60000 and
         // capacity 1..256. The null check on nodeIds comes first so that Length and Any never run
         // on null.
-        var invalid = nodeIds is null || nodeIds.Length is < 1 or > 8 ||
+        var invalid = nodeIds is null || nodeIds.Length is < 1 or > McpUiWatchLimits.MaximumTargets ||
             nodeIds.Any(static id => string.IsNullOrWhiteSpace(id) || id.Length > 128) ||
-            properties is not null && properties.Length is < 1 or > 16 ||
-            properties?.Any(static property => string.IsNullOrWhiteSpace(property) || property.Length > 64) == true ||
-            durationMs is < 1 or > 60000 || capacity is < 1 or > 256;
+            properties is not null && properties.Length is < 1 or > McpUiWatchLimits.MaximumProperties ||
+            properties?.Any(static property => string.IsNullOrWhiteSpace(property) || property.Length > McpUiWatchLimits.MaximumPropertyNameLength) == true ||
+            durationMs is < 1 or > McpUiWatchLimits.MaximumDurationMs || capacity is < 1 or > McpUiWatchLimits.MaximumCapacity;
         if (invalid)
             return Task.FromResult(ToToolResult(McpUiDiagnosticsResult.Error(
                 "UI_WATCH_INVALID_ARGUMENT", "Use bounded targets, property names, duration and capacity.")));
@@ -232,14 +232,14 @@ public sealed class UiDiagnosticsTools(IMcpUiDiagnosticsBridge bridge)
 
     [McpServerTool(Name = "ui_begin_binding_errors", ReadOnly = true, OpenWorld = false)]
     [Description("Begin an opt-in bounded capture of future Avalonia binding-log metadata without waiting for UI. Requires the installed application log router and inspection consent; no sink is replaced by this call. Messages, expression strings and values are never collected. The framework may suppress logs or report data validation separately, so no events does not certify binding health. Captures expire; this does not enable permissions.")]
-    public Task<CallToolResult> BeginBindingErrors(int durationMs = 30000, int capacity = 128,
+    public Task<CallToolResult> BeginBindingErrors(int durationMs = McpUiBindingLogLimits.DefaultDurationMs, int capacity = McpUiBindingLogLimits.DefaultCapacity,
         CancellationToken cancellationToken = default)
     {
         // Cancellation is checked before validation, and the limits match the watch tool.
         // durationMs must be 1..60000 and capacity 1..256, and zero or negative values are
         // rejected here without reaching the bridge.
         cancellationToken.ThrowIfCancellationRequested();
-        if (durationMs is < 1 or > 60000 || capacity is < 1 or > 256)
+        if (durationMs is < 1 or > McpUiBindingLogLimits.MaximumDurationMs || capacity is < 1 or > McpUiBindingLogLimits.MaximumCapacity)
             return Task.FromResult(ToToolResult(McpUiDiagnosticsResult.Error(
                 "UI_BINDING_LOG_INVALID_ARGUMENT", "Use bounded durationMs and capacity.")));
         // The payload keys are durationMs and capacity, taken from the parameter names, so
