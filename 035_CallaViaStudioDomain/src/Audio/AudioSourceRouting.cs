@@ -76,7 +76,7 @@ public sealed class AudioSourceRouting
             !AudioRoutingIds.TryGetTrackIndex(send.BusId, out _)).ToList();
         // Any nonzero mask implies a program send, and mask 0 drops it.
         if (mask != 0) Add("program");
-        for (var index = 0; index < 6; index++)
+        for (var index = 0; index < AudioRoutingIds.MaximumTrackCount; index++)
             if ((mask & (1 << index)) != 0) Add(AudioRoutingIds.Track(index));
         return new AudioSourceRouting(sends, MonitoringMode);
 

@@ -89,7 +89,7 @@ public static partial class MotionDeckCompiler
                 ("id", identifier), ("title", TextValue(256)), ("locale", TextValue(64)),
                 ("canvas", Obj(("width", Num(16, 7680)), ("height", Num(16, 4320)), ("fps", Num(1, 120))))
             )),
-            ("assets", Arr(Obj(("id", identifier), ("assetRef", AssetReferenceContract())), 0, 64)),
+            ("assets", Arr(Obj(("id", identifier), ("assetRef", AssetReferenceContract())), 0, MaximumAssets)),
             ("slides", Arr(Obj(
                 ("id", identifier), ("title", TextValue(256)), ("durationMs", Num(1, MaximumDuration)), ("background", color),
                 ("composition", composition), ("contentEvidence?", SlideContentEvidenceContract()), ("presenter?", PresenterContract()),
@@ -177,7 +177,7 @@ public static partial class MotionDeckCompiler
     /// The (?![\s\S]) lookahead means end of input. Unlike $, it does not accept a trailing
     /// newline, so "abc\n" fails the exported pattern.
     /// </summary>
-    private static ContractNode Identifier() => new ScalarContract(value => value.Id(), () => new JsonObject { ["type"] = "string", ["minLength"] = 1, ["maxLength"] = 64, ["pattern"] = "^[a-zA-Z0-9_-]+(?![\\s\\S])" });
+    private static ContractNode Identifier() => new ScalarContract(value => value.Id(), () => new JsonObject { ["type"] = "string", ["minLength"] = 1, ["maxLength"] = IdentifierLength, ["pattern"] = "^[a-zA-Z0-9_-]+(?![\\s\\S])" });
     /// <summary>
     /// Six hex digits with an optional two more: "#1A2B3C" and "#1A2B3C80" match, while "#ABC" does
     /// not.

@@ -195,7 +195,7 @@ public static partial class MotionDeckCompiler
 
         public string Id()
         {
-            var text = Text(64);
+            var text = Text(IdentifierLength);
             // The check runs per UTF-16 unit, so any non-ASCII text is rejected. Valid identifiers
             // are therefore at most 64 chars as well as 64 runes.
             if (text.Any(character => !char.IsAsciiLetterOrDigit(character) && character != '_' && character != '-'))
