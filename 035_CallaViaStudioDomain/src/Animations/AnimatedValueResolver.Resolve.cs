@@ -44,8 +44,8 @@ public static partial class AnimatedValueResolver
             // Later activations win over earlier ones.
             foreach (var (sequence, run) in sequences
                          .Where(sequence => runs.ContainsKey(sequence.Id))
-                         .Select(sequence => (sequence, runs[sequence.Id]))
-                         .OrderBy(pair => pair.Item2.ActivationOrder))
+                         .Select(sequence => (sequence, Run: runs[sequence.Id]))
+                         .OrderBy(pair => pair.Run.ActivationOrder))
             {
                 if (sequence.ByElement.TryGetValue(elementId, out var entries) &&
                     TryResolvePropertyAnimation(entries, propertyPath, baseValue, interaction - run.StartedAt,

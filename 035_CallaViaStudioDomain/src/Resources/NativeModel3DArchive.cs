@@ -217,11 +217,11 @@ public static class NativeModel3DArchive
                 string sample = leaf ? path : path[..separator];
                 string key = sample.Normalize(NormalizationForm.FormC);
                 bool requiredDirectory = !leaf || directory;
-                if (_paths.TryGetValue(key, out (string, bool, bool) previous))
+                if (_paths.TryGetValue(key, out var previous))
                 {
-                    if (!previous.Item2 || !requiredDirectory
-                        || !string.Equals(previous.Item1, sample, StringComparison.Ordinal)
-                        || (leaf && previous.Item3))
+                    if (!previous.Directory || !requiredDirectory
+                        || !string.Equals(previous.Sample, sample, StringComparison.Ordinal)
+                        || (leaf && previous.Exact))
                     {
                         throw new InvalidDataException("Model ZIP contains colliding paths.");
                     }
