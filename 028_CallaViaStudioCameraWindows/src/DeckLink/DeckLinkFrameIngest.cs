@@ -8,7 +8,7 @@ using CallaVia.Studio.Core.Media;
 namespace CallaVia.Studio.Camera.Windows.DeckLink;
 
 /// <summary>
-/// Copies one SDK frame into the pinned ring and publishes it (spec §13). Pure
+/// Copies one SDK frame into the pinned ring and publishes it. Pure
 /// over its inputs: no SDK object and no thread affinity, so it is testable and
 /// the COM callback stays a forwarder. One copy, SDK buffer → ring strides; the
 /// CPU honestly does the line copy, just not the source row padding.
@@ -22,7 +22,7 @@ internal sealed class DeckLinkFrameIngest(
     private readonly CameraGpuPathTelemetry _telemetry =
         telemetry ?? throw new ArgumentNullException(nameof(telemetry));
 
-    /// <summary>The format last offered, for the connection label (§21).</summary>
+    /// <summary>The format last offered, for the connection label.</summary>
     private BMDPixelFormat _lastFormat = unchecked((BMDPixelFormat)uint.MaxValue);
 
     /// <summary>
@@ -146,7 +146,7 @@ internal sealed class DeckLinkFrameIngest(
         if (!_ring.TryBeginWrite(bytes, out slot))
         {
             // Backpressure: ring depth frames are still being read. Drop newest
-            // (§14) — the retry rides the next delivery, never a blocked callback.
+            // — the retry rides the next delivery, never a blocked callback.
             return DeckLinkIngestResult.Dropped;
         }
 

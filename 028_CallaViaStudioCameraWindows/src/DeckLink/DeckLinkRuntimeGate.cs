@@ -7,7 +7,7 @@ using CallaVia.Studio.Camera.Windows.DeckLink.Interop;
 namespace CallaVia.Studio.Camera.Windows.DeckLink;
 
 /// <summary>
-/// The installed runtime's answer to "can DeckLink work here" (spec §10).
+/// The installed runtime's answer to "can DeckLink work here".
 /// </summary>
 /// <param name="IsAvailable">
 /// True when servers activate and every required interface is present — the
@@ -24,7 +24,7 @@ public sealed record DeckLinkRuntimeStatus(
     string? Version);
 
 /// <summary>
-/// The runtime preflight (spec §10): evaluated once and cached, so a path an
+/// The runtime preflight: evaluated once and cached, so a path an
 /// incompatible driver cannot use is never offered.
 /// </summary>
 [SupportedOSPlatform("windows")]

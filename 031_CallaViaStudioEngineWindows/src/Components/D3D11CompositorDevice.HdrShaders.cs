@@ -145,7 +145,7 @@ public sealed partial class D3D11CompositorDevice : IDisposable
             "    float4 f_maskRect;     // x, y, w, h in normalized coords\n" +
             "    float2 f_maskTexSize;  // overlay image size\n" +
             "    float2 _pad2;\n" +
-            "    // ── Color correction (ObsColorCorrection applied-form, SPEC §3) ──\n" +
+            "    // ── Color correction (ObsColorCorrection applied-form) ──\n" +
             "    // Appended at END: existing offsets байт-в-байт неизменны (cbuffer-safe).\n" +
             "    // Старые f_brightness/contrast/saturation/gamma/hueShift НЕ читаются PSNv12\n" +
             "    // (canon CC = pow(gamma)+матрица), оставлены для стабильности layout.\n" +
@@ -158,7 +158,7 @@ public sealed partial class D3D11CompositorDevice : IDisposable
             "    float f_ccB0; float f_ccB1;\n" +
             "    float f_ccB2; float f_ccB3;\n" +
             "    float _ccpad0; float _ccpad1;\n" +
-            "    // ── AI segmentation mask (Phase 1.6D HLSL D3D11 branch) ──\n" +
+            "    // ── AI segmentation mask ──\n" +
             "    // Appended at END: cbuffer-safe pattern (existing offsets неизменны).\n" +
             "    // f_aiMaskTexSize присутствует для информативности — фактический sampling\n" +
             "    // использует hardware bilinear upscale (low-res mask → camera-res).\n" +
@@ -166,12 +166,12 @@ public sealed partial class D3D11CompositorDevice : IDisposable
             "    float f_aiOn;                  // 0/1\n" +
             "    float _aipad0;\n" +
             "    float2 f_aiMaskTexSize;        // mask grid (e.g. 256,144)\n" +
-            "    // ── Wave 4a: AI mask edge post-processing (Maxine finger fix) ──\n" +
+            "    // ── AI mask edge post-processing (Maxine finger fix) ──\n" +
             "    float f_aiMaskThreshold;       // [0..0.5] cutoff\n" +
             "    float f_aiEdgeSharpness;       // [0..1] gamma push\n" +
             "    float f_aiMode;                // 0=Transparent, 1=Blur, 2=Image, 3=SolidColor\n" +
             "    float f_aiBgBlurStrength;      // [0..1] для aiMode=1\n" +
-            "    // ── Wave 5a: Background fill mode parameters ──\n" +
+            "    // ── Background fill mode parameters ──\n" +
             "    float4 f_aiBgColor;            // RGB+A для aiMode=3 (SolidColor)\n" +
             "    // ── Global replacement background ──\n" +
             "    float f_backgroundMode;\n" +
@@ -225,11 +225,11 @@ public sealed partial class D3D11CompositorDevice : IDisposable
             "    return output;\n" +
             "}\n" +
             "\n" +
-            "// ── Color correction (ObsColorCorrection applied-form, SPEC §3) — SHARED ──\n" +
+            "// ── Color correction (ObsColorCorrection applied-form) — SHARED ──\n" +
             "// Единственная HLSL-транскрипция OBS color_filter_v2 (oracle = ObsColorCorrection.cs).\n" +
             "// pow(gamma) + 3×4 affine (R*/G*/B* uniforms = applied-form, convention-free dot).\n" +
             "// Потребители: canon PSNv12 (NV12-камера) И PSColorCorrectRgba (общая filter-цепочка\n" +
-            "// Фаза 3, RGBA-элемент). Один SoT → ноль дрейфа. Оба gated parity-тестами против оракула.\n" +
+            "// RGBA-элемент). Один SoT → ноль дрейфа. Оба gated parity-тестами против оракула.\n" +
             "float3 ccApply(float3 px) {\n" +
             "    if (f_ccOn > 0.5) {\n" +
             "        float3 p = float3(pow(px.r, f_ccGamma), pow(px.g, f_ccGamma), pow(px.b, f_ccGamma));\n" +

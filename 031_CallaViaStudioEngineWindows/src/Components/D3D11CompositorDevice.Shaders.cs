@@ -76,7 +76,7 @@ cbuffer FilterCB : register(b1) {
     float4 f_maskRect;     // x, y, w, h in normalized coords
     float2 f_maskTexSize;  // overlay image size
     float2 _pad2;
-    // ── Color correction (ObsColorCorrection applied-form, SPEC §3) ──
+    // ── Color correction (ObsColorCorrection applied-form) ──
     // Appended at END: existing offsets байт-в-байт неизменны (cbuffer-safe).
     // Старые f_brightness/contrast/saturation/gamma/hueShift НЕ читаются PSNv12
     // (canon CC = pow(gamma)+матрица), оставлены для стабильности layout.
@@ -89,7 +89,7 @@ cbuffer FilterCB : register(b1) {
     float f_ccB0; float f_ccB1;
     float f_ccB2; float f_ccB3;
     float _ccpad0; float _ccpad1;
-    // ── AI segmentation mask (Phase 1.6D HLSL D3D11 branch) ──
+    // ── AI segmentation mask ──
     // Appended at END: cbuffer-safe pattern (existing offsets неизменны).
     // f_aiMaskTexSize присутствует для информативности — фактический sampling
     // использует hardware bilinear upscale (low-res mask → camera-res).
@@ -97,12 +97,12 @@ cbuffer FilterCB : register(b1) {
     float f_aiOn;                  // 0/1
     float _aipad0;
     float2 f_aiMaskTexSize;        // mask grid (e.g. 256,144)
-    // ── Wave 4a: AI mask edge post-processing (Maxine finger fix) ──
+    // ── AI mask edge post-processing (Maxine finger fix) ──
     float f_aiMaskThreshold;       // [0..0.5] cutoff
     float f_aiEdgeSharpness;       // [0..1] gamma push
     float f_aiMode;                // 0=Transparent, 1=Blur, 2=Image, 3=SolidColor
     float f_aiBgBlurStrength;      // [0..1] для aiMode=1
-    // ── Wave 5a: Background fill mode parameters ──
+    // ── Background fill mode parameters ──
     float4 f_aiBgColor;            // RGB+A для aiMode=3 (SolidColor)
     // ── Global replacement background ──
     float f_backgroundMode;
@@ -156,11 +156,11 @@ VSOutput VSQuad(uint id : SV_VertexID) {
     return output;
 }
 
-// ── Color correction (ObsColorCorrection applied-form, SPEC §3) — SHARED ──
+// ── Color correction (ObsColorCorrection applied-form) — SHARED ──
 // Единственная HLSL-транскрипция OBS color_filter_v2 (oracle = ObsColorCorrection.cs).
 // pow(gamma) + 3×4 affine (R*/G*/B* uniforms = applied-form, convention-free dot).
 // Потребители: canon PSNv12 (NV12-камера) И PSColorCorrectRgba (общая filter-цепочка
-// Фаза 3, RGBA-элемент). Один SoT → ноль дрейфа. Оба gated parity-тестами против оракула.
+// RGBA-элемент). Один SoT → ноль дрейфа. Оба gated parity-тестами против оракула.
 float3 ccApply(float3 px) {
     if (f_ccOn > 0.5) {
         float3 p = float3(pow(px.r, f_ccGamma), pow(px.g, f_ccGamma), pow(px.b, f_ccGamma));
@@ -899,7 +899,7 @@ float4 PSProjectionGrid(VSOutput input) : SV_TARGET
         ReadOnlyMemory<byte> psProjectionGridResult = Compiler.Compile(ProjectionGridSource, "PSProjectionGrid", "PSProjectionGrid", "ps_5_0");
         _projectionGridPS = _device.CreatePixelShader(psProjectionGridResult.Span);
 
-        // ===== PS RGBA color-correction (SPEC §3 Фаза 3) =====
+        // ===== PS RGBA color-correction =====
         // Приложение ObsColorCorrection (b1) к RGBA-SRV через общий ccApply:
         // un-premult → ccApply → clamp01 → re-premult.
         const string ColorCorrectRgbaSource = VsSource + @"

@@ -129,7 +129,7 @@ cbuffer FilterCB : register(b1) {
     float4 f_maskRect;     // x, y, w, h in normalized coords
     float2 f_maskTexSize;  // overlay image size
     float2 _pad2;
-    // ── Color correction (ObsColorCorrection applied-form, SPEC §3) ──
+    // ── Color correction (ObsColorCorrection applied-form) ──
     // Appended at END: existing offsets байт-в-байт неизменны (cbuffer-safe).
     // Старые f_brightness/contrast/saturation/gamma/hueShift НЕ читаются PSNv12
     // (canon CC = pow(gamma)+матрица), оставлены для стабильности layout.
@@ -142,7 +142,7 @@ cbuffer FilterCB : register(b1) {
     float f_ccB0; float f_ccB1;
     float f_ccB2; float f_ccB3;
     float _ccpad0; float _ccpad1;
-    // ── AI segmentation mask (Phase 1.6D HLSL D3D11 branch) ──
+    // ── AI segmentation mask ──
     // Appended at END: cbuffer-safe pattern (existing offsets неизменны).
     // f_aiMaskTexSize присутствует для информативности — фактический sampling
     // использует hardware bilinear upscale (low-res mask → camera-res).
@@ -150,12 +150,12 @@ cbuffer FilterCB : register(b1) {
     float f_aiOn;                  // 0/1
     float _aipad0;
     float2 f_aiMaskTexSize;        // mask grid (e.g. 256,144)
-    // ── Wave 4a: AI mask edge post-processing (Maxine finger fix) ──
+    // ── AI mask edge post-processing (Maxine finger fix) ──
     float f_aiMaskThreshold;       // [0..0.5] cutoff
     float f_aiEdgeSharpness;       // [0..1] gamma push
     float f_aiMode;                // 0=Transparent, 1=Blur, 2=Image, 3=SolidColor
     float f_aiBgBlurStrength;      // [0..1] для aiMode=1
-    // ── Wave 5a: Background fill mode parameters ──
+    // ── Background fill mode parameters ──
     float4 f_aiBgColor;            // RGB+A для aiMode=3 (SolidColor)
     // ── Global replacement background ──
     float f_backgroundMode;
@@ -209,11 +209,11 @@ VSOutput VSQuad(uint id : SV_VertexID) {
     return output;
 }
 
-// ── Color correction (ObsColorCorrection applied-form, SPEC §3) — SHARED ──
+// ── Color correction (ObsColorCorrection applied-form) — SHARED ──
 // Единственная HLSL-транскрипция OBS color_filter_v2 (oracle = ObsColorCorrection.cs).
 // pow(gamma) + 3×4 affine (R*/G*/B* uniforms = applied-form, convention-free dot).
 // Потребители: canon PSNv12 (NV12-камера) И PSColorCorrectRgba (общая filter-цепочка
-// Фаза 3, RGBA-элемент). Один SoT → ноль дрейфа. Оба gated parity-тестами против оракула.
+// RGBA-элемент). Один SoT → ноль дрейфа. Оба gated parity-тестами против оракула.
 float3 ccApply(float3 px) {
     if (f_ccOn > 0.5) {
         float3 p = float3(pow(px.r, f_ccGamma), pow(px.g, f_ccGamma), pow(px.b, f_ccGamma));
@@ -309,7 +309,7 @@ cbuffer FilterCB : register(b1) {
     float4 f_maskRect;     // x, y, w, h in normalized coords
     float2 f_maskTexSize;  // overlay image size
     float2 _pad2;
-    // ── Color correction (ObsColorCorrection applied-form, SPEC §3) ──
+    // ── Color correction (ObsColorCorrection applied-form) ──
     // Appended at END: existing offsets байт-в-байт неизменны (cbuffer-safe).
     // Старые f_brightness/contrast/saturation/gamma/hueShift НЕ читаются PSNv12
     // (canon CC = pow(gamma)+матрица), оставлены для стабильности layout.
@@ -322,7 +322,7 @@ cbuffer FilterCB : register(b1) {
     float f_ccB0; float f_ccB1;
     float f_ccB2; float f_ccB3;
     float _ccpad0; float _ccpad1;
-    // ── AI segmentation mask (Phase 1.6D HLSL D3D11 branch) ──
+    // ── AI segmentation mask ──
     // Appended at END: cbuffer-safe pattern (existing offsets неизменны).
     // f_aiMaskTexSize присутствует для информативности — фактический sampling
     // использует hardware bilinear upscale (low-res mask → camera-res).
@@ -330,12 +330,12 @@ cbuffer FilterCB : register(b1) {
     float f_aiOn;                  // 0/1
     float _aipad0;
     float2 f_aiMaskTexSize;        // mask grid (e.g. 256,144)
-    // ── Wave 4a: AI mask edge post-processing (Maxine finger fix) ──
+    // ── AI mask edge post-processing (Maxine finger fix) ──
     float f_aiMaskThreshold;       // [0..0.5] cutoff
     float f_aiEdgeSharpness;       // [0..1] gamma push
     float f_aiMode;                // 0=Transparent, 1=Blur, 2=Image, 3=SolidColor
     float f_aiBgBlurStrength;      // [0..1] для aiMode=1
-    // ── Wave 5a: Background fill mode parameters ──
+    // ── Background fill mode parameters ──
     float4 f_aiBgColor;            // RGB+A для aiMode=3 (SolidColor)
     // ── Global replacement background ──
     float f_backgroundMode;
@@ -389,11 +389,11 @@ VSOutput VSQuad(uint id : SV_VertexID) {
     return output;
 }
 
-// ── Color correction (ObsColorCorrection applied-form, SPEC §3) — SHARED ──
+// ── Color correction (ObsColorCorrection applied-form) — SHARED ──
 // Единственная HLSL-транскрипция OBS color_filter_v2 (oracle = ObsColorCorrection.cs).
 // pow(gamma) + 3×4 affine (R*/G*/B* uniforms = applied-form, convention-free dot).
 // Потребители: canon PSNv12 (NV12-камера) И PSColorCorrectRgba (общая filter-цепочка
-// Фаза 3, RGBA-элемент). Один SoT → ноль дрейфа. Оба gated parity-тестами против оракула.
+// RGBA-элемент). Один SoT → ноль дрейфа. Оба gated parity-тестами против оракула.
 float3 ccApply(float3 px) {
     if (f_ccOn > 0.5) {
         float3 p = float3(pow(px.r, f_ccGamma), pow(px.g, f_ccGamma), pow(px.b, f_ccGamma));
@@ -519,7 +519,7 @@ cbuffer FilterCB : register(b1) {
     float4 f_maskRect;     // x, y, w, h in normalized coords
     float2 f_maskTexSize;  // overlay image size
     float2 _pad2;
-    // ── Color correction (ObsColorCorrection applied-form, SPEC §3) ──
+    // ── Color correction (ObsColorCorrection applied-form) ──
     // Appended at END: existing offsets байт-в-байт неизменны (cbuffer-safe).
     // Старые f_brightness/contrast/saturation/gamma/hueShift НЕ читаются PSNv12
     // (canon CC = pow(gamma)+матрица), оставлены для стабильности layout.
@@ -532,7 +532,7 @@ cbuffer FilterCB : register(b1) {
     float f_ccB0; float f_ccB1;
     float f_ccB2; float f_ccB3;
     float _ccpad0; float _ccpad1;
-    // ── AI segmentation mask (Phase 1.6D HLSL D3D11 branch) ──
+    // ── AI segmentation mask ──
     // Appended at END: cbuffer-safe pattern (existing offsets неизменны).
     // f_aiMaskTexSize присутствует для информативности — фактический sampling
     // использует hardware bilinear upscale (low-res mask → camera-res).
@@ -540,12 +540,12 @@ cbuffer FilterCB : register(b1) {
     float f_aiOn;                  // 0/1
     float _aipad0;
     float2 f_aiMaskTexSize;        // mask grid (e.g. 256,144)
-    // ── Wave 4a: AI mask edge post-processing (Maxine finger fix) ──
+    // ── AI mask edge post-processing (Maxine finger fix) ──
     float f_aiMaskThreshold;       // [0..0.5] cutoff
     float f_aiEdgeSharpness;       // [0..1] gamma push
     float f_aiMode;                // 0=Transparent, 1=Blur, 2=Image, 3=SolidColor
     float f_aiBgBlurStrength;      // [0..1] для aiMode=1
-    // ── Wave 5a: Background fill mode parameters ──
+    // ── Background fill mode parameters ──
     float4 f_aiBgColor;            // RGB+A для aiMode=3 (SolidColor)
     // ── Global replacement background ──
     float f_backgroundMode;
@@ -599,11 +599,11 @@ VSOutput VSQuad(uint id : SV_VertexID) {
     return output;
 }
 
-// ── Color correction (ObsColorCorrection applied-form, SPEC §3) — SHARED ──
+// ── Color correction (ObsColorCorrection applied-form) — SHARED ──
 // Единственная HLSL-транскрипция OBS color_filter_v2 (oracle = ObsColorCorrection.cs).
 // pow(gamma) + 3×4 affine (R*/G*/B* uniforms = applied-form, convention-free dot).
 // Потребители: canon PSNv12 (NV12-камера) И PSColorCorrectRgba (общая filter-цепочка
-// Фаза 3, RGBA-элемент). Один SoT → ноль дрейфа. Оба gated parity-тестами против оракула.
+// RGBA-элемент). Один SoT → ноль дрейфа. Оба gated parity-тестами против оракула.
 float3 ccApply(float3 px) {
     if (f_ccOn > 0.5) {
         float3 p = float3(pow(px.r, f_ccGamma), pow(px.g, f_ccGamma), pow(px.b, f_ccGamma));
@@ -888,7 +888,7 @@ cbuffer FilterCB : register(b1) {
     float4 f_maskRect;     // x, y, w, h in normalized coords
     float2 f_maskTexSize;  // overlay image size
     float2 _pad2;
-    // ── Color correction (ObsColorCorrection applied-form, SPEC §3) ──
+    // ── Color correction (ObsColorCorrection applied-form) ──
     // Appended at END: existing offsets байт-в-байт неизменны (cbuffer-safe).
     // Старые f_brightness/contrast/saturation/gamma/hueShift НЕ читаются PSNv12
     // (canon CC = pow(gamma)+матрица), оставлены для стабильности layout.
@@ -901,7 +901,7 @@ cbuffer FilterCB : register(b1) {
     float f_ccB0; float f_ccB1;
     float f_ccB2; float f_ccB3;
     float _ccpad0; float _ccpad1;
-    // ── AI segmentation mask (Phase 1.6D HLSL D3D11 branch) ──
+    // ── AI segmentation mask ──
     // Appended at END: cbuffer-safe pattern (existing offsets неизменны).
     // f_aiMaskTexSize присутствует для информативности — фактический sampling
     // использует hardware bilinear upscale (low-res mask → camera-res).
@@ -909,12 +909,12 @@ cbuffer FilterCB : register(b1) {
     float f_aiOn;                  // 0/1
     float _aipad0;
     float2 f_aiMaskTexSize;        // mask grid (e.g. 256,144)
-    // ── Wave 4a: AI mask edge post-processing (Maxine finger fix) ──
+    // ── AI mask edge post-processing (Maxine finger fix) ──
     float f_aiMaskThreshold;       // [0..0.5] cutoff
     float f_aiEdgeSharpness;       // [0..1] gamma push
     float f_aiMode;                // 0=Transparent, 1=Blur, 2=Image, 3=SolidColor
     float f_aiBgBlurStrength;      // [0..1] для aiMode=1
-    // ── Wave 5a: Background fill mode parameters ──
+    // ── Background fill mode parameters ──
     float4 f_aiBgColor;            // RGB+A для aiMode=3 (SolidColor)
     // ── Global replacement background ──
     float f_backgroundMode;
@@ -968,11 +968,11 @@ VSOutput VSQuad(uint id : SV_VertexID) {
     return output;
 }
 
-// ── Color correction (ObsColorCorrection applied-form, SPEC §3) — SHARED ──
+// ── Color correction (ObsColorCorrection applied-form) — SHARED ──
 // Единственная HLSL-транскрипция OBS color_filter_v2 (oracle = ObsColorCorrection.cs).
 // pow(gamma) + 3×4 affine (R*/G*/B* uniforms = applied-form, convention-free dot).
 // Потребители: canon PSNv12 (NV12-камера) И PSColorCorrectRgba (общая filter-цепочка
-// Фаза 3, RGBA-элемент). Один SoT → ноль дрейфа. Оба gated parity-тестами против оракула.
+// RGBA-элемент). Один SoT → ноль дрейфа. Оба gated parity-тестами против оракула.
 float3 ccApply(float3 px) {
     if (f_ccOn > 0.5) {
         float3 p = float3(pow(px.r, f_ccGamma), pow(px.g, f_ccGamma), pow(px.b, f_ccGamma));
@@ -1088,7 +1088,7 @@ cbuffer FilterCB : register(b1) {
     float4 f_maskRect;     // x, y, w, h in normalized coords
     float2 f_maskTexSize;  // overlay image size
     float2 _pad2;
-    // ── Color correction (ObsColorCorrection applied-form, SPEC §3) ──
+    // ── Color correction (ObsColorCorrection applied-form) ──
     // Appended at END: existing offsets байт-в-байт неизменны (cbuffer-safe).
     // Старые f_brightness/contrast/saturation/gamma/hueShift НЕ читаются PSNv12
     // (canon CC = pow(gamma)+матрица), оставлены для стабильности layout.
@@ -1101,7 +1101,7 @@ cbuffer FilterCB : register(b1) {
     float f_ccB0; float f_ccB1;
     float f_ccB2; float f_ccB3;
     float _ccpad0; float _ccpad1;
-    // ── AI segmentation mask (Phase 1.6D HLSL D3D11 branch) ──
+    // ── AI segmentation mask ──
     // Appended at END: cbuffer-safe pattern (existing offsets неизменны).
     // f_aiMaskTexSize присутствует для информативности — фактический sampling
     // использует hardware bilinear upscale (low-res mask → camera-res).
@@ -1109,12 +1109,12 @@ cbuffer FilterCB : register(b1) {
     float f_aiOn;                  // 0/1
     float _aipad0;
     float2 f_aiMaskTexSize;        // mask grid (e.g. 256,144)
-    // ── Wave 4a: AI mask edge post-processing (Maxine finger fix) ──
+    // ── AI mask edge post-processing (Maxine finger fix) ──
     float f_aiMaskThreshold;       // [0..0.5] cutoff
     float f_aiEdgeSharpness;       // [0..1] gamma push
     float f_aiMode;                // 0=Transparent, 1=Blur, 2=Image, 3=SolidColor
     float f_aiBgBlurStrength;      // [0..1] для aiMode=1
-    // ── Wave 5a: Background fill mode parameters ──
+    // ── Background fill mode parameters ──
     float4 f_aiBgColor;            // RGB+A для aiMode=3 (SolidColor)
     // ── Global replacement background ──
     float f_backgroundMode;
@@ -1168,11 +1168,11 @@ VSOutput VSQuad(uint id : SV_VertexID) {
     return output;
 }
 
-// ── Color correction (ObsColorCorrection applied-form, SPEC §3) — SHARED ──
+// ── Color correction (ObsColorCorrection applied-form) — SHARED ──
 // Единственная HLSL-транскрипция OBS color_filter_v2 (oracle = ObsColorCorrection.cs).
 // pow(gamma) + 3×4 affine (R*/G*/B* uniforms = applied-form, convention-free dot).
 // Потребители: canon PSNv12 (NV12-камера) И PSColorCorrectRgba (общая filter-цепочка
-// Фаза 3, RGBA-элемент). Один SoT → ноль дрейфа. Оба gated parity-тестами против оракула.
+// RGBA-элемент). Один SoT → ноль дрейфа. Оба gated parity-тестами против оракула.
 float3 ccApply(float3 px) {
     if (f_ccOn > 0.5) {
         float3 p = float3(pow(px.r, f_ccGamma), pow(px.g, f_ccGamma), pow(px.b, f_ccGamma));
@@ -1249,7 +1249,7 @@ cbuffer FilterCB : register(b1) {
     float4 f_maskRect;     // x, y, w, h in normalized coords
     float2 f_maskTexSize;  // overlay image size
     float2 _pad2;
-    // ── Color correction (ObsColorCorrection applied-form, SPEC §3) ──
+    // ── Color correction (ObsColorCorrection applied-form) ──
     // Appended at END: existing offsets байт-в-байт неизменны (cbuffer-safe).
     // Старые f_brightness/contrast/saturation/gamma/hueShift НЕ читаются PSNv12
     // (canon CC = pow(gamma)+матрица), оставлены для стабильности layout.
@@ -1262,7 +1262,7 @@ cbuffer FilterCB : register(b1) {
     float f_ccB0; float f_ccB1;
     float f_ccB2; float f_ccB3;
     float _ccpad0; float _ccpad1;
-    // ── AI segmentation mask (Phase 1.6D HLSL D3D11 branch) ──
+    // ── AI segmentation mask ──
     // Appended at END: cbuffer-safe pattern (existing offsets неизменны).
     // f_aiMaskTexSize присутствует для информативности — фактический sampling
     // использует hardware bilinear upscale (low-res mask → camera-res).
@@ -1270,12 +1270,12 @@ cbuffer FilterCB : register(b1) {
     float f_aiOn;                  // 0/1
     float _aipad0;
     float2 f_aiMaskTexSize;        // mask grid (e.g. 256,144)
-    // ── Wave 4a: AI mask edge post-processing (Maxine finger fix) ──
+    // ── AI mask edge post-processing (Maxine finger fix) ──
     float f_aiMaskThreshold;       // [0..0.5] cutoff
     float f_aiEdgeSharpness;       // [0..1] gamma push
     float f_aiMode;                // 0=Transparent, 1=Blur, 2=Image, 3=SolidColor
     float f_aiBgBlurStrength;      // [0..1] для aiMode=1
-    // ── Wave 5a: Background fill mode parameters ──
+    // ── Background fill mode parameters ──
     float4 f_aiBgColor;            // RGB+A для aiMode=3 (SolidColor)
     // ── Global replacement background ──
     float f_backgroundMode;
@@ -1329,11 +1329,11 @@ VSOutput VSQuad(uint id : SV_VertexID) {
     return output;
 }
 
-// ── Color correction (ObsColorCorrection applied-form, SPEC §3) — SHARED ──
+// ── Color correction (ObsColorCorrection applied-form) — SHARED ──
 // Единственная HLSL-транскрипция OBS color_filter_v2 (oracle = ObsColorCorrection.cs).
 // pow(gamma) + 3×4 affine (R*/G*/B* uniforms = applied-form, convention-free dot).
 // Потребители: canon PSNv12 (NV12-камера) И PSColorCorrectRgba (общая filter-цепочка
-// Фаза 3, RGBA-элемент). Один SoT → ноль дрейфа. Оба gated parity-тестами против оракула.
+// RGBA-элемент). Один SoT → ноль дрейфа. Оба gated parity-тестами против оракула.
 float3 ccApply(float3 px) {
     if (f_ccOn > 0.5) {
         float3 p = float3(pow(px.r, f_ccGamma), pow(px.g, f_ccGamma), pow(px.b, f_ccGamma));
@@ -1427,7 +1427,7 @@ cbuffer FilterCB : register(b1) {
     float4 f_maskRect;     // x, y, w, h in normalized coords
     float2 f_maskTexSize;  // overlay image size
     float2 _pad2;
-    // ── Color correction (ObsColorCorrection applied-form, SPEC §3) ──
+    // ── Color correction (ObsColorCorrection applied-form) ──
     // Appended at END: existing offsets байт-в-байт неизменны (cbuffer-safe).
     // Старые f_brightness/contrast/saturation/gamma/hueShift НЕ читаются PSNv12
     // (canon CC = pow(gamma)+матрица), оставлены для стабильности layout.
@@ -1440,7 +1440,7 @@ cbuffer FilterCB : register(b1) {
     float f_ccB0; float f_ccB1;
     float f_ccB2; float f_ccB3;
     float _ccpad0; float _ccpad1;
-    // ── AI segmentation mask (Phase 1.6D HLSL D3D11 branch) ──
+    // ── AI segmentation mask ──
     // Appended at END: cbuffer-safe pattern (existing offsets неизменны).
     // f_aiMaskTexSize присутствует для информативности — фактический sampling
     // использует hardware bilinear upscale (low-res mask → camera-res).
@@ -1448,12 +1448,12 @@ cbuffer FilterCB : register(b1) {
     float f_aiOn;                  // 0/1
     float _aipad0;
     float2 f_aiMaskTexSize;        // mask grid (e.g. 256,144)
-    // ── Wave 4a: AI mask edge post-processing (Maxine finger fix) ──
+    // ── AI mask edge post-processing (Maxine finger fix) ──
     float f_aiMaskThreshold;       // [0..0.5] cutoff
     float f_aiEdgeSharpness;       // [0..1] gamma push
     float f_aiMode;                // 0=Transparent, 1=Blur, 2=Image, 3=SolidColor
     float f_aiBgBlurStrength;      // [0..1] для aiMode=1
-    // ── Wave 5a: Background fill mode parameters ──
+    // ── Background fill mode parameters ──
     float4 f_aiBgColor;            // RGB+A для aiMode=3 (SolidColor)
     // ── Global replacement background ──
     float f_backgroundMode;
@@ -1507,11 +1507,11 @@ VSOutput VSQuad(uint id : SV_VertexID) {
     return output;
 }
 
-// ── Color correction (ObsColorCorrection applied-form, SPEC §3) — SHARED ──
+// ── Color correction (ObsColorCorrection applied-form) — SHARED ──
 // Единственная HLSL-транскрипция OBS color_filter_v2 (oracle = ObsColorCorrection.cs).
 // pow(gamma) + 3×4 affine (R*/G*/B* uniforms = applied-form, convention-free dot).
 // Потребители: canon PSNv12 (NV12-камера) И PSColorCorrectRgba (общая filter-цепочка
-// Фаза 3, RGBA-элемент). Один SoT → ноль дрейфа. Оба gated parity-тестами против оракула.
+// RGBA-элемент). Один SoT → ноль дрейфа. Оба gated parity-тестами против оракула.
 float3 ccApply(float3 px) {
     if (f_ccOn > 0.5) {
         float3 p = float3(pow(px.r, f_ccGamma), pow(px.g, f_ccGamma), pow(px.b, f_ccGamma));
@@ -1665,7 +1665,7 @@ cbuffer FilterCB : register(b1) {
     float4 f_maskRect;     // x, y, w, h in normalized coords
     float2 f_maskTexSize;  // overlay image size
     float2 _pad2;
-    // ── Color correction (ObsColorCorrection applied-form, SPEC §3) ──
+    // ── Color correction (ObsColorCorrection applied-form) ──
     // Appended at END: existing offsets байт-в-байт неизменны (cbuffer-safe).
     // Старые f_brightness/contrast/saturation/gamma/hueShift НЕ читаются PSNv12
     // (canon CC = pow(gamma)+матрица), оставлены для стабильности layout.
@@ -1678,7 +1678,7 @@ cbuffer FilterCB : register(b1) {
     float f_ccB0; float f_ccB1;
     float f_ccB2; float f_ccB3;
     float _ccpad0; float _ccpad1;
-    // ── AI segmentation mask (Phase 1.6D HLSL D3D11 branch) ──
+    // ── AI segmentation mask ──
     // Appended at END: cbuffer-safe pattern (existing offsets неизменны).
     // f_aiMaskTexSize присутствует для информативности — фактический sampling
     // использует hardware bilinear upscale (low-res mask → camera-res).
@@ -1686,12 +1686,12 @@ cbuffer FilterCB : register(b1) {
     float f_aiOn;                  // 0/1
     float _aipad0;
     float2 f_aiMaskTexSize;        // mask grid (e.g. 256,144)
-    // ── Wave 4a: AI mask edge post-processing (Maxine finger fix) ──
+    // ── AI mask edge post-processing (Maxine finger fix) ──
     float f_aiMaskThreshold;       // [0..0.5] cutoff
     float f_aiEdgeSharpness;       // [0..1] gamma push
     float f_aiMode;                // 0=Transparent, 1=Blur, 2=Image, 3=SolidColor
     float f_aiBgBlurStrength;      // [0..1] для aiMode=1
-    // ── Wave 5a: Background fill mode parameters ──
+    // ── Background fill mode parameters ──
     float4 f_aiBgColor;            // RGB+A для aiMode=3 (SolidColor)
     // ── Global replacement background ──
     float f_backgroundMode;
@@ -1745,11 +1745,11 @@ VSOutput VSQuad(uint id : SV_VertexID) {
     return output;
 }
 
-// ── Color correction (ObsColorCorrection applied-form, SPEC §3) — SHARED ──
+// ── Color correction (ObsColorCorrection applied-form) — SHARED ──
 // Единственная HLSL-транскрипция OBS color_filter_v2 (oracle = ObsColorCorrection.cs).
 // pow(gamma) + 3×4 affine (R*/G*/B* uniforms = applied-form, convention-free dot).
 // Потребители: canon PSNv12 (NV12-камера) И PSColorCorrectRgba (общая filter-цепочка
-// Фаза 3, RGBA-элемент). Один SoT → ноль дрейфа. Оба gated parity-тестами против оракула.
+// RGBA-элемент). Один SoT → ноль дрейфа. Оба gated parity-тестами против оракула.
 float3 ccApply(float3 px) {
     if (f_ccOn > 0.5) {
         float3 p = float3(pow(px.r, f_ccGamma), pow(px.g, f_ccGamma), pow(px.b, f_ccGamma));
@@ -1832,7 +1832,7 @@ cbuffer FilterCB : register(b1) {
     float4 f_maskRect;     // x, y, w, h in normalized coords
     float2 f_maskTexSize;  // overlay image size
     float2 _pad2;
-    // ── Color correction (ObsColorCorrection applied-form, SPEC §3) ──
+    // ── Color correction (ObsColorCorrection applied-form) ──
     // Appended at END: existing offsets байт-в-байт неизменны (cbuffer-safe).
     // Старые f_brightness/contrast/saturation/gamma/hueShift НЕ читаются PSNv12
     // (canon CC = pow(gamma)+матрица), оставлены для стабильности layout.
@@ -1845,7 +1845,7 @@ cbuffer FilterCB : register(b1) {
     float f_ccB0; float f_ccB1;
     float f_ccB2; float f_ccB3;
     float _ccpad0; float _ccpad1;
-    // ── AI segmentation mask (Phase 1.6D HLSL D3D11 branch) ──
+    // ── AI segmentation mask ──
     // Appended at END: cbuffer-safe pattern (existing offsets неизменны).
     // f_aiMaskTexSize присутствует для информативности — фактический sampling
     // использует hardware bilinear upscale (low-res mask → camera-res).
@@ -1853,12 +1853,12 @@ cbuffer FilterCB : register(b1) {
     float f_aiOn;                  // 0/1
     float _aipad0;
     float2 f_aiMaskTexSize;        // mask grid (e.g. 256,144)
-    // ── Wave 4a: AI mask edge post-processing (Maxine finger fix) ──
+    // ── AI mask edge post-processing (Maxine finger fix) ──
     float f_aiMaskThreshold;       // [0..0.5] cutoff
     float f_aiEdgeSharpness;       // [0..1] gamma push
     float f_aiMode;                // 0=Transparent, 1=Blur, 2=Image, 3=SolidColor
     float f_aiBgBlurStrength;      // [0..1] для aiMode=1
-    // ── Wave 5a: Background fill mode parameters ──
+    // ── Background fill mode parameters ──
     float4 f_aiBgColor;            // RGB+A для aiMode=3 (SolidColor)
     // ── Global replacement background ──
     float f_backgroundMode;
@@ -1912,11 +1912,11 @@ VSOutput VSQuad(uint id : SV_VertexID) {
     return output;
 }
 
-// ── Color correction (ObsColorCorrection applied-form, SPEC §3) — SHARED ──
+// ── Color correction (ObsColorCorrection applied-form) — SHARED ──
 // Единственная HLSL-транскрипция OBS color_filter_v2 (oracle = ObsColorCorrection.cs).
 // pow(gamma) + 3×4 affine (R*/G*/B* uniforms = applied-form, convention-free dot).
 // Потребители: canon PSNv12 (NV12-камера) И PSColorCorrectRgba (общая filter-цепочка
-// Фаза 3, RGBA-элемент). Один SoT → ноль дрейфа. Оба gated parity-тестами против оракула.
+// RGBA-элемент). Один SoT → ноль дрейфа. Оба gated parity-тестами против оракула.
 float3 ccApply(float3 px) {
     if (f_ccOn > 0.5) {
         float3 p = float3(pow(px.r, f_ccGamma), pow(px.g, f_ccGamma), pow(px.b, f_ccGamma));
@@ -2201,7 +2201,7 @@ cbuffer FilterCB : register(b1) {
     float4 f_maskRect;     // x, y, w, h in normalized coords
     float2 f_maskTexSize;  // overlay image size
     float2 _pad2;
-    // ── Color correction (ObsColorCorrection applied-form, SPEC §3) ──
+    // ── Color correction (ObsColorCorrection applied-form) ──
     // Appended at END: existing offsets байт-в-байт неизменны (cbuffer-safe).
     // Старые f_brightness/contrast/saturation/gamma/hueShift НЕ читаются PSNv12
     // (canon CC = pow(gamma)+матрица), оставлены для стабильности layout.
@@ -2214,7 +2214,7 @@ cbuffer FilterCB : register(b1) {
     float f_ccB0; float f_ccB1;
     float f_ccB2; float f_ccB3;
     float _ccpad0; float _ccpad1;
-    // ── AI segmentation mask (Phase 1.6D HLSL D3D11 branch) ──
+    // ── AI segmentation mask ──
     // Appended at END: cbuffer-safe pattern (existing offsets неизменны).
     // f_aiMaskTexSize присутствует для информативности — фактический sampling
     // использует hardware bilinear upscale (low-res mask → camera-res).
@@ -2222,12 +2222,12 @@ cbuffer FilterCB : register(b1) {
     float f_aiOn;                  // 0/1
     float _aipad0;
     float2 f_aiMaskTexSize;        // mask grid (e.g. 256,144)
-    // ── Wave 4a: AI mask edge post-processing (Maxine finger fix) ──
+    // ── AI mask edge post-processing (Maxine finger fix) ──
     float f_aiMaskThreshold;       // [0..0.5] cutoff
     float f_aiEdgeSharpness;       // [0..1] gamma push
     float f_aiMode;                // 0=Transparent, 1=Blur, 2=Image, 3=SolidColor
     float f_aiBgBlurStrength;      // [0..1] для aiMode=1
-    // ── Wave 5a: Background fill mode parameters ──
+    // ── Background fill mode parameters ──
     float4 f_aiBgColor;            // RGB+A для aiMode=3 (SolidColor)
     // ── Global replacement background ──
     float f_backgroundMode;
@@ -2281,11 +2281,11 @@ VSOutput VSQuad(uint id : SV_VertexID) {
     return output;
 }
 
-// ── Color correction (ObsColorCorrection applied-form, SPEC §3) — SHARED ──
+// ── Color correction (ObsColorCorrection applied-form) — SHARED ──
 // Единственная HLSL-транскрипция OBS color_filter_v2 (oracle = ObsColorCorrection.cs).
 // pow(gamma) + 3×4 affine (R*/G*/B* uniforms = applied-form, convention-free dot).
 // Потребители: canon PSNv12 (NV12-камера) И PSColorCorrectRgba (общая filter-цепочка
-// Фаза 3, RGBA-элемент). Один SoT → ноль дрейфа. Оба gated parity-тестами против оракула.
+// RGBA-элемент). Один SoT → ноль дрейфа. Оба gated parity-тестами против оракула.
 float3 ccApply(float3 px) {
     if (f_ccOn > 0.5) {
         float3 p = float3(pow(px.r, f_ccGamma), pow(px.g, f_ccGamma), pow(px.b, f_ccGamma));
@@ -2407,7 +2407,7 @@ cbuffer FilterCB : register(b1) {
     float4 f_maskRect;     // x, y, w, h in normalized coords
     float2 f_maskTexSize;  // overlay image size
     float2 _pad2;
-    // ── Color correction (ObsColorCorrection applied-form, SPEC §3) ──
+    // ── Color correction (ObsColorCorrection applied-form) ──
     // Appended at END: existing offsets байт-в-байт неизменны (cbuffer-safe).
     // Старые f_brightness/contrast/saturation/gamma/hueShift НЕ читаются PSNv12
     // (canon CC = pow(gamma)+матрица), оставлены для стабильности layout.
@@ -2420,7 +2420,7 @@ cbuffer FilterCB : register(b1) {
     float f_ccB0; float f_ccB1;
     float f_ccB2; float f_ccB3;
     float _ccpad0; float _ccpad1;
-    // ── AI segmentation mask (Phase 1.6D HLSL D3D11 branch) ──
+    // ── AI segmentation mask ──
     // Appended at END: cbuffer-safe pattern (existing offsets неизменны).
     // f_aiMaskTexSize присутствует для информативности — фактический sampling
     // использует hardware bilinear upscale (low-res mask → camera-res).
@@ -2428,12 +2428,12 @@ cbuffer FilterCB : register(b1) {
     float f_aiOn;                  // 0/1
     float _aipad0;
     float2 f_aiMaskTexSize;        // mask grid (e.g. 256,144)
-    // ── Wave 4a: AI mask edge post-processing (Maxine finger fix) ──
+    // ── AI mask edge post-processing (Maxine finger fix) ──
     float f_aiMaskThreshold;       // [0..0.5] cutoff
     float f_aiEdgeSharpness;       // [0..1] gamma push
     float f_aiMode;                // 0=Transparent, 1=Blur, 2=Image, 3=SolidColor
     float f_aiBgBlurStrength;      // [0..1] для aiMode=1
-    // ── Wave 5a: Background fill mode parameters ──
+    // ── Background fill mode parameters ──
     float4 f_aiBgColor;            // RGB+A для aiMode=3 (SolidColor)
     // ── Global replacement background ──
     float f_backgroundMode;
@@ -2487,11 +2487,11 @@ VSOutput VSQuad(uint id : SV_VertexID) {
     return output;
 }
 
-// ── Color correction (ObsColorCorrection applied-form, SPEC §3) — SHARED ──
+// ── Color correction (ObsColorCorrection applied-form) — SHARED ──
 // Единственная HLSL-транскрипция OBS color_filter_v2 (oracle = ObsColorCorrection.cs).
 // pow(gamma) + 3×4 affine (R*/G*/B* uniforms = applied-form, convention-free dot).
 // Потребители: canon PSNv12 (NV12-камера) И PSColorCorrectRgba (общая filter-цепочка
-// Фаза 3, RGBA-элемент). Один SoT → ноль дрейфа. Оба gated parity-тестами против оракула.
+// RGBA-элемент). Один SoT → ноль дрейфа. Оба gated parity-тестами против оракула.
 float3 ccApply(float3 px) {
     if (f_ccOn > 0.5) {
         float3 p = float3(pow(px.r, f_ccGamma), pow(px.g, f_ccGamma), pow(px.b, f_ccGamma));

@@ -1,7 +1,7 @@
 namespace CallaVia.Studio.Engine.Windows.Components;
 
 /// <summary>
-/// G26 / CALLAVIA-FINAL-8: improperly interleaved packets are outrun by allowed MP4 edit-list slack.
+/// Improperly interleaved packets are outrun by allowed MP4 edit-list slack.
 /// Public-exit video DTS must be strictly monotonic; later packets are dropped before presentation muxing.
 /// </summary>
 public static class MonotonicDtsPolicy

@@ -1,7 +1,7 @@
 namespace CallaVia.Studio.Engine.Windows.Components;
 
 /// <summary>
-/// Script 2.11 D-3: processing that starts D3D work owns the device for its full submission span.
+/// Processing that starts D3D work owns the device for its full submission span.
 /// It does not own final readback or encoder mutation.
 /// </summary>
 internal sealed class NativeGpuPreparationScope

@@ -62,7 +62,7 @@ public unsafe partial class AvcodecRecordingOutput : IRecordingOutput, ISubtitle
     private Action<Exception>? _terminalFailureHandler;
     private Task? _stopTask;
 
-    // M-03: shared cached hardware device context (avoids per-start hw_device_ctx_create)
+    // Shared cached hardware device context (avoids per-start hw_device_ctx_create)
     private sealed class CachedHwDevice
     {
         public unsafe AVBufferRef* HwDeviceCtx;
@@ -1076,7 +1076,7 @@ public unsafe partial class AvcodecRecordingOutput : IRecordingOutput, ISubtitle
 
         _core.UseQsvZeroCopy = useQsvDerivedZeroCopy && _core.UseHwFrames;
 
-        // M-03: Use cached hardware device context when available
+        // Use cached hardware device context when available
         lock (_encoderCacheLock)
         {
             var expectedAdapterIndex = SharedGpuDevice.SelectedAdapterIndex;
@@ -3036,7 +3036,7 @@ public unsafe partial class AvcodecRecordingOutput : IRecordingOutput, ISubtitle
 
         _core.FreeVideoCodecContext();
 
-        // M-03: Cache hardware device context for reuse by next recorder
+        // Cache hardware device context for reuse by next recorder
         if (_usingCachedHwDevice)
         {
             if (!_hwCacheHealthy)
