@@ -20,9 +20,9 @@ namespace NetLibDirectshowCapture
 			{
 				// Runs the native teardown first and only then frees the memory, because teardown
 				// still needs the object.
-				DShow.AudioConfig* obj0 = _native;
-				Module1.delete_AudioConfig(obj0);
-				Module1.@delete(obj0, 160ul);
+				DShow.AudioConfig* config = _native;
+				Module1.delete_AudioConfig(config);
+				Module1.@delete(config, 160ul);
 				_native = null;
 			}
 			// Keeps the wrapper reachable until both native calls have returned.

@@ -20,17 +20,17 @@ namespace NetLibDirectshowCapture
 		[return: MarshalAs(UnmanagedType.U1)]
 		public unsafe bool Valid()
 		{
-			var __ret = Module1.IsDeviceStreaming(_native);
+			var result = Module1.IsDeviceStreaming(_native);
 			GC.KeepAlive(this);
-			return __ret;
+			return result;
 		}
 
 		[return: MarshalAs(UnmanagedType.U1)]
 		public unsafe bool ResetGraph()
 		{
-			var __ret = Module1.IsDeviceConnected(_native);
+			var result = Module1.IsDeviceConnected(_native);
 			GC.KeepAlive(this);
-			return __ret;
+			return result;
 		}
 
 		public unsafe void ShutdownGraph()
@@ -75,9 +75,9 @@ namespace NetLibDirectshowCapture
 				// remains stored and bound to this device.
 				_videoConfiguration = value;
 				value.BindedDevice = this;
-				DShow.Device* obj0 = _native;
-				var ws = _videoConfiguration.GetInstance();
-				if (!Module1.ConfigureVideo(obj0, ws))
+				DShow.Device* device = _native;
+				var config = _videoConfiguration.GetInstance();
+				if (!Module1.ConfigureVideo(device, config))
 					throw new InvalidOperationException("Cannot set videoConfig.");
 				GC.KeepAlive(this);
 			}
@@ -106,9 +106,9 @@ namespace NetLibDirectshowCapture
 				// remains stored and bound to this device.
 				_audioConfiguration = value;
 				value.BindedDevice = this;
-				DShow.Device* obj0 = _native;
-				var ws = _audioConfiguration.GetInstance();
-				if (!Module1.ConfigureAudio(obj0, ws))
+				DShow.Device* device = _native;
+				var config = _audioConfiguration.GetInstance();
+				if (!Module1.ConfigureAudio(device, config))
 					throw new InvalidOperationException("Cannot set audioConfig.");
 				GC.KeepAlive(this);
 			}
@@ -117,9 +117,9 @@ namespace NetLibDirectshowCapture
 		[return: MarshalAs(UnmanagedType.U1)]
 		public unsafe bool ConnectFilters()
 		{
-			var __ret = Module1.IsDeviceRunning(_native);
+			var result = Module1.IsDeviceRunning(_native);
 			GC.KeepAlive(this);
-			return __ret;
+			return result;
 		}
 
 		public unsafe void Start()
@@ -130,10 +130,10 @@ namespace NetLibDirectshowCapture
 				// At least one of the video and audio configurations must be set.
 				if (_audioConfiguration == null && _videoConfiguration == null)
 					throw new InvalidOperationException("Cannot start without any configurations set.");
-				var r = Module1.QueryDeviceStatus(_native);
-				if (r == DShow.Result.DEVICE_IN_USE)
+				var status = Module1.QueryDeviceStatus(_native);
+				if (status == DShow.Result.DEVICE_IN_USE)
 					throw new global::System.IO.IOException("Device is in use.");
-				if (r == DShow.Result.FAILED_OPEN)
+				if (status == DShow.Result.FAILED_OPEN)
 					throw new global::System.UnauthorizedAccessException("Error when opening capture device.");
 				// Running is set only after every status check has passed, so a thrown status
 				// leaves the device stopped.
@@ -151,12 +151,11 @@ namespace NetLibDirectshowCapture
 
 		public unsafe void OpenDialog(IntPtr hwnd, DialogType type)
 		{
-			DShow.Device* obj0 = _native;
-			void* ps = hwnd.ToPointer();
-			var defaultValue1 = type;
+			DShow.Device* device = _native;
+			void* parentWindow = hwnd.ToPointer();
 			// The enum is cast by value, so DialogType must keep the same numbering as
 			// DShow.DialogType.
-			Module1.ShowDialog(obj0, ps, (DShow.DialogType)defaultValue1);
+			Module1.ShowDialog(device, parentWindow, (DShow.DialogType)type);
 			GC.KeepAlive(this);
 		}
 	}

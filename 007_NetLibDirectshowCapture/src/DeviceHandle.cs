@@ -25,10 +25,10 @@ namespace NetLibDirectshowCapture
 			{
 				// Native teardown runs before the memory is freed, since teardown still uses the
 				// object.
-				DShow.Device* obj0 = _native;
+				DShow.Device* device = _native;
 				_native = null;
-				Module1.DestroyDevice(obj0);
-				Module1.@delete(obj0, 8ul);
+				Module1.DestroyDevice(device);
+				Module1.@delete(device, 8ul);
 			}
 			// Keeps the wrapper reachable until native cleanup has returned.
 			GC.KeepAlive(this);

@@ -25,9 +25,9 @@ namespace NetLibDirectshowCapture
 			{
 				// Runs the native teardown first and only then frees the memory, because teardown
 				// still needs the object.
-				DShow.VideoConfig* obj0 = _native;
-				Module1.delete_VideoConfig(obj0);
-				Module1.@delete(obj0, 232ul);
+				DShow.VideoConfig* config = _native;
+				Module1.delete_VideoConfig(config);
+				Module1.@delete(config, 232ul);
 				_native = null;
 			}
 			// Keeps the wrapper reachable until both native calls have returned.
