@@ -750,10 +750,10 @@ public sealed class CameraFilterCompositor : ICameraFilterCompositor, IDisposabl
 
         if (dev.ActiveDecoderViews is not null)
             dev.DecoderTelemetry?.RecordFilterIntermediate();
-        var f2 = filters;
+        var effectiveFilters = filters;
         // BGRA input is used only when the caller asks for it and a denoise output exists for the
         // frame last uploaded. Otherwise the shader decodes the NV12 planes.
-        f2.InputBgraOn = filters.InputBgraOn > 0f && HasDenoiseOutput(dev, dev.LastUploadVersion) ? 1 : 0;
+        effectiveFilters.InputBgraOn = filters.InputBgraOn > 0f && HasDenoiseOutput(dev, dev.LastUploadVersion) ? 1 : 0;
         var yView = dev.YSrv;
         var uvView = dev.UvSrv;
         var lutView = el?.LutSrv;
@@ -762,12 +762,12 @@ public sealed class CameraFilterCompositor : ICameraFilterCompositor, IDisposabl
         var gpuAiMaskView = dev.ActiveGpuAiMaskIndex >= 0
             ? (dev.ActiveGpuAiMaskIndex == 0 ? dev.GpuAiMaskSrv0 : dev.GpuAiMaskSrv1)
             : dev.AiMaskSrv;
-        var inputBgraView = f2.InputBgraOn > 0f
+        var inputBgraView = effectiveFilters.InputBgraOn > 0f
             ? dev.DenoiseOutputRt!.Srv
             : null;
 
         using var immediateScope = _device.EnterImmediateContextScope();
-        _device.WriteFilterCB(in f2);
+        _device.WriteFilterCB(in effectiveFilters);
         _device.BindQuadDrawState();
         ctx.OMSetRenderTargets(outputRt.Rtv, null);
         ctx.RSSetViewport(0, 0, srcWidth, srcHeight);

@@ -708,18 +708,18 @@ public class CameraVideoCapture
 
             while (!token.IsCancellationRequested)
             {
-                var ret2 = ffmpeg.av_read_frame(_fmtCtx, pkt);
-                if (ret2 == ffmpeg.AVERROR_EOF) break;
+                var readResult = ffmpeg.av_read_frame(_fmtCtx, pkt);
+                if (readResult == ffmpeg.AVERROR_EOF) break;
                 // Transient read errors are retried. After more than 30 failures in a row the
                 // device is treated as disconnected and the reconnect loop takes over.
-                if (ret2 < 0)
+                if (readResult < 0)
                 {
                     ffmpeg.av_packet_unref(pkt);
                     if (token.IsCancellationRequested)
-                        ThrowIfCaptureErr(ret2, "read_frame", token);
+                        ThrowIfCaptureErr(readResult, "read_frame", token);
                     readRetries++;
                     if (readRetries > 30)
-                        throw new ApplicationException($"Device read failed ({ret2}), likely disconnected");
+                        throw new ApplicationException($"Device read failed ({readResult}), likely disconnected");
                     continue;
                 }
                 readRetries = 0;
