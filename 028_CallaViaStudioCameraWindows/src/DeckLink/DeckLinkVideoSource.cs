@@ -97,8 +97,7 @@ public sealed class DeckLinkVideoSource : ICameraPathTelemetrySource, ICameraAud
 		get
 		{
 			using Lock.Scope _ = _controlLock.EnterScope();
-			CameraCaptureOptions options = _options with { SelectedAudioPair = Volatile.Read(ref _selectedAudioPair) };
-			return options;
+			return _options with { SelectedAudioPair = Volatile.Read(ref _selectedAudioPair) };
 		}
 		set
 		{

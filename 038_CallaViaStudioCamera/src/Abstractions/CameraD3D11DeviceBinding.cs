@@ -33,8 +33,7 @@ public readonly record struct CameraD3D11DeviceBinding(
         ArgumentNullException.ThrowIfNull(binding);
         // Keeps the snapshot's pointers, LUID and epoch, adding the rebuild binding for recovery
         // leasing.
-        var snapshotBinding = FromSnapshot(binding.Snapshot) with { RebuildBinding = binding };
-        return snapshotBinding;
+        return FromSnapshot(binding.Snapshot) with { RebuildBinding = binding };
     }
 
     /// <summary>
