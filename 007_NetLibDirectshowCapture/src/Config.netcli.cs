@@ -26,8 +26,8 @@ namespace NetLibDirectshowCapture
 
 		public unsafe bool UseDefaultConfig
 		{
-			get => ((DShow.Config*)_native)->UseDefaultConfig;
-			set => ((DShow.Config*)_native)->UseDefaultConfig = value;
+			get => _native->UseDefaultConfig;
+			set => _native->UseDefaultConfig = value;
 		}
 
 		public Config()

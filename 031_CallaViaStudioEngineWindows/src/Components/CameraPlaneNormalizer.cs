@@ -245,7 +245,7 @@ internal sealed class CameraPlaneNormalizer : IDisposable
             context.CSSetUnorderedAccessView(1, _uvUav!);
             // Thread groups are 16x16 units, rounded up. For 960x1080 units that gives 60x68
             // groups.
-            context.Dispatch((uint)((unitsX + 15) / 16), (uint)((unitsY + 15) / 16), 1);
+            context.Dispatch((unitsX + 15) / 16, (unitsY + 15) / 16, 1);
         }
         finally
         {

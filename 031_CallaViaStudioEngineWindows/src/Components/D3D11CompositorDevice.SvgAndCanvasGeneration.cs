@@ -314,7 +314,7 @@ namespace CallaVia.Studio.Engine.Windows.Components
                     int rowBytes = checked(width * 4);
                     for (int row = 0; row < height; row++)
                         Buffer.MemoryCopy(
-                            (void*)((nint)mapped.DataPointer +
+                            (void*)(mapped.DataPointer +
                                     (nint)row * mapped.RowPitch),
                             (void*)((nint)dst + (nint)row * dstRowBytes),
                             dstRowBytes, rowBytes);

@@ -74,7 +74,7 @@ internal readonly record struct EncoderFrameAdmissionResult
         // Only a wait timeout on a healthy device is retryable. Any failure that requires device
         // recovery is terminal, even if the code matches.
         bool bounded = !deviceFault.RequiresRecovery &&
-            nativeResult == unchecked((int)0x00000102);
+            nativeResult == 0x00000102;
         return new EncoderFrameAdmissionResult(
             bounded
                 ? EncoderFrameAdmissionStatus.Retryable

@@ -1117,7 +1117,7 @@ public static class SharedGpuDevice
                 {
                     intelFallback?.Dispose();
                     _selectedAdapterIndex = adapterIndex;
-                    _selectedAdapterVendorId = (uint)desc.VendorId;
+                    _selectedAdapterVendorId = desc.VendorId;
                     return candidate;
                 }
 
@@ -1129,7 +1129,7 @@ public static class SharedGpuDevice
                     // Remember the first other hardware adapter as a fallback.
                     intelFallback = candidate;
                     intelFallbackIndex = adapterIndex;
-                    intelFallbackVendorId = (uint)desc.VendorId;
+                    intelFallbackVendorId = desc.VendorId;
                 }
                 else
                 {
@@ -1165,7 +1165,7 @@ public static class SharedGpuDevice
             {
                 var desc = adapter.Description1;
                 if ((desc.Flags & AdapterFlags.Software) == 0)
-                    vendorIds.Add((uint)desc.VendorId);
+                    vendorIds.Add(desc.VendorId);
                 adapter.Dispose();
                 i++;
             }

@@ -617,7 +617,7 @@ public class CameraVideoCapture
             if (video_stream < 0)
                 throw new ApplicationException("video stream not found");
 
-            AVStream* st = (AVStream*)(*(_fmtCtx->streams + video_stream));
+            AVStream* st = *(_fmtCtx->streams + video_stream);
 
             // V4L2 may open with a different format than the one requested. Checking here means a
             // silent substitution fails instead of decoding the wrong layout.
@@ -932,12 +932,12 @@ public class CameraVideoCapture
                                 // inputFrame differs from frm when PrepareCpuInput had to convert
                                 // the frame on the CPU.
                                 if (inputFrame != frm &&
-                                    (AVCodecID)_codecCtx->codec_id != AVCodecID.AV_CODEC_ID_RAWVIDEO)
+                                    _codecCtx->codec_id != AVCodecID.AV_CODEC_ID_RAWVIDEO)
                                     _telemetry.RecordFramePublished(
                                         CameraFrameProcessing.CpuFallback,
                                         CameraRouteClass.CpuConvert);
                                 else
-                                    _telemetry.RecordFramePublished((AVCodecID)_codecCtx->codec_id == AVCodecID.AV_CODEC_ID_RAWVIDEO
+                                    _telemetry.RecordFramePublished(_codecCtx->codec_id == AVCodecID.AV_CODEC_ID_RAWVIDEO
                                         ? CameraFrameProcessing.Preserved
                                         : CameraFrameProcessing.Converted);
                                 // The queued frame is synchronous and callers

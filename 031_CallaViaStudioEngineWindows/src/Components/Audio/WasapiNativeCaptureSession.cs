@@ -133,7 +133,7 @@ internal sealed class WasapiNativeCaptureSession : IWasapiNativeCaptureSession
             var timing = new AudioPacketTiming(
                 _packetSequence++, generation, 0, frames, 0, frames, Format.SampleRate,
                 AudioTimingStatus.Available, AudioTimestampAuthority.HardwareTimestamped,
-                (long)qpcPosition * 100, (long)(Stopwatch.GetTimestamp() * (1_000_000_000.0 / Stopwatch.Frequency)),
+                qpcPosition * 100, (long)(Stopwatch.GetTimestamp() * (1_000_000_000.0 / Stopwatch.Frequency)),
                 (ulong)devicePosition, (ulong)qpcPosition,
                 (bufferFlags & AudioClientBufferFlags.DataDiscontinuity) != 0 ? AudioPacketFlags.DataDiscontinuity : AudioPacketFlags.None,
                 (uint)bufferFlags, 0, AudioTimingFallbackReason.None, null);
