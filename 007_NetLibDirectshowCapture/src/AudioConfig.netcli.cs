@@ -48,18 +48,18 @@ namespace NetLibDirectshowCapture
 		{
 			get
 			{
-				var name = new string(Module1.WideStringData((std.WideString*)_native));
+				var name = new string(NativeMethods.WideStringData((std.WideString*)_native));
 				GC.KeepAlive(this);
 				return name;
 			}
 
-			set => Module1.SetWideString((std.WideString*)_native, value);
+			set => NativeMethods.SetWideString((std.WideString*)_native, value);
 		}
 
 		public virtual unsafe String Path
 		{
-			get => new string(Module1.WideStringData((std.WideString*)_native + 1));
-			set => Module1.SetWideString((std.WideString*)_native + 1, value);
+			get => new string(NativeMethods.WideStringData((std.WideString*)_native + 1));
+			set => NativeMethods.SetWideString((std.WideString*)_native + 1, value);
 		}
 
 		public unsafe bool UseDefaultConfig

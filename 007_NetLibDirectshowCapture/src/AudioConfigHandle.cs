@@ -21,8 +21,8 @@ namespace NetLibDirectshowCapture
 				// Runs the native teardown first and only then frees the memory, because teardown
 				// still needs the object.
 				DShow.AudioConfig* config = _native;
-				Module1.delete_AudioConfig(config);
-				Module1.@delete(config, 160ul);
+				NativeMethods.delete_AudioConfig(config);
+				NativeMethods.@delete(config, 160ul);
 				_native = null;
 			}
 			// Keeps the wrapper reachable until both native calls have returned.

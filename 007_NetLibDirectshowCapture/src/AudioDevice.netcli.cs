@@ -18,18 +18,18 @@ namespace NetLibDirectshowCapture
 			{
 				// Treats the native object as a wide string and copies it up to its terminator
 				// into a managed string.
-				var name = new string(Module1.WideStringData((std.WideString*)_native));
+				var name = new string(NativeMethods.WideStringData((std.WideString*)_native));
 				GC.KeepAlive(this);
 				return name;
 			}
 
-			set => Module1.SetWideString((std.WideString*)_native, value);
+			set => NativeMethods.SetWideString((std.WideString*)_native, value);
 		}
 
 		public virtual unsafe String Path
 		{
-			get => new string(Module1.WideStringData((std.WideString*)_native + 1));
-			set => Module1.SetWideString((std.WideString*)_native + 1, value);
+			get => new string(NativeMethods.WideStringData((std.WideString*)_native + 1));
+			set => NativeMethods.SetWideString((std.WideString*)_native + 1, value);
 		}
 	}
 }

@@ -29,7 +29,7 @@ namespace NetLibDirectshowCapture
 			// Skips the native delete when no device object is attached.
 			if (_native != null)
 			{
-				Module1.DeleteAudioDevice(_native, 1u);
+				NativeMethods.DeleteAudioDevice(_native, 1u);
 				_native = null;
 			}
 			GC.KeepAlive(this);

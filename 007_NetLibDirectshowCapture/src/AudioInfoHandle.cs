@@ -19,7 +19,7 @@ namespace NetLibDirectshowCapture
 			// Skips the free when no native object was ever attached.
 			if (_native != null)
 			{
-				Module1.@delete(_native, 28ul);
+				NativeMethods.@delete(_native, 28ul);
 				_native = null;
 			}
 			GC.KeepAlive(this);

@@ -18,7 +18,7 @@ namespace NetLibDirectshowCapture
 		{
 			if (_native != null)
 			{
-				Module1.DeleteConfig(_native, 1u);
+				NativeMethods.DeleteConfig(_native, 1u);
 				_native = null;
 			}
 			GC.KeepAlive(this);

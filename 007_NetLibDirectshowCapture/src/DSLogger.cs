@@ -17,7 +17,7 @@ namespace NetLibDirectshowCapture
 				_callBack = value;
 				// Kept in a static field so the function pointer stays valid.
 				_nativeCallBack ??= native_logger;
-				Module1.SetLogCallback(System.Runtime.InteropServices.Marshal.GetFunctionPointerForDelegate(_nativeCallBack), null);
+				NativeMethods.SetLogCallback(System.Runtime.InteropServices.Marshal.GetFunctionPointerForDelegate(_nativeCallBack), null);
 			}
 		}
 

@@ -20,7 +20,7 @@ namespace NetLibDirectshowCapture
 		[return: MarshalAs(UnmanagedType.U1)]
 		public unsafe bool Valid()
 		{
-			var result = Module1.IsDeviceStreaming(_native);
+			var result = NativeMethods.IsDeviceStreaming(_native);
 			GC.KeepAlive(this);
 			return result;
 		}
@@ -28,14 +28,14 @@ namespace NetLibDirectshowCapture
 		[return: MarshalAs(UnmanagedType.U1)]
 		public unsafe bool ResetGraph()
 		{
-			var result = Module1.IsDeviceConnected(_native);
+			var result = NativeMethods.IsDeviceConnected(_native);
 			GC.KeepAlive(this);
 			return result;
 		}
 
 		public unsafe void ShutdownGraph()
 		{
-			Module1.StartDevice(_native);
+			NativeMethods.StartDevice(_native);
 			GC.KeepAlive(this);
 		}
 
@@ -77,7 +77,7 @@ namespace NetLibDirectshowCapture
 				value.BindedDevice = this;
 				DShow.Device* device = _native;
 				var config = _videoConfiguration.GetInstance();
-				if (!Module1.ConfigureVideo(device, config))
+				if (!NativeMethods.ConfigureVideo(device, config))
 					throw new InvalidOperationException("Cannot set videoConfig.");
 				GC.KeepAlive(this);
 			}
@@ -108,7 +108,7 @@ namespace NetLibDirectshowCapture
 				value.BindedDevice = this;
 				DShow.Device* device = _native;
 				var config = _audioConfiguration.GetInstance();
-				if (!Module1.ConfigureAudio(device, config))
+				if (!NativeMethods.ConfigureAudio(device, config))
 					throw new InvalidOperationException("Cannot set audioConfig.");
 				GC.KeepAlive(this);
 			}
@@ -117,7 +117,7 @@ namespace NetLibDirectshowCapture
 		[return: MarshalAs(UnmanagedType.U1)]
 		public unsafe bool ConnectFilters()
 		{
-			var result = Module1.IsDeviceRunning(_native);
+			var result = NativeMethods.IsDeviceRunning(_native);
 			GC.KeepAlive(this);
 			return result;
 		}
@@ -130,7 +130,7 @@ namespace NetLibDirectshowCapture
 				// At least one of the video and audio configurations must be set.
 				if (_audioConfiguration == null && _videoConfiguration == null)
 					throw new InvalidOperationException("Cannot start without any configurations set.");
-				var status = Module1.QueryDeviceStatus(_native);
+				var status = NativeMethods.QueryDeviceStatus(_native);
 				if (status == DShow.Result.DEVICE_IN_USE)
 					throw new global::System.IO.IOException("Device is in use.");
 				if (status == DShow.Result.FAILED_OPEN)
@@ -145,7 +145,7 @@ namespace NetLibDirectshowCapture
 		{
 			// Always calls the native stop and clears the flag, even when the device was not
 			// running.
-			Module1.StopDevice(_native);
+			NativeMethods.StopDevice(_native);
 			_isRunning = false;
 		}
 
@@ -155,7 +155,7 @@ namespace NetLibDirectshowCapture
 			void* parentWindow = hwnd.ToPointer();
 			// The enum is cast by value, so DialogType must keep the same numbering as
 			// DShow.DialogType.
-			Module1.ShowDialog(device, parentWindow, (DShow.DialogType)type);
+			NativeMethods.ShowDialog(device, parentWindow, (DShow.DialogType)type);
 			GC.KeepAlive(this);
 		}
 	}

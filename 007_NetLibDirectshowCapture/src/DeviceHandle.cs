@@ -11,7 +11,7 @@ namespace NetLibDirectshowCapture
 
 		protected unsafe DeviceHandle(DShow.InitGraph init)
 		{
-			_native = Module1.InitializeGraph((DShow.Device*)Module1.@new(8ul), init);
+			_native = NativeMethods.InitializeGraph((DShow.Device*)NativeMethods.@new(8ul), init);
 		}
 
 		private void FinalizeNative()
@@ -27,8 +27,8 @@ namespace NetLibDirectshowCapture
 				// object.
 				DShow.Device* device = _native;
 				_native = null;
-				Module1.DestroyDevice(device);
-				Module1.@delete(device, 8ul);
+				NativeMethods.DestroyDevice(device);
+				NativeMethods.@delete(device, 8ul);
 			}
 			// Keeps the wrapper reachable until native cleanup has returned.
 			GC.KeepAlive(this);

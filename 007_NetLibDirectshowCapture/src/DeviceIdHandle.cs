@@ -28,7 +28,7 @@ namespace NetLibDirectshowCapture
 		{
 			if (_native != null)
 			{
-				Module1.DeleteDeviceId(_native, 1u);
+				NativeMethods.DeleteDeviceId(_native, 1u);
 				_native = null;
 			}
 			GC.KeepAlive(this);

@@ -25,7 +25,7 @@ namespace NetLibDirectshowCapture
 			// The delegates live in fields so they outlast every native call through their pointers.
 			_videoProc = native_video_handler;
 			_reactivateProc = native_reactivate_handler;
-			Module1.SetVideoCallbacks(_native, Marshal.GetFunctionPointerForDelegate(_videoProc),
+			NativeMethods.SetVideoCallbacks(_native, Marshal.GetFunctionPointerForDelegate(_videoProc),
 				Marshal.GetFunctionPointerForDelegate(_reactivateProc));
 		}
 
@@ -101,18 +101,18 @@ namespace NetLibDirectshowCapture
 		{
 			get
 			{
-				var name = new string(Module1.WideStringData((std.WideString*)_native));
+				var name = new string(NativeMethods.WideStringData((std.WideString*)_native));
 				GC.KeepAlive(this);
 				return name;
 			}
 
-			set => Module1.SetWideString((std.WideString*)_native, value);
+			set => NativeMethods.SetWideString((std.WideString*)_native, value);
 		}
 
 		public virtual unsafe String Path
 		{
-			get => new string(Module1.WideStringData((std.WideString*)_native + 1));
-			set => Module1.SetWideString((std.WideString*)_native + 1, value);
+			get => new string(NativeMethods.WideStringData((std.WideString*)_native + 1));
+			set => NativeMethods.SetWideString((std.WideString*)_native + 1, value);
 		}
 
 		public unsafe bool UseDefaultConfig

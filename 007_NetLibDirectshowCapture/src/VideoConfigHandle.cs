@@ -11,7 +11,7 @@ namespace NetLibDirectshowCapture
 
 		public unsafe VideoConfigHandle()
 		{
-			_native = Module1.new_VideoConfig((DShow.VideoConfig*)Module1.@new(232ul));
+			_native = NativeMethods.new_VideoConfig((DShow.VideoConfig*)NativeMethods.@new(232ul));
 		}
 
 		private void FinalizeNative()
@@ -26,8 +26,8 @@ namespace NetLibDirectshowCapture
 				// Runs the native teardown first and only then frees the memory, because teardown
 				// still needs the object.
 				DShow.VideoConfig* config = _native;
-				Module1.delete_VideoConfig(config);
-				Module1.@delete(config, 232ul);
+				NativeMethods.delete_VideoConfig(config);
+				NativeMethods.@delete(config, 232ul);
 				_native = null;
 			}
 			// Keeps the wrapper reachable until both native calls have returned.

@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 namespace msclr.interop
 {
 	/// <summary>
-	/// Owns one native buffer, which Dispose frees through Module1.NativeFree.
+	/// Owns one native buffer, which Dispose frees through NativeMethods.NativeFree.
 	/// </summary>
 	internal class NativeHandle : context_node_base, IDisposable
 	{
@@ -14,14 +14,14 @@ namespace msclr.interop
 
 		private unsafe void DestructNative()
 		{
-			Module1.NativeFree(_ptr);
+			NativeMethods.NativeFree(_ptr);
 			// Keeps the wrapper reachable until the native free has returned.
 			GC.KeepAlive(this);
 		}
 
 		private unsafe void FinalizeNative()
 		{
-			Module1.NativeFree(_ptr);
+			NativeMethods.NativeFree(_ptr);
 			GC.KeepAlive(this);
 		}
 

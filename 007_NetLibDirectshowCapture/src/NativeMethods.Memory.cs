@@ -6,7 +6,7 @@ using msclr.interop;
 /// The native capture library's memory, string, destructor and callback entry points, which the
 /// wrappers call beside the device functions.
 /// </summary>
-internal partial class Module1
+internal partial class NativeMethods
 {
 	/// <summary>The native DirectShow capture library that the host preloads as dshowcapture.dll.</summary>
 	private const string Lib = "dshowcapture";

@@ -8,7 +8,7 @@ using DShow;
 
 #pragma warning disable
 
-internal partial class Module1
+internal partial class NativeMethods
 {
 	/// <summary>
 	/// Native entry points take a raw Device pointer. Results marshalled as bool use a one-byte
