@@ -85,8 +85,8 @@ public sealed class CefBrowserEngine : IBrowserEngine, IDisposable, IBrowserScro
     private volatile int _frontIndex;               // 0 = front A, 1 = front B
     private int _texWidth, _texHeight;
     private Format _texFormat;
-    private ID3D11Texture2D? _retired1;
-    private ID3D11Texture2D? _retired2;
+    private ID3D11Texture2D? _retiredFront;
+    private ID3D11Texture2D? _retiredBack;
     private int _retiredFramesLeft;
 
     // CPU 回退
@@ -1206,7 +1206,7 @@ public sealed class CefBrowserEngine : IBrowserEngine, IDisposable, IBrowserScro
         windowInfo.SharedTextureEnabled = true;
         windowInfo.ExternalBeginFrameEnabled = true;
 
-        var settings2 = new BrowserSettings(false)
+        var browserSettings = new BrowserSettings(false)
         {
             WindowlessFrameRate = _fps,
         };
@@ -1215,7 +1215,7 @@ public sealed class CefBrowserEngine : IBrowserEngine, IDisposable, IBrowserScro
         _browser.LoadingStateChanged += OnLoadingStateChanged;
         // Creation tracking starts before CreateBrowser so teardown can always wait for it.
         _browserCreation = lifeSpan.BeginCreation(_browser);
-        _browser.CreateBrowser(windowInfo, settings2);
+        _browser.CreateBrowser(windowInfo, browserSettings);
     }
 
     // ════════════ 外部 BeginFrame ════════════
@@ -1803,10 +1803,10 @@ public sealed class CefBrowserEngine : IBrowserEngine, IDisposable, IBrowserScro
         {
             // Textures retired earlier are dropped at once, so only the most recent pair waits out
             // its two frames.
-            _retired1?.Dispose();
-            _retired2?.Dispose();
-            _retired1 = _textureFront;
-            _retired2 = _textureBack;
+            _retiredFront?.Dispose();
+            _retiredBack?.Dispose();
+            _retiredFront = _textureFront;
+            _retiredBack = _textureBack;
             _retiredFramesLeft = 2;
         }
 
@@ -1838,10 +1838,10 @@ public sealed class CefBrowserEngine : IBrowserEngine, IDisposable, IBrowserScro
         _retiredFramesLeft--;
         if (_retiredFramesLeft == 0)
         {
-            _retired1?.Dispose();
-            _retired1 = null;
-            _retired2?.Dispose();
-            _retired2 = null;
+            _retiredFront?.Dispose();
+            _retiredFront = null;
+            _retiredBack?.Dispose();
+            _retiredBack = null;
         }
     }
 
@@ -1899,8 +1899,8 @@ public sealed class CefBrowserEngine : IBrowserEngine, IDisposable, IBrowserScro
 
         // Textures are released before the context and device that created them, and the lease
         // last.
-        DisposeOwned(ref _retired1, nameof(_retired1));
-        DisposeOwned(ref _retired2, nameof(_retired2));
+        DisposeOwned(ref _retiredFront, nameof(_retiredFront));
+        DisposeOwned(ref _retiredBack, nameof(_retiredBack));
         DisposeOwned(ref _textureFront, nameof(_textureFront));
         DisposeOwned(ref _textureBack, nameof(_textureBack));
         DisposeOwned(ref _stagingTexture, nameof(_stagingTexture));

@@ -440,16 +440,16 @@ public sealed unsafe partial class D3D11NvencEncodeCore : IDisposable
         // from this description.
         fFmts->BindFlags = (uint)BindFlags.RenderTarget;
 
-        var status2 = ffmpeg.av_hwframe_ctx_init(_hwFramesCtx);
-        if (status2 < 0)
+        var framesInitStatus = ffmpeg.av_hwframe_ctx_init(_hwFramesCtx);
+        if (framesInitStatus < 0)
         {
             byte* msg = stackalloc byte[256];
-            ffmpeg.av_strerror(status2, msg, 256);
+            ffmpeg.av_strerror(framesInitStatus, msg, 256);
             var msgStr = Marshal.PtrToStringAnsi((nint)msg);
             throw CreateHardwarePreparationFailure(
                 "av_hwframe_ctx_init",
                 "FFmpeg could not initialize the D3D11 hardware-frame pool: " + msgStr + ".",
-                status2);
+                framesInitStatus);
         }
 
         // QSV zero-copy: derive QSVFramesContext from D3D11 encoder frames

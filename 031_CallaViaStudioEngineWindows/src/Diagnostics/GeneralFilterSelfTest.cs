@@ -58,7 +58,7 @@ public static class GeneralFilterSelfTest
             foreach (var (name, on, brt, con, sat, gam, hue, wbOff) in configs)
             {
                 var cc = ObsColorCorrection.FromCallaVia(brt, con, sat, gam, hue, wbOff.Item1, wbOff.Item2);
-                var cc2 = new CameraFilterConstants
+                var filterConstants = new CameraFilterConstants
                 {
                     CcOn = on ? 1f : 0f, CcGamma = cc.GammaExp,
                     CcR0 = cc.R0, CcR1 = cc.R1, CcR2 = cc.R2, CcR3 = cc.R3,
@@ -67,7 +67,7 @@ public static class GeneralFilterSelfTest
                 };
                 // A failed readback marks the run failed but does not abort it, so later configs
                 // still report.
-                if (!chain.RunColorCorrectionReadback((IntPtr)dp, W, H, in cc2, ha))
+                if (!chain.RunColorCorrectionReadback((IntPtr)dp, W, H, in filterConstants, ha))
                 { log($"[GeneralFilterSelfTest] {name}: FAIL (readback returned false)"); all = false; continue; }
                 int maxd = 0; long sumd = 0; int mp = -1, mch = -1;
                 for (int i = 0; i < count; i++)
