@@ -579,17 +579,17 @@ public sealed class MediaFoundationVideoSource : ICameraD3D11FrameLeaseSource,
     private void SelectNativeType(long sessionId, IMFSourceReader reader, int index, string subtype,
         in MfOutputPlan plan)
     {
-        using var ex = reader.QueryInterface<IMFSourceReaderEx>();
+        using var readerEx = reader.QueryInterface<IMFSourceReaderEx>();
         if (!plan.Rgb)
         {
             // For YUV the native type is set with the planned matrix and range, so the converter
             // is told the input colour instead of assuming it.
-            using var red = reader.GetNativeMediaType(MfInterop.MF_SOURCE_READER_FIRST_VIDEO_STREAM, index);
-            red.SetUInt32(MediaTypeAttributeKeys.YuvMatrix, plan.YuvMatrix);
-            red.SetUInt32(MediaTypeAttributeKeys.VideoNominalRange, plan.NominalRange);
+            using var colourType = reader.GetNativeMediaType(MfInterop.MF_SOURCE_READER_FIRST_VIDEO_STREAM, index);
+            colourType.SetUInt32(MediaTypeAttributeKeys.YuvMatrix, plan.YuvMatrix);
+            colourType.SetUInt32(MediaTypeAttributeKeys.VideoNominalRange, plan.NominalRange);
             try
             {
-                ex.SetNativeMediaType(MfInterop.MF_SOURCE_READER_FIRST_VIDEO_STREAM, red);
+                readerEx.SetNativeMediaType(MfInterop.MF_SOURCE_READER_FIRST_VIDEO_STREAM, colourType);
                 _telemetry.ObserveMfReaderMilestone(sessionId, CameraMfReaderMilestone.NativeType,
                     Stopwatch.GetTimestamp());
                 return;
@@ -606,7 +606,7 @@ public sealed class MediaFoundationVideoSource : ICameraD3D11FrameLeaseSource,
         }
         // RGB32 carries no colorimetry, and a refused YUV type falls back to the exact native type.
         using var exact = reader.GetNativeMediaType(MfInterop.MF_SOURCE_READER_FIRST_VIDEO_STREAM, index);
-        ex.SetNativeMediaType(MfInterop.MF_SOURCE_READER_FIRST_VIDEO_STREAM, exact);
+        readerEx.SetNativeMediaType(MfInterop.MF_SOURCE_READER_FIRST_VIDEO_STREAM, exact);
         _telemetry.ObserveMfReaderMilestone(sessionId, CameraMfReaderMilestone.NativeType,
             Stopwatch.GetTimestamp());
     }
