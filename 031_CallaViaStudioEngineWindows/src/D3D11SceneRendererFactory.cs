@@ -487,8 +487,7 @@ public sealed class D3D11SceneRendererFactory : ISceneRendererFactory, IDisposab
                 _nativeAttempted = true;
             }
 
-            failure = _factory.RetainBoundFailure(failure);
-            return failure;
+            return _factory.RetainBoundFailure(failure);
         }
 
         private void ValidateOwner()
