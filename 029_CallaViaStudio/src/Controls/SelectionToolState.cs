@@ -23,12 +23,12 @@ internal sealed class SelectionToolState : ToolStateBase
     private const double LassoThresholdTouch = 12.0;
     private const double MoveThresholdTouch = 10.0;
 
-    // Per-pointer drag ownership (FEAT-22d). Ignore events from non-owning pointers.
+    // Per-pointer drag ownership. Ignore events from non-owning pointers.
     private int? _activePointerId;
     private bool _isDragging;
     private bool _moveStarted;
     private Point _dragStart;
-    // Touch lasso pre-claim state (FEAT-22c). Distinguishes "scene empty, drag to marquee"
+    // Touch lasso pre-claim state. Distinguishes "scene empty, drag to marquee"
     // from "click element". _lassoStart is set on pointer-down on empty scene; the threshold
     // cross converts it to an active lasso on MouseMove.
     private Point? _lassoStart;
@@ -83,7 +83,7 @@ internal sealed class SelectionToolState : ToolStateBase
 
     public override void OnPointerPressed(PointerPressedEventArgs e, Point pos)
     {
-        // FEAT-22d: only one pointer owns the drag/lasso at a time.
+        // Only one pointer owns the drag/lasso at a time.
         if (_activePointerId != null) return;
         // The two-finger marquee is only offered to a touch press that starts with an empty
         // selection.
@@ -156,7 +156,7 @@ internal sealed class SelectionToolState : ToolStateBase
 
     public override void OnPointerMoved(PointerEventArgs e, Point pos)
     {
-        // FEAT-22d: ignore MouseMove from a pointer that does not own the drag.
+        // Ignore MouseMove from a pointer that does not own the drag.
         if (_activePointerId != null
             && e.Pointer.Id != _activePointerId)
             return;
@@ -201,7 +201,7 @@ internal sealed class SelectionToolState : ToolStateBase
                 var delta = new Vector2D(dx, dy);
                 foreach (var el in _movableElements!)
                 {
-                    // FEAT-6: locked elements are not movable.
+                    // Locked elements are not movable.
                     if (el.IsLocked) continue;
                     el.Move(delta);
                 }
@@ -291,7 +291,7 @@ internal sealed class SelectionToolState : ToolStateBase
 
     public override void OnPointerReleased(PointerReleasedEventArgs e, Point pos)
     {
-        // FEAT-22d: only the drag-owner pointer may release the drag/lasso.
+        // Only the drag-owner pointer may release the drag/lasso.
         if (_activePointerId == null
             || e.Pointer.Id != _activePointerId.Value)
             return;
@@ -327,7 +327,7 @@ internal sealed class SelectionToolState : ToolStateBase
                 .Where(el =>
                 {
                     if (!el.EffectiveIsVisible) return false;
-                    // FEAT-6: locked elements don't count toward marquee selection. A
+                    // Locked elements don't count toward marquee selection. A
                     // marquee across a locked + unlocked pair selects only the unlocked one;
                     // a marquee where everything is locked selects nothing.
                     if (el.IsLocked) return false;

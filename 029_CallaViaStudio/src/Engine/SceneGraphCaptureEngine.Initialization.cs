@@ -24,7 +24,7 @@ namespace CallaVia.Studio.Engine;
 
 /// <summary>
 /// Business coordinator for scene-graph capture outputs.
-/// Owns scene construction via <see cref="SceneGraphBridge"/> and property-sync timer (OWNER-03).
+/// Owns scene construction via <see cref="SceneGraphBridge"/> and property-sync timer.
 /// </summary>
 public sealed partial class SceneGraphCaptureEngine : IAsyncDisposable {
     public RecordingScene Scene => _scene;
@@ -502,7 +502,7 @@ public sealed partial class SceneGraphCaptureEngine : IAsyncDisposable {
             throw new InvalidOperationException("Project is required for SceneGraphBridge");
         }
 
-        // Periodic property sync — OWNER-03.
+        // Periodic property sync.
         _propertySyncTimer = new System.Timers.Timer(60) { AutoReset = true };
         _propertySyncTimer.Elapsed += (_, _) => {
             if (_uiDispatch is not null) {

@@ -83,7 +83,7 @@ public record SceneDto
     [JsonPropertyName("properties")]
     public required Dictionary<string, object?> Properties { get; init; } = [];
 
-    // Scene-level "scene/animation" entries (format §17.6). Omitted from the wire shape
+    // Scene-level "scene/animation" entries. Omitted from the wire shape
     // when absent, so scenes with no scene animations serialize byte-identically.
     [JsonPropertyName("animations")]
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]

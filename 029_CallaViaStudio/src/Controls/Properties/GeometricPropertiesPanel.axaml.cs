@@ -12,7 +12,7 @@ using CallaVia.Studio.ViewModels;
 namespace CallaVia.Studio.Controls.Properties;
 
 /// <summary>
-/// Geometric shape properties (GEO-03/GEO-06/GEO-07/GEO-08).
+/// Geometric shape properties.
 ///
 /// Exposes outline colour/thickness, corner radius (rectangle kinds only),
 /// drop shadow (toggle + colour; offset/blur are defaults written on enable),

@@ -14,7 +14,7 @@ namespace CallaVia.Studio.Services.Dubbing;
 /// </summary>
 internal static class DubOnsetAligner {
 
-    /// <summary>Потолок сдвига по умолчанию: 0.7 с (спек §7.4).</summary>
+    /// <summary>Потолок сдвига по умолчанию: 0.7 с.</summary>
     public const long DefaultMaxShiftNs = 700_000_000L;
 
     /// <summary>

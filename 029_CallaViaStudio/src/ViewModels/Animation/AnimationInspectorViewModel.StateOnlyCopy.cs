@@ -398,7 +398,7 @@ public sealed class AnimationEntryItemViewModel : INotifyPropertyChanged
 
     public MaterialIconKind Icon { get; set; }
 
-    /// <summary>친절한 진단 — Acceptance §42.3 매칭 (요소 삭제/이동/Clamp).</summary>
+    /// <summary>친절한 진단 (요소 삭제/이동/Clamp).</summary>
     public string? DiagnosticMessage { get; set; }
 
     public bool HasDiagnostic => !string.IsNullOrWhiteSpace(DiagnosticMessage);
