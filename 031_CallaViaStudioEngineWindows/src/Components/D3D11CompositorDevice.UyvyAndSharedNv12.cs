@@ -653,10 +653,9 @@ public sealed partial class D3D11CompositorDevice : IDisposable
                 // happened.
                 throw;
             }
-            var result = IsDeviceUnavailable()
+            return IsDeviceUnavailable()
                 ? GpuFrameSubmissionResult.DeviceUnavailable()
                 : GpuFrameSubmissionResult.SurfaceUnavailable();
-            return result;
         }
         finally
         {
