@@ -290,7 +290,7 @@ namespace CallaVia.Studio.Audio
 
             // For example, p = 0.5 gives 17^-0.5 ≈ 0.2425, so dB ≈ -18.74 and the gain is about
             // 0.1156.
-            double dB = -102.0 * Math.Pow(17.0, -position) + 6.0;
+            double dB = -102.0 * Math.Pow(17.0, -position) + LogOffsetDb;
             return Math.Pow(10.0, dB / 20.0);
         }
 
@@ -314,7 +314,7 @@ namespace CallaVia.Studio.Audio
             }
 
             double logGain = Math.Log10(linearGain);
-            double numerator = -(20.0 * logGain) + 6.0;
+            double numerator = -(20.0 * logGain) + LogOffsetDb;
             // Inverts the curve as p = (log10(102) - log10(6 - dB)) / log10(17). For example, gain
             // 0.5 is about -6.02 dB, giving p ≈ (2.0086 - 1.0799) / 1.2304 ≈ 0.755.
             return (-Math.Log10(numerator) + 2.0086001717619175) / 1.2304489213782739;

@@ -170,9 +170,9 @@ public static class ObsColorCorrection
         var sl = 1.0f - fSat;
         // With fSat = 0 every column is the same 0.299/0.587/0.114 weighting, so all three outputs
         // equal the BT.601 luma; with fSat = 1 the off-diagonal terms vanish.
-        var r  = sl * (float)(0.299);
-        var g  = sl * (float)(0.587);
-        var bl = sl * (float)(0.114);
+        var r  = sl * RedWeight;
+        var g  = sl * GreenWeight;
+        var bl = sl * BlueWeight;
         var rl = r + fSat;
         var gl = g + fSat;
         var bl2 = bl + fSat;
