@@ -121,9 +121,9 @@ namespace CallaVia.Studio.Lib.Services
             fixed (AVPacket** pkt = &_packet)
             {
                 ffmpeg.avformat_close_input(inCtx);
-                // avformat_free_context takes the pointer by value, so _outputCtx is not cleared
-                // after the free.
+                // avformat_free_context takes the pointer by value, so _outputCtx is cleared here.
                 ffmpeg.avformat_free_context(*outCtx);
+                *outCtx = null;
                 ffmpeg.avcodec_free_context(encCtx);
                 ffmpeg.swr_free(swrCtx);
                 ffmpeg.av_frame_free(frame);
