@@ -159,7 +159,7 @@ public sealed class TimestampedAudioBuffer
 
         var writeAbs = _mWrite;
         var totalWritten = _totalWritten;
-        // One sample period in numerator units: PTS nanoseconds times rate times channels.
+        // One nanosecond in numerator units: PTS nanoseconds times rate times channels.
         var expectedPtsUnits = checked((long)_sampleRate * _channels);
         // PTS stays on an exact sample grid: the numerator is kept in ns x (rate x channels) units.
         var ptsNumerator = ((Int128)firstPtsNs * _sampleRate) * _channels;
@@ -170,8 +170,8 @@ public sealed class TimestampedAudioBuffer
             var expectedPtsNumerator = lastMarker.PtsNumerator
                 + ((Int128)totalWritten - lastMarker.StartSampleAbs) * 1_000_000_000;
             var timelineDeltaUnits = ptsNumerator - expectedPtsNumerator;
-            // A jitter of up to one second in either direction is treated as continuous; anything
-            // larger starts a new segment.
+            // Producers write on the exact sample grid, so only nanosecond truncation in either
+            // direction is treated as continuous; anything larger starts a new segment.
             if (timelineDeltaUnits >= -expectedPtsUnits && timelineDeltaUnits <= expectedPtsUnits)
                 ptsNumerator = expectedPtsNumerator; // preserve the decoder's sub-sample origin phase
             else startsNewSegment = true;
