@@ -184,8 +184,8 @@ public sealed class CompressorFilter : AudioFilterBase
         var frames = samples.Length / channels;
         var sidechainKeyed = _sidechainKeyed;
         var keyedCount = 0;
-        var sourceMayArrive = true;
-        // Keyed block read: frames past keyedCount release toward silence while the source may still arrive, and hold the envelope once it cannot.
+        var keyStale = true;
+        // Keyed block read: frames past keyedCount release toward silence once the key source has gone stale, and hold the envelope while it is still writing.
         if (sidechainKeyed)
         {
             var tap = Volatile.Read(ref _sidechainTap);
@@ -203,7 +203,7 @@ public sealed class CompressorFilter : AudioFilterBase
                 // allocate again for smaller ones.
                 if (_keyBuffer.Length < frames) _keyBuffer = new float[frames];
                 keyedCount = tap.Read(ref _readerPosition, _keyBuffer.AsSpan(0, frames),
-                    out sourceMayArrive);
+                    out keyStale);
             }
         }
 
@@ -232,9 +232,10 @@ public sealed class CompressorFilter : AudioFilterBase
             else
             {
                 // Frames the tap did not fill keep detector 0, which releases the envelope toward
-                // silence; once the source cannot arrive, the envelope is held instead.
+                // silence once the key is stale; while the source is still writing, the envelope is
+                // held instead.
                 if (frame < keyedCount) detector = _keyBuffer[frame];
-                else if (!sourceMayArrive) useSource = false;
+                else if (!keyStale) useSource = false;
             }
 
             if (useSource)
