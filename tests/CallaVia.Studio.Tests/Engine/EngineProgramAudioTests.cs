@@ -1,4 +1,6 @@
 using CallaVia.Studio.Audio;
+using CallaVia.Studio.Engine.Components.Audio;
+using CallaVia.Studio.Engine.Interfaces;
 using CallaVia.Studio.Engine.Output;
 using CallaVia.Studio.Engine.Providers;
 using CallaVia.Studio.MediaPlayer;
@@ -94,5 +96,27 @@ public sealed class EngineProgramAudioTests
         now += 20_000_000;
         // Seeking back to 1 s, still after the first anchor's PTS, continues after the last packet.
         Assert.Equal(ahead + 10_000_000, Read(1_000_000_000));
+    }
+
+    private sealed class RunningSource : IAudioCaptureSource
+    {
+        public event Action<float[], int>? SamplesReady { add { } remove { } }
+        public bool IsCapturing => !Disposed;
+        public bool Disposed { get; private set; }
+        public long Generation => 1;
+        public Exception Failure => null!;
+        public double Volume { get; set; }
+        public void Start() { }
+        public void Stop() { }
+        public void Dispose() => Disposed = true;
+    }
+
+    [Fact]
+    public void PcmSessionRefusesASourceAnotherOwnerIsCapturingWithoutDisposingIt()
+    {
+        var source = new RunningSource();
+        Assert.Throws<InvalidOperationException>(() => new PcmAudioCaptureSession(
+            new AudioEndpointIdentity("mic", AudioEndpointCaptureKind.Microphone), source));
+        Assert.False(source.Disposed);
     }
 }

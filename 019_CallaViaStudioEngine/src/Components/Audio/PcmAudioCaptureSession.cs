@@ -32,11 +32,11 @@ public sealed class PcmAudioCaptureSession : IAudioCaptureSession
         ArgumentNullException.ThrowIfNull(source);
         Identity = identity;
         _source = source;
+        // The session needs exclusive ownership of a stopped source, so the source is never
+        // started twice or shared with another subscriber; a running source is refused untouched.
+        if (_source.IsCapturing) throw new InvalidOperationException("PCM session requires a stopped capture source.");
         try
         {
-            // The session needs exclusive ownership of a stopped source, so the source is never
-            // started twice or shared with another subscriber.
-            if (_source.IsCapturing) throw new InvalidOperationException("PCM session requires a stopped capture source.");
             _source.Volume = volume;
             _source.SamplesReady += OnSamplesReady;
             _source.Start();

@@ -39,8 +39,9 @@ public sealed class PcmAudioSourceRegistry : IAudioSourceRegistry
 
             if (entry is null)
             {
-                // The session takes ownership of the source; if the constructor fails without a
-                // retained owner, it has already disposed the source.
+                // The session takes ownership of a stopped source; if the constructor fails without a
+                // retained owner, it has already disposed the source, and a running source it refuses
+                // is left to its owner.
                 var source = _sourceFactory(identity, volume) ?? throw new InvalidOperationException(
                     "PCM source factory returned null.");
                 try
