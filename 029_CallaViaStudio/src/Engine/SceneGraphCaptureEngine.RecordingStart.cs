@@ -692,6 +692,8 @@ public sealed partial class SceneGraphCaptureEngine : IAsyncDisposable
                 recordingInstance.ProgramSummary = recordingProgramSummary;
                 if (recordingTrackWavSink != null)
                     recordingInstance.SeparateAudioSinkLease = recordingAudioLeases[1];
+                Interlocked.Increment(ref _audioOutputSinkCount);
+                EnsureSpectrumTap();
 
                 if (audioOutputSelection != null)
                 {
@@ -699,9 +701,6 @@ public sealed partial class SceneGraphCaptureEngine : IAsyncDisposable
                         recordingAudioLeases,
                         cancellationToken).ConfigureAwait(false);
                 }
-
-                Interlocked.Increment(ref _audioOutputSinkCount);
-                EnsureSpectrumTap();
 
                 recordingInstance.AcquiredAudioLevelTap =
                     await AcquireAudioLevelTapAsync().ConfigureAwait(false);

@@ -413,6 +413,8 @@ public sealed partial class SceneGraphCaptureEngine : IAsyncDisposable
                         streamingInst.AudioSinkLease = _compositorService!.AudioMixDriver!.RegisterAudioSink(
                             summarySink, "stream-audio",
                             streamingInst.MediaAdmission, streamingInst.RuntimeMetricsSession);
+                        Interlocked.Increment(ref _audioOutputSinkCount);
+                        EnsureSpectrumTap();
                         if (streamingSettings.AudioOutputSelection is not null)
                         {
                             // With a selected output bus, the start waits until that bus is ready;
@@ -424,8 +426,6 @@ public sealed partial class SceneGraphCaptureEngine : IAsyncDisposable
                         }
 
                         streamingInst.ProgramSummary = summarySink;
-                        Interlocked.Increment(ref _audioOutputSinkCount);
-                        EnsureSpectrumTap();
                     }
 
                     if (_audioMixerService is not null)
