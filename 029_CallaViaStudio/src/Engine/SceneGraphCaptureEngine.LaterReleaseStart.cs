@@ -833,8 +833,10 @@ public sealed partial class SceneGraphCaptureEngine : IAsyncDisposable
                 ExternalRendererRegistration.Reserve(recordingRegistration!);
                 // The flag is set before terminal registration, so a route that dies after
                 // publication is treated as an owned recording and its artifacts are not
-                // abandoned.
+                // abandoned. The running recording now owns its encoders.
                 pipelineStartedSuccessfully = true;
+                videoEncoderOwnedByPipeline = true;
+                audioEncodersAwaitingPipelineOwnership.Clear();
                 switch (recordingTerminalGate
                             .RegisterAfterStartPublication())
                 {
