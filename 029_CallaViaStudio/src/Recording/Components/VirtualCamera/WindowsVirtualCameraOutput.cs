@@ -39,6 +39,9 @@ public class WindowsVirtualCameraOutput : IFrameOutput, IDisposable
     /// </summary>
     private int _width;
     private int _height;
+    // Size of the frames the caller supplies, as passed to StartAsync.
+    private int _sourceWidth;
+    private int _sourceHeight;
 
     // BGR24 转换缓冲
     // OBS: output_frame() 将 BGRA → BGR24，摄像头期望：默认 BGR
@@ -87,6 +90,8 @@ public class WindowsVirtualCameraOutput : IFrameOutput, IDisposable
         if (_isRunning)
             throw new InvalidOperationException("Virtual camera is already running");
 
+        _sourceWidth = width;
+        _sourceHeight = height;
         // The override applies only when both dimensions are positive.
         if (_settings.OverrideWidth > 0 && _settings.OverrideHeight > 0)
         {
@@ -192,11 +197,11 @@ public class WindowsVirtualCameraOutput : IFrameOutput, IDisposable
             // BGRA → BGR24 转换
             if (_width * _height > 2073600) // > 1080p 使用后台线程
             {
-                await Task.Run(() => ConvertBGRAtoBGR24Optimized(bgraData, _bgrBuffer, _width, _height, mirror: false));
+                await Task.Run(() => ConvertBGRAtoBGR24Optimized(bgraData, _bgrBuffer, _sourceWidth, _sourceHeight, _width, _height, mirror: false));
             }
             else
             {
-                ConvertBGRAtoBGR24Optimized(bgraData, _bgrBuffer, _width, _height, mirror: false);
+                ConvertBGRAtoBGR24Optimized(bgraData, _bgrBuffer, _sourceWidth, _sourceHeight, _width, _height, mirror: false);
             }
 
             // 写入主摄像头
@@ -217,11 +222,11 @@ public class WindowsVirtualCameraOutput : IFrameOutput, IDisposable
                 // OBS: virtual-mirrored-output - outputs a horizontally flipped version to a second camera
                 if (_width * _height > 2073600)
                 {
-                    await Task.Run(() => ConvertBGRAtoBGR24Optimized(bgraData, _bgrBufferMirrored, _width, _height, mirror: true));
+                    await Task.Run(() => ConvertBGRAtoBGR24Optimized(bgraData, _bgrBufferMirrored, _sourceWidth, _sourceHeight, _width, _height, mirror: true));
                 }
                 else
                 {
-                    ConvertBGRAtoBGR24Optimized(bgraData, _bgrBufferMirrored, _width, _height, mirror: true);
+                    ConvertBGRAtoBGR24Optimized(bgraData, _bgrBufferMirrored, _sourceWidth, _sourceHeight, _width, _height, mirror: true);
                 }
 
                 _mirroredCamera.PushFrame(_bgrBufferMirrored);
@@ -258,25 +263,25 @@ public class WindowsVirtualCameraOutput : IFrameOutput, IDisposable
     /// <summary>
     /// BGRA → BGR24 转换（使用指针操作）
     /// </summary>
-    private static unsafe void ConvertBGRAtoBGR24Optimized(byte[] bgra, byte[] bgr, int width, int height, bool mirror)
+    private static unsafe void ConvertBGRAtoBGR24Optimized(byte[] bgra, byte[] bgr, int sourceWidth, int sourceHeight, int width, int height, bool mirror)
     {
         // A missing or too-short source makes the conversion a no-op, leaving the previous frame's
         // bytes in the destination.
-        if (bgra == null || bgra.Length < width * height * 4)
+        if (bgra == null || bgra.Length < sourceWidth * sourceHeight * 4)
             return;
 
         fixed (byte* pBgra = bgra)
         fixed (byte* pBgr = bgr)
         {
-            if (!mirror)
+            if (!mirror && sourceWidth == width && sourceHeight == height)
             {
                 // 正常：逐像素拷贝（最快）
                 ConvertBGRAtoBGR24Fast(pBgra, pBgr, width * height);
             }
             else
             {
-                // 镜像：水平翻转（稍慢但支持）
-                ConvertBGRAtoBGR24MirroredFast(pBgra, pBgr, width, height);
+                // 镜像或尺寸不同：按源行长取最近像素
+                ConvertBGRAtoBGR24MirroredFast(pBgra, pBgr, sourceWidth, sourceHeight, width, height, mirror);
             }
         }
     }
@@ -306,20 +311,21 @@ public class WindowsVirtualCameraOutput : IFrameOutput, IDisposable
     }
 
     /// <summary>
-    /// 快速镜像转换（水平翻转）
+    /// 快速镜像（水平翻转）或尺寸换算转换
     /// </summary>
-    private static unsafe void ConvertBGRAtoBGR24MirroredFast(byte* bgra, byte* bgr, int width, int height)
+    private static unsafe void ConvertBGRAtoBGR24MirroredFast(byte* bgra, byte* bgr, int sourceWidth, int sourceHeight, int width, int height, bool mirror)
     {
         for (int y = 0; y < height; y++)
         {
-            // Rows are taken as tightly packed, width*4 bytes in and width*3 bytes out.
-            uint* pRow = (uint*)(bgra + y * width * 4);
+            // Source rows are sourceWidth*4 bytes; the nearest source row and pixel fill each
+            // width*3-byte output row.
+            uint* pRow = (uint*)(bgra + (long)(y * sourceHeight / height) * sourceWidth * 4);
             byte* pBgrRow = bgr + y * width * 3;
 
             for (int x = 0; x < width; x++)
             {
-                // 从右往左读
-                int srcX = width - 1 - x;
+                // 镜像时从右往左读
+                int srcX = (mirror ? width - 1 - x : x) * sourceWidth / width;
                 uint pixel = pRow[srcX];
 
                 int dstIdx = x * 3;
