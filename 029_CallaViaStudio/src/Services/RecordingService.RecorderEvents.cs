@@ -911,14 +911,16 @@ public sealed partial class RecordingService
 
     public async ValueTask DisposeAsync()
     {
-        // Cancel any pending start, then finalize only if it produced a live
-        // recording.
+        // Cancel any pending start, then finalize the live recording, whether
+        // that start produced it or it was already running.
         var pending = _provisionalStarts.RequestCancellationAndGetCompletion(OutputSessionKind.Recording);
         if (pending is not null)
         {
             await pending.ConfigureAwait(false);
             await StopRecordingAsync().ConfigureAwait(false);
         }
+        else if (IsPrimaryRecording)
+            await StopRecordingAsync().ConfigureAwait(false);
 
         await _diskSpaceGuard.DisposeAsync().ConfigureAwait(false);
         if (_takeOrigins is not null)

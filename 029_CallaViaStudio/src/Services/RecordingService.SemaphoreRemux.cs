@@ -135,13 +135,15 @@ public sealed partial class RecordingService : IRecordingService, IAsyncDisposab
     public async ValueTask DisposeAsync()
     {
         // A recording start that is still pending is cancelled and awaited first. The recording is
-        // then stopped, so later disposal does not race a half-started session.
+        // then stopped, as is one already running, so later disposal does not race a live session.
         var pendingStart = _provisionalStarts.RequestCancellationAndGetCompletion(OutputSessionKind.Record);
         if (pendingStart != null)
         {
             await pendingStart.ConfigureAwait(false);
             await StopRecordingAsync().ConfigureAwait(false);
         }
+        else if (IsPrimaryRecording)
+            await StopRecordingAsync().ConfigureAwait(false);
 
         await _diskSpaceGuard.DisposeAsync().ConfigureAwait(false);
         if (_takeOrigins != null)
