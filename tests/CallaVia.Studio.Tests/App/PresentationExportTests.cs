@@ -1,12 +1,15 @@
 using CallaVia.Studio.Domain;
 using CallaVia.Studio.Domain.Elements;
 using CallaVia.Studio.Domain.Project;
+using CallaVia.Studio.Domain.Serialization;
 using CallaVia.Studio.Services;
 using CallaVia.Studio.Services.DocumentImport;
 using JpresExportBuilder = CallaVia.Studio.Services.DocumentImport.Parsing.JpresExportBuilder;
+using JpresSourceResources = CallaVia.Studio.Services.DocumentImport.Parsing.JpresSourceResources;
 using CallaVia.Studio.Services.Notifications;
 using CallaVia.Studio.ViewModels.Managers;
 using DocumentFormat.OpenXml.Packaging;
+using System.IO.Compression;
 using SkiaSharp;
 using Xunit;
 
@@ -110,6 +113,30 @@ public class PresentationExportTests
             var image = Assert.IsType<ImageProperties>(Assert.Single(imported.Scenes[1].Elements).Properties);
             using var bitmap = SKBitmap.Decode(image.AbsoluteImagePath);
             Assert.Equal((64, 48), (bitmap.Width, bitmap.Height));
+        }
+        finally
+        {
+            Directory.Delete(root, true);
+        }
+    }
+
+    [Fact]
+    public void RetainedJpresArchiveWithALateDuplicateYieldsNoEntry()
+    {
+        var root = Directory.CreateTempSubdirectory("callavia-export-").FullName;
+        try
+        {
+            var project = TwoSceneProject(root);
+            using (var zip = ZipFile.Open(Path.Combine(project.ResourceBasePath!, "source.jpres"), ZipArchiveMode.Create))
+                foreach (var name in new[] { ".files/a.png", "presentation.json", "presentation.json" })
+                    zip.CreateEntry(name);
+            project.Scenes[0].AddPreservedOpaqueElement(new SceneElementDto
+            {
+                Id = "envelope", Type = JpresSourceResources.EnvelopeType, X = 0, Y = 0, Width = 0, Height = 0, ZIndex = 0,
+                Rotation = 0, IsVisible = false, Properties = new() { ["jpresSourceArchivePath"] = "source.jpres" }
+            });
+            // The whole archive is refused before its first resource reaches the export.
+            Assert.Throws<InvalidDataException>(() => JpresSourceResources.Files(project).First());
         }
         finally
         {
