@@ -283,10 +283,6 @@ internal sealed class MiniKioskRuntime : IAsyncDisposable
                 return MiniScenarioFileActivationOutcome.TakeInProgress;
             }
 
-            // The flag is raised under the lock before the await, so takes, applies and other file
-            // operations are refused for the whole open; it is always cleared again in the finally
-            // block, even when the open throws.
-            _scenarioFileOperation = true;
             previousState = _scenarioStore.Session.State;
             if (previousState.Snapshot is not null)
             {
@@ -294,6 +290,11 @@ internal sealed class MiniKioskRuntime : IAsyncDisposable
                 // snapshot and scroll position so a failed open can reopen it.
                 EnsureScenarioAccepted(_scenarioStore.Close(), "close before file activation");
             }
+
+            // The flag is raised under the lock before the await, so takes, applies and other file
+            // operations are refused for the whole open; it is always cleared again in the finally
+            // block, even when the open throws.
+            _scenarioFileOperation = true;
         }
 
         try
