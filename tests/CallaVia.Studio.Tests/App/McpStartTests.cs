@@ -92,4 +92,13 @@ public class McpStartTests
         Assert.Equal("UI_WATCH_UNKNOWN", watch.Data.GetProperty("error").GetProperty("code").GetString());
         Assert.False((await bridge.ExecuteAsync(new McpUiDiagnosticsRequest("runtime_memory"), ct)).IsError);
     }, McpOn);
+
+    [AvaloniaFact]
+    public Task CanvasStateReportsAMaximumThatAdmitsTheCurrentCanvas() => ProgramWindow.RunAsync(async (_, _) =>
+    {
+        var state = ((IMcpCanvasHostBridge)StudioApp.Services.GetRequiredService<IMcpHostBridge>()).GetCanvasStateAsync(TestContext.Current.CancellationToken);
+        await ProgramWindow.PumpUntil(() => state.IsCompleted);
+        var data = (await state).Data;
+        Assert.True(data.GetProperty("maximumLongDimension").GetInt32() >= Math.Max(data.GetProperty("width").GetInt32(), data.GetProperty("height").GetInt32()), data.ToString());
+    }, McpOn);
 }

@@ -52,7 +52,8 @@ internal sealed class McpCanvasController : IAsyncDisposable
                     revision = configuration.Revision,
                     native = configuration.Native,
                     configurationToken = ConfigurationToken(configuration),
-                    maximumLongDimension = 1,
+                    // The D3D11 limit on texture dimensions, which the native canvas renders into.
+                    maximumLongDimension = 16384,
                     maximumRetainedHandles = MaximumRetained,
                     maximumWaitMs = 10_000,
                     maximumImages = 8,
