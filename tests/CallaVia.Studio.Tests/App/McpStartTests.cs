@@ -91,6 +91,9 @@ public class McpStartTests
         var watch = await bridge.ExecuteAsync(new McpUiDiagnosticsRequest("watch_poll") { WatchId = "unknown" }, ct);
         Assert.Equal("UI_WATCH_UNKNOWN", watch.Data.GetProperty("error").GetProperty("code").GetString());
         Assert.False((await bridge.ExecuteAsync(new McpUiDiagnosticsRequest("runtime_memory"), ct)).IsError);
+        var session = (await bridge.ExecuteAsync(new McpUiDiagnosticsRequest("info"), ct)).Data.GetProperty("controlSession").GetString();
+        var receipt = await bridge.ExecuteAsync(new McpUiDiagnosticsRequest("operation", ControlSession: session, OperationId: "never-sent"), ct);
+        Assert.Equal("UI_OPERATION_UNKNOWN", receipt.Data.GetProperty("error").GetProperty("code").GetString());
     }, McpOn);
 
     [AvaloniaFact]

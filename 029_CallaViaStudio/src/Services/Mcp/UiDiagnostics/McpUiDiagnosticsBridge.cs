@@ -92,7 +92,7 @@ internal sealed class McpUiDiagnosticsBridge : IMcpUiDiagnosticsBridge, IDisposa
     public async Task<McpUiDiagnosticsResult> ExecuteAsync(McpUiDiagnosticsRequest request, CancellationToken cancellationToken)
     {
         if (!Valid(request)) return McpUiDiagnosticsResult.Error("INVALID_UI_QUERY", "Unknown node/tree or field, session or request limit.");
-        // Binding-log and watch leases and the published diagnostics are served without waiting for the UI thread.
+        // Binding-log and watch leases, operation receipts and the published diagnostics are served without waiting for the UI thread.
         var unqueued = request.Operation switch
         {
             "binding_log_start" => StartBindingLog(request, cancellationToken),
@@ -100,6 +100,7 @@ internal sealed class McpUiDiagnosticsBridge : IMcpUiDiagnosticsBridge, IDisposa
             "binding_log_end" => _bindingLogs.Stop(request.CaptureId ?? "", cancellationToken),
             "watch_poll" => _watches.Poll(request.WatchId ?? "", request.AfterSequence, request.Limit, cancellationToken),
             "watch_end" => _watches.Stop(request.WatchId ?? "", cancellationToken),
+            "operation" => _ledger.Get(request.ControlSession, request.OperationId),
             "published_metrics" or "runtime_memory" or "published_outputs" or "published_audio" or "published_runtime_events"
                 or "runtime_log_text" or "published_bundle" or "native_process_liveness" or "clipboard_state" => ReadPublishedDiagnostics(request, cancellationToken),
             _ => null
