@@ -113,23 +113,24 @@ internal static class McpAvalonia12ResourceStorage {
     return Kind.Opaque;
   }
 
-  internal static IResourceDictionary HostResources(IResourceHost host) {
+  internal static IResourceDictionary? HostResources(IResourceHost host) {
     var metadata = Required();
     // Hosts that are neither a styled element nor the application throw; the cast does not
-    // allocate the resources object the public property would create lazily.
-    return host switch { StyledElement => (IResourceDictionary)metadata.ElementResources.GetValue(host)!, Application => (IResourceDictionary)metadata.ApplicationResources.GetValue(host)!, _ => throw new NotSupportedException() };
+    // allocate the resources object the public property would create lazily, so it is null until
+    // first accessed.
+    return host switch { StyledElement => (IResourceDictionary?)metadata.ElementResources.GetValue(host), Application => (IResourceDictionary?)metadata.ApplicationResources.GetValue(host), _ => throw new NotSupportedException() };
   }
-  internal static Styles HostStyles(IResourceHost host) {
+  internal static Styles? HostStyles(IResourceHost host) {
     var metadata = Required();
-    return host switch { StyledElement => (Styles)metadata.ElementStyles.GetValue(host)!, Application => (Styles)metadata.ApplicationStyles.GetValue(host)!, _ => throw new NotSupportedException() };
+    return host switch { StyledElement => (Styles?)metadata.ElementStyles.GetValue(host), Application => (Styles?)metadata.ApplicationStyles.GetValue(host), _ => throw new NotSupportedException() };
   }
-  internal static IResourceDictionary StylesResources(Styles styles) => (IResourceDictionary)Required().StylesResources.GetValue(styles)!;
+  internal static IResourceDictionary? StylesResources(Styles styles) => (IResourceDictionary?)Required().StylesResources.GetValue(styles);
   internal static IList StylesChildren(Styles styles) => (IList)Required().StylesChildren.GetValue(styles)!;
-  internal static IResourceDictionary StyleResources(StyleBase style) => (IResourceDictionary)Required().StyleResources.GetValue(style)!;
-  internal static IList StyleChildren(StyleBase style) => (IList)Required().StyleChildren.GetValue(style)!;
+  internal static IResourceDictionary? StyleResources(StyleBase style) => (IResourceDictionary?)Required().StyleResources.GetValue(style);
+  internal static IList? StyleChildren(StyleBase style) => (IList?)Required().StyleChildren.GetValue(style);
   internal static ControlTheme? ControlThemeBasis(ControlTheme theme) => (ControlTheme?)Required().ThemeBasis.GetValue(theme);
-  internal static IDictionary DictionaryEntries(Avalonia.Controls.ResourceDictionary dictionary) => (IDictionary)Required().DictionaryEntries.GetValue(dictionary)!;
-  internal static IList DictionaryMerged(Avalonia.Controls.ResourceDictionary dictionary) => (IList)Required().DictionaryMerged.GetValue(dictionary)!;
+  internal static IDictionary? DictionaryEntries(Avalonia.Controls.ResourceDictionary dictionary) => (IDictionary?)Required().DictionaryEntries.GetValue(dictionary);
+  internal static IList? DictionaryMerged(Avalonia.Controls.ResourceDictionary dictionary) => (IList?)Required().DictionaryMerged.GetValue(dictionary);
   /// <summary>
   /// A dictionary with no theme variants yet returns null instead of an empty dictionary.
   /// </summary>
