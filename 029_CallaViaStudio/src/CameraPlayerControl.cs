@@ -213,8 +213,8 @@ public sealed partial class CameraPlayerControl : Control
                 lock (_frameLock)
                 {
                     // The old frame goes back into the pool, capped at three, and is disposed once
-                    // the pool is full. Render may still hold a reference taken under the lock, so
-                    // a pooled bitmap can be overwritten while drawn.
+                    // the pool is full. The draw operation draws under this lock, so a frame is
+                    // never overwritten or freed while drawn.
                     if (_currentFrame != null && _bitmapPool.Count < MaxPoolSize)
                     {
                         _bitmapPool.Add(_currentFrame);
@@ -388,8 +388,7 @@ public sealed partial class CameraPlayerControl : Control
     {
         base.Render(ctx);
 
-        // The frame reference is taken under the lock but drawn outside it, so it stays valid only
-        // as long as nothing disposes it meanwhile.
+        // The draw operation draws the current frame under the same lock that guards its reuse.
         if (_useDirectSkiaRender)
         {
             SKBitmap? frame;
@@ -400,7 +399,7 @@ public sealed partial class CameraPlayerControl : Control
 
             if (frame != null)
             {
-                ctx.Custom(new OptimizedSkiaDrawOperation(frame, Bounds));
+                ctx.Custom(new OptimizedSkiaDrawOperation(this, frame, Bounds));
 
                 // The overlay appears only with a debugger attached and after the first fps
                 // sample.
@@ -484,11 +483,13 @@ public sealed partial class CameraPlayerControl : Control
     /// <summary>Draw operation for the current camera frame.</summary>
     private sealed partial class OptimizedSkiaDrawOperation : ICustomDrawOperation
     {
+        private readonly CameraPlayerControl _owner;
         private readonly SKBitmap _bitmap;
         private readonly Rect _bounds;
 
-        public OptimizedSkiaDrawOperation(SKBitmap bitmap, Rect bounds)
+        public OptimizedSkiaDrawOperation(CameraPlayerControl owner, SKBitmap bitmap, Rect bounds)
         {
+            _owner = owner;
             _bitmap = bitmap;
             _bounds = bounds;
         }
@@ -515,7 +516,11 @@ public sealed partial class CameraPlayerControl : Control
             // Without the Skia lease (another renderer) the frame is skipped.
             if (context.TryGetFeature<ISkiaSharpApiLeaseFeature>() is not { } leaseFeature) return;
             using var lease = leaseFeature.Lease();
-            lease.SkCanvas.DrawBitmap(_bitmap, new SKRect((float)_bounds.Left, (float)_bounds.Top, (float)_bounds.Right, (float)_bounds.Bottom));
+            lock (_owner._frameLock)
+            {
+                if (_owner._currentFrame is { } frame)
+                    lease.SkCanvas.DrawBitmap(frame, new SKRect((float)_bounds.Left, (float)_bounds.Top, (float)_bounds.Right, (float)_bounds.Bottom));
+            }
         }
     }
 }
