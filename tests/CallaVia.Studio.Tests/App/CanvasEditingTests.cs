@@ -305,6 +305,29 @@ public class CanvasEditingTests
         Assert.Equal(stroke.EraseContourCount, loaded.EraseContourCount);
     });
 
+    [AvaloniaFact]
+    public async Task AnInkCanvasShownAgainStillReportsTheElementDraggedOnIt()
+    {
+        var canvas = new InkCanvas { CurrentTool = InkTool.Interact };
+        var window = new Window { Width = 400, Height = 300, Content = canvas };
+        window.Show();
+        window.Content = null;
+        window.Content = canvas;
+        window.UpdateLayout();
+        var shape = new Interfaces.RectangleElement(new Point(50, 50), new Point(150, 150), Avalonia.Media.Brushes.Black, 2);
+        canvas.AddElement(shape);
+        canvas.SetSelectedElements([shape]);
+        var moved = false;
+        canvas.ElementsChanged += (_, e) => moved |= e.ChangeType == Interfaces.CanvasChangeType.ElementMoved;
+
+        window.MouseDown(new Point(100, 100), MouseButton.Left);
+        window.MouseMove(new Point(130, 120), RawInputModifiers.LeftMouseButton);
+        window.MouseUp(new Point(130, 120), MouseButton.Left);
+        await ProgramWindow.PumpUntil(() => moved, TimeSpan.FromSeconds(3));
+        Assert.True(moved);
+        window.Close();
+    }
+
     private static void Press(MainWindow window, PhysicalKey key, RawInputModifiers modifiers)
     {
         window.KeyPressQwerty(key, modifiers);
