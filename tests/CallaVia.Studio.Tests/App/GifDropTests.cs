@@ -42,4 +42,31 @@ public class GifDropTests
             File.Delete(path);
         }
     });
+
+    [AvaloniaFact]
+    public Task DroppedAudioBecomesAnAudioStripAndDroppedVideoAVideoFrame() => ProgramWindow.RunAsync(async (window, viewModel) =>
+    {
+        var audio = Path.Combine(Path.GetTempPath(), $"drop-{Guid.NewGuid():N}.wav");
+        var video = Path.ChangeExtension(audio, ".mp4");
+        await File.WriteAllBytesAsync(audio, [.. "RIFF$\0\0\0WAVEfmt "u8, 16, 0, 0, 0, 1, 0, 1, 0, 0x40, 0x1F, 0, 0, 0x80, 0x3E, 0, 0, 2, 0, 16, 0, .. "data\0\0\0\0"u8]);
+        await File.WriteAllBytesAsync(video, [0, 0, 0, 8, .. "free"u8]);
+        try
+        {
+            using var data = new DataTransfer();
+            data.Add(DataTransferItem.CreateFile((await window.StorageProvider.TryGetFileFromPathAsync(audio))!));
+            data.Add(DataTransferItem.CreateFile((await window.StorageProvider.TryGetFileFromPathAsync(video))!));
+            var point = new Point(window.Bounds.Width / 2, window.Bounds.Height / 2);
+            window.DragDrop(point, RawDragEventType.DragEnter, data, DragDropEffects.Copy);
+            window.DragDrop(point, RawDragEventType.Drop, data, DragDropEffects.Copy);
+
+            var scene = viewModel.Project.CurrentScene!;
+            await ProgramWindow.PumpUntil(() => scene.Elements.Count == 2);
+            Assert.Equal([(ElementType.Audio, 120d), (ElementType.Video, 540d)], scene.Elements.OrderBy(e => e.Bounds.Height).Select(e => (e.Type, e.Bounds.Height)));
+        }
+        finally
+        {
+            File.Delete(audio);
+            File.Delete(video);
+        }
+    });
 }

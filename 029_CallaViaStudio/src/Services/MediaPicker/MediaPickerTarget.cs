@@ -106,7 +106,12 @@ public abstract class MediaPickerTargetBase : IMediaPickerTarget
                     sourcePath,
                     _resources,
                     Project.ResourceBasePath,
-                    kind == MediaPickerKind.Image ? ResourceType.Image : ResourceType.Video,
+                    kind switch
+                    {
+                        MediaPickerKind.Image => ResourceType.Image,
+                        MediaPickerKind.Audio => ResourceType.Audio,
+                        _ => ResourceType.Video,
+                    },
                     sourceName)
                 .ConfigureAwait(false);
 
@@ -229,10 +234,15 @@ public sealed class SceneMediaInsertTarget : MediaPickerTargetBase
         var properties = new MediaProperties();
         SetSource(properties, Project, import);
 
-        var type = kind == MediaPickerKind.Image ? ElementType.Image : ElementType.Video;
-        var bounds = kind == MediaPickerKind.Image
-            ? new Rect2D(0, 0, 960, 540)
-            : new Rect2D(0, 0, 960, 120);
+        var type = kind switch
+        {
+            MediaPickerKind.Image => ElementType.Image,
+            MediaPickerKind.Audio => ElementType.Audio,
+            _ => ElementType.Video,
+        };
+        var bounds = kind == MediaPickerKind.Audio
+            ? new Rect2D(0, 0, 960, 120)
+            : new Rect2D(0, 0, 960, 540);
         var element = new Domain.Elements.SceneElement(
             Guid.NewGuid().ToString(),
             type,
