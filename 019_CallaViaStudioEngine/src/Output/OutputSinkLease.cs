@@ -249,6 +249,11 @@ internal sealed class OutputSinkLease<TSink>
         {
             waiter.Completion.TrySetResult();
         }
+        else if (Volatile.Read(ref _accepting) == 0)
+        {
+            waiter.Completion.TrySetException(new InvalidOperationException(
+                $"Output sink lease '{_name}' stopped before media cutoff {waiter.CutoffTimestampNs}."));
+        }
     }
 
     /// <summary>
@@ -290,9 +295,10 @@ internal sealed class OutputSinkLease<TSink>
         // TryAcquireCore.
         Interlocked.Exchange(ref _accepting, 0);
         var waiter = Volatile.Read(ref _mediaProcessingWaiter);
-        // The waiter fails only if the cutoff is not yet reached; a waiter that already completed
-        // is left unchanged.
+        // The waiter fails only if the cutoff is not yet reached with nothing in flight; otherwise
+        // the last release decides. A waiter that already completed is left unchanged.
         if (waiter is not null &&
+            Volatile.Read(ref _inFlight) == 0 &&
             Volatile.Read(ref _processedMediaThroughTimestampNs) < waiter.CutoffTimestampNs)
         {
             waiter.Completion.TrySetException(new InvalidOperationException(

@@ -119,4 +119,17 @@ public sealed class EngineProgramAudioTests
             new AudioEndpointIdentity("mic", AudioEndpointCaptureKind.Microphone), source));
         Assert.False(source.Disposed);
     }
+
+    [Fact]
+    public async Task StoppingASinkWhileAWindowIsInFlightLetsThatWindowReachTheAwaitedCutoff()
+    {
+        var lease = new OutputSinkLease<object>("sink", new object());
+        Assert.True(lease.TryAcquireMedia(1_000));
+        var cutoff = lease.WaitForProcessedMediaThroughAsync(2_000);
+        lease.StopAccepting();
+        lease.PublishProcessedMediaThrough(2_000);
+        lease.Release();
+        await cutoff;
+        Assert.Equal(OutputSinkLeaseState.Drained, lease.State);
+    }
 }
