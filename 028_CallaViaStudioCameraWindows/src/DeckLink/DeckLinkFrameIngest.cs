@@ -32,7 +32,7 @@ internal sealed class DeckLinkFrameIngest(
     /// </summary>
     public static VideoPixelFormat StorageOf(BMDPixelFormat format) => format switch
     {
-        BMDPixelFormat.Format8BitYUV => VideoPixelFormat.Yuyv422,
+        BMDPixelFormat.Format8BitYUV => VideoPixelFormat.Uyvy,
         BMDPixelFormat.Format10BitYUV => VideoPixelFormat.V210,
         BMDPixelFormat.Format8BitBGRA => VideoPixelFormat.Bgra32,
         _ => VideoPixelFormat.Unknown,
@@ -41,7 +41,7 @@ internal sealed class DeckLinkFrameIngest(
     /// <summary>The stride a pooled slot needs for <paramref name="width"/> pixels.</summary>
     public static int TightStride(VideoPixelFormat storage, int width) => storage switch
     {
-        VideoPixelFormat.Yuyv422 => checked(width * 2),
+        VideoPixelFormat.Uyvy => checked(width * 2),
         VideoPixelFormat.V210 => checked((int)V210Layout.MinimumRowBytes(width)),
         VideoPixelFormat.Bgra32 => checked(width * 4),
         _ => 0,
@@ -119,14 +119,14 @@ internal sealed class DeckLinkFrameIngest(
         // 4:2:2 pairs luma columns: an odd width has no valid source layout and
         // the ring cannot describe one, so reject rather than pair across rows.
         bool packedYuv = storage
-            is VideoPixelFormat.Yuyv422 or VideoPixelFormat.V210;
+            is VideoPixelFormat.Uyvy or VideoPixelFormat.V210;
         if (packedYuv && (width & 1) != 0)
         {
             _telemetry.RecordRejectedFrame(CameraFrameRejection.OddPackedWidth);
             return DeckLinkIngestResult.Rejected;
         }
 
-        // The ring stores rows tightly. For example, 1920 pixels of Yuyv422 give 3840 bytes per
+        // The ring stores rows tightly. For example, 1920 pixels of UYVY give 3840 bytes per
         // row, whatever padding the SDK adds.
         int tightStride = TightStride(storage, width);
         // A source row shorter than the tight row would make the copy read past the end of each

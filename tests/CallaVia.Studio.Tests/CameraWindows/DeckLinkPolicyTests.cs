@@ -97,4 +97,11 @@ public class DeckLinkPolicyTests
         Assert.Equal((false, false), DeckLinkColour.Resolve(forced, BMDDisplayModeFlags.ColorspaceRec709, 2160, BMDPixelFormat.Format8BitBGRA));
         Assert.Equal((true, true), DeckLinkColour.Resolve(auto with { ColorRange = "full", ColorSpace = "709" }, 0, 480, BMDPixelFormat.Format8BitYUV));
     }
+
+    [Fact]
+    public void Eight_bit_YUV_frames_are_stored_in_the_SDK_UYVY_byte_order()
+    {
+        Assert.Equal(CallaVia.Studio.Core.Media.VideoPixelFormat.Uyvy, DeckLinkFrameIngest.StorageOf(BMDPixelFormat.Format8BitYUV));
+        Assert.Equal(3840 * 1080, DeckLinkFrameIngest.FrameBytes(BMDPixelFormat.Format8BitYUV, 1920, 1080));
+    }
 }
