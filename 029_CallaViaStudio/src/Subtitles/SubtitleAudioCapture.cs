@@ -34,6 +34,7 @@ public sealed class SubtitleAudioCapture : IDisposable
     private CancellationTokenSource? _loopCts;
     private Task? _loopTask;
     private volatile bool _running;
+    private bool _stopping;
     private long? _audioGeneration;
     private bool _awaitingAudioDiscontinuityFence;
     private long _audioDiscontinuityCount;
@@ -147,6 +148,12 @@ public sealed class SubtitleAudioCapture : IDisposable
             {
                 return;
             }
+            // A stop still draining and flushing owns the segmenter, the transcriber and the
+            // stored failure until it returns.
+            if (_stopping)
+            {
+                throw new InvalidOperationException("Subtitle capture is still stopping.");
+            }
 
             _segmenter?.Reset();
             IAudioSourceLease? lease = null;
@@ -216,10 +223,10 @@ public sealed class SubtitleAudioCapture : IDisposable
             {
                 return;
             }
-            // Cleared under the lock before awaiting, so a concurrent Start can begin a new
-            // session only after this one's fields have been detached, and a second Stop returns
-            // at once.
+            // Cleared under the lock before awaiting, so a second Stop returns at once; Start is
+            // refused until this stop has finished with the shared state.
             _running = false;
+            _stopping = true;
 
             loopTask = _loopTask;
             cts = _loopCts;
@@ -284,6 +291,7 @@ public sealed class SubtitleAudioCapture : IDisposable
             try { (lease as IDisposable)?.Dispose(); }
             catch (Exception ex) { failure ??= ex; }
             cts?.Dispose();
+            using (_lifecycleLock.EnterScope()) _stopping = false;
         }
 
         if (failure is not null)

@@ -1,6 +1,11 @@
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
+using CallaVia.Studio.Audio;
 using CallaVia.Studio.Camera.Backgrounds;
+using CallaVia.Studio.Domain.Subtitles;
+using CallaVia.Studio.Engine.Components.Audio;
+using CallaVia.Studio.Engine.Subtitles;
+using CallaVia.Studio.Engine.Subtitles.Registry;
 using CallaVia.Studio.Services;
 using CallaVia.Studio.Services.DependencyInjection;
 using CallaVia.Studio.Services.Dubbing;
@@ -172,5 +177,56 @@ public sealed class CameraBackgroundAndTranscriptTests : IAsyncDisposable
         Assert.Equal(SubtitleEngineState.Idle, overlay.EngineState);
         Assert.False(overlay.IsActive);
         Assert.False(overlay.IsRequested);
+    }
+
+    /// <summary>A silent endpoint: registry, lease, session and consumer in one.</summary>
+    private sealed class SilentEndpoint : IAudioSourceRegistry, IAudioSourceLease, IAudioCaptureSession, IAudioConsumer
+    {
+        public IAudioSourceLease Acquire(AudioEndpointIdentity identity, double volume = 1) => this;
+        public Task<IAudioSourceLease> PrewarmAsync(AudioEndpointIdentity identity, double volume = 1) => Task.FromResult<IAudioSourceLease>(this);
+        public IAudioCaptureSession Session => this;
+        public AudioEndpointIdentity Identity => default;
+        public bool IsActive => true;
+        public double Volume { get; set; }
+        public string Name => "silent";
+        public IAudioConsumer Connect(string consumerName, double bufferSeconds = 2) => this;
+        public int ReadSamples(Span<float> buffer, int sampleRate, int channels) => 0;
+        public AudioReadResult ReadSamples(Span<float> buffer, Span<AudioPacketTiming> packets, int sampleRate, int channels) => default;
+        public void Dispose() { }
+    }
+
+    /// <summary>A streaming transcriber whose final flush waits for the test.</summary>
+    private sealed class HeldTranscriber : IStreamingTranscriber
+    {
+        public readonly TaskCompletionSource Finalizing = new(TaskCreationOptions.RunContinuationsAsynchronously);
+        public readonly TaskCompletionSource<IReadOnlyList<SubtitleSegment>> Flushed = new(TaskCreationOptions.RunContinuationsAsynchronously);
+        public TranscriberStreamingMode Mode => TranscriberStreamingMode.NativeStreaming;
+        public bool IsRunning => true;
+        public SubtitleModelEntry? CurrentModel => null;
+        public string? CurrentLanguage => null;
+        public Task StartAsync(SubtitleModelEntry entry, string language, IProgress<float>? progress = null, CancellationToken cancellationToken = default) => Task.CompletedTask;
+        public Task StopAsync() => Task.CompletedTask;
+        public Task<IReadOnlyList<SubtitleSegment>> TranscribeUtteranceAsync(ReadOnlyMemory<float> samples, long offsetNs, CancellationToken cancellationToken = default) => throw new NotSupportedException();
+        public Task<IReadOnlyList<SubtitleSegment>> PushSamplesAsync(ReadOnlyMemory<float> samples, CancellationToken cancellationToken = default) => Task.FromResult<IReadOnlyList<SubtitleSegment>>([]);
+        public Task<IReadOnlyList<SubtitleSegment>> FinalizeAsync(CancellationToken cancellationToken = default) { Finalizing.TrySetResult(); return Flushed.Task; }
+        public Task<IReadOnlyList<SubtitleSegment>> TranscribeAsync(Stream waveStream, SubtitleModelEntry entry, string language, IProgress<float>? progress = null, CancellationToken cancellationToken = default) => throw new NotSupportedException();
+        public ValueTask DisposeAsync() => ValueTask.CompletedTask;
+    }
+
+    [Fact]
+    public async Task SubtitleCaptureRefusesAStartWhileItsStopStillFlushesAndStartsOnceItHasStopped()
+    {
+        var transcriber = new HeldTranscriber();
+        using var capture = await SubtitleAudioCapture.CreateAsync(new SilentEndpoint(), transcriber);
+        capture.Start("mic");
+        var stop = capture.StopAsync();
+        await transcriber.Finalizing.Task;
+        var refused = Record.Exception(() => capture.Start("mic"));
+        transcriber.Flushed.SetResult([]);
+        await stop;
+        Assert.IsType<InvalidOperationException>(refused);
+
+        capture.Start("mic");
+        Assert.True(capture.IsRunning);
     }
 }
