@@ -2221,18 +2221,16 @@ public sealed partial class GeometricProperties : IElementProperties, INotifyPro
 
     private static bool TryParseHexColor(string? hex, out byte a, out byte r, out byte g, out byte b)
     {
-        // A six-digit value is given alpha 255. With an empty string or any other length, the
-        // method returns false and callers leave their color unchanged.
+        // A six-digit value is given alpha 255. With an empty string, any other length or a
+        // non-hex digit, the method returns false and callers leave their color unchanged.
         a = 255; r = 0; g = 0; b = 0;
         if (string.IsNullOrEmpty(hex)) return false;
         // Only one leading '#' is stripped, so "#FF0000" and "FF0000" are both accepted.
         if (hex[0] == '#') hex = hex[1..];
+        if (!hex.All(Uri.IsHexDigit)) return false;
 
         if (hex.Length == 8)
         {
-            // Convert.ToByte with base 16 throws on a non-hex digit, so a string of the right
-            // length but with bad characters raises an exception out of the hex setters instead of
-            // returning false.
             a = Convert.ToByte(hex[..2], 16);
             r = Convert.ToByte(hex[2..4], 16);
             g = Convert.ToByte(hex[4..6], 16);

@@ -1209,8 +1209,7 @@ public sealed class StrokeProperties : IElementProperties, INotifyPropertyChange
     }
 
     /// <summary>
-    /// Accepts #AARRGGBB or #RRGGBB, where six digits mean opaque. Non-hex digits make
-    /// Convert.ToByte throw rather than return false.
+    /// Accepts #AARRGGBB or #RRGGBB, where six digits mean opaque. Non-hex digits return false.
     /// </summary>
     private static bool TryParseHexColor(string hex, out byte a, out byte r, out byte g, out byte b)
     {
@@ -1221,6 +1220,7 @@ public sealed class StrokeProperties : IElementProperties, INotifyPropertyChange
 
         if (string.IsNullOrEmpty(hex)) return false;
         if (hex[0] == '#') hex = hex[1..];
+        if (!hex.All(Uri.IsHexDigit)) return false;
 
         if (hex.Length == 8)
         {

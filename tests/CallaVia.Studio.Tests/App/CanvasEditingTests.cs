@@ -328,6 +328,17 @@ public class CanvasEditingTests
         window.Close();
     }
 
+    [Fact]
+    public void AColorWithANonHexDigitLeavesTheShapeAndStrokeColorsAsTheyWere()
+    {
+        var shape = new GeometricProperties { ColorHex = "#FF112233" };
+        var stroke = new StrokeProperties { ColorHex = "#FF112233" };
+
+        shape.ColorHex = stroke.ColorHex = "#FF11223G";
+
+        Assert.Equal(("#FF112233", "#FF112233"), (shape.ColorHex, stroke.ColorHex));
+    }
+
     private static void Press(MainWindow window, PhysicalKey key, RawInputModifiers modifiers)
     {
         window.KeyPressQwerty(key, modifiers);
