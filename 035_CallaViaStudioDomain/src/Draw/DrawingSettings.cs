@@ -117,13 +117,13 @@ public sealed partial class DrawingSettings : INotifyPropertyChanged, IJsonOnDes
             if (!TryParseHexColor(value, out byte a, out byte r, out byte g, out byte b)) return;
             // A 6-digit value keeps the current opacity. Only an 8-digit #AARRGGBB value changes
             // it, e.g. "#80FF0000" gives opacity 128/255 ≈ 0.502.
-            double alpha = HasExplicitAlpha(value)
+            double alpha = HasExplicitAlpha(value) && a != AlphaByte
                 ? a / 255.0
                 : _activeStyle.Opacity;
             bool colorChanged = ColorR != r || ColorG != g || ColorB != b;
-            // Opacity is a double but is shown through an 8-bit alpha. Changes up to 0.001 are
-            // treated as equal, so parsing the displayed hex back does not raise events.
-            bool opacityChanged = Math.Abs(_activeStyle.Opacity - alpha) > 0.001;
+            // Opacity is a double but is shown through an 8-bit alpha. The alpha already shown keeps
+            // the opacity, so parsing the displayed hex back does not raise events.
+            bool opacityChanged = alpha != _activeStyle.Opacity;
             if (!colorChanged && !opacityChanged) return;
 
             _activeStyle.ColorR = r;
@@ -1111,12 +1111,13 @@ public sealed partial class DrawingSettings : INotifyPropertyChanged, IJsonOnDes
     }
 
     /// <summary>
-    /// Tolerances match the 0.001 used by the setters, so values that went through float streamline
-    /// storage still match.
+    /// Opacity is compared as the 8-bit alpha it is saved as, so a reloaded opacity still matches.
+    /// The streamline tolerance matches the 0.001 used by the setters, so values that went through
+    /// float streamline storage still match.
     /// </summary>
     private bool MatchesPreset(DrawingToolPreset? preset) =>
         preset is not null
-        && Math.Abs(preset.Opacity - _freehandStyle.Opacity) <= 0.001
+        && (byte)(255 * preset.Opacity) == (byte)(255 * _freehandStyle.Opacity)
         && preset.EnableSmoothing == EnableSmoothing
         && preset.UsePressureStroke == UsePressureStroke
         && Math.Abs(preset.StrokeStreamline - StrokeStreamline) <= 0.001;
@@ -1132,11 +1133,11 @@ public sealed partial class DrawingSettings : INotifyPropertyChanged, IJsonOnDes
     private void SetStyleColor(ToolStyle style, string value, string propertyName)
     {
         if (!TryParseHexColor(value, out byte a, out byte r, out byte g, out byte b)) return;
-        // Without an explicit alpha, the tool's opacity is kept. This lets old 6-digit files load
-        // a color without resetting opacity to full.
-        double alpha = HasExplicitAlpha(value) ? a / 255.0 : style.Opacity;
+        // Without an explicit alpha, or with the alpha the tool already shows, the tool's opacity is
+        // kept. This lets old 6-digit files load a color without resetting opacity to full.
+        double alpha = HasExplicitAlpha(value) && a != (byte)(255 * style.Opacity) ? a / 255.0 : style.Opacity;
         if (style.ColorR == r && style.ColorG == g && style.ColorB == b
-            && Math.Abs(style.Opacity - alpha) <= 0.001) return;
+            && style.Opacity == alpha) return;
         style.ColorR = r;
         style.ColorG = g;
         style.ColorB = b;

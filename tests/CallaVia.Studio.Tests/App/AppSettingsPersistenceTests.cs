@@ -31,6 +31,19 @@ public class AppSettingsPersistenceTests : IDisposable
     }
 
     [Fact]
+    public void DrawingOpacityKeepsItsValueThroughItsHexAndItsSavedPresetThroughAReload()
+    {
+        var settings = AppSettings.Load(CreateStore()).Settings;
+        settings.Drawing.Opacity = 0.5;
+        settings.Drawing.ColorHex = settings.Drawing.ColorHex;
+        Assert.Equal(0.5, settings.Drawing.Opacity);
+        Assert.True(settings.Drawing.SaveSelectedPreset());
+        Assert.True(settings.SaveDurably().Succeeded);
+
+        Assert.Equal("pen", AppSettings.Load(CreateStore()).Settings.Drawing.ActivePresetId);
+    }
+
+    [Fact]
     public void TwoSessionsKeepEachOthersChanges()
     {
         var first = AppSettings.Load(CreateStore()).Settings;
