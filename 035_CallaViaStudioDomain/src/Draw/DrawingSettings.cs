@@ -624,7 +624,7 @@ public sealed partial class DrawingSettings : INotifyPropertyChanged, IJsonOnDes
     {
         // With only a start callout that has text, the start text is reported. In every other
         // case, including no callout, the end text is used.
-        get => HasEndCallout || _startCalloutText.Length == 0
+        get => HasEndCallout || !HasStartCallout || _startCalloutText.Length == 0
             ? _endCalloutText
             : _startCalloutText;
         set

@@ -549,9 +549,9 @@ public sealed partial class GeometricProperties : IElementProperties, INotifyPro
     /// <summary>Compatibility projection: exposes the highest-priority balloon when both balloons exist.</summary>
     public string CalloutText
     {
-        // When an end balloon exists, or the start text is empty, this shows the end text.
-        // Otherwise it shows the start text.
-        get => HasEndCallout || _startCalloutText.Length == 0
+        // When an end balloon exists, no start balloon exists, or the start text is empty, this
+        // shows the end text. Otherwise it shows the start text.
+        get => HasEndCallout || !HasStartCallout || _startCalloutText.Length == 0
             ? _endCalloutText
             : _startCalloutText;
         set

@@ -329,6 +329,17 @@ public class CanvasEditingTests
     }
 
     [Fact]
+    public void CalloutTextTypedWithoutAnAnchorReadsBackOverAnEarlierStartText()
+    {
+        var settings = new DrawingSettings { StartCalloutText = "start" };
+        var shape = new GeometricProperties { StartCalloutText = "start" };
+
+        settings.CalloutText = shape.CalloutText = "typed";
+
+        Assert.Equal(("typed", "typed"), (settings.CalloutText, shape.CalloutText));
+    }
+
+    [Fact]
     public void AColorWithANonHexDigitLeavesTheShapeAndStrokeColorsAsTheyWere()
     {
         var shape = new GeometricProperties { ColorHex = "#FF112233" };
