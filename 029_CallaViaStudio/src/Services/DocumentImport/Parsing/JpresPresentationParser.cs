@@ -488,7 +488,7 @@ internal sealed class JpresPresentationParser
             "Left" => SceneSpeakerSettings.Default.WithPosition(SceneSpeakerPosition.Left),
             "Center" => SceneSpeakerSettings.Default.WithPosition(SceneSpeakerPosition.Center),
             "Right" => SceneSpeakerSettings.Default.WithPosition(SceneSpeakerPosition.Right),
-            "NoSpeaker" => SceneSpeakerSettings.Default.WithHidden(true),
+            "NoSpeaker" => SceneSpeakerSettings.Default.WithVisibility(false),
             _ => throw new JsonException("Неизвестное положение спикера JPRES: " + position),
         };
     }
