@@ -118,7 +118,7 @@ public static class PresentationExtensions
         // Uses ToDto without a serializer, so element resources are not counted, only slide
         // backgrounds.
         var dto = presentation.ToDto();
-        return dto.GetAllResourcePaths().Count;
+        return dto.GetAllResourcePaths(presentation.ResourceBasePath).Count;
     }
 
     /// <summary>

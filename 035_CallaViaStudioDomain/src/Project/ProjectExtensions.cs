@@ -129,7 +129,7 @@ public static class ProjectExtensions
         var dto = project.ToDto();
         // Counts every collected path as returned, so duplicates count only if the DTO helper
         // keeps them.
-        return dto.GetAllResourcePaths().Count;
+        return dto.GetAllResourcePaths(project.ResourceBasePath).Count;
     }
 
     /// <summary>

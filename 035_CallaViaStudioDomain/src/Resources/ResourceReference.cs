@@ -232,12 +232,12 @@ public static class ResourceReferenceExtensions
     /// 获取所有唯一的资源路径
     /// </summary>
     public static HashSet<string> GetAllResourcePaths(
-        this CallaVia.Studio.Domain.Serialization.ProjectDto presentationDto)
+        this CallaVia.Studio.Domain.Serialization.ProjectDto presentationDto, string? basePath = null)
     {
-        // File.Exists resolves relative paths against the process working directory, not the
-        // project folder. Duplicates are dropped ignoring case.
+        // A relative path resolves against basePath when one is given, as it does when saving.
+        // Duplicates are dropped ignoring case.
         return presentationDto.GetAllResourceReferences()
-            .Where(r => !r.IsEmpty && File.Exists(r.Path))
+            .Where(r => !r.IsEmpty && File.Exists(r.GetAbsolutePath(basePath ?? string.Empty)))
             .Select(r => r.Path)
             .ToHashSet(StringComparer.OrdinalIgnoreCase);
     }

@@ -92,6 +92,18 @@ public sealed class ProjectArchiveTests : IDisposable
     }
 
     [Fact]
+    public void A_relative_resource_in_the_project_folder_is_counted()
+    {
+        File.WriteAllBytes(Path.Combine(_root, "bg.png"), [1]);
+        var scene = new CallaVia.Studio.Domain.Project.Scene();
+        scene.Metadata.BackgroundResource = CallaVia.Studio.Domain.Resources.ResourceReference.Image("bg.png");
+        var project = new CallaVia.Studio.Domain.Project.Project { ResourceBasePath = _root };
+        project.AddSlides([scene]);
+
+        Assert.Equal(1, CallaVia.Studio.Domain.Project.ProjectExtensions.GetResourceCount(project));
+    }
+
+    [Fact]
     public async Task Archive_entry_escaping_its_root_is_refused()
     {
         var service = new ProjectArchiveService(new ProjectSerializer());
