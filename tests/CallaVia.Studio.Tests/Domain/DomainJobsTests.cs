@@ -139,6 +139,19 @@ public sealed class MotionDeckTests
     }
 
     [Fact]
+    public void Brutalist_theme_slides_cut_in_at_once_without_a_zoom()
+    {
+        var theme = CallaVia.Studio.Domain.Slides.Registry.ThemeRegistry.TryGet("brutalist-construction")!;
+        var spec = new CallaVia.Studio.Domain.Slides.SlideSpec("B01_Manifesto", "concrete-orange", "Build",
+            System.Collections.Immutable.ImmutableDictionary<string, string>.Empty.Add("stamp", "ISSUE 01").Add("declaration", "BUILD NOW"));
+
+        var scene = Assert.Single(CallaVia.Studio.Domain.Slides.Generation.SlideGeneratorService.TranslateAndValidate([spec], theme, new(1920, 1080)));
+
+        Assert.NotEmpty(scene.AnimationStore.Entries);
+        Assert.All(scene.AnimationStore.Entries, entry => Assert.Equal((false, TimeSpan.Zero), (entry.HasAnyKeyFrames, entry.Delay)));
+    }
+
+    [Fact]
     public void Invalid_deck_returns_its_error()
     {
         var result = MotionDeckCompiler.Compile(Deck.Replace("\"2.0\"", "\"9.9\""));

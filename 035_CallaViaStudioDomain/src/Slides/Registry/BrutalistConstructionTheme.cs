@@ -49,7 +49,7 @@ internal static class BrutalistConstructionTheme
             "ALL CAPS uses 0.04em letter-spacing (TIGHT) — brutalism is not Swiss precision",
         }.ToImmutableArray();
 
-        // The transition takes 70 of the 380 scene frames, roughly 18% of each scene.
+        // A hard cut: no transition and no transition frames within the 380 scene frames.
         return new SlideTheme(
             name: name,
             displayName: displayName,
@@ -58,8 +58,8 @@ internal static class BrutalistConstructionTheme
             layouts: layouts,
             fitFor: fitFor,
             doNotFor: doNotFor,
-            recommendedTransition: "zoom.in",
-            recommendedTransitionFrames: 70,
+            recommendedTransition: "none.in",
+            recommendedTransitionFrames: 0,
             recommendedSceneFrames: 380);
     }
 
