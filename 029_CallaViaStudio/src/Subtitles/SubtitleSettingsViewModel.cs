@@ -284,10 +284,10 @@ public sealed class SubtitleSettingsViewModel : BaseViewModel
         get => _selectedMicrophone;
         set
         {
-            // Unlike the other selections, null is saved here, where it stands for the system
-            // default device.
-            if (!SetProperty(ref _selectedMicrophone, value)) return;
-            _appSettings.SubtitleSettings.MicrophoneDeviceName = value?.DeviceName;
+            // A null option, which the bound list pushes while it is cleared, is not saved; the
+            // system default entry saves its null device name.
+            if (!SetProperty(ref _selectedMicrophone, value) || value is null) return;
+            _appSettings.SubtitleSettings.MicrophoneDeviceName = value.DeviceName;
             _appSettings.Save();
         }
     }

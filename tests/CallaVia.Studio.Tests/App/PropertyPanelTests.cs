@@ -8,6 +8,8 @@ using Avalonia.VisualTree;
 using CallaVia.Studio.Services;
 using CallaVia.Studio.Services.LightControl;
 using CallaVia.Studio.Controls.Properties;
+using CallaVia.Studio.Audio;
+using CallaVia.Studio.Subtitles;
 using CallaVia.Studio.ViewModels;
 using Xunit;
 
@@ -143,5 +145,36 @@ public class PropertyPanelTests
             list.SelectedIndex = list.Items.Cast<ComboBoxItem>().ToList().FindIndex(item => Equals(item.Content, name));
             Assert.Equal((int)Enum.Parse<CallaVia.Studio.Domain.Project.SceneTransitionKind>(kind), project.Project!.TransitionType);
         }
+    }
+
+    private sealed class Microphones : IAudioDeviceService
+    {
+        public IReadOnlyList<AudioDevice> InputDevices { get; set; } = [new AudioDevice { Name = "USB Mic", IsInput = true }];
+        public IReadOnlyList<AudioDevice> OutputDevices => [];
+        public AudioDevice? DefaultInput => null;
+        public AudioDevice? DefaultOutput => null;
+        public void Refresh() => DevicesChanged?.Invoke();
+        public event Action? DevicesChanged;
+    }
+
+    [AvaloniaFact]
+    public void SavedMicrophoneStaysChosenWhenTheDeviceListChanges()
+    {
+        var settings = new AppSettings();
+        settings.SubtitleSettings.MicrophoneDeviceName = "USB Mic";
+        var devices = new Microphones();
+        var vm = new SubtitleSettingsViewModel(settings, devices, new CallaVia.Studio.Engine.Subtitles.Registry.SubtitleModelStore(), null,
+            new CallaVia.Studio.Engine.Subtitles.SileroVadModelStore(Path.Combine(Path.GetTempPath(), "callavia-no-vad")));
+        var window = new Window { Content = new SubtitleSettingsPanel { DataContext = vm } };
+        window.Show();
+        var picker = window.GetVisualDescendants().OfType<ComboBox>().Single(box => box.Name == "MicrophoneComboBox");
+        Assert.Equal("USB Mic", ((SubtitleMicrophoneOption)picker.SelectedItem!).DeviceName);
+
+        devices.InputDevices = [new AudioDevice { Name = "USB Mic", IsInput = true }, new AudioDevice { Name = "Headset", IsInput = true }];
+        devices.Refresh();
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.Equal("USB Mic", settings.SubtitleSettings.MicrophoneDeviceName);
+        Assert.Equal("USB Mic", vm.SelectedMicrophone?.DeviceName);
     }
 }
