@@ -431,7 +431,7 @@ public sealed partial class SceneGraphCaptureEngine : IAsyncDisposable
                     // preparation plan and the callbacks are built from it.
                     recordingColorPlan = recordingColorPlan.WithContentColorSpace(
                         recordingColorPlan.RequiredOutputContentColorSpace);
-                    recordingGpuPreparation!.UpdateTargetOutputPlan(recordingColorPlan);
+                    recordingGpuPreparation?.UpdateTargetOutputPlan(recordingColorPlan);
                     useZeroCopy = _gpuRenderer is not null &&
                                   recordingResolutionPlan.RuntimeCanUseZeroCopy;
                     Output.IOutputResourceLease? capturedOutputLease = null;
