@@ -144,13 +144,19 @@ public partial class MainWindow : Window
             // Resumption steps run in a fixed order, and failures are collected so that later
             // steps still run.
             if (previewSuppression is not null)
-                await previewSuppression.ResumeAsync(rebuildFont: false);
+            {
+                try { await previewSuppression.ResumeAsync(rebuildFont: false); }
+                catch (Exception e) { resumeFailures.Add(e); }
+            }
 
             // Composition resources, vector-asset/font tasks and text caches outlive
             // the preview detach operation. Recover them before the finally-driven
             // export epilogue restores culture and releases the recording fence.
             if (target is not null)
-                target.InvalidateComposition();
+            {
+                try { target.InvalidateComposition(); }
+                catch (Exception e) { resumeFailures.Add(e); }
+            }
 
             // Discarded splat atlases can schedule device-loss recovery; destroy its stale
             // snapshots while still inside the suspension window rather than after culture
@@ -183,7 +189,8 @@ public partial class MainWindow : Window
             }
 
             Dispatcher.UIThread.VerifyAccess();
-            target?.InvalidateComposition();
+            try { target?.InvalidateComposition(); }
+            catch (Exception e) { resumeFailures.Add(e); }
             // This second drain collects resources deferred by producer resumption and device-loss
             // preparation, which ran after the first drain.
             if (target is not null)
