@@ -2,6 +2,7 @@ using System.Text.Json;
 using Avalonia.Headless.XUnit;
 using CallaVia.Studio.Mcp;
 using CallaVia.Studio.Mcp.UiDiagnostics;
+using CallaVia.Studio.Services;
 using CallaVia.Studio.Services.Mcp.UiDiagnostics;
 using Microsoft.Extensions.DependencyInjection;
 using ModelContextProtocol.Client;
@@ -95,6 +96,17 @@ public class McpStartTests
         var receipt = await bridge.ExecuteAsync(new McpUiDiagnosticsRequest("operation", ControlSession: session, OperationId: "never-sent"), ct);
         Assert.Equal("UI_OPERATION_UNKNOWN", receipt.Data.GetProperty("error").GetProperty("code").GetString());
     }, McpOn);
+
+    [AvaloniaFact]
+    public async Task InspectionSwitchedOnAfterTheBridgeIsMadeServesReads()
+    {
+        var settings = new AppSettings();
+        using var bridge = new McpUiDiagnosticsBridge(settings);
+        settings.EnableMcpServer = true;
+        settings.EnableMcpUiDiagnostics = true;
+        var read = await bridge.ExecuteAsync(new McpUiDiagnosticsRequest("runtime_memory"), TestContext.Current.CancellationToken);
+        Assert.False(read.IsError, read.Data.ToString());
+    }
 
     [AvaloniaFact]
     public Task CanvasStateReportsAMaximumThatAdmitsTheCurrentCanvas() => ProgramWindow.RunAsync(async (_, _) =>

@@ -68,6 +68,8 @@ internal sealed class McpUiDiagnosticsBridge : IMcpUiDiagnosticsBridge, IDisposa
             application: application, runtimeTextLogs: CallaVia.Studio.Engine.Diagnostics.DiagnosticsLogger.RenderedRuntimeLogText,
             frameTiming: frameTiming, outputAdmission: projectLiveOutputStateSource, clipboardState: capturePublicationState)
     {
+        _settings = settings;
+        settings.McpUiDiagnosticsChanged += OnAccessChanged;
     }
 
     internal McpUiDiagnosticsBridge(Func<bool> enabled, Func<IReadOnlyList<AvaloniaObject>>? windowSource = null, Func<bool>? controlEnabled = null, Func<McpAvaloniaBindingLogSource>? bindingLogSource = null, RuntimeDiagnosticLogSource? runtimeLogs = null, Application? application = null, RuntimeRenderedLogSource? runtimeTextLogs = null, Func<bool>? privateLogTextReadAllowed = null, RuntimeLogArchiveReader? runtimeLogArchive = null, RenderDriverWindowTelemetry? frameTiming = null, CallaVia.Studio.Services.ProjectSync.Workspace.ProjectLiveOutputStateHub? outputAdmission = null, Func<ElementClipboardPublicationSnapshot>? clipboardState = null)
