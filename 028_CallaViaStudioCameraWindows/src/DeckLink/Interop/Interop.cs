@@ -31,7 +31,7 @@ internal enum BMDDisplayMode : uint
     BMDDisplayMode25 = 0x32646935, // '2di5' 2D 25.0
     BMDDisplayMode29 = 0x32646932, // '2di2' 2D 29.97
     BMDDisplayMode30 = 0x32646930, // '2di0' 2D 30.0
-    BMDDisplayMode50 = 0x32646935, // '2di5' 2D 50.0
+    BMDDisplayMode50 = 0x32643530, // '2d50' 2D 50.0
     BMDDisplayMode5994 = 0x32646E35, // '2dn5' 2D 59.94
     BMDDisplayMode6000 = 0x32646936, // '2di6' 2D 60.0
 
