@@ -139,10 +139,10 @@ public sealed partial class D3D11CompositorDevice : IDisposable
                 // later without binding conflicts.
                 _context.PSSetShaderResource(0, null);
             }
-            }
 
             // CopyResource → STAGING (same shared device, D3D11→D3D11)
             _context.CopyResource(_vcamStagingNv12, _vcamRtNv12);
+            }
 
             return true;
         }
@@ -173,6 +173,7 @@ public sealed partial class D3D11CompositorDevice : IDisposable
         {
             // The context stays mapped until UnmapVCamStaging runs. Every true return must be
             // paired with that call before the staging texture is written again.
+            using var scope = EnterImmediateContextScope();
             var mapped = _context.Map(_vcamStagingNv12, 0, MapMode.Read);
             yPtr = mapped.DataPointer;
             // NV12 keeps Y and UV planes in one allocation, so the whole texture maps once and
@@ -195,7 +196,7 @@ public sealed partial class D3D11CompositorDevice : IDisposable
     public void UnmapVCamStaging()
     {
         if (_context == null || _vcamStagingNv12 == null) return;
-        try { _context.Unmap(_vcamStagingNv12, 0); } catch { }
+        try { using (EnterImmediateContextScope()) _context.Unmap(_vcamStagingNv12, 0); } catch { }
     }
 
     /// <summary>
