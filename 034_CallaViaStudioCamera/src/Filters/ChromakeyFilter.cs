@@ -80,8 +80,8 @@ public sealed class ChromakeyFilter : Filter
             // FFmpeg unquotes the path twice (graph parser, then movie's options), so a quote is
             // closed, escaped for both levels and reopened.
             var bgPath = _bgPath.Replace("'", @"'\\\''");
-            // This is a multi-part graph joined with ';', which FilterManager uses to decide
-            // whether to add a comma after it.
+            // This is a multi-part graph joined with ';'; its last chain's output takes the
+            // comma FilterManager adds before a following filter.
             return $"movie='{bgPath}'[bg];" +
                    $"[in]{keyFilter}[ck];" +
                    $"[bg][ck]overlay";

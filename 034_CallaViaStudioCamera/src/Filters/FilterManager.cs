@@ -111,9 +111,9 @@ public class FilterManager
                 var filterString = parts[i];
                 sb.Append(filterString);
 
-                // A filter string containing ';' is a full graph, so no comma is added after it;
-                // empty strings from the GPU key filters are skipped.
-                if (i < parts.Count - 1 && !filterString.Contains(';'))
+                // A full graph joined with ';' ends in an unlabelled output, so the comma chains
+                // it into the next filter too; empty strings from the GPU key filters are skipped.
+                if (i < parts.Count - 1)
                     sb.Append(',');
             }
 

@@ -44,14 +44,14 @@ public class CameraFilterTests
     }
 
     [Fact]
-    public void A_background_chromakey_is_a_full_graph_that_takes_no_comma_after_it()
+    public void A_background_chromakey_graph_chains_into_the_next_filter()
     {
         var manager = new FilterManager();
         manager.AddFilter(new ChromakeyFilter(new SKColor(0, 0, 255), 0.1, 0, "/tmp/o'brien.png"));
-        manager.AddFilter(new FlipFilter(horizontal: false, vertical: false));
+        manager.AddFilter(new FlipFilter(horizontal: true, vertical: false));
 
         Assert.Equal(
-            @"movie='/tmp/o'\\\''brien.png'[bg];[in]chromakey=0x0000FF:0.1:0[ck];[bg][ck]overlay" + "null",
+            @"movie='/tmp/o'\\\''brien.png'[bg];[in]chromakey=0x0000FF:0.1:0[ck];[bg][ck]overlay,hflip",
             manager.GetFilterDescription());
     }
 
