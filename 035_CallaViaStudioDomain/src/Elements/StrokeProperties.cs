@@ -1296,8 +1296,8 @@ public sealed class StrokeProperties : IElementProperties, INotifyPropertyChange
 
         public void Dispose()
         {
-            // Only the scope that brings the count to zero publishes, once, with the cached args
-            // for an empty property name.
+            // Only the scope that brings the count to zero advances the versions and publishes,
+            // once, with the cached args for an empty property name.
             var remaining = Interlocked.Decrement(ref _p._suppressCount);
             if (remaining < 0)
             {
@@ -1307,6 +1307,9 @@ public sealed class StrokeProperties : IElementProperties, INotifyPropertyChange
             }
             if (remaining == 0)
             {
+                Interlocked.Increment(ref _p._contentVersion);
+                Interlocked.Increment(ref _p._baseGeometryVersion);
+                Interlocked.Increment(ref _p._renderVersion);
                 ContentNotificationDispatch.Publish(_p.Changed);
                 _p.PropertyChanged?.Invoke(_p, PropertyChangedCache.Empty);
             }

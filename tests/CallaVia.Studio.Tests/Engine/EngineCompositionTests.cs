@@ -94,6 +94,21 @@ public sealed class EngineCompositionTests : IDisposable
         shape.Update(bounds, new GeometricProperties { ShapeKind = GeometricShapeKind.DiagonalStripe });
         Assert.False(shape.Path.Contains(95, 5));
     }
+
+    [Fact]
+    public void AStrokeGivenNewPropertiesDrawsAtItsNewPoints()
+    {
+        var stroke = new StrokeProperties();
+        stroke.AddPoint(10, 10);
+        stroke.AddPoint(100, 10);
+        using var renderer = new StrokeCanvasRenderer(new SceneElement("stroke", ElementType.Stroke, new Rect2D(0, 0, 120, 120), stroke));
+        Assert.True(renderer.GetVisibleBounds()!.Value.Y < 20);
+
+        var moved = stroke.ExportProperties();
+        moved["points"] = new[] { 10d, 80, 100, 80 };
+        stroke.ImportProperties(moved);
+        Assert.True(renderer.GetVisibleBounds()!.Value.Y > 70);
+    }
 }
 
 public sealed class EngineProgramFrameTests
