@@ -441,11 +441,14 @@ public sealed class StrokeProperties : IElementProperties, INotifyPropertyChange
     /// </summary>
     public void SetPoints(double[] points)
     {
-        _points.Clear();
-        _pressures.Clear();
-        if (points != null)
+        lock (_pointsGate)
         {
-            _points.AddRange(points);
+            _points.Clear();
+            _pressures.Clear();
+            if (points != null)
+            {
+                _points.AddRange(points);
+            }
         }
 
         Notify(nameof(Points));

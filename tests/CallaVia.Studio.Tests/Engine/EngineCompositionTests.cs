@@ -109,6 +109,38 @@ public sealed class EngineCompositionTests : IDisposable
         stroke.ImportProperties(moved);
         Assert.True(renderer.GetVisibleBounds()!.Value.Y > 70);
     }
+
+    [Fact]
+    public void PointsReplacedWhileTheRenderThreadCopiesThemAreCopiedWhole()
+    {
+        // A race: a copy that overlaps a replacement shows within a few hundred of them.
+        var stroke = new StrokeProperties();
+        double[] shortPoints = [1, 1, 1, 1], longPoints = Enumerable.Repeat(2d, 4000).ToArray();
+        stroke.SetPoints(shortPoints);
+        var done = false;
+        Exception? failure = null;
+        var render = new Thread(() =>
+        {
+            var pressures = Array.Empty<float>();
+            try
+            {
+                while (!Volatile.Read(ref done))
+                {
+                    var coordinates = Array.Empty<double>();
+                    var count = stroke.CopyRenderSnapshot(ref coordinates, ref pressures, out _);
+                    if (count != 4 && count != 4000 || coordinates.AsSpan(0, count).ContainsAnyExcept(coordinates[0]))
+                        throw new InvalidOperationException($"torn copy of {count}");
+                }
+            }
+            catch (Exception e) { failure = e; }
+        });
+        render.Start();
+        for (var i = 0; i < 20000 && failure is null; i++)
+            stroke.SetPoints(i % 2 == 0 ? longPoints : shortPoints);
+        Volatile.Write(ref done, true);
+        render.Join();
+        Assert.Null(failure);
+    }
 }
 
 public sealed class EngineProgramFrameTests
