@@ -459,21 +459,24 @@ public sealed class StrokeProperties : IElementProperties, INotifyPropertyChange
     {
         // Reuses existing storage. Growing copies into the extended span, and shrinking copies
         // first and then trims, so no stale tail survives.
-        if (_points.Capacity < snapshot.Length)
+        lock (_pointsGate)
         {
-            _points.Capacity = snapshot.Length;
-        }
+            if (_points.Capacity < snapshot.Length)
+            {
+                _points.Capacity = snapshot.Length;
+            }
 
-        if (snapshot.Length > _points.Count)
-        {
-            CollectionsMarshal.SetCount(_points, snapshot.Length);
-            var destination = CollectionsMarshal.AsSpan(_points);
-            snapshot.CopyTo(destination);
-        }
-        else
-        {
-            snapshot.CopyTo(CollectionsMarshal.AsSpan(_points)[..snapshot.Length]);
-            CollectionsMarshal.SetCount(_points, snapshot.Length);
+            if (snapshot.Length > _points.Count)
+            {
+                CollectionsMarshal.SetCount(_points, snapshot.Length);
+                var destination = CollectionsMarshal.AsSpan(_points);
+                snapshot.CopyTo(destination);
+            }
+            else
+            {
+                snapshot.CopyTo(CollectionsMarshal.AsSpan(_points)[..snapshot.Length]);
+                CollectionsMarshal.SetCount(_points, snapshot.Length);
+            }
         }
         Interlocked.Increment(ref _contentVersion);
         Interlocked.Increment(ref _baseGeometryVersion);
@@ -816,8 +819,10 @@ public sealed class StrokeProperties : IElementProperties, INotifyPropertyChange
 
     public void ImportProperties(Dictionary<string, object?> dict)
     {
-        // The batch makes a snapshot import raise one change at the end, not one per field.
+        // The batch makes a snapshot import raise one change at the end, not one per field. The
+        // lock keeps the render thread from copying half-imported points, pressures or contours.
         using (BeginBatch())
+        using (_pointsGate.EnterScope())
         {
             // Keys that are missing or of the wrong type keep the current value, except the
             // dynamics fields below, which reset to their defaults.

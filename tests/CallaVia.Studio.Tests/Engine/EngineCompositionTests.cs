@@ -1,5 +1,6 @@
 using CallaVia.Studio.Domain;
 using CallaVia.Studio.Domain.Elements;
+using CallaVia.Studio.Domain.Snapshots;
 using CallaVia.Studio.Engine.Compositor;
 using CallaVia.Studio.Engine.Rendering;
 using CallaVia.Studio.Engine.SceneGraph;
@@ -110,13 +111,19 @@ public sealed class EngineCompositionTests : IDisposable
         Assert.True(renderer.GetVisibleBounds()!.Value.Y > 70);
     }
 
-    [Fact]
-    public void PointsReplacedWhileTheRenderThreadCopiesThemAreCopiedWhole()
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void PointsReplacedWhileTheRenderThreadCopiesThemAreCopiedWhole(bool byUndo)
     {
         // A race: a copy that overlaps a replacement shows within a few hundred of them.
         var stroke = new StrokeProperties();
+        var element = new SceneElement("stroke", ElementType.Stroke, new Rect2D(0, 0, 100, 100), stroke);
         double[] shortPoints = [1, 1, 1, 1], longPoints = Enumerable.Repeat(2d, 4000).ToArray();
+        stroke.SetPoints(longPoints);
+        using var longState = ElementSnapshot.Capture(element);
         stroke.SetPoints(shortPoints);
+        using var shortState = ElementSnapshot.Capture(element);
         var done = false;
         Exception? failure = null;
         var render = new Thread(() =>
@@ -136,7 +143,8 @@ public sealed class EngineCompositionTests : IDisposable
         });
         render.Start();
         for (var i = 0; i < 20000 && failure is null; i++)
-            stroke.SetPoints(i % 2 == 0 ? longPoints : shortPoints);
+            if (byUndo) (i % 2 == 0 ? longState : shortState).Restore(element);
+            else stroke.SetPoints(i % 2 == 0 ? longPoints : shortPoints);
         Volatile.Write(ref done, true);
         render.Join();
         Assert.Null(failure);
