@@ -294,16 +294,9 @@ internal sealed class OutputSinkLease<TSink>
         // Admission closes before the in-flight check, which pairs with the recheck in
         // TryAcquireCore.
         Interlocked.Exchange(ref _accepting, 0);
-        var waiter = Volatile.Read(ref _mediaProcessingWaiter);
-        // The waiter fails only if the cutoff is not yet reached with nothing in flight; otherwise
-        // the last release decides. A waiter that already completed is left unchanged.
-        if (waiter is not null &&
-            Volatile.Read(ref _inFlight) == 0 &&
-            Volatile.Read(ref _processedMediaThroughTimestampNs) < waiter.CutoffTimestampNs)
-        {
-            waiter.Completion.TrySetException(new InvalidOperationException(
-                $"Output sink lease '{_name}' stopped before media cutoff {waiter.CutoffTimestampNs}."));
-        }
+        // With nothing in flight, a waiter short of its cutoff fails now; otherwise the last
+        // release decides. A waiter that already completed is left unchanged.
+        TryCompleteMediaProcessingWaiter();
 
         if (Volatile.Read(ref _inFlight) == 0)
         {
