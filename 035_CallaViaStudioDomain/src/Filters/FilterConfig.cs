@@ -80,8 +80,9 @@ public sealed class FilterConfig
         foreach (var (key, value) in Settings)
         {
             if (!other.Settings.TryGetValue(key, out var right)) return false;
-            // Structural comparison makes arrays equal by their elements rather than by reference.
-            if (!System.Collections.StructuralComparisons.StructuralEqualityComparer.Equals(value, right))
+            // Structural comparison makes arrays, lists and dictionaries equal by their elements
+            // rather than by reference.
+            if (!Snapshots.ElementSnapshot.ValuesEqual(value, right))
                 return false;
         }
         return true;

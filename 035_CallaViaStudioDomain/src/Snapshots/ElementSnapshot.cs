@@ -373,7 +373,7 @@ public sealed class ElementSnapshot : IElementSnapshot
     /// Structural value equality for exported property data: dictionaries and
     /// sequences are compared element by element.
     /// </summary>
-    private static bool ValuesEqual(object? a, object? b)
+    internal static bool ValuesEqual(object? a, object? b)
     {
         // Covers the case where both values are null.
         if (ReferenceEquals(a, b)) return true;

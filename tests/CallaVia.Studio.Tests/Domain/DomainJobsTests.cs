@@ -4,6 +4,7 @@ using CallaVia.Studio.Domain.Animations;
 using CallaVia.Studio.Domain.Animations.Presets;
 using CallaVia.Studio.Domain.Audio;
 using CallaVia.Studio.Domain.Elements;
+using CallaVia.Studio.Domain.Filters;
 using CallaVia.Studio.Domain.Input;
 using CallaVia.Studio.Domain.Output;
 using CallaVia.Studio.Domain.Serialization;
@@ -280,5 +281,24 @@ public sealed class OutputAndAudioPersistenceTests
         Assert.Equal(["Main", "H264"], graphBack.Nodes.Select(node => node.Name).Order().Reverse());
         Assert.Single(graphBack.Edges);
         Assert.Equal(routing.Buses.Select(bus => bus.Id), loaded.AudioRouting!.Buses.Select(bus => bus.Id));
+    }
+
+    [Fact]
+    public void Replaying_an_audio_filter_chain_with_equal_nested_settings_is_no_change()
+    {
+        static FilterConfig Eq(double low) => new("eq", "EQ", settings: new()
+        {
+            ["bands"] = new List<object> { 1.0, 2.0 },
+            ["shelf"] = new Dictionary<string, object> { ["low"] = new List<object> { low } },
+        });
+        var element = new SceneElement("clip", ElementType.Audio, new Rect2D(0, 0, 10, 10), new MediaProperties());
+        element.ReplaceAudioFilters([Eq(0.5)]);
+        var changes = 0;
+        element.ElementChanged += (_, _) => changes++;
+
+        element.ReplaceAudioFilters([Eq(0.5)]);
+        Assert.Equal(0, changes);
+        element.ReplaceAudioFilters([Eq(0.7)]);
+        Assert.Equal(1, changes);
     }
 }
