@@ -491,10 +491,6 @@ public sealed partial class SceneGraphCaptureEngine : IAsyncDisposable
                         }
                     }
 
-                    if (videoEncoder is AvcodecVideoEncoder recordingReadinessGuard)
-                        recordingInstance!.ReadinessGuard =
-                            recordingReadinessGuard.DetachLivenessGuard();
-
                     // The content slice is taken from the renderer's latest frame identity, so the
                     // readback fallback starts from the current frame.
                     var callbackSlice = OutputColorPlan.GetContentSlice(
@@ -635,6 +631,9 @@ public sealed partial class SceneGraphCaptureEngine : IAsyncDisposable
                 // this code runs again on the same gate.
                 publicationTerminalGate.Yield -= RetainStartupDiedFailure;
                 publicationTerminalGate.Yield += RetainStartupDiedFailure;
+                if (videoEncoder is AvcodecVideoEncoder recordingReadinessGuard)
+                    recordingInstance!.ReadinessGuard =
+                        recordingReadinessGuard.DetachLivenessGuard();
                 recordingInstance!.StartupConfigurationCompleted = true;
             }
             // The source color plan is set only now, after the content color space has been fixed.
