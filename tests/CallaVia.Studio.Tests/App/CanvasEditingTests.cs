@@ -328,6 +328,26 @@ public class CanvasEditingTests
         window.Close();
     }
 
+    [AvaloniaFact]
+    public void ASpaceTypedInAnEmbeddedTextBoxUnderTheNoneToolKeepsTheToolAndTheControlsLive()
+    {
+        var canvas = new InkCanvas { CurrentTool = InkTool.None };
+        var window = new Window { Width = 400, Height = 300, Content = canvas };
+        window.Show();
+        var textBox = new TextBox();
+        var element = new ControlElement(textBox, new Rect(20, 20, 200, 40));
+        canvas.AddElement(element);
+        window.UpdateLayout();
+        textBox.Focus();
+
+        window.KeyPressQwerty(PhysicalKey.Space, RawInputModifiers.None);
+        window.KeyReleaseQwerty(PhysicalKey.Space, RawInputModifiers.None);
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.Equal((InkTool.None, true), (canvas.CurrentTool, element.IsInteractionEnabled));
+        window.Close();
+    }
+
     [Fact]
     public void CalloutTextTypedWithoutAnAnchorReadsBackOverAnEarlierStartText()
     {
