@@ -457,10 +457,9 @@ public static partial class ServiceCollectionExtensions
         services.AddSingleton<IBrowserEngine>(sp => {
             return new WebView2BrowserEngine(WindowsWebViewEnvironmentFactory.Create());
         });
-        // Registered as transient, but the factory ignores url, size and fps and returns the
-        // single shared engine.
+        // Each call creates its own engine with the requested url, size and fps.
         services.AddTransient<Func<string, int, int, int, IBrowserEngine>>(sp => (url, w, h, fps) => {
-            return sp.GetRequiredService<IBrowserEngine>();
+            return BrowserEnginePlugin.Create(url, w, h, fps);
         });
 
         // The host is null when it cannot be created. In that case the GetRequiredService call in
